@@ -1,0 +1,18 @@
+using System.Threading;
+using Miverex.Common.Containers.Contracts.Collections;
+using Miverex.Common.O3E.Phantom.Contracts;
+
+namespace Miverex.Core.Implementation.O3E.Phantom
+{
+	public class O3ERecordsProducerFactory : IO3ERecordsProducerFactory
+	{
+		/// <summary>
+		/// Only forwards its arguments. Nothing is read until the returned collection is
+		/// enumerated.
+		/// </summary>
+		public IO3ERecordCollection Create(IO3EDataFile dataFile, IBitmap bitmap, uint blockSize, uint blocksInRange, CancellationToken cancellationToken, string actionName = "reading")
+		{
+			return new O3ERecordCollection(dataFile, bitmap, blockSize, blocksInRange, cancellationToken, actionName);
+		}
+	}
+}

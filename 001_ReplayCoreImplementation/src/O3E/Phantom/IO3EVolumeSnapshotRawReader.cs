@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Core.Contracts.DedupeVolumeManager;
+
+namespace Replay.Core.Implementation.O3E.Phantom
+{
+    /// <summary>
+    /// Phantom raw reader with the same contract as the non-Phantom one.
+    /// </summary>
+    public interface IO3EVolumeSnapshotRawReader : IDisposable
+    {
+        uint KeySize { get; }
+
+        [SuppressMessage("Microsoft.Design", "CA1024:UsePropertiesWhereAppropriate", Justification = "This may be somewhat expensive")]
+        ulong GetMaxBlockOffset();
+
+        [SuppressMessage("Microsoft.Design", "CA1024:UsePropertiesWhereAppropriate", Justification = "This may be somewhat expensive")]
+        IBitmap GetAllocatedBlocks();
+
+        [SuppressMessage("Microsoft.Design", "CA1024:UsePropertiesWhereAppropriate", Justification = "This may be somewhat expensive")]
+        IEnumerable<Tuple<ulong, ulong>> GetIndexEntries();
+
+        /// <summary>
+        /// Reads up to recordCount raw records asynchronously; the result is a uint count.
+        /// </summary>
+        Task<uint> StartReadRawRecords(IBuffer<byte> dataBuffer, IBuffer<ulong> recordIds, IBuffer<RecordMetadata> metadataBuffer, uint recordCount);
+        Task StartReadKeys(IBuffer<ulong> recordsToRead, IBuffer<byte> keys, uint recordCount);
+    }
+}

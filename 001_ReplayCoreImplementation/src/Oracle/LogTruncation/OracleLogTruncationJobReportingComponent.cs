@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.Events.EventDefinitions;
+using Replay.Core.Contracts.Events.EventDefinitions.Oracle;
+using Replay.Core.Implementation.BackgroundJobs.EventsGeneration;
+
+namespace Replay.Core.Implementation.Oracle.LogTruncation
+{
+    /// <summary>
+    /// Component that is responsible for events reported by the Oracle log truncation job.
+    /// </summary>
+    public class OracleLogTruncationJobReportingComponent : BackgroundJobReportingComponent
+    {
+        /// <summary>
+        /// Replaces the generic lifecycle events, including Canceled, with Oracle log truncation
+        /// types.
+        /// </summary>
+        private static readonly Dictionary<BackgroundJobEventType, Type> OverriddenEventsMap = new Dictionary<BackgroundJobEventType, Type>
+        {
+          { BackgroundJobEventType.Started, typeof(OracleLogTruncationStartedEvent) },
+          { BackgroundJobEventType.Finished, typeof(OracleLogTruncationFinishedEvent) },
+          { BackgroundJobEventType.Canceled, typeof(OracleLogTruncationCanceledEvent) },
+          { BackgroundJobEventType.Failed, typeof(OracleLogTruncationFailedEvent) }
+        };
+
+        private readonly string _agentId;
+
+        /// <summary>
+        /// Creates an instance of this component.
+        /// </summary>
+        /// <param name="owner">An instance of background job that is a owner of this component.</param>
+        /// <param name="agentId">The agent ID.</param>
+        public OracleLogTruncationJobReportingComponent(IBackgroundJob owner, string agentId) : base(owner, OverriddenEventsMap)
+        {
+            _agentId = agentId;
+        }
+
+        /// <summary>
+        /// Provides the overridden details info for the Oracle log truncation job.
+        /// </summary>
+        /// <returns>Event details info collection per Oracle server.</returns>
+        protected override IEnumerable<EventDetailsInfo> SelectDetailsInfoInternal()
+        {
+          // Reports one details entry for the whole job, identified only by the agent ID.
+          yield return new OracleLogTruncationEventDetailsInfo(_agentId);
+        }
+    }
+}

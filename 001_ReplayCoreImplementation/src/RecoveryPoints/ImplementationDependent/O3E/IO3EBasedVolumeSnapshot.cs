@@ -1,0 +1,26 @@
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Repositories;
+
+namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E
+{
+    /// <summary>
+    /// Volume snapshot view that exposes its total size and a light header read and written apart
+    /// from the data.
+    /// </summary>
+    public interface IO3EBasedVolumeSnapshot :
+        IImplementationDependentVolumeSnapshot,
+        ICustomMetadata
+    {
+        /// <summary>
+        /// Size as an unsigned 64-bit count.
+        /// </summary>
+        ulong TotalSize { get; }
+
+        /// <summary>
+        /// Header read and write act on the light header only, not the full image.
+        /// </summary>
+        VolumeImageHeaderLight ReadHeaderLight();
+        void WriteHeaderLight(VolumeImageHeaderLight volumeImageHeaderLight);
+    }
+}

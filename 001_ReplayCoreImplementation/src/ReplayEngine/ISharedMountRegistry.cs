@@ -1,0 +1,15 @@
+namespace Replay.Core.Implementation.ReplayEngine
+{
+    using System;
+    using NativeWrapper.Contracts;
+
+    public interface ISharedMountRegistry
+    {
+        /// <summary>
+        /// mountMaker builds the holder when none is registered for the request.
+        /// </summary>
+        MountHolder GetOrMakeMount(MountRequest mountRequest, Func<MountRequest, MountHolder> mountMaker);
+
+        bool Unregister(MountRequest mountRequest);
+    }
+}

@@ -1,0 +1,21 @@
+#region Namespaces
+
+using Replay.Core.Contracts.BackgroundJobs;
+
+#endregion
+
+namespace Replay.Core.Implementation.Replication.Jobs
+{
+    /// <summary>
+    /// Replication transfer job that runs as a child job.
+    /// </summary>
+    public interface IReplicationTransferJob :
+        IChildBackgroundJob,
+        IProlongedAction
+    {
+        /// <summary>
+        /// Bytes sent so far, as unsigned 64-bit.
+        /// </summary>
+        ulong TransmittedData { get; }
+    }
+}

@@ -1,0 +1,19 @@
+using Replay.Core.Contracts.Reporting;
+using Replay.Core.Implementation.Reporting.Accessories;
+using Replay.Core.Implementation.Reporting.Commands;
+using Replay.Core.Implementation.Reporting.Exceptions;
+using Replay.Reporting.Contracts;
+
+namespace Replay.Core.Implementation.Reporting
+{
+    /// <summary>
+    /// Maps a report request to the command that produces it.
+    /// </summary>
+    public interface IReportCommandsFactory
+    {
+        /// <summary>
+        /// One command per request.
+        /// </summary>
+        IReportCommand CreateCommand(ReportDocumentRequest request);
+    }
+}

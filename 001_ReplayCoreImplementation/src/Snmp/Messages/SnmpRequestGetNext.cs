@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using Replay.Core.Implementation.Snmp.DataObjects;
+using Replay.Core.Implementation.Snmp.Enums;
+
+namespace Replay.Core.Implementation.Snmp.Messages
+{
+    /// <summary>
+    /// A GetNext request. The visitor dispatches it to HandleGetNext, so handlers need no type
+    /// checks.
+    /// </summary>
+    public class SnmpRequestGetNext : SnmpRequest, ISnmpRequestGetNext
+    {
+        public SnmpRequestGetNext(SnmpOctetString community,
+            int id, SnmpError error, int errorIndex,
+            IEnumerable<SnmpObjectIdentifier> variables)
+            : base(community, id, error, errorIndex, variables)
+        {
+        }
+
+        public override SnmpPduType PduType
+        {
+            get { return SnmpPduType.GetNext; }
+        }
+
+        /// <summary>
+        /// Double dispatch: the visitor's result is returned unchanged.
+        /// </summary>
+        public override T AcceptVisitor<T>(ISnmpRequestVisitor<T> visitor)
+        {
+            return visitor.HandleGetNext(this);
+        }
+    }
+}

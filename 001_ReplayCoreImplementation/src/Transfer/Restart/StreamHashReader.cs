@@ -1,0 +1,58 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Implementation.Utilities;
+
+namespace Replay.Core.Implementation.Transfer.Restart
+{
+    public sealed class StreamHashReader : IHashReader, IDisposable
+    {
+        public const uint MD5Size = 16;
+        public const uint MaxRecordsPerOperation = 1024;
+        private readonly Func<Stream, Stream> _getHashStream;
+
+        public StreamHashReader(Func<Stream, Stream> getHashStream)
+        {
+            _getHashStream = getHashStream;
+        }
+
+        public Tuple<ulong[], byte[]> Read(IBitmap blocksToRead, CancellationToken cancellationToken)
+        {
+            using (var memoryStream = new MemoryStream())
+            {
+                // The saved bitmap becomes the request stream passed to the delegate.
+                blocksToRead.Save(memoryStream);
+
+                cancellationToken.ThrowIfCancellationRequested();
+
+                // Only the first set block number is returned; the caller pairs it with the
+                // fingerprint bytes that follow.
+                var index = blocksToRead.GetFirstSetBit();
+                byte[] data = ReadBlocks(_getHashStream.Invoke(memoryStream));
+
+                return new Tuple<ulong[], byte[]>(new[] {index}, data);
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private static byte[] ReadBlocks(Stream stream)
+        {
+            // This method owns the stream returned by the delegate and disposes it when done.
+            using (stream)
+            {
+                var recordCount = stream.ReadRecordCount();
+                // Each record is one sixteen-byte fingerprint, so 1024 records need 16384 bytes.
+                var bytesToRead = (int)recordCount * (int)MD5Size;
+                var data = new byte[bytesToRead];
+                var read = stream.Read(data, 0, data.Length);
+                Debug.Assert(read == data.Length, "Something is wrong!");
+                return data;
+            }
+        }
+    }
+}
