@@ -1,0 +1,47 @@
+using System;
+using System.Globalization;
+
+namespace Replay.Localization.Base.Contracts
+{
+    /// <summary>
+    /// Formats localized texts; a text whose placeholders do not fit its arguments is returned with the
+    /// arguments appended instead of failing.
+    /// </summary>
+    public static class SafeFormatter
+    {
+        public static string Format(IFormatProvider provider, string format, params object[] args)
+        {
+            if (format == null)
+            {
+                return string.Empty;
+            }
+
+            if (args == null || args.Length == 0)
+            {
+                return format;
+            }
+
+            try
+            {
+                return string.Format(provider ?? CultureInfo.CurrentCulture, format, args);
+            }
+            catch (FormatException)
+            {
+                return format + " (" + string.Join(", ", args) + ")";
+            }
+        }
+
+        public static string Format(string format, params object[] args)
+        {
+            return Format(CultureInfo.CurrentCulture, format, args);
+        }
+
+        /// <summary>
+        /// Formats with the culture given, as <see cref="Format(IFormatProvider, string, object[])"/> does.
+        /// </summary>
+        public static string Format(this CultureInfo culture, string format, params object[] args)
+        {
+            return Format((IFormatProvider)culture, format, args);
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Replay.ServiceHost.Contracts.Configuration
+{
+    /// <summary>
+    /// A configuration that a service refuses to take.
+    /// </summary>
+    [Serializable]
+    public class InvalidConfigurationException : Exception
+    {
+        public InvalidConfigurationException()
+        {
+        }
+
+        public InvalidConfigurationException(string message)
+            : base(message)
+        {
+        }
+
+        public InvalidConfigurationException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+
+        protected InvalidConfigurationException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+    }
+}

@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Replay.ServiceHost.Contracts.Configuration;
+
+namespace Replay.ServiceHost.Implementation.Configuration
+{
+    /// <summary>
+    /// Keeps each setting as an XML file in a folder; a child namespace is a subfolder.
+    /// </summary>
+    public class ConfigurationService : IConfigurationService
+    {
+        private const string SettingExtension = ".xml";
+        private static readonly object Sync = new object();
+
+        private readonly string _folder;
+
+        public ConfigurationService(string folder)
+        {
+            _folder = folder;
+        }
+
+        public string Folder
+        {
+            get { return _folder; }
+        }
+
+        public IConfigurationService OpenChildNamespace(string name)
+        {
+            return new ConfigurationService(Path.Combine(_folder, EscapeName(name)));
+        }
+
+        public T ReadSingleSetting<T>(string name)
+        {
+            T value;
+            if (!TryReadSingleSetting(name, out value))
+            {
+                throw new KeyNotFoundException(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                    "The setting '{0}' is not in '{1}'.", name, _folder));
+            }
+
+            return value;
+        }
+
+        public bool TryReadSingleSetting<T>(string name, out T value)
+        {
+            var path = GetSettingPath(name);
+            lock (Sync)
+            {
+                if (!File.Exists(path))
+                {
+                    value = default(T);
+                    return false;
+                }
+
+                value = SettingsSerializer.Read<T>(path);
+                return true;
+            }
+        }
+
+        public T ReadSingleSettingOrDefault<T>(string name)
+        {
+            T value;
+            return TryReadSingleSetting(name, out value) ? value : default(T);
+        }
+
+        public void WriteSingleSetting<T>(string name, T value)
+        {
+            lock (Sync)
+            {
+                Directory.CreateDirectory(_folder);
+                SettingsSerializer.Write(GetSettingPath(name), value);
+            }
+        }
+
+        public void DeleteSingleSetting(string name)
+        {
+            lock (Sync)
+            {
+                var path = GetSettingPath(name);
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+            }
+        }
+
+        public IEnumerable<string> GetSubkeyNames()
+        {
+            lock (Sync)
+            {
+                if (!Directory.Exists(_folder))
+                {
+                    return new string[0];
+                }
+
+                return Directory.GetFiles(_folder, "*" + SettingExtension)
+                    .Select(x => UnescapeName(Path.GetFileNameWithoutExtension(x)))
+                    .OrderBy(x => x, StringComparer.Ordinal)
+                    .ToList();
+            }
+        }
+
+        public IConfigurationReader GetReader()
+        {
+            return new Reader(this);
+        }
+
+        public IConfigurationWriter GetWriter()
+        {
+            return new Writer(this);
+        }
+
+        private string GetSettingPath(string name)
+        {
+            return Path.Combine(_folder, EscapeName(name) + SettingExtension);
+        }
+
+        /// <summary>
+        /// Keeps a name usable as a file name: characters other than letters, digits, '-', '_' and '.' become %XX.
+        /// </summary>
+        private static string EscapeName(string name)
+        {
+            var builder = new StringBuilder(name.Length);
+            foreach (var character in name)
+            {
+                if (char.IsLetterOrDigit(character) || character == '-' || character == '_' || (character == '.' && builder.Length > 0))
+                {
+                    builder.Append(character);
+                }
+                else
+                {
+                    foreach (var b in Encoding.UTF8.GetBytes(new[] { character }))
+                    {
+                        builder.Append('%').Append(b.ToString("X2", System.Globalization.CultureInfo.InvariantCulture));
+                    }
+                }
+            }
+
+            return builder.ToString();
+        }
+
+        private static string UnescapeName(string name)
+        {
+            return Uri.UnescapeDataString(name);
+        }
+
+        private sealed class Reader : IConfigurationReader
+        {
+            private readonly ConfigurationService _service;
+
+            public Reader(ConfigurationService service)
+            {
+                _service = service;
+            }
+
+            public T ReadSetting<T>(string name)
+            {
+                return _service.ReadSingleSetting<T>(name);
+            }
+
+            public bool TryReadSetting<T>(string name, out T value)
+            {
+                return _service.TryReadSingleSetting(name, out value);
+            }
+
+            public IDictionary<string, T> ReadAllSettings<T>()
+            {
+                return _service.GetSubkeyNames().ToDictionary(x => x, ReadSetting<T>);
+            }
+
+            public void Dispose()
+            {
+            }
+        }
+
+        private sealed class Writer : IConfigurationWriter
+        {
+            private readonly ConfigurationService _service;
+            private readonly List<Action> _changes = new List<Action>();
+
+            public Writer(ConfigurationService service)
+            {
+                _service = service;
+            }
+
+            public void WriteSetting<T>(string name, T value)
+            {
+                _changes.Add(() => _service.WriteSingleSetting(name, value));
+            }
+
+            public void DeleteSetting(string name)
+            {
+                _changes.Add(() => _service.DeleteSingleSetting(name));
+            }
+
+            public void CommitChanges()
+            {
+                lock (Sync)
+                {
+                    _changes.ForEach(x => x());
+                    _changes.Clear();
+                }
+            }
+
+            public void Dispose()
+            {
+                _changes.Clear();
+            }
+        }
+    }
+}

@@ -1,0 +1,126 @@
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.ServiceHost.Implementation.Services
+{
+    /// <summary>
+    /// A service with one configuration object, kept as a setting of the configuration service.
+    /// </summary>
+    public abstract class ConfigurableService<T> : BaseService, IConfigurableService<T>, IBackupableService
+        where T : class, new()
+    {
+        private readonly object _sync = new object();
+        private readonly bool _persistDefaultConfiguration;
+
+        protected ConfigurableService(IConfigurationService configurationService, string configurationName, bool persistDefaultConfiguration)
+        {
+            ConfigurationService = configurationService;
+            ConfigurationName = configurationName;
+            _persistDefaultConfiguration = persistDefaultConfiguration;
+        }
+
+        protected ConfigurableService(IConfigurationService configurationService, string configurationName)
+            : this(configurationService, configurationName, false)
+        {
+        }
+
+        protected IConfigurationService ConfigurationService { get; private set; }
+
+        protected string ConfigurationName { get; private set; }
+
+        /// <summary>
+        /// Applies the stored configuration (or the default one) as a change from none.
+        /// </summary>
+        public override void Initialize()
+        {
+            base.Initialize();
+            ApplyConfiguration(null, ReadConfiguration());
+        }
+
+        /// <summary>
+        /// The stored configuration; where none is stored, the default one, stored too where the
+        /// service persists its default.
+        /// </summary>
+        public virtual T ReadConfiguration()
+        {
+            lock (_sync)
+            {
+                T configuration;
+                if (ConfigurationService.TryReadSingleSetting(ConfigurationName, out configuration) && configuration != null)
+                {
+                    return configuration;
+                }
+
+                configuration = CreateDefaultConfiguration();
+                if (_persistDefaultConfiguration)
+                {
+                    ConfigurationService.WriteSingleSetting(ConfigurationName, configuration);
+                }
+
+                return configuration;
+            }
+        }
+
+        /// <summary>
+        /// Checks the configuration, stores it and applies it.
+        /// </summary>
+        public virtual void WriteConfiguration(T configuration)
+        {
+            try
+            {
+                CheckConfigurationIsValid(configuration);
+            }
+            catch (InvalidConfigurationException exception)
+            {
+                OnInvalidConfigurationWrite(configuration, exception);
+                throw;
+            }
+
+            T oldConfiguration;
+            lock (_sync)
+            {
+                oldConfiguration = ReadConfiguration();
+                ConfigurationService.WriteSingleSetting(ConfigurationName, configuration);
+            }
+
+            ApplyConfiguration(oldConfiguration, configuration);
+        }
+
+        public virtual void SaveConfiguration(IServicesConfigurationBackupContainer servicesConfigurationBackupContainer)
+        {
+            servicesConfigurationBackupContainer.WriteConfiguration(ReadConfiguration());
+        }
+
+        public virtual void RestoreConfiguration(IServicesConfigurationBackupContainer servicesConfigurationBackupContainer)
+        {
+            var configuration = servicesConfigurationBackupContainer.ReadConfiguration<T>();
+            if (configuration != null)
+            {
+                WriteConfiguration(configuration);
+            }
+        }
+
+        protected virtual T CreateDefaultConfiguration()
+        {
+            return new T();
+        }
+
+        /// <summary>
+        /// Throws <see cref="InvalidConfigurationException"/> for a configuration the service can't take.
+        /// </summary>
+        protected virtual void CheckConfigurationIsValid(T configuration)
+        {
+        }
+
+        protected virtual void OnInvalidConfigurationWrite(T configuration, InvalidConfigurationException exception)
+        {
+        }
+
+        /// <summary>
+        /// Puts a new configuration to work; the old one is null when the service starts.
+        /// </summary>
+        protected virtual void ApplyConfiguration(T oldConfiguration, T newConfiguration)
+        {
+        }
+    }
+}
