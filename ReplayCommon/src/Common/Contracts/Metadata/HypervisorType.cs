@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    [DataContract(Name = "hypervisorType", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum HypervisorType
+    {
+        [EnumMember]
+        Unknown,
+
+        [EnumMember]
+        HyperV,
+
+        [EnumMember]
+        HyperVStandAlone,
+
+        [EnumMember]
+        Esx,
+
+        [EnumMember]
+        ESXVCenter,
+    }
+}

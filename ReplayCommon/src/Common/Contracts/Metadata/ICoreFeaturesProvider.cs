@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    public interface ICoreFeaturesProvider
+    {
+        bool IsO3EEnabled { get; }
+        string ServerModelName { get; }
+        string BaseServerModelName { get; }
+        bool IsAppliance { get; }
+    }
+}

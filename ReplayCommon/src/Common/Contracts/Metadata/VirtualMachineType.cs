@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    [DataContract(Name = "virtualMachineType", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum VirtualMachineType
+    {
+        [EnumMember]
+        None,
+
+        [EnumMember]
+        Physical,
+
+        [EnumMember]
+        HyperVVirtualMachine,
+
+        [EnumMember]
+        EsxVirtualMachine,
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    public class AgentEventArgs : EventArgs
+    {
+        public AgentEventArgs() { }
+
+        public AgentEventArgs(IAgent agent) { Agent = agent; }
+
+        public IAgent Agent { get; set; }
+    }
+}

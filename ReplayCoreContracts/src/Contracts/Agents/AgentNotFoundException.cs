@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [Serializable]
+    public class AgentNotFoundException : Exception
+    {
+        public AgentNotFoundException() { }
+
+        public AgentNotFoundException(string message) : base(message) { }
+
+        public AgentNotFoundException(string message, Exception innerException) : base(message, innerException) { }
+
+        protected AgentNotFoundException(System.Runtime.Serialization.SerializationInfo info, StreamingContext context) : base(info, context) { }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    public interface IAgent
+    {
+        Guid Id { get; }
+        AgentType AgentType { get; }
+        AgentDescriptor Descriptor { get; set; }
+        string DisplayName { get; set; }
+        string Tags { get; set; }
+        AgentStatus Status { get; }
+        string ClientCertificateThumbprint { get; }
+        bool IsVolumeGroupingEnabled { get; }
+        string EncryptionKeyId { get; }
+        bool IsAgentLicenseExpired { get; }
+        MachineFlags MachineFlags { get; }
+        IAgentConfigurationController Configuration { get; }
+        bool IsCluster { get; }
+        Guid ParentClusterId { get; }
+        Guid ParentAgentId { get; }
+        VirtualMachineType VirtualMachineType { get; }
+        bool IsVirtual { get; }
+        object LockObject { get; }
+        Version LastKnownVersion { get; }
+        void Initialize();
+        void Delete(bool deleteRecoveryPoints, bool keepTrackingChanges = false);
+        AgentMetadata GetMetadata(CancellationToken cancellationToken);
+        AgentMetadata GetCachedMetadata(bool wait = false);
+        AgentSummaryMetadata GetSummaryMetadata(CancellationToken cancellationToken);
+        AgentSummaryMetadata GetCachedSummaryMetadata();
+        void RemoveAgentInfoCache();
+        AgentExportStatusInfo GetExportStatusInfo(bool includeAdHocExports);
+        void ForceMetadataCacheUpdate();
+        AgentInfo GetInfo();
+        AgentInfoSummary GetInfoSummary();
+        AgentDetailsInfo GetDetails();
+        AgentDashboardInfo GetDashboardInfo();
+    }
+}

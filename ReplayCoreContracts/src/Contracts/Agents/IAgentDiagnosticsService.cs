@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    public interface IAgentDiagnosticsService
+    {
+        void GetLog(string agentId, System.IO.Stream responseStream);
+        void RestartService(string agentId);
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    public interface IAgentsService
+    {
+        AgentMetadata GetAgentMetadata(AgentDescriptor agentDescriptor, CancellationToken cancellationToken);
+        AgentSummaryMetadata GetAgentSummaryMetadata(AgentDescriptor agentDescriptor, CancellationToken cancellationToken);
+        IAgent CreateAgent(AddAgentRequest addAgentRequest);
+        AddAgentsResponse AddAgents(AddProtectedAgentsRequest addProtectedAgentsRequest);
+        void RepairPairing(AgentDescriptor agentDescriptor);
+        void RepairAgent(RepairAgentRequest request, bool abilityToChangeRepository);
+        void SetScheduleForVolumes(string agentId, VolumeScheduleUpdateRequest volumeScheduleUpdateRequest);
+        void NotifyRepairPairing(Guid agentId);
+        void ChangeAgentDisplayName(IAgent agent, string newDisplayName);
+        void ChangeHostName(IAgent agent, string newHostName);
+        void ChangeHostNameOffline(IAgent agent, string newHostName);
+        void ChangePort(IAgent agent, AgentPortChangeRequest portChangeRequest);
+        void UpgradeAgentCredentials(AgentDescriptor newDescriptor);
+        void ValidateAgentCreationParametersForDeploy(AgentDescriptor esxServerHostDescriptor);
+        void UpdateAgentCredentialsForEsxServer(AgentDescriptor esxServerHostDescriptor);
+        GetVssWritersResponse GetWriters(IAgent agent);
+        GetVssWritersResponse GetCachedWriters(IAgent agent);
+        GetVssWritersResponse GetExcludedWriters(IAgent agent);
+        void ExcludeWriterForAgent(IAgent agent, ExcludedWriter writer);
+        void IncludeWriterForAgent(IAgent agent, ExcludedWriter writer);
+        IEnumerable<AgentInfo> GetAgentInfos();
+        void AddAgent(IAgent agent, bool generateAgentAddedEvent);
+        Guid GetRealRepositoryId(Guid agentId, Guid repositoryId, bool deleteOldRecoveryPoints);
+        Guid VerifyConnect(AgentDescriptor agentDescriptor);
+        void ValidateVolumeGroups(AddAgentRequest addAgentRequest);
+        AgentFeatures GetAgentFeatures(AgentDescriptor agentDescriptor);
+        AgentDetailsInfo GetAgentDetailsInfo(Guid agentId);
+        AgentDetailsInfo GetAgentDetailsInfo(IAgent agent);
+        void SetStorageConfiguration(Guid agentId, AgentProtectionStorageConfiguration storageConfiguration, bool abilityToChangeRepository);
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    public interface IFailoverAgent : IProtectedAgent
+    {
+        Guid ReplicatedFromCoreId { get; }
+        void ChangeAgentReplicatedCoreInfo(RemoteCoreSummaryInfo info);
+        void UpdateAgentInfo(RemoteReplicatedAgentInfo agentInfo);
+        void WriteReplicatedAgentData(RemoteReplicatedAgentData agentData);
+        void ChangeAgentName(string newName);
+        void SetReplicatedAgentRepository(Guid repositoryId);
+        void SetAgentDataStoreStatus(bool enableSafeDataStoring);
+        void ConvertToProtected();
+        void SetPendingFailover(bool isPendingFailover);
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    public interface IReplicatedAgentsService
+    {
+        IReplicatedAgent AddReplicatedAgent(AgentProtectionSettings agentProtectionSettings, Guid agentId, RemoteCoreSummaryInfo coreInfo, Guid repositoryId, bool enableSafeDataStoring);
+        Task PrepareReplicatedAgentToFailover(Guid coreId, Guid agentId, bool ignoreReplication);
+        IFailoverAgent MakeReplicatedAgentFailover(Guid agentId, IPAddress address, int port);
+        IReplicatedAgent MakeFailedOverAgentFailback(Guid coreId, Guid agentId);
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [DataContract(Name = "protectionPauseType", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum ProtectionPauseType
+    {
+        [EnumMember]
+        NotPaused,
+
+        [EnumMember]
+        ProtectionPaused,
+
+        [EnumMember]
+        UntilTimePaused,
+
+        [EnumMember]
+        ForPeriod,
+
+        [EnumMember]
+        Infinitely,
+    }
+}

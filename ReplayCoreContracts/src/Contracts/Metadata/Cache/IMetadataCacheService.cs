@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading.Tasks;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Agents;
+
+namespace Replay.Core.Contracts.Metadata.Cache
+{
+    public interface IMetadataCacheService
+    {
+        event EventHandler<MetadataCacheServiceEventArgs> MetadataChanged;
+        event EventHandler<MetadataCacheServiceEventArgs> MetadataCacheUpdated;
+        event EventHandler<MetadataCacheServiceEventArgs> MetadataCacheUpdateFailed;
+        event EventHandler<MetadataCacheServiceEventArgs> MetadataCacheUpdating;
+        void Initialize();
+        CoreMetadata GetCoreMetadata();
+        void UpdateCoreMetadataCache(CoreMetadata metadata);
+        CoreSummaryMetadata GetCoreSummaryMetadata();
+        AgentMetadata GetAgentMetadata(Guid agentId, bool wait = true);
+        AgentSummaryMetadata GetAgentSummaryMetadata(Guid agentId, bool wait = true);
+        void ForceAgentMetadataCacheUpdate(Guid agentId, bool ignoreCurrentlyRunningUpdate = false);
+        void ForceAgentOracleMetadataCacheUpdate(Guid agentId);
+        void ForceAgentsMetadataCacheUpdate(AgentIdsCollection agentIds);
+        Task StartAgentMetadataCacheUpdate(Guid agentId);
+        Exception GetAgentConnectionError(Guid agentId, bool forceConnectionCheck = true);
+        void StopMetadataCacheUpdate();
+        void WaitForAgentMetadataUpdateTask(Guid agentId);
+        void ForceSharedVhdxMetadataCacheUpdate(Guid clusterAgentId);
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading.Tasks;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Agents;
+
+namespace Replay.Core.Contracts.Metadata.Cache
+{
+    [DataContract(Name = "metadataCacheServiceConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class MetadataCacheServiceConfiguration
+    {
+    }
+}
