@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Replay.Common.Implementation.Utilities.CollectionAlgorithms
+{
+    /// <summary>
+    /// Small helpers over sequences and dictionaries.
+    /// </summary>
+    public static class CollectionExtensions
+    {
+        /// <summary>Runs the action on every item, in order.</summary>
+        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            if (source == null)
+            {
+                throw new ArgumentNullException(nameof(source));
+            }
+
+            if (action == null)
+            {
+                throw new ArgumentNullException(nameof(action));
+            }
+
+            foreach (var item in source)
+            {
+                action(item);
+            }
+        }
+
+        /// <summary>True for a null or empty sequence.</summary>
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> source)
+        {
+            return source == null || !source.Any();
+        }
+
+        /// <summary>A list that holds the one item.</summary>
+        public static List<T> WrapToList<T>(this T item)
+        {
+            return new List<T> { item };
+        }
+
+        /// <summary>Items that occur more than once, each named once, in the order of their first repeat.</summary>
+        public static IEnumerable<T> Duplicates<T>(this IEnumerable<T> source)
+        {
+            return Duplicates(source, EqualityComparer<T>.Default);
+        }
+
+        /// <summary>Items that occur more than once, each named once, in the order of their first repeat.</summary>
+        public static IEnumerable<T> Duplicates<T>(this IEnumerable<T> source, IEqualityComparer<T> comparer)
+        {
+            if (source == null)
+            {
+                throw new ArgumentNullException(nameof(source));
+            }
+
+            var seen = new HashSet<T>(comparer);
+            var reported = new HashSet<T>(comparer);
+            foreach (var item in source)
+            {
+                if (!seen.Add(item) && reported.Add(item))
+                {
+                    yield return item;
+                }
+            }
+        }
+
+        /// <summary>The value under key, or the default of its type when the key is absent.</summary>
+        public static TValue GetValueOrDefault<TKey, TValue>(this IReadOnlyDictionary<TKey, TValue> dictionary, TKey key)
+        {
+            return GetValueOrDefault(dictionary, key, default(TValue));
+        }
+
+        /// <summary>The value under key, or defaultValue when the key is absent.</summary>
+        public static TValue GetValueOrDefault<TKey, TValue>(this IReadOnlyDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue)
+        {
+            if (dictionary == null)
+            {
+                throw new ArgumentNullException(nameof(dictionary));
+            }
+
+            TValue value;
+            return dictionary.TryGetValue(key, out value) ? value : defaultValue;
+        }
+    }
+}
