@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Agent.Contracts.Transfer
+{
+    public interface ICloudTransferAgentClient
+    {
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Rollback.Remount.Exchange
+{
+    [DataContract]
+    public enum ExchangeServerCommandName
+    {
+        [EnumMember]
+        StartServices,
+
+        [EnumMember]
+        StopServices
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Rollback.Remount.Sql
+{
+    [DataContract]
+    public class SqlServerEventDetailsInfo
+    {
+    }
+}
