@@ -1,0 +1,112 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Replay.Common.VddkApi.Contracts.NativeTypes
+{
+    /// <summary>
+    /// Error codes returned by the VMware virtual disk library (a 64-bit VixError; the code is in the low 16 bits).
+    /// </summary>
+    [SuppressMessage("Microsoft.Naming", "CA1707:IdentifiersShouldNotContainUnderscores", Justification = "Names follow the native library")]
+    public enum VixError : ulong
+    {
+        VIX_OK = 0,
+
+        // General errors
+        VIX_E_FAIL = 1,
+        VIX_E_OUT_OF_MEMORY = 2,
+        VIX_E_INVALID_ARG = 3,
+        VIX_E_FILE_NOT_FOUND = 4,
+        VIX_E_OBJECT_IS_BUSY = 5,
+        VIX_E_NOT_SUPPORTED = 6,
+        VIX_E_FILE_ERROR = 7,
+        VIX_E_DISK_FULL = 8,
+        VIX_E_INCORRECT_FILE_TYPE = 9,
+        VIX_E_CANCELLED = 10,
+        VIX_E_FILE_READ_ONLY = 11,
+        VIX_E_FILE_ALREADY_EXISTS = 12,
+        VIX_E_FILE_ACCESS_ERROR = 13,
+        VIX_E_REQUIRES_LARGE_FILES = 14,
+        VIX_E_FILE_ALREADY_LOCKED = 15,
+        VIX_E_VMDB = 16,
+        VIX_E_NOT_SUPPORTED_ON_REMOTE_OBJECT = 20,
+        VIX_E_FILE_TOO_BIG = 21,
+        VIX_E_FILE_NAME_INVALID = 22,
+        VIX_E_ALREADY_EXISTS = 23,
+        VIX_E_BUFFER_TOO_SMALL = 24,
+        VIX_E_OBJECT_NOT_FOUND = 25,
+        VIX_E_HOST_NOT_CONNECTED = 26,
+        VIX_E_INVALID_UTF8_STRING = 27,
+        VIX_E_OPERATION_ALREADY_IN_PROGRESS = 31,
+        VIX_E_UNFINISHED_JOB = 29,
+        VIX_E_NEED_KEY = 30,
+        VIX_E_LICENSE = 32,
+        VIX_E_VM_HOST_DISCONNECTED = 34,
+        VIX_E_AUTHENTICATION_FAIL = 35,
+        VIX_E_HOST_CONNECTION_LOST = 36,
+        VIX_E_DUPLICATE_NAME = 41,
+        VIX_E_ARGUMENT_TOO_BIG = 44,
+
+        // Access preparation
+        VIX_E_SOURCE_FILELOCKED = 3021,
+        VIX_E_SOURCE_BUSY = 3022,
+        VIX_E_USER_PERMISSION_CHANGED = 3023,
+
+        // Host (network block device) errors
+        VIX_E_HOST_DISK_INVALID_VALUE = 14003,
+        VIX_E_HOST_DISK_SECTORSIZE = 14004,
+        VIX_E_HOST_FILE_ERROR_EOF = 14005,
+        VIX_E_HOST_NETBLKDEV_HANDSHAKE = 14006,
+        VIX_E_HOST_SOCKET_CREATION_ERROR = 14007,
+        VIX_E_HOST_SERVER_NOT_FOUND = 14008,
+        VIX_E_HOST_NETWORK_CONN_REFUSED = 14009,
+        VIX_E_HOST_TCP_SOCKET_ERROR = 14010,
+        VIX_E_HOST_TCP_CONN_LOST = 14011,
+        VIX_E_HOST_NBD_HASHFILE_VOLUME = 14012,
+        VIX_E_HOST_NBD_HASHFILE_INIT = 14013,
+        VIX_E_HOST_SERVER_SHUTDOWN = 14014,
+        VIX_E_HOST_SERVER_NOT_AVAILABLE = 14015,
+
+        // Disk errors
+        VIX_E_DISK_INVAL = 16000,
+        VIX_E_DISK_NOINIT = 16001,
+        VIX_E_DISK_NOIO = 16002,
+        VIX_E_DISK_PARTIALCHAIN = 16003,
+        VIX_E_DISK_NEEDSREPAIR = 16006,
+        VIX_E_DISK_OUTOFRANGE = 16007,
+        VIX_E_DISK_CID_MISMATCH = 16008,
+        VIX_E_DISK_CANTSHRINK = 16009,
+        VIX_E_DISK_PARTMISMATCH = 16010,
+        VIX_E_DISK_UNSUPPORTEDDISKVERSION = 16011,
+        VIX_E_DISK_OPENPARENT = 16012,
+        VIX_E_DISK_NOTSUPPORTED = 16013,
+        VIX_E_DISK_NEEDKEY = 16014,
+        VIX_E_DISK_NOKEYOVERRIDE = 16015,
+        VIX_E_DISK_NOTENCRYPTED = 16016,
+        VIX_E_DISK_NOKEY = 16017,
+        VIX_E_DISK_INVALIDPARTITIONTABLE = 16018,
+        VIX_E_DISK_NOTNORMAL = 16019,
+        VIX_E_DISK_NOTENCDESC = 16020,
+        VIX_E_DISK_NEEDVMFS = 16022,
+        VIX_E_DISK_RAWTOOBIG = 16024,
+        VIX_E_DISK_TOOMANYOPENFILES = 16027,
+        VIX_E_DISK_TOOMANYREDO = 16028,
+        VIX_E_DISK_RAWTOOSMALL = 16029,
+        VIX_E_DISK_INVALIDCHAIN = 16030,
+        VIX_E_DISK_KEY_NOTFOUND = 16052,
+        VIX_E_DISK_SUBSYSTEM_INIT_FAIL = 16053,
+        VIX_E_DISK_INVALID_CONNECTION = 16054,
+        VIX_E_DISK_ENCODING = 16061,
+        VIX_E_DISK_CANTREPAIR = 16062,
+        VIX_E_DISK_INVALIDDISK = 16063,
+        VIX_E_DISK_NOLICENSE = 16064,
+        VIX_E_DISK_NODEVICE = 16065,
+        VIX_E_DISK_UNSUPPORTEDDEVICE = 16066,
+        VIX_E_DISK_CAPACITY_MISMATCH = 16067,
+        VIX_E_DISK_PARENT_NOTALLOWED = 16068,
+        VIX_E_DISK_ATTACH_ROOTLINK = 16069,
+
+        // Connection errors
+        VIX_E_CANNOT_CONNECT_TO_HOST = 18000,
+        VIX_E_NOT_FOR_REMOTE_HOST = 18001,
+        VIX_E_INVALID_HOSTNAME_SPECIFICATION = 18002,
+    }
+}
