@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Runtime.Serialization;
 using System.ServiceModel;
 
 namespace Replay.ServiceHost.Implementation.Hosting
@@ -22,15 +21,5 @@ namespace Replay.ServiceHost.Implementation.Hosting
                 FailedServices = _host.ServicesFailedToInitialize.Keys.ToArray()
             };
         }
-    }
-
-    [DataContract(Namespace = "")]
-    public class ServiceHostStatusInfo
-    {
-        [DataMember]
-        public string[] StartedServices { get; set; }
-
-        [DataMember]
-        public string[] FailedServices { get; set; }
     }
 }
