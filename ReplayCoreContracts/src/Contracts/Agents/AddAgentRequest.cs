@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,24 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "addAgentRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AddAgentRequest
     {
+        [DataMember(Name = "agentProtectionConfiguration")]
+        public AgentProtectionConfiguration AgentProtectionConfiguration { get; set; }
+
+        public AddAgentRequest Clone() { var clone = (AddAgentRequest)MemberwiseClone(); clone.Descriptor = Descriptor == null ? null : Descriptor.Clone(); return clone; }
+
+        [DataMember(Name = "deleteOldRecoveryPoints")]
+        public bool DeleteOldRecoveryPoints { get; set; }
+
+        [DataMember(Name = "descriptor")]
+        public AgentDescriptor Descriptor { get; set; }
+
+        [DataMember(Name = "fillVolumeNamesForDeploy")]
+        public bool FillVolumeNamesForDeploy { get; set; }
+
+        [DataMember(Name = "fillWithDefaultProtectionConfiguration")]
+        public bool FillWithDefaultProtectionConfiguration { get; set; }
+
+        [DataMember(Name = "isTransferEncrypted")]
+        public bool IsTransferEncrypted { get; set; }
     }
 }

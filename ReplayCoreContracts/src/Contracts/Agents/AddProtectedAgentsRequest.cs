@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,7 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "addProtectedAgentsRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AddProtectedAgentsRequest
     {
+        [DataMember(Name = "addAgentRequestCollection")]
+        public AddAgentRequestCollection AddAgentRequestCollection { get; set; }
     }
 }

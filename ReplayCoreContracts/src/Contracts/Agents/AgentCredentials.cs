@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,16 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "agentCredentials", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentCredentials
     {
+        [DataMember(Name = "password")]
+        public string Password { get; set; }
+
+        [DataMember(Name = "passwordDecrypted")]
+        public string PasswordDecrypted { get; set; }
+
+        [DataMember(Name = "useCoreServiceCredentials")]
+        public bool UseCoreServiceCredentials { get; set; }
+
+        [DataMember(Name = "userName")]
+        public string UserName { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,61 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "agentDashboardInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentDashboardInfo
     {
+        [DataMember(Name = "agentType")]
+        public AgentType AgentType { get; set; }
+
+        [DataMember(Name = "displayName")]
+        public string DisplayName { get; set; }
+
+        [DataMember(Name = "failedChecksCount")]
+        public int FailedChecksCount { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "id")]
+        public Guid Id { get; set; }
+
+        [DataMember(Name = "inconsistentRecoveryPointsCount")]
+        public int InconsistentRecoveryPointsCount { get; set; }
+
+        [DataMember(Name = "isCluster")]
+        public bool IsCluster { get; set; }
+
+        [DataMember(Name = "isLicenseExpired")]
+        public bool IsLicenseExpired { get; set; }
+
+        [DataMember(Name = "isProtectionPaused")]
+        public bool IsProtectionPaused { get; set; }
+
+        [DataMember(Name = "newestRecoveryPointUtcCreateTimestamp")]
+        public DateTime NewestRecoveryPointUtcCreateTimestamp { get; set; }
+
+        [DataMember(Name = "oldestRecoveryPointUtcCreateTimestamp")]
+        public DateTime OldestRecoveryPointUtcCreateTimestamp { get; set; }
+
+        [DataMember(Name = "parentAgentId")]
+        public Guid ParentAgentId { get; set; }
+
+        [DataMember(Name = "parentClusterId")]
+        public Guid ParentClusterId { get; set; }
+
+        [DataMember(Name = "passedChecksCount")]
+        public int PassedChecksCount { get; set; }
+
+        [DataMember(Name = "protectedDataBytes")]
+        public ulong ProtectedDataBytes { get; set; }
+
+        [DataMember(Name = "recoveryPointCount")]
+        public uint RecoveryPointCount { get; set; }
+
+        [DataMember(Name = "repositoryName")]
+        public string RepositoryName { get; set; }
+
+        [DataMember(Name = "requiredChecksCount")]
+        public int RequiredChecksCount { get; set; }
+
+        [DataMember(Name = "status")]
+        public AgentStatus Status { get; set; }
     }
 }

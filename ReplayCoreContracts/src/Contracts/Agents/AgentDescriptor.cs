@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,49 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "agentDescriptor", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentDescriptor
     {
+        [DataMember(Name = "agentType")]
+        public AgentType AgentType { get; set; }
+
+        public AgentDescriptor Clone() { return (AgentDescriptor)MemberwiseClone(); }
+
+        public AgentDescriptor CloneWithoutCredentials() { var clone = Clone(); clone.Credentials = null; clone.MetadataCredentials = null; return clone; }
+
+        [DataMember(Name = "credentials")]
+        public AgentCredentials Credentials { get; set; }
+
+        [DataMember(Name = "displayName")]
+        public string DisplayName { get; set; }
+
+        public static AgentDescriptor GetEmptyDescriptor(string userName, string password, string displayName, string hostName, uint port, uint sshPort = 22, bool useHttps = true) { return Create(AgentType.Unknown, userName, password, displayName, hostName, port, sshPort, useHttps); }
+
+        public static AgentDescriptor GetProtectedAgentDescriptor(string userName, string password, string displayName, string hostName, uint port, uint sshPort = 22, bool useHttps = true) { return Create(AgentType.ProtectedAgent, userName, password, displayName, hostName, port, sshPort, useHttps); }
+
+        public static AgentDescriptor GetEsxVirtualMachineDescriptor(string userName, string password, string displayName, string hostName, uint port, uint sshPort = 22, bool useHttps = true) { return Create(AgentType.EsxVirtualMachine, userName, password, displayName, hostName, port, sshPort, useHttps); }
+
+        public static AgentDescriptor GetHyperVServerDescriptor(string userName, string password, string displayName, string hostName, uint port, uint sshPort = 22, bool useHttps = true) { return Create(AgentType.HyperVServer, userName, password, displayName, hostName, port, sshPort, useHttps); }
+
+        public static AgentDescriptor GetHyperVClusterNodeDescriptor(string userName, string password, string displayName, string hostName, uint port) { var descriptor = Create(AgentType.HyperVServer, userName, password, displayName ?? hostName, hostName, port, 22, true); descriptor.MachineFlags |= MachineFlags.HyperVClusterNode; return descriptor; }
+
+        public static AgentDescriptor GetHyperVVirtualMachineDescriptor(string userName, string password, string displayName, string hostName, uint port, uint sshPort = 22, bool useHttps = true) { return Create(AgentType.HyperVVirtualMachine, userName, password, displayName, hostName, port, sshPort, useHttps); }
+
+        private static AgentDescriptor Create(AgentType agentType, string userName, string password, string displayName, string hostName, uint port, uint sshPort, bool useHttps) { return new AgentDescriptor { AgentType = agentType, Credentials = new AgentCredentials { UserName = userName, PasswordDecrypted = password }, DisplayName = string.IsNullOrEmpty(displayName) ? hostName : displayName, HostName = hostName, HostUri = new UriBuilder(useHttps ? Uri.UriSchemeHttps : Uri.UriSchemeHttp, hostName ?? string.Empty, (int)port).Uri, SshPort = sshPort }; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "hostUri")]
+        public Uri HostUri { get; set; }
+
+        [DataMember(Name = "id")]
+        public Guid Id { get; set; }
+
+        [DataMember(Name = "machineFlags")]
+        public MachineFlags MachineFlags { get; set; }
+
+        [DataMember(Name = "metadataCredentials")]
+        public MetadataCredentials MetadataCredentials { get; set; }
+
+        [DataMember(Name = "sshPort")]
+        public uint SshPort { get; set; }
     }
 }

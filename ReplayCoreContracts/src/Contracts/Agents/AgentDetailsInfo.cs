@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,25 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "agentDetailsInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentDetailsInfo
     {
+        [DataMember(Name = "exportStatusInfo")]
+        public AgentExportStatusInfo ExportStatusInfo { get; set; }
+
+        [DataMember(Name = "info")]
+        public AgentInfo Info { get; set; }
+
+        [DataMember(Name = "isSuitableForVirtualStandbyExport")]
+        public bool IsSuitableForVirtualStandbyExport { get; set; }
+
+        [DataMember(Name = "lastSnapshot")]
+        public DateTime LastSnapshot { get; set; }
+
+        [DataMember(Name = "metadata")]
+        public AgentMetadata Metadata { get; set; }
+
+        [DataMember(Name = "protectionConfiguration")]
+        public AgentProtectionConfiguration ProtectionConfiguration { get; set; }
+
+        [DataMember(Name = "volumesWithInvalidUsedCapacity")]
+        public long VolumesWithInvalidUsedCapacity { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -16,5 +17,7 @@ namespace Replay.Core.Contracts.Agents
         public AgentEventArgs(IAgent agent) { Agent = agent; }
 
         public IAgent Agent { get; set; }
+
+        public bool? DeleteRecoveryPoints { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,31 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "agentExportStatusInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentExportStatusInfo
     {
+        [DataMember(Name = "agentType")]
+        public AgentType AgentType { get; set; }
+
+        [DataMember(Name = "displayExportType")]
+        public string DisplayExportType { get; set; }
+
+        [DataMember(Name = "displayName")]
+        public string DisplayName { get; set; }
+
+        [DataMember(Name = "exportTargetDescription")]
+        public string ExportTargetDescription { get; set; }
+
+        [DataMember(Name = "hasVirtualStandby")]
+        public bool HasVirtualStandby { get; set; }
+
+        [DataMember(Name = "id")]
+        public Guid Id { get; set; }
+
+        [DataMember(Name = "isCluster")]
+        public bool IsCluster { get; set; }
+
+        [DataMember(Name = "isExportPaused")]
+        public bool IsExportPaused { get; set; }
+
+        [DataMember(Name = "virtualStandbyProgress")]
+        public double VirtualStandbyProgress { get; set; }
     }
 }

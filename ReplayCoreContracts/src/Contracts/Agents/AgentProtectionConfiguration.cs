@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,21 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "agentProtectionConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentProtectionConfiguration
     {
+        [DataMember(Name = "isPaused")]
+        public bool IsPaused { get; set; }
+
+        [DataMember(Name = "pauseConfiguration")]
+        public ProtectionPauseConfiguration PauseConfiguration { get; set; }
+
+        [DataMember(Name = "protectionGroups")]
+        public AgentProtectionGroupConfigurationCollection ProtectionGroups { get; set; }
+
+        [DataMember(Name = "recentlyExcludedVolumes")]
+        public AgentVolumeCollection RecentlyExcludedVolumes { get; set; }
+
+        public IEnumerable<AgentVolume> SelectVolumeNames() { return ProtectionGroups == null ? new List<AgentVolume>() : ProtectionGroups.Where(g => g.VolumeNames != null).SelectMany(g => g.VolumeNames).ToList(); }
+
+        [DataMember(Name = "storageConfiguration")]
+        public AgentProtectionStorageConfiguration StorageConfiguration { get; set; }
     }
 }

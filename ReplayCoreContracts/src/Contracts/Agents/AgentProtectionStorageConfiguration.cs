@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,13 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "agentProtectionStorageConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentProtectionStorageConfiguration
     {
+        [DataMember(Name = "enableSafeDataStoring")]
+        public bool EnableSafeDataStoring { get; set; }
+
+        [DataMember(Name = "encryptionKeyId")]
+        public string EncryptionKeyId { get; set; }
+
+        [DataMember(Name = "repositoryId")]
+        public Guid RepositoryId { get; set; }
     }
 }

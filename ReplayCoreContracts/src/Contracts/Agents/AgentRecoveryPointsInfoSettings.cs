@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,37 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "agentRecoveryPointsInfoSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentRecoveryPointsInfoSettings
     {
+        [DataMember(Name = "agentDisplayName")]
+        public string AgentDisplayName { get; set; }
+
+        [DataMember(Name = "isEC2Instance")]
+        public bool IsEC2Instance { get; set; }
+
+        [DataMember(Name = "isEncryptedByRepository")]
+        public bool IsEncryptedByRepository { get; set; }
+
+        [DataMember(Name = "newestDateTimestamp")]
+        public DateTime NewestDateTimestamp { get; set; }
+
+        [DataMember(Name = "oldestDateTimestamp")]
+        public DateTime OldestDateTimestamp { get; set; }
+
+        [DataMember(Name = "protectedDataBytes")]
+        public long ProtectedDataBytes { get; set; }
+
+        [DataMember(Name = "recoveryPointCount")]
+        public int RecoveryPointCount { get; set; }
+
+        [DataMember(Name = "repositoryId")]
+        public Guid RepositoryId { get; set; }
+
+        [DataMember(Name = "repositoryName")]
+        public string RepositoryName { get; set; }
+
+        [DataMember(Name = "secondaryRepositoryId")]
+        public Guid SecondaryRepositoryId { get; set; }
+
+        [DataMember(Name = "secondaryRepositoryName")]
+        public string SecondaryRepositoryName { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -29,5 +30,32 @@ namespace Replay.Core.Contracts.Agents
 
         [EnumMember]
         Error,
+
+        [EnumMember]
+        CredentialsError,
+
+        [EnumMember]
+        Disabled,
+
+        [EnumMember]
+        Disconnected,
+
+        [EnumMember]
+        ErrorStatusCode,
+
+        [EnumMember]
+        OutOfDate,
+
+        [EnumMember]
+        PendingFailover,
+
+        [EnumMember]
+        Synchronized,
+
+        [EnumMember]
+        Update,
+
+        [EnumMember]
+        Updating,
     }
 }

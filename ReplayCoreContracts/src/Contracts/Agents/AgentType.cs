@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -50,5 +51,245 @@ namespace Replay.Core.Contracts.Agents
 
         [EnumMember]
         ClusterNode,
+
+        [EnumMember]
+        Agent,
+
+        [EnumMember]
+        AgentlessHyperVVirtualMachine,
+
+        [EnumMember]
+        BackupAgent,
+
+        [EnumMember]
+        BackupRecoveryPointsServer,
+
+        [EnumMember]
+        CloudDirectorAgent,
+
+        [EnumMember]
+        ClusterAgent,
+
+        [EnumMember]
+        ClusterAgent2019,
+
+        [EnumMember]
+        ClusterNodeAgent,
+
+        [EnumMember]
+        ClusterQuorum,
+
+        [EnumMember]
+        ClusterType,
+
+        [EnumMember]
+        Core,
+
+        [EnumMember]
+        Csv,
+
+        [EnumMember]
+        EsxHostAgent,
+
+        [EnumMember]
+        ESXiInstant,
+
+        [EnumMember]
+        ESXServer,
+
+        [EnumMember]
+        EsxServer_35_55,
+
+        [EnumMember]
+        ESXVCenter,
+
+        [EnumMember]
+        EsxVm,
+
+        [EnumMember]
+        Exchange,
+
+        [EnumMember]
+        ExchangeMonitoringServiceProxy,
+
+        [EnumMember]
+        FileSystem,
+
+        [EnumMember]
+        Group,
+
+        [EnumMember]
+        Hv,
+
+        [EnumMember]
+        Hyperv,
+
+        [EnumMember]
+        HyperVAgent,
+
+        [EnumMember]
+        HyperVCluster2012R2,
+
+        [EnumMember]
+        HyperVClusterNode2012R2,
+
+        [EnumMember]
+        HyperVHostFtbu,
+
+        [EnumMember]
+        HyperVInstant,
+
+        [EnumMember]
+        HyperVManagerAgent,
+
+        [EnumMember]
+        HyperVVm,
+
+        [EnumMember]
+        Local,
+
+        [EnumMember]
+        MailboxRestore,
+
+        [EnumMember]
+        MasterReplication,
+
+        [EnumMember]
+        MasterTarget,
+
+        [EnumMember]
+        MsSqlFci,
+
+        [EnumMember]
+        NimbleStorage,
+
+        [EnumMember]
+        OracleRac,
+
+        [EnumMember]
+        PhantomVM,
+
+        [EnumMember]
+        Physical,
+
+        [EnumMember]
+        ProcesServer,
+
+        [EnumMember]
+        Protected,
+
+        [EnumMember]
+        ProxyAgent,
+
+        [EnumMember]
+        Recovery,
+
+        [EnumMember]
+        RecoveryPointsBackup,
+
+        [EnumMember]
+        Remote,
+
+        [EnumMember]
+        ReplicatedReceiver,
+
+        [EnumMember]
+        ReplicatedSender,
+
+        [EnumMember]
+        Replication,
+
+        [EnumMember]
+        ReplicationSource,
+
+        [EnumMember]
+        SeamlessFailover,
+
+        [EnumMember]
+        Server,
+
+        [EnumMember]
+        ServiceProvider,
+
+        [EnumMember]
+        SlaveAgent,
+
+        [EnumMember]
+        SlaveReplication,
+
+        [EnumMember]
+        Sql,
+
+        [EnumMember]
+        StandardPlatformAgent,
+
+        [EnumMember]
+        StorageArray,
+
+        [EnumMember]
+        System,
+
+        [EnumMember]
+        VcdVm,
+
+        [EnumMember]
+        Vddk,
+
+        [EnumMember]
+        Virtual,
+
+        [EnumMember]
+        VirtualCluster,
+
+        [EnumMember]
+        VirtualExchange,
+
+        [EnumMember]
+        VirtualFileSystem,
+
+        [EnumMember]
+        VirtualMachine,
+
+        [EnumMember]
+        VirtualMachineHyperVAgent,
+
+        [EnumMember]
+        VirtualMachines,
+
+        [EnumMember]
+        VirtualProtectedApplication,
+
+        [EnumMember]
+        VirtualSharePoint,
+
+        [EnumMember]
+        VirtualSqlServer,
+
+        [EnumMember]
+        VmMsft,
+
+        [EnumMember]
+        VmMsftHost,
+
+        [EnumMember]
+        VmWare,
+
+        [EnumMember]
+        VSphere,
+
+        [EnumMember]
+        VSphereFtbu,
+
+        [EnumMember]
+        VsphereServer,
+
+        [EnumMember]
+        VSS,
+
+        [EnumMember]
+        Web,
+
+        [EnumMember]
+        Windows,
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,13 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "batchAgentsProtectionChangedRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class BatchAgentsProtectionChangedRequest
     {
+        [DataMember(Name = "agentIds")]
+        public List<string> AgentIds { get; set; }
+
+        [DataMember(Name = "pauseInterval")]
+        public TimeSpan? PauseInterval { get; set; }
+
+        [DataMember(Name = "pauseType")]
+        public ProtectionPauseType PauseType { get; set; }
     }
 }

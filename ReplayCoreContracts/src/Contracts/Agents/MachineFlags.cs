@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -11,7 +12,7 @@ namespace Replay.Core.Contracts.Agents
 {
     [Flags]
     [DataContract(Name = "machineFlags", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public enum MachineFlags
+    public enum MachineFlags : long
     {
         [EnumMember]
         None = 0,
@@ -63,5 +64,71 @@ namespace Replay.Core.Contracts.Agents
 
         [EnumMember]
         EsxTransferLog = 32768,
+
+        [EnumMember]
+        Agent = 65536,
+
+        [EnumMember]
+        Agentless_Win2003System = 131072,
+
+        [EnumMember]
+        ClusterAgent = 262144,
+
+        [EnumMember]
+        ClusterController = 524288,
+
+        [EnumMember]
+        HyperV = 1048576,
+
+        [EnumMember]
+        IsCluster = 2097152,
+
+        [EnumMember]
+        IsEsxServer = 4194304,
+
+        [EnumMember]
+        IsFile = 8388608,
+
+        [EnumMember]
+        IsHyperVCluster = 16777216,
+
+        [EnumMember]
+        IsPartOfCluster = 33554432,
+
+        [EnumMember]
+        IsSmbMachine = 67108864,
+
+        [EnumMember]
+        IsTransferEncryption = 134217728,
+
+        [EnumMember]
+        IsVirtual = 268435456,
+
+        [EnumMember]
+        IsVirtualMachine = 536870912,
+
+        [EnumMember]
+        Node = 1073741824,
+
+        [EnumMember]
+        Protected = 2147483648,
+
+        [EnumMember]
+        UpDownGrade = 4294967296,
+
+        [EnumMember]
+        VirtualCenter = 8589934592,
+
+        [EnumMember]
+        VirtualEsx = 17179869184,
+
+        [EnumMember]
+        VirtualHyperV = 34359738368,
+
+        [EnumMember]
+        VmDr = 68719476736,
+
+        [EnumMember]
+        Vmware = 137438953472,
     }
 }

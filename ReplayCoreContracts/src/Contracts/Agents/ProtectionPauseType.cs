@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -26,5 +27,11 @@ namespace Replay.Core.Contracts.Agents
 
         [EnumMember]
         Infinitely,
+
+        [EnumMember]
+        None,
+
+        [EnumMember]
+        NoPause,
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -12,5 +13,16 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "remoteCoreSummaryInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemoteCoreSummaryInfo
     {
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "id")]
+        public Guid Id { get; set; }
+
+        [DataMember(Name = "isReplicationOnlyRepositorySupported")]
+        public bool IsReplicationOnlyRepositorySupported { get; set; }
+
+        [DataMember(Name = "version")]
+        public Version Version { get; set; }
     }
 }

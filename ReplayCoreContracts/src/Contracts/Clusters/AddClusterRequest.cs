@@ -11,5 +11,7 @@ namespace Replay.Core.Contracts.Clusters
     [DataContract(Name = "addClusterRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AddClusterRequest
     {
+        [DataMember(Name = "descriptor")]
+        public AgentDescriptor Descriptor { get; set; }
     }
 }

@@ -9,10 +9,8 @@ namespace Replay.Core.Contracts.Configuring
     {
         public ConfigEventArgs() { }
 
-        public ConfigEventArgs(TConfig oldConfig, TConfig newConfig) { OldConfig = oldConfig; NewConfig = newConfig; }
+        public ConfigEventArgs(TConfig config) { Config = config; }
 
-        public TConfig OldConfig { get; set; }
-
-        public TConfig NewConfig { get; set; }
+        public TConfig Config { get; set; }
     }
 }

@@ -9,5 +9,7 @@ namespace Replay.Core.Contracts.StatusSummary
     [DataContract(Name = "coreHomeInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CoreHomeInfo
     {
+        [DataMember(Name = "coreSummaryMetadata")]
+        public CoreSummaryMetadata CoreSummaryMetadata { get; set; }
     }
 }

@@ -9,5 +9,40 @@ namespace Replay.Core.Contracts.StatusSummary
     [DataContract(Name = "o3EDRRepositoryDashboardInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class O3EDRRepositoryDashboardInfo
     {
+        [DataMember(Name = "agentCount")]
+        public ulong AgentCount { get; set; }
+
+        [DataMember(Name = "compressionRatio")]
+        public double CompressionRatio { get; set; }
+
+        [DataMember(Name = "deduplicationRatio")]
+        public double DeduplicationRatio { get; set; }
+
+        [DataMember(Name = "displayName")]
+        public string DisplayName { get; set; }
+
+        [DataMember(Name = "freeSpace")]
+        public long FreeSpace { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "id")]
+        public Guid Id { get; set; }
+
+        [DataMember(Name = "isRepositoryFrozen")]
+        public bool IsRepositoryFrozen { get; set; }
+
+        [DataMember(Name = "protectedData")]
+        public ulong ProtectedData { get; set; }
+
+        [DataMember(Name = "recoveryPointsCount")]
+        public ulong RecoveryPointsCount { get; set; }
+
+        [DataMember(Name = "totalSize")]
+        public long TotalSize { get; set; }
+
+        [DataMember(Name = "usedSpace")]
+        public long UsedSpace { get; set; }
     }
 }

@@ -9,5 +9,34 @@ namespace Replay.Core.Contracts.StatusSummary
     [DataContract(Name = "repositoryDashboardInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RepositoryDashboardInfo
     {
+        [DataMember(Name = "agentCount")]
+        public ulong AgentCount { get; set; }
+
+        [DataMember(Name = "bytesFree")]
+        public long BytesFree { get; set; }
+
+        [DataMember(Name = "bytesUsed")]
+        public long BytesUsed { get; set; }
+
+        [DataMember(Name = "compressionRatio")]
+        public double CompressionRatio { get; set; }
+
+        [DataMember(Name = "deduplicationRatio")]
+        public double DeduplicationRatio { get; set; }
+
+        [DataMember(Name = "id")]
+        public Guid Id { get; set; }
+
+        [DataMember(Name = "isRepositoryFrozen")]
+        public bool IsRepositoryFrozen { get; set; }
+
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "protectedDataBytes")]
+        public ulong ProtectedDataBytes { get; set; }
+
+        [DataMember(Name = "recoveryPointCount")]
+        public ulong RecoveryPointCount { get; set; }
     }
 }

@@ -9,5 +9,10 @@ namespace Replay.Core.Contracts.StatusSummary
     [DataContract(Name = "serviceStatusInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ServiceStatusInfo
     {
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
+
+        [DataMember(Name = "status")]
+        public ServiceStatus Status { get; set; }
     }
 }

@@ -2,11 +2,59 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
 
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "agentMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentMetadata
     {
+        [DataMember(Name = "agentFeatures")]
+        public AgentFeatures AgentFeatures { get; set; }
+
+        [DataMember(Name = "agentId")]
+        public Guid AgentId { get; set; }
+
+        [DataMember(Name = "fullyQualifiedDomainName")]
+        public string FullyQualifiedDomainName { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "hyperVInstalled")]
+        public bool HyperVInstalled { get; set; }
+
+        [DataMember(Name = "iPAddresses")]
+        public List<string> IPAddresses { get; set; }
+
+        [DataMember(Name = "isCluster")]
+        public bool IsCluster { get; set; }
+
+        [DataMember(Name = "isEc2Instance")]
+        public bool IsEc2Instance { get; set; }
+
+        [DataMember(Name = "isExchangeInstalled")]
+        public bool IsExchangeInstalled { get; set; }
+
+        [DataMember(Name = "isLegacy")]
+        public bool IsLegacy { get; set; }
+
+        [DataMember(Name = "isOracleServerInstalled")]
+        public bool IsOracleServerInstalled { get; set; }
+
+        [DataMember(Name = "isSqlServerInstalled")]
+        public bool IsSqlServerInstalled { get; set; }
+
+        [DataMember(Name = "networkAdapters")]
+        public NetworkAdapterCollection NetworkAdapters { get; set; }
+
+        [DataMember(Name = "oSPath")]
+        public string OSPath { get; set; }
+
+        [DataMember(Name = "version")]
+        public Version Version { get; set; }
+
+        [DataMember(Name = "virtualMachineType")]
+        public VirtualMachineType VirtualMachineType { get; set; }
     }
 }

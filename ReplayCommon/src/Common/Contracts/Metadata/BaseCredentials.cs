@@ -2,11 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
 
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "baseCredentials", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class BaseCredentials
     {
+        [DataMember(Name = "password")]
+        public string Password { get; set; }
+
+        [DataMember(Name = "passwordDecrypted")]
+        public string PasswordDecrypted { get; set; }
+
+        [DataMember(Name = "userName")]
+        public string UserName { get; set; }
     }
 }

@@ -2,11 +2,41 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
 
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "coreMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CoreMetadata
     {
+        [DataMember(Name = "coreId")]
+        public Guid CoreId { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "iPAddresses")]
+        public List<string> IPAddresses { get; set; }
+
+        [DataMember(Name = "isEc2Instance")]
+        public bool IsEc2Instance { get; set; }
+
+        [DataMember(Name = "isSingleInstanceStorageSupported")]
+        public bool IsSingleInstanceStorageSupported { get; set; }
+
+        [DataMember(Name = "oSPath")]
+        public string OSPath { get; set; }
+
+        [DataMember(Name = "oSSupportsDeduplication")]
+        public bool OSSupportsDeduplication { get; set; }
+
+        [DataMember(Name = "torritixServiceTag")]
+        public string TorritixServiceTag { get; set; }
+
+        [DataMember(Name = "version")]
+        public string Version { get; set; }
+
+        [DataMember(Name = "virtualMachineType")]
+        public VirtualMachineType VirtualMachineType { get; set; }
     }
 }

@@ -2,11 +2,26 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
 
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "coreSummaryMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CoreSummaryMetadata
     {
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "isSingleInstanceStorageSupported")]
+        public bool IsSingleInstanceStorageSupported { get; set; }
+
+        [DataMember(Name = "oSPath")]
+        public string OSPath { get; set; }
+
+        [DataMember(Name = "oSSupportsDeduplication")]
+        public bool OSSupportsDeduplication { get; set; }
+
+        [DataMember(Name = "virtualMachineType")]
+        public VirtualMachineType VirtualMachineType { get; set; }
     }
 }

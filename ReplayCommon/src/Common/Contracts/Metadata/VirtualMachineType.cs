@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
 
 namespace Replay.Common.Contracts.Metadata
 {
@@ -19,5 +20,26 @@ namespace Replay.Common.Contracts.Metadata
 
         [EnumMember]
         EsxVirtualMachine,
+
+        [EnumMember]
+        Esx,
+
+        [EnumMember]
+        HyperV,
+
+        [EnumMember]
+        HypervVM,
+
+        [EnumMember]
+        HypervVm,
+
+        [EnumMember]
+        Vmware,
+
+        [EnumMember]
+        VMwareVirtualMachine,
+
+        [EnumMember]
+        VmwareVm,
     }
 }

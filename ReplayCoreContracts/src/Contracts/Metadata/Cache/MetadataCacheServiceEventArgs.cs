@@ -10,5 +10,8 @@ namespace Replay.Core.Contracts.Metadata.Cache
 {
     public class MetadataCacheServiceEventArgs : EventArgs
     {
+        public IProtectedAgent Agent { get; set; }
+
+        public AgentMetadata AgentMetadata { get; set; }
     }
 }

@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    [Flags]
+    [DataContract(Name = "agentFeatures", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum AgentFeatures
+    {
+        [EnumMember]
+        None = 0,
+
+        [EnumMember]
+        EstablishingTransferEncryptionConnection = 1,
+
+        [EnumMember]
+        DirectToTarget = 2,
+
+        [EnumMember]
+        SupportsCombinedBlockRequests = 4,
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    [DataContract(Name = "applicationSupportStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class ApplicationSupportStatus
+    {
+        [DataMember(Name = "isEnabled")]
+        public bool IsEnabled { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Metadata.Network
+{
+    [CollectionDataContract(Name = "networkAdapterCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class NetworkAdapterCollection : List<NetworkAdapter>
+    {
+        public NetworkAdapterCollection() { }
+
+        public NetworkAdapterCollection(IEnumerable<NetworkAdapter> items) : base(items) { }
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    [DataContract(Name = "virtualMachineResourceType", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum VirtualMachineResourceType
+    {
+        [EnumMember]
+        None,
+
+        [EnumMember]
+        PhysicalComputer,
+
+        [EnumMember]
+        VirtualMachine,
+
+        [EnumMember]
+        HyperVVirtualMachine,
+
+        [EnumMember]
+        ClusteredHyperVVirtualMachine,
+
+        [EnumMember]
+        ClusterVirtualMachine,
+
+        [EnumMember]
+        ClusterResource,
+
+        [EnumMember]
+        SharedVolumes,
+
+        [EnumMember]
+        Csv,
+    }
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [Flags]
+    [DataContract(Name = "agentLicenseStates", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum AgentLicenseStates
+    {
+        [EnumMember]
+        None = 0,
+
+        [EnumMember]
+        Ok = 1,
+
+        [EnumMember]
+        CommunicationsReady = 2,
+
+        [EnumMember]
+        RetentionLimitExpired = 4,
+
+        [EnumMember]
+        CannotManageExpired = 8,
+
+        [EnumMember]
+        ServiceLicenseViolation = 16,
+
+        [EnumMember]
+        ServiceLicenseExpired = 32,
+
+        [EnumMember]
+        ServiceLicenseAboutToExpire = 64,
+
+        [EnumMember]
+        AgentServiceLicenseViolation = 128,
+
+        [EnumMember]
+        AgentServiceLicenseExpired = 256,
+
+        [EnumMember]
+        AgentServiceLicenseAboutToExpire = 512,
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [DataContract(Name = "agentProtectionGroupConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AgentProtectionGroupConfiguration
+    {
+        [DataMember(Name = "volumeNames")]
+        public AgentVolumeCollection VolumeNames { get; set; }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [DataContract(Name = "agentVolume", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AgentVolume
+    {
+        public AgentVolume() { }
+
+        public AgentVolume(string name) { Name = name; DisplayName = name; }
+
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "displayName")]
+        public string DisplayName { get; set; }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [CollectionDataContract(Name = "agentVolumeCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AgentVolumeCollection : List<AgentVolume>
+    {
+        public AgentVolumeCollection() { }
+
+        public AgentVolumeCollection(IEnumerable<AgentVolume> items) : base(items) { }
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [DataContract(Name = "clusterMembershipType", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum ClusterMembershipType
+    {
+        [EnumMember]
+        None,
+
+        [EnumMember]
+        ClusterNode,
+
+        [EnumMember]
+        ClusterAddressAgent,
+    }
+}
