@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Repositories
+{
+    /// <summary>
+    /// State of a repository as seen by the Core.
+    /// </summary>
+    [DataContract]
+    public enum RepositoryStatus
+    {
+        [EnumMember] Undefined,
+        [EnumMember] NotMounted,
+        [EnumMember] Closed,
+        [EnumMember] Mounting,
+        [EnumMember] Mounted,
+        [EnumMember] Unmounting,
+        [EnumMember] Unmounted,
+        [EnumMember] Error,
+        [EnumMember] Corrupted,
+        [EnumMember] Offline,
+        [EnumMember] Online,
+        [EnumMember] OnLine,
+        [EnumMember] MovingToOfflineState,
+        [EnumMember] Up,
+        [EnumMember] Down,
+        [EnumMember] Suspended,
+        [EnumMember] Initializing,
+        [EnumMember] Initialized,
+        [EnumMember] NotInitialized,
+        [EnumMember] Ready,
+        [EnumMember] ReadyForUse,
+        [EnumMember] NotReady,
+        [EnumMember] Maintenance,
+        [EnumMember] ServerMaintenance,
+        [EnumMember] Locked,
+        [EnumMember] Unlocked,
+        [EnumMember] Deleting,
+        [EnumMember] VerificationInProgress,
+        [EnumMember] Unavailable,
+        [EnumMember] NotAvailable,
+        [EnumMember] NotReachable,
+        [EnumMember] NotFound,
+        [EnumMember] Ok,
+        [EnumMember] Normal,
+        [EnumMember] Warn,
+        [EnumMember] Rejected,
+        [EnumMember] Paused,
+        [EnumMember] OnVbr,
+        [EnumMember] New,
+        [EnumMember] Destroyed,
+        [EnumMember] Connected,
+        [EnumMember] ConfigurationError,
+        [EnumMember] Active
+    }
+}
