@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts.Storage;
+
+namespace Replay.Common.O3E.Contracts
+{
+    public interface IO3EDataFile
+    {
+        string FullPath { get; }
+        O3EContentType ContentType { get; }
+        ulong DataSize { get; }
+        void Rename(string newFullPath);
+        void Delete();
+        IO3EDataFileReader StartReading();
+        IO3EDataFileWriter StartWriting();
+    }
+}

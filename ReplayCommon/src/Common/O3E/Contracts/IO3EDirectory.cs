@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts.Storage;
+
+namespace Replay.Common.O3E.Contracts
+{
+    public interface IO3EDirectory
+    {
+        string Name { get; }
+        string FullPath { get; }
+        IEnumerable<IO3EDirectory> Subdirectories { get; }
+        IEnumerable<IO3EFileDescription> Files { get; }
+        bool ContainsFile(string name);
+        IDisposable CreateFile(string name);
+        IO3EFileDescription FindFile(string name, bool createIfNotExist, bool mustExist);
+        bool IsEmpty();
+        void Delete();
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts.Storage;
+
+namespace Replay.Common.O3E.Contracts
+{
+    public interface IO3EFileDescription
+    {
+        string FullPath { get; }
+        bool Exists { get; }
+        void Delete();
+    }
+}

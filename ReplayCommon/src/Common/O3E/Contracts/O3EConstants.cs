@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts.Storage;
+
+namespace Replay.Common.O3E.Contracts
+{
+    public static class O3EConstants
+    {
+        /// <summary>Size of an O3E block, the unit that encrypted records are stored in.</summary>
+        public const uint BlockSize = 32768;
+
+        /// <summary>Alignment of reads and writes of snapshot files.</summary>
+        public const uint DefaultAlignment = 8192;
+
+        /// <summary>Size of the blocks of metadata files.</summary>
+        public const uint MetadataBlockSize = 4096;
+
+        /// <summary>Size of one entry of a record lookup table: the length of the stored record.</summary>
+        public const uint RecordLookupEntrySize = 4;
+
+        /// <summary>Name of the performance counter of decryption.</summary>
+        public const string DecryptPerformance = "O3E decrypt performance";
+
+        public const int WaitServiceToStartTimeoutMinutes = 10;
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts.Storage;
+
+namespace Replay.Common.O3E.Contracts
+{
+    [DataContract]
+    public enum O3EContentType
+    {
+        [EnumMember]
+        SequentialData,
+        [EnumMember]
+        DataContract,
+        [EnumMember]
+        Metadata,
+        [EnumMember]
+        VolumeSnapshotMetadata,
+        [EnumMember]
+        FullDataSnapshot,
+        [EnumMember]
+        AbsoluteDataSnapshot,
+        [EnumMember]
+        SnapshotOrClone
+    }
+}

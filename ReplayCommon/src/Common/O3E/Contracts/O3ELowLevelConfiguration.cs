@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts.Storage;
+
+namespace Replay.Common.O3E.Contracts
+{
+    [DataContract]
+    public class O3ELowLevelConfiguration
+    {
+        public O3ELowLevelConfiguration()
+        {
+            ArchiveAndReplicationDataCacheCapacity = 64;
+            ArchiveAndReplicationReadThreads = 4;
+            DataProcessingPipelineMaxThreads = Environment.ProcessorCount;
+            EnableArchiveAndReplicationCompression = true;
+            EnableMetadataCaching = true;
+            ForceCompressionWhenEncryptionIsEnabled = true;
+            MigrationFlushAfterBytes = 1024UL * 1024 * 1024;
+            RelocationFlushAfterBytes = 1024UL * 1024 * 1024;
+            MigrationWriteThreads = 4;
+            RelocationWriteThreads = 4;
+            ReadBufferSize = 8U * 1024 * 1024;
+            RecordLookupEntrySize = O3EConstants.RecordLookupEntrySize;
+            SnapshotCheckMaxErrors = 100;
+            MigrationIndividualBitmapCachePath = "MigrationBitmaps";
+            RelocationIndividualBitmapCachePath = "RelocationBitmaps";
+            ReplicationIndividualBitmapCachePath = "ReplicationBitmaps";
+        }
+        [DataMember]
+        public int ArchiveAndReplicationDataCacheCapacity { get; set; }
+
+        [DataMember]
+        public int ArchiveAndReplicationReadThreads { get; set; }
+
+        [DataMember]
+        public int DataProcessingPipelineMaxThreads { get; set; }
+
+        [DataMember]
+        public bool EnableArchiveAndReplicationCompression { get; set; }
+
+        [DataMember]
+        public bool EnableMetadataCaching { get; set; }
+
+        [DataMember]
+        public bool ForceCompressionWhenEncryptionIsEnabled { get; set; }
+
+        [DataMember]
+        public ulong MigrationFlushAfterBytes { get; set; }
+
+        [DataMember]
+        public string MigrationIndividualBitmapCachePath { get; set; }
+
+        [DataMember]
+        public int MigrationWriteThreads { get; set; }
+
+        [DataMember]
+        public uint ReadBufferSize { get; set; }
+
+        [DataMember]
+        public uint RecordLookupEntrySize { get; set; }
+
+        [DataMember]
+        public ulong RelocationFlushAfterBytes { get; set; }
+
+        [DataMember]
+        public string RelocationIndividualBitmapCachePath { get; set; }
+
+        [DataMember]
+        public int RelocationWriteThreads { get; set; }
+
+        [DataMember]
+        public string ReplicationIndividualBitmapCachePath { get; set; }
+
+        [DataMember]
+        public uint SnapshotCheckMaxErrors { get; set; }
+    }
+}

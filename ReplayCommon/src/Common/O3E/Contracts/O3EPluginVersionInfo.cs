@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts.Storage;
+
+namespace Replay.Common.O3E.Contracts
+{
+    [DataContract]
+    public class O3EPluginVersionInfo
+    {
+        [DataMember]
+        public string Label { get; set; }
+
+        [DataMember]
+        public string Version { get; set; }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts.Storage;
+
+namespace Replay.Common.O3E.Contracts
+{
+    [DataContract]
+    public class O3ERepositoryPath
+    {
+        // Storage group and device of the plain and of the encrypted content, each "group/device".
+        public O3ERepositoryPath()
+        {
+            Default = O3EPath.Combine(DefaultStorageGroup, DefaultDevice);
+            Encrypted = O3EPath.Combine(DefaultStorageGroup, DefaultEncryptedDevice);
+        }
+        public const string DefaultStorageGroup = "Replay";
+        public const string DefaultDevice = "Data";
+        public const string DefaultEncryptedDevice = "EncryptedData";
+        [DataMember]
+        public string Default { get; set; }
+
+        [DataMember]
+        public string Encrypted { get; set; }
+    }
+}

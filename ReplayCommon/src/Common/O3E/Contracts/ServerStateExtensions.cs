@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts.Storage;
+
+namespace Replay.Common.O3E.Contracts
+{
+    public static class ServerStateExtensions
+    {
+        /// <summary>True when the server can not serve requests.</summary>
+        public static bool IsOfflineOrError(this ServerState state)
+        {
+            return state == ServerState.Unavailable || state == ServerState.Unreachable || state == ServerState.ConnectionIssue || state == ServerState.InaccessibleByClient;
+        }
+
+        public static bool IsOperationalOrMaintenance(this ServerState state)
+        {
+            return state == ServerState.Operational || state == ServerState.Maintenance;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts;
+
+namespace Replay.Common.O3E.Contracts.Storage
+{
+    public interface IO3ESessionFactory
+    {
+        IO3ESession Create(O3ECredentials credentials);
+    }
+}

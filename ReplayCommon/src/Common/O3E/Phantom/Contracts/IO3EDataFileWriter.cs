@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+
+namespace Replay.Common.O3E.Phantom.Contracts
+{
+    public interface IO3EDataFileWriter : IDisposable
+    {
+        void Write(ulong offset, ulong length, byte[] buffer);
+        ulong Read(byte[] buffer, ulong offset, ulong length);
+        void Flush();
+    }
+}

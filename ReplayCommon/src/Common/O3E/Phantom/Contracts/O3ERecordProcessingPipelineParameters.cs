@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+
+namespace Replay.Common.O3E.Phantom.Contracts
+{
+    [DataContract]
+    public class O3ERecordProcessingPipelineParameters
+    {
+        [DataMember]
+        public bool Compress { get; set; }
+
+        [DataMember]
+        public bool Encrypt { get; set; }
+
+        [DataMember]
+        public string EncryptionKeyId { get; set; }
+
+        [DataMember]
+        public int MaxThreads { get; set; }
+
+        [DataMember]
+        public bool SequentialReadWrite { get; set; }
+        [IgnoreDataMember]
+        public IO3EDevice Device { get; set; }
+    }
+}

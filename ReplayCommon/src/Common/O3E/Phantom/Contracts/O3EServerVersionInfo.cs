@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+
+namespace Replay.Common.O3E.Phantom.Contracts
+{
+    [DataContract]
+    public class O3EServerVersionInfo
+    {
+        [DataMember]
+        public string Version { get; set; }
+
+        [DataMember]
+        public string ModelName { get; set; }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+
+namespace Replay.Common.O3E.Phantom.Contracts
+{
+    [DataContract]
+    public class O3EVersionInfo
+    {
+        [DataMember]
+        public string Name { get; set; }
+
+        [DataMember]
+        public string PluginLabel { get; set; }
+
+        [DataMember]
+        public string PluginVersion { get; set; }
+
+        [DataMember]
+        public string ServerModelName { get; set; }
+
+        [DataMember]
+        public string ServerVersion { get; set; }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+
+namespace Replay.Common.O3E.Phantom.Contracts
+{
+    [DataContract]
+    public enum ServerState
+    {
+        [EnumMember]
+        Unknown,
+        [EnumMember]
+        None,
+        [EnumMember]
+        Operational,
+        [EnumMember]
+        Maintenance,
+        [EnumMember]
+        Unavailable,
+        [EnumMember]
+        Unreachable,
+        [EnumMember]
+        ConnectionIssue,
+        [EnumMember]
+        InaccessibleByClient
+    }
+}

@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+
+namespace Replay.Common.O3E.Phantom.Contracts
+{
+    public class SnapshotIdentifier : IEquatable<SnapshotIdentifier>
+    {
+        public SnapshotIdentifier(Guid agentId, Guid volumeDriverId, uint epochNumber)
+        {
+            AgentId = agentId;
+            VolumeDriverId = volumeDriverId;
+            EpochNumber = epochNumber;
+        }
+
+        public Guid AgentId { get; }
+
+        public Guid VolumeDriverId { get; }
+
+        public uint EpochNumber { get; }
+
+        public bool Equals(SnapshotIdentifier other)
+        {
+            return other != null && other.AgentId == AgentId && other.VolumeDriverId == VolumeDriverId && other.EpochNumber == EpochNumber;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as SnapshotIdentifier);
+        }
+
+        public override int GetHashCode()
+        {
+            return AgentId.GetHashCode() ^ VolumeDriverId.GetHashCode() ^ EpochNumber.GetHashCode();
+        }
+
+        /// <summary>agent/volume/epoch, the path of the snapshot below its repository.</summary>
+        public override string ToString()
+        {
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}/{1}/{2}", AgentId, VolumeDriverId, EpochNumber);
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts;
+
+namespace Replay.Common.O3E.Phantom.Contracts.Storage
+{
+    public interface IO3EDevice : IDisposable
+    {
+        string Name { get; }
+        IO3EDirectory RootDirectory { get; }
+        IO3EStorageGroup ParentStorageGroup { get; }
+        IO3EDirectory OpenDirectory(string fullPath, bool makeIfNotExist, bool visibleSubdirectoriesOnly);
+        bool DirectoryExists(string fullPath);
+        bool FileExists(string fullPath);
+        void CheckForFreeSpace();
+    }
+}

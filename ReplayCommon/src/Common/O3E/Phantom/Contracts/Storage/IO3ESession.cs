@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts;
+
+namespace Replay.Common.O3E.Phantom.Contracts.Storage
+{
+    public interface IO3ESession : IDisposable
+    {
+        string SessionHostName { get; }
+        O3ECredentials Credentials { get; }
+        IEnumerable<string> GetStorageGroups();
+        IO3EStorageGroup OpenStorageGroup(string name);
+    }
+}

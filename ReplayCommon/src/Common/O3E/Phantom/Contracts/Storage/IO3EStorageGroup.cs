@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts;
+
+namespace Replay.Common.O3E.Phantom.Contracts.Storage
+{
+    public interface IO3EStorageGroup : IDisposable
+    {
+        string Name { get; }
+        IEnumerable<string> GetDevices();
+    }
+}
