@@ -1,0 +1,75 @@
+using System;
+using System.Runtime.InteropServices;
+using Replay.Common.Containers.Contracts.Buffers;
+
+namespace Replay.Common.Containers.Implementation.Buffers
+{
+    public static class BufferExtensions
+    {
+        /// <summary>Pins the whole array until the returned buffer is disposed.</summary>
+        public static IBuffer Pin<T>(this T[] array)
+        {
+            return PinnedBuffer.Create(array, 0, array == null ? 0 : array.Length, null);
+        }
+
+        /// <summary>A buffer over size bytes at ptr that does not free them.</summary>
+        public static IBuffer ToNonOwningBuffer(this IntPtr ptr, int size)
+        {
+            if (size < 0)
+            {
+                throw new ArgumentOutOfRangeException(nameof(size));
+            }
+
+            return new NonOwningBuffer(ptr, (uint)size);
+        }
+
+        /// <summary>A buffer over size bytes at ptr that does not free them.</summary>
+        public static IBuffer ToNonOwningBuffer(this IntPtr ptr, uint size)
+        {
+            return new NonOwningBuffer(ptr, size);
+        }
+
+        /// <summary>Copies count items of the buffer from its item sourceIndex into target at targetIndex.</summary>
+        public static void BitwiseCopyTo<T>(this IBuffer<T> source, uint count, uint sourceIndex, IBuffer<T> target, uint targetIndex)
+        {
+            if (source == null)
+            {
+                throw new ArgumentNullException(nameof(source));
+            }
+
+            if (target == null)
+            {
+                throw new ArgumentNullException(nameof(target));
+            }
+
+            Array.Copy(source.Block, source.StartingOffset + sourceIndex, target.Block, target.StartingOffset + targetIndex, count);
+        }
+
+        /// <summary>Sets size bytes at ptr to zero.</summary>
+        public static void ZeroMemory(IntPtr ptr, uint size)
+        {
+            var zeros = new byte[Math.Min(size, 64u * 1024)];
+            uint done = 0;
+            while (done < size)
+            {
+                var part = (int)Math.Min((uint)zeros.Length, size - done);
+                Marshal.Copy(zeros, 0, IntPtr.Add(ptr, (int)done), part);
+                done += (uint)part;
+            }
+        }
+
+        /// <summary>Copies size bytes from source to target.</summary>
+        public static void MemoryCopy(IntPtr target, IntPtr source, uint size)
+        {
+            var chunk = new byte[Math.Min(size, 1024u * 1024)];
+            uint done = 0;
+            while (done < size)
+            {
+                var part = (int)Math.Min((uint)chunk.Length, size - done);
+                Marshal.Copy(IntPtr.Add(source, (int)done), chunk, 0, part);
+                Marshal.Copy(chunk, 0, IntPtr.Add(target, (int)done), part);
+                done += (uint)part;
+            }
+        }
+    }
+}
