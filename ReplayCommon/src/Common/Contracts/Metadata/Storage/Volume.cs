@@ -1,0 +1,45 @@
+namespace Replay.Common.Contracts.Metadata.Storage
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Runtime.Serialization;
+
+    /// <summary>
+    /// The metadata of a volume of a protected machine.
+    /// </summary>
+    [DataContract]
+    public class Volume
+    {
+        public Volume()
+        {
+            MountPoints = new List<string>();
+        }
+
+        [DataMember]
+        public VolumeName Name { get; set; }
+
+        [DataMember]
+        public string DisplayName { get; set; }
+
+        [DataMember]
+        public List<string> MountPoints { get; set; }
+
+        [DataMember]
+        public string FileSystem { get; set; }
+
+        [DataMember]
+        public ulong RawCapacity { get; set; }
+
+        [DataMember]
+        public ulong FormattedCapacity { get; set; }
+
+        [DataMember]
+        public ulong UsedCapacity { get; set; }
+
+        [DataMember]
+        public uint AllocationUnitSize { get; set; }
+
+        [DataMember]
+        public bool IsClusterDisk { get; set; }
+    }
+}

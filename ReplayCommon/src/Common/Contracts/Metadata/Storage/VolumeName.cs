@@ -1,0 +1,71 @@
+namespace Replay.Common.Contracts.Metadata.Storage
+{
+    using System;
+    using System.Runtime.Serialization;
+
+    /// <summary>
+    /// The name of a volume: its GUID path name and the name shown to the user.
+    /// </summary>
+    [DataContract]
+    public class VolumeName : IEquatable<VolumeName>
+    {
+        public VolumeName()
+        {
+        }
+
+        public VolumeName(string guidName)
+            : this(guidName, guidName)
+        {
+        }
+
+        public VolumeName(string guidName, string displayName)
+        {
+            GuidName = guidName;
+            DisplayName = displayName;
+        }
+
+        [DataMember]
+        public string GuidName { get; set; }
+
+        [DataMember]
+        public string DisplayName { get; set; }
+
+        public static bool operator ==(VolumeName left, VolumeName right)
+        {
+            return Equals(left, right);
+        }
+
+        public static bool operator !=(VolumeName left, VolumeName right)
+        {
+            return !Equals(left, right);
+        }
+
+        /// <summary>
+        /// Volume names are the same when their GUID names are, ignoring case.
+        /// </summary>
+        public bool Equals(VolumeName other)
+        {
+            if (ReferenceEquals(other, null))
+            {
+                return false;
+            }
+
+            return string.Equals(GuidName, other.GuidName, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as VolumeName);
+        }
+
+        public override int GetHashCode()
+        {
+            return GuidName == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(GuidName);
+        }
+
+        public override string ToString()
+        {
+            return string.IsNullOrEmpty(DisplayName) ? GuidName : DisplayName;
+        }
+    }
+}

@@ -1,0 +1,41 @@
+namespace Replay.Core.Contracts.RecoveryPoints.Components.Exchange
+{
+    using System;
+    using System.Runtime.Serialization;
+    using System.Linq;
+    using Replay.Core.Contracts.RecoveryPoints;
+
+    /// <summary>
+    /// The Exchange storage groups and mail stores found on a volume image.
+    /// </summary>
+    [DataContract]
+    public class ExchangeComponents
+    {
+        public ExchangeComponents()
+        {
+            LegacyStorageGroups = new LegacyStorageGroupCollection();
+            MailStores = new MailStoreCollection();
+        }
+
+        [DataMember]
+        public LegacyStorageGroupCollection LegacyStorageGroups { get; set; }
+
+        [DataMember]
+        public MailStoreCollection MailStores { get; set; }
+
+        [DataMember]
+        public RecoveryPointComponentStates CheckState { get; set; }
+
+        /// <summary>
+        /// Gets whether any mail store (standalone or within a storage group) was found.
+        /// </summary>
+        public bool HasDatabases
+        {
+            get
+            {
+                return (MailStores != null && MailStores.Count > 0)
+                       || (LegacyStorageGroups != null && LegacyStorageGroups.Any(x => x.MailStores != null && x.MailStores.Count > 0));
+            }
+        }
+    }
+}

@@ -1,0 +1,45 @@
+namespace Replay.Core.Contracts.RecoveryPoints.Components
+{
+    using System;
+    using System.Runtime.Serialization;
+    using Replay.Core.Contracts.RecoveryPoints.Components.Exchange;
+    using Replay.Core.Contracts.RecoveryPoints.Components.Oracle;
+    using Replay.Core.Contracts.RecoveryPoints.Components.Sql;
+
+    /// <summary>
+    /// The applications found on a volume image (or on a group of them) and the states of their checks.
+    /// </summary>
+    [DataContract]
+    public class VolumeImageComponents
+    {
+        [DataMember]
+        public RecoveryPointComponentStates VolumeState { get; set; }
+
+        [DataMember]
+        public string VolumeGroupDisplayName { get; set; }
+
+        [DataMember]
+        public ExchangeComponents ExchangeComponents { get; set; }
+
+        [DataMember]
+        public SqlServerComponents SqlServerComponents { get; set; }
+
+        [DataMember]
+        public OracleComponents OracleComponents { get; set; }
+
+        public bool HasExchangeDatabases
+        {
+            get { return ExchangeComponents != null && ExchangeComponents.HasDatabases; }
+        }
+
+        public bool HasSqlServerDatabases
+        {
+            get { return SqlServerComponents != null && SqlServerComponents.HasDatabases; }
+        }
+
+        public bool HasOracleDatabases
+        {
+            get { return OracleComponents != null && OracleComponents.HasDatabases; }
+        }
+    }
+}
