@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using Microsoft.Http;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Implementation.Collections;
+using Replay.Common.Contracts.FileTransferring;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Exchange;
+using Replay.Core.Client;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Cores;
+using Replay.Core.Contracts.Exchange;
+using Replay.Core.Contracts.O3E.Phantom;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Replication.Jobs;
+using Replay.Core.Contracts.Replication.Pairing;
+using Replay.Core.Contracts.Replication.SeedDrive;
+using Replay.Core.Contracts.Replication.VolumeImage;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Utilities;
+using Replay.Core.Implementation.Cores;
+using Replay.Core.Implementation.Replication.VolumeImage;
+using Replay.Core.Implementation.Utilities;
+using Replay.Logging;
+using Replay.ServiceHost.Contracts.Certificates;
+using WCFClientBase;
+using Replay.Core.Implementation.Replication;
+
+namespace Replay.Core.Implementation
+{
+    public interface ICoreReplicationClient
+    {
+        Uri Uri { get; }
+        void Initialize();
+        RemoteCoreSummaryInfo RequestPairing(ReplicationPairingRequest pairingRequest);
+        void AddAgentsByRequest(AddAgentsRequest addAgentsRequest);
+        ReplicatedAgentInfo GetAgentInfo(Guid agentId);
+        void DeletePairing(bool deleteRecoveryPoints);
+        void StartVolumeImagesTransfer(Guid agentId, Guid jobId);
+        Guid StartNewVolumeImageReplicationSession(StartVolumeImageReplicationSessionRequest request);
+        Guid StartNewO3EDirectVolumeImageReplicationSession(StartO3EDirectVolumeImageReplicationSessionRequest request);
+        HttpResponseMessage NegotiateMissingRecords(Guid agentId, Guid jobId, Guid sessionId, Stream data, ISpeedLimiter speedLimiter, CancellationToken cancellationToken);
+        HttpResponseMessage O3EDirectNegotiateData(Guid agentId, Guid jobId, Guid sessionId, Stream requestFromMaster, CancellationToken cancellationToken);
+        void TransferMissingRecords(Guid agentId, Guid jobId, Guid sessionId, Stream data, ISpeedLimiter speedLimiter, CancellationToken cancellationToken);
+        IBitmap GetVolumeImageTransferredBlocks(Guid sessionId);
+        IBitmap GetTransferredBlocksForParticularVolumeImage(Guid agentId, Guid volumeDriverId, uint epoch);
+        void EndVolumeImageReplicationSession(Guid agentId, Guid jobId, Guid sessionId, bool commit);
+        void StartEndingVolumeImageReplicationSession(Guid agentId, Guid jobId, Guid sessionId, bool commit);
+        bool PokeVolumeImageCommittingProcess(Guid agentId, Guid jobId, Guid sessionId);
+        RemoteCoreSummaryInfo DemandPairing(ReplicationPairingDemand pairingDemand);
+        void AddAgentsByDemand(AddAgentsDemand addAgentsDemand);
+        ReplicationPairingStatus SyncPairingStatus(MasterCorePairingStatus info);
+        Guid GetCoreIdByDescriptor();
+        Guid GetCoreIdByUrl();
+        RemoteCoreSummaryInfoCollection GetRemoteMasterCoresForDemand();
+        ulong GetRepositoryFreeSpaceForAgent(Guid agentId);
+        RepositoryInfoCollection GetRemoteCoreRepositories(RemoteCoreSummaryInfo coreInfo);
+        RepositoryInfoCollection GetRemoteCoreRepositoriesForDemand();
+        RecoveryPointSummaryInfoCollection GetAgentRecoveryPoints(Guid agentId);
+        IEnumerable<SummaryReplicatedVolumeImageInfo> GetBasicReplicatedVolumeImagesInfo53X(Guid agentId);
+        IEnumerable<SummaryReplicatedVolumeImageInfo> GetBasicReplicatedVolumeImagesInfo54X(Guid agentId);
+        IEnumerable<SummaryReplicatedVolumeImageInfo> GetOrphanedReplicatedVolumeImagesInfo54X(Guid agentId);
+        void DeleteAgent(Guid agentId);
+        void StartRollup(Guid agentId, StartRemoteRollupRequest request);
+        void StartVolumeImagesDeletionOld(Guid agentId, StartRemoteVolumeImagesDeletionRequest request);
+        void StartVolumeImagesDeletion(Guid agentId, StartRemoteVolumeImagesDeletionRequest request);
+        void StartMetadataUpdate(Guid agentId, StartMetadataUpdateRequest request);
+        ConsumedSeedDrivesCollection GetConsumedSeedDrives(Guid agentId);
+        RemoteAgentRecoveryPointsInfoCollection GetReplicatedAgentsRecoveryPointsInfo();
+        ExchangeServerVersions GetExchangeVersions();
+        FileInformation GetFileInfoForExchangeDll(string fileName, ExchangeServerVersion exchangeServerVersion);
+        int GetAgentRecoveryPointsCount(Guid agentId);
+        RecoveryPointSummaryInfoCollection SelectRangeAgentRecoveryPoints(Guid agentId, int skipCount, int maxCount);
+        FileReceiveResponse StartNewUploadSession(FileReceiveRequest fileUploadRequest);
+        void ContinueUploadFile(Guid uploadSessionId, ulong dataSize, Stream dataStream);
+        void EndUploadFile(Guid uploadSessionId);
+        void CancelUploadFile(Guid uploadSessionId);
+        RemoteCoreSummaryInfo VerifyCorePairingAbilityByRequest(RemoteCoreSummaryInfo coreInfo);
+        RemoteCoreSummaryInfo VerifyCorePairingAbilityByDemand(RemoteCoreSummaryInfo coreInfo);
+        Guid StartRemoteReplicationJob(RemoteReplicationJobRequest remoteReplicationJobRequest);
+        BackgroundJobInfo SyncRemoteReplicationJob(RemoteSyncReplicationJobRequest requestSync);
+        void VerifyReplicationAbility(Guid agentId);
+        void VerifyAddAgentsByDemand(AddAgentsDemand addAgentsDemand);
+        void VerifyAddAgentsByRequest(AddAgentsRequest addAgentsRequest);
+        AgentRepositoryRelationshipCollection GetAgentRepositoryRelationships(RemoteCoreSummaryInfo coreInfo);
+        AgentRepositoryRelationshipCollection GetAgentRepositoryRelationshipsByDemand(RemoteCoreSummaryInfo coreInfo);
+        O3ERemoteConnectionDescription GetRemoteAgentRepositoryConnectionDescription(Guid agentId, Guid jobId, Guid sessionId);
+        void SendSnapshotIndividualBitmap(Guid agentId, Guid jobId, Guid sessionId, IBitmap individualBitmap, CancellationToken cancellationToken);
+        void SendRemoteSnapshotFileScid(Guid agentId, Guid jobId, Guid sessionId, ulong scid);
+        O3ERemoteSnapshotFileInfo GetRemoteSnapshotFileInfo(Guid agentId, Guid jobId, Guid sessionId);
+        RemoteCoreSummaryInfo GetCoreSummaryInfo();
+
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Replication;
+
+namespace Replay.Core.Contracts.Replication.Pairing
+{
+    [Serializable]
+    [DataContract(Name = "addAgentsRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AddAgentsRequest
+    {
+        [DataMember(Name = "masterCoreId")]
+        public Guid MasterCoreId { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Replication;
+
+namespace Replay.Core.Contracts.Replication.Pairing
+{
+    [Serializable]
+    [DataContract(Name = "replicationPairingDemand", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class ReplicationPairingDemand
+    {
+        [DataMember(Name = "remoteCoreSummaryInfo")]
+        public RemoteCoreSummaryInfo RemoteCoreSummaryInfo { get; set; }
+
+        [DataMember(Name = "replaceExistingCoreId")]
+        public Guid ReplaceExistingCoreId { get; set; }
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Replication;
+
+namespace Replay.Core.Contracts.Replication.Pairing
+{
+    [Serializable]
+    [DataContract(Name = "replicationPairingStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class ReplicationPairingStatus
+    {
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "version")]
+        public Version Version { get; set; }
+
+        [DataMember(Name = "state")]
+        public ReplicationPairingState State { get; set; }
+
+        [DataMember(Name = "isReachable")]
+        public bool IsReachable { get; set; }
+
+        [DataMember(Name = "customerId")]
+        public string CustomerId { get; set; }
+
+        [DataMember(Name = "emailAddress")]
+        public string EmailAddress { get; set; }
+
+        [DataMember(Name = "comments")]
+        public string Comments { get; set; }
+
+        [DataMember(Name = "errorDetails")]
+        public string ErrorDetails { get; set; }
+
+        [DataMember(Name = "wasRequested")]
+        public bool WasRequested { get; set; }
+    }
+}

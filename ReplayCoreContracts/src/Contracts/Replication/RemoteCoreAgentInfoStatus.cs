@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Replication.Pairing;
+
+namespace Replay.Core.Contracts.Replication
+{
+    [Serializable]
+    [DataContract(Name = "remoteCoreAgentInfoStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class RemoteCoreAgentInfoStatus
+    {
+        [DataMember(Name = "agentInfo")]
+        public ReplicatedAgentInfo AgentInfo { get; set; }
+
+        [DataMember(Name = "isCluster")]
+        public bool IsCluster { get; set; }
+
+        [DataMember(Name = "parentClusterAgentId")]
+        public Guid ParentClusterAgentId { get; set; }
+
+        [DataMember(Name = "parentAgentId")]
+        public Guid ParentAgentId { get; set; }
+
+        [DataMember(Name = "pairingState")]
+        public ReplicationPairingState PairingState { get; set; }
+
+        [DataMember(Name = "pauseReplication")]
+        public bool PauseReplication { get; set; }
+
+        [DataMember(Name = "remotePauseReplication")]
+        public bool RemotePauseReplication { get; set; }
+
+        [DataMember(Name = "requestForceReplication")]
+        public bool RequestForceReplication { get; set; }
+
+        [DataMember(Name = "requestForceFixOrphansReplication")]
+        public bool RequestForceFixOrphansReplication { get; set; }
+
+        [DataMember(Name = "replicationMode")]
+        public ReplicationMode ReplicationMode { get; set; }
+
+        [DataMember(Name = "supportRollup")]
+        public bool SupportRollup { get; set; }
+
+        [DataMember(Name = "encryptionKeyId")]
+        public Guid EncryptionKeyId { get; set; }
+
+        [DataMember(Name = "enableSafeDataStoring")]
+        public bool EnableSafeDataStoring { get; set; }
+    }
+}

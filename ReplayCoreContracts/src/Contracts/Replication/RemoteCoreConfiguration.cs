@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Replication
+{
+    [Serializable]
+    [DataContract(Name = "remoteCoreConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class RemoteCoreConfiguration
+    {
+        [DataMember(Name = "id")]
+        public Guid Id { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "creationDate")]
+        public DateTime CreationDate { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Replication
+{
+    [Serializable]
+    [DataContract(Name = "remoteReplicationJobRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class RemoteReplicationJobRequest
+    {
+    }
+}

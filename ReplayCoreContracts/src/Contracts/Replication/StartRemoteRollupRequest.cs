@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Replication
+{
+    [Serializable]
+    [DataContract(Name = "startRemoteRollupRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class StartRemoteRollupRequest
+    {
+        [DataMember(Name = "jobId")]
+        public Guid JobId { get; set; }
+    }
+}

@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Replication.Pairing;
+
+namespace Replay.Core.Contracts.Replication.Status
+{
+    [Serializable]
+    [DataContract(Name = "remoteSlaveCoreInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class RemoteSlaveCoreInfo
+    {
+        [DataMember(Name = "id")]
+        public Guid Id { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "uri")]
+        public Uri Uri { get; set; }
+
+        [DataMember(Name = "state")]
+        public ReplicationPairingState State { get; set; }
+
+        [DataMember(Name = "isReachable")]
+        public bool IsReachable { get; set; }
+
+        [DataMember(Name = "comments")]
+        public string Comments { get; set; }
+
+        [DataMember(Name = "customerId")]
+        public string CustomerId { get; set; }
+
+        [DataMember(Name = "emailAddress")]
+        public string EmailAddress { get; set; }
+
+        [DataMember(Name = "errorDetails")]
+        public string ErrorDetails { get; set; }
+
+        [DataMember(Name = "wasRequested")]
+        public bool WasRequested { get; set; }
+
+        [DataMember(Name = "version")]
+        public Version Version { get; set; }
+
+        [DataMember(Name = "isReplicationOnlyRepositorySupported")]
+        public bool IsReplicationOnlyRepositorySupported { get; set; }
+    }
+}
