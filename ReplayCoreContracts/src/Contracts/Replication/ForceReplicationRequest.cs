@@ -8,5 +8,18 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "forceReplicationRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ForceReplicationRequest
     {
-    }
+    
+
+        [DataMember(Name = "coreId")]
+        public Guid CoreId { get; set; }
+
+        [DataMember(Name = "agents")]
+        public List<Guid> Agents { get; set; }
+
+        [DataMember(Name = "forceFixOrphans")]
+        public bool ForceFixOrphans { get; set; }
+
+        [DataMember(Name = "forcedVolumeImageIds")]
+        public List<string> ForcedVolumeImageIds { get; set; }
+}
 }

@@ -1,14 +1,13 @@
-using System;
-using System.Collections.Generic;
-using System.Runtime.Serialization;
-
 namespace Replay.Core.Contracts.Replication
 {
-    [Serializable]
-    [DataContract(Name = "o3ERemoteSnapshotFileInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
+    using System;
+    using System.Runtime.Serialization;
+
+    /// <summary>
+    /// Where the snapshot file written directly by a remote repository lies.
+    /// </summary>
+    [DataContract]
     public class O3ERemoteSnapshotFileInfo
     {
-        [DataMember(Name = "fullPath")]
-        public string FullPath { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.Agents;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Core.Contracts.Replication.Pairing;
@@ -47,5 +48,15 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "enableSafeDataStoring")]
         public bool EnableSafeDataStoring { get; set; }
-    }
+    
+
+        [DataMember(Name = "disabledUntilRemoteCoreUpgrade")]
+        public bool DisabledUntilRemoteCoreUpgrade { get; set; }
+
+        [DataMember(Name = "machineFlags")]
+        public MachineFlags MachineFlags { get; set; }
+
+        [DataMember(Name = "resumeReplicationAfterUpgrade")]
+        public bool ResumeReplicationAfterUpgrade { get; set; }
+}
 }

@@ -1,4 +1,5 @@
 using System;
+using Replay.Common.Contracts.Metadata;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
@@ -10,5 +11,9 @@ namespace Replay.Core.Contracts.Replication
     {
         [DataMember(Name = "uri")]
         public Uri Uri { get; set; }
-    }
+    
+
+        [DataMember(Name = "credentials")]
+        public BaseCredentials Credentials { get; set; }
+}
 }

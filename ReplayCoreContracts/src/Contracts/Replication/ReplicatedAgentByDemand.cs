@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.Agents;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
@@ -13,5 +14,24 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "repositoryId")]
         public Guid RepositoryId { get; set; }
-    }
+    
+
+        [DataMember(Name = "isCluster")]
+        public bool IsCluster { get; set; }
+
+        [DataMember(Name = "parentClusterId")]
+        public Guid ParentClusterId { get; set; }
+
+        [DataMember(Name = "parentAgentId")]
+        public Guid ParentAgentId { get; set; }
+
+        [DataMember(Name = "encryptionKeyId")]
+        public Guid EncryptionKeyId { get; set; }
+
+        [DataMember(Name = "enableSafeDataStoring")]
+        public bool EnableSafeDataStoring { get; set; }
+
+        [DataMember(Name = "machineFlags")]
+        public MachineFlags MachineFlags { get; set; }
+}
 }

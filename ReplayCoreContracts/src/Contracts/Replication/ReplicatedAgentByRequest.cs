@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.Agents;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
@@ -25,5 +26,9 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "enableSafeDataStoring")]
         public bool EnableSafeDataStoring { get; set; }
-    }
+    
+
+        [DataMember(Name = "machineFlags")]
+        public MachineFlags MachineFlags { get; set; }
+}
 }

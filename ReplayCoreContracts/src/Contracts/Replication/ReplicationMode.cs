@@ -1,17 +1,31 @@
-using System;
-using System.Collections.Generic;
-using System.Runtime.Serialization;
-
 namespace Replay.Core.Contracts.Replication
 {
+    using System;
+    using System.Runtime.Serialization;
+
+    /// <summary>
+    /// How volume images are replicated to the target Core.
+    /// </summary>
     [Flags]
+    [DataContract]
     public enum ReplicationMode
     {
-        Automatic = 0,
-        Old = 1,
-        O3EOriginal = 2,
-        O3EDirect = 4,
+        [EnumMember]
+        Old = 0,
+
+        [EnumMember]
+        O3EOriginal = 1,
+
+        [EnumMember]
+        O3EDirect = 2,
+
+        [EnumMember]
+        FileReplication = 4,
+
+        [EnumMember]
         OnlyReplicateUnreplicated = 8,
-        FileReplication = 16
+
+        [EnumMember]
+        Automatic = 16
     }
 }

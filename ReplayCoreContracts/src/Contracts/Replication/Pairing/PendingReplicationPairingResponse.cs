@@ -11,5 +11,24 @@ namespace Replay.Core.Contracts.Replication.Pairing
     {
         [DataMember(Name = "replaceExistingCoreId")]
         public Guid ReplaceExistingCoreId { get; set; }
-    }
+    
+
+        [DataMember(Name = "approved")]
+        public bool Approved { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "customerId")]
+        public string CustomerId { get; set; }
+
+        [DataMember(Name = "emailAddress")]
+        public string EmailAddress { get; set; }
+
+        [DataMember(Name = "comments")]
+        public string Comments { get; set; }
+
+        [DataMember(Name = "pendingAgents")]
+        public PendingReplicationAgents PendingAgents { get; set; }
+}
 }

@@ -14,5 +14,9 @@ namespace Replay.Core.Contracts.Replication.Pairing
 
         [DataMember(Name = "replaceExistingCoreId")]
         public Guid ReplaceExistingCoreId { get; set; }
-    }
+    
+
+        [DataMember(Name = "clientCertificate")]
+        public string ClientCertificate { get; set; }
+}
 }

@@ -17,5 +17,9 @@ namespace Replay.Core.Contracts.Replication.Pairing
 
         [DataMember(Name = "emailAddress")]
         public string EmailAddress { get; set; }
-    }
+    
+
+        [DataMember(Name = "clientCertificate")]
+        public string ClientCertificate { get; set; }
+}
 }

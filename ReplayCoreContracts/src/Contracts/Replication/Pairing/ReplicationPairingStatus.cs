@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.Replication.Status;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Core.Contracts.Replication;
@@ -35,5 +36,12 @@ namespace Replay.Core.Contracts.Replication.Pairing
 
         [DataMember(Name = "wasRequested")]
         public bool WasRequested { get; set; }
-    }
+    
+
+        [DataMember(Name = "agents")]
+        public List<RemoteCoreAgentInfo> Agents { get; set; }
+
+        [DataMember(Name = "replicationLicenseInfo")]
+        public ReplicationLicenseInfo ReplicationLicenseInfo { get; set; }
+}
 }

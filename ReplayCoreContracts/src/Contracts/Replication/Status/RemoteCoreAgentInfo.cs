@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.Agents;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Core.Contracts.Replication;
@@ -42,5 +43,33 @@ namespace Replay.Core.Contracts.Replication.Status
 
         [DataMember(Name = "supportRollup")]
         public bool SupportRollup { get; set; }
-    }
+    
+
+        [DataMember(Name = "agentType")]
+        public AgentType AgentType { get; set; }
+
+        [DataMember(Name = "canBeFailover")]
+        public bool CanBeFailover { get; set; }
+
+        [DataMember(Name = "freeSpace")]
+        public ulong FreeSpace { get; set; }
+
+        [DataMember(Name = "isCluster")]
+        public bool IsCluster { get; set; }
+
+        [DataMember(Name = "isOutgoingReplicationAvailable")]
+        public bool IsOutgoingReplicationAvailable { get; set; }
+
+        [DataMember(Name = "lastSeededRecoveryPointTimestamp")]
+        public DateTime? LastSeededRecoveryPointTimestamp { get; set; }
+
+        [DataMember(Name = "machineFlags")]
+        public MachineFlags MachineFlags { get; set; }
+
+        [DataMember(Name = "parentAgentId")]
+        public Guid ParentAgentId { get; set; }
+
+        [DataMember(Name = "parentClusterAgentId")]
+        public Guid ParentClusterAgentId { get; set; }
+}
 }
