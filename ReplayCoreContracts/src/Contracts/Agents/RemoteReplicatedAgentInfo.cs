@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.Transfer;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
@@ -24,5 +25,11 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "serializedAgentClientCertificate")]
         public string SerializedAgentClientCertificate { get; set; }
+
+        [DataMember(Name = "agentRetentionPolicy")]
+        public AgentRetentionPolicy AgentRetentionPolicy { get; set; }
+
+        [DataMember(Name = "agentTransferConfiguration")]
+        public AgentTransferConfiguration AgentTransferConfiguration { get; set; }
     }
 }
