@@ -1,0 +1,39 @@
+namespace VimApi {
+    using System.Diagnostics;
+    using System.Xml.Serialization;
+    
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "4.6.1055.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:vim25")]
+    public class VirtualController : VirtualDevice {
+        
+        private int busNumberField;
+        
+        private int[] deviceField;
+        
+        /// <remarks/>
+        public int busNumber {
+            get {
+                return this.busNumberField;
+            }
+            set {
+                this.busNumberField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("device")]
+        public int[] device {
+            get {
+                return this.deviceField;
+            }
+            set {
+                this.deviceField = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,39 @@
+namespace VimApi {
+    using System.Diagnostics;
+    using System.Xml.Serialization;
+    
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "4.6.1055.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:vim25")]
+    public class VirtualMachineBootOptions : DynamicData {
+        
+        private bool efiSecureBootEnabledField;
+        
+        private bool efiSecureBootEnabledFieldSpecified;
+        
+        /// <remarks/>
+        public bool efiSecureBootEnabled {
+            get {
+                return this.efiSecureBootEnabledField;
+            }
+            set {
+                this.efiSecureBootEnabledField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlIgnoreAttribute()]
+        public bool efiSecureBootEnabledSpecified {
+            get {
+                return this.efiSecureBootEnabledFieldSpecified;
+            }
+            set {
+                this.efiSecureBootEnabledFieldSpecified = value;
+            }
+        }
+    }
+}
