@@ -3,12 +3,18 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "agentMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentMetadata
     {
+        public AgentMetadata()
+        {
+            Volumes = new VolumesCollection();
+        }
+
         [DataMember(Name = "agentFeatures")]
         public AgentFeatures AgentFeatures { get; set; }
 
@@ -56,5 +62,8 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "virtualMachineType")]
         public VirtualMachineType VirtualMachineType { get; set; }
+
+        [DataMember(Name = "volumes")]
+        public VolumesCollection Volumes { get; set; }
     }
 }
