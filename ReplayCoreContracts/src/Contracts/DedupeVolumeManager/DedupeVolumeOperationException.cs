@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.DedupeVolumeManager
+{
+    /// <summary>
+    /// One operation on a dedupe volume failed after it was started.
+    /// </summary>
+    [Serializable]
+    public class DedupeVolumeOperationException : DedupeVolumeManagerException
+    {
+        public DedupeVolumeOperationException()
+        {
+        }
+
+        public DedupeVolumeOperationException(string message)
+            : base(message)
+        {
+        }
+
+        public DedupeVolumeOperationException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+
+        public DedupeVolumeOperationException(ResultCodes resultCodes, string format, params object[] args)
+            : base(resultCodes, format, args)
+        {
+        }
+
+        protected DedupeVolumeOperationException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Common.Containers.Contracts.Buffers;
+
+namespace Replay.Core.Contracts.DedupeVolumeManager
+{
+    public interface IWriteRecordsResult : IVolumeOperationResult
+    {
+    }
+}
