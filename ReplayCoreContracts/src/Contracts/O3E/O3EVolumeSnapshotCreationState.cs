@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+
+namespace Replay.Core.Contracts.O3E
+{
+    [DataContract]
+    public enum O3EVolumeSnapshotCreationState
+    {
+        [EnumMember]
+        Uninitialized,
+        [EnumMember]
+        Created,
+        [EnumMember]
+        ContentUpdating,
+        [EnumMember]
+        Completed,
+        [EnumMember]
+        Incomplete,
+        [EnumMember]
+        Failed,
+        [EnumMember]
+        VolumeSnapshotUncommitted,
+        [EnumMember]
+        VolumeSnapshotCommitted
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Core.Contracts.O3E.Phantom;
+
+namespace Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata
+{
+    [DataContract]
+    public class O3ELinkage
+    {
+        // Neighbours of a snapshot as the O3E server chains them.
+        [DataMember]
+        public string PreviousSnapshotName { get; set; }
+
+        [DataMember]
+        public string NextSnapshotName { get; set; }
+    }
+}
