@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Core.Contracts.Agents;
 
 namespace Replay.Core.Contracts.Transfer
 {
     public interface ITransferBackupableService
     {
+        void SaveConfiguration(Replay.ServiceHost.Contracts.Configuration.IServicesConfigurationBackupContainer servicesConfigurationBackupContainer);
+        void RestoreConfiguration(Replay.ServiceHost.Contracts.Configuration.IServicesConfigurationBackupContainer servicesConfigurationBackupContainer);
     }
 }

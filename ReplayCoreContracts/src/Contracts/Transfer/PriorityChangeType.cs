@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Core.Contracts.Agents;
 
 namespace Replay.Core.Contracts.Transfer
 {
-    [DataContract]
+    [DataContract(Name = "priorityChangeType", Namespace = "http://ralridor.com/management/api/2010/05")]
     public enum PriorityChangeType
     {
         [EnumMember]

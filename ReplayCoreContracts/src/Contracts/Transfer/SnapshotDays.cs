@@ -1,35 +1,40 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Core.Contracts.Agents;
 
 namespace Replay.Core.Contracts.Transfer
 {
-    [DataContract]
+    /// <summary>
+    /// Days of the week on which snapshots are taken; bit n stands for DayOfWeek n.
+    /// </summary>
+    [DataContract(Name = "snapshotDays", Namespace = "http://ralridor.com/management/api/2010/05")]
     [Flags]
     public enum SnapshotDays
     {
         [EnumMember]
-        None,
+        None = 0,
 
         [EnumMember]
-        Sunday,
+        Sunday = 1,
 
         [EnumMember]
-        Monday,
+        Monday = 2,
 
         [EnumMember]
-        Tuesday,
+        Tuesday = 4,
 
         [EnumMember]
-        Wednesday,
+        Wednesday = 8,
 
         [EnumMember]
-        Thursday,
+        Thursday = 16,
 
         [EnumMember]
-        Friday,
+        Friday = 32,
 
         [EnumMember]
-        Saturday
+        Saturday = 64
     }
 }

@@ -1,14 +1,22 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Core.Contracts.Agents;
 
 namespace Replay.Core.Contracts.Transfer
 {
-    [DataContract]
+    [DataContract(Name = "transferQueueEntryStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
     public enum TransferQueueEntryStatus
     {
         [EnumMember]
         InQueue,
+
+        [EnumMember]
+        Queued,
+
+        [EnumMember]
+        Blocked,
 
         [EnumMember]
         Prepared,
@@ -23,6 +31,9 @@ namespace Replay.Core.Contracts.Transfer
         Processed,
 
         [EnumMember]
+        Succeeded,
+
+        [EnumMember]
         Completed,
 
         [EnumMember]
@@ -32,15 +43,6 @@ namespace Replay.Core.Contracts.Transfer
         Cancelled,
 
         [EnumMember]
-        Canceled,
-
-        [EnumMember]
-        Blocked,
-
-        [EnumMember]
-        Queued,
-
-        [EnumMember]
-        Succeeded
+        Canceled = Cancelled
     }
 }

@@ -1,11 +1,41 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Agent.Contracts.Transfer
 {
-    [DataContract]
-    public class TakeSnapshotHyperVRequest
+    [DataContract(Name = "takeSnapshotHyperVRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class TakeSnapshotHyperVRequest : TakeSnapshotRequest
     {
+        public TakeSnapshotHyperVRequest()
+        {
+            SharedDiskPaths = new List<string>();
+            SharedDiskOwners = new List<Guid>();
+            ClusterAgentsIds = new List<Guid>();
+        }
+
+        public TakeSnapshotHyperVRequest(TakeSnapshotRequest request) : this()
+        {
+            Volumes = new VolumeNameCollection(request.Volumes);
+        }
+
+        [DataMember(Name = "agentId")]
+        public Guid AgentId { get; set; }
+
+        [DataMember(Name = "virtualMachineId")]
+        public Guid VirtualMachineId { get; set; }
+
+        [DataMember(Name = "hyperVSnapshotConfiguration")]
+        public HyperVSnapshotConfiguration HyperVSnapshotConfiguration { get; set; }
+
+        [DataMember(Name = "clusterAgentsIds")]
+        public List<Guid> ClusterAgentsIds { get; set; }
+
+        [DataMember(Name = "sharedDiskPaths")]
+        public List<string> SharedDiskPaths { get; set; }
+
+        [DataMember(Name = "sharedDiskOwners")]
+        public List<Guid> SharedDiskOwners { get; set; }
     }
 }

@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Agent.Contracts.Transfer
 {
-    [DataContract]
-    public class TakeSnapshotHyperVResponse
+    [DataContract(Name = "takeSnapshotHyperVResponse", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class TakeSnapshotHyperVResponse : TakeSnapshotResponse
     {
+        [DataMember(Name = "warningException")]
+        public WCFClientBase.EncapsulatedException WarningException { get; set; }
     }
 }

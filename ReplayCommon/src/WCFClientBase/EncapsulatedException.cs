@@ -1,0 +1,38 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace WCFClientBase
+{
+    /// <summary>
+    /// An exception wrapped for passing over a service boundary: its type name, message and the
+    /// text of its stack.
+    /// </summary>
+    [DataContract(Name = "encapsulatedException", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class EncapsulatedException
+    {
+        public EncapsulatedException()
+        {
+        }
+
+        public EncapsulatedException(Exception exception)
+        {
+            if (exception == null)
+            {
+                throw new ArgumentNullException(nameof(exception));
+            }
+
+            TypeName = exception.GetType().FullName;
+            Message = exception.Message;
+            Details = exception.ToString();
+        }
+
+        [DataMember(Name = "typeName")]
+        public string TypeName { get; set; }
+
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
+
+        [DataMember(Name = "details")]
+        public string Details { get; set; }
+    }
+}
