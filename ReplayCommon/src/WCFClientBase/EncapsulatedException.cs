@@ -21,10 +21,17 @@ namespace WCFClientBase
                 throw new ArgumentNullException(nameof(exception));
             }
 
+            Exception = exception;
             TypeName = exception.GetType().FullName;
             Message = exception.Message;
             Details = exception.ToString();
         }
+
+        /// <summary>
+        /// The exception itself; after the trip only where its type could be serialized.
+        /// </summary>
+        [IgnoreDataMember]
+        public Exception Exception { get; set; }
 
         [DataMember(Name = "typeName")]
         public string TypeName { get; set; }
