@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Sql;
 
 namespace Replay.Common.Contracts.Metadata
 {
@@ -14,5 +15,8 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "exchangeCredentials")]
         public BaseCredentials ExchangeCredentials { get; set; }
+
+        [DataMember(Name = "sqlCredentials")]
+        public SqlCredentials SqlCredentials { get; set; }
     }
 }

@@ -1,0 +1,24 @@
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
+
+namespace Replay.Common.Contracts.Metadata.Sql
+{
+    [DataContract(Name = "logFile", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class LogFile
+    {
+        /// <summary>
+        /// The path of the file as the Core reaches it.
+        /// </summary>
+        [DataMember(Name = "path")]
+        public string Path { get; set; }
+
+        /// <summary>
+        /// The path of the file as the protected machine names it.
+        /// </summary>
+        [DataMember(Name = "displayPath")]
+        public string DisplayPath { get; set; }
+
+        [DataMember(Name = "pathVolume")]
+        public VolumeName PathVolume { get; set; }
+    }
+}
