@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
 using System.Linq;
 using System.Threading;

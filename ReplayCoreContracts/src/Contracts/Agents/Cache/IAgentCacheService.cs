@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Agents;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Replication.Status;
+
+namespace Replay.Core.Contracts.Agents.Cache
+{
+    public interface IAgentCacheService
+    {
+        RemoteMasterCoreInfo GetOrUpdateRemoteMasterCoreInfo(Guid masterCoreId, Func<RemoteMasterCoreInfo> createRemoteMasterCoreInfoFunc);
+        RemoteSlaveCoreInfo GetOrUpdateRemoteSlaveCoreInfo(Guid slaveCoreId, Func<RemoteSlaveCoreInfo> createRemoteSlaveCoreInfoFunc);
+        ReplicationCoreSummaryInfo GetOrUpdateRemoteMasterCoreSummaryInfo(Guid masterCoreId, Func<ReplicationCoreSummaryInfo> createMasterCoreSummaryInfoFunc);
+        ReplicationCoreSummaryInfo GetOrUpdateRemoteSlaveCoreSummaryInfo(Guid slaveCoreId, Func<ReplicationCoreSummaryInfo> createSlaveCoreSummaryInfoFunc);
+        AgentInfo GetOrUpdateAgentInfo(Guid agentId, Func<AgentInfo> createAgentInfoFunc);
+        void UpdateAgentInfoCache(Guid agentId, Action<AgentInfo> updateAgentInfoAction, Predicate<AgentInfo> updateConditionPredicate);
+        void RemoveAgentInfoFromCache(Guid agentId);
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Configuring;
+using Replay.Core.Contracts.Transfer;
+
+namespace Replay.Core.Contracts.Agents.Configuration
+{
+    public interface IAgentProtectionConfigurator : IConfigurator<AgentProtectionConfiguration>
+    {
+    }
+}

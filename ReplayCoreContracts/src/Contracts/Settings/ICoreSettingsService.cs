@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Settings
+{
+    public interface ICoreSettingsService
+    {
+    }
+}
