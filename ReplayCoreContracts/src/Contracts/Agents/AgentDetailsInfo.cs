@@ -2,13 +2,22 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
-using Replay.Core.Contracts.Agents.Configuration;
-using Replay.Core.Contracts.Transfer;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -35,5 +44,11 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "volumesWithInvalidUsedCapacity")]
         public long VolumesWithInvalidUsedCapacity { get; set; }
+
+        [DataMember(Name = "volumesAvailableForProtection")]
+        public VolumesCollection VolumesAvailableForProtection { get; set; }
+
+        [DataMember(Name = "volumesResidingOnNfs")]
+        public VolumeNameCollection VolumesResidingOnNfs { get; set; }
     }
 }

@@ -2,11 +2,21 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Common.Contracts.CoreCallback
 {
     [DataContract(Name = "coreCallbackRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CoreCallbackRequest
     {
+        [DataMember(Name = "agentId")]
+        public Guid AgentId { get; set; }
+
+        [DataMember(Name = "port")]
+        public string Port { get; set; }
     }
 }

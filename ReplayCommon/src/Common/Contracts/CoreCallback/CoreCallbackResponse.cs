@@ -2,11 +2,27 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Common.Contracts.CoreCallback
 {
     [DataContract(Name = "coreCallbackResponse", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CoreCallbackResponse
     {
+        [DataMember(Name = "continueCallingBack")]
+        public bool ContinueCallingBack { get; set; }
+
+        [DataMember(Name = "coreName")]
+        public string CoreName { get; set; }
+
+        [DataMember(Name = "serializedCoreClientCertificate")]
+        public string SerializedCoreClientCertificate { get; set; }
+
+        [DataMember(Name = "servedSuccessfully")]
+        public bool ServedSuccessfully { get; set; }
     }
 }

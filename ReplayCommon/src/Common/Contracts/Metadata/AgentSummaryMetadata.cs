@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Common.Contracts.Metadata
 {
@@ -17,5 +20,14 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "oSPath")]
         public string OSPath { get; set; }
+
+        [DataMember(Name = "isExchangeInstalled")]
+        public bool IsExchangeInstalled { get; set; }
+
+        [DataMember(Name = "isSqlServerInstalled")]
+        public bool IsSqlServerInstalled { get; set; }
+
+        [DataMember(Name = "volumes")]
+        public VolumesCollection Volumes { get; set; }
     }
 }

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Common.Contracts.Metadata
 {
@@ -17,5 +20,8 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "userName")]
         public string UserName { get; set; }
+
+        [DataMember(Name = "passwordEncrypted")]
+        public string PasswordEncrypted { get; set; }
     }
 }

@@ -2,11 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "commonMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CommonMetadata
     {
+        [DataMember(Name = "networkAdapters")]
+        public NetworkAdapterCollection NetworkAdapters { get; set; }
+
+        [DataMember(Name = "physicalMemory")]
+        public ulong PhysicalMemory { get; set; }
     }
 }

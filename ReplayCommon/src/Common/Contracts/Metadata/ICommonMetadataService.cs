@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Common.Contracts.Metadata
 {

@@ -5,11 +5,23 @@ using System.Runtime.Serialization;
 using Replay.Core.Contracts.Agents;
 using Replay.Common.Contracts.Metadata;
 using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Core.Contracts.Agents.Cache
 {
     [DataContract(Name = "agentMetadataCacheEntry", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentMetadataCacheEntry
     {
+        [DataMember(Name = "agentMetadata")]
+        public AgentMetadata AgentMetadata { get; set; }
     }
 }

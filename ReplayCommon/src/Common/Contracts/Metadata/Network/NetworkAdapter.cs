@@ -2,11 +2,23 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Common.Contracts.Metadata.Network
 {
     [DataContract(Name = "networkAdapter", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class NetworkAdapter
     {
+        [DataMember(Name = "description")]
+        public string Description { get; set; }
+
+        [DataMember(Name = "isPhysical")]
+        public bool IsPhysical { get; set; }
+
+        [DataMember(Name = "productName")]
+        public string ProductName { get; set; }
     }
 }
