@@ -3,17 +3,17 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Net;
+using Replay.Core.Contracts.Clusters;
+using Replay.Core.Contracts.HyperV.Agents;
+using Replay.Core.Contracts.VSphere;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
-using Replay.Common.Contracts.Metadata;
 using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
@@ -23,5 +23,10 @@ namespace Replay.Core.Contracts.Agents
 {
     public interface IAgentsServiceEventsProvider
     {
+        event EventHandler<AgentEventArgs> AgentAdded;
+        event EventHandler<AgentEventArgs> AgentConverted;
+        event EventHandler<AgentEventArgs> AgentDeleting;
+        event EventHandler<AgentEventArgs> AgentDeleted;
+        event EventHandler<AgentEventArgs> AgentLoaded;
     }
 }

@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using Replay.Core.Contracts.Clusters;
+using Replay.Core.Contracts.HyperV.Agents;
+using Replay.Core.Contracts.VSphere;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Agents
+{
+    public interface IAgentsDictionary<T> : IReadOnlyDictionary<Guid, T> where T : IAgent
+    {
+        T GetValueOrDefault(Guid agentId);
+        T FindByHostName(string hostName, Func<T, bool> predicate = null);
+        T FindByDisplayName(string displayName);
+        T FindByHostUri(Uri hostUri);
+        void CheckExists(Guid agentId);
+    }
+}
