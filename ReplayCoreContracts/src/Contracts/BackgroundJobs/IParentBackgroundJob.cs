@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Replay.Core.Contracts.BackgroundJobs
+{
+    public interface IParentBackgroundJob : IBackgroundJob
+    {
+        IEnumerable<IChildBackgroundJob> ChildJobs { get; }
+    }
+}

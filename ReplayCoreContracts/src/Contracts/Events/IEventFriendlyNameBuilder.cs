@@ -1,0 +1,7 @@
+namespace Replay.Core.Contracts.Events
+{
+    public interface IEventFriendlyNameBuilder
+    {
+        string BuildEventFriendlyName(string eventName);
+    }
+}

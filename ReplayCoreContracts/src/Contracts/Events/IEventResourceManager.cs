@@ -1,0 +1,11 @@
+using System;
+
+namespace Replay.Core.Contracts.Events
+{
+    public interface IEventResourceManager
+    {
+        string GetEventMessageTemplate(Type eventType);
+
+        string GetEventTypeDescription(Type eventType);
+    }
+}
