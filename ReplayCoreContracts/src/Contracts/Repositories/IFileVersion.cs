@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using System.Threading;
+
+namespace Replay.Core.Contracts.Repositories
+{
+    /// <summary>
+    /// One version of a repository file.
+    /// </summary>
+    public interface IFileVersion : IDisposable
+    {
+        ulong Number { get; }
+
+        IFileVersion ParentVersion { get; }
+
+        DateTimeOffset Created { get; }
+
+        DateTimeOffset Modified { get; }
+
+        ulong Size { get; }
+
+        T ReadCustomMetadata<T>(string name);
+
+        void WriteCustomMetadata<T>(string name, T value);
+
+        /// <summary>
+        /// Deletes the version; with ignoreExceptions set a failure is only logged.
+        /// </summary>
+        void Delete(CancellationToken cancellationToken, bool ignoreExceptions);
+    }
+}
