@@ -1,13 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.Runtime.Serialization;
 
 namespace WCFClientBase
 {
     /// <summary>
-    /// An error of the server as sent to a client: the message, the exception's type and its details.
+    /// An error of the server as sent to a client: the message and details shown to a person, the
+    /// exception's type and stack, and the exception itself wrapped for the trip.
     /// </summary>
-    [DataContract]
+    [DataContract(Name = "serverError", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ServerError
     {
         public ServerError()
@@ -16,24 +16,31 @@ namespace WCFClientBase
 
         public ServerError(Exception exception)
         {
-            if (exception != null)
+            if (exception == null)
             {
-                Message = exception.Message;
-                ExceptionType = exception.GetType().FullName;
-                Details = exception.ToString();
+                return;
             }
+
+            Message = exception.Message;
+            Detail = exception.InnerException != null ? exception.InnerException.Message : null;
+            Type = exception.GetType().FullName;
+            StackTrace = exception.StackTrace;
+            ServerException = new EncapsulatedException(exception);
         }
 
-        [DataMember]
+        [DataMember(Name = "message")]
         public string Message { get; set; }
 
-        [DataMember]
+        [DataMember(Name = "detail")]
         public string Detail { get; set; }
 
-        [DataMember]
-        public string ExceptionType { get; set; }
+        [DataMember(Name = "type")]
+        public string Type { get; set; }
 
-        [DataMember]
-        public string Details { get; set; }
+        [DataMember(Name = "stackTrace")]
+        public string StackTrace { get; set; }
+
+        [DataMember(Name = "serverException")]
+        public EncapsulatedException ServerException { get; set; }
     }
 }
