@@ -5,7 +5,10 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Collections;
+using  Replay.ServiceHost.Contracts.Configuration;
+using  Replay.ServiceHost.Contracts.Services;
 using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
 
 namespace Replay.Common.O3E.Contracts.Storage
 {
@@ -15,5 +18,6 @@ namespace Replay.Common.O3E.Contracts.Storage
         O3ECredentials Credentials { get; }
         IEnumerable<string> GetStorageGroups();
         IO3EStorageGroup OpenStorageGroup(string name);
+        ServerStats ServerStats { get; }
     }
 }

@@ -5,7 +5,10 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Collections;
+using  Replay.ServiceHost.Contracts.Configuration;
+using  Replay.ServiceHost.Contracts.Services;
 using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
 
 namespace Replay.Common.O3E.Contracts.Storage
 {
@@ -14,11 +17,21 @@ namespace Replay.Common.O3E.Contracts.Storage
     {
         [DataMember]
         public string Name { get; set; }
+        // Savings in percent.
 
         [DataMember]
-        public ulong Capacity { get; set; }
+        public double CompressionSavings { get; set; }
 
         [DataMember]
-        public ulong Available { get; set; }
+        public double DedupeSavings { get; set; }
+
+        [DataMember]
+        public ulong ReadThroughput { get; set; }
+
+        [DataMember]
+        public ulong WriteThroughput { get; set; }
+
+        [DataMember]
+        public string CleanerStatus { get; set; }
     }
 }

@@ -5,6 +5,9 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Collections;
+using  Replay.ServiceHost.Contracts.Configuration;
+using  Replay.ServiceHost.Contracts.Services;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Phantom.Contracts.Storage;
 
 namespace Replay.Common.O3E.Phantom.Contracts

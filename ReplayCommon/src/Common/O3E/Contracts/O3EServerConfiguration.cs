@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using  Replay.ServiceHost.Contracts.Configuration;
+using  Replay.ServiceHost.Contracts.Services;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Storage;
+
+namespace Replay.Common.O3E.Contracts
+{
+    [DataContract]
+    public class O3EServerConfiguration
+    {
+        [DataMember]
+        public Guid ServerId { get; set; }
+
+        [DataMember]
+        public string HostName { get; set; }
+
+        [DataMember]
+        public int OstPort { get; set; }
+
+        [DataMember]
+        public string O3EUserName { get; set; }
+
+        [DataMember]
+        public string O3EPassword { get; set; }
+
+        [DataMember]
+        public string AdminUserName { get; set; }
+
+        [DataMember]
+        public string AdminPassword { get; set; }
+
+        [DataMember]
+        public OperationSystem OperationSystem { get; set; }
+
+        [DataMember]
+        public string ServerVersion { get; set; }
+        /// <summary>Credentials of the O3E user on the server's OST port.</summary>
+        [IgnoreDataMember]
+        public O3ECredentials O3ECredentials
+        {
+            get { return new O3ECredentials { Host = HostName, OstPort = OstPort, User = O3EUserName, Password = O3EPassword }; }
+        }
+    }
+}

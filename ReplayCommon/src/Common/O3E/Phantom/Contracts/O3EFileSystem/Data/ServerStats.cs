@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using  Replay.ServiceHost.Contracts.Configuration;
+using  Replay.ServiceHost.Contracts.Services;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+
+namespace Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data
+{
+    [DataContract]
+    public class ServerStats
+    {
+        [DataMember]
+        public ulong PhysicalAvailable { get; set; }
+
+        [DataMember]
+        public ulong PhysicalUsed { get; set; }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using  Replay.ServiceHost.Contracts.Configuration;
+using  Replay.ServiceHost.Contracts.Services;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Core.Contracts.O3E.ServerManagement;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+
+namespace Replay.Core.Contracts.O3E
+{
+    [DataContract]
+    public class O3EStorageGroupDisplayInfo
+    {
+        [DataMember]
+        public string Name { get; set; }
+        // Savings as fractions: 0.35 is 35 %.
+
+        [DataMember]
+        public double Compression { get; set; }
+
+        [DataMember]
+        public double Deduplication { get; set; }
+
+        [DataMember]
+        public ulong ReadThroughput { get; set; }
+
+        [DataMember]
+        public ulong WriteThroughput { get; set; }
+
+        [DataMember]
+        public string CleanerStatus { get; set; }
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using  Replay.ServiceHost.Contracts.Configuration;
+using  Replay.ServiceHost.Contracts.Services;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Core.Contracts.O3E.Phantom;
+using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
+
+namespace Replay.Core.Contracts.O3E.Phantom.ServerManagement
+{
+    public interface IO3EServer : IDisposable
+    {
+        event EventHandler<O3EServerConfigurationChangedEventArgs> ServerConfigurationChanged;
+        O3EServerConfiguration Configuration { get; set; }
+        bool IsFullyConfigured { get; }
+        bool HasAdministrativeCredentials { get; }
+        O3EServerSummaryInfo SummaryInfo { get; }
+        IO3ESession Session { get; }
+        ServerState ServerState { get; }
+        bool ServerObservationActive { get; set; }
+        O3EServerVersionInfo VersionInfo { get; }
+        void UpdateConfiguration();
+        void UpdateHostEnvironmentSettings();
+        bool ValidateAndFixSessionIfNeeded();
+        void RestartServices();
+        void InitializeSession();
+        void CloseSession();
+        void ValidateReadyForUpgrade();
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using  Replay.ServiceHost.Contracts.Configuration;
+using  Replay.ServiceHost.Contracts.Services;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Core.Contracts.O3E.Phantom;
+using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
+
+namespace Replay.Core.Contracts.O3E.Phantom.ServerManagement
+{
+    public interface IO3EServerService
+    {
+        event EventHandler ServiceInitializationSucceeded;
+        event ErrorEventHandler ServiceInitializationFailed;
+        IO3EServerProvider Servers { get; }
+        void ValidateServerRestrictions(string serverHostName);
+        void ValidateRepositoryRestrictions(string serverHostName);
+        void CreateServer(O3EServerConfiguration configuration, bool withPausedObservation = false);
+        void DeleteServer(Guid serverId);
+        IO3EServer FindServerByHostName(string hostName);
+        O3EServerConfigurationCollection ReadServerConnectionInfosFromBackupLocation(ConfigurationBackupLocation configurationBackupLocation);
+        bool CheckCredentialsForAdministrativePrivileges(O3EServerConfiguration serverConfiguration);
+        bool CheckIfServerHasSavedCredentials(string host);
+        void ChangeServerO3ECredentials(O3ECredentials credentials);
+        OSType GetOperationSystemType(O3EServerConfiguration serverConfiguration);
+        void UpdateServerConfiguration(O3EServerConfiguration serverConfiguration);
+        void ChangeServerLoginCredentials(O3EServerConfiguration serverConfiguration);
+        bool InitializeOnCoreStarting();
+        O3EPluginVersionInfo GetPluginVersion();
+        O3ENameCollection GetNonemptyStorageGroups(O3EServerConfiguration serverConfiguration);
+        O3ENameCollection GetDevices(O3EServerConfiguration serverConfiguration, string storageGroup);
+        O3ECredentials GetCredentialsToUse(O3ECredentials passedCredentials);
+    }
+}

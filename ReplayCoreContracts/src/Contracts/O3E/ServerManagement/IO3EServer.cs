@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using  Replay.ServiceHost.Contracts.Configuration;
+using  Replay.ServiceHost.Contracts.Services;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Core.Contracts.O3E;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+
+namespace Replay.Core.Contracts.O3E.ServerManagement
+{
+    public interface IO3EServer : IDisposable
+    {
+        event EventHandler<O3EServerStatusChangedEventArgs> ServerStateChanged;
+        event EventHandler<O3EServerConfigurationChangedEventArgs> ServerConfigurationChanged;
+        O3EServerConfiguration Configuration { get; set; }
+        bool IsFullyConfigured { get; }
+        O3EServerSummaryInfo SummaryInfo { get; }
+        IO3ESession Session { get; }
+        ServerState ServerState { get; }
+        O3EServerVersionInfo VersionInfo { get; }
+        void UpdateConfiguration();
+        void InitializeSession();
+        void CloseSession();
+    }
+}

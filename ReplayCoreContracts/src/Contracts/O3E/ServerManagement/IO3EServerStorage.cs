@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using  Replay.ServiceHost.Contracts.Configuration;
+using  Replay.ServiceHost.Contracts.Services;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Core.Contracts.O3E;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+
+namespace Replay.Core.Contracts.O3E.ServerManagement
+{
+    public interface IO3EServerStorage : IO3EServerProvider, IDisposable
+    {
+        event EventHandler<ItemChangedEventArgs<Guid>> ItemAdded;
+        event EventHandler<ItemChangedEventArgs<Guid>> ItemDeleted;
+        new IO3EServer this[Guid key] { get; set; }
+        void Add(Guid key, IO3EServer value);
+        void Delete(Guid key);
+        void Clear();
+    }
+}
