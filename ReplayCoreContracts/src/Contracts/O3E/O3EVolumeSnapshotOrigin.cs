@@ -5,13 +5,14 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Collections;
-using  Replay.ServiceHost.Contracts.Configuration;
-using  Replay.ServiceHost.Contracts.Services;
 using Replay.Common.O3E.Contracts;
 using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Contracts.Storage;
 using Replay.Core.Contracts.O3E.ServerManagement;
 using Replay.Core.Contracts.O3E.SnapshotMetadata;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E
 {

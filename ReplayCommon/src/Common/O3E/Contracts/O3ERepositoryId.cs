@@ -5,10 +5,10 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Collections;
-using  Replay.ServiceHost.Contracts.Configuration;
-using  Replay.ServiceHost.Contracts.Services;
 using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Contracts.Storage;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Common.O3E.Contracts
 {

@@ -5,13 +5,14 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Collections;
-using  Replay.ServiceHost.Contracts.Configuration;
-using  Replay.ServiceHost.Contracts.Services;
 using Replay.Common.O3E.Phantom.Contracts;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Phantom.Contracts.Storage;
 using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E.Phantom.ServerManagement
 {

@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Core.Contracts.O3E.ServerManagement;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E
+{
+    [CollectionDataContract]
+    public class O3ERepositoryInfoCollection : List<O3ERepositoryInfo>
+    {
+        public O3ERepositoryInfoCollection()
+        {
+        }
+
+        public O3ERepositoryInfoCollection(IEnumerable<O3ERepositoryInfo> items)
+            : base(items)
+        {
+        }
+    }
+}

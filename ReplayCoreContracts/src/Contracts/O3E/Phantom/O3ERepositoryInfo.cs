@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
+using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E.Phantom
+{
+    [DataContract]
+    public class O3ERepositoryInfo
+    {
+        [DataMember]
+        public Guid Id { get; set; }
+
+        [DataMember]
+        public Guid ServerId { get; set; }
+
+        [DataMember]
+        public string DisplayName { get; set; }
+
+        [DataMember]
+        public string Comment { get; set; }
+
+        [DataMember]
+        public string HostName { get; set; }
+
+        [DataMember]
+        public O3ERepositoryPath PathOnServer { get; set; }
+
+        [DataMember]
+        public O3ELowLevelConfiguration LowLevelConfiguration { get; set; }
+
+        [DataMember]
+        public int MaxConcurrentOperations { get; set; }
+
+        [DataMember]
+        public RepositoryStatus RepositoryStatus { get; set; }
+
+        [DataMember]
+        public bool IsRepositoryFrozen { get; set; }
+
+        [DataMember]
+        public CoreProtectionMethod ProtectionMethod { get; set; }
+
+        [DataMember]
+        public O3EServerVersionInfo VersionInfo { get; set; }
+
+        [DataMember]
+        public ulong NumberOfFiles { get; set; }
+
+        [DataMember]
+        public ulong TotalSize { get; set; }
+
+        [DataMember]
+        public ulong UsedSpace { get; set; }
+
+        [DataMember]
+        public ulong FreeSpace { get; set; }
+
+        [DataMember]
+        public double PercentFreeSpace { get; set; }
+
+        [DataMember]
+        public double PercentUsedSpace { get; set; }
+
+        [DataMember]
+        public double CompressionRatio { get; set; }
+
+        [DataMember]
+        public double DeduplicationRatio { get; set; }
+
+        [DataMember]
+        public double TotalSavingsRatio { get; set; }
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Core.Contracts.O3E.Phantom;
+using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E.Phantom.ServerManagement
+{
+    [DataContract]
+    public class O3EServerSummaryInfo
+    {
+        [DataMember]
+        public Guid ServerId { get; set; }
+
+        [DataMember]
+        public string Host { get; set; }
+
+        [DataMember]
+        public string DisplayName { get; set; }
+
+        [DataMember]
+        public ServerState ServerState { get; set; }
+
+        [DataMember]
+        public O3ERepositoryInfoCollection RepositoriesInfo { get; set; }
+
+        [DataMember]
+        public O3EStorageGroupDisplayInfoCollection O3EStorageGroupDisplayInfoCollection { get; set; }
+
+        [DataMember]
+        public ulong TotalSize { get; set; }
+
+        [DataMember]
+        public ulong UsedSpace { get; set; }
+
+        [DataMember]
+        public ulong FreeSpace { get; set; }
+
+        [DataMember]
+        public string RepositoryPathInfo { get; set; }
+    }
+}

@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Core.Contracts.O3E;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E.ServerManagement
+{
+    [DataContract]
+    public class O3EServerSummaryInfo
+    {
+        [DataMember]
+        public Guid ServerId { get; set; }
+
+        [DataMember]
+        public string Host { get; set; }
+
+        [DataMember]
+        public string UserName { get; set; }
+
+        [DataMember]
+        public ServerState ServerState { get; set; }
+
+        [DataMember]
+        public O3ERepositoryInfoCollection RepositoriesInfo { get; set; }
+
+        [DataMember]
+        public O3EStorageGroupDisplayInfoCollection O3EStorageGroupDisplayInfoCollection { get; set; }
+
+        [DataMember]
+        public ulong TotalSize { get; set; }
+
+        [DataMember]
+        public ulong UsedSpace { get; set; }
+
+        [DataMember]
+        public ulong FreeSpace { get; set; }
+    }
+}
