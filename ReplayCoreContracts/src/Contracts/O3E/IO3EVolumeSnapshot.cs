@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Core.Contracts.O3E.ServerManagement;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E
+{
+    public interface IO3EVolumeSnapshot
+    {
+        event Action<ulong, ulong> SnapshotSizeUpdated;
+        SnapshotIdentifier SnapshotIdentifier { get; }
+        O3EVolumeSnapshotStatus Status { get; }
+        IO3EVolumeSnapshot PreviousSnapshot { get; }
+        IO3EVolumeSnapshot PreviousSyntheticBaseSnapshot { get; }
+        IEnumerable<IO3EVolumeSnapshot> NextSnapshots { get; }
+        O3EVolumeSnapshotSpecification Specification { get; }
+        bool HasWritable { get; }
+        ulong TotalSnapshotSize { get; }
+        bool Incomplete { get; }
+        bool Deleted { get; }
+        IO3EVolumeSnapshotReader StartReading();
+        IO3EVolumeSnapshotReader StartReadingWithPreviousWrites();
+        IO3EVolumeSnapshotReaderWriter StartWriting();
+        void Delete();
+        IBitmap GetChangedBlocksSince(IO3EVolumeSnapshot snapshot, bool includePreviousWrites);
+        IO3EVolumeSnapshotBlank CreateNextSnapshot(Guid agentId, Guid driverVolumeId, uint epochNumber, bool reuseExistingClone = false);
+        Task StartIntegrityVerification(CancellationToken cancellationToken, ProgressCallback progress);
+        Task StartDataReadVerification(CancellationToken cancellationToken, ProgressCallback progress);
+        void VerifySpecificationIntegrity();
+        T ReadCustomMetadata<T>(string name);
+        void WriteCustomMetadata<T>(string name, T value);
+        IEnumerable<string> ReadCustomMetadataKeys();
+        void UpdateModifiedTimestamp();
+        void UpdateWritableSize(ulong bytesWritten);
+        void UpdateWritableBitmap(IBitmap writableBitmap);
+        void UpdateIndividualBitmap(IBitmap modifiedBitmap);
+        void MarkCommitted();
+        void MarkUncommitted();
+        void MarkIncomplete();
+        VolumeImageHeader ReadVolumeImageHeader();
+        void WriteVolumeImageHeader(VolumeImageHeader volumeImageHeader);
+        VolumeImageHeaderLight ReadVolumeImageHeaderLight();
+        void WriteVolumeImageHeaderLight(VolumeImageHeaderLight volumeImageHeaderLight);
+        void AddNextSnapshot(IO3EVolumeSnapshot nextSnapshot);
+        void RemoveNextSnapshot(IO3EVolumeSnapshot nextSnapshot);
+        void RemoveNextSnapshot(string nextSnapshotName);
+        void ForceUpdateSpecification();
+        void ForceResolvePreviousSyntheticBase();
+        void MergeWithSyntheticBase(Action<ulong, string> progressCallback);
+        void SetPreviousSnapshot(IO3EVolumeSnapshot previousSnapshot);
+        void SetPreviousSyntheticBase(IO3EVolumeSnapshot previousSyntheticBaseSnapshot);
+        void ResolvePreviousSyntheticBaseSnapshot();
+        IBitmap GetAllocatedBlocks();
+        IBitmap GetIndividualAllocatedBlocks();
+        ulong GetMaxBlockOffset();
+        ulong GetIndividualMaxBlockOffset();
+        IBitmap GetIndividualBitmap();
+        IBitmap GetWritableBitmap();
+        IBitmap GetCumulativeBitmap(bool includePreviousSyntheticBaseBitmap = true);
+    }
+}

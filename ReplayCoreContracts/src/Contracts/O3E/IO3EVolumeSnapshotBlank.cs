@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Core.Contracts.O3E.ServerManagement;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E
+{
+    public interface IO3EVolumeSnapshotBlank
+    {
+        // A snapshot that is to be made: where its files go and what it follows; the action makes (or clones) its data file.
+        Func<CancellationToken, O3ESnapshotCloneDescription> SnapshotFileCreationAction { get; }
+        SnapshotIdentifier SnapshotIdentifier { get; }
+        string SnapshotParentDirectoryFullPath { get; }
+        IO3EVolumeSnapshot PreviousSnapshot { get; }
+        IO3EVolumeSnapshot PreviousSyntheticBaseSnapshot { get; }
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
+using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E.Phantom
+{
+    public interface IO3EVolumeSnapshotReader : IDisposable
+    {
+        // Reads the data of a snapshot at byte offsets.
+        void Read(IBuffer buffer, ulong offset, ulong length);
+        void Read(IBuffer<byte> buffer, ulong offset, ulong length);
+        IBitmap GetAllocatedBlocks();
+        ulong GetMaxBlockOffset();
+    }
+}
