@@ -8,8 +8,13 @@ using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
 using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
 using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation.Internal;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 

@@ -8,8 +8,13 @@ using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
 using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
 using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation.Internal;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
@@ -29,8 +34,8 @@ namespace Replay.Common.O3E.Contracts
         /// <summary>Size of one entry of a record lookup table: the length of the stored record.</summary>
         public const uint RecordLookupEntrySize = 4;
 
-        /// <summary>Name of the performance counter of decryption.</summary>
-        public const string DecryptPerformance = "O3E decrypt performance";
+        /// <summary>The diagnostics operation that decryption of records is reported under.</summary>
+        public const OperationTypes DecryptPerformance = OperationTypes.O3E_DecryptingData;
 
         public const int WaitServiceToStartTimeoutMinutes = 10;
     }

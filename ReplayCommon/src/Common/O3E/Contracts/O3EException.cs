@@ -8,8 +8,13 @@ using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
 using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
 using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation.Internal;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
@@ -31,13 +36,19 @@ namespace Replay.Common.O3E.Contracts
         {
         }
 
-        public O3EException(string message, int errorCode)
+        public O3EException(string message, ErrorCode errorCode)
             : base(message)
         {
             ErrorCode = errorCode;
         }
 
-        /// <summary>The code the O3E server returned, 0 when none.</summary>
-        public int ErrorCode { get; }
+        public O3EException(string message, ErrorCode errorCode, Exception innerException)
+            : base(message, innerException)
+        {
+            ErrorCode = errorCode;
+        }
+
+        /// <summary>The code the O3E server or library returned; <see cref="O3EFileSystem.Data.ErrorCode.Success"/> when none.</summary>
+        public ErrorCode ErrorCode { get; }
     }
 }

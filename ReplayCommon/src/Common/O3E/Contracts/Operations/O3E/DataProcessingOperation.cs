@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation.Internal;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Common.O3E.Contracts.Operations.O3E
+{
+    [DataContract]
+    public class DataProcessingOperation
+    {
+        // One timed step of processing records, as the diagnostics report it.
+        [DataMember]
+        public OperationTypes OperationType { get; set; }
+
+        [DataMember]
+        public string HostName { get; set; }
+
+        [DataMember]
+        public ulong Size { get; set; }
+
+        [DataMember]
+        public DateTime Started { get; set; }
+    }
+}
