@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
 using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Rollup;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -15,5 +16,8 @@ namespace Replay.Core.Contracts.Agents
     {
         [DataMember(Name = "useDefaultPolicy")]
         public bool UseDefaultPolicy { get; set; }
+
+        [DataMember(Name = "policy")]
+        public RetentionPolicy Policy { get; set; }
     }
 }

@@ -1,0 +1,8 @@
+namespace Replay.Common.Contracts.VirtualDiskDriver
+{
+    using System;
+
+    public interface IVirtualDiskDriverMount
+    {
+    }
+}

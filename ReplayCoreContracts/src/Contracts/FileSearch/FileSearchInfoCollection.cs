@@ -1,0 +1,10 @@
+namespace Replay.Core.Contracts.FileSearch
+{
+    using System;
+    using System.Runtime.Serialization;
+
+    [DataContract]
+    public class FileSearchInfoCollection
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Replay.Core.Contracts.FileSearch.Jobs
+{
+    using System;
+
+    public interface IMountedVolumeFileRestoreJob
+    {
+    }
+}

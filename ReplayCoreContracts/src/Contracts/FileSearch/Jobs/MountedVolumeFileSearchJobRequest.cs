@@ -1,0 +1,10 @@
+namespace Replay.Core.Contracts.FileSearch.Jobs
+{
+    using System;
+    using System.Runtime.Serialization;
+
+    [DataContract]
+    public class MountedVolumeFileSearchJobRequest
+    {
+    }
+}

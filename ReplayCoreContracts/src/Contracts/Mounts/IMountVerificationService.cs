@@ -1,0 +1,8 @@
+namespace Replay.Core.Contracts.Mounts
+{
+    using System;
+
+    public interface IMountVerificationService
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Replay.Core.Contracts.Mounts
+{
+    using System;
+    using System.Runtime.Serialization;
+
+    [DataContract]
+    public class LocalMountInfo
+    {
+    }
+}

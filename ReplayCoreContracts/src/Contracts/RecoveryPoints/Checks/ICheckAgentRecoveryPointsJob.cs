@@ -1,0 +1,8 @@
+namespace Replay.Core.Contracts.RecoveryPoints.Checks
+{
+    using System;
+
+    public interface ICheckAgentRecoveryPointsJob
+    {
+    }
+}

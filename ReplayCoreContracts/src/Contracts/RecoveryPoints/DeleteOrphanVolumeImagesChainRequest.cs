@@ -1,0 +1,10 @@
+namespace Replay.Core.Contracts.RecoveryPoints
+{
+    using System;
+    using System.Runtime.Serialization;
+
+    [DataContract]
+    public class DeleteOrphanVolumeImagesChainRequest
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Replay.Core.Contracts.RecoveryPoints.ExportJobs
+{
+    using System;
+    using System.Runtime.Serialization;
+
+    [DataContract]
+    public class ExportVolumeImagesTreeJobRequest
+    {
+    }
+}

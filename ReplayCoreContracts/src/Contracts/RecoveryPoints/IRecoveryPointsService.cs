@@ -1,0 +1,8 @@
+namespace Replay.Core.Contracts.RecoveryPoints
+{
+    using System;
+
+    public interface IRecoveryPointsService
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Replay.Core.Contracts.ReplayEngine
+{
+    using System;
+
+    public interface IReplayEngineEphemeralAccount
+    {
+    }
+}

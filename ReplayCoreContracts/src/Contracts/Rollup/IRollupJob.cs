@@ -1,0 +1,8 @@
+namespace Replay.Core.Contracts.Rollup
+{
+    using System;
+
+    public interface IRollupJob
+    {
+    }
+}
