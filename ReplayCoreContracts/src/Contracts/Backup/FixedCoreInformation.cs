@@ -1,11 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Core.Contracts.Backup.Locations;
+using Replay.Core.Contracts.Agents;
 
 namespace Replay.Core.Contracts.Backup
 {
-    [DataContract]
+    [DataContract(Name = "fixedCoreInformation", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class FixedCoreInformation
     {
+        [DataMember(Name = "id")]
+        public Guid Id { get; set; }
+
+        [DataMember(Name = "displayName")]
+        public string DisplayName { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
     }
 }

@@ -4,10 +4,17 @@ using System.Runtime.Serialization;
 
 namespace Replay.Core.Contracts.Backup.Checks
 {
-    [DataContract]
+    [DataContract(Name = "checkBackupTargets", Namespace = "http://ralridor.com/management/api/2010/05")]
+    [Flags]
     public enum CheckBackupTargets
     {
         [EnumMember]
-        SegmentIndex
+        None,
+
+        [EnumMember]
+        SegmentIndex,
+
+        [EnumMember]
+        Checksum
     }
 }

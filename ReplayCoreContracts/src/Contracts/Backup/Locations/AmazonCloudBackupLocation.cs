@@ -4,8 +4,10 @@ using System.Runtime.Serialization;
 
 namespace Replay.Core.Contracts.Backup.Locations
 {
-    [DataContract]
+    [DataContract(Name = "amazonCloudBackupLocation", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AmazonCloudBackupLocation : CloudBackupLocation
     {
+        [DataMember(Name = "useGlacierForDataFiles")]
+        public bool UseGlacierForDataFiles { get; set; }
     }
 }

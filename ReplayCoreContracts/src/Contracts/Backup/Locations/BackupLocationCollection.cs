@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 
 namespace Replay.Core.Contracts.Backup.Locations
 {
-    [CollectionDataContract]
+    [CollectionDataContract(Name = "backupLocationCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class BackupLocationCollection : List<BackupLocation>
     {
         public BackupLocationCollection() { }

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 
 namespace Replay.Core.Contracts.Backup.Locations
 {
-    [DataContract]
+    [DataContract(Name = "localBackupLocation", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class LocalBackupLocation : BackupLocation
     {
     }

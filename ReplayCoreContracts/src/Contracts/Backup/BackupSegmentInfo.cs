@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Backup.Locations;
+using Replay.Core.Contracts.Agents;
+
+namespace Replay.Core.Contracts.Backup
+{
+    [DataContract(Name = "backupSegmentInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class BackupSegmentInfo
+    {
+        [DataMember(Name = "id")]
+        public int Id { get; set; }
+    }
+}
