@@ -1,10 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Core.Contracts.Backup;
+using Replay.Core.Contracts.Backup.Locations;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Agents.Groups;
 
 namespace Replay.Core.Contracts.BackupStorage
 {
     public interface IBackupRepositoryFactory
     {
+        IBackupRepository Create(BackupRepositoryConfiguration configuration, Guid id);
     }
 }

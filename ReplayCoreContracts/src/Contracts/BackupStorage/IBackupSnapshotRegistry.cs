@@ -1,10 +1,23 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Core.Contracts.Backup;
+using Replay.Core.Contracts.Backup.Locations;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Agents.Groups;
 
 namespace Replay.Core.Contracts.BackupStorage
 {
-    public interface IBackupSnapshotRegistry
+    public interface IBackupSnapshotRegistry : IDisposable
     {
+        IDictionary<Guid, IList<IBackupBasedVolumeSnapshot>> VolumeSnapshotsByAgents { get; }
+        IList<IBackupBasedVolumeSnapshot> GetVolumeSnapshots(Guid agentId);
+        IList<IBackupBasedVolumeSnapshot> GetVolumeSnapshots(Guid agentId, Guid volumeId);
+        IBackupBasedVolumeSnapshot GetVolumeSnapshot(Guid agentId, Guid volumeId, ulong enochNumber);
+        IBackupBasedVolumeSnapshot GetVolumeSnapshot(string id);
+        void Load();
     }
 }

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Agents.Groups
+{
+    public interface IAgentsGroupsStorage
+    {
+        IDictionary<Guid, IAgentsGroup> Groups { get; }
+    }
+}
