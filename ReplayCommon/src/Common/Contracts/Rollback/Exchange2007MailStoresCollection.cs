@@ -4,11 +4,11 @@ using System.Runtime.Serialization;
 
 namespace Replay.Common.Contracts.Rollback
 {
-    [CollectionDataContract]
-    public class Exchange2007MailStoresCollection : List<string>
+    [CollectionDataContract(Name = "exchange2007MailStoresCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class Exchange2007MailStoresCollection : List<Exchange2007MailStore>
     {
         public Exchange2007MailStoresCollection() { }
 
-        public Exchange2007MailStoresCollection(IEnumerable<string> collection) : base(collection) { }
+        public Exchange2007MailStoresCollection(IEnumerable<Exchange2007MailStore> collection) : base(collection) { }
     }
 }

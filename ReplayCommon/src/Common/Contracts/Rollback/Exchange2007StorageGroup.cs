@@ -4,8 +4,30 @@ using System.Runtime.Serialization;
 
 namespace Replay.Common.Contracts.Rollback
 {
-    [DataContract]
+    [DataContract(Name = "exchange2007StorageGroup", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class Exchange2007StorageGroup
     {
+        public Exchange2007StorageGroup()
+        {
+            MailStores = new Exchange2007MailStoresCollection();
+        }
+
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "logFilePath")]
+        public string LogFilePath { get; set; }
+
+        [DataMember(Name = "logVolume")]
+        public string LogVolume { get; set; }
+
+        [DataMember(Name = "systemPath")]
+        public string SystemPath { get; set; }
+
+        [DataMember(Name = "systemVolume")]
+        public string SystemVolume { get; set; }
+
+        [DataMember(Name = "mailStores")]
+        public Exchange2007MailStoresCollection MailStores { get; set; }
     }
 }

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 
 namespace Replay.Common.Contracts.Rollback
 {
-    [CollectionDataContract]
+    [CollectionDataContract(Name = "exchange2007StorageGroupsCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class Exchange2007StorageGroupsCollection : List<Exchange2007StorageGroup>
     {
         public Exchange2007StorageGroupsCollection() { }

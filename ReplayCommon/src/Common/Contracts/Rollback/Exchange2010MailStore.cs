@@ -4,8 +4,34 @@ using System.Runtime.Serialization;
 
 namespace Replay.Common.Contracts.Rollback
 {
-    [DataContract]
+    [DataContract(Name = "exchange2010MailStore", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class Exchange2010MailStore
     {
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "exchangeDatabasePath")]
+        public string ExchangeDatabasePath { get; set; }
+
+        [DataMember(Name = "exchangeDatabaseVolume")]
+        public string ExchangeDatabaseVolume { get; set; }
+
+        [DataMember(Name = "logFilePath")]
+        public string LogFilePath { get; set; }
+
+        [DataMember(Name = "logVolume")]
+        public string LogVolume { get; set; }
+
+        [DataMember(Name = "systemPath")]
+        public string SystemPath { get; set; }
+
+        [DataMember(Name = "systemVolume")]
+        public string SystemVolume { get; set; }
+
+        [DataMember(Name = "distinguishedName")]
+        public string DistinguishedName { get; set; }
+
+        [DataMember(Name = "isPublicFolder")]
+        public bool IsPublicFolder { get; set; }
     }
 }

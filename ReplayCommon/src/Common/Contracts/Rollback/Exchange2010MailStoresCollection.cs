@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 
 namespace Replay.Common.Contracts.Rollback
 {
-    [CollectionDataContract]
+    [CollectionDataContract(Name = "exchange2010MailStoresCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class Exchange2010MailStoresCollection : List<Exchange2010MailStore>
     {
         public Exchange2010MailStoresCollection() { }

@@ -4,8 +4,10 @@ using System.Runtime.Serialization;
 
 namespace Replay.Common.Contracts.Rollback
 {
-    [DataContract]
+    [DataContract(Name = "remountDatabaseWarning", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemountDatabaseWarning
     {
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
     }
 }

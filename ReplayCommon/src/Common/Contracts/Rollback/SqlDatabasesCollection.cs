@@ -4,11 +4,11 @@ using System.Runtime.Serialization;
 
 namespace Replay.Common.Contracts.Rollback
 {
-    [CollectionDataContract]
-    public class SqlDatabasesCollection : List<string>
+    [CollectionDataContract(Name = "sqlDatabasesCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class SqlDatabasesCollection : List<SqlDatabase>
     {
         public SqlDatabasesCollection() { }
 
-        public SqlDatabasesCollection(IEnumerable<string> collection) : base(collection) { }
+        public SqlDatabasesCollection(IEnumerable<SqlDatabase> collection) : base(collection) { }
     }
 }

@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Core.Contracts.Agents;
+
+namespace Replay.Core.Contracts.Rollback
+{
+    [DataContract(Name = "rollbackTargetType", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum RollbackTargetType
+    {
+        [EnumMember]
+        Unrecognized,
+
+        [EnumMember]
+        Machine,
+
+        [EnumMember]
+        Instant,
+
+        [EnumMember]
+        ReplayRecoveryConsole
+    }
+}
