@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Agents;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Agents.Cache
+{
+    public interface IAgentCacheService
+    {
+        RemoteMasterCoreInfo GetOrUpdateRemoteMasterCoreInfo(Guid masterCoreId, Func<RemoteMasterCoreInfo> createRemoteMasterCoreInfoFunc);
+        RemoteSlaveCoreInfo GetOrUpdateRemoteSlaveCoreInfo(Guid slaveCoreId, Func<RemoteSlaveCoreInfo> createRemoteSlaveCoreInfoFunc);
+        ReplicationCoreSummaryInfo GetOrUpdateRemoteMasterCoreSummaryInfo(Guid masterCoreId, Func<ReplicationCoreSummaryInfo> createMasterCoreSummaryInfoFunc);
+        ReplicationCoreSummaryInfo GetOrUpdateRemoteSlaveCoreSummaryInfo(Guid slaveCoreId, Func<ReplicationCoreSummaryInfo> createSlaveCoreSummaryInfoFunc);
+        AgentInfo GetOrUpdateAgentInfo(Guid agentId, Func<AgentInfo> createAgentInfoFunc);
+        void UpdateAgentInfoCache(Guid agentId, Action<AgentInfo> updateAgentInfoAction, Predicate<AgentInfo> updateConditionPredicate);
+        void RemoveAgentInfoFromCache(Guid agentId);
+    }
+}
