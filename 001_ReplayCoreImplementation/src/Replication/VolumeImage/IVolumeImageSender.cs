@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using System.Threading;
+using Replay.Core.Contracts.Replication;
+
+namespace Replay.Core.Implementation.Replication.VolumeImage
+{
+    public interface IVolumeImageSender
+    {
+        void SendIt(CancellationToken cancellationToken, Action<ulong, ulong, double> progressCallback);
+    }
+}
