@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Core.Contracts.Agents;
 
 namespace Replay.Core.Contracts.Replication
 {

@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.RecoveryPoints;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
@@ -15,7 +16,7 @@ namespace Replay.Core.Contracts.Replication
         public string HeaderHash { get; set; }
 
         [DataMember(Name = "volumeImageHash")]
-        public string VolumeImageHash { get; set; }
+        public int VolumeImageHash { get; set; }
 
         [DataMember(Name = "utcCreatedTimestamp")]
         public DateTime UtcCreatedTimestamp { get; set; }
@@ -31,5 +32,9 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "previousEpochNumber")]
         public uint PreviousEpochNumber { get; set; }
-    }
+    
+
+        [DataMember(Name = "rollupGranularityCell")]
+        public RollupGranularityCell RollupGranularityCell { get; set; }
+}
 }
