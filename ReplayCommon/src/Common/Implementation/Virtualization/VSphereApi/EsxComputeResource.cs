@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Replay.Common.Implementation.Virtualization.VSphereApi
 {
     /// <summary>
@@ -18,5 +20,10 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         public string ResourcePoolId { get; private set; }
 
         public bool IsCluster { get; private set; }
+
+        /// <summary>
+        /// The datastores the compute resource's hosts can reach.
+        /// </summary>
+        public IEnumerable<IEsxDatastore> Datastores { get; set; }
     }
 }
