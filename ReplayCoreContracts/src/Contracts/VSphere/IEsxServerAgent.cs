@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using Replay.Core.Contracts.Agents;
+
+namespace Replay.Core.Contracts.VSphere
+{
+    /// <summary>
+    /// A protected ESXi server or vCenter: the parent of the agents of its virtual machines.
+    /// </summary>
+    public interface IEsxServerAgent : IProtectedAgent
+    {
+        ICollection<IEsxVirtualMachineAgent> VirtualMachineAgents { get; }
+
+        bool IsVirtualCenter { get; }
+
+        void AddVirtualMachineAgent(IEsxVirtualMachineAgent virtualMachineAgent);
+
+        /// <summary>
+        /// Agents of physical (agent-protected) machines that run as virtual machines of this server.
+        /// </summary>
+        IEnumerable<IProtectedAgent> FindAgentsForAssociation();
+    }
+}
