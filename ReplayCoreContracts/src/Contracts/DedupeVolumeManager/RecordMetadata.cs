@@ -1,13 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using System.Runtime.InteropServices;
+
 namespace Replay.Core.Contracts.DedupeVolumeManager
 {
-    using System;
-    using System.Runtime.InteropServices;
-
     /// <summary>
-    /// The metadata of a record stored in a deduplication volume.
+    /// What the dedupe engine keeps about one stored record. The layout is shared with native code.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct RecordMetadata
     {
+        public ulong DedupeHash;
+
+        public uint IntegrityChecksum;
+
+        public uint Size;
     }
 }
