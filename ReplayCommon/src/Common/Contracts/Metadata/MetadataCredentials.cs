@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Network;
-using Replay.Common.Contracts.Metadata.Storage;
-using Replay.Common.Contracts.Metadata.Cluster;
-using Replay.Common.Contracts.Repositories;
+using Replay.Common.Contracts.Metadata.Sql;
 
 namespace Replay.Common.Contracts.Metadata
 {
@@ -17,5 +15,8 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "exchangeCredentials")]
         public BaseCredentials ExchangeCredentials { get; set; }
+
+        [DataMember(Name = "sqlCredentials")]
+        public SqlCredentials SqlCredentials { get; set; }
     }
 }

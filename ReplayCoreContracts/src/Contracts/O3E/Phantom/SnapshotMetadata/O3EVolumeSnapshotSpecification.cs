@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.Diagnostic;
+using Replay.Common.O3E.Phantom.Contracts.Internal.LockingPolicy;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data.StorageLayerApiTypes;
+using Replay.Common.O3E.Phantom.Contracts.Operations.O3E;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Common.O3E.Phantom.Implementation.Internal;
+using Replay.Common.O3E.Phantom.Implementation.Internal.LockingPolicy;
+using Replay.Core.Contracts.O3E.Phantom;
+using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata
+{
+    [DataContract]
+    public class O3EVolumeSnapshotSpecification
+    {
+        public O3EVolumeSnapshotSpecification()
+        {
+            ReplayLinkage = new ReplayLinkage();
+            O3ELinkage = new O3ELinkage();
+            IncompleteInfo = new O3EVolumeSnapshotIncompleteInfo();
+        }
+        [DataMember]
+        public string Name { get; set; }
+
+        [DataMember]
+        public ulong Number { get; set; }
+
+        [DataMember]
+        public ulong Capacity { get; set; }
+
+        [DataMember]
+        public ulong Size { get; set; }
+
+        [DataMember]
+        public ulong WritableSize { get; set; }
+
+        [DataMember]
+        public DateTime Created { get; set; }
+
+        [DataMember]
+        public DateTime Modified { get; set; }
+
+        [DataMember]
+        public bool IsEncrypted { get; set; }
+
+        [DataMember]
+        public string EncryptionKeyId { get; set; }
+
+        [DataMember]
+        public O3EVersionInfo VersionInfo { get; set; }
+
+        [DataMember]
+        public O3EVolumeSnapshotOrigin Origin { get; set; }
+
+        [DataMember]
+        public ulong Scid { get; set; }
+
+        [DataMember]
+        public bool Incremental { get; set; }
+
+        [DataMember]
+        public bool HasWritable { get; set; }
+
+        [DataMember]
+        public ReplayLinkage ReplayLinkage { get; set; }
+
+        [DataMember]
+        public O3ELinkage O3ELinkage { get; set; }
+
+        [DataMember]
+        public O3EVolumeSnapshotIncompleteInfo IncompleteInfo { get; set; }
+    }
+}
