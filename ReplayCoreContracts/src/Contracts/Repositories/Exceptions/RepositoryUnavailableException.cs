@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using System.Globalization;
+using Replay.Core.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Repositories.Exceptions
+{
+    /// <summary>
+    /// The repository is not in a state that allows the operation (for example not mounted).
+    /// </summary>
+    [Serializable]
+    public class RepositoryUnavailableException : RepositoryException
+    {
+        public RepositoryUnavailableException()
+        {
+        }
+
+        public RepositoryUnavailableException(string message)
+            : base(message)
+        {
+        }
+
+        public RepositoryUnavailableException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+
+        /// <summary>
+        /// The first argument is either the repository's name or a message whose {0} takes the status.
+        /// </summary>
+        public RepositoryUnavailableException(string repositoryNameOrMessage, RepositoryStatus status)
+            : base(ComposeMessage(repositoryNameOrMessage, status))
+        {
+            Status = status;
+        }
+
+        protected RepositoryUnavailableException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+            Status = (RepositoryStatus)info.GetInt32("Status");
+        }
+
+        public RepositoryStatus Status { get; private set; }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("Status", (int)Status);
+        }
+
+        private static string ComposeMessage(string repositoryNameOrMessage, RepositoryStatus status)
+        {
+            if (repositoryNameOrMessage != null && repositoryNameOrMessage.Contains("{0}"))
+            {
+                return string.Format(CultureInfo.CurrentCulture, repositoryNameOrMessage, status);
+            }
+
+            return string.Format(CultureInfo.CurrentCulture, "Repository '{0}' is unavailable; its status is {1}.", repositoryNameOrMessage, status);
+        }
+    }
+}
