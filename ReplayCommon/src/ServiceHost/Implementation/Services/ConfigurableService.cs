@@ -10,13 +10,14 @@ namespace Replay.ServiceHost.Implementation.Services
         where T : class, new()
     {
         private readonly object _sync = new object();
-        private readonly bool _persistDefaultConfiguration;
+        private readonly bool _hasGlobalConfiguration;
 
-        protected ConfigurableService(IConfigurationService configurationService, string configurationName, bool persistDefaultConfiguration)
+        /// <param name="hasGlobalConfiguration">Whether the configuration is kept even while it is the default one.</param>
+        protected ConfigurableService(IConfigurationService configurationService, string configurationName, bool hasGlobalConfiguration)
         {
             ConfigurationService = configurationService;
             ConfigurationName = configurationName;
-            _persistDefaultConfiguration = persistDefaultConfiguration;
+            _hasGlobalConfiguration = hasGlobalConfiguration;
         }
 
         protected ConfigurableService(IConfigurationService configurationService, string configurationName)
@@ -29,6 +30,14 @@ namespace Replay.ServiceHost.Implementation.Services
         protected string ConfigurationName { get; private set; }
 
         /// <summary>
+        /// The configuration in force.
+        /// </summary>
+        protected T CurrentConfiguration
+        {
+            get { return ReadConfiguration(); }
+        }
+
+        /// <summary>
         /// Applies the stored configuration (or the default one) as a change from none.
         /// </summary>
         public override void Initialize()
@@ -39,7 +48,7 @@ namespace Replay.ServiceHost.Implementation.Services
 
         /// <summary>
         /// The stored configuration; where none is stored, the default one, stored too where the
-        /// service persists its default.
+        /// configuration is global.
         /// </summary>
         public virtual T ReadConfiguration()
         {
@@ -52,7 +61,7 @@ namespace Replay.ServiceHost.Implementation.Services
                 }
 
                 configuration = CreateDefaultConfiguration();
-                if (_persistDefaultConfiguration)
+                if (_hasGlobalConfiguration)
                 {
                     ConfigurationService.WriteSingleSetting(ConfigurationName, configuration);
                 }
