@@ -5,16 +5,26 @@ using System.Runtime.Serialization;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Configuring;
 using Replay.Core.Contracts.Transfer;
+using Replay.Core.Contracts.Sql;
+using Replay.Core.Contracts.Oracle;
+using Replay.Core.Contracts.Exchange;
+using Replay.Core.Contracts.RecoveryPoints.Checks;
+using Replay.Core.Contracts.VSphere;
+using Replay.Core.Contracts.HyperV.SettingsConfiguration;
+using Replay.Core.Contracts.Export;
+using Replay.Core.Contracts.O3E.Phantom.Migration;
 using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
 
 namespace Replay.Core.Contracts.Agents.Configuration
 {
@@ -24,6 +34,17 @@ namespace Replay.Core.Contracts.Agents.Configuration
         IAgentTransferConfigurator OfTransfer { get; }
         IConfigurator<AgentProtectionSettings> ProtectionSettings { get; }
         IConfigurator<AgentRetentionPolicy> RetentionPolicy { get; }
-        IConfigurator<AgentRecoveryPointsInfoSettings> RecoveryPointsInfo { get; }
+        IConfigurator<AgentRecoveryPointsInfoSettings> AgentRecoveryPointsInfo { get; }
+        IConfigurator<AgentExportConfiguration> OfExport { get; }
+        IConfigurator<AgentReplicationSettings> ReplicationSettings { get; }
+        IConfigurator<AgentSqlSettings> SqlSettings { get; }
+        IConfigurator<AgentOracleSettings> OracleSettings { get; }
+        IConfigurator<AgentExchangeServerSettings> ExchangeSettings { get; }
+        IConfigurator<AgentRecoveryPointCheckSettings> RecoveryPointCheckSettings { get; }
+        IConfigurator<AgentEsxServerProtectionSettings> EsxServerProtectionSettings { get; }
+        IConfigurator<AgentEsxVirtualMachineProtectionSettings> EsxVirtualMachineProtectionSettings { get; }
+        IConfigurator<AgentHyperVServerProtectionSettings> HyperVServerProtectionSettings { get; }
+        IConfigurator<AgentHyperVVirtualMachineProtectionSettings> HyperVVirtualMachineProtectionSettings { get; }
+        IConfigurator<AgentMigrationProgressInfo> AgentMigration { get; }
     }
 }
