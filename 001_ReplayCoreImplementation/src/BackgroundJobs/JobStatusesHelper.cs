@@ -6,7 +6,7 @@ namespace Replay.Core.Implementation.BackgroundJobs
 
 	using Contracts.BackgroundJobs;
 
-	using Reporting.Contracts;
+	using Replay.Reporting.Contracts;
 
 	public static class JobStatusesHelper
 	{

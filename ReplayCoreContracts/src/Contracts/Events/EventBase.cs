@@ -21,5 +21,38 @@ namespace Replay.Core.Contracts.Events
         public string StackTrace { get; set; }
 
         public bool IsAlert { get; set; }
+
+        public bool IsToastNotificationEnabled { get; set; }
+
+        public bool Dismissed { get; set; }
+
+        public int RepetitionCount { get; set; }
+
+        /// <summary>
+        /// The id written to the Windows event log, by the level of the event.
+        /// </summary>
+        public virtual WindowsEventLogId WindowsEventId
+        {
+            get
+            {
+                if (EventType == null)
+                {
+                    return WindowsEventLogId.DefaultEventId;
+                }
+                switch (EventType.EventLevel)
+                {
+                    case EventLevel.Information:
+                        return WindowsEventLogId.InformationEventId;
+                    case EventLevel.Warning:
+                        return WindowsEventLogId.WarningEventId;
+                    case EventLevel.Error:
+                        return WindowsEventLogId.ErrorEventId;
+                    case EventLevel.Critical:
+                        return WindowsEventLogId.CriticalEventId;
+                    default:
+                        return WindowsEventLogId.DefaultEventId;
+                }
+            }
+        }
     }
 }

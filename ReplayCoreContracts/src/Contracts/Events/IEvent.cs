@@ -18,5 +18,13 @@ namespace Replay.Core.Contracts.Events
         string StackTrace { get; }
 
         bool IsAlert { get; }
+
+        bool IsToastNotificationEnabled { get; set; }
+
+        bool Dismissed { get; }
+
+        int RepetitionCount { get; }
+
+        WindowsEventLogId WindowsEventId { get; }
     }
 }

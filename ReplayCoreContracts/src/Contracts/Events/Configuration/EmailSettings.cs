@@ -1,0 +1,30 @@
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Events.Configuration
+{
+    /// <summary>
+    /// The templates of alert e-mails and whether e-mails are sent at all.
+    /// </summary>
+    [DataContract(Namespace = "http://replay.com/events/configuration")]
+    public class EmailSettings
+    {
+        public const string DefaultSubjectTemplate = "$CoreName$ $Level$: $Message$";
+
+        public const string DefaultBodyTemplate = "Core: $CoreName$\r\nDate/Time: $Date$\r\nLevel: $Level$\r\nMessage: $Message$\r\nDescription: $Description$";
+
+        public EmailSettings()
+        {
+            SubjectTemplate = DefaultSubjectTemplate;
+            BodyTemplate = DefaultBodyTemplate;
+        }
+
+        [DataMember]
+        public bool EnableEmailNotifications { get; set; }
+
+        [DataMember]
+        public string SubjectTemplate { get; set; }
+
+        [DataMember]
+        public string BodyTemplate { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Events.Configuration
+{
+    /// <summary>
+    /// Whether the events of a group are shown as toast notifications.
+    /// </summary>
+    [DataContract(Namespace = "http://replay.com/events/configuration")]
+    public class ToastNotificationOptions : AlertNotificationMethodOptionsBase
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Replay.Core.Contracts.Events.Notificators
+{
+    public interface IWindowsEventLogNotificator : IAlertsNotificator
+    {
+    }
+}
