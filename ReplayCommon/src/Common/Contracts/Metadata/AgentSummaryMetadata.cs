@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    [DataContract(Name = "agentSummaryMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AgentSummaryMetadata
+    {
+        [DataMember(Name = "agentId")]
+        public Guid AgentId { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "oSPath")]
+        public string OSPath { get; set; }
+
+        [DataMember(Name = "isExchangeInstalled")]
+        public bool IsExchangeInstalled { get; set; }
+
+        [DataMember(Name = "isSqlServerInstalled")]
+        public bool IsSqlServerInstalled { get; set; }
+
+        [DataMember(Name = "volumes")]
+        public VolumesCollection Volumes { get; set; }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    [DataContract(Name = "hypervisorType", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum HypervisorType
+    {
+        [EnumMember]
+        Unknown,
+
+        [EnumMember]
+        HyperV,
+
+        [EnumMember]
+        HyperVStandAlone,
+
+        [EnumMember]
+        Esx,
+
+        [EnumMember]
+        ESXVCenter,
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    public interface ICoreMetadataService
+    {
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Common.Contracts.Metadata.Network
+{
+    [CollectionDataContract(Name = "networkAdapterCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class NetworkAdapterCollection : List<NetworkAdapter>
+    {
+        public NetworkAdapterCollection() { }
+
+        public NetworkAdapterCollection(IEnumerable<NetworkAdapter> items) : base(items) { }
+    }
+}

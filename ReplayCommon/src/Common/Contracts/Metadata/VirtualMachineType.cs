@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    [DataContract(Name = "virtualMachineType", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum VirtualMachineType
+    {
+        [EnumMember]
+        None,
+
+        [EnumMember]
+        Physical,
+
+        [EnumMember]
+        HyperVVirtualMachine,
+
+        [EnumMember]
+        EsxVirtualMachine,
+
+        [EnumMember]
+        Esx,
+
+        [EnumMember]
+        HyperV,
+
+        [EnumMember]
+        HypervVM,
+
+        [EnumMember]
+        HypervVm,
+
+        [EnumMember]
+        Vmware,
+
+        [EnumMember]
+        VMwareVirtualMachine,
+
+        [EnumMember]
+        VmwareVm,
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation.Internal;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Common.O3E.Contracts
+{
+    public static class ServerStateExtensions
+    {
+        /// <summary>True when the server can not serve requests.</summary>
+        public static bool IsOfflineOrError(this ServerState state)
+        {
+            return state == ServerState.Unavailable || state == ServerState.Unreachable || state == ServerState.ConnectionIssue || state == ServerState.InaccessibleByClient;
+        }
+
+        public static bool IsOperationalOrMaintenance(this ServerState state)
+        {
+            return state == ServerState.Operational || state == ServerState.Maintenance;
+        }
+    }
+}

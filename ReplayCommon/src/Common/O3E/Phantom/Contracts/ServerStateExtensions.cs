@@ -1,0 +1,38 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Phantom.Contracts.Diagnostic;
+using Replay.Common.O3E.Phantom.Contracts.Internal.LockingPolicy;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data.StorageLayerApiTypes;
+using Replay.Common.O3E.Phantom.Contracts.Operations.O3E;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Common.O3E.Phantom.Implementation.Internal;
+using Replay.Common.O3E.Phantom.Implementation.Internal.LockingPolicy;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Common.O3E.Phantom.Contracts
+{
+    public static class ServerStateExtensions
+    {
+        /// <summary>True when the server can not serve requests.</summary>
+        public static bool IsOfflineOrError(this ServerState state)
+        {
+            return state == ServerState.Unavailable || state == ServerState.Unreachable || state == ServerState.ConnectionIssue || state == ServerState.InaccessibleByClient;
+        }
+
+        public static bool IsOperationalOrMaintenance(this ServerState state)
+        {
+            return state == ServerState.Operational || state == ServerState.Maintenance;
+        }
+    }
+}

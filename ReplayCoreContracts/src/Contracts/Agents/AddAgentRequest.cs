@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [DataContract(Name = "addAgentRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AddAgentRequest
+    {
+        [DataMember(Name = "agentProtectionConfiguration")]
+        public AgentProtectionConfiguration AgentProtectionConfiguration { get; set; }
+
+        public AddAgentRequest Clone() { var clone = (AddAgentRequest)MemberwiseClone(); clone.Descriptor = Descriptor == null ? null : Descriptor.Clone(); return clone; }
+
+        [DataMember(Name = "deleteOldRecoveryPoints")]
+        public bool DeleteOldRecoveryPoints { get; set; }
+
+        [DataMember(Name = "descriptor")]
+        public AgentDescriptor Descriptor { get; set; }
+
+        [DataMember(Name = "fillVolumeNamesForDeploy")]
+        public bool FillVolumeNamesForDeploy { get; set; }
+
+        [DataMember(Name = "fillWithDefaultProtectionConfiguration")]
+        public bool FillWithDefaultProtectionConfiguration { get; set; }
+
+        [DataMember(Name = "isTransferEncrypted")]
+        public bool IsTransferEncrypted { get; set; }
+    }
+}

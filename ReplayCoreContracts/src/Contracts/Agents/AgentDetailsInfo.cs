@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [DataContract(Name = "agentDetailsInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AgentDetailsInfo
+    {
+        [DataMember(Name = "exportStatusInfo")]
+        public AgentExportStatusInfo ExportStatusInfo { get; set; }
+
+        [DataMember(Name = "info")]
+        public AgentInfo Info { get; set; }
+
+        [DataMember(Name = "isSuitableForVirtualStandbyExport")]
+        public bool IsSuitableForVirtualStandbyExport { get; set; }
+
+        [DataMember(Name = "lastSnapshot")]
+        public DateTime LastSnapshot { get; set; }
+
+        [DataMember(Name = "metadata")]
+        public AgentMetadata Metadata { get; set; }
+
+        [DataMember(Name = "protectionConfiguration")]
+        public AgentProtectionConfiguration ProtectionConfiguration { get; set; }
+
+        [DataMember(Name = "volumesWithInvalidUsedCapacity")]
+        public long VolumesWithInvalidUsedCapacity { get; set; }
+
+        [DataMember(Name = "volumesAvailableForProtection")]
+        public VolumesCollection VolumesAvailableForProtection { get; set; }
+
+        [DataMember(Name = "volumesResidingOnNfs")]
+        public VolumeNameCollection VolumesResidingOnNfs { get; set; }
+    }
+}

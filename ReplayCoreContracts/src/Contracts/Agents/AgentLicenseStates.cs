@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [Flags]
+    [DataContract(Name = "agentLicenseStates", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum AgentLicenseStates
+    {
+        [EnumMember]
+        None = 0,
+
+        [EnumMember]
+        Ok = 1,
+
+        [EnumMember]
+        CommunicationsReady = 2,
+
+        [EnumMember]
+        RetentionLimitExpired = 4,
+
+        [EnumMember]
+        CannotManageExpired = 8,
+
+        [EnumMember]
+        ServiceLicenseViolation = 16,
+
+        [EnumMember]
+        ServiceLicenseExpired = 32,
+
+        [EnumMember]
+        ServiceLicenseAboutToExpire = 64,
+
+        [EnumMember]
+        AgentServiceLicenseViolation = 128,
+
+        [EnumMember]
+        AgentServiceLicenseExpired = 256,
+
+        [EnumMember]
+        AgentServiceLicenseAboutToExpire = 512,
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [DataContract(Name = "agentProtectionConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AgentProtectionConfiguration
+    {
+        [DataMember(Name = "isPaused")]
+        public bool IsPaused { get; set; }
+
+        [DataMember(Name = "pauseConfiguration")]
+        public ProtectionPauseConfiguration PauseConfiguration { get; set; }
+
+        [DataMember(Name = "protectionGroups")]
+        public AgentProtectionGroupConfigurationCollection ProtectionGroups { get; set; }
+
+        [DataMember(Name = "recentlyExcludedVolumes")]
+        public AgentVolumeCollection RecentlyExcludedVolumes { get; set; }
+
+        public IEnumerable<AgentVolume> SelectVolumeNames() { return ProtectionGroups == null ? new List<AgentVolume>() : ProtectionGroups.Where(g => g.VolumeNames != null).SelectMany(g => g.VolumeNames).ToList(); }
+
+        [DataMember(Name = "storageConfiguration")]
+        public AgentProtectionStorageConfiguration StorageConfiguration { get; set; }
+    }
+}

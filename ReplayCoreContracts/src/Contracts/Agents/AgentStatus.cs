@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [DataContract(Name = "agentStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum AgentStatus
+    {
+        [EnumMember]
+        Unknown,
+
+        [EnumMember]
+        Online,
+
+        [EnumMember]
+        Offline,
+
+        [EnumMember]
+        Idle,
+
+        [EnumMember]
+        Active,
+
+        [EnumMember]
+        Error,
+
+        [EnumMember]
+        CredentialsError,
+
+        [EnumMember]
+        Disabled,
+
+        [EnumMember]
+        Disconnected,
+
+        [EnumMember]
+        ErrorStatusCode,
+
+        [EnumMember]
+        OutOfDate,
+
+        [EnumMember]
+        PendingFailover,
+
+        [EnumMember]
+        Synchronized,
+
+        [EnumMember]
+        Update,
+
+        [EnumMember]
+        Updating,
+    }
+}

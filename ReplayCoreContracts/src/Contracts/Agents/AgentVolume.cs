@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Agents
+{
+    [DataContract(Name = "agentVolume", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AgentVolume
+    {
+        public AgentVolume() { }
+
+        public AgentVolume(string name) { Name = name; DisplayName = name; }
+
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "displayName")]
+        public string DisplayName { get; set; }
+
+        [DataMember(Name = "guidName")]
+        public string GuidName { get; set; }
+
+        [DataMember(Name = "lastDriverId")]
+        public Guid LastDriverId { get; set; }
+
+        [DataMember(Name = "lastSnap")]
+        public DateTime? LastSnap { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Backup.Locations
+{
+    [DataContract(Name = "amazonCloudBackupLocation", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AmazonCloudBackupLocation : CloudBackupLocation
+    {
+        [DataMember(Name = "useGlacierForDataFiles")]
+        public bool UseGlacierForDataFiles { get; set; }
+    }
+}

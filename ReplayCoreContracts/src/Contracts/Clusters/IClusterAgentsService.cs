@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading;
+using Replay.Core.Contracts.Agents;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Clusters
+{
+    public interface IClusterAgentsService
+    {
+        ClusterPairingCheckResult ValidateClusterProtectionAbility(AgentDescriptor agentDescriptor, CancellationToken cancellationToken);
+        IClusterAgent AddClusterAgent(AddClusterRequest request, CancellationToken cancellationToken);
+        IClusterNodeAgent AddClusterNodeAgent(IClusterAgent clusterAgent, AgentDescriptor agentDescriptor, AgentProtectionConfiguration protectionConfig, bool isTransferEncrypted);
+        IProtectedAgent ConvertClusterNodeToAgent(IClusterNodeAgent clusterNodeAgent);
+        IClusterNodeAgent ConvertAgentToClusterNode(IProtectedAgent protectedAgent);
+        IEnumerable<Guid> GetRecommendedClusterRepositoryIds(Guid clusterAgentId);
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.Foglight
+{
+    [DataContract(Name = "foglightConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class FoglightConfiguration
+    {
+        [DataMember(Name = "view")]
+        public string View { get; set; }
+
+        [DataMember(Name = "mode")]
+        public string Mode { get; set; }
+
+        [DataMember(Name = "authenticationToken")]
+        public string AuthenticationToken { get; set; }
+
+        [DataMember(Name = "isHttpsScheme")]
+        public bool IsHttpsScheme { get; set; }
+
+        [DataMember(Name = "host")]
+        public string Host { get; set; }
+
+        [DataMember(Name = "port")]
+        public int? Port { get; set; }
+
+        [DataMember(Name = "path")]
+        public string Path { get; set; }
+
+        public static bool IsValid(FoglightConfiguration configuration) { return configuration != null && !string.IsNullOrEmpty(configuration.Host); }
+    }
+}

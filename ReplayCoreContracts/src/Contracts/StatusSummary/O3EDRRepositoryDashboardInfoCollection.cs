@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Contracts.StatusSummary
+{
+    [CollectionDataContract(Name = "o3EDRRepositoryDashboardInfoCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class O3EDRRepositoryDashboardInfoCollection : List<O3EDRRepositoryDashboardInfo>
+    {
+        public O3EDRRepositoryDashboardInfoCollection() { }
+
+        public O3EDRRepositoryDashboardInfoCollection(IEnumerable<O3EDRRepositoryDashboardInfo> items) : base(items) { }
+    }
+}
