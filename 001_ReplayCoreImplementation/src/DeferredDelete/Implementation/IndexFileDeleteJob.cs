@@ -189,7 +189,6 @@ namespace Replay.Core.Implementation.DeferredDelete.Implementation
                 throw;
             }
 
-
             // This runs both for a queued version and for a null request. Exceptions from here are
             // not turned into a RepositoryVersionDeleteErrorEvent.
             _rpfsFilesDeleteHelper.RemoveRpfsFilesFromQueue();

@@ -1,0 +1,14 @@
+using Replay.Core.Contracts.Repositories;
+using Implementation.RecoveryPoints;
+
+namespace Replay.Core.Implementation.Repositories
+{
+    public interface IVolumeImageRepositoryMonitor
+    {
+        void Initialize(IVolumeImageInternal volumeImage, IRepository repository);
+
+        void StartMonitoringUnmountedEvent();
+
+        void StopMonitoringUnmountedEvent();
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Utilities;
+using Replay.Core.Implementation.BackgroundJobs;
+using Replay.Localization.Base.Contracts;
+using Replay.Logging;
+
+namespace Replay.Core.Implementation.Repositories.Jobs
+{
+    public interface IDeleteDuplicateVolumeImagesJob : IChildBackgroundJob
+    {
+        DeleteDuplicateVolumeImagesJobRequest Request { get; }
+
+    }
+}
