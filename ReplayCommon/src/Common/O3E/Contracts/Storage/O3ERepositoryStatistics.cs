@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.Repositories;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation.Internal;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Common.O3E.Contracts.Storage
+{
+    [DataContract]
+    public class O3ERepositoryStatistics
+    {
+        // Figures of a repository as its O3E server counts them.
+        [DataMember]
+        public ulong PhysicalCapacity { get; set; }
+
+        [DataMember]
+        public ulong PhysicallyUsed { get; set; }
+
+        [DataMember]
+        public ulong BytesIngested { get; set; }
+
+        [DataMember]
+        public ulong BytesPostDedupe { get; set; }
+
+        [DataMember]
+        public ulong BytesPostCompression { get; set; }
+
+        [DataMember]
+        public ulong BytesPostEncryption { get; set; }
+
+        [DataMember]
+        public ulong NumberOfFiles { get; set; }
+
+        [DataMember]
+        public ulong NumberOfNodes { get; set; }
+
+        [DataMember]
+        public ulong ReadThroughput { get; set; }
+
+        [DataMember]
+        public ulong WriteThroughput { get; set; }
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.Repositories;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation.Internal;
+using Replay.Core.Contracts.O3E.MetadataCaching;
+using Replay.Core.Contracts.O3E.ServerManagement;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E
+{
+    public interface IO3EVolumeSnapshotRegistry
+    {
+        // The snapshots of one repository, by agent, volume and epoch, and the repository-wide files beside them.
+        O3ERepositoryId RepositoryId { get; }
+        ulong SnapshotCount { get; }
+        ulong SnapshotsSize { get; }
+        void Load(CancellationToken cancellationToken, ProgressCallback progressCallback);
+        IEnumerable<Guid> GetStoredAgents();
+        IDictionary<Guid, IDictionary<uint, IO3EVolumeSnapshot>> GetAgentSnapshots(Guid agentId);
+        IO3EVolumeSnapshot FindSnapshotByName(string snapshotName);
+        IO3EVolumeSnapshot FindSnapshotByAgentIdDriverIdEpoch(Guid agentId, Guid driverVolumeId, uint epoch);
+        bool IsSnapshotComplete(SnapshotIdentifier snapshotIdentifier);
+        O3EVersionInfo GetSnapshotVersionInfo(string snapshotName);
+        T ReadAgentCustomMetadata<T>(Guid agentId, string name);
+        void WriteAgentCustomMetadata<T>(Guid agentId, string name, T value);
+        O3ERepositoryCoreSecurityInfo ReadCoreSecurityInfo();
+        void WriteCoreSecurityInfo(O3ERepositoryCoreSecurityInfo securityInfo);
+        void AppendRepositoryUsageLog(string message);
+        void CreateRepositoryOnlineMarkerFile();
+        void DeleteRepositoryOnlineMarkerFile();
+        void CreateAgentRelocationInProgressMarkerFile(Guid agentId);
+        void DeleteAgentRelocationInProgressMarkerFile(Guid agentId);
+        void VerifyIntegrity(CancellationToken cancellationToken, Action<uint, uint> progressCallback);
+        void VerifyReadingData(CancellationToken cancellationToken, Action<uint, uint> progressCallback);
+        void DeleteAllSnapshots();
+        void DeleteContainers(O3ERepositoryId repositoryId);
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.Repositories;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation.Internal;
+using Replay.Core.Contracts.O3E;
+using Replay.Core.Contracts.O3E.ServerManagement;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E.MetadataCaching
+{
+    public interface IO3EMetadataCachingService : IDisposable
+    {
+        O3EVolumeSnapshotSpecification GetVolumeSnapshotSpecification(string snapshotName);
+        VolumeImageHeader GetVolumeImageHeader(string snapshotName);
+        VolumeImageHeaderLight GetVolumeImageHeaderLight(string snapshotName);
+        void UpdateVolumeImageHeader(VolumeImageHeader volumeImageHeader);
+        void UpdateVolumeImageHeaderLight(VolumeImageHeaderLight volumeImageHeaderLight);
+        void UpdateSpecification(O3EVolumeSnapshotSpecification specification);
+        void AddVolumeImageHeader(VolumeImageHeader volumeImageHeader);
+        void AddVolumeImageHeaderLight(VolumeImageHeaderLight volumeImageHeaderLight);
+        void AddSpecification(O3EVolumeSnapshotSpecification specification);
+        void OnNewVolumeSnapshotCreated(O3EVolumeSnapshotSpecification specification, VolumeImageHeader volumeImageHeader);
+        void OnVolumeSnapshotDeleted(O3EVolumeSnapshotSpecification specification, VolumeImageHeader volumeImageHeader, VolumeImageHeaderLight volumeImageHeaderLight);
+        void DropMetadataCache();
+        void DeleteMetadataCache();
+        void UpdateVeryShortSnapshotDescription(Guid agentId, Guid driverVolumeId, uint epochNumber, O3EVolumeSnapshotCreationState state, IO3EDevice device);
+        uint GetSnapshotsCountInDevice(IO3EDevice device);
+        IList<O3EVeryShortSnapshotDescription> GetSnapshotDescriptions(IO3EDevice device);
+        IList<O3EVolumeSnapshotSpecification> GetSnapshotSpecifications();
+        IList<VolumeImageHeaderLight> GetSnapshotHeadersLight();
+        IList<VolumeImageHeader> GetSnapshotHeaders();
+        void DropSnapshotCreationsStatesCache(IO3EDevice device);
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.Repositories;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.Diagnostic;
+using Replay.Common.O3E.Phantom.Contracts.Internal.LockingPolicy;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data.StorageLayerApiTypes;
+using Replay.Common.O3E.Phantom.Contracts.Operations.O3E;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Common.O3E.Phantom.Implementation.Internal;
+using Replay.Common.O3E.Phantom.Implementation.Internal.LockingPolicy;
+using Replay.Core.Contracts.O3E.Phantom.MetadataCaching;
+using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
+using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E.Phantom
+{
+    public interface IO3ERepository : IRepository
+    {
+        string Name { get; }
+        string RootFolderPath { get; }
+        O3ERepositoryConfiguration Configuration { get; }
+        RepositoryStatus Status { get; }
+        bool CanLoadSnapshotsFromFastCache { get; set; }
+        ulong TotalCapacity { get; }
+        ulong TotalAvailable { get; }
+        double PercentFreeSpace { get; }
+        double PercentUsedSpace { get; }
+        RepositoryStats Statistics { get; }
+        O3ELibraryConfiguration LibraryConfiguration { get; }
+        O3ERepositoryInfo RepositoryInfoLight { get; }
+        O3ERepositoryInfo RepositoryInfo { get; }
+        O3EServerVersionInfo ServerVersionInfo { get; }
+        O3EPluginVersionInfo PluginVersionInfo { get; }
+        O3ERepositoryStatistics NativeO3EStatistics { get; }
+        O3ERepositoryPath RepositoryPath { get; }
+        IO3EVolumeSnapshotRegistry VolumeSnapshotRegistry { get; }
+        IO3EMetadataCachingService MetadataCachingService { get; }
+        O3ECredentials Credentials { get; }
+        bool EnableDedupe { get; }
+        bool EnableCompression { get; }
+        bool SupportsEncryption { get; }
+        ServerState ServerState { get; }
+        IEnumerable<O3EStorageGroupInfo> StorageGroupsInfo { get; }
+        IEnumerable<O3EStorageGroupInfo> StorageGroupsInfoOrDefaults { get; }
+        void SetRepositoryName(string newName);
+        void VerifyRecoveryPointsCount(IList<IVolumeImage> imagesInMemory);
+        void VerifyIntegrity(CancellationToken cancellationToken, Action<string> resolveAndDelete, Action<uint, uint> progressCallback);
+        void VerifyReadingData(CancellationToken cancellationToken, Action<uint, uint> progressCallback);
+        void Reanimate();
+        void Reanimate(IList<IVolumeImage> imagesInMemory, bool willRunMaintenance);
+        void VerifyRepositoryAlive();
+        O3EVersionInfo GetSnapshotVersionInfo(string snapshotName);
+        IBitmap GetVolumeSnapshotTransferredBlocks(Guid agentId, Guid volumeDriverId, uint epoch);
+        IBitmap GetVolumeSnapshotMigratedBlocks(Guid agentId, Guid volumeDriverId, uint epoch, uint previousEpoch);
+        void SetEncryptionPassphrase(string passphrase);
+        void Mount(MountRepositoryRequest jobRequest, ProgressCallback progress);
+        void Unmount();
+        void VerifyRepositoryLocations();
+        void VerifyRecoveryPointsFileSystem();
+        IImplementationDependentVolumeSnapshotBuilder CreateVolumeSnapshotBuilder(VolumeImageBuilderParameters builderParameters);
+        IImplementationDependentVolumeSnapshotBuilderDirectToTarget CreateDirectToTargetVolumeSnapshotBuilder(VolumeImageBuilderParametersDirectToTarget builderParameters);
+        IImplementationDependentVolumeSnapshotRawBuilder CreateVolumeSnapshotRawBuilder(VolumeImageBuilderParameters builderParameters, bool createInStagingArea);
+        void NotifySnapshotDeletionStarted();
+        void NotifySnapshotDeletionFinished();
+        string GetAgentDisplayName(Guid agentId);
+        T ReadAgentCustomMetadata<T>(Guid agentId, string name);
+        void WriteAgentCustomMetadata<T>(Guid agentId, string name, T value);
+        IEnumerable<Guid> GetStoragesToCheck(bool performFullCheck);
+        void CheckRepositoryFreeSpace(ulong physicalCapacity, ulong physicallyUsed);
+        void VerifyConnectionAlive();
+        void SetStatusServerMaintenance();
+        void VerifyAvailability();
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.Repositories;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.Diagnostic;
+using Replay.Common.O3E.Phantom.Contracts.Internal.LockingPolicy;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data.StorageLayerApiTypes;
+using Replay.Common.O3E.Phantom.Contracts.Operations.O3E;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Common.O3E.Phantom.Implementation.Internal;
+using Replay.Common.O3E.Phantom.Implementation.Internal.LockingPolicy;
+using Replay.Core.Contracts.O3E.Phantom.MetadataCaching;
+using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
+using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E.Phantom
+{
+    [DataContract]
+    public class O3ERepositorySpecification
+    {
+        public O3ERepositorySpecification()
+        {
+            MaxConcurrentOperations = 64;
+        }
+        [DataMember]
+        public Guid Id { get; set; }
+
+        [DataMember]
+        public Guid ServerId { get; set; }
+
+        [DataMember]
+        public string DisplayName { get; set; }
+
+        [DataMember]
+        public string Comment { get; set; }
+
+        [DataMember]
+        public O3ERepositoryPath PathOnServer { get; set; }
+
+        [DataMember]
+        public O3ELowLevelConfiguration LowLevelConfiguration { get; set; }
+
+        [DataMember]
+        public int MaxConcurrentOperations { get; set; }
+        /// <summary>The configuration a repository made from this specification is kept under.</summary>
+        public O3ERepositoryConfiguration ToConfiguration()
+        {
+            return new O3ERepositoryConfiguration
+            {
+                Id = Id,
+                ServerId = ServerId,
+                DisplayName = DisplayName,
+                Comment = Comment,
+                PathOnServer = PathOnServer ?? new O3ERepositoryPath(),
+                LowLevelConfiguration = LowLevelConfiguration ?? new O3ELowLevelConfiguration(),
+                MaxConcurrentOperations = MaxConcurrentOperations
+            };
+        }
+    }
+}
