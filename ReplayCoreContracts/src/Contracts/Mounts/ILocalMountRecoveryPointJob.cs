@@ -1,8 +1,0 @@
-namespace Replay.Core.Contracts.Mounts
-{
-    using System;
-
-    public interface ILocalMountRecoveryPointJob
-    {
-    }
-}

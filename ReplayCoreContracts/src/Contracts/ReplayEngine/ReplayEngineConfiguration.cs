@@ -1,0 +1,63 @@
+namespace Replay.Core.Contracts.ReplayEngine
+{
+    using System;
+    using System.Runtime.Serialization;
+
+    /// <summary>
+    /// The settings of the replay engine.
+    /// </summary>
+    [DataContract]
+    public class ReplayEngineConfiguration
+    {
+        /// <summary>
+        /// Gets or sets the address to listen at; "0.0.0.0" lets the engine choose.
+        /// </summary>
+        [DataMember]
+        public string IpAddress { get; set; }
+
+        [DataMember]
+        public bool IsIPAddressAutomaticallyDetermined { get; set; }
+
+        [DataMember]
+        public uint Port { get; set; }
+
+        [DataMember]
+        public uint PreferablePort { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether another port may be taken when the preferable one is in use.
+        /// </summary>
+        [DataMember]
+        public bool AllowAutomaticallyAssignPort { get; set; }
+
+        /// <summary>
+        /// Gets or sets the length from which reads are done asynchronously.
+        /// </summary>
+        [DataMember]
+        public uint MinimumAsyncIOLength { get; set; }
+
+        [DataMember]
+        public TimeSpan AgentMountNetworkTimeout { get; set; }
+
+        [DataMember]
+        public int ReadTimeout { get; set; }
+
+        [DataMember]
+        public int WriteTimeout { get; set; }
+
+        [DataMember]
+        public uint ReceiveBufferSize { get; set; }
+
+        [DataMember]
+        public uint SendBufferSize { get; set; }
+
+        [DataMember]
+        public bool NoDelay { get; set; }
+
+        /// <summary>
+        /// Gets or sets the group whose members may mount every volume image.
+        /// </summary>
+        [DataMember]
+        public string AdministratorsGroupName { get; set; }
+    }
+}
