@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation.Internal;
+using Replay.Core.Contracts.O3E;
+using Replay.Core.Contracts.O3E.ServerManagement;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E.SnapshotMetadata
+{
+    [DataContract]
+    public class O3EVolumeSnapshotSpecification
+    {
+        public O3EVolumeSnapshotSpecification()
+        {
+            NextSnapshotNames = new List<string>();
+        }
+        [DataMember]
+        public string Name { get; set; }
+
+        [DataMember]
+        public ulong Number { get; set; }
+
+        [DataMember]
+        public ulong Capacity { get; set; }
+
+        [DataMember]
+        public ulong Size { get; set; }
+
+        [DataMember]
+        public ulong WritableSize { get; set; }
+
+        [DataMember]
+        public DateTime Created { get; set; }
+
+        [DataMember]
+        public DateTime Modified { get; set; }
+
+        [DataMember]
+        public bool IsEncrypted { get; set; }
+
+        [DataMember]
+        public string EncryptionKeyId { get; set; }
+
+        [DataMember]
+        public O3EVersionInfo VersionInfo { get; set; }
+
+        [DataMember]
+        public O3EVolumeSnapshotOrigin Origin { get; set; }
+
+        [DataMember]
+        public bool Incomplete { get; set; }
+
+        [DataMember]
+        public bool IsSyntheticBase { get; set; }
+
+        [DataMember]
+        public bool DependsOnSyntheticBase { get; set; }
+
+        [DataMember]
+        public string PreviousSnapshotName { get; set; }
+
+        [DataMember]
+        public ulong PreviousSnapshotNumber { get; set; }
+
+        [DataMember]
+        public string PreviousSyntheticBaseSnapshotName { get; set; }
+
+        [DataMember]
+        public List<string> NextSnapshotNames { get; set; }
+    }
+}
