@@ -1,10 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using System.Runtime.InteropServices;
 
 namespace Replay.Core.Implementation.Backup
 {
-    public class IndexEntryMetadata
+    /// <summary>
+    /// An index entry with the metadata of its record and the block of the volume it holds.
+    /// </summary>
+    public class IndexEntryMetadata : IndexEntry
     {
+        public RecordMetadata RecordMetadata { get; set; }
+
+        public ulong VolumeBlockOffset { get; set; }
     }
 }

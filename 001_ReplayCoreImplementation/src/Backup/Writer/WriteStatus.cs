@@ -4,8 +4,26 @@ using System.Runtime.Serialization;
 
 namespace Replay.Core.Implementation.Backup.Writer
 {
-    [DataContract]
-    public enum WriteStatus
+    /// <summary>
+    /// How far a segment writer got with an image, passed on to the write of the next segment.
+    /// </summary>
+    public class WriteStatus
     {
+        /// <summary>
+        /// True when the image did not fit into the segment and its rest goes into the next one.
+        /// </summary>
+        public bool Incomplete { get; set; }
+
+        /// <summary>
+        /// True when the writer itself asked for a new segment because the current one is full.
+        /// </summary>
+        public bool AutoSegmentationRequested { get; set; }
+
+        /// <summary>
+        /// The block of the image at which the next segment goes on.
+        /// </summary>
+        public ulong NextBlockOffset { get; set; }
+
+        public ulong WrittenBytes { get; set; }
     }
 }

@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Backup;
+using Replay.Core.Contracts.Backup.Locations;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Replication.SeedDrive;
+
+namespace Replay.Core.Implementation
+{
+    /// <summary>
+    /// Copies the recovery points of machines to seed drives and consumes seed drives on the target
+    /// core of replication.
+    /// </summary>
+    public interface ISeedDriveService
+    {
+        SeedDrivesConfiguration ReadConfiguration();
+
+        void WriteConfiguration(SeedDrivesConfiguration configuration);
+
+        Guid CopyToSeedDrive(BackupJobRequest request);
+
+        Guid ConsumeSeedDrive(RestoreJobRequest request);
+
+        void RemoveAgentFromSeedDrives(Guid agentId);
+
+        void AbandonOutstandingSeedDrive(Guid seedDriveId);
+
+        void AbandonOutstandingSeedDrivesForSlaveCore(Guid slaveCoreId);
+
+        AgentSeedDriveInfo GetAgentLatestSeedDriveInfo(Guid agentId, Guid slaveCoreId);
+
+        AgentSeedDrivesInfoCollection GetAgentOutstandingSeedDrives(Guid agentId);
+
+        ConsumedSeedDrivesCollection HandleGetConsumedSeedDrives(Guid agentId);
+
+        void SyncSeedDrives(Guid agentId);
+
+        void SyncSeedDrives(Guid agentId, Guid slaveCoreId);
+
+        BackupManifest GetSeedDriveManifest(Guid coreId, BackupLocation location);
+
+        void VerifySeedDriveConsistency(BackupLocation location, int timeout);
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using System.Threading;
+using Replay.Agent.Contracts.Transfer;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Transfer;
+
+namespace Replay.Core.Implementation.Transfer
+{
+    /// <summary>
+    /// The request of a volume transfer that the protected machine sends straight to the vendor
+    /// cloud storage service.
+    /// </summary>
+    public class CloudVolumeTransferJobRequest : VolumeTransferJobRequest
+    {
+        /// <summary>
+        /// The address of the cloud storage service.
+        /// </summary>
+        public string Host { get; set; }
+
+        public string O3ETarget { get; set; }
+    }
+}
