@@ -18,6 +18,7 @@ using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Repositories;
+using Replay.Core.Contracts.Rollup;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -26,5 +27,8 @@ namespace Replay.Core.Contracts.Agents
     {
         [DataMember(Name = "useDefaultPolicy")]
         public bool UseDefaultPolicy { get; set; }
+
+        [DataMember(Name = "policy")]
+        public RetentionPolicy Policy { get; set; }
     }
 }
