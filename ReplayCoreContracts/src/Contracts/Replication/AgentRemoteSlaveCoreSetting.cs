@@ -20,12 +20,12 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "pauseReplication")]
         public bool PauseReplication { get; set; }
-    
+
 
         [DataMember(Name = "lastReplicatedRecoveryPointTimestamp")]
         public DateTime LastReplicatedRecoveryPointTimestamp { get; set; }
 
         [DataMember(Name = "lastSeededRecoveryPointTimestamp")]
         public DateTime? LastSeededRecoveryPointTimestamp { get; set; }
-}
+    }
 }

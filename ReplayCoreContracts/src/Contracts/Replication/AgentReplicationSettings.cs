@@ -8,9 +8,8 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "agentReplicationSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentReplicationSettings
     {
-    
 
         [DataMember(Name = "agentRemoteSlaveCoreSettings")]
         public List<AgentRemoteSlaveCoreSetting> AgentRemoteSlaveCoreSettings { get; set; }
-}
+    }
 }

@@ -8,7 +8,6 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "forceReplicationRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ForceReplicationRequest
     {
-    
 
         [DataMember(Name = "coreId")]
         public Guid CoreId { get; set; }
@@ -21,5 +20,5 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "forcedVolumeImageIds")]
         public List<string> ForcedVolumeImageIds { get; set; }
-}
+    }
 }

@@ -8,9 +8,8 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "pendingReplicationAgents", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class PendingReplicationAgents
     {
-    
 
         [DataMember(Name = "agents")]
         public List<RemoteCoreAgentInfoStatus> Agents { get; set; }
-}
+    }
 }

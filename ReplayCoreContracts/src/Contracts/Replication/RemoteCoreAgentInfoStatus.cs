@@ -48,7 +48,7 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "enableSafeDataStoring")]
         public bool EnableSafeDataStoring { get; set; }
-    
+
 
         [DataMember(Name = "disabledUntilRemoteCoreUpgrade")]
         public bool DisabledUntilRemoteCoreUpgrade { get; set; }
@@ -58,5 +58,5 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "resumeReplicationAfterUpgrade")]
         public bool ResumeReplicationAfterUpgrade { get; set; }
-}
+    }
 }

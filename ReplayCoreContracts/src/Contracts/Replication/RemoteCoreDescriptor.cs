@@ -11,9 +11,9 @@ namespace Replay.Core.Contracts.Replication
     {
         [DataMember(Name = "uri")]
         public Uri Uri { get; set; }
-    
+
 
         [DataMember(Name = "credentials")]
         public BaseCredentials Credentials { get; set; }
-}
+    }
 }

@@ -32,9 +32,9 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "pairingRequestConfiguration")]
         public ReplicationPairingRequestConfiguration PairingRequestConfiguration { get; set; }
-    
+
 
         [DataMember(Name = "agents")]
         public List<RemoteCoreAgentInfoStatus> Agents { get; set; }
-}
+    }
 }

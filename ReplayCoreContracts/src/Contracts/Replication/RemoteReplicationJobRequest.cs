@@ -8,7 +8,6 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "remoteReplicationJobRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemoteReplicationJobRequest
     {
-    
 
         [DataMember(Name = "agentIds")]
         public List<Guid> AgentIds { get; set; }
@@ -18,5 +17,5 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "remoteReplicationSyncJobTimeout")]
         public TimeSpan RemoteReplicationSyncJobTimeout { get; set; }
-}
+    }
 }

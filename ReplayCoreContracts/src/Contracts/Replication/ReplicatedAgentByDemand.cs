@@ -14,7 +14,7 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "repositoryId")]
         public Guid RepositoryId { get; set; }
-    
+
 
         [DataMember(Name = "isCluster")]
         public bool IsCluster { get; set; }
@@ -33,5 +33,5 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "machineFlags")]
         public MachineFlags MachineFlags { get; set; }
-}
+    }
 }

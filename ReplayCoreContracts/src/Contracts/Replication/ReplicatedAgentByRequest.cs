@@ -26,9 +26,9 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "enableSafeDataStoring")]
         public bool EnableSafeDataStoring { get; set; }
-    
+
 
         [DataMember(Name = "machineFlags")]
         public MachineFlags MachineFlags { get; set; }
-}
+    }
 }

@@ -13,9 +13,9 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "displayName")]
         public string DisplayName { get; set; }
-    
+
 
         [DataMember(Name = "hostUri")]
         public string HostUri { get; set; }
-}
+    }
 }

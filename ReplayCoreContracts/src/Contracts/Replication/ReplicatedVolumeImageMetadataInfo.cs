@@ -9,12 +9,11 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "replicatedVolumeImageMetadataInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ReplicatedVolumeImageMetadataInfo
     {
-    
 
         [DataMember(Name = "id")]
         public string Id { get; set; }
 
         [DataMember(Name = "imageHeader")]
         public VolumeImageHeader ImageHeader { get; set; }
-}
+    }
 }

@@ -8,12 +8,11 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "replicationPauseConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ReplicationPauseConfiguration
     {
-    
 
         [DataMember(Name = "isPaused")]
         public bool IsPaused { get; set; }
 
         [DataMember(Name = "cancelRunningReplicationJobs")]
         public bool CancelRunningReplicationJobs { get; set; }
-}
+    }
 }

@@ -10,9 +10,9 @@ namespace Replay.Core.Contracts.Replication
     {
         [DataMember(Name = "jobId")]
         public Guid JobId { get; set; }
-    
+
 
         [DataMember(Name = "granularityCells")]
         public GranularityCellsCollection GranularityCells { get; set; }
-}
+    }
 }

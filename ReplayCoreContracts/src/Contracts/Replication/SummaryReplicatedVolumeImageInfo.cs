@@ -32,9 +32,9 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "previousEpochNumber")]
         public uint PreviousEpochNumber { get; set; }
-    
+
 
         [DataMember(Name = "rollupGranularityCell")]
         public RollupGranularityCell RollupGranularityCell { get; set; }
-}
+    }
 }

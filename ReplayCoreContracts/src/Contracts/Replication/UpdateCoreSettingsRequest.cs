@@ -8,9 +8,8 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "updateCoreSettingsRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class UpdateCoreSettingsRequest
     {
-    
 
         [DataMember(Name = "uri")]
         public Uri Uri { get; set; }
-}
+    }
 }

@@ -11,12 +11,12 @@ namespace Replay.Core.Contracts.Replication.Pairing
     {
         [DataMember(Name = "masterCoreId")]
         public Guid MasterCoreId { get; set; }
-    
+
 
         [DataMember(Name = "requestedAgents")]
         public ReplicatedAgentByRequestCollection RequestedAgents { get; set; }
 
         [DataMember(Name = "isPaused")]
         public bool IsPaused { get; set; }
-}
+    }
 }

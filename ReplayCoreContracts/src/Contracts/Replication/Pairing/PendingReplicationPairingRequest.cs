@@ -14,9 +14,9 @@ namespace Replay.Core.Contracts.Replication.Pairing
 
         [DataMember(Name = "request")]
         public ReplicationPairingRequest Request { get; set; }
-    
+
 
         [DataMember(Name = "agentsRequest")]
         public AddAgentsRequest AgentsRequest { get; set; }
-}
+    }
 }

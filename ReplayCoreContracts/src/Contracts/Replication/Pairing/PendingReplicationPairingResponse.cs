@@ -11,7 +11,7 @@ namespace Replay.Core.Contracts.Replication.Pairing
     {
         [DataMember(Name = "replaceExistingCoreId")]
         public Guid ReplaceExistingCoreId { get; set; }
-    
+
 
         [DataMember(Name = "approved")]
         public bool Approved { get; set; }
@@ -30,5 +30,5 @@ namespace Replay.Core.Contracts.Replication.Pairing
 
         [DataMember(Name = "pendingAgents")]
         public PendingReplicationAgents PendingAgents { get; set; }
-}
+    }
 }

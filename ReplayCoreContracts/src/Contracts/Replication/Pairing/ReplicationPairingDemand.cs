@@ -8,16 +8,9 @@ namespace Replay.Core.Contracts.Replication.Pairing
 {
     [Serializable]
     [DataContract(Name = "replicationPairingDemand", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class ReplicationPairingDemand
+    public class ReplicationPairingDemand : ReplicationPairing
     {
-        [DataMember(Name = "remoteCoreSummaryInfo")]
-        public RemoteCoreSummaryInfo RemoteCoreSummaryInfo { get; set; }
-
         [DataMember(Name = "replaceExistingCoreId")]
         public Guid ReplaceExistingCoreId { get; set; }
-    
-
-        [DataMember(Name = "clientCertificate")]
-        public string ClientCertificate { get; set; }
-}
+    }
 }

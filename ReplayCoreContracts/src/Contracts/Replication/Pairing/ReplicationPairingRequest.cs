@@ -8,19 +8,12 @@ namespace Replay.Core.Contracts.Replication.Pairing
 {
     [Serializable]
     [DataContract(Name = "replicationPairingRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class ReplicationPairingRequest
+    public class ReplicationPairingRequest : ReplicationPairing
     {
-        [DataMember(Name = "remoteCoreSummaryInfo")]
-        public RemoteCoreSummaryInfo RemoteCoreSummaryInfo { get; set; }
-
         [DataMember(Name = "customerId")]
         public string CustomerId { get; set; }
 
         [DataMember(Name = "emailAddress")]
         public string EmailAddress { get; set; }
-    
-
-        [DataMember(Name = "clientCertificate")]
-        public string ClientCertificate { get; set; }
-}
+    }
 }

@@ -36,12 +36,12 @@ namespace Replay.Core.Contracts.Replication.Pairing
 
         [DataMember(Name = "wasRequested")]
         public bool WasRequested { get; set; }
-    
+
 
         [DataMember(Name = "agents")]
         public List<RemoteCoreAgentInfo> Agents { get; set; }
 
         [DataMember(Name = "replicationLicenseInfo")]
         public ReplicationLicenseInfo ReplicationLicenseInfo { get; set; }
-}
+    }
 }

@@ -43,7 +43,7 @@ namespace Replay.Core.Contracts.Replication.Status
 
         [DataMember(Name = "supportRollup")]
         public bool SupportRollup { get; set; }
-    
+
 
         [DataMember(Name = "agentType")]
         public AgentType AgentType { get; set; }
@@ -71,5 +71,5 @@ namespace Replay.Core.Contracts.Replication.Status
 
         [DataMember(Name = "parentClusterAgentId")]
         public Guid ParentClusterAgentId { get; set; }
-}
+    }
 }

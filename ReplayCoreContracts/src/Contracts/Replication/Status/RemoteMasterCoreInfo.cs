@@ -42,9 +42,9 @@ namespace Replay.Core.Contracts.Replication.Status
 
         [DataMember(Name = "isReplicationOnlyRepositorySupported")]
         public bool IsReplicationOnlyRepositorySupported { get; set; }
-    
+
 
         [DataMember(Name = "agents")]
         public List<RemoteCoreAgentInfo> Agents { get; set; }
-}
+    }
 }

@@ -15,9 +15,9 @@ namespace Replay.Core.Contracts.Replication.Status
 
         [DataMember(Name = "hostName")]
         public string HostName { get; set; }
-    
+
 
         [DataMember(Name = "agents")]
         public List<RemoteCoreAgentInfoSummary> Agents { get; set; }
-}
+    }
 }
