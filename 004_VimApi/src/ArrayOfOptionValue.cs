@@ -1,0 +1,27 @@
+namespace VimApi {
+    using System.Diagnostics;
+    using System.Xml.Serialization;
+    
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "4.6.1055.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:vim25")]
+    public class ArrayOfOptionValue {
+        
+        private OptionValue[] OptionValueField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("OptionValue")]
+        public OptionValue[] OptionValue {
+            get {
+                return this.OptionValueField;
+            }
+            set {
+                this.OptionValueField = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,38 @@
+namespace VimApi {
+    using System.Diagnostics;
+    using System.Xml.Serialization;
+    
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "4.6.1055.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:vim25")]
+    public class LocalizedMethodFault : DynamicData {
+        
+        private MethodFault faultField;
+        
+        private string localizedMessageField;
+        
+        /// <remarks/>
+        public MethodFault fault {
+            get {
+                return this.faultField;
+            }
+            set {
+                this.faultField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public string localizedMessage {
+            get {
+                return this.localizedMessageField;
+            }
+            set {
+                this.localizedMessageField = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,38 @@
+namespace VimApi {
+    using System.Diagnostics;
+    using System.Xml.Serialization;
+    
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "4.6.1055.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:vim25")]
+    public class VirtualEthernetCard : VirtualDevice {
+        
+        private string addressTypeField;
+        
+        private string macAddressField;
+        
+        /// <remarks/>
+        public string addressType {
+            get {
+                return this.addressTypeField;
+            }
+            set {
+                this.addressTypeField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public string macAddress {
+            get {
+                return this.macAddressField;
+            }
+            set {
+                this.macAddressField = value;
+            }
+        }
+    }
+}
