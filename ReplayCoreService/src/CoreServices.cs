@@ -10,6 +10,11 @@ namespace Replay.Core.Service
     {
         public static void Register(ServiceHost.Implementation.Hosting.ServiceHost host, IContainer container)
         {
+            // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
+            container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.Vmdk.IVmdkVirtualDiskFactory), typeof(Common.Implementation.Virtualization.Vmdk.VmdkVirtualDiskFactory));
+            host.AddService(typeof(Implementation.VSphere.VSphereService));
         }
     }
 }
