@@ -23,5 +23,13 @@ namespace Replay.Core.Contracts.Exchange
     [DataContract(Name = "agentExchangeServerSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentExchangeServerSettings
     {
+        [DataMember(Name = "enableAutomaticMountabilityCheck")]
+        public bool EnableAutomaticMountabilityCheck { get; set; }
+
+        [DataMember(Name = "enableNightlyChecksumCheck")]
+        public bool EnableNightlyChecksumCheck { get; set; }
+
+        [DataMember(Name = "enableNightlyLogTruncation")]
+        public bool EnableNightlyLogTruncation { get; set; }
     }
 }

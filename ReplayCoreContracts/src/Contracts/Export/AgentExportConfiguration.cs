@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Virtualization;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
@@ -23,5 +24,32 @@ namespace Replay.Core.Contracts.Export
     [DataContract(Name = "agentExportConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentExportConfiguration
     {
+        [DataMember(Name = "agentDisplayName")]
+        public string AgentDisplayName { get; set; }
+
+        [DataMember(Name = "agentId")]
+        public Guid AgentId { get; set; }
+
+        [DataMember(Name = "coresPerCpu")]
+        public uint CoresPerCpu { get; set; }
+
+        [DataMember(Name = "cpuCount")]
+        public uint CpuCount { get; set; }
+
+        [DataMember(Name = "exportedVolumeNames")]
+        public VolumeNameCollection ExportedVolumeNames { get; set; }
+
+        [DataMember(Name = "isAllowed")]
+        public bool IsAllowed { get; set; }
+
+        [DataMember(Name = "pausedPermanently")]
+        public bool PausedPermanently { get; set; }
+
+        public bool IsPausedPermanently() { return PausedPermanently; }
+
+        public void SetPausedPermanently(bool pausedPermanently) { PausedPermanently = pausedPermanently; }
+
+        [DataMember(Name = "ramInMegabytes")]
+        public uint RamInMegabytes { get; set; }
     }
 }

@@ -23,5 +23,10 @@ namespace Replay.Core.Contracts.Sql
     [DataContract(Name = "agentSqlSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentSqlSettings
     {
+        [DataMember(Name = "enableNightlyAttachabilityCheck")]
+        public bool EnableNightlyAttachabilityCheck { get; set; }
+
+        [DataMember(Name = "enableNightlyLogTruncation")]
+        public bool EnableNightlyLogTruncation { get; set; }
     }
 }

@@ -23,5 +23,19 @@ namespace Replay.Core.Contracts.HyperV.SettingsConfiguration
     [DataContract(Name = "agentHyperVServerProtectionSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentHyperVServerProtectionSettings
     {
+        [DataMember(Name = "autoProtectedPauseConfiguration")]
+        public ProtectionPauseConfiguration AutoProtectedPauseConfiguration { get; set; }
+
+        [DataMember(Name = "ignoredVirtualMachines")]
+        public List<Guid> IgnoredVirtualMachines { get; set; } = new List<Guid>();
+
+        [DataMember(Name = "isAutoProtectEnabled")]
+        public bool IsAutoProtectEnabled { get; set; }
+
+        [DataMember(Name = "lastRegistryClean")]
+        public DateTime LastRegistryClean { get; set; }
+
+        [DataMember(Name = "registryCleanInterval")]
+        public TimeSpan RegistryCleanInterval { get; set; }
     }
 }

@@ -23,5 +23,16 @@ namespace Replay.Core.Contracts.HyperV.SettingsConfiguration
     [DataContract(Name = "agentHyperVVirtualMachineProtectionSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentHyperVVirtualMachineProtectionSettings
     {
+        [DataMember(Name = "isAutoProtected")]
+        public bool IsAutoProtected { get; set; }
+
+        [DataMember(Name = "isRequiredNodeProtection")]
+        public bool IsRequiredNodeProtection { get; set; }
+
+        [DataMember(Name = "knownVolumeNames")]
+        public VolumeNameCollection KnownVolumeNames { get; set; }
+
+        [DataMember(Name = "virtualMachineId")]
+        public Guid VirtualMachineId { get; set; }
     }
 }

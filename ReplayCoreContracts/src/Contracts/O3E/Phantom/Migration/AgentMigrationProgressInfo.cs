@@ -23,5 +23,27 @@ namespace Replay.Core.Contracts.O3E.Phantom.Migration
     [DataContract(Name = "agentMigrationProgressInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentMigrationProgressInfo
     {
+        [DataMember(Name = "agentDisplayName")]
+        public string AgentDisplayName { get; set; }
+
+        [DataMember(Name = "agentId")]
+        public Guid AgentId { get; set; }
+
+        [DataMember(Name = "boundaryRecoveryPointDate")]
+        public DateTime BoundaryRecoveryPointDate { get; set; }
+
+        public AgentMigrationProgressInfo Clone() { return (AgentMigrationProgressInfo)MemberwiseClone(); }
+
+        [DataMember(Name = "isNightlyJobEnabled")]
+        public bool IsNightlyJobEnabled { get; set; }
+
+        [DataMember(Name = "lastChainMigrated")]
+        public bool LastChainMigrated { get; set; }
+
+        [DataMember(Name = "originRepositoryId")]
+        public Guid OriginRepositoryId { get; set; }
+
+        [DataMember(Name = "targetRepositoryId")]
+        public Guid TargetRepositoryId { get; set; }
     }
 }
