@@ -12,13 +12,6 @@ using Replay.Reporting.Implementation.SummaryReports;
 
 namespace Replay.Core.Implementation.Reporting.Commands
 {
-    public interface IReportCommand
-    {
-        Guid Id { get; }
-
-        ReportDocument Execute();
-    }
-
     /// <summary>
     /// Provides basic implementations for ReportCommand.
     /// </summary>

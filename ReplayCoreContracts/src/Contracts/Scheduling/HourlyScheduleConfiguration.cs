@@ -1,0 +1,15 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Scheduling
+{
+    /// <summary>
+    /// Runs every Interval, starting at Time.
+    /// </summary>
+    [DataContract(Namespace = "http://replay.com/scheduling")]
+    public class HourlyScheduleConfiguration : ScheduleConfiguration
+    {
+        [DataMember]
+        public TimeSpan Interval { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Replay.Core.Contracts.Scheduling
+{
+    /// <summary>
+    /// Runs configured entries on a calendar; an entry can be paused, resumed or run at once.
+    /// </summary>
+    public interface ISchedulingService<TEntryConfiguration>
+        where TEntryConfiguration : SchedulingConfiguration
+    {
+        void PauseEntry(Guid id);
+
+        void ResumeEntry(Guid id);
+
+        void ForceEntry(Guid id);
+    }
+}
