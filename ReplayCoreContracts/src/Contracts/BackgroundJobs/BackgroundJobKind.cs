@@ -60,6 +60,18 @@ namespace Replay.Core.Contracts.BackgroundJobs
         Work = 17,
 
         [EnumMember]
-        DDS = 18
+        DDS = 18,
+
+        [EnumMember]
+        Agent = 19,
+
+        [EnumMember]
+        Core = 20,
+
+        [EnumMember]
+        BackupMonitoringJob = 21,
+
+        [EnumMember]
+        MasterConfigurationJob = 22
     }
 }

@@ -32,7 +32,19 @@ namespace Replay.Core.Contracts.BackgroundJobs
         ParentJob = 32,
 
         [EnumMember]
-        All = Active | Automatic | Auxiliary | ImmediatelyRunning | Atomic | ParentJob,
+        Agent = 64,
+
+        [EnumMember]
+        Core = 128,
+
+        [EnumMember]
+        BackupMonitoringJob = 256,
+
+        [EnumMember]
+        MasterConfigurationJob = 512,
+
+        [EnumMember]
+        All = Active | Automatic | Auxiliary | ImmediatelyRunning | Atomic | ParentJob | Agent | Core | BackupMonitoringJob | MasterConfigurationJob,
 
         Unspecified = None
     }

@@ -9,6 +9,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         Substring = 0,
 
         [EnumMember]
-        Regex = 1
+        Regex = 1,
+
+        ByContent = Substring,
+        ByRegex = Regex
     }
 }
