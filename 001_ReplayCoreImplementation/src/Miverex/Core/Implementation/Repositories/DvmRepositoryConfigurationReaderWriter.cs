@@ -6,14 +6,14 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 
-using Miverex.Common.Implementation.NetworkAccess;
-using Miverex.Core.Contracts.CoreConfigurationBackupRestore;
-using Miverex.Core.Contracts.Repositories;
-using Miverex.Core.Contracts.Repositories.Exceptions;
-using Miverex.Localization.Base.Contracts;
-using Miverex.Logging;
+using Replay.Common.Implementation.NetworkAccess;
+using Replay.Core.Contracts.CoreConfigurationBackupRestore;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Repositories.Exceptions;
+using Replay.Localization.Base.Contracts;
+using Replay.Logging;
 
-namespace Miverex.Core.Implementation.Repositories
+namespace Replay.Core.Implementation.Repositories
 {
     /// <summary>
     /// Every data folder of every healthy repository gets the same XML file listing all saved

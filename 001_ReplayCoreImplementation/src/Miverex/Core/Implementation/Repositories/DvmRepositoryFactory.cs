@@ -1,23 +1,23 @@
 using System;
 using System.Collections.Generic;
 
-using Miverex.Common.WhiteLabeling.Contracts;
-using Miverex.Core.Contracts;
-using Miverex.Core.Contracts.Buffers;
-using Miverex.Core.Contracts.DeferredDelete;
-using Miverex.Core.Contracts.DedupeVolumeManager;
-using Miverex.Core.Contracts.Encryption;
-using Miverex.Core.Contracts.Repositories;
-using Miverex.Core.Implementation.DeferredDelete.Contracts;
-using Miverex.Core.Implementation.RecoveryPoints;
-using Miverex.ServiceHost.Contracts.Configuration;
-using Miverex.Core.Contracts.Events;
-using Miverex.Core.Contracts.RecoveryPoints;
-using Miverex.Core.Implementation.Repositories.FileAbstraction.Indexes;
-using Miverex.Core.Implementation.RecoveryPoints.RepositoryOptimization;
-using Miverex.Core.Contracts.Repositories.Security;
+using Replay.Common.WhiteLabeling.Contracts;
+using Replay.Core.Contracts;
+using Replay.Core.Contracts.Buffers;
+using Replay.Core.Contracts.DeferredDelete;
+using Replay.Core.Contracts.DedupeVolumeManager;
+using Replay.Core.Contracts.Encryption;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.DeferredDelete.Contracts;
+using Replay.Core.Implementation.RecoveryPoints;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Implementation.Repositories.FileAbstraction.Indexes;
+using Replay.Core.Implementation.RecoveryPoints.RepositoryOptimization;
+using Replay.Core.Contracts.Repositories.Security;
 
-namespace Miverex.Core.Implementation.Repositories
+namespace Replay.Core.Implementation.Repositories
 {
     /// <summary>
     /// Passes the shared services to DvmRepository.Open and Create, and builds a fresh

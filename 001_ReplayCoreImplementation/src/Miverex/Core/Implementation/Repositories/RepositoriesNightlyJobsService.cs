@@ -3,18 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
-using Miverex.Core.Contracts;
-using Miverex.Core.Contracts.BackgroundJobs;
-using Miverex.Core.Contracts.DeferredDelete;
-using Miverex.Core.Contracts.NightlyJobs;
-using Miverex.Core.Contracts.Repositories;
-using Miverex.Core.Implementation.BackgroundJobs;
-using Miverex.ServiceHost.Contracts.Configuration;
-using Miverex.ServiceHost.Contracts.Services;
-using Miverex.ServiceHost.Implementation.Configuration;
-using Miverex.ServiceHost.Implementation.Services;
+using Replay.Core.Contracts;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.DeferredDelete;
+using Replay.Core.Contracts.NightlyJobs;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.BackgroundJobs;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+using Replay.ServiceHost.Implementation.Configuration;
+using Replay.ServiceHost.Implementation.Services;
 
-namespace Miverex.Core.Implementation.Repositories
+namespace Replay.Core.Implementation.Repositories
 {
     /// <summary>
     /// Registers the deferred-delete nightly job and, when it fires, queues one background

@@ -4,14 +4,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using Miverex.Common.Containers.Contracts.Buffers;
-using Miverex.Common.Containers.Contracts.Collections;
-using Miverex.Common.Containers.Implementation.Buffers;
-using Miverex.Common.Implementation.Utilities;
-using Miverex.Common.O3E.Phantom.Contracts;
-using Miverex.Logging;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Implementation.Buffers;
+using Replay.Common.Implementation.Utilities;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Logging;
 
-namespace Miverex.Core.Implementation.O3E.Phantom
+namespace Replay.Core.Implementation.O3E.Phantom
 {
 	public partial class O3ERecordCollection : IO3ERecordCollection
 	{

@@ -1,8 +1,8 @@
 using System.Threading;
-using Miverex.Common.Containers.Contracts.Collections;
-using Miverex.Common.O3E.Phantom.Contracts;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.O3E.Phantom.Contracts;
 
-namespace Miverex.Core.Implementation.O3E.Phantom
+namespace Replay.Core.Implementation.O3E.Phantom
 {
 	public class O3ERecordsProducerFactory : IO3ERecordsProducerFactory
 	{

@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
-using Miverex.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Repositories;
 
-namespace Miverex.Core.Implementation.Repositories.FileAbstraction
+namespace Replay.Core.Implementation.Repositories.FileAbstraction
 {
     public static class FileVersionExtensions
     {

@@ -1,21 +1,21 @@
 using System;
 using System.Linq;
 using System.Security;
-using Miverex.Common.Implementation.Utilities;
-using Miverex.Common.O3E.Phantom.Contracts;
-using Miverex.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
-using Miverex.Core.Contracts.BackgroundJobs;
-using Miverex.Core.Contracts.O3E.Phantom.O3EServiceDeployment;
-using Miverex.Core.Contracts.O3E.Phantom.ServerManagement;
-using Miverex.Core.Contracts.Repositories.O3E.Phantom;
-using Miverex.Core.Contracts.Utilities;
-using Miverex.Core.Implementation.BackgroundJobs;
-using Miverex.Core.Implementation.O3E.Phantom;
-using Miverex.Core.Implementation.O3E.Phantom.O3EServiceDeployment;
-using Miverex.Core.Contracts.O3E.Phantom;
-using Miverex.Localization.Base.Contracts;
+using Replay.Common.Implementation.Utilities;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment;
+using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
+using Replay.Core.Contracts.Repositories.O3E.Phantom;
+using Replay.Core.Contracts.Utilities;
+using Replay.Core.Implementation.BackgroundJobs;
+using Replay.Core.Implementation.O3E.Phantom;
+using Replay.Core.Implementation.O3E.Phantom.O3EServiceDeployment;
+using Replay.Core.Contracts.O3E.Phantom;
+using Replay.Localization.Base.Contracts;
 
-namespace Miverex.Core.Implementation.Repositories.Jobs.O3E.Phantom
+namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
 {
     /// <summary>
     /// Child job that installs, reinstalls or upgrades the service according to the session's

@@ -1,22 +1,22 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Miverex.Core.Contracts.BackgroundJobs;
-using Miverex.Core.Contracts.O3E.Phantom;
-using Miverex.Core.Contracts.O3E.Phantom.O3EServiceDeployment;
-using Miverex.Core.Contracts.O3E.Phantom.ServerManagement;
-using Miverex.Core.Contracts.Repositories;
-using Miverex.Core.Contracts.Repositories.O3E.Phantom;
-using Miverex.Core.Contracts.Utilities;
-using Miverex.Core.Implementation.BackgroundJobs;
-using Miverex.Core.Implementation.O3E.Phantom;
-using Miverex.Core.Implementation.O3E.Phantom.ServerManagement;
-using Miverex.Core.Implementation.O3E.Phantom.O3EServiceDeployment;
-using Miverex.Common.Implementation.Utilities;
-using Miverex.Common.O3E.Phantom.Contracts;
-using Miverex.Localization.Base.Contracts;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.O3E.Phantom;
+using Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment;
+using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Repositories.O3E.Phantom;
+using Replay.Core.Contracts.Utilities;
+using Replay.Core.Implementation.BackgroundJobs;
+using Replay.Core.Implementation.O3E.Phantom;
+using Replay.Core.Implementation.O3E.Phantom.ServerManagement;
+using Replay.Core.Implementation.O3E.Phantom.O3EServiceDeployment;
+using Replay.Common.Implementation.Utilities;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Localization.Base.Contracts;
 
-namespace Miverex.Core.Implementation.Repositories.Jobs.O3E.Phantom
+namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
 {
     /// <summary>
     /// Parent job for an upgrade. It stops server activity, runs the deploy child job, then
