@@ -1,14 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Core.Contracts.BackgroundJobs;
 
 namespace Replay.Core.Contracts.Repositories
 {
     /// <summary>
-    /// What to do while mounting a repository.
+    /// Mounts a repository; also what a repository does while it mounts.
     /// </summary>
-    [DataContract]
-    public class MountRepositoryRequest
+    [DataContract(Namespace = "http://replay.com/backgroundjobs")]
+    public class MountRepositoryRequest : ChildBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }
@@ -16,9 +17,6 @@ namespace Replay.Core.Contracts.Repositories
         [DataMember]
         public string RepositoryName { get; set; }
 
-        /// <summary>
-        /// Rebuilds the cached view of the repository's file system during the mount.
-        /// </summary>
         [DataMember]
         public bool RefreshRecoveryPointsCache { get; set; }
 
