@@ -8,7 +8,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
     /// <summary>
     /// What a volume image builder needs to build a new volume image.
     /// </summary>
-    public class VolumeImageBuilderParameters
+    public class VolumeImageBuilderParameters : Replay.Core.Contracts.O3E.Phantom.IVolumeBuilderParameters
     {
         public Guid AgentId { get; set; }
 

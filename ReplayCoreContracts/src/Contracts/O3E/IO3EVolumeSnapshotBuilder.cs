@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.Repositories;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation.Internal;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.DedupeVolumeManager;
+using Replay.Core.Contracts.O3E.MetadataCaching;
+using Replay.Core.Contracts.O3E.Relocating;
+using Replay.Core.Contracts.O3E.ServerManagement;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+using Replay.Core.Contracts.O3E.VolumeSnapshot;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E
+{
+    public interface IO3EVolumeSnapshotBuilder : IO3EVolumeSnapshotBuilderBase
+    {
+        void Write(IBuffer buffer, ulong offset, ulong length);
+        void Write(IBuffer<byte> buffer, ulong offset, ulong length);
+        void SetBitmap(IBitmap bitmap);
+    }
+}

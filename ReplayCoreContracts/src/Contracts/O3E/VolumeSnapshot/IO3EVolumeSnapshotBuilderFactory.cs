@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.Repositories;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation.Internal;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.DedupeVolumeManager;
+using Replay.Core.Contracts.O3E;
+using Replay.Core.Contracts.O3E.MetadataCaching;
+using Replay.Core.Contracts.O3E.Relocating;
+using Replay.Core.Contracts.O3E.ServerManagement;
+using Replay.Core.Contracts.O3E.SnapshotMetadata;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Repositories;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Core.Contracts.O3E.VolumeSnapshot
+{
+    public interface IO3EVolumeSnapshotBuilderFactory
+    {
+        IO3EVolumeSnapshotBuilder CreateBaseSnapshot(IO3EVolumeSnapshotRegistry volumeSnapshotRegistry, VolumeImageBuilderParameters builderParameters);
+        IO3EVolumeSnapshotBuilder CreateIncrementalSnapshot(IO3EVolumeSnapshotRegistry volumeSnapshotRegistry, VolumeSnapshotBuilderParameters builderParameters);
+        IO3EVolumeSnapshotBuilderDirectToTarget CreateBaseSnapshotDirectToTarget(IO3EVolumeSnapshotRegistry volumeSnapshotRegistry, VolumeImageBuilderParametersDirectToTarget builderParameters);
+        IO3EVolumeSnapshotBuilderDirectToTarget CreateIncrementalSnapshotDirectToTarget(IO3EVolumeSnapshotRegistry volumeSnapshotRegistry, VolumeSnapshotBuilderParametersDirectToTarget builderParameters);
+        IO3EVolumeSnapshotRawBuilder CreateSnapshotRaw(IO3EVolumeSnapshotRegistry volumeSnapshotRegistry, VolumeImageBuilderParameters builderParameters);
+        IO3EVolumeSnapshotRawBuilder CreateSnapshotReplication(IO3EVolumeSnapshotRegistry volumeSnapshotRegistry, VolumeImageBuilderParameters builderParameters);
+        IO3EDirectVolumeSnapshotBuilder CreateSnapshotDirectReplication(IO3EVolumeSnapshotRegistry volumeSnapshotRegistry, VolumeImageBuilderParameters builderParameters);
+        IO3EVolumeSnapshotRawBuilderRelocation CreateSnapshotRelocation(IO3EVolumeSnapshotRegistry volumeSnapshotRegistry, IVolumeImage volumeImage, bool isIncremental, uint reassignedVolumeImageEpochNumber, uint reassignedVolumeImageParentEpochNumber);
+    }
+}
