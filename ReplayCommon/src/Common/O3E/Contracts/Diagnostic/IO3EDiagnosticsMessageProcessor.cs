@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,12 +11,15 @@ using Replay.Common.Contracts;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Contracts.VirtualDiskDriver;
 using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.DvmCompatibility;
 using Replay.Common.O3E.Contracts.O3EFileSystem;
 using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Contracts.Operations.O3E;
 using Replay.Common.O3E.Contracts.Storage;
 using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation;
 using Replay.Common.O3E.Implementation.Internal;
+using Replay.Common.O3E.Implementation.Internal.DvmCompatibility;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 

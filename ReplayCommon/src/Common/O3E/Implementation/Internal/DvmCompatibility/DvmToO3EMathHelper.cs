@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.Repositories;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.DvmCompatibility;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation;
+using Replay.Common.O3E.Implementation.Internal;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Common.O3E.Implementation.Internal.DvmCompatibility
+{
+    public class DvmToO3EMathHelper : IDvmToO3EMathHelper
+    {
+        /// <summary>The lookup entry is the 32-bit length the record is stored with, its own entry not counted.</summary>
+        public uint ConvertPaddedRecordsLengthInMetadataToLength(IntPtr lookupEntry)
+        {
+            if (lookupEntry == IntPtr.Zero)
+            {
+                throw new ArgumentNullException(nameof(lookupEntry));
+            }
+
+            return unchecked((uint)System.Runtime.InteropServices.Marshal.ReadInt32(lookupEntry));
+        }
+    }
+}
