@@ -1,10 +1,22 @@
 namespace Replay.Core.Contracts.RecoveryPoints
 {
     using System;
+    using System.Collections.Generic;
     using System.Runtime.Serialization;
 
-    [DataContract]
-    public class VolumeImageIdsCollection
+    /// <summary>
+    /// Ids of volume images.
+    /// </summary>
+    [CollectionDataContract]
+    public class VolumeImageIdsCollection : List<string>
     {
+        public VolumeImageIdsCollection()
+        {
+        }
+
+        public VolumeImageIdsCollection(IEnumerable<string> items)
+            : base(items)
+        {
+        }
     }
 }

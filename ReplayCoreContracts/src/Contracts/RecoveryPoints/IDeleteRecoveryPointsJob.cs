@@ -1,8 +1,0 @@
-namespace Replay.Core.Contracts.RecoveryPoints
-{
-    using System;
-
-    public interface IDeleteRecoveryPointsJob
-    {
-    }
-}
