@@ -1,8 +1,0 @@
-namespace Replay.Core.Contracts.FileSearch.Jobs
-{
-    using System;
-
-    public interface IMountedVolumeFileSearchJob
-    {
-    }
-}

@@ -1,8 +1,0 @@
-namespace Replay.Core.Contracts.RecoveryPoints.Checks
-{
-    using System;
-
-    public interface IAgentVolumesCheckJob
-    {
-    }
-}

@@ -1,8 +1,0 @@
-namespace Replay.Core.Contracts.Rollup
-{
-    using System;
-
-    public interface IAgentRollupJob
-    {
-    }
-}
