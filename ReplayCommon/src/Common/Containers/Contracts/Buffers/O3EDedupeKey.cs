@@ -1,8 +1,0 @@
-namespace Replay.Common.Containers.Contracts.Buffers
-{
-    using System;
-
-    public struct O3EDedupeKey
-    {
-    }
-}
