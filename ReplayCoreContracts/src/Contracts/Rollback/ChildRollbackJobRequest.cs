@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.BackgroundJobs;
+
+namespace Replay.Core.Contracts.Rollback
+{
+    /// <summary>
+    /// The request of the child job that restores one volume or disk of a restore.
+    /// </summary>
+    public class ChildRollbackJobRequest : ChildBackgroundJobRequest
+    {
+        public RollbackTarget Target { get; set; }
+
+        public string SourceName { get; set; }
+
+        public ulong UsedCapacity { get; set; }
+
+        /// <summary>
+        /// Asks the parent job for the agent's current status of this volume or disk.
+        /// </summary>
+        public Func<object> UpdateStatusDelegate { get; set; }
+    }
+}

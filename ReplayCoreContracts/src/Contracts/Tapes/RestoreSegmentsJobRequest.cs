@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Backup;
+using Replay.Core.Contracts.Backup.Locations;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Replication;
+
+namespace Replay.Core.Contracts.Tapes
+{
+    [DataContract(Name = "restoreSegmentsJobRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class RestoreSegmentsJobRequest : ChildBackgroundJobRequest
+    {
+        [DataMember(Name = "backupSessionId")]
+        public string BackupSessionId { get; set; }
+
+        [DataMember(Name = "coreId")]
+        public Guid CoreId { get; set; }
+
+        [DataMember(Name = "tempPath")]
+        public string TempPath { get; set; }
+    }
+}

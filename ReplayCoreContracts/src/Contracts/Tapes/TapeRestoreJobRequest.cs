@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Backup;
+using Replay.Core.Contracts.Backup.Locations;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Replication;
+
+namespace Replay.Core.Contracts.Tapes
+{
+    [DataContract(Name = "tapeRestoreJobRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class TapeRestoreJobRequest : BackgroundJobRequest
+    {
+        public TapeRestoreJobRequest()
+        {
+            AgentsRepositoriesForRestore = new AgentRepositoryRelationshipCollection();
+        }
+
+        [DataMember(Name = "backupSessionId")]
+        public string BackupSessionId { get; set; }
+
+        [DataMember(Name = "coreId")]
+        public Guid CoreId { get; set; }
+
+        [DataMember(Name = "agentsRepositoriesForRestore")]
+        public AgentRepositoryRelationshipCollection AgentsRepositoriesForRestore { get; set; }
+    }
+}
