@@ -67,7 +67,7 @@ namespace Replay.Common.VddkApi.Implementation
         {
             // The handle is printed in hex, so a handle of 0x1A2B shows as "Connection 0x1a2b"; a
             // disposed connection shows 0x0.
-            return string.Format(CultureInfo.InvariantCulture, "Connection 0x{0:x}", RawHandle);
+            return string.Format(CultureInfo.InvariantCulture, "Connection 0x{0:x}", RawHandle.ToInt64());
         }
 
         /// <summary>
