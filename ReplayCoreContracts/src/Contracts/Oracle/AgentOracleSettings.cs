@@ -1,27 +1,22 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
-using Replay.Core.Contracts.Agents;
-using Replay.Core.Contracts.Agents.Configuration;
-using Replay.Core.Contracts.Transfer;
-using Replay.Core.Contracts.Replication.Status;
-using Replay.Core.Contracts.Replication;
-using Replay.Core.Contracts.Repositories;
-using Replay.Core.Contracts.RecoveryPoints;
-using Replay.Core.Contracts.Rollup;
-using Replay.Core.Contracts.Settings;
-using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Metadata.Storage;
-using Replay.Common.Contracts.Metadata.Network;
-using Replay.Common.Contracts.Metadata.Cluster;
-using Replay.Common.Contracts.Repositories;
-using WCFClientBase;
 
 namespace Replay.Core.Contracts.Oracle
 {
     [DataContract(Name = "agentOracleSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentOracleSettings
     {
+        public AgentOracleSettings()
+        {
+            AgentOracleIntegrityCheckSettings = new AgentOracleIntegrityCheckSettings();
+            AgentOracleLogTruncationSettings = new AgentOracleLogTruncationSettings();
+        }
+
+        [DataMember(Name = "agentOracleIntegrityCheckSettings")]
+        public AgentOracleIntegrityCheckSettings AgentOracleIntegrityCheckSettings { get; set; }
+
+        [DataMember(Name = "agentOracleLogTruncationSettings")]
+        public AgentOracleLogTruncationSettings AgentOracleLogTruncationSettings { get; set; }
     }
 }

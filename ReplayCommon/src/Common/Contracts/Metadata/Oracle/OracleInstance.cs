@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Metadata.Oracle
+{
+    [DataContract(Name = "oracleInstance", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class OracleInstance
+    {
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "oracleHomeName")]
+        public string OracleHomeName { get; set; }
+
+        [DataMember(Name = "database")]
+        public OracleDatabase Database { get; set; }
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Oracle.Enums;
+
+namespace Replay.Common.Contracts.Metadata.Oracle
+{
+    [DataContract(Name = "oracleMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class OracleMetadata
+    {
+        public OracleMetadata()
+        {
+            Homes = new List<OracleHome>();
+        }
+
+        [DataMember(Name = "isOracleServerInstalled")]
+        public bool IsOracleServerInstalled { get; set; }
+
+        [DataMember(Name = "healthStatus")]
+        public OracleHealthStatus HealthStatus { get; set; }
+
+        [DataMember(Name = "homes")]
+        public List<OracleHome> Homes { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+
+namespace Replay.Core.Contracts.Oracle.LogTruncation
+{
+    public interface IOracleLogTruncationQueueEntryFactory
+    {
+        IOracleLogTruncationQueueEntry Create(OracleLogTruncationJobRequest request);
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.NightlyJobs;
+
+namespace Replay.Core.Contracts.Oracle
+{
+    [DataContract(Name = "oracleIntegrityCheckSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class OracleIntegrityCheckSettings : NightlySettings
+    {
+    }
+}
