@@ -10,6 +10,9 @@ namespace Replay.Core.Service
     {
         public static void Register(ServiceHost.Implementation.Hosting.ServiceHost host, IContainer container)
         {
+            // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsStorage));
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsServiceEvents));
         }
     }
 }
