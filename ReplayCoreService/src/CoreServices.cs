@@ -13,6 +13,12 @@ namespace Replay.Core.Service
             // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsStorage));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsServiceEvents));
+            // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
+            container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.Vmdk.IVmdkVirtualDiskFactory), typeof(Common.Implementation.Virtualization.Vmdk.VmdkVirtualDiskFactory));
+            container.RegisterType(typeof(Contracts.VSphere.IEsxAgentsService), typeof(Implementation.VSphere.EsxAgentsService));
+            host.AddService(typeof(Implementation.VSphere.VSphereService));
         }
     }
 }
