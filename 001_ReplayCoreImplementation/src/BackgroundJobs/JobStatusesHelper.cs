@@ -19,6 +19,33 @@ namespace Replay.Core.Implementation.BackgroundJobs
 		private static readonly IEnumerable<JobStatusFlags> _finalStatuses;
 		private static readonly Dictionary<JobStatusFlags, TaskContinuationOptions> _statusFlagsToContinuationOptions;
 
+		static JobStatusesHelper()
+		{
+			_statusToStatusFlags = new Dictionary<JobStatus, JobStatusFlags>
+			{
+				{ JobStatus.NotStarted, JobStatusFlags.NotStarted },
+				{ JobStatus.Queued, JobStatusFlags.Queued },
+				{ JobStatus.Pending, JobStatusFlags.Queued },
+				{ JobStatus.Preparing, JobStatusFlags.Queued },
+				{ JobStatus.RetryingBeforeInProgress, JobStatusFlags.Queued },
+				{ JobStatus.InProgress, JobStatusFlags.InProgress },
+				{ JobStatus.Running, JobStatusFlags.Running },
+				{ JobStatus.Blocked, JobStatusFlags.Blocked },
+				{ JobStatus.CancellationInProgress, JobStatusFlags.CancellationInProgress },
+				{ JobStatus.Success, JobStatusFlags.Succeeded },
+				{ JobStatus.Failed, JobStatusFlags.Failed },
+				{ JobStatus.Canceled, JobStatusFlags.Cancelled }
+			};
+			_finalStatuses = new[] { JobStatusFlags.Succeeded, JobStatusFlags.Failed, JobStatusFlags.Cancelled };
+			// A final status left out of the flags excludes the task outcome that stands for it.
+			_statusFlagsToContinuationOptions = new Dictionary<JobStatusFlags, TaskContinuationOptions>
+			{
+				{ JobStatusFlags.Succeeded, TaskContinuationOptions.NotOnRanToCompletion },
+				{ JobStatusFlags.Failed, TaskContinuationOptions.NotOnFaulted },
+				{ JobStatusFlags.Cancelled, TaskContinuationOptions.NotOnCanceled }
+			};
+		}
+
 		public static IEnumerable<JobStatus> GetStatusesFromFlags(JobStatusFlags statusFlags)
 		{
 			// HasFlag is true for any zero-valued entry, so None is answered up front. Otherwise a
