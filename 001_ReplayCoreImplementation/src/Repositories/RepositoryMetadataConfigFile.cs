@@ -1,0 +1,13 @@
+namespace Replay.Core.Implementation.Repositories
+{
+    /// <summary>
+    /// Extensions of the files that the dedupe engine keeps in the metadata folder of a repository
+    /// file.
+    /// </summary>
+    public enum RepositoryMetadataConfigFile
+    {
+        Metadata,
+        Index,
+        Journal
+    }
+}
