@@ -39,7 +39,7 @@ using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E.Phantom.Migration
 {
-    [DataContract]
+    [DataContract(Name = "agentMigrationProgressInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentMigrationProgressInfo : ICloneable
     {
         [DataMember]
@@ -65,10 +65,12 @@ namespace Replay.Core.Contracts.O3E.Phantom.Migration
 
         [DataMember]
         public MigrationStatus Status { get; set; }
+
         public AgentMigrationProgressInfo Clone()
         {
             return (AgentMigrationProgressInfo)MemberwiseClone();
         }
+
         object ICloneable.Clone()
         {
             return Clone();
