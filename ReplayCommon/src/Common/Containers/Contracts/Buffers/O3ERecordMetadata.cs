@@ -1,8 +1,18 @@
 namespace Replay.Common.Containers.Contracts.Buffers
 {
     using System;
+    using System.Runtime.InteropServices;
+    using Replay.Common.O3E.Contracts.DvmCompatibility;
 
+    /// <summary>
+    /// The metadata of a stored O3E record: the dedupe-volume style metadata of its plain data, then the length it is
+    /// stored with.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct O3ERecordMetadata
     {
+        public DvmRecordMetadata RecordMetadata;
+
+        public uint Size;
     }
 }
