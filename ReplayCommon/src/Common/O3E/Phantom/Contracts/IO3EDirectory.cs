@@ -29,6 +29,7 @@ namespace Replay.Common.O3E.Phantom.Contracts
 {
     public interface IO3EDirectory
     {
+        IO3ESnapshotDataFile CreateSnapshotFile(string name, O3ESnapshotFileOpenInfo openInfo);
         string Name { get; }
         string FullPath { get; }
         IEnumerable<IO3EDirectory> Subdirectories { get; }

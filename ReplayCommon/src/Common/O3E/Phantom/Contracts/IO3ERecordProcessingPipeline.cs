@@ -32,5 +32,7 @@ namespace Replay.Common.O3E.Phantom.Contracts
         // Turns records of plain data into stored records (compressed, encrypted) and back; count records at a time.
         void ProcessRecordsForWrite(IntPtr sourceData, IntPtr processedData, IntPtr recordsMetadata, uint recordsCount);
         void ProcessRecordsForRead(IntPtr processedData, IntPtr targetData, IntPtr recordsMetadata, uint recordsCount);
+        // Checks the plain data of count records against their metadata; throws O3EIntegrityCheckException listing up to maxErrors mismatches.
+        void CheckRecordIntegrity(IntPtr data, IntPtr recordsMetadata, uint recordsCount, uint maxErrors);
     }
 }

@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.Repositories;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.DvmCompatibility;
+using Replay.Common.O3E.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
+using Replay.Common.O3E.Contracts.Operations.O3E;
+using Replay.Common.O3E.Contracts.Storage;
+using Replay.Common.O3E.Contracts.Storage.Data;
+using Replay.Common.O3E.Implementation;
+using Replay.Common.O3E.Implementation.Internal;
+using Replay.Common.O3E.Implementation.Internal.DvmCompatibility;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Common.O3E.Contracts
+{
+    /// <summary>
+    /// A record whose checksum did not match: where (in blocks from the start of what was checked) and the two checksums.
+    /// </summary>
+    public struct RecordCheckResult
+    {
+        public ulong Offset { get; set; }
+
+        public DvmChecksumKey ExpectedDvmChecksumKey { get; set; }
+
+        public DvmChecksumKey CurrentDvmChecksumKey { get; set; }
+    }
+}

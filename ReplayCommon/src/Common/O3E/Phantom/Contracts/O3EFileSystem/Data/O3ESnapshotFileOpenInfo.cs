@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts;
+using Replay.Common.Contracts.Repositories;
+using Replay.Common.Contracts.VirtualDiskDriver;
+using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.Diagnostic;
+using Replay.Common.O3E.Phantom.Contracts.DvmCompatibility;
+using Replay.Common.O3E.Phantom.Contracts.Internal.LockingPolicy;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data.StorageLayerApiTypes;
+using Replay.Common.O3E.Phantom.Contracts.Operations.O3E;
+using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Common.O3E.Phantom.Implementation;
+using Replay.Common.O3E.Phantom.Implementation.Internal;
+using Replay.Common.O3E.Phantom.Implementation.Internal.DvmCompatibility;
+using Replay.Common.O3E.Phantom.Implementation.Internal.LockingPolicy;
+using Replay.ServiceHost.Contracts.Configuration;
+using Replay.ServiceHost.Contracts.Services;
+
+namespace Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data
+{
+    [DataContract]
+    public class O3ESnapshotFileOpenInfo
+    {
+        // How a snapshot file is opened on the storage server.
+        [DataMember]
+        public Guid VolumeId { get; set; }
+
+        [DataMember]
+        public StorageImageType ImageType { get; set; }
+
+        [DataMember]
+        public ulong Size { get; set; }
+
+        [DataMember]
+        public uint BlockSize { get; set; }
+
+        [DataMember]
+        public bool Partial { get; set; }
+
+        [DataMember]
+        public ulong Scid { get; set; }
+
+        [DataMember]
+        public bool CreateAfterRollback { get; set; }
+
+        [DataMember]
+        public ulong RollbackImageScid { get; set; }
+    }
+}
