@@ -10,8 +10,8 @@ using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Contracts.VirtualDiskDriver;
-using Replay.Common.O3E.Phantom.Contracts;
 using Replay.Common.O3E.Phantom.Contracts.Diagnostic;
+using Replay.Common.O3E.Phantom.Contracts.DvmCompatibility;
 using Replay.Common.O3E.Phantom.Contracts.Internal.LockingPolicy;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
@@ -25,16 +25,17 @@ using Replay.Common.O3E.Phantom.Implementation.Internal.LockingPolicy;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
-namespace Replay.Common.O3E.Phantom.Contracts.DvmCompatibility
+namespace Replay.Common.O3E.Phantom.Contracts
 {
     /// <summary>
-    /// The dedupe key of a record: the bytes of its metadata from the integrity checksum on (checksum and size).
+    /// A record whose checksum did not match: where (in blocks from the start of what was checked) and the two checksums.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public struct O3EDedupeKey
+    public struct RecordCheckResult
     {
-        public uint IntegrityChecksum;
+        public ulong Offset { get; set; }
 
-        public uint Size;
+        public DvmChecksumKey ExpectedDvmChecksumKey { get; set; }
+
+        public DvmChecksumKey CurrentDvmChecksumKey { get; set; }
     }
 }

@@ -10,8 +10,8 @@ using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Contracts.VirtualDiskDriver;
-using Replay.Common.O3E.Contracts;
 using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.DvmCompatibility;
 using Replay.Common.O3E.Contracts.O3EFileSystem;
 using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Contracts.Operations.O3E;
@@ -23,16 +23,17 @@ using Replay.Common.O3E.Implementation.Internal.DvmCompatibility;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
-namespace Replay.Common.O3E.Contracts.DvmCompatibility
+namespace Replay.Common.O3E.Contracts
 {
-    /// <summary>
-    /// The dedupe key of a record: the bytes of its metadata from the integrity checksum on (checksum and size).
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public struct O3EDedupeKey
+    public class O3EIntegrityCheckException : O3EException
     {
-        public uint IntegrityChecksum;
+        public O3EIntegrityCheckException(string message, ICollection<RecordCheckResult> checkResults)
+            : base(message)
+        {
+            CheckResults = checkResults ?? new List<RecordCheckResult>();
+        }
 
-        public uint Size;
+        /// <summary>The records whose checksums did not match.</summary>
+        public ICollection<RecordCheckResult> CheckResults { get; }
     }
 }
