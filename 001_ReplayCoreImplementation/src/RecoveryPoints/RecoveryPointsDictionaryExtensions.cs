@@ -48,6 +48,8 @@ namespace Replay.Core.Implementation.RecoveryPoints
         /// </summary>
         /// <returns>a new dictionary without duplicated recovery points.</returns>
         /// <seealso cref="ExcludeServiceRecoveryPoints" />
+        public static IRecoveryPointsDictionary<IRecoveryPoint> ToRecoveryPointsDictionary(this IDictionary<string, IRecoveryPoint> points) => new RecoveryPointsDictionary<IRecoveryPoint>(points);
+
         public static IRecoveryPointsDictionary<IRecoveryPoint> ExcludeServiceRecoveryPointsFromDvm(this IRecoveryPointsDictionary<IRecoveryPoint> dictionary) => ExcludeServiceRecoveryPoints(dictionary, fromDvm: true);
 
         /// <summary>

@@ -29,19 +29,19 @@ namespace Replay.Core.Contracts.RecoveryPoints
         /// <summary>
         /// Gets the recovery points of the agent, keyed by recovery point id.
         /// </summary>
-        IReadOnlyDictionary<string, IRecoveryPoint> QueryRecoveryPoints(Guid agentId, bool includeUnprotected = true, bool includeUnreadable = true);
+        IRecoveryPointsDictionary<IRecoveryPoint> QueryRecoveryPoints(Guid agentId, bool includeUnprotected = true, bool includeUnreadable = true);
 
         /// <summary>
         /// Gets the recovery points stored in the repository, keyed by recovery point id.
         /// </summary>
-        IReadOnlyDictionary<string, IRecoveryPoint> QueryRecoveryPoints(IRepository repository, bool includeUnprotected = true);
+        IRecoveryPointsDictionary<IRecoveryPoint> QueryRecoveryPoints(IRepository repository, bool includeUnprotected = true);
 
         /// <summary>
         /// Same as <see cref="QueryRecoveryPoints(IRepository, bool)"/>, with the hidden recovery points too.
         /// </summary>
-        IReadOnlyDictionary<string, IRecoveryPoint> QueryRecoveryPointsIncludingHidden(IRepository repository);
+        IRecoveryPointsDictionary<IRecoveryPoint> QueryRecoveryPointsIncludingHidden(IRepository repository);
 
-        IReadOnlyDictionary<string, IRecoveryPoint> QueryCloudRecoveryPoints(Guid agentId);
+        IRecoveryPointsDictionary<IRecoveryPoint> QueryCloudRecoveryPoints(Guid agentId);
 
         /// <summary>
         /// Gets the recovery point; throws when there is none with this id.
