@@ -35,6 +35,6 @@ namespace Replay.Common.Contracts.Rollback
         public string ServerName { get; set; }
 
         [DataMember(Name = "error")]
-        public WCFClientBase.EncapsulatedException Error { get; set; }
+        public WCFClientBase.ServerError Error { get; set; }
     }
 }

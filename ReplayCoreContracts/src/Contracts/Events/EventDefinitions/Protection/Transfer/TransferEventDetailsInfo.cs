@@ -1,33 +1,58 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Replay.Core.Contracts.Agents;
-using Replay.Core.Contracts.Events;
 
 namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Transfer
 {
-    [DataContract(Name = "transferEventDetailsInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
+    /// <summary>
+    /// The details of a transfer event: the machine, its volumes and what kind of transfer it is.
+    /// </summary>
+    [DataContract(Namespace = "http://replay.com/events")]
     public class TransferEventDetailsInfo : EventDetailsInfo
     {
-        [DataMember(Name = "agentIds")]
-        public AgentIdsCollection AgentIds { get; set; }
+        public TransferEventDetailsInfo()
+        {
+        }
 
-        [DataMember(Name = "volumeNames")]
+        /// <summary>
+        /// A copy of other's transfer details, for the details types derived from this one.
+        /// </summary>
+        protected TransferEventDetailsInfo(TransferEventDetailsInfo other)
+        {
+            if (other == null)
+            {
+                return;
+            }
+
+            AgentIds = other.AgentIds;
+            AgentDisplayName = other.AgentDisplayName;
+            RepositoryId = other.RepositoryId;
+            JobId = other.JobId;
+            ErrorDetails = other.ErrorDetails;
+            VolumeNames = other.VolumeNames;
+            BaseImageSize = other.BaseImageSize;
+            IncrementalImageSize = other.IncrementalImageSize;
+            RequestType = other.RequestType;
+            ImageType = other.ImageType;
+            WithLogTruncationLabel = other.WithLogTruncationLabel;
+        }
+
+        [DataMember]
         public string VolumeNames { get; set; }
 
-        [DataMember(Name = "baseImageSize")]
+        [DataMember]
         public ulong BaseImageSize { get; set; }
 
-        [DataMember(Name = "incrementalImageSize")]
+        [DataMember]
         public ulong IncrementalImageSize { get; set; }
 
-        [DataMember(Name = "requestType")]
+        [DataMember]
         public string RequestType { get; set; }
 
-        [DataMember(Name = "imageType")]
+        [DataMember]
         public string ImageType { get; set; }
 
-        [DataMember(Name = "withLogTruncationLabel")]
+        [DataMember]
         public string WithLogTruncationLabel { get; set; }
     }
 }

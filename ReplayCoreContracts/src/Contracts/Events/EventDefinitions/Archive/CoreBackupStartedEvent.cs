@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Archive
+{
+    [Event(EventLevel.Information)]
+    public class CoreBackupStartedEvent : EventBase<ArchiveEventDetailsInfo>
+    {
+    }
+}

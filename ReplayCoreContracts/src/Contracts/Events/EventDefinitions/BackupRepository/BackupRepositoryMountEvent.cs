@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.BackupRepository
+{
+    [Event(EventLevel.Information)]
+    public class BackupRepositoryMountEvent : EventBase<RepositoryEventDetailsInfo>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Transfer
+{
+    [Event(EventLevel.Information)]
+    public class TransferWasPromotedEvent : EventBase<TransferWasPromotedEventDetailInfo>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Rollback.Remount.Exchange
+{
+    [Event(EventLevel.Information)]
+    public class ExchangeServerStopSucceededEvent : EventBase<ExchangeServerEventDetailsInfo>
+    {
+    }
+}

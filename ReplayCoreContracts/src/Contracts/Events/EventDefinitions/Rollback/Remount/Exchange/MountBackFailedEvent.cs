@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Rollback.Remount.Exchange
+{
+    [Event(EventLevel.Error)]
+    public class MountBackFailedEvent : EventBase<ExchangeRemountEventDetailsInfo>
+    {
+    }
+}

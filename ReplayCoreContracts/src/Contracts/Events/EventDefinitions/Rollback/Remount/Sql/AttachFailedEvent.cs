@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Rollback.Remount.Sql
+{
+    [Event(EventLevel.Error)]
+    public class AttachFailedEvent : EventBase<SqlRemountEventDetailsInfo>
+    {
+    }
+}

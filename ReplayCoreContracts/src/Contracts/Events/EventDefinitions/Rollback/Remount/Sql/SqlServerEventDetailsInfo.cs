@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Events.EventDefinitions.Rollback.Remount;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Rollback.Remount.Sql
+{
+    [DataContract(Namespace = "http://replay.com/events")]
+    public class SqlServerEventDetailsInfo : RemountEventDetailsInfo
+    {
+        public SqlServerEventDetailsInfo()
+        {
+        }
+
+        public SqlServerEventDetailsInfo(Guid agentId, Guid jobId, string serverName)
+            : base(agentId, jobId)
+        {
+            ServerName = serverName;
+        }
+
+        [DataMember]
+        public string ServerName { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Rollback.Restore
+{
+    [Event(EventLevel.Information)]
+    public class RollbackToRecoveryInstanceCancelledEvent : EventBase<RollbackEventDetailsInfo>
+    {
+    }
+}

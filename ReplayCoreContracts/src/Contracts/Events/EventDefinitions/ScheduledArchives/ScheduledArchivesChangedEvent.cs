@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.ScheduledArchives
+{
+    [Event(EventLevel.Information)]
+    public class ScheduledArchivesChangedEvent : EventBase<ScheduledArchiveEventDetailsInfo>
+    {
+    }
+}
