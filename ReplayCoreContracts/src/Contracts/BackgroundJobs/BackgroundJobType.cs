@@ -450,6 +450,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         VolumeExport = 146,
 
         [EnumMember]
-        VolumeTransferDirectToTarget = 147
+        VolumeTransferDirectToTarget = 147,
+
+        [EnumMember]
+        AddEsxVirtualMachineAgents = 148
     }
 }
