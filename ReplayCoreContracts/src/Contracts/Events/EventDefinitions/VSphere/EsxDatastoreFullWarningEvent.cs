@@ -1,0 +1,9 @@
+namespace Replay.Core.Contracts.Events.EventDefinitions.VSphere
+{
+    /// <summary>
+    /// A datastore that holds a protected virtual machine is nearly full, so its snapshots may fail.
+    /// </summary>
+    public class EsxDatastoreFullWarningEvent : EventBase<EsxDatastoreFreeSpaceEventDetailsInfo>
+    {
+    }
+}
