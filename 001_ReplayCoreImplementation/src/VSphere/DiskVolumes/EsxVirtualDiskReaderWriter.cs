@@ -9,6 +9,7 @@ using DiscUtils;
 using DiscUtils.LogicalDiskManager;
 using DiscUtils.Partitions;
 using DiscUtils.Raw;
+using DiscUtils.Streams;
 using Replay.Common.Constants.Storage;
 using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Contracts.Exceptions;
@@ -31,6 +32,7 @@ using Replay.Core.Contracts.VSphere.DiskVolumes;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 using ConnectParameters = Replay.Common.VddkApi.Contracts.NativeTypes.ConnectParameters;
+using DynamicDiskManager = Replay.Common.Implementation.Virtualization.DiscUtilsExtensions.DynamicDiskManager;
 
 namespace Replay.Core.Implementation.VSphere.DiskVolumes
 {
@@ -806,6 +808,75 @@ namespace Replay.Core.Implementation.VSphere.DiskVolumes
 				}
 			}
 			return string.Empty;
+		}
+
+		/// <summary>
+		/// Opens the disk of the backup snapshot: read-only from the snapshot, or for writing (see OpenVddkDiskForWrite).
+		/// </summary>
+		private void OpenVddkDisk()
+		{
+			var snapshotName = EsxVirtualMachine.GetCachedAgentId().ToString();
+			var snapshot = EsxVirtualMachine.GetSnapshots().FirstOrDefault(x => x.Name == snapshotName);
+			var snapshotMor = snapshot == null ? null : snapshot.Id;
+			var snapshotPath = _vimVirtualDisk.GetFileName();
+			var rootParent = _vimVirtualDisk.GetRootParent();
+			var basePath = rootParent == null ? snapshotPath : rootParent.fileName;
+
+			if (_isReadOnly)
+			{
+				OpenVddkDisk(basePath, snapshotPath, snapshotMor, VirtualDiskTarget.Target, OpenFlags.ReadOnly, _preferredTransport);
+			}
+			else
+			{
+				OpenVddkDiskForWrite(basePath, snapshotPath, snapshotMor);
+			}
+		}
+
+		/// <summary>
+		/// Closes the disk and then its connection; both are opened again on the next read or write.
+		/// </summary>
+		private void EnsureVddkDiskClosed()
+		{
+			lock (_virtualDiskLock)
+			{
+				var disk = _vmdkVirtualDisk;
+				var connection = _connection;
+				_vmdkVirtualDisk = null;
+				_connection = null;
+				try
+				{
+					if (disk != null)
+					{
+						disk.Dispose();
+					}
+				}
+				finally
+				{
+					if (connection != null)
+					{
+						connection.Dispose();
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Fails when the library opened the disk with a transport mode that is not among the preferred ones.
+		/// </summary>
+		private void CheckTransport(string preferredTransport)
+		{
+			_actualTransport = _vmdkVirtualDisk.TransportMode;
+			_logger.Debug("Disk '{0}' is opened with the '{1}' transport mode", _vimVirtualDisk.deviceInfo.label, _actualTransport);
+			if (string.IsNullOrWhiteSpace(preferredTransport) || string.IsNullOrEmpty(_actualTransport))
+			{
+				return;
+			}
+
+			var preferredModes = preferredTransport.Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+			if (!preferredModes.Any(mode => string.Equals(mode.Trim(), _actualTransport, StringComparison.OrdinalIgnoreCase)))
+			{
+				throw new VddkInvalidTransportException(FormatErrorCannotOpenVirtualDisk());
+			}
 		}
 
 		private static bool IsRetriable(Exception e)

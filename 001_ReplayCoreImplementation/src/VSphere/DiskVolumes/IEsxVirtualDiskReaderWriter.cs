@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using DiscUtils;
+using DiscUtils.Streams;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Core.Contracts.VSphere.DiskVolumes;
 
