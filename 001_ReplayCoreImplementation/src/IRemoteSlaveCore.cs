@@ -25,8 +25,8 @@ using Replay.Core.Contracts.Replication.SeedDrive;
 using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.Agents;
-using Localization.Base.Contracts;
-using Logging;
+using Replay.Localization.Base.Contracts;
+using Replay.Logging;
 using Replay.Core.Implementation.Replication;
 
 namespace Replay.Core.Implementation

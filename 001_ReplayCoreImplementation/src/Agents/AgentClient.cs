@@ -60,7 +60,7 @@ namespace Replay.Core.Implementation.Agents
 {
     using System.Runtime.Caching;
 
-    using Logging;
+    using Replay.Logging;
 
     /// <summary>
     /// Represents an agent client.

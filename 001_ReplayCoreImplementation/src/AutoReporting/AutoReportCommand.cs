@@ -15,13 +15,13 @@ namespace Replay.Core.Implementation.AutoReporting
     using Contracts.Reporting;
     using Contracts.Scheduling;
     using Contracts.Utilities;
-    using Logging;
+    using Replay.Logging;
     using Reporting;
     using Common.Contracts.Cloud;
     using Common.Contracts.Win32Api;
     using Common.Implementation.NetworkAccess;
     using Common.Implementation.Utilities.IOWrappers;
-    using Localization.Base.Contracts;
+    using Replay.Localization.Base.Contracts;
     using Replay.Reporting.Contracts;
     using Scheduling;
     using Replay.Reporting.Implementation.Resources;

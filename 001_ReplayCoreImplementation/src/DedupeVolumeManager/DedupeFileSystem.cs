@@ -5,7 +5,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
     using Contracts.Repositories;
 	using NativeWrapper.DedupeVolumeManager;
 	using System;
-	using Logging;
+	using Replay.Logging;
     using System.Collections.Generic;
 
     /// <summary>

@@ -4,7 +4,7 @@ namespace Replay.Core.Implementation.Licensing
     using System.Collections.Generic;
     using System.Globalization;
 
-    using Localization.Base.Contracts;
+    using Replay.Localization.Base.Contracts;
 
     using Replay.Common.WhiteLabeling.Contracts;
     using Replay.Core.Contracts.Licensing;

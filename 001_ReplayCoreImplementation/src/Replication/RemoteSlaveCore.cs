@@ -26,8 +26,8 @@ namespace Replay.Core.Implementation.Replication
     using Core.Contracts.Replication.Status;
     using Core.Contracts.Utilities;
     using Core.Implementation.Agents;
-    using Localization.Base.Contracts;
-    using Logging;
+    using Replay.Localization.Base.Contracts;
+    using Replay.Logging;
 
     /// <summary>
     /// Represents a target core that receives copies of this core's agents. It caches pairing

@@ -14,12 +14,12 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
    using Replay.Core.Contracts.Utilities;
    using Replay.Core.Implementation.BackgroundJobs;
 
-   using Logging;
+   using Replay.Logging;
 
    using JobManagement;
    using Service;
 
-   using SafeFormatter = Localization.Base.Contracts.SafeFormatter;
+   using SafeFormatter = Replay.Localization.Base.Contracts.SafeFormatter;
 
    [BackgroundJobStaticInfo(
            BackgroundJobType.AddDriversJob,

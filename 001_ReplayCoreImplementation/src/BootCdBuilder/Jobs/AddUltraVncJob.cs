@@ -14,9 +14,9 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
 
    using Common;
 
-   using Logging;
+   using Replay.Logging;
 
-   using SafeFormatter = Localization.Base.Contracts.SafeFormatter;
+   using SafeFormatter = Replay.Localization.Base.Contracts.SafeFormatter;
 
    [BackgroundJobStaticInfo(
            BackgroundJobType.AddUltraVncJob,

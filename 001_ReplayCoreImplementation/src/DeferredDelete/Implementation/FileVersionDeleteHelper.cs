@@ -5,7 +5,7 @@ namespace Replay.Core.Implementation.DeferredDelete.Implementation
     using Core.Implementation.Repositories.FileAbstraction;
     using Core.Implementation.RecoveryPoints;
 
-    using Logging;
+    using Replay.Logging;
 
     /// <summary>
     /// Marks and detaches file versions for one repository. The lock only serializes calls on this

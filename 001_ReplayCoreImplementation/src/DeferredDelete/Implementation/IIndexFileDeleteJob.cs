@@ -11,7 +11,7 @@ using Core.Implementation.DeferredDelete.Contracts;
 using Core.Implementation.DeferredDelete.Contracts.Localization;
 using Core.Implementation.Repositories;
 using Core.Implementation.RecoveryPoints;
-using Localization.Base.Contracts;
+using Replay.Localization.Base.Contracts;
 
 namespace Replay.Core.Implementation.DeferredDelete.Implementation
 {

@@ -16,7 +16,7 @@ namespace Replay.Core.Implementation.DeferredDelete.Implementation
     using Core.Implementation.Repositories;
     using Core.Implementation.RecoveryPoints;
 
-    using Localization.Base.Contracts;
+    using Replay.Localization.Base.Contracts;
 
     /// <summary>
     /// The index file delete job.

@@ -4,7 +4,7 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks
     using System.Runtime.Serialization;
     using Common.Contracts.Metadata.Exchange;
     using Contracts.Exchange;
-    using Logging;
+    using Replay.Logging;
 
     /// <summary>
     /// These names and this namespace fix the serialized form. Renaming the properties leaves the

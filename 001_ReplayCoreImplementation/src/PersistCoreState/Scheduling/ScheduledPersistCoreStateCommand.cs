@@ -8,7 +8,7 @@ namespace Replay.Core.Implementation.PersistCoreState.Scheduling
     using Contracts.Events.EventDefinitions.PersistCoreState;
     using Contracts.PersistCoreState;
     using Contracts.Utilities;
-    using Logging;
+    using Replay.Logging;
     using Replay.Core.Implementation.Scheduling;
     using IBackgroundJobsOrganizer = BackgroundJobs.IBackgroundJobsOrganizer;
 

@@ -16,7 +16,7 @@ namespace Replay.Core.Implementation.Replication.Jobs
     using Implementation.RecoveryPoints;
     using Implementation.BackgroundJobs;
 
-    using Localization.Base.Contracts;
+    using Replay.Localization.Base.Contracts;
 
     #endregion
 

@@ -30,7 +30,7 @@ namespace Replay.Core.Implementation.Reporting.SummaryReports {
     using AgentDataContracts = Core.Contracts.Agents;
     using PhantomContracts = Replay.Core.Contracts.O3E.Phantom;
     using Contracts.RecoveryPoints;
-    using Localization.Base.Contracts;
+    using Replay.Localization.Base.Contracts;
     using Core.Implementation.Reporting.Resources;
     using Replay.Core.Contracts.O3E;
     using Replay.Logging;

@@ -13,7 +13,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
     using Contracts.Repositories.Exceptions;
     using Replay.Common.Containers.Implementation.Collections;
     using DataContracts;
-    using Logging;
+    using Replay.Logging;
     using Utilities;
 
     /// <summary>

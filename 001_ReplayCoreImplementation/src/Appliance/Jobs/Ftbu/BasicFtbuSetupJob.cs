@@ -18,7 +18,7 @@ namespace Replay.Core.Implementation.Appliance.Jobs.Ftbu
     using Contracts.Utilities;
     using Core.Contracts.Appliance.Jobs;
     using Core.Implementation.Appliance.Ftbu;
-    using Localization.Base.Contracts;
+    using Replay.Localization.Base.Contracts;
     using ServiceHost.Contracts.Services;
 
     using Common.Contracts.Appliance;

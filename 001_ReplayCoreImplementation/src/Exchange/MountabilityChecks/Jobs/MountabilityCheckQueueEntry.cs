@@ -4,9 +4,9 @@ namespace Replay.Core.Implementation.Exchange.MountabilityChecks.Jobs
     using System.Diagnostics.CodeAnalysis;
     using Contracts.BackgroundJobs;
     using Contracts.Exchange.MountabilityChecks;
-    using Localization;
-    using Logging;
-    using HE = Localization.Base.Contracts.SafeFormatter;
+    using Replay.Localization;
+    using Replay.Logging;
+    using HE = Replay.Localization.Base.Contracts.SafeFormatter;
 
     /// <summary>
     /// One queued check for one recovery point. Its status goes Pending, then Running, then
