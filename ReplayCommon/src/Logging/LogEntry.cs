@@ -10,6 +10,7 @@ namespace Replay.Logging
     {
         public LogEntry(DateTime time, LogLevel level, string loggerName, string message, Exception exception)
         {
+            Context = DiagnosticContext.Describe();
             Time = time;
             Level = level;
             LoggerName = loggerName;
@@ -27,10 +28,15 @@ namespace Replay.Logging
 
         public Exception Exception { get; private set; }
 
+        /// <summary>
+        /// The nested diagnostic context at the time of the entry, or null.
+        /// </summary>
+        public string Context { get; private set; }
+
         public override string ToString()
         {
-            var line = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}: {3}",
-                Time, Level.ToString().ToUpperInvariant(), LoggerName, Message);
+            var line = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}: {3}{4}",
+                Time, Level.ToString().ToUpperInvariant(), LoggerName, Context == null ? string.Empty : "{" + Context + "} ", Message);
             return Exception == null ? line : line + Environment.NewLine + Exception;
         }
     }
