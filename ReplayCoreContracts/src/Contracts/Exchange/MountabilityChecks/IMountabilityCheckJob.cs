@@ -1,0 +1,8 @@
+using Replay.Core.Contracts.BackgroundJobs;
+
+namespace Replay.Core.Contracts.Exchange.MountabilityChecks
+{
+    public interface IMountabilityCheckJob : IParentBackgroundJob
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Replay.Core.Contracts.Exchange.MountabilityChecks
+{
+    public interface IMountabilityCheckQueueEntryFactory
+    {
+        IMountabilityCheckQueueEntry Create(MountabilityCheckJobRequest mountabilityCheckJobRequest, IMountabilityCheckQueueService mountabilityQueueService);
+    }
+}
