@@ -14,6 +14,7 @@ using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 
@@ -22,7 +23,28 @@ namespace Replay.Core.Contracts.Settings
     [DataContract(Name = "coreSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CoreSettings
     {
+        [DataMember(Name = "displayName")]
+        public string DisplayName { get; set; }
+
+        [DataMember(Name = "installPath")]
+        public string InstallPath { get; set; }
+
+        [DataMember(Name = "allowCsvfsProtection")]
+        public bool AllowCsvfsProtection { get; set; }
+
         [DataMember(Name = "enableHttpTracking")]
         public bool EnableHttpTracking { get; set; }
+
+        [DataMember(Name = "repairAgentsAfterCertificatesUpgrade")]
+        public bool RepairAgentsAfterCertificatesUpgrade { get; set; }
+
+        [DataMember(Name = "runRepositoryIntegrityCheckAfterUpgrade")]
+        public bool RunRepositoryIntegrityCheckAfterUpgrade { get; set; }
+
+        [DataMember(Name = "lastShutdownState")]
+        public CoreDirtyShutdownState LastShutdownState { get; set; }
+
+        [DataMember(Name = "dirtyShutdown")]
+        public CoreDirtyShutdownState DirtyShutdown { get; set; }
     }
 }

@@ -14,6 +14,7 @@ using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 
@@ -21,5 +22,7 @@ namespace Replay.Core.Contracts.Settings
 {
     public interface ICoreSettingsService
     {
+        CoreSettings ReadConfiguration();
+        void WriteConfiguration(CoreSettings coreSettings);
     }
 }

@@ -13,6 +13,7 @@ using Replay.Core.Contracts.VSphere;
 using Replay.Core.Contracts.HyperV.SettingsConfiguration;
 using Replay.Core.Contracts.Export;
 using Replay.Core.Contracts.O3E.Phantom.Migration;
+using Replay.Core.Contracts.Events.Configuration;
 using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
@@ -23,6 +24,7 @@ using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 

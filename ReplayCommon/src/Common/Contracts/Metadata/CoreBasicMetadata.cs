@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    [DataContract(Name = "coreBasicMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class CoreBasicMetadata
+    {
+        [DataMember(Name = "id")]
+        public Guid Id { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "version")]
+        public Version Version { get; set; }
+    }
+}
