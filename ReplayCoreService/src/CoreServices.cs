@@ -13,6 +13,9 @@ namespace Replay.Core.Service
             // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsStorage));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsServiceEvents));
+            // P1: the Core's own settings (display name, clean-stop tracking) and metadata (its id kept in the configuration).
+            host.AddService(typeof(Replay.Core.Implementation.Cores.CoreSettingsService));
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Metadata.CoreMetadataService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));

@@ -14,7 +14,7 @@ namespace Replay.Core.Implementation.Metadata
     {
         private const string EnableO3EOptionName = "enableO3E";
 
-        private bool? _isO3EEnabled = false;
+        private bool? _isO3EEnabled;
 
         public bool IsO3EEnabled
         {
@@ -25,7 +25,7 @@ namespace Replay.Core.Implementation.Metadata
                     bool actualValue;
                     this._isO3EEnabled = bool.TryParse(
                         ConfigurationManager.AppSettings.Get(CoreFeaturesProvider.EnableO3EOptionName),
-                        out actualValue);
+                        out actualValue) && actualValue;
                 }
                 return _isO3EEnabled.Value;
             }

@@ -14,6 +14,12 @@ namespace Replay.Common.Contracts.Metadata
     [DataContract(Name = "coreMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CoreMetadata
     {
+        [DataMember(Name = "oSVersion")]
+        public string OSVersion { get; set; }
+
+        [DataMember(Name = "physicalMemory")]
+        public ulong PhysicalMemory { get; set; }
+
         [DataMember(Name = "coreId")]
         public Guid CoreId { get; set; }
 
