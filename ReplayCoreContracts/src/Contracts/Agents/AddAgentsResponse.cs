@@ -29,5 +29,8 @@ namespace Replay.Core.Contracts.Agents
     {
         [DataMember(Name = "agentInfoSummaryCollection")]
         public AgentInfoSummaryCollection AgentInfoSummaryCollection { get; set; }
+
+        [DataMember(Name = "error")]
+        public ServerError Error { get; set; }
     }
 }

@@ -48,6 +48,9 @@ namespace Replay.Core.Contracts.Agents
         [DataMember(Name = "volumesWithInvalidUsedCapacity")]
         public long VolumesWithInvalidUsedCapacity { get; set; }
 
+        [DataMember(Name = "lastConnectionError")]
+        public ServerError LastConnectionError { get; set; }
+
         [DataMember(Name = "volumesAvailableForProtection")]
         public VolumesCollection VolumesAvailableForProtection { get; set; }
 

@@ -171,11 +171,20 @@ namespace Replay.Core.Contracts.Agents
         [DataMember(Name = "clusterType")]
         public ClusterTypes ClusterType { get; set; }
 
+        [DataMember(Name = "lastConnectionError")]
+        public ServerError LastConnectionError { get; set; }
+
         [DataMember(Name = "masterCoreInfo")]
         public RemoteMasterCoreInfo MasterCoreInfo { get; set; }
 
+        [DataMember(Name = "recoveryPointsInfo")]
+        public AgentRecoveryPointsInfo RecoveryPointsInfo { get; set; }
+
         [DataMember(Name = "repositoryStatus")]
         public RepositoryStatus RepositoryStatus { get; set; }
+
+        [DataMember(Name = "repositoryType")]
+        public RepositoryType RepositoryType { get; set; }
 
         [DataMember(Name = "slaveCoreInfoItems")]
         public List<RemoteSlaveCoreInfo> SlaveCoreInfoItems { get; set; } = new List<RemoteSlaveCoreInfo>();

@@ -100,5 +100,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "slaveCoreSummaryInfo")]
         public List<ReplicationCoreSummaryInfo> SlaveCoreSummaryInfo { get; set; } = new List<ReplicationCoreSummaryInfo>();
+
+        [DataMember(Name = "realId")]
+        public Guid RealId { get; set; }
     }
 }

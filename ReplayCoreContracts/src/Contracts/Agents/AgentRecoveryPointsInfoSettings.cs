@@ -59,5 +59,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "secondaryRepositoryName")]
         public string SecondaryRepositoryName { get; set; }
+
+        [DataMember(Name = "repositoryType")]
+        public RepositoryType RepositoryType { get; set; }
     }
 }

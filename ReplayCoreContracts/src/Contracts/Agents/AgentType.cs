@@ -308,5 +308,14 @@ namespace Replay.Core.Contracts.Agents
 
         [EnumMember]
         Default,
+
+        [EnumMember]
+        Component,
+
+        [EnumMember]
+        ExchangeMailboxRestore,
+
+        [EnumMember]
+        VSphereMailboxRestore,
     }
 }

@@ -5,9 +5,12 @@ using System.Runtime.Serialization;
 using System.IO;
 using System.Threading;
 using Replay.Agent.Contracts.Transfer;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Oracle;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Rollback;
+using Replay.Common.Contracts.Sql;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
@@ -15,10 +18,12 @@ using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -39,10 +44,14 @@ namespace Replay.Core.Contracts.Agents
         void KeepSessionAliveDirectToTarget();
         void DeleteSnapshot(Guid snapshotSetId, TimeSpan deleteSnapshotTimeout, DeleteSnapshotRequest request, CancellationToken cancellationToken);
         Stream StreamVolumePhysicalDisks(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
+        DriverMetadata GetDriverMetadata(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
+        DriverMetadata GetDriverMetadataDirectToTarget(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
         Stream GetVolumeChangedBlocks(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
         Stream GetVolumeChangedBlocksDirectToTarget(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
         Stream GetVolumeAllocatedBlocks(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
         Stream GetVolumeAllocatedBlocksDirectToTarget(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
+        void SetDriverMetadata( Guid snapshotSetId, VolumeName volumeName, DriverMetadata driverMetadata, CancellationToken cancellationToken);
+        void SetDriverMetadataDirectToTarget( Guid snapshotSetId, VolumeName volumeName, DriverMetadata driverMetadata, CancellationToken cancellationToken);
         void SetVolumeEnablement(Guid snapshotSetId, VolumeName volumeName, VolumeEnablement enablement, CancellationToken cancellationToken);
         void SetVolumeEnablementDirectToTarget( Guid snapshotSetId, VolumeName volumeName, VolumeEnablement enablement, CancellationToken cancellationToken);
         void DeleteChangeLogsAndMarkCleanDirectToTarget( Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
@@ -80,5 +89,12 @@ namespace Replay.Core.Contracts.Agents
         void CancelExchangeServerCommand();
         void CancelAttachabilityCheck();
         void StartAttachabilityCheck();
+        AttachabilityCheckStatus GetAttachabilityCheckStatus();
+        StringCollection GetOracleTnsNames(string oracleHomeName);
+        bool VerifyOracleInstanceCredentials(Common.Contracts.Metadata.Oracle.InstanceCredentials credentials);
+        void DisableBackupModeForOracleDatabase(OracleInstanceMetadataCredentials instanceCredentials);
+        void StartOracleInstanceService(OracleInstanceMetadataCredentials instanceCredentials);
+        void OpenOracleDatabase(OracleInstanceMetadataCredentials instanceMetadataCredentials);
+        OracleMetadata GetOracleMetadata(MetadataCredentials metadataCredentials);
     }
 }

@@ -5,9 +5,12 @@ using System.Runtime.Serialization;
 using System.IO;
 using System.Threading;
 using Replay.Agent.Contracts.Transfer;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Oracle;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Rollback;
+using Replay.Common.Contracts.Sql;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
@@ -15,10 +18,12 @@ using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
 
 namespace Replay.Core.Contracts.Agents
 {

@@ -35,5 +35,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "pausedUntilUpgrade")]
         public bool PausedUntilUpgrade { get; set; }
+
+        [DataMember(Name = "pauseInterval")]
+        public TimeSpan PauseInterval { get; set; }
     }
 }

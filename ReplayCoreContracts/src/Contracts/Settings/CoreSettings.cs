@@ -46,5 +46,8 @@ namespace Replay.Core.Contracts.Settings
 
         [DataMember(Name = "dirtyShutdown")]
         public CoreDirtyShutdownState DirtyShutdown { get; set; }
+
+        [DataMember(Name = "protectedMachineConnectVerificationTimeout")]
+        public TimeSpan ProtectedMachineConnectVerificationTimeout { get; set; }
     }
 }

@@ -53,5 +53,8 @@ namespace Replay.Core.Contracts.StatusSummary
 
         [DataMember(Name = "recoveryPointCount")]
         public ulong RecoveryPointCount { get; set; }
+
+        [DataMember(Name = "repositoryMaintenanceState")]
+        public RepositoryMaintenanceState RepositoryMaintenanceState { get; set; }
     }
 }

@@ -16,5 +16,8 @@ namespace Replay.Common.Contracts.Metadata
     {
         [DataMember(Name = "isEnabled")]
         public bool IsEnabled { get; set; }
+
+        [DataMember(Name = "errorDetails")]
+        public ServerError ErrorDetails { get; set; }
     }
 }

@@ -48,5 +48,6 @@ namespace Replay.Core.Contracts.Agents.Configuration
         IConfigurator<AgentHyperVServerProtectionSettings> HyperVServerProtectionSettings { get; }
         IConfigurator<AgentHyperVVirtualMachineProtectionSettings> HyperVVirtualMachineProtectionSettings { get; }
         IConfigurator<AgentMigrationProgressInfo> AgentMigration { get; }
+        IConfigurator<AgentAlertSettings> AlertSettings { get; }
     }
 }

@@ -9,12 +9,15 @@ using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
 
 namespace Replay.Core.Contracts.HyperV.Agents
 {

@@ -27,5 +27,11 @@ namespace Replay.Core.Contracts.Metadata.Cache
     {
         [DataMember(Name = "agentMetadataUpdatePeriod")]
         public TimeSpan AgentMetadataUpdatePeriod { get; set; }
+
+        [DataMember(Name = "connectionErrorUpdatePeriod")]
+        public TimeSpan ConnectionErrorUpdatePeriod { get; set; }
+
+        [DataMember(Name = "coreMetadataUpdatePeriod")]
+        public TimeSpan CoreMetadataUpdatePeriod { get; set; }
     }
 }

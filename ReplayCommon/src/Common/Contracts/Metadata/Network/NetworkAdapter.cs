@@ -22,5 +22,8 @@ namespace Replay.Common.Contracts.Metadata.Network
 
         [DataMember(Name = "productName")]
         public string ProductName { get; set; }
+
+        [DataMember(Name = "isEnabled")]
+        public bool IsEnabled { get; set; }
     }
 }
