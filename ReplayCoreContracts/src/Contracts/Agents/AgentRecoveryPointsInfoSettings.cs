@@ -13,11 +13,14 @@ using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -56,5 +59,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "secondaryRepositoryName")]
         public string SecondaryRepositoryName { get; set; }
+
+        [DataMember(Name = "repositoryType")]
+        public RepositoryType RepositoryType { get; set; }
     }
 }
