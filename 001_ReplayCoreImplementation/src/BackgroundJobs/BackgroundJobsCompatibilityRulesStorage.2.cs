@@ -31,45 +31,6 @@ namespace Replay.Core.Implementation.BackgroundJobs
         #region Jobs rules
 
         /// <summary>
-        /// Rules for these jobs are kept in properties without initializers here. The lists below
-        /// are rebuilt each time they are read, because Select is lazy and runs over a new array on
-        /// every access.
-        /// </summary>
-        private IEnumerable<Rule> CheckAgentRecoveryPointsJob { get; }
-
-        private IEnumerable<Rule> RestoreJob { get; }
-
-        private IEnumerable<Rule> RemoteReplicationJob { get; }
-
-        private IEnumerable<Rule> CloudReplicationJob { get; }
-
-        private IEnumerable<Rule> MaintainRepositoryJob { get; }
-
-        private IEnumerable<Rule> DownloadExchangeDllsJob { get; }
-
-        private IEnumerable<Rule> ExportJob { get; }
-
-        private IEnumerable<Rule> ExchangeCheckJobBase { get; }
-
-        private IEnumerable<Rule> RecoveryPointAttachabilityJob { get; }
-
-        private IEnumerable<Rule> LocalMountRecoveryPointJob { get; }
-
-        private IEnumerable<Rule> RollbackJob { get; }
-
-        private IEnumerable<Rule> RollupJob { get; }
-
-        private IEnumerable<Rule> RepositoryReanimateJob { get; }
-
-        private static IEnumerable<Rule> TransferJob { get; set; }
-
-        private IEnumerable<Rule> IndexFileDeleteJob { get; }
-
-        private IEnumerable<Rule> NightlyDeferredDeleteJob { get; }
-
-        private IEnumerable<Rule> RepositoryOptimizationJob { get; }
-
-        /// <summary>
         /// All conflicts are judged per repository, including against another CreateRepositoryJob.
         /// Jobs on other repositories are never blocked by these rules.
         /// </summary>

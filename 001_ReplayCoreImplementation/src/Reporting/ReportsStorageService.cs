@@ -202,6 +202,78 @@ namespace Replay.Core.Implementation.Reporting
             Delete(er => er.EndTime < olderThanUtcTimestamp && er.CoreId == coreId);
         }
 
+        public IDictionary<Guid, JobStatistic> GetJobsStatisticByAgentId(JobInfoFilterParameters filterParameters)
+        {
+            // Counts the final statuses of the matching jobs per agent; a job of several agents
+            // counts for each of them.
+            var result = new Dictionary<Guid, JobStatistic>();
+            foreach (var record in SelectForStatistic(filterParameters))
+            {
+                foreach (var agentId in record.AgentIds ?? new List<Guid>())
+                {
+                    JobStatistic statistic;
+                    if (!result.TryGetValue(agentId, out statistic))
+                    {
+                        statistic = new JobStatistic();
+                        result.Add(agentId, statistic);
+                    }
+                    CountStatus(statistic, record.JobStatus);
+                }
+            }
+            return result;
+        }
+
+        public IDictionary<Guid, IEnumerable<ExtendedJobStatistic>> GetJobsSummaryByAgentId(JobInfoFilterParameters filterParameters)
+        {
+            // As GetJobsStatisticByAgentId, with one statistic per job type of each agent.
+            var result = new Dictionary<Guid, Dictionary<BackgroundJobType, ExtendedJobStatistic>>();
+            foreach (var record in SelectForStatistic(filterParameters))
+            {
+                foreach (var agentId in record.AgentIds ?? new List<Guid>())
+                {
+                    Dictionary<BackgroundJobType, ExtendedJobStatistic> byType;
+                    if (!result.TryGetValue(agentId, out byType))
+                    {
+                        byType = new Dictionary<BackgroundJobType, ExtendedJobStatistic>();
+                        result.Add(agentId, byType);
+                    }
+                    ExtendedJobStatistic statistic;
+                    if (!byType.TryGetValue(record.JobTypeValue, out statistic))
+                    {
+                        statistic = new ExtendedJobStatistic { JobTypeValue = (int)record.JobTypeValue, JobType = record.JobType };
+                        byType.Add(record.JobTypeValue, statistic);
+                    }
+                    CountStatus(statistic, record.JobStatus);
+                }
+            }
+            return result.ToDictionary(x => x.Key, x => (IEnumerable<ExtendedJobStatistic>)x.Value.Values.ToList());
+        }
+
+        private List<JobInfoRecord> SelectForStatistic(JobInfoFilterParameters filterParameters)
+        {
+            var filter = CreateFilterDefinition(filterParameters);
+            return MongoDatabaseStorageService.WithRecords<JobInfoRecord, List<JobInfoRecord>>(collection =>
+                collection.Find(filter)
+                    .Project(x => new JobInfoRecord { JobId = x.JobId, AgentIds = x.AgentIds, JobStatus = x.JobStatus, JobTypeValue = x.JobTypeValue, JobType = x.JobType })
+                    .ToList(CancellationToken));
+        }
+
+        private static void CountStatus(JobStatistic statistic, JobStatus status)
+        {
+            switch (status)
+            {
+                case JobStatus.Success:
+                    statistic.SucceededJobsCount++;
+                    break;
+                case JobStatus.Failed:
+                    statistic.FailedJobsCount++;
+                    break;
+                case JobStatus.Canceled:
+                    statistic.CanceledJobsCount++;
+                    break;
+            }
+        }
+
         private static FilterDefinition<JobInfoRecord> CreateFilterDefinition(
             JobInfoFilterParameters filterParameters)
         {

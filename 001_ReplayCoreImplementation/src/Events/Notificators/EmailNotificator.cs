@@ -10,6 +10,7 @@ using Replay.Core.Contracts.Events.Configuration.AlertsNotificators.Email;
 using Replay.Core.Contracts.Events.EventDefinitions.Notification;
 using Replay.Core.Contracts.Events.Notificators;
 using Replay.Logging;
+using EventDefinitions = Replay.Core.Contracts.Events.EventDefinitions;
 
 namespace Replay.Core.Implementation.Events.Notificators {
     using System.Collections.Generic;

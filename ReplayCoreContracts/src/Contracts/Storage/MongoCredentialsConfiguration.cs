@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using Replay.Core.Contracts.Storage.UserManagement;
 
 namespace Replay.Core.Contracts.Storage
 {

@@ -1,4 +1,4 @@
-namespace Replay.Reporting.Contracts
+namespace Replay.Core.Implementation.Storage
 {
     public enum OrderByDirection
     {

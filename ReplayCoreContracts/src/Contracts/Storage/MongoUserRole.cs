@@ -1,6 +1,6 @@
 using System;
 
-namespace Replay.Core.Contracts.Storage.UserManagement
+namespace Replay.Core.Contracts.Storage
 {
     /// <summary>
     /// A role of a MongoDB user in a database, e.g. "readWrite" in "Replay".

@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace Replay.Core.Contracts.Storage.UserManagement
+namespace Replay.Core.Contracts.Storage
 {
     /// <summary>
     /// A MongoDB user, its password and the database it is defined in.
