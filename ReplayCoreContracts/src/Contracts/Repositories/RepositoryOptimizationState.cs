@@ -9,6 +9,8 @@ namespace Replay.Core.Contracts.Repositories
     {
         [EnumMember] NotSupported,
         [EnumMember] NotOptimized,
-        [EnumMember] NoDataToPerformAnyoptimization
+        [EnumMember] NoDataToPerformAnyoptimization,
+        [EnumMember] Optimizing,
+        [EnumMember] Optimized
     }
 }
