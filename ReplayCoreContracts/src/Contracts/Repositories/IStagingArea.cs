@@ -10,6 +10,8 @@ namespace Replay.Core.Contracts.Repositories
     /// </summary>
     public interface IStagingArea
     {
+        IStagingAreaStorage StagingAreaStorage { get; }
+
         IFileVersionRawBuilder CreateBaseVolumeImage(VolumeImageBuilderParameters builderParameters, AgentAssociation agentAssociation, IFile file, FileVersionParameters fileVersionParameters);
 
         IFileVersionRawBuilder CreateIncrementalVolumeImage(VolumeImageBuilderParameters builderParameters, AgentAssociation agentAssociation, IFile file, FileVersionParameters fileVersionParameters);

@@ -11,10 +11,10 @@ namespace Replay.Core.Contracts.Repositories
     public class StagingAreaFileVersionInfo
     {
         [DataMember]
-        public Guid AgentId { get; set; }
+        public string AgentId { get; set; }
 
         [DataMember]
-        public Guid VolumeId { get; set; }
+        public string VolumeId { get; set; }
 
         [DataMember]
         public uint EpochNumber { get; set; }
