@@ -10,7 +10,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
     /// <summary>
     /// Phantom extended reader, with the same signatures as the non-Phantom one.
     /// </summary>
-    public interface IO3EVolumeSnapshotRawReaderExtended : IO3EVolumeSnapshotRawReader
+    public partial interface IO3EVolumeSnapshotRawReaderExtended : IO3EVolumeSnapshotRawReader
     {
         /// <summary>
         /// context is passed by ref so read state carries across calls.

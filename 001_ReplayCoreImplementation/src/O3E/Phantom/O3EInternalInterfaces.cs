@@ -23,37 +23,8 @@ namespace Replay.Core.Implementation.O3E.Phantom
     /// Extends the raw reader with batched reads into caller-supplied buffers. It is disposable, so
     /// whoever creates it must dispose it.
     /// </summary>
-    public interface IO3EVolumeSnapshotRawReaderExtended : IO3EVolumeSnapshotRawReader, IDisposable
+    public partial interface IO3EVolumeSnapshotRawReaderExtended : IO3EVolumeSnapshotRawReader, IDisposable
     {
-        /// <summary>
-        /// The context is passed by ref, so the call may replace the instance the caller holds. Use
-        /// the variable after the call, not a copy saved before it.
-        /// </summary>
-        [SuppressMessage("Microsoft.Design", "CA1045:DoNotPassTypesByReference", MessageId = "6#", Justification = "Why not?")]
-        void ReadRecordsDataAndMetadata(
-            IBuffer<byte> data,
-            IBuffer<O3ERecordMetadata> metadata,
-            IBuffer<ulong> blockOffsets,
-            IBuffer<O3EDedupeKey> dedupeKeys,
-            IDictionary<ulong, Tuple<uint, uint>> blocksBufferOffsets,
-            uint recordsCount,
-            ref IReadRecordsDataAndMetadataContext context);
-
-        /// <summary>
-        /// Overload that also takes an allocation bitmap. The ref context follows the same rule as
-        /// the overload above.
-        /// </summary>
-        [SuppressMessage("Microsoft.Design", "CA1045:DoNotPassTypesByReference", MessageId = "7#", Justification = "Why not?")]
-        void ReadRecordsDataAndMetadata(
-            IBuffer<byte> data,
-            IBuffer<O3ERecordMetadata> metadata,
-            IBuffer<ulong> blockOffsets,
-            IBuffer<O3EDedupeKey> dedupeKeys,
-            IDictionary<ulong, Tuple<uint, uint>> blocksBufferOffsets,
-            uint recordsCount,
-            IBitmap allocationBitmap,
-            ref IReadRecordsDataAndMetadataContext context);
-
         IList<ulong> GetIndexEntries(ulong offset, uint count);
     }
 

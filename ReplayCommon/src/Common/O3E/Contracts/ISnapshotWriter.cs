@@ -28,7 +28,10 @@ namespace Replay.Common.O3E.Contracts
     public interface ISnapshotWriter : IDisposable
     {
         // Writes snapshot data at byte offsets.
-        void Write(IBuffer buffer, ulong offset, ulong length);
+        void Write(IBuffer buffer, ulong offset, uint length);
+        void Write(IBuffer<byte> buffer, ulong offset, uint length);
+        // Writes stored (already processed) records as they are, blockLength blocks from blockOffset.
+        void WriteRaw(IBuffer buffer, ulong blockOffset, uint blockLength);
         void Flush();
     }
 }
