@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
+using Replay.Common.Containers.Implementation.Memory;
 using Replay.Common.Contracts.O3E.Phantom.Tape.Device;
 using Replay.Common.Implementation.Utilities;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
@@ -48,6 +50,14 @@ namespace Replay.Core.Implementation.O3E.Phantom.DirectReplication
             WarnIfPacketHasErrorStatus(dataPacket);
 
             connection.HandleRemoteDataPacket(dataPacket);
+        }
+
+        public void HandleRemoteDataPacket(Stream dataStream)
+        {
+            using (var dataPacket = O3EDataPacketHelper.StreamToDataPacket(dataStream, new MemoryAllocator()))
+            {
+                HandleRemoteDataPacket(dataPacket);
+            }
         }
 
         public void Start()

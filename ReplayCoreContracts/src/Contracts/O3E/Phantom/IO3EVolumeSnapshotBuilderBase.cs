@@ -40,6 +40,7 @@ using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
 using Replay.Core.Contracts.O3E.Phantom.VolumeSnapshot;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
@@ -48,11 +49,6 @@ namespace Replay.Core.Contracts.O3E.Phantom
 {
     public interface IO3EVolumeSnapshotBuilderBase : IDisposable
     {
-        string SnapshotName { get; }
-        Guid AgentId { get; }
-        Guid VolumeDriverId { get; }
-        uint EpochNumber { get; }
-        O3EVolumeSnapshotCreationState State { get; }
         void WriteCustomMetadata<T>(string name, T value);
         T ReadCustomMetadata<T>(string name);
         IO3EVolumeSnapshot Commit(CancellationToken cancellationToken);
