@@ -35,6 +35,7 @@ using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Service;
 using Replay.Core.Contracts.Events.EventDefinitions.VolumeImages;
 using Replay.Core.Contracts.O3E.Phantom.MetadataCaching;
 using Replay.Core.Contracts.O3E.Phantom.Migration;
+using Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment;
 using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
 using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
 using Replay.Core.Contracts.O3E.Phantom.VolumeSnapshot;
