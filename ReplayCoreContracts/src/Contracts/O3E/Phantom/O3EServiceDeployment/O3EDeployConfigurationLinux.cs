@@ -33,6 +33,7 @@ using Replay.Core.Contracts.Events.EventDefinitions.R3.Migration;
 using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Repository;
 using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Service;
 using Replay.Core.Contracts.Events.EventDefinitions.VolumeImages;
+using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.O3E.Phantom.MetadataCaching;
 using Replay.Core.Contracts.O3E.Phantom.Migration;
 using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
@@ -40,23 +41,23 @@ using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
 using Replay.Core.Contracts.O3E.Phantom.VolumeSnapshot;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
-namespace Replay.Core.Contracts.O3E.Phantom
+namespace Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment
 {
     [DataContract]
-    public class O3ERemoteSnapshotFileInfo
+    public class O3EDeployConfigurationLinux : O3EDeployConfiguration
     {
-        // Where the data file of a snapshot being replicated lives on the target's O3E server.
+        /// <summary>The distribution found on the machine.</summary>
         [DataMember]
-        public string HostName { get; set; }
+        public string Distributive { get; set; }
 
-        [DataMember]
-        public string FullPath { get; set; }
-
-        [DataMember]
-        public ulong Scid { get; set; }
+        public override bool IsLinux()
+        {
+            return true;
+        }
     }
 }
