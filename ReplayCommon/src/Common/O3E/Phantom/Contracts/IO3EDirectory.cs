@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,13 +11,16 @@ using Replay.Common.Contracts;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Contracts.VirtualDiskDriver;
 using Replay.Common.O3E.Phantom.Contracts.Diagnostic;
+using Replay.Common.O3E.Phantom.Contracts.DvmCompatibility;
 using Replay.Common.O3E.Phantom.Contracts.Internal.LockingPolicy;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data.StorageLayerApiTypes;
 using Replay.Common.O3E.Phantom.Contracts.Operations.O3E;
 using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Common.O3E.Phantom.Implementation;
 using Replay.Common.O3E.Phantom.Implementation.Internal;
+using Replay.Common.O3E.Phantom.Implementation.Internal.DvmCompatibility;
 using Replay.Common.O3E.Phantom.Implementation.Internal.LockingPolicy;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
@@ -25,6 +29,7 @@ namespace Replay.Common.O3E.Phantom.Contracts
 {
     public interface IO3EDirectory
     {
+        IO3ESnapshotDataFile CreateSnapshotFile(string name, O3ESnapshotFileOpenInfo openInfo);
         string Name { get; }
         string FullPath { get; }
         IEnumerable<IO3EDirectory> Subdirectories { get; }

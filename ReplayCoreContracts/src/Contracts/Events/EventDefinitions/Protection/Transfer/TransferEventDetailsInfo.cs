@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Transfer
+{
+    /// <summary>
+    /// The details of a transfer event: the machine, its volumes and what kind of transfer it is.
+    /// </summary>
+    [DataContract(Namespace = "http://replay.com/events")]
+    public class TransferEventDetailsInfo : EventDetailsInfo
+    {
+        public TransferEventDetailsInfo()
+        {
+        }
+
+        /// <summary>
+        /// A copy of other's transfer details, for the details types derived from this one.
+        /// </summary>
+        protected TransferEventDetailsInfo(TransferEventDetailsInfo other)
+        {
+            if (other == null)
+            {
+                return;
+            }
+
+            AgentIds = other.AgentIds;
+            AgentDisplayName = other.AgentDisplayName;
+            RepositoryId = other.RepositoryId;
+            JobId = other.JobId;
+            ErrorDetails = other.ErrorDetails;
+            VolumeNames = other.VolumeNames;
+            BaseImageSize = other.BaseImageSize;
+            IncrementalImageSize = other.IncrementalImageSize;
+            RequestType = other.RequestType;
+            ImageType = other.ImageType;
+            WithLogTruncationLabel = other.WithLogTruncationLabel;
+        }
+
+        [DataMember]
+        public string VolumeNames { get; set; }
+
+        [DataMember]
+        public ulong BaseImageSize { get; set; }
+
+        [DataMember]
+        public ulong IncrementalImageSize { get; set; }
+
+        [DataMember]
+        public string RequestType { get; set; }
+
+        [DataMember]
+        public string ImageType { get; set; }
+
+        [DataMember]
+        public string WithLogTruncationLabel { get; set; }
+    }
+}
