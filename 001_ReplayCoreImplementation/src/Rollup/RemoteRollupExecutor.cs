@@ -50,7 +50,7 @@ namespace Replay.Core.Implementation.Rollup
     /// <summary>
     /// Apply rollup against agent identified by <paramref name="agentId"/>
     /// </summary>
-    public Task StartRemoteRollup(Guid agentId, IEnumerable<RecoveryPoints.RollupGranularityCell> granularityCells)
+    public Task StartRemoteRollup(Guid agentId, IEnumerable<RollupGranularityCell> granularityCells)
     {
       _logger.Debug("Starting remote rollup on agent with id '{0}'", agentId);
 
@@ -70,7 +70,7 @@ namespace Replay.Core.Implementation.Rollup
     /// <summary>
     /// Creates plan for remote rollup
     /// </summary>
-    void GetPlan(Guid agentActicityId, IEnumerable<RecoveryPoints.RollupGranularityCell> granularityCells)
+    void GetPlan(Guid agentActicityId, IEnumerable<RollupGranularityCell> granularityCells)
     {
       AgentInfoSummary agentInfoSummary = _agentsProvider.AllKnownAgents[agentActicityId].GetInfoSummary();
 
@@ -134,7 +134,7 @@ namespace Replay.Core.Implementation.Rollup
       }
     }
 
-    static GranularityCell ToGranularityCell(RecoveryPoints.RollupGranularityCell rollupCell)
+    static GranularityCell ToGranularityCell(RollupGranularityCell rollupCell)
     {
       return new GranularityCell
       {

@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.FileSearch
+{
+    [Event(EventLevel.Information)]
+    public class FileSearchCanceledEvent : EventBase<FileSearchDetailsInfo>
+    {
+    }
+}

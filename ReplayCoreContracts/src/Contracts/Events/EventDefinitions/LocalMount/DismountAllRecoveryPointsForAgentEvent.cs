@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.LocalMount
+{
+    [Event(EventLevel.Information)]
+    public class DismountAllRecoveryPointsForAgentEvent : EventBase<LocalDismountEventDetailsInfo>
+    {
+    }
+}

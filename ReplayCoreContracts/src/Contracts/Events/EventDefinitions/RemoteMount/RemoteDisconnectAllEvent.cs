@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.RemoteMount
+{
+    [Event(EventLevel.Information)]
+    public class RemoteDisconnectAllEvent : EventBase<RemoteMountEventDetailsInfo>
+    {
+    }
+}
