@@ -10,12 +10,25 @@ namespace Replay.Core.Service
     {
         public static void Register(ServiceHost.Implementation.Hosting.ServiceHost host, IContainer container)
         {
+            // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsStorage));
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsServiceEvents));
+
+            // P4: O3E (pooled record buffers, unmanaged packet memory)
+            container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));
+            container.RegisterType(typeof(Common.Containers.Contracts.Memory.IMemoryAllocator), typeof(Common.Containers.Implementation.Memory.MemoryAllocator));
+
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.Vmdk.IVmdkVirtualDiskFactory), typeof(Common.Implementation.Virtualization.Vmdk.VmdkVirtualDiskFactory));
             container.RegisterType(typeof(Contracts.VSphere.IEsxAgentsService), typeof(Implementation.VSphere.EsxAgentsService));
             host.AddService(typeof(Implementation.VSphere.VSphereService));
+            // P7: replication and cloud
+            container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
+            container.RegisterType(typeof(Common.Contracts.ApplicationId.IApplicationIdService), typeof(Common.Implementation.ApplicationId.ApplicationIdService));
+            container.RegisterType(typeof(Contracts.CloudCommunication.ICloudCertificateService), typeof(Implementation.CloudCommunication.CloudCertificateService));
+            host.AddService(typeof(Implementation.CloudCommunication.CloudCommunicationConfigurationService));
         }
     }
 }

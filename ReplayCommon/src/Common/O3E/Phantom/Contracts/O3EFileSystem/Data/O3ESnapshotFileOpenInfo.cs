@@ -12,9 +12,9 @@ using Replay.Common.Contracts.Repositories;
 using Replay.Common.Contracts.VirtualDiskDriver;
 using Replay.Common.O3E.Phantom.Contracts;
 using Replay.Common.O3E.Phantom.Contracts.Diagnostic;
+using Replay.Common.O3E.Phantom.Contracts.DvmCompatibility;
 using Replay.Common.O3E.Phantom.Contracts.Internal.LockingPolicy;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem;
-using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data.StorageLayerApiTypes;
 using Replay.Common.O3E.Phantom.Contracts.Operations.O3E;
 using Replay.Common.O3E.Phantom.Contracts.Storage;
@@ -25,17 +25,34 @@ using Replay.Common.O3E.Phantom.Implementation.Internal.LockingPolicy;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
-namespace Replay.Common.O3E.Phantom.Contracts.DvmCompatibility
+namespace Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data
 {
-    /// <summary>
-    /// The metadata of a stored O3E record: the dedupe-volume style metadata of its plain data, then the length it is
-    /// stored with.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public struct O3ERecordMetadata
+    [DataContract]
+    public class O3ESnapshotFileOpenInfo
     {
-        public DvmRecordMetadata RecordMetadata;
+        // How a snapshot file is opened on the storage server.
+        [DataMember]
+        public Guid VolumeId { get; set; }
 
-        public uint Size;
+        [DataMember]
+        public StorageImageType ImageType { get; set; }
+
+        [DataMember]
+        public ulong Size { get; set; }
+
+        [DataMember]
+        public uint BlockSize { get; set; }
+
+        [DataMember]
+        public bool Partial { get; set; }
+
+        [DataMember]
+        public ulong Scid { get; set; }
+
+        [DataMember]
+        public bool CreateAfterRollback { get; set; }
+
+        [DataMember]
+        public ulong RollbackImageScid { get; set; }
     }
 }

@@ -10,8 +10,8 @@ using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Contracts.VirtualDiskDriver;
-using Replay.Common.O3E.Contracts;
 using Replay.Common.O3E.Contracts.Diagnostic;
+using Replay.Common.O3E.Contracts.DvmCompatibility;
 using Replay.Common.O3E.Contracts.O3EFileSystem;
 using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Contracts.Operations.O3E;
@@ -23,17 +23,17 @@ using Replay.Common.O3E.Implementation.Internal.DvmCompatibility;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
-namespace Replay.Common.O3E.Contracts.DvmCompatibility
+namespace Replay.Common.O3E.Contracts
 {
     /// <summary>
-    /// The metadata of a stored O3E record: the dedupe-volume style metadata of its plain data, then the length it is
-    /// stored with.
+    /// A record whose checksum did not match: where (in blocks from the start of what was checked) and the two checksums.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public struct O3ERecordMetadata
+    public struct RecordCheckResult
     {
-        public DvmRecordMetadata RecordMetadata;
+        public ulong Offset { get; set; }
 
-        public uint Size;
+        public DvmChecksumKey ExpectedDvmChecksumKey { get; set; }
+
+        public DvmChecksumKey CurrentDvmChecksumKey { get; set; }
     }
 }
