@@ -104,6 +104,9 @@ namespace Replay.Core.Contracts.Transfer
         [DataMember(Name = "isTransferEncrypted")]
         public bool IsTransferEncrypted { get; set; }
 
+        [DataMember(Name = "useDefaultMaxRetries")]
+        public bool UseDefaultMaxRetries { get; set; }
+
         [DataMember(Name = "excludedWriterIds")]
         public Collection<ExcludedWriter> ExcludedWriterIds { get; set; }
 

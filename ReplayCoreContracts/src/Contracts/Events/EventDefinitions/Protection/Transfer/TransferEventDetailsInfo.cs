@@ -24,7 +24,7 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Transfer
                 return;
             }
 
-            AgentIds = other.AgentIds;
+            base.AgentIds = other.AgentIdsCollection;
             AgentDisplayName = other.AgentDisplayName;
             RepositoryId = other.RepositoryId;
             JobId = other.JobId;
@@ -36,6 +36,18 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Transfer
             ImageType = other.ImageType;
             WithLogTruncationLabel = other.WithLogTruncationLabel;
         }
+
+        /// <summary>
+        /// The machines of the transfer. Callers may give any sequence of ids; it is kept in the
+        /// base collection, which is what is serialized.
+        /// </summary>
+        public new IEnumerable<Guid> AgentIds
+        {
+            get { return base.AgentIds; }
+            set { base.AgentIds = value == null ? null : new Replay.Core.Contracts.Agents.AgentIdsCollection(value); }
+        }
+
+        private Replay.Core.Contracts.Agents.AgentIdsCollection AgentIdsCollection => base.AgentIds;
 
         [DataMember]
         public string VolumeNames { get; set; }
