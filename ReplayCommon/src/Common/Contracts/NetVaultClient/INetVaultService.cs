@@ -8,5 +8,12 @@ namespace Replay.Common.Contracts.NetVaultClient
     {
         TapeBackup GetSnapshot(string backupId);
         Guid RunRestoreJob(string backupId, string targetPath);
+
+        /// <summary>
+        /// Writes the folder at sourcePath to tape; returns the id of the tape job.
+        /// </summary>
+        Guid RunBackupJob(string sourcePath, string backupName);
+
+        NetVaultJobStatus GetJobStatus(Guid jobId);
     }
 }
