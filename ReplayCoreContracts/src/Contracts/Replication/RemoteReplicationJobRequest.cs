@@ -1,21 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Core.Contracts.BackgroundJobs;
 
 namespace Replay.Core.Contracts.Replication
 {
     [Serializable]
     [DataContract(Name = "remoteReplicationJobRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class RemoteReplicationJobRequest
+    public class RemoteReplicationJobRequest : BackgroundJobRequest
     {
-
-        [DataMember(Name = "agentIds")]
-        public List<Guid> AgentIds { get; set; }
-
         [DataMember(Name = "remoteMasterCoreId")]
         public Guid RemoteMasterCoreId { get; set; }
 
         [DataMember(Name = "remoteReplicationSyncJobTimeout")]
         public TimeSpan RemoteReplicationSyncJobTimeout { get; set; }
+
+        [DataMember(Name = "backgroundJobInfo")]
+        public BackgroundJobInfo BackgroundJobInfo { get; set; }
     }
 }

@@ -1,0 +1,9 @@
+namespace Replay.Core.Implementation.Replication.Jobs
+{
+    /// <summary>
+    /// Receives the Exchange libraries that the source Core uploads.
+    /// </summary>
+    public class RemoteReplicationUploadExchangeDllsJobRequest : RemoteReplicationChildJobRequest
+    {
+    }
+}
