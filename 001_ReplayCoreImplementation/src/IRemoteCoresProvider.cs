@@ -15,17 +15,17 @@ namespace Replay.Core.Implementation
         /// <summary>
         /// Every known master core by id, whatever its pairing state (a snapshot).
         /// </summary>
-        IDictionary<Guid, IRemoteMasterCore> AllMasterCores { get; }
+        IReadOnlyDictionary<Guid, IRemoteMasterCore> AllMasterCores { get; }
 
         /// <summary>
         /// The master cores that are paired and not removed, pending, ignored or denied (a snapshot).
         /// </summary>
-        IDictionary<Guid, IRemoteMasterCore> WorkingMasterCores { get; }
+        IReadOnlyDictionary<Guid, IRemoteMasterCore> WorkingMasterCores { get; }
 
         /// <summary>
         /// Every known slave core by id (a snapshot).
         /// </summary>
-        IDictionary<Guid, IRemoteSlaveCore> AllSlaveCores { get; }
+        IReadOnlyDictionary<Guid, IRemoteSlaveCore> AllSlaveCores { get; }
 
     }
 }

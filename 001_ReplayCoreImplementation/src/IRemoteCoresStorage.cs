@@ -9,7 +9,7 @@ namespace Replay.Core.Implementation
         /// <summary>
         /// The master cores whose pairing request waits for an answer (a snapshot).
         /// </summary>
-        IDictionary<Guid, IRemoteMasterCore> PendingPairingMasterCores { get; }
+        IReadOnlyDictionary<Guid, IRemoteMasterCore> PendingPairingMasterCores { get; }
 
         void AddMasterCore(IRemoteMasterCore core);
 

@@ -12,7 +12,7 @@ namespace Replay.Core.Implementation.Replication
         /// <summary>
         /// The master core whose client certificate has the given thumbprint, or null.
         /// </summary>
-        public static IRemoteMasterCore FindByThumbprint(this IDictionary<Guid, IRemoteMasterCore> cores, string thumbprint)
+        public static IRemoteMasterCore FindByThumbprint(this IReadOnlyDictionary<Guid, IRemoteMasterCore> cores, string thumbprint)
         {
             if (cores == null || string.IsNullOrEmpty(thumbprint))
             {
@@ -25,7 +25,7 @@ namespace Replay.Core.Implementation.Replication
         /// <summary>
         /// The master core whose current pairing request has the given id, or null.
         /// </summary>
-        public static IRemoteMasterCore FindByRequestId(this IDictionary<Guid, IRemoteMasterCore> cores, Guid requestId)
+        public static IRemoteMasterCore FindByRequestId(this IReadOnlyDictionary<Guid, IRemoteMasterCore> cores, Guid requestId)
         {
             if (cores == null)
             {
@@ -36,9 +36,25 @@ namespace Replay.Core.Implementation.Replication
         }
 
         /// <summary>
+        /// The master core with the given display name (case ignored), or null.
+        /// </summary>
+        public static IRemoteMasterCore FindByName(this IReadOnlyDictionary<Guid, IRemoteMasterCore> cores, string name)
+        {
+            return cores == null ? null : cores.Values.FirstOrDefault(core => string.Equals(core.DisplayName, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The slave core with the given display name (case ignored), or null.
+        /// </summary>
+        public static IRemoteSlaveCore FindByName(this IReadOnlyDictionary<Guid, IRemoteSlaveCore> cores, string name)
+        {
+            return cores == null ? null : cores.Values.FirstOrDefault(core => string.Equals(core.DisplayName, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
         /// The replicated agents with the given id on every slave core.
         /// </summary>
-        public static IEnumerable<IRemoteReplicatedSlaveAgent> GetAllReplicatedAgents(this IDictionary<Guid, IRemoteSlaveCore> cores, Guid agentId)
+        public static IEnumerable<IRemoteReplicatedSlaveAgent> GetAllReplicatedAgents(this IReadOnlyDictionary<Guid, IRemoteSlaveCore> cores, Guid agentId)
         {
             if (cores == null)
             {

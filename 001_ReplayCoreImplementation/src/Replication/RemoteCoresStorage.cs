@@ -20,17 +20,17 @@ namespace Replay.Core.Implementation.Replication
 
         public event EventHandler<RemoteCoreEventArgs> CoreAddedToReplication;
 
-        public IDictionary<Guid, IRemoteMasterCore> AllMasterCores
+        public IReadOnlyDictionary<Guid, IRemoteMasterCore> AllMasterCores
         {
             get { return _masterCores.ToDictionary(kv => kv.Key, kv => kv.Value); }
         }
 
-        public IDictionary<Guid, IRemoteMasterCore> WorkingMasterCores
+        public IReadOnlyDictionary<Guid, IRemoteMasterCore> WorkingMasterCores
         {
             get { return _masterCores.Where(kv => IsWorking(kv.Value)).ToDictionary(kv => kv.Key, kv => kv.Value); }
         }
 
-        public IDictionary<Guid, IRemoteMasterCore> PendingPairingMasterCores
+        public IReadOnlyDictionary<Guid, IRemoteMasterCore> PendingPairingMasterCores
         {
             get
             {
@@ -40,7 +40,7 @@ namespace Replay.Core.Implementation.Replication
             }
         }
 
-        public IDictionary<Guid, IRemoteSlaveCore> AllSlaveCores
+        public IReadOnlyDictionary<Guid, IRemoteSlaveCore> AllSlaveCores
         {
             get { return _slaveCores.ToDictionary(kv => kv.Key, kv => kv.Value); }
         }

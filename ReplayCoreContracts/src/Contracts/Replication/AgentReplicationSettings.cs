@@ -11,5 +11,8 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "agentRemoteSlaveCoreSettings")]
         public List<AgentRemoteSlaveCoreSetting> AgentRemoteSlaveCoreSettings { get; set; }
+
+        [DataMember(Name = "priority")]
+        public AgentReplicationPriority Priority { get; set; }
     }
 }

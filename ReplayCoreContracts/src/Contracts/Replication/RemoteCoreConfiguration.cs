@@ -8,6 +8,11 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "remoteCoreConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemoteCoreConfiguration
     {
+        public RemoteCoreConfiguration()
+        {
+            CreationDate = DateTime.UtcNow;
+        }
+
         [DataMember(Name = "id")]
         public Guid Id { get; set; }
 
@@ -16,5 +21,13 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "creationDate")]
         public DateTime CreationDate { get; set; }
+        
+        /// <summary>
+        /// When the partner was added; entries stored before the date was kept count as the oldest.
+        /// </summary>
+        public DateTime CreatedDate()
+        {
+            return CreationDate;
+        }
     }
 }

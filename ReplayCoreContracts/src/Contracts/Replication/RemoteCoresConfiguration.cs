@@ -10,9 +10,15 @@ namespace Replay.Core.Contracts.Replication
     {
 
         [DataMember(Name = "masters")]
-        public List<RemoteMasterCoreConfiguration> Masters { get; set; }
+        public Dictionary<Guid, RemoteMasterCoreConfiguration> Masters { get; set; }
 
         [DataMember(Name = "slaves")]
-        public List<RemoteSlaveCoreConfiguration> Slaves { get; set; }
+        public Dictionary<Guid, RemoteSlaveCoreConfiguration> Slaves { get; set; }
+
+        public RemoteCoresConfiguration()
+        {
+            Masters = new Dictionary<Guid, RemoteMasterCoreConfiguration>();
+            Slaves = new Dictionary<Guid, RemoteSlaveCoreConfiguration>();
+        }
     }
 }

@@ -17,5 +17,8 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "backgroundJobInfo")]
         public BackgroundJobInfo BackgroundJobInfo { get; set; }
+
+        [DataMember(Name = "replicationMode")]
+        public ReplicationMode ReplicationMode { get; set; }
     }
 }

@@ -17,5 +17,8 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "hostUri")]
         public string HostUri { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
     }
 }

@@ -34,5 +34,8 @@ namespace Replay.Core.Contracts.Replication
             VolumeImageSessionTimeout = TimeSpan.FromMinutes(30);
             RemoteReplicationSyncJobTimeout = TimeSpan.FromMinutes(30);
         }
+
+        [DataMember(Name = "cacheLifetime")]
+        public TimeSpan CacheLifetime { get; set; }
     }
 }

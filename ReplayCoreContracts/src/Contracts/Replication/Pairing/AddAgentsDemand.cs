@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.Backup;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Core.Contracts.Replication;
@@ -18,5 +19,11 @@ namespace Replay.Core.Contracts.Replication.Pairing
 
         [DataMember(Name = "isPaused")]
         public bool IsPaused { get; set; }
+
+        [DataMember(Name = "agents")]
+        public List<ReplicatedAgentInfo> Agents { get; set; }
+
+        [DataMember(Name = "copySeedDriveJobRequest")]
+        public BackupJobRequest CopySeedDriveJobRequest { get; set; }
     }
 }

@@ -51,6 +51,8 @@ namespace Replay.Core.Contracts.Replication.Pairing
         [EnumMember]
         Deleted,
         [EnumMember]
-        DeletedPermanently
+        DeletedPermanently,
+        [EnumMember]
+        ConnectionLost
     }
 }

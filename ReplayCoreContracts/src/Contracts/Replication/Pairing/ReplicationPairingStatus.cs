@@ -8,7 +8,7 @@ namespace Replay.Core.Contracts.Replication.Pairing
 {
     [Serializable]
     [DataContract(Name = "replicationPairingStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class ReplicationPairingStatus
+    public class ReplicationPairingStatus : ICloneable
     {
         [DataMember(Name = "hostName")]
         public string HostName { get; set; }
@@ -43,5 +43,12 @@ namespace Replay.Core.Contracts.Replication.Pairing
 
         [DataMember(Name = "replicationLicenseInfo")]
         public ReplicationLicenseInfo ReplicationLicenseInfo { get; set; }
+        
+        public object Clone()
+        {
+            var clone = (ReplicationPairingStatus)MemberwiseClone();
+            clone.Agents = Agents == null ? null : new List<RemoteCoreAgentInfo>(Agents);
+            return clone;
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Agents;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
@@ -71,5 +72,8 @@ namespace Replay.Core.Contracts.Replication.Status
 
         [DataMember(Name = "parentClusterAgentId")]
         public Guid ParentClusterAgentId { get; set; }
+
+        [DataMember(Name = "jobInfo")]
+        public BackgroundJobInfo JobInfo { get; set; }
     }
 }
