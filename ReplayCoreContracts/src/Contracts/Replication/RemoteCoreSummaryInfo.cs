@@ -19,7 +19,7 @@ using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Repositories;
 
-namespace Replay.Core.Contracts.Agents
+namespace Replay.Core.Contracts.Replication
 {
     [DataContract(Name = "remoteCoreSummaryInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemoteCoreSummaryInfo
