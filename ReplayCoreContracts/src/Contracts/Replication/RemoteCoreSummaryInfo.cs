@@ -22,7 +22,7 @@ using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 
-namespace Replay.Core.Contracts.Agents
+namespace Replay.Core.Contracts.Replication
 {
     [DataContract(Name = "remoteCoreSummaryInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemoteCoreSummaryInfo
