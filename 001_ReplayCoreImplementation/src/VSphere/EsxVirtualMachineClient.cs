@@ -62,7 +62,7 @@ namespace Replay.Core.Implementation.VSphere
         private readonly IAgentsProvider _agentsProvider;
         private readonly IVSphereMetadataCachingService _vsphereCachingService;
         private readonly IEsxVirtualDiskReaderWriterFactory _virtualDiskReaderWriterFactory;
-        private static readonly Logging.ILogger _logger = Replay.Logging.LoggerFactory.Instance.GetCurrentClassLogger();
+        private static readonly Replay.Logging.ILogger _logger = Replay.Logging.LoggerFactory.Instance.GetCurrentClassLogger();
         private readonly AgentDescriptor _agentDescriptor;
         private readonly object _snapshotCreationLock = new object();
         private readonly object _readVolumesLock = new object();
@@ -980,6 +980,18 @@ namespace Replay.Core.Implementation.VSphere
             {
                 var virtualDiskReaderWriter = _virtualDiskReaderWriterFactory.CreateVirtualDiskReaderWriter(vddkApi, virtualDisk, this, isReadOnly, preferredTransport, cancellationToken);
                 return virtualDiskReaderWriter;
+            }
+        }
+
+        /// <summary>
+        /// Opens the connection of the virtual disk library to the machine's server once; it stays open, and so keeps
+        /// the library's session, until the client is disposed.
+        /// </summary>
+        private void CreateVddkConnection()
+        {
+            if (_vddkConnection == null)
+            {
+                _vddkConnection = VddkApi.Connect(CreateConnectionParameters());
             }
         }
 
