@@ -1,0 +1,36 @@
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
+
+namespace Replay.Common.Contracts.Virtualization.ESXi
+{
+    /// <summary>
+    /// Metadata of an ESXi virtual machine protected without an agent: what its server reports of it.
+    /// </summary>
+    [DataContract(Name = "agentMetadataEsxVirtualMachine", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AgentMetadataEsxVirtualMachine : AgentMetadata
+    {
+        /// <summary>
+        /// Name of the virtual machine in the server's inventory.
+        /// </summary>
+        [DataMember]
+        public string InventoryName { get; set; }
+
+        [DataMember]
+        public bool IsVMToolsOk { get; set; }
+
+        [DataMember]
+        public bool IsPoweredOn { get; set; }
+
+        [DataMember]
+        public bool ChangeTrackingEnabled { get; set; }
+
+        [DataMember]
+        public bool HasDisksOnNfsDatastore { get; set; }
+
+        /// <summary>
+        /// False when the host the virtual machine runs on is older than the oldest version the Core protects on.
+        /// </summary>
+        [DataMember]
+        public bool IsParentEsxHostVersionSupported { get; set; }
+    }
+}
