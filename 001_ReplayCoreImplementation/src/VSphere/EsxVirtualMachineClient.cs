@@ -38,6 +38,7 @@ using Replay.Common.VddkApi.Contracts;
 using VimApi;
 using Replay.Common.VddkApi.Contracts.NativeTypes;
 using Replay.Common.Contracts.Virtualization.VddkApi;
+using VirtualDisk = VimApi.VirtualDisk;
 
 #endregion
 
