@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Agents;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Attachability.Nightly
+{
+    [DataContract(Namespace = "http://replay.com/events")]
+    public class AgentAttachabilitySkippedEventDetailsInfo : EventDetailsInfo
+    {
+        public AgentAttachabilitySkippedEventDetailsInfo()
+        {
+        }
+
+        public AgentAttachabilitySkippedEventDetailsInfo(Guid agentId, string reason)
+        {
+            AgentIds = new AgentIdsCollection { agentId };
+            Reason = reason;
+        }
+
+        [DataMember]
+        public string Reason { get; set; }
+    }
+}

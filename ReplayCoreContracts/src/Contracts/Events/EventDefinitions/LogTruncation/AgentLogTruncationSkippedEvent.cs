@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.LogTruncation
+{
+    [Event(EventLevel.Warning)]
+    public class AgentLogTruncationSkippedEvent : EventBase<AgentLogTruncationSkippedDetailsInfo>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Oracle
+{
+    [Event(EventLevel.Error)]
+    public class OracleEnableArchiveLogFailedEvent : EventBase<EnableArchiveLogEventDetailsInfo>
+    {
+    }
+}

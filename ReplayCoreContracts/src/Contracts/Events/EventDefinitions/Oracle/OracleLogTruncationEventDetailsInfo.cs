@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Agents;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Oracle
+{
+    [DataContract(Namespace = "http://replay.com/events")]
+    public class OracleLogTruncationEventDetailsInfo : EventDetailsInfo
+    {
+        public OracleLogTruncationEventDetailsInfo()
+        {
+        }
+
+        public OracleLogTruncationEventDetailsInfo(string agentId)
+        {
+            AgentIdText = agentId;
+        }
+
+        [DataMember]
+        public string AgentIdText { get; set; }
+
+        [DataMember]
+        public Guid AgentId { get; set; }
+    }
+}

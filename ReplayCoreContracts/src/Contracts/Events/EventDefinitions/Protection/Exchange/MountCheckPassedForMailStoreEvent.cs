@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Exchange
+{
+    [Event(EventLevel.Information)]
+    public class MountCheckPassedForMailStoreEvent : EventBase<MountabilityCheckJobEventDetailsInfo>
+    {
+    }
+}

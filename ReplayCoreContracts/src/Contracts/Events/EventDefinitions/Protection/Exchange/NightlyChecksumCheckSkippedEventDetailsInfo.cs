@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Agents;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Exchange
+{
+    [DataContract(Namespace = "http://replay.com/events")]
+    public class NightlyChecksumCheckSkippedEventDetailsInfo : EventDetailsInfo
+    {
+        public NightlyChecksumCheckSkippedEventDetailsInfo()
+        {
+        }
+
+        public NightlyChecksumCheckSkippedEventDetailsInfo(IProtectedAgent agent, string reason)
+        {
+            Agent = agent;
+            Reason = reason;
+        }
+
+        [DataMember]
+        public IProtectedAgent Agent { get; set; }
+
+        [DataMember]
+        public string Reason { get; set; }
+    }
+}
