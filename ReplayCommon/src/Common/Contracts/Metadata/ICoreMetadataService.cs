@@ -13,8 +13,8 @@ namespace Replay.Common.Contracts.Metadata
 {
     public interface ICoreMetadataService
     {
-        CoreMetadata GetCurrent(System.Threading.CancellationToken cancellationToken);
+        CoreMetadata GetCurrent(global::System.Threading.CancellationToken cancellationToken);
         CoreBasicMetadata GetCurrentBasic();
-        CoreSummaryMetadata GetCurrentSummary(System.Threading.CancellationToken cancellationToken);
+        CoreSummaryMetadata GetCurrentSummary(global::System.Threading.CancellationToken cancellationToken);
     }
 }

@@ -1,7 +1,7 @@
 namespace Replay.Common.Contracts.Metadata.Cluster
 {
-    using System;
-    using System.Runtime.Serialization;
+    using global::System;
+    using global::System.Runtime.Serialization;
 
     /// <summary>
     /// The kind of cluster a machine belongs to.

@@ -1,8 +1,8 @@
 namespace Replay.Common.Contracts.Metadata.Storage
 {
-    using System;
-    using System.Collections.Generic;
-    using System.Runtime.Serialization;
+    using global::System;
+    using global::System.Collections.Generic;
+    using global::System.Runtime.Serialization;
 
     /// <summary>
     /// The metadata of a volume of a protected machine.

@@ -1,7 +1,7 @@
 namespace Replay.Common.Contracts.Metadata.Storage
 {
-    using System;
-    using System.Runtime.Serialization;
+    using global::System;
+    using global::System.Runtime.Serialization;
 
     /// <summary>
     /// The name of a volume: its GUID path name and the name shown to the user.

@@ -1,0 +1,29 @@
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.WmiApi.Environment
+{
+    /// <summary>
+    /// A volume of a machine as Win32_Volume reports it.
+    /// </summary>
+    [DataContract(Name = "volumeInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class VolumeInfo
+    {
+        [DataMember(Name = "deviceId")]
+        public string DeviceId { get; set; }
+
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "label")]
+        public string Label { get; set; }
+
+        [DataMember(Name = "fileSystem")]
+        public string FileSystem { get; set; }
+
+        [DataMember(Name = "capacity")]
+        public ulong Capacity { get; set; }
+
+        [DataMember(Name = "freeSpace")]
+        public ulong FreeSpace { get; set; }
+    }
+}
