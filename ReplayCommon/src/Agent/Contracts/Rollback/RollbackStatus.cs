@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using WCFClientBase;
+
+namespace Replay.Agent.Contracts.Rollback
+{
+    /// <summary>
+    /// The progress of a whole rollback on an agent: its state and the status of each volume and disk.
+    /// </summary>
+    [DataContract(Name = "rollbackStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class RollbackStatus
+    {
+        public RollbackStatus()
+        {
+            VolumeStatuses = new List<VolumeRollbackStatus>();
+            DiskStatuses = new List<DiskRollbackStatus>();
+        }
+
+        [DataMember(Name = "isRunning")]
+        public bool IsRunning { get; set; }
+
+        [DataMember(Name = "isFinished")]
+        public bool IsFinished { get; set; }
+
+        [DataMember(Name = "failureReason")]
+        public ServerError FailureReason { get; set; }
+
+        [DataMember(Name = "volumeStatuses")]
+        public List<VolumeRollbackStatus> VolumeStatuses { get; set; }
+
+        [DataMember(Name = "diskStatuses")]
+        public List<DiskRollbackStatus> DiskStatuses { get; set; }
+    }
+}
