@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.MailboxRestore
+{
+    [DataContract(Name = "addressBookEntry", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AddressBookEntry
+    {
+        [DataMember(Name = "userName")]
+        public string UserName { get; set; }
+
+        [DataMember(Name = "userDistinguishedName")]
+        public string UserDistinguishedName { get; set; }
+    }
+}
