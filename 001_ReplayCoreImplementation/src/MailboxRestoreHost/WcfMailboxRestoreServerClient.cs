@@ -49,7 +49,7 @@ namespace MailboxRestoreHost
             base.Channel.EndOpenDatabase(result);
         }
 
-        public Replay.Core.Contracts.MailboxRestore.MrMailbox GetMailboxes()
+        public Replay.Core.Contracts.MailboxRestore.MrMailbox[] GetMailboxes()
         {
             return base.Channel.GetMailboxes();
         }
@@ -59,12 +59,12 @@ namespace MailboxRestoreHost
             return base.Channel.BeginGetMailboxes(callback, asyncState);
         }
 
-        public Replay.Core.Contracts.MailboxRestore.MrMailbox EndGetMailboxes(System.IAsyncResult result)
+        public Replay.Core.Contracts.MailboxRestore.MrMailbox[] EndGetMailboxes(System.IAsyncResult result)
         {
             return base.Channel.EndGetMailboxes(result);
         }
 
-        public Replay.Core.Contracts.MailboxRestore.MrFolder GetFolders(long mailboxNumber)
+        public Replay.Core.Contracts.MailboxRestore.MrFolder[] GetFolders(long mailboxNumber)
         {
             return base.Channel.GetFolders(mailboxNumber);
         }
@@ -74,7 +74,7 @@ namespace MailboxRestoreHost
             return base.Channel.BeginGetFolders(mailboxNumber, callback, asyncState);
         }
 
-        public Replay.Core.Contracts.MailboxRestore.MrFolder EndGetFolders(System.IAsyncResult result)
+        public Replay.Core.Contracts.MailboxRestore.MrFolder[] EndGetFolders(System.IAsyncResult result)
         {
             return base.Channel.EndGetFolders(result);
         }
@@ -154,7 +154,7 @@ namespace MailboxRestoreHost
             return base.Channel.EndGetFilteredSearchResultsByPage(result);
         }
 
-        public Replay.Core.Contracts.MailboxRestore.Search.MrFoundItem GetAllSearchResultsReduced(System.Guid searchTaskId)
+        public Replay.Core.Contracts.MailboxRestore.Search.MrFoundItem[] GetAllSearchResultsReduced(System.Guid searchTaskId)
         {
             return base.Channel.GetAllSearchResultsReduced(searchTaskId);
         }
@@ -164,7 +164,7 @@ namespace MailboxRestoreHost
             return base.Channel.BeginGetAllSearchResultsReduced(searchTaskId, callback, asyncState);
         }
 
-        public Replay.Core.Contracts.MailboxRestore.Search.MrFoundItem EndGetAllSearchResultsReduced(System.IAsyncResult result)
+        public Replay.Core.Contracts.MailboxRestore.Search.MrFoundItem[] EndGetAllSearchResultsReduced(System.IAsyncResult result)
         {
             return base.Channel.EndGetAllSearchResultsReduced(result);
         }
