@@ -2,7 +2,6 @@ using System;
 
 namespace Replay.Core.Implementation.Agents
 {
-    using Exceptions;
 
     /// <summary>
     /// Interface for agent not found exception

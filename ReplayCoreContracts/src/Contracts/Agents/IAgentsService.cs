@@ -9,16 +9,16 @@ using System.Net;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Repositories;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
-using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
-using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
-using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 
@@ -26,6 +26,16 @@ namespace Replay.Core.Contracts.Agents
 {
     public interface IAgentsService
     {
+        IAgentsProvider AgentsProvider { get; }
+        IAgentsConnectionHelper AgentsConnectionHelper { get; }
+        IAgentsValidationHelper AgentsValidationHelper { get; }
+        VolumesCollection GetAgentVolumesAvailableForProtection(AgentDescriptor agentDescriptor);
+        VolumesCollection GetAgentVolumesAvailableForProtection(AgentMetadata agentMetadata, AgentDescriptor agentDescriptor);
+        void RemoveRepositoryFromAgentsProtectionConfiguration(IRepository repository);
+        void AddRepositoryToUnassignedAgents(IRepository repository);
+        void SaveConfiguration(Replay.ServiceHost.Contracts.Configuration.IServicesConfigurationBackupContainer servicesConfigurationBackupContainer);
+        void RestoreConfiguration(Replay.ServiceHost.Contracts.Configuration.IServicesConfigurationBackupContainer servicesConfigurationBackupContainer);
+        void ValidateSelfProtectRestriction(StringCollection agentsIdentifiers);
         AgentMetadata GetAgentMetadata(AgentDescriptor agentDescriptor, CancellationToken cancellationToken);
         AgentSummaryMetadata GetAgentSummaryMetadata(AgentDescriptor agentDescriptor, CancellationToken cancellationToken);
         IAgent CreateAgent(AddAgentRequest addAgentRequest);

@@ -9,16 +9,16 @@ using System.Net;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Repositories;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
-using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
-using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
-using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 
@@ -26,5 +26,11 @@ namespace Replay.Core.Contracts.Agents
 {
     public interface IAgentsValidationHelper
     {
+        void CheckAgentMetadataCredentials(IProtectedAgent agent, MetadataCredentials newMetadataCredentials, MetadataCredentials oldMetadataCredentials);
+        void VerifyOldAgentsMetadataCredentials(MetadataCredentials metadataCredentials, AgentFeatures agentFeatures);
+        void ValidateAgentCreationParameters(AgentDescriptor agentDescriptor, AgentProtectionStorageConfiguration storageConfiguration, CancellationToken cancellationToken);
+        void ValidateAgentCreationParametersForDeploy(AgentDescriptor agentDescriptor, CancellationToken cancellationToken);
+        Replay.Core.Contracts.Clusters.ClusterPairingCheckResult ValidateClusterProtectionAbility(AgentDescriptor agentDescriptor, CancellationToken cancellationToken);
+        void ValidateSelfProtectRestriction(StringCollection agentsIdentifiers);
     }
 }

@@ -9,16 +9,16 @@ using System.Net;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Repositories;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
-using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
-using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
-using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 
@@ -26,6 +26,7 @@ namespace Replay.Core.Contracts.Agents
 {
     public interface IProtectedAgent : IAgent
     {
+        IAgentClient GetAgentClient();
         void VerifyConnect(CancellationToken cancellationToken);
         bool IsReachable();
         Exception GetLastAgentConnectionError();

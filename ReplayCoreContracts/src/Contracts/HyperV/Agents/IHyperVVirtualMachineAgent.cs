@@ -23,5 +23,6 @@ namespace Replay.Core.Contracts.HyperV.Agents
 {
     public interface IHyperVVirtualMachineAgent : IProtectedAgent
     {
+        Guid VirtualMachineId { get; }
     }
 }

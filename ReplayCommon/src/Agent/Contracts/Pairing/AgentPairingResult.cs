@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
+
+namespace Replay.Agent.Contracts.Pairing
+{
+    [DataContract(Name = "agentPairingResult", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AgentPairingResult
+    {
+        [DataMember(Name = "agentId")]
+        public Guid AgentId { get; set; }
+
+        [DataMember(Name = "serializedClientCertificate")]
+        public string SerializedClientCertificate { get; set; }
+
+        [DataMember(Name = "serverCertificateThumbprint")]
+        public string ServerCertificateThumbprint { get; set; }
+    }
+}
