@@ -16,6 +16,13 @@ namespace Replay.Core.Service
             // P1: the Core's own settings (display name, clean-stop tracking) and metadata (its id kept in the configuration).
             host.AddService(typeof(Replay.Core.Implementation.Cores.CoreSettingsService));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Metadata.CoreMetadataService));
+            // P1: agent helpers handed to the agents services, and the Foglight console links.
+            container.RegisterType(typeof(Replay.Core.Contracts.Agents.IAgentDiagnosticsService), typeof(Replay.Core.Implementation.Agents.AgentDiagnosticsService));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentDisplayNameComposer), typeof(Replay.Core.Implementation.Agents.AgentDisplayNameComposer));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentNameSelector), typeof(Replay.Core.Implementation.Agents.AgentNameSelector));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentNotFoundExceptionFactory), typeof(Replay.Core.Implementation.Agents.AgentNotFoundExceptionFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentsLocksProvider), typeof(Replay.Core.Implementation.Agents.AgentsLocksProvider));
+            host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
 
             // P4: O3E (pooled record buffers, unmanaged packet memory)
             container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));
