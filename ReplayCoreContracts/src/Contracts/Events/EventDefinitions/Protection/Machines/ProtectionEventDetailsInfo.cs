@@ -1,0 +1,21 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Machines
+{
+    /// <summary>
+    /// The machine an event of its protection concerns.
+    /// </summary>
+    [DataContract(Namespace = "http://replay.com/events")]
+    public class ProtectionEventDetailsInfo : EventDetailsInfo
+    {
+        public ProtectionEventDetailsInfo()
+        {
+        }
+
+        public ProtectionEventDetailsInfo(Guid agentId)
+        {
+            AgentIds.Add(agentId);
+        }
+    }
+}
