@@ -1,29 +1,26 @@
 using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
-using Replay.Core.Contracts.Agents;
-using Replay.Core.Contracts.Agents.Configuration;
-using Replay.Core.Contracts.Transfer;
-using Replay.Core.Contracts.Replication.Status;
-using Replay.Core.Contracts.Replication;
-using Replay.Core.Contracts.Repositories;
-using Replay.Core.Contracts.RecoveryPoints;
-using Replay.Core.Contracts.Rollup;
-using Replay.Core.Contracts.Settings;
-using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Metadata.Storage;
-using Replay.Common.Contracts.Metadata.Network;
-using Replay.Common.Contracts.Metadata.Cluster;
-using Replay.Common.Contracts.CollectionDataContracts;
-using Replay.Common.Contracts.Repositories;
-using WCFClientBase;
+using Replay.Core.Contracts.Scheduling;
 
 namespace Replay.Core.Contracts.PersistCoreState
 {
+    /// <summary>
+    /// One scheduled run of the persist job: when it runs and what it saves. A new entry saves the
+    /// repositories usage every day at midnight.
+    /// </summary>
     [DataContract(Name = "scheduledPersistCoreStateConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class ScheduledPersistCoreStateConfiguration
+    public class ScheduledPersistCoreStateConfiguration : SchedulingConfiguration
     {
+        public const string DefaultConfigurationName = "PersistCoreState";
+
+        public ScheduledPersistCoreStateConfiguration()
+        {
+            Id = Guid.NewGuid();
+            ConfigurationName = DefaultConfigurationName;
+            ScheduleConfiguration = new DailyScheduleConfiguration { Time = DateTime.Today };
+            PersistCoreStateDataKinds = PersistCoreStateDataKinds.RepositoriesUsage;
+        }
+
         [DataMember(Name = "persistCoreStateDataKinds")]
         public PersistCoreStateDataKinds PersistCoreStateDataKinds { get; set; }
     }
