@@ -15,7 +15,7 @@ namespace Replay.Core.Implementation.Metadata
     /// Child job that forces a metadata cache refresh for a single agent.
     /// </summary>
     [BackgroundJobStaticInfo(
-        type: BackgroundJobType.RefreshAgentMetadataJob,
+        jobType: BackgroundJobType.RefreshAgentMetadataJob,
         IsCancelable = true,
         JobProgressUnitName = "none")]
     public class RefreshAgentMetadataJob : ChildBackgroundJob
