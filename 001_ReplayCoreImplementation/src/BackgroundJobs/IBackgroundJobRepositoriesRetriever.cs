@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Replay.Core.Contracts.BackgroundJobs;
-using Replay.Core.Contracts.BackgroundJobs.RepositoryInvolvement;
 
 namespace Replay.Core.Implementation.BackgroundJobs
 {
