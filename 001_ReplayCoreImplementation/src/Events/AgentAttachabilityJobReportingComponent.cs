@@ -7,7 +7,6 @@ namespace Replay.Core.Implementation.Events
    using Replay.Core.Contracts.BackgroundJobs;
    using Replay.Core.Contracts.Events.EventDefinitions;
    using Replay.Core.Contracts.Events.EventDefinitions.Attachability.Nightly;
-   using Replay.Core.Contracts.EventsFramework;
    using Replay.Core.Implementation.BackgroundJobs.EventsGeneration;
 
    /// <summary>

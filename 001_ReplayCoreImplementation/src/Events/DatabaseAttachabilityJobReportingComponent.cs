@@ -7,7 +7,6 @@ namespace Replay.Core.Implementation.Events
    using Replay.Core.Contracts.BackgroundJobs;
    using Replay.Core.Contracts.Events.EventDefinitions;
    using Replay.Core.Contracts.Events.EventDefinitions.Attachability.RecoveryPoint;
-   using Replay.Core.Contracts.EventsFramework;
    using Replay.Core.Contracts.Sql;
    using Replay.Core.Implementation.BackgroundJobs.EventsGeneration;
 

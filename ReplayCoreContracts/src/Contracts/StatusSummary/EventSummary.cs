@@ -44,5 +44,11 @@ namespace Replay.Core.Contracts.StatusSummary
 
         [DataMember(Name = "utcTimestamp")]
         public DateTime UtcTimestamp { get; set; }
+
+        [DataMember(Name = "level")]
+        public Replay.Core.Contracts.Events.EventLevel Level { get; set; }
+
+        [DataMember(Name = "eventDetailsInfo")]
+        public Replay.Core.Contracts.Events.EventDefinitions.EventDetailsInfo EventDetailsInfo { get; set; }
     }
 }

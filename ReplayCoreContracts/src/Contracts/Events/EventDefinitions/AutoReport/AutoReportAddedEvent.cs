@@ -1,0 +1,12 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.AutoReport
+{
+    /// <summary>
+    /// A scheduled report was added.
+    /// </summary>
+    [Event(EventLevel.Information, Scope = EventScope.Local)]
+    public class AutoReportAddedEvent : EventBase<AutoReportEventDetailsInfo>
+    {
+    }
+}
