@@ -13,11 +13,14 @@ using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -305,5 +308,14 @@ namespace Replay.Core.Contracts.Agents
 
         [EnumMember]
         Default,
+
+        [EnumMember]
+        Component,
+
+        [EnumMember]
+        ExchangeMailboxRestore,
+
+        [EnumMember]
+        VSphereMailboxRestore,
     }
 }
