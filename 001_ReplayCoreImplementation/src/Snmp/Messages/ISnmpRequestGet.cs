@@ -1,0 +1,6 @@
+namespace Replay.Core.Implementation.Snmp.Messages
+{
+	public interface ISnmpRequestGet : ISnmpRequest
+	{
+	}
+}
