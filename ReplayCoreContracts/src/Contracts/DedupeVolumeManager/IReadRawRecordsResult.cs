@@ -7,5 +7,9 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
 {
     public interface IReadRawRecordsResult : IVolumeOperationResult
     {
+        /// <summary>
+        /// Bytes of raw (stored) data read into the data buffer.
+        /// </summary>
+        uint RawDataSize { get; }
     }
 }
