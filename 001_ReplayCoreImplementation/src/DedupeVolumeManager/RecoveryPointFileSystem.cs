@@ -4,8 +4,8 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
     using System.Collections.Generic;
     using System.Linq;
     using Contracts.DedupeVolumeManager;
-    using Localization.Base.Contracts;
-    using Logging;
+    using Replay.Localization.Base.Contracts;
+    using Replay.Logging;
 
     /// <summary>
     /// The RPFS of a dedupe volume. An open file is shared: opening it again hands out the same
