@@ -17,6 +17,12 @@ namespace Replay.Core.Service
             host.AddService(typeof(Replay.Core.Implementation.Cores.CoreSettingsService));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Metadata.CoreMetadataService));
 
+            // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
+            // temporary local accounts for Replay Engine mounts).
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoryServiceEventsMediator));
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
+            container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
+
             // P4: O3E (pooled record buffers, unmanaged packet memory)
             container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));
             container.RegisterType(typeof(Common.Containers.Contracts.Memory.IMemoryAllocator), typeof(Common.Containers.Implementation.Memory.MemoryAllocator));
