@@ -70,19 +70,19 @@ namespace Replay.Common.O3E.Phantom.Contracts
         public string RepositoryPathInfo { get; set; }
 
         [DataMember]
-        public int ValueOfMaxClients { get; set; }
+        public uint ValueOfMaxClients { get; set; }
 
         [DataMember]
-        public int ValueOfMaxConnections { get; set; }
+        public uint ValueOfMaxConnections { get; set; }
 
         [DataMember]
-        public int ValueOfMaxInputOutputThreads { get; set; }
+        public uint ValueOfMaxInputOutputThreads { get; set; }
 
         [DataMember]
-        public int ValueOfMaxOpenImages { get; set; }
+        public uint ValueOfMaxOpenImages { get; set; }
 
         [DataMember]
-        public int ValueOfMaxReplicationConnections { get; set; }
+        public uint ValueOfMaxReplicationConnections { get; set; }
         /// <summary>Credentials of the O3E user on the server's OST port.</summary>
         [IgnoreDataMember]
         public O3ECredentials O3ECredentials
