@@ -43,6 +43,7 @@ using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Repositories.O3E.Phantom;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
