@@ -3,7 +3,6 @@ using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.O3E.Contracts;
 using Replay.Common.O3E.Implementation;
-using Replay.Core.Contracts.ContinuousDataProtection;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,4 @@
 using System;
-using Replay.Common.Containers.Contracts.LongContainers;
 using Replay.Common.O3E.Contracts;
 
 namespace Replay.Core.Implementation.O3E

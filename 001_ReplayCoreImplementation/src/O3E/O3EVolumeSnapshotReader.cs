@@ -1,7 +1,6 @@
 using System;
 using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Containers.Contracts.Collections;
-using Replay.Common.Containers.Contracts.XmlSettings;
 using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.O3E.Contracts;
 using Replay.Common.O3E.Contracts.Operations.O3E;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics.CodeAnalysis;
-using DevExpress.Utils;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Implementation.Collections;
 using Replay.Common.Contracts;

@@ -6,7 +6,6 @@ using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Containers.Implementation.Collections;
-using Replay.Common.Containers.Implementation.ConcurrentTypes;
 using Replay.Common.O3E.Phantom.Contracts;
 using Replay.Common.O3E.Phantom.Contracts.Operations.O3E;
 using Replay.Common.O3E.Phantom.Implementation;

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Containers.Implementation.Collections;
-using Replay.Common.Containers.Implementation.ConcurrentTypes;
 using Replay.Common.O3E.Phantom.Contracts;
 using Replay.Common.O3E.Phantom.Contracts.DvmCompatibility;
 using Replay.Common.O3E.Phantom.Contracts.Streams;

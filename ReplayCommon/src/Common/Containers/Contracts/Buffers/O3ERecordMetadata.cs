@@ -5,14 +5,13 @@ namespace Replay.Common.Containers.Contracts.Buffers
     using Replay.Common.O3E.Contracts.DvmCompatibility;
 
     /// <summary>
-    /// The metadata of a stored O3E record: the dedupe-volume style metadata of its plain data, then the length it is
-    /// stored with.
+    /// The metadata of an O3E record: the dedupe-volume style metadata of its plain data, then the id of the record.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct O3ERecordMetadata
     {
         public DvmRecordMetadata RecordMetadata;
 
-        public uint Size;
+        public ulong RecordId;
     }
 }

@@ -45,18 +45,23 @@ using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E
 {
-    /// <summary>
-    /// Named values kept beside a snapshot or an agent in its repository.
-    /// </summary>
     [DataContract]
-    public class CustomMetadataSpecification
+    public class O3EVeryShortSnapshotDescription
     {
-        public CustomMetadataSpecification()
-        {
-            CustomMetadata = new Dictionary<string, object>();
-        }
+        // A snapshot as the creation-state cache of a device keeps it.
+        [DataMember]
+        public string Name { get; set; }
 
         [DataMember]
-        public Dictionary<string, object> CustomMetadata { get; set; }
+        public Guid AgentId { get; set; }
+
+        [DataMember]
+        public Guid DriverVolumeId { get; set; }
+
+        [DataMember]
+        public uint Epoch { get; set; }
+
+        [DataMember]
+        public O3EVolumeSnapshotCreationState CreationState { get; set; }
     }
 }
