@@ -453,6 +453,22 @@ namespace Replay.Core.Implementation.O3E.Phantom.MetadataCaching
             }
         }
         
+        /// <summary>
+        /// Closes every client and deletes the folders of their databases. The service holds no
+        /// clients afterwards until InitializeClients runs again.
+        /// </summary>
+        public void DeleteMetadataCache()
+        {
+            var defaultDeviceDatabasePath = _databaseClientForDefaultDevice?.Configuration.DatabasePath;
+            var encryptedDeviceDatabasePath = _databaseClientForEncryptedDevice?.Configuration.DatabasePath;
+            var specificationCacheDatabasePath = _specificationDatabaseClient?.Configuration.DatabasePath;
+            var headerCacheDatabasePath = _volumeImageHeaderDatabaseClient?.Configuration.DatabasePath;
+            var headerLightCacheDatabasePath = _volumeImageHeaderLightDatabaseClient?.Configuration.DatabasePath;
+            TeardownClients();
+            DeleteCacheDirectories(defaultDeviceDatabasePath, encryptedDeviceDatabasePath, specificationCacheDatabasePath,
+                headerCacheDatabasePath, headerLightCacheDatabasePath);
+        }
+
         #endregion IO3EPhantomMetadataCachingService
 
         #region Additional functions

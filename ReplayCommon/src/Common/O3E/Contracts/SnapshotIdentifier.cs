@@ -55,10 +55,10 @@ namespace Replay.Common.O3E.Contracts
             return AgentId.GetHashCode() ^ VolumeDriverId.GetHashCode() ^ EpochNumber.GetHashCode();
         }
 
-        /// <summary>agent/volume/epoch, the path of the snapshot below its repository.</summary>
+        /// <summary>The name of the snapshot: agent#volume#epoch.</summary>
         public override string ToString()
         {
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}/{1}/{2}", AgentId, VolumeDriverId, EpochNumber);
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}#{1}#{2}", AgentId, VolumeDriverId, EpochNumber);
         }
     }
 }

@@ -33,11 +33,11 @@ using Replay.Core.Contracts.Events.EventDefinitions.R3.Migration;
 using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Repository;
 using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Service;
 using Replay.Core.Contracts.Events.EventDefinitions.VolumeImages;
+using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.O3E.Phantom.MetadataCaching;
 using Replay.Core.Contracts.O3E.Phantom.Migration;
 using Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment;
 using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
-using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
 using Replay.Core.Contracts.O3E.Phantom.VolumeSnapshot;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
@@ -47,7 +47,7 @@ using Replay.Core.Contracts.Repositories.O3E.Phantom;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
-namespace Replay.Core.Contracts.O3E.Phantom
+namespace Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata
 {
     [DataContract]
     public enum O3EVolumeSnapshotOrigin

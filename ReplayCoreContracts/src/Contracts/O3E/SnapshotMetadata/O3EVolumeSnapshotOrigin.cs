@@ -31,10 +31,10 @@ using Replay.Core.Contracts.Events.EventDefinitions.R3.Migration;
 using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Repository;
 using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Service;
 using Replay.Core.Contracts.Events.EventDefinitions.VolumeImages;
+using Replay.Core.Contracts.O3E;
 using Replay.Core.Contracts.O3E.MetadataCaching;
 using Replay.Core.Contracts.O3E.Relocating;
 using Replay.Core.Contracts.O3E.ServerManagement;
-using Replay.Core.Contracts.O3E.SnapshotMetadata;
 using Replay.Core.Contracts.O3E.VolumeSnapshot;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
@@ -43,7 +43,7 @@ using Replay.Core.Contracts.Repositories;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
-namespace Replay.Core.Contracts.O3E
+namespace Replay.Core.Contracts.O3E.SnapshotMetadata
 {
     [DataContract]
     public enum O3EVolumeSnapshotOrigin
