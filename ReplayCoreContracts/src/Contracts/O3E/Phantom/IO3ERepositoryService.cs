@@ -43,19 +43,36 @@ using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Repositories.O3E.Phantom;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E.Phantom
 {
-    [DataContract]
-    public enum O3EVolumeSnapshotOrigin
+    public interface IO3ERepositoryService
     {
-        [EnumMember]
-        Replay,
-        [EnumMember]
-        Imported,
-        [EnumMember]
-        SeedVolume
+        // The O3E repositories of the Core: creating, opening, deleting and keeping them, and the Core's security in them.
+        IDictionary<Guid, IO3ERepository> Repositories { get; }
+        IDictionary<string, O3ERepositoryConfiguration> GetRepositoryConfigurations();
+        IO3ERepository CreateRepository(O3ERepositoryConfiguration configuration, O3EServerConfiguration serverConfiguration);
+        Guid OpenExistingRepository(Guid coreIdToReplace, Guid repositoryId, O3ERepositorySpecification configuration, O3ESecurityConfiguration securityConfiguration, O3EServerConfiguration serverConfiguration, bool forciblyTakeOwnership);
+        void Delete(Guid id, bool deleteRepositoryContent, bool deleteContainers);
+        void SetConfiguration(Guid id, O3ERepositorySpecification configuration, O3ESecurityConfiguration securityConfiguration);
+        void Mount(Guid id);
+        void Unmount(Guid id);
+        Task StartMaintainingRepositories();
+        void CheckAvailability(Guid repositoryId);
+        bool TestConnection(O3ECredentials repositoryCredentials, bool ignoreErrors = false);
+        IEnumerable<O3ERepositoryBackupConfiguration> ReadRepositoryConfigurationsFromBackupLocation(ConfigurationBackupLocation configurationBackupLocation);
+        void RestoreConfiguration(IServicesConfigurationBackupContainer servicesConfigurationBackupContainer, RepositoryConfigurations repositoryConfigurations);
+        O3ERepositoryStoredCoreInfoCollection GetStoredCoresInRepository(O3ECredentials credentials);
+        O3ERepositoryStoredCoreInfoCollection GetStoredCoreInRepository(O3ECredentials credentials, O3ERepositoryId repositoryId);
+        O3ERepositoryStoredCoreInfoCollection GetStoredCoresInRepository(IO3ERepository repository);
+        void WriteCoreSecurityInfo(Guid id, O3ESecurityConfiguration securityConfiguration, bool updateAgents);
+        void WriteGroupKeyToRepository(IO3ERepository repository, string newGroupKey);
+        void UpdateAgentsRepositoryConfiguration(IO3ERepository repository);
+        void WaitUntilServiceAvailable(O3ECredentials credentials, params ErrorCode[] allowedErrors);
+        bool IsSecurityKeyPassphraseValid(Guid repositoryId, string passphrase);
+        bool IsRepositoryServiceInstallationRunning(string host);
     }
 }

@@ -34,8 +34,8 @@ using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Repository;
 using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Service;
 using Replay.Core.Contracts.Events.EventDefinitions.VolumeImages;
 using Replay.Core.Contracts.O3E.Phantom;
+using Replay.Core.Contracts.O3E.Phantom.MetadataCaching;
 using Replay.Core.Contracts.O3E.Phantom.Migration;
-using Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment;
 using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
 using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
 using Replay.Core.Contracts.O3E.Phantom.VolumeSnapshot;
@@ -43,28 +43,26 @@ using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Repositories.O3E.Phantom;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
-namespace Replay.Core.Contracts.O3E.Phantom.MetadataCaching
+namespace Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment
 {
-    [DataContract]
-    public class O3EVeryShortSnapshotDescription
+    public class O3EServerInstallationException : Exception
     {
-        // A snapshot as the creation-state cache of a device keeps it.
-        [DataMember]
-        public string Name { get; set; }
+        public O3EServerInstallationException()
+        {
+        }
 
-        [DataMember]
-        public Guid AgentId { get; set; }
+        public O3EServerInstallationException(string message)
+            : base(message)
+        {
+        }
 
-        [DataMember]
-        public Guid DriverVolumeId { get; set; }
-
-        [DataMember]
-        public uint Epoch { get; set; }
-
-        [DataMember]
-        public O3EVolumeSnapshotCreationState CreationState { get; set; }
+        public O3EServerInstallationException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
     }
 }

@@ -45,16 +45,16 @@ using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E
 {
-    [DataContract]
-    public enum O3EVolumeSnapshotOrigin
+    [CollectionDataContract]
+    public class O3ERepositoryStoredCoreInfoCollection : List<O3ERepositoryStoredCoreInfo>
     {
-        [EnumMember]
-        Normal,
-        [EnumMember]
-        RAW,
-        [EnumMember]
-        Relocated,
-        [EnumMember]
-        CloneOfSyntheticBaseSnapshot
+        public O3ERepositoryStoredCoreInfoCollection()
+        {
+        }
+
+        public O3ERepositoryStoredCoreInfoCollection(IEnumerable<O3ERepositoryStoredCoreInfo> items)
+            : base(items)
+        {
+        }
     }
 }

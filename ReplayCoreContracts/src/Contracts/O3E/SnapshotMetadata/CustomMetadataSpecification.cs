@@ -32,9 +32,9 @@ using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Repository;
 using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Service;
 using Replay.Core.Contracts.Events.EventDefinitions.VolumeImages;
 using Replay.Core.Contracts.O3E;
+using Replay.Core.Contracts.O3E.MetadataCaching;
 using Replay.Core.Contracts.O3E.Relocating;
 using Replay.Core.Contracts.O3E.ServerManagement;
-using Replay.Core.Contracts.O3E.SnapshotMetadata;
 using Replay.Core.Contracts.O3E.VolumeSnapshot;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
@@ -43,25 +43,20 @@ using Replay.Core.Contracts.Repositories;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
-namespace Replay.Core.Contracts.O3E.MetadataCaching
+namespace Replay.Core.Contracts.O3E.SnapshotMetadata
 {
+    /// <summary>
+    /// Named values kept beside a snapshot or an agent in its repository.
+    /// </summary>
     [DataContract]
-    public class O3EVeryShortSnapshotDescription
+    public class CustomMetadataSpecification
     {
-        // A snapshot as the creation-state cache of a device keeps it.
-        [DataMember]
-        public string Name { get; set; }
+        public CustomMetadataSpecification()
+        {
+            CustomMetadata = new Dictionary<string, object>();
+        }
 
         [DataMember]
-        public Guid AgentId { get; set; }
-
-        [DataMember]
-        public Guid DriverVolumeId { get; set; }
-
-        [DataMember]
-        public uint Epoch { get; set; }
-
-        [DataMember]
-        public O3EVolumeSnapshotCreationState CreationState { get; set; }
+        public Dictionary<string, object> CustomMetadata { get; set; }
     }
 }
