@@ -67,7 +67,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
         public ulong FormattedCapacity { get; set; }
 
         [DataMember]
-        public string FileSystem { get; set; }
+        public FileSystemType FileSystem { get; set; }
 
         [DataMember]
         public DataSourceType DataSourceType { get; set; }

@@ -64,7 +64,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
         public ulong RawCapacity { get; set; }
 
         [DataMember]
-        public string FileSystem { get; set; }
+        public FileSystemType FileSystem { get; set; }
 
         [DataMember]
         public DataSourceType DataSourceType { get; set; }

@@ -25,7 +25,7 @@ namespace Replay.Common.Contracts.Metadata.Storage
         public List<string> MountPoints { get; set; }
 
         [DataMember]
-        public string FileSystem { get; set; }
+        public FileSystemType FileSystem { get; set; }
 
         [DataMember]
         public ulong RawCapacity { get; set; }
@@ -41,5 +41,17 @@ namespace Replay.Common.Contracts.Metadata.Storage
 
         [DataMember]
         public bool IsClusterDisk { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether Windows data deduplication is enabled on the volume.
+        /// </summary>
+        [DataMember]
+        public bool IsDeduplicationEnabled { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether the volume holds single-instance storage.
+        /// </summary>
+        [DataMember]
+        public bool IsSingleInstanceStorageEnabled { get; set; }
     }
 }
