@@ -21,6 +21,10 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));
             container.RegisterType(typeof(Common.Containers.Contracts.Memory.IMemoryAllocator), typeof(Common.Containers.Implementation.Memory.MemoryAllocator));
 
+            // P5: recovery points (retention timeline, mountability checks)
+            container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
+            container.RegisterType(typeof(Contracts.Mounts.IFileSystemCompatibilityValidator), typeof(Implementation.Mounts.FileSystemCompatibilityValidator));
+            container.RegisterType(typeof(Contracts.Mounts.IVolumeImageMountabilityValidator), typeof(Implementation.Mounts.VolumeImageMountabilityValidator));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));
