@@ -16,6 +16,12 @@ namespace Replay.Core.Contracts.FileSearch
         }
 
         /// <summary>
+        /// Gets or sets the id the restore is known by afterwards; the Core chooses one when it is empty.
+        /// </summary>
+        [DataMember]
+        public Guid RestoreId { get; set; }
+
+        /// <summary>
         /// Gets or sets the id of the search that found the files.
         /// </summary>
         [DataMember]

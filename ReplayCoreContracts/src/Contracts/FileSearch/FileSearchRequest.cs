@@ -16,6 +16,12 @@ namespace Replay.Core.Contracts.FileSearch
             Locations = new StringCollection();
         }
 
+        /// <summary>
+        /// Gets or sets the id the search is known by afterwards; the Core chooses one when it is empty.
+        /// </summary>
+        [DataMember]
+        public Guid SearchId { get; set; }
+
         [DataMember]
         public Guid AgentId { get; set; }
 
