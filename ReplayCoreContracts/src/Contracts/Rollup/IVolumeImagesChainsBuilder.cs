@@ -29,8 +29,8 @@ namespace Replay.Core.Contracts.Rollup
         /// </summary>
         void SplitChains(IList<VolumeImagesChainCollection> chains, IList<IRecoveryPoint> splitPoints);
 
-        IList<VolumeImagesChainCollection> GetChainsForCellToDelete(ICollection<IVolumeImage> imagesWithinCell, IList<VolumeImagesChainCollection> chainsToMerge, IList<IVolumeImage> imagesOutsideCell);
+        List<VolumeImagesChainCollection> GetChainsForCellToDelete(ICollection<IVolumeImage> imagesWithinCell, IList<VolumeImagesChainCollection> chainsToMerge, IList<IVolumeImage> imagesOutsideCell);
 
-        IList<VolumeImagesChainCollection> GetChainsForCellToDelete(IList<IRecoveryPoint> forbiddenToMerge, IEnumerable<IVolumeImage> imagesWithinCell, IList<VolumeImagesChainCollection> chainsToMerge, IList<IVolumeImage> imagesOutsideCell);
+        List<VolumeImagesChainCollection> GetChainsForCellToDelete(IList<IRecoveryPoint> forbiddenToMerge, IEnumerable<IVolumeImage> imagesWithinCell, IList<VolumeImagesChainCollection> chainsToMerge, IList<IVolumeImage> imagesOutsideCell);
     }
 }
