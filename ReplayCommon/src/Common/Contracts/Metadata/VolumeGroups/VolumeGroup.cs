@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Storage;
 
@@ -18,5 +19,13 @@ namespace Replay.Common.Contracts.Metadata.VolumeGroups
 
         [DataMember(Name = "volumes")]
         public VolumesCollection Volumes { get; set; }
+
+        /// <summary>
+        /// The names of the group's volumes, as the restore warnings show the group.
+        /// </summary>
+        public override string ToString()
+        {
+            return string.Join(", ", (Volumes ?? new VolumesCollection()).Select(v => v.Name == null ? null : v.Name.DisplayName));
+        }
     }
 }
