@@ -24,6 +24,13 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Implementation.Virtualization.Vmdk.IVmdkVirtualDiskFactory), typeof(Common.Implementation.Virtualization.Vmdk.VmdkVirtualDiskFactory));
             container.RegisterType(typeof(Contracts.VSphere.IEsxAgentsService), typeof(Implementation.VSphere.EsxAgentsService));
             host.AddService(typeof(Implementation.VSphere.VSphereService));
+            // P6: transfer, archive and rollback (the archive's on-disk hash, the hashes of transferred blocks)
+            container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IArchiveHashFactory), typeof(Implementation.Backup.DiskHash.Factories.ArchiveHashFactory));
+            container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IHashIndexFactory<>), typeof(Implementation.Backup.DiskHash.Factories.HashIndexFactory<>));
+            container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IDataWriterFactory<,>), typeof(Implementation.Backup.DiskHash.Factories.DataWriterFactory<,>));
+            container.RegisterType(typeof(Implementation.Backup.ICircularBufferFactory), typeof(Implementation.Backup.CircularBufferFactory));
+            container.RegisterType(typeof(Common.Contracts.Hash.IHashCalculator), typeof(Common.Implementation.Hash.Md5HashCalculator));
+
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
             container.RegisterType(typeof(Common.Contracts.ApplicationId.IApplicationIdService), typeof(Common.Implementation.ApplicationId.ApplicationIdService));

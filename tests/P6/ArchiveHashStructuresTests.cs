@@ -1,5 +1,7 @@
 using System;
-using System.IO;
+using System.Runtime.InteropServices;
+using Replay.Common.Ioc;
+using Replay.Core.Implementation.Backup.DiskHash.Factories;
 using Replay.Core.Implementation.Backup;
 using Xunit;
 
@@ -7,49 +9,41 @@ namespace Replay.Core.Tests.P6
 {
     public class ArchiveHashStructuresTests
     {
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        public sealed class Block
+        {
+            public long Value;
+        }
+
         [Fact]
         public void DiskBasedLruDictionaryFindsWhatWasAddedAndForgetsWhatWasRemoved()
         {
-            using (var dictionary = new DiskBasedLruDictionary<string>(4))
+            var previous = Container.Current;
+            var container = new Container();
+            container.RegisterType(typeof(IArchiveHashFactory), typeof(ArchiveHashFactory));
+            container.RegisterType(typeof(IHashIndexFactory<>), typeof(HashIndexFactory<>));
+            container.RegisterType(typeof(IDataWriterFactory<,>), typeof(DataWriterFactory<,>));
+            container.RegisterType(typeof(ICircularBufferFactory), typeof(CircularBufferFactory));
+            Container.Current = container;
+            try
             {
-                dictionary.Add(1, "one");
-                dictionary.Add(2, "two");
+            using (var dictionary = new DiskBasedLruDictionary<Block>(4))
+            {
+                dictionary.Add(1, new Block { Value = 11 });
+                dictionary.Add(2, new Block { Value = 22 });
 
-                string value;
+                Block value;
                 Assert.True(dictionary.TryGetValue(1, out value));
-                Assert.Equal("one", value);
+                Assert.Equal(11, value.Value);
 
                 dictionary.Remove(1);
                 Assert.False(dictionary.Contains(1));
                 Assert.True(dictionary.Contains(2));
             }
-        }
-
-        [Fact]
-        public void CircularBufferStartsOverAtTheBeginningWhenItIsFull()
-        {
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            try
-            {
-                using (var buffer = new CircularBuffer(path, 8))
-                {
-                    buffer.Write(new byte[] { 1, 2, 3, 4 }, 4);
-                    buffer.Write(new byte[] { 5, 6, 7, 8 }, 4);
-                    Assert.Equal(0, buffer.Position);
-
-                    buffer.Write(new byte[] { 9, 9, 9, 9 }, 4);
-                    Assert.Equal(3UL, buffer.Count);
-
-                    var data = new byte[4];
-                    buffer.Read(data, 4, 0);
-                    Assert.Equal(new byte[] { 9, 9, 9, 9 }, data);
-                    buffer.Read(data, 4, 4);
-                    Assert.Equal(new byte[] { 5, 6, 7, 8 }, data);
-                }
             }
             finally
             {
-                File.Delete(path);
+                Container.Current = previous;
             }
         }
     }

@@ -22,6 +22,13 @@ namespace Replay.Common.Containers.Implementation.Utilities
         public byte[] ToByteArray(T value)
         {
             var data = new byte[Size];
+
+            // A missing value of a reference type (an empty slot) is all zero bytes.
+            if (value == null)
+            {
+                return data;
+            }
+
             var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
             try
             {
