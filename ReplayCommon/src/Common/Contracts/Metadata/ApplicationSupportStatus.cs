@@ -5,7 +5,9 @@ using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
 
 namespace Replay.Common.Contracts.Metadata
 {
@@ -14,5 +16,8 @@ namespace Replay.Common.Contracts.Metadata
     {
         [DataMember(Name = "isEnabled")]
         public bool IsEnabled { get; set; }
+
+        [DataMember(Name = "errorDetails")]
+        public ServerError ErrorDetails { get; set; }
     }
 }
