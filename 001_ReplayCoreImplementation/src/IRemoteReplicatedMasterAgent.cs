@@ -22,6 +22,7 @@ using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Replication.Jobs;
 using Replay.Core.Contracts.Replication.Pairing;
 using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Repositories;

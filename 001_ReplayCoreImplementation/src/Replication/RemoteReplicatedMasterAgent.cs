@@ -24,6 +24,7 @@ using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Replication.Pairing;
 using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication.Jobs;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.Repositories.Exceptions;
 using Replay.Core.Contracts.Rollup;

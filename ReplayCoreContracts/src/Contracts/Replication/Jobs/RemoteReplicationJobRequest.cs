@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Replication;
 
-namespace Replay.Core.Contracts.Replication
+namespace Replay.Core.Contracts.Replication.Jobs
 {
     [Serializable]
     [DataContract(Name = "remoteReplicationJobRequest", Namespace = "http://ralridor.com/management/api/2010/05")]

@@ -1,0 +1,8 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.CoreService
+{
+    public class CoreConfigurationBackupFailedEvent : EventBase<CoreConfigurationBackupEventDetailsInfo>
+    {
+    }
+}

@@ -1,0 +1,20 @@
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Replication.Configuration
+{
+    /// <summary>
+    /// A replication partner and whether it is a source (master) or target (slave) Core.
+    /// </summary>
+    [DataContract(Namespace = "http://replay.com/events")]
+    public class ReplicationEventDetailsInfo : EventDetailsInfo
+    {
+        [DataMember]
+        public string RemoteMasterCoreName { get; set; }
+
+        [DataMember]
+        public string RemoteSlaveCoreName { get; set; }
+
+        [DataMember]
+        public EventScope EventScope { get; set; }
+    }
+}

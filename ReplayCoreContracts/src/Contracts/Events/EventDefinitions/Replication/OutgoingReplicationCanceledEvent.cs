@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.Events.EventDefinitions.Replication.Transfer;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Replication
+{
+    public class OutgoingReplicationCanceledEvent : EventBase<OutgoingAgentReplicationEventDetailsInfo>
+    {
+    }
+}

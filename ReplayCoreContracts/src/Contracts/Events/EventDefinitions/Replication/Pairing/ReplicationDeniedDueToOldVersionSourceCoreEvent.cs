@@ -1,0 +1,8 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.Replication.Pairing
+{
+    public class ReplicationDeniedDueToOldVersionSourceCoreEvent : EventBase<RemoteMasterCoreEventDetailsInfo>
+    {
+    }
+}
