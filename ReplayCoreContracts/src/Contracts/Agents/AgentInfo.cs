@@ -13,11 +13,14 @@ using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -168,11 +171,20 @@ namespace Replay.Core.Contracts.Agents
         [DataMember(Name = "clusterType")]
         public ClusterTypes ClusterType { get; set; }
 
+        [DataMember(Name = "lastConnectionError")]
+        public ServerError LastConnectionError { get; set; }
+
         [DataMember(Name = "masterCoreInfo")]
         public RemoteMasterCoreInfo MasterCoreInfo { get; set; }
 
+        [DataMember(Name = "recoveryPointsInfo")]
+        public AgentRecoveryPointsInfo RecoveryPointsInfo { get; set; }
+
         [DataMember(Name = "repositoryStatus")]
         public RepositoryStatus RepositoryStatus { get; set; }
+
+        [DataMember(Name = "repositoryType")]
+        public RepositoryType RepositoryType { get; set; }
 
         [DataMember(Name = "slaveCoreInfoItems")]
         public List<RemoteSlaveCoreInfo> SlaveCoreInfoItems { get; set; } = new List<RemoteSlaveCoreInfo>();

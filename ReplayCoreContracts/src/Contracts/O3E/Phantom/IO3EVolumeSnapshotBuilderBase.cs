@@ -26,13 +26,22 @@ using Replay.Common.O3E.Phantom.Implementation.Internal.LockingPolicy;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.DedupeVolumeManager;
+using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.Events.EventDefinitions;
+using Replay.Core.Contracts.Events.EventDefinitions.R3;
+using Replay.Core.Contracts.Events.EventDefinitions.R3.Migration;
+using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Repository;
+using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Service;
+using Replay.Core.Contracts.Events.EventDefinitions.VolumeImages;
 using Replay.Core.Contracts.O3E.Phantom.MetadataCaching;
 using Replay.Core.Contracts.O3E.Phantom.Migration;
+using Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment;
 using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
 using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
 using Replay.Core.Contracts.O3E.Phantom.VolumeSnapshot;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
@@ -41,11 +50,6 @@ namespace Replay.Core.Contracts.O3E.Phantom
 {
     public interface IO3EVolumeSnapshotBuilderBase : IDisposable
     {
-        string SnapshotName { get; }
-        Guid AgentId { get; }
-        Guid VolumeDriverId { get; }
-        uint EpochNumber { get; }
-        O3EVolumeSnapshotCreationState State { get; }
         void WriteCustomMetadata<T>(string name, T value);
         T ReadCustomMetadata<T>(string name);
         IO3EVolumeSnapshot Commit(CancellationToken cancellationToken);

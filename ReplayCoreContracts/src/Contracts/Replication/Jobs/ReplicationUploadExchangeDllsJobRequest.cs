@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.FileTransferring;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Replication;
 
@@ -15,11 +15,11 @@ namespace Replay.Core.Contracts.Replication.Jobs
         public Guid SlaveCoreId { get; set; }
 
         [DataMember(Name = "dllsToUpload")]
-        public Dictionary<string, string> DllsToUpload { get; set; }
+        public FileNameDictionary DllsToUpload { get; set; }
         
         public ReplicationUploadExchangeDllsJobRequest()
         {
-            DllsToUpload = new Dictionary<string, string>();
+            DllsToUpload = new FileNameDictionary();
         }
     }
 }

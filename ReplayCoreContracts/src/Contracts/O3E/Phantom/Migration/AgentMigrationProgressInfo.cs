@@ -26,20 +26,29 @@ using Replay.Common.O3E.Phantom.Implementation.Internal.LockingPolicy;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.DedupeVolumeManager;
+using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.Events.EventDefinitions;
+using Replay.Core.Contracts.Events.EventDefinitions.R3;
+using Replay.Core.Contracts.Events.EventDefinitions.R3.Migration;
+using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Repository;
+using Replay.Core.Contracts.Events.EventDefinitions.R3.R3Service;
+using Replay.Core.Contracts.Events.EventDefinitions.VolumeImages;
 using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.O3E.Phantom.MetadataCaching;
+using Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment;
 using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
 using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
 using Replay.Core.Contracts.O3E.Phantom.VolumeSnapshot;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
+using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E.Phantom.Migration
 {
-    [DataContract]
+    [DataContract(Name = "agentMigrationProgressInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentMigrationProgressInfo : ICloneable
     {
         [DataMember]
@@ -65,10 +74,12 @@ namespace Replay.Core.Contracts.O3E.Phantom.Migration
 
         [DataMember]
         public MigrationStatus Status { get; set; }
+
         public AgentMigrationProgressInfo Clone()
         {
             return (AgentMigrationProgressInfo)MemberwiseClone();
         }
+
         object ICloneable.Clone()
         {
             return Clone();
