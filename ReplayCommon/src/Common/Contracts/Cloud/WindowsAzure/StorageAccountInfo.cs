@@ -17,5 +17,11 @@ namespace Replay.Common.Contracts.Cloud.WindowsAzure
 
         [DataMember(Name = "cloudAccountId")]
         public Guid? CloudAccountId { get; set; }
+
+        [DataMember(Name = "cloudAccountDisplayName")]
+        public string CloudAccountDisplayName { get; set; }
+
+        [DataMember(Name = "azureAccountMetadata")]
+        public AzureAccountMetadata AzureAccountMetadata { get; set; }
     }
 }
