@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Metadata.Storage
+{
+    /// <summary>
+    /// A physical disk that holds (a part of) a volume, with the sectors of the disk's own metadata
+    /// (partition tables and the like) that a volume image carries along for it.
+    /// </summary>
+    [DataContract(Name = "volumePhysicalDisk", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class VolumePhysicalDisk
+    {
+        public VolumePhysicalDisk()
+        {
+            DiskMetadataSectors = new List<VolumePhysicalDiskMetadataSectorRange>();
+        }
+
+        [DataMember(Name = "diskNumber")]
+        public uint DiskNumber { get; set; }
+
+        [DataMember(Name = "diskMetadataSectors")]
+        public List<VolumePhysicalDiskMetadataSectorRange> DiskMetadataSectors { get; set; }
+
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            if (DiskMetadataSectors == null)
+            {
+                DiskMetadataSectors = new List<VolumePhysicalDiskMetadataSectorRange>();
+            }
+        }
+    }
+}
