@@ -1,0 +1,7 @@
+namespace Replay.Common.Contracts.Virtualization.Azure
+{
+    public interface IWindowsAzureVirtualMachineLocation : IVirtualMachineLocation
+    {
+        WindowsAzureDisksLocation DisksLocation { get; }
+    }
+}
