@@ -47,6 +47,9 @@ namespace Replay.Core.Contracts.Settings
         [DataMember(Name = "dirtyShutdown")]
         public CoreDirtyShutdownState DirtyShutdown { get; set; }
 
+        [DataMember(Name = "clientTimeoutSettings")]
+        public WCFClientBase.ClientTimeoutSettings ClientTimeoutSettings { get; set; }
+
         [DataMember(Name = "protectedMachineConnectVerificationTimeout")]
         public TimeSpan ProtectedMachineConnectVerificationTimeout { get; set; }
     }

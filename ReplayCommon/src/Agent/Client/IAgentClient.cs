@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Security.Cryptography.X509Certificates;
+using WCFClientBase;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Agent.Client
+{
+    public interface IAgentClient
+    {
+        bool IncludeTimestampIntoRequest { get; set; }
+        ClientTimeoutSettings TimeoutSettings { get; set; }
+        X509CertificateCollection ClientCertificates { get; }
+        IAgentMetadataManagement AgentMetadataManagement { get; }
+        IAgentPairManagement AgentPairManagement { get; }
+        IAgentServiceHostManagement AgentServiceHostManagement { get; }
+        ICloudTransferManagement CloudTransferManagement { get; }
+        IDiagnosticsManagement DiagnosticsManagement { get; }
+        IDriverChangeLogsManagement DriverChangeLogsManagement { get; }
+        IExchangeManagement ExchangeManagement { get; }
+        IExchangeServerManagement ExchangeServerManagement { get; }
+        IHyperVProtectionManagement HyperVProtectionManagement { get; }
+        IOracleManagement OracleManagement { get; }
+        IPowerShellManagement PowerShellManagement { get; }
+        IRollbackManagement RollbackManagement { get; }
+        IRrcRollbackManagement RrcRollbackManagement { get; }
+        IServiceHostManagement ServiceHostManagement { get; }
+        IShadowCopyManagement ShadowCopyManagement { get; }
+        ISqlManagement SqlManagement { get; }
+        ITransferManagement TransferManagement { get; }
+        ITransferManagementDirectToTarget TransferManagementDirectToTarget { get; }
+    }
+}
