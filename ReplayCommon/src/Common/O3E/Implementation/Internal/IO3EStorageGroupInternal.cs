@@ -29,5 +29,7 @@ namespace Replay.Common.O3E.Implementation.Internal
     {
         IO3ESession ParentSession { get; }
         IO3EDevice OpenDevice(string name);
+        // Sets the passphrase that the encrypted content of the group is opened with.
+        void SetPassphrase(string passphrase);
     }
 }

@@ -31,5 +31,7 @@ namespace Replay.Common.O3E.Phantom.Implementation.Internal
     {
         IO3ESession ParentSession { get; }
         IO3EDevice OpenDevice(string name, ILockingPolicy lockingPolicy);
+        // Sets the passphrase that the encrypted content of the group is opened with.
+        void SetPassphrase(string passphrase);
     }
 }
