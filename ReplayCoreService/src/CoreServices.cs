@@ -16,18 +16,48 @@ namespace Replay.Core.Service
             // P1: the Core's own settings (display name, clean-stop tracking) and metadata (its id kept in the configuration).
             host.AddService(typeof(Replay.Core.Implementation.Cores.CoreSettingsService));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Metadata.CoreMetadataService));
+            // P1: agent helpers handed to the agents services, and the Foglight console links.
+            container.RegisterType(typeof(Replay.Core.Contracts.Agents.IAgentDiagnosticsService), typeof(Replay.Core.Implementation.Agents.AgentDiagnosticsService));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentDisplayNameComposer), typeof(Replay.Core.Implementation.Agents.AgentDisplayNameComposer));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentNameSelector), typeof(Replay.Core.Implementation.Agents.AgentNameSelector));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentNotFoundExceptionFactory), typeof(Replay.Core.Implementation.Agents.AgentNotFoundExceptionFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentsLocksProvider), typeof(Replay.Core.Implementation.Agents.AgentsLocksProvider));
+            host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
+            // P1: the settings of saving the Core state on a schedule.
+            host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
+
+            // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
+            // temporary local accounts for Replay Engine mounts).
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoryServiceEventsMediator));
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
+            container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
 
             // P4: O3E (pooled record buffers, unmanaged packet memory)
             container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));
             container.RegisterType(typeof(Common.Containers.Contracts.Memory.IMemoryAllocator), typeof(Common.Containers.Implementation.Memory.MemoryAllocator));
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IIncompleteBuilderHolderService), typeof(Implementation.O3E.Phantom.VolumeSnapshot.IncompleteBuilderHolderService));
 
+            // P5: recovery points (retention timeline, mountability checks)
+            container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
+            container.RegisterType(typeof(Contracts.Mounts.IFileSystemCompatibilityValidator), typeof(Implementation.Mounts.FileSystemCompatibilityValidator));
+            container.RegisterType(typeof(Contracts.Mounts.IVolumeImageMountabilityValidator), typeof(Implementation.Mounts.VolumeImageMountabilityValidator));
+            container.RegisterSingleton(typeof(Implementation.FileSearch.FileSearchService));
+            container.RegisterType(typeof(Implementation.Rollup.IRollupHelper), typeof(Implementation.Rollup.RollupHelper));
+            container.RegisterType(typeof(Contracts.Rollup.IRollupLogger), typeof(Implementation.Rollup.RollupLogger));
+            container.RegisterType(typeof(Contracts.Rollup.IVolumeImagesChainsBuilder), typeof(Implementation.Rollup.VolumeImagesChainsBuilder));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.Vmdk.IVmdkVirtualDiskFactory), typeof(Common.Implementation.Virtualization.Vmdk.VmdkVirtualDiskFactory));
             container.RegisterType(typeof(Contracts.VSphere.IEsxAgentsService), typeof(Implementation.VSphere.EsxAgentsService));
             host.AddService(typeof(Implementation.VSphere.VSphereService));
+            // P6: transfer, archive and rollback (the archive's on-disk hash, the hashes of transferred blocks)
+            container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IArchiveHashFactory), typeof(Implementation.Backup.DiskHash.Factories.ArchiveHashFactory));
+            container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IHashIndexFactory<>), typeof(Implementation.Backup.DiskHash.Factories.HashIndexFactory<>));
+            container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IDataWriterFactory<,>), typeof(Implementation.Backup.DiskHash.Factories.DataWriterFactory<,>));
+            container.RegisterType(typeof(Implementation.Backup.ICircularBufferFactory), typeof(Implementation.Backup.CircularBufferFactory));
+            container.RegisterType(typeof(Common.Contracts.Hash.IHashCalculator), typeof(Common.Implementation.Hash.Md5HashCalculator));
+
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
             container.RegisterType(typeof(Common.Contracts.ApplicationId.IApplicationIdService), typeof(Common.Implementation.ApplicationId.ApplicationIdService));
