@@ -342,8 +342,16 @@ namespace Replay.Core.Implementation.O3E.Phantom
 
         public IO3EDataFile CreateOrOpenDataFile(IO3EDeviceInternal device, string fullPath)
         {
-            var directory = device.OpenDirectory(O3EPath.GetParent(fullPath), true, true);
-            var fileDescription = directory.FindFile(O3EPath.GetNameFromFullPath(fullPath), true, false);
+            var directory = device.OpenDirectory(O3EPath.GetParent(fullPath), createIfNotExists: true, readOnly: false);
+            var name = O3EPath.GetNameFromFullPath(fullPath);
+            if (!directory.ContainsFile(name))
+            {
+                using (directory.CreateFile(name))
+                {
+                }
+            }
+
+            var fileDescription = directory.FindFile(name, false, true);
             return new O3EDataFile(fileDescription, O3EContentType.DataContract, LowLevelConfiguration);
         }
 

@@ -33,7 +33,8 @@ namespace Replay.Common.O3E.Contracts
         IEnumerable<IO3EFileDescription> Files { get; }
         bool ContainsFile(string name);
         IDisposable CreateFile(string name);
-        IO3EFileDescription FindFile(string name, bool createIfNotExist, bool mustExist);
+        // Null when the file is missing, unless failIfNotFound; special files are the server's own kinds (snapshot, metadata).
+        IO3EFileDescription FindFile(string name, bool isSpecialFile, bool failIfNotFound);
         bool IsEmpty();
         void Delete();
     }

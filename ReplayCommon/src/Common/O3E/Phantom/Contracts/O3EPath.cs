@@ -112,9 +112,9 @@ namespace Replay.Common.O3E.Phantom.Contracts
             return Combine(BuildSnapshotsDirectoryPath(device, repositoryId), agentId.ToString(), volumeDriverId.ToString(), epoch.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
-        public static string BuildSnapshotFilesLocationDirectoryPath(IO3EDevice device, O3ERepositoryId repositoryId, SnapshotIdentifier snapshotIdentifier)
+        public static string BuildSnapshotFilesLocationDirectoryPath(IO3EDevice device, O3ERepositoryId repositoryId, Guid agentId, Guid volumeDriverId, uint epoch)
         {
-            return BuildVolumeSnapshotDirectoryPath(device, repositoryId, snapshotIdentifier.AgentId, snapshotIdentifier.VolumeDriverId, snapshotIdentifier.EpochNumber);
+            return BuildVolumeSnapshotDirectoryPath(device, repositoryId, agentId, volumeDriverId, epoch);
         }
 
         public static string BuildRolledUpSnapshotFilesDirectoryPath(string snapshotDirectoryPath)

@@ -32,7 +32,7 @@ namespace Replay.Common.O3E.Phantom.Contracts.Storage
         string Name { get; }
         IO3EDirectory RootDirectory { get; }
         IO3EStorageGroup ParentStorageGroup { get; }
-        IO3EDirectory OpenDirectory(string fullPath, bool makeIfNotExist, bool visibleSubdirectoriesOnly);
+        IO3EDirectory OpenDirectory(string fullPath, bool createIfNotExists, bool readOnly);
         bool DirectoryExists(string fullPath);
         bool FileExists(string fullPath);
         void CheckForFreeSpace();
