@@ -27,7 +27,9 @@ namespace Replay.Common.O3E.Contracts
 {
     public interface IO3EDataFileReader : IDisposable
     {
-        ulong Read(byte[] buffer, ulong offset, ulong length);
+        // Reads length bytes at the byte offset of the file into the buffer; returns the bytes read.
+        ulong Read(IBuffer buffer, ulong offset, ulong length);
+        ulong Read(IBuffer<byte> buffer, ulong offset, ulong length);
         void MergeTo(IO3EDataFileWriter writer, CancellationToken cancellationToken);
     }
 }

@@ -27,8 +27,10 @@ namespace Replay.Common.O3E.Contracts
 {
     public interface IO3EDataFileWriter : IDisposable
     {
-        void Write(byte[] buffer, ulong offset, ulong length);
-        ulong Read(byte[] buffer, ulong offset, ulong length);
+        // Writes length bytes of the buffer at the byte offset of the file.
+        void Write(IBuffer buffer, ulong offset, ulong length);
+        void Write(IBuffer<byte> buffer, ulong offset, ulong length);
+        ulong Read(IBuffer buffer, ulong offset, ulong length);
         void Flush();
     }
 }

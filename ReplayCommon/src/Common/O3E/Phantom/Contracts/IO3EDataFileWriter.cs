@@ -29,8 +29,10 @@ namespace Replay.Common.O3E.Phantom.Contracts
 {
     public interface IO3EDataFileWriter : IDisposable
     {
+        // Writes length bytes of the buffer at the byte offset of the file.
+        void Write(IBuffer buffer, ulong offset, ulong length);
         void Write(ulong offset, ulong length, byte[] buffer);
-        ulong Read(byte[] buffer, ulong offset, ulong length);
+        ulong Read(IBuffer buffer, ulong offset, ulong length);
         void Flush();
     }
 }
