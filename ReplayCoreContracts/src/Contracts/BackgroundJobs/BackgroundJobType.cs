@@ -453,6 +453,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         VolumeTransferDirectToTarget = 147,
 
         [EnumMember]
-        AddEsxVirtualMachineAgents = 148
+        AddEsxVirtualMachineAgents = 148,
+
+        [EnumMember]
+        DirectVolumeFileSearch = 149
     }
 }
