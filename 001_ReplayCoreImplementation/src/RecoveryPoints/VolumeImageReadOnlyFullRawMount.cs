@@ -24,7 +24,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
         /// </summary>
         public void ReadIndexEntry(UInt64 blockOffset, out UInt64 recordId)
         {
-            RawMount.ReadIndexEntry(blockOffset, out recordId);
+            ((IImplementationDependentReadOnlyFullRawMount)RawMount).ReadIndexEntry(blockOffset, out recordId);
         }
 
         #endregion
