@@ -38,7 +38,7 @@ namespace Replay.Core.Implementation.Backup.Location
 
             var account = cloudService == null ? null : cloudService.GetCloudAccount(cloudLocation.AccountId);
             var accountName = account == null
-                ? cloudLocation.AccountId
+                ? cloudLocation.AccountId.ToString()
                 : string.Format(CultureInfo.InvariantCulture, "{0} ({1})", account.DisplayName, account.CloudType);
             var folder = (cloudLocation.Path ?? string.Empty).Trim('/', '\\');
 

@@ -11,7 +11,7 @@ namespace Replay.Core.Contracts.Backup.Locations
     public class CloudBackupLocation : BackupLocation
     {
         [DataMember(Name = "accountId")]
-        public string AccountId { get; set; }
+        public Guid AccountId { get; set; }
 
         [DataMember(Name = "containerName")]
         public string ContainerName { get; set; }
