@@ -12,8 +12,11 @@ namespace Replay.Core.Contracts.Backup
         [DataMember(Name = "agentId")]
         public Guid AgentId { get; set; }
 
-        [DataMember(Name = "recoveryPointId")]
-        public Guid RecoveryPointId { get; set; }
+        [DataMember(Name = "volumeId")]
+        public Guid VolumeId { get; set; }
+
+        [DataMember(Name = "epochNumber")]
+        public uint EpochNumber { get; set; }
 
         [DataMember(Name = "createdTimestamp")]
         public DateTime CreatedTimestamp { get; set; }
