@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using Replay.Common.Contracts.Sql;
 
@@ -35,9 +36,36 @@ namespace Replay.Common.Implementation.Sql
             }
         }
 
+        public int ExecuteNonQuery(string statement, IDictionary<string, object> parameters)
+        {
+            using (var command = CreateCommand(statement, parameters))
+            {
+                return command.ExecuteNonQuery();
+            }
+        }
+
+        public object ExecuteScalar(string statement, IDictionary<string, object> parameters)
+        {
+            using (var command = CreateCommand(statement, parameters))
+            {
+                return command.ExecuteScalar();
+            }
+        }
+
         public void Dispose()
         {
             _connection.Dispose();
+        }
+
+        private SqlCommand CreateCommand(string text, IDictionary<string, object> parameters)
+        {
+            var command = CreateCommand(text);
+            foreach (var parameter in parameters)
+            {
+                command.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);
+            }
+
+            return command;
         }
 
         private SqlCommand CreateCommand(string text)
