@@ -16,7 +16,6 @@ using Replay.Core.Implementation.Licensing;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 using Replay.ServiceHost.Contracts.Configuration;
-using Replay.ServiceHost.Contracts.Events;
 using Replay.ServiceHost.Implementation.Configuration;
 using Replay.ServiceHost.Implementation.Services;
 
