@@ -2,6 +2,9 @@ namespace DatabaseClient.Contracts.DatabaseClient
 {
     using System;
     using System.Collections.Generic;
+    using System.Data;
+    using System.Linq.Expressions;
+    using global::DatabaseClient.Contracts.SelectionProvider;
 
     /// <summary>
     /// A local table of records of T, kept by key.
@@ -32,5 +35,11 @@ namespace DatabaseClient.Contracts.DatabaseClient
         void RemoveRange(T[] records);
 
         void RemoveAll();
+
+        /// <summary>The records whose field compares with the value as <paramref name="comparison"/> says; more conditions may follow.</summary>
+        ISelectionProvider<T> Where(Expression<Func<T, object>> field, Is comparison, object value);
+
+        /// <summary>The connection to the database (for its connection string).</summary>
+        IDbConnection GetUnderlyingConnection();
     }
 }
