@@ -52,5 +52,18 @@ namespace Replay.Core.Contracts.Export
 
         [DataMember(Name = "ramInMegabytes")]
         public uint RamInMegabytes { get; set; }
+
+        /// <summary>Where the agent's virtual machine is exported to.</summary>
+        [DataMember(Name = "location")]
+        public VirtualMachineLocation Location { get; set; }
+
+        [DataMember(Name = "agentHostName")]
+        public string AgentHostName { get; set; }
+
+        /// <summary>When the configuration was first set; older ones win when a limit pauses some.</summary>
+        [DataMember(Name = "creationDate")]
+        public DateTime CreationDate { get; set; }
+
+        public DateTime CreatedDate() { return CreationDate; }
     }
 }

@@ -23,6 +23,19 @@ namespace Replay.Common.Contracts.Virtualization
             get { return string.IsNullOrEmpty(Name) ? Path : global::System.IO.Path.Combine(Path ?? string.Empty, Name); }
         }
 
+        /// <summary>Two locations are the same target when they are the same place (host and folder, ignoring case), whatever machine goes there.</summary>
+        public override bool Equals(object obj)
+        {
+            var other = obj as VirtualBoxVirtualMachineLocation;
+            return other != null && other.GetType() == GetType() &&
+                   string.Equals(Path, other.Path, global::System.StringComparison.OrdinalIgnoreCase);
+        }
+
+        public override int GetHashCode()
+        {
+            return ((Path ?? string.Empty).ToUpperInvariant()).GetHashCode();
+        }
+
         public override string DisplayExportTypeName
         {
             get { return "VirtualBox"; }

@@ -53,6 +53,21 @@ namespace Replay.Common.Contracts.Virtualization
         [DataMember(Name = "diskStorageMappings")]
         public List<DiskStorageMapping> DiskStorageMappings { get; set; }
 
+        /// <summary>Two locations are the same target when they are the same place (host and folder, ignoring case), whatever machine goes there.</summary>
+        public override bool Equals(object obj)
+        {
+            var other = obj as VmwareEsxVirtualMachineLocation;
+            return other != null && other.GetType() == GetType() &&
+                   string.Equals(VcenterHost, other.VcenterHost, global::System.StringComparison.OrdinalIgnoreCase) &&
+                   string.Equals(DatacenterId, other.DatacenterId, global::System.StringComparison.OrdinalIgnoreCase) &&
+                   string.Equals(ComputeResourceId, other.ComputeResourceId, global::System.StringComparison.OrdinalIgnoreCase);
+        }
+
+        public override int GetHashCode()
+        {
+            return ((VcenterHost ?? string.Empty).ToUpperInvariant() + "|" + (DatacenterId ?? string.Empty).ToUpperInvariant() + "|" + (ComputeResourceId ?? string.Empty).ToUpperInvariant()).GetHashCode();
+        }
+
         public override string DisplayExportTypeName
         {
             get { return "ESXi"; }

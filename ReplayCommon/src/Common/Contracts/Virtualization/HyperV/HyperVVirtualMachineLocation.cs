@@ -41,6 +41,20 @@ namespace Replay.Common.Contracts.Virtualization.HyperV
             get { return string.IsNullOrEmpty(Name) ? VirtualDisksLocation : global::System.IO.Path.Combine(VirtualDisksLocation ?? string.Empty, Name); }
         }
 
+        /// <summary>Two locations are the same target when they are the same place (host and folder, ignoring case), whatever machine goes there.</summary>
+        public override bool Equals(object obj)
+        {
+            var other = obj as HyperVVirtualMachineLocation;
+            return other != null && other.GetType() == GetType() &&
+                   string.Equals(HyperVServerAddress, other.HyperVServerAddress, global::System.StringComparison.OrdinalIgnoreCase) &&
+                   string.Equals(VirtualDisksLocation, other.VirtualDisksLocation, global::System.StringComparison.OrdinalIgnoreCase);
+        }
+
+        public override int GetHashCode()
+        {
+            return ((HyperVServerAddress ?? string.Empty).ToUpperInvariant() + "|" + (VirtualDisksLocation ?? string.Empty).ToUpperInvariant()).GetHashCode();
+        }
+
         public override string DisplayExportTypeName
         {
             get { return "Hyper-V"; }

@@ -1,0 +1,14 @@
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Cloud.Deployment
+{
+    [DataContract(Name = "deployCloudVirtualMachineJobRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class DeployCloudVirtualMachineJobRequest
+    {
+        [DataMember(Name = "configuration")]
+        public CloudVirtualMachineDeploymentConfiguration Configuration { get; set; }
+
+        [DataMember(Name = "origin")]
+        public RequestOrigin Origin { get; set; }
+    }
+}

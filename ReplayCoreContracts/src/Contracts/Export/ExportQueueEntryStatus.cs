@@ -1,0 +1,14 @@
+namespace Replay.Core.Contracts.Export
+{
+    public enum ExportQueueEntryStatus
+    {
+        Created = 0,
+        Queued,
+        WaitingInQueue,
+        InProgress,
+        Completed,
+        Cancelled,
+        Terminated,
+        Invalid,
+    }
+}
