@@ -2,18 +2,38 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.IO;
+using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using WCFClientBase;
+using Replay.Agent.Contracts.Transfer;
+using Replay.Agent.Contracts.Pairing;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Oracle;
+using Replay.Common.Contracts.Rollback;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Sql;
+using Replay.Common.Contracts.Oracle;
+using Replay.Common.Contracts.FileTransferring;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
-using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Agent.Client
 {
     public interface ITransferManagement
     {
+        void KeepSessionAlive();
+        Task StartDeleteChangeLogsAndMarkClean(string arg0, string arg1);
+        Task StartDeleteSnapshot(string arg0, DeleteSnapshotRequest arg1);
+        Task<DriverMetadata> StartGetDriverMetadata(string arg0, string arg1);
+        Task<Stream> StartGetVolumeAllocatedBlocks(string arg0, string arg1);
+        Task<Stream> StartGetVolumeChangedBlocks(string arg0, string arg1);
+        Task StartSetDriverMetadata(string arg0, string arg1, DriverMetadata arg2);
+        Task StartSetGlobalVolumeEnablement(string arg0, VolumeEnablement arg1);
+        Task StartSetVolumeEnablement(string arg0, string arg1, VolumeEnablement arg2);
+        Task<Stream> StartStreamVolumePhysicalDisks(string arg0, string arg1);
+        Task<TakeSnapshotResponse> StartTakeSnapshot(TakeSnapshotRequest arg0);
     }
 }
