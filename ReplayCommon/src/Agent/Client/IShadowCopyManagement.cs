@@ -12,10 +12,13 @@ using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Oracle;
 using Replay.Common.Contracts.Rollback;
+using Replay.Common.Contracts.Transfer;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Sql;
 using Replay.Common.Contracts.Oracle;
 using Replay.Common.Contracts.FileTransferring;
+using Replay.Common.Contracts.Pairing;
+using Replay.Common.Contracts.ServiceHost;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Repositories;
@@ -24,5 +27,6 @@ namespace Replay.Agent.Client
 {
     public interface IShadowCopyManagement
     {
+        Task<GetVssWritersResponse> StartGetWriters();
     }
 }

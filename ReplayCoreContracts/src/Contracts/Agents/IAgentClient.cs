@@ -4,13 +4,19 @@ using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using System.IO;
 using System.Threading;
+using Replay.Agent.Contracts.Pairing;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.FileTransferring;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Oracle;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Oracle;
+using Replay.Common.Contracts.Pairing;
 using Replay.Common.Contracts.Rollback;
+using Replay.Common.Contracts.ServiceHost;
 using Replay.Common.Contracts.Sql;
+using Replay.Common.Contracts.Transfer;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
@@ -74,6 +80,7 @@ namespace Replay.Core.Contracts.Agents
         AgentMetadata VerifyCredentials(MetadataCredentials metadataCredentials);
         Guid VerifyConnect(CancellationToken cancellationToken);
         Guid VerifyConnectWithOptionalAuthentication(bool useNtlm, CancellationToken cancellationToken);
+        AgentPairingResult Pair(AgentPairingSettings agentPairingSettings, CancellationToken cancellationToken);
         AgentPairingSettings GetPairingSettings();
         void RemovePairing();
         PartitionResponse PartitionDisks(PartitionRequest request);
@@ -83,6 +90,7 @@ namespace Replay.Core.Contracts.Agents
         void RestartService();
         void RestartServiceHost();
         void ChangePort(AgentPortChangeRequest portChangeRequest);
+        FileInformation GetExchangeDllInfo(string fileName, CancellationToken cancellationToken);
         void StartDismountDatabases(RemountDatabases remountDatabases);
         void StartMountDatabases(RemountDatabases remountDatabases);
         void FixBootable(FixBootRequest fixBootRequest);
@@ -96,5 +104,7 @@ namespace Replay.Core.Contracts.Agents
         void StartOracleInstanceService(OracleInstanceMetadataCredentials instanceCredentials);
         void OpenOracleDatabase(OracleInstanceMetadataCredentials instanceMetadataCredentials);
         OracleMetadata GetOracleMetadata(MetadataCredentials metadataCredentials);
+        void ShutdownOracleInstances(OracleInstanceMetadataCredentialsCollection instances);
+        void OpenDatabasesAfterRestore(OracleInstanceMetadataCredentialsCollection instances);
     }
 }

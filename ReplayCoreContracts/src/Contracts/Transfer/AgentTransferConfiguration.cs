@@ -1,4 +1,5 @@
 using System;
+using Replay.Common.Contracts.Transfer;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Collections.ObjectModel;

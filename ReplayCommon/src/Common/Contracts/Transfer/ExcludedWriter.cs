@@ -2,27 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Net;
-using Replay.Core.Contracts.Agents.Configuration;
-using Replay.Core.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata;
-using Replay.Core.Contracts.Repositories;
-using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Metadata.Storage;
-using Replay.Core.Contracts.Replication.Status;
-using Replay.Core.Contracts.Replication;
-using Replay.Core.Contracts.RecoveryPoints;
-using Replay.Core.Contracts.Rollup;
-using Replay.Core.Contracts.Settings;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 
-namespace Replay.Core.Contracts.Agents
+namespace Replay.Common.Contracts.Transfer
 {
     [DataContract(Name = "excludedWriter", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ExcludedWriter
