@@ -78,21 +78,31 @@ namespace Replay.Core.Tests.P1
     internal class InterfaceFake : RealProxy
     {
         private readonly IDictionary<string, object> _answers;
+        private readonly IList<object[]> _calls;
 
-        private InterfaceFake(Type type, IDictionary<string, object> answers) : base(type)
+        private InterfaceFake(Type type, IDictionary<string, object> answers, IList<object[]> calls) : base(type)
         {
             _answers = answers;
+            _calls = calls;
         }
 
-        public static T Create<T>(IDictionary<string, object> answers)
+        public static T Create<T>(IDictionary<string, object> answers, IList<object[]> calls = null)
         {
-            return (T)new InterfaceFake(typeof(T), answers).GetTransparentProxy();
+            return (T)new InterfaceFake(typeof(T), answers, calls).GetTransparentProxy();
         }
 
         public override IMessage Invoke(IMessage msg)
         {
             var call = (IMethodCallMessage)msg;
             var method = (System.Reflection.MethodInfo)call.MethodBase;
+            if (_calls != null)
+            {
+                var entry = new object[call.ArgCount + 1];
+                entry[0] = method.Name;
+                call.Args.CopyTo(entry, 1);
+                _calls.Add(entry);
+            }
+
             object result;
             if (!_answers.TryGetValue(method.Name, out result))
             {

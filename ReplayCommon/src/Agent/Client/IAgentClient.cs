@@ -25,8 +25,9 @@ using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Agent.Client
 {
-    public interface IAgentClient
+    public interface IAgentClient : IClientAuthentication
     {
+        Uri Uri { get; }
         bool IncludeTimestampIntoRequest { get; set; }
         ClientTimeoutSettings TimeoutSettings { get; set; }
         X509CertificateCollection ClientCertificates { get; }

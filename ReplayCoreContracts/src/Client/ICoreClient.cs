@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Security.Cryptography.X509Certificates;
+using WCFClientBase;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Rollup;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Repositories;
+
+namespace Replay.Core.Client
+{
+    public interface ICoreClient : IClientAuthentication
+    {
+        Uri Uri { get; }
+        ClientTimeoutSettings TimeoutSettings { get; set; }
+        X509CertificateCollection ClientCertificates { get; }
+    }
+}

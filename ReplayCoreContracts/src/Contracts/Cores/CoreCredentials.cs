@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Transfer;
+using Replay.Core.Contracts.Replication.Status;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Rollup;
+using Replay.Core.Contracts.Settings;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
+
+namespace Replay.Core.Contracts.Cores
+{
+    [DataContract(Name = "coreCredentials", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class CoreCredentials
+    {
+        [DataMember(Name = "userName")]
+        public string UserName { get; set; }
+
+        [DataMember(Name = "passwordDecrypted")]
+        public string PasswordDecrypted { get; set; }
+
+        [DataMember(Name = "useCoreServiceCredentials")]
+        public bool UseCoreServiceCredentials { get; set; }
+    }
+}
