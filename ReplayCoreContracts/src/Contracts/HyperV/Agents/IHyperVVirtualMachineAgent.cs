@@ -2,7 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Threading;
 using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Configuring;
+using Replay.Core.Contracts.HyperV.SettingsConfiguration;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
 using Replay.Core.Contracts.Replication.Status;
@@ -11,11 +17,10 @@ using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
-using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
-using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Metadata.System;
+using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 
@@ -24,5 +29,10 @@ namespace Replay.Core.Contracts.HyperV.Agents
     public interface IHyperVVirtualMachineAgent : IProtectedAgent
     {
         Guid VirtualMachineId { get; }
+        VirtualMachineResourceType ResourceType { get; }
+        void SetParentHyperVServerAgent(IHyperVServerAgent newParent);
+        void ConfigureSettings(IHyperVServerAgent parentSever);
+        void UpdateProtectedFiles(IEnumerable<Guid> snapshotSetIds);
+        void RemoveObsoleteVolumeFiles(IEnumerable<Guid> snapshotSetIds, ICollection<VolumeName> volumeNames);
     }
 }
