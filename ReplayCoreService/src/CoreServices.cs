@@ -22,6 +22,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentNameSelector), typeof(Replay.Core.Implementation.Agents.AgentNameSelector));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentNotFoundExceptionFactory), typeof(Replay.Core.Implementation.Agents.AgentNotFoundExceptionFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentsLocksProvider), typeof(Replay.Core.Implementation.Agents.AgentsLocksProvider));
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsValidationHelper));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IBatchProtectionPauseManager), typeof(Replay.Core.Implementation.Agents.BatchProtectionPauseManager));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
             // P1: authenticated clients to remote Cores (replication).
             container.RegisterType(typeof(Replay.Core.Implementation.Cores.ICoreClientFactory), typeof(Replay.Core.Implementation.Cores.CoreClientFactory));
