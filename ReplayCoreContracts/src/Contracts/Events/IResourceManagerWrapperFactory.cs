@@ -1,0 +1,9 @@
+using System.Resources;
+
+namespace Replay.Core.Contracts.Events
+{
+    public interface IResourceManagerWrapperFactory
+    {
+        IResourceManagerWrapper CreateResourceManagerWrapper(ResourceManager resourceManager);
+    }
+}
