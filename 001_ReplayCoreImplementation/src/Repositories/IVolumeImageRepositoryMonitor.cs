@@ -1,5 +1,5 @@
 using Replay.Core.Contracts.Repositories;
-using Implementation.RecoveryPoints;
+using Replay.Core.Implementation.RecoveryPoints;
 
 namespace Replay.Core.Implementation.Repositories
 {

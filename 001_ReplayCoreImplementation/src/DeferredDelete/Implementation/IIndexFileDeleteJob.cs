@@ -1,22 +1,21 @@
 using System;
-using Common.Contracts;
-using Core.Contracts.BackgroundJobs;
-using Core.Contracts.DeferredDelete;
-using Core.Contracts.Events;
-using Core.Contracts.Events.EventDefinitions.DvmRepository;
-using Core.Contracts.Repositories;
-using Core.Contracts.Utilities;
-using Core.Implementation.BackgroundJobs;
-using Core.Implementation.DeferredDelete.Contracts;
-using Core.Implementation.DeferredDelete.Contracts.Localization;
-using Core.Implementation.Repositories;
-using Core.Implementation.RecoveryPoints;
+using Replay.Common.Contracts;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.DeferredDelete;
+using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.Events.EventDefinitions.DvmRepository;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Utilities;
+using Replay.Core.Implementation.BackgroundJobs;
+using Replay.Core.Implementation.DeferredDelete.Contracts;
+using Replay.Core.Implementation.DeferredDelete.Contracts.Localization;
+using Replay.Core.Implementation.Repositories;
+using Replay.Core.Implementation.RecoveryPoints;
 using Replay.Localization.Base.Contracts;
 
 namespace Replay.Core.Implementation.DeferredDelete.Implementation
 {
     public interface IIndexFileDeleteJob : IParentBackgroundJob
     {
-        IndexFileDeleteJobRequest Request { get; }
     }
 }

@@ -20,6 +20,5 @@ namespace Replay.Core.Implementation.DeferredDelete.Implementation
     {
         Replay.Core.Contracts.Repositories.IRepositoriesProvider RepositoriesProvider { get; set; }
 
-        NightlyDeferredDeleteJobRequest Request { get; }
     }
 }

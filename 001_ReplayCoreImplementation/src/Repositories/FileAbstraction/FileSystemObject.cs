@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.Repositories.Exceptions;
-using Replay.Core.Contracts.Repositories.Rpfs;
 using Replay.Core.Implementation.Repositories.FileAbstraction.DataContracts;
 using Replay.Logging;
 

@@ -3,7 +3,6 @@ using Replay.Common.Containers.Contracts.DataPipe;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.RecoveryPoints;
 using Replay.Common.Containers.Contracts.Buffers;
-using Replay.Core.Contracts.Repositories.Rpfs;
 
 namespace Replay.Core.Implementation.Repositories.FileAbstraction
 {

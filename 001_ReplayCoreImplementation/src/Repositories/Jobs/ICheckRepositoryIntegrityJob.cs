@@ -21,8 +21,6 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 {
     public interface ICheckRepositoryIntegrityJob : IParentBackgroundJob
     {
-        CheckRepositoryIntegrityJobRequest Request { get; }
-
         Guid RepositoryId { get; }
     }
 }

@@ -12,8 +12,6 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 {
     public interface ICheckRepositoryJob : IChildBackgroundJob
     {
-        CheckRepositoryReadRequest Request { get; }
-
         Guid RepositoryId { get; }
     }
 }

@@ -15,8 +15,6 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 {
     public interface ICreateRepositoryJob : IParentBackgroundJob
     {
-        CreateRepositoryJobRequest Request { get; }
-
         Guid RepositoryId { get; }
 
         string RepositoryHost { get; }

@@ -12,7 +12,5 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 {
     public interface IDeleteDuplicateVolumeImagesJob : IChildBackgroundJob
     {
-        DeleteDuplicateVolumeImagesJobRequest Request { get; }
-
     }
 }

@@ -19,8 +19,6 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 {
     public interface IDeleteRepositoryJob : IBackgroundJob
     {
-        DeleteRepositoryJobRequest Request { get; }
-
         Guid RepositoryId { get; }
     }
 }

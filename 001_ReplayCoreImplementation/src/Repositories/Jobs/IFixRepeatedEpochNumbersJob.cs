@@ -15,7 +15,5 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 {
     public interface IFixRepeatedEpochNumbersJob : IChildBackgroundJob
     {
-        FixRepeatedEpochNumbersJobRequest Request { get; }
-
     }
 }

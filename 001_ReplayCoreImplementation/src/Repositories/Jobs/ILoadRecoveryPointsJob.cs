@@ -17,7 +17,5 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 {
     public interface ILoadRecoveryPointsJob : IChildBackgroundJob
     {
-        LoadRecoveryPointsJobRequest Request { get; }
-
     }
 }

@@ -23,8 +23,6 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 {
     public interface IMaintainRepositoryJob : IParentBackgroundJob
     {
-        MaintainRepositoryJobRequest Request { get; }
-
         RepositoryMaintenanceState RepositoryMaintenanceState { get; set; }
 
         Guid RepositoryId { get; }

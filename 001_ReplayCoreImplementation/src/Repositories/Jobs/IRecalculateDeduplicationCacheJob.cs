@@ -12,7 +12,5 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 {
     public interface IRecalculateDeduplicationCacheJob : IChildBackgroundJob
     {
-        RecalculateDeduplicationCacheRequest Request { get; }
-
     }
 }

@@ -14,7 +14,5 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 {
     public interface IRegisterRepositoryJob : IChildBackgroundJob
     {
-        RegisterRepositoryJobRequest Request { get; }
-
     }
 }

@@ -17,8 +17,6 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 {
     public interface IRepositoryReanimateJob : IBackgroundJob
     {
-        RepositoryReanimateJobRequest Request { get; }
-
         Guid RepositoryId { get; }
     }
 }

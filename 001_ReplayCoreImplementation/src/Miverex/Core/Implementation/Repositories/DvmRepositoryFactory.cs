@@ -15,7 +15,6 @@ using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Implementation.Repositories.FileAbstraction.Indexes;
 using Replay.Core.Implementation.RecoveryPoints.RepositoryOptimization;
-using Replay.Core.Contracts.Repositories.Security;
 
 namespace Replay.Core.Implementation.Repositories
 {

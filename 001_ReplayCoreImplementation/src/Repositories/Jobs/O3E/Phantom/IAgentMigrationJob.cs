@@ -44,7 +44,6 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
 
         Guid OriginRepositoryId { get; }
 
-        AgentMigrationJobRequest Request { get; }
 
         void TryContinueAsNightlyScheduled();
 

@@ -17,7 +17,5 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
 {
     public interface IO3EPhantomRegisterRepositoryJob : IChildBackgroundJob
     {
-        O3EPhantomRegisterRepositoryJobRequest Request { get; }
-
     }
 }

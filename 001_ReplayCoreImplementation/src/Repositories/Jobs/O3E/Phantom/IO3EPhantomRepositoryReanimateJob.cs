@@ -19,8 +19,6 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
 {
     public interface IO3EPhantomRepositoryReanimateJob : IBackgroundJob
     {
-        O3EPhantomRepositoryReanimateJobRequest Request { get; }
-
         Guid RepositoryId { get; }
 
         bool SnapshotsInMemoryValid { get; }

@@ -15,6 +15,5 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
 {
     public interface IO3EServerRestartJob : IParentBackgroundJob
     {
-        O3EServerRestartJobRequest Request { get; }
     }
 }
