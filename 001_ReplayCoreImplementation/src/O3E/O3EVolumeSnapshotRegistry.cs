@@ -32,6 +32,7 @@ namespace Replay.Core.Implementation.O3E
     internal class O3EVolumeSnapshotRegistry : IO3EVolumeSnapshotRegistryInternal, IDisposable
     {
         private const string CoreSecurityInfoFileName = "O3ERepositoryCoreSecurityInfo";
+        private const string CoreInfoFileName = "O3ERepositoryCoreInfo";
         private const string UsageLogFileName = "RepositoryUsage.log";
         private const string AgentRelocationMarkerSuffix = ".relocation";
 
@@ -212,6 +213,21 @@ namespace Replay.Core.Implementation.O3E
         public void WriteCoreSecurityInfo(O3ERepositoryCoreSecurityInfo securityInfo)
         {
             WriteDataContract(DefaultDevice, BuildCoreFilePath(CoreSecurityInfoFileName), securityInfo);
+        }
+
+        public void WriteCoreInfo(O3ERepositoryCoreInfo coreInfo)
+        {
+            WriteDataContract(DefaultDevice, BuildCoreFilePath(CoreInfoFileName), coreInfo);
+        }
+
+        public void WriteRepositoryAgentInfo(O3ERepositoryStoredAgentInfo agentInfo)
+        {
+            WriteDataContract(DefaultDevice, O3EPath.BuildAgentInfoFilePath(DefaultDevice, RepositoryId, agentInfo.Id), agentInfo);
+        }
+
+        public void CleanUpRepositoryAgentInfo(Guid agentId)
+        {
+            DeleteFileIfExists(DefaultDevice, O3EPath.BuildAgentInfoFilePath(DefaultDevice, RepositoryId, agentId));
         }
 
         /// <summary>Appends a line to the repository's usage log, which tells which Cores mounted and left it.</summary>

@@ -59,12 +59,13 @@ namespace Replay.Core.Contracts.O3E
         Task StartMaintainingRepositories();
         void CheckAvailability(Guid repositoryId);
         bool TestConnection(O3ECredentials repositoryCredentials, bool ignoreErrors = false);
-        IEnumerable<O3ERepositoryBackupConfiguration> ReadRepositoryConfigurationsFromBackupLocation(ConfigurationBackupLocation configurationBackupLocation);
+        IEnumerable<O3ERepositoryConfiguration> ReadRepositoryConfigurationsFromBackupLocation(ConfigurationBackupLocation configurationBackupLocation);
         void RestoreConfiguration(IServicesConfigurationBackupContainer servicesConfigurationBackupContainer, RepositoryConfigurations repositoryConfigurations);
         O3ERepositoryStoredCoreInfoCollection GetStoredCoresInRepository(O3ECredentials credentials);
         O3ERepositoryStoredCoreInfoCollection GetStoredCoreInRepository(O3ECredentials credentials, O3ERepositoryId repositoryId);
         O3ERepositoryStoredCoreInfoCollection GetStoredCoresInRepository(IO3ERepository repository);
         void WriteCoreSecurityInfo(Guid id, O3ESecurityConfiguration securityConfiguration, bool updateAgents);
+        void WriteCoreSecurityInfo(Guid id);
         void WriteGroupKeyToRepository(IO3ERepository repository, string newGroupKey);
         void UpdateAgentsRepositoryConfiguration(IO3ERepository repository);
         void WaitUntilServiceAvailable(O3ECredentials credentials, params ErrorCode[] allowedErrors);

@@ -62,6 +62,9 @@ namespace Replay.Core.Contracts.O3E
         void WriteAgentCustomMetadata<T>(Guid agentId, string name, T value);
         O3ERepositoryCoreSecurityInfo ReadCoreSecurityInfo();
         void WriteCoreSecurityInfo(O3ERepositoryCoreSecurityInfo securityInfo);
+        void WriteCoreInfo(O3ERepositoryCoreInfo coreInfo);
+        void WriteRepositoryAgentInfo(O3ERepositoryStoredAgentInfo agentInfo);
+        void CleanUpRepositoryAgentInfo(Guid agentId);
         void AppendRepositoryUsageLog(string message);
         void CreateRepositoryOnlineMarkerFile();
         void DeleteRepositoryOnlineMarkerFile();
