@@ -53,7 +53,7 @@ namespace Replay.Core.Contracts.O3E
         // The key that the Core proves its access with, and the licence portal's id of the Core that owns the repository.
 
         [DataMember]
-        public byte[] SecurityKeyData { get; set; }
+        public string SecurityKeyData { get; set; }
 
         [DataMember]
         public string UniqueLicensePortalCoreId { get; set; }

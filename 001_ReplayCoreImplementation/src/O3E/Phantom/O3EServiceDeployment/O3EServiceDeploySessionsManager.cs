@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Contracts.WmiApi.Services;
 using Replay.Common.O3E.Phantom.Contracts.Storage;
 using Replay.Core.Contracts.O3E.Phantom;
