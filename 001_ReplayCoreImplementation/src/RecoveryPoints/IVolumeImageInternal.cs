@@ -9,7 +9,6 @@ namespace Replay.Core.Implementation.RecoveryPoints
     using Replay.Core.Contracts.Repositories.FileAbstraction;
     using Replay.Core.Contracts.RecoveryPoints;
     using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
-    using Replay.Core.Contracts.RecoveryPoints.Optimizer;
 
     /// <summary>
     /// Internal view of a volume image that exposes locking, index replacement, deletion and chain

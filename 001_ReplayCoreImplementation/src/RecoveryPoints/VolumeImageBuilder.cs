@@ -27,7 +27,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
 		/// </summary>
 		public Task StartWrite(IBuffer<byte> data, ulong blockOffset, uint blockLength)
 		{
-			return SnapshotBuilder.StartWrite(data, blockOffset, blockLength);
+			return ((IImplementationDependentVolumeSnapshotBuilder)SnapshotBuilder).StartWrite(data, blockOffset, blockLength);
 		}
 
 		[SuppressMessage("Microsoft.Design", "CA1063:ImplementIDisposableCorrectly",
