@@ -30,6 +30,11 @@ namespace Replay.Core.Contracts.Agents
         AgentType AgentType { get; }
         AgentDescriptor Descriptor { get; set; }
         string DisplayName { get; set; }
+
+        /// <summary>
+        /// Gets the repository that holds the recovery points of the agent, or null.
+        /// </summary>
+        IRepository Repository { get; }
         string Tags { get; set; }
         AgentStatus Status { get; }
         string ClientCertificateThumbprint { get; }
