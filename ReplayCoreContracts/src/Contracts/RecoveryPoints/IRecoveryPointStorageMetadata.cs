@@ -1,8 +1,25 @@
 namespace Replay.Core.Contracts.RecoveryPoints
 {
     using System;
+    using System.Collections.Generic;
 
-    public interface IRecoveryPointStorageMetadata
+    /// <summary>
+    /// The disks and volumes of a protected machine as the volume images of a recovery point describe them.
+    /// </summary>
+    public interface IRecoveryPointStorageMetadata : IDisposable
     {
+        IEnumerable<IRecoveryPointVolumeMetadata> Volumes { get; }
+
+        IEnumerable<IVolumeImage> VolumeImages { get; }
+
+        /// <summary>
+        /// Gets the metadata of the volume the image was taken of, or null.
+        /// </summary>
+        IRecoveryPointVolumeMetadata GetMetadataForVolumeImage(IVolumeImage volumeImage);
+
+        /// <summary>
+        /// Gets the disks, volumes and images as text, for the log.
+        /// </summary>
+        string PrettyPrint();
     }
 }

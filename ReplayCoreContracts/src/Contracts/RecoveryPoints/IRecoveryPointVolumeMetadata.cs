@@ -2,7 +2,14 @@ namespace Replay.Core.Contracts.RecoveryPoints
 {
     using System;
 
+    /// <summary>
+    /// A volume of a protected machine as a volume image of a recovery point describes it.
+    /// </summary>
     public interface IRecoveryPointVolumeMetadata
     {
+        /// <summary>
+        /// Gets the volume image taken of the volume.
+        /// </summary>
+        IVolumeImage VolumeImage { get; }
     }
 }
