@@ -1,8 +1,9 @@
-namespace Replay.Core.Contracts.RecoveryPoints.Checks
+namespace Replay.Core.Contracts.RecoveryPoints
 {
     using System;
     using System.Runtime.Serialization;
     using Replay.Core.Contracts.NightlyJobs;
+    using Replay.Core.Contracts.RecoveryPoints.Checks;
 
     /// <summary>
     /// The Core-wide settings of the checks of recovery points.
