@@ -21,6 +21,9 @@ namespace Replay.Core.Implementation.Backup
         public const string KeysFolderName = "keys";
         public const string VolumeImageInfoFileName = "volumeimage.info";
         public const string TempFolderName = "temp";
+        public const string EpochIndexFileName = "epoch.index";
+        public const string EpochMetadataFileName = "epoch.metadata";
+        public const string DataFileExtension = ".data";
 
         private static readonly ILogger Logger = LoggerFactory.Instance.GetCurrentClassLogger();
 

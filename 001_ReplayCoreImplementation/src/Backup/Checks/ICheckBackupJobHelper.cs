@@ -15,7 +15,7 @@ namespace Replay.Core.Implementation.Backup.Checks
         /// The progress callback takes no arguments, so it can only signal that work advanced, not
         /// how much.
         /// </summary>
-        IEnumerable<string> CheckBackup(BackupLocation location, CheckBackupTargets checkBackupTargets, System.Threading.CancellationToken cancellationToken, Action progressCallback);
+        IEnumerable<string> CheckBackup(BackupLocation location, CheckBackupTargets checkBackupTargets, System.Threading.CancellationToken cancellationToken, Action progressCallback = null);
 
         /// <summary>
         /// Here progress is reported as a ulong count rather than a bare signal.
