@@ -21,6 +21,6 @@ namespace Replay.Core.Contracts.Rollback
         /// <summary>
         /// Asks the parent job for the agent's current status of this volume or disk.
         /// </summary>
-        public Func<object> UpdateStatusDelegate { get; set; }
+        public Func<Replay.Agent.Contracts.Rollback.ChildRollbackStatus> UpdateStatusDelegate { get; set; }
     }
 }
