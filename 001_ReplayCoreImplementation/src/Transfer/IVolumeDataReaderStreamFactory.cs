@@ -11,6 +11,8 @@ using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.Transfer;
+using Replay.Logging;
+using Replay.Common.Containers.Contracts.Collections;
 
 namespace Replay.Core.Implementation.Transfer
 {

@@ -7,7 +7,7 @@ namespace Replay.Core.Implementation.Transfer
 {
     public class VolumeTransferJobRequestFactory : IVolumeTransferJobRequestFactory
     {
-        private static readonly Logging.ILogger _logger = Logging.LoggerFactory.Instance.GetCurrentClassLogger();
+        private static readonly Replay.Logging.ILogger _logger = Replay.Logging.LoggerFactory.Instance.GetCurrentClassLogger();
 
         private readonly IStorageServiceClientFactory _storageServiceClientFactory;
 

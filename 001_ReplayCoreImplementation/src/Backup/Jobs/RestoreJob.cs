@@ -15,6 +15,7 @@ using Replay.Core.Contracts.Events.EventDefinitions.Archive;
 using Replay.Core.Contracts.Localization;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Replication.SeedDrive;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
@@ -69,7 +70,7 @@ namespace Replay.Core.Implementation.Backup.Jobs
         [ExternalDependency]
         public IAgentsService AgentsService { get; set; }
 
-        public SeedDrive.SeedDriveSummary SeedDriveSummary
+        public SeedDriveSummary SeedDriveSummary
         {
             get
             {

@@ -13,7 +13,7 @@ namespace Replay.Core.Contracts.Backup
     {
         public BackupJobRequest()
         {
-            RemoteSlaveCoreIds = new List<Guid>();
+            RemoteSlaveCoreIds = new SlaveCoreIdsCollection();
             AgentsRepositoriesForRestore = new AgentRepositoryRelationshipCollection();
         }
 
@@ -27,7 +27,7 @@ namespace Replay.Core.Contracts.Backup
         public Guid SlaveCoreId { get; set; }
 
         [DataMember(Name = "remoteSlaveCoreIds")]
-        public List<Guid> RemoteSlaveCoreIds { get; set; }
+        public SlaveCoreIdsCollection RemoteSlaveCoreIds { get; set; }
 
         [DataMember(Name = "agentsRepositoriesForRestore")]
         public AgentRepositoryRelationshipCollection AgentsRepositoriesForRestore { get; set; }

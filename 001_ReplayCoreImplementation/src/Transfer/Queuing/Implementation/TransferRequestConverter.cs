@@ -113,6 +113,6 @@ namespace Replay.Core.Implementation.Transfer.Queuing.Implementation
             return transferJobRequest;
         }
 
-        private static readonly Logging.ILogger _logger = Logging.LoggerFactory.Instance.GetCurrentClassLogger();
+        private static readonly Replay.Logging.ILogger _logger = Replay.Logging.LoggerFactory.Instance.GetCurrentClassLogger();
     }
 }
