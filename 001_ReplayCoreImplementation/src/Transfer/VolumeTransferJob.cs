@@ -11,7 +11,7 @@ using Replay.Core.Contracts.Transfer;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Logging;
 using Replay.Reporting.Contracts;
-using Replay.ServiceHost.Contracts.Services;
+using Replay.Core.Contracts.Utilities;
 
 namespace Replay.Core.Implementation.Transfer
 {

@@ -14,7 +14,7 @@ using Replay.Core.Contracts.Transfer;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Localization.Base.Contracts;
 using Replay.Reporting.Contracts;
-using Replay.ServiceHost.Contracts.Services;
+using Replay.Core.Contracts.Utilities;
 
 namespace Replay.Core.Implementation.Transfer
 {

@@ -6,7 +6,7 @@ using Replay.Core.Contracts.Backup.Checks;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Localization.Base.Contracts;
 using Replay.Reporting.Contracts;
-using Replay.ServiceHost.Contracts.Services;
+using Replay.Core.Contracts.Utilities;
 
 namespace Replay.Core.Implementation.Backup.Checks
 {

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Replay.Core.Contracts.Utilities;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Tapes;
 using Replay.Core.Implementation.BackgroundJobs;

@@ -4,7 +4,7 @@ using Replay.Common.Contracts.NetVaultClient;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Tapes;
 using Replay.Core.Implementation.BackgroundJobs;
-using Replay.ServiceHost.Contracts.Services;
+using Replay.Core.Contracts.Utilities;
 
 namespace Replay.Core.Implementation.Tapes.Restore
 {
