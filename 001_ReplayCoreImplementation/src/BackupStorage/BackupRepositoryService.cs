@@ -20,7 +20,6 @@ using Replay.Core.Contracts.Encryption;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Events.EventDefinitions.BackupRepository;
 using Replay.Core.Contracts.Events.EventDefinitions.DvmRepository;
-using Replay.Core.Contracts.Json;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Implementation.Backup;

@@ -3,7 +3,6 @@ using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Core.Contracts.BackupStorage;
 using Replay.Core.Contracts.Backup;
 using Replay.Core.Contracts.Exceptions;
-using Replay.Core.Contracts.Recovery.Sessions;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Components;
 using Replay.Core.Contracts.Repositories;
@@ -21,7 +20,6 @@ using Replay.Core.Implementation.Repositories.FileAbstraction.Data;
 using Replay.Core.Implementation.Repositories.FileAbstraction.Indexes;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Exchange;
-using Replay.Common.Contracts.Logs;
 using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.Metadata.Cluster;
 

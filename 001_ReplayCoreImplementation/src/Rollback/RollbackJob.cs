@@ -10,7 +10,6 @@ using Cloud.Common.Communication.Wcf;
 using Cloud.Common.Contracts.Commands;
 using Replay.Agent.Contracts.CoreCallback;
 using Replay.Agent.Contracts.Rollback;
-using Replay.Common.Contracts.BackgroundJobRoles;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Oracle;

@@ -22,7 +22,6 @@ using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.BackupStorage;
-using Replay.Core.Contracts.Compliance;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.Rollback;
@@ -36,14 +35,9 @@ using Replay.Core.Contracts.Clusters;
 using Replay.Localization.Base.Contracts;
 using System.Threading;
 using Replay.Logging;
-using Replay.Core.Contracts.MbrToGpt;
-using Replay.Common.Contracts.Reporting;
 using System.Xml.Serialization;
 using Replay.Core.Contracts.Mounts;
 using Replay.Core.Implementation.Mounts;
-using Replay.Core.Contracts.Network;
-using Replay.Common.Contracts.Alerts;
-using Replay.Common.Contracts.Audit;
 
 namespace Replay.Core.Implementation.Rollback
 {

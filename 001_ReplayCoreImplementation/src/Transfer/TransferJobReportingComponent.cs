@@ -6,7 +6,6 @@ using Replay.Core.Contracts.Events.EventDefinitions;
 using Replay.Core.Contracts.Events.EventDefinitions.Protection.Transfer;
 using Replay.Core.Implementation.BackgroundJobs.EventsGeneration;
 using Replay.Reporting.Contracts;
-using Replay.Reporting.Implementation.DAL.BackgroundJobItemsRepository;
 
 namespace Replay.Core.Implementation.Transfer
 {

@@ -5,8 +5,6 @@ using Replay.Localization.Base.Contracts;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Clusters;
 using Replay.Core.Contracts.Transfer;
-using Replay.Core.Contracts.VirtualMachines;
-using Replay.Core.Implementation.VirtualMachines.Contracts;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Core.Implementation.Transfer.Queuing.Contracts;

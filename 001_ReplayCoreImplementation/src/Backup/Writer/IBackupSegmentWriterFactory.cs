@@ -1,7 +1,6 @@
 using System.Threading;
 
 using Replay.Core.Contracts.Backup;
-using Replay.Core.Contracts.CatalogService;
 using Replay.Core.Contracts.DedupeVolumeManager;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Implementation.BackupStorage;

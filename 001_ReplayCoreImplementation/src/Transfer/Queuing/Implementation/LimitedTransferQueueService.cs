@@ -8,7 +8,6 @@ using Replay.Core.Contracts.Events.EventDefinitions.Protection.Transfer;
 using Replay.Core.Contracts.Exchange;
 using Replay.Core.Contracts.Limitation;
 using Replay.Core.Contracts.Licensing;
-using Replay.Core.Contracts.Protection.Transfer.Service;
 using Replay.Core.Contracts.Storage;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.BackgroundJobs.Jobs;
