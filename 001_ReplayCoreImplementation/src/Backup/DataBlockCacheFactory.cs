@@ -1,3 +1,4 @@
+using Replay.Core.Implementation.Backup.Writer;
 using Replay.Logging;
 
 namespace Replay.Core.Implementation.Backup

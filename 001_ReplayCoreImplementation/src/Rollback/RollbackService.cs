@@ -5,6 +5,7 @@ using System.Net;
 using System.Threading;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Win32Api.NativeTypes;
 using Replay.Common.Contracts.Metadata.Storage.Quota;
 using Replay.Common.Contracts.Rollback;
 using Replay.Core.Contracts.Agents;

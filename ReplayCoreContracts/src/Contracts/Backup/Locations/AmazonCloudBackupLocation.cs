@@ -9,5 +9,11 @@ namespace Replay.Core.Contracts.Backup.Locations
     {
         [DataMember(Name = "useGlacierForDataFiles")]
         public bool UseGlacierForDataFiles { get; set; }
+
+        /// <summary>
+        /// The segments of the archive that an import must first get back from Glacier.
+        /// </summary>
+        [DataMember(Name = "glacierSegmentImportParameters")]
+        public List<Glacier.GlacierSegmentImportParameter> GlacierSegmentImportParameters { get; set; }
     }
 }
