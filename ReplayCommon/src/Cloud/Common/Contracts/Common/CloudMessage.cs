@@ -5,6 +5,8 @@ using System.Runtime.Serialization;
 namespace Cloud.Common.Contracts.Common
 {
     [Serializable]
+    [KnownType(typeof(Cloud.Common.Contracts.Transfers.ForceTransferMessage))]
+    [KnownType(typeof(Cloud.Common.Contracts.DRaaSPlugin.UpdateStoragePluginServiceMessage))]
     [DataContract(Name = "cloudMessage", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CloudMessage
     {
@@ -12,7 +14,7 @@ namespace Cloud.Common.Contracts.Common
         public Guid Id { get; set; }
 
         [DataMember(Name = "commandId")]
-        public Guid CommandId { get; set; }
+        public string CommandId { get; set; }
 
         [DataMember(Name = "utcTimestamp")]
         public DateTime UtcTimestamp { get; set; }
