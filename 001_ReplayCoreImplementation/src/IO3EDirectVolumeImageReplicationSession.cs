@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Implementation.Replication;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Globalization;

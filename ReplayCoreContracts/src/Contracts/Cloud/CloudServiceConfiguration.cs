@@ -19,5 +19,13 @@ namespace Replay.Core.Contracts.Cloud
         {
             Accounts = new List<CloudAccount>();
         }
+
+        /// <summary>
+        /// The account with the given id, or null.
+        /// </summary>
+        public CloudAccount GetAccountById(Guid accountId)
+        {
+            return Accounts == null ? null : Accounts.Find(account => account.AccountId == accountId);
+        }
     }
 }

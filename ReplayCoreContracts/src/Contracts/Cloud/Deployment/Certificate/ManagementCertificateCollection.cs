@@ -6,13 +6,13 @@ namespace Replay.Core.Contracts.Cloud.Deployment.Certificate
 {
     [Serializable]
     [CollectionDataContract(Name = "managementCertificateCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class ManagementCertificateCollection : List<ManagementCertificateInfo>
+    public class ManagementCertificateCollection : List<ManagementCertificateConfiguration>
     {
         public ManagementCertificateCollection()
         {
         }
 
-        public ManagementCertificateCollection(IEnumerable<ManagementCertificateInfo> items)
+        public ManagementCertificateCollection(IEnumerable<ManagementCertificateConfiguration> items)
             : base(items)
         {
         }

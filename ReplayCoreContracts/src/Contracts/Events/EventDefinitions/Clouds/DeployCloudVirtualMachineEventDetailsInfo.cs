@@ -1,7 +1,5 @@
 using System.Runtime.Serialization;
 
-using Replay.Common.Contracts.Cloud;
-
 namespace Replay.Core.Contracts.Events.EventDefinitions.Clouds
 {
     /// <summary>
@@ -14,6 +12,6 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Clouds
         public string VirtualMachineNamesSummary { get; set; }
 
         [DataMember]
-        public CloudType CloudType { get; set; }
+        public string CloudType { get; set; }
     }
 }
