@@ -3,7 +3,6 @@ using Replay.Core.Contracts.Transfer;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
-using Replay.Core.Contracts.Transfer;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
