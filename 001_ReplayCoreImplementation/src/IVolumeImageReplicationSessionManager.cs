@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Replication.VolumeImage;
 using Replay.Core.Implementation.Replication;
 using Replay.Core.Implementation.Replication.VolumeImage;
 
