@@ -59,5 +59,8 @@ namespace Cloud.DRaaS.Common.Contracts.RecoveryPoints
 
         [DataMember(Name = "transferState")]
         public TransferState TransferState { get; set; }
+
+        [DataMember(Name = "previousVolumeImageId")]
+        public string PreviousVolumeImageId { get; set; }
     }
 }
