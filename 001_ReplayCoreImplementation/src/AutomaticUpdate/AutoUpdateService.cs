@@ -44,7 +44,7 @@ namespace Replay.Core.Implementation.AutomaticUpdate
 		private readonly ILicenseService _licenseService;
 		private readonly object _initializationTaskLock = new object(); 
 
-		private static readonly Logging.ILogger _logger = Logging.LoggerFactory.Instance.GetCurrentClassLogger();
+		private static readonly Replay.Logging.ILogger _logger = Replay.Logging.LoggerFactory.Instance.GetCurrentClassLogger();
 
 		private Version _currentVersion;
 		private PatchCollection _installedPatches;

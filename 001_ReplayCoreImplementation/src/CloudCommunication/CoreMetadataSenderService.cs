@@ -32,7 +32,7 @@ namespace Replay.Core.Implementation.CloudCommunication
         Justification = "As designed.")]
     public class CoreMetadataSenderService : BaseService, ICoreMetadataSenderService
     {
-        private static readonly Logging.ILogger Logger = Logging.LoggerFactory.Instance.GetCurrentClassLogger();
+        private static readonly Replay.Logging.ILogger Logger = Replay.Logging.LoggerFactory.Instance.GetCurrentClassLogger();
         private readonly object _timerOverlapLock = new object();
         private readonly Lazy<IOnPremiseCoreMetadataService> _onPremiseCoreMetadataServiceServiceChannel;
         private readonly IMetadataCacheService _metadataCacheService;

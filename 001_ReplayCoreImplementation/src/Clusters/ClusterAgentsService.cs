@@ -32,7 +32,7 @@ namespace Replay.Core.Implementation.Clusters
     [SuppressMessage("Microsoft.Design", "CA1063:ImplementIDisposableCorrectly", Justification = "This service doesn't need custom disposer now. Maybe, later")]
     public class ClusterAgentsService : BaseService, IClusterAgentsService
     {
-        private static readonly Logging.ILogger _logger = Logging.LoggerFactory.Instance.GetCurrentClassLogger();
+        private static readonly Replay.Logging.ILogger _logger = Replay.Logging.LoggerFactory.Instance.GetCurrentClassLogger();
         private readonly IAgentFactory _agentFactory;
         private readonly IAgentJobsCanceler _agentJobsCanceler;
         private readonly IEventGenerator _eventGenerator;

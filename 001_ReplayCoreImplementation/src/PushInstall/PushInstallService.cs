@@ -78,7 +78,7 @@ namespace Replay.Core.Implementation.PushInstall
         /// </summary>
         private const uint ServiceAlreadyRunningResultCode = 10;
 
-        private static readonly Logging.ILogger _logger = Logging.LoggerFactory.Instance.GetCurrentClassLogger();
+        private static readonly Replay.Logging.ILogger _logger = Replay.Logging.LoggerFactory.Instance.GetCurrentClassLogger();
 
         /// <summary>
         /// Agents older than this on an unsupported OS make GetUpgradePreconditions throw.

@@ -66,7 +66,7 @@ namespace Replay.Core.Implementation.Repositories
         /// </summary>
         private const string RepositoryCacheFileNameTemplate = "CachedFileSystemData_{0}.bin";
 
-        private static readonly Logging.ILogger _logger = Logging.LoggerFactory.Instance.GetCurrentClassLogger();
+        private static readonly Replay.Logging.ILogger _logger = Replay.Logging.LoggerFactory.Instance.GetCurrentClassLogger();
         /// <summary>
         /// Shared by all instances and handed to the availability helper.
         /// </summary>

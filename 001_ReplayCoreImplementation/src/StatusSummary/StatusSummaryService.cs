@@ -256,7 +256,7 @@ namespace Replay.Core.Implementation.StatusSummary
         }
         #endregion // IStatusSummaryService
 
-        private static readonly Logging.ILogger _logger = Logging.LoggerFactory.Instance.GetCurrentClassLogger();
+        private static readonly Replay.Logging.ILogger _logger = Replay.Logging.LoggerFactory.Instance.GetCurrentClassLogger();
 
         #region private
 

@@ -761,7 +761,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
                 {
                     // Pushes this directory's name onto the logging context of the worker thread,
                     // so nested loads log their path.
-                    using (Logging.NDC.Push("{0}/", Name))
+                    using (Replay.Logging.NDC.Push("{0}/", Name))
                     {
                         if (directoryEntry.IsDirectory)
                         {

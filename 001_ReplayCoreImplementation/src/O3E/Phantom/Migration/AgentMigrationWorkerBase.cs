@@ -22,7 +22,7 @@ namespace Replay.Core.Implementation.O3E.Phantom.Migration
 	[SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling", Justification = "No! I will not obey you, you're just a machine!")]
 	internal abstract class AgentMigrationWorkerBase : IDisposable
     {
-		private static readonly Logging.ILogger _logger = Logging.LoggerFactory.Instance.GetCurrentClassLogger();
+		private static readonly Replay.Logging.ILogger _logger = Replay.Logging.LoggerFactory.Instance.GetCurrentClassLogger();
 
         private readonly AgentMigrationProgressInfo _agentMigrationProgress;
         private readonly MigrationConfiguration _migrationConfiguration;
