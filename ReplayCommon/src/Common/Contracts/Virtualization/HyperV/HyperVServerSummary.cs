@@ -1,0 +1,38 @@
+using System;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Cluster;
+
+namespace Replay.Common.Contracts.Virtualization.HyperV
+{
+    /// <summary>
+    /// A Hyper-V host (or the cluster it is a node of) with its virtual machines.
+    /// </summary>
+    [DataContract(Name = "hyperVServerSummary", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class HyperVServerSummary
+    {
+        public HyperVServerSummary()
+        {
+            VirtualMachines = new HyperVVirtualMachineSummaryCollection();
+            ClusterNodes = new ClusterNodesCollection();
+        }
+
+        /// <summary>The DNS host name of the server.</summary>
+        [DataMember(Name = "server")]
+        public string Server { get; set; }
+
+        [DataMember(Name = "displayName")]
+        public string DisplayName { get; set; }
+
+        [DataMember(Name = "isClustered")]
+        public bool IsClustered { get; set; }
+
+        [DataMember(Name = "clusterId")]
+        public Guid ClusterId { get; set; }
+
+        [DataMember(Name = "clusterNodes")]
+        public ClusterNodesCollection ClusterNodes { get; set; }
+
+        [DataMember(Name = "virtualMachines")]
+        public HyperVVirtualMachineSummaryCollection VirtualMachines { get; set; }
+    }
+}
