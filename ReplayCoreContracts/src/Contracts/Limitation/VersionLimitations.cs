@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using Replay.Core.Contracts.Limitation.RepositoriesLimitations;
 
 namespace Replay.Core.Contracts.Limitation
 {
@@ -12,7 +13,7 @@ namespace Replay.Core.Contracts.Limitation
         public VersionLimitations()
         {
             ProtectionLimitations = new ProtectionLimitations();
-            RepositoriesLimitations = new RepositoriesLimitations();
+            RepositoriesLimitations = new RepositoriesLimitations.RepositoriesLimitations();
             AttachabilityLimitations = new AttachabilityLimitations();
             MountabilityLimitations = new MountabilityLimitations();
             ReplicationLimitations = new ReplicationLimitations();
@@ -30,7 +31,7 @@ namespace Replay.Core.Contracts.Limitation
         public ProtectionLimitations ProtectionLimitations { get; set; }
 
         [DataMember(Name = "repositoriesLimitations")]
-        public RepositoriesLimitations RepositoriesLimitations { get; set; }
+        public RepositoriesLimitations.RepositoriesLimitations RepositoriesLimitations { get; set; }
 
         [DataMember(Name = "attachabilityLimitations")]
         public AttachabilityLimitations AttachabilityLimitations { get; set; }

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace Replay.Core.Contracts.Limitation
+namespace Replay.Core.Contracts.Limitation.RepositoriesLimitations
 {
     /// <summary>
     /// How many repositories, of what size and kind, an edition may have.
