@@ -15,6 +15,7 @@ using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Components.Sql;
 using Replay.Core.Contracts.Sql;
 using Replay.Core.Implementation.DatabaseChecks;
+using Replay.Core.Implementation.Events;
 using Replay.Common.Implementation.Utilities;
 using Replay.Common.Contracts.Core;
 using Replay.Common.Contracts.Jobs.Events;

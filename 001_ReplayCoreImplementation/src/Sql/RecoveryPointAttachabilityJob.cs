@@ -18,6 +18,7 @@ using Replay.Core.Contracts.Sql;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.DatabaseChecks;
+using Replay.Core.Implementation.Events;
 using Replay.Core.Implementation.Events.BuiltIn;
 using Replay.Core.Implementation.Mounts;
 using Replay.Reporting.Contracts;
