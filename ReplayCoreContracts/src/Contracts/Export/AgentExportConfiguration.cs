@@ -65,5 +65,8 @@ namespace Replay.Core.Contracts.Export
         public DateTime CreationDate { get; set; }
 
         public DateTime CreatedDate() { return CreationDate; }
+
+        [DataMember(Name = "virtualStandbyStatus")]
+        public VirtualStandbyStatusInfo VirtualStandbyStatus { get; set; }
     }
 }
