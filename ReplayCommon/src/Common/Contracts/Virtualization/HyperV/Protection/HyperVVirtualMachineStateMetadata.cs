@@ -1,0 +1,34 @@
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.System;
+
+namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
+{
+    /// <summary>
+    /// What the host agent last told about a protected Hyper-V machine: its system, storage and state.
+    /// Kept in the Core's metadata cache by <see cref="AgentId"/>.
+    /// </summary>
+    [DataContract(Name = "hyperVVirtualMachineStateMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class HyperVVirtualMachineStateMetadata
+    {
+        [DataMember(Name = "agentId")]
+        public string AgentId { get; set; }
+
+        [DataMember(Name = "osVersion")]
+        public OperatingSystemFamily OSVersion { get; set; }
+
+        [DataMember(Name = "osArchitecture")]
+        public ProcessorArchitecture OSArchitecture { get; set; }
+
+        [DataMember(Name = "osCaption")]
+        public string OSCaption { get; set; }
+
+        [DataMember(Name = "osPath")]
+        public string OSPath { get; set; }
+
+        [DataMember(Name = "machineState")]
+        public VirtualMachinePowerState MachineState { get; set; }
+
+        [DataMember(Name = "storageMetadata")]
+        public HyperVVirtualMachineStorageMetadata StorageMetadata { get; set; }
+    }
+}
