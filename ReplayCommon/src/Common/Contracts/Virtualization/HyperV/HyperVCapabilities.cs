@@ -6,7 +6,7 @@ namespace Replay.Common.Contracts.Virtualization.HyperV
     /// What a Hyper-V host can give an exported machine.
     /// </summary>
     [DataContract(Name = "hyperVCapabilities", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class HyperVCapabilities
+    public class HyperVCapabilities : TargetCapabilities
     {
         [DataMember(Name = "isVhdxSupported")]
         public bool IsVhdxSupported { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
 
 namespace Replay.Common.Contracts.Virtualization.HyperV
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Management;
+using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Common.Implementation.Virtualization.HyperV
@@ -76,7 +77,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV
                     Name = Convert.ToString(machine["ElementName"], CultureInfo.InvariantCulture),
                     OwnerNode = connection.HostName,
                     FullPath = GetConfigurationRoot(connection, machine),
-                    ResourceType = VirtualMachineResourceType.Standalone,
+                    ResourceType = VirtualMachineResourceType.HyperVVirtualMachine,
                     IsPoweredOn = Convert.ToUInt16(machine["EnabledState"] ?? 0, CultureInfo.InvariantCulture) == EnabledStateEnabled,
                     HostName = GetGuestHostName(connection, machine)
                 });
