@@ -25,5 +25,11 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Exchange
 
         [DataMember]
         public string RecoveryPointName { get; set; }
+
+        /// <summary>
+        /// One line for each page whose checksum does not match.
+        /// </summary>
+        [DataMember]
+        public string FailedPages { get; set; }
     }
 }
