@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using WCFClientBase;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Agent.Contracts.Pairing;
+using Replay.Agent.Contracts.Rollback;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Oracle;
@@ -21,6 +22,8 @@ using Replay.Common.Contracts.Pairing;
 using Replay.Common.Contracts.ServiceHost;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Metadata.System;
+using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.Repositories;
 
 namespace Replay.Agent.Client

@@ -5,6 +5,7 @@ using System.Runtime.Serialization;
 using System.IO;
 using System.Threading;
 using Replay.Agent.Contracts.Pairing;
+using Replay.Agent.Contracts.Rollback;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.FileTransferring;
@@ -28,6 +29,8 @@ using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Metadata.System;
+using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 
