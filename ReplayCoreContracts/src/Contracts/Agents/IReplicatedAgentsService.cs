@@ -35,7 +35,7 @@ namespace Replay.Core.Contracts.Agents
     {
         IReplicatedAgent AddReplicatedAgent(AgentProtectionSettings agentProtectionSettings, Guid agentId, RemoteCoreSummaryInfo coreInfo, Guid repositoryId, bool enableSafeDataStoring);
         Task PrepareReplicatedAgentToFailover(Guid coreId, Guid agentId, bool ignoreReplication);
-        IFailoverAgent MakeReplicatedAgentFailover(Guid agentId, IPAddress address, int port);
+        IFailoverAgent MakeReplicatedAgentFailover(Guid agentId, System.Net.IPAddress address, int port);
         IReplicatedAgent MakeFailedOverAgentFailback(Guid coreId, Guid agentId);
     }
 }

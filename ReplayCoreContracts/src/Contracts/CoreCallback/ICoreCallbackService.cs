@@ -17,6 +17,8 @@ using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Metadata.System;
+using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
@@ -25,6 +27,6 @@ namespace Replay.Core.Contracts.CoreCallback
 {
     public interface ICoreCallbackService
     {
-        CoreCallbackResponse ProcessAgentProtectionRequest(CoreCallbackRequest coreCallbackRequest, IPAddress address);
+        CoreCallbackResponse ProcessAgentProtectionRequest(CoreCallbackRequest coreCallbackRequest, System.Net.IPAddress address);
     }
 }

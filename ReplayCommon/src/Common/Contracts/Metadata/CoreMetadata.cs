@@ -14,13 +14,10 @@ using WCFClientBase;
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "coreMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class CoreMetadata
+    public class CoreMetadata : CommonMetadata
     {
         [DataMember(Name = "oSVersion")]
         public string OSVersion { get; set; }
-
-        [DataMember(Name = "physicalMemory")]
-        public ulong PhysicalMemory { get; set; }
 
         [DataMember(Name = "coreId")]
         public Guid CoreId { get; set; }

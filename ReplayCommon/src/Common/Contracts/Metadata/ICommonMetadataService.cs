@@ -15,5 +15,6 @@ namespace Replay.Common.Contracts.Metadata
 {
     public interface ICommonMetadataService
     {
+        void GetCommonMetadata(CommonMetadata metadata, bool retrieveAgentDescriptorSummary = false);
     }
 }

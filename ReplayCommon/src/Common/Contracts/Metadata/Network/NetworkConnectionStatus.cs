@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Metadata.System;
+using Replay.Common.Contracts.Metadata.VolumeGroups;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
+
+namespace Replay.Common.Contracts.Metadata.Network
+{
+    [DataContract(Name = "networkConnectionStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum NetworkConnectionStatus
+    {
+        [EnumMember]
+        Unknown,
+
+        [EnumMember]
+        Connected,
+
+        [EnumMember]
+        Disconnected,
+    }
+}
