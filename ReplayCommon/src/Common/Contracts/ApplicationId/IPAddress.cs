@@ -4,14 +4,16 @@ using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
-namespace Replay.Common.Contracts.Metadata.Network
+namespace Replay.Common.Contracts.ApplicationId
 {
     [DataContract(Name = "iPAddress", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class IPAddress
