@@ -12,6 +12,9 @@ using Replay.Common.Contracts.Metadata;
 using Replay.Core.Contracts.Repositories;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Pairing;
+using Replay.Common.Contracts.Transfer;
+using Replay.Common.Contracts.ServiceHost;
 using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.RecoveryPoints;
@@ -30,6 +33,11 @@ namespace Replay.Core.Contracts.Agents
         AgentType AgentType { get; }
         AgentDescriptor Descriptor { get; set; }
         string DisplayName { get; set; }
+
+        /// <summary>
+        /// Gets the repository that holds the recovery points of the agent, or null.
+        /// </summary>
+        IRepository Repository { get; }
         string Tags { get; set; }
         AgentStatus Status { get; }
         string ClientCertificateThumbprint { get; }
