@@ -71,6 +71,25 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.CloudCommunication.CloudCommunicationConfigurationService));
             container.RegisterType(typeof(Implementation.GlobalSync.IUsedVolumeImageIdsRegistry), typeof(Implementation.GlobalSync.UsedVolumeImageIdsRegistry));
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
+
+            // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
+            // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
+            container.RegisterType(typeof(Implementation.Scheduling.ICommandsScheduler), typeof(Implementation.Scheduling.CommandsScheduler));
+            container.RegisterSingleton(typeof(Implementation.Scheduling.ApplicationScheduler));
+            container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoSerializer), typeof(Implementation.BackgroundJobs.BackgroundJobInfoSerializer));
+            container.RegisterSingleton(typeof(Implementation.BackgroundJobs.EventsGeneration.BackgroundJobEventGenerator));
+            container.RegisterType(typeof(Contracts.Events.IResourceManagerWrapperFactory), typeof(Implementation.Events.ResourceManagerWrapperFactory));
+            container.RegisterType(typeof(Contracts.Events.IEventTextComposer), typeof(Implementation.Events.EventTextComposer));
+            container.RegisterType(typeof(Contracts.Events.IEventDescriptionBuilder), typeof(Implementation.Events.EventDescriptionBuilder));
+            container.RegisterType(typeof(Contracts.Events.IEventFriendlyNameBuilder), typeof(Implementation.Events.EventFriendlyNameBuilder));
+            container.RegisterType(typeof(Implementation.Events.IEventTypeFactory), typeof(Implementation.Events.EventTypeFactory));
+            container.RegisterType(typeof(Contracts.Events.IEventTypesBuilder), typeof(Implementation.Events.EventTypesBuilder));
+            container.RegisterType(typeof(Implementation.Events.IEventFactory), typeof(Implementation.Events.EventFactory));
+            container.RegisterType(typeof(Implementation.Events.Notificators.ISyslogSenderFactory), typeof(Implementation.Events.Notificators.SyslogSenderFactory));
+            container.RegisterType(typeof(Implementation.Emails.IEmailSender), typeof(Implementation.Emails.EmailSender));
+            container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpTrie));
+            container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpDataObjectStore));
+            container.RegisterType(typeof(Implementation.Snmp.ISnmpRequestHandler), typeof(Implementation.Snmp.SnmpRequestHandler));
         }
     }
 }
