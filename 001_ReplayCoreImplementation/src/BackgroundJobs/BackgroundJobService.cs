@@ -5,6 +5,7 @@ using System.Threading;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.BackgroundJobs.EventsGeneration;
 using Replay.Logging;
 using Replay.Reporting.Contracts;

@@ -4,7 +4,7 @@ using Replay.Core.Contracts.O3E;
 using Replay.Core.Contracts.Repositories;
 using PhantomIO3ERepository = Replay.Core.Contracts.O3E.Phantom.IO3ERepository;
 
-namespace Replay.Core.Implementation
+namespace Replay.Core.Contracts.Repositories
 {
     /// <summary>
     /// The repositories the Core knows, as live views filtered by kind and status.
