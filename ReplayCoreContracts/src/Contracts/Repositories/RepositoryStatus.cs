@@ -11,8 +11,13 @@ namespace Replay.Core.Contracts.Repositories
     public enum RepositoryStatus
     {
         [EnumMember] Undefined,
-        [EnumMember] NotMounted,
         [EnumMember] Closed,
+
+        /// <summary>
+        /// The same state as Closed: a repository starts in it and returns to it after an unmount.
+        /// </summary>
+        NotMounted = Closed,
+
         [EnumMember] Mounting,
         [EnumMember] Mounted,
         [EnumMember] Unmounting,
