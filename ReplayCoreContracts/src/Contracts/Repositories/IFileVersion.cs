@@ -20,9 +20,16 @@ namespace Replay.Core.Contracts.Repositories
 
         ulong Size { get; }
 
+        /// <summary>
+        /// Capacity of the volume the version holds.
+        /// </summary>
+        ulong TotalCapacity { get; }
+
         T ReadCustomMetadata<T>(string name);
 
         void WriteCustomMetadata<T>(string name, T value);
+
+        IEnumerable<string> GetCustomMetadataKeys();
 
         /// <summary>
         /// Deletes the version; with ignoreExceptions set a failure is only logged.
