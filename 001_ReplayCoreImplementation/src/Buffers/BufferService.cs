@@ -61,6 +61,26 @@ namespace Replay.Core.Implementation.Buffers
             return Lend<byte>(BytesPerRecordDataBuffer, requester);
         }
 
+        /// <summary>
+        /// A byte buffer of the given length for socket connections: a pooled record data buffer when the length is
+        /// <see cref="BytesPerRecordDataBuffer"/>, else a new array that is not pooled (other lengths would push
+        /// the pooled arrays out).
+        /// </summary>
+        public IBuffer<byte> AllocateBuffer(int length)
+        {
+            if (length < 0)
+            {
+                throw new ArgumentOutOfRangeException(nameof(length));
+            }
+
+            if (length == BytesPerRecordDataBuffer)
+            {
+                return Lend<byte>((uint)length, null);
+            }
+
+            return new PooledBuffer<byte>(new byte[length], () => { });
+        }
+
         public IBuffer<ulong> GetRecordIdsBuffer()
         {
             return GetRecordIdsBuffer(null);

@@ -7,8 +7,9 @@ namespace Replay.Core.Contracts.Buffers
     /// <summary>
     /// Hands out pooled buffers sized for <see cref="RecordsPerBuffer"/> records of 8192 bytes; disposing a buffer
     /// returns it to the pool. The requester type names who holds a buffer, for diagnostics.
+    /// Also the byte allocator of socket connections (<see cref="IBufferAllocator{T}.AllocateBuffer"/>).
     /// </summary>
-    public interface IBufferService
+    public interface IBufferService : IBufferAllocator<byte>
     {
         /// <summary>Records that one buffer holds.</summary>
         uint RecordsPerBuffer { get; }

@@ -116,7 +116,7 @@ namespace Replay.Core.Implementation.O3E.Phantom.DirectReplication
         {
             if (request.HeaderLength == _messageHeaderSize)
             {
-                if (request.OpCode != (byte)O3ERemoteOpCodes.VersionCheck)
+                if (request.OpCode != (byte)O3ERemoteOpCodes.O3ERemoteNegotiate)
                     throw new InvalidOperationException("Got data packet without hash and payload but op-code is not version check");
             }
             else if (request.HeaderLength != _messageHeaderSize + _hashSize)

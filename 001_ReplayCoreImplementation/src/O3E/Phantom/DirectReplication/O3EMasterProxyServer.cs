@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using Replay.Common.Containers.Implementation.Memory;
-using Replay.Common.Contracts.O3E.Phantom.Tape.Device;
 using Replay.Common.Implementation.Utilities;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
 using Replay.Logging;

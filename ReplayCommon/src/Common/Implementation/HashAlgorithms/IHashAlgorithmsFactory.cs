@@ -1,0 +1,7 @@
+namespace Replay.Common.Implementation.HashAlgorithms
+{
+    public interface IHashAlgorithmsFactory
+    {
+        IHashAlgorithms Create();
+    }
+}
