@@ -11,6 +11,7 @@ using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
 using Replay.Core.Contracts.RecoveryPoints.Components;
 using Replay.Common.WhiteLabeling.Contracts;
+using Replay.Core.Implementation.Repositories;
 
 
 namespace Replay.Core.Implementation.RecoveryPoints

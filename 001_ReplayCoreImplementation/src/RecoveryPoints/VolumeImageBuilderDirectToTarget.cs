@@ -1,31 +1,16 @@
 using Replay.Common.Constants;
 using Replay.Common.Contracts;
-using Replay.Common.Contracts.Logging;
 using Replay.Common.Contracts.Metadata.Exchange;
-using Replay.Common.Contracts.Metadata.ImplementationDependent;
 using Replay.Common.Contracts.Metadata.Oracle;
 using Replay.Common.Contracts.Metadata.Sql;
 using Replay.Common.Contracts.Metadata.Storage;
-using Replay.Common.Contracts.ProtectionGroups;
-using Replay.Common.Contracts.Repositories.V2;
 using Replay.Common.Contracts.ShadowCopy;
-using Replay.Common.Contracts.Versioning;
 using Replay.Common.Implementation;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Components;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
-using Replay.Core.Contracts.RecoveryPoints.Repository.Storage;
-using Replay.Core.Implementation.RecoveryPoints.Statistics;
-using Replay.Common.Contracts.Shim2;
-using Replay.Common.Contracts.VirtualIsoStorage;
-using RepositoryAccess.Contracts;
-using Replay.Core.Contracts.RecoveryPoints.Repository.Storage.Directory;
-using Replay.Common.Contracts.Metadata.ImplementationDependent.Component;
-using Replay.Common.Contracts.Metadata.ImplementationDependent.Component.V1;
-using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent.V1;
-using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent.V2;
 
 namespace Replay.Core.Implementation.RecoveryPoints
 {

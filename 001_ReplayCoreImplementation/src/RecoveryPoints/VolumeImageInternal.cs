@@ -27,6 +27,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
     using Replay.Core.Contracts.VSphere.DiskVolumes;
     using Common.Contracts.Metadata.Cluster;
     using Replay.Core.Implementation.Replication;
+    using Replay.Core.Implementation.Repositories;
     using Replay.Localization.Base.Contracts;
     using Replay.Logging;
 
