@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
+
+namespace Replay.Common.Contracts.ServiceHost
+{
+    [DataContract(Name = "agentPortChangeRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class AgentPortChangeRequest
+    {
+        [DataMember(Name = "newPortNumber")]
+        public int NewPortNumber { get; set; }
+    }
+}
