@@ -7,7 +7,6 @@ using Replay.Core.Contracts.Utils.Thread;
 using Replay.Common.Containers.Contracts.StreamFactoryHolders.Hashes;
 using Replay.Common.Contracts.CompressionEncription;
 using Replay.Core.Contracts.Partitions;
-using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent.O3E.DR;
 using Replay.Core.Contracts.Utils.UID;
 
 namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E.DR {
