@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Metadata.System;
+using Replay.Common.Contracts.Metadata.VolumeGroups;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Repositories;
+using WCFClientBase;
+
+namespace Replay.Common.Contracts.Transfer
+{
+    [DataContract(Name = "incompatibleProduct", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class IncompatibleProduct
+    {
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "version")]
+        public string Version { get; set; }
+
+        [DataMember(Name = "description")]
+        public string Description { get; set; }
+    }
+}
