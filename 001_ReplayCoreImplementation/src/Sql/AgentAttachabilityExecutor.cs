@@ -21,6 +21,8 @@ namespace Replay.Core.Implementation.Sql
     using Replay.Core.Implementation.Agents;
     using Replay.Core.Implementation.DatabaseChecks;
     using Replay.Logging;
+    using Database = Replay.Core.Contracts.RecoveryPoints.Components.Sql.Database;
+    using Instance = Replay.Core.Contracts.RecoveryPoints.Components.Sql.Instance;
     using System.IO;
 
     /// <summary>

@@ -19,6 +19,8 @@ namespace Replay.Core.Implementation.Sql
    using Replay.Core.Implementation.DatabaseChecks;
    using Replay.Localization.Base.Contracts;
    using Replay.Logging;
+   using Database = Replay.Core.Contracts.RecoveryPoints.Components.Sql.Database;
+   using Instance = Replay.Core.Contracts.RecoveryPoints.Components.Sql.Instance;
 
    /// <summary>
    /// Runner which is in charge of running a Check Attachability for SQL databases.

@@ -2,14 +2,13 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Sql
 {
     using System;
     using System.Runtime.Serialization;
+    using Replay.Common.Contracts.Metadata.Sql.Base;
 
     /// <summary>
     /// A SQL Server database found on a volume image.
     /// </summary>
     [DataContract]
-    public class Database
+    public class Database : DatabaseBase
     {
-        [DataMember]
-        public string Name { get; set; }
     }
 }
