@@ -4,6 +4,7 @@ using Replay.Common.Contracts;
 using Replay.Common.Contracts.Oracle;
 using Replay.Core.Contracts;
 using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Oracle.EnableArchiveLogMode;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.Agents;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Core.Contracts.BackgroundJobs;
-using Replay.Common.Contracts.CollectionDataContracts;
 
 namespace Replay.Core.Contracts.Oracle.IntegrityCheck
 {
@@ -22,7 +21,7 @@ namespace Replay.Core.Contracts.Oracle.IntegrityCheck
         public string VolumeImageId { get; set; }
 
         [DataMember(Name = "dataFiles")]
-        public StringCollection DataFiles { get; set; }
+        public OracleDataFileToCheckCollection DataFiles { get; set; }
 
         [DataMember(Name = "oracleHomePathOnMountedVolume")]
         public string OracleHomePathOnMountedVolume { get; set; }

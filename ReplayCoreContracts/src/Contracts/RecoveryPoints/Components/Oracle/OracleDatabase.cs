@@ -1,7 +1,9 @@
 namespace Replay.Core.Contracts.RecoveryPoints.Components.Oracle
 {
     using System;
+    using System.Collections.Generic;
     using System.Runtime.Serialization;
+    using Replay.Common.Contracts.Metadata.Oracle;
 
     /// <summary>
     /// An Oracle database found on a volume image.
@@ -9,10 +11,28 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Oracle
     [DataContract]
     public class OracleDatabase
     {
+        public OracleDatabase()
+        {
+            DataFiles = new List<OracleDataFile>();
+            CheckResults = new OracleCheckResult();
+        }
+
         [DataMember]
         public string DatabaseId { get; set; }
 
         [DataMember]
         public string Name { get; set; }
+
+        [DataMember]
+        public string InstanceName { get; set; }
+
+        [DataMember]
+        public string OracleHomePath { get; set; }
+
+        [DataMember]
+        public List<OracleDataFile> DataFiles { get; set; }
+
+        [DataMember]
+        public OracleCheckResult CheckResults { get; set; }
     }
 }

@@ -1,0 +1,27 @@
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.RecoveryPoints.Components.Oracle
+{
+    /// <summary>
+    /// The result of the last integrity check of an Oracle database.
+    /// </summary>
+    [DataContract(Name = "oracleCheckResult", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class OracleCheckResult
+    {
+        [DataMember(Name = "flags")]
+        public OracleCheckFlags Flags { get; set; }
+
+        [DataMember(Name = "lastError")]
+        public WCFClientBase.ServerError LastError { get; set; }
+
+        public void SetIntegrityCheckPassedState()
+        {
+            Flags = OracleCheckFlags.AllDataFilesSuccessfullyChecked;
+        }
+
+        public void SetIntegrityCheckFailedState()
+        {
+            Flags = OracleCheckFlags.Failed;
+        }
+    }
+}
