@@ -1405,6 +1405,20 @@ namespace Replay.Core.Implementation.MailboxRestore
             }
         }        
 
+        /// <summary>
+        /// The version the request names; where it names none, the version of the Exchange databases of
+        /// its recovery point.
+        /// </summary>
+        public ExchangeServerVersion GetExchangeVersion(OpenExchangeDatabaseRequest request)
+        {
+            if (request.ExchangeVersion != ExchangeServerVersion.Unknown || string.IsNullOrEmpty(request.RecoveryPointId))
+            {
+                return request.ExchangeVersion;
+            }
+
+            return GetExchangeServerVersionFromRecoveryPoint(request.RecoveryPointId);
+        }
+
         private ExchangeServerVersion GetExchangeServerVersionFromRecoveryPoint(string recoveryPointId)
         {
             var recoveryPoint = _recoveryPointsProvider.GetRecoveryPoint(recoveryPointId, false);

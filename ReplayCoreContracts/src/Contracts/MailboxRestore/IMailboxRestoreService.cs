@@ -32,6 +32,8 @@ namespace Replay.Core.Contracts.MailboxRestore
 
         void VerifyExchangeDlls(ExchangeServerVersion version);
 
+        ExchangeServerVersion GetExchangeVersion(OpenExchangeDatabaseRequest request);
+
         ExchangeDllCollection GetRequiredExchangeDlls(ExchangeServerVersion version);
 
         ExchangeDllCollection GetRequiredDllsInfo(GetRequiredDllsInfoRequest request);

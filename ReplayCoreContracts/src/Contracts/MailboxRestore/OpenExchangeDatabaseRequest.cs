@@ -36,6 +36,9 @@ namespace Replay.Core.Contracts.MailboxRestore
         [DataMember(Name = "exchangeVersion")]
         public ExchangeServerVersion ExchangeVersion { get; set; }
 
+        [DataMember(Name = "recoveryPointId")]
+        public string RecoveryPointId { get; set; }
+
         [DataMember(Name = "hideDatabaseOpenedEvent")]
         public bool HideDatabaseOpenedEvent { get; set; }
     }
