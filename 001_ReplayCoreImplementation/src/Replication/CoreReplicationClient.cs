@@ -146,7 +146,7 @@ namespace Replay.Core.Implementation.Replication
         /// The core client creator.
         /// </value>
         [ExternalDependency]
-        public ICoreClientFactory CoreClientFactory { get; set; }
+        public Replay.Core.Implementation.Cores.ICoreClientFactory CoreClientFactory { get; set; }
 
         /// <summary>
         /// Gets or sets the replication service.
