@@ -18,6 +18,7 @@ using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Sql;
 using Replay.Common.Contracts.Oracle;
 using Replay.Common.Contracts.FileTransferring;
+using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Common.Contracts.Pairing;
 using Replay.Common.Contracts.ServiceHost;
 using Replay.Common.Contracts.Metadata.Network;

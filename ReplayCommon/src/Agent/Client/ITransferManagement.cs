@@ -18,6 +18,7 @@ using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Sql;
 using Replay.Common.Contracts.Oracle;
 using Replay.Common.Contracts.FileTransferring;
+using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Common.Contracts.Pairing;
 using Replay.Common.Contracts.ServiceHost;
 using Replay.Common.Contracts.Metadata.Network;
@@ -37,6 +38,7 @@ namespace Replay.Agent.Client
         Task<DriverMetadata> StartGetDriverMetadata(string arg0, string arg1);
         Task<Stream> StartGetVolumeAllocatedBlocks(string arg0, string arg1);
         Task<Stream> StartGetVolumeChangedBlocks(string arg0, string arg1);
+        Task<VolumePhysicalDisksCollection> StartGetVolumePhysicalDisks(string arg0, string arg1);
         Task StartSetDriverMetadata(string arg0, string arg1, DriverMetadata arg2);
         Task StartSetGlobalVolumeEnablement(string arg0, VolumeEnablement arg1);
         Task StartSetVolumeEnablement(string arg0, string arg1, VolumeEnablement arg2);

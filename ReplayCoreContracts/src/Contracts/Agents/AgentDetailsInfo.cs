@@ -28,6 +28,7 @@ using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -58,10 +59,34 @@ namespace Replay.Core.Contracts.Agents
         [DataMember(Name = "lastConnectionError")]
         public ServerError LastConnectionError { get; set; }
 
+        [DataMember(Name = "volumeGroups")]
+        public VolumeGroupsCollection VolumeGroups { get; set; }
+
         [DataMember(Name = "volumesAvailableForProtection")]
         public VolumesCollection VolumesAvailableForProtection { get; set; }
 
         [DataMember(Name = "volumesResidingOnNfs")]
         public VolumeNameCollection VolumesResidingOnNfs { get; set; }
+
+        [DataMember(Name = "lastExchangeChecksumCheck")]
+        public DateTime? LastExchangeChecksumCheck { get; set; }
+
+        [DataMember(Name = "lastExchangeLogTruncation")]
+        public DateTime? LastExchangeLogTruncation { get; set; }
+
+        [DataMember(Name = "lastExchangeMountabilityCheck")]
+        public DateTime? LastExchangeMountabilityCheck { get; set; }
+
+        [DataMember(Name = "lastOracleIntegrityCheck")]
+        public DateTime? LastOracleIntegrityCheck { get; set; }
+
+        [DataMember(Name = "lastOracleLogTruncation")]
+        public DateTime? LastOracleLogTruncation { get; set; }
+
+        [DataMember(Name = "lastSqlLogTruncation")]
+        public DateTime? LastSqlLogTruncation { get; set; }
+
+        [DataMember(Name = "lastSqlServerAttachabilityCheck")]
+        public DateTime? LastSqlServerAttachabilityCheck { get; set; }
     }
 }

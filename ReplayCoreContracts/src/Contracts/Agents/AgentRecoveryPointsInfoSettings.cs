@@ -28,6 +28,7 @@ using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -69,5 +70,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "repositoryType")]
         public RepositoryType RepositoryType { get; set; }
+
+        [DataMember(Name = "secondaryRepositoryType")]
+        public RepositoryType SecondaryRepositoryType { get; set; }
     }
 }

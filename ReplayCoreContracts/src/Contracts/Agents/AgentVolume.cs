@@ -28,6 +28,7 @@ using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -52,5 +53,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "lastSnap")]
         public DateTime? LastSnap { get; set; }
+
+        [DataMember(Name = "sharedVhdxOwners")]
+        public GuidCollection SharedVhdxOwners { get; set; }
     }
 }

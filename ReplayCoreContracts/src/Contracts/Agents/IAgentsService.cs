@@ -28,6 +28,7 @@ using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -38,6 +39,9 @@ namespace Replay.Core.Contracts.Agents
         IAgentsValidationHelper AgentsValidationHelper { get; }
         VolumesCollection GetAgentVolumesAvailableForProtection(AgentDescriptor agentDescriptor);
         VolumesCollection GetAgentVolumesAvailableForProtection(AgentMetadata agentMetadata, AgentDescriptor agentDescriptor);
+        VolumeGroupsCollection GetAgentVolumeGroupsAvailableForProtection(AgentDescriptor agentDescriptor);
+        VolumeGroupsCollection GetAgentVolumeGroupsAvailableForProtection(AgentMetadata agentMetadata, AgentDescriptor agentDescriptor, bool isVolumeGroupingEnabled = true);
+        void VerifyAgentVolumesAreNotInConflictWithRepositoryPaths(AgentDescriptor agentDescriptor, VolumeGroupsCollection selectedVolumeGroups, ICollection<string> repositoryPaths);
         void RemoveRepositoryFromAgentsProtectionConfiguration(IRepository repository);
         void AddRepositoryToUnassignedAgents(IRepository repository);
         void SaveConfiguration(Replay.ServiceHost.Contracts.Configuration.IServicesConfigurationBackupContainer servicesConfigurationBackupContainer);

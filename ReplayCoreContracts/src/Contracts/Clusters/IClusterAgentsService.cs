@@ -21,6 +21,7 @@ using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Clusters
 {

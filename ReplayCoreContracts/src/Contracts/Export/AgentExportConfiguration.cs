@@ -16,9 +16,12 @@ using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Metadata.System;
+using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Export
 {
@@ -49,6 +52,9 @@ namespace Replay.Core.Contracts.Export
         public bool IsPausedPermanently() { return PausedPermanently; }
 
         public void SetPausedPermanently(bool pausedPermanently) { PausedPermanently = pausedPermanently; }
+
+        [DataMember(Name = "location")]
+        public VirtualMachineLocation Location { get; set; }
 
         [DataMember(Name = "ramInMegabytes")]
         public uint RamInMegabytes { get; set; }

@@ -20,6 +20,7 @@ using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.StatusSummary
 {
@@ -58,5 +59,8 @@ namespace Replay.Core.Contracts.StatusSummary
 
         [DataMember(Name = "repositoryMaintenanceState")]
         public RepositoryMaintenanceState RepositoryMaintenanceState { get; set; }
+
+        [DataMember(Name = "status")]
+        public RepositoryStatus Status { get; set; }
     }
 }
