@@ -53,9 +53,6 @@ namespace Replay.Core.Contracts.Export
 
         public void SetPausedPermanently(bool pausedPermanently) { PausedPermanently = pausedPermanently; }
 
-        [DataMember(Name = "location")]
-        public VirtualMachineLocation Location { get; set; }
-
         [DataMember(Name = "ramInMegabytes")]
         public uint RamInMegabytes { get; set; }
 
