@@ -12,7 +12,8 @@ namespace Replay.Core.Implementation.Emails
 {
     /// <summary>
     /// Sends e-mail through the SMTP server kept in its configuration. A failed send raises an
-    /// event (some recipients failed, or the whole send failed) and the error goes to the caller.
+    /// event (some recipients failed, or the whole send failed) and the caller gets an
+    /// EmailSendingFailedException with the cause inside.
     /// </summary>
     public class EmailsService : ConfigurableService<SmtpServerSettings>, IEmailsService
     {
@@ -43,14 +44,14 @@ namespace Replay.Core.Implementation.Emails
                 _logger.WarnException(e, "E-mail '{0}' was not delivered to some recipients", emailRequest.Subject);
                 _eventGenerator.GenerateEvent<EmailNotificationForSomeRecipientsFailedEvent, EventDetailsInfo>(
                     new EventDetailsInfo { ErrorDetails = new WCFClientBase.ServerError(e) });
-                throw;
+                throw new EmailSendingFailedException(e.Message, e);
             }
             catch (Exception e)
             {
                 _logger.ErrorException(e, "Failed to send e-mail '{0}'", emailRequest.Subject);
                 _eventGenerator.GenerateEvent<EmailNotificationFailedDueToSystemIssuesEvent, EventDetailsInfo>(
                     new EventDetailsInfo { ErrorDetails = new WCFClientBase.ServerError(e) });
-                throw;
+                throw new EmailSendingFailedException(e.Message, e);
             }
         }
 
