@@ -25,6 +25,9 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsValidationHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IBatchProtectionPauseManager), typeof(Replay.Core.Implementation.Agents.BatchProtectionPauseManager));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
+            // P1: the call-home settings embedded in exported virtual machines, and the answer to their calls.
+            container.RegisterType(typeof(Replay.Agent.Contracts.CoreCallback.ICoreCallbackServiceConfigurationFactory), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackServiceConfigurationFactory));
+            container.RegisterType(typeof(Replay.Core.Contracts.CoreCallback.ICoreCallbackService), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackService));
             // P1: authenticated clients to remote Cores (replication).
             container.RegisterType(typeof(Replay.Core.Implementation.Cores.ICoreClientFactory), typeof(Replay.Core.Implementation.Cores.CoreClientFactory));
             // P1: the settings of saving the Core state on a schedule.
@@ -63,6 +66,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IDataWriterFactory<,>), typeof(Implementation.Backup.DiskHash.Factories.DataWriterFactory<,>));
             container.RegisterType(typeof(Implementation.Backup.ICircularBufferFactory), typeof(Implementation.Backup.CircularBufferFactory));
             container.RegisterType(typeof(Common.Contracts.Hash.IHashCalculator), typeof(Common.Implementation.Hash.Md5HashCalculator));
+            container.RegisterType(typeof(Contracts.Transfer.IIncompatibleProductsProvider), typeof(Implementation.Transfer.IncompatibleProductsProvider));
 
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
@@ -90,6 +94,13 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpTrie));
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpDataObjectStore));
             container.RegisterType(typeof(Implementation.Snmp.ISnmpRequestHandler), typeof(Implementation.Snmp.SnmpRequestHandler));
+
+            // P8: network names, Hyper-V WMI connections and failover clusters, the SQLite database clients.
+            container.RegisterType(typeof(Common.Implementation.Utilities.INetworkHelper), typeof(Common.Implementation.Utilities.NetworkHelper));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVWmiConnectionFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVWmiConnectionFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVHelper), typeof(Common.Implementation.Virtualization.HyperV.HyperVHelper));
+            container.RegisterType(typeof(Common.Implementation.Cluster.FailoverCluster.IWindowsFailoverClusterHelperFactory), typeof(Common.Implementation.Cluster.FailoverCluster.WindowsFailoverClusterHelperFactory));
+            container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
         }
     }
 }
