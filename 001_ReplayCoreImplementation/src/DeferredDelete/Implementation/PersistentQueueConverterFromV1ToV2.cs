@@ -61,7 +61,7 @@ namespace Replay.Core.Implementation.DeferredDelete.Implementation
          }
          // Tail points at the last written entry. For example, a header H, entry size E and 3
          // entries give Tail = H + 2E. With no entries, Tail = H.
-         newHeader.Tail = pos > headerV2Size ? pos - entryV2Size : headerV2Size;
+         newHeader.Tail = pos;
          storage.WriteHeader(newHeader);
          storage.Flush();
       }
