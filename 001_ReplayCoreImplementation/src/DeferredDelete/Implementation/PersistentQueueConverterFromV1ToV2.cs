@@ -59,8 +59,8 @@ namespace Replay.Core.Implementation.DeferredDelete.Implementation
             pos += entryV2Size;
             itemToWrite = queue.Count > 0 ? queue.Dequeue() : null;
          }
-         // Tail points at the last written entry. For example, a header H, entry size E and 3
-         // entries give Tail = H + 2E. With no entries, Tail = H.
+         // Tail points past the last written entry, as in the first version. For example, a header
+         // H, entry size E and 3 entries give Tail = H + 3E. With no entries, Tail = H.
          newHeader.Tail = pos;
          storage.WriteHeader(newHeader);
          storage.Flush();
