@@ -1,4 +1,5 @@
 using System;
+using Replay.Common.Containers.Contracts.Collections;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 

@@ -4,6 +4,7 @@ using System.Runtime.Serialization;
 using System.IO;
 using System.Runtime.InteropServices;
 using Replay.Common.Containers.Contracts;
+using Replay.Common.Containers.Contracts.Collections;
 
 namespace Replay.Common.Containers.Implementation.Collections
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-namespace Replay.Common.Containers.Contracts
+namespace Replay.Common.Containers.Contracts.Collections
 {
     /// <summary>
     /// The bytes behind a persistent queue: a header at the start and fixed-size items after it,
