@@ -10,7 +10,6 @@ using Replay.Common.Implementation.TaskParallelLibraryExtensions;
 using Replay.Common.O3E.Contracts;
 using Replay.Common.O3E.Contracts.Storage;
 using Replay.Common.O3E.Implementation.Internal;
-using Replay.Common.O3E.Implementation.Internal.Storage;
 using Replay.Core.Contracts.O3E;
 using Replay.Core.Contracts.O3E.SnapshotMetadata;
 using Replay.Core.Implementation.O3E.DR;

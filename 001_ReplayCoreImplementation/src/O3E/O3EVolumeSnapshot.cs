@@ -11,12 +11,9 @@ namespace Replay.Core.Implementation.O3E
 	using System.Threading.Tasks;
 	using DiscUtils.Streams;
 	using Replay.Common.Constants;
-	using Replay.Common.Constants.DataContracts;
-	using Replay.Common.Constants.O3E;
 	using Replay.Common.Contracts;
 	using Replay.Common.Contracts.CollectionDataContracts;
 	using Replay.Common.Contracts.Metadata;
-	using Replay.Common.Contracts.XMLSerialization;
 	using Replay.Common.Containers.Contracts.Collections;
 	using Replay.Common.Containers.Implementation.Collections;
 	using Replay.Common.O3E.Contracts;
@@ -31,7 +28,6 @@ namespace Replay.Core.Implementation.O3E
 	using Replay.Core.Implementation.O3E.DR;
 	using Replay.Core.Implementation.Repositories.FileAbstraction.DataContracts;
 	using Replay.Core.Implementation.RecoveryPoints;
-	using Replay.Extensions;
 	using Replay.Logging;
 
 	/// <summary>

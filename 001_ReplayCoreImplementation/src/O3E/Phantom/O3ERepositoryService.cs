@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 
 using Replay.Common.Contracts.Encryption;
 using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Objects;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Common.Implementation.Utilities;
 using Replay.Common.Ioc;

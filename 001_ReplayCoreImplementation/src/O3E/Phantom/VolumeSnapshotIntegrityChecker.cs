@@ -9,7 +9,6 @@ using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Containers.Implementation.Collections;
 using Replay.Common.O3E.Phantom.Contracts;
 using Replay.Common.O3E.Phantom.Contracts.DvmCompatibility;
-using Replay.Common.O3E.Phantom.Contracts.Streams;
 using Replay.Common.O3E.Phantom.Implementation;
 using Replay.Common.O3E.Phantom.Implementation.Internal;
 using Replay.Core.Contracts.O3E.Phantom;

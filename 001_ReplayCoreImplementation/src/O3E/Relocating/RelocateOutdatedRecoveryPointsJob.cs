@@ -9,7 +9,6 @@ using System.Reactive.Disposables;
 using System.Text;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
-using Replay.Common.Implementation.Utilities.StorageSystemManagementUtilities;
 using Replay.Common.O3E.Contracts;
 using Replay.Common.O3E.Contracts.O3EFileSystem.Data;
 using Replay.Core.Contracts.BackgroundJobs;

@@ -8,7 +8,6 @@ using Replay.Core.Contracts.O3E.Relocating;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.RecoveryPoints;
-using Replay.Core.Implementation.RecoveryPoints.DependencyInterfaces;
 using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E;
 
 namespace Replay.Core.Implementation.O3E.Relocating

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
-using Replay.Common.Implementation.Utilities.Helpers;
 using Replay.Core.Contracts.Buffers;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Events.EventDefinitions.R3.Migration;

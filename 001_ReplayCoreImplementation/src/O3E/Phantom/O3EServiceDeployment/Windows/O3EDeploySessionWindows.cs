@@ -9,9 +9,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Metadata.Localization;
 using Replay.Common.Contracts.Storage;
-using Replay.Common.Contracts.System;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Contracts.WmiApi.Environment;
 using Replay.Common.Contracts.WmiApi.Services;
@@ -21,7 +19,6 @@ using Replay.Common.O3E.Phantom.Contracts.Storage;
 using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment;
 using Replay.Core.Implementation.O3E.Phantom.O3EServiceDeployment.Resources;
-using Replay.CustomErrorMessages;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 

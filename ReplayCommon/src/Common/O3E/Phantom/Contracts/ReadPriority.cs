@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Contracts;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Contracts.VirtualDiskDriver;
 using Replay.Common.O3E.Phantom.Contracts.Diagnostic;
