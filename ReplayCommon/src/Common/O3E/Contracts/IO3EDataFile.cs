@@ -35,5 +35,6 @@ namespace Replay.Common.O3E.Contracts
         void Delete();
         IO3EDataFileReader StartReading();
         IO3EDataFileWriter StartWriting();
+        // The stashed readers and writers work on the file's stashed condition: a writer's changes can be reverted to it.
     }
 }

@@ -37,7 +37,8 @@ namespace Replay.Common.O3E.Phantom.Contracts
         void Delete();
         IO3EDataFileReader StartReading();
         IO3EDataFileWriter StartWriting();
-        IO3EDataFileReader StartReadingStashed(ReadPriority priority);
-        IO3EDataFileWriter StartWritingStashed();
+        // The stashed readers and writers work on the file's stashed condition: a writer's changes can be reverted to it.
+        IO3EDataFileStashedReader StartReadingStashed(ReadPriority priority);
+        IO3EDataFileStashedReaderWriter StartWritingStashed();
     }
 }
