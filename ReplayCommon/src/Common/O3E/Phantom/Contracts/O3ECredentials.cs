@@ -42,5 +42,17 @@ namespace Replay.Common.O3E.Phantom.Contracts
 
         [DataMember]
         public string Password { get; set; }
+        /// <summary>The user a freshly installed storage server knows.</summary>
+        public const string DefaultUserName = "backup_user";
+        /// <summary>The password a freshly installed storage server gives <see cref="DefaultUserName"/> (a stand-in the installer sets).</summary>
+        public const string DefaultPassword = "DEFAULT_PASSWORD_PLACEHOLDER";
+        /// <summary>
+        /// What a freshly installed storage server on the host accepts: <see cref="DefaultUserName"/> with
+        /// <see cref="DefaultPassword"/>, and OST port 0 (the default port).
+        /// </summary>
+        public static O3ECredentials DefaultCredentials(string host)
+        {
+            return new O3ECredentials { Host = host, User = DefaultUserName, Password = DefaultPassword, OstPort = 0 };
+        }
     }
 }
