@@ -51,6 +51,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Rollup.IVolumeImagesChainsBuilder), typeof(Implementation.Rollup.VolumeImagesChainsBuilder));
             container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointLockedKeysSelector), typeof(Implementation.RecoveryPoints.RecoveryPointLockedKeysSelector));
             container.RegisterType(typeof(Contracts.RecoveryPoints.IAgentsRecoveryPointsProvider), typeof(Implementation.RecoveryPoints.AgentsRecoveryPointsProvider));
+            container.RegisterType(typeof(Contracts.Rollup.IRetentionPolicyRangeValidator), typeof(Implementation.Rollup.RetentionPolicyRangeValidator));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));
