@@ -7,7 +7,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
     /// <summary>
     /// Builds a new volume image whose snapshot file the source Core's repository sends directly.
     /// </summary>
-    public interface IO3EDirectVolumeImageBuilder : IVolumeImageRawBuilder
+    public interface IO3EDirectVolumeImageBuilder : IVolumeImageBuilderBase
     {
         void SetSnapshotIndividualBitmap(Stream bitmap);
 

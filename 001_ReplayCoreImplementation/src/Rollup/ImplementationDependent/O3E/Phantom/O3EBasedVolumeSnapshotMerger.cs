@@ -12,7 +12,7 @@ namespace Replay.Core.Implementation.Rollup.ImplementationDependent.O3E.Phantom
     /// Merges the snapshots of an O3E repository, the oldest first: each snapshot in turn takes the one before it as
     /// its synthetic base and is merged with it, so that the newest snapshot ends up holding the whole chain.
     /// </summary>
-    public sealed class O3EBasedVolumeSnapshotMerger : IImplementationDependentVolumeSnapshotMerger
+    internal sealed class O3EBasedVolumeSnapshotMerger : IImplementationDependentVolumeSnapshotMerger
     {
         private readonly IList<O3EBasedVolumeSnapshot> _snapshots;
 
