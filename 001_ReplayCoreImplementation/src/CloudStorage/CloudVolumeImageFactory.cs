@@ -1,6 +1,7 @@
 using Cloud.Common.Communication.Wcf;
 using Cloud.DRaaS.Common.Contracts.Metadata;
 using Cloud.DRaaS.Common.Contracts.RecoveryPoints;
+using IRecoveryPointsService = Cloud.DRaaS.Common.Contracts.RecoveryPoints.IRecoveryPointsService;
 using Cloud.DRaaS.Common.Contracts.StorageServiceClientFactory;
 using Cloud.DRaaS.Common.Contracts.Transfer;
 using Replay.Common.Contracts.ApplicationId;

@@ -1,0 +1,10 @@
+namespace Cloud.DRaaS.Common.StorageService.Client
+{
+    /// <summary>
+    /// A file the cloud storage service holds open for this client; it stays open while the client keeps it alive.
+    /// </summary>
+    public interface IRemoteFileHandle
+    {
+        string FileName { get; }
+    }
+}
