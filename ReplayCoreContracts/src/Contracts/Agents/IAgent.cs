@@ -6,12 +6,18 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
+using System.IO;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata;
 using Replay.Core.Contracts.Repositories;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.VolumeGroups;
+using Replay.Common.Contracts.Pairing;
+using Replay.Common.Contracts.Transfer;
+using Replay.Common.Contracts.ServiceHost;
+using Replay.Agent.Contracts.Transfer;
 using Replay.Core.Contracts.Replication.Status;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.RecoveryPoints;
@@ -19,6 +25,7 @@ using Replay.Core.Contracts.Rollup;
 using Replay.Core.Contracts.Settings;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 
@@ -30,6 +37,11 @@ namespace Replay.Core.Contracts.Agents
         AgentType AgentType { get; }
         AgentDescriptor Descriptor { get; set; }
         string DisplayName { get; set; }
+
+        /// <summary>
+        /// Gets the repository that holds the recovery points of the agent, or null.
+        /// </summary>
+        IRepository Repository { get; }
         string Tags { get; set; }
         AgentStatus Status { get; }
         string ClientCertificateThumbprint { get; }

@@ -5,6 +5,8 @@ using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Metadata.System;
+using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
@@ -12,13 +14,10 @@ using WCFClientBase;
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "coreMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class CoreMetadata
+    public class CoreMetadata : CommonMetadata
     {
         [DataMember(Name = "oSVersion")]
         public string OSVersion { get; set; }
-
-        [DataMember(Name = "physicalMemory")]
-        public ulong PhysicalMemory { get; set; }
 
         [DataMember(Name = "coreId")]
         public Guid CoreId { get; set; }
