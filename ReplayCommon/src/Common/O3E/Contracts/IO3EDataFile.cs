@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Contracts;
+using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Contracts.VirtualDiskDriver;
 using Replay.Common.O3E.Contracts.Diagnostic;
@@ -34,5 +35,6 @@ namespace Replay.Common.O3E.Contracts
         void Delete();
         IO3EDataFileReader StartReading();
         IO3EDataFileWriter StartWriting();
+        // The stashed readers and writers work on the file's stashed condition: a writer's changes can be reverted to it.
     }
 }
