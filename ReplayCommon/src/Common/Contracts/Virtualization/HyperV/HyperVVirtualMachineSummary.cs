@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using Replay.Common.Contracts.Metadata;
 
 namespace Replay.Common.Contracts.Virtualization.HyperV
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Management;
-using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Common.Implementation.Virtualization.HyperV
