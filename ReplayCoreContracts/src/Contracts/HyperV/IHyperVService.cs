@@ -1,0 +1,14 @@
+using Replay.Common.Contracts.Virtualization.HyperV;
+
+namespace Replay.Core.Contracts.HyperV
+{
+    /// <summary>
+    /// Checks a Hyper-V host or cluster before it is added: the account, Hyper-V and (for a cluster) every node.
+    /// </summary>
+    public interface IHyperVService
+    {
+        void ValidateHyperVServer(HyperVCredential hyperVCredential);
+
+        void ValidateHyperVCluster(HyperVCredential hyperVCredential);
+    }
+}
