@@ -26,8 +26,11 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 namespace Replay.Core.Contracts.Clusters
 {
     [DataContract(Name = "addClusterRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class AddClusterRequest
+    public class AddClusterRequest : AddAgentRequest
     {
+        [DataMember(Name = "clusterNodesToProtect")]
+        public AddAgentRequestCollection ClusterNodesToProtect { get; set; } = new AddAgentRequestCollection();
+
         [DataMember(Name = "descriptor")]
         public AgentDescriptor Descriptor { get; set; }
     }

@@ -27,6 +27,7 @@ namespace Replay.Core.Contracts.Clusters
 {
     public interface IClusterNodeAgent : IProtectedAgent
     {
+        IClusterAgent ClusterAgent { get; }
         AgentMetadata GetCluster(CancellationToken cancellationToken);
         AgentSummaryMetadata GetClusterSummary(CancellationToken cancellationToken);
         void DeleteNode(bool deleteRecoveryPoints);

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Mounts;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
@@ -27,5 +30,6 @@ namespace Replay.Core.Contracts.StatusSummary
     [DataContract(Name = "coreSystemInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CoreSystemInfo
     {
+        public CoreSystemInfo() { }
     }
 }

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Mounts;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
@@ -27,5 +30,14 @@ namespace Replay.Core.Contracts.StatusSummary
     [DataContract(Name = "failedServicesInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class FailedServicesInfo
     {
+        public FailedServicesInfo() { }
+
+        public FailedServicesInfo(IEnumerable<string> serviceErrors, IEnumerable<string> serviceRecommendations) { ServiceErrors = serviceErrors == null ? new List<string>() : serviceErrors.ToList(); ServiceRecommendations = serviceRecommendations == null ? new List<string>() : serviceRecommendations.ToList(); }
+
+        [DataMember(Name = "serviceErrors")]
+        public List<string> ServiceErrors { get; set; }
+
+        [DataMember(Name = "serviceRecommendations")]
+        public List<string> ServiceRecommendations { get; set; }
     }
 }

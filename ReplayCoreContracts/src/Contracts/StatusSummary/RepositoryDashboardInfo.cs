@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
+using System.Linq;
 using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Mounts;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
@@ -31,10 +34,10 @@ namespace Replay.Core.Contracts.StatusSummary
         public ulong AgentCount { get; set; }
 
         [DataMember(Name = "bytesFree")]
-        public long BytesFree { get; set; }
+        public ulong BytesFree { get; set; }
 
         [DataMember(Name = "bytesUsed")]
-        public long BytesUsed { get; set; }
+        public ulong BytesUsed { get; set; }
 
         [DataMember(Name = "compressionRatio")]
         public double CompressionRatio { get; set; }

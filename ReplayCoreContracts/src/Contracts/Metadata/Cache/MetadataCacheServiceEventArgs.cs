@@ -27,6 +27,14 @@ namespace Replay.Core.Contracts.Metadata.Cache
 {
     public class MetadataCacheServiceEventArgs : EventArgs
     {
+        public MetadataCacheServiceEventArgs() { }
+
+        public MetadataCacheServiceEventArgs(IProtectedAgent agent, AgentMetadata agentMetadata) { Agent = agent; AgentMetadata = agentMetadata; }
+
+        public MetadataCacheServiceEventArgs(IProtectedAgent agent, Exception connectionError) { Agent = agent; ConnectionError = connectionError; }
+
+        public Exception ConnectionError { get; set; }
+
         public IProtectedAgent Agent { get; set; }
 
         public AgentMetadata AgentMetadata { get; set; }
