@@ -61,5 +61,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "virtualStandbyProgress")]
         public double VirtualStandbyProgress { get; set; }
+
+        [DataMember(Name = "virtualStandbyStatus")]
+        public Replay.Core.Contracts.Export.VirtualStandbyStatusInfo VirtualStandbyStatus { get; set; }
     }
 }

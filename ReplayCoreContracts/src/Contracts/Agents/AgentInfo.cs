@@ -108,7 +108,7 @@ namespace Replay.Core.Contracts.Agents
         public bool IsSuitableForVirtualStandbyExport { get; set; }
 
         [DataMember(Name = "lastSnapshot")]
-        public DateTime LastSnapshot { get; set; }
+        public DateTime? LastSnapshot { get; set; }
 
         [DataMember(Name = "licenseStates")]
         public AgentLicenseStates LicenseStates { get; set; }
@@ -129,7 +129,7 @@ namespace Replay.Core.Contracts.Agents
         public bool PausedUntilUpgrade { get; set; }
 
         [DataMember(Name = "protectedDataBytes")]
-        public long ProtectedDataBytes { get; set; }
+        public ulong ProtectedDataBytes { get; set; }
 
         [DataMember(Name = "recoveryPointCount")]
         public int RecoveryPointCount { get; set; }

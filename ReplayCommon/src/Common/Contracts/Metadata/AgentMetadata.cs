@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Common.Contracts.Metadata
@@ -65,5 +66,8 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "volumes")]
         public VolumesCollection Volumes { get; set; }
+
+        [DataMember(Name = "clusterType")]
+        public ClusterTypes ClusterType { get; set; }
     }
 }

@@ -17,5 +17,11 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Machines
         {
             AgentIds.Add(agentId);
         }
+
+        public ProtectionEventDetailsInfo(Guid agentId, string agentDisplayName)
+            : this(agentId)
+        {
+            AgentDisplayName = agentDisplayName;
+        }
     }
 }
