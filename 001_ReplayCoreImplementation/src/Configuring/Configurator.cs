@@ -84,7 +84,8 @@ namespace Replay.Core.Implementation.Configuring
 
         protected virtual TConfig Read()
         {
-            return ConfigurationService.ReadSingleSettingOrDefault(ConfigurationName, () => CreateDefault());
+            TConfig config;
+            return ConfigurationService.TryReadSingleSetting(ConfigurationName, out config) && config != null ? config : CreateDefault();
         }
 
         protected virtual void Write(TConfig config)
