@@ -52,5 +52,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "volumeName")]
         public VolumeName VolumeName { get; set; }
+
+        [DataMember(Name = "currentProtectionInterval")]
+        public TimeSpan CurrentProtectionInterval { get; set; }
     }
 }

@@ -33,20 +33,15 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 namespace Replay.Core.Contracts.Agents
 {
     [DataContract(Name = "agentVolume", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class AgentVolume
+    public class AgentVolume : VolumeName
     {
         public AgentVolume() { }
 
-        public AgentVolume(string name) { Name = name; DisplayName = name; }
+        public AgentVolume(string guidName) : base(guidName) { }
 
-        [DataMember(Name = "name")]
-        public string Name { get; set; }
+        public AgentVolume(VolumeName volumeName) : base(volumeName == null ? null : volumeName.GuidName, volumeName == null ? null : volumeName.DisplayName) { }
 
-        [DataMember(Name = "displayName")]
-        public string DisplayName { get; set; }
-
-        [DataMember(Name = "guidName")]
-        public string GuidName { get; set; }
+        public AgentVolume(string guidName, string displayName, Guid lastDriverId) : base(guidName, displayName) { LastDriverId = lastDriverId; }
 
         [DataMember(Name = "lastDriverId")]
         public Guid LastDriverId { get; set; }
