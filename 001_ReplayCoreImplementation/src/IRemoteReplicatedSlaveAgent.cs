@@ -41,7 +41,6 @@ using Replay.Logging;
 using Replay.Localization.Base.Contracts;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.ServiceHost.Contracts.Certificates;
-using Replay.ServiceHost.Contracts.CommunicationProtocol;
 using Replay.Core.Contracts.Replication.VolumeImage.StatusReporting;
 using Replay.Core.Implementation.Replication;
 

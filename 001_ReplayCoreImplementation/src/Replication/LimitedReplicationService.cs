@@ -32,7 +32,6 @@ using Replay.Core.Implementation.Repositories;
 using Replay.Core.Implementation.Services;
 using Replay.Logging;
 using Replay.Localization.Base.Contracts;
-using Replay.ServiceHost.Contracts;
 using Replay.ServiceHost.Contracts.Certificates;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Implementation.Configuration;

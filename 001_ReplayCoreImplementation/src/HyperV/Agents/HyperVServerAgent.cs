@@ -27,7 +27,6 @@ using Replay.Core.Implementation.Agents.Jobs;
 using Replay.Core.Implementation.Export;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
-using Replay.ServiceHost.Implementation.ServiceHost;
 
 namespace Replay.Core.Implementation.HyperV.Agents
 {

@@ -33,7 +33,6 @@ namespace Replay.Core.Implementation.Replication.SeedDrive
     using Replay.Localization.Base.Contracts;
     using Replay.Logging;
     using Replay.ServiceHost.Contracts.Configuration;
-    using Replay.ServiceHost.Contracts.Hardware;
     using Replay.ServiceHost.Contracts.Services;
     using Replay.ServiceHost.Implementation.Services;
 

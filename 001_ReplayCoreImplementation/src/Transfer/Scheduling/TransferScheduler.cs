@@ -15,7 +15,6 @@ using Replay.Core.Implementation.Transfer.Queuing.Contracts;
 using Replay.Core.Implementation.Transfer.Scheduling.Planning;
 using Replay.Core.Implementation.Transfer.Scheduling.Planning.Contracts;
 using Replay.ServiceHost.Implementation.Services;
-using Replay.ServiceHost.Implementation.Services.DependencyInjection;
 
 namespace Replay.Core.Implementation.Transfer.Scheduling
 {
