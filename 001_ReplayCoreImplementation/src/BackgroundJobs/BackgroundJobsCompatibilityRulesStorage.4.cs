@@ -16,7 +16,6 @@ using Replay.Core.Implementation.Replication.Cloud;
 using Replay.Core.Implementation.Replication.Jobs;
 using Replay.Core.Implementation.Repositories.Jobs;
 using Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom;
-using Replay.Core.Implementation.Reporting.Reports;
 using Replay.Core.Implementation.Rollback;
 using Replay.Core.Implementation.Rollup;
 using Replay.Core.Implementation.Transfer;

@@ -1,7 +1,5 @@
 using Replay.Core.Contracts.Reporting;
-using Replay.Core.Implementation.Reporting.Accessories;
 using Replay.Core.Implementation.Reporting.Commands;
-using Replay.Core.Implementation.Reporting.Exceptions;
 using Replay.Reporting.Contracts;
 
 namespace Replay.Core.Implementation.Reporting

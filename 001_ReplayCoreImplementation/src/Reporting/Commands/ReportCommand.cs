@@ -8,7 +8,6 @@ using Replay.Logging;
 using Replay.Reporting.Contracts;
 using Replay.Reporting.Contracts.Parameters;
 using Replay.Reporting.Implementation;
-using Replay.Reporting.Implementation.SummaryReports;
 
 namespace Replay.Core.Implementation.Reporting.Commands
 {
