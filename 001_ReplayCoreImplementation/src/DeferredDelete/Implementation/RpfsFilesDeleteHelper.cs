@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Replay.Core.Contracts.DeferredDelete;
 using Replay.Common.Contracts.IO.FileAbstraction;
 using Replay.Core.Implementation;
-using Replay.Core.Implementation.ComponentSettings;
 using Replay.Core.Implementation.DeferredDelete.Contracts;
 using Replay.Core.Implementation.RecoveryPoints;
 using Replay.Core.Implementation.Repositories;

@@ -15,7 +15,7 @@ using Replay.Core.Implementation.RecoveryPoints;
 using Replay.Core.Implementation.Utilities;
 using Replay.Logging;
 
-using RepositoriesLocalization = Replay.Core.Implementation.Localization.Repositories;
+using RepositoriesLocalization = Replay.Core.Implementation.Repositories.RepositoriesLocalization;
 
 namespace Replay.Core.Implementation.Repositories.FileAbstraction
 {

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Replay.Common.Containers.Contracts.DataPipe;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.RecoveryPoints;
 using Replay.Common.Containers.Contracts.Buffers;

@@ -1,6 +1,5 @@
 using System;
 using Replay.Common.Containers.Contracts.Buffers;
-using Replay.Common.Containers.Contracts.DataPipe;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.RecoveryPoints;
 using System.Threading.Tasks;

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using Replay.Common.Containers.Contracts.Buffers;
-using Replay.Common.Containers.Contracts.DataPipe;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.RecoveryPoints;
 using Replay.Core.Implementation.Repositories.FileAbstraction.Data;

@@ -1,6 +1,5 @@
 using System.Linq;
 using Replay.Core.Contracts.Repositories;
-using Replay.Core.Implementation.Repositories.FileAbstraction.Volume;
 
 namespace Replay.Core.Implementation.Repositories.FileAbstraction
 {

@@ -1,6 +1,5 @@
 using System.Linq;
 using Replay.Core.Contracts.Repositories;
-using Replay.Core.Implementation.Repositories.FileAbstraction.Volume;
 using ILogger = Replay.Logging.ILogger;
 using LoggerFactory = Replay.Logging.LoggerFactory;
 
