@@ -1,7 +1,6 @@
 namespace Replay.Core.Implementation.ReplayEngine
 {
     using System;
-    using NativeWrapper.Contracts;
 
     public interface ISharedMountRegistry
     {
