@@ -26,6 +26,7 @@ using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Common.O3E.Contracts
 {
+    [Serializable]
     public class O3EIntegrityCheckException : O3EException
     {
         public O3EIntegrityCheckException(string message, ICollection<RecordCheckResult> checkResults)

@@ -28,6 +28,7 @@ using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Common.O3E.Phantom.Contracts
 {
+    [Serializable]
     public class O3EException : Exception
     {
         public O3EException()

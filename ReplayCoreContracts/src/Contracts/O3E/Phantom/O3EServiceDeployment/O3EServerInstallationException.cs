@@ -50,6 +50,7 @@ using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment
 {
+    [Serializable]
     public class O3EServerInstallationException : Exception
     {
         public O3EServerInstallationException()
