@@ -23,8 +23,12 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentNotFoundExceptionFactory), typeof(Replay.Core.Implementation.Agents.AgentNotFoundExceptionFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentsLocksProvider), typeof(Replay.Core.Implementation.Agents.AgentsLocksProvider));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsValidationHelper));
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Cache.AgentCacheService));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IBatchProtectionPauseManager), typeof(Replay.Core.Implementation.Agents.BatchProtectionPauseManager));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
+            // P1: the call-home settings embedded in exported virtual machines, and the answer to their calls.
+            container.RegisterType(typeof(Replay.Agent.Contracts.CoreCallback.ICoreCallbackServiceConfigurationFactory), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackServiceConfigurationFactory));
+            container.RegisterType(typeof(Replay.Core.Contracts.CoreCallback.ICoreCallbackService), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackService));
             // P1: authenticated clients to remote Cores (replication).
             container.RegisterType(typeof(Replay.Core.Implementation.Cores.ICoreClientFactory), typeof(Replay.Core.Implementation.Cores.CoreClientFactory));
             // P1: the settings of saving the Core state on a schedule.
@@ -64,6 +68,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IDataWriterFactory<,>), typeof(Implementation.Backup.DiskHash.Factories.DataWriterFactory<,>));
             container.RegisterType(typeof(Implementation.Backup.ICircularBufferFactory), typeof(Implementation.Backup.CircularBufferFactory));
             container.RegisterType(typeof(Common.Contracts.Hash.IHashCalculator), typeof(Common.Implementation.Hash.Md5HashCalculator));
+            container.RegisterType(typeof(Contracts.Transfer.IIncompatibleProductsProvider), typeof(Implementation.Transfer.IncompatibleProductsProvider));
 
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
@@ -72,6 +77,33 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.CloudCommunication.CloudCommunicationConfigurationService));
             container.RegisterType(typeof(Implementation.GlobalSync.IUsedVolumeImageIdsRegistry), typeof(Implementation.GlobalSync.UsedVolumeImageIdsRegistry));
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
+
+            // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
+            // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
+            container.RegisterType(typeof(Implementation.Scheduling.ICommandsScheduler), typeof(Implementation.Scheduling.CommandsScheduler));
+            container.RegisterSingleton(typeof(Implementation.Scheduling.ApplicationScheduler));
+            container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoSerializer), typeof(Implementation.BackgroundJobs.BackgroundJobInfoSerializer));
+            container.RegisterSingleton(typeof(Implementation.BackgroundJobs.EventsGeneration.BackgroundJobEventGenerator));
+            container.RegisterType(typeof(Contracts.Events.IResourceManagerWrapperFactory), typeof(Implementation.Events.ResourceManagerWrapperFactory));
+            container.RegisterType(typeof(Contracts.Events.IEventTextComposer), typeof(Implementation.Events.EventTextComposer));
+            container.RegisterType(typeof(Contracts.Events.IEventDescriptionBuilder), typeof(Implementation.Events.EventDescriptionBuilder));
+            container.RegisterType(typeof(Contracts.Events.IEventFriendlyNameBuilder), typeof(Implementation.Events.EventFriendlyNameBuilder));
+            container.RegisterType(typeof(Implementation.Events.IEventTypeFactory), typeof(Implementation.Events.EventTypeFactory));
+            container.RegisterType(typeof(Contracts.Events.IEventTypesBuilder), typeof(Implementation.Events.EventTypesBuilder));
+            container.RegisterType(typeof(Implementation.Events.IEventFactory), typeof(Implementation.Events.EventFactory));
+            container.RegisterType(typeof(Implementation.Events.Notificators.ISyslogSenderFactory), typeof(Implementation.Events.Notificators.SyslogSenderFactory));
+            container.RegisterType(typeof(Implementation.Emails.IEmailSender), typeof(Implementation.Emails.EmailSender));
+            container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpTrie));
+            container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpDataObjectStore));
+            container.RegisterType(typeof(Implementation.Snmp.ISnmpRequestHandler), typeof(Implementation.Snmp.SnmpRequestHandler));
+
+            // P8: network names, Hyper-V WMI connections and failover clusters, the SQLite database clients.
+            container.RegisterType(typeof(Common.Implementation.Utilities.INetworkHelper), typeof(Common.Implementation.Utilities.NetworkHelper));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVWmiConnectionFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVWmiConnectionFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVHelper), typeof(Common.Implementation.Virtualization.HyperV.HyperVHelper));
+            container.RegisterType(typeof(Common.Implementation.Cluster.FailoverCluster.IWindowsFailoverClusterHelperFactory), typeof(Common.Implementation.Cluster.FailoverCluster.WindowsFailoverClusterHelperFactory));
+            container.RegisterType(typeof(Contracts.Export.IExportConfigurationService), typeof(Implementation.Export.ExportConfigurationService));
+            container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
         }
     }
 }

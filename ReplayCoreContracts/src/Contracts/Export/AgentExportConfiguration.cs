@@ -16,9 +16,12 @@ using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Metadata.System;
+using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Export
 {
@@ -52,5 +55,21 @@ namespace Replay.Core.Contracts.Export
 
         [DataMember(Name = "ramInMegabytes")]
         public uint RamInMegabytes { get; set; }
+
+        /// <summary>Where the agent's virtual machine is exported to.</summary>
+        [DataMember(Name = "location")]
+        public VirtualMachineLocation Location { get; set; }
+
+        [DataMember(Name = "agentHostName")]
+        public string AgentHostName { get; set; }
+
+        /// <summary>When the configuration was first set; older ones win when a limit pauses some.</summary>
+        [DataMember(Name = "creationDate")]
+        public DateTime CreationDate { get; set; }
+
+        public DateTime CreatedDate() { return CreationDate; }
+
+        [DataMember(Name = "virtualStandbyStatus")]
+        public VirtualStandbyStatusInfo VirtualStandbyStatus { get; set; }
     }
 }
