@@ -3,11 +3,6 @@ using System.Security.Cryptography;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
-using Replay.Core.Contracts.Utils.Thread;
-using Replay.Common.Containers.Contracts.StreamFactoryHolders.Hashes;
-using Replay.Common.Contracts.CompressionEncription;
-using Replay.Core.Contracts.Partitions;
-using Replay.Core.Contracts.Utils.UID;
 
 namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E.DR {
     /// <summary>
