@@ -23,6 +23,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentNotFoundExceptionFactory), typeof(Replay.Core.Implementation.Agents.AgentNotFoundExceptionFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentsLocksProvider), typeof(Replay.Core.Implementation.Agents.AgentsLocksProvider));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsValidationHelper));
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Cache.AgentCacheService));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IBatchProtectionPauseManager), typeof(Replay.Core.Implementation.Agents.BatchProtectionPauseManager));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
             // P1: the call-home settings embedded in exported virtual machines, and the answer to their calls.
@@ -54,6 +55,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Rollup.IVolumeImagesChainsBuilder), typeof(Implementation.Rollup.VolumeImagesChainsBuilder));
             container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointLockedKeysSelector), typeof(Implementation.RecoveryPoints.RecoveryPointLockedKeysSelector));
             container.RegisterType(typeof(Contracts.RecoveryPoints.IAgentsRecoveryPointsProvider), typeof(Implementation.RecoveryPoints.AgentsRecoveryPointsProvider));
+            container.RegisterType(typeof(Contracts.Rollup.IRetentionPolicyRangeValidator), typeof(Implementation.Rollup.RetentionPolicyRangeValidator));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));
@@ -100,6 +102,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVWmiConnectionFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVWmiConnectionFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVHelper), typeof(Common.Implementation.Virtualization.HyperV.HyperVHelper));
             container.RegisterType(typeof(Common.Implementation.Cluster.FailoverCluster.IWindowsFailoverClusterHelperFactory), typeof(Common.Implementation.Cluster.FailoverCluster.WindowsFailoverClusterHelperFactory));
+            container.RegisterType(typeof(Contracts.Export.IExportConfigurationService), typeof(Implementation.Export.ExportConfigurationService));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
         }
     }
