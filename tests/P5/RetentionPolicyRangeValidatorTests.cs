@@ -22,6 +22,8 @@ namespace Replay.Core.Tests.P5
             public VersionLimitations VersionLimitation { get; private set; }
 
             public IEventGenerator EventGenerator { get { return null; } }
+
+            public Replay.Core.Contracts.Scheduling.ScheduleConfiguration DefaultTransferSchedule { get { return null; } }
         }
 
         private static RetentionPolicy LongerThanDefault()

@@ -1,5 +1,6 @@
 using System;
 using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.Scheduling;
 
 namespace Replay.Core.Contracts.Limitation
 {
@@ -16,5 +17,10 @@ namespace Replay.Core.Contracts.Limitation
         /// The event generator that the limited services report their limits through.
         /// </summary>
         IEventGenerator EventGenerator { get; }
+
+        /// <summary>
+        /// The transfer schedule that a new protection group gets when none is given.
+        /// </summary>
+        ScheduleConfiguration DefaultTransferSchedule { get; }
     }
 }
