@@ -28,6 +28,7 @@ using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -60,5 +61,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "virtualStandbyProgress")]
         public double VirtualStandbyProgress { get; set; }
+
+        [DataMember(Name = "virtualStandbyStatus")]
+        public Replay.Core.Contracts.Export.VirtualStandbyStatusInfo VirtualStandbyStatus { get; set; }
     }
 }

@@ -21,12 +21,16 @@ using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Clusters
 {
     [DataContract(Name = "addClusterRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class AddClusterRequest
+    public class AddClusterRequest : AddAgentRequest
     {
+        [DataMember(Name = "clusterNodesToProtect")]
+        public AddAgentRequestCollection ClusterNodesToProtect { get; set; } = new AddAgentRequestCollection();
+
         [DataMember(Name = "descriptor")]
         public AgentDescriptor Descriptor { get; set; }
     }

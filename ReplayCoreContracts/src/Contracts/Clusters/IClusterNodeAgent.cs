@@ -21,11 +21,13 @@ using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Clusters
 {
     public interface IClusterNodeAgent : IProtectedAgent
     {
+        IClusterAgent ClusterAgent { get; }
         AgentMetadata GetCluster(CancellationToken cancellationToken);
         AgentSummaryMetadata GetClusterSummary(CancellationToken cancellationToken);
         void DeleteNode(bool deleteRecoveryPoints);

@@ -1,12 +1,39 @@
+using System.Runtime.Serialization;
+
 namespace Replay.Common.Contracts.Virtualization.HyperV
 {
     /// <summary>
-    /// Whether a Hyper-V machine stands alone on its host or is a resource of a failover cluster
-    /// (then its owner node may be another host).
+    /// What kind of machine or cluster resource a protected machine (or a virtual machine of a
+    /// Hyper-V host) is; a ClusterResource machine's owner node may be another host.
     /// </summary>
+    [DataContract(Name = "virtualMachineResourceType", Namespace = "http://ralridor.com/management/api/2010/05")]
     public enum VirtualMachineResourceType
     {
-        Standalone = 0,
+        [EnumMember]
+        None,
+
+        [EnumMember]
+        PhysicalComputer,
+
+        [EnumMember]
+        VirtualMachine,
+
+        [EnumMember]
+        HyperVVirtualMachine,
+
+        [EnumMember]
+        ClusteredHyperVVirtualMachine,
+
+        [EnumMember]
+        ClusterVirtualMachine,
+
+        [EnumMember]
         ClusterResource,
+
+        [EnumMember]
+        SharedVolumes,
+
+        [EnumMember]
+        Csv,
     }
 }

@@ -76,7 +76,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV
                     Name = Convert.ToString(machine["ElementName"], CultureInfo.InvariantCulture),
                     OwnerNode = connection.HostName,
                     FullPath = GetConfigurationRoot(connection, machine),
-                    ResourceType = VirtualMachineResourceType.Standalone,
+                    ResourceType = VirtualMachineResourceType.HyperVVirtualMachine,
                     IsPoweredOn = Convert.ToUInt16(machine["EnabledState"] ?? 0, CultureInfo.InvariantCulture) == EnabledStateEnabled,
                     HostName = GetGuestHostName(connection, machine)
                 });
