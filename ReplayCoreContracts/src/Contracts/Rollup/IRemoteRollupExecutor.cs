@@ -3,6 +3,7 @@ namespace Replay.Core.Contracts.Rollup
     using System;
     using System.Collections.Generic;
     using System.Threading.Tasks;
+    using Replay.Core.Contracts.BackgroundJobs;
     using Replay.Core.Contracts.RecoveryPoints;
 
     /// <summary>
@@ -10,7 +11,12 @@ namespace Replay.Core.Contracts.Rollup
     /// </summary>
     public interface IRemoteRollupExecutor
     {
-            Task StartRemoteRollup(Guid agentId, IEnumerable<RollupGranularityCell> granularityCells);
+        /// <summary>
+        /// The state of the remote rollup, reported to the source Core as a background job.
+        /// </summary>
+        BackgroundJobInfo Status { get; }
+
+        Task StartRemoteRollup(Guid agentId, IEnumerable<RollupGranularityCell> granularityCells);
 
         void Cancel();
     }
