@@ -37,13 +37,16 @@ namespace Replay.Core.Service
             // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
             // temporary local accounts for Replay Engine mounts).
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoryServiceEventsMediator));
-            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
+            container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
+            container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));
 
-            // P4: O3E (pooled record buffers, unmanaged packet memory)
+            // P4: O3E (pooled record buffers, unmanaged packet memory, direct replication connections)
             container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));
             container.RegisterType(typeof(Common.Containers.Contracts.Memory.IMemoryAllocator), typeof(Common.Containers.Implementation.Memory.MemoryAllocator));
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IIncompleteBuilderHolderService), typeof(Implementation.O3E.Phantom.VolumeSnapshot.IncompleteBuilderHolderService));
+            container.RegisterType(typeof(Common.Implementation.HashAlgorithms.IHashAlgorithmsFactory), typeof(Common.Implementation.HashAlgorithms.HashAlgorithmsFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3EMasterConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3EMasterConnectionFactory));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
@@ -96,6 +99,11 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpTrie));
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpDataObjectStore));
             container.RegisterType(typeof(Implementation.Snmp.ISnmpRequestHandler), typeof(Implementation.Snmp.SnmpRequestHandler));
+            // P2: reports (rendering, the command of each report kind, reports made in the background).
+            container.RegisterType(typeof(Replay.Reporting.Implementation.IReportDocumentBuilder), typeof(Replay.Reporting.Implementation.ReportDocumentBuilder));
+            container.RegisterType(typeof(Implementation.Reporting.IReportCommandsFactory), typeof(Implementation.Reporting.ReportCommandsFactory));
+            container.RegisterSingleton(typeof(Implementation.Reporting.DoneReportsStorage));
+            container.RegisterType(typeof(Implementation.Reporting.IReportBuilder), typeof(Implementation.Reporting.ReportBuilder));
 
             // P8: network names, Hyper-V WMI connections and failover clusters, the SQLite database clients.
             container.RegisterType(typeof(Common.Implementation.Utilities.INetworkHelper), typeof(Common.Implementation.Utilities.NetworkHelper));
