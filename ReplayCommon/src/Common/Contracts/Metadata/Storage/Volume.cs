@@ -8,6 +8,7 @@ namespace Replay.Common.Contracts.Metadata.Storage
     /// The metadata of a volume of a protected machine.
     /// </summary>
     [DataContract]
+    [KnownType(typeof(Replay.Common.Contracts.Virtualization.HyperV.Protection.HyperVDeviceAsVolume))]
     public class Volume
     {
         public Volume()

@@ -1,0 +1,23 @@
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Metadata.Storage;
+
+namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
+{
+    /// <summary>
+    /// A virtual disk of a Hyper-V machine shown as a volume of the machine; a remote one (on an SMB
+    /// share) lists the servers that may own its share.
+    /// </summary>
+    [DataContract(Name = "hyperVDeviceAsVolume", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class HyperVDeviceAsVolume : Volume
+    {
+        [DataMember(Name = "virtualDiskPath")]
+        public string VirtualDiskPath { get; set; }
+
+        [DataMember(Name = "isRemote")]
+        public bool IsRemote { get; set; }
+
+        [DataMember(Name = "possibleOwnerHosts")]
+        public StringCollection PossibleOwnerHosts { get; set; }
+    }
+}
