@@ -9,14 +9,10 @@ using System.Threading;
 using Replay.Common.Containers.Contracts.Memory;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Encryption;
-using Replay.Core.Contracts.PELDABEX.Phantom;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
-using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent.PELDABEX.Phantom;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Replication.VolumeImage;
-using Replay.Core.Implementation.PELDABEX.Phantom;
-using Replay.Core.Implementation.PELDABEX.Phantom.DirectReplication;
 using Replay.Logging;
 using Replay.Core.Implementation.Replication.VolumeImage;
 
