@@ -111,6 +111,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Implementation.NetworkAccess.INetworkShareMapper), typeof(Common.Implementation.NetworkAccess.NetworkShareMapper));
             container.RegisterType(typeof(Common.Implementation.Utilities.IDiskInformation), typeof(Common.Implementation.Utilities.DiskInformation));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVWmiConnectionFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVWmiConnectionFactory));
+            container.RegisterType(typeof(Common.Contracts.Virtualization.HyperV.IHyperVRemoteLocationShareFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVRemoteLocationShareFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVHelper), typeof(Common.Implementation.Virtualization.HyperV.HyperVHelper));
             container.RegisterType(typeof(Common.Implementation.Cluster.FailoverCluster.IWindowsFailoverClusterHelperFactory), typeof(Common.Implementation.Cluster.FailoverCluster.WindowsFailoverClusterHelperFactory));
             container.RegisterType(typeof(Implementation.Export.IExportLimitationChecker), typeof(Implementation.Export.ExportLimitationChecker));
