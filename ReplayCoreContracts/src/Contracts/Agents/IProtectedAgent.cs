@@ -35,7 +35,8 @@ namespace Replay.Core.Contracts.Agents
     public interface IProtectedAgent : IAgent
     {
         IAgentClient GetAgentClient();
-        void VerifyConnect(CancellationToken cancellationToken);
+        void VerifyConnect(CancellationToken cancellationToken = default(CancellationToken));
+        void Repair(AgentDescriptor agentDescriptor);
         bool IsReachable();
         Exception GetLastAgentConnectionError();
         void DisableAllVolumesLogging(CancellationToken cancellationToken);

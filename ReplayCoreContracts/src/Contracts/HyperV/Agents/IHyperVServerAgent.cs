@@ -7,6 +7,7 @@ using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Configuring;
 using Replay.Core.Contracts.HyperV.SettingsConfiguration;
 using Replay.Common.Contracts.Virtualization.HyperV;
+using Replay.Core.Contracts.HyperV;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata;

@@ -7,6 +7,7 @@ using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Configuring;
 using Replay.Core.Contracts.HyperV.SettingsConfiguration;
 using Replay.Common.Contracts.Virtualization.HyperV;
+using Replay.Core.Contracts.HyperV;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata;
@@ -32,6 +33,7 @@ namespace Replay.Core.Contracts.HyperV.Agents
         Guid VirtualMachineId { get; }
         VirtualMachineResourceType ResourceType { get; }
         void SetParentHyperVServerAgent(IHyperVServerAgent newParent);
+        IHyperVServerAgent GetParentHyperVServerAgent();
         void ConfigureSettings(IHyperVServerAgent parentSever);
         void UpdateProtectedFiles(IEnumerable<Guid> snapshotSetIds);
         void RemoveObsoleteVolumeFiles(IEnumerable<Guid> snapshotSetIds, ICollection<VolumeName> volumeNames);

@@ -29,13 +29,13 @@ namespace Replay.Core.Contracts.Metadata.Cache
     {
         public MetadataCacheServiceEventArgs() { }
 
-        public MetadataCacheServiceEventArgs(IProtectedAgent agent, AgentMetadata agentMetadata) { Agent = agent; AgentMetadata = agentMetadata; }
+        public MetadataCacheServiceEventArgs(IAgent agent, AgentMetadata agentMetadata) { Agent = agent; AgentMetadata = agentMetadata; }
 
-        public MetadataCacheServiceEventArgs(IProtectedAgent agent, Exception connectionError) { Agent = agent; ConnectionError = connectionError; }
+        public MetadataCacheServiceEventArgs(IAgent agent, Exception connectionError) { Agent = agent; ConnectionError = connectionError; }
 
         public Exception ConnectionError { get; set; }
 
-        public IProtectedAgent Agent { get; set; }
+        public IAgent Agent { get; set; }
 
         public AgentMetadata AgentMetadata { get; set; }
     }
