@@ -80,6 +80,7 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.CloudCommunication.CloudCommunicationConfigurationService));
             container.RegisterType(typeof(Implementation.GlobalSync.IUsedVolumeImageIdsRegistry), typeof(Implementation.GlobalSync.UsedVolumeImageIdsRegistry));
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
+            container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
@@ -99,9 +100,15 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpTrie));
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpDataObjectStore));
             container.RegisterType(typeof(Implementation.Snmp.ISnmpRequestHandler), typeof(Implementation.Snmp.SnmpRequestHandler));
+            // P2: reports (rendering, the command of each report kind, reports made in the background).
+            container.RegisterType(typeof(Replay.Reporting.Implementation.IReportDocumentBuilder), typeof(Replay.Reporting.Implementation.ReportDocumentBuilder));
+            container.RegisterType(typeof(Implementation.Reporting.IReportCommandsFactory), typeof(Implementation.Reporting.ReportCommandsFactory));
+            container.RegisterSingleton(typeof(Implementation.Reporting.DoneReportsStorage));
+            container.RegisterType(typeof(Implementation.Reporting.IReportBuilder), typeof(Implementation.Reporting.ReportBuilder));
 
             // P8: network names, Hyper-V WMI connections and failover clusters, the SQLite database clients.
             container.RegisterType(typeof(Common.Implementation.Utilities.INetworkHelper), typeof(Common.Implementation.Utilities.NetworkHelper));
+            container.RegisterType(typeof(Common.Implementation.NetworkAccess.INetworkShareMapper), typeof(Common.Implementation.NetworkAccess.NetworkShareMapper));
             container.RegisterType(typeof(Common.Implementation.Utilities.IDiskInformation), typeof(Common.Implementation.Utilities.DiskInformation));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVWmiConnectionFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVWmiConnectionFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVHelper), typeof(Common.Implementation.Virtualization.HyperV.HyperVHelper));
