@@ -127,7 +127,7 @@ namespace Replay.Core.Implementation.Clusters
 
             // The list initializer appends the cluster agent after the nodes, so all the nodes and
             // their cluster are handed to the agents service in one call.
-            IEnumerable<IAgent> allAgents = new List<IAgent>(nodes) { clusterAgent };
+            ICollection<IAgent> allAgents = new List<IAgent>(nodes) { clusterAgent };
 
             this._agentsServiceImplementation.AddAgents(allAgents);
             // Failed nodes are counted as requested minus created. For example, 5 requested and 3

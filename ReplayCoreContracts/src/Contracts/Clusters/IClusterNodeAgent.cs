@@ -27,7 +27,7 @@ namespace Replay.Core.Contracts.Clusters
 {
     public interface IClusterNodeAgent : IProtectedAgent
     {
-        IClusterAgent ClusterAgent { get; }
+        IClusterAgent ClusterAgent { get; set; }
         AgentMetadata GetCluster(CancellationToken cancellationToken);
         AgentSummaryMetadata GetClusterSummary(CancellationToken cancellationToken);
         void DeleteNode(bool deleteRecoveryPoints);

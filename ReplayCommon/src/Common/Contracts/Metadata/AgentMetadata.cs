@@ -67,6 +67,9 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "volumes")]
         public VolumesCollection Volumes { get; set; }
 
+        [DataMember(Name = "clusterMetadata")]
+        public ClusterMetadata ClusterMetadata { get; set; }
+
         [DataMember(Name = "clusterType")]
         public ClusterTypes ClusterType { get; set; }
     }

@@ -17,6 +17,9 @@ namespace Replay.Common.Contracts.Metadata
     [DataContract(Name = "agentSummaryMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentSummaryMetadata
     {
+        [DataMember(Name = "clusterMetadata")]
+        public Replay.Common.Contracts.Metadata.Cluster.ClusterMetadata ClusterMetadata { get; set; }
+
         [DataMember(Name = "agentId")]
         public Guid AgentId { get; set; }
 
