@@ -4,6 +4,7 @@ namespace Replay.Core.Implementation.Mounts
     using Replay.Common.Contracts.Metadata;
     using Replay.Common.Contracts.Metadata.Storage;
     using Replay.Core.Contracts.Mounts;
+    using Replay.Core.Contracts.RecoveryPoints;
 
     /// <summary>
     /// Tells whether the Core can read a volume of a protected machine once it is mounted on the Core.

@@ -1,4 +1,4 @@
-namespace Replay.Core.Contracts.Mounts
+namespace Replay.Core.Contracts.RecoveryPoints
 {
     using System;
     using Replay.Common.Contracts.Metadata;
