@@ -25,14 +25,11 @@ using Replay.Agent.Contracts.Pairing;
 using Replay.Agent.Contracts.Rollback;
 using Replay.Agent.Contracts.Sql;
 using Replay.Agent.Contracts.Transfer;
-using Replay.Agent.Contracts.VssRestart;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.CommonOS;
 using Replay.Common.Contracts.Exceptions;
 using Replay.Common.Contracts.FileTransferring;
-using Replay.Common.Contracts.HyperV;
 using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Metadata.Agent;
 using Replay.Common.Contracts.Metadata.Oracle;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Storage.Deduplication;
@@ -52,9 +49,6 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 using WCFClientBase;
 
 using IAgentClient = Replay.Agent.Client.IAgentClient;
-using Replay.Common.Contracts.DRaaS.DNS;
-using Replay.Common.Contracts.DRaaS.Network;
-using Replay.Common.Contracts.DRaaS.Settings;
 
 namespace Replay.Core.Implementation.Agents
 {

@@ -7,7 +7,6 @@ using Replay.Common.Contracts.Metadata.System;
 
 using OSFamily = Replay.Common.Contracts.Metadata.System.OperatingSystemFamily;
 using AgentType = Replay.Core.Contracts.Agents.AgentType;
-using Replay.Common.Contracts.Utilities.Converters;
 
 namespace Replay.Core.Implementation.Agents
 {

@@ -1,13 +1,11 @@
 using System;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Metadata.Exchange.Base;
 using Replay.Common.Contracts.Metadata.Sql;
 using Replay.Common.Contracts.Metadata.Sql.Base;
 using Replay.Common.Contracts.WmiApi.Environment;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Export;
-using Replay.Core.Contracts.InstantVolumes;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.StatusSummary;
 using Replay.Core.Contracts.Utilities;

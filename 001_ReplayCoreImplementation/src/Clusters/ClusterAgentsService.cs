@@ -9,7 +9,6 @@ namespace Replay.Core.Implementation.Clusters
     using System.Threading;
     using System.Threading.Tasks;
 
-    using Replay.Common.Contracts.Cluster.FailoverCluster;
     using Replay.Common.Contracts.Metadata;
     using Replay.Common.Contracts.Metadata.Cluster;
     using Replay.Common.Implementation.Utilities;

@@ -5,18 +5,15 @@ using System;
 using System.Threading;
 using Replay.Common.Constants;
 using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.WCFClient;
 using Replay.Common.Contracts.Exceptions;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Replication;
-using Replay.Core.Contracts.Replication.Catalogs;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Mounts;
 using Replay.Core.Contracts.Repositories;
-using Replay.Core.Contracts.Retention;
 using Replay.Core.Contracts.StatusSummary;
 using Replay.Core.Contracts.Diagnostics;
 using Replay.Core.Contracts.Transfer;
@@ -27,8 +24,6 @@ using Replay.Localization.Base.Contracts;
 using Replay.ServiceHost.Contracts.Services;
 using Replay.ServiceHost.Implementation.Services;
 using Replay.Common.Contracts.CollectionDataContracts;
-using Replay.Core.Contracts.VirtualStandBy;
-using Replay.Core.Contracts.VirtualStandBy.VirtualMachines;
 using Replay.Core.Contracts.O3E;
 
 namespace Replay.Core.Implementation.StatusSummary

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Globalization;
 using System.Text;
-using Replay.Common.Contracts.Logging;
 using Replay.Common.Implementation.Utilities;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Core.Contracts.Agents;

@@ -1,4 +1,3 @@
-using Replay.Common.Contracts.Logging;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Limitation;
 using Replay.Core.Contracts.Rollup;

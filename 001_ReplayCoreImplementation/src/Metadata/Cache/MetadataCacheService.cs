@@ -10,7 +10,6 @@ namespace Replay.Core.Implementation.Metadata.Cache
     using System.Threading;
     using System.Threading.Tasks;
 
-    using O3E.Phantom.Contracts;
 
     using Replay.Common.Contracts.Cache;
     using Replay.Common.Contracts.Metadata;

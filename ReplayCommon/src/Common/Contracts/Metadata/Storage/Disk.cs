@@ -15,5 +15,8 @@ namespace Replay.Common.Contracts.Metadata.Storage
 
         [DataMember(Name = "partitionStyle")]
         public PartitionStyle PartitionStyle { get; set; }
+
+        [DataMember(Name = "busType")]
+        public StorageBusType BusType { get; set; }
     }
 }
