@@ -67,6 +67,13 @@ namespace Replay.Core.Tests.P0
                 Assert.Equal(9, second.AppliedRetries);
                 Assert.Throws<InvalidConfigurationException>(() => second.WriteConfiguration(new TestSettings { Retries = -1 }));
                 Assert.Equal(9, second.ReadConfiguration().Retries);
+
+                // A stored configuration that fails the check is mended on read and written back.
+                new ConfigurationService(folder).WriteSingleSetting("Settings", new TestSettings { Retries = -3 });
+                Assert.Equal(0, second.ReadConfiguration().Retries);
+                TestSettings stored;
+                Assert.True(new ConfigurationService(folder).TryReadSingleSetting("Settings", out stored));
+                Assert.Equal(0, stored.Retries);
             }
             finally
             {
@@ -144,6 +151,12 @@ namespace Replay.Core.Tests.P0
                 {
                     throw new InvalidConfigurationException("Retries must not be negative.");
                 }
+            }
+
+            protected override void OnInvalidConfigurationRead(TestSettings configuration, InvalidConfigurationException exception)
+            {
+                configuration.Retries = 0;
+                WriteConfiguration(configuration);
             }
 
             protected override void ApplyConfiguration(TestSettings oldConfiguration, TestSettings newConfiguration)

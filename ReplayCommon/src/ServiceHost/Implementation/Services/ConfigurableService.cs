@@ -48,9 +48,24 @@ namespace Replay.ServiceHost.Implementation.Services
 
         /// <summary>
         /// The stored configuration; where none is stored, the default one, stored too where the
-        /// configuration is global.
+        /// configuration is global. One that fails the check goes to <see cref="OnInvalidConfigurationRead"/> first.
         /// </summary>
         public virtual T ReadConfiguration()
+        {
+            var configuration = ReadStoredConfiguration();
+            try
+            {
+                CheckConfigurationIsValid(configuration);
+            }
+            catch (InvalidConfigurationException exception)
+            {
+                OnInvalidConfigurationRead(configuration, exception);
+            }
+
+            return configuration;
+        }
+
+        private T ReadStoredConfiguration()
         {
             lock (_sync)
             {
@@ -88,7 +103,7 @@ namespace Replay.ServiceHost.Implementation.Services
             T oldConfiguration;
             lock (_sync)
             {
-                oldConfiguration = ReadConfiguration();
+                oldConfiguration = ReadStoredConfiguration();
                 ConfigurationService.WriteSingleSetting(ConfigurationName, configuration);
             }
 
@@ -118,6 +133,14 @@ namespace Replay.ServiceHost.Implementation.Services
         /// Throws <see cref="InvalidConfigurationException"/> for a configuration the service can't take.
         /// </summary>
         protected virtual void CheckConfigurationIsValid(T configuration)
+        {
+        }
+
+        /// <summary>
+        /// A stored configuration failed the check when it was read; it is still returned as it is
+        /// unless the service mends it here.
+        /// </summary>
+        protected virtual void OnInvalidConfigurationRead(T configuration, InvalidConfigurationException exception)
         {
         }
 
