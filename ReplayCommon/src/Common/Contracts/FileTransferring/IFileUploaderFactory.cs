@@ -1,0 +1,7 @@
+namespace Replay.Common.Contracts.FileTransferring
+{
+    public interface IFileUploaderFactory
+    {
+        IFileUploader Create(IFileUploadTarget uploadTarget);
+    }
+}
