@@ -86,7 +86,7 @@ namespace Replay.Core.Implementation.Replication.Cloud
                 // A repairable incomplete point takes precedence over the newest complete one.
                 // Local points missing from the cloud but created before this point are left out
                 // of the plan.
-                plan.LastCloudRecoveryPoint = plan.LastCloudRecoveryPoint ?? completeRecoveryPoints.LastCreatedOrDefault();
+                plan.LastCloudRecoveryPoint = plan.LastCloudRecoveryPoint ?? (ICloudRecoveryPoint)completeRecoveryPoints.LastCreatedOrDefault();
 
                 // get recovery points that are NOT on the cloud
                 var recoveryPointsAfterLastOne = _localRecoveryPoints.Except(
