@@ -28,6 +28,7 @@ using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -51,5 +52,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "volumeName")]
         public VolumeName VolumeName { get; set; }
+
+        [DataMember(Name = "currentProtectionInterval")]
+        public TimeSpan CurrentProtectionInterval { get; set; }
     }
 }

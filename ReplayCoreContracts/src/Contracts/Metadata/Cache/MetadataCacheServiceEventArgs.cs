@@ -21,11 +21,20 @@ using Replay.Common.Contracts.Metadata.VolumeGroups;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Metadata.Cache
 {
     public class MetadataCacheServiceEventArgs : EventArgs
     {
+        public MetadataCacheServiceEventArgs() { }
+
+        public MetadataCacheServiceEventArgs(IProtectedAgent agent, AgentMetadata agentMetadata) { Agent = agent; AgentMetadata = agentMetadata; }
+
+        public MetadataCacheServiceEventArgs(IProtectedAgent agent, Exception connectionError) { Agent = agent; ConnectionError = connectionError; }
+
+        public Exception ConnectionError { get; set; }
+
         public IProtectedAgent Agent { get; set; }
 
         public AgentMetadata AgentMetadata { get; set; }
