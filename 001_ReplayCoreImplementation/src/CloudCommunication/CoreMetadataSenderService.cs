@@ -50,7 +50,7 @@ namespace Replay.Core.Implementation.CloudCommunication
         private CancellationTokenSource _sendCoreMetadataTimerCancellation;
 
         public CoreMetadataSenderService(
-            Cloud.Common.Communication.Wcf.ICloudChannelFactory<IOnPremiseCoreMetadataService> onPremiseCoreMetadataServiceChannelFactory,
+            global::Cloud.Common.Communication.Wcf.ICloudChannelFactory<IOnPremiseCoreMetadataService> onPremiseCoreMetadataServiceChannelFactory,
             IMetadataCacheService metadataCacheService,
             ICoreSettingsService coreSettingsService,
             IAgentsService agentsService,

@@ -12,7 +12,8 @@ namespace Replay.Core.Contracts.Replication.Cloud
     /// Starts the transfer of one recovery point to the vendor cloud: the Core, agent and repository it comes from,
     /// the agent metadata, its volume images, the chain changes to apply and, for an encrypted point, its exported key.
     /// </summary>
-    [DataContract(Namespace = "http://ralridor.com/management/api/2010/05")]
+    // The cloud transfer service reads this request in the XML namespace of its own transfer contracts.
+    [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/Cloud.DRaaS.Common.Contracts.Transfer")]
     public class StartReplicationTransferRequest
     {
         public StartReplicationTransferRequest()
