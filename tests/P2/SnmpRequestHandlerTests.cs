@@ -3,6 +3,7 @@ using Replay.Core.Implementation.Snmp;
 using Replay.Core.Implementation.Snmp.DataObjects;
 using Replay.Core.Implementation.Snmp.Enums;
 using Replay.Core.Implementation.Snmp.Messages;
+using Replay.Core.Implementation.Snmp.Parser;
 using Replay.Core.Implementation.Snmp.Store;
 using Xunit;
 
@@ -62,6 +63,20 @@ namespace Replay.Core.Tests.P2
         {
             Assert.Equal(new byte[] { 0x02, 0x02, 0x00, 0x80 }, new SnmpInteger32(128).Binary.ToArray());
             Assert.Equal(new byte[] { 0x02, 0x01, 0xFF }, new SnmpInteger32(-1).Binary.ToArray());
+        }
+    
+        [Fact]
+        public void EncodedRequestIsReadBackByTheParser()
+        {
+            var request = new SnmpRequestGetNext(new SnmpOctetString("public"), 300, SnmpError.NoError, 0, new[] { SysDescr, SysName });
+            var parser = new SnmpMessageParser(new SnmpRawDataScannerFactory(), new SnmpMessageFactory());
+
+            var parsed = parser.ParseMessages(request.Binary.ToArray()).Single();
+
+            Assert.IsAssignableFrom<ISnmpRequestGetNext>(parsed);
+            Assert.Equal(300, parsed.Id);
+            Assert.Equal("public", parsed.Community.ToString());
+            Assert.Equal(new[] { SysDescr, SysName }, parsed.Variables.ToArray());
         }
     }
 }
