@@ -99,6 +99,11 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpTrie));
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpDataObjectStore));
             container.RegisterType(typeof(Implementation.Snmp.ISnmpRequestHandler), typeof(Implementation.Snmp.SnmpRequestHandler));
+            container.RegisterType(typeof(Implementation.Snmp.Parser.ISnmpRawDataScannerFactory), typeof(Implementation.Snmp.Parser.SnmpRawDataScannerFactory));
+            container.RegisterType(typeof(Implementation.Snmp.Messages.ISnmpMessageFactory), typeof(Implementation.Snmp.Messages.SnmpMessageFactory));
+            container.RegisterType(typeof(Implementation.Snmp.Parser.ISnmpMessageParser), typeof(Implementation.Snmp.Parser.SnmpMessageParser));
+            container.RegisterType(typeof(Implementation.Snmp.ISnmpCommunicator), typeof(Implementation.Snmp.SnmpCommunicator));
+            container.RegisterType(typeof(Implementation.Snmp.ISnmpAgent), typeof(Implementation.Snmp.SnmpAgent));
             // P2: reports (rendering, the command of each report kind, reports made in the background).
             container.RegisterType(typeof(Replay.Reporting.Implementation.IReportDocumentBuilder), typeof(Replay.Reporting.Implementation.ReportDocumentBuilder));
             container.RegisterType(typeof(Implementation.Reporting.IReportCommandsFactory), typeof(Implementation.Reporting.ReportCommandsFactory));
