@@ -1,0 +1,34 @@
+using System;
+
+namespace Replay.Common.Implementation.Utilities.TimeManagement
+{
+    /// <summary>
+    /// Copies of a time with one part changed; the kind of the time is kept.
+    /// </summary>
+    public static class DateTimeExtensions
+    {
+        /// <summary>
+        /// The same day at the given time of day (below 24 hours).
+        /// </summary>
+        public static DateTime ChangeTimeOfDay(this DateTime dateTime, TimeSpan timeOfDay)
+        {
+            if (timeOfDay < TimeSpan.Zero || timeOfDay.TotalHours >= 24)
+            {
+                throw new ArgumentOutOfRangeException("timeOfDay");
+            }
+            return new DateTime(dateTime.Date.Ticks + timeOfDay.Ticks, dateTime.Kind);
+        }
+
+        /// <summary>
+        /// The same month and time of day on the given day; the day must exist in that month.
+        /// </summary>
+        public static DateTime ChangeDayOfMonth(this DateTime dateTime, int dayOfMonth)
+        {
+            if (dayOfMonth < 1 || dayOfMonth > DateTime.DaysInMonth(dateTime.Year, dateTime.Month))
+            {
+                throw new ArgumentOutOfRangeException("dayOfMonth");
+            }
+            return new DateTime(dateTime.Year, dateTime.Month, dayOfMonth, 0, 0, 0, dateTime.Kind).Add(dateTime.TimeOfDay);
+        }
+    }
+}
