@@ -10,6 +10,8 @@ namespace Replay.Core.Service
     {
         public static void Register(ServiceHost.Implementation.Hosting.ServiceHost host, IContainer container)
         {
+            // P0: what the dependency injector hands every background job.
+            container.RegisterType(typeof(Replay.Common.Implementation.Utilities.RateCalculation.IRateCalculatorFactory), typeof(Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory));
             // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsStorage));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsServiceEvents));

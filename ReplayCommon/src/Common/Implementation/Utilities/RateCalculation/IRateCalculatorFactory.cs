@@ -1,0 +1,7 @@
+namespace Replay.Common.Implementation.Utilities.RateCalculation
+{
+    public interface IRateCalculatorFactory
+    {
+        IRateCalculator CreateRateCalculator();
+    }
+}
