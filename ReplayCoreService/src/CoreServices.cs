@@ -31,6 +31,8 @@ namespace Replay.Core.Service
             // P1: the call-home settings embedded in exported virtual machines, and the answer to their calls.
             container.RegisterType(typeof(Replay.Agent.Contracts.CoreCallback.ICoreCallbackServiceConfigurationFactory), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackServiceConfigurationFactory));
             container.RegisterType(typeof(Replay.Core.Contracts.CoreCallback.ICoreCallbackService), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackService));
+            // P1: which operating systems each kind of machine may run.
+            container.RegisterType(typeof(Replay.Core.Contracts.Agents.ICompatibleOperatingSystemsProvider), typeof(Replay.Core.Implementation.Agents.CompatibleOperatingSystemsProvider));
             // P1: cache item policies that refresh metadata entries when they fall due.
             container.RegisterType(typeof(Replay.Common.Contracts.Cache.IPolicyFactory), typeof(Replay.Common.Implementation.Cache.PolicyFactory));
             container.RegisterType(typeof(Replay.Common.Contracts.Cache.IMonitorFactory), typeof(Replay.Common.Implementation.Cache.MonitorFactory));
