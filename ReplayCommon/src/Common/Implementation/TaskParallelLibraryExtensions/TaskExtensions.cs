@@ -1,6 +1,7 @@
 namespace Replay.Common.Implementation.TaskParallelLibraryExtensions
 {
     using System;
+    using System.Linq;
     using System.Threading.Tasks;
 
     /// <summary>
@@ -19,6 +20,21 @@ namespace Replay.Common.Implementation.TaskParallelLibraryExtensions
             }
 
             return task.Status == TaskStatus.RanToCompletion;
+        }
+
+        /// <summary>
+        /// Tells whether the task was canceled: it ended canceled, or it failed with nothing but
+        /// <see cref="OperationCanceledException"/>s.
+        /// </summary>
+        public static bool IsTaskCancelled(this Task task)
+        {
+            if (task == null)
+            {
+                throw new ArgumentNullException(nameof(task));
+            }
+
+            return task.IsCanceled
+                || (task.IsFaulted && task.Exception.Flatten().InnerExceptions.All(exception => exception is OperationCanceledException));
         }
 
         /// <summary>
