@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Replay.Common.Implementation.Utilities.IOWrappers
 {
     /// <summary>
@@ -6,5 +8,11 @@ namespace Replay.Common.Implementation.Utilities.IOWrappers
     public interface IFileWrapper
     {
         bool Exists(string path);
+
+        void Delete(string path);
+
+        StreamWriter CreateText(string path);
+
+        void WriteAllBytes(string path, byte[] bytes);
     }
 }
