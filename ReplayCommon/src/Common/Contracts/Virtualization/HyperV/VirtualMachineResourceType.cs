@@ -1,16 +1,11 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
-using Replay.Common.Contracts.Metadata.Network;
-using Replay.Common.Contracts.Metadata.Storage;
-using Replay.Common.Contracts.Metadata.Cluster;
-using Replay.Common.Contracts.CollectionDataContracts;
-using Replay.Common.Contracts.Repositories;
-using WCFClientBase;
 
-namespace Replay.Common.Contracts.Metadata
+namespace Replay.Common.Contracts.Virtualization.HyperV
 {
+    /// <summary>
+    /// What kind of machine or cluster resource a protected machine (or a virtual machine of a
+    /// Hyper-V host) is; a ClusterResource machine's owner node may be another host.
+    /// </summary>
     [DataContract(Name = "virtualMachineResourceType", Namespace = "http://ralridor.com/management/api/2010/05")]
     public enum VirtualMachineResourceType
     {
