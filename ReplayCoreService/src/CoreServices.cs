@@ -119,6 +119,8 @@ namespace Replay.Core.Service
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
+            // P11: the limitations of the edition in use, one instance for all limited services.
+            container.RegisterType(typeof(Contracts.Limitation.IVersionLimitationManager), typeof(Implementation.Limitation.VersionLimitationManager));
         }
     }
 }
