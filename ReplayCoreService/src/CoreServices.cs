@@ -121,6 +121,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
             // P11: the limitations of the edition in use, one instance for all limited services.
             container.RegisterType(typeof(Contracts.Limitation.IVersionLimitationManager), typeof(Implementation.Limitation.VersionLimitationManager));
+            // P11: repository sizes and usage totals, and the licensed repository space still unused.
+            container.RegisterType(typeof(Contracts.Limitation.IRepositorySizeCalculator), typeof(Implementation.Limitation.RepositorySizeCalculator));
+            container.RegisterType(typeof(Contracts.License.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
         }
     }
 }
