@@ -5,7 +5,6 @@ namespace Replay.Core.Implementation.Utilities.Storage {
     using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
 
-    using Replay.Common.Logging.Base;
     using Replay.Common.SSHClient;
     using Replay.Localization.Base.Contracts;
     using Replay.Logging;
