@@ -124,6 +124,8 @@ namespace Replay.Core.Service
             // P11: repository sizes and usage totals, and the licensed repository space still unused.
             container.RegisterType(typeof(Contracts.Limitation.IRepositorySizeCalculator), typeof(Implementation.Limitation.RepositorySizeCalculator));
             container.RegisterType(typeof(Contracts.License.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
+            // P11: the folders of a boot CD build, by Windows PE type.
+            container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
         }
     }
 }
