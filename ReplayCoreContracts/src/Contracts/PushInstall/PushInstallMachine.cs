@@ -1,5 +1,7 @@
+using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.WmiApi.Services;
+using Replay.Core.Contracts.Agents;
 
 namespace Replay.Core.Contracts.PushInstall
 {
@@ -14,5 +16,26 @@ namespace Replay.Core.Contracts.PushInstall
 
         [DataMember(Name = "ignoreXPDriversReboot")]
         public bool IgnoreXPDriversReboot { get; set; }
+
+        [DataMember(Name = "protectionStorageConfiguration")]
+        public AgentProtectionStorageConfiguration ProtectionStorageConfiguration { get; set; }
+
+        [DataMember(Name = "pauseConfiguration")]
+        public ProtectionPauseConfiguration PauseConfiguration { get; set; }
+
+        [DataMember(Name = "protectionGroupConfigurations")]
+        public Collection<AgentProtectionGroupConfiguration> ProtectionGroupConfigurations
+        {
+            get { return _protectionGroupConfigurations ?? (_protectionGroupConfigurations = new Collection<AgentProtectionGroupConfiguration>()); }
+            set { _protectionGroupConfigurations = value; }
+        }
+
+        [DataMember(Name = "fillWithDefaultProtectionConfiguration")]
+        public bool FillWithDefaultProtectionConfiguration { get; set; }
+
+        [DataMember(Name = "resumeProtectionAfterUpgrade")]
+        public bool ResumeProtectionAfterUpgrade { get; set; }
+
+        private Collection<AgentProtectionGroupConfiguration> _protectionGroupConfigurations;
     }
 }
