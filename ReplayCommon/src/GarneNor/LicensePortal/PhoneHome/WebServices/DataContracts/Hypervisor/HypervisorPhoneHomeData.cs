@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using GarneNor.LicensePortal.PhoneHome.WebServices.DataContracts;
+using Replay.Common.Contracts.Metadata;
 
 namespace GarneNor.LicensePortal.PhoneHome.WebServices.DataContracts.Hypervisor
 {
