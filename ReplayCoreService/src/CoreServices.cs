@@ -50,7 +50,7 @@ namespace Replay.Core.Service
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
-            container.RegisterType(typeof(Contracts.Mounts.IFileSystemCompatibilityValidator), typeof(Implementation.Mounts.FileSystemCompatibilityValidator));
+            container.RegisterType(typeof(Contracts.RecoveryPoints.IFileSystemCompatibilityValidator), typeof(Implementation.Mounts.FileSystemCompatibilityValidator));
             container.RegisterType(typeof(Contracts.Mounts.IVolumeImageMountabilityValidator), typeof(Implementation.Mounts.VolumeImageMountabilityValidator));
             container.RegisterSingleton(typeof(Implementation.FileSearch.FileSearchService));
             container.RegisterType(typeof(Implementation.Rollup.IRollupHelper), typeof(Implementation.Rollup.RollupHelper));
@@ -81,6 +81,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.GlobalSync.IUsedVolumeImageIdsRegistry), typeof(Implementation.GlobalSync.UsedVolumeImageIdsRegistry));
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
             container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
+            container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileUploaderFactory), typeof(Common.Implementation.FileTransferring.FileUploaderFactory));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
@@ -100,6 +101,11 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpTrie));
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpDataObjectStore));
             container.RegisterType(typeof(Implementation.Snmp.ISnmpRequestHandler), typeof(Implementation.Snmp.SnmpRequestHandler));
+            container.RegisterType(typeof(Implementation.Snmp.Parser.ISnmpRawDataScannerFactory), typeof(Implementation.Snmp.Parser.SnmpRawDataScannerFactory));
+            container.RegisterType(typeof(Implementation.Snmp.Messages.ISnmpMessageFactory), typeof(Implementation.Snmp.Messages.SnmpMessageFactory));
+            container.RegisterType(typeof(Implementation.Snmp.Parser.ISnmpMessageParser), typeof(Implementation.Snmp.Parser.SnmpMessageParser));
+            container.RegisterType(typeof(Implementation.Snmp.ISnmpCommunicator), typeof(Implementation.Snmp.SnmpCommunicator));
+            container.RegisterType(typeof(Implementation.Snmp.ISnmpAgent), typeof(Implementation.Snmp.SnmpAgent));
             // P2: reports (rendering, the command of each report kind, reports made in the background).
             container.RegisterType(typeof(Replay.Reporting.Implementation.IReportDocumentBuilder), typeof(Replay.Reporting.Implementation.ReportDocumentBuilder));
             container.RegisterType(typeof(Implementation.Reporting.IReportCommandsFactory), typeof(Implementation.Reporting.ReportCommandsFactory));
@@ -111,6 +117,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Implementation.NetworkAccess.INetworkShareMapper), typeof(Common.Implementation.NetworkAccess.NetworkShareMapper));
             container.RegisterType(typeof(Common.Implementation.Utilities.IDiskInformation), typeof(Common.Implementation.Utilities.DiskInformation));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVWmiConnectionFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVWmiConnectionFactory));
+            container.RegisterType(typeof(Common.Contracts.Virtualization.HyperV.IHyperVRemoteLocationShareFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVRemoteLocationShareFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVHelper), typeof(Common.Implementation.Virtualization.HyperV.HyperVHelper));
             container.RegisterType(typeof(Common.Implementation.Cluster.FailoverCluster.IWindowsFailoverClusterHelperFactory), typeof(Common.Implementation.Cluster.FailoverCluster.WindowsFailoverClusterHelperFactory));
             container.RegisterType(typeof(Implementation.Export.IExportLimitationChecker), typeof(Implementation.Export.ExportLimitationChecker));
