@@ -20,7 +20,6 @@ using Replay.Agent.Contracts;
 using Replay.Agent.Contracts.DriverChangeLogs;
 using Replay.Agent.Contracts.Exchange;
 using Replay.Agent.Contracts.HyperV.Protection;
-using Replay.Agent.Contracts.Oracle;
 using Replay.Agent.Contracts.Pairing;
 using Replay.Agent.Contracts.Rollback;
 using Replay.Agent.Contracts.Sql;

@@ -5,17 +5,11 @@ using Replay.Common.Contracts.Metadata;
 namespace Replay.Common.Contracts.Sql
 {
     /// <summary>
-    /// How the agent connects to a SQL Server instance to test the connection.
+    /// How an agent connects to its SQL Server instances: timeouts, pooling and the credentials.
     /// </summary>
     [DataContract(Name = "connectionParameters", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ConnectionParameters
     {
-        [DataMember(Name = "metadataCredentials")]
-        public MetadataCredentials MetadataCredentials { get; set; }
-
-        [DataMember(Name = "initialDatabase")]
-        public string InitialDatabase { get; set; }
-
         [DataMember(Name = "connectionTimeout")]
         public TimeSpan ConnectionTimeout { get; set; }
 
@@ -30,5 +24,8 @@ namespace Replay.Common.Contracts.Sql
 
         [DataMember(Name = "nonPooledConnection")]
         public bool NonPooledConnection { get; set; }
+
+        [DataMember(Name = "metadataCredentials")]
+        public MetadataCredentials MetadataCredentials { get; set; }
     }
 }
