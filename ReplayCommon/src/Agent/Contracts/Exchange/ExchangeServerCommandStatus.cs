@@ -1,26 +1,37 @@
-using System;
 using System.Runtime.Serialization;
-using System.Collections.Generic;
+using Replay.Common.Contracts.CollectionDataContracts;
 using WCFClientBase;
 
 namespace Replay.Agent.Contracts.Exchange
 {
     /// <summary>
-    /// The progress of a start/stop services command on an Exchange server.
+    /// The state of an Exchange server command (dismount/mount of databases and the like) running on an agent.
     /// </summary>
-    [DataContract(Name = "exchangeServerCommandStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
+    [DataContract(Namespace = "http://apprecovery.com/agent/api/2013/01")]
     public class ExchangeServerCommandStatus
     {
-        [DataMember(Name = "isFinished")]
+        /// <summary>
+        /// Whether the command has finished, successfully or not.
+        /// </summary>
+        [DataMember]
         public bool IsFinished { get; set; }
 
-        [DataMember(Name = "failureReason")]
+        /// <summary>
+        /// The error the command failed with, null when it succeeded or still runs.
+        /// </summary>
+        [DataMember]
         public ServerError FailureReason { get; set; }
 
-        [DataMember(Name = "processedServices")]
-        public List<string> ProcessedServices { get; set; }
+        /// <summary>
+        /// The Exchange services the command processed.
+        /// </summary>
+        [DataMember]
+        public StringCollection ProcessedServices { get; set; }
 
-        [DataMember(Name = "excludedServices")]
-        public List<string> ExcludedServices { get; set; }
+        /// <summary>
+        /// The Exchange services the command left out.
+        /// </summary>
+        [DataMember]
+        public StringCollection ExcludedServices { get; set; }
     }
 }

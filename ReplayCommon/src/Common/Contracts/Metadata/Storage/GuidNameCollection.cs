@@ -3,7 +3,10 @@ using System.Runtime.Serialization;
 
 namespace Replay.Common.Contracts.Metadata.Storage
 {
-    [CollectionDataContract(Name = "guidNameCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
+    /// <summary>
+    /// Volumes named by their GUID names.
+    /// </summary>
+    [CollectionDataContract(Name = "guidNames", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class GuidNameCollection : List<VolumeGuidName>
     {
         public GuidNameCollection()

@@ -1,15 +1,14 @@
-using System;
 using System.Runtime.Serialization;
 
 namespace Replay.Common.Contracts.Metadata.Storage
 {
     /// <summary>
-    /// A volume named by its GUID name.
+    /// A volume named by its GUID name alone.
     /// </summary>
-    [DataContract(Name = "volumeGuidName", Namespace = "http://ralridor.com/management/api/2010/05")]
+    [DataContract(Namespace = "http://ralridor.com/management/api/2010/05")]
     public class VolumeGuidName
     {
-        [DataMember(Name = "guidName")]
+        [DataMember]
         public string GuidName { get; set; }
     }
 }
