@@ -1,6 +1,4 @@
-using Replay.Common.Implementation.Utilities.IOWrappers;
-
-namespace Replay.Core.Implementation
+namespace Replay.Common.Implementation.Utilities.IOWrappers
 {
     public sealed class IOFacade : IIOFacade
     {

@@ -1,9 +1,7 @@
-using Replay.Common.Implementation.Utilities.IOWrappers;
-
-namespace Replay.Core.Implementation
+namespace Replay.Common.Implementation.Utilities.IOWrappers
 {
     /// <summary>
-    /// The file system as the Core's jobs and validators use it, behind one interface so that they can be tested.
+    /// The file system as the jobs and validators use it, behind one interface so that they can be tested.
     /// </summary>
     public interface IIOFacade
     {
