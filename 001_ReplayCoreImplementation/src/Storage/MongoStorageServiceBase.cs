@@ -75,13 +75,13 @@ namespace Replay.Core.Implementation.Storage
         ///<inheritdoc cref="IDatabaseStorageRepository{T}"/>
         public Task AddAsync(T newRecord)
         {
-            return _mongoDatabaseStorageService.WithRecords(e => e.InsertOneAsync(newRecord));
+            return _mongoDatabaseStorageService.WithRecords<T, Task>(e => e.InsertOneAsync(newRecord));
         }
 
         ///<inheritdoc cref="IDatabaseStorageRepository{T}"/>
         public Task AddRangeAsync(IEnumerable<T> newRecords)
         {
-            return _mongoDatabaseStorageService.WithRecords(e => e.InsertManyAsync(newRecords));
+            return _mongoDatabaseStorageService.WithRecords<T, Task>(e => e.InsertManyAsync(newRecords));
         }
 
         ///<inheritdoc cref="IDatabaseStorageRepository{T}"/>
@@ -94,7 +94,7 @@ namespace Replay.Core.Implementation.Storage
         public T SelectById(Guid recordId)
         {
             // Blocks on the lookup and yields default(T) when no record has this id.
-            return _mongoDatabaseStorageService.WithRecords(e =>
+            return _mongoDatabaseStorageService.WithRecords<T, T>(e =>
                 e.Find(Builders<T>.Filter.Eq(IdPropertyName, recordId)).FirstOrDefaultAsync(CancellationToken).Result);
         }
 
@@ -122,7 +122,7 @@ namespace Replay.Core.Implementation.Storage
         ///<inheritdoc cref="IDatabaseStorageRepository{T}"/>
         public void DeleteById(Guid id)
         {
-            _mongoDatabaseStorageService.WithRecords(x =>
+            _mongoDatabaseStorageService.WithRecords<T>(x =>
                 x.FindOneAndDeleteAsync(Builders<T>.Filter.Eq(IdPropertyName, id), (FindOneAndDeleteOptions<T, T>) null,
                     CancellationToken.None));
         }
@@ -132,7 +132,7 @@ namespace Replay.Core.Implementation.Storage
         {
             // Removes every record matching the predicate, which the driver translates into a
             // server-side filter.
-            MongoDatabaseStorageService.WithRecords(collection => collection.DeleteManyAsync(predicate));
+            MongoDatabaseStorageService.WithRecords<T>(collection => collection.DeleteManyAsync(predicate));
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace Replay.Core.Implementation.Storage
         protected IEnumerable<T> SelectRangeInternal(FilterDefinition<T> filterDefinition = null,
             SortDefinition<T> sortDefinition = null, int? skipCount = null, int? max = null)
         {
-            return MongoDatabaseStorageService.WithRecords(collection =>
+            return MongoDatabaseStorageService.WithRecords<T, IEnumerable<T>>(collection =>
             {
                 var query =
                     ConstructQuery(collection, filterDefinition, sortDefinition, skipCount, max);
@@ -168,7 +168,7 @@ namespace Replay.Core.Implementation.Storage
         protected IEnumerable<TResult> SelectRangeInternal<TResult>(Expression<Func<T, TResult>> projection, FilterDefinition<T> filterDefinition = null,
             SortDefinition<T> sortDefinition = null, int? skipCount = null, int? max = null)
         {
-            return MongoDatabaseStorageService.WithRecords(collection =>
+            return MongoDatabaseStorageService.WithRecords<T, IEnumerable<TResult>>(collection =>
             {
                 var query =
                     ConstructQuery(collection, filterDefinition, sortDefinition, skipCount, max);
@@ -185,8 +185,8 @@ namespace Replay.Core.Implementation.Storage
         {
             // A null filter counts every record through the shared empty filter.
             return filterDefinition == null
-                ? _mongoDatabaseStorageService.WithRecords(x => x.CountAsync(EmptyFilter, null, CancellationToken).Result)
-                : _mongoDatabaseStorageService.WithRecords(x => x.CountAsync(filterDefinition, null, CancellationToken).Result);
+                ? _mongoDatabaseStorageService.WithRecords<T, long>(x => x.CountAsync(EmptyFilter, null, CancellationToken).Result)
+                : _mongoDatabaseStorageService.WithRecords<T, long>(x => x.CountAsync(filterDefinition, null, CancellationToken).Result);
         }
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace Replay.Core.Implementation.Storage
         protected void Update<TField>(Guid id, Expression<Func<T, TField>> propertySelector, TField value)
         {
             // Sets one field on the record with this id. If no record matches, nothing is written.
-            MongoDatabaseStorageService.WithRecords(ec =>
+            MongoDatabaseStorageService.WithRecords<T>(ec =>
                 ec.FindOneAndUpdateAsync(
                     Builders<T>.Filter.Eq(IdPropertyName, id),
                     Builders<T>.Update.Set(propertySelector,value)));
@@ -208,7 +208,7 @@ namespace Replay.Core.Implementation.Storage
         {
             // Adds 1 to the selected field of the record with this id. If no record matches,
             // nothing is written, because no upsert option is passed.
-            MongoDatabaseStorageService.WithRecords(ec =>
+            MongoDatabaseStorageService.WithRecords<T>(ec =>
                 ec.FindOneAndUpdateAsync(
                     Builders<T>.Filter.Eq(IdPropertyName, id),
                     Builders<T>.Update.Inc(propertySelector, 1)));

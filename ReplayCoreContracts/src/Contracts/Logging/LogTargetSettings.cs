@@ -24,6 +24,11 @@ namespace Replay.Core.Contracts.Logging
             return ArchiveAboveSize >= MinArchiveAboveSize && ArchiveAboveSize <= MaxArchiveAboveSize;
         }
 
+        public bool IsValid()
+        {
+            return IsArchiveSizeValid() && IsArchiveFilesCountValid();
+        }
+
         public bool IsArchiveFilesCountValid()
         {
             return MaxArchiveFiles >= MinArchiveFilesCount && MaxArchiveFiles <= MaxArchiveFilesCount;

@@ -4,12 +4,12 @@ using System.Runtime.Serialization;
 namespace Replay.Core.Contracts.Scheduling
 {
     /// <summary>
-    /// Runs every Interval, starting at Time.
+    /// Runs every Interval hours, starting at Time.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/scheduling")]
     public class HourlyScheduleConfiguration : ScheduleConfiguration
     {
         [DataMember]
-        public TimeSpan Interval { get; set; }
+        public int Interval { get; set; }
     }
 }

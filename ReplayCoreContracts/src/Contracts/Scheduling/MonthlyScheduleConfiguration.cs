@@ -8,9 +8,9 @@ namespace Replay.Core.Contracts.Scheduling
     [DataContract(Namespace = "http://replay.com/scheduling")]
     public class MonthlyScheduleConfiguration : ScheduleConfiguration
     {
-        public const int LastDayOfMonth = 32;
+        public const uint LastDayOfMonth = 32;
 
         [DataMember]
-        public int DayOfMonth { get; set; }
+        public uint DayOfMonth { get; set; }
     }
 }

@@ -30,5 +30,14 @@ namespace Replay.Common.Implementation.Utilities.TimeManagement
             }
             return new DateTime(dateTime.Year, dateTime.Month, dayOfMonth, 0, 0, 0, dateTime.Kind).Add(dateTime.TimeOfDay);
         }
+
+        /// <summary>
+        /// How many days from this day of the week to the next given one: 0 for the same day,
+        /// for example 5 from Wednesday to Monday.
+        /// </summary>
+        public static int NumberOfDaysTo(this DayOfWeek from, DayOfWeek to)
+        {
+            return ((int)to - (int)from + 7) % 7;
+        }
     }
 }
