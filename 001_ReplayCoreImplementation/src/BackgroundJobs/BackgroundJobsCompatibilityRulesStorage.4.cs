@@ -1,6 +1,4 @@
 using Replay.Core.Contracts.BackgroundJobs;
-using Replay.Core.Implementation.BackgroundJobs.Extensions.Internals;
-using Replay.Core.Implementation.BackgroundJobs.Jobs;
 using Replay.Core.Implementation.Backup.Jobs;
 using Replay.Core.Implementation.DeferredDelete.Implementation;
 using Replay.Core.Implementation.Exchange;

@@ -3,7 +3,6 @@ using MongoDB.Driver;
 using Replay.Common.Contracts.Utilities;
 using Replay.Common.Implementation.Utilities;
 using Replay.Core.Contracts.Storage;
-using Replay.Core.Contracts.Storage.UserManagement;
 using Replay.Core.Implementation.Events;
 using Replay.Core.Implementation.PersistCoreState;
 using Replay.Core.Implementation.Reporting;
