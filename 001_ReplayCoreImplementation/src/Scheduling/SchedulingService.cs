@@ -183,7 +183,7 @@ namespace Replay.Core.Implementation.Scheduling
 			if (hourlyScheduleConfiguration != null)
 			{
 				// The hourly plan takes the full configured Time, not the local time of day.
-				return new EveryNHoursPlan(scheduleConfiguration.Time, hourlyScheduleConfiguration.Interval);
+				return new EveryNHoursPlan(scheduleConfiguration.Time, (int)hourlyScheduleConfiguration.Interval.TotalHours);
 			}
 
 			throw new ArgumentException("Unsupported schedule configuration was passed to the method.");
