@@ -736,7 +736,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             /// <summary>
             ///     Size of the buffer in bytes
             /// </summary>
-            public int Size
+            public uint Size
             {
                 get { return _buffer.Size; }
             }

@@ -10,6 +10,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
 
     using  Replay.Common.Containers.Contracts.Buffers;
     using Replay.Common.Containers.Implementation.Buffers;
+    using Replay.Common.Implementation.TaskParallelLibraryExtensions;
     using Replay.Core.Contracts.DedupeVolumeManager;
     using Replay.Core.NativeWrapper.DedupeVolumeManager;
     using Replay.Localization.Base.Contracts;
@@ -2144,7 +2145,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             {
                 throw new DedupeVolumeManagerException(
                     ex.Result,
-                    DedupeVolumeManagerLocalization.ErrorIcrementingRefsOnVolume,
+                    DedupeVolumeManagerLocalization.ErrorIncrementingReferencesOnVolume,
                     Descriptor.VolumeId);
             }
             catch

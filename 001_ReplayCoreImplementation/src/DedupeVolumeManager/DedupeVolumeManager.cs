@@ -191,6 +191,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
         }
 
+        public ICryptographicKey CreateKey(byte[] keyData)
+        {
+            return new CryptographicKey(new NativeWrapper.DedupeVolumeManager.CryptographicKey(keyData));
+        }
+
         public void ClearCache(byte volumeId)
         {
             try

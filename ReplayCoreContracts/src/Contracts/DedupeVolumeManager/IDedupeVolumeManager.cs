@@ -25,7 +25,7 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
             uint averageBytesPerRecord,
             uint bytesPerSector,
             ulong size,
-            byte volumeId,
+            ushort fileSystemDeviceId,
             Guid repositoryId,
             string label,
             bool overwrite);
