@@ -45,6 +45,56 @@ namespace Replay.Common.Containers.Implementation.Buffers
             Array.Copy(source.Block, source.StartingOffset + sourceIndex, target.Block, target.StartingOffset + targetIndex, count);
         }
 
+        /// <summary>Copies count bytes of the buffer from byte sourceOffset into target at byte targetOffset; the ranges may overlap.</summary>
+        public static unsafe void BitwiseCopyTo(this IBuffer source, uint count, uint sourceOffset, IBuffer target, uint targetOffset)
+        {
+            if (source == null)
+            {
+                throw new ArgumentNullException(nameof(source));
+            }
+
+            if (target == null)
+            {
+                throw new ArgumentNullException(nameof(target));
+            }
+
+            if ((ulong)sourceOffset + count > source.Size || (ulong)targetOffset + count > target.Size)
+            {
+                throw new ArgumentOutOfRangeException(nameof(count));
+            }
+
+            var from = (byte*)source.Ptr.ToPointer() + sourceOffset;
+            var to = (byte*)target.Ptr.ToPointer() + targetOffset;
+            System.Buffer.MemoryCopy(from, to, (long)target.Size - targetOffset, count);
+        }
+
+        /// <summary>Sets every byte of the buffer to zero.</summary>
+        public static void ZeroMemory(this IBuffer buffer)
+        {
+            if (buffer == null)
+            {
+                throw new ArgumentNullException(nameof(buffer));
+            }
+
+            ZeroMemory(buffer.Ptr, buffer.Size);
+        }
+
+        /// <summary>Sets length bytes of the buffer from byte offset to zero.</summary>
+        public static void ZeroMemory(this IBuffer buffer, uint offset, uint length)
+        {
+            if (buffer == null)
+            {
+                throw new ArgumentNullException(nameof(buffer));
+            }
+
+            if ((ulong)offset + length > buffer.Size)
+            {
+                throw new ArgumentOutOfRangeException(nameof(length));
+            }
+
+            ZeroMemory(IntPtr.Add(buffer.Ptr, (int)offset), length);
+        }
+
         /// <summary>Sets size bytes at ptr to zero.</summary>
         public static void ZeroMemory(IntPtr ptr, uint size)
         {
