@@ -24,6 +24,14 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
         {
         }
 
+        /// <summary>
+        /// Rethrows an operation failure on the caller's thread, keeping its message and result codes.
+        /// </summary>
+        public DedupeVolumeOperationException(Exception innerException)
+            : base(innerException)
+        {
+        }
+
         public DedupeVolumeOperationException(ResultCodes resultCodes, string format, params object[] args)
             : base(resultCodes, format, args)
         {
