@@ -9,6 +9,7 @@ using Replay.Core.Contracts.BackupStorage;
 using Replay.Core.Contracts.Backup;
 using Replay.Core.Contracts.Backup.Locations;
 using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.Backup.Jobs;
 using Replay.Core.Implementation.BackupStorage;
 using Replay.Localization.Base.Contracts;

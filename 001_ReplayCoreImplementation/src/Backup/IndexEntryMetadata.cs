@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Runtime.InteropServices;
+using Replay.Core.Contracts.DedupeVolumeManager;
 
 namespace Replay.Core.Implementation.Backup
 {

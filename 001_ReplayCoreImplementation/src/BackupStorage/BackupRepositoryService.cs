@@ -21,6 +21,7 @@ using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Events.EventDefinitions.BackupRepository;
 using Replay.Core.Contracts.Events.EventDefinitions.DvmRepository;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Implementation.Backup;
 using Replay.Core.Implementation.Backup.Location;

@@ -6,6 +6,7 @@ using Replay.Core.Contracts.Exceptions;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Components;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.Repositories;
 using Replay.Common.Contracts.ShadowCopy;
 using System;
 using System.Collections.Generic;

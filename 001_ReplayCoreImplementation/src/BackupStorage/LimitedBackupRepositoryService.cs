@@ -10,6 +10,7 @@ using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Limitation;
 using Replay.Core.Contracts.Licensing;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.Repositories;
 using Replay.Core.Implementation.Backup;
 using Replay.Core.Implementation.BackupStorage;
 using Replay.Localization.Base.Contracts;

@@ -24,6 +24,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Globalization;
 using VolumeImageInfo = Cloud.DRaaS.Common.Contracts.RecoveryPoints.VolumeImageInfo;
+using IRecoveryPointsService = Cloud.DRaaS.Common.Contracts.RecoveryPoints.IRecoveryPointsService;
 
 namespace Replay.Core.Implementation.Transfer
 {

@@ -14,7 +14,7 @@ namespace Replay.Agent.Contracts.Rollback
     {
         public StartRollbackRequest()
         {
-            Volumes = new List<VolumeRollbackSpecification>();
+            Volumes = new VolumeRollbackSpecificationsCollection();
             Disks = new List<DiskRollbackSpecification>();
         }
 
@@ -44,7 +44,7 @@ namespace Replay.Agent.Contracts.Rollback
         public TimeSpan NetworkTimeout { get; set; }
 
         [DataMember(Name = "volumes")]
-        public List<VolumeRollbackSpecification> Volumes { get; set; }
+        public VolumeRollbackSpecificationsCollection Volumes { get; set; }
 
         [DataMember(Name = "disks")]
         public List<DiskRollbackSpecification> Disks { get; set; }
