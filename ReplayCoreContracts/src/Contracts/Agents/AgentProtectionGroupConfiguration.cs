@@ -9,6 +9,7 @@ using System.Net;
 using System.IO;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Transfer;
+using Replay.Core.Contracts.Transfer.TransferSchedule;
 using Replay.Common.Contracts.Metadata;
 using Replay.Core.Contracts.Repositories;
 using Replay.Common.Contracts.CollectionDataContracts;
@@ -55,5 +56,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "currentProtectionInterval")]
         public TimeSpan CurrentProtectionInterval { get; set; }
+
+        [DataMember(Name = "transferScheduleConfiguration")]
+        public TransferScheduleConfiguration TransferScheduleConfiguration { get; set; }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Replay.Common.Contracts.Extensions;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Transfer;
 using Replay.Core.Contracts.Transfer.TransferSchedule;
