@@ -284,6 +284,31 @@ namespace Replay.Core.Implementation.BackupStorage
         {
             throw new NotSupportedException();
         }
+
+        /// <summary>
+        /// An archive is read only: no volume images are built into it.
+        /// </summary>
+        public override IImplementationDependentVolumeSnapshotBuilder CreateVolumeSnapshotBuilder(VolumeImageBuilderParameters builderParameters)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override IImplementationDependentVolumeSnapshotRawBuilder CreateVolumeSnapshotRawBuilder(VolumeImageBuilderParameters builderParameters, bool createInStagingArea)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// An archive keeps no custom metadata of its machines: reading gives default(T), writing keeps nothing.
+        /// </summary>
+        public override T ReadAgentCustomMetadata<T>(Guid agentId, string name)
+        {
+            return default(T);
+        }
+
+        public override void WriteAgentCustomMetadata<T>(Guid agentId, string name, T value)
+        {
+        }
         
         public override String GetAgentDisplayName(Guid agentId)
         {

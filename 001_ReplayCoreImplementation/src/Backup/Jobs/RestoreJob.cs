@@ -12,7 +12,6 @@ using Replay.Core.Contracts.Backup.Locations.Glacier;
 using Replay.Core.Contracts.Cloud;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Events.EventDefinitions.Archive;
-using Replay.Core.Contracts.Localization;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Replication.SeedDrive;
