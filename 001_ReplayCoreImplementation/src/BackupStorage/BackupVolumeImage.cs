@@ -2,7 +2,6 @@ using Replay.Common.Ioc;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Core.Contracts.BackupStorage;
 using Replay.Core.Contracts.Backup;
-using Replay.Core.Contracts.Exceptions;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Components;
 using Replay.Core.Contracts.Repositories;
@@ -21,7 +20,6 @@ using Replay.Core.Implementation.Repositories.FileAbstraction.Data;
 using Replay.Core.Implementation.Repositories.FileAbstraction.Indexes;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Exchange;
-using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.Metadata.Cluster;
 
 namespace Replay.Core.Implementation.BackupStorage
