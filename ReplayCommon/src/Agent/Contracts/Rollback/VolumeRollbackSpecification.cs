@@ -3,6 +3,8 @@ using System.Runtime.Serialization;
 using Replay.Agent.Contracts.CoreCallback;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Rollback;
+using Replay.Common.Contracts.Transfer;
+using Replay.Common.Contracts.Win32Api.NativeTypes;
 
 namespace Replay.Agent.Contracts.Rollback
 {
@@ -62,5 +64,12 @@ namespace Replay.Agent.Contracts.Rollback
 
         [DataMember(Name = "isNotSuitableForVss")]
         public bool IsNotSuitableForVss { get; set; }
+
+        /// <summary>The files that the shadow copy of the source volume left on it; the agent removes them after the restore.</summary>
+        [DataMember(Name = "shadowCopyFiles")]
+        public ShadowCopyFilesCollection ShadowCopyFiles { get; set; }
+
+        [DataMember(Name = "sourceVolumePartitionType")]
+        public PartitionType SourceVolumePartitionType { get; set; }
     }
 }
