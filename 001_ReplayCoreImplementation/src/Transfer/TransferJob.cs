@@ -34,6 +34,8 @@ namespace Replay.Core.Implementation.Transfer
 
         public new TransferJobRequest Request => (TransferJobRequest)base.Request;
 
+        public Guid SourceAgentId => Request.AgentIds.FirstOrDefault();
+
         [ExternalDependency]
         public IAgentsProvider AgentsProvider { get; set; }
 

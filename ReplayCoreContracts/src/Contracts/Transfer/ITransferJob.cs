@@ -8,5 +8,9 @@ namespace Replay.Core.Contracts.Transfer
 {
     public interface ITransferJob : Replay.Core.Contracts.BackgroundJobs.IBackgroundJob
     {
+        /// <summary>
+        /// The protected machine whose volumes the job transfers.
+        /// </summary>
+        Guid SourceAgentId { get; }
     }
 }
