@@ -1,3 +1,4 @@
+using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Storage;
 
 namespace Replay.Core.Implementation.Rollback.Partitioning
