@@ -17,6 +17,8 @@ using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 using Replay.ServiceHost.Implementation.Services;
 
+using Replay.Core.Implementation.Rollback.Partitioning.Validation;
+
 namespace Replay.Core.Implementation.Rollback
 {
     /// <summary>
@@ -204,12 +206,18 @@ namespace Replay.Core.Implementation.Rollback
                     RequiresShrinkAbilityCheck = partitionSize < size,
                     Sequence = sequence++,
                     IsActive = metadata != null && metadata.IsSystem,
+                    IsSystem = metadata != null && metadata.IsSystem,
+                    IsBoot = metadata != null && metadata.IsBoot,
+                    TargetDiskNumber = disk.DiskNumber,
                     PartitionStyle = disk.PartitionStyle,
                     PartitionType = PartitionType.UnknownPartition
                 });
             }
 
             plan.NewPartitions.AddRange(planned.Values.Where(d => d.Partitions.Count > 0));
+
+            // Boot and system volumes must land on one disk, or the restored machine cannot start.
+            new PartitionPlanSystemAndBootVolumeValidator(plan).Validate();
             return plan;
         }
 

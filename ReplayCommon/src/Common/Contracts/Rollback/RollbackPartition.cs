@@ -38,5 +38,15 @@ namespace Replay.Common.Contracts.Rollback
 
         [DataMember(Name = "partitionStyle")]
         public PartitionStyle PartitionStyle { get; set; }
+
+        /// <summary>The number of the target disk that the volume is on (for a volume that exists there).</summary>
+        [DataMember(Name = "targetDiskNumber")]
+        public uint TargetDiskNumber { get; set; }
+
+        [DataMember(Name = "isBoot")]
+        public bool IsBoot { get; set; }
+
+        [DataMember(Name = "isSystem")]
+        public bool IsSystem { get; set; }
     }
 }
