@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Rollback;
 using WCFClientBase;
 
 namespace Replay.Agent.Contracts.Rollback
@@ -17,5 +19,16 @@ namespace Replay.Agent.Contracts.Rollback
 
         [DataMember(Name = "failureReason")]
         public ServerError FailureReason { get; set; }
+
+        /// <summary>The result of each database, once the operation is finished.</summary>
+        [DataMember(Name = "mountDismountResults")]
+        public List<MountDismountResult> MountDismountResults
+        {
+            // A status read without the member (the serializer runs no constructor) still gives a list.
+            get { return _mountDismountResults ?? (_mountDismountResults = new List<MountDismountResult>()); }
+            set { _mountDismountResults = value; }
+        }
+
+        private List<MountDismountResult> _mountDismountResults;
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Exchange;
 
 namespace Replay.Common.Contracts.Rollback
 {
@@ -14,13 +15,13 @@ namespace Replay.Common.Contracts.Rollback
             MailStores = new Exchange2010MailStoresCollection();
         }
 
-        public ExchangeServer(string exchangeServerVersion) : this()
+        public ExchangeServer(ExchangeServerVersion exchangeServerVersion) : this()
         {
             ExchangeServerVersion = exchangeServerVersion;
         }
 
         [DataMember(Name = "exchangeServerVersion")]
-        public string ExchangeServerVersion { get; set; }
+        public ExchangeServerVersion ExchangeServerVersion { get; set; }
 
         [DataMember(Name = "storageGroups")]
         public Exchange2007StorageGroupsCollection StorageGroups { get; set; }

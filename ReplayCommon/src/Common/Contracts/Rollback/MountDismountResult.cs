@@ -34,6 +34,10 @@ namespace Replay.Common.Contracts.Rollback
         [DataMember(Name = "serverName")]
         public string ServerName { get; set; }
 
+        /// <summary>The distinguished name of the Exchange mail store the result is of.</summary>
+        [DataMember(Name = "distinguishedMailStoreName")]
+        public string DistinguishedMailStoreName { get; set; }
+
         [DataMember(Name = "error")]
         public WCFClientBase.ServerError Error { get; set; }
     }
