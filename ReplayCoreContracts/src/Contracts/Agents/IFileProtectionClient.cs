@@ -40,5 +40,14 @@ namespace Replay.Core.Contracts.Agents
 {
     public interface IFileProtectionClient
     {
+        Replay.Agent.Contracts.HyperV.Protection.FileIdInfo ProtectFile(string path);
+
+        Replay.Agent.Contracts.HyperV.Protection.FileIdInfo UpdateProtectedFile(string path);
+
+        void UnprotectVirtualMachineVolumes(Replay.Agent.Contracts.HyperV.Protection.VolumesUnprotectRequest request);
+
+        void PauseProtection(VolumeFilesCollection volumeFiles);
+
+        void ResumeProtection(VolumeFilesCollection volumeFiles);
     }
 }

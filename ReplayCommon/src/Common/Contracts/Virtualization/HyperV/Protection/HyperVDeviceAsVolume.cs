@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Metadata.Storage;
@@ -19,5 +20,14 @@ namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
 
         [DataMember(Name = "possibleOwnerHosts")]
         public StringCollection PossibleOwnerHosts { get; set; }
+
+        [DataMember(Name = "isShared")]
+        public bool IsShared { get; set; }
+
+        [DataMember(Name = "virtualDiskId")]
+        public Guid VirtualDiskId { get; set; }
+
+        [DataMember(Name = "virtualDiskFormat")]
+        public VirtualHardDiskFormat VirtualDiskFormat { get; set; }
     }
 }

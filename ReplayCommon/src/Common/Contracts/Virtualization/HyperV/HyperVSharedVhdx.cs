@@ -1,0 +1,47 @@
+using System;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Metadata.Storage;
+
+namespace Replay.Common.Contracts.Virtualization.HyperV
+{
+    /// <summary>
+    /// A virtual hard disk shared by several virtual machines of a Hyper-V cluster.
+    /// </summary>
+    [DataContract(Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class HyperVSharedVhdx
+    {
+        public HyperVSharedVhdx()
+        {
+            VirtualMachineIds = new GuidCollection();
+            PossibleOwnerHosts = new StringCollection();
+        }
+
+        [DataMember]
+        public Guid VirtualDiskId { get; set; }
+
+        [DataMember]
+        public string Name { get; set; }
+
+        [DataMember]
+        public string VirtualDiskPath { get; set; }
+
+        [DataMember]
+        public VirtualHardDiskFormat VirtualHardDiskFormat { get; set; }
+
+        /// <summary>
+        /// The virtual machines that the disk is attached to.
+        /// </summary>
+        [DataMember]
+        public GuidCollection VirtualMachineIds { get; set; }
+
+        /// <summary>
+        /// The hosts that may own the disk (the SMB servers holding its file).
+        /// </summary>
+        [DataMember]
+        public StringCollection PossibleOwnerHosts { get; set; }
+
+        [DataMember]
+        public bool IsProtected { get; set; }
+    }
+}
