@@ -10,6 +10,8 @@ namespace Replay.Core.Service
     {
         public static void Register(ServiceHost.Implementation.Hosting.ServiceHost host, IContainer container)
         {
+            // P0: what the dependency injector hands every background job.
+            container.RegisterType(typeof(Replay.Common.Implementation.Utilities.RateCalculation.IRateCalculatorFactory), typeof(Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory));
             // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsStorage));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsServiceEvents));
@@ -81,6 +83,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.GlobalSync.IUsedVolumeImageIdsRegistry), typeof(Implementation.GlobalSync.UsedVolumeImageIdsRegistry));
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
             container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
+            container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileUploaderFactory), typeof(Common.Implementation.FileTransferring.FileUploaderFactory));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
@@ -100,6 +103,11 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpTrie));
             container.RegisterSingleton(typeof(Implementation.Snmp.Store.SnmpDataObjectStore));
             container.RegisterType(typeof(Implementation.Snmp.ISnmpRequestHandler), typeof(Implementation.Snmp.SnmpRequestHandler));
+            container.RegisterType(typeof(Implementation.Snmp.Parser.ISnmpRawDataScannerFactory), typeof(Implementation.Snmp.Parser.SnmpRawDataScannerFactory));
+            container.RegisterType(typeof(Implementation.Snmp.Messages.ISnmpMessageFactory), typeof(Implementation.Snmp.Messages.SnmpMessageFactory));
+            container.RegisterType(typeof(Implementation.Snmp.Parser.ISnmpMessageParser), typeof(Implementation.Snmp.Parser.SnmpMessageParser));
+            container.RegisterType(typeof(Implementation.Snmp.ISnmpCommunicator), typeof(Implementation.Snmp.SnmpCommunicator));
+            container.RegisterType(typeof(Implementation.Snmp.ISnmpAgent), typeof(Implementation.Snmp.SnmpAgent));
             // P2: reports (rendering, the command of each report kind, reports made in the background).
             container.RegisterType(typeof(Replay.Reporting.Implementation.IReportDocumentBuilder), typeof(Replay.Reporting.Implementation.ReportDocumentBuilder));
             container.RegisterType(typeof(Implementation.Reporting.IReportCommandsFactory), typeof(Implementation.Reporting.ReportCommandsFactory));
