@@ -10,8 +10,10 @@ namespace Replay.Core.Service
     {
         public static void Register(ServiceHost.Implementation.Hosting.ServiceHost host, IContainer container)
         {
-            // P0: what the dependency injector hands every background job.
+            // P0: what the dependency injector hands every background job, the file system as jobs and validators use it, and the system calls.
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.RateCalculation.IRateCalculatorFactory), typeof(Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.IIOFacade), typeof(Replay.Core.Implementation.IOFacade));
+            container.RegisterType(typeof(Replay.Common.Contracts.Win32Api.IWin32), typeof(Replay.Common.Implementation.Win32Api.Win32));
             // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsStorage));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsServiceEvents));
@@ -126,6 +128,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Export.IExportConfigurationService), typeof(Implementation.Export.ExportConfigurationService));
             host.AddService(typeof(Implementation.Export.ExportSchedulerService));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
+
+            // P11: clients of the licence portal (phone home).
+            container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
+            // P11: the limitations of the edition in use, one instance for all limited services.
+            container.RegisterType(typeof(Contracts.Limitation.IVersionLimitationManager), typeof(Implementation.Limitation.VersionLimitationManager));
+            // P11: repository sizes and usage totals, and the licensed repository space still unused.
+            container.RegisterType(typeof(Contracts.Limitation.IRepositorySizeCalculator), typeof(Implementation.Limitation.RepositorySizeCalculator));
+            container.RegisterType(typeof(Contracts.License.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
+            // P11: the folders of a boot CD build, by Windows PE type.
+            container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
         }
     }
 }
