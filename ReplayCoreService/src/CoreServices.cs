@@ -10,9 +10,10 @@ namespace Replay.Core.Service
     {
         public static void Register(ServiceHost.Implementation.Hosting.ServiceHost host, IContainer container)
         {
-            // P0: what the dependency injector hands every background job, and the file system as jobs and validators use it.
+            // P0: what the dependency injector hands every background job, the file system as jobs and validators use it, and the system calls.
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.RateCalculation.IRateCalculatorFactory), typeof(Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory));
-            container.RegisterType(typeof(Replay.Core.Implementation.IIOFacade), typeof(Replay.Core.Implementation.IOFacade));
+            container.RegisterType(typeof(Replay.Common.Implementation.Utilities.IOWrappers.IIOFacade), typeof(Replay.Common.Implementation.Utilities.IOWrappers.IOFacade));
+            container.RegisterType(typeof(Replay.Common.Contracts.Win32Api.IWin32), typeof(Replay.Common.Implementation.Win32Api.Win32));
             // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsStorage));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsServiceEvents));
@@ -80,6 +81,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.ICircularBufferFactory), typeof(Implementation.Backup.CircularBufferFactory));
             container.RegisterType(typeof(Common.Contracts.Hash.IHashCalculator), typeof(Common.Implementation.Hash.Md5HashCalculator));
             container.RegisterType(typeof(Contracts.Transfer.IIncompatibleProductsProvider), typeof(Implementation.Transfer.IncompatibleProductsProvider));
+            container.RegisterType(typeof(Implementation.Backup.Writer.IDataBlockCacheFactory), typeof(Implementation.Backup.DataBlockCacheFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IConfigReadingHelperFactory), typeof(Implementation.Transfer.ConfigReadingHelperFactory));
+            container.RegisterType(typeof(Implementation.Rollback.IRemountDatabasesService), typeof(Implementation.Rollback.RemountDatabasesService));
 
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
@@ -130,6 +134,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Implementation.Cluster.FailoverCluster.IWindowsFailoverClusterHelperFactory), typeof(Common.Implementation.Cluster.FailoverCluster.WindowsFailoverClusterHelperFactory));
             container.RegisterType(typeof(Implementation.Export.IExportLimitationChecker), typeof(Implementation.Export.ExportLimitationChecker));
             container.RegisterType(typeof(Contracts.Export.IExportConfigurationService), typeof(Implementation.Export.ExportConfigurationService));
+            host.AddService(typeof(Implementation.Export.ExportSchedulerService));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
 
             // P11: clients of the licence portal (phone home).
