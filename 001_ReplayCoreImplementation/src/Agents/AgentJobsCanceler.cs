@@ -10,6 +10,7 @@ using Replay.Core.Contracts.Export;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Replication.Jobs;
 using Replay.Core.Contracts.Rollup;
+using Replay.Core.Implementation.Agents.Jobs;
 using Replay.Core.Implementation.Backup.Jobs;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.Clusters;

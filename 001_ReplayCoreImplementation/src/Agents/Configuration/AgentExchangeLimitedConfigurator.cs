@@ -1,5 +1,6 @@
 using System.Globalization;
 using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Events.EventDefinitions.Exchange;
 using Replay.Core.Contracts.Exchange;
 using Replay.Core.Contracts.Limitation;
 using Replay.Core.Implementation.Exchange;
