@@ -5,6 +5,9 @@ using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.Exchange;
+using Replay.Common.Contracts.Metadata.Oracle;
+using Replay.Common.Contracts.Metadata.Sql;
 
 namespace Replay.Common.Contracts.Metadata
 {
@@ -72,5 +75,14 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "clusterType")]
         public ClusterTypes ClusterType { get; set; }
+
+        [DataMember(Name = "exchangeMetadata")]
+        public ExchangeMetadata ExchangeMetadata { get; set; }
+
+        [DataMember(Name = "sqlMetadata")]
+        public SqlMetadata SqlMetadata { get; set; }
+
+        [DataMember(Name = "oracleMetadata")]
+        public OracleMetadata OracleMetadata { get; set; }
     }
 }

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Exchange
     /// The Exchange storage groups and mail stores found on a volume image.
     /// </summary>
     [DataContract]
-    public class ExchangeComponents
+    public class ExchangeComponents : Replay.Common.Contracts.Metadata.Exchange.ExchangeServerBase
     {
         public ExchangeComponents()
         {

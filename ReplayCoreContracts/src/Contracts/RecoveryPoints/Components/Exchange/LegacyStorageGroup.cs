@@ -2,22 +2,23 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Exchange
 {
     using System;
     using System.Runtime.Serialization;
+    using Replay.Common.Contracts.Metadata.Exchange;
 
     /// <summary>
     /// An Exchange storage group (Exchange 2007 and older) found on a volume image.
     /// </summary>
     [DataContract]
-    public class LegacyStorageGroup
+    public class LegacyStorageGroup : LegacyStorageGroupBase
     {
         public LegacyStorageGroup()
         {
-            MailStores = new MailStoreCollection();
+            MailStores = new LegacyMailStoreCollection();
         }
 
         [DataMember]
-        public string Name { get; set; }
+        public LegacyMailStoreCollection MailStores { get; set; }
 
         [DataMember]
-        public MailStoreCollection MailStores { get; set; }
+        public RecoveryPointComponentStates CheckState { get; set; }
     }
 }

@@ -1,0 +1,31 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Metadata.Exchange
+{
+    /// <summary>
+    /// A mail store of an Exchange 2007 storage group; logs and system files belong to the group.
+    /// </summary>
+    [KnownType(typeof(LegacyMailStore))]
+    [DataContract(Name = "legacyMailStoreBase", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class LegacyMailStoreBase
+    {
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "objectGuid")]
+        public Guid ObjectGuid { get; set; }
+
+        [DataMember(Name = "distinguishedName")]
+        public string DistinguishedName { get; set; }
+
+        [DataMember(Name = "mailStoreType")]
+        public MailStoreType MailStoreType { get; set; }
+
+        [DataMember(Name = "exchangeDatabasePath")]
+        public string ExchangeDatabasePath { get; set; }
+
+        [DataMember(Name = "exchangeDatabaseVolume")]
+        public string ExchangeDatabaseVolume { get; set; }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Metadata.Exchange
+{
+    /// <summary>
+    /// An Exchange 2007 storage group: the log and system paths its mail stores share.
+    /// </summary>
+    [KnownType(typeof(LegacyStorageGroup))]
+    [DataContract(Name = "legacyStorageGroupBase", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class LegacyStorageGroupBase
+    {
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "logFilePath")]
+        public string LogFilePath { get; set; }
+
+        [DataMember(Name = "logVolume")]
+        public string LogVolume { get; set; }
+
+        [DataMember(Name = "systemPath")]
+        public string SystemPath { get; set; }
+
+        [DataMember(Name = "systemVolume")]
+        public string SystemVolume { get; set; }
+    }
+}

@@ -1,0 +1,37 @@
+namespace Replay.Core.Contracts.RecoveryPoints.Components.Exchange
+{
+    using System;
+    using System.Runtime.Serialization;
+    using Replay.Common.Contracts.Metadata.Exchange;
+
+    /// <summary>
+    /// A mail store of an Exchange 2007 storage group found on a volume image, with the state and
+    /// results of its checks.
+    /// </summary>
+    [DataContract]
+    public class LegacyMailStore : LegacyMailStoreBase
+    {
+        public LegacyMailStore()
+        {
+            CheckResults = new ExchangeCheckResults();
+        }
+
+        [DataMember]
+        public RecoveryPointComponentStates CheckState { get; set; }
+
+        [DataMember]
+        public ExchangeCheckResults CheckResults { get; set; }
+
+        /// <summary>
+        /// Set by name (reflection) by the mountability check job.
+        /// </summary>
+        [DataMember]
+        public DateTime LastMountabilityCheckTimestamp { get; set; }
+
+        /// <summary>
+        /// Set by name (reflection) by the checksum check job.
+        /// </summary>
+        [DataMember]
+        public DateTime LastChecksumCheckTimestamp { get; set; }
+    }
+}
