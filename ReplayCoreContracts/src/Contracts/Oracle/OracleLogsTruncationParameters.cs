@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Oracle;
 
 namespace Replay.Core.Contracts.Oracle
 {

@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace Replay.Core.Contracts.Oracle
+namespace Replay.Common.Contracts.Oracle
 {
     /// <summary>
     /// Which archived logs a truncation deletes: those older than the retention policy, or all
