@@ -40,7 +40,7 @@ namespace Replay.Core.Contracts.MailboxRestore
 
         void CopyRequiredDlls(ExchangeDllCollection requiredDlls, ExchangeServerVersion version, BaseCredentials credentials);
 
-        DllFileCollection DownloadRequiredDlls(string exchangeVersion);
+        ExchangeDllFileCollection DownloadRequiredDlls(string exchangeVersion);
 
         IBackgroundJob StartSearch(MrSearchJobRequest request);
 
