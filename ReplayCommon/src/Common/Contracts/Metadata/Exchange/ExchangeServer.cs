@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Common.Contracts.Metadata.Exchange
 {
@@ -28,7 +29,7 @@ namespace Replay.Common.Contracts.Metadata.Exchange
         public string InstallPath { get; set; }
 
         [DataMember(Name = "installVolume")]
-        public string InstallVolume { get; set; }
+        public VolumeName InstallVolume { get; set; }
 
         [DataMember(Name = "displayInstallPath")]
         public string DisplayInstallPath { get; set; }
@@ -37,7 +38,7 @@ namespace Replay.Common.Contracts.Metadata.Exchange
         public string DataPath { get; set; }
 
         [DataMember(Name = "dataVolume")]
-        public string DataVolume { get; set; }
+        public VolumeName DataVolume { get; set; }
 
         [DataMember(Name = "displayDataPath")]
         public string DisplayDataPath { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Common.Contracts.Metadata.Exchange
 {
@@ -26,6 +27,6 @@ namespace Replay.Common.Contracts.Metadata.Exchange
         public string ExchangeDatabasePath { get; set; }
 
         [DataMember(Name = "exchangeDatabaseVolume")]
-        public string ExchangeDatabaseVolume { get; set; }
+        public VolumeName ExchangeDatabaseVolume { get; set; }
     }
 }

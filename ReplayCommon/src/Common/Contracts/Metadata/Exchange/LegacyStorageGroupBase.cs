@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Common.Contracts.Metadata.Exchange
 {
@@ -17,12 +18,12 @@ namespace Replay.Common.Contracts.Metadata.Exchange
         public string LogFilePath { get; set; }
 
         [DataMember(Name = "logVolume")]
-        public string LogVolume { get; set; }
+        public VolumeName LogVolume { get; set; }
 
         [DataMember(Name = "systemPath")]
         public string SystemPath { get; set; }
 
         [DataMember(Name = "systemVolume")]
-        public string SystemVolume { get; set; }
+        public VolumeName SystemVolume { get; set; }
     }
 }

@@ -15,16 +15,8 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Sql
     {
         public Database()
         {
-            FileGroups = new List<FileGroup>();
-            LogFiles = new List<LogFile>();
             CheckResults = new SqlCheckResults();
         }
-
-        [DataMember]
-        public List<FileGroup> FileGroups { get; set; }
-
-        [DataMember]
-        public List<LogFile> LogFiles { get; set; }
 
         [DataMember]
         public RecoveryPointComponentStates CheckState { get; set; }

@@ -17,5 +17,8 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Sql
 
         [DataMember]
         public DatabaseCollection Databases { get; set; }
+
+        [DataMember]
+        public string VersionNumber { get; set; }
     }
 }
