@@ -5,15 +5,15 @@ using System.Runtime.Serialization;
 namespace Replay.Common.Contracts.Metadata.Oracle
 {
     [DataContract(Name = "oracleDatabase", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class OracleDatabase
+    public class OracleDatabase : OracleDatabaseBase
     {
         public OracleDatabase()
         {
-            LogFiles = new List<string>();
+            LogFiles = new OracleLogFileCollection();
+            DataFiles = new OracleDataFileCollection();
+            ControlFiles = new OracleControlFileCollection();
+            PluggableDatabases = new PluggableDatabaseCollection();
         }
-
-        [DataMember(Name = "name")]
-        public string Name { get; set; }
 
         [DataMember(Name = "openMode")]
         public string OpenMode { get; set; }
@@ -28,6 +28,15 @@ namespace Replay.Common.Contracts.Metadata.Oracle
         public long LastLogFileSequenceNumber { get; set; }
 
         [DataMember(Name = "logFiles")]
-        public List<string> LogFiles { get; set; }
+        public OracleLogFileCollection LogFiles { get; set; }
+
+        [DataMember(Name = "dataFiles")]
+        public OracleDataFileCollection DataFiles { get; set; }
+
+        [DataMember(Name = "controlFiles")]
+        public OracleControlFileCollection ControlFiles { get; set; }
+
+        [DataMember(Name = "pluggableDatabases")]
+        public PluggableDatabaseCollection PluggableDatabases { get; set; }
     }
 }

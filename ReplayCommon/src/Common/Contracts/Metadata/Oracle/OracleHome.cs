@@ -9,7 +9,7 @@ namespace Replay.Common.Contracts.Metadata.Oracle
     {
         public OracleHome()
         {
-            Instances = new List<OracleInstance>();
+            Instances = new OracleInstanceCollection();
         }
 
         [DataMember(Name = "name")]
@@ -19,6 +19,6 @@ namespace Replay.Common.Contracts.Metadata.Oracle
         public string Path { get; set; }
 
         [DataMember(Name = "instances")]
-        public List<OracleInstance> Instances { get; set; }
+        public OracleInstanceCollection Instances { get; set; }
     }
 }

@@ -15,5 +15,11 @@ namespace Replay.Common.Contracts.Metadata.Oracle
 
         [DataMember(Name = "database")]
         public OracleDatabase Database { get; set; }
+
+        /// <summary>
+        /// Set when the agent could not read the metadata of this instance.
+        /// </summary>
+        [DataMember(Name = "metadataError")]
+        public WCFClientBase.ServerError MetadataError { get; set; }
     }
 }

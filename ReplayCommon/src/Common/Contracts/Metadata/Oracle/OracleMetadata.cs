@@ -10,7 +10,7 @@ namespace Replay.Common.Contracts.Metadata.Oracle
     {
         public OracleMetadata()
         {
-            Homes = new List<OracleHome>();
+            Homes = new OracleHomeCollection();
         }
 
         [DataMember(Name = "isOracleServerInstalled")]
@@ -20,6 +20,6 @@ namespace Replay.Common.Contracts.Metadata.Oracle
         public OracleHealthStatus HealthStatus { get; set; }
 
         [DataMember(Name = "homes")]
-        public List<OracleHome> Homes { get; set; }
+        public OracleHomeCollection Homes { get; set; }
     }
 }

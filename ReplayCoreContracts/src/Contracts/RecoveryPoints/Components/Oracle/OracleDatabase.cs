@@ -9,19 +9,13 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Oracle
     /// An Oracle database found on a volume image.
     /// </summary>
     [DataContract]
-    public class OracleDatabase
+    public class OracleDatabase : OracleDatabaseBase
     {
         public OracleDatabase()
         {
             DataFiles = new List<OracleDataFile>();
             CheckResults = new OracleCheckResult();
         }
-
-        [DataMember]
-        public string DatabaseId { get; set; }
-
-        [DataMember]
-        public string Name { get; set; }
 
         [DataMember]
         public string InstanceName { get; set; }

@@ -1,0 +1,20 @@
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Metadata.Oracle
+{
+    /// <summary>
+    /// A pluggable database of an Oracle container database.
+    /// </summary>
+    [DataContract(Name = "pluggableDatabase", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class PluggableDatabase
+    {
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "openMode")]
+        public string OpenMode { get; set; }
+
+        [DataMember(Name = "dataFiles")]
+        public OracleDataFileCollection DataFiles { get; set; }
+    }
+}
