@@ -108,6 +108,11 @@ namespace Replay.Core.Contracts.Agents
         void CancelExchangeServerCommand();
         void CancelAttachabilityCheck();
         void StartAttachabilityCheck();
+        void StartAttachabilityCheck(Replay.Agent.Contracts.Sql.AttachabilityCheckRequest attachabilityCheckRequest);
+        void TestSqlConnection(string instanceName, ConnectionParameters connectionParameters);
+        EnableArchiveLogModeOnDatabaseResult SwitchOracleDatabaseToArchiveLogMode(OracleInstanceMetadataCredentials instanceCredentials);
+        void TruncateOracleLogs(AgentOracleLogsTruncationParameters parameters);
+        void TruncateOracleLogsForInstance(string instanceName, AgentOracleLogsTruncationParameters parameters);
         AttachabilityCheckStatus GetAttachabilityCheckStatus();
         StringCollection GetOracleTnsNames(string oracleHomeName);
         bool VerifyOracleInstanceCredentials(Common.Contracts.Metadata.Oracle.InstanceCredentials credentials);

@@ -1,4 +1,4 @@
-namespace Replay.Core.Contracts.ReplayEngine
+namespace Replay.Agent.Contracts.Sql
 {
     using System;
     using System.Runtime.Serialization;

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Sql;
-using Database = Replay.Core.Contracts.RecoveryPoints.Components.Sql.Database;
+using Replay.Common.Contracts.Metadata.Sql.Base;
 
-namespace Replay.Core.Contracts.Sql
+namespace Replay.Agent.Contracts.Sql
 {
     /// <summary>
     /// A SQL instance of a recovery point whose databases the agent checks for attachability, with
@@ -15,7 +15,7 @@ namespace Replay.Core.Contracts.Sql
     {
         public InstanceInfo()
         {
-            Databases = new List<Database>();
+            Databases = new List<DatabaseBase>();
         }
 
         [DataMember(Name = "name")]
@@ -30,7 +30,10 @@ namespace Replay.Core.Contracts.Sql
         [DataMember(Name = "instanceCredentials")]
         public InstanceCredentials InstanceCredentials { get; set; }
 
+        /// <summary>
+        /// The databases to check, as the recovery point's components give them.
+        /// </summary>
         [DataMember(Name = "databases")]
-        public List<Database> Databases { get; set; }
+        public List<DatabaseBase> Databases { get; set; }
     }
 }

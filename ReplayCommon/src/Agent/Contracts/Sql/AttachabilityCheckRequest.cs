@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Replay.Agent.Contracts.Sql;
-using Replay.Core.Contracts.ReplayEngine;
 
-namespace Replay.Core.Contracts.Sql
+namespace Replay.Agent.Contracts.Sql
 {
     /// <summary>
     /// What the Core sends an agent to check SQL databases of a recovery point for attachability:
