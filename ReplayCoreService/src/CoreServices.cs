@@ -85,6 +85,7 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
             container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
             container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileUploaderFactory), typeof(Common.Implementation.FileTransferring.FileUploaderFactory));
+            container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileDownloaderFactory), typeof(Common.Implementation.FileTransferring.FileDownloaderFactory));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).

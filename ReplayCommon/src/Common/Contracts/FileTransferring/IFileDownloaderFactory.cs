@@ -1,0 +1,7 @@
+namespace Replay.Common.Contracts.FileTransferring
+{
+    public interface IFileDownloaderFactory
+    {
+        IFileDownloader Create(IFileDownloadTarget downloadTarget);
+    }
+}
