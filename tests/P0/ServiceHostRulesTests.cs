@@ -74,6 +74,10 @@ namespace Replay.Core.Tests.P0
                 TestSettings stored;
                 Assert.True(new ConfigurationService(folder).TryReadSingleSetting("Settings", out stored));
                 Assert.Equal(0, stored.Retries);
+
+                // A missing setting reads as a new one: the first report has no earlier end time, no trace log is enabled yet.
+                Assert.Equal(DateTime.MinValue, new ConfigurationService(folder).ReadSingleSetting<DateTime>("missing"));
+                Assert.Empty(new ConfigurationService(folder).ReadSingleSetting<List<string>>("missing"));
             }
             finally
             {

@@ -13,7 +13,7 @@ namespace Replay.ServiceHost.Contracts.Configuration
         IConfigurationService OpenChildNamespace(string name);
 
         /// <summary>
-        /// Reads a setting; throws <see cref="KeyNotFoundException"/> where it is missing.
+        /// Reads a setting; where it is missing, a new (empty) one, or null for a type that can't be made empty.
         /// </summary>
         T ReadSingleSetting<T>(string name);
 

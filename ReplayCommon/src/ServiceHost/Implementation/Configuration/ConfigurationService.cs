@@ -35,10 +35,9 @@ namespace Replay.ServiceHost.Implementation.Configuration
         public T ReadSingleSetting<T>(string name)
         {
             T value;
-            if (!TryReadSingleSetting(name, out value))
+            if (!TryReadSingleSetting(name, out value) && (typeof(T).IsValueType || typeof(T).GetConstructor(Type.EmptyTypes) != null))
             {
-                throw new KeyNotFoundException(string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                    "The setting '{0}' is not in '{1}'.", name, _folder));
+                value = Activator.CreateInstance<T>();
             }
 
             return value;

@@ -80,8 +80,19 @@ namespace Replay.ServiceHost.Implementation.Services
         {
             lock (_sync)
             {
-                return _entriesConfigurationService.ReadSingleSetting<T>(id.ToString());
+                return ReadEntry(id);
             }
+        }
+
+        private T ReadEntry(Guid id)
+        {
+            T configuration;
+            if (!_entriesConfigurationService.TryReadSingleSetting(id.ToString(), out configuration))
+            {
+                throw new KeyNotFoundException(string.Format(System.Globalization.CultureInfo.InvariantCulture, "There is no entry '{0}'.", id));
+            }
+
+            return configuration;
         }
 
         /// <summary>
@@ -115,7 +126,7 @@ namespace Replay.ServiceHost.Implementation.Services
             T oldConfiguration;
             lock (_sync)
             {
-                oldConfiguration = _entriesConfigurationService.ReadSingleSetting<T>(id.ToString());
+                oldConfiguration = ReadEntry(id);
                 _entriesConfigurationService.DeleteSingleSetting(id.ToString());
             }
 
