@@ -14,6 +14,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.RateCalculation.IRateCalculatorFactory), typeof(Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory));
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.IOWrappers.IIOFacade), typeof(Replay.Common.Implementation.Utilities.IOWrappers.IOFacade));
             container.RegisterType(typeof(Replay.Common.Contracts.Win32Api.IWin32), typeof(Replay.Common.Implementation.Win32Api.Win32));
+            // P2: the trace logs that can be switched on for a while.
+            host.AddService(typeof(Replay.Core.Implementation.Logging.LoggingService));
             // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsStorage));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsServiceEvents));
@@ -94,6 +96,7 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
             container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
             container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileUploaderFactory), typeof(Common.Implementation.FileTransferring.FileUploaderFactory));
+            container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileDownloaderFactory), typeof(Common.Implementation.FileTransferring.FileDownloaderFactory));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
@@ -134,7 +137,6 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Implementation.Cluster.FailoverCluster.IWindowsFailoverClusterHelperFactory), typeof(Common.Implementation.Cluster.FailoverCluster.WindowsFailoverClusterHelperFactory));
             container.RegisterType(typeof(Implementation.Export.IExportLimitationChecker), typeof(Implementation.Export.ExportLimitationChecker));
             container.RegisterType(typeof(Contracts.Export.IExportConfigurationService), typeof(Implementation.Export.ExportConfigurationService));
-            host.AddService(typeof(Implementation.Export.ExportSchedulerService));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
 
             // P11: clients of the licence portal (phone home).
