@@ -20,6 +20,21 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "clusterMetadata")]
         public Replay.Common.Contracts.Metadata.Cluster.ClusterMetadata ClusterMetadata { get; set; }
 
+        [DataMember(Name = "osVersion")]
+        public OperatingSystemFamily OSVersion { get; set; }
+
+        [DataMember(Name = "osArchitecture")]
+        public ProcessorArchitecture OSArchitecture { get; set; }
+
+        [DataMember(Name = "physicalMemory")]
+        public ulong PhysicalMemory { get; set; }
+
+        [DataMember(Name = "disks")]
+        public DisksCollection Disks { get; set; }
+
+        [DataMember(Name = "exchangeMetadata")]
+        public Exchange.ExchangeMetadata ExchangeMetadata { get; set; }
+
         [DataMember(Name = "agentId")]
         public Guid AgentId { get; set; }
 
