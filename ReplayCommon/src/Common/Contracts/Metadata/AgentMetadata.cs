@@ -22,6 +22,18 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "agentFeatures")]
         public AgentFeatures AgentFeatures { get; set; }
 
+        [DataMember(Name = "osVersion")]
+        public Replay.Common.Contracts.Metadata.System.OperatingSystemFamily OSVersion { get; set; }
+
+        [DataMember(Name = "osArchitecture")]
+        public Replay.Common.Contracts.Metadata.System.ProcessorArchitecture OSArchitecture { get; set; }
+
+        [DataMember(Name = "physicalMemory")]
+        public ulong PhysicalMemory { get; set; }
+
+        [DataMember(Name = "disks")]
+        public Replay.Common.Contracts.Metadata.Storage.DisksCollection Disks { get; set; }
+
         [DataMember(Name = "agentId")]
         public Guid AgentId { get; set; }
 
