@@ -6,7 +6,7 @@ namespace Replay.Common.WhiteLabeling.Contracts
     /// The names under which the product shows itself.
     /// </summary>
     [DataContract]
-    public class WhiteLabelingInfo
+    public class WhiteLabelingInfo : IWhiteLabelingInformation
     {
         [DataMember]
         public string ProductName { get; set; }
