@@ -33,21 +33,9 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 namespace Replay.Core.Contracts.Agents
 {
     [DataContract(Name = "agentCredentials", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class AgentCredentials
+    public class AgentCredentials : Replay.Common.Contracts.Metadata.BaseCredentials
     {
-        [DataMember(Name = "password")]
-        public string Password { get; set; }
-
-        [DataMember(Name = "passwordDecrypted")]
-        public string PasswordDecrypted { get; set; }
-
         [DataMember(Name = "useCoreServiceCredentials")]
         public bool UseCoreServiceCredentials { get; set; }
-
-        [DataMember(Name = "userName")]
-        public string UserName { get; set; }
-
-        [DataMember(Name = "passwordEncrypted")]
-        public string PasswordEncrypted { get; set; }
     }
 }

@@ -38,6 +38,9 @@ namespace Replay.Core.Contracts.Agents
         [DataMember(Name = "agentId")]
         public Guid AgentId { get; set; }
 
+        [DataMember(Name = "serviceState")]
+        public Replay.Common.Contracts.WmiApi.Services.State ServiceState { get; set; }
+
         [DataMember(Name = "agentPairingStatus")]
         public AgentPairingStatus AgentPairingStatus { get; set; }
 

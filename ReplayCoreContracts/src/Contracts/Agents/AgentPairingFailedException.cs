@@ -32,6 +32,17 @@ namespace Replay.Core.Contracts.Agents
 
         public AgentPairingFailedException(string message, Exception innerException) : base(message, innerException) { }
 
+        /// <summary>
+        /// Pairing with the agent at the address failed for the inner exception's reason.
+        /// </summary>
+        public AgentPairingFailedException(Uri hostUri, Exception innerException)
+            : base(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Failed to pair with the agent at '{0}'.", hostUri), innerException)
+        {
+            HostUri = hostUri;
+        }
+
+        public Uri HostUri { get; private set; }
+
         protected AgentPairingFailedException(System.Runtime.Serialization.SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 }
