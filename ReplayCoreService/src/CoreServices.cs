@@ -14,6 +14,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.RateCalculation.IRateCalculatorFactory), typeof(Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory));
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.IOWrappers.IIOFacade), typeof(Replay.Common.Implementation.Utilities.IOWrappers.IOFacade));
             container.RegisterType(typeof(Replay.Common.Contracts.Win32Api.IWin32), typeof(Replay.Common.Implementation.Win32Api.Win32));
+            // P6: the transfer settings kept with the Core's configuration backups.
+            host.AddService(typeof(Replay.Core.Implementation.Transfer.TransferBackupableService));
             // P2: the trace logs that can be switched on for a while.
             host.AddService(typeof(Replay.Core.Implementation.Logging.LoggingService));
             // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
