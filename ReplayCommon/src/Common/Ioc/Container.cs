@@ -226,8 +226,10 @@ namespace Replay.Common.Ioc
                     }
                 }
 
+                var missing = implementationType.GetConstructors(BindingFlags.Public | BindingFlags.Instance)
+                    .SelectMany(x => x.GetParameters()).Where(x => !CanResolve(x)).Select(x => x.ParameterType.Name).Distinct();
                 throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture,
-                    "'{0}' has no public constructor whose parameters are all registered.", implementationType.FullName));
+                    "'{0}' has no public constructor whose parameters are all registered (not registered: {1}).", implementationType.FullName, string.Join(", ", missing)));
             }
             finally
             {
