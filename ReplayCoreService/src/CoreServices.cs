@@ -14,6 +14,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.RateCalculation.IRateCalculatorFactory), typeof(Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory));
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.IOWrappers.IIOFacade), typeof(Replay.Common.Implementation.Utilities.IOWrappers.IOFacade));
             container.RegisterType(typeof(Replay.Common.Contracts.Win32Api.IWin32), typeof(Replay.Common.Implementation.Win32Api.Win32));
+            container.RegisterType(typeof(Replay.Core.Contracts.Utilities.IDependencyInjector), typeof(Replay.Core.Implementation.Utilities.DependencyInjector));
+            container.RegisterType(typeof(Replay.Core.Implementation.AutoReporting.IAutoReportRegister), typeof(Replay.Core.Implementation.AutoReporting.AutoReportRegister));
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.BackgroundJobs.BackgroundJobsOrganizer));
             // P6: the transfer settings kept with the Core's configuration backups.
             host.AddService(typeof(Replay.Core.Implementation.Transfer.TransferBackupableService));
             // P2: the trace logs that can be switched on for a while.
