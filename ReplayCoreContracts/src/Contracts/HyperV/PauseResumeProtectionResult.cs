@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Virtualization.HyperV.Protection;
 
-namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
+namespace Replay.Core.Contracts.HyperV
 {
     /// <summary>
     /// How pausing or resuming the protection of a machine's volumes went, one result per volume.
