@@ -12,7 +12,7 @@ namespace Replay.Core.Service
         {
             // P0: what the dependency injector hands every background job, the file system as jobs and validators use it, and the system calls.
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.RateCalculation.IRateCalculatorFactory), typeof(Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory));
-            container.RegisterType(typeof(Replay.Core.Implementation.IIOFacade), typeof(Replay.Core.Implementation.IOFacade));
+            container.RegisterType(typeof(Replay.Common.Implementation.Utilities.IOWrappers.IIOFacade), typeof(Replay.Common.Implementation.Utilities.IOWrappers.IOFacade));
             container.RegisterType(typeof(Replay.Common.Contracts.Win32Api.IWin32), typeof(Replay.Common.Implementation.Win32Api.Win32));
             // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsStorage));
@@ -33,6 +33,11 @@ namespace Replay.Core.Service
             // P1: the call-home settings embedded in exported virtual machines, and the answer to their calls.
             container.RegisterType(typeof(Replay.Agent.Contracts.CoreCallback.ICoreCallbackServiceConfigurationFactory), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackServiceConfigurationFactory));
             container.RegisterType(typeof(Replay.Core.Contracts.CoreCallback.ICoreCallbackService), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackService));
+            // P1: which operating systems each kind of machine may run.
+            container.RegisterType(typeof(Replay.Core.Contracts.Agents.ICompatibleOperatingSystemsProvider), typeof(Replay.Core.Implementation.Agents.CompatibleOperatingSystemsProvider));
+            // P1: cache item policies that refresh metadata entries when they fall due.
+            container.RegisterType(typeof(Replay.Common.Contracts.Cache.IPolicyFactory), typeof(Replay.Common.Implementation.Cache.PolicyFactory));
+            container.RegisterType(typeof(Replay.Common.Contracts.Cache.IMonitorFactory), typeof(Replay.Common.Implementation.Cache.MonitorFactory));
             // P1: authenticated clients to remote Cores (replication).
             container.RegisterType(typeof(Replay.Core.Implementation.Cores.ICoreClientFactory), typeof(Replay.Core.Implementation.Cores.CoreClientFactory));
             // P1: the settings of saving the Core state on a schedule.
@@ -76,6 +81,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.ICircularBufferFactory), typeof(Implementation.Backup.CircularBufferFactory));
             container.RegisterType(typeof(Common.Contracts.Hash.IHashCalculator), typeof(Common.Implementation.Hash.Md5HashCalculator));
             container.RegisterType(typeof(Contracts.Transfer.IIncompatibleProductsProvider), typeof(Implementation.Transfer.IncompatibleProductsProvider));
+            container.RegisterType(typeof(Implementation.Backup.Writer.IDataBlockCacheFactory), typeof(Implementation.Backup.DataBlockCacheFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IConfigReadingHelperFactory), typeof(Implementation.Transfer.ConfigReadingHelperFactory));
+            container.RegisterType(typeof(Implementation.Rollback.IRemountDatabasesService), typeof(Implementation.Rollback.RemountDatabasesService));
 
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
@@ -86,6 +94,7 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
             container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
             container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileUploaderFactory), typeof(Common.Implementation.FileTransferring.FileUploaderFactory));
+            container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileDownloaderFactory), typeof(Common.Implementation.FileTransferring.FileDownloaderFactory));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).

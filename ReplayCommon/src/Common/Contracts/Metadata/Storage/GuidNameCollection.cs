@@ -3,10 +3,7 @@ using System.Runtime.Serialization;
 
 namespace Replay.Common.Contracts.Metadata.Storage
 {
-    /// <summary>
-    /// Volumes named by their GUID names.
-    /// </summary>
-    [CollectionDataContract(Name = "guidNames", Namespace = "http://ralridor.com/management/api/2010/05")]
+    [CollectionDataContract(Name = "guidNameCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class GuidNameCollection : List<VolumeGuidName>
     {
         public GuidNameCollection()
