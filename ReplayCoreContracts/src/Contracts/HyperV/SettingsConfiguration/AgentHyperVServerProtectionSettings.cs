@@ -21,11 +21,13 @@ using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 using Replay.Common.Contracts.Virtualization.HyperV;
+using Replay.Core.Contracts.NightlyJobs;
+using Replay.Core.Contracts.Transfer.TransferSchedule;
 
 namespace Replay.Core.Contracts.HyperV.SettingsConfiguration
 {
     [DataContract(Name = "agentHyperVServerProtectionSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class AgentHyperVServerProtectionSettings
+    public class AgentHyperVServerProtectionSettings : NightlySettings
     {
         [DataMember(Name = "autoProtectedPauseConfiguration")]
         public ProtectionPauseConfiguration AutoProtectedPauseConfiguration { get; set; }
@@ -44,5 +46,8 @@ namespace Replay.Core.Contracts.HyperV.SettingsConfiguration
 
         [DataMember(Name = "allowUnsafeClusterTransfers")]
         public bool AllowUnsafeClusterTransfers { get; set; }
+
+        [DataMember(Name = "autoProtectedTransferScheduleConfiguration")]
+        public TransferScheduleConfiguration AutoProtectedTransferScheduleConfiguration { get; set; }
     }
 }
