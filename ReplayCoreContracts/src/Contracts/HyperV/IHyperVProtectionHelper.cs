@@ -5,10 +5,9 @@ using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Core.Contracts.Agents;
-using Replay.Core.Contracts.HyperV;
 using Replay.Core.Contracts.HyperV.Agents;
 
-namespace Replay.Core.Implementation.HyperV.Agents
+namespace Replay.Core.Contracts.HyperV
 {
     /// <summary>
     /// Protects, pauses, resumes and unprotects the volumes (virtual disk files) of Hyper-V virtual machines

@@ -4,7 +4,7 @@ using Replay.Common.Contracts.Virtualization;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Validation;
 
-namespace Replay.Core.Contracts.Export
+namespace Replay.Core.Implementation.Export.Validation.MachineSettings
 {
     /// <summary>
     /// Gives the validator of the machine settings of an export (location, volume images, agent), by the kind of its location.
