@@ -135,6 +135,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Implementation.Cluster.FailoverCluster.IWindowsFailoverClusterHelperFactory), typeof(Common.Implementation.Cluster.FailoverCluster.WindowsFailoverClusterHelperFactory));
             container.RegisterType(typeof(Implementation.Export.IExportLimitationChecker), typeof(Implementation.Export.ExportLimitationChecker));
             container.RegisterType(typeof(Contracts.Export.IExportConfigurationService), typeof(Implementation.Export.ExportConfigurationService));
+            container.RegisterType(typeof(Implementation.Export.Validation.LocationSupportLargeFiles.ILocationSupportLargeFilesValidatorStorage), typeof(Implementation.Export.Validation.LocationSupportLargeFiles.LocationSupportLargeFilesValidatorStorage));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
 
             // P11: clients of the licence portal (phone home).
