@@ -5,11 +5,17 @@ using Replay.Common.Contracts.Metadata;
 namespace Replay.Common.Contracts.Sql
 {
     /// <summary>
-    /// How an agent connects to its SQL Server instances: timeouts, pooling and the credentials.
+    /// How the agent connects to a SQL Server instance to test the connection.
     /// </summary>
     [DataContract(Name = "connectionParameters", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ConnectionParameters
     {
+        [DataMember(Name = "metadataCredentials")]
+        public MetadataCredentials MetadataCredentials { get; set; }
+
+        [DataMember(Name = "initialDatabase")]
+        public string InitialDatabase { get; set; }
+
         [DataMember(Name = "connectionTimeout")]
         public TimeSpan ConnectionTimeout { get; set; }
 
@@ -24,8 +30,5 @@ namespace Replay.Common.Contracts.Sql
 
         [DataMember(Name = "nonPooledConnection")]
         public bool NonPooledConnection { get; set; }
-
-        [DataMember(Name = "metadataCredentials")]
-        public MetadataCredentials MetadataCredentials { get; set; }
     }
 }
