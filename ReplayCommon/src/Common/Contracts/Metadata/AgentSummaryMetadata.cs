@@ -37,5 +37,8 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "volumes")]
         public VolumesCollection Volumes { get; set; }
+
+        [DataMember(Name = "sqlSummaryMetadata")]
+        public Sql.SqlSummaryMetadata SqlSummaryMetadata { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using Replay.Common.Contracts.Metadata.Sql;
 using System.Collections.Generic;
 
 namespace Replay.Common.Contracts.Sql

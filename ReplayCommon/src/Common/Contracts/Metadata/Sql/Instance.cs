@@ -26,6 +26,9 @@ namespace Replay.Common.Contracts.Metadata.Sql
         [DataMember(Name = "isCluster")]
         public bool? IsCluster { get; set; }
 
+        [DataMember(Name = "isRunning")]
+        public bool IsRunning { get; set; }
+
         [DataMember(Name = "installPath")]
         public string InstallPath { get; set; }
 

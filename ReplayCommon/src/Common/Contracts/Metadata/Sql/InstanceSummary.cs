@@ -1,10 +1,9 @@
 using System.Runtime.Serialization;
-using Replay.Common.Contracts.Metadata.Sql;
 
-namespace Replay.Common.Contracts.Sql
+namespace Replay.Common.Contracts.Metadata.Sql
 {
     /// <summary>
-    /// A SQL Server instance installed on the Core's machine.
+    /// A SQL Server instance in short: its name and version, and whether it runs and is clustered.
     /// </summary>
     [DataContract(Name = "instanceSummary", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class InstanceSummary
@@ -14,5 +13,11 @@ namespace Replay.Common.Contracts.Sql
 
         [DataMember(Name = "version")]
         public SqlServerVersion Version { get; set; }
+
+        [DataMember(Name = "isRunning")]
+        public bool IsRunning { get; set; }
+
+        [DataMember(Name = "isClustered")]
+        public bool IsClustered { get; set; }
     }
 }
