@@ -14,7 +14,6 @@ using Replay.Common.Contracts.WmiApi.Environment;
 using Replay.Common.Contracts.WmiApi.Services;
 using Replay.Common.Contracts.WmiApi.Share;
 using Replay.Core.Implementation.BackgroundJobs;
-using Replay.Common.Implementation.Exchange;
 using Replay.Common.Implementation.NetworkAccess;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;

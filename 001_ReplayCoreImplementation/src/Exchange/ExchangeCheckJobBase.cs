@@ -14,14 +14,12 @@ using Replay.Common.Implementation.Utilities;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Exchange;
 using Replay.Core.Contracts.Exchange.ChecksumChecks;
-using Replay.Core.Contracts.Notifications;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Components.Exchange;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.DatabaseChecks;
 using Replay.Localization.Base.Contracts;
-using Replay.WhiteLabeling;
 
 namespace Replay.Core.Implementation.Exchange
 {

@@ -18,6 +18,7 @@ using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Implementation.Configuration;
+using Replay.Core.Implementation.Repositories;
 
 namespace Replay.Core.Implementation.Sql
 {

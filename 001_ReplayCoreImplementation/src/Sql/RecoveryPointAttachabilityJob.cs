@@ -11,7 +11,6 @@ using Replay.Common.Contracts.Sql;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Events;
-using Replay.Core.Contracts.Events.BuiltIn;
 using Replay.Core.Contracts.Mounts;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Sql;
@@ -19,7 +18,6 @@ using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.DatabaseChecks;
 using Replay.Core.Implementation.Events;
-using Replay.Core.Implementation.Events.BuiltIn;
 using Replay.Core.Implementation.Mounts;
 using Replay.Reporting.Contracts;
 

@@ -12,9 +12,7 @@ using Replay.Common.Contracts.Sql;
 using Replay.Common.Implementation.Metadata.Sql;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Common.WhiteLabeling.Contracts;
-using Replay.ComponentModel.Contracts;
 using Replay.Core.Contracts.Agents;
-using Replay.Core.Contracts.Agents.Agents.ProtectAgents;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Configuring;
@@ -26,12 +24,12 @@ using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Components.Sql;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.Sql;
-using Replay.Core.Contracts.Sql.ProtectAgentSql;
 using Replay.Core.Implementation.Configuring;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
+using Replay.Core.Implementation.Repositories;
 
 namespace Replay.Core.Implementation.Sql
 {

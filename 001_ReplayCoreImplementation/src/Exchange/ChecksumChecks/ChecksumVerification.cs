@@ -1,6 +1,5 @@
 using System.CodeDom.Compiler;
 using System.Runtime.InteropServices;
-using Replay.Common.Constants.Exchange;
 
 namespace Replay.Core.Implementation.Exchange.ChecksumChecks
 {

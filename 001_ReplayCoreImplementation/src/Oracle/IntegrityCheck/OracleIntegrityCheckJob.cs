@@ -11,7 +11,6 @@ using Replay.Common.Contracts.VirtualDiskDriver;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Events.EventDefinitions.Oracle;
-using Replay.Core.Contracts.LocalMounter;
 using Replay.Core.Contracts.Mounts;
 using Replay.Core.Contracts.Oracle;
 using Replay.Core.Contracts.Oracle.IntegrityCheck;

@@ -8,7 +8,6 @@ using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Exchange;
 using Replay.Core.Contracts.Exchange.ChecksumChecks;
-using Replay.Core.Contracts.Exchange.Workers;
 using Replay.Core.Contracts.Diagnostics;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Utilities;
