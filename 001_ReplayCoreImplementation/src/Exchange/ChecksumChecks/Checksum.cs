@@ -2,7 +2,6 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks
 {
     using System.CodeDom.Compiler;
     using System.Diagnostics.CodeAnalysis;
-    using JetApi;
 
     /// <summary>
     /// Holds the checksum result for Exchange 2003.

@@ -111,8 +111,8 @@ namespace Replay.Core.Contracts.Agents
         void StartAttachabilityCheck(Replay.Agent.Contracts.Sql.AttachabilityCheckRequest attachabilityCheckRequest);
         void TestSqlConnection(string instanceName, ConnectionParameters connectionParameters);
         EnableArchiveLogModeOnDatabaseResult SwitchOracleDatabaseToArchiveLogMode(OracleInstanceMetadataCredentials instanceCredentials);
-        void TruncateOracleLogs(AgentOracleLogsTruncationParameters parameters);
-        void TruncateOracleLogsForInstance(string instanceName, AgentOracleLogsTruncationParameters parameters);
+        void TruncateOracleLogs(Replay.Agent.Contracts.Oracle.AgentOracleLogsTruncationParameters parameters);
+        void TruncateOracleLogsForInstance(string instanceName, Replay.Agent.Contracts.Oracle.AgentOracleLogsTruncationParameters parameters);
         AttachabilityCheckStatus GetAttachabilityCheckStatus();
         StringCollection GetOracleTnsNames(string oracleHomeName);
         bool VerifyOracleInstanceCredentials(Common.Contracts.Metadata.Oracle.InstanceCredentials credentials);

@@ -13,7 +13,6 @@ using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Components.Exchange;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
-using Replay.Core.Implementation.Properties;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 

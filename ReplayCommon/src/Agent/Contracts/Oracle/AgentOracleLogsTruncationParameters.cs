@@ -1,8 +1,9 @@
 using System;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Oracle;
 
-namespace Replay.Common.Contracts.Oracle
+namespace Replay.Agent.Contracts.Oracle
 {
     /// <summary>
     /// What the Core sends an agent to truncate Oracle archived logs: which logs to delete (older
