@@ -10,6 +10,14 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
     [Serializable]
     public class DedupeVolumeOperationException : DedupeVolumeManagerException
     {
+        private readonly Dictionary<ulong, ResultCodes> _failedRecordResultCodes = new Dictionary<ulong, ResultCodes>();
+
+        /// <summary> The records that failed, each with the code the engine gave for it. </summary>
+        public IDictionary<ulong, ResultCodes> FailedRecordResultCodes
+        {
+            get { return _failedRecordResultCodes; }
+        }
+
         public DedupeVolumeOperationException()
         {
         }
