@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 namespace Replay.Core.Contracts.Scheduling
 {
     /// <summary>
-    /// Runs every Interval, starting at Time.
+    /// Runs every Interval (whole hours), starting at Time.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/scheduling")]
     public class HourlyScheduleConfiguration : ScheduleConfiguration
