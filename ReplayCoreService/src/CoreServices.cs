@@ -68,6 +68,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointLockedKeysSelector), typeof(Implementation.RecoveryPoints.RecoveryPointLockedKeysSelector));
             container.RegisterType(typeof(Contracts.RecoveryPoints.IAgentsRecoveryPointsProvider), typeof(Implementation.RecoveryPoints.AgentsRecoveryPointsProvider));
             container.RegisterType(typeof(Contracts.Rollup.IRetentionPolicyRangeValidator), typeof(Implementation.Rollup.RetentionPolicyRangeValidator));
+            container.RegisterType(typeof(Contracts.Mounts.IMountVerificationService), typeof(Implementation.Mounts.MountVerificationService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));

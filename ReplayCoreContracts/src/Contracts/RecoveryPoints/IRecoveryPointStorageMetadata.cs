@@ -2,13 +2,14 @@ namespace Replay.Core.Contracts.RecoveryPoints
 {
     using System;
     using System.Collections.Generic;
+    using Replay.Common.Contracts.Storage;
 
     /// <summary>
     /// The disks and volumes of a protected machine as the volume images of a recovery point describe them.
     /// </summary>
-    public interface IRecoveryPointStorageMetadata : IDisposable
+    public interface IRecoveryPointStorageMetadata : IStorageMetadata, IDisposable
     {
-        IEnumerable<IRecoveryPointVolumeMetadata> Volumes { get; }
+        new IEnumerable<IRecoveryPointVolumeMetadata> Volumes { get; }
 
         IEnumerable<IVolumeImage> VolumeImages { get; }
 

@@ -1,24 +1,20 @@
-using System.Runtime.Serialization;
-
 namespace Replay.Common.Contracts.Storage
 {
     /// <summary>
-    /// Where a run of a volume's clusters lies on a physical disk: the disk, the first sector of
-    /// the run on it, and the run in clusters of the volume.
+    /// A run of clusters of a volume and where it lies on a disk: the disk, the sector the run starts at,
+    /// and the clusters of the volume it holds.
     /// </summary>
-    [DataContract(Name = "logicalToPhysicalMapping", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class LogicalToPhysicalMapping
     {
-        [DataMember(Name = "diskNumber")]
         public uint DiskNumber { get; set; }
 
-        [DataMember(Name = "physicalSectorOffset")]
+        /// <summary> Gets or sets the sector of the disk the run starts at. </summary>
         public ulong PhysicalSectorOffset { get; set; }
 
-        [DataMember(Name = "logicalClusterOffset")]
+        /// <summary> Gets or sets the first cluster of the volume in the run. </summary>
         public ulong LogicalClusterOffset { get; set; }
 
-        [DataMember(Name = "logicalClusterLength")]
+        /// <summary> Gets or sets the number of clusters in the run. </summary>
         public ulong LogicalClusterLength { get; set; }
     }
 }
