@@ -23,7 +23,6 @@ using Replay.Core.Contracts.Transfer;
 using Replay.Core.Implementation.Configuring;
 using Replay.Core.Implementation.GlobalSync;
 using Replay.Core.Implementation.RecoveryPoints.DeleteJobs;
-using Replay.Core.Implementation.RecoveryPoints.MetadataHashLocking;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 using Replay.ServiceHost.Implementation.Configuration;

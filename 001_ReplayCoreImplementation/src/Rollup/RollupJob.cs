@@ -7,7 +7,6 @@ using System.Reactive.Linq;
 using Replay.Common.Contracts.PowerShellExecution;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
-using Replay.Common.Implementation.Utilities.Exceptions;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.O3E;

@@ -15,7 +15,6 @@ using Replay.Core.Contracts.Events.EventDefinitions.RecoveryPointCheck;
 using Replay.Core.Contracts.Metadata.Cache;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Checks;
-using Replay.Core.Contracts.RecoveryPoints.Graph;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.Agents;
@@ -23,7 +22,6 @@ using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.Diagnostics;
 using Replay.Core.Implementation.GlobalSync;
 using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.BackupStorage;
-using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.ReplayVolume;
 using Replay.Localization.Base.Contracts;
 
 namespace Replay.Core.Implementation.RecoveryPoints.Checks

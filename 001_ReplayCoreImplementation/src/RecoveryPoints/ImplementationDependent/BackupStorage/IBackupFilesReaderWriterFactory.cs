@@ -1,5 +1,4 @@
 using Replay.Core.Contracts.Backup.Locations;
-using ContainersOperations = Replay.Common.Containers.Operations.V2.Containers;
 using Locations = Replay.Core.Contracts.Backup.Locations;
 
 namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.BackupStorage
