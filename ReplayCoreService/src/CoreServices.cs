@@ -69,6 +69,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.RecoveryPoints.IAgentsRecoveryPointsProvider), typeof(Implementation.RecoveryPoints.AgentsRecoveryPointsProvider));
             container.RegisterType(typeof(Contracts.Rollup.IRetentionPolicyRangeValidator), typeof(Implementation.Rollup.RetentionPolicyRangeValidator));
             container.RegisterType(typeof(Contracts.Mounts.IMountVerificationService), typeof(Implementation.Mounts.MountVerificationService));
+            // P5: the recovery point catalog (one instance for the Core) and the factory of its recovery points.
+            container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointsFactory), typeof(Implementation.RecoveryPoints.RecoveryPointsFactory));
+            container.RegisterSingleton(typeof(Implementation.RecoveryPoints.RecoveryPointsStorage));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));

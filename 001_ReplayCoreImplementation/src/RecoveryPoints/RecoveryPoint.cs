@@ -21,6 +21,8 @@ using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
 using Replay.Localization.Base.Contracts;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Logging;
+using LegacyStorageGroup = Replay.Core.Contracts.RecoveryPoints.Components.Exchange.LegacyStorageGroup;
+using MailStore = Replay.Core.Contracts.RecoveryPoints.Components.Exchange.MailStore;
 
 // ReSharper disable InconsistentNaming
 

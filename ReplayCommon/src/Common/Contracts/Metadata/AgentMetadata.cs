@@ -40,6 +40,9 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "isCluster")]
         public bool IsCluster { get; set; }
 
+        [DataMember(Name = "isClusterNode")]
+        public bool IsClusterNode { get; set; }
+
         [DataMember(Name = "isEc2Instance")]
         public bool IsEc2Instance { get; set; }
 

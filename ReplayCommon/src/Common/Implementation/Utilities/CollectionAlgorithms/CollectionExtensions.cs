@@ -82,5 +82,21 @@ namespace Replay.Common.Implementation.Utilities.CollectionAlgorithms
             TValue value;
             return dictionary.TryGetValue(key, out value) ? value : defaultValue;
         }
+
+        /// <summary>
+        /// A concurrent dictionary of the items, keyed and valued by the selectors; a repeated key throws.
+        /// </summary>
+        public static System.Collections.Concurrent.ConcurrentDictionary<TKey, TValue> ToConcurrentDictionary<TSource, TKey, TValue>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector, Func<TSource, TValue> valueSelector)
+        {
+            var result = new System.Collections.Concurrent.ConcurrentDictionary<TKey, TValue>();
+            foreach (var item in source)
+            {
+                if (!result.TryAdd(keySelector(item), valueSelector(item)))
+                {
+                    throw new ArgumentException("An item with the same key has already been added.");
+                }
+            }
+            return result;
+        }
     }
 }
