@@ -32,7 +32,6 @@ using Replay.Core.Implementation.Configuring;
 using Replay.Core.Implementation.Rollup;
 using Replay.Logging;
 using Replay.ServiceHost.Contracts.Configuration;
-using Replay.Core.Implementation.Repositories;
 
 namespace Replay.Core.Implementation.Oracle
 {

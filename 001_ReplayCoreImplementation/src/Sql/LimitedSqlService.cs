@@ -18,7 +18,6 @@ using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Implementation.Configuration;
-using Replay.Core.Implementation.Repositories;
 
 namespace Replay.Core.Implementation.Sql
 {

@@ -29,7 +29,6 @@ using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
-using Replay.Core.Implementation.Repositories;
 
 namespace Replay.Core.Implementation.Sql
 {

@@ -1,7 +1,6 @@
 using System;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Repositories;
-using Replay.Core.Implementation.Repositories;
 using Replay.Core.Contracts.Repositories.Exceptions;
 using Replay.Core.Contracts.Transfer;
 using Replay.Core.Contracts.Validation;

@@ -3,7 +3,6 @@ using Replay.Common.Contracts.Metadata;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Repositories;
-using Replay.Core.Implementation.Repositories;
 using Replay.Core.Contracts.Transfer;
 using Replay.Core.Contracts.Validation;
 using Replay.Core.Implementation.Transfer.Validation.Contracts;

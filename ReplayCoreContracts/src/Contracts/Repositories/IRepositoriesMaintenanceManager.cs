@@ -1,16 +1,6 @@
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Globalization;
-using System.Linq;
-using System.Threading;
-using ParallelExtensionsExtras.Extensions;
-using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
-using Replay.Core.Contracts.Agents;
-using Replay.Core.Contracts.BackgroundJobs;
-using Replay.Core.Contracts.Repositories;
 
-namespace Replay.Core.Implementation.Repositories
+namespace Replay.Core.Contracts.Repositories
 {
     public interface IRepositoriesMaintenanceManager
     {
