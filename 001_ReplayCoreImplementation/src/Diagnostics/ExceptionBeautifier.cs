@@ -14,7 +14,6 @@ using Replay.Common.Contracts.VirtualDiskDriver.Exceptions;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.O3E.Contracts;
-using Replay.Common.O3E.Contracts.Internal;
 using Replay.Common.VddkApi.Contracts;
 using Replay.Common.VddkApi.Contracts.Exceptions;
 using Replay.Common.VddkApi.Contracts.NativeTypes;

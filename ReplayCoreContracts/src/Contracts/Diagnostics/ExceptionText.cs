@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Runtime.Serialization;
 
 namespace Replay.Core.Contracts.Diagnostics
@@ -13,5 +14,17 @@ namespace Replay.Core.Contracts.Diagnostics
 
         [DataMember]
         public string Detail { get; set; }
+
+        private List<ExceptionText> _innerExceptions;
+
+        /// <summary>
+        /// Texts of nested exceptions shown beneath this one (for example each failed mail recipient).
+        /// </summary>
+        [DataMember]
+        public List<ExceptionText> InnerExceptions
+        {
+            get { return _innerExceptions ?? (_innerExceptions = new List<ExceptionText>()); }
+            set { _innerExceptions = value; }
+        }
     }
 }
