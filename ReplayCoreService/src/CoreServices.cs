@@ -21,6 +21,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Replay.Core.Implementation.Transfer.TransferBackupableService));
             // P2: the trace logs that can be switched on for a while.
             host.AddService(typeof(Replay.Core.Implementation.Logging.LoggingService));
+            // P2: readable texts of job and service errors.
+            container.RegisterType(typeof(Replay.Core.Contracts.Diagnostics.IExceptionBeautifier), typeof(Replay.Core.Implementation.Diagnostics.ExceptionBeautifier));
             // P1: the agents the Core knows and the agent events, one instance each for all their interfaces.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsStorage));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsServiceEvents));
