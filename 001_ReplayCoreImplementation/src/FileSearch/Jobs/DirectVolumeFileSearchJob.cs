@@ -7,6 +7,7 @@ namespace Replay.Core.Implementation.FileSearch.Jobs
     using System.Threading;
     using Replay.Common.Containers.Implementation.Buffers;
     using Replay.Common.Implementation.PathExtensions;
+    using Replay.Common.Implementation.Utilities;
     using Replay.Core.Contracts.BackgroundJobs;
     using Replay.Core.Contracts.FileSearch;
     using Replay.Core.Contracts.FileSearch.Jobs;
@@ -72,7 +73,7 @@ namespace Replay.Core.Implementation.FileSearch.Jobs
             Status = JobStatus.Running;
             Phase = FileSearchLocalization.JobPhaseStarting;
 
-            var masks = Request.FileMasks.Select(MaskToRegex).ToList();
+            var masks = Request.FileMasks.Select(FileMask.ToRegex).ToList();
             var locations = Request.Locations.Select(x => x ?? string.Empty).ToList();
 
             using (var mount = Request.VolumeImage.MountReadOnly(false))
@@ -176,12 +177,6 @@ namespace Replay.Core.Implementation.FileSearch.Jobs
         {
             var index = path.LastIndexOf('\\');
             return index < 0 ? string.Empty : path.Substring(0, index);
-        }
-
-        private static Regex MaskToRegex(string mask)
-        {
-            var pattern = "^" + Regex.Escape(mask ?? "*").Replace(@"\*", ".*").Replace(@"\?", ".") + "$";
-            return new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
 
         private static byte[] Read(IVolumeImageReadOnlyMount mount, long offset, int length)

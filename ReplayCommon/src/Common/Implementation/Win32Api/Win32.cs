@@ -4,13 +4,13 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Win32Api;
 using Replay.Common.Contracts.Win32Api.NativeTypes;
+using Replay.Common.Implementation.Utilities;
 using ComTypes = System.Runtime.InteropServices.ComTypes;
 
 namespace Replay.Common.Implementation.Win32Api
@@ -80,7 +80,7 @@ namespace Replay.Common.Implementation.Win32Api
         public void FindFilesByMultiplePatterns(string path, bool includeSubdirectories, StringCollection patterns, Func<Win32FindData, string, bool> callback,
             CancellationToken cancellationToken, WaitHandle proceed, FindFileStatistics statistics)
         {
-            var expressions = patterns.Select(ToRegex).ToList();
+            var expressions = patterns.Select(FileMask.ToRegex).ToList();
             var folders = new Stack<DirectoryInfo>();
             folders.Push(new DirectoryInfo(path));
             while (folders.Count > 0)
@@ -200,11 +200,6 @@ namespace Replay.Common.Implementation.Win32Api
             return root.Length == 0
                 || string.Equals(path, root, comparison)
                 || path.StartsWith(root + Path.DirectorySeparatorChar, comparison);
-        }
-
-        private static Regex ToRegex(string pattern)
-        {
-            return new Regex("^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
 
         private static Win32FindData ToFindData(FileInfo file)

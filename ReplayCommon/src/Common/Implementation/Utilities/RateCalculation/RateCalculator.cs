@@ -40,7 +40,7 @@ namespace Replay.Common.Implementation.Utilities.RateCalculation
             {
                 lock (_lock)
                 {
-                    return _elapsed.TotalSeconds > 0 ? _progress / _elapsed.TotalSeconds : 0;
+                    return Rate;
                 }
             }
         }
@@ -51,11 +51,16 @@ namespace Replay.Common.Implementation.Utilities.RateCalculation
             {
                 lock (_lock)
                 {
-                    var rate = _elapsed.TotalSeconds > 0 ? _progress / _elapsed.TotalSeconds : 0;
+                    var rate = Rate;
                     var left = _totalWork - _progress;
                     return rate > 0 && left > 0 ? TimeSpan.FromSeconds(Math.Min(left / rate, TimeSpan.MaxValue.TotalSeconds - 1)) : TimeSpan.Zero;
                 }
             }
+        }
+
+        private double Rate
+        {
+            get { return _elapsed.TotalSeconds > 0 ? _progress / _elapsed.TotalSeconds : 0; }
         }
 
         public void AddObservationPoint(DateTime time, double progress, double totalWork)
