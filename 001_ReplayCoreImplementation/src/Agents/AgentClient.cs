@@ -23,6 +23,7 @@ using Replay.Agent.Contracts.HyperV.Protection;
 using Replay.Agent.Contracts.Pairing;
 using Replay.Agent.Contracts.Rollback;
 using Replay.Agent.Contracts.Sql;
+using Replay.Agent.Contracts.Oracle;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.CommonOS;
