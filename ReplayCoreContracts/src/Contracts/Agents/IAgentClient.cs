@@ -46,7 +46,6 @@ namespace Replay.Core.Contracts.Agents
         ICloudTransferAgentClient GetCloudTransferAgentClient();
         GetVssWritersResponse GetWriters(TimeSpan snapshotTimeout, CancellationToken cancellationToken);
         void SetVolumeEnablement(VolumeName volumeName, VolumeEnablement enablement, CancellationToken cancellationToken);
-        void ConnectToO3EDevice(Guid snapshotSetId, O3EConnectionParameters connectionInfo);
         void DisableVolumeLogging(string volumeName, CancellationToken cancellationToken);
         void DeleteDriverChangeLogFile(string volumeName, string changeLogFile, CancellationToken cancellationToken);
         AgentSummaryMetadata GetClusterSummaryMetadata(MetadataCredentials metadataCredentials, CancellationToken cancellationToken);

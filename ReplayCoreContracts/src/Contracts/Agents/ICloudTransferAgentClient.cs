@@ -34,5 +34,6 @@ namespace Replay.Core.Contracts.Agents
 {
     public interface ICloudTransferAgentClient : ITransferAgentClient
     {
+        TransferProgressInfo GetDataTransferProgress(Guid snapshotSetId);
     }
 }

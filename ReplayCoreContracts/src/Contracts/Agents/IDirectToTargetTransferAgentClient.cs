@@ -34,5 +34,6 @@ namespace Replay.Core.Contracts.Agents
 {
     public interface IDirectToTargetTransferAgentClient : ITransferAgentClient
     {
+        TransferProgressInfo GetDataTransferProgress(Guid snapshotSetId);
     }
 }

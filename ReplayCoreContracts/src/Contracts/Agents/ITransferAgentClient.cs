@@ -46,6 +46,5 @@ namespace Replay.Core.Contracts.Agents
         void SetVolumeEnablement(Guid snapshotSetId, VolumeName volumeName, VolumeEnablement enablement, CancellationToken cancellationToken);
         void DeleteChangeLogsAndMarkClean(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
         IncompatibleProductCollection FindIncompatibleProducts(IncompatibleProductCollection knownIncompatibleProducts, CancellationToken cancellationToken);
-        TransferProgressInfo GetDataTransferProgress(Guid snapshotSetId);
     }
 }

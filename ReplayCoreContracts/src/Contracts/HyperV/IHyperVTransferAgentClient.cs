@@ -11,7 +11,7 @@ namespace Replay.Core.Contracts.HyperV
     /// <summary>
     /// Transfers the changed blocks of Hyper-V virtual machines through the agent of their host.
     /// </summary>
-    public interface IHyperVTransferAgentClient : ITransferAgentClient
+    public interface IHyperVTransferAgentClient
     {
         void MarkVolumesSnapshotsConsistencyLevel(VolumeName volumeName, bool isConsistent);
 
