@@ -62,7 +62,7 @@ namespace Replay.Core.Implementation.Metadata
             {
                 CoreId = CoreId,
                 HostName = GetHostName(),
-                Version = GetVersion().ToString(),
+                Version = GetVersion(),
                 OSVersion = Environment.OSVersion.VersionString,
                 OSPath = Environment.SystemDirectory,
                 IPAddresses = GetIpAddresses(),

@@ -40,5 +40,11 @@ namespace Replay.Agent.Client
         StringCollection GetOracleTnsNames(string arg0);
         AgentMetadata VerifyCredentials(MetadataCredentials arg0);
         bool VerifyOracleInstanceCredentials(InstanceCredentials arg0);
+        AgentMetadata GetCurrent(MetadataCredentials arg0);
+        AgentMetadata GetCurrentCluster(MetadataCredentials arg0);
+        AgentSummaryMetadata GetCurrentClusterSummary(MetadataCredentials arg0);
+        AgentSummaryMetadata GetCurrentSummary(MetadataCredentials arg0);
+        Task<Replay.Common.Contracts.Metadata.Storage.Deduplication.DeduplicationJobInfoCollection> StartGetCurrentDeduplicationJobs();
+        Task<Replay.Common.Contracts.CommonOS.Win32DiskPartitionCollection> StartGetWin32DiskPartitions();
     }
 }

@@ -37,5 +37,6 @@ namespace Replay.Agent.Client
         AgentPairingResult ResetConnection();
         Guid VerifyConnect();
         Guid VerifyConnectWithOptionalAuthentication();
+        Guid VerifyConnectWithOptionalAuthentication(string arg0);
     }
 }

@@ -33,5 +33,6 @@ namespace Replay.Agent.Client
     {
         Task StartDeleteDriverChangeLogFile(string arg0, string arg1);
         Task StartDisableVolumeLogging(string arg0);
+        Task<Replay.Agent.Contracts.DriverChangeLogs.ChangeLogsCollection> StartEnumerateDriverChangeLogs(string arg0);
     }
 }

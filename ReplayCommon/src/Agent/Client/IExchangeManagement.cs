@@ -35,5 +35,6 @@ namespace Replay.Agent.Client
         Stream ContinueTransmitFile(string arg0, string arg1);
         void EndTransmitFile(string arg0);
         Task<FileInformation> StartGetExchangeDllInfo(string arg0);
+        Replay.Common.Contracts.FileTransferring.FileTransmitResponse StartNewFileTransmitSession(Replay.Common.Contracts.FileTransferring.FileTransmitRequest arg0);
     }
 }

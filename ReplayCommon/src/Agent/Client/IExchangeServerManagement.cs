@@ -33,5 +33,6 @@ namespace Replay.Agent.Client
     {
         void CancelExchangeServerCommand();
         void ExecuteExchangeServerCommand(object arg0);
+        Replay.Agent.Contracts.Exchange.ExchangeServerCommandStatus GetExchangeServerCommandStatus();
     }
 }

@@ -34,5 +34,7 @@ namespace Replay.Agent.Client
         void PauseVolumesFilesProtection(object arg0);
         void ResumeVolumesFilesProtection(object arg0);
         void UnprotectVirtualMachineVolumes(object arg0);
+        Replay.Agent.Contracts.HyperV.Protection.FileIdInfo ProtectFile(string arg0);
+        Replay.Agent.Contracts.HyperV.Protection.FileIdInfo UpdateProtectedFile(string arg0);
     }
 }

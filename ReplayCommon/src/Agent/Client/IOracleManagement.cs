@@ -38,5 +38,6 @@ namespace Replay.Agent.Client
         Task StartOracleInstanceService(OracleInstanceMetadataCredentials arg0);
         void TruncateLogs(object arg0);
         void TruncateLogsForInstance(string arg0, object arg1);
+        EnableArchiveLogModeOnDatabaseResult SwitchOracleDatabaseToArchiveLogMode(OracleInstanceMetadataCredentials arg0);
     }
 }

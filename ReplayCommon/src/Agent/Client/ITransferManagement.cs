@@ -44,5 +44,6 @@ namespace Replay.Agent.Client
         Task StartSetVolumeEnablement(string arg0, string arg1, VolumeEnablement arg2);
         Task<Stream> StartStreamVolumePhysicalDisks(string arg0, string arg1);
         Task<TakeSnapshotResponse> StartTakeSnapshot(TakeSnapshotRequest arg0);
+        Task<ShadowCopyFilesCollection> StartGetShadowCopyFile(string arg0, string arg1);
     }
 }

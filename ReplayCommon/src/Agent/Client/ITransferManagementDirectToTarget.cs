@@ -45,5 +45,6 @@ namespace Replay.Agent.Client
         Task StartSetDriverMetadata(string arg0, string arg1, DriverMetadata arg2);
         Task StartSetVolumeEnablement(string arg0, string arg1, VolumeEnablement arg2);
         Task<TakeSnapshotResponse> StartTakeSnapshot(TakeSnapshotRequest arg0);
+        Stream GetWrittenIndividualSnapshotBitmap(string arg0, string arg1);
     }
 }

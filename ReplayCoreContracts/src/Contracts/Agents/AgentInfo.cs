@@ -61,6 +61,8 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "hasOracleInstance")]
         public bool HasOracleInstance { get; set; }
+        [DataMember(Name = "oracleHealthStatus")]
+        public Replay.Common.Contracts.Metadata.Oracle.Enums.OracleHealthStatus OracleHealthStatus { get; set; }
 
         [DataMember(Name = "hasSqlInstance")]
         public bool HasSqlInstance { get; set; }

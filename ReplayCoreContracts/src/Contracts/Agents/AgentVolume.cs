@@ -51,5 +51,7 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "sharedVhdxOwners")]
         public GuidCollection SharedVhdxOwners { get; set; }
+        [DataMember(Name = "volumeFiles")]
+        public Replay.Common.Contracts.Virtualization.HyperV.VolumeFilesCollection VolumeFiles { get; set; }
     }
 }

@@ -35,5 +35,9 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "volumeScheduleUpdateRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class VolumeScheduleUpdateRequest
     {
+        [DataMember(Name = "volumeNames")]
+        public GuidNameCollection VolumeNames { get; set; }
+        [DataMember(Name = "scheduleConfiguration")]
+        public Replay.Core.Contracts.Transfer.TransferSchedule.TransferScheduleConfiguration ScheduleConfiguration { get; set; }
     }
 }

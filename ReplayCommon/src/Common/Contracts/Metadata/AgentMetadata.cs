@@ -99,5 +99,11 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "oracleMetadata")]
         public OracleMetadata OracleMetadata { get; set; }
+        [DataMember(Name = "processors")]
+        public Replay.Common.Contracts.Metadata.System.ProcessorCollection Processors { get; set; }
+        [DataMember(Name = "hyperVServerMetadata")]
+        public Replay.Common.Contracts.Virtualization.HyperV.HyperVServerSummary HyperVServerMetadata { get; set; }
+        [DataMember(Name = "esxServerMetadata")]
+        public Replay.Common.Contracts.Virtualization.ESXi.EsxServerSummary EsxServerMetadata { get; set; }
     }
 }

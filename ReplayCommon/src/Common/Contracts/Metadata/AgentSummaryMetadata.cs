@@ -55,5 +55,9 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "sqlSummaryMetadata")]
         public Sql.SqlSummaryMetadata SqlSummaryMetadata { get; set; }
+        [DataMember(Name = "hyperVServerMetadata")]
+        public Replay.Common.Contracts.Virtualization.HyperV.HyperVServerSummary HyperVServerMetadata { get; set; }
+        [DataMember(Name = "esxServerMetadata")]
+        public Replay.Common.Contracts.Virtualization.ESXi.EsxServerSummary EsxServerMetadata { get; set; }
     }
 }

@@ -45,7 +45,13 @@ namespace Replay.Common.Contracts.Metadata
         public string TorritixServiceTag { get; set; }
 
         [DataMember(Name = "version")]
-        public string Version { get; set; }
+        public Version Version { get; set; }
+        [DataMember(Name = "osArchitecture")]
+        public ProcessorArchitecture OSArchitecture { get; set; }
+        [DataMember(Name = "disks")]
+        public DisksCollection Disks { get; set; }
+        [DataMember(Name = "volumes")]
+        public VolumesCollection Volumes { get; set; }
 
         [DataMember(Name = "virtualMachineType")]
         public VirtualMachineType VirtualMachineType { get; set; }

@@ -35,6 +35,12 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "oSSupportsDeduplication")]
         public bool OSSupportsDeduplication { get; set; }
 
+        [DataMember(Name = "osArchitecture")]
+        public ProcessorArchitecture OSArchitecture { get; set; }
+        [DataMember(Name = "disks")]
+        public DisksCollection Disks { get; set; }
+        [DataMember(Name = "volumes")]
+        public VolumesCollection Volumes { get; set; }
         [DataMember(Name = "virtualMachineType")]
         public VirtualMachineType VirtualMachineType { get; set; }
     }

@@ -18,5 +18,7 @@ namespace Replay.Common.Contracts.Transfer
     [DataContract(Name = "getVssWritersResponse", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class GetVssWritersResponse
     {
+        [DataMember(Name = "writers")]
+        public Collection<VssWriter> Writers { get; set; }
     }
 }

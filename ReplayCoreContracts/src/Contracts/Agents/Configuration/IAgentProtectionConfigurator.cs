@@ -44,5 +44,6 @@ namespace Replay.Core.Contracts.Agents.Configuration
         void PopulateMissingDriverIds(VolumesCollection volumes);
         void SetOrUpdateStorageConfiguration(AgentProtectionStorageConfiguration storageConfiguration, bool abilityToChangeRepository);
         void ReconnectVolumes(VolumesCollection volumes);
+        void SetOrUpdateSchedule(GuidNameCollection volumeNames, Replay.Core.Contracts.Transfer.TransferSchedule.TransferScheduleConfiguration schedule, bool rewriteSchedule = false);
     }
 }

@@ -22,5 +22,7 @@ namespace Replay.Common.Contracts.Metadata.Cluster
 
         [DataMember(Name = "nodes")]
         public ClusterNodesCollection Nodes { get; set; } = new ClusterNodesCollection();
+        [DataMember(Name = "clusterQuorumVolume")]
+        public ClusterQuorumVolume ClusterQuorumVolume { get; set; }
     }
 }

@@ -14,6 +14,7 @@ namespace Replay.Common.Contracts.Metadata.Storage
         public Volume()
         {
             MountPoints = new List<string>();
+            DiskNumbers = new List<uint>();
         }
 
         [DataMember]
@@ -54,5 +55,26 @@ namespace Replay.Common.Contracts.Metadata.Storage
         /// </summary>
         [DataMember]
         public bool IsSingleInstanceStorageEnabled { get; set; }
+
+        /// <summary>
+        /// Gets or sets the id of the volume in the agent's change tracking driver; null while the driver does not track it.
+        /// </summary>
+        [DataMember]
+        public Guid? DriverId { get; set; }
+
+        [DataMember]
+        public bool IsReadOnly { get; set; }
+
+        /// <summary>
+        /// Gets or sets the numbers of the disks that the volume lies on.
+        /// </summary>
+        [DataMember]
+        public List<uint> DiskNumbers { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether a repository of the Core lies on the volume.
+        /// </summary>
+        [DataMember]
+        public bool ContainsRepository { get; set; }
     }
 }

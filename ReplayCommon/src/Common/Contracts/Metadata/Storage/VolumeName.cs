@@ -63,6 +63,14 @@ namespace Replay.Common.Contracts.Metadata.Storage
             return GuidName == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(GuidName);
         }
 
+        /// <summary>
+        /// Gets the GUID name escaped for use as one segment of a URL path.
+        /// </summary>
+        public string UrlEncode()
+        {
+            return global::System.Uri.EscapeDataString(GuidName ?? string.Empty);
+        }
+
         public override string ToString()
         {
             return string.IsNullOrEmpty(DisplayName) ? GuidName : DisplayName;
