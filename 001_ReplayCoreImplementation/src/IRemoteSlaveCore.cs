@@ -34,7 +34,7 @@ namespace Replay.Core.Implementation
         RemoteSlaveCoreConfiguration RemoteSlaveCoreConfiguration { get; }
         Uri Uri { get; }
         IRemoteReplicatedSlaveAgent FindReplicatedAgentByIdWithVerify(Guid agentId);
-        RemoteSlaveCoreInfo GetInfo(bool forceRefresh);
+        RemoteSlaveCoreInfo GetInfo(bool forceRefresh = false);
         ReplicationCoreSummaryInfo GetSummaryInfo();
         ReplicationPairingStatus GetPairingStatus(bool forceRefresh);
         void Delete();

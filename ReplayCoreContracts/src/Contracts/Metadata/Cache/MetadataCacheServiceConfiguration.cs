@@ -28,6 +28,19 @@ namespace Replay.Core.Contracts.Metadata.Cache
     [DataContract(Name = "metadataCacheServiceConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class MetadataCacheServiceConfiguration
     {
+        public MetadataCacheServiceConfiguration()
+        {
+            AgentMetadataUpdatePeriod = TimeSpan.FromHours(1);
+            ConnectionErrorUpdatePeriod = TimeSpan.FromMinutes(5);
+            CoreMetadataUpdatePeriod = TimeSpan.FromHours(1);
+            MinIntervalBetweenAgentMetadataUpdates = TimeSpan.FromSeconds(10);
+        }
+
+        /// <summary>
+        /// Gets or sets the least time between the scheduled metadata updates of two agents; zero updates every agent on the plain period.
+        /// </summary>
+        [DataMember(Name = "minIntervalBetweenAgentMetadataUpdates")]
+        public TimeSpan MinIntervalBetweenAgentMetadataUpdates { get; set; }
         [DataMember(Name = "agentMetadataUpdatePeriod")]
         public TimeSpan AgentMetadataUpdatePeriod { get; set; }
 
