@@ -24,7 +24,7 @@ namespace Replay.Core.Tests.P11
 
             public IEventGenerator EventGenerator { get { return null; } }
 
-            public ScheduleConfiguration DefaultTransferSchedule { get { return null; } }
+            public Replay.Core.Contracts.Transfer.TransferSchedule.TransferScheduleConfiguration DefaultTransferSchedule { get { return null; } }
         }
 
         private sealed class FakeSizeCalculator : IRepositorySizeCalculator

@@ -23,7 +23,7 @@ namespace Replay.Core.Tests.P5
 
             public IEventGenerator EventGenerator { get { return null; } }
 
-            public Replay.Core.Contracts.Scheduling.ScheduleConfiguration DefaultTransferSchedule { get { return null; } }
+            public Replay.Core.Contracts.Transfer.TransferSchedule.TransferScheduleConfiguration DefaultTransferSchedule { get { return null; } }
         }
 
         private static RetentionPolicy LongerThanDefault()

@@ -30,7 +30,7 @@ namespace Replay.Core.Implementation.BackgroundJobs
 
         public event EventHandler<BackgroundJobEventArgs> JobCompleted;
 
-        public IEnumerable<IBackgroundJob> ActiveJobs
+        public ICollection<IBackgroundJob> ActiveJobs
         {
             get
             {

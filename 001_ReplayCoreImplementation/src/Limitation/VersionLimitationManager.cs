@@ -50,9 +50,19 @@ namespace Replay.Core.Implementation.Limitation
         /// <summary>
         /// A new schedule each time (callers keep and change it): one transfer an hour, all day.
         /// </summary>
-        public ScheduleConfiguration DefaultTransferSchedule
+        public Replay.Core.Contracts.Transfer.TransferSchedule.TransferScheduleConfiguration DefaultTransferSchedule
         {
-            get { return new HourlyScheduleConfiguration { Interval = DefaultTransferInterval }; }
+            get
+            {
+                var schedule = Replay.Core.Contracts.Transfer.TransferSchedule.TransferScheduleConfigurationFactory.Create(false);
+                foreach (DayOfWeek day in Enum.GetValues(typeof(DayOfWeek)))
+                {
+                    schedule[day].TransferScheduleItems.Add(
+                        new Replay.Core.Contracts.Transfer.TransferSchedule.IntervalTransferScheduleItem(TimeSpan.Zero, new TimeSpan(23, 59, 59), DefaultTransferInterval));
+                }
+
+                return schedule;
+            }
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
             {
                 AgentId = agentId,
                 AgentDisplayName = GetAgentDisplayName(agentId, images),
-                RecoveryPointCount = recoveryPoints.Count,
+                RecoveryPointCount = (uint)recoveryPoints.Count,
                 ProtectedDataBytes = images.Aggregate(0UL, (sum, x) => sum + x.Size),
                 IsEncryptedByRepository = images.Any(x => !string.IsNullOrEmpty(x.EncryptionKeyId)),
                 IsEC2Instance = recoveryPoints.Any(x => x.IsFromEC2Instance)

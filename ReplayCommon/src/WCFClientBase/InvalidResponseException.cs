@@ -24,9 +24,20 @@ namespace WCFClientBase
         {
         }
 
+        public InvalidResponseException(string message, System.Net.HttpStatusCode statusCode)
+            : base(message)
+        {
+            StatusCode = statusCode;
+        }
+
         protected InvalidResponseException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
         }
+
+        /// <summary>
+        /// Gets the HTTP status of the response.
+        /// </summary>
+        public System.Net.HttpStatusCode StatusCode { get; private set; }
     }
 }

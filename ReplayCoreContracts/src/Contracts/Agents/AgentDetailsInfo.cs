@@ -45,7 +45,7 @@ namespace Replay.Core.Contracts.Agents
         public bool IsSuitableForVirtualStandbyExport { get; set; }
 
         [DataMember(Name = "lastSnapshot")]
-        public DateTime LastSnapshot { get; set; }
+        public DateTime? LastSnapshot { get; set; }
 
         [DataMember(Name = "metadata")]
         public AgentMetadata Metadata { get; set; }

@@ -134,7 +134,7 @@ namespace Replay.Core.Contracts.Agents
         public ulong ProtectedDataBytes { get; set; }
 
         [DataMember(Name = "recoveryPointCount")]
-        public int RecoveryPointCount { get; set; }
+        public uint RecoveryPointCount { get; set; }
 
         [DataMember(Name = "recoveryPointsOnly")]
         public bool RecoveryPointsOnly { get; set; }

@@ -30,6 +30,8 @@ namespace Replay.Core.Contracts.Agents
 
         public AgentIsOfflineException(string message) : base(message) { }
 
+        public AgentIsOfflineException(Exception innerException) : base(innerException == null ? null : innerException.Message, innerException) { }
+
         public AgentIsOfflineException(string message, Exception innerException) : base(message, innerException) { }
 
         protected AgentIsOfflineException(System.Runtime.Serialization.SerializationInfo info, StreamingContext context) : base(info, context) { }

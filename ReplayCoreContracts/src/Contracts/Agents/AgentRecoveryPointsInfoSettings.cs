@@ -45,16 +45,16 @@ namespace Replay.Core.Contracts.Agents
         public bool IsEncryptedByRepository { get; set; }
 
         [DataMember(Name = "newestDateTimestamp")]
-        public DateTime NewestDateTimestamp { get; set; }
+        public DateTime? NewestDateTimestamp { get; set; }
 
         [DataMember(Name = "oldestDateTimestamp")]
-        public DateTime OldestDateTimestamp { get; set; }
+        public DateTime? OldestDateTimestamp { get; set; }
 
         [DataMember(Name = "protectedDataBytes")]
-        public long ProtectedDataBytes { get; set; }
+        public ulong ProtectedDataBytes { get; set; }
 
         [DataMember(Name = "recoveryPointCount")]
-        public int RecoveryPointCount { get; set; }
+        public uint RecoveryPointCount { get; set; }
 
         [DataMember(Name = "repositoryId")]
         public Guid RepositoryId { get; set; }

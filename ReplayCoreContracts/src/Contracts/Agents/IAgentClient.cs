@@ -88,5 +88,6 @@ namespace Replay.Core.Contracts.Agents
         OracleMetadata GetOracleMetadata(MetadataCredentials metadataCredentials);
         void ShutdownOracleInstances(OracleInstanceMetadataCredentialsCollection instances);
         void OpenDatabasesAfterRestore(OracleInstanceMetadataCredentialsCollection instances);
+        Replay.Agent.Contracts.DriverChangeLogs.ChangeLogsCollection EnumerateDriverChangeLogs(string volumeName, CancellationToken cancellationToken);
     }
 }

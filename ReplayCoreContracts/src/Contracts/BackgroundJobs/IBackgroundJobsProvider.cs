@@ -11,7 +11,7 @@ namespace Replay.Core.Contracts.BackgroundJobs
         /// <summary>
         /// Jobs that are queued or running.
         /// </summary>
-        IEnumerable<IBackgroundJob> ActiveJobs { get; }
+        ICollection<IBackgroundJob> ActiveJobs { get; }
 
         /// <summary>
         /// Infos of active and recently completed jobs.

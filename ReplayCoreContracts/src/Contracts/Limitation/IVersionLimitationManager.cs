@@ -21,6 +21,6 @@ namespace Replay.Core.Contracts.Limitation
         /// <summary>
         /// The transfer schedule that a new protection group gets when none is given.
         /// </summary>
-        ScheduleConfiguration DefaultTransferSchedule { get; }
+        Replay.Core.Contracts.Transfer.TransferSchedule.TransferScheduleConfiguration DefaultTransferSchedule { get; }
     }
 }

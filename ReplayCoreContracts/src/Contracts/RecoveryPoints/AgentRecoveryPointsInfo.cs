@@ -17,7 +17,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
         public string AgentDisplayName { get; set; }
 
         [DataMember]
-        public int RecoveryPointCount { get; set; }
+        public uint RecoveryPointCount { get; set; }
 
         /// <summary>
         /// Gets or sets the creation time of the newest recovery point; null when there is none.

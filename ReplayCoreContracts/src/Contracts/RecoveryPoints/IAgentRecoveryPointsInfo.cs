@@ -12,7 +12,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
 
         string AgentDisplayName { get; }
 
-        int RecoveryPointCount { get; }
+        uint RecoveryPointCount { get; }
 
         DateTime? NewestDateTimestamp { get; }
 

@@ -14,5 +14,9 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "priority")]
         public AgentReplicationPriority Priority { get; set; }
+        [DataMember(Name = "replicatedAgentName")]
+        public string ReplicatedAgentName { get; set; }
+        [DataMember(Name = "remoteCoreSummaryInfo")]
+        public RemoteCoreSummaryInfo RemoteCoreSummaryInfo { get; set; }
     }
 }

@@ -12,5 +12,6 @@ namespace Replay.Core.Contracts.Repositories
         TRepository this[string name] { get; }
 
         TRepository FindByName(string name);
+        TRepository GetValueOrDefault(Guid id);
     }
 }

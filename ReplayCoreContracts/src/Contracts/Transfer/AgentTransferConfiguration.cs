@@ -70,7 +70,7 @@ namespace Replay.Core.Contracts.Transfer
         public ulong MaxSegmentSize { get; set; }
 
         [DataMember(Name = "transferDataServerPort")]
-        public int TransferDataServerPort { get; set; }
+        public uint TransferDataServerPort { get; set; }
 
         [DataMember(Name = "networkReadTimeout")]
         public TimeSpan NetworkReadTimeout { get; set; }

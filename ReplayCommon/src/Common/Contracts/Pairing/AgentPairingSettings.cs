@@ -32,5 +32,8 @@ namespace Replay.Common.Contracts.Pairing
 
         [DataMember(Name = "serializedClientCertificate")]
         public string SerializedClientCertificate { get; set; }
+
+        [DataMember(Name = "o3eCredentials")]
+        public CommonO3ECredentials O3ECredentials { get; set; }
     }
 }

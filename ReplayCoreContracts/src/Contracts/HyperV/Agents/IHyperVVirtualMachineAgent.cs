@@ -37,5 +37,6 @@ namespace Replay.Core.Contracts.HyperV.Agents
         void ConfigureSettings(IHyperVServerAgent parentSever);
         void UpdateProtectedFiles(IEnumerable<Guid> snapshotSetIds);
         void RemoveObsoleteVolumeFiles(IEnumerable<Guid> snapshotSetIds, ICollection<VolumeName> volumeNames);
+        bool HasVolumesLocatedOnRemoteServer(Guid smbServerAgentId);
     }
 }

@@ -30,6 +30,9 @@ namespace Replay.Common.O3E.Phantom.Contracts
 {
     public static class O3EConstants
     {
+        /// <summary>The fewest processor cores a machine needs to deduplicate its own data before sending it.</summary>
+        public const int MinimumNumberOfCoresForClientSideDeduplication = 4;
+
         /// <summary>Size of an O3E block, the unit that encrypted records are stored in.</summary>
         public const uint BlockSize = 32768;
 

@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Core.Contracts.Repositories.Exceptions;
 
-namespace Replay.Core.Contracts.Repositories.Exceptions
+namespace Replay.Core.Contracts.Repositories
 {
     /// <summary>
     /// The repository only receives replicated recovery points and cannot be used this way.
