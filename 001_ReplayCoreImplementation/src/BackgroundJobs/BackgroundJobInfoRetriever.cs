@@ -126,7 +126,7 @@ namespace Replay.Core.Implementation.BackgroundJobs
 				predicates.Add(info => jobSummaryRegex.IsMatch(info.Summary));
 			}
 
-			if (searchParameters.JobStatusFlags != BackgroundJobStatusFlags.All)
+			if (searchParameters.JobStatusFlags != JobStatusFlags.All)
 			{
 				IEnumerable<JobStatus> jobStatuses = JobStatusesHelper.GetStatusesFromFlags(searchParameters.JobStatusFlags);
 
@@ -205,7 +205,7 @@ namespace Replay.Core.Implementation.BackgroundJobs
 			// Jobs that are not completed are searched only when at least one AllReady flag is
 			// requested. Otherwise only completed jobs are searched.
 			ICollection<BackgroundJobInfo> collection =
-				(searchParameters.JobStatusFlags & BackgroundJobStatusFlags.AllReady) != 0
+				(searchParameters.JobStatusFlags & JobStatusFlags.AllReady) != 0
 					? _jobsProvider.AllJobsInfo
 					: _jobsProvider.CompletedJobsInfo;
 			Func<BackgroundJobInfo, bool> filterPredicate = GetJobFilterPredicate(searchParameters);

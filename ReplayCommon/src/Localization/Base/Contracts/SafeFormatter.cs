@@ -43,5 +43,13 @@ namespace Replay.Localization.Base.Contracts
         {
             return Format((IFormatProvider)culture, format, args);
         }
+
+        /// <summary>
+        /// Formats the text with the culture given, as <see cref="Format(IFormatProvider, string, object[])"/> does.
+        /// </summary>
+        public static string Format(this string format, IFormatProvider provider, params object[] args)
+        {
+            return Format(provider, format, args);
+        }
     }
 }
