@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using Replay.Common.Contracts.ApplicationId;
 using Replay.Common.Contracts.CollectionDataContracts;
-using Replay.Common.Contracts.CollectionDataContracts.Collections;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Containers.Implementation.Collections;

@@ -49,6 +49,14 @@ namespace Replay.Core.Contracts.Storage
         [DataMember]
         public int MaxConnectionPoolSize { get; set; }
 
+        /// <summary>
+        /// A copy of these settings.
+        /// </summary>
+        public DatabaseServerConnectionSettings Clone()
+        {
+            return (DatabaseServerConnectionSettings)MemberwiseClone();
+        }
+
         public bool Equals(DatabaseServerConnectionSettings other)
         {
             return other != null &&

@@ -36,5 +36,15 @@ namespace Replay.Core.Contracts.Storage
 
         [DataMember]
         public TimeSpan RetrySetupConnectionPeriod { get; set; }
+
+        /// <summary>
+        /// A copy whose connection settings are a copy too, so that changing it leaves this one as it is.
+        /// </summary>
+        public DatabaseStorageConfiguration Clone()
+        {
+            var clone = (DatabaseStorageConfiguration)MemberwiseClone();
+            clone.ConnectionSettings = ConnectionSettings == null ? null : ConnectionSettings.Clone();
+            return clone;
+        }
     }
 }

@@ -11,6 +11,11 @@ namespace Replay.ServiceHost.Implementation.Services
     {
         public bool IsInitialized { get; private set; }
 
+        /// <summary>
+        /// True once Dispose has been called.
+        /// </summary>
+        protected bool IsDisposed { get; private set; }
+
         public virtual void Initialize()
         {
             IsInitialized = true;
@@ -18,12 +23,24 @@ namespace Replay.ServiceHost.Implementation.Services
 
         public virtual void Dispose()
         {
+            IsDisposed = true;
             Dispose(true);
             GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)
         {
+        }
+
+        /// <summary>
+        /// Throws <see cref="ObjectDisposedException"/> when the service has been disposed.
+        /// </summary>
+        protected void ThrowIfDisposed()
+        {
+            if (IsDisposed)
+            {
+                throw new ObjectDisposedException(GetType().Name);
+            }
         }
     }
 }

@@ -55,12 +55,6 @@ namespace Replay.Common.Implementation.Utilities.CollectionAlgorithms
             return -1;
         }
 
-        /// <summary>True for a null or empty sequence.</summary>
-        public static bool IsNullOrEmpty<T>(this IEnumerable<T> source)
-        {
-            return source == null || !source.Any();
-        }
-
         /// <summary>A list that holds the one item.</summary>
         public static List<T> WrapToList<T>(this T item)
         {
