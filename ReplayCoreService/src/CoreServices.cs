@@ -137,6 +137,23 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Reporting.IReportCommandsFactory), typeof(Implementation.Reporting.ReportCommandsFactory));
             container.RegisterSingleton(typeof(Implementation.Reporting.DoneReportsStorage));
             container.RegisterType(typeof(Implementation.Reporting.IReportBuilder), typeof(Implementation.Reporting.ReportBuilder));
+            // P2: the database the Core keeps events and the job history in (its service, accounts and connection;
+            // without a reachable MongoDB server the storage logs it and tries again on its timer), the SNMP agent.
+            container.RegisterType(typeof(Implementation.Storage.IMongoNamingSupply), typeof(Implementation.Storage.MongoNamingSupply));
+            host.AddService(typeof(Implementation.Storage.MongoServiceController));
+            host.AddService(typeof(Implementation.Storage.UserManagement.MongoUserAccountsManager));
+            host.AddService(typeof(Implementation.Storage.MongoDatabaseStorageService));
+            container.RegisterInstance(typeof(Contracts.Events.IEventResourceManager), new Implementation.Events.EventResourceManager(
+                "Replay.Core.Contracts.Events.EventDefinitions.EventTexts", "Replay.Core.Contracts.dll", container.Resolve<Replay.Localization.Base.Contracts.ILocalizationService>()));
+            container.RegisterType(typeof(Implementation.Events.IEventRecordQueryBuilder), typeof(Implementation.Events.EventRecordQueryBuilder));
+            host.AddService(typeof(Implementation.Events.EventsStorageService));
+            host.AddService(typeof(Implementation.Reporting.ReportsStorageService));
+            // P2: background jobs (the running and finished jobs, building a job from its request, the job history writers and queries).
+            container.RegisterSingleton(typeof(Implementation.BackgroundJobs.ActiveBackgroundJobsOrganizer));
+            container.RegisterSingleton(typeof(Implementation.BackgroundJobs.CompletedBackgroundJobsInfoOrganizer));
+            container.RegisterType(typeof(Contracts.BackgroundJobs.IBackgroundJobInstanceBuilder), typeof(Implementation.BackgroundJobs.BackgroundJobInstanceBuilder));
+            container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoWritersFactory), typeof(Implementation.BackgroundJobs.BackgroundJobInfoWritersFactory));
+            container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoRetriever), typeof(Implementation.BackgroundJobs.BackgroundJobInfoRetriever));
 
             // P8: network names, Hyper-V WMI connections and failover clusters, the SQLite database clients.
             container.RegisterType(typeof(Common.Implementation.Utilities.INetworkHelper), typeof(Common.Implementation.Utilities.NetworkHelper));
