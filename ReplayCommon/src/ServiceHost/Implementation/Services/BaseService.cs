@@ -21,8 +21,16 @@ namespace Replay.ServiceHost.Implementation.Services
             IsInitialized = true;
         }
 
+        /// <summary>
+        /// Disposes the service once; later calls do nothing.
+        /// </summary>
         public virtual void Dispose()
         {
+            if (IsDisposed)
+            {
+                return;
+            }
+
             IsDisposed = true;
             Dispose(true);
             GC.SuppressFinalize(this);
