@@ -1,5 +1,4 @@
 using Replay.Core.Contracts.AutoReporting;
-using Replay.Core.Contracts.Exceptions;
 using Replay.Core.Contracts.Reporting;
 using Replay.Core.Contracts.Scheduling;
 using Replay.Localization.Base.Contracts;

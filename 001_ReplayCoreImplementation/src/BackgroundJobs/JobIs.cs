@@ -5,7 +5,7 @@ namespace Replay.Core.Implementation.BackgroundJobs
 
 	using Contracts.BackgroundJobs;
 
-	using Reporting.Contracts;
+	using Replay.Reporting.Contracts;
 
 	using System.Diagnostics.CodeAnalysis;
 

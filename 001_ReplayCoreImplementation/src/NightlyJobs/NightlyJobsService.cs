@@ -5,6 +5,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
+using Replay.Common.Implementation.TaskParallelLibraryExtensions;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.Exceptions;
 using Replay.Core.Implementation.BackgroundJobs;
@@ -269,7 +270,7 @@ namespace Replay.Core.Implementation.NightlyJobs
 
             if (hasChanges)
             {
-                _eventGenerator.GenerateEvent<NightlyJobsSettingsUpdatedEvent, EventDetailsInfo>(new EventDetailsInfo { AgentIds = new[] { agentId } });
+                _eventGenerator.GenerateEvent<NightlyJobsSettingsUpdatedEvent, EventDetailsInfo>(new EventDetailsInfo { AgentIds = new AgentIdsCollection { agentId } });
             }
         }
 
@@ -304,7 +305,7 @@ namespace Replay.Core.Implementation.NightlyJobs
                 var detailsInfo = new NightlyJobConfigurationSetupDetailsInfo(jobId.ToLocalizedString(), agentName) { ErrorDetails = new ServerError(ex) };
                 if (agentId != default(Guid))
                 {
-                    detailsInfo.AgentIds = new List<Guid> { agentId };
+                    detailsInfo.AgentIds = new AgentIdsCollection { agentId };
                 }
 
                 _eventGenerator.GenerateEvent<NightlyJobConfigurationSetupFailedEvent, NightlyJobConfigurationSetupDetailsInfo>(detailsInfo);
