@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
 
-namespace Replay.Common.Contracts.Metadata.Storage
+namespace Replay.Agent.Contracts.Transfer
 {
     /// <summary>
     /// The physical disks of a volume.

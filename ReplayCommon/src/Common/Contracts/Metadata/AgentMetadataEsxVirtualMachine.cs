@@ -1,7 +1,6 @@
 using System.Runtime.Serialization;
-using Replay.Common.Contracts.Metadata;
 
-namespace Replay.Common.Contracts.Virtualization.ESXi
+namespace Replay.Common.Contracts.Metadata
 {
     /// <summary>
     /// Metadata of an ESXi virtual machine protected without an agent: what its server reports of it.

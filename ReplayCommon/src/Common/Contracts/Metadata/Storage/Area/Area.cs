@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Metadata.Storage.Area
+{
+    [DataContract(Name = "area", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class Area
+    {
+        [DataMember]
+        public ulong Offset { get; set; }
+
+        [DataMember]
+        public ulong Length { get; set; }
+    }
+}

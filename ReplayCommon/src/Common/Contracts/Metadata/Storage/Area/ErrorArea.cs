@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Metadata.Storage.Area
+{
+    [DataContract(Name = "errorArea", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class ErrorArea : Area
+    {
+    }
+}
