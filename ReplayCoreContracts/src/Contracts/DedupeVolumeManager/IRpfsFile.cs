@@ -28,6 +28,11 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
         void Flush();
 
         /// <summary>
+        /// Deletes the file from its volume; refused while other callers hold it open.
+        /// </summary>
+        void Delete();
+
+        /// <summary>
         /// Copies the file into a new file of the given capacity, reporting the bytes copied so far.
         /// </summary>
         IRpfsFile Clone(Action<ulong> progressCallback, ulong capacity);

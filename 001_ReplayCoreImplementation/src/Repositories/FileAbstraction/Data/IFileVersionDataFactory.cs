@@ -9,7 +9,11 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Data
     {
         IFileVersionDataReader CreateReader(IFileVersionIndexReader indexReader, string encryptionKeyId);
 
+        IFileVersionDataWriter CreateWriter(IFileVersionIndexWriter indexWriter, bool compress, bool dedupe, string encryptionKeyId);
+
         IFileVersionDataReaderWriter CreateReaderWriter(IFileVersionIndexReaderWriter indexReaderWriter, bool compress, bool dedupe, string encryptionKeyId);
+
+        IFileVersionRawDataReader CreateRawReader(IFileVersionIndexReader indexReader);
 
         IFileVersionRawDataWriter CreateRawWriter(IFileVersionIndexWriter indexWriter);
     }

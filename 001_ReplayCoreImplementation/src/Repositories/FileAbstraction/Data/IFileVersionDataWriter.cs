@@ -9,7 +9,7 @@ using Replay.Logging;
 
 namespace Replay.Core.Implementation.Repositories.FileAbstraction.Data
 {
-    public interface IFileVersionDataWriter
+    public interface IFileVersionDataWriter : IFileVersionDataWriterBase
     {
         Task StartWrite(IBuffer<byte> data, ulong blockOffset, uint blockLength);
 

@@ -10,7 +10,7 @@ using Replay.Logging;
 
 namespace Replay.Core.Implementation.Repositories.FileAbstraction.Data
 {
-    public interface IFileVersionRawDataWriter
+    public interface IFileVersionRawDataWriter : IFileVersionDataWriterBase
     {
         Task StartWrite(IBuffer<byte> data, IBuffer<ulong> blockOffsets, IBuffer<RecordMetadata> meta, uint recordCount);
 

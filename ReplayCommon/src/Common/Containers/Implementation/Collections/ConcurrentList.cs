@@ -19,6 +19,11 @@ namespace Replay.Common.Containers.Implementation.Collections
             _items = new List<T>();
         }
 
+        public ConcurrentList(int capacity)
+        {
+            _items = new List<T>(capacity);
+        }
+
         public ConcurrentList(IEnumerable<T> items)
         {
             _items = new List<T>(items);
