@@ -12,7 +12,7 @@ using Replay.Common.Contracts.Metadata.Sql;
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "agentMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class AgentMetadata
+    public class AgentMetadata : CommonMetadata
     {
         public AgentMetadata()
         {
@@ -27,9 +27,6 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "osArchitecture")]
         public Replay.Common.Contracts.Metadata.System.ProcessorArchitecture OSArchitecture { get; set; }
-
-        [DataMember(Name = "physicalMemory")]
-        public ulong PhysicalMemory { get; set; }
 
         [DataMember(Name = "disks")]
         public Replay.Common.Contracts.Metadata.Storage.DisksCollection Disks { get; set; }
@@ -69,9 +66,6 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "isSqlServerInstalled")]
         public bool IsSqlServerInstalled { get; set; }
-
-        [DataMember(Name = "networkAdapters")]
-        public NetworkAdapterCollection NetworkAdapters { get; set; }
 
         [DataMember(Name = "oSPath")]
         public string OSPath { get; set; }

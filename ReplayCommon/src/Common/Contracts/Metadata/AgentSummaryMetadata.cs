@@ -15,7 +15,7 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "agentSummaryMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class AgentSummaryMetadata
+    public class AgentSummaryMetadata : CommonSummaryMetadata
     {
         [DataMember(Name = "clusterMetadata")]
         public Replay.Common.Contracts.Metadata.Cluster.ClusterMetadata ClusterMetadata { get; set; }

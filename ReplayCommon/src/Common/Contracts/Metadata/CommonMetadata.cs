@@ -15,7 +15,7 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "commonMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class CommonMetadata : ICommonMetadata
+    public class CommonMetadata : CommonSummaryMetadata, ICommonMetadata
     {
         [DataMember(Name = "networkAdapters")]
         public NetworkAdapterCollection NetworkAdapters { get; set; }

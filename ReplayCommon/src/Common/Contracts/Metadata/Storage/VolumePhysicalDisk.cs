@@ -22,7 +22,7 @@ namespace Replay.Common.Contracts.Metadata.Storage
         public List<VolumePhysicalDiskMetadataSectorRange> DiskMetadataSectors { get; set; }
 
         [OnDeserialized]
-        private void OnDeserialized(StreamingContext context)
+        public void OnDeserialized(StreamingContext context)
         {
             if (DiskMetadataSectors == null)
             {
