@@ -10,6 +10,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
 	using Replay.Common.Contracts.WmiApi;
 	using Replay.Common.Contracts.WmiApi.Services;
 	using Replay.Common.Implementation.Utilities;
+	using Replay.Common.O3E.Implementation.Internal;
 	using Replay.Common.O3E.Phantom.Contracts;
 	using Replay.Common.O3E.Phantom.Implementation.Internal;
 	using Replay.Common.SSHClient;

@@ -9,6 +9,7 @@ using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Phantom.Implementation;
 using Replay.Common.O3E.Phantom.Implementation.Internal;
 

@@ -7,7 +7,6 @@ namespace Replay.Core.Implementation.O3E.Phantom
 
     using Replay.Common.Containers.Contracts.Buffers;
     using Replay.Common.Containers.Contracts.Collections;
-    using Replay.Common.Contracts.Logging;
     using Replay.Common.O3E.Phantom.Contracts;
     using Replay.Common.O3E.Phantom.Contracts.DvmCompatibility;
     using Replay.Common.O3E.Phantom.Contracts.Storage;

@@ -7,7 +7,7 @@ using Replay.Core.Contracts.O3E.Phantom.Migration;
 using Replay.Core.Contracts.O3E.Phantom.VolumeSnapshot;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
-using Replay.Core.Contracts.Transfer.Restart;
+using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
 using Replay.Core.Implementation.O3E.Phantom.Migration;
 using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E.Phantom;
 using Replay.Logging;

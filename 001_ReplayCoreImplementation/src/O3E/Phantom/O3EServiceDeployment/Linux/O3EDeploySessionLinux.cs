@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.Exceptions;
+using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Ssh;
 using Replay.Common.Contracts.Storage;
