@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Replay.Common.O3E.Contracts;
 using Replay.Common.O3E.Contracts.Storage;
+using Replay.Core.Contracts.O3E;
 using Replay.Core.Contracts.O3E.ServerManagement;
 using Replay.Core.Implementation.O3E.ServerManagement;
 using Xunit;
@@ -75,6 +76,8 @@ namespace Replay.Core.Tests.P4
             public bool Disposed { get; private set; }
 
             public O3EServerConfiguration Configuration { get; set; }
+
+            public IEnumerable<IO3ERepository> HostedRepositories => new IO3ERepository[0];
 
             public bool IsFullyConfigured => true;
 

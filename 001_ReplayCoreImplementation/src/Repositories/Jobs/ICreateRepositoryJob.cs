@@ -13,7 +13,7 @@ using Replay.Localization.Base.Contracts;
 
 namespace Replay.Core.Implementation.Repositories.Jobs
 {
-    public interface ICreateRepositoryJob : IParentBackgroundJob
+    public interface ICreateRepositoryJob : IParentBackgroundJob, IRepositoryJob
     {
         Guid RepositoryId { get; }
 

@@ -21,7 +21,7 @@ using Replay.Localization.Base.Contracts;
 
 namespace Replay.Core.Implementation.Repositories.Jobs
 {
-    public interface IMaintainRepositoryJob : IParentBackgroundJob
+    public interface IMaintainRepositoryJob : IParentBackgroundJob, IRepositoryJob
     {
         RepositoryMaintenanceState RepositoryMaintenanceState { get; set; }
 

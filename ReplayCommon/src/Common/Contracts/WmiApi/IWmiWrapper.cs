@@ -49,6 +49,9 @@ namespace Replay.Common.Contracts.WmiApi
         /// <summary>Starts a process and waits for it to exit; returns its exit code.</summary>
         int CreateProcessAndWaitForExit(string commandLine, CancellationToken cancellationToken, string currentDirectory = null);
 
+        /// <summary>Starts a process and waits for it to exit, keeping the given secrets (passwords in the command line) out of every log; returns its exit code.</summary>
+        int CreateProcessAndWaitForExit(string commandLine, string[] secretsToHide, CancellationToken cancellationToken, string currentDirectory = null);
+
         /// <summary>Waits until the process of that id no longer runs.</summary>
         void WaitProcess(uint processId, CancellationToken cancellationToken);
 

@@ -51,6 +51,7 @@ namespace Replay.Core.Contracts.O3E.ServerManagement
         event EventHandler<O3EServerStatusChangedEventArgs> ServerStateChanged;
         event EventHandler<O3EServerConfigurationChangedEventArgs> ServerConfigurationChanged;
         O3EServerConfiguration Configuration { get; set; }
+        IEnumerable<IO3ERepository> HostedRepositories { get; }
         bool IsFullyConfigured { get; }
         O3EServerSummaryInfo SummaryInfo { get; }
         IO3ESession Session { get; }

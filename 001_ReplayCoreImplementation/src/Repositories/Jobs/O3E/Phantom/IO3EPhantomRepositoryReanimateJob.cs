@@ -17,7 +17,7 @@ using System.Runtime.InteropServices;
 
 namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
 {
-    public interface IO3EPhantomRepositoryReanimateJob : IBackgroundJob
+    public interface IO3EPhantomRepositoryReanimateJob : IRepositoryJob
     {
         Guid RepositoryId { get; }
 

@@ -5,6 +5,7 @@ using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Repositories.O3E.Phantom;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.O3E.Phantom;
@@ -16,7 +17,7 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
     /// Base for host-wide jobs. It runs the per-store mount and load children in order and keeps
     /// going past failures, remembering only the first.
     /// </summary>
-    public abstract class O3EServerJobBase : ParentBackgroundJob
+    public abstract class O3EServerJobBase : ParentBackgroundJob, IO3EServerJob
     {
         public abstract Guid O3EServerId { get; }
         public abstract IEnumerable<IO3ERepository> Repositories { get; }

@@ -29,5 +29,10 @@ namespace Replay.Common.O3E.Contracts.Storage
     public interface IO3ESessionFactory
     {
         IO3ESession Create(O3ECredentials credentials);
+
+        /// <summary>
+        /// A session with the default credentials of the host.
+        /// </summary>
+        IO3ESession Create(string host);
     }
 }

@@ -29,6 +29,6 @@ namespace Replay.Common.O3E.Contracts.Storage
     public interface IO3EStorageGroup : IDisposable
     {
         string Name { get; }
-        IEnumerable<string> GetDevices();
+        IEnumerable<string> Devices { get; }
     }
 }

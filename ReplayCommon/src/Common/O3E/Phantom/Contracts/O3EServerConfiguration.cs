@@ -59,7 +59,7 @@ namespace Replay.Common.O3E.Phantom.Contracts
         public OSType OperationSystem { get; set; }
 
         [DataMember]
-        public int OSPort { get; set; }
+        public uint OSPort { get; set; }
 
         [DataMember]
         public string ServerVersion { get; set; }

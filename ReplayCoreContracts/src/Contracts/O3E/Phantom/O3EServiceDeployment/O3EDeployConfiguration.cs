@@ -63,7 +63,7 @@ namespace Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment
         public string HostName { get; set; }
 
         [DataMember]
-        public int Port { get; set; }
+        public uint Port { get; set; }
 
         [DataMember]
         public string UserName { get; set; }

@@ -54,6 +54,7 @@ namespace Replay.Core.Contracts.O3E.Phantom.ServerManagement
     {
         event EventHandler<O3EServerConfigurationChangedEventArgs> ServerConfigurationChanged;
         O3EServerConfiguration Configuration { get; set; }
+        IEnumerable<IO3ERepository> HostedRepositories { get; }
         bool IsFullyConfigured { get; }
         bool HasAdministrativeCredentials { get; }
         O3EServerSummaryInfo SummaryInfo { get; }

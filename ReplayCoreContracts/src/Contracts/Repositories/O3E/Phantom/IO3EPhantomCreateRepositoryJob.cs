@@ -7,10 +7,8 @@ namespace Replay.Core.Contracts.Repositories.O3E.Phantom
     /// Creates a Phantom O3E repository on a storage server, deploying the server first when the
     /// request asks for it.
     /// </summary>
-    public interface IO3EPhantomCreateRepositoryJob : IParentBackgroundJob
+    public interface IO3EPhantomCreateRepositoryJob : IParentBackgroundJob, IRepositoryJob
     {
-        Guid RepositoryId { get; }
-
         string RepositoryHost { get; }
     }
 }

@@ -8,8 +8,7 @@ namespace Replay.Core.Contracts.Repositories.O3E.Phantom
     /// Upgrades the storage server service of a host; the repositories it hosts are unavailable
     /// while it runs.
     /// </summary>
-    public interface IO3EServiceUpgradeJob : IParentBackgroundJob
+    public interface IO3EServiceUpgradeJob : IParentBackgroundJob, IO3EServerJob
     {
-        IEnumerable<IO3ERepository> Repositories { get; }
     }
 }

@@ -31,5 +31,11 @@ namespace Replay.Common.O3E.Phantom.Contracts.Storage
     public interface IO3ESessionFactory
     {
         IO3ESession Create(O3ECredentials credentials);
+
+        /// <summary>
+        /// A session with the client library settings of the server; replicationSession marks a session
+        /// that carries replication traffic.
+        /// </summary>
+        IO3ESession Create(O3ECredentials credentials, O3ELibraryConfiguration libraryConfiguration, bool replicationSession);
     }
 }

@@ -31,6 +31,6 @@ namespace Replay.Common.O3E.Phantom.Contracts.Storage
     public interface IO3EStorageGroup : IDisposable
     {
         string Name { get; }
-        IEnumerable<string> GetDevices();
+        IEnumerable<string> Devices { get; }
     }
 }

@@ -42,6 +42,8 @@ namespace Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data
         [EnumMember]
         BadUserPassword,
         [EnumMember]
+        O3E_ERROR_EXCHANGE_INVALID_LOGIN_CREDENTIALS,
+        [EnumMember]
         InvalidNetworkCredentials,
         [EnumMember]
         InvalidSecret,

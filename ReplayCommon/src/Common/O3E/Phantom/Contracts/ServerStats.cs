@@ -26,7 +26,7 @@ using Replay.Common.O3E.Phantom.Implementation.Internal.LockingPolicy;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
-namespace Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data
+namespace Replay.Common.O3E.Phantom.Contracts
 {
     [DataContract]
     public class ServerStats
