@@ -65,6 +65,13 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IIncompleteBuilderHolderService), typeof(Implementation.O3E.Phantom.VolumeSnapshot.IncompleteBuilderHolderService));
             container.RegisterType(typeof(Common.Implementation.HashAlgorithms.IHashAlgorithmsFactory), typeof(Common.Implementation.HashAlgorithms.HashAlgorithmsFactory));
             container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3EMasterConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3EMasterConnectionFactory));
+            // P4: storage servers (their pool, the server objects, their status observers, the back-end service managers,
+            // the Windows privilege checks of deployment).
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.ServerManagement.IO3EServerStorage), typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerStorage));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.ServerManagement.IO3EServerFactory), typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.IO3EServerStatusObserverFactory), typeof(Implementation.O3E.Phantom.O3EServerStatusObserverFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.IO3EBackEndSettingsServiceFactory), typeof(Implementation.O3E.Phantom.O3EBackEndSettingsServiceFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.O3EServiceDeployment.IWindowsPrivilegesChecker), typeof(Implementation.O3E.Phantom.O3EServiceDeployment.WindowsPrivilegesChecker));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
