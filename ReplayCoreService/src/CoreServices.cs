@@ -72,6 +72,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.O3E.Phantom.IO3EServerStatusObserverFactory), typeof(Implementation.O3E.Phantom.O3EServerStatusObserverFactory));
             container.RegisterType(typeof(Implementation.O3E.Phantom.IO3EBackEndSettingsServiceFactory), typeof(Implementation.O3E.Phantom.O3EBackEndSettingsServiceFactory));
             container.RegisterType(typeof(Implementation.O3E.Phantom.O3EServiceDeployment.IWindowsPrivilegesChecker), typeof(Implementation.O3E.Phantom.O3EServiceDeployment.WindowsPrivilegesChecker));
+            // P4: the local metadata cache of each repository (snapshot descriptions, headers, specifications).
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.MetadataCaching.IO3EMetadataCachingServiceFactory), typeof(Implementation.O3E.Phantom.MetadataCaching.O3EMetadataCachingServiceFactory));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));

@@ -19,5 +19,10 @@ namespace Replay.Logging
         /// Returns a line that states the counter's figures, and resets it where it can be reset.
         /// </summary>
         string Report();
+
+        /// <summary>
+        /// Clears the counter's figures.
+        /// </summary>
+        void Reset();
     }
 }

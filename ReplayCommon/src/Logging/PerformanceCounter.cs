@@ -56,14 +56,27 @@ namespace Replay.Logging
                         Name, _count, _sum, _min, _max, Unit, (double)_sum / _count);
                 if ((Flags & CounterFlags.CanBeReset) != 0)
                 {
-                    _count = 0;
-                    _sum = 0;
-                    _min = long.MaxValue;
-                    _max = long.MinValue;
+                    ResetFigures();
                 }
 
                 return text;
             }
+        }
+
+        public void Reset()
+        {
+            lock (_sync)
+            {
+                ResetFigures();
+            }
+        }
+
+        private void ResetFigures()
+        {
+            _count = 0;
+            _sum = 0;
+            _min = long.MaxValue;
+            _max = long.MinValue;
         }
     }
 }
