@@ -18,7 +18,6 @@ using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Checks;
 using Replay.Core.Contracts.RecoveryPoints.ExportJobs;
-using Replay.Core.Contracts.Services;
 using Replay.Core.Contracts.Transfer;
 using Replay.Core.Implementation.Configuring;
 using Replay.Core.Implementation.GlobalSync;

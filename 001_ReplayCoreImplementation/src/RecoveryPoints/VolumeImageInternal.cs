@@ -7,7 +7,6 @@ namespace Replay.Core.Implementation.RecoveryPoints
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
-    using Replay.Common.Contracts.Logging;
     using Replay.Common.Contracts.Metadata;
     using Replay.Common.Contracts.Metadata.Exchange;
     using Replay.Common.Contracts.Metadata.Storage;

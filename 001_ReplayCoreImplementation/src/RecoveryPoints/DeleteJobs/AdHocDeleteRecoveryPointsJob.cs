@@ -5,7 +5,6 @@ using System.Linq;
 using Replay.Core.Contracts;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
-using Replay.Core.Contracts.Common;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Rollup;
 using Replay.Core.Implementation.BackgroundJobs;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Replay.Common.Contracts.Repositories;
-using Replay.Common.Contracts.WhiteLabeling;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Logging;
@@ -155,7 +154,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.DeleteJobs
 
             // Deletes on hosted backup library and O3e repositories cannot be cancelled, whatever
             // the job's static info says.
-            if (_agentRepository != null && (_agentRepository.RepositoryType == RepositoryType.HostedBackupLibrary || _agentRepository.RepositoryType == RepositoryType.O3e))
+            if (_agentRepository != null && (_agentRepository.RepositoryType == RepositoryType.HostedBackupLibrary || _agentRepository.RepositoryType == RepositoryType.O3E))
             {
                 IsCancelable = false;
             }
@@ -307,7 +306,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.DeleteJobs
 
         private void NotifyO3ERepositoryJobFinished()
         {
-            if (_agentRepository != null && _agentRepository.RepositoryType == RepositoryType.O3e)
+            if (_agentRepository != null && _agentRepository.RepositoryType == RepositoryType.O3E)
             {
                 // The cast relies on repositories of type O3e implementing IO3ERepository.
                 var o3ERepository = (IO3ERepository)_agentRepository;
@@ -317,7 +316,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.DeleteJobs
 
         private void NotifyO3ERepositoryJobStarted()
         {
-            if (_agentRepository != null && _agentRepository.RepositoryType == RepositoryType.O3e)
+            if (_agentRepository != null && _agentRepository.RepositoryType == RepositoryType.O3E)
             {
                 var o3ERepository = (IO3ERepository)_agentRepository;
                 o3ERepository.NotifySnapshotDeletionStarted();

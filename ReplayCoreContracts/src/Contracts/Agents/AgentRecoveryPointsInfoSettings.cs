@@ -54,7 +54,7 @@ namespace Replay.Core.Contracts.Agents
         public long ProtectedDataBytes { get; set; }
 
         [DataMember(Name = "recoveryPointCount")]
-        public int RecoveryPointCount { get; set; }
+        public uint RecoveryPointCount { get; set; }
 
         [DataMember(Name = "repositoryId")]
         public Guid RepositoryId { get; set; }

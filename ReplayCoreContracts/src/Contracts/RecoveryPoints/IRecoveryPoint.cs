@@ -70,7 +70,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
 
         RecoveryPointSummaryInfo GetSummaryInfo();
 
-        IEnumerable<IVolumeImage> GetAllDependentVolumeImages(bool skipIncremental);
+        IEnumerable<IVolumeImage> GetAllDependentVolumeImages(bool skipIncremental = false);
 
         IEnumerable<IVolumeImage> GetOrphanVolumeImages();
 
