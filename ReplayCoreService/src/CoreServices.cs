@@ -81,6 +81,8 @@ namespace Replay.Core.Service
             // P5: the recovery point catalog (one instance for the Core) and the factory of its recovery points.
             container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointsFactory), typeof(Implementation.RecoveryPoints.RecoveryPointsFactory));
             container.RegisterSingleton(typeof(Implementation.RecoveryPoints.RecoveryPointsStorage));
+            // P5: the nightly check's narrowing of check targets (the encryption keys and events it is given come with P2/P11).
+            container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointsCheckHelper), typeof(Implementation.RecoveryPoints.RecoveryPointsCheckHelper));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));

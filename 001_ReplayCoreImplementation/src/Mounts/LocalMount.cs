@@ -1,13 +1,11 @@
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Mounts;
-using Replay.Common.Contracts.MultiLevelLogicalStorage;
 using Replay.Common.Contracts.VirtualDiskDriver;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Contracts.WmiApi.Share;
 using Replay.Common.Implementation.Utilities;
 using Replay.Core.Contracts.Mounts;
 using Replay.Core.Contracts.RecoveryPoints;
-using Replay.Core.Implementation.Extensions;
 using Replay.Core.Implementation.RecoveryPoints;
 using Replay.Core.Implementation.Repositories.FileAbstraction.Indexes;
 using Replay.Logging;

@@ -440,7 +440,7 @@ namespace Replay.Core.Implementation.Mounts
             _logger.Trace("Searching for volume image {0}", vdiskMount.VolumeImageId);
             if (LocalMountServiceExtensions.IsCloudMount(vdiskMount.Flags))
             {
-                ICloudVolumeImage cloudVolumeImage = _recoveryPointsProvider.FindCloudVolumeImage(vdiskMount.VolumeImageId);
+                ICloudVolumeImage cloudVolumeImage = _recoveryPointsProvider.FindCloudVolumeImage(vdiskMount.VolumeImageId) as ICloudVolumeImage;
                 if (cloudVolumeImage != null && cloudVolumeImage.Mounted)
                 {
                     return cloudVolumeImage;

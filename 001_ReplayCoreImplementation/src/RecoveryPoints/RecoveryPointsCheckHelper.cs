@@ -4,6 +4,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
     using System.Collections.Generic;
     using System.Linq;
     using GarneNor.LicensePortal.PhoneHome.WebServices.DataContracts;
+    using Replay.Core.Contracts.BackgroundJobs;
     using Replay.Core.Contracts.Encryption;
     using Replay.Core.Contracts.Events;
     using Replay.Core.Contracts.Events.EventDefinitions.RecoveryPointCheck;

@@ -15,7 +15,10 @@ namespace Replay.Common.Contracts.VirtualDiskDriver
 
         string VolumeImageId { get; }
 
-        MountDeviceFlags Flags { get; }
+        /// <summary>
+        /// Gets the flags the volume was mounted with, and how the driver presents it (MountDeviceFlags).
+        /// </summary>
+        MountFlags Flags { get; }
 
         /// <summary>
         /// Gets the name of the volume the driver created.

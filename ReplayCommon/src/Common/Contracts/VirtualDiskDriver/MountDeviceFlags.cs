@@ -1,23 +1,18 @@
 namespace Replay.Common.Contracts.VirtualDiskDriver
 {
-    using System;
-
     /// <summary>
-    /// How the virtual disk driver presents a mounted volume.
+    /// The flags of a driver mount (IVirtualDiskDriverMount.Flags) that tell how the driver presents the mounted volume.
     /// </summary>
-    [Flags]
-    public enum MountDeviceFlags
+    public static class MountDeviceFlags
     {
-        None = 0,
-
         /// <summary>
         /// The volume is mounted at a drive letter.
         /// </summary>
-        IsClassicMount = 1,
+        public const MountFlags IsClassicMount = MountFlags.IsClassicMount;
 
         /// <summary>
         /// The volume is mounted at a folder.
         /// </summary>
-        IsEuFolder = 2
+        public const MountFlags IsEuFolder = MountFlags.IsEuFolder;
     }
 }

@@ -73,6 +73,18 @@ namespace Replay.Common.Contracts.VirtualDiskDriver
         [EnumMember]
         MountCloud = 1 << 19,
 
+        /// <summary>
+        /// Set by the driver on a mount it presents at a drive letter.
+        /// </summary>
+        [EnumMember]
+        IsClassicMount = 1 << 20,
+
+        /// <summary>
+        /// Set by the driver on a mount it presents at a folder.
+        /// </summary>
+        [EnumMember]
+        IsEuFolder = 1 << 21,
+
         [EnumMember]
         Default = None
     }

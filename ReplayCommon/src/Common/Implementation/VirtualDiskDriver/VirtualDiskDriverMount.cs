@@ -27,9 +27,9 @@ namespace Replay.Common.Implementation.VirtualDiskDriver
         /// <summary>
         /// Gets no flags: how the other machine presents the volume is not known here.
         /// </summary>
-        public MountDeviceFlags Flags
+        public MountFlags Flags
         {
-            get { return MountDeviceFlags.None; }
+            get { return MountFlags.None; }
         }
 
         public VolumeName VirtualVolumeName { get; private set; }

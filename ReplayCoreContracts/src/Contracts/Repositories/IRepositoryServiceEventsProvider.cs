@@ -1,7 +1,6 @@
 using System;
-using Replay.Core.Contracts.Repositories;
 
-namespace Replay.Core.Implementation.Repositories
+namespace Replay.Core.Contracts.Repositories
 {
     /// <summary>
     /// Events of the repository services that other services listen to.
