@@ -83,6 +83,8 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Implementation.RecoveryPoints.RecoveryPointsStorage));
             // P5: the nightly check's narrowing of check targets (the encryption keys and events it is given come with P2/P11).
             container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointsCheckHelper), typeof(Implementation.RecoveryPoints.RecoveryPointsCheckHelper));
+            // P5: the mounts of volume images that the database checks (Exchange, SQL) open and close.
+            container.RegisterType(typeof(Implementation.DatabaseChecks.ICheckJobHelperFactory), typeof(Implementation.DatabaseChecks.CheckJobHelperFactory));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));

@@ -17,7 +17,6 @@ using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Components.Sql;
 using Replay.Core.Implementation.Mounts;
 using Replay.Core.Implementation.RecoveryPoints;
-using Replay.Core.Implementation.Replications;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 

@@ -1,6 +1,5 @@
 using Cloud.Common.Communication.Wcf;
 using Cloud.Common.Contracts.Commands;
-using Cloud.DRaaS.Common.StorageServiceClient.Repositories.StorageOptimization;
 using Replay.Common.Contracts.Mounts;
 using Replay.Common.Contracts.VirtualDiskDriver;
 using Replay.Common.Contracts.WmiApi;

@@ -6,6 +6,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
     using System.Linq;
     using Replay.Common.Contracts.Metadata.Storage;
     using Replay.Common.Contracts.Repositories;
+    using Replay.Core.Contracts.CloudStorage;
     using Replay.Core.Contracts.RecoveryPoints;
     using Replay.Core.Contracts.Repositories;
     using Replay.Localization.Base.Contracts;
@@ -157,9 +158,9 @@ namespace Replay.Core.Implementation.RecoveryPoints
             }
         }
 
-        public IRecoveryPoint GetCloudRecoveryPoint(Guid agentId, string recoveryPointId, bool includeVolumes = true, bool isRootCloudRecoveryPoint = false)
+        public ICloudRecoveryPoint GetCloudRecoveryPoint(Guid agentId, string recoveryPointId, bool includeVolumes = true, bool isRootCloudRecoveryPoint = false)
         {
-            var recoveryPoint = FindRecoveryPoint(recoveryPointId, includeVolumes);
+            var recoveryPoint = FindRecoveryPoint(recoveryPointId, includeVolumes) as ICloudRecoveryPoint;
             if (recoveryPoint == null || recoveryPoint.AgentId != agentId || !IsCloud(recoveryPoint))
             {
                 throw new RecoveryPointNotFoundException(SafeFormatter.Format(RecoveryPointsLocalization.Culture, RecoveryPointsLocalization.RecoveryPointNotFound, recoveryPointId));

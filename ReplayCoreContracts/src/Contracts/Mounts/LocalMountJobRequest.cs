@@ -54,9 +54,9 @@ namespace Replay.Core.Contracts.Mounts
         public string EncryptionKeyPassphrase { get; set; }
 
         /// <summary>
-        /// Gets or sets the command of the cloud service the mount was asked by, or empty.
+        /// Gets or sets the command of the cloud service the mount was asked by, or null.
         /// </summary>
         [DataMember]
-        public Guid CommandId { get; set; }
+        public string CommandId { get; set; }
     }
 }

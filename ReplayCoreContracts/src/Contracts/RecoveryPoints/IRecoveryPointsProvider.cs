@@ -58,7 +58,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
         /// </summary>
         IRecoveryPoint FindRecoveryPoint(string recoveryPointId, bool includeVolumes);
 
-        IRecoveryPoint GetCloudRecoveryPoint(Guid agentId, string recoveryPointId, bool includeVolumes = true, bool isRootCloudRecoveryPoint = false);
+        Replay.Core.Contracts.CloudStorage.ICloudRecoveryPoint GetCloudRecoveryPoint(Guid agentId, string recoveryPointId, bool includeVolumes = true, bool isRootCloudRecoveryPoint = false);
 
         IRecoveryPoint FindLastCloudRecoveryPoint(Guid agentId);
 

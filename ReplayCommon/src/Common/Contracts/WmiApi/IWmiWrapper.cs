@@ -28,7 +28,8 @@ namespace Replay.Common.Contracts.WmiApi
 
         IEnumerable<ShareFolder> EnumShares();
 
-        void CreateShare(string path, string shareName, string description = null, uint? maximumAllowed = null);
+        /// <summary>Shares the folder <paramref name="path"/>; <paramref name="allowedGroup"/> names the group given access (null: the default access).</summary>
+        void CreateShare(string path, string shareName, string description = null, string allowedGroup = null);
 
         void DeleteShare(string shareName);
 

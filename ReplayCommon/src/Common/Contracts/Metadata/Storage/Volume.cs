@@ -25,6 +25,14 @@ namespace Replay.Common.Contracts.Metadata.Storage
         [DataMember]
         public List<string> MountPoints { get; set; }
 
+        /// <summary>
+        /// Gets whether the metadata names at least one mount point of the volume.
+        /// </summary>
+        public bool MountPointsSpecified
+        {
+            get { return MountPoints != null && MountPoints.Count > 0; }
+        }
+
         [DataMember]
         public FileSystemType FileSystem { get; set; }
 
