@@ -6,8 +6,6 @@ using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.VirtualDiskDriver;
-using Replay.Common.Greenbox.Aggregation;
-using Replay.Common.Implementation.CollectionAlgorithms;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Encryption;

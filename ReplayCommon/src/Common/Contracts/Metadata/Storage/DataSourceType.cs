@@ -1,7 +1,7 @@
-namespace Replay.Core.Contracts.RecoveryPoints.ImplementationDependent
+namespace Replay.Common.Contracts.Metadata.Storage
 {
-    using System;
-    using System.Runtime.Serialization;
+    using global::System;
+    using global::System.Runtime.Serialization;
 
     /// <summary>
     /// The kind of source a volume image was taken from.
