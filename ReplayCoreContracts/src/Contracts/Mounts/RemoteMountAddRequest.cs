@@ -11,7 +11,7 @@ namespace Replay.Core.Contracts.Mounts
     public class RemoteMountAddRequest
     {
         [DataMember]
-        public Guid AgentId { get; set; }
+        public string AgentId { get; set; }
 
         [DataMember]
         public string VolumeImageId { get; set; }
