@@ -108,6 +108,20 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
             container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileUploaderFactory), typeof(Common.Implementation.FileTransferring.FileUploaderFactory));
             container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileDownloaderFactory), typeof(Common.Implementation.FileTransferring.FileDownloaderFactory));
+            // P7: channels to the vendor cloud: the portal's on-premise apps service at the CloudHostAddress app setting,
+            // every other cloud service at the DRaaS address that the portal (or the DRaaSHostAddress setting) gives.
+            container.RegisterInstance(typeof(global::Cloud.Common.Communication.Wcf.ICloudChannelFactory<global::Cloud.Common.Contracts.OnPremiseApps.IOnPremiseAppsService>),
+                new Implementation.Cloud.CoreServiceCloudChannelFactory<global::Cloud.Common.Contracts.OnPremiseApps.IOnPremiseAppsService>(new Common.Implementation.Settings.ApplicationConfigService(), "CloudHostAddress"));
+            container.RegisterType(typeof(global::Cloud.Common.Communication.Wcf.ICloudChannelFactory<>), typeof(Implementation.Cloud.CoreServiceCloudChannelFactory<>));
+            container.RegisterType(typeof(Implementation.Cloud.IDRaaSInformationProvider), typeof(Implementation.Cloud.DRaaSInformationProvider));
+            // P7: cloud commands (force transfers, update the storage plugin), found as ICloudCommunicationMessageHandler implementations.
+            container.RegisterSingleton(typeof(Implementation.CloudCommunication.Messages.Handlers.ForceTransferHandler));
+            container.RegisterSingleton(typeof(Implementation.CloudCommunication.Messages.Handlers.UpdateStoragePluginHandler));
+            // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
+            // CoreBackupRestoreService itself starts once the metadata cache adapter, repositories provider, repository
+            // configuration writer and event generator are registered.
+            container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
+            container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).

@@ -7,6 +7,8 @@ using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Core.Implementation.CloudCommunication.Helpers;
 using Replay.Core.Contracts.CloudCommunication;
 using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.Events.DataContracts.Filter;
+using Replay.Core.Contracts.StatusSummary;
 using Replay.Core.Contracts.Licensing;
 using Replay.Core.Implementation.Events;
 using Replay.Logging;

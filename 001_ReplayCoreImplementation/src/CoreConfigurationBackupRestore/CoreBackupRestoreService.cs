@@ -17,11 +17,8 @@ using Replay.Core.Contracts.O3E;
 using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.Validation;
-using Replay.Core.Contracts.Web;
 using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.Configuring;
-using Replay.Core.Implementation.Localization;
-using Replay.Core.Implementation.Utilities.ThreadSafetyAlgorithms;
 using Replay.Localization.Base.Contracts;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Hosting;
@@ -30,7 +27,6 @@ using Replay.ServiceHost.Implementation.Configuration;
 using Replay.ServiceHost.Implementation.Services;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Common.Contracts.Diagnostics;
-using Replay.Utilities.CollectionAlgorithms;
 using Replay.Core.Implementation.Repositories;
 using Replay.Logging;
 using Replay.Core.Implementation.Installations;
@@ -161,8 +157,8 @@ namespace Replay.Core.Implementation.CoreConfigurationBackupRestore
                     throw new InvalidConfigurationException(SafeFormatter.Format(CultureInfo.CurrentCulture, CoreConfigurationBackupRestoreLocalization.InvalidBackupConfiguration));
                 }
 
-                Version backupVersion = container.BackupVersion;
-                Version productVersion = this._metadataCacheService.GetCached().Version;
+                string backupVersion = container.BackupVersion;
+                string productVersion = this._metadataCacheService.GetCached().Version;
 
                 if (backupVersion == null)
                 {

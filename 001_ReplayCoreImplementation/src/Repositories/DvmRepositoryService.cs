@@ -133,6 +133,11 @@ namespace Replay.Core.Implementation.Repositories
             Task.Factory.StartNew(() => LoadRepositories(repositoryIds));
         }
 
+        public Task StartMaintainingRepositories()
+        {
+            return Task.Factory.StartNew(() => LoadRepositories(ReadRepositoryIds())).IgnoreExceptions();
+        }
+
         public virtual IDvmRepository CreateNewRepository(RepositorySpecification spec, ICollection<RepositoryFileSpecification> fileSpecifications)
         {
             if (spec == null)

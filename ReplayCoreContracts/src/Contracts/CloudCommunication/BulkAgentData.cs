@@ -16,7 +16,7 @@ namespace Replay.Core.Contracts.CloudCommunication
         public Guid CoreId { get; set; }
 
         [DataMember(Name = "protectedDataBytes")]
-        public long ProtectedDataBytes { get; set; }
+        public ulong ProtectedDataBytes { get; set; }
 
         [DataMember(Name = "agentDetailsInfo")]
         public AgentDetailsInfo AgentDetailsInfo { get; set; }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Collections.ObjectModel;
+using System.Threading.Tasks;
 using Replay.ServiceHost.Contracts.Configuration;
 
 namespace Replay.Core.Contracts.Repositories
@@ -33,5 +34,10 @@ namespace Replay.Core.Contracts.Repositories
         void WriteRepositoriesConfiguration();
 
         RepositoryDirectoriesValidationResult ReadRepositoriesFromBackupLocation(ConfigurationBackupLocation backupLocation);
+
+        /// <summary>
+        /// Opens the configured repositories again in the background (after a configuration restore), each with its maintenance job.
+        /// </summary>
+        Task StartMaintainingRepositories();
     }
 }

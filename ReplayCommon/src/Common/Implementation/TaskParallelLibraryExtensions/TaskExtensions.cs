@@ -36,24 +36,5 @@ namespace Replay.Common.Implementation.TaskParallelLibraryExtensions
             return task.IsCanceled
                 || (task.IsFaulted && task.Exception.Flatten().InnerExceptions.All(exception => exception is OperationCanceledException));
         }
-
-        /// <summary>
-        /// Observes the exception of the task, so that a failure nobody waits for is not reported as unobserved.
-        /// </summary>
-        public static Task IgnoreExceptions(this Task task)
-        {
-            if (task == null)
-            {
-                throw new ArgumentNullException(nameof(task));
-            }
-
-            task.ContinueWith(
-                t =>
-                {
-                    var ignored = t.Exception;
-                },
-                TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
-            return task;
-        }
     }
 }

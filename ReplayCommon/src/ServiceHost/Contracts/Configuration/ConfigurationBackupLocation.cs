@@ -10,5 +10,11 @@ namespace Replay.ServiceHost.Contracts.Configuration
     {
         [DataMember]
         public string Path { get; set; }
+
+        /// <summary>
+        /// Whether a backup already in the folder may be replaced.
+        /// </summary>
+        [DataMember]
+        public bool OverwriteIfExists { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
@@ -35,6 +36,14 @@ namespace Replay.ServiceHost.Implementation.Services
         protected T CurrentConfiguration
         {
             get { return ReadConfiguration(); }
+        }
+
+        /// <summary>
+        /// The type of the configuration this service keeps.
+        /// </summary>
+        public Type ConfigurationType
+        {
+            get { return typeof(T); }
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.CoreService
         {
         }
 
-        public CoreConfigurationRestoreProgressEventDetailsInfo(string serviceName, int progress)
+        public CoreConfigurationRestoreProgressEventDetailsInfo(string serviceName, uint progress)
         {
             ServiceName = serviceName;
             Progress = progress;
@@ -22,6 +22,6 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.CoreService
         public string ServiceName { get; set; }
 
         [DataMember]
-        public int Progress { get; set; }
+        public uint Progress { get; set; }
     }
 }
