@@ -263,5 +263,16 @@ namespace Replay.Core.Implementation.CloudStorage
         {
             throw new NotSupportedException();
         }
+
+        /// <summary>
+        /// The volume images of the point are its own (built from the transfer record); they go with it.
+        /// </summary>
+        public void Dispose()
+        {
+            foreach (var volumeImage in VolumeImages)
+            {
+                volumeImage.Dispose();
+            }
+        }
     }
 }

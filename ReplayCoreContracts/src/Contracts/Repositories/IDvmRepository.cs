@@ -17,6 +17,11 @@ namespace Replay.Core.Contracts.Repositories
 
         event EventHandler RepositoryWriteCachingPolicyChanged;
 
+        /// <summary>
+        /// The state of the repository; a DVM repository's helpers set it (a cloud repository's is fixed).
+        /// </summary>
+        new RepositoryStatus Status { get; set; }
+
         RepositoryConfiguration Configuration { get; }
 
         RepositorySpecification Specification { get; }

@@ -34,7 +34,7 @@ namespace Replay.Core.Contracts.Repositories
 
         bool SupportsEncryption { get; }
 
-        RepositoryStatus Status { get; set; }
+        RepositoryStatus Status { get; }
 
         bool IsFrozen { get; set; }
 
