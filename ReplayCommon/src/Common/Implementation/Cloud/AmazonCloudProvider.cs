@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Amazon;
+using Amazon.Runtime;
+using Amazon.S3;
+using Amazon.S3.Model;
+using Replay.Common.Contracts.Cloud;
+using Replay.Common.Contracts.Cloud.Credentials;
+using Replay.Common.Contracts.Cloud.Metadata;
+
+namespace Replay.Common.Implementation.Cloud
+{
+    /// <summary>
+    /// Amazon S3: containers are buckets in the region of the credentials (us-east-1 when none is given).
+    /// </summary>
+    public class AmazonCloudProvider : CloudProviderBase
+    {
+        private const string DefaultRegion = "us-east-1";
+
+        private readonly AmazonCredentials _credentials;
+        private readonly Lazy<IAmazonS3> _client;
+
+        public AmazonCloudProvider(AmazonCredentials credentials, string containerName, bool isMounted, bool useRequestTimeout, CancellationToken cancellationToken)
+            : base(containerName, isMounted, useRequestTimeout, cancellationToken)
+        {
+            if (credentials == null)
+            {
+                throw new ArgumentNullException(nameof(credentials));
+            }
+
+            _credentials = credentials;
+            _client = new Lazy<IAmazonS3>(CreateClient);
+        }
+
+        protected IAmazonS3 Client
+        {
+            get { return _client.Value; }
+        }
+
+        protected string Region
+        {
+            get { return string.IsNullOrWhiteSpace(_credentials.Region) ? DefaultRegion : _credentials.Region; }
+        }
+
+        public override IEnumerable<CloudItem> ListContainers()
+        {
+            return Client.ListBuckets().Buckets
+                .Select(bucket => new CloudItem { Name = bucket.BucketName, Path = bucket.BucketName, IsFolder = true, LastModified = bucket.CreationDate })
+                .ToList();
+        }
+
+        public override void DeleteContainer(string containerName)
+        {
+            foreach (var item in ListObjects(containerName, string.Empty).ToList())
+            {
+                DeleteObject(containerName, item.Path);
+            }
+
+            Client.DeleteBucket(new DeleteBucketRequest { BucketName = containerName });
+        }
+
+        public override void CopyFile(string sourceContainerName, string sourcePath, string targetContainerName, string targetPath)
+        {
+            Client.CopyObject(new CopyObjectRequest
+            {
+                SourceBucket = sourceContainerName,
+                SourceKey = ToObjectName(sourcePath),
+                DestinationBucket = targetContainerName,
+                DestinationKey = ToObjectName(targetPath)
+            });
+        }
+
+        /// <summary>
+        /// Listing the buckets proves the keys; a wrong key or an unreachable service throws.
+        /// </summary>
+        public override void VerifyConnect()
+        {
+            Client.ListBuckets();
+        }
+
+        public override AccountMetadata GetAccountMetadata()
+        {
+            return new AccountMetadata();
+        }
+
+        protected override IEnumerable<CloudItem> ListObjects(string containerName, string prefix)
+        {
+            var request = new ListObjectsV2Request { BucketName = containerName, Prefix = prefix };
+            ListObjectsV2Response response;
+            do
+            {
+                CancellationToken.ThrowIfCancellationRequested();
+                response = Client.ListObjectsV2(request);
+                foreach (var s3Object in response.S3Objects)
+                {
+                    if (!s3Object.Key.EndsWith("/", StringComparison.Ordinal))
+                    {
+                        yield return ToFileItem(s3Object.Key, s3Object.Size, s3Object.LastModified);
+                    }
+                }
+
+                request.ContinuationToken = response.NextContinuationToken;
+            }
+            while (response.IsTruncated);
+        }
+
+        protected override void EnsureContainer(string containerName)
+        {
+            try
+            {
+                Client.GetBucketLocation(new GetBucketLocationRequest { BucketName = containerName });
+            }
+            catch (AmazonS3Exception e) when (e.StatusCode == HttpStatusCode.NotFound)
+            {
+                Client.PutBucket(new PutBucketRequest { BucketName = containerName, UseClientRegion = true });
+            }
+        }
+
+        protected override void UploadObject(string containerName, string objectName, Stream content, CancellationToken cancellationToken)
+        {
+            Client.PutObjectAsync(new PutObjectRequest
+            {
+                BucketName = containerName,
+                Key = objectName,
+                InputStream = content,
+                AutoCloseStream = false
+            }, cancellationToken).GetAwaiter().GetResult();
+        }
+
+        protected override Stream OpenObjectReader(string containerName, string objectName, CancellationToken cancellationToken)
+        {
+            var response = Client.GetObjectAsync(new GetObjectRequest { BucketName = containerName, Key = objectName }, cancellationToken).GetAwaiter().GetResult();
+            return response.ResponseStream;
+        }
+
+        protected override void DeleteObject(string containerName, string objectName)
+        {
+            Client.DeleteObject(new DeleteObjectRequest { BucketName = containerName, Key = objectName });
+        }
+
+        protected override bool TryGetObjectSize(string containerName, string objectName, out long size)
+        {
+            try
+            {
+                size = Client.GetObjectMetadata(new GetObjectMetadataRequest { BucketName = containerName, Key = objectName }).ContentLength;
+                return true;
+            }
+            catch (AmazonS3Exception e) when (e.StatusCode == HttpStatusCode.NotFound)
+            {
+                size = 0;
+                return false;
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && _client.IsValueCreated)
+            {
+                _client.Value.Dispose();
+            }
+
+            base.Dispose(disposing);
+        }
+
+        private IAmazonS3 CreateClient()
+        {
+            var config = new AmazonS3Config { RegionEndpoint = RegionEndpoint.GetBySystemName(Region) };
+            if (UseRequestTimeout)
+            {
+                config.Timeout = RequestTimeout;
+                config.MaxErrorRetry = 3;
+            }
+
+            return new AmazonS3Client(new BasicAWSCredentials(_credentials.AccessKey, _credentials.SecretKey), config);
+        }
+    }
+}
