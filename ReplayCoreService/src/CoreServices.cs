@@ -119,6 +119,7 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Implementation.CloudCommunication.Messages.Handlers.UpdateStoragePluginHandler));
             // P7: cloud accounts' storage: Azure blob storage, Amazon S3 and S3 Glacier providers, made for an account or a backup location.
             container.RegisterType(typeof(Contracts.Cloud.ICloudProviderFactory), typeof(Implementation.Cloud.CloudProviderFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.EC2Api.IEC2ServerFactory), typeof(Common.Implementation.Virtualization.EC2Api.EC2ServerFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
             // CoreBackupRestoreService itself starts once the metadata cache adapter, repositories provider, repository
             // configuration writer and event generator are registered.

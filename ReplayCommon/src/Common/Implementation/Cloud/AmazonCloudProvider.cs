@@ -99,13 +99,13 @@ namespace Replay.Common.Implementation.Cloud
                 {
                     if (!s3Object.Key.EndsWith("/", StringComparison.Ordinal))
                     {
-                        yield return ToFileItem(s3Object.Key, s3Object.Size, s3Object.LastModified);
+                        yield return ToFileItem(s3Object.Key, s3Object.Size ?? 0, s3Object.LastModified);
                     }
                 }
 
                 request.ContinuationToken = response.NextContinuationToken;
             }
-            while (response.IsTruncated);
+            while (response.IsTruncated == true);
         }
 
         protected override void EnsureContainer(string containerName)

@@ -63,17 +63,18 @@ namespace Replay.Common.Implementation.Cloud
                 return null;
             }
 
-            bool restored = !metadata.RestoreInProgress && metadata.RestoreExpiration.HasValue;
+            bool restoreInProgress = metadata.RestoreInProgress == true;
+            bool restored = !restoreInProgress && metadata.RestoreExpiration.HasValue;
             return new AmazonGlacierJobInfo
             {
                 JobId = jobId,
                 ArchiveId = ToObjectName(jobId),
                 Completed = restored,
-                StatusCode = restored ? "Succeeded" : metadata.RestoreInProgress ? "InProgress" : "NotStarted",
+                StatusCode = restored ? "Succeeded" : restoreInProgress ? "InProgress" : "NotStarted",
                 StatusMessage = restored
                     ? "The archive can be read until " + metadata.RestoreExpiration.Value.ToString("u", System.Globalization.CultureInfo.InvariantCulture) + "."
-                    : metadata.RestoreInProgress ? "The archive is being retrieved." : "No retrieval of the archive was started.",
-                CreationDate = metadata.LastModified,
+                    : restoreInProgress ? "The archive is being retrieved." : "No retrieval of the archive was started.",
+                CreationDate = metadata.LastModified ?? DateTime.MinValue,
                 CompletionDate = null
             };
         }
