@@ -9,7 +9,6 @@ namespace Replay.Core.Implementation.Replication
 
     using Replay.Core.Contracts.Agents;
     using Replay.Core.Contracts.Events;
-    using Replay.Core.Contracts.Events.EventDefinitions.HighAvailability;
     using Replay.Core.Contracts.Events.EventDefinitions.Replication.Configuration;
     using Replay.Core.Contracts.Events.EventDefinitions.Replication.Pairing;
     using Replay.Core.Contracts.Licensing;

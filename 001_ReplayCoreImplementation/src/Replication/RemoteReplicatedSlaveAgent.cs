@@ -11,13 +11,11 @@ using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.Utilities;
-using Replay.Common.Implementation.CommunicationProtocol;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Backup;
-using Replay.Core.Contracts.Backup.Containers;
 using Replay.Core.Contracts.Configuring;
 using Replay.Core.Contracts.Encryption;
 using Replay.Core.Contracts.Events;
@@ -40,7 +38,6 @@ using Replay.Logging;
 using Replay.Localization.Base.Contracts;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.ServiceHost.Contracts.Certificates;
-using Replay.Core.Contracts.Replication.VolumeImage.StatusReporting;
 using Convert = Replay.Common.Implementation.Utilities.Convert;
 
 namespace Replay.Core.Implementation.Replication

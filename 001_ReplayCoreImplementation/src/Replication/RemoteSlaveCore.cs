@@ -7,9 +7,7 @@ namespace Replay.Core.Implementation.Replication
     using System.Linq;
     using System.Net;
     using System.Threading.Tasks;
-    using Replay.Common.Common.Contracts.ApplicationModel;
     using Replay.Common.Contracts.CollectionAlgorithms;
-    using Replay.Common.Contracts.Common;
     using Common.Contracts;
     using Common.Contracts.Metadata;
     using Replay.Common.Implementation.Utilities.CollectionAlgorithms;

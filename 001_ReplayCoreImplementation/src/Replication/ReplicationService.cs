@@ -11,7 +11,6 @@ using Replay.Common.Contracts;
 using Replay.Common.Contracts.ApplicationId;
 using Replay.Common.Contracts.Appliance;
 using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Product;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Core.Contracts.Agents;
@@ -35,12 +34,8 @@ using Replay.ServiceHost.Contracts.Certificates;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
-using Replay.Core.Contracts.Replication.Pairing.Info;
 using Replay.Core.Implementation.Replication.Jobs;
 using Replay.ServiceHost.Implementation.Configuration;
-using Replay.Common.Contracts.Features;
-using Replay.Core.Implementation.Replication.Contract;
-using Replay.Core.Contracts.BackgroundJobs.Requests;
 
 namespace Replay.Core.Implementation.Replication
 {

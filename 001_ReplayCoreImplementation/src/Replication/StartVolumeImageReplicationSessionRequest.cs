@@ -2,6 +2,7 @@ using System;
 using System.Runtime.Serialization;
 
 using Replay.Agent.Contracts.Transfer;
+using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Transfer;
 using Replay.Core.Contracts.Encryption;
 using Replay.Core.Contracts.HyperV;

@@ -1,7 +1,6 @@
 using System;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Replication.Jobs;
-using Replay.Core.Implementation.Db.DAL.BackgroundJobs;
 using Replay.Reporting.Contracts;
 using Replay.Reporting.Implementation;
 using System.Diagnostics.CodeAnalysis;

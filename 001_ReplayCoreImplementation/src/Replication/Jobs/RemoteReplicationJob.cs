@@ -15,7 +15,6 @@ namespace Replay.Core.Implementation.Replication.Jobs
     using Replay.Core.Contracts.Replication.Jobs;
     using Replay.Core.Contracts.Rollup;
     using Replay.Common.Contracts.CollectionAlgorithms;
-    using Replay.Core.Contracts.Events.Generators;
     using Replay.Core.Contracts.Utilities;
     using Replay.Core.Implementation.BackgroundJobs;
     using Replay.Core.Implementation.Repositories;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Events.EventDefinitions;
-using Replay.Core.Contracts.Events.EventDefinitions.Agent;
 using Replay.Core.Contracts.Events.EventDefinitions.Replication.Transfer;
 using Replay.Core.Implementation.BackgroundJobs.EventsGeneration;
 

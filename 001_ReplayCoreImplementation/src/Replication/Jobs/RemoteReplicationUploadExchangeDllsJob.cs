@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Replay.Agent.Contracts.ExchangeDlls.ExchangeDllsUploader;
 using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Core.Contracts.Replication.Jobs;
 using Replay.Core.Implementation.BackgroundJobs;

@@ -5,7 +5,6 @@ using Replay.Core.Contracts.Events.EventDefinitions.Replication;
 using Replay.Core.Contracts.Events.EventDefinitions;
 using Replay.Core.Contracts.Events.EventDefinitions.Replication.Transfer;
 using Replay.Core.Contracts.BackgroundJobs;
-using Replay.Core.Contracts.Events.EventDefinitions.Agent;
 using Replay.Core.Implementation.BackgroundJobs.EventsGeneration;
 
 namespace Replay.Core.Implementation.Replication.Jobs

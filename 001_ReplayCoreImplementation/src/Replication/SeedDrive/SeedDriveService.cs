@@ -9,13 +9,8 @@ namespace Replay.Core.Implementation.Replication.SeedDrive
     using System.Threading;
     using System.Threading.Tasks;
 
-    using Replay.Common.AppRecipient;
     using Replay.Common.Contracts;
     using Replay.Common.Contracts.ApplicationId;
-    using Replay.Common.Contracts.ProductVersionProvider;
-    using Replay.Common.Contracts.SystemInformation;
-    using Replay.Common.Contracts.Time;
-    using Replay.Common.Contracts.VersionValidation;
     using Replay.Common.WhiteLabeling.Contracts;
     using Replay.Core.Contracts;
     using Replay.Core.Contracts.Agents;
@@ -28,8 +23,6 @@ namespace Replay.Core.Implementation.Replication.SeedDrive
     using Replay.Core.Contracts.Replication.SeedDrive;
     using Replay.Core.Implementation.Backup;
     using Replay.Core.Implementation.Diagnostics;
-    using Replay.Core.Implementation.Replication.SeedDrive.AutomatedSeedDriveConsuming;
-    using Replay.Core.Implementation.VolumeShadows;
     using Replay.Localization.Base.Contracts;
     using Replay.Logging;
     using Replay.ServiceHost.Contracts.Configuration;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Concurrent.Partitioners;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
@@ -11,7 +10,6 @@ using Microsoft.Http;
 using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Implementation.Utilities.RateCalculation;
-using Replay.Common.Utilities.Contracts;
 using Replay.Core.Contracts.Buffers;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Replication.VolumeImage;
