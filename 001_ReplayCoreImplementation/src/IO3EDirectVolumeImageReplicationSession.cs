@@ -12,6 +12,7 @@ using Replay.Core.Contracts.Encryption;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.Replication.VolumeImage;
 using Replay.Logging;
 using Replay.Core.Implementation.Replication.VolumeImage;
@@ -20,11 +21,11 @@ namespace Replay.Core.Implementation
 {
     public interface IO3EDirectVolumeImageReplicationSession : IVolumeImageReplicationSessionBase
     {
-        void PELDABEXDirectNegotiateData(Stream requestFromMaster, Stream responseFromSlave);
+        void O3EDirectNegotiateData(Stream requestFromMaster, Stream responseFromSlave);
         void SetSnapshotIndividualBitmap(Stream bitmap);
         void SetSnapshotFileScid(ulong scid);
-        PELDABEXRemoteSnapshotFileInfo GetRemoteSnapshotFileInfo();
-        PELDABEXRemoteConnectionDescription GetRepositoryConnectionDescription();
+        O3ERemoteSnapshotFileInfo GetRemoteSnapshotFileInfo();
+        O3ERemoteConnectionDescription GetRepositoryConnectionDescription();
 
     }
 }

@@ -38,7 +38,6 @@ using Replay.Logging;
 using Replay.Localization.Base.Contracts;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.ServiceHost.Contracts.Certificates;
-using Convert = Replay.Common.Implementation.Utilities.Convert;
 
 namespace Replay.Core.Implementation.Replication
 {

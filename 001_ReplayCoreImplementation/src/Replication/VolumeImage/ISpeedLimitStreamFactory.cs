@@ -1,6 +1,5 @@
 using Replay.Core.Contracts.Replication;
 using System.IO;
-using ContainersOperations = Replay.Common.Containers.Operations.V2.Containers;
 
 namespace Replay.Core.Implementation.Replication.VolumeImage
 {

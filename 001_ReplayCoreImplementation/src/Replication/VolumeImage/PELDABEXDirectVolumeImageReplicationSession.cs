@@ -9,20 +9,20 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
     using Replay.Common.Containers.Contracts.Memory;
     using Replay.Core.Contracts.Agents;
     using Replay.Core.Contracts.Encryption;
-    using Replay.Core.Contracts.PELDABEX.Phantom;
+    using Replay.Core.Contracts.O3E.Phantom;
     using Replay.Core.Contracts.Repositories;
     using Replay.Core.Contracts.RecoveryPoints;
-    using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent.PELDABEX.Phantom;
+    using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent.O3E.Phantom;
     using Replay.Core.Contracts.Replication;
     using Replay.Core.Contracts.Replication.VolumeImage;
-    using Replay.Core.Implementation.PELDABEX.Phantom;
-    using Replay.Core.Implementation.PELDABEX.Phantom.DirectReplication;
+    using Replay.Core.Implementation.O3E.Phantom;
+    using Replay.Core.Implementation.O3E.Phantom.DirectReplication;
     using Replay.Logging;
 
     /// <summary>
     /// Represents a replication session with master, slave and proxy connected in between
     /// </summary>
-    public class PELDABEXDirectVolumeImageReplicationSession : VolumeImageReplicationSessionBase, IO3EDirectVolumeImageReplicationSession
+    public class O3EDirectVolumeImageReplicationSession : VolumeImageReplicationSessionBase, IO3EDirectVolumeImageReplicationSession
     {
         readonly IO3ESlaveConnectionFactory _slaveConnectionFactory;
         private readonly IMemoryAllocator _memoryAllocator;
@@ -36,16 +36,16 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
         IO3ESlaveProxyServer _slaveProxyServer;
 
         /// <summary>
-        /// Counts PELDABEXDirectNegotiateData calls currently running; the timer reads it.
+        /// Counts O3EDirectNegotiateData calls currently running; the timer reads it.
         /// </summary>
-        int _negotiatingCurrently; // PELDABEXDirectNegotiateData
+        int _negotiatingCurrently; // O3EDirectNegotiateData
             
         string _tempUser;
         string _tempPassword;
 
         bool _disposed;
 
-        public PELDABEXDirectVolumeImageReplicationSession(IAgentsProvider agentsProvider, IEncryptionKeyService encryptionKeyService, IRepositoriesProvider repositoriesProvider, IVolumeImageBuilderFactory volumeImageBuilderFactory, IO3ESlaveConnectionFactory slaveConnectionFactory, IMemoryAllocator memoryAllocator, Guid id, ReplicationMode replicationMode, StartVolumeImageReplicationSessionRequest request)
+        public O3EDirectVolumeImageReplicationSession(IAgentsProvider agentsProvider, IEncryptionKeyService encryptionKeyService, IRepositoriesProvider repositoriesProvider, IVolumeImageBuilderFactory volumeImageBuilderFactory, IO3ESlaveConnectionFactory slaveConnectionFactory, IMemoryAllocator memoryAllocator, Guid id, ReplicationMode replicationMode, StartVolumeImageReplicationSessionRequest request)
             : base(agentsProvider, encryptionKeyService, repositoriesProvider, volumeImageBuilderFactory, id, replicationMode, request)
         {
             _slaveConnectionFactory = slaveConnectionFactory;
@@ -69,9 +69,9 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
             // The agent's storage repository must be an IO3ERepository, or this cast throws.
             IO3ERepository slaveTarget = (IO3ERepository)RepositoriesProvider.AllRepositories[slaveTargetConfiguration.RepositoryId];
 
-            var proxyServerConfiguration = new PELDABEXSlaveProxyServerConfiguration();
+            var proxyServerConfiguration = new O3ESlaveProxyServerConfiguration();
             // IPAddress.Parse throws FormatException if HostName is not a literal IP address.
-            _slaveProxyServer = new PELDABEXSlaveProxyServer(System.Net.IPAddress.Parse(slaveTarget.RepositoryInfo.HostName), _slaveConnectionFactory, proxyServerConfiguration);
+            _slaveProxyServer = new O3ESlaveProxyServer(System.Net.IPAddress.Parse(slaveTarget.RepositoryInfo.HostName), _slaveConnectionFactory, proxyServerConfiguration);
 
             // If this throws, the timer is never created and the temporary credentials stay null.
             CreateTempUserForReplicationNeeds();
@@ -90,14 +90,14 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
                 (int)TimeSpan.FromSeconds(1).TotalMilliseconds);
         }
 
-        public unsafe void PELDABEXDirectNegotiateData(Stream requestFromMaster, Stream responseFromSlave)
+        public unsafe void O3EDirectNegotiateData(Stream requestFromMaster, Stream responseFromSlave)
         {
             // The increment comes before any work and the decrement sits in finally, so the
             // counter matches live calls even when a packet fails.
             Interlocked.Increment(ref _negotiatingCurrently);
             try
             {
-                using (var dataPacket = PELDABEXDataPacketHelper.StreamToDataPacket(requestFromMaster, _memoryAllocator))
+                using (var dataPacket = O3EDataPacketHelper.StreamToDataPacket(requestFromMaster, _memoryAllocator))
                 {
                     _logger.Trace("Got data packet from master:\nConnection id: {0}\nOp-code {1}\nPayload length {2}\nServer type {3}",
                         dataPacket.PacketHeader->ConnectionId,
@@ -128,7 +128,7 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
                                 responseDataPacket.PacketHeader->MessageHeader.PayloadLength,
                                 responseDataPacket.PacketHeader->ServerType);
 
-                            using (var resultStream = PELDABEXDataPacketHelper.DataPacketToStream(responseDataPacket))
+                            using (var resultStream = O3EDataPacketHelper.DataPacketToStream(responseDataPacket))
                             {
                                 resultStream.CopyTo(responseFromSlave);
                             }
@@ -138,7 +138,7 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
             }
             catch (Exception ex)
             {
-                _logger.ErrorException(ex, "Failed to negotiate PELDABEX data");
+                _logger.ErrorException(ex, "Failed to negotiate O3E data");
                 throw;
             }
             finally
@@ -159,22 +159,22 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
             Builder.SetSnapshotFileScid(scid);
         }
 
-        public PELDABEXRemoteSnapshotFileInfo GetRemoteSnapshotFileInfo()
+        public O3ERemoteSnapshotFileInfo GetRemoteSnapshotFileInfo()
         {
             Tickle();
             return Builder.GetRemoteSnapshotFileInfo();
         }
 
-        public PELDABEXRemoteConnectionDescription GetRepositoryConnectionDescription()
+        public O3ERemoteConnectionDescription GetRepositoryConnectionDescription()
         {
             Tickle();
             var repository = (IO3ERepository)Builder.Parameters.Repository;
             // Hands out the temporary account created for this session rather than any other
             // credentials. The port numbers are fixed here and are not read from the repository
             // configuration.
-            var rac = new PELDABEXRemoteConnectionDescription
+            var rac = new O3ERemoteConnectionDescription
             {
-                LowLevelConfiguration = ((PELDABEXRepositoryBasicConfiguration)repository.Configuration).LowLevelConfiguration,
+                LowLevelConfiguration = ((O3ERepositoryBasicConfiguration)repository.Configuration).LowLevelConfiguration,
 
                 RemoteHost = repository.RepositoryInfo.HostName,
                 
@@ -183,7 +183,7 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
                 RemoteDevice = repository.RepositoryPath.DeviceName,
                 RemoteStorageGroup = repository.RepositoryPath.StorageGroupName,
 
-                RemotePELDABEXPort = 11000,
+                RemoteO3EPort = 11000,
                 RemoteOstPort = 10011,
 
                 RemoteReplicationPort = 9920
@@ -194,7 +194,7 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
 
         protected override IVolumeImageBuilderBase CreateVolumeImageBuilder(VolumeImageBuilderParameters volumeImageBuilderParameters)
         {
-            return VolumeImageBuilderFactory.CreateRawVolumeImageBuilderPELDABEXDirectReplication(volumeImageBuilderParameters);
+            return VolumeImageBuilderFactory.CreateRawVolumeImageBuilderO3EDirectReplication(volumeImageBuilderParameters);
         }
 
         protected override void Dispose(bool disposing)
@@ -241,10 +241,10 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
                 {
                     repository.Session.UserManagement.Add(_tempUser, _tempPassword);
                 }
-                catch(Common.PELDABEX.Phantom.Contracts.PELDABEXException PELDABEXEx)
+                catch(Common.O3E.Phantom.Contracts.O3EException O3EEx)
                 {
                     // If we get exception because temp user already exists then will try to create new one second time (in case of random duplication)
-                    if(PELDABEXEx.ErrorCode == Common.PELDABEX.Phantom.Contracts.PELDABEXFileSystem.Data.ErrorCode.EXCEPTION_USER_ALREADY_EXISTS)
+                    if(O3EEx.ErrorCode == Common.O3E.Phantom.Contracts.O3EFileSystem.Data.ErrorCode.EXCEPTION_USER_ALREADY_EXISTS)
                     {
                         // Only one retry with a fresh name and password. A second failure
                         // propagates to the outer catch.

@@ -7,7 +7,7 @@ namespace Replay.Common.Contracts.CollectionAlgorithms
     /// Helpers over collections of data contracts. ForEach and IsNullOrEmpty of sequences live in
     /// Replay.Common.Implementation.Utilities.CollectionAlgorithms and are not repeated here.
     /// </summary>
-    public static class CollectionAlgorithmsExtensions
+    public static class CollectionExtensions
     {
         /// <summary>Adds every item of items to the collection, in order.</summary>
         public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
