@@ -149,6 +149,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Export.IExportLimitationChecker), typeof(Implementation.Export.ExportLimitationChecker));
             container.RegisterType(typeof(Contracts.Export.IExportConfigurationService), typeof(Implementation.Export.ExportConfigurationService));
             container.RegisterType(typeof(Implementation.Export.Validation.LocationSupportLargeFiles.ILocationSupportLargeFilesValidatorStorage), typeof(Implementation.Export.Validation.LocationSupportLargeFiles.LocationSupportLargeFilesValidatorStorage));
+            // P8: WMI connections to machines, and the scripts a person puts around jobs (data folder\Scripts\<name>.ps1).
+            container.RegisterType(typeof(Common.Contracts.WmiApi.IWmiWrapperFactory), typeof(Common.Implementation.WmiApi.WmiWrapperFactory));
+            container.RegisterType(typeof(Common.Contracts.PowerShellExecution.IPowerShellExecutionService), typeof(Common.Implementation.PowerShellExecution.PowerShellExecutionService));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
 
             // P11: clients of the licence portal (phone home).

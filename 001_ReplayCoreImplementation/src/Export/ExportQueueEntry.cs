@@ -142,7 +142,7 @@ namespace Replay.Core.Implementation.Export
             // Set before the job is pushed, so the started event is raised while ExportJob still
             // holds any earlier job.
             Status = ExportQueueEntryStatus.InProgress;
-            ExportJob = _backgroundJobService.PushJobToStart(_exportJobRequest);
+            ExportJob = (IExportJob)_backgroundJobService.PushJobToStart(_exportJobRequest);
 
             ExportJob.QueuedJobIsCanceled +=
                 (sender, args) =>

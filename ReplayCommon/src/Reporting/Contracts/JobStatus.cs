@@ -50,6 +50,9 @@ namespace Replay.Reporting.Contracts
         Finished = Success,
         Cancelled = Canceled,
         Waiting = Queued,
-        Paused = Blocked
+        Paused = Blocked,
+        Scheduled = Queued,
+        Started = InProgress,
+        Failure = Failed
     }
 }

@@ -63,6 +63,6 @@ namespace Replay.Core.Contracts.Agents
         public double VirtualStandbyProgress { get; set; }
 
         [DataMember(Name = "virtualStandbyStatus")]
-        public Replay.Core.Contracts.Export.VirtualStandbyStatusInfo VirtualStandbyStatus { get; set; }
+        public Replay.Core.Contracts.Export.VirtualStandbyStatus VirtualStandbyStatus { get; set; }
     }
 }

@@ -5,7 +5,7 @@ using Replay.Reporting.Contracts;
 
 namespace Replay.Core.Contracts.BackgroundJobs
 {
-    public interface IBackgroundJob
+    public interface IBackgroundJob : IProlongedAction
     {
         event EventHandler<BackgroundJobEventArgs> Starting;
 

@@ -70,6 +70,6 @@ namespace Replay.Core.Contracts.Export
         public DateTime CreatedDate() { return CreationDate; }
 
         [DataMember(Name = "virtualStandbyStatus")]
-        public VirtualStandbyStatusInfo VirtualStandbyStatus { get; set; }
+        public VirtualStandbyStatus VirtualStandbyStatus { get; set; }
     }
 }

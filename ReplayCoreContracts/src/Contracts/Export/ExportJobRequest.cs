@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Virtualization;
+using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.RecoveryPoints;
 
 namespace Replay.Core.Contracts.Export
@@ -10,11 +11,10 @@ namespace Replay.Core.Contracts.Export
     /// An export of the volume images of a recovery point to a virtual machine at <see cref="Location"/>.
     /// </summary>
     [DataContract(Name = "exportJobRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class ExportJobRequest
+    public class ExportJobRequest : BackgroundJobRequest
     {
         public ExportJobRequest()
         {
-            AgentIds = new List<Guid>();
             VolumeImageIds = new VolumeImageIdsCollection();
             Priority = ExportJobPriority.Normal;
         }

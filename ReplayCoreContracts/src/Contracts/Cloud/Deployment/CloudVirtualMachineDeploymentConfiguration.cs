@@ -13,7 +13,7 @@ namespace Replay.Core.Contracts.Cloud.Deployment
         public string VirtualMachineName { get; set; }
 
         [DataMember(Name = "subscriptionId")]
-        public string SubscriptionId { get; set; }
+        public Guid SubscriptionId { get; set; }
 
         [DataMember(Name = "cloudAccountId")]
         public Guid CloudAccountId { get; set; }

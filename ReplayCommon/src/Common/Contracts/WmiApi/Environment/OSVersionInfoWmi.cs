@@ -16,9 +16,9 @@ namespace Replay.Common.Contracts.WmiApi.Environment
         [DataMember(Name = "osFamily")]
         public OperatingSystemFamily OsFamily { get; set; }
 
-        /// <summary>The version string of the system (Win32_OperatingSystem.Version, e.g. 10.0.14393).</summary>
+        /// <summary>The caption, version and service pack of the system as Win32_OperatingSystem gives them.</summary>
         [DataMember(Name = "wmiVersionInfo")]
-        public string WmiVersionInfo { get; set; }
+        public WmiVersionInfo WmiVersionInfo { get; set; }
 
         [DataMember(Name = "productType")]
         public uint ProductType { get; set; }

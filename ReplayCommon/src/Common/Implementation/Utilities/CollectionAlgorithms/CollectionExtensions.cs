@@ -28,10 +28,31 @@ namespace Replay.Common.Implementation.Utilities.CollectionAlgorithms
             }
         }
 
-        /// <summary>True for a null or empty sequence.</summary>
-        public static bool IsNullOrEmpty<T>(this IEnumerable<T> source)
+        /// <summary>The index of the first item that matches the predicate, or -1 when none does.</summary>
+        public static int IndexOf<T>(this IEnumerable<T> source, Func<T, bool> predicate)
         {
-            return source == null || !source.Any();
+            if (source == null)
+            {
+                throw new ArgumentNullException(nameof(source));
+            }
+
+            if (predicate == null)
+            {
+                throw new ArgumentNullException(nameof(predicate));
+            }
+
+            var index = 0;
+            foreach (var item in source)
+            {
+                if (predicate(item))
+                {
+                    return index;
+                }
+
+                index++;
+            }
+
+            return -1;
         }
 
         /// <summary>A list that holds the one item.</summary>

@@ -3,7 +3,7 @@ using Replay.Core.Contracts.Cloud;
 using Replay.Core.Contracts.Cloud.Deployment;
 using Replay.Core.Contracts.Cloud.Deployment.Azure;
 
-namespace Replay.Core.Implementation.Cloud.Deployment
+namespace Replay.Core.Implementation.Cloud
 {
     /// <summary>
     /// Runs the checks of a deploy of an exported machine to the cloud; a failed check throws.
