@@ -152,6 +152,8 @@ namespace Replay.Core.Service
             // P8: WMI connections to machines, and the scripts a person puts around jobs (data folder\Scripts\<name>.ps1).
             container.RegisterType(typeof(Common.Contracts.WmiApi.IWmiWrapperFactory), typeof(Common.Implementation.WmiApi.WmiWrapperFactory));
             container.RegisterType(typeof(Common.Contracts.PowerShellExecution.IPowerShellExecutionService), typeof(Common.Implementation.PowerShellExecution.PowerShellExecutionService));
+            // P8: what a Hyper-V host or cluster tells through WMI (its summary and virtual machines, cluster nodes).
+            container.RegisterType(typeof(Contracts.HyperV.IHyperVWmiService), typeof(Implementation.HyperV.HyperVWmiService));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
 
             // P11: clients of the licence portal (phone home).

@@ -18,7 +18,6 @@ using Replay.Core.Implementation.Export.Validation;
 using Replay.Core.Implementation.Utilities.Storage;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Implementation.Configuration;
-using Replay.Common.Implementation.Virtualization.Configuring;
 using Replay.Core.Contracts.Cloud.Deployment.Certificate;
 using Replay.Core.Contracts.Cloud.Deployment;
 using Replay.Logging;

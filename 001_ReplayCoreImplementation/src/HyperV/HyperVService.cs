@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Implementation.Utilities;
@@ -14,7 +15,6 @@ using Replay.Core.Contracts.HyperV;
 using Replay.Core.Contracts.HyperV.Agents;
 using Replay.Core.Contracts.HyperV.SettingsConfiguration;
 using Replay.Core.Contracts.NightlyJobs;
-using Replay.Core.Contracts.WmiApi.HyperV;
 using Replay.Core.Implementation.Export.Validation.HyperV;
 using Replay.Core.Implementation.HyperV.Validation;
 using Replay.Localization.Base.Contracts;
@@ -207,7 +207,7 @@ namespace Replay.Core.Implementation.HyperV
                     targetAgent.Configuration.HyperVServerProtectionSettings.Change((config) =>
                         {
                             config.LastRegistryClean = DateTime.Now;
-                        }, throwIfConfigurationNotApplicable: true);
+                        }, true);
                 }
                 catch (Exception e)
                 {
@@ -306,7 +306,7 @@ namespace Replay.Core.Implementation.HyperV
                     clusterAgent.Configuration.HyperVServerProtectionSettings.Change((s) =>
                     {
                         s.IsNightlyJobEnabled = settings.IsNightlyJobEnabled;
-                    }, throwIfConfigurationNotApplicable: true);
+                    }, true);
 
                     return;
                 }
@@ -315,7 +315,7 @@ namespace Replay.Core.Implementation.HyperV
                 hyperVAgent.Configuration.HyperVServerProtectionSettings.Change((s) =>
                 {
                     s.IsNightlyJobEnabled = settings.IsNightlyJobEnabled;
-                }, throwIfConfigurationNotApplicable: true);
+                }, true);
 
                 return;
             }

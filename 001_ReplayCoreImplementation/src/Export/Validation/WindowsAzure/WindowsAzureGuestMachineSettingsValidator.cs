@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Replay.Common.Contracts.Metadata.System;
-using Replay.Common.Contracts.Utilities.Converters;
 using Replay.Common.Implementation.Cloud;
 using Replay.Core.Contracts.Export;
 using Replay.Core.Contracts.Validation;

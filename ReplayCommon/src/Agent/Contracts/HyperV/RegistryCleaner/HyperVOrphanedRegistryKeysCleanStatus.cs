@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using WCFClientBase;
 
 namespace Replay.Agent.Contracts.HyperV.RegistryCleaner
 {
@@ -8,5 +9,12 @@ namespace Replay.Agent.Contracts.HyperV.RegistryCleaner
     [DataContract(Name = "hyperVOrphanedRegistryKeysCleanStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class HyperVOrphanedRegistryKeysCleanStatus
     {
+        /// <summary>Whether the clean ended (done or failed).</summary>
+        [DataMember(Name = "isFinished")]
+        public bool IsFinished { get; set; }
+
+        /// <summary>Why the clean failed; null when it did not.</summary>
+        [DataMember(Name = "failureReason")]
+        public ServerError FailureReason { get; set; }
     }
 }
