@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+
+namespace GarneNor.LicensePortal.PhoneHome.WebServices.DataContracts
+{
+    [DataContract(Name = "coreStatusEnum", Namespace = "http://schemas.datacontract.org/2004/07/GarneNor.LicensePortal.PhoneHome.WebServices.DataContracts")]
+    public enum CoreStatusEnum
+    {
+        [EnumMember]
+        Undefined = 0
+    }
+}
