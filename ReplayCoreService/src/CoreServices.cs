@@ -160,6 +160,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.License.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
+            // P11: the appliance model this Core runs on (none unless set in the application settings) and the server features.
+            container.RegisterType(typeof(Common.Contracts.Metadata.ICoreFeaturesProvider), typeof(Implementation.Metadata.CoreFeaturesProvider));
         }
     }
 }

@@ -1,6 +1,5 @@
 using Replay.Common.Constants;
 using Replay.Common.Contracts.Appliance.Physical.StorageMetadata;
-using Replay.Common.Contracts.Licenses;
 using Replay.Common.Contracts.Metadata;
 using Replay.Core.Implementation.Appliance.License;
 using System.Linq;

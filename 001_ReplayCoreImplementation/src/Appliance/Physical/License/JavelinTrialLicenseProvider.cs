@@ -1,5 +1,3 @@
-using Replay.Common.Contracts.Logging;
-using Replay.Core.Contracts.Appliance.License;
 using Replay.Core.Implementation.Appliance.License;
 
 namespace Replay.Core.Implementation.Appliance.Physical.License

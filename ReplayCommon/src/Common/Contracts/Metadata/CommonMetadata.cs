@@ -22,5 +22,8 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "physicalMemory")]
         public ulong PhysicalMemory { get; set; }
+
+        [DataMember(Name = "processors")]
+        public Replay.Common.Contracts.Metadata.System.ProcessorCollection Processors { get; set; }
     }
 }

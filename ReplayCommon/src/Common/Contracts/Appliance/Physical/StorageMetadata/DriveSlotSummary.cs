@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Appliance.Physical.StorageMetadata
+{
+    [DataContract(Name = "driveSlotSummary", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class DriveSlotSummary
+    {
+        [DataMember(Name = "id")]
+        public string Id { get; set; }
+
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        [DataMember(Name = "capacity")]
+        public ulong Capacity { get; set; }
+    }
+}
