@@ -277,7 +277,7 @@ namespace Replay.Core.Implementation.Appliance
                     // skipped. This Warning wins even if a hypervisor is unreachable.
                     if (hyperVAgentsExportConfigurations.Any(
                             vs => vs.VirtualStandbyStatus != null
-                                  && vs.VirtualStandbyStatus.LastExportStatus == Reporting.Contracts.JobStatus.Failed))
+                                  && vs.VirtualStandbyStatus.LastExportStatus == Replay.Reporting.Contracts.JobStatus.Failed))
                     {
                         healthStatus.Status = HealthStatus.Warning;
                         return healthStatus;
