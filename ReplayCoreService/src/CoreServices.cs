@@ -162,6 +162,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
             // P11: the appliance model this Core runs on (none unless set in the application settings) and the server features.
             container.RegisterType(typeof(Common.Contracts.Metadata.ICoreFeaturesProvider), typeof(Implementation.Metadata.CoreFeaturesProvider));
+            // P11: virtual appliance: the hypervisor account and the storage locations of its disks, with their checks.
+            container.RegisterType(typeof(Implementation.Appliance.Virtual.Validation.IHypervisorAccountInformationValidatorFactory), typeof(Implementation.Appliance.Virtual.Validation.HypervisorAccountInformationValidatorFactory));
+            host.AddService(typeof(Implementation.Appliance.Virtual.HypervisorAccountInformationProvider));
         }
     }
 }
