@@ -9,7 +9,7 @@ using Replay.Core.Implementation.BackgroundJobs;
 namespace Replay.Core.Implementation.Appliance.Jobs
 {
 	[BackgroundJobStaticInfo(
-		type: BackgroundJobType.ProvisionStorage,
+		jobType: BackgroundJobType.ProvisionStorage,
 		IsCancelable = false,
 		JobKind = BackgroundJobKind.ParentJob,
 		JobProgressUnitName = "none")]

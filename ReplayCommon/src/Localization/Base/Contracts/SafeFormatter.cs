@@ -9,25 +9,25 @@ namespace Replay.Localization.Base.Contracts
     /// </summary>
     public static class SafeFormatter
     {
-        public static string Format(IFormatProvider provider, string format, params object[] args)
+        public static string Format(IFormatProvider provider, string template, params object[] parameters)
         {
-            if (format == null)
+            if (template == null)
             {
                 return string.Empty;
             }
 
-            if (args == null || args.Length == 0)
+            if (parameters == null || parameters.Length == 0)
             {
-                return format;
+                return template;
             }
 
             try
             {
-                return string.Format(provider ?? CultureInfo.CurrentCulture, format, args);
+                return string.Format(provider ?? CultureInfo.CurrentCulture, template, parameters);
             }
             catch (FormatException)
             {
-                return format + " (" + string.Join(", ", args) + ")";
+                return template + " (" + string.Join(", ", parameters) + ")";
             }
         }
 
