@@ -3,7 +3,6 @@ using System.Threading;
 using Microsoft.Win32;
 using Replay.Common.Contracts.Storage;
 using Replay.Core.Contracts.Appliance.VirtualDiskContent;
-using Replay.Core.Contracts.Protection.Appliance;
 using Replay.Localization.Base.Contracts;
 
 namespace Replay.Core.Implementation.Appliance.VirtualDiskContent.Actions

@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Storage
+{
+    public interface IMsftDisk
+    {
+        uint DiskNumber { get; }
+
+        IMsftPartition GetFirstPartition();
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Storage
+{
+    public interface IMsftStorageObjectsProvider
+    {
+        IMsftDisk GetDiskByNumber(uint diskNumber);
+
+        IEnumerable<IMsftDisk> GetAllDisks();
+
+        IEnumerable<IMsftPartition> GetAllPartitions();
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading;
+using Replay.Common.Contracts.Appliance.Physical.StorageObjects;
+using Replay.Core.Contracts.Appliance.VirtualDiskContent.ContentParameters;
+
+namespace Replay.Core.Contracts.Appliance.VirtualDiskContent
+{
+    public interface IVirtualDiskContentAction
+    {
+        event EventHandler<VirtualDiskContentEventArgs> ContentProgressChanged;
+
+        InstallContentRequestBase ContentRequest { get; set; }
+
+        CancellationToken CancellationToken { get; }
+
+        VirtualDiskContentActionResult PerformAction();
+
+        void RollbackAction();
+    }
+}

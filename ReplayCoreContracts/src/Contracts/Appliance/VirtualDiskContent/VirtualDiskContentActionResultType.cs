@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using System.Threading;
+using Replay.Common.Contracts.Appliance.Physical.StorageObjects;
+using Replay.Core.Contracts.Appliance.VirtualDiskContent.ContentParameters;
+
+namespace Replay.Core.Contracts.Appliance.VirtualDiskContent
+{
+    [DataContract(Name = "virtualDiskContentActionResultType", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public enum VirtualDiskContentActionResultType
+    {
+        [EnumMember]
+        Succeeded = 0,
+
+        [EnumMember]
+        Failed = 1
+    }
+}
