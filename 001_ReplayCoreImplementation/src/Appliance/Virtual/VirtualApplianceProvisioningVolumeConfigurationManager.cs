@@ -8,6 +8,7 @@ using Replay.Common.Contracts.Appliance.Provisioning;
 using Replay.Common.Contracts.Appliance.Physical.StorageObjects;
 using Replay.Common.Contracts.Appliance.Virtual.Provisioning;
 using Replay.Common.Contracts.Storage;
+using Replay.Common.Constants.Storage;
 using Replay.Common.Implementation.Storage;
 using Replay.Core.Contracts.Appliance.VirtualDiskContent;
 

@@ -10,6 +10,7 @@ using System.Threading;
 using Replay.Common.Contracts.Appliance;
 using Replay.Common.Contracts.Storage;
 using Replay.Core.Contracts.Appliance.VirtualDiskContent;
+using Replay.Core.Contracts.Appliance.VirtualDiskContent.ContentParameters;
 using Replay.Logging;
 using Replay.Localization.Base.Contracts;
 
@@ -307,6 +308,22 @@ namespace Replay.Core.Implementation.Appliance.VirtualDiskContent.Actions
         /// <summary>
         /// Gets disk name
         /// </summary>
+        /// <summary>
+        /// The content parameters of the request as the kind this action installs; any other kind is refused
+        /// with the message given.
+        /// </summary>
+        protected T GetContentParameters<T>(string castErrorMessage)
+            where T : VirtualDiskContentParameters
+        {
+            var contentParameters = ContentRequest == null ? null : ContentRequest.ContentParameters as T;
+            if (contentParameters == null)
+            {
+                throw new ContentActionException(castErrorMessage);
+            }
+
+            return contentParameters;
+        }
+
         protected string DiskName { get; private set; }
 
         /// <summary>

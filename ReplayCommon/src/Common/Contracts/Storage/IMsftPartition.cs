@@ -9,6 +9,8 @@ namespace Replay.Common.Contracts.Storage
     {
         uint PartitionNumber { get; }
 
+        char DriveLetter { get; }
+
         IMsftDisk Disk { get; }
 
         IList<string> AccessPaths { get; }

@@ -12,9 +12,15 @@ namespace Replay.Core.Contracts.Appliance.VirtualDiskContent
     public enum VirtualDiskContentActionResultType
     {
         [EnumMember]
-        Succeeded = 0,
+        Success = 0,
 
         [EnumMember]
-        Failed = 1
+        SuccessWithError = 1,
+
+        [EnumMember]
+        Error = 2,
+
+        [EnumMember]
+        Failed = 3
     }
 }
