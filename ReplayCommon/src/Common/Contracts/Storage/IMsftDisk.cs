@@ -10,5 +10,11 @@ namespace Replay.Common.Contracts.Storage
         uint DiskNumber { get; }
 
         IMsftPartition GetFirstPartition();
+
+        void Initialize();
+
+        IMsftPartition CreatePartition();
+
+        void Clear();
     }
 }
