@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using Replay.Common.O3E.Phantom.Contracts;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Phantom.Contracts.Storage;
@@ -66,6 +67,31 @@ namespace Replay.Core.Implementation.O3E.Phantom.O3EServiceDeployment
             }
 
             RepositoryService.WaitUntilServiceAvailable(credentials);
+        }
+
+        /// <summary>
+        /// Creates the storage server user of the configuration (its O3E user name and password) through a
+        /// session with the default credentials of the host; a user that already exists is left as it is.
+        /// </summary>
+        public void CreateCustomUser()
+        {
+            if (string.IsNullOrEmpty(Configuration.O3EUserName) || string.IsNullOrEmpty(Configuration.Password))
+            {
+                throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture,
+                    "No user name and password are given for the storage server on '{0}'", Configuration.HostName));
+            }
+
+            using (var session = SessionFactory.Create(O3ECredentials.DefaultCredentials(Configuration.HostName)))
+            {
+                if (session.UserManagement.Users.Contains(Configuration.O3EUserName, StringComparer.OrdinalIgnoreCase))
+                {
+                    _logger.Debug("The storage server on '{0}' already has the user '{1}'", Configuration.HostName, Configuration.O3EUserName);
+                    return;
+                }
+
+                session.UserManagement.Add(Configuration.O3EUserName, Configuration.Password);
+                _logger.Info("Created the user '{0}' on the storage server on '{1}'", Configuration.O3EUserName, Configuration.HostName);
+            }
         }
     }
 }

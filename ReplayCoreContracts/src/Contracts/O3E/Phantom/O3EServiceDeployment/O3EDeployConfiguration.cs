@@ -97,6 +97,10 @@ namespace Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment
         [DataMember]
         public bool ChangeLoginCredentialsRequires { get; set; }
 
+        /// <summary>The storage server user the Core logs in as, instead of the default one, once it is created.</summary>
+        [DataMember]
+        public string O3EUserName { get; set; }
+
         /// <summary>Whether the storage server is to run on Linux.</summary>
         public abstract bool IsLinux();
     }

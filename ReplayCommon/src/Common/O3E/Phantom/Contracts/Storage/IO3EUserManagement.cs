@@ -32,5 +32,10 @@ namespace Replay.Common.O3E.Phantom.Contracts.Storage
     {
         ICollection<string> Users { get; }
         void Remove(string userName);
+
+        /// <summary>
+        /// Adds a user of the storage server that sessions can log in as.
+        /// </summary>
+        void Add(string userName, string password);
     }
 }
