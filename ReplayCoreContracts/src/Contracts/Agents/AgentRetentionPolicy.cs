@@ -23,7 +23,7 @@ using Replay.Core.Contracts.Rollup;
 namespace Replay.Core.Contracts.Agents
 {
     [DataContract(Name = "agentRetentionPolicy", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class AgentRetentionPolicy
+    public class AgentRetentionPolicy : Replay.Core.Contracts.NightlyJobs.NightlySettings
     {
         [DataMember(Name = "useDefaultPolicy")]
         public bool UseDefaultPolicy { get; set; }

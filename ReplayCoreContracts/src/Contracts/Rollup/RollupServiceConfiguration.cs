@@ -2,12 +2,13 @@ namespace Replay.Core.Contracts.Rollup
 {
     using System;
     using System.Runtime.Serialization;
+    using Replay.Core.Contracts.NightlyJobs;
 
     /// <summary>
     /// The Core-wide settings of the rollup: the default retention policy.
     /// </summary>
     [DataContract]
-    public class RollupServiceConfiguration
+    public class RollupServiceConfiguration : NightlySettings
     {
         [DataMember]
         public RetentionPolicy Policy { get; set; }

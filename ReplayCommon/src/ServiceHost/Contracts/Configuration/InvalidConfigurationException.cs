@@ -23,6 +23,14 @@ namespace Replay.ServiceHost.Contracts.Configuration
         {
         }
 
+        /// <summary>
+        /// A configuration refused for the reason that <paramref name="innerException"/> gives (its message is this one's).
+        /// </summary>
+        public InvalidConfigurationException(Exception innerException)
+            : base(innerException == null ? null : innerException.Message, innerException)
+        {
+        }
+
         protected InvalidConfigurationException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {

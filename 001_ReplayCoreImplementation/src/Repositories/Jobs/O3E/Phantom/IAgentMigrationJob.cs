@@ -28,7 +28,7 @@ using Replay.Reporting.Contracts;
 
 namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
 {
-    public interface IAgentMigrationJob : IBackgroundJob
+    public interface IAgentMigrationJob : Jobs.IAgentMigrationJob
     {
         event EventHandler ConditionChanged;
 
