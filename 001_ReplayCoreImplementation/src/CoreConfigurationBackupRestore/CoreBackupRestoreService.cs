@@ -158,7 +158,7 @@ namespace Replay.Core.Implementation.CoreConfigurationBackupRestore
                 }
 
                 string backupVersion = container.BackupVersion;
-                string productVersion = this._metadataCacheService.GetCached().Version;
+                string productVersion = this._metadataCacheService.GetCached().Version?.ToString();
 
                 if (backupVersion == null)
                 {
@@ -555,7 +555,7 @@ namespace Replay.Core.Implementation.CoreConfigurationBackupRestore
 
         private void WriteBackupMetadata(IServicesConfigurationBackupContainer servicesConfigurationBackupContainer)
         {
-            servicesConfigurationBackupContainer.BackupVersion = this._metadataCacheService.GetCached().Version;
+            servicesConfigurationBackupContainer.BackupVersion = this._metadataCacheService.GetCached().Version?.ToString();
             servicesConfigurationBackupContainer.BackupTimestamp = DateTime.UtcNow;
         }
 
