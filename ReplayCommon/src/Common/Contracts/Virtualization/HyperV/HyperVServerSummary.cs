@@ -22,6 +22,8 @@ namespace Replay.Common.Contracts.Virtualization.HyperV
 
         [DataMember(Name = "displayName")]
         public string DisplayName { get; set; }
+        [DataMember(Name = "clusterName")]
+        public string ClusterName { get; set; }
 
         [DataMember(Name = "isClustered")]
         public bool IsClustered { get; set; }
