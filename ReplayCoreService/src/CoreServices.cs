@@ -39,6 +39,10 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Cache.AgentCacheService));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IBatchProtectionPauseManager), typeof(Replay.Core.Implementation.Agents.BatchProtectionPauseManager));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
+            // P1: the status summary and dashboards (Core home, system info, events, failed services, per-machine dashboard).
+            // To become host.AddService once IEventsService, IRepositoriesProvider, ILocalMountService, ILatestEventsBuffer,
+            // ITransferQueueService and IRepositoriesMaintenanceManager are registered.
+            container.RegisterType(typeof(Replay.Core.Contracts.StatusSummary.IStatusSummaryService), typeof(Replay.Core.Implementation.StatusSummary.StatusSummaryService));
             // P1: the call-home settings embedded in exported virtual machines, and the answer to their calls.
             container.RegisterType(typeof(Replay.Agent.Contracts.CoreCallback.ICoreCallbackServiceConfigurationFactory), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackServiceConfigurationFactory));
             container.RegisterType(typeof(Replay.Core.Contracts.CoreCallback.ICoreCallbackService), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackService));

@@ -12,6 +12,8 @@ using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.Events.DataContracts.Filter;
+using LogLevel = Replay.Core.Contracts.Events.EventLevel;
 using Replay.Core.Contracts.Mounts;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.StatusSummary;
@@ -331,7 +333,7 @@ namespace Replay.Core.Implementation.StatusSummary
             try
             {
                 // Job errors.
-                if (_backgroundJobsProvider.CompletedJobsInfo.Any(x => x.Status == Reporting.Contracts.JobStatus.Failed))
+                if (_backgroundJobsProvider.CompletedJobsInfo.Any(x => x.Status == Replay.Reporting.Contracts.JobStatus.Failed))
                 {
                     return new ServiceStatusInfo
                     {
@@ -341,7 +343,7 @@ namespace Replay.Core.Implementation.StatusSummary
                 }
 
                 // Job warnings.
-                if (_backgroundJobsProvider.ActiveJobs.Any(x => x.Status == Reporting.Contracts.JobStatus.Waiting))
+                if (_backgroundJobsProvider.ActiveJobs.Any(x => x.Status == Replay.Reporting.Contracts.JobStatus.Waiting))
                 {
                     return new ServiceStatusInfo
                     {
@@ -350,7 +352,7 @@ namespace Replay.Core.Implementation.StatusSummary
                     };
                 }
 
-                if (_backgroundJobsProvider.ActiveJobs.Any(x => x.Status == Reporting.Contracts.JobStatus.Paused))
+                if (_backgroundJobsProvider.ActiveJobs.Any(x => x.Status == Replay.Reporting.Contracts.JobStatus.Paused))
                 {
                     return new ServiceStatusInfo
                     {
@@ -384,7 +386,7 @@ namespace Replay.Core.Implementation.StatusSummary
             {
                 // These are completed jobs whose request is a transfer and whose status is Failed.
                 // Any such job makes the transfer status Error before the queue is examined.
-                var candidateRepositories = _backgroundJobsProvider.CompletedJobsInfo.Where(x => x.Request is TransferJobRequest && x.Status == Reporting.Contracts.JobStatus.Failed);
+                var candidateRepositories = _backgroundJobsProvider.CompletedJobsInfo.Where(x => x.Request is TransferJobRequest && x.Status == Replay.Reporting.Contracts.JobStatus.Failed);
                 if (candidateRepositories.Any())
                 {
                     return new ServiceStatusInfo

@@ -26,6 +26,8 @@ namespace Replay.Core.Contracts.Repositories
                 DeduplicationRatio = statistics.DeduplicationRatio;
                 CompressionRatio = statistics.CompressionRatio;
                 TotalSavingsRatio = 1 - ((1 - DeduplicationRatio) * (1 - CompressionRatio));
+                DedupeMisses = statistics.UniqueRecords;
+                DedupeHits = statistics.TotalRecords >= statistics.UniqueRecords ? statistics.TotalRecords - statistics.UniqueRecords : 0;
             }
         }
 
@@ -37,5 +39,17 @@ namespace Replay.Core.Contracts.Repositories
 
         [DataMember]
         public double TotalSavingsRatio { get; set; }
+
+        /// <summary>
+        /// Gets or sets how many records written were found already stored.
+        /// </summary>
+        [DataMember]
+        public ulong DedupeHits { get; set; }
+
+        /// <summary>
+        /// Gets or sets how many records written were new and stored.
+        /// </summary>
+        [DataMember]
+        public ulong DedupeMisses { get; set; }
     }
 }

@@ -31,5 +31,16 @@ namespace Replay.Core.Contracts.StatusSummary
     public class CoreSystemInfo
     {
         public CoreSystemInfo() { }
+
+        public CoreSystemInfo(Replay.Core.Contracts.Mounts.LocalMountInfoCollection localMounts)
+        {
+            LocalMounts = localMounts;
+        }
+
+        /// <summary>
+        /// Gets or sets the recovery points mounted on the Core.
+        /// </summary>
+        [DataMember(Name = "localMounts")]
+        public Replay.Core.Contracts.Mounts.LocalMountInfoCollection LocalMounts { get; set; }
     }
 }

@@ -43,7 +43,7 @@ namespace Replay.Core.Contracts.StatusSummary
         public string DisplayName { get; set; }
 
         [DataMember(Name = "freeSpace")]
-        public long FreeSpace { get; set; }
+        public ulong FreeSpace { get; set; }
 
         [DataMember(Name = "hostName")]
         public string HostName { get; set; }
@@ -61,12 +61,15 @@ namespace Replay.Core.Contracts.StatusSummary
         public ulong RecoveryPointsCount { get; set; }
 
         [DataMember(Name = "totalSize")]
-        public long TotalSize { get; set; }
+        public ulong TotalSize { get; set; }
 
         [DataMember(Name = "usedSpace")]
-        public long UsedSpace { get; set; }
+        public ulong UsedSpace { get; set; }
 
         [DataMember(Name = "repositoryStatus")]
         public RepositoryStatus RepositoryStatus { get; set; }
+
+        [DataMember(Name = "versionInfo")]
+        public Replay.Common.O3E.Contracts.O3EServerVersionInfo VersionInfo { get; set; }
     }
 }
