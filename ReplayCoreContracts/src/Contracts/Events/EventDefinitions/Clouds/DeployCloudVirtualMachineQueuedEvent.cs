@@ -2,6 +2,7 @@ using Replay.Core.Contracts.Events;
 
 namespace Replay.Core.Contracts.Events.EventDefinitions.Clouds
 {
+    [Event(EventLevel.Information)]
     public class DeployCloudVirtualMachineQueuedEvent : EventBase<DeployCloudVirtualMachineEventDetailsInfo>
     {
     }

@@ -2,6 +2,7 @@ using Replay.Core.Contracts.Events;
 
 namespace Replay.Core.Contracts.Events.EventDefinitions.CoreService
 {
+    [Event(EventLevel.Error)]
     public class CoreConfigurationBackupFailedEvent : EventBase<CoreConfigurationBackupEventDetailsInfo>
     {
     }

@@ -3,6 +3,7 @@ using Replay.Core.Contracts.Events.EventDefinitions.Replication.Transfer;
 
 namespace Replay.Core.Contracts.Events.EventDefinitions.Replication
 {
+    [Event(EventLevel.Information)]
     public class OutgoingReplicationCanceledEvent : EventBase<OutgoingAgentReplicationEventDetailsInfo>
     {
     }

@@ -2,6 +2,7 @@ using Replay.Core.Contracts.Events;
 
 namespace Replay.Core.Contracts.Events.EventDefinitions.Replication.Configuration
 {
+    [Event(EventLevel.Information)]
     public class ReportReplicatedAgentStatusChangedEvent : EventBase<AgentReplicationEventDetailsInfo>
     {
     }

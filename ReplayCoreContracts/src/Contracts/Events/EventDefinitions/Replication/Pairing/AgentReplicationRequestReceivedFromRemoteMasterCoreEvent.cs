@@ -2,6 +2,7 @@ using Replay.Core.Contracts.Events;
 
 namespace Replay.Core.Contracts.Events.EventDefinitions.Replication.Pairing
 {
+    [Event(EventLevel.Information)]
     public class AgentReplicationRequestReceivedFromRemoteMasterCoreEvent : EventBase<RemoteMasterCoreEventDetailsInfo>
     {
     }

@@ -2,6 +2,7 @@ using Replay.Core.Contracts.Events;
 
 namespace Replay.Core.Contracts.Events.EventDefinitions.Replication.Transfer
 {
+    [Event(EventLevel.Information)]
     public class IncomingReplicationStartedEvent : EventBase<IncomingAgentReplicationEventDetailsInfo>
     {
     }
