@@ -63,7 +63,7 @@ namespace Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment
         public string HostName { get; set; }
 
         [DataMember]
-        public int Port { get; set; }
+        public uint Port { get; set; }
 
         [DataMember]
         public string UserName { get; set; }
@@ -96,6 +96,10 @@ namespace Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment
         /// <summary>Whether a user of the Core's own is to replace the service's login once the service runs.</summary>
         [DataMember]
         public bool ChangeLoginCredentialsRequires { get; set; }
+
+        /// <summary>The storage server user the Core logs in as, instead of the default one, once it is created.</summary>
+        [DataMember]
+        public string O3EUserName { get; set; }
 
         /// <summary>Whether the storage server is to run on Linux.</summary>
         public abstract bool IsLinux();
