@@ -8,7 +8,6 @@ namespace Replay.Core.Implementation.Events
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
-    using Replay.Common.Implementation.TaskParallelLibraryExtensions;
 
     using Replay.Core.Contracts.Events;
     using Replay.Core.Contracts.Events.Configuration;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
-using Replay.Common.Implementation.TaskParallelLibraryExtensions;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.Exceptions;
 using Replay.Core.Implementation.BackgroundJobs;

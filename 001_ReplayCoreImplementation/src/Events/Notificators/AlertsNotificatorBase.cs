@@ -7,7 +7,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Replay.Common.Implementation.TaskParallelLibraryExtensions;
 using Replay.Common.Contracts.Settings;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Events.Configuration;
