@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Replay.Common.Implementation.ApplicationId;
+using Replay.Common.WhiteLabeling;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Storage;
+using Replay.Core.Implementation.BackgroundJobs;
+using Replay.Core.Implementation.Reporting;
+using Replay.Core.Implementation.Storage;
+using Replay.Core.Implementation.Storage.UserManagement;
+using Replay.Reporting.Contracts;
+using Replay.ServiceHost.Contracts.Services;
+using Replay.ServiceHost.Implementation.Configuration;
+using Xunit;
+
+namespace Replay.Core.Tests.P2
+{
+    /// <summary>
+    /// The job history query over the finished jobs in memory and a database that can't be reached.
+    /// </summary>
+    public class BackgroundJobInfoRetrieverTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "p2-retriever-" + Guid.NewGuid().ToString("N"));
+        private readonly MongoDatabaseStorageService _database;
+        private readonly ReportsStorageService _reports;
+        private readonly CompletedBackgroundJobsInfoOrganizer _completed;
+        private readonly BackgroundJobInfoRetriever _retriever;
+
+        public BackgroundJobInfoRetrieverTests()
+        {
+            var configurationService = new ConfigurationService(_folder);
+            var naming = new MongoNamingSupply();
+            var controller = new MongoServiceController(configurationService, naming);
+            _database = new MongoDatabaseStorageService(configurationService, controller, naming, new MongoUserAccountsManager(configurationService, naming, controller));
+            _reports = new ReportsStorageService(_database, new WhiteLabelingService(configurationService), new Services());
+            _completed = new CompletedBackgroundJobsInfoOrganizer(_reports);
+            _retriever = new BackgroundJobInfoRetriever(new ApplicationIdService(configurationService),
+                new BackgroundJobsOrganizer(new ActiveBackgroundJobsOrganizer(), _completed), _reports);
+        }
+
+        [Fact]
+        public void UnreachableDatabaseCountsAsNoStoredJobs()
+        {
+            _completed.Add(Job(JobStatus.Success));
+            _completed.Add(Job(JobStatus.Failed));
+
+            var count = _retriever.GetMatchingJobsCount(new BackgroundJobSearchParameters { JobStatusFlags = JobStatusFlags.All });
+
+            Assert.Equal(2, count);
+        }
+
+        [Fact]
+        public void ListingFinishedJobsReportsTheUnreachableDatabase()
+        {
+            _completed.Add(Job(JobStatus.Success));
+
+            Assert.Throws<StorageConnectionException>(() => _retriever.GetMatchingJobs(new BackgroundJobSearchParameters { JobStatusFlags = JobStatusFlags.Completed }).ToList());
+        }
+
+        [Fact]
+        public void ActiveJobsOnlyAreAnsweredFromMemory()
+        {
+            _completed.Add(Job(JobStatus.Success));
+
+            var jobs = _retriever.GetMatchingJobs(new BackgroundJobSearchParameters { JobStatusFlags = JobStatusFlags.Running });
+
+            Assert.Empty(jobs);
+        }
+
+        private static BackgroundJobInfo Job(JobStatus status)
+        {
+            var now = DateTime.UtcNow;
+            return new BackgroundJobInfo { Id = Guid.NewGuid(), Status = status, CreationTime = now, StartTime = now, EndTime = now, Summary = "job" };
+        }
+
+        public void Dispose()
+        {
+            _database.Dispose();
+            if (Directory.Exists(_folder))
+            {
+                Directory.Delete(_folder, true);
+            }
+        }
+
+        private class Services : IServicesContainer
+        {
+            public CancellationToken ShutdownCancellationToken
+            {
+                get { return CancellationToken.None; }
+            }
+
+            public bool ShuttingDown
+            {
+                get { return false; }
+            }
+
+            public IDictionary<string, Exception> ServicesFailedToInitialize
+            {
+                get { return new Dictionary<string, Exception>(); }
+            }
+
+            public void RetryToStartFailedServices()
+            {
+            }
+        }
+    }
+}
