@@ -191,6 +191,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.BackgroundJobs.IBackgroundJobInstanceBuilder), typeof(Implementation.BackgroundJobs.BackgroundJobInstanceBuilder));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoWritersFactory), typeof(Implementation.BackgroundJobs.BackgroundJobInfoWritersFactory));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoRetriever), typeof(Implementation.BackgroundJobs.BackgroundJobInfoRetriever));
+            container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetrieverFactory), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetrieverFactory));
+            container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetriever), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetriever));
+            container.RegisterType(typeof(Contracts.BackgroundJobs.ILimitedJobEligibilityValidator), typeof(Implementation.BackgroundJobs.LimitedJobEligibilityValidator));
 
             // P8: network names, Hyper-V WMI connections and failover clusters, the SQLite database clients.
             container.RegisterType(typeof(Common.Implementation.Utilities.INetworkHelper), typeof(Common.Implementation.Utilities.NetworkHelper));
