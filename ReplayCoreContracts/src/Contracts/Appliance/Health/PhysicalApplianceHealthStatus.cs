@@ -13,5 +13,23 @@ namespace Replay.Core.Contracts.Appliance.Health
 
         [DataMember(Name = "applianceHardwareHealth")]
         public ApplianceHardwareHealthStatus ApplianceHardwareHealth { get; set; }
+
+        protected override IEnumerable<HealthStatus> ComponentStatuses()
+        {
+            foreach (var status in base.ComponentStatuses())
+            {
+                yield return status;
+            }
+
+            if (DisksSubsystemHealth != null)
+            {
+                yield return DisksSubsystemHealth.Status;
+            }
+
+            if (ApplianceHardwareHealth != null)
+            {
+                yield return ApplianceHardwareHealth.Status;
+            }
+        }
     }
 }

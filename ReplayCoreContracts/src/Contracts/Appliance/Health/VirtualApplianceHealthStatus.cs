@@ -10,5 +10,18 @@ namespace Replay.Core.Contracts.Appliance.Health
     {
         [DataMember(Name = "hypervisorStorageHealth")]
         public HypervisorStorageHealthStatus HypervisorStorageHealth { get; set; }
+
+        protected override IEnumerable<HealthStatus> ComponentStatuses()
+        {
+            foreach (var status in base.ComponentStatuses())
+            {
+                yield return status;
+            }
+
+            if (HypervisorStorageHealth != null)
+            {
+                yield return HypervisorStorageHealth.Status;
+            }
+        }
     }
 }

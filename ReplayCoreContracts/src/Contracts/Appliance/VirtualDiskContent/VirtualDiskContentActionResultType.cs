@@ -21,6 +21,12 @@ namespace Replay.Core.Contracts.Appliance.VirtualDiskContent
         Error = 2,
 
         [EnumMember]
-        Failed = 3
+        Warning = 3,
+
+        /// <summary>
+        /// The action failed and is to be rolled back (the same as <see cref="Warning"/>).
+        /// </summary>
+        [EnumMember]
+        Failed = Warning
     }
 }

@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.ApplianceEvents
+{
+    [DataContract(Namespace = "http://replay.com/events")]
+    public class WindowsBackupPolicyDetailsInfo : ApplianceDetailsInfo
+    {
+    }
+}
