@@ -12,12 +12,10 @@ namespace Replay.Core.Implementation.Appliance
     using Replay.Common.Implementation.Appliance;
     using Replay.Core.Contracts.Appliance;
     using Replay.Core.Contracts.Appliance.Jobs;
-    using Replay.Core.Contracts.Appliance.Physical;
     using Replay.Core.Contracts.Appliance.VirtualDiskContent.ContentParameters;
     using Replay.Core.Contracts.BackgroundJobs;
     using Replay.Core.Contracts.Limitation;
     using Replay.Core.Contracts.Repositories;
-    using Replay.Core.Contracts.Vddk.Storage;
     using Replay.Core.Implementation.Appliance.Ftbu;
     using Replay.Core.Implementation.Appliance.Jobs;
     using Replay.Localization.Base.Contracts;

@@ -1,5 +1,4 @@
 using Replay.Common.Constants;
-using Replay.Common.Constants.Appliance;
 using Replay.Core.Contracts.Appliance.Ftbu;
 using Replay.Core.Implementation.Appliance.Virtual;
 using System.ComponentModel.DataAnnotations;

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Common.Contracts.Appliance;
+using Replay.Common.Contracts.Repositories;
+using Replay.Core.Contracts.Appliance.Jobs;
+
+namespace Replay.Core.Contracts.Appliance
+{
+    [DataContract(Name = "expandApplianceRepositoryRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class ExpandApplianceRepositoryRequest
+    {
+        [DataMember(Name = "repositoryId")]
+        public string RepositoryId { get; set; }
+
+        [DataMember(Name = "virtualDiskCreationParameters")]
+        public VirtualDiskCreationParametersBase VirtualDiskCreationParameters { get; set; }
+    }
+}
