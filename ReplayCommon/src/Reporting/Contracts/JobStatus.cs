@@ -53,6 +53,7 @@ namespace Replay.Reporting.Contracts
         Paused = Blocked,
         Scheduled = Queued,
         Started = InProgress,
+        Executing = InProgress,
         Failure = Failed
     }
 }

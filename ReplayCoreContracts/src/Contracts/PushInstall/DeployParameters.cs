@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading;
 using Replay.Common.Contracts.Metadata;
@@ -13,7 +14,7 @@ namespace Replay.Core.Contracts.PushInstall
     {
         public DeployParameters()
         {
-            ProtectionGroupConfigurations = new Collection<AgentProtectionGroupConfiguration>();
+            ProtectionGroupConfigurations = new List<AgentProtectionGroupConfiguration>();
         }
 
         public DeployAction DeployAction { get; set; }
@@ -46,7 +47,7 @@ namespace Replay.Core.Contracts.PushInstall
 
         public ProtectionPauseConfiguration PauseConfiguration { get; set; }
 
-        public Collection<AgentProtectionGroupConfiguration> ProtectionGroupConfigurations { get; private set; }
+        public List<AgentProtectionGroupConfiguration> ProtectionGroupConfigurations { get; private set; }
 
         public bool FillWithDefaultProtectionConfiguration { get; set; }
 

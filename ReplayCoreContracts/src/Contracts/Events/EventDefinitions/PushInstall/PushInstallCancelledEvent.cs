@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.PushInstall
+{
+    [Event(EventLevel.Warning)]
+    public class PushInstallCancelledEvent : EventBase<PushInstallCancelledEventDetailsInfo>
+    {
+    }
+}

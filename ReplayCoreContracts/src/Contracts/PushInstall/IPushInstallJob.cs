@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Clusters;
+
+namespace Replay.Core.Contracts.PushInstall
+{
+    public interface IPushInstallJob : IParentBackgroundJob
+    {
+    }
+}
