@@ -226,6 +226,9 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Appliance.Virtual.HypervisorAccountInformationProvider));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
             container.RegisterType(typeof(Implementation.Appliance.Jobs.ICreateApplianceVolumeJobRequestFactory), typeof(Implementation.Appliance.Jobs.CreateApplianceVolumeJobRequestFactory));
+            // P11: the mount point a local path lies on, and the check that a path is reachable and writable.
+            container.RegisterType(typeof(Implementation.Utilities.Storage.IMountPointSelectorService), typeof(Implementation.Utilities.Storage.MountPointSelectorService));
+            container.RegisterType(typeof(Implementation.Utilities.Storage.IPathAccessibilityValidatorFactory), typeof(Implementation.Utilities.Storage.PathAccessibilityValidatorFactory));
         }
     }
 }

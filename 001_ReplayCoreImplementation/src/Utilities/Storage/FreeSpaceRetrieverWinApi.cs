@@ -4,7 +4,6 @@ namespace Replay.Core.Implementation.Utilities.Storage {
     using System;
 
     using Replay.Common.Contracts.Win32Api;
-    using Replay.Common.Win32.Structures;
 
     #endregion
 
