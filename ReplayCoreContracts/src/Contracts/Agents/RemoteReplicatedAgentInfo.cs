@@ -8,6 +8,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
 using Replay.Common.Contracts.Metadata;
+using Replay.Core.Contracts.Encryption;
+using Replay.Core.Contracts.Exchange;
+using Replay.Core.Contracts.LogTruncation;
+using Replay.Core.Contracts.RecoveryPoints.Checks;
+using Replay.Core.Contracts.Sql;
 
 namespace Replay.Core.Contracts.Agents
 {
@@ -31,5 +36,23 @@ namespace Replay.Core.Contracts.Agents
 
         [DataMember(Name = "agentTransferConfiguration")]
         public AgentTransferConfiguration AgentTransferConfiguration { get; set; }
+
+        [DataMember(Name = "agentSqlSettings")]
+        public AgentSqlSettings AgentSqlSettings { get; set; }
+
+        [DataMember(Name = "agentLogTruncationSettings")]
+        public AgentLogTruncationSettings AgentLogTruncationSettings { get; set; }
+
+        [DataMember(Name = "agentExchangeServerSettings")]
+        public AgentExchangeServerSettings AgentExchangeServerSettings { get; set; }
+
+        [DataMember(Name = "agentRecoveryPointCheckSettings")]
+        public AgentRecoveryPointCheckSettings AgentRecoveryPointCheckSettings { get; set; }
+
+        /// <summary>
+        /// The machine's encryption key, exported so that the replica can read its recovery points.
+        /// </summary>
+        [DataMember(Name = "encryptionKey")]
+        public ExportedKey EncryptionKey { get; set; }
     }
 }

@@ -10,6 +10,24 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "remoteCoreAgentInfoStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemoteCoreAgentInfoStatus
     {
+        public RemoteCoreAgentInfoStatus()
+        {
+        }
+
+        public RemoteCoreAgentInfoStatus(ReplicatedAgentInfo agentInfo)
+        {
+            AgentInfo = agentInfo;
+        }
+
+        /// <summary>
+        /// The cluster the machine is a node of (the same value as <see cref="ParentClusterAgentId"/>).
+        /// </summary>
+        public Guid ParentClusterId
+        {
+            get { return ParentClusterAgentId; }
+            set { ParentClusterAgentId = value; }
+        }
+
         [DataMember(Name = "agentInfo")]
         public ReplicatedAgentInfo AgentInfo { get; set; }
 

@@ -1,4 +1,5 @@
 using System;
+using Replay.Common.Contracts.Repositories;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
@@ -20,5 +21,11 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "hostName")]
         public string HostName { get; set; }
+
+        /// <summary>
+        /// The kind of repository that keeps the machine's recovery points on that Core (direct O3E replication needs O3E on both sides).
+        /// </summary>
+        [DataMember(Name = "repositoryType")]
+        public RepositoryType RepositoryType { get; set; }
     }
 }

@@ -24,9 +24,27 @@ namespace Replay.Core.Contracts.Replication.Exceptions
         {
         }
 
+        public AgentReplicationDeniedException(string message, string agentId)
+            : base(message)
+        {
+            AgentId = agentId;
+        }
+
         protected AgentReplicationDeniedException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            AgentId = info.GetString("AgentId");
+        }
+
+        /// <summary>
+        /// The machine whose replication was refused.
+        /// </summary>
+        public string AgentId { get; private set; }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("AgentId", AgentId);
         }
     }
 }

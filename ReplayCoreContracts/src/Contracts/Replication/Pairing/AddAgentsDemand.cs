@@ -21,7 +21,7 @@ namespace Replay.Core.Contracts.Replication.Pairing
         public bool IsPaused { get; set; }
 
         [DataMember(Name = "agents")]
-        public List<ReplicatedAgentInfo> Agents { get; set; }
+        public List<ReplicatedAgentByDemand> Agents { get; set; }
 
         [DataMember(Name = "copySeedDriveJobRequest")]
         public BackupJobRequest CopySeedDriveJobRequest { get; set; }

@@ -34,5 +34,8 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Replication.Configuratio
         /// </summary>
         [DataMember]
         public Guid? CoreId { get; set; }
+
+        [DataMember]
+        public string RemoteMasterCoreName { get; set; }
     }
 }

@@ -8,6 +8,15 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Replication.Configuratio
     [DataContract(Namespace = "http://replay.com/events")]
     public class ReplicationEventDetailsInfo : EventDetailsInfo
     {
+        public ReplicationEventDetailsInfo()
+        {
+        }
+
+        public ReplicationEventDetailsInfo(string remoteSlaveCoreName)
+        {
+            RemoteSlaveCoreName = remoteSlaveCoreName;
+        }
+
         [DataMember]
         public string RemoteMasterCoreName { get; set; }
 
