@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.CollectionDataContracts;
 
 namespace Replay.Core.Contracts.Replication
 {
@@ -19,6 +20,6 @@ namespace Replay.Core.Contracts.Replication
         public bool ForceFixOrphans { get; set; }
 
         [DataMember(Name = "forcedVolumeImageIds")]
-        public List<string> ForcedVolumeImageIds { get; set; }
+        public StringCollection ForcedVolumeImageIds { get; set; }
     }
 }

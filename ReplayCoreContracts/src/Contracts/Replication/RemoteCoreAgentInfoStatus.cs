@@ -62,7 +62,7 @@ namespace Replay.Core.Contracts.Replication
         public bool SupportRollup { get; set; }
 
         [DataMember(Name = "encryptionKeyId")]
-        public Guid EncryptionKeyId { get; set; }
+        public string EncryptionKeyId { get; set; }
 
         [DataMember(Name = "enableSafeDataStoring")]
         public bool EnableSafeDataStoring { get; set; }
