@@ -1,7 +1,7 @@
 namespace System.Threading.Tasks
 {
     /// <summary>
-    /// Extensions of tasks that every caller reaches through its using of System.Threading.Tasks.
+    /// Extensions of tasks that every file importing System.Threading.Tasks sees.
     /// </summary>
     public static class TaskExtrasExtensions
     {
@@ -22,6 +22,14 @@ namespace System.Threading.Tasks
                 },
                 TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
             return task;
+        }
+
+        /// <summary>
+        /// Observes the exception of the task, so that a failure nobody waits for is not reported as unobserved.
+        /// </summary>
+        public static Task<TResult> IgnoreExceptions<TResult>(this Task<TResult> task)
+        {
+            return (Task<TResult>)((Task)task).IgnoreExceptions();
         }
     }
 }
