@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using JetBrains.Annotations;
-using Replay.Common.Contracts.Extensions;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Core.Contracts.Agents;

@@ -157,8 +157,8 @@ namespace Replay.Core.Implementation.CoreConfigurationBackupRestore
                     throw new InvalidConfigurationException(SafeFormatter.Format(CultureInfo.CurrentCulture, CoreConfigurationBackupRestoreLocalization.InvalidBackupConfiguration));
                 }
 
-                string backupVersion = container.BackupVersion;
-                string productVersion = this._metadataCacheService.GetCached().Version;
+                Version backupVersion = container.BackupVersion;
+                Version productVersion = this._metadataCacheService.GetCached().Version;
 
                 if (backupVersion == null)
                 {

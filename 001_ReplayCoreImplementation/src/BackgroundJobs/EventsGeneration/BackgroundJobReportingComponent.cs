@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using JetBrains.Annotations;
-using Replay.Common.Contracts.Extensions;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Events.EventDefinitions;

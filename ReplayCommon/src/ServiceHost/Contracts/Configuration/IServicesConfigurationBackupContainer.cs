@@ -9,7 +9,7 @@ namespace Replay.ServiceHost.Contracts.Configuration
     /// </summary>
     public interface IServicesConfigurationBackupContainer : IDisposable
     {
-        string BackupVersion { get; set; }
+        Version BackupVersion { get; set; }
 
         DateTime BackupTimestamp { get; set; }
 

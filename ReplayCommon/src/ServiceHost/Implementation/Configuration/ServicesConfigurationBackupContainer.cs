@@ -34,10 +34,10 @@ namespace Replay.ServiceHost.Implementation.Configuration
             _info = isRoot ? _settings.ReadSingleSettingOrDefault<BackupInfo>(BackupInfoName) ?? new BackupInfo() : new BackupInfo();
         }
 
-        public string BackupVersion
+        public Version BackupVersion
         {
-            get { return _info.Version; }
-            set { _info.Version = value; }
+            get { return string.IsNullOrEmpty(_info.Version) ? null : new Version(_info.Version); }
+            set { _info.Version = value == null ? null : value.ToString(); }
         }
 
         public DateTime BackupTimestamp
