@@ -10,6 +10,6 @@ namespace Replay.Core.Contracts.Replication
     {
 
         [DataMember(Name = "agents")]
-        public List<RemoteCoreAgentInfoStatus> Agents { get; set; }
+        public List<ReplicatedAgentByRequest> Agents { get; set; }
     }
 }

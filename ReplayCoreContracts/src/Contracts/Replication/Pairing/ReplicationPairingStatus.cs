@@ -32,14 +32,14 @@ namespace Replay.Core.Contracts.Replication.Pairing
         public string Comments { get; set; }
 
         [DataMember(Name = "errorDetails")]
-        public string ErrorDetails { get; set; }
+        public WCFClientBase.ServerError ErrorDetails { get; set; }
 
         [DataMember(Name = "wasRequested")]
         public bool WasRequested { get; set; }
 
 
         [DataMember(Name = "agents")]
-        public List<RemoteCoreAgentInfo> Agents { get; set; }
+        public List<RemoteCoreAgentInfoStatus> Agents { get; set; }
 
         [DataMember(Name = "replicationLicenseInfo")]
         public ReplicationLicenseInfo ReplicationLicenseInfo { get; set; }
@@ -47,7 +47,7 @@ namespace Replay.Core.Contracts.Replication.Pairing
         public object Clone()
         {
             var clone = (ReplicationPairingStatus)MemberwiseClone();
-            clone.Agents = Agents == null ? null : new List<RemoteCoreAgentInfo>(Agents);
+            clone.Agents = Agents == null ? null : new List<RemoteCoreAgentInfoStatus>(Agents);
             return clone;
         }
     }

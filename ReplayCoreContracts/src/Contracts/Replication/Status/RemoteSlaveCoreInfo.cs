@@ -35,7 +35,7 @@ namespace Replay.Core.Contracts.Replication.Status
         public string EmailAddress { get; set; }
 
         [DataMember(Name = "errorDetails")]
-        public string ErrorDetails { get; set; }
+        public WCFClientBase.ServerError ErrorDetails { get; set; }
 
         [DataMember(Name = "wasRequested")]
         public bool WasRequested { get; set; }
