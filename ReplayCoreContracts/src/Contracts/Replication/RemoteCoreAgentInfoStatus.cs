@@ -8,6 +8,7 @@ namespace Replay.Core.Contracts.Replication
 {
     [Serializable]
     [DataContract(Name = "remoteCoreAgentInfoStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
+    [KnownType(typeof(Status.RemoteCoreAgentInfo))]
     public class RemoteCoreAgentInfoStatus
     {
         public RemoteCoreAgentInfoStatus()
@@ -76,5 +77,11 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "resumeReplicationAfterUpgrade")]
         public bool ResumeReplicationAfterUpgrade { get; set; }
+
+        /// <summary>
+        /// Free space, in bytes, of the repository that keeps the machine's replica.
+        /// </summary>
+        [DataMember(Name = "freeSpace")]
+        public ulong FreeSpace { get; set; }
     }
 }
