@@ -14,7 +14,7 @@ namespace WCFClientBase
         /// Returns when the response is a success (2xx); refused credentials throw <see cref="HttpUnauthorizedRequestException"/>,
         /// any other status <see cref="ServiceMethodCallFailedException"/>.
         /// </summary>
-        public static void Check(HttpResponseMessage response, Uri uri, string method, ILogger logger)
+        public static void Check(this HttpResponseMessage response, Uri uri, string method, ILogger logger)
         {
             var status = (int)response.StatusCode;
             if (status >= 200 && status < 300)

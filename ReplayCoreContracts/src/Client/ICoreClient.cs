@@ -30,5 +30,15 @@ namespace Replay.Core.Client
         Uri Uri { get; }
         ClientTimeoutSettings TimeoutSettings { get; set; }
         X509CertificateCollection ClientCertificates { get; }
+
+        /// <summary>
+        /// The replication API of the Core (pairing, replicated machines, replication jobs and sessions).
+        /// </summary>
+        IReplicationCommunication ReplicationCommunication { get; }
+
+        /// <summary>
+        /// The replication settings the Core offers to a Core that pairs with it.
+        /// </summary>
+        IReplicationManagement ReplicationManagement { get; }
     }
 }
