@@ -140,6 +140,14 @@ namespace Replay.Core.Service
             // P7: cloud accounts' storage: Azure blob storage, Amazon S3 and S3 Glacier providers, made for an account or a backup location.
             container.RegisterType(typeof(Contracts.Cloud.ICloudProviderFactory), typeof(Implementation.Cloud.CloudProviderFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.EC2Api.IEC2ServerFactory), typeof(Common.Implementation.Virtualization.EC2Api.EC2ServerFactory));
+            // P7: replication: the paired Cores (one store for all its interfaces), the clients of another Core's
+            // replication API, remote master/slave Cores, replicated volume image streams.
+            container.RegisterSingleton(typeof(Implementation.Replication.RemoteCoresStorage));
+            container.RegisterType(typeof(Implementation.ICoreReplicationClientFactory), typeof(Implementation.Replication.CoreReplicationClientFactory));
+            container.RegisterType(typeof(Implementation.IRemoteMasterCoreFactory), typeof(Implementation.Replication.RemoteMasterCoreFactory));
+            container.RegisterType(typeof(Implementation.IRemoteSlaveCoreFactory), typeof(Implementation.Replication.RemoteSlaveCoreFactory));
+            container.RegisterType(typeof(Implementation.Replication.VolumeImage.ISpeedLimitStreamFactory), typeof(Implementation.Replication.VolumeImage.SpeedLimitStreamFactory));
+            container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
             // CoreBackupRestoreService itself starts once the metadata cache adapter, repositories provider, repository
             // configuration writer and event generator are registered.
