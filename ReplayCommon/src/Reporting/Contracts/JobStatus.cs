@@ -53,6 +53,14 @@ namespace Replay.Reporting.Contracts
         Paused = Blocked,
         Scheduled = Queued,
         Started = InProgress,
-        Failure = Failed
+        Failure = Failed,
+        Succeed = Success,
+        Successful = Success,
+        Succesful = Success,
+        Cancelling = CancellationInProgress,
+        UserCanceled = Canceled,
+        RequestedToStart = Queued,
+        None = NotStarted,
+        Undefined = NotStarted
     }
 }
