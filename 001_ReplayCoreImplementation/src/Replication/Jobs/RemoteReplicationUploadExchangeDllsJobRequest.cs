@@ -5,5 +5,9 @@ namespace Replay.Core.Implementation.Replication.Jobs
     /// </summary>
     public class RemoteReplicationUploadExchangeDllsJobRequest : RemoteReplicationChildJobRequest
     {
+        /// <summary>
+        /// The Exchange versions whose libraries come (the source's upload job request names them).
+        /// </summary>
+        public Contracts.Exchange.ExchangeServerVersions ExchangeVersions { get; set; }
     }
 }

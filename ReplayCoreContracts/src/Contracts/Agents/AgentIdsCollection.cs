@@ -38,5 +38,13 @@ namespace Replay.Core.Contracts.Agents
         public AgentIdsCollection() { }
 
         public AgentIdsCollection(IEnumerable<Guid> items) : base(items) { }
+
+        /// <summary>
+        /// An array of ids is taken as the collection of them (event details are filled so).
+        /// </summary>
+        public static implicit operator AgentIdsCollection(Guid[] items)
+        {
+            return items == null ? null : new AgentIdsCollection(items);
+        }
     }
 }

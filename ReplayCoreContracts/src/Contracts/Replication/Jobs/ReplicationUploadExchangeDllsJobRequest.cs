@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.Exchange;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.FileTransferring;
@@ -17,6 +18,12 @@ namespace Replay.Core.Contracts.Replication.Jobs
         [DataMember(Name = "dllsToUpload")]
         public FileNameDictionary DllsToUpload { get; set; }
         
+        /// <summary>
+        /// The Exchange versions whose DLLs the job uploads (a request for a version already being uploaded waits for it).
+        /// </summary>
+        [DataMember(Name = "exchangeVersions")]
+        public ExchangeServerVersions ExchangeVersions { get; set; }
+
         public ReplicationUploadExchangeDllsJobRequest()
         {
             DllsToUpload = new FileNameDictionary();
