@@ -157,8 +157,8 @@ namespace Replay.Core.Implementation.CoreConfigurationBackupRestore
                     throw new InvalidConfigurationException(SafeFormatter.Format(CultureInfo.CurrentCulture, CoreConfigurationBackupRestoreLocalization.InvalidBackupConfiguration));
                 }
 
-                Version backupVersion = container.BackupVersion;
-                Version productVersion = this._metadataCacheService.GetCached().Version;
+                string backupVersion = container.BackupVersion;
+                string productVersion = this._metadataCacheService.GetCached().Version?.ToString();
 
                 if (backupVersion == null)
                 {
@@ -555,7 +555,7 @@ namespace Replay.Core.Implementation.CoreConfigurationBackupRestore
 
         private void WriteBackupMetadata(IServicesConfigurationBackupContainer servicesConfigurationBackupContainer)
         {
-            servicesConfigurationBackupContainer.BackupVersion = this._metadataCacheService.GetCached().Version;
+            servicesConfigurationBackupContainer.BackupVersion = this._metadataCacheService.GetCached().Version?.ToString();
             servicesConfigurationBackupContainer.BackupTimestamp = DateTime.UtcNow;
         }
 

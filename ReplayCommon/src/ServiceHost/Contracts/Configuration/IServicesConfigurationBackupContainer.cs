@@ -9,7 +9,7 @@ namespace Replay.ServiceHost.Contracts.Configuration
     /// </summary>
     public interface IServicesConfigurationBackupContainer : IDisposable
     {
-        Version BackupVersion { get; set; }
+        string BackupVersion { get; set; }
 
         DateTime BackupTimestamp { get; set; }
 
