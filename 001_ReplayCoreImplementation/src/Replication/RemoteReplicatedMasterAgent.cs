@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Exchange;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Contracts.Utilities;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
