@@ -54,6 +54,14 @@ namespace Replay.Reporting.Contracts
         Scheduled = Queued,
         Started = InProgress,
         Executing = InProgress,
-        Failure = Failed
+        Failure = Failed,
+        Succeed = Success,
+        Successful = Success,
+        Succesful = Success,
+        Cancelling = CancellationInProgress,
+        UserCanceled = Canceled,
+        RequestedToStart = Queued,
+        None = NotStarted,
+        Undefined = NotStarted
     }
 }
