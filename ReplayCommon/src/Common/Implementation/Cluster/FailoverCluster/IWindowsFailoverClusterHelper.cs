@@ -18,5 +18,8 @@ namespace Replay.Common.Implementation.Cluster.FailoverCluster
 
         /// <summary>The node that owns the disk of the path (for a cluster shared volume, its coordinator node).</summary>
         string GetOwnerNodeAddress(string path, IWmiWrapperFactory wmiWrapperFactory);
+
+        /// <summary>The cluster's kind and its disk resources with their volumes (path, free space).</summary>
+        ClusterSummaryInfo GetSummaryInfo();
     }
 }

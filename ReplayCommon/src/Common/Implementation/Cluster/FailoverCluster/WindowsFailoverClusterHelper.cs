@@ -160,6 +160,71 @@ namespace Replay.Common.Implementation.Cluster.FailoverCluster
             return _hostName;
         }
 
+        public ClusterSummaryInfo GetSummaryInfo()
+        {
+            var cluster = Query("SELECT * FROM MSCluster_Cluster").FirstOrDefault();
+            var summary = new ClusterSummaryInfo { Name = cluster == null ? null : GetProperty(cluster, "Name") };
+
+            var sharedVolumeResources = new HashSet<string>(
+                Query("SELECT * FROM MSCluster_ClusterSharedVolume").Select(volume => GetProperty(volume, "Name")).Where(name => !string.IsNullOrEmpty(name)),
+                StringComparer.OrdinalIgnoreCase);
+
+            foreach (var resource in Query("SELECT * FROM MSCluster_Resource WHERE Type = 'Physical Disk'"))
+            {
+                var name = GetProperty(resource, "Name");
+                var disk = new ClusterDiskSummaryInfo
+                {
+                    Name = name,
+                    OwnerNode = GetProperty(resource, "OwnerNode"),
+                    IsClusterSharedVolume = sharedVolumeResources.Contains(name),
+                };
+
+                string associators = string.Format(CultureInfo.InvariantCulture,
+                    "ASSOCIATORS OF {{MSCluster_Resource.Name='{0}'}} WHERE AssocClass = MSCluster_ResourceToDiskPartition", name.Replace("'", "\\'"));
+                foreach (var partition in Query(associators))
+                {
+                    // MSCluster_DiskPartition gives its sizes in megabytes.
+                    ulong freeSpace = ToBytes(partition, "FreeSpace");
+                    ulong totalSize = ToBytes(partition, "TotalSize");
+                    var paths = new List<string> { GetProperty(partition, "Path") };
+                    var mountPoints = partition["MountPoints"] as string[];
+                    if (mountPoints != null)
+                    {
+                        paths.AddRange(mountPoints);
+                    }
+
+                    foreach (var path in paths.Where(p => !string.IsNullOrWhiteSpace(p)).Distinct(StringComparer.OrdinalIgnoreCase))
+                    {
+                        disk.VolumeInfo.Add(new ClusterVolumeSummaryInfo { Path = path, FreeSpace = freeSpace, TotalSize = totalSize });
+                    }
+                }
+
+                summary.Disks.Add(disk);
+            }
+
+            if (sharedVolumeResources.Count == 0)
+            {
+                summary.ClusterType = ClusterType.Standard;
+            }
+            else
+            {
+                // Windows Server 2008 R2 (6.1) keeps cluster shared volumes in folders of the system drive.
+                var osInfo = new Replay.Common.Implementation.WmiApi.WmiWrapper(_hostName, _userName, _password).GetOSInfo();
+                var version = osInfo.WmiVersionInfo == null ? null : osInfo.WmiVersionInfo.Version;
+                summary.ClusterType = version != null && version.StartsWith("6.1", StringComparison.Ordinal) ? ClusterType.CSV2008R2 : ClusterType.CSV;
+            }
+
+            return summary;
+        }
+
+        private static ulong ToBytes(ManagementBaseObject managementObject, string megabytesProperty)
+        {
+            ulong megabytes;
+            return ulong.TryParse(GetProperty(managementObject, megabytesProperty), NumberStyles.Integer, CultureInfo.InvariantCulture, out megabytes)
+                ? megabytes * 1024UL * 1024UL
+                : 0;
+        }
+
         private IEnumerable<ManagementObject> Query(string query)
         {
             try
