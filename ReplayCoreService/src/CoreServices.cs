@@ -154,6 +154,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Contracts.PowerShellExecution.IPowerShellExecutionService), typeof(Common.Implementation.PowerShellExecution.PowerShellExecutionService));
             // P8: what a Hyper-V host or cluster tells through WMI (its summary and virtual machines, cluster nodes).
             container.RegisterType(typeof(Contracts.HyperV.IHyperVWmiService), typeof(Implementation.HyperV.HyperVWmiService));
+            // P8: the checks of a Hyper-V host as export target (credentials, Hyper-V installed and running, disk, capabilities).
+            container.RegisterType(typeof(Implementation.Export.Validation.HyperV.IHyperVValidationFactory), typeof(Implementation.Export.Validation.HyperV.HyperVValidationFactory));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
 
             // P11: clients of the licence portal (phone home).

@@ -11,5 +11,11 @@ namespace Replay.Core.Contracts.RecoveryPoints
         /// Gets the volume image taken of the volume.
         /// </summary>
         IVolumeImage VolumeImage { get; }
+
+        /// <summary>The disks the volume lies on.</summary>
+        global::System.Collections.Generic.ICollection<Replay.Common.Contracts.Storage.IDiskMetadata> Disks { get; }
+
+        /// <summary>The name of the volume as a person sees it.</summary>
+        string DisplayName { get; }
     }
 }

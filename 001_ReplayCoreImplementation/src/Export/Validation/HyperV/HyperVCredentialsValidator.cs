@@ -1,4 +1,5 @@
 using Replay.Common.Contracts;
+using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Core.Contracts.Validation;

@@ -1,4 +1,5 @@
 using System.Management;
+using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Implementation.Virtualization.HyperV;

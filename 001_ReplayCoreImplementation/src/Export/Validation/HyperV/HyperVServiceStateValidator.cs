@@ -1,3 +1,4 @@
+using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Contracts.WmiApi.Services;

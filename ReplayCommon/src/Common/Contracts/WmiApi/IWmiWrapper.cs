@@ -18,6 +18,9 @@ namespace Replay.Common.Contracts.WmiApi
 
         string Password { get; }
 
+        /// <summary>What WMI tells about the machine (this connection seen as <see cref="IWmiEnvironment"/>).</summary>
+        IWmiEnvironment Environment { get; }
+
         /// <summary>Connects to the machine; throws when it can't be reached or the credentials are refused.</summary>
         bool ValidateConnect();
 
@@ -28,7 +31,8 @@ namespace Replay.Common.Contracts.WmiApi
 
         IEnumerable<ShareFolder> EnumShares();
 
-        void CreateShare(string path, string shareName, string description = null, uint? maximumAllowed = null);
+        /// <summary>Shares the folder <paramref name="path"/>; <paramref name="allowedGroup"/> names the group given access (null: the default access).</summary>
+        void CreateShare(string path, string shareName, string description = null, string allowedGroup = null);
 
         void DeleteShare(string shareName);
 
@@ -48,6 +52,9 @@ namespace Replay.Common.Contracts.WmiApi
 
         /// <summary>Starts a process and waits for it to exit; returns its exit code.</summary>
         int CreateProcessAndWaitForExit(string commandLine, CancellationToken cancellationToken, string currentDirectory = null);
+
+        /// <summary>Starts a process and waits for it to exit, keeping the given secrets (passwords in the command line) out of every log; returns its exit code.</summary>
+        int CreateProcessAndWaitForExit(string commandLine, string[] secretsToHide, CancellationToken cancellationToken, string currentDirectory = null);
 
         /// <summary>Waits until the process of that id no longer runs.</summary>
         void WaitProcess(uint processId, CancellationToken cancellationToken);

@@ -118,7 +118,7 @@ namespace Replay.Common.Implementation.WmiApi
                 .ToList();
         }
 
-        public void CreateShare(string path, string shareName, string description = null, uint? maximumAllowed = null)
+        public void CreateShare(string path, string shareName, string description = null, string allowedGroup = null)
         {
             uint result = Wmi(() =>
             {
@@ -129,9 +129,9 @@ namespace Replay.Common.Implementation.WmiApi
                     inParameters["Name"] = shareName;
                     inParameters["Type"] = 0u;
                     inParameters["Description"] = description;
-                    if (maximumAllowed.HasValue)
+                    if (allowedGroup != null)
                     {
-                        inParameters["MaximumAllowed"] = maximumAllowed.Value;
+                        inParameters["Access"] = CreateFullAccessDescriptor(allowedGroup);
                     }
 
                     using (var outParameters = shareClass.InvokeMethod("Create", inParameters, null))
@@ -145,6 +145,24 @@ namespace Replay.Common.Implementation.WmiApi
             {
                 throw new WmiShareException(Format("Creating the share '{0}' of '{1}' on '{2}' failed with code {3}.", shareName, path, HostName, result));
             }
+        }
+
+        /// <summary>
+        /// A Win32_SecurityDescriptor whose only entry allows the group everything on the share.
+        /// </summary>
+        private ManagementObject CreateFullAccessDescriptor(string group)
+        {
+            var trustee = new ManagementClass(GetScope(), new ManagementPath("Win32_Trustee"), null).CreateInstance();
+            trustee["Name"] = group;
+            var ace = new ManagementClass(GetScope(), new ManagementPath("Win32_ACE"), null).CreateInstance();
+            ace["AccessMask"] = 2032127u;
+            ace["AceFlags"] = 3u;
+            ace["AceType"] = 0u;
+            ace["Trustee"] = trustee;
+            var descriptor = new ManagementClass(GetScope(), new ManagementPath("Win32_SecurityDescriptor"), null).CreateInstance();
+            descriptor["ControlFlags"] = 4u;
+            descriptor["DACL"] = new object[] { ace };
+            return descriptor;
         }
 
         public void DeleteShare(string shareName)
@@ -209,6 +227,12 @@ namespace Replay.Common.Implementation.WmiApi
 
         public uint CreateProcess(string commandLine, string currentDirectory)
         {
+            return CreateProcess(commandLine, currentDirectory, commandLine);
+        }
+
+        /// <summary>Starts a process; its errors name it by <paramref name="shownCommandLine"/>.</summary>
+        private uint CreateProcess(string commandLine, string currentDirectory, string shownCommandLine)
+        {
             uint processId = 0;
             uint result = Wmi(() =>
             {
@@ -227,11 +251,11 @@ namespace Replay.Common.Implementation.WmiApi
                         return ReturnValue(outParameters);
                     }
                 }
-            }, "starting '" + commandLine + "'");
+            }, "starting '" + shownCommandLine + "'");
 
             if (result != 0)
             {
-                throw new WmiException(Format("Starting the process '{0}' on '{1}' failed with code {2}.", commandLine, HostName, result));
+                throw new WmiException(Format("Starting the process '{0}' on '{1}' failed with code {2}.", shownCommandLine, HostName, result));
             }
 
             return processId;
@@ -243,8 +267,16 @@ namespace Replay.Common.Implementation.WmiApi
         /// </summary>
         public int CreateProcessAndWaitForExit(string commandLine, CancellationToken cancellationToken, string currentDirectory = null)
         {
+            return CreateProcessAndWaitForExit(commandLine, new string[0], cancellationToken, currentDirectory);
+        }
+
+        public int CreateProcessAndWaitForExit(string commandLine, string[] secretsToHide, CancellationToken cancellationToken, string currentDirectory = null)
+        {
+            string shownCommandLine = secretsToHide.Where(secret => !string.IsNullOrEmpty(secret))
+                .Aggregate(commandLine, (current, secret) => current.Replace(secret, "********"));
             string exitCodeFile = Path.Combine(Path.Combine(GetWindowsDirectory(), "Temp"), "wmi-exitcode-" + Guid.NewGuid().ToString("N") + ".txt");
-            uint processId = CreateProcess(Format("cmd.exe /c \"{0} & call echo %^errorlevel% > \"{1}\"\"", commandLine, exitCodeFile), currentDirectory);
+            string command = "cmd.exe /c \"{0} & call echo %^errorlevel% > \"{1}\"\"";
+            uint processId = CreateProcess(Format(command, commandLine, exitCodeFile), currentDirectory, Format(command, shownCommandLine, exitCodeFile));
             WaitProcess(processId, cancellationToken);
 
             string localExitCodeFile = IsLocal ? exitCodeFile : ToAdminSharePath(HostName, exitCodeFile);
@@ -257,7 +289,7 @@ namespace Replay.Common.Implementation.WmiApi
                     return exitCode;
                 }
 
-                throw new WmiException(Format("The exit code of '{0}' on '{1}' could not be read.", commandLine, HostName));
+                throw new WmiException(Format("The exit code of '{0}' on '{1}' could not be read.", shownCommandLine, HostName));
             }
             finally
             {
@@ -356,8 +388,8 @@ namespace Replay.Common.Implementation.WmiApi
                 {
                     Name = AsString(disk["Name"]),
                     FileSystem = AsString(disk["FileSystem"]),
-                    DriveType = AsUInt(disk["DriveType"]),
-                    MediaType = AsUInt(disk["MediaType"]),
+                    DriveType = (Replay.Common.Contracts.Win32Api.NativeTypes.DriveType)AsUInt(disk["DriveType"]),
+                    MediaType = (Replay.Common.Contracts.Win32Api.NativeTypes.MediaType)AsUInt(disk["MediaType"]),
                     Size = AsULong(disk["Size"]),
                     FreeSpace = AsULong(disk["FreeSpace"]),
                 })
@@ -499,6 +531,36 @@ namespace Replay.Common.Implementation.WmiApi
             }
 
             return products;
+        }
+
+        public IWmiEnvironment Environment
+        {
+            get { return this; }
+        }
+
+        public bool IsDiskExists(string drive)
+        {
+            return GetLogicalDiskInfo(drive) != null;
+        }
+
+        public IEnumerable<Version> GetInstalledPowerShellVersions()
+        {
+            var versions = new List<Version>();
+            foreach (string engine in new[] { @"SOFTWARE\Microsoft\PowerShell\1\PowerShellEngine", @"SOFTWARE\Microsoft\PowerShell\3\PowerShellEngine" })
+            {
+                var version = ParseVersion(GetStringRegistryValue(engine, "PowerShellVersion"));
+                if (version != null)
+                {
+                    versions.Add(version);
+                }
+            }
+
+            return versions;
+        }
+
+        public bool IsOptionalFeatureEnabled(string featureName)
+        {
+            return IsAnyObject(Format("SELECT Name FROM Win32_OptionalFeature WHERE Name = '{0}' AND InstallState = 1", Escape(featureName)), false);
         }
 
         public ServiceInfo GetServiceInfo(string serviceName)

@@ -35,5 +35,14 @@ namespace Replay.Common.Contracts.WmiApi.Environment
         ProductInfo GetProductInfoFromRegistry(string productId);
 
         IEnumerable<ProductInfo> GetProductInfoListFromRegistry(IEnumerable<string> productIds, bool includeVersions);
+
+        /// <summary>Whether the machine has a logical disk of that drive ("D:").</summary>
+        bool IsDiskExists(string drive);
+
+        /// <summary>The PowerShell engine versions installed (registry PowerShellEngine keys); empty when there is none.</summary>
+        IEnumerable<global::System.Version> GetInstalledPowerShellVersions();
+
+        /// <summary>Whether the optional Windows feature of that name is enabled (Win32_OptionalFeature InstallState 1).</summary>
+        bool IsOptionalFeatureEnabled(string featureName);
     }
 }

@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Win32Api.NativeTypes;
 
 namespace Replay.Common.Contracts.WmiApi.Environment
 {
@@ -14,12 +15,12 @@ namespace Replay.Common.Contracts.WmiApi.Environment
         [DataMember(Name = "fileSystem")]
         public string FileSystem { get; set; }
 
-        /// <summary>Win32_LogicalDisk.DriveType: 2 removable, 3 local, 4 network, 5 CD.</summary>
+        /// <summary>Win32_LogicalDisk.DriveType: removable, local, network, CD.</summary>
         [DataMember(Name = "driveType")]
-        public uint DriveType { get; set; }
+        public DriveType DriveType { get; set; }
 
         [DataMember(Name = "mediaType")]
-        public uint MediaType { get; set; }
+        public MediaType MediaType { get; set; }
 
         [DataMember(Name = "size")]
         public ulong Size { get; set; }

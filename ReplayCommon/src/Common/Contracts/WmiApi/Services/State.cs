@@ -13,5 +13,6 @@ namespace Replay.Common.Contracts.WmiApi.Services
         ContinuePending,
         PausePending,
         Paused,
+        Undefined,
     }
 }
