@@ -210,6 +210,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.HyperV.IHyperVWmiService), typeof(Implementation.HyperV.HyperVWmiService));
             // P8: the checks of a Hyper-V host as export target (credentials, Hyper-V installed and running, disk, capabilities).
             container.RegisterType(typeof(Implementation.Export.Validation.HyperV.IHyperVValidationFactory), typeof(Implementation.Export.Validation.HyperV.HyperVValidationFactory));
+            // P8: the check that the system volume of a machine to export lies on its first disk.
+            container.RegisterType(typeof(Implementation.Export.Validation.SystemVolumeDiskLocation.ISystemVolumeDiskLocationValidationFactory), typeof(Implementation.Export.Validation.SystemVolumeDiskLocation.SystemVolumeDiskLocationValidationFactory));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
 
             // P11: clients of the licence portal (phone home).

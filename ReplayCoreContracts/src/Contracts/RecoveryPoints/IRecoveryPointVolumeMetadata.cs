@@ -17,5 +17,8 @@ namespace Replay.Core.Contracts.RecoveryPoints
 
         /// <summary>The name of the volume as a person sees it.</summary>
         string DisplayName { get; }
+
+        /// <summary>Whether the machine starts from the volume.</summary>
+        bool IsBoot { get; }
     }
 }

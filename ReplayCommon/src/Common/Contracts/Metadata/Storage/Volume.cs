@@ -84,5 +84,23 @@ namespace Replay.Common.Contracts.Metadata.Storage
         /// </summary>
         [DataMember]
         public bool ContainsRepository { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether the machine starts from the volume (it holds the boot files).
+        /// </summary>
+        [DataMember]
+        public bool IsBoot { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether the volume holds the operating system.
+        /// </summary>
+        [DataMember]
+        public bool IsSystem { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether the volume is a simple one (one extent on one disk; not spanned, striped, mirrored or RAID).
+        /// </summary>
+        [DataMember]
+        public bool IsSimple { get; set; }
     }
 }
