@@ -212,6 +212,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Export.Validation.HyperV.IHyperVValidationFactory), typeof(Implementation.Export.Validation.HyperV.HyperVValidationFactory));
             // P8: the check that the system volume of a machine to export lies on its first disk.
             container.RegisterType(typeof(Implementation.Export.Validation.SystemVolumeDiskLocation.ISystemVolumeDiskLocationValidationFactory), typeof(Implementation.Export.Validation.SystemVolumeDiskLocation.SystemVolumeDiskLocationValidationFactory));
+            // P8: the RAM checks of an export by target kind (VMware Workstation, ESXi, Hyper-V host memory).
+            container.RegisterType(typeof(Contracts.Export.IExportingAgentRamValidatorStorage), typeof(Implementation.Export.Validation.ExportingAgentRam.ExportingAgentRamValidatorStorage));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
 
             // P11: clients of the licence portal (phone home).

@@ -24,6 +24,8 @@ namespace Replay.Core.Tests.P8
 
         public OSVersionInfoWmi OSInfo { get; set; }
 
+        public ulong Ram { get; set; }
+
         public string HostName { get; set; }
 
         public string UserName { get; set; }
@@ -92,7 +94,7 @@ namespace Replay.Core.Tests.P8
         public void Shutdown(ShutdownOption option) => throw new NotSupportedException();
         public IEnumerable<VolumeInfo> GetVolumeInfos() => throw new NotSupportedException();
         public string GetBiosSerialNumber() => throw new NotSupportedException();
-        public ulong GetAmountOfRam() => throw new NotSupportedException();
+        public ulong GetAmountOfRam() => Ram;
         public uint GetAmountOfProcessorCores() => throw new NotSupportedException();
         public IEnumerable<NetFrameworkInfo> GetInstalledNetFrameworks() => throw new NotSupportedException();
         public string GetValue(string variableName) => throw new NotSupportedException();
