@@ -26,6 +26,8 @@ namespace Replay.Core.Tests.P8
 
         public ulong Ram { get; set; }
 
+        public uint Cores { get; set; }
+
         public string HostName { get; set; }
 
         public string UserName { get; set; }
@@ -95,7 +97,7 @@ namespace Replay.Core.Tests.P8
         public IEnumerable<VolumeInfo> GetVolumeInfos() => throw new NotSupportedException();
         public string GetBiosSerialNumber() => throw new NotSupportedException();
         public ulong GetAmountOfRam() => Ram;
-        public uint GetAmountOfProcessorCores() => throw new NotSupportedException();
+        public uint GetAmountOfProcessorCores() => Cores;
         public IEnumerable<NetFrameworkInfo> GetInstalledNetFrameworks() => throw new NotSupportedException();
         public string GetValue(string variableName) => throw new NotSupportedException();
         public string GetStringRegistryValue(string keyPath, string valueName) => throw new NotSupportedException();

@@ -19,7 +19,7 @@ namespace Replay.Common.Contracts.Virtualization
 
         /// <summary>The hardware version of the machine to create.</summary>
         [DataMember(Name = "version")]
-        public int Version { get; set; }
+        public VmwareVersion Version { get; set; }
 
         /// <summary>The folder of the machine: <see cref="Path"/> with the machine's name.</summary>
         public string FullTargetPath
