@@ -99,5 +99,7 @@ namespace Replay.Common.Contracts.Metadata
         public Replay.Common.Contracts.Virtualization.HyperV.HyperVServerSummary HyperVServerMetadata { get; set; }
         [DataMember(Name = "esxServerMetadata")]
         public Replay.Common.Contracts.Virtualization.ESXi.EsxServerSummary EsxServerMetadata { get; set; }
+        [DataMember(Name = "biosType")]
+        public Replay.Common.Contracts.Metadata.System.BiosType BiosType { get; set; }
     }
 }
