@@ -11,7 +11,6 @@ using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Events.EventDefinitions.R3.Migration;
-using Replay.Core.Contracts.Exceptions;
 using Replay.Core.Contracts.NightlyJobs;
 using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.O3E.Phantom.Migration;
@@ -43,6 +42,8 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
         Guid TargetRepositoryId { get; }
 
         Guid OriginRepositoryId { get; }
+
+        new AgentMigrationJobRequest Request { get; }
 
 
         void TryContinueAsNightlyScheduled();

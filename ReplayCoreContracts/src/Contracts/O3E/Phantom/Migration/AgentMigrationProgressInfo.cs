@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.NightlyJobs;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -51,7 +52,7 @@ using Replay.ServiceHost.Contracts.Services;
 namespace Replay.Core.Contracts.O3E.Phantom.Migration
 {
     [DataContract(Name = "agentMigrationProgressInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class AgentMigrationProgressInfo : ICloneable
+    public class AgentMigrationProgressInfo : NightlySettings, ICloneable
     {
         [DataMember]
         public Guid AgentId { get; set; }
@@ -69,13 +70,18 @@ namespace Replay.Core.Contracts.O3E.Phantom.Migration
         public DateTime BoundaryRecoveryPointDate { get; set; }
 
         [DataMember]
-        public bool IsNightlyJobEnabled { get; set; }
-
-        [DataMember]
         public bool LastChainMigrated { get; set; }
 
         [DataMember]
         public MigrationStatus Status { get; set; }
+
+        /// <summary>
+        /// A migration runs (or waits to run or to go on) until its last chain is migrated and it is completed.
+        /// </summary>
+        public bool IsMigrationInProgress()
+        {
+            return Status != MigrationStatus.Completed;
+        }
 
         public AgentMigrationProgressInfo Clone()
         {

@@ -1,4 +1,5 @@
 using System;
+using Replay.Core.Contracts.NightlyJobs;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -51,7 +52,7 @@ using Replay.ServiceHost.Contracts.Services;
 namespace Replay.Core.Contracts.O3E.Phantom.Migration
 {
     [DataContract]
-    public class MigrationConfiguration
+    public class MigrationConfiguration : NightlySettings
     {
         public MigrationConfiguration()
         {
