@@ -4,7 +4,7 @@ using Replay.Core.Contracts.BackgroundJobs;
 namespace Replay.Core.Contracts.Repositories
 {
     /// <summary>
-    /// A job that works on one repository; jobs that would clash on it look it up by its id.
+    /// A background job that works on one repository.
     /// </summary>
     public interface IRepositoryJob : IBackgroundJob
     {
