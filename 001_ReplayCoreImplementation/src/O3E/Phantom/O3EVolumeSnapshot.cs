@@ -21,6 +21,7 @@ using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Implementation.RecoveryPoints;
 using Replay.Core.Implementation.Repositories.FileAbstraction.DataContracts;
+using CustomMetadataSpecification = Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata.CustomMetadataSpecification;
 using Replay.Logging;
 using Replay.Common.Contracts.VirtualDiskDriver;
 using System.Globalization;
