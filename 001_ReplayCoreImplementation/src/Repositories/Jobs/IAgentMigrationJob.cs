@@ -1,5 +1,6 @@
 using System;
 using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Repositories.O3E.Phantom;
 
 namespace Replay.Core.Implementation.Repositories.Jobs
 {
@@ -18,6 +19,8 @@ namespace Replay.Core.Implementation.Repositories.Jobs
         Guid TargetRepositoryId { get; }
 
         Guid OriginRepositoryId { get; }
+
+        new AgentMigrationJobRequest Request { get; }
 
 
         void TryContinueAsNightlyScheduled();
