@@ -1,6 +1,8 @@
 using System;
 using System.Threading;
+using Replay.Agent.Contracts.Pairing;
 using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Pairing;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Metadata.Cache;
 using Replay.Core.Contracts.RecoveryPoints;

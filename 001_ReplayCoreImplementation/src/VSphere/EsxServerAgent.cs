@@ -117,6 +117,11 @@ namespace Replay.Core.Implementation.VSphere
             return summary;
         }
 
+        void IEsxServerAgent.Delete(bool cleanupAgent, bool notifyCores)
+        {
+            Delete(cleanupAgent, notifyCores);
+        }
+
         public override void Delete(bool deleteRecoveryPoints, bool keepTrackingChanges = false)
         {
             _logger.Debug("Removing ESX server agent {0}", Id);

@@ -224,6 +224,11 @@ namespace Replay.Core.Implementation.VSphere
         }
 
         /// <exclude />
+        void IEsxVirtualMachineAgent.Delete(bool cleanupAgent, bool notifyCores)
+        {
+            Delete(cleanupAgent, notifyCores);
+        }
+
         public override void Delete(bool deleteRecoveryPoints, bool keepTrackingChanges = false)
         {
             if (EsxServerAgent != null)

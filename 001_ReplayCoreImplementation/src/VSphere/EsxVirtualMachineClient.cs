@@ -37,6 +37,7 @@ using Replay.Core.Implementation.VSphere.DiskVolumes;
 using Replay.Common.VddkApi.Contracts;
 using VimApi;
 using Replay.Common.VddkApi.Contracts.NativeTypes;
+using Replay.Localization.Base.Contracts;
 using Replay.Common.Contracts.Virtualization.VddkApi;
 using VirtualDisk = VimApi.VirtualDisk;
 

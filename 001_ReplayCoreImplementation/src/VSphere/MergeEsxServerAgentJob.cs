@@ -8,7 +8,6 @@ using Replay.Core.Contracts.Replication.Pairing;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Contracts.VSphere;
 using Replay.Core.Implementation.BackgroundJobs;
-using Replay.Common.Contracts.Diagnostics.Logging;
 using Replay.Core.Contracts.Events.EventDefinitions.Replication.Configuration;
 using Replay.Localization.Base.Contracts;
 using WCFClientBase;
@@ -179,7 +178,7 @@ namespace Replay.Core.Implementation.VSphere
           var remoteAgent = remoteSlaveCore.FindReplicatedAgentById(agentId);
           if (remoteAgent != null)
           {
-            remoteAgent.AddToReplicationQueue(isInitialSeeding: false);
+            remoteAgent.AddToReplicationQueue(isForced: false, forceFixOrphans: false);
           }
         }
       }

@@ -1,4 +1,3 @@
-using Replay.Common.Contracts.Diagnostics.Logging;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Implementation.Virtualization.VSphereApi;
@@ -109,7 +108,7 @@ namespace Replay.Core.Implementation.VSphere
             // machine on the ignore list.
             Logger.ErrorException(e, SafeFormatter.Format(VSphereLocalization.Culture, VSphereLocalization.ErrorProtectVirtualMachine, vmRequest.Descriptor.DisplayName));
             FailureReasonException = e;
-            Status = Reporting.Contracts.JobStatus.Failed;
+            Status = Replay.Reporting.Contracts.JobStatus.Failed;
             break;
           }
           catch (VcenterException e)
@@ -121,7 +120,7 @@ namespace Replay.Core.Implementation.VSphere
             if (retryNumber == MaxRetryNumber)
             {
               FailureReasonException = e;
-              Status = Reporting.Contracts.JobStatus.Failed;
+              Status = Replay.Reporting.Contracts.JobStatus.Failed;
 
               IgnoreVirtualMachineByAutoProtect();
 
@@ -138,7 +137,7 @@ namespace Replay.Core.Implementation.VSphere
             // retried and not ignored.
             Logger.ErrorException(e, SafeFormatter.Format(VSphereLocalization.Culture, VSphereLocalization.ErrorVirtualMachineNotFound, vmRequest.Descriptor.DisplayName));
             FailureReasonException = e;
-            Status = Reporting.Contracts.JobStatus.Failed;
+            Status = Replay.Reporting.Contracts.JobStatus.Failed;
             break;
           }
           catch (Exception e)
@@ -149,7 +148,7 @@ namespace Replay.Core.Implementation.VSphere
             IgnoreVirtualMachineByAutoProtect();
 
             FailureReasonException = e;
-            Status = Reporting.Contracts.JobStatus.Failed;
+            Status = Replay.Reporting.Contracts.JobStatus.Failed;
             break;
           }
         }

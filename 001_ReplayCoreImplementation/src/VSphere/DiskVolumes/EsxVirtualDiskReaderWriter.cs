@@ -23,7 +23,6 @@ using Replay.Common.Implementation.Virtualization;
 using Replay.Common.Implementation.Virtualization.DiscUtilsExtensions;
 using Replay.Common.Implementation.Virtualization.Vmdk;
 using Replay.Common.Implementation.Virtualization.VSphereApi;
-using Replay.Common.Localization;
 using Replay.Common.VddkApi.Contracts;
 using Replay.Common.VddkApi.Contracts.Exceptions;
 using Replay.Common.VddkApi.Contracts.NativeTypes;
@@ -33,6 +32,7 @@ using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 using ConnectParameters = Replay.Common.VddkApi.Contracts.NativeTypes.ConnectParameters;
 using DynamicDiskManager = Replay.Common.Implementation.Virtualization.DiscUtilsExtensions.DynamicDiskManager;
+using Disk = DiscUtils.Raw.Disk;
 
 namespace Replay.Core.Implementation.VSphere.DiskVolumes
 {

@@ -1,6 +1,5 @@
 using System;
 using Replay.Agent.Contracts.Transfer;
-using Replay.Common.Contracts.Artifacts.Replication;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Transfer;
 using Replay.Common.Containers.Implementation.Buffers;

@@ -54,7 +54,7 @@ namespace Replay.Core.Contracts.Agents
         public AgentProtectionConfiguration ProtectionConfiguration { get; set; }
 
         [DataMember(Name = "volumesWithInvalidUsedCapacity")]
-        public long VolumesWithInvalidUsedCapacity { get; set; }
+        public VolumeNameCollection VolumesWithInvalidUsedCapacity { get; set; }
 
         [DataMember(Name = "lastConnectionError")]
         public ServerError LastConnectionError { get; set; }

@@ -46,6 +46,12 @@ namespace Replay.Core.Contracts.VSphere
         public ProtectionPauseConfiguration AutoProtectedPauseConfiguration { get; set; }
 
         /// <summary>
+        /// The transfer schedule that the virtual machines protected automatically get; null keeps the server's own protection groups.
+        /// </summary>
+        [DataMember]
+        public Replay.Core.Contracts.Transfer.TransferSchedule.TransferScheduleConfiguration AutoProtectedTransferScheduleConfiguration { get; set; }
+
+        /// <summary>
         /// Adds the virtual machine's uuid to the ignored virtual machines of every auto-protected object, so that
         /// auto-protection does not protect it again.
         /// </summary>

@@ -18,5 +18,12 @@ namespace Replay.Core.Contracts.VSphere
         /// Agents of physical (agent-protected) machines that run as virtual machines of this server.
         /// </summary>
         IEnumerable<IProtectedAgent> FindAgentsForAssociation();
+
+        /// <summary>
+        /// Removes the agent from the Core, in the words of the vSphere jobs (a machine left without its server, the
+        /// source of a merge): cleanupAgent removes what the Core keeps of it (its recovery points, as IAgent.Delete's
+        /// deleteRecoveryPoints), notifyCores is IAgent.Delete's keepTrackingChanges.
+        /// </summary>
+        new void Delete(bool cleanupAgent, bool notifyCores);
     }
 }

@@ -10,7 +10,7 @@ namespace Replay.Core.Contracts.RecoveryPoints.ImplementationDependent
     /// <summary>
     /// A volume snapshot as the repository that stores it knows it; the volume image is built on top of it.
     /// </summary>
-    public interface IImplementationDependentVolumeSnapshot : IDisposable
+    public interface IImplementationDependentVolumeSnapshot : IDisposable, Replay.Core.Contracts.Repositories.ICustomMetadataReader, Replay.Core.Contracts.Repositories.ICustomMetadataWriter
     {
         /// <summary>
         /// Gets the epoch number of the snapshot.

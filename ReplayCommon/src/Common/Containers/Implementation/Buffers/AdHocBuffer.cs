@@ -16,18 +16,37 @@ namespace Replay.Common.Containers.Implementation.Buffers
             }
 
             Block = block;
+            _length = block.Length;
         }
+
+        /// <summary>
+        /// A buffer over a part of the array: from startingOffset, at most length items (never past the array's end).
+        /// </summary>
+        public AdHocBuffer(T[] block, uint startingOffset, uint length)
+            : this(block)
+        {
+            if (startingOffset > block.Length)
+            {
+                throw new ArgumentOutOfRangeException(nameof(startingOffset));
+            }
+
+            _startingOffset = startingOffset;
+            _length = (int)Math.Min(length, (uint)block.Length - startingOffset);
+        }
+
+        private readonly uint _startingOffset;
+        private readonly int _length;
 
         public T[] Block { get; }
 
         public int Length
         {
-            get { return Block.Length; }
+            get { return _length; }
         }
 
         public uint StartingOffset
         {
-            get { return 0; }
+            get { return _startingOffset; }
         }
 
         public IBuffer Pin(bool ownsBuffer = true)
@@ -37,7 +56,7 @@ namespace Replay.Common.Containers.Implementation.Buffers
 
         public void Clear()
         {
-            Array.Clear(Block, 0, Block.Length);
+            Array.Clear(Block, (int)StartingOffset, Length);
         }
 
         public void Dispose()

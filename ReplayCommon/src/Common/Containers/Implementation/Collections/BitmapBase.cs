@@ -58,6 +58,14 @@ namespace Replay.Common.Containers.Implementation.Collections
             SetBits(index, 1, value);
         }
 
+        /// <summary>
+        /// Sets the bits of a range (marks them).
+        /// </summary>
+        public void SetRange(ulong index, ulong length)
+        {
+            SetRange(index, length, true);
+        }
+
         public void SetRange(ulong index, ulong length, bool value)
         {
             if (length == 0)

@@ -102,5 +102,35 @@ namespace Replay.Common.Contracts.Metadata.Storage
         /// </summary>
         [DataMember]
         public bool IsSimple { get; set; }
+
+        /// <summary>
+        /// Gets or sets the name of the volume within the device's namespace (\\Device\HardDiskVolume2, for example).
+        /// </summary>
+        [DataMember]
+        public string DeviceId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the volume label as the file system knows it.
+        /// </summary>
+        [DataMember]
+        public string Label { get; set; }
+
+        [DataMember]
+        public long SerialNumber { get; set; }
+
+        [DataMember]
+        public Replay.Common.Contracts.Win32Api.NativeTypes.PartitionType PartitionType { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether no shadow copy can be taken of the volume.
+        /// </summary>
+        [DataMember]
+        public bool IsNotSuitableForVss { get; set; }
+
+        /// <summary>
+        /// Gets or sets the index of the volume among the volumes of its disk.
+        /// </summary>
+        [DataMember]
+        public uint VolumeIndex { get; set; }
     }
 }

@@ -13,7 +13,14 @@ namespace Replay.Common.Contracts.Metadata.Storage
         public VolumePhysicalDisk()
         {
             DiskMetadataSectors = new List<VolumePhysicalDiskMetadataSectorRange>();
+            Extents = new List<VolumePhysicalDiskExtent>();
         }
+
+        /// <summary>
+        /// Gets or sets where the clusters of the volume lie on the disk.
+        /// </summary>
+        [DataMember(Name = "extents")]
+        public List<VolumePhysicalDiskExtent> Extents { get; set; }
 
         [DataMember(Name = "diskNumber")]
         public uint DiskNumber { get; set; }
@@ -27,6 +34,11 @@ namespace Replay.Common.Contracts.Metadata.Storage
             if (DiskMetadataSectors == null)
             {
                 DiskMetadataSectors = new List<VolumePhysicalDiskMetadataSectorRange>();
+            }
+
+            if (Extents == null)
+            {
+                Extents = new List<VolumePhysicalDiskExtent>();
             }
         }
     }
