@@ -13,6 +13,7 @@ using Replay.Core.Implementation.RecoveryPoints;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Implementation.Repositories.FileAbstraction;
 using Replay.Core.Implementation.Repositories.FileAbstraction.Indexes;
 using Replay.Core.Implementation.RecoveryPoints.RepositoryOptimization;
 
