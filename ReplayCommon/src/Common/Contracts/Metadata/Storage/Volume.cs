@@ -14,6 +14,7 @@ namespace Replay.Common.Contracts.Metadata.Storage
         public Volume()
         {
             MountPoints = new List<string>();
+            DiskNumbers = new List<uint>();
         }
 
         [DataMember]
@@ -24,6 +25,14 @@ namespace Replay.Common.Contracts.Metadata.Storage
 
         [DataMember]
         public List<string> MountPoints { get; set; }
+
+        /// <summary>
+        /// Gets whether the metadata names at least one mount point of the volume.
+        /// </summary>
+        public bool MountPointsSpecified
+        {
+            get { return MountPoints != null && MountPoints.Count > 0; }
+        }
 
         [DataMember]
         public FileSystemType FileSystem { get; set; }
@@ -54,5 +63,26 @@ namespace Replay.Common.Contracts.Metadata.Storage
         /// </summary>
         [DataMember]
         public bool IsSingleInstanceStorageEnabled { get; set; }
+
+        /// <summary>
+        /// Gets or sets the id of the volume in the agent's change tracking driver; null while the driver does not track it.
+        /// </summary>
+        [DataMember]
+        public Guid? DriverId { get; set; }
+
+        [DataMember]
+        public bool IsReadOnly { get; set; }
+
+        /// <summary>
+        /// Gets or sets the numbers of the disks that the volume lies on.
+        /// </summary>
+        [DataMember]
+        public List<uint> DiskNumbers { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether a repository of the Core lies on the volume.
+        /// </summary>
+        [DataMember]
+        public bool ContainsRepository { get; set; }
     }
 }
