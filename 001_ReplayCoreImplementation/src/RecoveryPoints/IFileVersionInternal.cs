@@ -29,6 +29,14 @@ namespace Replay.Core.Implementation.RecoveryPoints
         /// </summary>
         bool IsDeleted { get; }
 
+        /// <summary>
+        /// Raised after the version's specification has been written (Flush), with its number and
+        /// the written specification.
+        /// </summary>
+        event EventHandler<FileVersionUpdatedEventArgs> Updated;
+
+        ulong VersionSize { get; }
+
         IDvmRepositoryInternal Repository { get; }
 
         IRepositoryFileSystem RepositoryFileSystem { get; }

@@ -185,7 +185,7 @@ namespace Replay.Core.Implementation.Repositories
         {
             get
             {
-                return Configuration.Specification.IsReplicationOnly();
+                return Configuration.Specification.IsReplicationOnlyRepository();
             }
         }
 

@@ -124,7 +124,7 @@ namespace Replay.Core.Implementation.Repositories
 
                         // Replication-only repositories are left out of both the count and the
                         // size limit.
-                        if (!repo.Specification.IsReplicationOnly())
+                        if (!repo.Specification.IsReplicationOnlyRepository())
                         {
                             if (RepositoriesStorage.DvmRepositories.ContainsKey(repo.Id))
                             {
@@ -287,7 +287,7 @@ namespace Replay.Core.Implementation.Repositories
             if (_versionLimitationManager.VersionLimitation.RepositoriesLimitations.IsEnabled())
             {
                 // Computed once and used for both the count and the size decisions.
-                var isReplicationOnly = spec.IsReplicationOnly();
+                var isReplicationOnly = spec.IsReplicationOnlyRepository();
 
                 if (!isReplicationOnly)
                 {
@@ -445,8 +445,8 @@ namespace Replay.Core.Implementation.Repositories
                     var repositoryConfigurationsThatAreImpacted = new List<RepositoryConfiguration>();
                     var notImpactedNotChangedRepos = new List<RepositoryConfiguration>();
 
-                    repositoryConfigurationsThatAreImpacted.AddRange(changedRepos.Where(c => c.Specification.IsReplicationOnly()));
-                    notImpactedNotChangedRepos.AddRange(notChangedRepos.Where(c => c.Specification.IsReplicationOnly()));
+                    repositoryConfigurationsThatAreImpacted.AddRange(changedRepos.Where(c => c.Specification.IsReplicationOnlyRepository()));
+                    notImpactedNotChangedRepos.AddRange(notChangedRepos.Where(c => c.Specification.IsReplicationOnlyRepository()));
 
                     try
                     {

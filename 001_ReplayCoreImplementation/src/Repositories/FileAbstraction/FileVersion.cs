@@ -40,6 +40,8 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
 
         public event Action<IFileVersionInternal> Deleted;
 
+        public event EventHandler<FileVersionUpdatedEventArgs> Updated;
+
         public bool IsDeleted
         {
             get { return _isDeleted; }
@@ -55,9 +57,14 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
             get { return _repository.FileSystemInternal; }
         }
 
+        /// <summary>
+        /// Set directly when the version is loaded from the repository file system cache instead
+        /// of its RPFS file.
+        /// </summary>
         public FileVersionSpecification Specification
         {
             get { return _specification; }
+            set { _specification = value; }
         }
 
         public IFileInternal File
@@ -247,6 +254,12 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
             lock (_specification)
             {
                 _specification.Save(_repository, _rpfsFileId);
+            }
+
+            var handler = Updated;
+            if (handler != null)
+            {
+                handler(this, new FileVersionUpdatedEventArgs { Number = Number, FileVersionSpecification = _specification });
             }
         }
 
