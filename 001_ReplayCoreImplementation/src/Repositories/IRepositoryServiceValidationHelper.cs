@@ -10,5 +10,15 @@ namespace Replay.Core.Implementation.Repositories
         void VerifyNetworkCredentials(string path, string userName, string password);
 
         void VerifyNetworkRepositoryFilesSpecification(ICollection<RepositoryFileSpecification> fileSpecifications);
+
+        void VerifyLocalRepositoryFilesSpecification(ICollection<RepositoryFileSpecification> fileSpecifications);
+
+        void ValidateDirectoriesForUncPaths(IEnumerable<RepositoryDirectory> directories);
+
+        IEnumerable<RepositoryDirectory> GetDirectoriesWithInvalidPaths(IEnumerable<RepositoryDirectory> directories);
+
+        bool IsDirectoryForRepositoryValid(RepositoryDirectory directory, bool mapUncPath = false, bool throwException = false);
+
+        void ValidateDedupeCachePathsConfiguration(RepositoryServiceConfiguration configuration);
     }
 }

@@ -28,6 +28,12 @@ namespace Replay.Core.Contracts.Repositories
 
         void SetExpectingO3ERepositories(bool repositoriesPresent);
 
+        void SetAllDvmRepositoriesInitialized();
+
+        void SetExpectingDvmRepositories(bool repositoriesPresent);
+
+        void DeleteRepositoryMaintenanceEvent(Guid repositoryId);
+
         RepositoryMaintenanceState GetRepositoryMaintenanceState(Guid repoId);
     }
 }

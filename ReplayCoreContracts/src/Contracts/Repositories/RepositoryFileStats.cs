@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Core.Contracts.DedupeVolumeManager;
 
 namespace Replay.Core.Contracts.Repositories
 {
@@ -10,6 +11,33 @@ namespace Replay.Core.Contracts.Repositories
     [DataContract]
     public class RepositoryFileStats
     {
+        public RepositoryFileStats()
+        {
+        }
+
+        /// <summary>
+        /// The space of a repository file as its dedupe file system reports it.
+        /// </summary>
+        public RepositoryFileStats(IFileSystemStatistics statistics)
+        {
+            TotalSectors = statistics.TotalSectors;
+            AllocatedSectors = statistics.AllocatedSectors;
+            SectorSize = statistics.SectorSize;
+            TotalRecords = statistics.TotalRecords;
+            TotalSize = statistics.TotalSectors * statistics.SectorSize;
+            UsedSize = statistics.AllocatedSectors * statistics.SectorSize;
+            FreeSize = TotalSize - UsedSize;
+        }
+
+        [DataMember]
+        public ulong TotalSectors { get; set; }
+
+        [DataMember]
+        public ulong AllocatedSectors { get; set; }
+
+        [DataMember]
+        public ulong SectorSize { get; set; }
+
         [DataMember]
         public ulong TotalSize { get; set; }
 
