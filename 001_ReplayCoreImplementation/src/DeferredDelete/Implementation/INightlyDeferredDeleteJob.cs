@@ -7,7 +7,6 @@ using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.DeferredDelete;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
-using Replay.Core.Implementation.ComponentSettings;
 using Replay.Core.Implementation.DeferredDelete.Contracts;
 using Replay.Core.Implementation.DeferredDelete.Contracts.Localization;
 using Replay.Core.Implementation.RecoveryPoints;

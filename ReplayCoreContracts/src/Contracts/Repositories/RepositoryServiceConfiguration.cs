@@ -31,5 +31,11 @@ namespace Replay.Core.Contracts.Repositories
         /// </summary>
         [DataMember]
         public bool ClearDuplicates { get; set; }
+
+        /// <summary>
+        /// Bytes of index entries the deferred delete removes between two checkpoints of its queue.
+        /// </summary>
+        [DataMember]
+        public ulong FlushDeleteIndexInterval { get; set; }
     }
 }
