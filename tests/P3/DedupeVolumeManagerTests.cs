@@ -103,6 +103,41 @@ namespace Replay.Core.Tests.P3
             }
         }
 
+        [Fact]
+        public void AFileSystemIsNotCreatedOverAnotherWithoutOverwrite()
+        {
+            using (var manager = new DedupeVolumeManager())
+            {
+                var repositoryId = Guid.NewGuid();
+                var fileSystem = new FileSystemDescriptor
+                {
+                    FileSystemDeviceId = 1,
+                    DataPath = Path.Combine(_root, "data"),
+                    MetadataPath = Path.Combine(_root, "metadata"),
+                    RepositoryId = repositoryId
+                };
+                manager.CreateFileSystem(fileSystem, 8192, 512, 64UL << 20, 1, repositoryId, "test", false);
+
+                Assert.Throws<DedupeVolumeManagerException>(
+                    () => manager.CreateFileSystem(fileSystem, 8192, 512, 64UL << 20, 1, repositoryId, "test", false));
+
+                manager.CreateFileSystem(fileSystem, 8192, 512, 64UL << 20, 1, repositoryId, "test", true);
+                Assert.True(manager.FileSystemExists(fileSystem));
+            }
+        }
+
+        [Fact]
+        public void MountingAMountedVolumeAgainGivesTheSameVolume()
+        {
+            using (var manager = new DedupeVolumeManager())
+            {
+                var volume = CreateAndMount(manager);
+
+                Assert.Same(volume, manager.Mount(volume.Descriptor));
+                Assert.True(volume.IsMounted);
+            }
+        }
+
         private IDedupeVolume CreateAndMount(DedupeVolumeManager manager)
         {
             var repositoryId = Guid.NewGuid();
