@@ -53,6 +53,15 @@ namespace Replay.Reporting.Contracts
         Paused = Blocked,
         Scheduled = Queued,
         Started = InProgress,
-        Failure = Failed
+        Executing = InProgress,
+        Failure = Failed,
+        Succeed = Success,
+        Successful = Success,
+        Succesful = Success,
+        Cancelling = CancellationInProgress,
+        UserCanceled = Canceled,
+        RequestedToStart = Queued,
+        None = NotStarted,
+        Undefined = NotStarted
     }
 }

@@ -388,8 +388,8 @@ namespace Replay.Common.Implementation.WmiApi
                 {
                     Name = AsString(disk["Name"]),
                     FileSystem = AsString(disk["FileSystem"]),
-                    DriveType = AsUInt(disk["DriveType"]),
-                    MediaType = AsUInt(disk["MediaType"]),
+                    DriveType = (Replay.Common.Contracts.Win32Api.NativeTypes.DriveType)AsUInt(disk["DriveType"]),
+                    MediaType = (Replay.Common.Contracts.Win32Api.NativeTypes.MediaType)AsUInt(disk["MediaType"]),
                     Size = AsULong(disk["Size"]),
                     FreeSpace = AsULong(disk["FreeSpace"]),
                 })
@@ -531,6 +531,36 @@ namespace Replay.Common.Implementation.WmiApi
             }
 
             return products;
+        }
+
+        public IWmiEnvironment Environment
+        {
+            get { return this; }
+        }
+
+        public bool IsDiskExists(string drive)
+        {
+            return GetLogicalDiskInfo(drive) != null;
+        }
+
+        public IEnumerable<Version> GetInstalledPowerShellVersions()
+        {
+            var versions = new List<Version>();
+            foreach (string engine in new[] { @"SOFTWARE\Microsoft\PowerShell\1\PowerShellEngine", @"SOFTWARE\Microsoft\PowerShell\3\PowerShellEngine" })
+            {
+                var version = ParseVersion(GetStringRegistryValue(engine, "PowerShellVersion"));
+                if (version != null)
+                {
+                    versions.Add(version);
+                }
+            }
+
+            return versions;
+        }
+
+        public bool IsOptionalFeatureEnabled(string featureName)
+        {
+            return IsAnyObject(Format("SELECT Name FROM Win32_OptionalFeature WHERE Name = '{0}' AND InstallState = 1", Escape(featureName)), false);
         }
 
         public ServiceInfo GetServiceInfo(string serviceName)
