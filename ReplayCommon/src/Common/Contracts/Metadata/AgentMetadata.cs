@@ -17,20 +17,7 @@ namespace Replay.Common.Contracts.Metadata
         public AgentMetadata()
         {
             Volumes = new VolumesCollection();
-            IPAddresses = new IPAddressesCollection();
         }
-
-        [DataMember(Name = "osCaption")]
-        public string OSCaption { get; set; }
-
-        [DataMember(Name = "secureBoot")]
-        public bool SecureBoot { get; set; }
-
-        /// <summary>
-        /// Gets or sets whether the Core supports the machine's operating system for this kind of protection.
-        /// </summary>
-        [DataMember(Name = "isOperatingSystemSupported")]
-        public bool IsOperatingSystemSupported { get; set; }
 
         [DataMember(Name = "agentFeatures")]
         public AgentFeatures AgentFeatures { get; set; }
@@ -57,7 +44,7 @@ namespace Replay.Common.Contracts.Metadata
         public bool HyperVInstalled { get; set; }
 
         [DataMember(Name = "iPAddresses")]
-        public IPAddressesCollection IPAddresses { get; set; }
+        public List<string> IPAddresses { get; set; }
 
         [DataMember(Name = "isCluster")]
         public bool IsCluster { get; set; }

@@ -31,5 +31,20 @@ namespace Replay.Common.Contracts.Metadata
         /// </summary>
         [DataMember]
         public bool IsParentEsxHostVersionSupported { get; set; }
+
+        /// <summary>
+        /// The guest operating system's full name as the server reports it.
+        /// </summary>
+        [DataMember]
+        public string OSCaption { get; set; }
+
+        [DataMember]
+        public bool SecureBoot { get; set; }
+
+        /// <summary>
+        /// False when the Core does not protect the guest operating system without an agent.
+        /// </summary>
+        [DataMember]
+        public bool IsOperatingSystemSupported { get; set; }
     }
 }

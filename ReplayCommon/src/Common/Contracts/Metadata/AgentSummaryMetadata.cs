@@ -20,9 +20,6 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "clusterMetadata")]
         public Replay.Common.Contracts.Metadata.Cluster.ClusterMetadata ClusterMetadata { get; set; }
 
-        [DataMember(Name = "osCaption")]
-        public string OSCaption { get; set; }
-
         [DataMember(Name = "osVersion")]
         public OperatingSystemFamily OSVersion { get; set; }
 

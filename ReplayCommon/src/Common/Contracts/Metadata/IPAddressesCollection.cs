@@ -1,21 +1,19 @@
 using System.Collections.Generic;
-using System.Runtime.Serialization;
 using Replay.Common.Contracts.ApplicationId;
 
 namespace Replay.Common.Contracts.Metadata
 {
     /// <summary>
-    /// The IP addresses of a machine.
+    /// The addresses of a machine (core or agent), each as text in <see cref="IPAddress.Address"/>.
     /// </summary>
-    [CollectionDataContract(Name = "iPAddresses", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class IPAddressesCollection : List<IPAddress>
     {
         public IPAddressesCollection()
         {
         }
 
-        public IPAddressesCollection(IEnumerable<IPAddress> items)
-            : base(items)
+        public IPAddressesCollection(IEnumerable<IPAddress> collection)
+            : base(collection)
         {
         }
     }

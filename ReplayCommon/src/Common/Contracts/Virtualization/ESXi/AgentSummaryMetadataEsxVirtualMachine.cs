@@ -14,5 +14,11 @@ namespace Replay.Common.Contracts.Virtualization.ESXi
 
         [DataMember]
         public bool HasDisksOnNfsDatastore { get; set; }
+
+        /// <summary>
+        /// The guest operating system's full name as the server reports it.
+        /// </summary>
+        [DataMember]
+        public string OSCaption { get; set; }
     }
 }
