@@ -33,6 +33,8 @@ namespace VimApi {
         
         private string typeField;
         
+        private string maintenanceModeField;
+        
         /// <remarks/>
         public ManagedObjectReference datastore {
             get {
@@ -142,6 +144,16 @@ namespace VimApi {
             }
             set {
                 this.typeField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public string maintenanceMode {
+            get {
+                return this.maintenanceModeField;
+            }
+            set {
+                this.maintenanceModeField = value;
             }
         }
     }

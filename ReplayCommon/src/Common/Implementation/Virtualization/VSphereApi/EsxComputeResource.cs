@@ -5,7 +5,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
     /// <summary>
     /// A compute resource (a cluster or a standalone host) of the inventory.
     /// </summary>
-    public class EsxComputeResource : EsxObjectBase
+    public class EsxComputeResource : EsxObjectBase, IEsxComputeResource
     {
         public EsxComputeResource(string id, string name, string parentId, string resourcePoolId, bool isCluster, IEsxObjectsDictionary<EsxObjectBase> allObjects)
             : base(id, name, parentId, allObjects)

@@ -18,16 +18,21 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         private static readonly ILogger _logger = LoggerFactory.Instance.GetCurrentClassLogger();
         private static readonly ManagedObjectReference ServiceInstance = new ManagedObjectReference { type = "ServiceInstance", Value = "ServiceInstance" };
 
-        private readonly ThumbprintCapturingVimService _service;
+        private readonly VimService _service;
 
         public EsxConnection(string server, int port, TimeSpan timeout)
+            : this(new VimServiceFactory().Create(server, port, timeout))
         {
-            _service = new ThumbprintCapturingVimService
+        }
+
+        public EsxConnection(VimService service)
+        {
+            if (service == null)
             {
-                Url = string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/sdk", server, port > 0 ? port : 443),
-                CookieContainer = new CookieContainer(),
-                Timeout = (int)Math.Min(int.MaxValue, Math.Max(1, timeout.TotalMilliseconds))
-            };
+                throw new ArgumentNullException(nameof(service));
+            }
+
+            _service = service;
         }
 
         public VimService Service
@@ -44,7 +49,11 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         /// </summary>
         public string SslThumbprint
         {
-            get { return _service.SslThumbprint; }
+            get
+            {
+                var capturingService = _service as ThumbprintCapturingVimService;
+                return capturingService == null ? null : capturingService.SslThumbprint;
+            }
         }
 
         public UserSession Login(string userName, string password)
@@ -72,36 +81,6 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             }
 
             _service.Dispose();
-        }
-
-        private sealed class ThumbprintCapturingVimService : VimService
-        {
-            public string SslThumbprint { get; private set; }
-
-            protected override WebRequest GetWebRequest(Uri uri)
-            {
-                var request = base.GetWebRequest(uri);
-                var httpRequest = request as HttpWebRequest;
-                if (httpRequest != null)
-                {
-                    // ESXi hosts usually have self-signed certificates: the certificate is taken as it is, and its
-                    // thumbprint is what the virtual disk library later checks the host by.
-                    httpRequest.ServerCertificateValidationCallback = CaptureThumbprint;
-                }
-
-                return request;
-            }
-
-            private bool CaptureThumbprint(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
-            {
-                if (certificate != null)
-                {
-                    var hash = certificate.GetCertHash();
-                    SslThumbprint = string.Join(":", hash.Select(b => b.ToString("X2", CultureInfo.InvariantCulture)));
-                }
-
-                return true;
-            }
         }
     }
 }

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Replay.Common.Implementation.Virtualization.VSphereApi
 {
     /// <summary>
@@ -15,5 +18,21 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         public string VmFolderId { get; private set; }
 
         public string HostFolderId { get; private set; }
+
+        /// <summary>
+        /// The compute resources that lie below the datacenter in the inventory (in its host folder or its subfolders).
+        /// </summary>
+        public IEnumerable<IEsxComputeResource> ComputeResources
+        {
+            get
+            {
+                if (AllObjects == null)
+                {
+                    return Enumerable.Empty<IEsxComputeResource>();
+                }
+
+                return AllObjects.Select(pair => pair.Value).OfType<EsxComputeResource>().Where(cr => cr.IsDescendantOf(this)).ToList();
+            }
+        }
     }
 }

@@ -14,16 +14,37 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         {
             if (summary != null)
             {
-                Capacity = summary.capacity;
-                FreeSpace = summary.freeSpace;
+                // The server reports the space as a signed count of bytes; a negative value counts as none.
+                Capacity = summary.capacity < 0 ? 0 : (ulong)summary.capacity;
+                FreeSpace = summary.freeSpace < 0 ? 0 : (ulong)summary.freeSpace;
+                MaintenanceMode = ParseMaintenanceMode(summary.maintenanceMode);
                 IsAccessible = summary.accessible;
                 FileSystemType = ParseType(summary.type);
             }
         }
 
-        public long Capacity { get; private set; }
+        public ulong Capacity { get; private set; }
 
-        public long FreeSpace { get; private set; }
+        public ulong FreeSpace { get; private set; }
+
+        public MaintenanceMode MaintenanceMode { get; private set; }
+
+        /// <summary>
+        /// The datastore's maintenance mode as the server names it ("normal", "enteringMaintenance", "inMaintenance");
+        /// a server too old to report it (no value) is normal.
+        /// </summary>
+        public static MaintenanceMode ParseMaintenanceMode(string maintenanceMode)
+        {
+            switch ((maintenanceMode ?? string.Empty).ToUpperInvariant())
+            {
+                case "ENTERINGMAINTENANCE":
+                    return MaintenanceMode.EnteringMaintenance;
+                case "INMAINTENANCE":
+                    return MaintenanceMode.InMaintenance;
+                default:
+                    return MaintenanceMode.Normal;
+            }
+        }
 
         public EsxDatastoreFileSystemType FileSystemType { get; private set; }
 

@@ -33,7 +33,10 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
 
         private readonly object _refreshGate = new object();
         private readonly TimeSpan _connectionLifetime;
-        private readonly EsxObjectsDictionary _allObjects = new EsxObjectsDictionary();
+        private readonly EsxObjectsDictionary _allObjects;
+        private readonly IVimServiceFactory _vimServiceFactory;
+        private readonly IEsxConnectionFactory _esxConnectionFactory;
+        private readonly TimeSpan _requestTimeout = TimeSpan.FromMinutes(10);
         private readonly ConcurrentDictionary<string, object> _cache = new ConcurrentDictionary<string, object>(StringComparer.Ordinal);
         private EsxConnection _connection;
         private List<HostSystemInfo> _hostSystems = new List<HostSystemInfo>();
@@ -41,8 +44,36 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         public EsxServer(TimeSpan connectionLifetime)
         {
             _connectionLifetime = connectionLifetime;
+            _allObjects = new EsxObjectsDictionary();
             ServerConfiguration = new EsxServerConfiguration();
         }
+
+        /// <summary>
+        /// A server whose connections come from the factories, with the timeouts of the connection settings, and
+        /// whose inventory goes to the storage given. The cancellation token is the program's shutdown: waits for
+        /// tasks stop with it.
+        /// </summary>
+        public EsxServer(
+            IVimServiceFactory vimServiceFactory,
+            IEsxConnectionFactory esxConnectionFactory,
+            EsxObjectsStorage objectsStorage,
+            CancellationToken shutdownCancellationToken,
+            Replay.Common.Implementation.Virtualization.ESXi.Configuring.IEsxConnectionConfigurationService esxConnectionConfigurationService)
+        {
+            _vimServiceFactory = vimServiceFactory;
+            _esxConnectionFactory = esxConnectionFactory;
+            _allObjects = objectsStorage ?? new EsxObjectsStorage();
+            _shutdownCancellationToken = shutdownCancellationToken;
+            if (esxConnectionConfigurationService != null)
+            {
+                _connectionLifetime = esxConnectionConfigurationService.ConnectionLifetime;
+                _requestTimeout = esxConnectionConfigurationService.RequestTimeout;
+            }
+
+            ServerConfiguration = new EsxServerConfiguration();
+        }
+
+        private readonly CancellationToken _shutdownCancellationToken;
 
         public event EventHandler<EsxObjectEventArgs> EsxObjectAdded;
 
@@ -124,7 +155,9 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         {
             Server = server;
             Port = port;
-            var connection = new EsxConnection(server, port, TimeSpan.FromMinutes(10));
+            var connection = _esxConnectionFactory != null && _vimServiceFactory != null
+                ? _esxConnectionFactory.Create(_vimServiceFactory, server, port, _requestTimeout)
+                : new EsxConnection(server, port, _requestTimeout);
             try
             {
                 connection.Login(userName, password);
@@ -364,7 +397,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
 
         public void WaitForTaskCompletion(ManagedObjectReference task, Action<int, int> callback = null)
         {
-            WaitForTaskCompletion(task, callback, CancellationToken.None);
+            WaitForTaskCompletion(task, callback, _shutdownCancellationToken);
         }
 
         public void WaitForTaskCompletion(ManagedObjectReference task, Action<int, int> callback, CancellationToken cancellationToken)

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Replay.Common.Implementation.Virtualization.VSphereApi
 {
     /// <summary>
@@ -8,5 +10,10 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         string VmFolderId { get; }
 
         string HostFolderId { get; }
+
+        /// <summary>
+        /// The compute resources (clusters and standalone hosts) of the datacenter.
+        /// </summary>
+        IEnumerable<IEsxComputeResource> ComputeResources { get; }
     }
 }

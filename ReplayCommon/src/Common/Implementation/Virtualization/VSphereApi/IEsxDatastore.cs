@@ -10,12 +10,17 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         /// <summary>
         /// Capacity in bytes.
         /// </summary>
-        long Capacity { get; }
+        ulong Capacity { get; }
 
         /// <summary>
         /// Free space in bytes.
         /// </summary>
-        long FreeSpace { get; }
+        ulong FreeSpace { get; }
+
+        /// <summary>
+        /// Whether the datastore is in (or entering) maintenance mode; nothing new should be placed on it then.
+        /// </summary>
+        MaintenanceMode MaintenanceMode { get; }
 
         EsxDatastoreFileSystemType FileSystemType { get; }
 
