@@ -29,5 +29,10 @@ namespace Replay.Common.Contracts.Virtualization.ESXi
 
         [DataMember]
         public string FolderId { get; set; }
+
+        /// <summary>
+        /// The virtual hardware version of the machine (vmx-NN); 0 leaves it to the server.
+        /// </summary>
+        public int VirtualMachineVersion { get; set; }
     }
 }

@@ -35,6 +35,16 @@ namespace Replay.Common.Contracts.Virtualization.ESXi
         [DataMember]
         public bool IsPoweredOn { get; set; }
 
+        /// <summary>
+        /// Whether the machine is suspended (or paused).
+        /// </summary>
+        public bool IsPaused { get; set; }
+
+        /// <summary>
+        /// Bytes the machine's files take on its datastores (committed and uncommitted).
+        /// </summary>
+        public ulong Size { get; set; }
+
         [DataMember]
         public EsxVirtualMachineLocation Location { get; set; }
     }

@@ -19,6 +19,8 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         private static readonly ManagedObjectReference ServiceInstance = new ManagedObjectReference { type = "ServiceInstance", Value = "ServiceInstance" };
 
         private readonly VimService _service;
+        private string _userName;
+        private string _password;
 
         public EsxConnection(string server, int port, TimeSpan timeout)
             : this(new VimServiceFactory().Create(server, port, timeout))
@@ -58,11 +60,54 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
 
         public UserSession Login(string userName, string password)
         {
+            _userName = userName;
+            _password = password;
             ServiceContent = _service.RetrieveServiceContent(ServiceInstance);
             var session = _service.Login(ServiceContent.sessionManager, userName, password, null);
             IsConnected = true;
             _logger.Debug("Logged in to '{0}' ({1} {2}) as '{3}'", _service.Url, ServiceContent.about == null ? null : ServiceContent.about.fullName, ServiceContent.about == null ? null : ServiceContent.about.apiType, userName);
             return session;
+        }
+
+        public void RefreshConnection(System.Threading.CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (IsConnected && IsSessionActive())
+            {
+                return;
+            }
+
+            if (_userName == null)
+            {
+                throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "There is no login to renew the session with '{0}'.", _service.Url));
+            }
+
+            _logger.Debug("Session with '{0}' has ended; logging in again", _service.Url);
+            IsConnected = false;
+            Login(_userName, _password);
+        }
+
+        /// <summary>
+        /// The session is active while the server still reports a current session for it.
+        /// </summary>
+        private bool IsSessionActive()
+        {
+            try
+            {
+                var spec = new PropertyFilterSpec
+                {
+                    propSet = new[] { new PropertySpec { type = "SessionManager", pathSet = new[] { "currentSession" }, all = false, allSpecified = true } },
+                    objectSet = new[] { new ObjectSpec { obj = ServiceContent.sessionManager, skip = false, skipSpecified = true } }
+                };
+                var result = _service.RetrievePropertiesEx(ServiceContent.propertyCollector, new[] { spec }, new RetrieveOptions());
+                return result != null && result.objects != null
+                    && result.objects.Any(o => o.propSet != null && o.propSet.Any(p => p.val != null));
+            }
+            catch (Exception e)
+            {
+                _logger.DebugException(e, "Session check with '{0}' failed", _service.Url);
+                return false;
+            }
         }
 
         public void Dispose()

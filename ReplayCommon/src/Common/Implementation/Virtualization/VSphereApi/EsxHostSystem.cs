@@ -22,6 +22,11 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
 
         public Version ProductVersion { get; private set; }
 
+        /// <summary>
+        /// The host's processors as the inventory read them ("hardware.cpuInfo").
+        /// </summary>
+        public VimApi.HostCpuInfo CpuInfo { get; set; }
+
         public EsxHostSystemSummary GetSummary()
         {
             return new EsxHostSystemSummary

@@ -214,7 +214,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                     var hostSystem = esxObject as EsxHostSystem;
                     if (hostSystem != null)
                     {
-                        hosts.Add(new HostSystemInfo { Id = hostSystem.Id, Name = hostSystem.Name, ProductVersion = hostSystem.ProductVersion });
+                        hosts.Add(new HostSystemInfo { Id = hostSystem.Id, Name = hostSystem.Name, ProductVersion = hostSystem.ProductVersion, ServerCpuInfo = hostSystem.CpuInfo });
                     }
 
                     Raise(isNew ? EsxObjectAdded : EsxObjectUpdated, esxObject);
@@ -541,7 +541,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                     Properties("Datacenter", "name", "parent", "vmFolder", "hostFolder"),
                     Properties("ComputeResource", "name", "parent", "resourcePool", "datastore"),
                     Properties("ResourcePool", "name", "parent", "owner"),
-                    Properties("HostSystem", "name", "parent", "runtime.connectionState", "runtime.inMaintenanceMode", "summary.config.product.version"),
+                    Properties("HostSystem", "name", "parent", "runtime.connectionState", "runtime.inMaintenanceMode", "summary.config.product.version", "hardware.cpuInfo"),
                     Properties("Datastore", "summary", "parent"),
                     Properties("VirtualMachine", "name", "parent", "resourcePool", "runtime.host", "config.uuid")
                 }
@@ -622,7 +622,10 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                         EsxHostSystem.ParseConnectionState(VimPropertyValues.AsString(VimPropertyValues.Get(properties, "runtime.connectionState"))),
                         VimPropertyValues.AsBool(VimPropertyValues.Get(properties, "runtime.inMaintenanceMode")),
                         VimPropertyValues.AsVersion(VimPropertyValues.Get(properties, "summary.config.product.version")),
-                        _allObjects);
+                        _allObjects)
+                    {
+                        CpuInfo = VimPropertyValues.Get(properties, "hardware.cpuInfo") as HostCpuInfo
+                    };
                 case "Datastore":
                     return new EsxDatastore(id, parentId, VimPropertyValues.Get(properties, "summary") as DatastoreSummary, _allObjects);
                 case "VirtualMachine":

@@ -179,7 +179,34 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             }
 
             summary.IsPoweredOn = runtime != null && runtime.powerState == "poweredOn";
+            summary.IsPaused = runtime != null && runtime.powerState == "suspended";
+            summary.Size = (ulong)GetStorageInfo().UsageOnDatastores.Sum(u => (decimal)u.VirtualMachineSize);
             return summary;
+        }
+
+        /// <summary>
+        /// The machine's usage of each datastore ("storage" of the machine); none when the server does not report it.
+        /// </summary>
+        public EsxStorageInfo GetStorageInfo()
+        {
+            var result = new EsxStorageInfo();
+            var storage = Property("storage") as VirtualMachineStorageInfo;
+            if (storage == null || storage.perDatastoreUsage == null)
+            {
+                return result;
+            }
+
+            foreach (var usage in storage.perDatastoreUsage.Where(u => u != null))
+            {
+                var bytes = Math.Max(0, usage.committed) + Math.Max(0, usage.uncommitted);
+                result.UsageOnDatastores.Add(new EsxUsageOnDatastoreInfo
+                {
+                    DatastoreId = usage.datastore == null ? null : usage.datastore.Value,
+                    VirtualMachineSize = (ulong)bytes
+                });
+            }
+
+            return result;
         }
 
         public EsxVirtualMachineSummary GetShortSummary()
@@ -420,6 +447,11 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         /// </summary>
         public void AddDisk(string diskName, ulong diskSize, string datastoreId, CancellationToken cancellationToken)
         {
+            AddDisk(diskName, diskSize, datastoreId, true, cancellationToken);
+        }
+
+        public void AddDisk(string diskName, ulong diskSize, string datastoreId, bool thinProvisioned, CancellationToken cancellationToken)
+        {
             var config = Configuration.NativeConfig;
             var devices = config.hardware.device ?? new VirtualDevice[0];
             var controller = devices.OfType<VirtualSCSIController>().OrderBy(x => x.busNumber).FirstOrDefault();
@@ -444,7 +476,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                 {
                     fileName = string.Format(CultureInfo.InvariantCulture, "[{0}] {1}/{2}.vmdk", datastore == null ? datastoreId : datastore.Name, Name, diskName),
                     diskMode = "persistent",
-                    thinProvisioned = true,
+                    thinProvisioned = thinProvisioned,
                     thinProvisionedSpecified = true,
                     datastore = new ManagedObjectReference { type = "Datastore", Value = datastoreId }
                 }

@@ -12,5 +12,10 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         public string Name { get; set; }
 
         public Version ProductVersion { get; set; }
+
+        /// <summary>
+        /// The host's processors (packages, cores, threads) as it reports them; null when it did not.
+        /// </summary>
+        public VimApi.HostCpuInfo ServerCpuInfo { get; set; }
     }
 }

@@ -13,5 +13,11 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         ServiceContent ServiceContent { get; }
 
         bool IsConnected { get; }
+
+        /// <summary>
+        /// Makes sure the session is still valid: logs in again with the same login when the server has ended it
+        /// (a session times out after the server's idle time).
+        /// </summary>
+        void RefreshConnection(System.Threading.CancellationToken cancellationToken);
     }
 }

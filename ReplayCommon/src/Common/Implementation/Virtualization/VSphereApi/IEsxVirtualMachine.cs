@@ -107,6 +107,16 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
 
         void AddDisk(string diskName, ulong diskSize, string datastoreId, CancellationToken cancellationToken);
 
+        /// <summary>
+        /// Adds a new disk; thinProvisioned false allocates its whole size on the datastore at once.
+        /// </summary>
+        void AddDisk(string diskName, ulong diskSize, string datastoreId, bool thinProvisioned, CancellationToken cancellationToken);
+
+        /// <summary>
+        /// The machine's usage of each datastore.
+        /// </summary>
+        Replay.Common.Contracts.Virtualization.ESXi.EsxStorageInfo GetStorageInfo();
+
         void DeleteDisk(string diskName, CancellationToken cancellationToken);
 
         void AddNetworkAdapter(string networkName, CancellationToken cancellationToken);
