@@ -111,6 +111,10 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.Vmdk.IVmdkVirtualDiskFactory), typeof(Common.Implementation.Virtualization.Vmdk.VmdkVirtualDiskFactory));
             container.RegisterType(typeof(Contracts.VSphere.IEsxAgentsService), typeof(Implementation.VSphere.EsxAgentsService));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IVimServiceFactory), typeof(Common.Implementation.Virtualization.VSphereApi.VimServiceFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxConnectionFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxConnectionFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.ESXi.Configuring.IEsxConnectionConfigurationService), typeof(Common.Implementation.Virtualization.ESXi.Configuring.EsxConnectionConfigurationService));
+            container.RegisterType(typeof(Contracts.VSphere.MetadataCaching.IVSphereMetadataCachingService), typeof(Implementation.VSphere.MetadataCaching.VSphereMetadataCachingService));
             host.AddService(typeof(Implementation.VSphere.VSphereService));
             // P6: transfer, archive and rollback (the archive's on-disk hash, the hashes of transferred blocks)
             container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IArchiveHashFactory), typeof(Implementation.Backup.DiskHash.Factories.ArchiveHashFactory));
