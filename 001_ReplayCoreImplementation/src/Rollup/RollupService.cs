@@ -259,6 +259,39 @@ namespace Replay.Core.Implementation.Rollup
             throw exception;
         }
 
+        /// <summary>
+        /// Each enabled duration of the policy keeps MinPolicyQuantity..MaxPolicyQuantity of its unit; a "keep one per"
+        /// duration is counted in units no shorter than the period it keeps one of.
+        /// </summary>
+        protected override void CheckConfigurationIsValid(RollupServiceConfiguration configuration)
+        {
+            var policy = configuration.Policy;
+            if (policy == null)
+            {
+                return;
+            }
+
+            var quantityName = CreateRetentionPropertyNameGenerator(RetentionPropertyNames.Quantity);
+            var unitName = CreateRetentionPropertyNameGenerator(RetentionPropertyNames.Unit);
+            var durations = new[]
+            {
+                Tuple.Create(policy.KeepAll, RetentionPropertyNames.KeepAll, RetentionUnit.Hours),
+                Tuple.Create(policy.KeepOnePerHour, RetentionPropertyNames.KeepOnePerHour, RetentionUnit.Hours),
+                Tuple.Create(policy.KeepOnePerDay, RetentionPropertyNames.KeepOnePerDay, RetentionUnit.Days),
+                Tuple.Create(policy.KeepOnePerWeek, RetentionPropertyNames.KeepOnePerWeek, RetentionUnit.Weeks),
+                Tuple.Create(policy.KeepOnePerMonth, RetentionPropertyNames.KeepOnePerMonth, RetentionUnit.Months),
+                Tuple.Create(policy.KeepOnePerYear, RetentionPropertyNames.KeepOnePerYear, RetentionUnit.Years),
+            };
+
+            foreach (var duration in durations.Where(x => x.Item1 != null && x.Item1.Enabled))
+            {
+                var allowedUnits = duration.Item3 == RetentionUnit.Hours
+                    ? null
+                    : Enum.GetValues(typeof(RetentionUnit)).Cast<RetentionUnit>().Where(x => x >= duration.Item3).ToList();
+                CheckRetentionDuration(duration.Item1, quantityName(duration.Item2), unitName(duration.Item2), allowedUnits);
+            }
+        }
+
         protected override IConfigurator<AgentRetentionPolicy> SelectConfigurator(IAgentConfigurationController agentConfigurationController)
         {
             // The per-agent settings this service manages are the agent's retention policy.
