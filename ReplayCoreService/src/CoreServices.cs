@@ -58,6 +58,13 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
             container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));
+            // P3: the dedupe volume engine (one per process, it keeps the mounted volumes), its performance-logging settings,
+            // repository file system caches, version delete helpers and staging areas.
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.DedupeVolumeManager.DedupeVolumeManager));
+            host.AddService(typeof(Replay.Core.Implementation.DedupeVolumeManager.DvmPerformanceLoggingService));
+            container.RegisterType(typeof(Replay.Core.Contracts.Repositories.Caching.IRepositoryFileSystemCachingService), typeof(Replay.Core.Implementation.Repositories.Caching.RepositoryFileSystemCachingService));
+            container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IFileVersionDeleteHelperFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.FileVersionDeleteHelperFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.IStagingAreaStorageFactory), typeof(Replay.Core.Implementation.Repositories.FileAbstraction.StagingAreaStorageFactory));
 
             // P4: O3E (pooled record buffers, unmanaged packet memory, direct replication connections)
             container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));
@@ -65,6 +72,15 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IIncompleteBuilderHolderService), typeof(Implementation.O3E.Phantom.VolumeSnapshot.IncompleteBuilderHolderService));
             container.RegisterType(typeof(Common.Implementation.HashAlgorithms.IHashAlgorithmsFactory), typeof(Common.Implementation.HashAlgorithms.HashAlgorithmsFactory));
             container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3EMasterConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3EMasterConnectionFactory));
+            // P4: storage servers (their pool, the server objects, their status observers, the back-end service managers,
+            // the Windows privilege checks of deployment).
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.ServerManagement.IO3EServerStorage), typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerStorage));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.ServerManagement.IO3EServerFactory), typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.IO3EServerStatusObserverFactory), typeof(Implementation.O3E.Phantom.O3EServerStatusObserverFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.IO3EBackEndSettingsServiceFactory), typeof(Implementation.O3E.Phantom.O3EBackEndSettingsServiceFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.O3EServiceDeployment.IWindowsPrivilegesChecker), typeof(Implementation.O3E.Phantom.O3EServiceDeployment.WindowsPrivilegesChecker));
+            // P4: the local metadata cache of each repository (snapshot descriptions, headers, specifications).
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.MetadataCaching.IO3EMetadataCachingServiceFactory), typeof(Implementation.O3E.Phantom.MetadataCaching.O3EMetadataCachingServiceFactory));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
@@ -112,6 +128,23 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
             container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileUploaderFactory), typeof(Common.Implementation.FileTransferring.FileUploaderFactory));
             container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileDownloaderFactory), typeof(Common.Implementation.FileTransferring.FileDownloaderFactory));
+            // P7: channels to the vendor cloud: the portal's on-premise apps service at the CloudHostAddress app setting,
+            // every other cloud service at the DRaaS address that the portal (or the DRaaSHostAddress setting) gives.
+            container.RegisterInstance(typeof(global::Cloud.Common.Communication.Wcf.ICloudChannelFactory<global::Cloud.Common.Contracts.OnPremiseApps.IOnPremiseAppsService>),
+                new Implementation.Cloud.CoreServiceCloudChannelFactory<global::Cloud.Common.Contracts.OnPremiseApps.IOnPremiseAppsService>(new Common.Implementation.Settings.ApplicationConfigService(), "CloudHostAddress"));
+            container.RegisterType(typeof(global::Cloud.Common.Communication.Wcf.ICloudChannelFactory<>), typeof(Implementation.Cloud.CoreServiceCloudChannelFactory<>));
+            container.RegisterType(typeof(Implementation.Cloud.IDRaaSInformationProvider), typeof(Implementation.Cloud.DRaaSInformationProvider));
+            // P7: cloud commands (force transfers, update the storage plugin), found as ICloudCommunicationMessageHandler implementations.
+            container.RegisterSingleton(typeof(Implementation.CloudCommunication.Messages.Handlers.ForceTransferHandler));
+            container.RegisterSingleton(typeof(Implementation.CloudCommunication.Messages.Handlers.UpdateStoragePluginHandler));
+            // P7: cloud accounts' storage: Azure blob storage, Amazon S3 and S3 Glacier providers, made for an account or a backup location.
+            container.RegisterType(typeof(Contracts.Cloud.ICloudProviderFactory), typeof(Implementation.Cloud.CloudProviderFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.EC2Api.IEC2ServerFactory), typeof(Common.Implementation.Virtualization.EC2Api.EC2ServerFactory));
+            // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
+            // CoreBackupRestoreService itself starts once the metadata cache adapter, repositories provider, repository
+            // configuration writer and event generator are registered.
+            container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
+            container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
@@ -141,6 +174,23 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Reporting.IReportCommandsFactory), typeof(Implementation.Reporting.ReportCommandsFactory));
             container.RegisterSingleton(typeof(Implementation.Reporting.DoneReportsStorage));
             container.RegisterType(typeof(Implementation.Reporting.IReportBuilder), typeof(Implementation.Reporting.ReportBuilder));
+            // P2: the database the Core keeps events and the job history in (its service, accounts and connection;
+            // without a reachable MongoDB server the storage logs it and tries again on its timer), the SNMP agent.
+            container.RegisterType(typeof(Implementation.Storage.IMongoNamingSupply), typeof(Implementation.Storage.MongoNamingSupply));
+            host.AddService(typeof(Implementation.Storage.MongoServiceController));
+            host.AddService(typeof(Implementation.Storage.UserManagement.MongoUserAccountsManager));
+            host.AddService(typeof(Implementation.Storage.MongoDatabaseStorageService));
+            container.RegisterInstance(typeof(Contracts.Events.IEventResourceManager), new Implementation.Events.EventResourceManager(
+                "Replay.Core.Contracts.Events.EventDefinitions.EventTexts", "Replay.Core.Contracts.dll", container.Resolve<Replay.Localization.Base.Contracts.ILocalizationService>()));
+            container.RegisterType(typeof(Implementation.Events.IEventRecordQueryBuilder), typeof(Implementation.Events.EventRecordQueryBuilder));
+            host.AddService(typeof(Implementation.Events.EventsStorageService));
+            host.AddService(typeof(Implementation.Reporting.ReportsStorageService));
+            // P2: background jobs (the running and finished jobs, building a job from its request, the job history writers and queries).
+            container.RegisterSingleton(typeof(Implementation.BackgroundJobs.ActiveBackgroundJobsOrganizer));
+            container.RegisterSingleton(typeof(Implementation.BackgroundJobs.CompletedBackgroundJobsInfoOrganizer));
+            container.RegisterType(typeof(Contracts.BackgroundJobs.IBackgroundJobInstanceBuilder), typeof(Implementation.BackgroundJobs.BackgroundJobInstanceBuilder));
+            container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoWritersFactory), typeof(Implementation.BackgroundJobs.BackgroundJobInfoWritersFactory));
+            container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoRetriever), typeof(Implementation.BackgroundJobs.BackgroundJobInfoRetriever));
 
             // P8: network names, Hyper-V WMI connections and failover clusters, the SQLite database clients.
             container.RegisterType(typeof(Common.Implementation.Utilities.INetworkHelper), typeof(Common.Implementation.Utilities.NetworkHelper));
@@ -153,6 +203,11 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Export.IExportLimitationChecker), typeof(Implementation.Export.ExportLimitationChecker));
             container.RegisterType(typeof(Contracts.Export.IExportConfigurationService), typeof(Implementation.Export.ExportConfigurationService));
             container.RegisterType(typeof(Implementation.Export.Validation.LocationSupportLargeFiles.ILocationSupportLargeFilesValidatorStorage), typeof(Implementation.Export.Validation.LocationSupportLargeFiles.LocationSupportLargeFilesValidatorStorage));
+            // P8: WMI connections to machines, and the scripts a person puts around jobs (data folder\Scripts\<name>.ps1).
+            container.RegisterType(typeof(Common.Contracts.WmiApi.IWmiWrapperFactory), typeof(Common.Implementation.WmiApi.WmiWrapperFactory));
+            container.RegisterType(typeof(Common.Contracts.PowerShellExecution.IPowerShellExecutionService), typeof(Common.Implementation.PowerShellExecution.PowerShellExecutionService));
+            // P8: what a Hyper-V host or cluster tells through WMI (its summary and virtual machines, cluster nodes).
+            container.RegisterType(typeof(Contracts.HyperV.IHyperVWmiService), typeof(Implementation.HyperV.HyperVWmiService));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
 
             // P11: clients of the licence portal (phone home).
@@ -164,6 +219,13 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.License.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
+            // P11: the appliance model this Core runs on (none unless set in the application settings) and the server features.
+            container.RegisterType(typeof(Common.Contracts.Metadata.ICoreFeaturesProvider), typeof(Implementation.Metadata.CoreFeaturesProvider));
+            // P11: virtual appliance: the hypervisor account and the storage locations of its disks, with their checks.
+            container.RegisterType(typeof(Implementation.Appliance.Virtual.Validation.IHypervisorAccountInformationValidatorFactory), typeof(Implementation.Appliance.Virtual.Validation.HypervisorAccountInformationValidatorFactory));
+            host.AddService(typeof(Implementation.Appliance.Virtual.HypervisorAccountInformationProvider));
+            // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
+            container.RegisterType(typeof(Implementation.Appliance.Jobs.ICreateApplianceVolumeJobRequestFactory), typeof(Implementation.Appliance.Jobs.CreateApplianceVolumeJobRequestFactory));
         }
     }
 }

@@ -3,13 +3,25 @@ using Replay.Core.Contracts.BackgroundJobs;
 
 namespace Replay.Core.Implementation.Repositories.Jobs
 {
-    /// <summary>
-    /// A job that moves the recovery points of an agent from one repository to another.
-    /// </summary>
     public interface IAgentMigrationJob : IBackgroundJob
     {
-        Guid OriginRepositoryId { get; }
+        event EventHandler ConditionChanged;
+
+        bool LastChainMigrated { get; }
+
+        bool IsPaused { get; }
+
+        bool IsNightlyJob { get; }
+
+        Guid AgentId { get; }
 
         Guid TargetRepositoryId { get; }
+
+        Guid OriginRepositoryId { get; }
+
+
+        void TryContinueAsNightlyScheduled();
+
+        void TryContinueByUser();
     }
 }

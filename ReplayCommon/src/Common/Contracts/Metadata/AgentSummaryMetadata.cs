@@ -15,7 +15,7 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 namespace Replay.Common.Contracts.Metadata
 {
     [DataContract(Name = "agentSummaryMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class AgentSummaryMetadata
+    public class AgentSummaryMetadata : CommonSummaryMetadata
     {
         [DataMember(Name = "clusterMetadata")]
         public Replay.Common.Contracts.Metadata.Cluster.ClusterMetadata ClusterMetadata { get; set; }
@@ -55,5 +55,9 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "sqlSummaryMetadata")]
         public Sql.SqlSummaryMetadata SqlSummaryMetadata { get; set; }
+        [DataMember(Name = "hyperVServerMetadata")]
+        public Replay.Common.Contracts.Virtualization.HyperV.HyperVServerSummary HyperVServerMetadata { get; set; }
+        [DataMember(Name = "esxServerMetadata")]
+        public Replay.Common.Contracts.Virtualization.ESXi.EsxServerSummary EsxServerMetadata { get; set; }
     }
 }

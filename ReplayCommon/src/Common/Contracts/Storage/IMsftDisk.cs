@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Storage
+{
+    public interface IMsftDisk
+    {
+        uint DiskNumber { get; }
+
+        IMsftPartition GetFirstPartition();
+
+        void Initialize();
+
+        IMsftPartition CreatePartition();
+
+        void Clear();
+    }
+}
