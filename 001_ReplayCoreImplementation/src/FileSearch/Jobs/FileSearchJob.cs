@@ -217,7 +217,7 @@ namespace Replay.Core.Implementation.FileSearch.Jobs
         /// </summary>
         private bool IsSuspicious(Volume volume, AgentMetadata agentMetadata) {
             return !FileSystemCompatibilityValidator.IsVolumeFileSystemCompatible(
-                volume, MetadataCacheService.GetCoreMetadata(), agentMetadata) ||
+                volume, MetadataCacheService.GetCoreSummaryMetadata(), agentMetadata) ||
                     !_nativeFileSystems.Contains(volume.FileSystem);
         }
 

@@ -53,6 +53,23 @@ namespace Replay.Reporting.Contracts
         Paused = Blocked,
         Scheduled = Queued,
         Started = InProgress,
-        Failure = Failed
+        Failure = Failed,
+
+        /// <summary>
+        /// A cancel was asked and the job is winding down.
+        /// </summary>
+        Canceling = CancellationInProgress,
+
+        /// <summary>
+        /// A pause was asked; the job stops before its next piece of work.
+        /// </summary>
+        [EnumMember]
+        Pausing = 12,
+
+        /// <summary>
+        /// The job stopped because what it worked on went away (e.g. its mounted volume).
+        /// </summary>
+        [EnumMember]
+        Interrupted = 13
     }
 }
