@@ -70,6 +70,18 @@ namespace Replay.Reporting.Contracts
         /// The job stopped because what it worked on went away (e.g. its mounted volume).
         /// </summary>
         [EnumMember]
-        Interrupted = 13
+        Interrupted = 13,
+
+        /// <summary>
+        /// The job ended, but some of its parts failed.
+        /// </summary>
+        [EnumMember]
+        CompletedWithErrors = 14,
+
+        /// <summary>
+        /// The work is planned and about to start.
+        /// </summary>
+        [EnumMember]
+        ToDo = 15
     }
 }

@@ -14,5 +14,12 @@ namespace Replay.Core.Contracts.RecoveryPoints
 
         [DataMember]
         public DateTime UpperBound { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether the cell was rolled up out of turn (an ad hoc delete, or a rollup asked by another Core)
+        /// rather than by the retention policy.
+        /// </summary>
+        [DataMember]
+        public bool IsAdHoc { get; set; }
     }
 }
