@@ -134,5 +134,12 @@ namespace Replay.Core.Implementation.RecoveryPoints
         /// </summary>
         /// <param name="volumeImages">Коллекция точек восстановления.</param>
         void ResolveRelatives(IEnumerable<IVolumeImage> volumeImages);
+
+        /// <summary>
+        /// Links the image to its previous and next images among the loaded ones (keyed by epoch number).
+        /// </summary>
+        void LoadRelatives(
+            Dictionary<ulong, IVolumeImageInternal> volumesDictionary,
+            Dictionary<ulong, List<IVolumeImageInternal>> childVolumesDictionary);
     }
 }
