@@ -15,6 +15,6 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
 
         public RecordMetadata RecordMetadata;
 
-        public uint ReferenceCount;
+        public uint References;
     }
 }

@@ -21,5 +21,17 @@ namespace Replay.Core.Contracts.Repositories
 
         [DataMember]
         public ulong TotalRecords { get; set; }
+
+        /// <summary>
+        /// Gets or sets the records of the file that are in use (the highest record id handed out).
+        /// </summary>
+        [DataMember]
+        public ulong AllocatedRecords { get; set; }
+
+        /// <summary>
+        /// Gets or sets the device id of the file system of the dedupe volume that the file holds.
+        /// </summary>
+        [DataMember]
+        public ushort FileSystemDeviceId { get; set; }
     }
 }
