@@ -53,7 +53,16 @@ namespace Replay.Reporting.Contracts
         Paused = Blocked,
         Scheduled = Queued,
         Started = InProgress,
+        Executing = InProgress,
         Failure = Failed,
+        Succeed = Success,
+        Successful = Success,
+        Succesful = Success,
+        Cancelling = CancellationInProgress,
+        UserCanceled = Canceled,
+        RequestedToStart = Queued,
+        None = NotStarted,
+        Undefined = NotStarted,
 
         /// <summary>
         /// A cancel was asked and the job is winding down.
