@@ -51,7 +51,6 @@ namespace Replay.Core.Tests.P9
             public void Run()
             {
                 Initialize();
-                InitializeJobInternal();
                 if (CancelBeforeRun)
                 {
                     CancellationTokenSource.Cancel();

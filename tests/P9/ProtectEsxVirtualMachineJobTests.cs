@@ -43,7 +43,6 @@ namespace Replay.Core.Tests.P9
             public void Run()
             {
                 Initialize();
-                InitializeJobInternal();
                 JobActionInternal();
             }
         }
