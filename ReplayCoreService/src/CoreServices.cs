@@ -115,6 +115,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxConnectionFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxConnectionFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.ESXi.Configuring.IEsxConnectionConfigurationService), typeof(Common.Implementation.Virtualization.ESXi.Configuring.EsxConnectionConfigurationService));
             container.RegisterType(typeof(Contracts.VSphere.MetadataCaching.IVSphereMetadataCachingService), typeof(Implementation.VSphere.MetadataCaching.VSphereMetadataCachingService));
+            container.RegisterType(typeof(Implementation.VSphere.DiskVolumes.IEsxVirtualDiskReaderWriterFactory), typeof(Implementation.VSphere.DiskVolumes.EsxVirtualDiskReaderWriterFactory));
             host.AddService(typeof(Implementation.VSphere.VSphereService));
             // P6: transfer, archive and rollback (the archive's on-disk hash, the hashes of transferred blocks)
             container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IArchiveHashFactory), typeof(Implementation.Backup.DiskHash.Factories.ArchiveHashFactory));
