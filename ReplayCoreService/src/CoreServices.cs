@@ -29,6 +29,8 @@ namespace Replay.Core.Service
             // P1: the Core's own settings (display name, clean-stop tracking) and metadata (its id kept in the configuration).
             host.AddService(typeof(Replay.Core.Implementation.Cores.CoreSettingsService));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Metadata.CoreMetadataService));
+            // P1: this machine's common metadata, and the application components and volume groups read from a machine's metadata.
+            container.RegisterType(typeof(Replay.Common.Contracts.Metadata.ICommonMetadataService), typeof(Replay.Core.Implementation.Metadata.CoreCommonMetadataService));
             // P1: agent helpers handed to the agents services, and the Foglight console links.
             container.RegisterType(typeof(Replay.Core.Contracts.Agents.IAgentDiagnosticsService), typeof(Replay.Core.Implementation.Agents.AgentDiagnosticsService));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentDisplayNameComposer), typeof(Replay.Core.Implementation.Agents.AgentDisplayNameComposer));

@@ -67,6 +67,16 @@ namespace Replay.Core.Tests.P1
             {
                 metadata.NetworkAdapters = new NetworkAdapterCollection(_adapters);
             }
+
+            public System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents> GetVolumeComponentsFromAgentMetadata(AgentMetadata agentMetadata) { throw new System.NotSupportedException(); }
+
+            public System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents> GetVolumeComponentsFromVolumes(AgentMetadata agentMetadata, System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.Storage.Volume> volumes) { throw new System.NotSupportedException(); }
+
+            public Replay.Common.Contracts.Metadata.VolumeGroups.VolumeGroupsCollection GetVolumeGroupsFromVolumes(AgentMetadata agentMetadata, System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.Storage.Volume> volumes, System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents> volumeComponents, bool isVolumeGroupingEnabled) { throw new System.NotSupportedException(); }
+
+            public Replay.Common.Contracts.Metadata.VolumeGroups.VolumeGroupsCollection GetAllVolumeGroups(AgentMetadata agentMetadata, System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents> volumeComponents) { throw new System.NotSupportedException(); }
+
+            public Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents GetOracleServerComponentsForVolume(AgentMetadata agentMetadata, Replay.Common.Contracts.Metadata.Storage.VolumeName volumeName, Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents volumeComponents) { throw new System.NotSupportedException(); }
         }
     }
 }

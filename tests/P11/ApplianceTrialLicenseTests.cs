@@ -65,6 +65,16 @@ namespace Replay.Core.Tests.P11
                     metadata.Processors.Add(new Processor { NumberOfCores = Cores.Value });
                 }
             }
+
+            public System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents> GetVolumeComponentsFromAgentMetadata(AgentMetadata agentMetadata) { throw new System.NotSupportedException(); }
+
+            public System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents> GetVolumeComponentsFromVolumes(AgentMetadata agentMetadata, System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.Storage.Volume> volumes) { throw new System.NotSupportedException(); }
+
+            public Replay.Common.Contracts.Metadata.VolumeGroups.VolumeGroupsCollection GetVolumeGroupsFromVolumes(AgentMetadata agentMetadata, System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.Storage.Volume> volumes, System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents> volumeComponents, bool isVolumeGroupingEnabled) { throw new System.NotSupportedException(); }
+
+            public Replay.Common.Contracts.Metadata.VolumeGroups.VolumeGroupsCollection GetAllVolumeGroups(AgentMetadata agentMetadata, System.Collections.Generic.IEnumerable<Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents> volumeComponents) { throw new System.NotSupportedException(); }
+
+            public Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents GetOracleServerComponentsForVolume(AgentMetadata agentMetadata, Replay.Common.Contracts.Metadata.Storage.VolumeName volumeName, Replay.Common.Contracts.Metadata.VolumeGroups.VolumeComponents volumeComponents) { throw new System.NotSupportedException(); }
         }
 
         [Fact]

@@ -279,7 +279,7 @@ namespace Replay.Core.Implementation.Agents
             var metadata = _coreMetadataService.GetCurrent(CancellationToken.None);
             if (metadata.IPAddresses != null)
             {
-                identifiers.UnionWith(metadata.IPAddresses);
+                identifiers.UnionWith(metadata.IPAddresses.Select(x => x.Address));
             }
 
             return identifiers;

@@ -87,6 +87,14 @@ namespace Replay.Core.Implementation.Agents
             _machineFlags = machineFlags;
         }
 
+        /// <summary>
+        /// An agent without a client of its own (reached through other agents, e.g. a Hyper-V cluster).
+        /// </summary>
+        protected ProtectedAgent(Guid agentId)
+            : this(agentId, null, default(MachineFlags))
+        {
+        }
+
         #endregion
 
         #region External Dependencies

@@ -121,23 +121,24 @@ namespace Replay.Core.Implementation.Metadata
             return Environment.MachineName;
         }
 
-        private static List<string> GetIpAddresses()
+        private static IPAddressesCollection GetIpAddresses()
         {
             try
             {
-                return NetworkInterface.GetAllNetworkInterfaces()
+                return new IPAddressesCollection(NetworkInterface.GetAllNetworkInterfaces()
                                        .Where(x => x.OperationalStatus == OperationalStatus.Up && x.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                                        .SelectMany(x => x.GetIPProperties().UnicastAddresses)
                                        .Select(x => x.Address)
                                        .Where(x => x.AddressFamily == AddressFamily.InterNetwork || x.AddressFamily == AddressFamily.InterNetworkV6)
                                        .Select(x => x.ToString())
                                        .Distinct()
-                                       .ToList();
+                                       .Select(x => new Replay.Common.Contracts.ApplicationId.IPAddress { Address = x })
+                                       .ToList());
             }
             catch (NetworkInformationException exception)
             {
                 Logger.WarnException(exception, "The addresses of the Core cannot be read");
-                return new List<string>();
+                return new IPAddressesCollection();
             }
         }
     }

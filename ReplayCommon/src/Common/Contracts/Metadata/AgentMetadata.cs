@@ -43,8 +43,6 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "hyperVInstalled")]
         public bool HyperVInstalled { get; set; }
 
-        [DataMember(Name = "iPAddresses")]
-        public List<string> IPAddresses { get; set; }
 
         [DataMember(Name = "isCluster")]
         public bool IsCluster { get; set; }

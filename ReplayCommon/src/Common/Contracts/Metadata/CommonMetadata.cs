@@ -20,6 +20,10 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "networkAdapters")]
         public NetworkAdapterCollection NetworkAdapters { get; set; }
 
+        /// <summary>The addresses of the machine.</summary>
+        [DataMember(Name = "iPAddresses")]
+        public IPAddressesCollection IPAddresses { get; set; }
+
         [DataMember(Name = "physicalMemory")]
         public ulong PhysicalMemory { get; set; }
 

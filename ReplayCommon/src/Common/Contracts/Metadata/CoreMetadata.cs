@@ -26,8 +26,6 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "hostName")]
         public string HostName { get; set; }
 
-        [DataMember(Name = "iPAddresses")]
-        public List<string> IPAddresses { get; set; }
 
         [DataMember(Name = "isEc2Instance")]
         public bool IsEc2Instance { get; set; }

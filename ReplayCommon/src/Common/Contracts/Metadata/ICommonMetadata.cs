@@ -8,5 +8,7 @@ namespace Replay.Common.Contracts.Metadata
     public interface ICommonMetadata
     {
         NetworkAdapterCollection NetworkAdapters { get; }
+
+        IPAddressesCollection IPAddresses { get; }
     }
 }

@@ -35,5 +35,17 @@ namespace Replay.Core.Contracts.HyperV.Agents
         void ResumeProtection(VolumeNameCollection volumeNames);
         bool TryGetHyperVServerAgentByName(string name, out IHyperVServerAgent hyperVServerAgent);
         void UpdateProtectedFiles(Guid snapshotSetId, VolumeNameCollection volumeNames, AgentDescriptor agentDescriptor);
+        ICollection<IHyperVServerAgent> ActiveClusterNodes { get; }
+        List<IHyperVServerAgent> ProtectedClusterNodes { get; }
+        IHyperVVirtualMachineAgentClient GetHyperVVirtualMachineAgentClient(Guid virtualMachineId);
+        HyperVVirtualMachineSummary GetHyperVVirtualMachineSummary(Guid virtualMachineId);
+        IEnumerable<Guid> GetSharedDisksOwners(VolumeNameCollection volumeNames);
+        PauseResumeProtectionResult PauseProtection(VolumeNameCollection volumeNames);
+        ClusterNodeCollection GetClusterNodesRequiredForProtect();
+        HyperVVirtualMachineSummary GetSharedVhdxVirtualMachineSummary(IEnumerable<Guid> sharedVhdxOwners);
+        VolumesCollection GetVolumesFromSharedVhdx();
+        void RemoveSharedDiskFromProtectionConfiguration(string virtualDiskPath, bool keepTrackingChanges);
+        void SyncVirtualMachineProtectionSettings(CancellationToken cancellationToken, HyperVVirtualMachineSummaryCollection virtualMachines);
+        void ProtectVirtualMachineVolumes(VolumeNameCollection volumeNames, IEnumerable<Guid> sharedVhdxOwners);
     }
 }

@@ -14,7 +14,12 @@ namespace Replay.Common.Contracts.Virtualization.HyperV
         {
             VirtualMachines = new HyperVVirtualMachineSummaryCollection();
             ClusterNodes = new ClusterNodesCollection();
+            SharedVirtualDisks = new HyperVSharedVhdxCollection();
         }
+
+        /// <summary>The shared virtual disks (shared VHDX) of the cluster.</summary>
+        [DataMember(Name = "sharedVirtualDisks")]
+        public HyperVSharedVhdxCollection SharedVirtualDisks { get; set; }
 
         /// <summary>The DNS host name of the server.</summary>
         [DataMember(Name = "server")]

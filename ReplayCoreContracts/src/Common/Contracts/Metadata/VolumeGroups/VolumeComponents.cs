@@ -4,9 +4,14 @@ using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Core.Contracts.RecoveryPoints.Components.Sql;
 using Replay.Core.Contracts.RecoveryPoints.Components.Exchange;
+using Replay.Core.Contracts.RecoveryPoints.Components.Oracle;
 
-namespace Replay.Core.Contracts.Transfer
+namespace Replay.Common.Contracts.Metadata.VolumeGroups
 {
+    /// <summary>
+    /// The application components (SQL Server, Exchange and Oracle databases) whose files lie on a volume.
+    /// Kept in the Core contracts assembly, since the component types are Core contracts.
+    /// </summary>
     [DataContract(Name = "volumeComponents", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class VolumeComponents
     {
@@ -18,5 +23,8 @@ namespace Replay.Core.Contracts.Transfer
 
         [DataMember(Name = "exchangeComponents")]
         public ExchangeComponents ExchangeComponents { get; set; }
+
+        [DataMember(Name = "oracleComponents")]
+        public OracleComponents OracleComponents { get; set; }
     }
 }
