@@ -17,6 +17,7 @@ using Replay.Core.Contracts.HyperV;
 using Replay.Core.Contracts.HyperV.Agents;
 using Replay.Core.Contracts.HyperV.SettingsConfiguration;
 using Replay.Core.Contracts.Licensing;
+using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.Clusters;
 using Replay.Localization.Base.Contracts;
@@ -38,6 +39,7 @@ namespace Replay.Core.Implementation.HyperV.Agents
         private readonly object _agentSummaryMetadataLock = new object();
         private readonly object _agentClientLock = new object();
         private HyperVClusterAgentClient _clusterAgentClient;
+        private IHyperVClusterTransferAgentClient _transferAgentClient;
 
         public HyperVClusterAgent(Guid agentId)
             : base(agentId)
@@ -168,6 +170,21 @@ namespace Replay.Core.Implementation.HyperV.Agents
             lock (_agentClientLock)
             {
                 return _clusterAgentClient ?? (_clusterAgentClient = new HyperVClusterAgentClient(this));
+            }
+        }
+
+        /// <summary>
+        /// One transfer client for the cluster: it keeps which node snapshotted each shared volume,
+        /// which the readers of the transfer ask for later.
+        /// </summary>
+        public IHyperVClusterTransferAgentClient TransferAgentClient
+        {
+            get
+            {
+                lock (_agentClientLock)
+                {
+                    return _transferAgentClient ?? (_transferAgentClient = new Replay.Core.Implementation.HyperV.Transfer.HyperVClusterTransferAgentClient(this));
+                }
             }
         }
 

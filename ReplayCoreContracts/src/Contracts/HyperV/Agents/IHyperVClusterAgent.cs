@@ -36,6 +36,7 @@ namespace Replay.Core.Contracts.HyperV.Agents
         bool TryGetHyperVServerAgentByName(string name, out IHyperVServerAgent hyperVServerAgent);
         void UpdateProtectedFiles(Guid snapshotSetId, VolumeNameCollection volumeNames, AgentDescriptor agentDescriptor);
         ICollection<IHyperVServerAgent> ActiveClusterNodes { get; }
+        IHyperVClusterTransferAgentClient TransferAgentClient { get; }
         List<IHyperVServerAgent> ProtectedClusterNodes { get; }
         IHyperVVirtualMachineAgentClient GetHyperVVirtualMachineAgentClient(Guid virtualMachineId);
         HyperVVirtualMachineSummary GetHyperVVirtualMachineSummary(Guid virtualMachineId);
