@@ -20,5 +20,6 @@ namespace Replay.Common.Contracts.Metadata
         string ServerModelName { get; }
         string BaseServerModelName { get; }
         bool IsAppliance { get; }
+        Replay.Common.Contracts.Appliance.ApplianceModelType ApplianceModel { get; }
     }
 }
