@@ -41,6 +41,7 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Cache.AgentCacheService));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IBatchProtectionPauseManager), typeof(Replay.Core.Implementation.Agents.BatchProtectionPauseManager));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentsMetadataHelper), typeof(Replay.Core.Implementation.Agents.AgentsMetadataHelper));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentVolumesFiltrationHelper), typeof(Replay.Core.Implementation.Agents.AgentVolumesFiltrationHelper));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
             // P1: the status summary and dashboards (Core home, system info, events, failed services, per-machine dashboard).
             // To become host.AddService once IEventsService, IRepositoriesProvider, ILocalMountService, ILatestEventsBuffer,
