@@ -42,8 +42,10 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IBatchProtectionPauseManager), typeof(Replay.Core.Implementation.Agents.BatchProtectionPauseManager));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentsMetadataHelper), typeof(Replay.Core.Implementation.Agents.AgentsMetadataHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentVolumesFiltrationHelper), typeof(Replay.Core.Implementation.Agents.AgentVolumesFiltrationHelper));
-            // P1: SQL Server metadata read inside agentless virtual machines, and SQL connection tests.
+            // P1: SQL Server and Exchange metadata read inside agentless virtual machines (mapped onto their volumes), and SQL connection tests.
             container.RegisterType(typeof(Replay.Core.Implementation.ApplicationSupport.IRemoteSqlMetadataService), typeof(Replay.Core.Implementation.ApplicationSupport.RemoteSqlMetadataService));
+            container.RegisterType(typeof(Replay.Core.Implementation.ApplicationSupport.IRemoteExchangeMetadataService), typeof(Replay.Core.Implementation.ApplicationSupport.RemoteExchangeMetadataService));
+            container.RegisterType(typeof(Replay.Core.Implementation.ApplicationSupport.IRemoteVolumeMetadataService), typeof(Replay.Core.Implementation.ApplicationSupport.RemoteVolumeMetadataService));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
             // P1: the status summary and dashboards (Core home, system info, events, failed services, per-machine dashboard).
             // To become host.AddService once IEventsService, IRepositoriesProvider, ILocalMountService, ILatestEventsBuffer,

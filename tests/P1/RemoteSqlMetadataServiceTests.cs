@@ -46,3 +46,29 @@ namespace Replay.Core.Tests.P1
         }
     }
 }
+
+namespace Replay.Core.Tests.P1
+{
+    /// <summary>
+    /// Reading Exchange metadata inside an agentless virtual machine when its directory cannot be reached:
+    /// the metadata carries the error instead of failing the metadata refresh.
+    /// </summary>
+    public class RemoteExchangeMetadataServiceTests
+    {
+        [Fact]
+        public void UnreachableDirectoryLeavesItsErrorInTheMetadata()
+        {
+            var service = new RemoteVolumeMetadataService(
+                new Fake<IWmiWrapperFactory>().Object,
+                new RemoteExchangeMetadataService(),
+                new Fake<IRemoteSqlMetadataService>().Object);
+            var guest = new Fake<IWmiWrapper>().Returns("get_HostName", "127.0.0.1").Object;
+            var credentials = new MetadataCredentials { ExchangeCredentials = new BaseCredentials { UserName = "administrator", PasswordDecrypted = "secret" } };
+
+            var metadata = service.StartGetApplicationMetadata<ExchangeMetadata>(guest, new[] { "127.0.0.1" }, credentials).Result;
+
+            Assert.False(metadata.IsExchangeInstalled);
+            Assert.NotNull(metadata.ErrorDetails);
+        }
+    }
+}
