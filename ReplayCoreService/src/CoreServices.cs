@@ -206,6 +206,15 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetrieverFactory), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetrieverFactory));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetriever), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetriever));
             container.RegisterType(typeof(Contracts.BackgroundJobs.ILimitedJobEligibilityValidator), typeof(Implementation.BackgroundJobs.LimitedJobEligibilityValidator));
+            // P2: events (the store of raised events, its alerting settings and latest-events buffer) and the alert
+            // notifiers that need no templated texts (SNMP traps, syslog, Windows event log).
+            // EventGenerator, EmailsService (through the event factory's ITemplatedMessagesBuilder, which needs
+            // IRepositoriesProvider) and SnmpService (its agent needs IMetadataCacheService) start once those are registered.
+            host.AddService(typeof(Implementation.Events.EventsService));
+            container.RegisterType(typeof(Contracts.Events.ITemplatedMessagesBuilder), typeof(Implementation.Events.TemplatedMessagesBuilder));
+            container.RegisterType(typeof(Contracts.Events.Notificators.ISnmpNotificator), typeof(Implementation.Events.Notificators.SnmpNotificator));
+            container.RegisterType(typeof(Contracts.Events.Notificators.ISyslogNotificator), typeof(Implementation.Events.Notificators.SyslogNotificator));
+            container.RegisterType(typeof(Contracts.Events.Notificators.IWindowsEventLogNotificator), typeof(Implementation.Events.Notificators.WindowsEventLogNotificator));
 
             // P8: network names, Hyper-V WMI connections and failover clusters, the SQLite database clients.
             container.RegisterType(typeof(Common.Implementation.Utilities.INetworkHelper), typeof(Common.Implementation.Utilities.NetworkHelper));

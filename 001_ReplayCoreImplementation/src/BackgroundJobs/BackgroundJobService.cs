@@ -205,7 +205,7 @@ namespace Replay.Core.Implementation.BackgroundJobs
             foreach (var runningJob in runningJobs)
             {
                 var compatibilityInfo = _jobsCompatibilityRulesStorage.SelectJobsCompatibilityInfo(job, runningJob);
-                if (compatibilityInfo != null && compatibilityInfo.JobIncompatibleRule != JobIncompatibleRule.None)
+                if (compatibilityInfo != null)
                 {
                     job.SetBlocked(runningJob, compatibilityInfo.ToString());
                     return false;

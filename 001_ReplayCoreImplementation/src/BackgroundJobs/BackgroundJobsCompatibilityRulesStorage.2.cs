@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Replay.Common.Contracts.Repositories.O3E.Phantom;
 using Replay.Core.Contracts.BackgroundJobs;
-using Replay.Core.Contracts.Locations;
-using Replay.Core.Contracts.Models.Repositories;
 using Replay.Core.Contracts.Repositories.O3E.Phantom;
 using Replay.Core.Implementation.Backup.Jobs;
 using Replay.Core.Implementation.DeferredDelete.Implementation;

@@ -1,14 +1,8 @@
 using System;
 using System.Linq;
-using Replay.Agents.Common.Volumes;
-using Replay.Common.Contracts.Configurations;
-using Replay.Common.Contracts.HyperV.Jobs;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Exchange;
-using Replay.Common.Contracts.Base;
-using Replay.Common.Contracts.Exchange.Dtos;
 using Replay.Common.Contracts.Virtualization.HyperV.Protection;
-using Replay.Common.Contracts.Services.Authorization;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.DeferredDelete;
@@ -17,13 +11,10 @@ using Replay.Core.Contracts.HyperV.Agents;
 using Replay.Core.Contracts.Logging;
 using Replay.Core.Contracts.Exchange;
 using Replay.Core.Contracts.Replication.Jobs;
-using Replay.Core.Contracts.Replication.Configuration;
 using Replay.Core.Contracts.Rollup;
-using Replay.Core.Implementation.Common.Jobs;
 using Replay.Core.Implementation.Exchange;
 using Replay.Core.Implementation.HyperV;
 using Replay.Core.Implementation.Logging;
-using Replay.Core.Implementation.Replication.Configuration;
 using Replay.Core.Implementation.Replication.Jobs;
 using Replay.Core.Implementation.Repositories.Jobs;
 using Replay.Core.Implementation.Sql;
@@ -37,8 +28,6 @@ using RollupJobRequest = Replay.Core.Contracts.Rollup.RollupJobRequest;
 using Replay.Core.Contracts.O3E;
 using Replay.Logging;
 using Replay.Core.Contracts.NightlyJobs;
-using Replay.Core.Implementation.Configuration;
-using Vim25Service2010;
 using Replay.Localization.Base.Contracts;
 
 namespace Replay.Core.Implementation.BackgroundJobs

@@ -9,6 +9,7 @@ using Replay.Core.Implementation.BootCdBuilder.Jobs;
 using Replay.Core.Implementation.Cloud.Deployment;
 using Replay.Core.Implementation.DedupeVolumeManager.Jobs;
 using Replay.Core.Implementation.Diagnostics;
+using Replay.Core.Implementation.Events;
 using Replay.Core.Implementation.Exchange.ChecksumChecks.Jobs;
 using Replay.Core.Implementation.Exchange.MountabilityChecks.Jobs;
 using Replay.Core.Implementation.FileSearch.Jobs;

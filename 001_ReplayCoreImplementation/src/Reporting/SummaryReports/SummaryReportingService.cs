@@ -8,7 +8,6 @@ namespace Replay.Core.Implementation.Reporting.SummaryReports {
 
     using GarneNor.LicensePortal.Security;
 
-    using Replay.Common.Contracts.Caching;
     using Replay.Common.Contracts.CollectionAlgorithms;
     using Common.Contracts.CollectionDataContracts;
     using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
@@ -16,7 +15,6 @@ namespace Replay.Core.Implementation.Reporting.SummaryReports {
     using Replay.Core.Contracts.Agents;
     using Replay.Core.Contracts.BackgroundJobs;
     using Replay.Core.Contracts.Configuring;
-    using Replay.Core.Contracts.Jobs;
     using Replay.Core.Contracts.Licensing;
     using Replay.Core.Contracts.Metadata.Cache;
     using Replay.Core.Contracts.RecoveryPoints;

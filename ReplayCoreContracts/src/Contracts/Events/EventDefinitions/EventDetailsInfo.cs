@@ -42,6 +42,18 @@ namespace Replay.Core.Contracts.Events.EventDefinitions
         [DataMember]
         public Guid? JobId { get; set; }
 
+        /// <summary>
+        /// The display name of the remote source (master) Core, for events that name it without its id.
+        /// </summary>
+        [DataMember]
+        public string RemoteMasterCoreName { get; set; }
+
+        /// <summary>
+        /// The display name of the remote target (slave) Core(s), for events that name it without its id.
+        /// </summary>
+        [DataMember]
+        public string RemoteSlaveCoreName { get; set; }
+
         [DataMember]
         public WCFClientBase.ServerError ErrorDetails { get; set; }
 

@@ -25,7 +25,7 @@ namespace Replay.Reporting.Contracts.SummaryReport
         public ICollection<Guid> AgentIds { get; set; }
 
         [DataMember]
-        public ICollection<Guid> RepositoryIds { get; set; }
+        public IList<Guid> RepositoryIds { get; set; }
 
         [DataMember]
         public IEnumerable<BackgroundJobType> JobTypes { get; set; }

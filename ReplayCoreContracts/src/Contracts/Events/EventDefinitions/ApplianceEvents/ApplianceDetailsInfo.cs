@@ -12,6 +12,9 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.ApplianceEvents
         public string Status { get; set; }
 
         [DataMember]
+        public string EventCode { get; set; }
+
+        [DataMember]
         public string EventMessage { get; set; }
     }
 }

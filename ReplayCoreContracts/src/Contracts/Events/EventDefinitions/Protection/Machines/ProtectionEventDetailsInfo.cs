@@ -23,5 +23,11 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Machines
         {
             AgentDisplayName = agentDisplayName;
         }
+
+        /// <summary>
+        /// The name of the machine as the event names it, when it differs from the display name the Core keeps.
+        /// </summary>
+        [DataMember]
+        public string AgentName { get; set; }
     }
 }

@@ -37,14 +37,5 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Replication.Configuratio
 
         [DataMember]
         public string DisplayName { get; set; }
-
-        [DataMember]
-        public string RemoteMasterCoreName { get; set; }
-
-        /// <summary>
-        /// The host names of the Cores the machine is replicated to, comma separated.
-        /// </summary>
-        [DataMember]
-        public string RemoteSlaveCoreName { get; set; }
     }
 }

@@ -18,12 +18,6 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Replication.Configuratio
         }
 
         [DataMember]
-        public string RemoteMasterCoreName { get; set; }
-
-        [DataMember]
-        public string RemoteSlaveCoreName { get; set; }
-
-        [DataMember]
         public EventScope EventScope { get; set; }
     }
 }

@@ -22,8 +22,5 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Replication.Pairing
         {
             RemoteMasterCoreName = remoteMasterCoreName;
         }
-
-        [DataMember]
-        public string RemoteMasterCoreName { get; set; }
     }
 }

@@ -22,8 +22,5 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Replication.Pairing
         {
             RemoteSlaveCoreName = remoteSlaveCoreName;
         }
-
-        [DataMember]
-        public string RemoteSlaveCoreName { get; set; }
     }
 }

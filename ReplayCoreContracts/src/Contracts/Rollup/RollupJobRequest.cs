@@ -1,4 +1,4 @@
-namespace Replay.Core.Implementation.Rollup
+namespace Replay.Core.Contracts.Rollup
 {
     using System;
     using System.Runtime.Serialization;
