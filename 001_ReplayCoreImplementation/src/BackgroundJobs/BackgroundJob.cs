@@ -594,7 +594,8 @@ namespace Replay.Core.Implementation.BackgroundJobs
                EstimatedTimeRemaining = EstimatedTimeRemaining,
                JobKind = JobKind,
                BlockerJobId = BlockerJobId,
-               ElapsedTime = ElapsedTime
+               ElapsedTime = ElapsedTime,
+               JobClassName = GetType().Name
              };
     }
 

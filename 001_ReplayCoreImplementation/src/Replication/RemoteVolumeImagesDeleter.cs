@@ -68,8 +68,8 @@ namespace Replay.Core.Implementation.Replication
 			_cancellationTokenSource = new CancellationTokenSource();
 			_status = new BackgroundJobInfo
 			          {
-				          WorkUnit = Reporting.Contracts.JobProgressUnit.Bytes.Name,
-				          Status = Reporting.Contracts.JobStatus.Running,
+				          WorkUnit = Replay.Reporting.Contracts.JobProgressUnit.Bytes.Name,
+				          Status = Replay.Reporting.Contracts.JobStatus.Running,
 				          Phase = ReplicationLocalization.DeletingVolumeImagesPhase
 			          };
 
@@ -125,7 +125,7 @@ namespace Replay.Core.Implementation.Replication
 						false).Wait();
 				}
 
-				_status.Status = Reporting.Contracts.JobStatus.Finished;
+				_status.Status = Replay.Reporting.Contracts.JobStatus.Finished;
 
 				_logger.Debug(
 					"Remote volume images deletion for agent with id '{0}': remote volume images deletion finished successfully",
@@ -150,7 +150,7 @@ namespace Replay.Core.Implementation.Replication
 						"Failed to perform remote volume images deletion on agent with id {0}",
 						agentId);
 
-					_status.Status = Reporting.Contracts.JobStatus.Failed;
+					_status.Status = Replay.Reporting.Contracts.JobStatus.Failed;
 					_status.FailureReason = new ServerError(ex);
 				}
 			}
@@ -158,7 +158,7 @@ namespace Replay.Core.Implementation.Replication
 
 		private void SetCancelledStatus(Exception ex, Guid agentId)
 		{
-			_status.Status = Reporting.Contracts.JobStatus.Cancelled;
+			_status.Status = Replay.Reporting.Contracts.JobStatus.Cancelled;
 			// The exception is kept as FailureReason even for a cancel.
 			_status.FailureReason = new ServerError(ex);
 

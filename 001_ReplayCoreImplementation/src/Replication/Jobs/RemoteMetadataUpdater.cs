@@ -48,8 +48,8 @@ namespace Replay.Core.Implementation.Replication.Jobs
             _cancellationTokenSource = new CancellationTokenSource();
             _status = new BackgroundJobInfo
                       {
-                          WorkUnit = Reporting.Contracts.JobProgressUnit.Bytes.Name,
-                          Status = Reporting.Contracts.JobStatus.Running,
+                          WorkUnit = Replay.Reporting.Contracts.JobProgressUnit.Bytes.Name,
+                          Status = Replay.Reporting.Contracts.JobStatus.Running,
                           Phase = ReplicationLocalization.UpdatingMetadataInProgress
                       };
 
@@ -97,7 +97,7 @@ namespace Replay.Core.Implementation.Replication.Jobs
                     _status.Progress++;
                 }
 
-                _status.Status = Reporting.Contracts.JobStatus.Finished;
+                _status.Status = Replay.Reporting.Contracts.JobStatus.Finished;
                 _logger.Debug("Remote metadata update for agent with id '{0}': remote metadata update finished successfully", agentId);
             }
             catch (OperationCanceledException ex)
@@ -113,7 +113,7 @@ namespace Replay.Core.Implementation.Replication.Jobs
                 else
                 {
                     _logger.ErrorException(ex, "Failed to perform remote metadata update on agent with id {0}", agentId);
-                    _status.Status = Reporting.Contracts.JobStatus.Failed;
+                    _status.Status = Replay.Reporting.Contracts.JobStatus.Failed;
                     _status.FailureReason = new ServerError(ex);
                 }
             }
@@ -121,7 +121,7 @@ namespace Replay.Core.Implementation.Replication.Jobs
 
         private void SetCancelledStatus(Exception ex, Guid agentId)
         {
-            _status.Status = Reporting.Contracts.JobStatus.Cancelled;
+            _status.Status = Replay.Reporting.Contracts.JobStatus.Cancelled;
             _status.FailureReason = new ServerError(ex);
             _logger.Debug("Remote metadata update for agent with id '{0}' was cancelled by user", agentId);
         }

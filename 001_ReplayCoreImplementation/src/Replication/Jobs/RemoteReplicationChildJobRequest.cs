@@ -1,4 +1,5 @@
 using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Reporting.Contracts;
 
 namespace Replay.Core.Implementation.Replication.Jobs
 {

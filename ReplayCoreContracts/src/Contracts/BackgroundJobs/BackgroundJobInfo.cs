@@ -73,6 +73,18 @@ namespace Replay.Core.Contracts.BackgroundJobs
         [DataMember]
         public BackgroundJobInfoCollection ChildJobsInfo { get; set; }
 
+        /// <summary>
+        /// The name of the job's class (a remote Core's parent job tells its child jobs apart by it).
+        /// </summary>
+        [DataMember]
+        public string JobClassName { get; set; }
+
+        /// <summary>
+        /// The bytes a replication job has sent so far.
+        /// </summary>
+        [DataMember]
+        public ulong TransmittedData { get; set; }
+
         public BackgroundJobInfoLight ToBackgroundJobInfoLight()
         {
             return new BackgroundJobInfoLight

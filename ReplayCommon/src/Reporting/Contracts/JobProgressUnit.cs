@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Replay.Core.Contracts.BackgroundJobs
+namespace Replay.Reporting.Contracts
 {
     /// <summary>
     /// The unit in which a job counts its progress; the name is given in BackgroundJobStaticInfo.
