@@ -418,6 +418,15 @@ namespace Replay.Core.Implementation.Repositories
             }
 
             /// <summary>
+            /// Gets the repository with the specified id, or null when this view holds none.
+            /// </summary>
+            public TRepository GetValueOrDefault(Guid id)
+            {
+                TRepository value;
+                return TryGetValue(id, out value) ? value : null;
+            }
+
+            /// <summary>
             /// Returns an enumerator that iterates through a collection.
             /// </summary>
             /// <returns>

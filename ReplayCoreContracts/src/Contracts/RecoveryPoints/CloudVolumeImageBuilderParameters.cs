@@ -11,5 +11,10 @@ namespace Replay.Core.Contracts.RecoveryPoints
         /// Gets or sets the host of the cloud storage service.
         /// </summary>
         public string Host { get; set; }
+
+        /// <summary>
+        /// Gets or sets the agent's cloud transfer client, which sends the volume's blocks to cloud storage and reports its progress.
+        /// </summary>
+        public Replay.Core.Contracts.Agents.ICloudTransferAgentClient TransferAgentClient { get; set; }
     }
 }
