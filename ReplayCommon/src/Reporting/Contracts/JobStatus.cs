@@ -62,6 +62,35 @@ namespace Replay.Reporting.Contracts
         UserCanceled = Canceled,
         RequestedToStart = Queued,
         None = NotStarted,
-        Undefined = NotStarted
+        Undefined = NotStarted,
+
+        /// <summary>
+        /// A cancel was asked and the job is winding down.
+        /// </summary>
+        Canceling = CancellationInProgress,
+
+        /// <summary>
+        /// A pause was asked; the job stops before its next piece of work.
+        /// </summary>
+        [EnumMember]
+        Pausing = 12,
+
+        /// <summary>
+        /// The job stopped because what it worked on went away (e.g. its mounted volume).
+        /// </summary>
+        [EnumMember]
+        Interrupted = 13,
+
+        /// <summary>
+        /// The job ended, but some of its parts failed.
+        /// </summary>
+        [EnumMember]
+        CompletedWithErrors = 14,
+
+        /// <summary>
+        /// The work is planned and about to start.
+        /// </summary>
+        [EnumMember]
+        ToDo = 15
     }
 }
