@@ -61,6 +61,11 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoryServiceEventsMediator));
             // P3: the pool of repositories the Core knows (one instance for IRepositoriesStorage and IRepositoriesProvider).
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoriesStorage));
+            // P3: which repositories are being mounted/maintained (one instance: the transfer queue and repository services wait on it).
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoriesMaintenanceManager));
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IDvmRepositoryConfigurationReaderWriter), typeof(Replay.Core.Implementation.Repositories.DvmRepositoryConfigurationReaderWriter));
+            // P3: the check of key names replicated from another Core.
+            container.RegisterType(typeof(Replay.Core.Implementation.Encryption.IReplicatedKeyNamesValidator), typeof(Replay.Core.Implementation.Encryption.ReplicatedKeyNamesValidator));
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
             container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));

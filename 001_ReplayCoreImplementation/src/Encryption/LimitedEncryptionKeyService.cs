@@ -1,8 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using Replay.Contracts;
-using Replay.Contracts.Exceptions;
 using Replay.Core.Contracts;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
