@@ -128,7 +128,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
             _whiteLabelingService = whiteLabelingService;
             _repositoryStatusMonitor = repositoryStatusMonitor;
             // Reads through VolumeSnapshot, so it must come after the snapshot assignment above.
-            _status = VolumeSnapshot.Status;
+            _status = (VolumeImageStatus)VolumeSnapshot.Status;
             _nextImages = new List<IVolumeImage>();
 
             // Starts signaled, so WaitForWritableDismount returns at once while there is no

@@ -28,6 +28,9 @@ namespace Replay.Core.Contracts.RecoveryPoints
         public VolumeImageHeader Header { get; set; }
 
         [DataMember]
+        public DisksCollection Disks { get; set; }
+
+        [DataMember]
         public VolumeName VolumeName { get; set; }
 
         [DataMember]

@@ -5,13 +5,25 @@ namespace Replay.Core.Contracts.RecoveryPoints.ImplementationDependent
     using System.Diagnostics.CodeAnalysis;
     using System.Threading;
     using Replay.Common.Containers.Contracts.Collections;
+    using Replay.Common.Contracts.Repositories;
     using Replay.Common.Contracts.VirtualDiskDriver;
+    using Replay.Core.Contracts.Repositories;
 
     /// <summary>
     /// A volume snapshot as the repository that stores it knows it; the volume image is built on top of it.
     /// </summary>
-    public interface IImplementationDependentVolumeSnapshot : IDisposable
+    public interface IImplementationDependentVolumeSnapshot : IDisposable, ICustomMetadata
     {
+        /// <summary>
+        /// Gets the id of the repository that stores the snapshot.
+        /// </summary>
+        Guid RepositoryId { get; }
+
+        /// <summary>
+        /// Gets the kind of repository that stores the snapshot.
+        /// </summary>
+        RepositoryType StorageType { get; }
+
         /// <summary>
         /// Gets the epoch number of the snapshot.
         /// </summary>

@@ -5,25 +5,35 @@ namespace Replay.Core.Contracts.RecoveryPoints.ImplementationDependent
     /// <summary>
     /// The state of a volume snapshot in the repository.
     /// </summary>
+    /// <remarks>
+    /// The values share their bits with VolumeImageStatus (a volume image takes the status of its
+    /// snapshot as it is): an incremental is Success, a snapshot without previous one is BaseImage.
+    /// </remarks>
     [Flags]
     public enum ImplementationDependentVolumeSnapshotStatus : int
     {
         None = 0,
 
-        NoPrevious = 1 << 0,
+        HasPrevious = 1 << 0,
 
-        HasPrevious = 1 << 1,
+        CreatedForwardIncremental = HasPrevious,
 
-        CreatedFullSnapshot = 1 << 2,
+        NoPrevious = 1 << 1,
 
-        CreatedForwardIncremental = 1 << 3,
+        CreatedFullSnapshot = NoPrevious,
 
-        Orphan = 1 << 4,
+        OrphanImage = 1 << 2,
 
-        Orphaned = 1 << 5,
+        ParentNotFound = 1 << 3,
 
-        OrphanImage = 1 << 6,
+        /// <summary>
+        /// The parent snapshot is missing or orphaned itself.
+        /// </summary>
+        Orphaned = ParentNotFound,
 
-        ParentNotFound = 1 << 7
+        /// <summary>
+        /// The snapshot starts its chain (has no parent); a chain walk ends at it.
+        /// </summary>
+        Orphan = NoPrevious
     }
 }
