@@ -30,6 +30,9 @@ using Replay.Common.Containers.Implementation.Buffers;
 
 namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.BackupStorage
 {
+    // Dvm alone would name the sibling namespace ImplementationDependent.Dvm.
+    using Dvm = Replay.Core.Implementation.DedupeVolumeManager.Dvm;
+
     [SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling", Justification = "Ok")]
     public sealed class BackupFilesReaderWriter : IBackupFileReaderWriter
     {
