@@ -12,7 +12,6 @@ using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.Exceptions;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
-using Replay.Common.Implementation.Utilities.Hardware;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data.StorageLayerApiTypes;
 using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.RecoveryPoints;
