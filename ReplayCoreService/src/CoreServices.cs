@@ -106,6 +106,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointsCheckHelper), typeof(Implementation.RecoveryPoints.RecoveryPointsCheckHelper));
             // P5: the mounts of volume images that the database checks (Exchange, SQL) open and close.
             container.RegisterType(typeof(Implementation.DatabaseChecks.ICheckJobHelperFactory), typeof(Implementation.DatabaseChecks.CheckJobHelperFactory));
+            // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
+            container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));
