@@ -53,6 +53,9 @@ namespace Replay.Reporting.Contracts
         Paused = Blocked,
         Scheduled = Queued,
         Started = InProgress,
-        Failure = Failed
+        Failure = Failed,
+        Transferring = InProgress,
+        Verifying = InProgress,
+        WaitingForUserIntervention = Blocked
     }
 }

@@ -1,18 +1,14 @@
 namespace Replay.Core.Contracts.ReplayEngine
 {
     using System;
+    using Replay.Core.Contracts.EphemeralAccounts;
 
     /// <summary>
-    /// A temporary account that an agent uses to connect to the replay engine.
+    /// A temporary account that an agent uses to connect to the replay engine (user name, password
+    /// and domain of the ephemeral account it wraps).
     /// </summary>
-    public interface IReplayEngineEphemeralAccount : IDisposable
+    public interface IReplayEngineEphemeralAccount : IEphemeralAccount
     {
-        string UserName { get; }
-
-        string Password { get; }
-
-        string Domain { get; }
-
         Guid AssociatedAgentId { get; }
     }
 }
