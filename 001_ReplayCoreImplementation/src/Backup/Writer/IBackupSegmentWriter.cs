@@ -18,7 +18,7 @@ namespace Replay.Core.Implementation.Backup.Writer
 		/// Takes the status returned by the previous Write and returns a new one, so callers chain
 		/// each result into the next call.
 		/// </summary>
-		WriteStatus Write(IVolumeImageInternal image, WriteStatus previousWriteStatus);
+		WriteStatus Write(IVolumeImageInternal image, WriteStatus previousWriteStatus = null);
 
 		void CompleteSegmentBackup();
 		void CompleteBackup();

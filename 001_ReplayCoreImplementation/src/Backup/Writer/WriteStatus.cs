@@ -25,5 +25,11 @@ namespace Replay.Core.Implementation.Backup.Writer
         public ulong NextBlockOffset { get; set; }
 
         public ulong WrittenBytes { get; set; }
+
+        /// <summary>
+        /// What the writer waits for before the next segment (shown to the user as the job phase),
+        /// such as a new medium when the current one is full.
+        /// </summary>
+        public string WaitReason { get; set; }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Core.Contracts.Backup.Locations;
 using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Encryption;
 
 namespace Replay.Core.Contracts.Backup
 {
@@ -17,5 +18,12 @@ namespace Replay.Core.Contracts.Backup
 
         [DataMember(Name = "hostName")]
         public string HostName { get; set; }
+
+        /// <summary>
+        /// The exported encryption keys of the archived images, by key id; an archive keeps each
+        /// one in its segment (keys/&lt;id&gt;) so that a Core that imports it can read the images.
+        /// </summary>
+        [DataMember(Name = "encryptionKeys")]
+        public Dictionary<string, SerializedExportedKey> EncryptionKeys { get; set; }
     }
 }

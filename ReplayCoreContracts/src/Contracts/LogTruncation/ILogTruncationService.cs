@@ -1,3 +1,4 @@
+using Replay.Common.Contracts.Transfer;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Transfer;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Core.Contracts.Agents;
 

@@ -13,6 +13,19 @@ namespace Replay.Core.Contracts.Utilities
             return Directory.Exists(path);
         }
 
+        public bool IsDirectoryExists(string path)
+        {
+            return Directory.Exists(path);
+        }
+
+        /// <summary>
+        /// Deletes the folder with everything below it.
+        /// </summary>
+        public void DeleteDirectory(string path)
+        {
+            Directory.Delete(path, true);
+        }
+
         /// <summary>
         /// The size of every file below the folder, sub-folders included.
         /// </summary>

@@ -10,7 +10,6 @@ using Replay.Core.Contracts.Limitation;
 using Replay.Core.Contracts.Licensing;
 using Replay.Core.Contracts.Storage;
 using Replay.Core.Implementation.BackgroundJobs;
-using Replay.Core.Implementation.BackgroundJobs.Jobs;
 using Replay.Core.Implementation.Transfer.Queuing.Contracts;
 using Replay.Core.Implementation.Transfer.Validation.Contracts;
 using Replay.Localization.Base.Contracts;

@@ -175,6 +175,11 @@ namespace Replay.Common.Contracts.Repositories
         Unknown = 54,
 
         [EnumMember]
-        All = 55
+        All = 55,
+
+        // The names of the kinds of repository that an archive is written from.
+        dedupe = O3EDR,
+        phantom = O3EPhantom,
+        backup = Backup
     }
 }

@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Replay.Common.Contracts.Metadata.Storage;
-using Replay.Core.Contracts.Agents;
 
-namespace Replay.Core.Contracts.Transfer
+namespace Replay.Common.Contracts.Transfer
 {
     [DataContract(Name = "targetComponentTypes", Namespace = "http://ralridor.com/management/api/2010/05")]
     [Flags]
