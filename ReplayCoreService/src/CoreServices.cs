@@ -39,6 +39,10 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Cache.AgentCacheService));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IBatchProtectionPauseManager), typeof(Replay.Core.Implementation.Agents.BatchProtectionPauseManager));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
+            // P1: the status summary and dashboards (Core home, system info, events, failed services, per-machine dashboard).
+            // To become host.AddService once IEventsService, IRepositoriesProvider, ILocalMountService, ILatestEventsBuffer,
+            // ITransferQueueService and IRepositoriesMaintenanceManager are registered.
+            container.RegisterType(typeof(Replay.Core.Contracts.StatusSummary.IStatusSummaryService), typeof(Replay.Core.Implementation.StatusSummary.StatusSummaryService));
             // P1: the call-home settings embedded in exported virtual machines, and the answer to their calls.
             container.RegisterType(typeof(Replay.Agent.Contracts.CoreCallback.ICoreCallbackServiceConfigurationFactory), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackServiceConfigurationFactory));
             container.RegisterType(typeof(Replay.Core.Contracts.CoreCallback.ICoreCallbackService), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackService));
@@ -140,6 +144,14 @@ namespace Replay.Core.Service
             // P7: cloud accounts' storage: Azure blob storage, Amazon S3 and S3 Glacier providers, made for an account or a backup location.
             container.RegisterType(typeof(Contracts.Cloud.ICloudProviderFactory), typeof(Implementation.Cloud.CloudProviderFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.EC2Api.IEC2ServerFactory), typeof(Common.Implementation.Virtualization.EC2Api.EC2ServerFactory));
+            // P7: replication: the paired Cores (one store for all its interfaces), the clients of another Core's
+            // replication API, remote master/slave Cores, replicated volume image streams.
+            container.RegisterSingleton(typeof(Implementation.Replication.RemoteCoresStorage));
+            container.RegisterType(typeof(Implementation.ICoreReplicationClientFactory), typeof(Implementation.Replication.CoreReplicationClientFactory));
+            container.RegisterType(typeof(Implementation.IRemoteMasterCoreFactory), typeof(Implementation.Replication.RemoteMasterCoreFactory));
+            container.RegisterType(typeof(Implementation.IRemoteSlaveCoreFactory), typeof(Implementation.Replication.RemoteSlaveCoreFactory));
+            container.RegisterType(typeof(Implementation.Replication.VolumeImage.ISpeedLimitStreamFactory), typeof(Implementation.Replication.VolumeImage.SpeedLimitStreamFactory));
+            container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
             // CoreBackupRestoreService itself starts once the metadata cache adapter, repositories provider, repository
             // configuration writer and event generator are registered.
@@ -211,6 +223,12 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Contracts.PowerShellExecution.IPowerShellExecutionService), typeof(Common.Implementation.PowerShellExecution.PowerShellExecutionService));
             // P8: what a Hyper-V host or cluster tells through WMI (its summary and virtual machines, cluster nodes).
             container.RegisterType(typeof(Contracts.HyperV.IHyperVWmiService), typeof(Implementation.HyperV.HyperVWmiService));
+            // P8: the checks of a Hyper-V host as export target (credentials, Hyper-V installed and running, disk, capabilities).
+            container.RegisterType(typeof(Implementation.Export.Validation.HyperV.IHyperVValidationFactory), typeof(Implementation.Export.Validation.HyperV.HyperVValidationFactory));
+            // P8: the check that the system volume of a machine to export lies on its first disk.
+            container.RegisterType(typeof(Implementation.Export.Validation.SystemVolumeDiskLocation.ISystemVolumeDiskLocationValidationFactory), typeof(Implementation.Export.Validation.SystemVolumeDiskLocation.SystemVolumeDiskLocationValidationFactory));
+            // P8: the RAM checks of an export by target kind (VMware Workstation, ESXi, Hyper-V host memory).
+            container.RegisterType(typeof(Contracts.Export.IExportingAgentRamValidatorStorage), typeof(Implementation.Export.Validation.ExportingAgentRam.ExportingAgentRamValidatorStorage));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
 
             // P11: clients of the licence portal (phone home).
@@ -229,6 +247,9 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Appliance.Virtual.HypervisorAccountInformationProvider));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
             container.RegisterType(typeof(Implementation.Appliance.Jobs.ICreateApplianceVolumeJobRequestFactory), typeof(Implementation.Appliance.Jobs.CreateApplianceVolumeJobRequestFactory));
+            // P11: the mount point a local path lies on, and the check that a path is reachable and writable.
+            container.RegisterType(typeof(Implementation.Utilities.Storage.IMountPointSelectorService), typeof(Implementation.Utilities.Storage.MountPointSelectorService));
+            container.RegisterType(typeof(Implementation.Utilities.Storage.IPathAccessibilityValidatorFactory), typeof(Implementation.Utilities.Storage.PathAccessibilityValidatorFactory));
         }
     }
 }

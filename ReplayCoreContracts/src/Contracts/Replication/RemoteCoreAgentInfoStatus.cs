@@ -8,8 +8,27 @@ namespace Replay.Core.Contracts.Replication
 {
     [Serializable]
     [DataContract(Name = "remoteCoreAgentInfoStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
+    [KnownType(typeof(Status.RemoteCoreAgentInfo))]
     public class RemoteCoreAgentInfoStatus
     {
+        public RemoteCoreAgentInfoStatus()
+        {
+        }
+
+        public RemoteCoreAgentInfoStatus(ReplicatedAgentInfo agentInfo)
+        {
+            AgentInfo = agentInfo;
+        }
+
+        /// <summary>
+        /// The cluster the machine is a node of (the same value as <see cref="ParentClusterAgentId"/>).
+        /// </summary>
+        public Guid ParentClusterId
+        {
+            get { return ParentClusterAgentId; }
+            set { ParentClusterAgentId = value; }
+        }
+
         [DataMember(Name = "agentInfo")]
         public ReplicatedAgentInfo AgentInfo { get; set; }
 
@@ -44,7 +63,7 @@ namespace Replay.Core.Contracts.Replication
         public bool SupportRollup { get; set; }
 
         [DataMember(Name = "encryptionKeyId")]
-        public Guid EncryptionKeyId { get; set; }
+        public string EncryptionKeyId { get; set; }
 
         [DataMember(Name = "enableSafeDataStoring")]
         public bool EnableSafeDataStoring { get; set; }
@@ -58,5 +77,11 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "resumeReplicationAfterUpgrade")]
         public bool ResumeReplicationAfterUpgrade { get; set; }
+
+        /// <summary>
+        /// Free space, in bytes, of the repository that keeps the machine's replica.
+        /// </summary>
+        [DataMember(Name = "freeSpace")]
+        public ulong FreeSpace { get; set; }
     }
 }
