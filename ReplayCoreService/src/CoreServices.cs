@@ -121,6 +121,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Writer.IDataBlockCacheFactory), typeof(Implementation.Backup.DataBlockCacheFactory));
             container.RegisterType(typeof(Implementation.Transfer.IConfigReadingHelperFactory), typeof(Implementation.Transfer.ConfigReadingHelperFactory));
             container.RegisterType(typeof(Implementation.Rollback.IRemountDatabasesService), typeof(Implementation.Rollback.RemountDatabasesService));
+            // P6: the rollback service (restores of recovery points to machines and recovery consoles); to become
+            // host.AddService once IBackgroundJobService (P2) and IAgentClientFactory (P1) are registered.
+            container.RegisterType(typeof(Contracts.Rollback.IRollbackService), typeof(Implementation.Rollback.RollbackService));
 
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));

@@ -114,12 +114,12 @@ namespace Replay.Core.Implementation.Rollback
             }
 
             IAgent agent;
-            if (!_agentsProvider.AllKnownAgents.TryGetValue(target.AgentId, out agent))
+            if (!_agentsProvider.AllKnownAgents.TryGetValue(target.AgentId, out agent) || !(agent is IProtectedAgent))
             {
                 throw new InvalidOperationException(RollbackLocalization.ProtectedAgentCannotBeFound);
             }
 
-            return agent.GetAgentClient();
+            return ((IProtectedAgent)agent).GetAgentClient();
         }
 
         /// <summary>
@@ -173,7 +173,7 @@ namespace Replay.Core.Implementation.Rollback
             {
                 var metadata = volume.VolumeMetadata;
                 ulong size = Align(metadata == null ? volume.Size : metadata.RawCapacity);
-                ulong used = Align(metadata == null ? volume.Size : metadata.RawCapacity - metadata.FreeSpace);
+                ulong used = Align(metadata == null ? volume.Size : metadata.UsedCapacity);
 
                 var disk = targetDisks.FirstOrDefault(d => freeSpace[d.DiskNumber] >= size && CanAddPartition(planned[d.DiskNumber], d));
                 bool shrink = false;
@@ -188,7 +188,7 @@ namespace Replay.Core.Implementation.Rollback
                     throw new InvalidOperationException(SafeFormatter.Format(RollbackLocalization.Culture, RollbackLocalization.NoDisksAvailableForVolume, volume.DisplayName));
                 }
 
-                if (shrink && metadata != null && metadata.FileSystemType != FileSystemType.Ntfs)
+                if (shrink && metadata != null && metadata.FileSystem != FileSystemType.Ntfs)
                 {
                     throw new InvalidOperationException(RollbackLocalization.OnlyNtfsVolumesCanBeShrunken);
                 }
@@ -233,13 +233,13 @@ namespace Replay.Core.Implementation.Rollback
             }
 
             var metadata = volumeImage.VolumeMetadata;
-            if (metadata != null && metadata.FileSystemType != FileSystemType.Ntfs)
+            if (metadata != null && metadata.FileSystem != FileSystemType.Ntfs)
             {
                 throw new InvalidOperationException(RollbackLocalization.OnlyNtfsVolumesCanBeShrunken);
             }
 
             ulong capacity = metadata == null ? volumeImage.Size : metadata.RawCapacity;
-            ulong used = metadata == null ? volumeImage.Size : metadata.RawCapacity - metadata.FreeSpace;
+            ulong used = metadata == null ? volumeImage.Size : metadata.UsedCapacity;
             ulong reclaimable = capacity > used ? capacity - used : 0UL;
 
             if (requiresShrinkAbilityCheck && reclaimable == 0 && allowedSpaceReduction > 0)
