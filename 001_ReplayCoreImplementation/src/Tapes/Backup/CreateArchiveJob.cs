@@ -1,4 +1,5 @@
 using System.Linq;
+using Replay.Common.Contracts.Exceptions;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Export;
 using Replay.Core.Contracts.Tapes;
@@ -153,7 +154,7 @@ namespace Replay.Core.Implementation.Tapes.Backup
 
             // A failed write cancels the sibling BackupArchiveJob; Single throws unless exactly
             // one exists.
-            if (Status == Reporting.Contracts.JobStatus.Failed)
+            if (Status == Replay.Reporting.Contracts.JobStatus.Failed)
                 {
                 ParentJob.ChildJobs.OfType<BackupArchiveJob>().Single().Cancel();
                 }

@@ -13,5 +13,8 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "repositoryId")]
         public Guid RepositoryId { get; set; }
+
+        [DataMember(Name = "agentName")]
+        public string AgentName { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace Replay.Core.Contracts.Tapes
     public class SegmentBackupInfo
     {
         [DataMember(Name = "segmentIndex")]
-        public int SegmentIndex { get; set; }
+        public uint SegmentIndex { get; set; }
 
         [DataMember(Name = "isLast")]
         public bool IsLast { get; set; }
