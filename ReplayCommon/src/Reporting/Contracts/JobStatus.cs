@@ -45,6 +45,12 @@ namespace Replay.Reporting.Contracts
         [EnumMember]
         Canceled = 11,
 
+        /// <summary>
+        /// The job has done its work and runs the callbacks registered for its completion.
+        /// </summary>
+        [EnumMember]
+        ExecutingCompletionCallbacks = 12,
+
         Succeeded = Success,
         Completed = Success,
         Finished = Success,
@@ -63,8 +69,10 @@ namespace Replay.Reporting.Contracts
         RequestedToStart = Queued,
         None = NotStarted,
         Undefined = NotStarted,
-        Transferring = InProgress,
-        Verifying = InProgress,
-        WaitingForUserIntervention = Blocked
+        Transferring = Running,
+        Verifying = Running,
+        WaitingForUserIntervention = Blocked,
+        WaitingForChildJobs = Pending,
+        Unknown = NotStarted
     }
 }

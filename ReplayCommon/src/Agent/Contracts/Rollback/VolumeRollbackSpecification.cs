@@ -71,5 +71,9 @@ namespace Replay.Agent.Contracts.Rollback
 
         [DataMember(Name = "sourceVolumePartitionType")]
         public PartitionType SourceVolumePartitionType { get; set; }
+
+        /// <summary>The quota state to set again on the volume after the restore (quotas are off while it runs).</summary>
+        [DataMember(Name = "quotaState")]
+        public Replay.Common.Contracts.Metadata.Storage.Quota.QuotaState QuotaState { get; set; }
     }
 }

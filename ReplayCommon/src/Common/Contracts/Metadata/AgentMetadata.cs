@@ -101,5 +101,7 @@ namespace Replay.Common.Contracts.Metadata
         public Replay.Common.Contracts.Virtualization.ESXi.EsxServerSummary EsxServerMetadata { get; set; }
         [DataMember(Name = "biosType")]
         public Replay.Common.Contracts.Metadata.System.BiosType BiosType { get; set; }
+        [DataMember(Name = "bcdMetadata")]
+        public Replay.Common.Contracts.WmiApi.Environment.BcdStorageMetadata.BcdMetadata BcdMetadata { get; set; }
     }
 }

@@ -29,5 +29,9 @@ namespace Replay.Common.Contracts.Rollback
 
         [DataMember(Name = "partitionStyle")]
         public PartitionStyle PartitionStyle { get; set; }
+
+        /// <summary>Whether the partition takes a Linux swap volume (created, not restored).</summary>
+        [DataMember(Name = "isSwap")]
+        public bool IsSwap { get; set; }
     }
 }

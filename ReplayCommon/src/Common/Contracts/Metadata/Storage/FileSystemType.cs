@@ -58,5 +58,7 @@ namespace Replay.Common.Contracts.Metadata.Storage
 
         [EnumMember]
         LinuxSwap,
+
+        NTFS = Ntfs,
     }
 }

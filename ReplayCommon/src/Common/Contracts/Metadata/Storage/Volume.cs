@@ -102,5 +102,48 @@ namespace Replay.Common.Contracts.Metadata.Storage
         /// </summary>
         [DataMember]
         public bool IsSimple { get; set; }
+
+        /// <summary>
+        /// Gets or sets the epoch of the last recovery point restored onto this volume (null when none is known),
+        /// from which a delta rollback can go on.
+        /// </summary>
+        [DataMember]
+        public uint? PreviousEpochNumber { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether nothing was written to the volume since that rollback (null when not known).
+        /// </summary>
+        [DataMember]
+        public bool? IsClean { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether no shadow copy can be taken of the volume.
+        /// </summary>
+        [DataMember]
+        public bool IsNotSuitableForVss { get; set; }
+
+        /// <summary>
+        /// Gets or sets the type of the partition that holds the volume.
+        /// </summary>
+        [DataMember]
+        public Replay.Common.Contracts.Win32Api.NativeTypes.PartitionType PartitionType { get; set; }
+
+        /// <summary>
+        /// Gets or sets the device path of the volume.
+        /// </summary>
+        [DataMember]
+        public string DeviceId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the serial number of the volume's file system.
+        /// </summary>
+        [DataMember]
+        public long SerialNumber { get; set; }
+
+        /// <summary>
+        /// Gets or sets the disk quota settings of the volume (null when it has none).
+        /// </summary>
+        [DataMember]
+        public Replay.Common.Contracts.Metadata.Storage.Quota.QuotaSettings Quota { get; set; }
     }
 }

@@ -12,6 +12,14 @@ namespace Replay.Common.Contracts.Metadata.System
             return family >= OperatingSystemFamily.Version9x;
         }
 
+        /// <summary>
+        /// A Windows release before Windows 11 (its servers included).
+        /// </summary>
+        public static bool IsWindows10OrOlder(this OperatingSystemFamily family)
+        {
+            return family.IsWindows() && family < OperatingSystemFamily.Windows11;
+        }
+
         public static bool IsWindowsServer(this OperatingSystemFamily family)
         {
             switch (family)
