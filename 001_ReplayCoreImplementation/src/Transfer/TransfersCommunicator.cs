@@ -152,7 +152,7 @@ namespace Replay.Core.Implementation.Transfer
             // VolumeTransferJobRequest, or Cast throws InvalidCastException.
             var volumes = jobInfoO
                 .ChildJobsInfo
-                .Where(job => job.Status == Reporting.Contracts.JobStatus.Completed)
+                .Where(job => job.Status == Replay.Reporting.Contracts.JobStatus.Completed)
                 .Select(x => x.Request)
                 .Cast<VolumeTransferJobRequest>()
                 .Select(x => x.VolumeName);

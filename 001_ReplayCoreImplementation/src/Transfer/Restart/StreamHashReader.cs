@@ -32,7 +32,7 @@ namespace Replay.Core.Implementation.Transfer.Restart
                 var index = blocksToRead.GetFirstSetBit();
                 byte[] data = ReadBlocks(_getHashStream.Invoke(memoryStream));
 
-                return new Tuple<ulong[], byte[]>(new[] {index}, data);
+                return new Tuple<ulong[], byte[]>(new[] {index.Value}, data);
             }
         }
 

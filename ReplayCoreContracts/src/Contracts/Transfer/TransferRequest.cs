@@ -59,6 +59,18 @@ namespace Replay.Core.Contracts.Transfer
         /// </summary>
         public bool IsRetry => RetryNumber > 0;
 
+        /// <summary>
+        /// Takes on the priority of another request for the same transfer when that one is higher
+        /// (a lower number is a higher priority).
+        /// </summary>
+        public void PromotePriorityWith(TransferRequest other)
+        {
+            if (other != null && other.Priority < Priority)
+            {
+                Priority = other.Priority;
+            }
+        }
+
         [DataMember(Name = "logTruncationTargets")]
         public TargetComponentTypes LogTruncationTargets { get; set; }
 

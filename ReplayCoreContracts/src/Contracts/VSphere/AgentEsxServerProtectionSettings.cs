@@ -31,7 +31,7 @@ namespace Replay.Core.Contracts.VSphere
         /// How many streams a transfer of one of the server's virtual machines may use.
         /// </summary>
         [DataMember]
-        public int MaxConcurrentStreams { get; set; }
+        public uint MaxConcurrentStreams { get; set; }
 
         /// <summary>
         /// Inventory objects whose new virtual machines are protected automatically.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Agent.Contracts.Transfer
 {

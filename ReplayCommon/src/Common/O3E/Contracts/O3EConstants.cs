@@ -44,5 +44,11 @@ namespace Replay.Common.O3E.Contracts
         public const OperationTypes DecryptPerformance = OperationTypes.O3E_DecryptingData;
 
         public const int WaitServiceToStartTimeoutMinutes = 10;
+
+        /// <summary>
+        /// The fewest processor cores a protected machine must have for the deduplication of its
+        /// transfers to run on the machine itself (client side).
+        /// </summary>
+        public const int MinimumNumberOfCoresForClientSideDeduplication = 4;
     }
 }

@@ -38,5 +38,8 @@ namespace Replay.Core.Contracts.HyperV.SettingsConfiguration
 
         [DataMember(Name = "virtualMachineId")]
         public Guid VirtualMachineId { get; set; }
+
+        [DataMember(Name = "hyperVSnapshotConfiguration")]
+        public HyperVSnapshotConfiguration HyperVSnapshotConfiguration { get; set; }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Storage;
 
-namespace Replay.Agent.Contracts.Transfer
+namespace Replay.Common.Contracts.Virtualization.HyperV
 {
     [DataContract(Name = "hyperVSnapshotConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
     public enum HyperVSnapshotConfiguration
@@ -18,6 +18,9 @@ namespace Replay.Agent.Contracts.Transfer
         RequiredCrashConsistencyFallbackToVmwareStyle,
 
         [EnumMember]
-        VmwareStyleCrashConsistency
+        VmwareStyleCrashConsistency,
+
+        [EnumMember]
+        CrashConsistentSnapshot
     }
 }
