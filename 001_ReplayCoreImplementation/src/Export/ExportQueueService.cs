@@ -745,7 +745,7 @@ namespace Replay.Core.Implementation.Export
                 _logger.Debug("Agent '{0}' is not protected. Trying to find its repository...", agentId);
                 // The repository of an unprotected machine is taken from the first volume image of
                 // its first recovery point; with no recovery point the lookup throws.
-                var recoverPoint = _recoveryPointsProvider.QueryRecoveryPoints(agentId).Values.FirstOrDefault();
+                var recoverPoint = _recoveryPointsProvider.QueryRecoveryPoints(agentId, byLogicalVolume: false, allowCacheUsage: false).Values.FirstOrDefault();
                 if (recoverPoint == null)
                 {
                     throw new InvalidOperationException(SafeFormatter.Format(ExportLocalization.Culture,

@@ -147,6 +147,11 @@ namespace Replay.Core.Implementation.HyperV.Transfer
             throw new NotSupportedException();
         }
 
+        public override Stream GetVolumeChangedBlocks(Guid snapshotSetId, VolumeName volumeName, VolumeFilesCollection volumeFiles, CancellationToken cancellationToken)
+        {
+            return _hyperVVirtualMachineAgentClient.GetVolumeChangedBlocks(snapshotSetId, volumeName, volumeFiles, cancellationToken);
+        }
+
         public virtual void SetVolumeEnablement(Guid snapshotSetId, VolumeName volumeName,
             VolumeEnablement enablement, CancellationToken cancellationToken)
         {

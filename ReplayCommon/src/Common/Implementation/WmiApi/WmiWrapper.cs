@@ -6,6 +6,7 @@ using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Contracts.WmiApi.Environment;
@@ -404,7 +405,7 @@ namespace Replay.Common.Implementation.WmiApi
                     DeviceId = AsString(volume["DeviceID"]),
                     Name = AsString(volume["Name"]),
                     Label = AsString(volume["Label"]),
-                    FileSystem = AsString(volume["FileSystem"]),
+                    FileSystem = AsFileSystemType(AsString(volume["FileSystem"])),
                     Capacity = AsULong(volume["Capacity"]),
                     FreeSpace = AsULong(volume["FreeSpace"]),
                 })
@@ -572,7 +573,7 @@ namespace Replay.Common.Implementation.WmiApi
                     DisplayName = AsString(service["DisplayName"]),
                     State = ToState(AsString(service["State"])),
                     Started = service["Started"] != null && (bool)service["Started"],
-                    StartMode = AsString(service["StartMode"]),
+                    StartMode = AsStartMode(AsString(service["StartMode"])),
                     PathName = AsString(service["PathName"]),
                 })
                 .FirstOrDefault();
@@ -722,6 +723,25 @@ namespace Replay.Common.Implementation.WmiApi
         private static uint AsUInt(object value)
         {
             return value == null ? 0 : Convert.ToUInt32(value, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The file system Win32_Volume names ("NTFS", "ReFS", "FAT32", "CSVFS"); Unknown when none, Unrecognized when no value has that name.</summary>
+        private static FileSystemType AsFileSystemType(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return FileSystemType.Unknown;
+            }
+
+            FileSystemType fileSystem;
+            return Enum.TryParse(value.Trim(), true, out fileSystem) ? fileSystem : FileSystemType.Unrecognized;
+        }
+
+        /// <summary>The StartMode of Win32_Service ("Auto", "Manual", "Disabled", "Boot", "System"); Unknown for any other.</summary>
+        private static StartMode AsStartMode(string value)
+        {
+            StartMode startMode;
+            return !string.IsNullOrEmpty(value) && Enum.TryParse(value.Trim(), true, out startMode) ? startMode : StartMode.Unknown;
         }
 
         private static ulong AsULong(object value)

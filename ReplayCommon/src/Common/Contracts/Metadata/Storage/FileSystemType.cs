@@ -58,5 +58,12 @@ namespace Replay.Common.Contracts.Metadata.Storage
 
         [EnumMember]
         LinuxSwap,
+
+        // Spellings of some callers (O3E Windows deployment, replay engine, rollback); the same values, not sent on the wire.
+        NTFS = Ntfs,
+
+        FAT = Fat,
+
+        FAT32 = Fat32,
     }
 }

@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Common.Contracts.WmiApi.Environment
 {
@@ -18,7 +19,7 @@ namespace Replay.Common.Contracts.WmiApi.Environment
         public string Label { get; set; }
 
         [DataMember(Name = "fileSystem")]
-        public string FileSystem { get; set; }
+        public FileSystemType FileSystem { get; set; }
 
         [DataMember(Name = "capacity")]
         public ulong Capacity { get; set; }

@@ -23,7 +23,7 @@ namespace Replay.Common.Contracts.WmiApi.Services
         public bool Started { get; set; }
 
         [DataMember(Name = "startMode")]
-        public string StartMode { get; set; }
+        public StartMode StartMode { get; set; }
 
         [DataMember(Name = "pathName")]
         public string PathName { get; set; }
