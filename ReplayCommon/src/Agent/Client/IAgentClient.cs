@@ -53,5 +53,13 @@ namespace Replay.Agent.Client
         ISqlManagement SqlManagement { get; }
         ITransferManagement TransferManagement { get; }
         ITransferManagementDirectToTarget TransferManagementDirectToTarget { get; }
+        IHyperVCloudTransferManagement HyperVCloudTransferManagement { get; }
+        IHyperVMachineMetadataManagement HyperVMachineMetadataManagement { get; }
+        IHyperVManagement HyperVManagement { get; }
+        IHyperVPairManagement HyperVPairManagement { get; }
+        IHyperVRollbackManagement HyperVRollbackManagement { get; }
+        IHyperVServerMetadataManagement HyperVServerMetadataManagement { get; }
+        IHyperVTransferManagement HyperVTransferManagement { get; }
+        IHyperVTransferManagementDirectToTarget HyperVTransferManagementDirectToTarget { get; }
     }
 }

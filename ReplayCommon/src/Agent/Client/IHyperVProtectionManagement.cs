@@ -36,5 +36,8 @@ namespace Replay.Agent.Client
         void UnprotectVirtualMachineVolumes(object arg0);
         Replay.Agent.Contracts.HyperV.Protection.FileIdInfo ProtectFile(string arg0);
         Replay.Agent.Contracts.HyperV.Protection.FileIdInfo UpdateProtectedFile(string arg0);
+        void PowerOnVirtualMachine(string arg0);
+        Replay.Agent.Contracts.HyperV.Protection.ProtectedVolumesCollection ProtectVirtualMachineVolumes(Replay.Agent.Contracts.HyperV.Protection.VolumesProtectionRequest arg0);
+        Replay.Agent.Contracts.HyperV.Rollback.HyperVVirtualMachineShutdownResponse ShutdownVirtualMachine(string arg0);
     }
 }

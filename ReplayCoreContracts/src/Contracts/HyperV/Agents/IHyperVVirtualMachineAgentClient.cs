@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using Replay.Agent.Contracts.HyperV.Rollback;
+using Replay.Agent.Contracts.HyperV.Transfer;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;

@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata.Storage;
 
-namespace Replay.Agent.Contracts.Transfer
+namespace Replay.Agent.Contracts.HyperV.Transfer
 {
     [DataContract(Name = "takeSnapshotHyperVResponse", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class TakeSnapshotHyperVResponse : TakeSnapshotResponse
