@@ -2,7 +2,6 @@ using System;
 using System.Security.Authentication;
 using WCFClientBase;
 using Microsoft.Http;
-using Replay.Common.Contracts.Logging;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Events.EventDefinitions.HyperV;
 using Replay.Core.Contracts.HyperV;

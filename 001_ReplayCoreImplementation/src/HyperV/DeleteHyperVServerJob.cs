@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Replay.Common.Contracts.Logging;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.HyperV;
 using Replay.Core.Implementation.Agents.Jobs;

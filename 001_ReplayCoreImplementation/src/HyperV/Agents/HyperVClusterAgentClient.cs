@@ -13,6 +13,7 @@ using Replay.Agent.Contracts.Rollback;
 using Replay.Agent.Contracts.Sql;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.CommonOS;
 using Replay.Common.Contracts.FileTransferring;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Oracle;

@@ -22,7 +22,6 @@ namespace Replay.Core.Implementation.HyperV.Agents
     using Replay.Core.Contracts.Agents;
     using Replay.Core.Contracts.HyperV;
     using Replay.Core.Contracts.HyperV.Agents;
-    using Replay.Core.Contracts.HyperV.Agents.Metadata;
     using Replay.Core.Implementation.Agents;
     using Replay.Logging;
     using Replay.Localization.Base.Contracts;

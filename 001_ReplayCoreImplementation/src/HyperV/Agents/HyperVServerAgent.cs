@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Replay.Agent.Contracts.HyperV.Metadata;
 using Replay.Common.Contracts;
-using Replay.Common.Contracts.BackgroundJobs;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Metadata;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Replay.Agent.Contracts.HyperV.Protection;
-using Replay.Common.Contracts.Events.EventDefinitions.Agents.AgentMachine;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Pairing;
@@ -25,7 +24,6 @@ using Replay.Core.Contracts.Transfer.TransferSchedule;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.Utilities;
-using Replay.Core.Localization;
 using Replay.Localization.Base.Contracts;
 
 namespace Replay.Core.Implementation.HyperV.Agents

@@ -12,7 +12,6 @@ using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Core.Contracts.HyperV;
 using Replay.Core.Contracts.HyperV.Agents;
-using Replay.Core.Contracts.HyperV.Rollback;
 using Replay.Core.Contracts.Rollback;
 using Replay.Core.Contracts.Agents;
 using WCFClientBase;

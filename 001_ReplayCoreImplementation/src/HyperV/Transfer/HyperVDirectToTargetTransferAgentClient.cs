@@ -5,7 +5,6 @@ using System.Threading;
 using Replay.Agent.Contracts;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata.Storage;
-using Replay.Common.Contracts.Localization.Transfer;
 using Replay.Common.Contracts.Transfer;
 using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Core.Contracts.Agents;

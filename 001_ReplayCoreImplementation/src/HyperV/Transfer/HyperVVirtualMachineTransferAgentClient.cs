@@ -11,7 +11,6 @@ using Replay.Agent.Contracts;
 using Replay.Agent.Contracts.HyperV.Transfer;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.Transfer;
-using Replay.Common.Contracts.Localization.Transfer;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.Virtualization.HyperV;
