@@ -7,7 +7,7 @@ namespace Replay.Common.Contracts.Virtualization
     /// An export to an ESXi server or a vCenter: the server and account, and where in its inventory the machine goes.
     /// </summary>
     [DataContract(Name = "vmwareEsxVirtualMachineLocation", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class VmwareEsxVirtualMachineLocation : VirtualMachineLocation
+    public class VmwareEsxVirtualMachineLocation : VirtualMachineLocation, IVmwareEsxVirtualMachineLocation
     {
         public VmwareEsxVirtualMachineLocation()
         {
@@ -52,6 +52,17 @@ namespace Replay.Common.Contracts.Virtualization
 
         [DataMember(Name = "diskStorageMappings")]
         public List<DiskStorageMapping> DiskStorageMappings { get; set; }
+
+        /// <summary>
+        /// Whether the exported machine starts with UEFI secure boot.
+        /// </summary>
+        [DataMember(Name = "secureBoot")]
+        public bool SecureBoot { get; set; }
+
+        /// <summary>
+        /// The transport modes to write the disks with; the exporter sets it from the vSphere settings.
+        /// </summary>
+        public string PreferredTransport { get; set; }
 
         /// <summary>Two locations are the same target when they are the same place (host and folder, ignoring case), whatever machine goes there.</summary>
         public override bool Equals(object obj)

@@ -6,7 +6,7 @@ namespace Replay.Common.Contracts.Virtualization
     /// An export to a VMware Workstation folder (local or a network share) with the account that may write there.
     /// </summary>
     [DataContract(Name = "vmwareWorkstationVirtualMachineLocation", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class VmwareWorkstationVirtualMachineLocation : VirtualMachineLocation
+    public class VmwareWorkstationVirtualMachineLocation : VirtualMachineLocation, IVmwareWorkstationVirtualMachineLocation
     {
         [DataMember(Name = "path")]
         public string Path { get; set; }

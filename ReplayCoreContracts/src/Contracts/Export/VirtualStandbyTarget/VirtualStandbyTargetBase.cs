@@ -52,5 +52,15 @@ namespace Replay.Core.Contracts.Export.VirtualStandbyTarget
 
             _logger.Info("Stopping virtual standby machine '{0}' ({1})", machineLocation.Name, machineLocation.DisplayExportTypeName);
         }
+
+        protected void NotifyNetworkAdapterCreated(VirtualMachineLocation machineLocation)
+        {
+            if (machineLocation == null)
+            {
+                throw new ArgumentNullException("machineLocation");
+            }
+
+            _logger.Info("Network adapter created on virtual standby machine '{0}' ({1})", machineLocation.Name, machineLocation.DisplayExportTypeName);
+        }
     }
 }
