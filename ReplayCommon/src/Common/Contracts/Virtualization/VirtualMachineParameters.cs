@@ -22,7 +22,7 @@ namespace Replay.Common.Contracts.Virtualization
         public long MemorySizeInMegabytes { get; set; }
 
         [DataMember]
-        public uint RamMegabytes { get; set; }
+        public ulong RamMegabytes { get; set; }
 
         [DataMember]
         public uint CoresPerProcessor { get; set; }
