@@ -63,6 +63,7 @@ namespace Replay.Reporting.Contracts
         RequestedToStart = Queued,
         None = NotStarted,
         Undefined = NotStarted,
+        JobRunning = Running,
 
         /// <summary>
         /// A cancel was asked and the job is winding down.

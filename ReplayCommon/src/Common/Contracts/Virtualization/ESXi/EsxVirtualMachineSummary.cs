@@ -35,6 +35,12 @@ namespace Replay.Common.Contracts.Virtualization.ESXi
         [DataMember]
         public bool IsPoweredOn { get; set; }
 
+        /// <summary>
+        /// The machine is suspended (its power state is "suspended").
+        /// </summary>
+        [DataMember]
+        public bool IsPaused { get; set; }
+
         [DataMember]
         public EsxVirtualMachineLocation Location { get; set; }
     }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using Replay.Logging;
 using VimApi;
 
@@ -19,6 +20,8 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         private static readonly ManagedObjectReference ServiceInstance = new ManagedObjectReference { type = "ServiceInstance", Value = "ServiceInstance" };
 
         private readonly ThumbprintCapturingVimService _service;
+        private string _userName;
+        private string _password;
 
         public EsxConnection(string server, int port, TimeSpan timeout)
         {
@@ -51,9 +54,47 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         {
             ServiceContent = _service.RetrieveServiceContent(ServiceInstance);
             var session = _service.Login(ServiceContent.sessionManager, userName, password, null);
+            _userName = userName;
+            _password = password;
             IsConnected = true;
             _logger.Debug("Logged in to '{0}' ({1} {2}) as '{3}'", _service.Url, ServiceContent.about == null ? null : ServiceContent.about.fullName, ServiceContent.about == null ? null : ServiceContent.about.apiType, userName);
             return session;
+        }
+
+        public void RefreshConnection(CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (_userName == null)
+            {
+                throw new InvalidOperationException("The connection to " + _service.Url + " was never logged in");
+            }
+
+            if (IsConnected)
+            {
+                try
+                {
+                    // The current session is null once the server has dropped it.
+                    var userSession = _service.RetrievePropertiesEx(ServiceContent.propertyCollector, new[]
+                    {
+                        new PropertyFilterSpec
+                        {
+                            propSet = new[] { new PropertySpec { type = "SessionManager", pathSet = new[] { "currentSession" } } },
+                            objectSet = new[] { new ObjectSpec { obj = ServiceContent.sessionManager } }
+                        }
+                    }, new RetrieveOptions());
+                    if (userSession != null && userSession.objects != null && userSession.objects.Any(o => o.propSet != null && o.propSet.Any(p => p.val != null)))
+                    {
+                        return;
+                    }
+                }
+                catch (Exception e)
+                {
+                    _logger.DebugException(e, "The session with '{0}' does not answer; logging in again", _service.Url);
+                }
+            }
+
+            cancellationToken.ThrowIfCancellationRequested();
+            Login(_userName, _password);
         }
 
         public void Dispose()

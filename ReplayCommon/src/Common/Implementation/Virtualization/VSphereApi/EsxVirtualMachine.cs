@@ -179,6 +179,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             }
 
             summary.IsPoweredOn = runtime != null && runtime.powerState == "poweredOn";
+            summary.IsPaused = runtime != null && runtime.powerState == "suspended";
             return summary;
         }
 

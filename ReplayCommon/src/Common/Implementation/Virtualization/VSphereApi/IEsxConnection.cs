@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using VimApi;
 
 namespace Replay.Common.Implementation.Virtualization.VSphereApi
@@ -13,5 +14,11 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         ServiceContent ServiceContent { get; }
 
         bool IsConnected { get; }
+
+        /// <summary>
+        /// Makes sure the session still works (it can time out on the server while the connection is kept), logging in again
+        /// with the same account when it does not.
+        /// </summary>
+        void RefreshConnection(CancellationToken cancellationToken);
     }
 }
