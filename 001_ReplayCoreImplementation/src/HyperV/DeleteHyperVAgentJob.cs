@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Authentication;
 using WCFClientBase;
 using Microsoft.Http;

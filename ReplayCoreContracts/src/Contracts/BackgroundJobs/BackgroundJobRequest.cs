@@ -35,5 +35,13 @@ namespace Replay.Core.Contracts.BackgroundJobs
             get { return _agentIds ?? (_agentIds = new AgentIdsCollection()); }
             set { _agentIds = value; }
         }
+
+        /// <summary>
+        /// Whether the job works on the agent.
+        /// </summary>
+        public bool InvolvesAgentId(Guid agentId)
+        {
+            return AgentIds.Contains(agentId);
+        }
     }
 }

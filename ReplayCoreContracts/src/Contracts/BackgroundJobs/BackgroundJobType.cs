@@ -456,6 +456,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         AddEsxVirtualMachineAgents = 148,
 
         [EnumMember]
-        DirectVolumeFileSearch = 149
+        DirectVolumeFileSearch = 149,
+
+        [EnumMember]
+        DeleteAgent = 150
     }
 }
