@@ -1,8 +1,8 @@
 using System;
+using System.Linq;
 using System.Security.Authentication;
 using WCFClientBase;
 using Microsoft.Http;
-using Replay.Common.Contracts.Logging;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Events.EventDefinitions.HyperV;
 using Replay.Core.Contracts.HyperV;
