@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using VimApi;
 
 namespace Replay.Common.Implementation.Virtualization.VSphereApi
@@ -16,9 +15,9 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         bool IsConnected { get; }
 
         /// <summary>
-        /// Makes sure the session still works (it can time out on the server while the connection is kept), logging in again
-        /// with the same account when it does not.
+        /// Makes sure the session is still valid: logs in again with the same login when the server has ended it
+        /// (a session times out after the server's idle time).
         /// </summary>
-        void RefreshConnection(CancellationToken cancellationToken);
+        void RefreshConnection(System.Threading.CancellationToken cancellationToken);
     }
 }
