@@ -233,6 +233,14 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Appliance.Virtual.HypervisorAccountInformationProvider));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
             container.RegisterType(typeof(Implementation.Appliance.Jobs.ICreateApplianceVolumeJobRequestFactory), typeof(Implementation.Appliance.Jobs.CreateApplianceVolumeJobRequestFactory));
+            // P10: the entries of the Exchange checksum and mountability check queues and of the Oracle log truncation queue.
+            container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueEntryFactory), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueEntryFactory));
+            container.RegisterType(typeof(Contracts.Exchange.MountabilityChecks.IMountabilityCheckQueueEntryFactory), typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueEntryFactory));
+            container.RegisterType(typeof(Contracts.Oracle.LogTruncation.IOracleLogTruncationQueueEntryFactory), typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueEntryFactory));
+            // P10: the Exchange checksum and mountability check queues. To become host.AddService once IBackgroundJobService,
+            // IRecoveryPointsProvider and IEventGenerator are registered.
+            container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueService), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueService));
+            container.RegisterType(typeof(Contracts.Exchange.MountabilityChecks.IMountabilityCheckQueueService), typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueService));
         }
     }
 }

@@ -20,6 +20,9 @@ using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.DatabaseChecks;
 using Replay.Localization.Base.Contracts;
+using LegacyMailStore = Replay.Core.Contracts.RecoveryPoints.Components.Exchange.LegacyMailStore;
+using LegacyStorageGroup = Replay.Core.Contracts.RecoveryPoints.Components.Exchange.LegacyStorageGroup;
+using MailStore = Replay.Core.Contracts.RecoveryPoints.Components.Exchange.MailStore;
 
 namespace Replay.Core.Implementation.Exchange
 {
@@ -236,7 +239,7 @@ namespace Replay.Core.Implementation.Exchange
         {
             // If the parent task faulted or was canceled, every child not already asked to cancel
             // is canceled before the base continuation runs.
-            foreach (var job in ChildJobs.Where(job => job.Status != Reporting.Contracts.JobStatus.CancellationRequested))
+            foreach (var job in ChildJobs.Where(job => job.Status != Replay.Reporting.Contracts.JobStatus.CancellationRequested))
             {
                 if (antecedent.IsFaultedOrCanceled())
                 {

@@ -135,15 +135,15 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
                 // Works on a snapshot so that the sums below all see the same set of children.
                 var jobs = ChildJobs.ToArray();
 
-                if (WorkUnit == Replay.Reporting.Contracts.JobProgressUnit.Percent ||
-                    WorkUnit == Replay.Reporting.Contracts.JobProgressUnit.DataBlocks)
+                if (WorkUnit == JobProgressUnit.Percent ||
+                    WorkUnit == JobProgressUnit.DataBlocks)
                 {
                     // In percent mode, progress is the mean of the children's percentages, each
                     // capped at 100. For children at 40, 100 and 150 it is (40 + 100 + 100) / 3 =
                     // 80, using integer division. With no child reporting a work unit, the result
                     // is 100.
                     TotalWork = 100;
-                    var availableChildJobs = jobs.Where(job => job.WorkUnit != Replay.Reporting.Contracts.JobProgressUnit.None).ToArray();
+                    var availableChildJobs = jobs.Where(job => job.WorkUnit != JobProgressUnit.None).ToArray();
 
                     Progress = (ulong)(availableChildJobs.Length == 0
                         ? 100

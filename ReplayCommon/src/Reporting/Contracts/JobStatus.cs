@@ -45,6 +45,12 @@ namespace Replay.Reporting.Contracts
         [EnumMember]
         Canceled = 11,
 
+        /// <summary>
+        /// The job finished, but what it checked was found faulty (a check job's "passed with a finding").
+        /// </summary>
+        [EnumMember]
+        Warning = 12,
+
         Succeeded = Success,
         Completed = Success,
         Finished = Success,
@@ -53,6 +59,8 @@ namespace Replay.Reporting.Contracts
         Paused = Blocked,
         Scheduled = Queued,
         Started = InProgress,
-        Failure = Failed
+        Failure = Failed,
+        FinishedFailed = Failed,
+        CancellationRequested = CancellationInProgress
     }
 }

@@ -18,24 +18,24 @@ namespace Replay.Core.Contracts.Exchange
         }
 
         [DataMember(Name = "maxParallelChecks")]
-        public int MaxParallelChecks { get; set; }
+        public uint MaxParallelChecks { get; set; }
 
         /// <summary>
         /// After how many mismatching pages the check of a database stops.
         /// </summary>
         [DataMember(Name = "maxChecksumMismatches")]
-        public int MaxChecksumMismatches { get; set; }
+        public uint MaxChecksumMismatches { get; set; }
 
         /// <summary>
         /// How many pages are read at once.
         /// </summary>
         [DataMember(Name = "maxEdbPagesExtentSize")]
-        public int MaxEdbPagesExtentSize { get; set; }
+        public uint MaxEdbPagesExtentSize { get; set; }
 
         [DataMember(Name = "maxParallelReads")]
-        public int MaxParallelReads { get; set; }
+        public uint MaxParallelReads { get; set; }
 
         [DataMember(Name = "maxBuffersCount")]
-        public int MaxBuffersCount { get; set; }
+        public uint MaxBuffersCount { get; set; }
     }
 }

@@ -10,10 +10,11 @@ using Replay.Core.Contracts.Exchange.MountabilityChecks;
 using Replay.Core.Contracts.NightlyJobs;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Replication.Jobs;
+using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.Exchange
 {
-    public interface IExchangeService
+    public interface IExchangeService : IConfigurableService<ExchangeServiceConfiguration>
     {
         event EventHandler<RecoveryPointMountCheckedEventArgs> RecoveryPointMountChecked;
 

@@ -9,8 +9,11 @@ namespace Replay.Core.Contracts.MailboxRestore
     [DataContract(Name = "openExchangeDatabaseRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class OpenExchangeDatabaseRequest
     {
+        /// <summary>
+        /// The id of the database to open, a Guid in text form (the mailbox restore host keys its databases by it).
+        /// </summary>
         [DataMember(Name = "id")]
-        public Guid Id { get; set; }
+        public string Id { get; set; }
 
         [DataMember(Name = "displayName")]
         public string DisplayName { get; set; }

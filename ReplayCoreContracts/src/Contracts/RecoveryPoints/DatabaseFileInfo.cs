@@ -20,6 +20,11 @@ namespace Replay.Core.Contracts.RecoveryPoints
 
         public VolumeName PathVolume { get; private set; }
 
+        /// <summary>
+        /// The path as the user sees it (with a drive letter where the volume has one); not part of equality.
+        /// </summary>
+        public string DisplayPath { get; set; }
+
         public bool Equals(DatabaseFileInfo other)
         {
             if (ReferenceEquals(other, null))

@@ -15,7 +15,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
                 throw new ArgumentNullException("dataFile");
             }
 
-            return new DatabaseFileInfo(dataFile.Path, dataFile.PathVolume);
+            return new DatabaseFileInfo(dataFile.Path, dataFile.PathVolume) { DisplayPath = dataFile.DisplayPath };
         }
 
         public static DatabaseFileInfo ToDatabaseFileInfo(this LogFile logFile)
@@ -25,7 +25,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
                 throw new ArgumentNullException("logFile");
             }
 
-            return new DatabaseFileInfo(logFile.Path, logFile.PathVolume);
+            return new DatabaseFileInfo(logFile.Path, logFile.PathVolume) { DisplayPath = logFile.DisplayPath };
         }
     }
 }

@@ -116,7 +116,7 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks.Jobs
                 // Mount volume image If not mounted already
                 if (!relatedVolumeImageMounts.ContainsKey(relatedVolumeImage))
                 {
-                    relatedVolumeImageMounts[relatedVolumeImage] = relatedVolumeImage.MountReadOnly(mountLogs: false);
+                    relatedVolumeImageMounts[relatedVolumeImage] = relatedVolumeImage.MountReadOnly(includePreviousWrites: false);
                 }
 
                 // Limits are read from the exchange service configuration once and copied into

@@ -15,6 +15,8 @@ using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
+using LegacyMailStore = Replay.Core.Contracts.RecoveryPoints.Components.Exchange.LegacyMailStore;
+using MailStore = Replay.Core.Contracts.RecoveryPoints.Components.Exchange.MailStore;
 
 namespace Replay.Core.Implementation.Exchange.ChecksumChecks.Jobs
 {

@@ -23,6 +23,19 @@ namespace Replay.Common.Implementation.TaskParallelLibraryExtensions
         }
 
         /// <summary>
+        /// Tells whether the task ended faulted or canceled.
+        /// </summary>
+        public static bool IsFaultedOrCanceled(this Task task)
+        {
+            if (task == null)
+            {
+                throw new ArgumentNullException(nameof(task));
+            }
+
+            return task.IsFaulted || task.IsCanceled;
+        }
+
+        /// <summary>
         /// Tells whether the task was canceled: it ended canceled, or it failed with nothing but
         /// <see cref="OperationCanceledException"/>s.
         /// </summary>

@@ -20,19 +20,19 @@ namespace Replay.Core.Contracts.Exchange.ChecksumChecks
         public string ExchangeDatabasePath { get; set; }
 
         [DataMember(Name = "maxParallelChecks")]
-        public int MaxParallelChecks { get; set; }
+        public uint MaxParallelChecks { get; set; }
 
         [DataMember(Name = "maxChecksumMismatches")]
-        public int MaxChecksumMismatches { get; set; }
+        public uint MaxChecksumMismatches { get; set; }
 
         [DataMember(Name = "maxEdbExtentSize")]
-        public int MaxEdbExtentSize { get; set; }
+        public uint MaxEdbExtentSize { get; set; }
 
         [DataMember(Name = "maxParallelReads")]
-        public int MaxParallelReads { get; set; }
+        public uint MaxParallelReads { get; set; }
 
         [DataMember(Name = "maxBuffersCount")]
-        public int MaxBuffersCount { get; set; }
+        public uint MaxBuffersCount { get; set; }
 
         [DataMember(Name = "mailstoreId")]
         public Guid MailstoreId { get; set; }

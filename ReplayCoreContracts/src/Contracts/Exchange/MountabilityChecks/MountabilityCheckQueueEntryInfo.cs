@@ -18,6 +18,6 @@ namespace Replay.Core.Contracts.Exchange.MountabilityChecks
         public MountabilityCheckQueueEntryStatus Status { get; set; }
 
         [DataMember(Name = "lastError")]
-        public ServerError LastError { get; set; }
+        public Exception LastError { get; set; }
     }
 }

@@ -18,6 +18,6 @@ namespace Replay.Core.Contracts.Oracle.IntegrityCheck
         public OracleIntegrityCheckQueueEntryStatus Status { get; set; }
 
         [DataMember(Name = "lastError")]
-        public ServerError LastError { get; set; }
+        public Exception LastError { get; set; }
     }
 }

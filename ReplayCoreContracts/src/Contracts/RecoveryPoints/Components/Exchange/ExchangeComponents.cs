@@ -27,6 +27,12 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Exchange
         public RecoveryPointComponentStates CheckState { get; set; }
 
         /// <summary>
+        /// The version of the Exchange server whose databases are on the volume image.
+        /// </summary>
+        [DataMember]
+        public Replay.Common.Contracts.Metadata.Exchange.ExchangeServerVersion Version { get; set; }
+
+        /// <summary>
         /// Gets whether any mail store (standalone or within a storage group) was found.
         /// </summary>
         public bool HasDatabases

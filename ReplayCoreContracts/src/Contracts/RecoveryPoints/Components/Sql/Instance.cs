@@ -1,6 +1,8 @@
 namespace Replay.Core.Contracts.RecoveryPoints.Components.Sql
 {
     using System;
+    using System.Collections.Generic;
+    using System.Linq;
     using System.Runtime.Serialization;
     using Replay.Common.Contracts.Metadata.Sql.Base;
 
@@ -20,5 +22,21 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Sql
 
         [DataMember]
         public string VersionNumber { get; set; }
+
+        /// <summary>
+        /// Gets whether the instance holds no database other than its system databases.
+        /// </summary>
+        public bool HasSystemDatabasesOnly
+        {
+            get { return Databases == null || Databases.All(database => database.IsSystemDatabase); }
+        }
+
+        /// <summary>
+        /// The databases of the instance that are not system databases.
+        /// </summary>
+        public IEnumerable<Database> NonSystemDatabases()
+        {
+            return Databases == null ? Enumerable.Empty<Database>() : Databases.Where(database => !database.IsSystemDatabase);
+        }
     }
 }

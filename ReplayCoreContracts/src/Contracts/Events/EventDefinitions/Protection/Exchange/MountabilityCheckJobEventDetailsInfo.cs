@@ -19,5 +19,11 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Exchange
 
         [DataMember]
         public string RecoveryPointName { get; set; }
+
+        [DataMember]
+        public string MailStoreName { get; set; }
+
+        [DataMember]
+        public string DatabaseFile { get; set; }
     }
 }
