@@ -237,10 +237,19 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueEntryFactory), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueEntryFactory));
             container.RegisterType(typeof(Contracts.Exchange.MountabilityChecks.IMountabilityCheckQueueEntryFactory), typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueEntryFactory));
             container.RegisterType(typeof(Contracts.Oracle.LogTruncation.IOracleLogTruncationQueueEntryFactory), typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueEntryFactory));
+            container.RegisterType(typeof(Contracts.Oracle.IntegrityCheck.IOracleIntegrityCheckQueueEntryFactory), typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueEntryFactory));
+            // P10: the mailbox restore host's checker of Exchange databases, the start and stop of Exchange services through the agent,
+            // and the mounts of the recovery point volumes that hold an opened Exchange database.
+            container.RegisterType(typeof(Implementation.Exchange.MountabilityChecks.IExchangeMountCheckerFactory), typeof(Implementation.Exchange.MountabilityChecks.ExchangeMountCheckerFactory));
+            container.RegisterType(typeof(Implementation.Exchange.IExchangeServerCommandExecutor), typeof(Implementation.Exchange.ExchangeServerCommandExecutor));
+            container.RegisterType(typeof(Contracts.MailboxRestore.IDatabaseMountService), typeof(Implementation.MailboxRestore.DatabaseMountService));
             // P10: the Exchange checksum and mountability check queues. To become host.AddService once IBackgroundJobService,
             // IRecoveryPointsProvider and IEventGenerator are registered.
             container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueService), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueService));
             container.RegisterType(typeof(Contracts.Exchange.MountabilityChecks.IMountabilityCheckQueueService), typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueService));
+            // P10: the Oracle integrity check (dbv) and archive log truncation queues; to become host.AddService with the Exchange queues.
+            container.RegisterType(typeof(Contracts.Oracle.IntegrityCheck.IOracleIntegrityCheckQueueService), typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueService));
+            container.RegisterType(typeof(Contracts.Oracle.LogTruncation.IOracleLogTruncationQueueService), typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueService));
         }
     }
 }

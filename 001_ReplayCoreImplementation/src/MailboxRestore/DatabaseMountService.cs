@@ -112,7 +112,7 @@ namespace Replay.Core.Implementation.MailboxRestore
             Common.Contracts.Metadata.Storage.VolumeName volume)
         {
             var volumeImage = _checkJobHelper.GetVolumeImageFromPathOrVolumeName(recoveryPoint, path, volume);
-            _checkJobHelper.MountVolumeImage(volumeImage, mountWithManagementTools: true);
+            _checkJobHelper.MountVolumeImage(volumeImage, mountWritable: true);
             AddMountedDatabaseReference(database, volumeImage);
 
             return _checkJobHelper.GetPhysicalPathFromPathOnMountedVolumeImage(volumeImage, path);

@@ -11,6 +11,7 @@ namespace Replay.Core.Implementation.Sql
    using Replay.Common.Contracts.Metadata.Sql;
    using Replay.Common.Contracts.Metadata.Sql.Base;
    using Replay.Common.Contracts.Sql;
+   using Replay.Common.Contracts.VirtualDiskDriver.Exceptions;
    using Replay.Core.Contracts.RecoveryPoints;
    using Replay.Core.Contracts.RecoveryPoints.Components.Sql;
    using Replay.Common.Implementation.Sql;

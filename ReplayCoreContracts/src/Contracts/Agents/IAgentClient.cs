@@ -72,6 +72,8 @@ namespace Replay.Core.Contracts.Agents
         void StartDismountDatabases(RemountDatabases remountDatabases);
         void StartMountDatabases(RemountDatabases remountDatabases);
         void FixBootable(FixBootRequest fixBootRequest);
+        void ExecuteExchangeServerRequest(Replay.Agent.Contracts.Exchange.ExchangeServerCommandRequest request);
+        Replay.Agent.Contracts.Exchange.ExchangeServerCommandStatus GetExchangeServerCommandStatus();
         void CancelExchangeServerCommand();
         void CancelAttachabilityCheck();
         void StartAttachabilityCheck(Replay.Agent.Contracts.Sql.AttachabilityCheckRequest attachabilityCheckRequest);

@@ -15,6 +15,8 @@ namespace Replay.Core.Contracts.Exchange
             MaxEdbPagesExtentSize = 256;
             MaxParallelReads = 4;
             MaxBuffersCount = 16;
+            NetworkOperationTimeoutMinutes = 10;
+            MountabilityCheckingProcessTimeoutMinutes = 60;
         }
 
         [DataMember(Name = "maxParallelChecks")]
@@ -37,5 +39,17 @@ namespace Replay.Core.Contracts.Exchange
 
         [DataMember(Name = "maxBuffersCount")]
         public uint MaxBuffersCount { get; set; }
+
+        /// <summary>
+        /// How long the agent may take for one command on the Exchange server (start or stop of its services).
+        /// </summary>
+        [DataMember(Name = "networkOperationTimeoutMinutes")]
+        public uint NetworkOperationTimeoutMinutes { get; set; }
+
+        /// <summary>
+        /// How long the mailbox restore host may take to mount one database in a mountability check.
+        /// </summary>
+        [DataMember(Name = "mountabilityCheckingProcessTimeoutMinutes")]
+        public uint MountabilityCheckingProcessTimeoutMinutes { get; set; }
     }
 }

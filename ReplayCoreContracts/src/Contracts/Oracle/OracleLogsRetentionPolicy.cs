@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Replay.Core.Contracts.Rollup;
 
 namespace Replay.Core.Contracts.Oracle
 {

@@ -14,13 +14,10 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Oracle
 
         public OracleLogTruncationEventDetailsInfo(string agentId)
         {
-            AgentIdText = agentId;
+            AgentId = agentId;
         }
 
         [DataMember]
-        public string AgentIdText { get; set; }
-
-        [DataMember]
-        public Guid AgentId { get; set; }
+        public string AgentId { get; set; }
     }
 }

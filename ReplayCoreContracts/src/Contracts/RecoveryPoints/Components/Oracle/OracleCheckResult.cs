@@ -14,6 +14,12 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Oracle
         [DataMember(Name = "lastError")]
         public WCFClientBase.ServerError LastError { get; set; }
 
+        /// <summary>
+        /// The result of dbv for each data file of the database.
+        /// </summary>
+        [DataMember(Name = "integrityCheckResults")]
+        public System.Collections.Generic.Dictionary<Replay.Common.Contracts.Metadata.Oracle.OracleDataFile, Replay.Core.Contracts.Oracle.IntegrityCheck.OracleDataIntegrityCheckResult> IntegrityCheckResults { get; set; }
+
         public void SetIntegrityCheckPassedState()
         {
             Flags = OracleCheckFlags.AllDataFilesSuccessfullyChecked;
