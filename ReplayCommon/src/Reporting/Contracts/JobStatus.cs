@@ -59,7 +59,16 @@ namespace Replay.Reporting.Contracts
         Paused = Blocked,
         Scheduled = Queued,
         Started = InProgress,
+        Executing = InProgress,
         Failure = Failed,
+        Succeed = Success,
+        Successful = Success,
+        Succesful = Success,
+        Cancelling = CancellationInProgress,
+        UserCanceled = Canceled,
+        RequestedToStart = Queued,
+        None = NotStarted,
+        Undefined = NotStarted,
         FinishedFailed = Failed,
         CancellationRequested = CancellationInProgress
     }

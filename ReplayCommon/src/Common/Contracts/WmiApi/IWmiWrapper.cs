@@ -18,6 +18,9 @@ namespace Replay.Common.Contracts.WmiApi
 
         string Password { get; }
 
+        /// <summary>What WMI tells about the machine (this connection seen as <see cref="IWmiEnvironment"/>).</summary>
+        IWmiEnvironment Environment { get; }
+
         /// <summary>Connects to the machine; throws when it can't be reached or the credentials are refused.</summary>
         bool ValidateConnect();
 
