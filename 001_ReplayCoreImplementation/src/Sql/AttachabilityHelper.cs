@@ -31,11 +31,11 @@ namespace Replay.Core.Implementation.Sql {
         /// none is found, FindActiveClusterNode returns the cluster agent itself, the cast yields
         /// null, and the first reachable node is used.
         /// </summary>
-        public static Version GetAgentLastKnownVersion(IAgent agent) {
-            var clusterAgent = agent as ClusterAgent;
+        public static Version GetAgentLastKnownVersion(this IAgent agent) {
+            var clusterAgent = agent as IClusterAgent;
 
             if (clusterAgent != null) {
-                var activeClusterNode = FindActiveClusterNode(clusterAgent) as ClusterNodeAgent;
+                var activeClusterNode = FindActiveClusterNode(clusterAgent) as IClusterNodeAgent;
                 return activeClusterNode == null ? clusterAgent.GetFirstReachableNode().LastKnownVersion : activeClusterNode.LastKnownVersion;
             }
 

@@ -24,5 +24,11 @@ namespace Replay.Common.Contracts.Metadata.Cluster
         public ClusterNodesCollection Nodes { get; set; } = new ClusterNodesCollection();
         [DataMember(Name = "clusterQuorumVolume")]
         public ClusterQuorumVolume ClusterQuorumVolume { get; set; }
+
+        /// <summary>
+        /// The resources of the cluster (a SQL Server virtual instance among them).
+        /// </summary>
+        [DataMember(Name = "resources")]
+        public List<ClusterResource> Resources { get; set; } = new List<ClusterResource>();
     }
 }
