@@ -260,6 +260,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Exchange.MountabilityChecks.IExchangeMountCheckerFactory), typeof(Implementation.Exchange.MountabilityChecks.ExchangeMountCheckerFactory));
             container.RegisterType(typeof(Implementation.Exchange.IExchangeServerCommandExecutor), typeof(Implementation.Exchange.ExchangeServerCommandExecutor));
             container.RegisterType(typeof(Contracts.MailboxRestore.IDatabaseMountService), typeof(Implementation.MailboxRestore.DatabaseMountService));
+            // P10: SQL attachability: the checkers of a recovery point and the executors on the Core's SQL instances or on the agent.
+            container.RegisterType(typeof(Implementation.Sql.IRecoveryPointAttachabilityCheckerFactory), typeof(Implementation.Sql.RecoveryPointAttachabilityCheckerFactory));
+            container.RegisterType(typeof(Implementation.Sql.IAttachabilityExecutorFactory), typeof(Implementation.Sql.AttachabilityExecutorFactory));
             // P10: the Exchange checksum and mountability check queues. To become host.AddService once IBackgroundJobService,
             // IRecoveryPointsProvider and IEventGenerator are registered.
             container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueService), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueService));

@@ -7,6 +7,14 @@ namespace Replay.Core.Contracts.Exchange.MountabilityChecks
     [DataContract(Name = "mountabilityCheckQueueServiceConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class MountabilityCheckQueueServiceConfiguration
     {
+        /// <summary>
+        /// Without a stored setting the queue holds up to 100 requests; with 0 every new request would cancel the oldest at once.
+        /// </summary>
+        public MountabilityCheckQueueServiceConfiguration()
+        {
+            MaxQueueSize = 100;
+        }
+
         [DataMember(Name = "maxQueueSize")]
         public uint MaxQueueSize { get; set; }
     }
