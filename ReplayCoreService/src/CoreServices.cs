@@ -263,6 +263,14 @@ namespace Replay.Core.Service
             // P10: SQL attachability: the checkers of a recovery point and the executors on the Core's SQL instances or on the agent.
             container.RegisterType(typeof(Implementation.Sql.IRecoveryPointAttachabilityCheckerFactory), typeof(Implementation.Sql.RecoveryPointAttachabilityCheckerFactory));
             container.RegisterType(typeof(Implementation.Sql.IAttachabilityExecutorFactory), typeof(Implementation.Sql.AttachabilityExecutorFactory));
+            // P10: the connections to SQL Server instances (the Core's own and the agents') and the attach/detach checks on them.
+            container.RegisterType(typeof(Common.Contracts.Sql.ISqlInteractionHelperFactory), typeof(Common.Implementation.Sql.SqlInteractionHelperFactory));
+            container.RegisterType(typeof(Common.Contracts.Sql.ISqlInstancesInteractor), typeof(Common.Implementation.Sql.SqlInstancesInteractor));
+            container.RegisterType(typeof(Common.Contracts.Sql.IDatabaseAttachabilityCheckHelperFactory), typeof(Common.Implementation.Sql.DatabaseAttachabilityCheckHelperFactory));
+            // P10: the SQL service (attachability on demand and nightly, credentials, the Core's SQL instances), limited by the licence.
+            // To become host.AddService once INightlyJobsService, IBackgroundJobService, IRecoveryPointsProvider,
+            // ICompleteRecoveryPointsSelector, IEventGenerator, IAgentsProvider, IRepositoriesMaintenanceManager and IVersionLimitationManager are registered.
+            container.RegisterType(typeof(Contracts.Sql.ISqlService), typeof(Implementation.Sql.LimitedSqlService));
             // P10: the Exchange checksum and mountability check queues. To become host.AddService once IBackgroundJobService,
             // IRecoveryPointsProvider and IEventGenerator are registered.
             container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueService), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueService));

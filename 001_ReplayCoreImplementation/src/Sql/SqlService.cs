@@ -212,7 +212,7 @@ namespace Replay.Core.Implementation.Sql
             var job = _backgroundJobService.PushJobToStart(request);
             // After the forced job completes, listeners are notified with isNightlyJob set to
             // false.
-            job.ContinueWith(() => OnAttachabilityChecked(request.AgentIds, false));
+            job.ContinueWith(() => OnAttachabilityChecked(request.AgentIds.Select(id => AgentsProvider.ProtectedAgents[id]), false));
 
             return job.Id;
         }
@@ -413,7 +413,7 @@ namespace Replay.Core.Implementation.Sql
                 if (!GetAttachabilitySettings().IsConfigured() && !sqlAttachabilitySettings.IsAgentSideAttachabilityEnabled)
                 {
                     var attachabilityDetails = new NightlyAttachabilityJobWasNotRunEventDetailsInfo(SqlLocalization.ThereAreNoSQLServerInstancesConfiguredForAttachabilityCheckOnCore)
-                    { AgentIds = agentIds.ToList() };
+                    { AgentIds = new AgentIdsCollection(agentIds) };
 
                     _eventGenerator.GenerateEvent<NightlyAttachabilitySkippedEvent, NightlyAttachabilityJobWasNotRunEventDetailsInfo>(
                     attachabilityDetails);
@@ -429,7 +429,7 @@ namespace Replay.Core.Implementation.Sql
                 if (recoveryPoints.All(HasOnlySystemSql))
                 {
                     var attachabilityDetails = new NightlyAttachabilityJobWasNotRunEventDetailsInfo(SqlLocalization.AgentProtectionGroupsContainSystemDatabasesOnly)
-                    { AgentIds = agentIds.ToList() };
+                    { AgentIds = new AgentIdsCollection(agentIds) };
 
                     _eventGenerator.GenerateEvent<NightlyAttachabilitySkippedEvent, NightlyAttachabilityJobWasNotRunEventDetailsInfo>(
                     attachabilityDetails);
