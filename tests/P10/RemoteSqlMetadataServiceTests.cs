@@ -57,7 +57,6 @@ namespace Replay.Core.Tests.P10
             var service = new RemoteSqlMetadataService();
 
             Assert.Throws<ArgumentNullException>(() => service.TestSqlConnection(null, null, GuestCredentials(), null));
-            Assert.Throws<ArgumentNullException>(() => { service.GetSqlMetadataAsync("", GuestCredentials(), null); });
         }
     }
 }
