@@ -116,5 +116,19 @@ namespace Replay.Core.Tests.P10
             Assert.Equal(new[] { "rp1", "rp2" }, _startedRequests.Select(r => r.RecoveryPointId));
             Assert.Equal(new[] { second }, _queue.QueueContents);
         }
+    
+        [Fact]
+        public void OverTheQueueSizeTheOldestRequestIsCancelledAndLeavesTheQueue()
+        {
+            _jobSettings.BackgroundJobSettings.Add(new BackgroundJobSettings { JobType = BackgroundJobType.ChecksumCheck, MaxConcurrentJobs = 0 });
+            _queue.WriteConfiguration(new ChecksumCheckQueueServiceConfiguration { MaxQueueSize = 1 });
+
+            var oldest = _queue.EnqueueChecksumCheck(Request("rp1", Guid.NewGuid()));
+            var newest = _queue.EnqueueChecksumCheck(Request("rp2", Guid.NewGuid()));
+
+            Assert.Equal(ChecksumCheckQueueEntryStatus.Cancelled, oldest.Status);
+            Assert.Equal(ChecksumCheckQueueEntryStatus.Queued, newest.Status);
+            Assert.Equal(new[] { newest }, _queue.QueueContents);
+        }
     }
 }

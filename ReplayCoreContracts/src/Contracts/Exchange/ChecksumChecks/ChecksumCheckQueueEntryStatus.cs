@@ -9,9 +9,6 @@ namespace Replay.Core.Contracts.Exchange.ChecksumChecks
         Queued,
 
         [EnumMember]
-        Waiting,
-
-        [EnumMember]
         Processing,
 
         [EnumMember]
@@ -21,6 +18,9 @@ namespace Replay.Core.Contracts.Exchange.ChecksumChecks
         Cancelled,
 
         [EnumMember]
-        Failed
+        Failed,
+
+        // Other names of the same states (the queue service and the entries name them differently).
+        Waiting = Queued
     }
 }

@@ -9,9 +9,6 @@ namespace Replay.Core.Contracts.Oracle.IntegrityCheck
         Enqueued,
 
         [EnumMember]
-        InQueue,
-
-        [EnumMember]
         Running,
 
         [EnumMember]
@@ -21,6 +18,9 @@ namespace Replay.Core.Contracts.Oracle.IntegrityCheck
         Cancelled,
 
         [EnumMember]
-        Failed
+        Failed,
+
+        // Other names of the same states (the queue service and the entries name them differently).
+        InQueue = Enqueued
     }
 }

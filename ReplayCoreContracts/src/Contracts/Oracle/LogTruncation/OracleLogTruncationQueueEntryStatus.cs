@@ -9,15 +9,6 @@ namespace Replay.Core.Contracts.Oracle.LogTruncation
         Queued,
 
         [EnumMember]
-        InQueue,
-
-        [EnumMember]
-        Waiting,
-
-        [EnumMember]
-        Running,
-
-        [EnumMember]
         InProgress,
 
         [EnumMember]
@@ -27,6 +18,11 @@ namespace Replay.Core.Contracts.Oracle.LogTruncation
         Canceled,
 
         [EnumMember]
-        Failed
+        Failed,
+
+        // Other names of the same states (the queue service and the entries name them differently).
+        InQueue = Queued,
+        Waiting = Queued,
+        Running = InProgress
     }
 }
