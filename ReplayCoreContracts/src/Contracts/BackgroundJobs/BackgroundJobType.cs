@@ -218,8 +218,8 @@ namespace Replay.Core.Contracts.BackgroundJobs
         [EnumMember]
         MountabilityCheck = 69,
 
-        [EnumMember]
-        MountabilityCheckJob = 70,
+        // The mountability check job is registered under this name and its queue limits it under MountabilityCheck: one type.
+        MountabilityCheckJob = MountabilityCheck,
 
         [EnumMember]
         MountedVolumeFileRestore = 71,
@@ -269,8 +269,8 @@ namespace Replay.Core.Contracts.BackgroundJobs
         [EnumMember]
         OracleIntegrityCheck = 86,
 
-        [EnumMember]
-        OracleIntegrityCheckJob = 87,
+        // The Oracle integrity check job is registered as OracleIntegrityCheck and its queue limits it under this name: one type.
+        OracleIntegrityCheckJob = OracleIntegrityCheck,
 
         [EnumMember]
         OracleLogTruncation = 88,

@@ -132,7 +132,7 @@ namespace Replay.Core.Implementation.Exchange.MountabilityChecks.Jobs
                 var jobConfig = _backgroundJobService.ReadConfiguration().BackgroundJobSettings.SingleOrDefault(x => x.JobType == BackgroundJobType.MountabilityCheck);
                 // Over the cap, the entry stays Pending until MountabilityQueueEntryCompleted
                 // starts it. A Pending duplicate returned above is started here too.
-                if (jobConfig == null || totalRunning < jobConfig.MaxConcurrentJobs)
+                if (queueEntry.Status == MountabilityCheckQueueEntryStatus.Pending && (jobConfig == null || totalRunning < jobConfig.MaxConcurrentJobs))
                     queueEntry.StartMountabilityCheck();
             }
             catch (Exception e)
