@@ -46,8 +46,11 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "osCaption")]
         public string OSCaption { get; set; }
 
+        /// <summary>
+        /// Whether the machine runs; log truncation is skipped for a machine that doesn't.
+        /// </summary>
         [DataMember(Name = "machineState")]
-        public VirtualMachinePowerState MachineState { get; set; }
+        public HyperVVirtualMachineState MachineState { get; set; }
 
         [DataMember(Name = "isOperatingSystemSupported")]
         public bool IsOperatingSystemSupported { get; set; }
