@@ -11,7 +11,6 @@ using Replay.Agent.Contracts;
 using Replay.Agent.Contracts.HyperV.Transfer;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.Transfer;
-using Replay.Common.Contracts.Localization.Transfer;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.Virtualization.HyperV;
@@ -145,6 +144,11 @@ namespace Replay.Core.Implementation.HyperV.Transfer
             CancellationToken cancellationToken)
         {
             throw new NotSupportedException();
+        }
+
+        public override Stream GetVolumeChangedBlocks(Guid snapshotSetId, VolumeName volumeName, VolumeFilesCollection volumeFiles, CancellationToken cancellationToken)
+        {
+            return _hyperVVirtualMachineAgentClient.GetVolumeChangedBlocks(snapshotSetId, volumeName, volumeFiles, cancellationToken);
         }
 
         public virtual void SetVolumeEnablement(Guid snapshotSetId, VolumeName volumeName,

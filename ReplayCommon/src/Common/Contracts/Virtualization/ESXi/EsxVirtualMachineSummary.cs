@@ -36,13 +36,15 @@ namespace Replay.Common.Contracts.Virtualization.ESXi
         public bool IsPoweredOn { get; set; }
 
         /// <summary>
-        /// Whether the machine is suspended (or paused).
+        /// The machine is suspended (its power state is "suspended").
         /// </summary>
+        [DataMember]
         public bool IsPaused { get; set; }
 
         /// <summary>
         /// Bytes the machine's files take on its datastores (committed and uncommitted).
         /// </summary>
+        [DataMember]
         public ulong Size { get; set; }
 
         [DataMember]
