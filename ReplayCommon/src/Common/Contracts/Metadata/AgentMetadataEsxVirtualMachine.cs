@@ -8,6 +8,12 @@ namespace Replay.Common.Contracts.Metadata
     [DataContract(Name = "agentMetadataEsxVirtualMachine", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentMetadataEsxVirtualMachine : AgentMetadata
     {
+        public AgentMetadataEsxVirtualMachine()
+        {
+            // The agent client adds the address the server reports to it.
+            IPAddresses = new IPAddressesCollection();
+        }
+
         /// <summary>
         /// Name of the virtual machine in the server's inventory.
         /// </summary>
