@@ -41,5 +41,11 @@ namespace Replay.Common.Contracts.Virtualization.ESXi
 
         [DataMember]
         public int VirtualMachinesCount { get; set; }
+
+        /// <summary>
+        /// The processors (packages) of the server's hosts, as the inventory last read them.
+        /// </summary>
+        [DataMember]
+        public Replay.Common.Contracts.Metadata.System.ProcessorCollection Processors { get; set; }
     }
 }

@@ -245,8 +245,34 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                 Build = about.build,
                 IsVirtualCenter = ServerConfiguration.IsVcenter,
                 IsSupportedVersion = version == null || version >= MinSupportedEsxServerVersionForProtect.MinSupportedVersion,
-                VirtualMachinesCount = VirtualMachines.Count()
+                VirtualMachinesCount = VirtualMachines.Count(),
+                Processors = GetProcessors()
             };
+        }
+
+        /// <summary>
+        /// One processor per CPU package of every host the inventory read, its cores and threads an equal share of
+        /// the host's; the clock speed in MHz. ESXi hosts are x64 machines.
+        /// </summary>
+        private Replay.Common.Contracts.Metadata.System.ProcessorCollection GetProcessors()
+        {
+            var processors = new Replay.Common.Contracts.Metadata.System.ProcessorCollection();
+            foreach (var cpuInfo in _hostSystems.Select(h => h.ServerCpuInfo).Where(c => c != null))
+            {
+                var packages = Math.Max(1, (int)cpuInfo.numCpuPackages);
+                for (var i = 0; i < packages; i++)
+                {
+                    processors.Add(new Replay.Common.Contracts.Metadata.System.Processor
+                    {
+                        Architecture = Replay.Common.Contracts.Metadata.System.ProcessorArchitecture.X64,
+                        NumberOfCores = (ushort)Math.Max(0, cpuInfo.numCpuCores / packages),
+                        NumberOfThreads = (ushort)Math.Max(0, cpuInfo.numCpuThreads / packages),
+                        ClockSpeed = cpuInfo.hz / 1000000
+                    });
+                }
+            }
+
+            return processors;
         }
 
         public EsxServerInfo GetInfo(string server, int port = -1)
