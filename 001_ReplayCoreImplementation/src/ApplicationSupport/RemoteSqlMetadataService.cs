@@ -5,6 +5,8 @@ namespace Replay.Core.Implementation.ApplicationSupport
     using System.Data.SqlClient;
     using System.Globalization;
     using System.Linq;
+    using System.Net.Sockets;
+    using System.Text;
     using System.Threading.Tasks;
 
     using Replay.Common.Contracts.Metadata;
@@ -12,128 +14,88 @@ namespace Replay.Core.Implementation.ApplicationSupport
     using Replay.Logging;
 
     /// <summary>
-    /// Reads the SQL Server metadata of an agentless virtual machine over a SQL connection to its guest: the instance,
-    /// its version, and its databases with their file groups, data files and log files.
+    /// Reads SQL Server metadata of an agentless virtual machine's guest over the network: the instances
+    /// come from the guest's SQL Server Browser (UDP 1434; the default instance when it does not answer),
+    /// and each instance is asked for its version, databases and their files. Credentials given for an
+    /// instance win over the default ones; a user name with a domain, or Windows authentication asked for,
+    /// connects with the Core's own Windows identity, any other user name as a SQL Server login.
     /// </summary>
     public class RemoteSqlMetadataService : IRemoteSqlMetadataService
     {
-        private static readonly ILogger _logger = LoggerFactory.Instance.GetCurrentClassLogger();
+        public const string DefaultInstanceName = "MSSQLSERVER";
 
-        /// <summary>
-        /// How long the Core waits for the guest's SQL Server to accept the connection.
-        /// </summary>
-        private const int ConnectTimeoutSeconds = 30;
+        private const int SqlBrowserPort = 1434;
+        private const int BrowserTimeoutMilliseconds = 3000;
+        private const int ConnectTimeoutSeconds = 15;
 
         private const string InstanceQuery =
-            "SELECT CAST(SERVERPROPERTY('InstanceName') AS nvarchar(128)), CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(128))";
+            "SELECT CONVERT(nvarchar(128), SERVERPROPERTY('ProductVersion')), CONVERT(int, ISNULL(SERVERPROPERTY('IsClustered'), 0))";
 
         private const string DatabasesQuery =
-            "SELECT d.database_id, d.name, d.state, CAST(HAS_DBACCESS(d.name) AS int) FROM sys.databases d ORDER BY d.database_id";
+            "SELECT d.database_id, d.name, d.state_desc, ISNULL(HAS_DBACCESS(d.name), 0) FROM sys.databases d ORDER BY d.database_id";
 
         private const string FilesQuery =
-            "SELECT mf.database_id, mf.type, mf.physical_name, mf.data_space_id FROM sys.master_files mf " +
-            "WHERE mf.type IN (0, 1) ORDER BY mf.database_id, mf.file_id";
+            "SELECT mf.database_id, mf.type, mf.data_space_id, mf.physical_name FROM sys.master_files mf ORDER BY mf.database_id, mf.file_id";
 
-        /// <summary>
-        /// The databases that SQL Server creates for itself.
-        /// </summary>
-        private static readonly string[] SystemDatabaseNames = { "master", "model", "msdb", "tempdb" };
+        private static readonly ILogger Logger = LoggerFactory.Instance.GetCurrentClassLogger();
 
         public Task<SqlMetadata> GetSqlMetadataAsync(string hostName, MetadataCredentials metadataCredentials, string instanceName)
         {
-            if (string.IsNullOrEmpty(hostName))
-            {
-                throw new ArgumentNullException("hostName");
-            }
-
-            return Task.Factory.StartNew(() => ReadSqlMetadata(hostName, metadataCredentials, instanceName));
+            return Task.Run(() => GetSqlMetadata(hostName, metadataCredentials, instanceName));
         }
 
         public void TestSqlConnection(string address, string instanceName, MetadataCredentials metadataCredentials, string initialDatabase)
         {
-            if (string.IsNullOrEmpty(address))
-            {
-                throw new ArgumentNullException("address");
-            }
-
             using (var connection = new SqlConnection(BuildConnectionString(address, instanceName, metadataCredentials, initialDatabase)))
             {
                 connection.Open();
-                _logger.Debug("Connection to the SQL Server instance '{0}' of '{1}' succeeded", instanceName, address);
             }
         }
 
         /// <summary>
-        /// The connection string to the instance: the instance's own SQL credentials when the metadata credentials name
-        /// it (by instance name, ignoring case), SQL Server authentication unless they ask for Windows authentication;
-        /// otherwise the default credentials, or the guest credentials themselves, as a Windows login.
+        /// An instance that cannot be read stays in the list, not running, with its error.
         /// </summary>
-        public static string BuildConnectionString(string address, string instanceName, MetadataCredentials metadataCredentials, string initialDatabase)
+        private SqlMetadata GetSqlMetadata(string hostName, MetadataCredentials metadataCredentials, string instanceName)
         {
-            var builder = new SqlConnectionStringBuilder
-            {
-                DataSource = string.IsNullOrEmpty(instanceName) || string.Equals(instanceName, "MSSQLSERVER", StringComparison.OrdinalIgnoreCase)
-                    ? address
-                    : address + "\\" + instanceName,
-                ConnectTimeout = ConnectTimeoutSeconds,
-                Pooling = false
-            };
+            var metadata = new SqlMetadata();
+            var instanceNames = string.IsNullOrEmpty(instanceName) ? DiscoverInstances(hostName) : new List<string> { instanceName };
 
-            if (!string.IsNullOrEmpty(initialDatabase))
+            foreach (var name in instanceNames)
             {
-                builder.InitialCatalog = initialDatabase;
+                var instance = new Instance { Name = name };
+                try
+                {
+                    ReadInstance(hostName, metadataCredentials, instance);
+                    instance.IsRunning = true;
+                }
+                catch (Exception e) when (e is SqlException || e is InvalidOperationException)
+                {
+                    Logger.Warn("SQL Server instance '{0}' on '{1}' cannot be read: {2}", name, hostName, e.Message);
+                    instance.IsRunning = false;
+                    instance.MetadataError = new WCFClientBase.ServerError(e);
+                }
+
+                metadata.Instances.Add(instance);
             }
 
-            var instanceCredentials = FindInstanceCredentials(metadataCredentials, instanceName);
-            BaseCredentials credentials = instanceCredentials;
-            if (credentials == null && metadataCredentials != null)
-            {
-                credentials = metadataCredentials.DefaultCredentials != null && !string.IsNullOrEmpty(metadataCredentials.DefaultCredentials.UserName)
-                    ? metadataCredentials.DefaultCredentials
-                    : metadataCredentials;
-            }
-
-            if (credentials == null || string.IsNullOrEmpty(credentials.UserName))
-            {
-                builder.IntegratedSecurity = true;
-                return builder.ConnectionString;
-            }
-
-            // A SQL login unless Windows authentication is asked for; a Windows login carries its domain ("DOMAIN\user").
-            builder.IntegratedSecurity = instanceCredentials == null || instanceCredentials.UseWindowsAuthentication;
-            builder.UserID = credentials.UserName;
-            builder.Password = credentials.PasswordDecrypted ?? credentials.Password;
-            return builder.ConnectionString;
+            metadata.IsSqlServerInstalled = metadata.Instances.Any();
+            return metadata;
         }
 
-        private static InstanceCredentials FindInstanceCredentials(MetadataCredentials metadataCredentials, string instanceName)
+        private static void ReadInstance(string hostName, MetadataCredentials metadataCredentials, Instance instance)
         {
-            if (metadataCredentials == null || metadataCredentials.SqlCredentials == null || metadataCredentials.SqlCredentials.InstancesCredentials == null)
-            {
-                return null;
-            }
-
-            return metadataCredentials.SqlCredentials.InstancesCredentials.FirstOrDefault(
-                credentials => credentials != null && string.Equals(credentials.InstanceName ?? string.Empty, instanceName ?? string.Empty, StringComparison.OrdinalIgnoreCase));
-        }
-
-        private static SqlMetadata ReadSqlMetadata(string hostName, MetadataCredentials metadataCredentials, string instanceName)
-        {
-            var metadata = new SqlMetadata { Instances = new List<Instance>() };
-
-            using (var connection = new SqlConnection(BuildConnectionString(hostName, instanceName, metadataCredentials, "master")))
+            using (var connection = new SqlConnection(BuildConnectionString(hostName, instance.Name, metadataCredentials, null)))
             {
                 connection.Open();
 
-                var instance = new Instance { Databases = new List<Database>(), IsRunning = true };
                 using (var command = new SqlCommand(InstanceQuery, connection))
                 using (var reader = command.ExecuteReader())
                 {
                     if (reader.Read())
                     {
-                        instance.Name = reader.IsDBNull(0) ? "MSSQLSERVER" : reader.GetString(0);
-                        instance.VersionNumber = reader.IsDBNull(1) ? null : reader.GetString(1);
+                        instance.VersionNumber = reader.IsDBNull(0) ? null : reader.GetString(0);
                         instance.Version = ToSqlServerVersion(instance.VersionNumber);
+                        instance.IsCluster = !reader.IsDBNull(1) && reader.GetInt32(1) == 1;
                     }
                 }
 
@@ -147,13 +109,12 @@ namespace Replay.Core.Implementation.ApplicationSupport
                         {
                             Id = reader.GetInt32(0),
                             Name = reader.GetString(1),
-                            // sys.databases.state: 0 = ONLINE.
-                            IsOnline = Convert.ToInt32(reader.GetValue(2), CultureInfo.InvariantCulture) == 0,
-                            IsAccessible = !reader.IsDBNull(3) && reader.GetInt32(3) == 1
+                            IsOnline = string.Equals(reader.GetString(2), "ONLINE", StringComparison.OrdinalIgnoreCase),
+                            IsAccessible = Convert.ToInt32(reader.GetValue(3), CultureInfo.InvariantCulture) == 1
                         };
-                        database.IsSystemDatabase = SystemDatabaseNames.Contains(database.Name, StringComparer.OrdinalIgnoreCase);
+                        // master, tempdb, model and msdb
+                        database.IsSystemDatabase = database.Id <= 4;
                         databases[database.Id] = database;
-                        instance.Databases.Add(database);
                     }
                 }
 
@@ -168,22 +129,20 @@ namespace Replay.Core.Implementation.ApplicationSupport
                             continue;
                         }
 
-                        var path = reader.GetString(2);
-                        // sys.master_files.type: 0 = data (rows), 1 = log.
+                        var path = reader.GetString(3);
+                        // type 1 is a transaction log file; every other file holds data.
                         if (Convert.ToInt32(reader.GetValue(1), CultureInfo.InvariantCulture) == 1)
                         {
                             database.LogFiles.Add(new LogFile { Path = path, DisplayPath = path });
                         }
                         else
                         {
-                            // The file groups of a database are named only inside it; from master they are told apart by
-                            // their data space, 1 being the primary one.
-                            var dataSpaceId = Convert.ToInt32(reader.GetValue(3), CultureInfo.InvariantCulture);
-                            var groupName = dataSpaceId == 1 ? "PRIMARY" : "FileGroup" + dataSpaceId.ToString(CultureInfo.InvariantCulture);
-                            var fileGroup = database.FileGroups.FirstOrDefault(group => group.Name == groupName);
+                            var dataSpaceId = Convert.ToInt32(reader.GetValue(2), CultureInfo.InvariantCulture);
+                            var fileGroupName = dataSpaceId == 1 ? "PRIMARY" : "FILEGROUP" + dataSpaceId.ToString(CultureInfo.InvariantCulture);
+                            var fileGroup = database.FileGroups.FirstOrDefault(fg => fg.Name == fileGroupName);
                             if (fileGroup == null)
                             {
-                                fileGroup = new FileGroup { Name = groupName, DataFiles = new List<DataFile>() };
+                                fileGroup = new FileGroup { Name = fileGroupName, DataFiles = new List<DataFile>() };
                                 database.FileGroups.Add(fileGroup);
                             }
 
@@ -192,18 +151,112 @@ namespace Replay.Core.Implementation.ApplicationSupport
                     }
                 }
 
-                metadata.Instances.Add(instance);
+                instance.Databases = databases.Values.ToList();
             }
-
-            metadata.IsSqlServerInstalled = metadata.Instances.Any();
-            _logger.Debug("Read the SQL Server metadata of '{0}': {1} instance(s)", hostName, metadata.Instances.Count);
-            return metadata;
         }
 
         /// <summary>
-        /// The version from the major number of the product version ("13.0.5026.0" is SQL Server 2016).
+        /// Asks the guest's SQL Server Browser for its instances (a CLNT_UCAST_EX request). The answer
+        /// lists "ServerName;X;InstanceName;Y;..." entries separated by ";;".
         /// </summary>
-        public static SqlServerVersion ToSqlServerVersion(string productVersion)
+        private static List<string> DiscoverInstances(string hostName)
+        {
+            var result = new List<string>();
+            try
+            {
+                using (var client = new UdpClient())
+                {
+                    client.Client.ReceiveTimeout = BrowserTimeoutMilliseconds;
+                    client.Connect(hostName, SqlBrowserPort);
+                    client.Send(new byte[] { 0x03 }, 1);
+                    System.Net.IPEndPoint remote = null;
+                    var response = client.Receive(ref remote);
+                    // The answer starts with 0x05 and a two-byte length.
+                    var text = response.Length > 3 ? Encoding.ASCII.GetString(response, 3, response.Length - 3) : string.Empty;
+                    result.AddRange(ParseBrowserResponse(text));
+                }
+            }
+            catch (SocketException e)
+            {
+                Logger.Debug("SQL Server Browser on '{0}' does not answer ({1}); reading the default instance", hostName, e.Message);
+            }
+
+            if (!result.Any())
+            {
+                result.Add(DefaultInstanceName);
+            }
+
+            return result;
+        }
+
+        internal static IEnumerable<string> ParseBrowserResponse(string text)
+        {
+            foreach (var entry in text.Split(new[] { ";;" }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var parts = entry.Split(';');
+                for (int i = 0; i + 1 < parts.Length; i += 2)
+                {
+                    if (string.Equals(parts[i], "InstanceName", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(parts[i + 1]))
+                    {
+                        yield return parts[i + 1];
+                    }
+                }
+            }
+        }
+
+        internal static string BuildConnectionString(string address, string instanceName, MetadataCredentials metadataCredentials, string initialDatabase)
+        {
+            var builder = new SqlConnectionStringBuilder
+            {
+                DataSource = string.IsNullOrEmpty(instanceName) || string.Equals(instanceName, DefaultInstanceName, StringComparison.OrdinalIgnoreCase)
+                    ? address
+                    : address + "\\" + instanceName,
+                ConnectTimeout = ConnectTimeoutSeconds,
+                ApplicationName = "Core metadata"
+            };
+
+            if (!string.IsNullOrEmpty(initialDatabase))
+            {
+                builder.InitialCatalog = initialDatabase;
+            }
+
+            bool useWindowsAuthentication;
+            var credentials = SelectCredentials(instanceName, metadataCredentials, out useWindowsAuthentication);
+            if (useWindowsAuthentication || credentials == null || string.IsNullOrEmpty(credentials.UserName) || credentials.UserName.Contains("\\") || credentials.UserName.Contains("@"))
+            {
+                builder.IntegratedSecurity = true;
+            }
+            else
+            {
+                builder.UserID = credentials.UserName;
+                builder.Password = credentials.PasswordDecrypted ?? credentials.Password;
+            }
+
+            return builder.ConnectionString;
+        }
+
+        private static BaseCredentials SelectCredentials(string instanceName, MetadataCredentials metadataCredentials, out bool useWindowsAuthentication)
+        {
+            useWindowsAuthentication = false;
+            if (metadataCredentials == null)
+            {
+                return null;
+            }
+
+            var name = string.IsNullOrEmpty(instanceName) ? DefaultInstanceName : instanceName;
+            var instanceCredentials = metadataCredentials.SqlCredentials == null || metadataCredentials.SqlCredentials.InstancesCredentials == null
+                ? null
+                : metadataCredentials.SqlCredentials.InstancesCredentials.FirstOrDefault(c => string.Equals(c.InstanceName, name, StringComparison.OrdinalIgnoreCase));
+            if (instanceCredentials != null)
+            {
+                useWindowsAuthentication = instanceCredentials.UseWindowsAuthentication;
+                return instanceCredentials;
+            }
+
+            return metadataCredentials.DefaultCredentials ?? metadataCredentials;
+        }
+
+        private static SqlServerVersion ToSqlServerVersion(string productVersion)
         {
             Version version;
             if (string.IsNullOrEmpty(productVersion) || !Version.TryParse(productVersion, out version))
@@ -211,9 +264,21 @@ namespace Replay.Core.Implementation.ApplicationSupport
                 return SqlServerVersion.Unknown;
             }
 
-            // 10.50 is SQL Server 2008 R2; the other versions count in tens (9 = 2005 = 90, 13 = 2016 = 130).
-            var value = version.Major == 10 && version.Minor >= 50 ? 105 : version.Major * 10;
-            return Enum.IsDefined(typeof(SqlServerVersion), value) ? (SqlServerVersion)value : SqlServerVersion.Unknown;
+            switch (version.Major)
+            {
+                case 9:
+                    return SqlServerVersion.Sql2005;
+                case 10:
+                    return version.Minor >= 50 ? SqlServerVersion.Sql2008R2 : SqlServerVersion.Sql2008;
+                case 11:
+                    return SqlServerVersion.Sql2012;
+                case 12:
+                    return SqlServerVersion.Sql2014;
+                case 13:
+                    return SqlServerVersion.Sql2016;
+                default:
+                    return version.Major > 13 ? SqlServerVersion.Sql2017 : SqlServerVersion.Unknown;
+            }
         }
     }
 }

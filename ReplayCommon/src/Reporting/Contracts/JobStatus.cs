@@ -46,10 +46,10 @@ namespace Replay.Reporting.Contracts
         Canceled = 11,
 
         /// <summary>
-        /// The job finished, but what it checked was found faulty (a check job's "passed with a finding").
+        /// The job has done its work and runs the callbacks registered for its completion.
         /// </summary>
         [EnumMember]
-        Warning = 12,
+        ExecutingCompletionCallbacks = 12,
 
         Succeeded = Success,
         Completed = Success,
@@ -69,7 +69,48 @@ namespace Replay.Reporting.Contracts
         RequestedToStart = Queued,
         None = NotStarted,
         Undefined = NotStarted,
+        JobRunning = Running,
+
+        /// <summary>
+        /// A cancel was asked and the job is winding down.
+        /// </summary>
+        Canceling = CancellationInProgress,
+
+        /// <summary>
+        /// A pause was asked; the job stops before its next piece of work.
+        /// </summary>
+        [EnumMember]
+        Pausing = 12,
+
+        /// <summary>
+        /// The job stopped because what it worked on went away (e.g. its mounted volume).
+        /// </summary>
+        [EnumMember]
+        Interrupted = 13,
+
+        /// <summary>
+        /// The job ended, but some of its parts failed.
+        /// </summary>
+        [EnumMember]
+        CompletedWithErrors = 14,
+
+        /// <summary>
+        /// The work is planned and about to start.
+        /// </summary>
+        [EnumMember]
+        ToDo = 15,
+        Transferring = Running,
+        Verifying = Running,
+        WaitingForUserIntervention = Blocked,
+        WaitingForChildJobs = Pending,
+        Unknown = NotStarted,
         FinishedFailed = Failed,
-        CancellationRequested = CancellationInProgress
+        CancellationRequested = CancellationInProgress,
+
+        /// <summary>
+        /// The job finished, but what it checked was found faulty (a check job's "passed with a finding").
+        /// </summary>
+        [EnumMember]
+        Warning = 16
     }
 }

@@ -24,6 +24,8 @@ namespace Replay.Core.Contracts.Repositories
             AllocatedSectors = statistics.AllocatedSectors;
             SectorSize = statistics.SectorSize;
             TotalRecords = statistics.TotalRecords;
+            AllocatedRecords = statistics.AllocatedRecords;
+            FileSystemDeviceId = statistics.FileSystemDeviceId;
             TotalSize = statistics.TotalSectors * statistics.SectorSize;
             UsedSize = statistics.AllocatedSectors * statistics.SectorSize;
             FreeSize = TotalSize - UsedSize;
@@ -49,5 +51,17 @@ namespace Replay.Core.Contracts.Repositories
 
         [DataMember]
         public ulong TotalRecords { get; set; }
+
+        /// <summary>
+        /// Gets or sets the records of the file that are in use (the highest record id handed out).
+        /// </summary>
+        [DataMember]
+        public ulong AllocatedRecords { get; set; }
+
+        /// <summary>
+        /// Gets or sets the device id of the file system of the dedupe volume that the file holds.
+        /// </summary>
+        [DataMember]
+        public ushort FileSystemDeviceId { get; set; }
     }
 }
