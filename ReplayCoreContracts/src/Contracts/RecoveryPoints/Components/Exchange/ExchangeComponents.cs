@@ -27,6 +27,12 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Exchange
         public RecoveryPointComponentStates CheckState { get; set; }
 
         /// <summary>
+        /// Set when the machine's automatic Exchange checks are off, so the recovery point is not checked.
+        /// </summary>
+        [DataMember]
+        public bool CheckingDisabled { get; set; }
+
+        /// <summary>
         /// The version of the Exchange server whose databases are on the volume image.
         /// </summary>
         [DataMember]

@@ -12,14 +12,11 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Exchange
         {
         }
 
-        public NightlyChecksumCheckSkippedEventDetailsInfo(IProtectedAgent agent, string reason)
+        public NightlyChecksumCheckSkippedEventDetailsInfo(Guid agentId, string reason)
         {
-            Agent = agent;
+            AgentIds = new AgentIdsCollection { agentId };
             Reason = reason;
         }
-
-        [DataMember]
-        public IProtectedAgent Agent { get; set; }
 
         [DataMember]
         public string Reason { get; set; }
