@@ -31,7 +31,7 @@ namespace Replay.Core.Contracts.VSphere
         /// How many streams a transfer of one of the server's virtual machines may use.
         /// </summary>
         [DataMember]
-        public int MaxConcurrentStreams { get; set; }
+        public uint MaxConcurrentStreams { get; set; }
 
         /// <summary>
         /// Inventory objects whose new virtual machines are protected automatically.
@@ -44,6 +44,12 @@ namespace Replay.Core.Contracts.VSphere
         /// </summary>
         [DataMember]
         public ProtectionPauseConfiguration AutoProtectedPauseConfiguration { get; set; }
+
+        /// <summary>
+        /// The transfer schedule that the virtual machines protected automatically get; null keeps the server's own protection groups.
+        /// </summary>
+        [DataMember]
+        public Replay.Core.Contracts.Transfer.TransferSchedule.TransferScheduleConfiguration AutoProtectedTransferScheduleConfiguration { get; set; }
 
         /// <summary>
         /// Adds the virtual machine's uuid to the ignored virtual machines of every auto-protected object, so that
