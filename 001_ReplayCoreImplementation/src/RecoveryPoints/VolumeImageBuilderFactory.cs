@@ -8,7 +8,6 @@ using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
 using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent.O3E.Phantom;
-using Replay.Core.Contracts.Transfer.Restart;
 using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E;
 using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E.DR;
 using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E.Phantom;

@@ -96,6 +96,7 @@ namespace Replay.Core.Contracts.O3E.Phantom
         IImplementationDependentVolumeSnapshotBuilder CreateVolumeSnapshotBuilder(VolumeImageBuilderParameters builderParameters);
         IImplementationDependentVolumeSnapshotBuilderDirectToTarget CreateDirectToTargetVolumeSnapshotBuilder(VolumeImageBuilderParametersDirectToTarget builderParameters);
         IImplementationDependentVolumeSnapshotRawBuilder CreateVolumeSnapshotRawBuilder(VolumeImageBuilderParameters builderParameters, bool createInStagingArea);
+        Replay.Core.Contracts.RecoveryPoints.ImplementationDependent.O3E.Phantom.IO3EOnlyDirectVolumeSnapshotRawBuilder CreateRawVolumeImageBuilderO3EDirectReplication(VolumeImageBuilderParameters builderParameters);
         void NotifySnapshotDeletionStarted();
         void NotifySnapshotDeletionFinished();
         string GetAgentDisplayName(Guid agentId);
