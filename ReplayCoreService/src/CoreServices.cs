@@ -121,6 +121,12 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointsCheckHelper), typeof(Implementation.RecoveryPoints.RecoveryPointsCheckHelper));
             // P5: the mounts of volume images that the database checks (Exchange, SQL) open and close.
             container.RegisterType(typeof(Implementation.DatabaseChecks.ICheckJobHelperFactory), typeof(Implementation.DatabaseChecks.CheckJobHelperFactory));
+            // P5: the builders of volume images (backups, imports), the selection of complete recovery points, the plan of
+            // repository optimisation, the merger of rolled-up volume images.
+            container.RegisterType(typeof(Contracts.RecoveryPoints.IVolumeImageBuilderFactory), typeof(Implementation.RecoveryPoints.VolumeImageBuilderFactory));
+            container.RegisterType(typeof(Contracts.RecoveryPoints.ICompleteRecoveryPointsSelector), typeof(Implementation.RecoveryPoints.CompleteRecoveryPointsSelector));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.RepositoryOptimization.IOptimizationPlanBuilder), typeof(Implementation.RecoveryPoints.RepositoryOptimization.OptimizationPlanBuilder));
+            container.RegisterType(typeof(Contracts.RecoveryPoints.ImplementationDependent.IVolumeImagesMerger), typeof(Implementation.Rollup.VolumeImagesMerger));
             // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
             container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
