@@ -33,6 +33,14 @@ namespace Replay.Core.Implementation.Diagnostics.Jobs
         {
         }
 
+        /// <summary>
+        /// The constructor only accepts a CollectDiagnosticInfoJobRequest, so this cast holds.
+        /// </summary>
+        public new CollectDiagnosticInfoJobRequest Request
+        {
+            get { return (CollectDiagnosticInfoJobRequest)base.Request; }
+        }
+
         [ExternalDependency]
         public IBackgroundJobInstanceBuilder BackgroundJobInstanceBuilder { get; set; }
 

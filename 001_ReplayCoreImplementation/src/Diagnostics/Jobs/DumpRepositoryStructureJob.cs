@@ -30,6 +30,14 @@ namespace Replay.Core.Implementation.Diagnostics.Jobs
         {
         }
 
+        /// <summary>
+        /// The constructor only accepts a DumpRepositoryStructureJobRequest, so this cast holds.
+        /// </summary>
+        public new DumpRepositoryStructureJobRequest Request
+        {
+            get { return (DumpRepositoryStructureJobRequest)base.Request; }
+        }
+
         protected override Action JobActionInternal
         {
             get { return DumpRepositories; }
