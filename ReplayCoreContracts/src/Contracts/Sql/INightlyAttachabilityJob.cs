@@ -5,8 +5,7 @@ namespace Replay.Core.Contracts.Sql
     /// <summary>
     /// The nightly job that checks the attachability of the last recovery point of each machine.
     /// </summary>
-    public interface INightlyAttachabilityJob : IParentBackgroundJob
+    public interface INightlyAttachabilityJob : IParentAttachabilityJob
     {
-        bool IsAgentSideAttachabilityEnabled { get; }
     }
 }

@@ -5,8 +5,7 @@ namespace Replay.Core.Contracts.Sql
     /// <summary>
     /// The job that checks that the SQL Server databases of a recovery point attach.
     /// </summary>
-    public interface IRecoveryPointAttachabilityJob : IParentBackgroundJob
+    public interface IRecoveryPointAttachabilityJob : IParentAttachabilityJob
     {
-        bool IsAgentSideAttachabilityEnabled { get; }
     }
 }
