@@ -35,6 +35,18 @@ namespace Replay.Common.Contracts.Virtualization.ESXi
         [DataMember]
         public bool IsPoweredOn { get; set; }
 
+        /// <summary>
+        /// The machine is suspended (its power state is "suspended").
+        /// </summary>
+        [DataMember]
+        public bool IsPaused { get; set; }
+
+        /// <summary>
+        /// Bytes the machine's files take on its datastores (committed and uncommitted).
+        /// </summary>
+        [DataMember]
+        public ulong Size { get; set; }
+
         [DataMember]
         public EsxVirtualMachineLocation Location { get; set; }
     }
