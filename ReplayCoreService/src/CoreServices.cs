@@ -231,12 +231,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetrieverFactory), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetrieverFactory));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetriever), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetriever));
             container.RegisterType(typeof(Contracts.BackgroundJobs.ILimitedJobEligibilityValidator), typeof(Implementation.BackgroundJobs.LimitedJobEligibilityValidator));
-            // P2: events (the store of raised events, its alerting settings and latest-events buffer) and the alert
-            // notifiers that need no templated texts (SNMP traps, syslog, Windows event log).
-            // EventGenerator, EmailsService (through the event factory's ITemplatedMessagesBuilder, which needs
-            // IRepositoriesProvider) and SnmpService (its agent needs IMetadataCacheService) start once those are registered.
+            // P2: events (the store of raised events with its alerting settings and latest-events buffer, the texts of
+            // event templates, the generator that hands raised events to the store), e-mail sending, the nightly jobs,
+            // and the alert notifiers (e-mail, SNMP traps, syslog, Windows event log). SnmpService (its agent needs
+            // IMetadataCacheService) and so AlertsNotificationService start once that is registered.
             host.AddService(typeof(Implementation.Events.EventsService));
-            container.RegisterType(typeof(Contracts.Events.ITemplatedMessagesBuilder), typeof(Implementation.Events.TemplatedMessagesBuilder));
+            host.AddService(typeof(Implementation.Events.TemplatedMessagesBuilder));
+            host.AddService(typeof(Implementation.Events.EventGenerator));
+            host.AddService(typeof(Implementation.Emails.EmailsService));
+            host.AddService(typeof(Implementation.NightlyJobs.NightlyJobsService));
+            container.RegisterType(typeof(Contracts.Events.Notificators.IEmailNotificator), typeof(Implementation.Events.Notificators.EmailNotificator));
             container.RegisterType(typeof(Contracts.Events.Notificators.ISnmpNotificator), typeof(Implementation.Events.Notificators.SnmpNotificator));
             container.RegisterType(typeof(Contracts.Events.Notificators.ISyslogNotificator), typeof(Implementation.Events.Notificators.SyslogNotificator));
             container.RegisterType(typeof(Contracts.Events.Notificators.IWindowsEventLogNotificator), typeof(Implementation.Events.Notificators.WindowsEventLogNotificator));
