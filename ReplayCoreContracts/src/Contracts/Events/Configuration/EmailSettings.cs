@@ -8,9 +8,9 @@ namespace Replay.Core.Contracts.Events.Configuration
     [DataContract(Namespace = "http://replay.com/events/configuration")]
     public class EmailSettings
     {
-        public const string DefaultSubjectTemplate = "$CoreName$ $Level$: $Message$";
+        public const string DefaultSubjectTemplate = "<hostName> <level>: <message>";
 
-        public const string DefaultBodyTemplate = "Core: $CoreName$\r\nDate/Time: $Date$\r\nLevel: $Level$\r\nMessage: $Message$\r\nDescription: $Description$";
+        public const string DefaultBodyTemplate = "Core: <hostName>\r\nDate/Time: <localTimestamp>\r\nLevel: <level>\r\nMessage: <message>\r\nDescription: <description>";
 
         public EmailSettings()
         {
