@@ -47,9 +47,9 @@ namespace Replay.Core.Implementation.BackgroundJobs
 		{
 			base.Initialize();
 
-			// Each property yields a non-empty group of rules for one job type, keyed by the first
-			// rule's ForType. An empty group makes First throw, and two groups for the same type
-			// make ToDictionary throw, so Initialize fails in either case.
+			// Each property yields a group of rules for one job type, keyed by the first rule's
+			// ForType. A job type that adds no conflicts of its own (an empty group) gets no entry;
+			// two groups for the same type make ToDictionary throw, so Initialize fails then.
 			_storage = new[]
 						{
 							this.BackgroundJob,
@@ -95,6 +95,7 @@ namespace Replay.Core.Implementation.BackgroundJobs
 							this.StorageProvisioningJob,
 							this.RestoreProvisioningJob
 						}
+						.Where(rules => rules.Any())
 						.ToDictionary(
 								rules => rules.First().ForType,
 								rules => (Func<IBackgroundJob, Func<IBackgroundJob, JobsCompatibilityInfo>>)(
