@@ -125,6 +125,16 @@ namespace Replay.Core.Service
             // P6: the rollback service (restores of recovery points to machines and recovery consoles); to become
             // host.AddService once IBackgroundJobService (P2) and IAgentClientFactory (P1) are registered.
             container.RegisterType(typeof(Contracts.Rollback.IRollbackService), typeof(Implementation.Rollback.RollbackService));
+            // P6: the transfer queue's helpers (promotion of a queued transfer, request conversion, event details) and
+            // the scheduled transfers' request factory.
+            container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.IPromotingStateMachine), typeof(Implementation.Transfer.Queuing.Implementation.PromotingStateMachine));
+            container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.ITransferRequestConverter), typeof(Implementation.Transfer.Queuing.Implementation.TransferRequestConverter));
+            container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.ITransferRequestEventDetailInfoSelector), typeof(Implementation.Transfer.Queuing.Implementation.TransferRequestEventDetailInfoSelector));
+            container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.ITransferRequestsFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.TransferRequestsFactory));
+            // P6: the transfer scheduler and the transfers communicator; to become host.AddService once ITransferQueueService,
+            // ITransferRequester (waiting on the job classes the queue names) and IApplicationScheduler are registered.
+            container.RegisterType(typeof(Implementation.Transfer.Scheduling.ITransferScheduler), typeof(Implementation.Transfer.Scheduling.TransferScheduler));
+            container.RegisterType(typeof(Contracts.Transfer.ITransfersCommunicator), typeof(Implementation.Transfer.TransfersCommunicator));
 
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
