@@ -12,5 +12,10 @@ namespace Replay.Core.Contracts.Transfer
         public TransferExceptionCollection() { }
 
         public TransferExceptionCollection(IEnumerable<WCFClientBase.EncapsulatedException> collection) : base(collection) { }
+
+        /// <summary>
+        /// Adds an exception, wrapped so that it can be sent to the client.
+        /// </summary>
+        public void Add(Exception exception) { Add(new WCFClientBase.EncapsulatedException(exception)); }
     }
 }

@@ -206,7 +206,7 @@ namespace Replay.Core.Implementation.Transfer.Queuing.Implementation
 				{
 					// Only unforced entries without log truncation targets are removed. Forced and
 					// log-truncation transfers stay queued.
-					var entry = _pendingEntries.FirstOrDefault(e => !e.Request.IsForced && e.Request.LogTruncationTargets == LogTruncationTargets.None && IsSuspectInRelevanceFor(transferRequest)(e));
+					var entry = _pendingEntries.FirstOrDefault(e => !e.Request.IsForced && e.Request.LogTruncationTargets == Common.Contracts.Transfer.TargetComponentTypes.None && IsSuspectInRelevanceFor(transferRequest)(e));
 					if (entry != null)
 					{
 						_pendingEntries.Remove(entry);

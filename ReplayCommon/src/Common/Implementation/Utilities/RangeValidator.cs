@@ -13,7 +13,7 @@ namespace Replay.Common.Implementation.Utilities
         /// <summary>
         /// Throws unless minimum &lt;= value &lt;= maximum.
         /// </summary>
-        public static void CheckInRange<T>(T value, T minimum, T maximum, string name)
+        public static void CheckInRange<T>(this T value, T minimum, T maximum, string name)
             where T : IComparable<T>
         {
             if (value.CompareTo(minimum) < 0 || value.CompareTo(maximum) > 0)

@@ -49,5 +49,11 @@ namespace Replay.Core.Contracts.HyperV.SettingsConfiguration
 
         [DataMember(Name = "autoProtectedTransferScheduleConfiguration")]
         public TransferScheduleConfiguration AutoProtectedTransferScheduleConfiguration { get; set; }
+
+        /// <summary>
+        /// How many virtual machines of the server may transfer at once.
+        /// </summary>
+        [DataMember(Name = "maxConcurrentHyperVTransfers")]
+        public uint MaxConcurrentHyperVTransfers { get; set; }
     }
 }

@@ -9,6 +9,29 @@ namespace Replay.Common.Implementation.Utilities.CollectionAlgorithms
     /// </summary>
     public static class CollectionExtensions
     {
+        /// <summary>
+        /// Runs the action on each item as the sequence is read and passes the item on (the items
+        /// themselves, changed by the action).
+        /// </summary>
+        public static IEnumerable<T> Apply<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            if (source == null)
+            {
+                throw new ArgumentNullException(nameof(source));
+            }
+
+            if (action == null)
+            {
+                throw new ArgumentNullException(nameof(action));
+            }
+
+            return source.Select(item =>
+            {
+                action(item);
+                return item;
+            });
+        }
+
         /// <summary>Runs the action on every item, in order.</summary>
         public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
         {

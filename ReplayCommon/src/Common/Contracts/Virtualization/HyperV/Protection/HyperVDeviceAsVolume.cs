@@ -29,5 +29,11 @@ namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
 
         [DataMember(Name = "virtualDiskFormat")]
         public VirtualHardDiskFormat VirtualDiskFormat { get; set; }
+
+        /// <summary>
+        /// The signature of the virtual disk that holds the volume (machines whose disks share a signature share the disk).
+        /// </summary>
+        [DataMember(Name = "diskSignature")]
+        public string DiskSignature { get; set; }
     }
 }
