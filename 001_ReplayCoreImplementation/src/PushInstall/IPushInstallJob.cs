@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Clusters;
 
-namespace Replay.Core.Contracts.PushInstall
+namespace Replay.Core.Implementation.PushInstall
 {
     public interface IPushInstallJob : IParentBackgroundJob
     {
