@@ -29,6 +29,8 @@ namespace Replay.Core.Service
             // P1: the Core's own settings (display name, clean-stop tracking) and metadata (its id kept in the configuration).
             host.AddService(typeof(Replay.Core.Implementation.Cores.CoreSettingsService));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Metadata.CoreMetadataService));
+            // P1: this machine's common metadata, and the application components and volume groups read from a machine's metadata.
+            container.RegisterType(typeof(Replay.Common.Contracts.Metadata.ICommonMetadataService), typeof(Replay.Core.Implementation.Metadata.CoreCommonMetadataService));
             // P1: agent helpers handed to the agents services, and the Foglight console links.
             container.RegisterType(typeof(Replay.Core.Contracts.Agents.IAgentDiagnosticsService), typeof(Replay.Core.Implementation.Agents.AgentDiagnosticsService));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentDisplayNameComposer), typeof(Replay.Core.Implementation.Agents.AgentDisplayNameComposer));
@@ -38,6 +40,12 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsValidationHelper));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Cache.AgentCacheService));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IBatchProtectionPauseManager), typeof(Replay.Core.Implementation.Agents.BatchProtectionPauseManager));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentsMetadataHelper), typeof(Replay.Core.Implementation.Agents.AgentsMetadataHelper));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentVolumesFiltrationHelper), typeof(Replay.Core.Implementation.Agents.AgentVolumesFiltrationHelper));
+            // P1: SQL Server and Exchange metadata read inside agentless virtual machines (mapped onto their volumes), and SQL connection tests.
+            container.RegisterType(typeof(Replay.Core.Implementation.ApplicationSupport.IRemoteSqlMetadataService), typeof(Replay.Core.Implementation.ApplicationSupport.RemoteSqlMetadataService));
+            container.RegisterType(typeof(Replay.Core.Implementation.ApplicationSupport.IRemoteExchangeMetadataService), typeof(Replay.Core.Implementation.ApplicationSupport.RemoteExchangeMetadataService));
+            container.RegisterType(typeof(Replay.Core.Implementation.ApplicationSupport.IRemoteVolumeMetadataService), typeof(Replay.Core.Implementation.ApplicationSupport.RemoteVolumeMetadataService));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
             // P1: the status summary and dashboards (Core home, system info, events, failed services, per-machine dashboard).
             // To become host.AddService once IEventsService, IRepositoriesProvider, ILocalMountService, ILatestEventsBuffer,
@@ -59,6 +67,13 @@ namespace Replay.Core.Service
             // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
             // temporary local accounts for Replay Engine mounts).
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoryServiceEventsMediator));
+            // P3: the pool of repositories the Core knows (one instance for IRepositoriesStorage and IRepositoriesProvider).
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoriesStorage));
+            // P3: which repositories are being mounted/maintained (one instance: the transfer queue and repository services wait on it).
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoriesMaintenanceManager));
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IDvmRepositoryConfigurationReaderWriter), typeof(Replay.Core.Implementation.Repositories.DvmRepositoryConfigurationReaderWriter));
+            // P3: the check of key names replicated from another Core.
+            container.RegisterType(typeof(Replay.Core.Implementation.Encryption.IReplicatedKeyNamesValidator), typeof(Replay.Core.Implementation.Encryption.ReplicatedKeyNamesValidator));
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
             container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));
@@ -106,11 +121,17 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointsCheckHelper), typeof(Implementation.RecoveryPoints.RecoveryPointsCheckHelper));
             // P5: the mounts of volume images that the database checks (Exchange, SQL) open and close.
             container.RegisterType(typeof(Implementation.DatabaseChecks.ICheckJobHelperFactory), typeof(Implementation.DatabaseChecks.CheckJobHelperFactory));
+            // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
+            container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.Vmdk.IVmdkVirtualDiskFactory), typeof(Common.Implementation.Virtualization.Vmdk.VmdkVirtualDiskFactory));
             container.RegisterType(typeof(Contracts.VSphere.IEsxAgentsService), typeof(Implementation.VSphere.EsxAgentsService));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IVimServiceFactory), typeof(Common.Implementation.Virtualization.VSphereApi.VimServiceFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxConnectionFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxConnectionFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.ESXi.Configuring.IEsxConnectionConfigurationService), typeof(Common.Implementation.Virtualization.ESXi.Configuring.EsxConnectionConfigurationService));
+            container.RegisterType(typeof(Contracts.VSphere.MetadataCaching.IVSphereMetadataCachingService), typeof(Implementation.VSphere.MetadataCaching.VSphereMetadataCachingService));
             host.AddService(typeof(Implementation.VSphere.VSphereService));
             // P6: transfer, archive and rollback (the archive's on-disk hash, the hashes of transferred blocks)
             container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IArchiveHashFactory), typeof(Implementation.Backup.DiskHash.Factories.ArchiveHashFactory));
@@ -220,6 +241,15 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetrieverFactory), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetrieverFactory));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetriever), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetriever));
             container.RegisterType(typeof(Contracts.BackgroundJobs.ILimitedJobEligibilityValidator), typeof(Implementation.BackgroundJobs.LimitedJobEligibilityValidator));
+            // P2: events (the store of raised events, its alerting settings and latest-events buffer) and the alert
+            // notifiers that need no templated texts (SNMP traps, syslog, Windows event log).
+            // EventGenerator, EmailsService (through the event factory's ITemplatedMessagesBuilder, which needs
+            // IRepositoriesProvider) and SnmpService (its agent needs IMetadataCacheService) start once those are registered.
+            host.AddService(typeof(Implementation.Events.EventsService));
+            container.RegisterType(typeof(Contracts.Events.ITemplatedMessagesBuilder), typeof(Implementation.Events.TemplatedMessagesBuilder));
+            container.RegisterType(typeof(Contracts.Events.Notificators.ISnmpNotificator), typeof(Implementation.Events.Notificators.SnmpNotificator));
+            container.RegisterType(typeof(Contracts.Events.Notificators.ISyslogNotificator), typeof(Implementation.Events.Notificators.SyslogNotificator));
+            container.RegisterType(typeof(Contracts.Events.Notificators.IWindowsEventLogNotificator), typeof(Implementation.Events.Notificators.WindowsEventLogNotificator));
 
             // P8: network names, Hyper-V WMI connections and failover clusters, the SQLite database clients.
             container.RegisterType(typeof(Common.Implementation.Utilities.INetworkHelper), typeof(Common.Implementation.Utilities.NetworkHelper));
@@ -244,6 +274,14 @@ namespace Replay.Core.Service
             // P8: the RAM checks of an export by target kind (VMware Workstation, ESXi, Hyper-V host memory).
             container.RegisterType(typeof(Contracts.Export.IExportingAgentRamValidatorStorage), typeof(Implementation.Export.Validation.ExportingAgentRam.ExportingAgentRamValidatorStorage));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
+            // P8: export queue entries (one per export request) and the virtual standby targets (Hyper-V host, ESXi server) by location.
+            container.RegisterType(typeof(Contracts.Export.IExportQueueEntryFactory), typeof(Implementation.Export.ExportQueueEntryFactory));
+            container.RegisterType(typeof(Contracts.Export.VirtualStandbyTarget.IVirtualStandbyTargetFactory), typeof(Implementation.Export.VirtualStandbyTarget.VirtualStandbyTargetFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVWmiVirtualMachineFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVWmiVirtualMachineFactory));
+            // P8: to become host.AddService once their parameters are registered: Implementation.HyperV.HyperVService (INightlyJobsService,
+            // IEventGenerator), Implementation.Export.ExportQueueService (IRepositoriesMaintenanceManager, ICloudVirtualMachineDeploymentValidationHelper,
+            // IRepositoriesProvider, IManagementCertificatesStorageService), Implementation.Export.ExportSchedulerService (IFreeSpaceRetrieverFactory,
+            // IEventGenerator, ILocalMountService, IManagementCertificatesStorageService).
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
@@ -264,6 +302,36 @@ namespace Replay.Core.Service
             // P11: the mount point a local path lies on, and the check that a path is reachable and writable.
             container.RegisterType(typeof(Implementation.Utilities.Storage.IMountPointSelectorService), typeof(Implementation.Utilities.Storage.MountPointSelectorService));
             container.RegisterType(typeof(Implementation.Utilities.Storage.IPathAccessibilityValidatorFactory), typeof(Implementation.Utilities.Storage.PathAccessibilityValidatorFactory));
+            // P10: the entries of the Exchange checksum and mountability check queues and of the Oracle log truncation queue.
+            container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueEntryFactory), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueEntryFactory));
+            container.RegisterType(typeof(Contracts.Exchange.MountabilityChecks.IMountabilityCheckQueueEntryFactory), typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueEntryFactory));
+            container.RegisterType(typeof(Contracts.Oracle.LogTruncation.IOracleLogTruncationQueueEntryFactory), typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueEntryFactory));
+            container.RegisterType(typeof(Contracts.Oracle.IntegrityCheck.IOracleIntegrityCheckQueueEntryFactory), typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueEntryFactory));
+            // P10: the mailbox restore host's checker of Exchange databases, the start and stop of Exchange services through the agent,
+            // and the mounts of the recovery point volumes that hold an opened Exchange database.
+            container.RegisterType(typeof(Implementation.Exchange.MountabilityChecks.IExchangeMountCheckerFactory), typeof(Implementation.Exchange.MountabilityChecks.ExchangeMountCheckerFactory));
+            container.RegisterType(typeof(Implementation.Exchange.IExchangeServerCommandExecutor), typeof(Implementation.Exchange.ExchangeServerCommandExecutor));
+            container.RegisterType(typeof(Contracts.MailboxRestore.IDatabaseMountService), typeof(Implementation.MailboxRestore.DatabaseMountService));
+            // P10: the SQL Server metadata of an agentless machine's guest, read over a SQL connection (asked for by P1's RemoteVolumeMetadataService).
+            container.RegisterType(typeof(Implementation.ApplicationSupport.IRemoteSqlMetadataService), typeof(Implementation.ApplicationSupport.RemoteSqlMetadataService));
+            // P10: SQL attachability: the checkers of a recovery point and the executors on the Core's SQL instances or on the agent.
+            container.RegisterType(typeof(Implementation.Sql.IRecoveryPointAttachabilityCheckerFactory), typeof(Implementation.Sql.RecoveryPointAttachabilityCheckerFactory));
+            container.RegisterType(typeof(Implementation.Sql.IAttachabilityExecutorFactory), typeof(Implementation.Sql.AttachabilityExecutorFactory));
+            // P10: the connections to SQL Server instances (the Core's own and the agents') and the attach/detach checks on them.
+            container.RegisterType(typeof(Common.Contracts.Sql.ISqlInteractionHelperFactory), typeof(Common.Implementation.Sql.SqlInteractionHelperFactory));
+            container.RegisterType(typeof(Common.Contracts.Sql.ISqlInstancesInteractor), typeof(Common.Implementation.Sql.SqlInstancesInteractor));
+            container.RegisterType(typeof(Common.Contracts.Sql.IDatabaseAttachabilityCheckHelperFactory), typeof(Common.Implementation.Sql.DatabaseAttachabilityCheckHelperFactory));
+            // P10: the SQL service (attachability on demand and nightly, credentials, the Core's SQL instances), limited by the licence.
+            // To become host.AddService once INightlyJobsService, IBackgroundJobService, IRecoveryPointsProvider,
+            // ICompleteRecoveryPointsSelector, IEventGenerator, IAgentsProvider, IRepositoriesMaintenanceManager and IVersionLimitationManager are registered.
+            container.RegisterType(typeof(Contracts.Sql.ISqlService), typeof(Implementation.Sql.LimitedSqlService));
+            // P10: the Exchange checksum and mountability check queues. To become host.AddService once IBackgroundJobService,
+            // IRecoveryPointsProvider and IEventGenerator are registered.
+            container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueService), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueService));
+            container.RegisterType(typeof(Contracts.Exchange.MountabilityChecks.IMountabilityCheckQueueService), typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueService));
+            // P10: the Oracle integrity check (dbv) and archive log truncation queues; to become host.AddService with the Exchange queues.
+            container.RegisterType(typeof(Contracts.Oracle.IntegrityCheck.IOracleIntegrityCheckQueueService), typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueService));
+            container.RegisterType(typeof(Contracts.Oracle.LogTruncation.IOracleLogTruncationQueueService), typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueService));
         }
     }
 }

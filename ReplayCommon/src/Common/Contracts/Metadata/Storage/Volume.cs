@@ -117,6 +117,12 @@ namespace Replay.Common.Contracts.Metadata.Storage
         public bool? IsClean { get; set; }
 
         /// <summary>
+        /// Gets or sets the volume label as the file system knows it.
+        /// </summary>
+        [DataMember]
+        public string Label { get; set; }
+
+        /// <summary>
         /// Gets or sets whether no shadow copy can be taken of the volume.
         /// </summary>
         [DataMember]
@@ -145,5 +151,11 @@ namespace Replay.Common.Contracts.Metadata.Storage
         /// </summary>
         [DataMember]
         public Replay.Common.Contracts.Metadata.Storage.Quota.QuotaSettings Quota { get; set; }
+
+        /// <summary>
+        /// Gets or sets the index of the volume among the volumes of its disk.
+        /// </summary>
+        [DataMember]
+        public uint VolumeIndex { get; set; }
     }
 }
