@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Common.Contracts.Rollback
 {
@@ -14,7 +15,7 @@ namespace Replay.Common.Contracts.Rollback
         public string ExchangeDatabasePath { get; set; }
 
         [DataMember(Name = "exchangeDatabaseVolume")]
-        public string ExchangeDatabaseVolume { get; set; }
+        public VolumeName ExchangeDatabaseVolume { get; set; }
 
         [DataMember(Name = "distinguishedName")]
         public string DistinguishedName { get; set; }

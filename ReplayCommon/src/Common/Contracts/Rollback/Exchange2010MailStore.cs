@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Common.Contracts.Rollback
 {
@@ -14,19 +15,19 @@ namespace Replay.Common.Contracts.Rollback
         public string ExchangeDatabasePath { get; set; }
 
         [DataMember(Name = "exchangeDatabaseVolume")]
-        public string ExchangeDatabaseVolume { get; set; }
+        public VolumeName ExchangeDatabaseVolume { get; set; }
 
         [DataMember(Name = "logFilePath")]
         public string LogFilePath { get; set; }
 
         [DataMember(Name = "logVolume")]
-        public string LogVolume { get; set; }
+        public VolumeName LogVolume { get; set; }
 
         [DataMember(Name = "systemPath")]
         public string SystemPath { get; set; }
 
         [DataMember(Name = "systemVolume")]
-        public string SystemVolume { get; set; }
+        public VolumeName SystemVolume { get; set; }
 
         [DataMember(Name = "distinguishedName")]
         public string DistinguishedName { get; set; }
