@@ -128,31 +128,6 @@ namespace Replay.Core.Implementation.BackupStorage
 
     #endregion
 
-    public class VolumeImageBackupInfo
-    {
-        #region Public Methods
-
-        public VolumeImageBackupInfo()
-        {
-            // Never null, because only this constructor sets it. The registry's Load reads the
-            // Path of the first entry to choose a storage location.
-            VolumePaths = new List<VolumeImageComponentPath>();
-        }
-
-        #endregion Public Methods
-
-        #region Public Properties
-
-        public Guid DriverVolumeId { get; set; }
-
-        public UInt32 EpochNumber { get; set; }
-
-        public VolumeImageBackupSummary VolumeImageBackupSummary { get; set; }
-        public IList<VolumeImageComponentPath> VolumePaths { get; private set; }
-
-        #endregion Public Properties
-    }
-
     /// <summary>
     /// The contract and member names are the serialized format. Renaming them stops existing data
     /// from being read. The data contract serializer does not run the constructor, so
@@ -236,31 +211,5 @@ namespace Replay.Core.Implementation.BackupStorage
         }
 
         #endregion Public Methods
-    }
-
-    public class VolumeImageComponentPath
-    {
-        #region Public Properties
-
-        public BackupVersion BackupVersion { get; set; }
-
-        public Guid CoreId { get; set; }
-
-        public Guid Id { get; set; }
-
-        public UInt32 IncrementalIndex { get; set; }
-
-        public String Path { get; set; }
-
-        public String DataPath { get; set; }
-
-        public String IndexPath { get; set; }
-
-        public Boolean IsComplete { get; set; }
-
-        public VolumeImageComponentPath()
-        {
-        }
-        #endregion Public Properties
     }
 }

@@ -24,6 +24,12 @@ namespace Replay.Core.Implementation.Backup.Reader
         /// </summary>
         void ReadRecord(ulong offset, IBuffer<byte> dataBuffer, uint size, bool dataFileHasMetadata);
 
+        /// <summary>
+        /// The form the archive readers call (BackupFilesReaderWriter, BackupFilesReaderRaw): reads size bytes of the
+        /// record at the offset into the buffer.
+        /// </summary>
+        void ReadRecord(ulong offset, IBuffer<byte> dataBuffer, uint size);
+
         RecordMetadata ReadRecordMetadata(DataFileLocation location);
     }
 

@@ -3,12 +3,14 @@ namespace Replay.Core.Implementation.Backup.Scheduling
     using System;
 
     using Replay.Core.Contracts.Backup;
+    using Replay.Core.Contracts.Backup.Locations;
     using Replay.Core.Contracts.BackgroundJobs;
     using Replay.Core.Contracts.Events;
     using Replay.Core.Contracts.Events.EventDefinitions.ScheduledArchives;
     using Replay.Core.Contracts.RecoveryPoints;
     using Replay.Core.Contracts.Utilities;
     using Replay.Core.Implementation.Scheduling;
+    using Replay.Localization.Base.Contracts;
     using Replay.Logging;
 
     /// <summary>

@@ -11,14 +11,14 @@ namespace Replay.Core.Contracts.Backup
     {
         public BackupManifest()
         {
-            Agents = new List<BackupAgent>();
+            Agents = new BackupAgentCollection();
         }
 
         [DataMember(Name = "info")]
         public BackupInfo Info { get; set; }
 
         [DataMember(Name = "agents")]
-        public List<BackupAgent> Agents { get; set; }
+        public BackupAgentCollection Agents { get; set; }
 
         [DataMember(Name = "segment")]
         public BackupSegmentInfo Segment { get; set; }

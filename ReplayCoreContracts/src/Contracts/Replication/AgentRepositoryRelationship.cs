@@ -16,5 +16,8 @@ namespace Replay.Core.Contracts.Replication
 
         [DataMember(Name = "agentName")]
         public string AgentName { get; set; }
+
+        [DataMember(Name = "repositoryName")]
+        public string RepositoryName { get; set; }
     }
 }
