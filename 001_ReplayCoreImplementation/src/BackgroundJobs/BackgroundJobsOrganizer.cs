@@ -104,12 +104,12 @@ namespace Replay.Core.Implementation.BackgroundJobs
             return RunningJobs.Where(j => IsForAgent(j, agentId)).OfType<T>().ToList();
         }
 
-        public IEnumerable<T> GetActiveJobs<T>()
+        public IList<T> GetActiveJobs<T>()
         {
             return ActiveJobs.OfType<T>().ToList();
         }
 
-        public IEnumerable<T> GetActiveJobs<T>(Guid agentId)
+        public IList<T> GetActiveJobs<T>(Guid agentId)
         {
             return ActiveJobs.Where(j => IsForAgent(j, agentId)).OfType<T>().ToList();
         }

@@ -31,9 +31,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
 
         IEnumerable<T> GetRunningJobs<T>(Guid agentId);
 
-        IEnumerable<T> GetActiveJobs<T>();
+        IList<T> GetActiveJobs<T>();
 
-        IEnumerable<T> GetActiveJobs<T>(Guid agentId);
+        IList<T> GetActiveJobs<T>(Guid agentId);
 
         IBackgroundJob FindById(Guid id, bool considerChildJobs = false);
 
