@@ -67,6 +67,13 @@ namespace Replay.Core.Service
             // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
             // temporary local accounts for Replay Engine mounts).
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoryServiceEventsMediator));
+            // P3: the pool of repositories the Core knows (one instance for IRepositoriesStorage and IRepositoriesProvider).
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoriesStorage));
+            // P3: which repositories are being mounted/maintained (one instance: the transfer queue and repository services wait on it).
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoriesMaintenanceManager));
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IDvmRepositoryConfigurationReaderWriter), typeof(Replay.Core.Implementation.Repositories.DvmRepositoryConfigurationReaderWriter));
+            // P3: the check of key names replicated from another Core.
+            container.RegisterType(typeof(Replay.Core.Implementation.Encryption.IReplicatedKeyNamesValidator), typeof(Replay.Core.Implementation.Encryption.ReplicatedKeyNamesValidator));
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
             container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));
@@ -114,11 +121,17 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointsCheckHelper), typeof(Implementation.RecoveryPoints.RecoveryPointsCheckHelper));
             // P5: the mounts of volume images that the database checks (Exchange, SQL) open and close.
             container.RegisterType(typeof(Implementation.DatabaseChecks.ICheckJobHelperFactory), typeof(Implementation.DatabaseChecks.CheckJobHelperFactory));
+            // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
+            container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
             container.RegisterType(typeof(Common.Contracts.Virtualization.VddkApi.IVddkApiFactory), typeof(Common.VddkApi.Implementation.VddkApiFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxServerFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxServerFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.Vmdk.IVmdkVirtualDiskFactory), typeof(Common.Implementation.Virtualization.Vmdk.VmdkVirtualDiskFactory));
             container.RegisterType(typeof(Contracts.VSphere.IEsxAgentsService), typeof(Implementation.VSphere.EsxAgentsService));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IVimServiceFactory), typeof(Common.Implementation.Virtualization.VSphereApi.VimServiceFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxConnectionFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxConnectionFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.ESXi.Configuring.IEsxConnectionConfigurationService), typeof(Common.Implementation.Virtualization.ESXi.Configuring.EsxConnectionConfigurationService));
+            container.RegisterType(typeof(Contracts.VSphere.MetadataCaching.IVSphereMetadataCachingService), typeof(Implementation.VSphere.MetadataCaching.VSphereMetadataCachingService));
             host.AddService(typeof(Implementation.VSphere.VSphereService));
             // P6: transfer, archive and rollback (the archive's on-disk hash, the hashes of transferred blocks)
             container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IArchiveHashFactory), typeof(Implementation.Backup.DiskHash.Factories.ArchiveHashFactory));
@@ -130,6 +143,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Writer.IDataBlockCacheFactory), typeof(Implementation.Backup.DataBlockCacheFactory));
             container.RegisterType(typeof(Implementation.Transfer.IConfigReadingHelperFactory), typeof(Implementation.Transfer.ConfigReadingHelperFactory));
             container.RegisterType(typeof(Implementation.Rollback.IRemountDatabasesService), typeof(Implementation.Rollback.RemountDatabasesService));
+            // P6: the rollback service (restores of recovery points to machines and recovery consoles); to become
+            // host.AddService once IBackgroundJobService (P2) and IAgentClientFactory (P1) are registered.
+            container.RegisterType(typeof(Contracts.Rollback.IRollbackService), typeof(Implementation.Rollback.RollbackService));
 
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
@@ -215,6 +231,15 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetrieverFactory), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetrieverFactory));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetriever), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetriever));
             container.RegisterType(typeof(Contracts.BackgroundJobs.ILimitedJobEligibilityValidator), typeof(Implementation.BackgroundJobs.LimitedJobEligibilityValidator));
+            // P2: events (the store of raised events, its alerting settings and latest-events buffer) and the alert
+            // notifiers that need no templated texts (SNMP traps, syslog, Windows event log).
+            // EventGenerator, EmailsService (through the event factory's ITemplatedMessagesBuilder, which needs
+            // IRepositoriesProvider) and SnmpService (its agent needs IMetadataCacheService) start once those are registered.
+            host.AddService(typeof(Implementation.Events.EventsService));
+            container.RegisterType(typeof(Contracts.Events.ITemplatedMessagesBuilder), typeof(Implementation.Events.TemplatedMessagesBuilder));
+            container.RegisterType(typeof(Contracts.Events.Notificators.ISnmpNotificator), typeof(Implementation.Events.Notificators.SnmpNotificator));
+            container.RegisterType(typeof(Contracts.Events.Notificators.ISyslogNotificator), typeof(Implementation.Events.Notificators.SyslogNotificator));
+            container.RegisterType(typeof(Contracts.Events.Notificators.IWindowsEventLogNotificator), typeof(Implementation.Events.Notificators.WindowsEventLogNotificator));
 
             // P8: network names, Hyper-V WMI connections and failover clusters, the SQLite database clients.
             container.RegisterType(typeof(Common.Implementation.Utilities.INetworkHelper), typeof(Common.Implementation.Utilities.NetworkHelper));
@@ -239,6 +264,14 @@ namespace Replay.Core.Service
             // P8: the RAM checks of an export by target kind (VMware Workstation, ESXi, Hyper-V host memory).
             container.RegisterType(typeof(Contracts.Export.IExportingAgentRamValidatorStorage), typeof(Implementation.Export.Validation.ExportingAgentRam.ExportingAgentRamValidatorStorage));
             container.RegisterType(typeof(global::DatabaseClient.Contracts.DatabaseClient.IDatabaseClientProvider), typeof(global::DatabaseClient.Implementation.DatabaseClient.DatabaseClientProvider));
+            // P8: export queue entries (one per export request) and the virtual standby targets (Hyper-V host, ESXi server) by location.
+            container.RegisterType(typeof(Contracts.Export.IExportQueueEntryFactory), typeof(Implementation.Export.ExportQueueEntryFactory));
+            container.RegisterType(typeof(Contracts.Export.VirtualStandbyTarget.IVirtualStandbyTargetFactory), typeof(Implementation.Export.VirtualStandbyTarget.VirtualStandbyTargetFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVWmiVirtualMachineFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVWmiVirtualMachineFactory));
+            // P8: to become host.AddService once their parameters are registered: Implementation.HyperV.HyperVService (INightlyJobsService,
+            // IEventGenerator), Implementation.Export.ExportQueueService (IRepositoriesMaintenanceManager, ICloudVirtualMachineDeploymentValidationHelper,
+            // IRepositoriesProvider, IManagementCertificatesStorageService), Implementation.Export.ExportSchedulerService (IFreeSpaceRetrieverFactory,
+            // IEventGenerator, ILocalMountService, IManagementCertificatesStorageService).
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
