@@ -16,6 +16,8 @@ namespace Replay.Core.Contracts.HyperV.Agents
     {
         void RemovePairedAgentsSettings(IEnumerable<Guid> agentIds);
 
+        IEnumerable<Guid> GetPairedAgentIds();
+
         void CleanOrphanedRegistryKeys();
 
         HyperVOrphanedRegistryKeysCleanStatus GetRegistryCleanStatus();

@@ -27,6 +27,7 @@ namespace Replay.Core.Contracts.Metadata.Cache
 {
     public interface IMetadataCacheService
     {
+        MetadataCacheServiceConfiguration ReadConfiguration();
         event EventHandler<MetadataCacheServiceEventArgs> MetadataChanged;
         event EventHandler<MetadataCacheServiceEventArgs> MetadataCacheUpdated;
         event EventHandler<MetadataCacheServiceEventArgs> MetadataCacheUpdateFailed;
