@@ -41,6 +41,8 @@ namespace Replay.Core.Contracts.Agents
         public AgentDescriptor Clone() { return (AgentDescriptor)MemberwiseClone(); }
 
         public AgentDescriptor CloneWithoutCredentials() { var clone = Clone(); clone.Credentials = null; clone.MetadataCredentials = null; return clone; }
+        /// <summary>A copy that differs only in the host of its address (e.g. a virtual machine moved to another cluster node).</summary>
+        public AgentDescriptor CloneWithNewHostName(string hostName) { var clone = Clone(); clone.HostName = hostName; clone.HostUri = HostUri == null ? null : new UriBuilder(HostUri) { Host = hostName }.Uri; return clone; }
 
         [DataMember(Name = "credentials")]
         public AgentCredentials Credentials { get; set; }

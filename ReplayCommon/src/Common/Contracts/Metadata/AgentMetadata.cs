@@ -77,6 +77,12 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "volumes")]
         public VolumesCollection Volumes { get; set; }
 
+        /// <summary>
+        /// The servers that hold the machine's remote (SMB) virtual disks (Hyper-V virtual machines).
+        /// </summary>
+        [DataMember(Name = "relatedRemoteServers")]
+        public Replay.Common.Contracts.CollectionDataContracts.StringCollection RelatedRemoteServers { get; set; }
+
         [DataMember(Name = "clusterMetadata")]
         public ClusterMetadata ClusterMetadata { get; set; }
 

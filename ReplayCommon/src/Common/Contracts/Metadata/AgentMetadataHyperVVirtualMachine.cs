@@ -37,12 +37,6 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "integrationServicesOk")]
         public bool IntegrationServicesOk { get; set; }
 
-        /// <summary>
-        /// The servers that hold the machine's remote (SMB) virtual disks.
-        /// </summary>
-        [DataMember(Name = "relatedRemoteServers")]
-        public StringCollection RelatedRemoteServers { get; set; }
-
         [DataMember(Name = "osCaption")]
         public string OSCaption { get; set; }
 
