@@ -37,5 +37,6 @@ namespace Replay.Core.Contracts.Agents
         AgentPairingSettings GetAgentPairingSettings(Uri hostUri, AgentCredentials credentials);
         bool IsClusterAddressAgent(AgentDescriptor agentDescriptor);
         Guid VerifyConnect(AgentDescriptor agentDescriptor, bool useNtlm, CancellationToken cancellationToken);
+        AgentPairingCheckResult CheckAgentPairing(AgentDescriptor agentDescriptor, CancellationToken cancellationToken);
     }
 }

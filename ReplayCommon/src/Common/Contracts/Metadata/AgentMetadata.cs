@@ -31,8 +31,6 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "disks")]
         public Replay.Common.Contracts.Metadata.Storage.DisksCollection Disks { get; set; }
 
-        [DataMember(Name = "agentId")]
-        public Guid AgentId { get; set; }
 
         [DataMember(Name = "fullyQualifiedDomainName")]
         public string FullyQualifiedDomainName { get; set; }
@@ -74,8 +72,6 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "virtualMachineType")]
         public VirtualMachineType VirtualMachineType { get; set; }
 
-        [DataMember(Name = "volumes")]
-        public VolumesCollection Volumes { get; set; }
 
         /// <summary>
         /// The servers that hold the machine's remote (SMB) virtual disks (Hyper-V virtual machines).

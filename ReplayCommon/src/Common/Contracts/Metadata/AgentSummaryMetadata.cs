@@ -35,8 +35,6 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "exchangeMetadata")]
         public Exchange.ExchangeMetadata ExchangeMetadata { get; set; }
 
-        [DataMember(Name = "agentId")]
-        public Guid AgentId { get; set; }
 
         [DataMember(Name = "hostName")]
         public string HostName { get; set; }
@@ -50,8 +48,6 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "isSqlServerInstalled")]
         public bool IsSqlServerInstalled { get; set; }
 
-        [DataMember(Name = "volumes")]
-        public VolumesCollection Volumes { get; set; }
 
         [DataMember(Name = "sqlSummaryMetadata")]
         public Sql.SqlSummaryMetadata SqlSummaryMetadata { get; set; }

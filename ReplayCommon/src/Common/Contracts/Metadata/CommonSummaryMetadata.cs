@@ -7,5 +7,12 @@ namespace Replay.Common.Contracts.Metadata
     [DataContract(Name = "commonSummaryMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CommonSummaryMetadata
     {
+        /// <summary>The id of the machine (agent) the metadata describes.</summary>
+        [DataMember(Name = "agentId")]
+        public Guid AgentId { get; set; }
+
+        /// <summary>The volumes of the machine.</summary>
+        [DataMember(Name = "volumes")]
+        public Replay.Common.Contracts.Metadata.Storage.VolumesCollection Volumes { get; set; }
     }
 }

@@ -18,5 +18,8 @@ namespace Replay.Common.Contracts.Metadata
 
         [DataMember(Name = "sqlCredentials")]
         public SqlCredentials SqlCredentials { get; set; }
+
+        [DataMember(Name = "oracleCredentials")]
+        public Replay.Common.Contracts.Metadata.Oracle.OracleCredentials OracleCredentials { get; set; }
     }
 }
