@@ -292,6 +292,36 @@ namespace Replay.Core.Service
             // P11: the mount point a local path lies on, and the check that a path is reachable and writable.
             container.RegisterType(typeof(Implementation.Utilities.Storage.IMountPointSelectorService), typeof(Implementation.Utilities.Storage.MountPointSelectorService));
             container.RegisterType(typeof(Implementation.Utilities.Storage.IPathAccessibilityValidatorFactory), typeof(Implementation.Utilities.Storage.PathAccessibilityValidatorFactory));
+            // P10: the entries of the Exchange checksum and mountability check queues and of the Oracle log truncation queue.
+            container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueEntryFactory), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueEntryFactory));
+            container.RegisterType(typeof(Contracts.Exchange.MountabilityChecks.IMountabilityCheckQueueEntryFactory), typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueEntryFactory));
+            container.RegisterType(typeof(Contracts.Oracle.LogTruncation.IOracleLogTruncationQueueEntryFactory), typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueEntryFactory));
+            container.RegisterType(typeof(Contracts.Oracle.IntegrityCheck.IOracleIntegrityCheckQueueEntryFactory), typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueEntryFactory));
+            // P10: the mailbox restore host's checker of Exchange databases, the start and stop of Exchange services through the agent,
+            // and the mounts of the recovery point volumes that hold an opened Exchange database.
+            container.RegisterType(typeof(Implementation.Exchange.MountabilityChecks.IExchangeMountCheckerFactory), typeof(Implementation.Exchange.MountabilityChecks.ExchangeMountCheckerFactory));
+            container.RegisterType(typeof(Implementation.Exchange.IExchangeServerCommandExecutor), typeof(Implementation.Exchange.ExchangeServerCommandExecutor));
+            container.RegisterType(typeof(Contracts.MailboxRestore.IDatabaseMountService), typeof(Implementation.MailboxRestore.DatabaseMountService));
+            // P10: the SQL Server metadata of an agentless machine's guest, read over a SQL connection (asked for by P1's RemoteVolumeMetadataService).
+            container.RegisterType(typeof(Implementation.ApplicationSupport.IRemoteSqlMetadataService), typeof(Implementation.ApplicationSupport.RemoteSqlMetadataService));
+            // P10: SQL attachability: the checkers of a recovery point and the executors on the Core's SQL instances or on the agent.
+            container.RegisterType(typeof(Implementation.Sql.IRecoveryPointAttachabilityCheckerFactory), typeof(Implementation.Sql.RecoveryPointAttachabilityCheckerFactory));
+            container.RegisterType(typeof(Implementation.Sql.IAttachabilityExecutorFactory), typeof(Implementation.Sql.AttachabilityExecutorFactory));
+            // P10: the connections to SQL Server instances (the Core's own and the agents') and the attach/detach checks on them.
+            container.RegisterType(typeof(Common.Contracts.Sql.ISqlInteractionHelperFactory), typeof(Common.Implementation.Sql.SqlInteractionHelperFactory));
+            container.RegisterType(typeof(Common.Contracts.Sql.ISqlInstancesInteractor), typeof(Common.Implementation.Sql.SqlInstancesInteractor));
+            container.RegisterType(typeof(Common.Contracts.Sql.IDatabaseAttachabilityCheckHelperFactory), typeof(Common.Implementation.Sql.DatabaseAttachabilityCheckHelperFactory));
+            // P10: the SQL service (attachability on demand and nightly, credentials, the Core's SQL instances), limited by the licence.
+            // To become host.AddService once INightlyJobsService, IBackgroundJobService, IRecoveryPointsProvider,
+            // ICompleteRecoveryPointsSelector, IEventGenerator, IAgentsProvider, IRepositoriesMaintenanceManager and IVersionLimitationManager are registered.
+            container.RegisterType(typeof(Contracts.Sql.ISqlService), typeof(Implementation.Sql.LimitedSqlService));
+            // P10: the Exchange checksum and mountability check queues. To become host.AddService once IBackgroundJobService,
+            // IRecoveryPointsProvider and IEventGenerator are registered.
+            container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueService), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueService));
+            container.RegisterType(typeof(Contracts.Exchange.MountabilityChecks.IMountabilityCheckQueueService), typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueService));
+            // P10: the Oracle integrity check (dbv) and archive log truncation queues; to become host.AddService with the Exchange queues.
+            container.RegisterType(typeof(Contracts.Oracle.IntegrityCheck.IOracleIntegrityCheckQueueService), typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueService));
+            container.RegisterType(typeof(Contracts.Oracle.LogTruncation.IOracleLogTruncationQueueService), typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueService));
         }
     }
 }

@@ -48,7 +48,7 @@ namespace Replay.Core.Implementation.Replication.Jobs
             _cancellationTokenSource = new CancellationTokenSource();
             _status = new BackgroundJobInfo
                       {
-                          WorkUnit = Replay.Reporting.Contracts.JobProgressUnit.Bytes.Name,
+                          WorkUnit = JobProgressUnit.Bytes.Name,
                           Status = Replay.Reporting.Contracts.JobStatus.Running,
                           Phase = ReplicationLocalization.UpdatingMetadataInProgress
                       };

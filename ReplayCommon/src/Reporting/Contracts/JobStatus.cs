@@ -51,6 +51,11 @@ namespace Replay.Reporting.Contracts
         [EnumMember]
         ExecutingCompletionCallbacks = 12,
 
+        /// The job finished, but what it checked was found faulty (a check job's "passed with a finding").
+        /// </summary>
+        [EnumMember]
+        Warning = 17,
+
         Succeeded = Success,
         Completed = Success,
         Finished = Success,
@@ -80,29 +85,31 @@ namespace Replay.Reporting.Contracts
         /// A pause was asked; the job stops before its next piece of work.
         /// </summary>
         [EnumMember]
-        Pausing = 12,
+        Pausing = 13,
 
         /// <summary>
         /// The job stopped because what it worked on went away (e.g. its mounted volume).
         /// </summary>
         [EnumMember]
-        Interrupted = 13,
+        Interrupted = 14,
 
         /// <summary>
         /// The job ended, but some of its parts failed.
         /// </summary>
         [EnumMember]
-        CompletedWithErrors = 14,
+        CompletedWithErrors = 15,
 
         /// <summary>
         /// The work is planned and about to start.
         /// </summary>
         [EnumMember]
-        ToDo = 15,
+        ToDo = 16,
         Transferring = Running,
         Verifying = Running,
         WaitingForUserIntervention = Blocked,
         WaitingForChildJobs = Pending,
-        Unknown = NotStarted
+        Unknown = NotStarted,
+        FinishedFailed = Failed,
+        CancellationRequested = CancellationInProgress
     }
 }
