@@ -46,8 +46,6 @@ namespace Replay.Core.Contracts.Agents
         ICloudTransferAgentClient GetCloudTransferAgentClient();
         void RunPowerShellScriptFromFile(Replay.Common.Contracts.PowerShellExecution.RunPowerShellScriptRequest request, CancellationToken cancellationToken);
         Replay.Common.Contracts.Metadata.Storage.Deduplication.DeduplicationJobInfoCollection GetCurrentDeduplicationJobs(CancellationToken cancellationToken);
-        void ExecuteExchangeServerRequest(Replay.Agent.Contracts.Exchange.ExchangeServerCommandRequest request);
-        Replay.Agent.Contracts.Exchange.ExchangeServerCommandStatus GetExchangeServerCommandStatus();
         Replay.Common.Contracts.CommonOS.Win32DiskPartitionCollection GetWin32DiskPartitions(CancellationToken cancellationToken);
         GetVssWritersResponse GetWriters(TimeSpan snapshotTimeout, CancellationToken cancellationToken);
         void SetVolumeEnablement(VolumeName volumeName, VolumeEnablement enablement, CancellationToken cancellationToken);
