@@ -1,4 +1,4 @@
-namespace Replay.Core.Implementation.RecoveryPoints.DeleteJobs
+namespace Replay.Core.Implementation.RecoveryPoints
 {
     using Replay.Core.Contracts.BackgroundJobs;
 
