@@ -60,7 +60,7 @@ namespace Replay.Core.Contracts.Agents
         void Initialize();
         void Delete(bool deleteRecoveryPoints, bool keepTrackingChanges = false);
         AgentMetadata GetMetadata(CancellationToken cancellationToken);
-        AgentMetadata GetCachedMetadata(bool wait = false);
+        AgentMetadata GetCachedMetadata(bool requestIfMissing = false);
         AgentSummaryMetadata GetSummaryMetadata(CancellationToken cancellationToken);
         AgentSummaryMetadata GetCachedSummaryMetadata();
         void RemoveAgentInfoCache();
