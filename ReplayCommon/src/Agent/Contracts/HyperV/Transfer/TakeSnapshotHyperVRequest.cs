@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Agent.Contracts.HyperV.Transfer
 {

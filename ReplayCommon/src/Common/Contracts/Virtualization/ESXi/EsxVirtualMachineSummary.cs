@@ -41,6 +41,12 @@ namespace Replay.Common.Contracts.Virtualization.ESXi
         [DataMember]
         public bool IsPaused { get; set; }
 
+        /// <summary>
+        /// Bytes the machine's files take on its datastores (committed and uncommitted).
+        /// </summary>
+        [DataMember]
+        public ulong Size { get; set; }
+
         [DataMember]
         public EsxVirtualMachineLocation Location { get; set; }
     }
