@@ -18,6 +18,7 @@ using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.VSphere;
 using Replay.Localization.Base.Contracts;
+using WCFClientBase;
 
 namespace Replay.Core.Implementation.HyperV
 {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Alphaleonis.Win32.Filesystem;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.CollectionDataContracts;
+using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Virtualization.HyperV.Protection;
 using Replay.Core.Contracts.Agents;

@@ -30,8 +30,10 @@ namespace Replay.Core.Contracts.HyperV.Agents
 {
     public interface IHyperVVirtualMachineAgent : IProtectedAgent
     {
-        Guid VirtualMachineId { get; }
-        VirtualMachineResourceType ResourceType { get; }
+        Guid VirtualMachineId { get; set; }
+        VirtualMachineResourceType ResourceType { get; set; }
+        PauseResumeProtectionResult PauseProtection(VolumeNameCollection volumeNames);
+        PauseResumeProtectionResult ResumeProtection(VolumeNameCollection volumeNames);
         void SetParentHyperVServerAgent(IHyperVServerAgent newParent);
         IHyperVServerAgent GetParentHyperVServerAgent();
         void ConfigureSettings(IHyperVServerAgent parentSever);

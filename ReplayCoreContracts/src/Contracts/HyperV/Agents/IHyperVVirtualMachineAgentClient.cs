@@ -20,6 +20,16 @@ namespace Replay.Core.Contracts.HyperV.Agents
     {
         AgentDescriptor AgentDescriptor { get; }
 
+        Stream GetVolumeAllocatedBlocks(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
+
+        Stream GetVolumeChangedBlocks(Guid snapshotSetId, VolumeName volumeName, VolumeFilesCollection volumeFiles, CancellationToken cancellationToken);
+
+        VolumePhysicalDisksCollection GetVolumePhysicalDisks(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
+
+        void SetDriverMetadata(Guid snapshotSetId, VolumeName volumeName, DriverMetadata driverMetadata, CancellationToken cancellationToken);
+
+        void DeleteChangeLogsAndMarkClean(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken);
+
         Guid ParentClusterId { get; set; }
 
         ITransferAgentClient GetTransferAgentClient(IProtectedAgent agent);

@@ -39,6 +39,15 @@ namespace Replay.Core.Contracts.HyperV.SettingsConfiguration
         [DataMember(Name = "virtualMachineId")]
         public Guid VirtualMachineId { get; set; }
 
+        /// <summary>
+        /// The operating system the machine was last seen running (kept for when its state can't be read).
+        /// </summary>
+        [DataMember(Name = "osVersion")]
+        public Replay.Common.Contracts.Metadata.System.OperatingSystemFamily OSVersion { get; set; }
+
+        [DataMember(Name = "osArchitecture")]
+        public Replay.Common.Contracts.Metadata.System.ProcessorArchitecture OSArchitecture { get; set; }
+
         [DataMember(Name = "hyperVSnapshotConfiguration")]
         public HyperVSnapshotConfiguration HyperVSnapshotConfiguration { get; set; }
     }

@@ -12,6 +12,7 @@ namespace Replay.Agent.Contracts.HyperV.Rollback
     {
         public HyperVStartRollbackRequest()
         {
+            ProtectedFiles = new System.Collections.Generic.Dictionary<string, Replay.Common.Contracts.Virtualization.HyperV.VolumeFilesCollection>();
         }
 
         /// <summary>A copy of the rollback request (its lists are copied, their items shared).</summary>
@@ -21,6 +22,8 @@ namespace Replay.Agent.Contracts.HyperV.Rollback
             {
                 throw new ArgumentNullException("source");
             }
+
+            ProtectedFiles = new System.Collections.Generic.Dictionary<string, Replay.Common.Contracts.Virtualization.HyperV.VolumeFilesCollection>();
 
             Domain = source.Domain;
             UserName = source.UserName;
@@ -44,5 +47,11 @@ namespace Replay.Agent.Contracts.HyperV.Rollback
 
         [DataMember(Name = "virtualMachineId")]
         public Guid VirtualMachineId { get; set; }
+
+        /// <summary>
+        /// The files of each volume (by guid name) whose protection was paused for the rollback and is to be resumed on them.
+        /// </summary>
+        [DataMember(Name = "protectedFiles")]
+        public System.Collections.Generic.Dictionary<string, Replay.Common.Contracts.Virtualization.HyperV.VolumeFilesCollection> ProtectedFiles { get; set; }
     }
 }

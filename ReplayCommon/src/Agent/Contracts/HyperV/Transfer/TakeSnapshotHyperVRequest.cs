@@ -4,6 +4,7 @@ using System.Runtime.Serialization;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Virtualization.HyperV;
+using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Agent.Contracts.HyperV.Transfer
 {
@@ -14,7 +15,8 @@ namespace Replay.Agent.Contracts.HyperV.Transfer
         {
             SharedDiskPaths = new List<string>();
             SharedDiskOwners = new List<Guid>();
-            ClusterAgentsIds = new List<Guid>();
+            ClusterAgentsIds = new ClusterAgentIdsCollection();
+            VolumeFiles = new VolumeFilesCollection();
         }
 
         public TakeSnapshotHyperVRequest(TakeSnapshotRequest request) : this()
@@ -32,7 +34,13 @@ namespace Replay.Agent.Contracts.HyperV.Transfer
         public HyperVSnapshotConfiguration HyperVSnapshotConfiguration { get; set; }
 
         [DataMember(Name = "clusterAgentsIds")]
-        public List<Guid> ClusterAgentsIds { get; set; }
+        public ClusterAgentIdsCollection ClusterAgentsIds { get; set; }
+
+        /// <summary>
+        /// The files (virtual disks) of the volumes to snapshot.
+        /// </summary>
+        [DataMember(Name = "volumeFiles")]
+        public VolumeFilesCollection VolumeFiles { get; set; }
 
         [DataMember(Name = "sharedDiskPaths")]
         public List<string> SharedDiskPaths { get; set; }

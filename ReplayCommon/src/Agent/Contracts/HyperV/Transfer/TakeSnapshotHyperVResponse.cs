@@ -10,6 +10,6 @@ namespace Replay.Agent.Contracts.HyperV.Transfer
     public class TakeSnapshotHyperVResponse : TakeSnapshotResponse
     {
         [DataMember(Name = "warningException")]
-        public WCFClientBase.EncapsulatedException WarningException { get; set; }
+        public WCFClientBase.ServerError WarningException { get; set; }
     }
 }

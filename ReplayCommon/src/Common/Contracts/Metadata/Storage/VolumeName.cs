@@ -30,6 +30,12 @@ namespace Replay.Common.Contracts.Metadata.Storage
         [DataMember]
         public string DisplayName { get; set; }
 
+        /// <summary>
+        /// The files that hold the volume when it lives in files (the virtual disks of a Hyper-V machine); null otherwise.
+        /// </summary>
+        [DataMember]
+        public Replay.Common.Contracts.Virtualization.HyperV.VolumeFilesCollection VolumeFiles { get; set; }
+
         public static bool operator ==(VolumeName left, VolumeName right)
         {
             return Equals(left, right);

@@ -27,6 +27,25 @@ namespace Replay.Common.Contracts.Virtualization.HyperV
 
         [DataMember(Name = "displayName")]
         public string DisplayName { get; set; }
+
+        /// <summary>The id of the host agent (the agent id the Core keeps for the host).</summary>
+        [DataMember(Name = "serverId")]
+        public Guid ServerId { get; set; }
+
+        [DataMember(Name = "agentVersion")]
+        public Version AgentVersion { get; set; }
+
+        [DataMember(Name = "osFamily")]
+        public Replay.Common.Contracts.Metadata.System.OperatingSystemFamily OSFamily { get; set; }
+
+        [DataMember(Name = "processors")]
+        public Replay.Common.Contracts.Metadata.System.ProcessorCollection Processors { get; set; }
+
+        [DataMember(Name = "fullyQualifiedDomainName")]
+        public string FullyQualifiedDomainName { get; set; }
+
+        [DataMember(Name = "ipAddresses")]
+        public Replay.Common.Contracts.Metadata.IPAddressesCollection IPAddresses { get; set; }
         [DataMember(Name = "clusterName")]
         public string ClusterName { get; set; }
 

@@ -30,5 +30,11 @@ namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
 
         [DataMember(Name = "storageMetadata")]
         public HyperVVirtualMachineStorageMetadata StorageMetadata { get; set; }
+
+        /// <summary>
+        /// The generation of the machine (1 or 2) the caller asked the state for; set by the Core, not by the host agent.
+        /// </summary>
+        [DataMember(Name = "generation")]
+        public int Generation { get; set; }
     }
 }
