@@ -268,6 +268,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Export.IExportQueueEntryFactory), typeof(Implementation.Export.ExportQueueEntryFactory));
             container.RegisterType(typeof(Contracts.Export.VirtualStandbyTarget.IVirtualStandbyTargetFactory), typeof(Implementation.Export.VirtualStandbyTarget.VirtualStandbyTargetFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVWmiVirtualMachineFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVWmiVirtualMachineFactory));
+            // P8: pausing, resuming, protecting and unprotecting the volumes of Hyper-V machines through their host agents.
+            container.RegisterType(typeof(Contracts.HyperV.IHyperVProtectionHelper), typeof(Implementation.HyperV.Agents.HyperVProtectionHelper));
             // P8: to become host.AddService once their parameters are registered: Implementation.HyperV.HyperVService (INightlyJobsService,
             // IEventGenerator), Implementation.Export.ExportQueueService (IRepositoriesMaintenanceManager, ICloudVirtualMachineDeploymentValidationHelper,
             // IRepositoriesProvider, IManagementCertificatesStorageService), Implementation.Export.ExportSchedulerService (IFreeSpaceRetrieverFactory,
