@@ -270,6 +270,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVWmiVirtualMachineFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVWmiVirtualMachineFactory));
             // P8: pausing, resuming, protecting and unprotecting the volumes of Hyper-V machines through their host agents.
             container.RegisterType(typeof(Contracts.HyperV.IHyperVProtectionHelper), typeof(Implementation.HyperV.Agents.HyperVProtectionHelper));
+            // P8: the state metadata of Hyper-V machines kept between metadata refreshes (SQLite in the data folder), one for all.
+            container.RegisterSingleton(typeof(Implementation.HyperV.MetadataCaching.HyperVMetadataCachingService));
             // P8: to become host.AddService once their parameters are registered: Implementation.HyperV.HyperVService (INightlyJobsService,
             // IEventGenerator), Implementation.Export.ExportQueueService (IRepositoriesMaintenanceManager, ICloudVirtualMachineDeploymentValidationHelper,
             // IRepositoriesProvider, IManagementCertificatesStorageService), Implementation.Export.ExportSchedulerService (IFreeSpaceRetrieverFactory,

@@ -24,6 +24,7 @@ using DatabaseClient.Contracts;
 using DatabaseClient.Contracts.DatabaseClient;
 using DatabaseClient.Implementation;
 using DatabaseClient.Implementation.DatabaseClient;
+using SelectionProvider = DatabaseClient.Contracts.SelectionProvider;
 
 namespace Replay.Core.Implementation.HyperV.MetadataCaching
 {

@@ -27,6 +27,11 @@ namespace Replay.Core.Contracts.Metadata.Cache
 {
     public interface IMetadataCacheService
     {
+        /// <summary>
+        /// The settings of the metadata cache (how often agent metadata is refreshed, ...).
+        /// </summary>
+        MetadataCacheServiceConfiguration ReadConfiguration();
+
         event EventHandler<MetadataCacheServiceEventArgs> MetadataChanged;
         event EventHandler<MetadataCacheServiceEventArgs> MetadataCacheUpdated;
         event EventHandler<MetadataCacheServiceEventArgs> MetadataCacheUpdateFailed;
