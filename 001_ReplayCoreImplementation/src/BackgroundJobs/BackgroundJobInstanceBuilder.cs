@@ -48,6 +48,11 @@ namespace Replay.Core.Implementation.BackgroundJobs
             return CreateJob<IBackgroundJob>( request );
         }
 
+        public IChildBackgroundJob CreateJob( ChildBackgroundJobRequest request )
+        {
+            return CreateJob<IChildBackgroundJob>( request );
+        }
+
         public T CreateJob<T>( BackgroundJobRequest request )
             where T : IBackgroundJob
         {

@@ -10,6 +10,11 @@ namespace Replay.Core.Contracts.BackgroundJobs
     {
         IEnumerable<Type> IncompatibleJobs { get; }
 
+        /// <summary>
+        /// Builds the job of a child request (a job run under a parent job).
+        /// </summary>
+        IChildBackgroundJob CreateJob(ChildBackgroundJobRequest request);
+
         IBackgroundJob CreateJob(BackgroundJobRequest request);
 
         T CreateJob<T>(BackgroundJobRequest request) where T : IBackgroundJob;
