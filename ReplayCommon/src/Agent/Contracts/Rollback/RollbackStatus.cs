@@ -12,8 +12,8 @@ namespace Replay.Agent.Contracts.Rollback
     {
         public RollbackStatus()
         {
-            VolumeStatuses = new List<VolumeRollbackStatus>();
-            DiskStatuses = new List<DiskRollbackStatus>();
+            VolumeStatuses = new VolumeRollbackStatusCollection();
+            DiskStatuses = new DiskRollbackStatusCollection();
         }
 
         [DataMember(Name = "isRunning")]
@@ -26,9 +26,9 @@ namespace Replay.Agent.Contracts.Rollback
         public ServerError FailureReason { get; set; }
 
         [DataMember(Name = "volumeStatuses")]
-        public List<VolumeRollbackStatus> VolumeStatuses { get; set; }
+        public VolumeRollbackStatusCollection VolumeStatuses { get; set; }
 
         [DataMember(Name = "diskStatuses")]
-        public List<DiskRollbackStatus> DiskStatuses { get; set; }
+        public DiskRollbackStatusCollection DiskStatuses { get; set; }
     }
 }

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Replay.Agent.Contracts.Rollback
+{
+    /// <summary>
+    /// The rollback status of each disk of a rollback.
+    /// </summary>
+    [CollectionDataContract(Name = "diskRollbackStatusCollection", Namespace = "http://ralridor.com/management/api/2010/05")]
+    public class DiskRollbackStatusCollection : List<DiskRollbackStatus>
+    {
+    }
+}
