@@ -164,6 +164,16 @@ namespace Replay.Core.Service
             // ITransferRequester (waiting on the job classes the queue names) and IApplicationScheduler are registered.
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.ITransferScheduler), typeof(Implementation.Transfer.Scheduling.TransferScheduler));
             container.RegisterType(typeof(Contracts.Transfer.ITransfersCommunicator), typeof(Implementation.Transfer.TransfersCommunicator));
+            // P6: the transfer schedule templates (kept in the configuration), the archive helpers (folder layouts of local,
+            // network and cloud archives; manifests, machines and volume images of an archive).
+            host.AddService(typeof(Implementation.Transfer.Scheduling.Templates.TransferScheduleTemplatesStorage));
+            container.RegisterType(typeof(Contracts.Backup.IDiskLayoutHelperFactory), typeof(Implementation.Backup.DiskLayoutHelperFactory));
+            container.RegisterType(typeof(Implementation.Backup.IBackupHelper), typeof(Implementation.Backup.BackupHelper));
+            // P6: the archive service (with the edition's archive limits) and the scheduled archives; to become host.AddService
+            // once IBackgroundJobService, IRecoveryPointsProvider, IRepositoriesProvider, IEncryptionKeyService,
+            // IVersionLimitationManager (archive service) and ICommandFactory (scheduled archives) are registered.
+            container.RegisterType(typeof(Contracts.Backup.IBackupService), typeof(Implementation.Backup.LimitedBackupService));
+            container.RegisterType(typeof(Contracts.Backup.IScheduledBackupService), typeof(Implementation.Backup.ScheduledBackupService));
 
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
