@@ -168,6 +168,21 @@ namespace Replay.Core.Implementation.O3E.Relocating
 
         protected override Action JobActionInternal => DoJob;
 
+        /// <summary>
+        /// A relocation that failed because its target repository is unreachable may run again once
+        /// the target goes online; a target no longer registered, or any other failure, can not.
+        /// </summary>
+        public bool CanBeRestarted(Exception exception)
+        {
+            if (exception == null || !RepositoriesProvider.O3ERepositories.ContainsKey(Request.TargetRepositoryId))
+            {
+                return false;
+            }
+
+            return exception.Message == RollupLocalization.RelocationImpossibleTargetRepoOffline
+                   || RepositoriesProvider.O3ERepositories[Request.TargetRepositoryId].Status != RepositoryStatus.Ok;
+        }
+
         #endregion Properties
 
         #region Methods

@@ -459,6 +459,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         DirectVolumeFileSearch = 149,
 
         [EnumMember]
-        DeleteAgent = 150
+        DeleteAgent = 150,
+
+        [EnumMember]
+        RepositoryOptimization = 151
     }
 }

@@ -49,5 +49,10 @@ namespace Replay.Core.Contracts.O3E.Relocating
     public interface IRelocateOutdatedRecoveryPointsJob : IChildBackgroundJob
     {
         RelocateOutdatedRecoveryPointsJobRequest Request { get; }
+
+        /// <summary>
+        /// Whether the failed job may run again (its parent waits for the target repository to go online).
+        /// </summary>
+        bool CanBeRestarted(Exception exception);
     }
 }
