@@ -369,7 +369,7 @@ namespace Replay.Core.Implementation.Rollup
 
         private void NotifyO3ERepositoryJobFinished()
         {
-            if (_agent.Repository.RepositoryType == RepositoryType.O3EPhantom)
+            if (_agent != null && _agent.Repository.RepositoryType == RepositoryType.O3EPhantom)
             {
                 // The repository type was checked just above, so this cast matches the phantom
                 // repository interface.
@@ -380,7 +380,7 @@ namespace Replay.Core.Implementation.Rollup
 
         private void NotifyO3ERepositoryJobStarted()
         {
-            if (_agent.Repository.RepositoryType == RepositoryType.O3EPhantom)
+            if (_agent != null && _agent.Repository.RepositoryType == RepositoryType.O3EPhantom)
             {
                 var phantomRepo = (Contracts.O3E.Phantom.IO3ERepository) _agent.Repository;
                 phantomRepo.NotifySnapshotDeletionStarted();
