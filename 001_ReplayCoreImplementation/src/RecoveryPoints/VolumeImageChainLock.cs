@@ -47,6 +47,11 @@ namespace Replay.Core.Implementation.RecoveryPoints
         /// <summary>
         /// Gets the flags of the owner's lock (the other images may be locked for less).
         /// </summary>
+        public IVolumeImage LockedImage
+        {
+            get { return Owner; }
+        }
+
         public VolumeImageLockPurposeFlags LockPurposeFlags
         {
             get { return _locks.Count == 0 ? default(VolumeImageLockPurposeFlags) : _locks[0].LockPurposeFlags; }

@@ -30,6 +30,11 @@ namespace Replay.Core.Implementation.RecoveryPoints
             _volumeImage.AddLock(lockPurposeFlags);
         }
 
+        public IVolumeImage LockedImage
+        {
+            get { return _volumeImage; }
+        }
+
         public VolumeImageLockPurposeFlags LockPurposeFlags
         {
             get { return _lockPurposeFlags; }

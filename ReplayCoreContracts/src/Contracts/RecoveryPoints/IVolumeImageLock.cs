@@ -8,5 +8,10 @@ namespace Replay.Core.Contracts.RecoveryPoints
     public interface IVolumeImageLock : IDisposable
     {
         VolumeImageLockPurposeFlags LockPurposeFlags { get; }
+
+        /// <summary>
+        /// The volume image this lock holds (for a chain lock, the image that owns the chain).
+        /// </summary>
+        IVolumeImage LockedImage { get; }
     }
 }
