@@ -15,6 +15,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         AdHocDeleteRecoveryPointsJob = 1,
 
         [EnumMember]
+        AddAgent = 170,
+
+        [EnumMember]
         AddDriversJob = 2,
 
         [EnumMember]
