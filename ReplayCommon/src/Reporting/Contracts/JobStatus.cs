@@ -45,6 +45,12 @@ namespace Replay.Reporting.Contracts
         [EnumMember]
         Canceled = 11,
 
+        /// <summary>
+        /// The job has done its work and runs the callbacks registered for its completion.
+        /// </summary>
+        [EnumMember]
+        ExecutingCompletionCallbacks = 12,
+
         Succeeded = Success,
         Completed = Success,
         Finished = Success,
@@ -63,6 +69,7 @@ namespace Replay.Reporting.Contracts
         RequestedToStart = Queued,
         None = NotStarted,
         Undefined = NotStarted,
+        JobRunning = Running,
 
         /// <summary>
         /// A cancel was asked and the job is winding down.
@@ -91,6 +98,11 @@ namespace Replay.Reporting.Contracts
         /// The work is planned and about to start.
         /// </summary>
         [EnumMember]
-        ToDo = 15
+        ToDo = 15,
+        Transferring = Running,
+        Verifying = Running,
+        WaitingForUserIntervention = Blocked,
+        WaitingForChildJobs = Pending,
+        Unknown = NotStarted
     }
 }

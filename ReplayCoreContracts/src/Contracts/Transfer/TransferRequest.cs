@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Core.Contracts.Agents;
 
@@ -57,6 +58,18 @@ namespace Replay.Core.Contracts.Transfer
         /// A request is a retry when it carries a retry number.
         /// </summary>
         public bool IsRetry => RetryNumber > 0;
+
+        /// <summary>
+        /// Takes on the priority of another request for the same transfer when that one is higher
+        /// (a lower number is a higher priority).
+        /// </summary>
+        public void PromotePriorityWith(TransferRequest other)
+        {
+            if (other != null && other.Priority < Priority)
+            {
+                Priority = other.Priority;
+            }
+        }
 
         [DataMember(Name = "logTruncationTargets")]
         public TargetComponentTypes LogTruncationTargets { get; set; }

@@ -43,8 +43,6 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "hyperVInstalled")]
         public bool HyperVInstalled { get; set; }
 
-        [DataMember(Name = "iPAddresses")]
-        public List<string> IPAddresses { get; set; }
 
         [DataMember(Name = "isCluster")]
         public bool IsCluster { get; set; }
@@ -101,5 +99,7 @@ namespace Replay.Common.Contracts.Metadata
         public Replay.Common.Contracts.Virtualization.ESXi.EsxServerSummary EsxServerMetadata { get; set; }
         [DataMember(Name = "biosType")]
         public Replay.Common.Contracts.Metadata.System.BiosType BiosType { get; set; }
+        [DataMember(Name = "bcdMetadata")]
+        public Replay.Common.Contracts.WmiApi.Environment.BcdStorageMetadata.BcdMetadata BcdMetadata { get; set; }
     }
 }
