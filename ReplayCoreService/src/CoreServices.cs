@@ -286,7 +286,7 @@ namespace Replay.Core.Service
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
             container.RegisterType(typeof(Implementation.Appliance.Jobs.ICreateApplianceVolumeJobRequestFactory), typeof(Implementation.Appliance.Jobs.CreateApplianceVolumeJobRequestFactory));
             // P11: the mount point a local path lies on, and the check that a path is reachable and writable.
-            container.RegisterType(typeof(Implementation.Utilities.Storage.IMountPointSelectorService), typeof(Implementation.Utilities.Storage.MountPointSelectorService));
+            container.RegisterType(typeof(Common.Contracts.Win32Api.IMountPointSelectorService), typeof(Implementation.Utilities.Storage.MountPointSelectorService));
             container.RegisterType(typeof(Implementation.Utilities.Storage.IPathAccessibilityValidatorFactory), typeof(Implementation.Utilities.Storage.PathAccessibilityValidatorFactory));
         }
     }

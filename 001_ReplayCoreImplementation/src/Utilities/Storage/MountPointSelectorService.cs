@@ -6,6 +6,7 @@ namespace Replay.Core.Implementation.Utilities.Storage
     using System.Linq;
 
     using Replay.Common.Contracts.Metadata.Storage;
+    using Replay.Common.Contracts.Win32Api;
 
     /// <summary>
     /// Finds mount points among the ready drives of this machine (each drive's root is its mount point).

@@ -1,4 +1,4 @@
-namespace Replay.Core.Implementation.Utilities.Storage
+namespace Replay.Common.Contracts.Win32Api
 {
     using System.Collections.Generic;
 
