@@ -68,7 +68,7 @@ namespace Replay.Core.Implementation.Replication
 			_cancellationTokenSource = new CancellationTokenSource();
 			_status = new BackgroundJobInfo
 			          {
-				          WorkUnit = Replay.Reporting.Contracts.JobProgressUnit.Bytes.Name,
+				          WorkUnit = JobProgressUnit.Bytes.Name,
 				          Status = Replay.Reporting.Contracts.JobStatus.Running,
 				          Phase = ReplicationLocalization.DeletingVolumeImagesPhase
 			          };

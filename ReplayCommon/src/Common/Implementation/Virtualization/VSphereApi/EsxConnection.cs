@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading;
 using Replay.Logging;
 using VimApi;
 
@@ -19,18 +18,23 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         private static readonly ILogger _logger = LoggerFactory.Instance.GetCurrentClassLogger();
         private static readonly ManagedObjectReference ServiceInstance = new ManagedObjectReference { type = "ServiceInstance", Value = "ServiceInstance" };
 
-        private readonly ThumbprintCapturingVimService _service;
+        private readonly VimService _service;
         private string _userName;
         private string _password;
 
         public EsxConnection(string server, int port, TimeSpan timeout)
+            : this(new VimServiceFactory().Create(server, port, timeout))
         {
-            _service = new ThumbprintCapturingVimService
+        }
+
+        public EsxConnection(VimService service)
+        {
+            if (service == null)
             {
-                Url = string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/sdk", server, port > 0 ? port : 443),
-                CookieContainer = new CookieContainer(),
-                Timeout = (int)Math.Min(int.MaxValue, Math.Max(1, timeout.TotalMilliseconds))
-            };
+                throw new ArgumentNullException(nameof(service));
+            }
+
+            _service = service;
         }
 
         public VimService Service
@@ -47,54 +51,63 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         /// </summary>
         public string SslThumbprint
         {
-            get { return _service.SslThumbprint; }
+            get
+            {
+                var capturingService = _service as ThumbprintCapturingVimService;
+                return capturingService == null ? null : capturingService.SslThumbprint;
+            }
         }
 
         public UserSession Login(string userName, string password)
         {
-            ServiceContent = _service.RetrieveServiceContent(ServiceInstance);
-            var session = _service.Login(ServiceContent.sessionManager, userName, password, null);
             _userName = userName;
             _password = password;
+            ServiceContent = _service.RetrieveServiceContent(ServiceInstance);
+            var session = _service.Login(ServiceContent.sessionManager, userName, password, null);
             IsConnected = true;
             _logger.Debug("Logged in to '{0}' ({1} {2}) as '{3}'", _service.Url, ServiceContent.about == null ? null : ServiceContent.about.fullName, ServiceContent.about == null ? null : ServiceContent.about.apiType, userName);
             return session;
         }
 
-        public void RefreshConnection(CancellationToken cancellationToken)
+        public void RefreshConnection(System.Threading.CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
+            if (IsConnected && IsSessionActive())
+            {
+                return;
+            }
+
             if (_userName == null)
             {
-                throw new InvalidOperationException("The connection to " + _service.Url + " was never logged in");
+                throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "There is no login to renew the session with '{0}'.", _service.Url));
             }
 
-            if (IsConnected)
-            {
-                try
-                {
-                    // The current session is null once the server has dropped it.
-                    var userSession = _service.RetrievePropertiesEx(ServiceContent.propertyCollector, new[]
-                    {
-                        new PropertyFilterSpec
-                        {
-                            propSet = new[] { new PropertySpec { type = "SessionManager", pathSet = new[] { "currentSession" } } },
-                            objectSet = new[] { new ObjectSpec { obj = ServiceContent.sessionManager } }
-                        }
-                    }, new RetrieveOptions());
-                    if (userSession != null && userSession.objects != null && userSession.objects.Any(o => o.propSet != null && o.propSet.Any(p => p.val != null)))
-                    {
-                        return;
-                    }
-                }
-                catch (Exception e)
-                {
-                    _logger.DebugException(e, "The session with '{0}' does not answer; logging in again", _service.Url);
-                }
-            }
-
-            cancellationToken.ThrowIfCancellationRequested();
+            _logger.Debug("Session with '{0}' has ended; logging in again", _service.Url);
+            IsConnected = false;
             Login(_userName, _password);
+        }
+
+        /// <summary>
+        /// The session is active while the server still reports a current session for it.
+        /// </summary>
+        private bool IsSessionActive()
+        {
+            try
+            {
+                var spec = new PropertyFilterSpec
+                {
+                    propSet = new[] { new PropertySpec { type = "SessionManager", pathSet = new[] { "currentSession" }, all = false, allSpecified = true } },
+                    objectSet = new[] { new ObjectSpec { obj = ServiceContent.sessionManager, skip = false, skipSpecified = true } }
+                };
+                var result = _service.RetrievePropertiesEx(ServiceContent.propertyCollector, new[] { spec }, new RetrieveOptions());
+                return result != null && result.objects != null
+                    && result.objects.Any(o => o.propSet != null && o.propSet.Any(p => p.val != null));
+            }
+            catch (Exception e)
+            {
+                _logger.DebugException(e, "Session check with '{0}' failed", _service.Url);
+                return false;
+            }
         }
 
         public void Dispose()
@@ -113,36 +126,6 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             }
 
             _service.Dispose();
-        }
-
-        private sealed class ThumbprintCapturingVimService : VimService
-        {
-            public string SslThumbprint { get; private set; }
-
-            protected override WebRequest GetWebRequest(Uri uri)
-            {
-                var request = base.GetWebRequest(uri);
-                var httpRequest = request as HttpWebRequest;
-                if (httpRequest != null)
-                {
-                    // ESXi hosts usually have self-signed certificates: the certificate is taken as it is, and its
-                    // thumbprint is what the virtual disk library later checks the host by.
-                    httpRequest.ServerCertificateValidationCallback = CaptureThumbprint;
-                }
-
-                return request;
-            }
-
-            private bool CaptureThumbprint(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
-            {
-                if (certificate != null)
-                {
-                    var hash = certificate.GetCertHash();
-                    SslThumbprint = string.Join(":", hash.Select(b => b.ToString("X2", CultureInfo.InvariantCulture)));
-                }
-
-                return true;
-            }
         }
     }
 }
