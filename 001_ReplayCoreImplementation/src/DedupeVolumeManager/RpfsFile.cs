@@ -120,6 +120,37 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
         }
 
+        public uint Read(byte[] data, ulong byteOffset, uint byteLength)
+        {
+            if (data == null)
+            {
+                throw new ArgumentNullException("data");
+            }
+
+            if (byteLength > data.Length)
+            {
+                throw new ArgumentOutOfRangeException("byteLength", byteLength, DedupeVolumeManagerLocalization.TheSpecifiedDataBufferIsTooSmallException);
+            }
+
+            var handle = System.Runtime.InteropServices.GCHandle.Alloc(data, System.Runtime.InteropServices.GCHandleType.Pinned);
+            var file = NativeFile;
+            _volume.AcquireOperationLock();
+            try
+            {
+                return file.Read(handle.AddrOfPinnedObject(), byteOffset, byteLength);
+            }
+            catch (NativeDedupeVolumeManagerException ex)
+            {
+                throw new DedupeVolumeManagerException(
+                    ex.Result, DedupeVolumeManagerLocalization.ErrorReadingBytesAtOffsetFromFileOnVolumeException, byteLength, byteOffset, Id, _volume.Descriptor.VolumeId);
+            }
+            finally
+            {
+                _volume.ReleaseOperationLock();
+                handle.Free();
+            }
+        }
+
         public void Write(IBuffer dataBuffer, ulong byteOffset, uint byteLength)
         {
             if (dataBuffer == null)

@@ -23,6 +23,11 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
         /// </summary>
         uint Read(IBuffer dataBuffer, ulong byteOffset, uint byteLength);
 
+        /// <summary>
+        /// Reads up to byteLength bytes at byteOffset into the array and returns how many were read.
+        /// </summary>
+        uint Read(byte[] data, ulong byteOffset, uint byteLength);
+
         void Write(IBuffer dataBuffer, ulong byteOffset, uint byteLength);
 
         void Flush();

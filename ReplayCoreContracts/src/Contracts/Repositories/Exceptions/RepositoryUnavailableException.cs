@@ -35,18 +35,38 @@ namespace Replay.Core.Contracts.Repositories.Exceptions
             Status = status;
         }
 
+        public RepositoryUnavailableException(string repositoryNameOrMessage, RepositoryStatus status, Exception innerException)
+            : base(ComposeMessage(repositoryNameOrMessage, status), innerException)
+        {
+            Status = status;
+        }
+
+        public RepositoryUnavailableException(string message, string repositoryName, RepositoryStatus status, Exception innerException)
+            : base(message, innerException)
+        {
+            RepositoryName = repositoryName;
+            Status = status;
+        }
+
         protected RepositoryUnavailableException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
             Status = (RepositoryStatus)info.GetInt32("Status");
+            RepositoryName = info.GetString("RepositoryName");
         }
 
         public RepositoryStatus Status { get; private set; }
+
+        /// <summary>
+        /// Gets the name of the repository, when the message does not carry it.
+        /// </summary>
+        public string RepositoryName { get; private set; }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
             info.AddValue("Status", (int)Status);
+            info.AddValue("RepositoryName", RepositoryName);
         }
 
         private static string ComposeMessage(string repositoryNameOrMessage, RepositoryStatus status)
