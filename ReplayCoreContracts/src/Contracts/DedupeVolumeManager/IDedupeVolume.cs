@@ -53,7 +53,7 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
 
         Task<IDeleteRecordsResult> StartDeleteRecords(ulong[] recordIds, uint recordCount, object state);
 
-        Task<IReadRawRecordsResult> StartReadRawRecords(IBuffer<byte> dataBuffer, IBuffer<ulong> recordIds, IBuffer<RecordMetadata> metadataBuffer, uint recordSize, uint recordCount, object state);
+        Task<IReadRawRecordsResult> StartReadRawRecords(IBuffer<byte> dataBuffer, IBuffer<ulong> recordIds, IBuffer<RecordMetadata> metadataBuffer, uint recordSize, uint recordCount, object state = null);
 
         Task<IReadRawRecordsResult> StartReadRawRecords(byte[] dataBuffer, ulong[] recordIds, RecordMetadata[] metadataBuffer, uint recordSize, uint recordCount, object state);
 
@@ -61,7 +61,7 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
 
         Task<IWriteRawRecordsResult> StartWriteRawRecords(byte[] dataBuffer, ulong[] recordIds, RecordMetadata[] metadataBuffer, uint recordCount, object state);
 
-        Task<IReadKeysResult> StartReadKeys(IBuffer<ulong> recordIds, IBuffer<byte> keys, uint recordCount, object state);
+        Task<IReadKeysResult> StartReadKeys(IBuffer<ulong> recordIds, IBuffer<byte> keys, uint recordCount, object state = null);
 
         Task<IReadKeysResult> StartReadKeys(ulong[] recordIds, byte[] keys, uint recordCount, object state);
 
