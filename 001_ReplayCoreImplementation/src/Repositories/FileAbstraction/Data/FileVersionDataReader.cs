@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 
@@ -64,6 +65,44 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Data
             {
                 _cryptoKey.Dispose();
                 _cryptoKey = null;
+            }
+        }
+
+        /// <summary>
+        /// Starts reading blockLength blocks from blockOffset into the data buffer: the record of each block is looked
+        /// up in the index and read (and decrypted with the file version's key) from the volume.
+        /// </summary>
+        public Task StartRead(IBuffer<byte> dataBuffer, ulong blockOffset, uint blockLength)
+        {
+            // blockLength counts records and is limited by the size of the record ID buffer, as for writes.
+            if (blockLength > _repository.BufferService.RecordsPerBuffer)
+                throw new ArgumentOutOfRangeException("blockLength", blockLength, RepositoriesLocalization.ReadOperationExceedsMaximumBlockLength);
+
+            IBuffer<ulong> recordIdsBuffer = _repository.BufferService.GetRecordIdsBuffer(typeof(FileVersionDataReader));
+            try
+            {
+                _indexReader.ReadIndexEntries(blockOffset, blockLength, recordIdsBuffer);
+                Task<IReadRecordsResult> readTask = _repository.Volume.StartReadRecords(dataBuffer, recordIdsBuffer, 8192, blockLength, _cryptoKey, recordIdsBuffer);
+
+                return readTask.ContinueWith(antecedent =>
+                {
+                    var recordIds = (IBuffer<ulong>)antecedent.AsyncState;
+                    try
+                    {
+                        // Rethrows a failed read, wrapped in an AggregateException.
+                        IReadRecordsResult result = antecedent.Result;
+                        if (result != null) result.Dispose();
+                    }
+                    finally
+                    {
+                        recordIds.Dispose();
+                    }
+                }, TaskContinuationOptions.ExecuteSynchronously);
+            }
+            catch
+            {
+                recordIdsBuffer.Dispose();
+                throw;
             }
         }
 
