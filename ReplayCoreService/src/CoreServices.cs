@@ -83,6 +83,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Replay.Core.Implementation.DedupeVolumeManager.DvmPerformanceLoggingService));
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.Caching.IRepositoryFileSystemCachingService), typeof(Replay.Core.Implementation.Repositories.Caching.RepositoryFileSystemCachingService));
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IFileVersionDeleteHelperFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.FileVersionDeleteHelperFactory));
+            // P3: the background deleters of each DVM repository's queued file versions.
+            container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRepositoryCleanerFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RepositoryCleanerFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.IStagingAreaStorageFactory), typeof(Replay.Core.Implementation.Repositories.FileAbstraction.StagingAreaStorageFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IStagingAreaFactory), typeof(Replay.Core.Implementation.Repositories.StagingAreaFactory));
 

@@ -92,10 +92,7 @@ namespace Replay.Core.Tests.P2
                 get { return CancellationToken.None; }
             }
 
-            public bool ShuttingDown
-            {
-                get { return false; }
-            }
+            public event EventHandler ShuttingDown { add { } remove { } }
 
             public IDictionary<string, Exception> ServicesFailedToInitialize
             {

@@ -149,7 +149,7 @@ namespace Replay.Core.Tests.P8
         {
             public CancellationToken ShutdownCancellationToken => CancellationToken.None;
 
-            public bool ShuttingDown => false;
+            public event EventHandler ShuttingDown { add { } remove { } }
 
             public IDictionary<string, Exception> ServicesFailedToInitialize { get; } = new Dictionary<string, Exception>();
 

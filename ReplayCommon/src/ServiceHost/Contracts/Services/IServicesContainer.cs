@@ -14,7 +14,10 @@ namespace Replay.ServiceHost.Contracts.Services
         /// </summary>
         CancellationToken ShutdownCancellationToken { get; }
 
-        bool ShuttingDown { get; }
+        /// <summary>
+        /// Raised once when the host begins to shut down (before its services are stopped).
+        /// </summary>
+        event EventHandler ShuttingDown;
 
         /// <summary>
         /// The services whose initialization failed, by name, with their failures.

@@ -49,10 +49,7 @@ namespace Replay.ServiceHost.Implementation.Hosting
             get { return _shutdown.Token; }
         }
 
-        public bool ShuttingDown
-        {
-            get { return _shutdown.IsCancellationRequested; }
-        }
+        public event EventHandler ShuttingDown;
 
         public IDictionary<string, Exception> ServicesFailedToInitialize
         {
@@ -113,7 +110,19 @@ namespace Replay.ServiceHost.Implementation.Hosting
 
         public void Stop()
         {
+            var firstStop = !_shutdown.IsCancellationRequested;
             _shutdown.Cancel();
+            if (firstStop)
+            {
+                try
+                {
+                    ShuttingDown?.Invoke(this, EventArgs.Empty);
+                }
+                catch (Exception exception)
+                {
+                    _logger.WarnException(exception, "A shutdown handler failed.");
+                }
+            }
             foreach (var host in _hosts)
             {
                 try
