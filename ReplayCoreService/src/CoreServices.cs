@@ -74,6 +74,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IDvmRepositoryConfigurationReaderWriter), typeof(Replay.Core.Implementation.Repositories.DvmRepositoryConfigurationReaderWriter));
             // P3: the check of key names replicated from another Core.
             container.RegisterType(typeof(Replay.Core.Implementation.Encryption.IReplicatedKeyNamesValidator), typeof(Replay.Core.Implementation.Encryption.ReplicatedKeyNamesValidator));
+            // P3: encryption keys (create, lock/unlock, export/import, status changes on agent failover/delete), within the edition's key limit.
+            host.AddService(typeof(Replay.Core.Implementation.Encryption.LimitedEncryptionKeyService));
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
             container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));
