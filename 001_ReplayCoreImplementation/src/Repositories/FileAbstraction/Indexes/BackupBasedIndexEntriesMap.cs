@@ -13,7 +13,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Indexes
     /// release callback (the service's cache) disposes the map when the last one has gone.
     /// Entries are kept in memory; the map path and its free space only bound the map's size.
     /// </summary>
-    public sealed class BackupBasedIndexEntriesMap : IDisposable
+    public sealed class BackupBasedIndexEntriesMap : Replay.Core.Contracts.RecoveryPoints.IIndexEntriesMapBase, IDisposable
     {
         private const long BlockSize = 8192;
 
@@ -113,6 +113,11 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Indexes
             }
 
             return refCount;
+        }
+
+        void Replay.Core.Contracts.RecoveryPoints.IIndexEntriesMapBase.Release()
+        {
+            Release();
         }
 
         public void Dispose()
