@@ -15,6 +15,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         AdHocDeleteRecoveryPointsJob = 1,
 
         [EnumMember]
+        AddAgent = 170,
+
+        [EnumMember]
         AddDriversJob = 2,
 
         [EnumMember]
@@ -459,6 +462,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         DirectVolumeFileSearch = 149,
 
         [EnumMember]
-        DeleteAgent = 150
+        DeleteAgent = 150,
+
+        [EnumMember]
+        RepositoryOptimization = 151
     }
 }
