@@ -459,6 +459,12 @@ namespace Replay.Core.Contracts.BackgroundJobs
         DirectVolumeFileSearch = 149,
 
         [EnumMember]
-        DeleteAgent = 150
+        DeleteAgent = 150,
+
+        [EnumMember]
+        RestoreProvisioning = 151,
+
+        [EnumMember]
+        AutoUpdate = 152
     }
 }
