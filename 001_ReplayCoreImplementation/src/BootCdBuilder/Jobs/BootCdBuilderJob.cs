@@ -76,7 +76,7 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
             {
                 // The factory is called on every read of this property, so callers get whatever it
                 // returns each time.
-                return BackgroundJobs.EventsGeneration.ReportingComponentsFactory.CreateBootCdBuilderJobReportingComponent(this);
+                return ReportingComponentsFactory.CreateBootCdBuilderJobReportingComponent(this);
             }
         }
         #endregion

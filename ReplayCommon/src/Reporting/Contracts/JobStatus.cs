@@ -69,6 +69,7 @@ namespace Replay.Reporting.Contracts
         Succeed = Success,
         Successful = Success,
         Succesful = Success,
+        Succeded = Success,
         Cancelling = CancellationInProgress,
         UserCanceled = Canceled,
         RequestedToStart = Queued,
