@@ -10,6 +10,7 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
 	using Replay.Common.Implementation.Utilities;
 	using Replay.Common.Implementation.Utilities.IOWrappers;
 	using Replay.Common.WhiteLabeling.Contracts;
+	using Replay.Core.Contracts.BackgroundJobs;
 	using Replay.Core.Contracts.BootCdBuilder.Jobs;
 	using Replay.Core.Contracts.Utilities;
 	using Replay.Core.Implementation.BackgroundJobs;

@@ -7,6 +7,7 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
 	using System.Threading;
 
 	using Replay.Common.Contracts.Utilities.ProcessRunner;
+	using Replay.Core.Contracts.BackgroundJobs;
 	using Replay.Core.Contracts.BootCdBuilder.Jobs;
 	using Replay.Core.Contracts.Utilities;
 	using Replay.Core.Implementation.BackgroundJobs;
