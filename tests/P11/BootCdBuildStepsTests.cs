@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Threading;
+using Replay.Common.Contracts.Utilities.StatusWriter;
+using Replay.Common.Implementation.Utilities.IOWrappers;
+using Replay.Common.Implementation.Utilities.RateCalculation;
+using Replay.Core.Contracts.BootCdBuilder.Jobs;
+using Replay.Core.Implementation.BootCdBuilder.Jobs;
+using Replay.Core.Tests.P5;
+using Xunit;
+
+namespace Replay.Core.Tests.P11
+{
+    public class BootCdBuildStepsTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "p11-bootcd-" + Guid.NewGuid().ToString("N"));
+        private readonly Fake<IStatusWriter> _statusWriter = new Fake<IStatusWriter>();
+
+        public BootCdBuildStepsTests()
+        {
+            Directory.CreateDirectory(_folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+        }
+
+        private IBootCdBuilderJob Parent()
+        {
+            return new Fake<IBootCdBuilderJob>()
+                .Returns("get_CancellationToken", CancellationToken.None)
+                .Returns("get_StatusWriter", _statusWriter.Object).Object;
+        }
+
+        private static void Run(object job)
+        {
+            var action = (Action)job.GetType()
+                .GetProperty("JobActionInternal", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .GetValue(job);
+            action();
+        }
+
+        [Fact]
+        public void TheNetworkSettingsAreWrittenAsARegistryFileForThePeImage()
+        {
+            var regFile = Path.Combine(_folder, "network.reg");
+            var job = new CreateNetworkSettingsRegistryFileJob(new CreateNetworkSettingsRegistryFileJobRequest
+            {
+                ParentBackgroundJob = Parent(),
+                IpAddress = "10.0.0.5",
+                SubnetMask = "255.255.255.0",
+                DefaultGateway = "10.0.0.1",
+                DnsServer = "10.0.0.2",
+                RegFilePath = regFile,
+                Summary = "network",
+            })
+            {
+                IOFacade = new IOFacade(),
+                RateCalculatorFactory = new RateCalculatorFactory(),
+            };
+            job.Initialize();
+
+            Run(job);
+
+            var lines = File.ReadAllLines(regFile);
+            Assert.Equal("Windows Registry Editor Version 5.00", lines[0]);
+            Assert.Contains("\"network_ip_address\"=\"10.0.0.5\"", lines);
+            Assert.Contains("\"network_dns_server\"=\"10.0.0.2\"", lines);
+            Assert.Equal(100UL, (ulong)job.Progress);
+            Assert.Contains("WriteStatus", _statusWriter.Calls);
+        }
+
+        [Fact]
+        public void AnUnwritableRegistryFileFailsTheStep()
+        {
+            var job = new CreateNetworkSettingsRegistryFileJob(new CreateNetworkSettingsRegistryFileJobRequest
+            {
+                ParentBackgroundJob = Parent(),
+                RegFilePath = Path.Combine(_folder, "missing", "network.reg"),
+            })
+            {
+                IOFacade = new IOFacade(),
+                RateCalculatorFactory = new RateCalculatorFactory(),
+            };
+            job.Initialize();
+
+            Assert.Throws<DirectoryNotFoundException>(() => Run(job));
+            Assert.NotEqual(100UL, (ulong)job.Progress);
+        }
+    }
+}
