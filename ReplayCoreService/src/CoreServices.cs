@@ -308,6 +308,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.License.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
+            // P11: the status log of a boot CD build.
+            container.RegisterType(typeof(Common.Contracts.Utilities.StatusWriter.IStatusWriterFactory), typeof(Common.Implementation.Utilities.StatusWriter.StatusWriterFactory));
             // P11: the appliance model this Core runs on (none unless set in the application settings) and the server features.
             container.RegisterType(typeof(Common.Contracts.Metadata.ICoreFeaturesProvider), typeof(Implementation.Metadata.CoreFeaturesProvider));
             // P11: virtual appliance: the hypervisor account and the storage locations of its disks, with their checks.
