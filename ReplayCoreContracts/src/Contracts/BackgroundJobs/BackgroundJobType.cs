@@ -15,6 +15,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         AdHocDeleteRecoveryPointsJob = 1,
 
         [EnumMember]
+        AddAgent = 170,
+
+        [EnumMember]
         AddDriversJob = 2,
 
         [EnumMember]
@@ -462,9 +465,12 @@ namespace Replay.Core.Contracts.BackgroundJobs
         DeleteAgent = 150,
 
         [EnumMember]
-        RestoreProvisioning = 151,
+        RepositoryOptimization = 151,
 
         [EnumMember]
-        AutoUpdate = 152
+        RestoreProvisioning = 152,
+
+        [EnumMember]
+        AutoUpdate = 153
     }
 }
