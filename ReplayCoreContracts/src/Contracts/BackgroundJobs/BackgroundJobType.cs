@@ -465,6 +465,12 @@ namespace Replay.Core.Contracts.BackgroundJobs
         DeleteAgent = 150,
 
         [EnumMember]
-        RepositoryOptimization = 151
+        RepositoryOptimization = 151,
+
+        [EnumMember]
+        RestoreProvisioning = 152,
+
+        [EnumMember]
+        AutoUpdate = 153
     }
 }
