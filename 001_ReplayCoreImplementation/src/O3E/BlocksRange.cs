@@ -20,6 +20,18 @@ namespace Replay.Core.Implementation.O3E
             set;
         }
 
+        public ulong DataOffset
+        {
+            get;
+            set;
+        }
+
+        public uint BlockSize
+        {
+            get;
+            set;
+        }
+
         [SuppressMessage("Microsoft.Performance", "CA1819:PropertiesShouldNotReturnArrays", Justification = "Just an array of bytes!")]
         public byte[] DataBytes
         {

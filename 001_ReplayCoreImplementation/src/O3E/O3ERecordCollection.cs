@@ -80,11 +80,11 @@ namespace Replay.Core.Implementation.O3E
                     // then (2, 409600).
                     yield return new BlocksRange
                     {
-                        BlocksOffset = blockOffset,
+                        BlockOffset = blockOffset,
                         DataOffset = data.Item1,
-                        Blocks = data.Item2,
+                        DataBytes = data.Item2,
                         BlockSize = _blockSize,
-                        NumberOfBlocks = numberOfBlocks
+                        BlocksCount = numberOfBlocks
                     };
 
                     blockOffset += numberOfBlocks;

@@ -34,6 +34,8 @@ namespace Replay.Common.O3E.Contracts
         void Rename(string newFullPath);
         void Delete();
         IO3EDataFileReader StartReading();
+        // A reader whose reads stop with OperationCanceledException once the token is cancelled.
+        IO3EDataFileReader CreateReader(CancellationToken cancellationToken);
         IO3EDataFileWriter StartWriting();
         // The stashed readers and writers work on the file's stashed condition: a writer's changes can be reverted to it.
     }

@@ -28,9 +28,13 @@ namespace Replay.Common.O3E.Contracts
 {
     public interface IO3EDataFileReader : IDisposable
     {
+        // The length of the file in bytes.
+        ulong Size { get; }
         // Reads length bytes at the byte offset of the file into the buffer; returns the bytes read.
         ulong Read(IBuffer buffer, ulong offset, ulong length);
         ulong Read(IBuffer<byte> buffer, ulong offset, ulong length);
         void MergeTo(IO3EDataFileWriter writer, CancellationToken cancellationToken);
+        // Reads whole records: length bytes of records at the byte offset of the file; returns the bytes read.
+        ulong ReadRecord(IBuffer buffer, ulong offset, ulong length);
     }
 }

@@ -37,6 +37,8 @@ namespace Replay.Common.O3E.Contracts
         // Null when the file is missing, unless failIfNotFound; special files are the server's own kinds (snapshot, metadata).
         IO3EFileDescription FindFile(string name, bool isSpecialFile, bool failIfNotFound);
         bool IsEmpty();
+        // Deletes every file and subdirectory, keeping the directory itself.
+        void Clear();
         void Delete();
     }
 }

@@ -49,10 +49,10 @@ namespace Replay.Common.O3E.Contracts
             ReplicationIndividualBitmapCachePath = "ReplicationBitmaps";
         }
         [DataMember]
-        public int ArchiveAndReplicationDataCacheCapacity { get; set; }
+        public uint ArchiveAndReplicationDataCacheCapacity { get; set; }
 
         [DataMember]
-        public int ArchiveAndReplicationReadThreads { get; set; }
+        public ushort ArchiveAndReplicationReadThreads { get; set; }
 
         [DataMember]
         public int DataProcessingPipelineMaxThreads { get; set; }

@@ -14,15 +14,15 @@ namespace Replay.Common.Containers.Implementation.Buffers
         private readonly Dictionary<TKey, LinkedListNode<KeyValuePair<TKey, TValue>>> _entries;
         private readonly LinkedList<KeyValuePair<TKey, TValue>> _usage = new LinkedList<KeyValuePair<TKey, TValue>>();
 
-        public LruDictionary(int capacity)
+        public LruDictionary(uint capacity)
         {
-            if (capacity <= 0)
+            if (capacity == 0)
             {
                 throw new ArgumentOutOfRangeException(nameof(capacity));
             }
 
-            _capacity = capacity;
-            _entries = new Dictionary<TKey, LinkedListNode<KeyValuePair<TKey, TValue>>>(capacity);
+            _capacity = (int)capacity;
+            _entries = new Dictionary<TKey, LinkedListNode<KeyValuePair<TKey, TValue>>>((int)capacity);
         }
 
         public int Count
