@@ -56,7 +56,16 @@ namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E
         public bool IsDeduplicated => true;
         public string EncryptionKeyId => _volumeSnapshot.Specification.EncryptionKeyId;
         public DateTime UtcModifiedTimestamp => _volumeSnapshot.Specification.Modified.UtcDateTime;
-        public ImplementationDependentVolumeSnapshotStatus Status => _volumeSnapshot.Status;
+        public ImplementationDependentVolumeSnapshotStatus Status => ToImplementationDependentStatus(_volumeSnapshot.Status);
+
+        private static ImplementationDependentVolumeSnapshotStatus ToImplementationDependentStatus(O3EVolumeSnapshotStatus status)
+        {
+            if (status.HasFlag(O3EVolumeSnapshotStatus.PreviousSnapshotMissing))
+            {
+                return ImplementationDependentVolumeSnapshotStatus.HasPrevious | ImplementationDependentVolumeSnapshotStatus.ParentNotFound;
+            }
+            return status.HasFlag(O3EVolumeSnapshotStatus.DependsOnPreviousSnapshot) ? ImplementationDependentVolumeSnapshotStatus.HasPrevious : ImplementationDependentVolumeSnapshotStatus.NoPrevious;
+        }
         /// <summary>
         /// Children are loaded once from NextSnapshots; later changes only arrive through
         /// AddChildSnapshot and DeleteChildSnapshot. After Dispose the list is null.

@@ -72,7 +72,7 @@ namespace Replay.Core.Contracts.O3E.SnapshotMetadata
         public DateTime Created { get; set; }
 
         [DataMember]
-        public DateTime Modified { get; set; }
+        public DateTimeOffset Modified { get; set; }
 
         [DataMember]
         public bool IsEncrypted { get; set; }
