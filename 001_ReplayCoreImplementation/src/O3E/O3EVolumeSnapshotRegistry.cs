@@ -21,6 +21,7 @@ namespace Replay.Core.Implementation.O3E
     using Replay.Core.Contracts.O3E.MetadataCaching;
     using Replay.Core.Contracts.O3E.SnapshotMetadata;
     using Replay.Core.Contracts.RecoveryPoints;
+    using Replay.Core.Implementation.Repositories.FileAbstraction.DataContracts;
     using Replay.Logging;
 
     /// <summary>

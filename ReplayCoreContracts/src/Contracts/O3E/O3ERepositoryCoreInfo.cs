@@ -70,5 +70,15 @@ namespace Replay.Core.Contracts.O3E
 
         [DataMember]
         public bool Online { get; set; }
+
+        // The agents whose recovery points the repository holds for this Core; never null.
+        [DataMember]
+        public List<O3ERepositoryStoredAgentInfo> Agents
+        {
+            get { return _agents ?? (_agents = new List<O3ERepositoryStoredAgentInfo>()); }
+            set { _agents = value; }
+        }
+
+        private List<O3ERepositoryStoredAgentInfo> _agents;
     }
 }

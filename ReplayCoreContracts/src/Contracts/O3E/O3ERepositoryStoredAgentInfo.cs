@@ -56,7 +56,7 @@ namespace Replay.Core.Contracts.O3E
         public string DisplayName { get; set; }
 
         [DataMember]
-        public string AgentType { get; set; }
+        public AgentType AgentType { get; set; }
 
         [DataMember]
         public string HostUri { get; set; }
