@@ -41,6 +41,7 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Cache.AgentCacheService));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IBatchProtectionPauseManager), typeof(Replay.Core.Implementation.Agents.BatchProtectionPauseManager));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentsMetadataHelper), typeof(Replay.Core.Implementation.Agents.AgentsMetadataHelper));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentJobsCanceler), typeof(Replay.Core.Implementation.Agents.AgentJobsCanceler));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentVolumesFiltrationHelper), typeof(Replay.Core.Implementation.Agents.AgentVolumesFiltrationHelper));
             // P1: SQL Server and Exchange metadata read inside agentless virtual machines (mapped onto their volumes), and SQL connection tests.
             container.RegisterType(typeof(Replay.Core.Implementation.ApplicationSupport.IRemoteSqlMetadataService), typeof(Replay.Core.Implementation.ApplicationSupport.RemoteSqlMetadataService));
@@ -289,6 +290,10 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Export.IExportQueueEntryFactory), typeof(Implementation.Export.ExportQueueEntryFactory));
             container.RegisterType(typeof(Contracts.Export.VirtualStandbyTarget.IVirtualStandbyTargetFactory), typeof(Implementation.Export.VirtualStandbyTarget.VirtualStandbyTargetFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.IHyperVWmiVirtualMachineFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVWmiVirtualMachineFactory));
+            // P8: pausing, resuming, protecting and unprotecting the volumes of Hyper-V machines through their host agents.
+            container.RegisterType(typeof(Contracts.HyperV.IHyperVProtectionHelper), typeof(Implementation.HyperV.Agents.HyperVProtectionHelper));
+            // P8: the state metadata of Hyper-V machines kept between metadata refreshes (SQLite in the data folder), one for all.
+            container.RegisterSingleton(typeof(Implementation.HyperV.MetadataCaching.HyperVMetadataCachingService));
             // P8: to become host.AddService once their parameters are registered: Implementation.HyperV.HyperVService (INightlyJobsService,
             // IEventGenerator), Implementation.Export.ExportQueueService (IRepositoriesMaintenanceManager, ICloudVirtualMachineDeploymentValidationHelper,
             // IRepositoriesProvider, IManagementCertificatesStorageService), Implementation.Export.ExportSchedulerService (IFreeSpaceRetrieverFactory,
