@@ -102,6 +102,10 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.O3E.Phantom.O3EServiceDeployment.IWindowsPrivilegesChecker), typeof(Implementation.O3E.Phantom.O3EServiceDeployment.WindowsPrivilegesChecker));
             // P4: the local metadata cache of each repository (snapshot descriptions, headers, specifications).
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.MetadataCaching.IO3EMetadataCachingServiceFactory), typeof(Implementation.O3E.Phantom.MetadataCaching.O3EMetadataCachingServiceFactory));
+            // P4: the snapshot registry of an O3E repository, the readers of its record files, the integrity checks of its snapshots.
+            container.RegisterType(typeof(Core.Contracts.O3E.IO3EVolumeSnapshotRegistryFactory), typeof(Implementation.O3E.O3EVolumeSnapshotRegistryFactory));
+            container.RegisterType(typeof(Implementation.O3E.IO3ERecordsProducerFactory), typeof(Implementation.O3E.O3ERecordsProducerFactory));
+            container.RegisterType(typeof(Implementation.O3E.IVolumeSnapshotIntegrityCheckerFactory), typeof(Implementation.O3E.VolumeSnapshotIntegrityCheckerFactory));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
