@@ -106,6 +106,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Core.Contracts.O3E.IO3EVolumeSnapshotRegistryFactory), typeof(Implementation.O3E.O3EVolumeSnapshotRegistryFactory));
             container.RegisterType(typeof(Implementation.O3E.IO3ERecordsProducerFactory), typeof(Implementation.O3E.O3ERecordsProducerFactory));
             container.RegisterType(typeof(Implementation.O3E.IVolumeSnapshotIntegrityCheckerFactory), typeof(Implementation.O3E.VolumeSnapshotIntegrityCheckerFactory));
+            // P4: the storage server objects of the O3E repositories (their service needs the repositories provider and the
+            // sessions factory first; it is not started yet).
+            container.RegisterType(typeof(Core.Contracts.O3E.ServerManagement.IO3EServerFactory), typeof(Implementation.O3E.ServerManagement.O3EServerFactory));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));

@@ -647,6 +647,12 @@ namespace Replay.Core.Implementation.O3E
             return new O3EBasedVolumeSnapshotBuilder(O3EVolumeSnapshotBuilder);
         }
 
+        // This repository builds no direct-to-target snapshots (nor does its volume snapshot's CreateIncrementalDirectToTarget).
+        public override IImplementationDependentVolumeSnapshotBuilderDirectToTarget CreateDirectToTargetVolumeSnapshotBuilder(VolumeImageBuilderParametersDirectToTarget builderParameters)
+        {
+            throw new NotSupportedException();
+        }
+
         public override IImplementationDependentVolumeSnapshotRawBuilder CreateVolumeSnapshotRawBuilder(VolumeImageBuilderParameters builderParameters, bool createInStagingArea)
         {
             var agentAssociation = new AgentAssociation { AgentDisplayName = builderParameters.AgentDisplayName, AgentId = builderParameters.AgentId };
