@@ -50,29 +50,29 @@ namespace Replay.Core.Contracts.O3E
     public class O3ERepositoryCoreInfo
     {
         // The Core that owns a repository, as written in the repository.
-        [DataMember]
+        [DataMember(Order = 1)]
         public Guid CoreId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public Guid RepositoryId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public string CoreName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public string HostName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public string RepositoryName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 6)]
         public string RepositoryComment { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 7)]
         public bool Online { get; set; }
 
         // The agents whose recovery points the repository holds for this Core; never null.
-        [DataMember]
+        [DataMember(Order = 8)]
         public List<O3ERepositoryStoredAgentInfo> Agents
         {
             get { return _agents ?? (_agents = new List<O3ERepositoryStoredAgentInfo>()); }

@@ -49,14 +49,14 @@ namespace Replay.Core.Contracts.O3E
     [DataContract]
     public class O3ERepositoryCoreSecurityInfo
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public CoreProtectionMethod CoreProtectionMethod { get; set; }
         // The key that the Core proves its access with, and the licence portal's id of the Core that owns the repository.
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string SecurityKeyData { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public string UniqueLicensePortalCoreId { get; set; }
     }
 }

@@ -49,22 +49,22 @@ namespace Replay.Core.Contracts.O3E
     [DataContract]
     public class O3ERepositoryStoredAgentInfo
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public Guid Id { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string DisplayName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public AgentType AgentType { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public string HostUri { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public ulong RecoveryPoints { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 6)]
         public ulong ProtectedData { get; set; }
     }
 }

@@ -29,31 +29,31 @@ namespace Replay.Common.O3E.Contracts
     [DataContract]
     public class O3EServerConfiguration
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public Guid ServerId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string HostName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public int OstPort { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public string O3EUserName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public string O3EPassword { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 6)]
         public string AdminUserName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 7)]
         public string AdminPassword { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 8)]
         public OperationSystem OperationSystem { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 9)]
         public string ServerVersion { get; set; }
         /// <summary>Credentials of the O3E user on the server's OST port.</summary>
         [IgnoreDataMember]

@@ -29,10 +29,10 @@ namespace Replay.Common.O3E.Contracts
     [DataContract]
     public class O3EServerVersionInfo
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public string Version { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string ModelName { get; set; }
     }
 }

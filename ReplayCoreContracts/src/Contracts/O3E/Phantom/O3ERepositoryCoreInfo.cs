@@ -54,25 +54,25 @@ namespace Replay.Core.Contracts.O3E.Phantom
     public class O3ERepositoryCoreInfo
     {
         // The Core that owns a repository, as written in the repository.
-        [DataMember]
+        [DataMember(Order = 1)]
         public Guid CoreId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public Guid RepositoryId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public string CoreName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public string HostName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public string RepositoryName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 6)]
         public string RepositoryComment { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 7)]
         public bool Online { get; set; }
     }
 }

@@ -54,19 +54,19 @@ namespace Replay.Core.Contracts.O3E.Phantom
     public class O3EVeryShortSnapshotDescription
     {
         // A snapshot as the creation-state cache of a device keeps it.
-        [DataMember]
+        [DataMember(Order = 1)]
         public string Name { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public Guid AgentId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public Guid DriverVolumeId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public uint Epoch { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public O3EVolumeSnapshotCreationState CreationState { get; set; }
     }
 }

@@ -53,58 +53,58 @@ namespace Replay.Core.Contracts.O3E.SnapshotMetadata
         {
             NextSnapshotNames = new List<string>();
         }
-        [DataMember]
+        [DataMember(Order = 1)]
         public string Name { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public ulong Number { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public ulong Capacity { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public ulong Size { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public ulong WritableSize { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 6)]
         public DateTime Created { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 7)]
         public DateTimeOffset Modified { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 8)]
         public bool IsEncrypted { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 9)]
         public string EncryptionKeyId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 10)]
         public O3EVersionInfo VersionInfo { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 11)]
         public O3EVolumeSnapshotOrigin Origin { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 12)]
         public bool Incomplete { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 13)]
         public bool IsSyntheticBase { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 14)]
         public bool DependsOnSyntheticBase { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 15)]
         public string PreviousSnapshotName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 16)]
         public ulong PreviousSnapshotNumber { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 17)]
         public string PreviousSyntheticBaseSnapshotName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 18)]
         public List<string> NextSnapshotNames { get; set; }
     }
 }

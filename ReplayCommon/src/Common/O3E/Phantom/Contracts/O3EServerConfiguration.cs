@@ -31,58 +31,58 @@ namespace Replay.Common.O3E.Phantom.Contracts
     [DataContract]
     public class O3EServerConfiguration
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public Guid ServerId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string HostName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public string MachineHostName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public int OstPort { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public string O3EUserName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 6)]
         public string O3EPassword { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 7)]
         public string AdminUserName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 8)]
         public string AdminPassword { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 9)]
         public OSType OperationSystem { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 10)]
         public uint OSPort { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 11)]
         public string ServerVersion { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 12)]
         public O3ELibraryConfiguration LibraryConfiguration { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 13)]
         public string RepositoryPathInfo { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 14)]
         public uint ValueOfMaxClients { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 15)]
         public uint ValueOfMaxConnections { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 16)]
         public uint ValueOfMaxInputOutputThreads { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 17)]
         public uint ValueOfMaxOpenImages { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 18)]
         public uint ValueOfMaxReplicationConnections { get; set; }
         /// <summary>Credentials of the O3E user on the server's OST port.</summary>
         [IgnoreDataMember]

@@ -31,10 +31,10 @@ namespace Replay.Common.O3E.Phantom.Contracts
     [DataContract]
     public class O3EServerVersionInfo
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public string Version { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string ModelName { get; set; }
     }
 }

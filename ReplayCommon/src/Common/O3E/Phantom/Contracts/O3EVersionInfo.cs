@@ -31,19 +31,19 @@ namespace Replay.Common.O3E.Phantom.Contracts
     [DataContract]
     public class O3EVersionInfo
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public string Name { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string PluginLabel { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public string PluginVersion { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public string ServerModelName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public string ServerVersion { get; set; }
     }
 }

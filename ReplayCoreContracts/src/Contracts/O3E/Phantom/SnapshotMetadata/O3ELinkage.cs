@@ -54,10 +54,10 @@ namespace Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata
     public class O3ELinkage
     {
         // Neighbours of a snapshot as the O3E server chains them.
-        [DataMember]
+        [DataMember(Order = 1)]
         public string PreviousSnapshotName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string NextSnapshotName { get; set; }
     }
 }

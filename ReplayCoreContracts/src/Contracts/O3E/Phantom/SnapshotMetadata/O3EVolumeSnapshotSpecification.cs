@@ -59,55 +59,55 @@ namespace Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata
             O3ELinkage = new O3ELinkage();
             IncompleteInfo = new O3EVolumeSnapshotIncompleteInfo();
         }
-        [DataMember]
+        [DataMember(Order = 1)]
         public string Name { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public ulong Number { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public ulong Capacity { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public ulong Size { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public ulong WritableSize { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 6)]
         public DateTime Created { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 7)]
         public DateTime Modified { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 8)]
         public bool IsEncrypted { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 9)]
         public string EncryptionKeyId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 10)]
         public O3EVersionInfo VersionInfo { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 11)]
         public O3EVolumeSnapshotOrigin Origin { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 12)]
         public ulong Scid { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 13)]
         public bool Incremental { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 14)]
         public bool HasWritable { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 15)]
         public ReplayLinkage ReplayLinkage { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 16)]
         public O3ELinkage O3ELinkage { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 17)]
         public O3EVolumeSnapshotIncompleteInfo IncompleteInfo { get; set; }
     }
 }

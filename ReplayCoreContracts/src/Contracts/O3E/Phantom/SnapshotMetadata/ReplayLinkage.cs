@@ -58,13 +58,13 @@ namespace Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata
         {
             NextSnapshotNames = new List<string>();
         }
-        [DataMember]
+        [DataMember(Order = 1)]
         public string PreviousSnapshotName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public ulong PreviousSnapshotNumber { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public List<string> NextSnapshotNames { get; set; }
     }
 }
