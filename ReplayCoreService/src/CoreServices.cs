@@ -75,6 +75,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IDvmRepositoryConfigurationReaderWriter), typeof(Replay.Core.Implementation.Repositories.DvmRepositoryConfigurationReaderWriter));
             // P3: the check of key names replicated from another Core.
             container.RegisterType(typeof(Replay.Core.Implementation.Encryption.IReplicatedKeyNamesValidator), typeof(Replay.Core.Implementation.Encryption.ReplicatedKeyNamesValidator));
+            // P3: encryption keys (create, lock/unlock, export/import, status changes on agent failover/delete), within the edition's key limit.
+            host.AddService(typeof(Replay.Core.Implementation.Encryption.LimitedEncryptionKeyService));
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
             container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));
@@ -84,6 +86,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Replay.Core.Implementation.DedupeVolumeManager.DvmPerformanceLoggingService));
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.Caching.IRepositoryFileSystemCachingService), typeof(Replay.Core.Implementation.Repositories.Caching.RepositoryFileSystemCachingService));
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IFileVersionDeleteHelperFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.FileVersionDeleteHelperFactory));
+            // P3: the background deleters of each DVM repository's queued file versions.
+            container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRepositoryCleanerFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RepositoryCleanerFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.IStagingAreaStorageFactory), typeof(Replay.Core.Implementation.Repositories.FileAbstraction.StagingAreaStorageFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IStagingAreaFactory), typeof(Replay.Core.Implementation.Repositories.StagingAreaFactory));
 
@@ -323,7 +327,7 @@ namespace Replay.Core.Service
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
             container.RegisterType(typeof(Implementation.Appliance.Jobs.ICreateApplianceVolumeJobRequestFactory), typeof(Implementation.Appliance.Jobs.CreateApplianceVolumeJobRequestFactory));
             // P11: the mount point a local path lies on, and the check that a path is reachable and writable.
-            container.RegisterType(typeof(Implementation.Utilities.Storage.IMountPointSelectorService), typeof(Implementation.Utilities.Storage.MountPointSelectorService));
+            container.RegisterType(typeof(Common.Contracts.Win32Api.IMountPointSelectorService), typeof(Implementation.Utilities.Storage.MountPointSelectorService));
             container.RegisterType(typeof(Implementation.Utilities.Storage.IPathAccessibilityValidatorFactory), typeof(Implementation.Utilities.Storage.PathAccessibilityValidatorFactory));
             // P10: the entries of the Exchange checksum and mountability check queues and of the Oracle log truncation queue.
             container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueEntryFactory), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueEntryFactory));
