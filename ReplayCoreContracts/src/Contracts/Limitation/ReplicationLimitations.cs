@@ -15,13 +15,13 @@ namespace Replay.Core.Contracts.Limitation
         public bool MasterReplicationLimitationEnabled { get; set; }
 
         [DataMember(Name = "maxMasterReplicationCores")]
-        public uint MaxMasterReplicationCores { get; set; }
+        public int MaxMasterReplicationCores { get; set; }
 
         [DataMember(Name = "slaveReplicationLimitationEnabled")]
         public bool SlaveReplicationLimitationEnabled { get; set; }
 
         [DataMember(Name = "maxSlaveReplicationCores")]
-        public uint MaxSlaveReplicationCores { get; set; }
+        public int MaxSlaveReplicationCores { get; set; }
 
         public bool IsEnabled()
         {
