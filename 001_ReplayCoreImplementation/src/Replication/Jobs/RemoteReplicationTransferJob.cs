@@ -41,6 +41,8 @@ namespace Replay.Core.Implementation.Replication.Jobs
 
 		private Task _endReplicationSessionTask;
 
+		public new RemoteReplicationTransferJobRequest Request => (RemoteReplicationTransferJobRequest)base.Request;
+
 		public RemoteReplicationTransferJob(RemoteReplicationTransferJobRequest request)
 			: base(request)
 		{

@@ -27,6 +27,13 @@ namespace Replay.Core.Contracts.BackgroundJobs
         public int JobStartsCount { get; set; }
 
         /// <summary>
+        /// Whether the job was forced: it runs now, even when its machine's job is paused or was just run
+        /// (a pending replication job is forced by a later forced request for the same machine).
+        /// </summary>
+        [DataMember]
+        public bool Force { get; set; }
+
+        /// <summary>
         /// The agents the job works on; empty for core-wide jobs.
         /// </summary>
         [DataMember]

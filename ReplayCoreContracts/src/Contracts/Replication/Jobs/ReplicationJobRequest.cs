@@ -28,11 +28,5 @@ namespace Replay.Core.Contracts.Replication.Jobs
 
         [DataMember(Name = "replicationMode")]
         public ReplicationMode ReplicationMode { get; set; }
-
-        /// <summary>
-        /// Whether the replication runs now, even when the machine's replication is paused or was just run.
-        /// </summary>
-        [DataMember(Name = "force")]
-        public bool Force { get; set; }
     }
 }

@@ -130,6 +130,14 @@ namespace Replay.Common.Containers.Implementation.Collections
             }
         }
 
+        public List<T> FindAll(Predicate<T> match)
+        {
+            using (LockForRead())
+            {
+                return _items.FindAll(match);
+            }
+        }
+
         public bool UpdateExistingItem(T item)
         {
             using (LockForWrite())
