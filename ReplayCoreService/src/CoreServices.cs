@@ -121,6 +121,12 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.RecoveryPoints.IRecoveryPointsCheckHelper), typeof(Implementation.RecoveryPoints.RecoveryPointsCheckHelper));
             // P5: the mounts of volume images that the database checks (Exchange, SQL) open and close.
             container.RegisterType(typeof(Implementation.DatabaseChecks.ICheckJobHelperFactory), typeof(Implementation.DatabaseChecks.CheckJobHelperFactory));
+            // P5: the builders of volume images (backups, imports), the selection of complete recovery points, the plan of
+            // repository optimisation, the merger of rolled-up volume images.
+            container.RegisterType(typeof(Contracts.RecoveryPoints.IVolumeImageBuilderFactory), typeof(Implementation.RecoveryPoints.VolumeImageBuilderFactory));
+            container.RegisterType(typeof(Contracts.RecoveryPoints.ICompleteRecoveryPointsSelector), typeof(Implementation.RecoveryPoints.CompleteRecoveryPointsSelector));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.RepositoryOptimization.IOptimizationPlanBuilder), typeof(Implementation.RecoveryPoints.RepositoryOptimization.OptimizationPlanBuilder));
+            container.RegisterType(typeof(Contracts.RecoveryPoints.ImplementationDependent.IVolumeImagesMerger), typeof(Implementation.Rollup.VolumeImagesMerger));
             // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
             container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
@@ -132,6 +138,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Implementation.Virtualization.VSphereApi.IEsxConnectionFactory), typeof(Common.Implementation.Virtualization.VSphereApi.EsxConnectionFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.ESXi.Configuring.IEsxConnectionConfigurationService), typeof(Common.Implementation.Virtualization.ESXi.Configuring.EsxConnectionConfigurationService));
             container.RegisterType(typeof(Contracts.VSphere.MetadataCaching.IVSphereMetadataCachingService), typeof(Implementation.VSphere.MetadataCaching.VSphereMetadataCachingService));
+            container.RegisterType(typeof(Implementation.VSphere.DiskVolumes.IEsxVirtualDiskReaderWriterFactory), typeof(Implementation.VSphere.DiskVolumes.EsxVirtualDiskReaderWriterFactory));
             host.AddService(typeof(Implementation.VSphere.VSphereService));
             // P6: transfer, archive and rollback (the archive's on-disk hash, the hashes of transferred blocks)
             container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IArchiveHashFactory), typeof(Implementation.Backup.DiskHash.Factories.ArchiveHashFactory));
@@ -146,6 +153,16 @@ namespace Replay.Core.Service
             // P6: the rollback service (restores of recovery points to machines and recovery consoles); to become
             // host.AddService once IBackgroundJobService (P2) and IAgentClientFactory (P1) are registered.
             container.RegisterType(typeof(Contracts.Rollback.IRollbackService), typeof(Implementation.Rollback.RollbackService));
+            // P6: the transfer queue's helpers (promotion of a queued transfer, request conversion, event details) and
+            // the scheduled transfers' request factory.
+            container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.IPromotingStateMachine), typeof(Implementation.Transfer.Queuing.Implementation.PromotingStateMachine));
+            container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.ITransferRequestConverter), typeof(Implementation.Transfer.Queuing.Implementation.TransferRequestConverter));
+            container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.ITransferRequestEventDetailInfoSelector), typeof(Implementation.Transfer.Queuing.Implementation.TransferRequestEventDetailInfoSelector));
+            container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.ITransferRequestsFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.TransferRequestsFactory));
+            // P6: the transfer scheduler and the transfers communicator; to become host.AddService once ITransferQueueService,
+            // ITransferRequester (waiting on the job classes the queue names) and IApplicationScheduler are registered.
+            container.RegisterType(typeof(Implementation.Transfer.Scheduling.ITransferScheduler), typeof(Implementation.Transfer.Scheduling.TransferScheduler));
+            container.RegisterType(typeof(Contracts.Transfer.ITransfersCommunicator), typeof(Implementation.Transfer.TransfersCommunicator));
 
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
@@ -231,12 +248,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetrieverFactory), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetrieverFactory));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetriever), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetriever));
             container.RegisterType(typeof(Contracts.BackgroundJobs.ILimitedJobEligibilityValidator), typeof(Implementation.BackgroundJobs.LimitedJobEligibilityValidator));
-            // P2: events (the store of raised events, its alerting settings and latest-events buffer) and the alert
-            // notifiers that need no templated texts (SNMP traps, syslog, Windows event log).
-            // EventGenerator, EmailsService (through the event factory's ITemplatedMessagesBuilder, which needs
-            // IRepositoriesProvider) and SnmpService (its agent needs IMetadataCacheService) start once those are registered.
+            // P2: events (the store of raised events with its alerting settings and latest-events buffer, the texts of
+            // event templates, the generator that hands raised events to the store), e-mail sending, the nightly jobs,
+            // and the alert notifiers (e-mail, SNMP traps, syslog, Windows event log). SnmpService (its agent needs
+            // IMetadataCacheService) and so AlertsNotificationService start once that is registered.
             host.AddService(typeof(Implementation.Events.EventsService));
-            container.RegisterType(typeof(Contracts.Events.ITemplatedMessagesBuilder), typeof(Implementation.Events.TemplatedMessagesBuilder));
+            host.AddService(typeof(Implementation.Events.TemplatedMessagesBuilder));
+            host.AddService(typeof(Implementation.Events.EventGenerator));
+            host.AddService(typeof(Implementation.Emails.EmailsService));
+            host.AddService(typeof(Implementation.NightlyJobs.NightlyJobsService));
+            container.RegisterType(typeof(Contracts.Events.Notificators.IEmailNotificator), typeof(Implementation.Events.Notificators.EmailNotificator));
             container.RegisterType(typeof(Contracts.Events.Notificators.ISnmpNotificator), typeof(Implementation.Events.Notificators.SnmpNotificator));
             container.RegisterType(typeof(Contracts.Events.Notificators.ISyslogNotificator), typeof(Implementation.Events.Notificators.SyslogNotificator));
             container.RegisterType(typeof(Contracts.Events.Notificators.IWindowsEventLogNotificator), typeof(Implementation.Events.Notificators.WindowsEventLogNotificator));
