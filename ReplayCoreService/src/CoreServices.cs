@@ -186,8 +186,9 @@ namespace Replay.Core.Service
             // P7: cloud accounts' storage: Azure blob storage, Amazon S3 and S3 Glacier providers, made for an account or a backup location.
             container.RegisterType(typeof(Contracts.Cloud.ICloudProviderFactory), typeof(Implementation.Cloud.CloudProviderFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.EC2Api.IEC2ServerFactory), typeof(Common.Implementation.Virtualization.EC2Api.EC2ServerFactory));
-            // P7: replication: the paired Cores (one store for all its interfaces), the clients of another Core's
-            // replication API, remote master/slave Cores, replicated volume image streams.
+            // P7: replication: the paired Cores (one store for all its interfaces, IRemoteCoresProvider among them; LimitedRemoteCoresStorage, which refuses
+            // partners beyond the edition's limits, would make a constructor cycle: VersionLimitationManager -> IEventGenerator -> ... -> IRemoteCoresProvider), the clients of another Core's replication API,
+            // remote master/slave Cores, replicated volume image streams.
             container.RegisterSingleton(typeof(Implementation.Replication.RemoteCoresStorage));
             container.RegisterType(typeof(Implementation.ICoreReplicationClientFactory), typeof(Implementation.Replication.CoreReplicationClientFactory));
             container.RegisterType(typeof(Implementation.IRemoteMasterCoreFactory), typeof(Implementation.Replication.RemoteMasterCoreFactory));
