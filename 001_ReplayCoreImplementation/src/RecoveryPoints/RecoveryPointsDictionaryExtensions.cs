@@ -6,6 +6,7 @@ using System.Linq;
 
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
+using Replay.Core.Contracts.CloudStorage;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Logging;
 using Replay.Localization.Base.Contracts;
@@ -49,6 +50,8 @@ namespace Replay.Core.Implementation.RecoveryPoints
         /// <returns>a new dictionary without duplicated recovery points.</returns>
         /// <seealso cref="ExcludeServiceRecoveryPoints" />
         public static IRecoveryPointsDictionary<IRecoveryPoint> ToRecoveryPointsDictionary(this IDictionary<string, IRecoveryPoint> points) => new RecoveryPointsDictionary<IRecoveryPoint>(points);
+
+        public static IRecoveryPointsDictionary<ICloudRecoveryPoint> ToRecoveryPointsDictionary(this IDictionary<string, ICloudRecoveryPoint> points) => new RecoveryPointsDictionary<ICloudRecoveryPoint>(points);
 
         public static IRecoveryPointsDictionary<IRecoveryPoint> ExcludeServiceRecoveryPointsFromDvm(this IRecoveryPointsDictionary<IRecoveryPoint> dictionary) => ExcludeServiceRecoveryPoints(dictionary, fromDvm: true);
 

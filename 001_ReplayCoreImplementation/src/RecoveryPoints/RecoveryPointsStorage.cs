@@ -118,10 +118,11 @@ namespace Replay.Core.Implementation.RecoveryPoints
             }
         }
 
-        public IRecoveryPointsDictionary<IRecoveryPoint> QueryCloudRecoveryPoints(Guid agentId)
+        public IRecoveryPointsDictionary<ICloudRecoveryPoint> QueryCloudRecoveryPoints(Guid agentId)
         {
             return GetVisibleRecoveryPoints()
                 .Where(x => x.AgentId == agentId && IsCloud(x))
+                .OfType<ICloudRecoveryPoint>()
                 .ToDictionary(x => x.Id)
                 .ToRecoveryPointsDictionary();
         }

@@ -9,6 +9,7 @@ using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.CloudCommunication;
 using Replay.Core.Contracts.CloudStorage;
 using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.RecoveryPoints.Components;
 using Replay.Core.Contracts.Replication.Cloud;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;

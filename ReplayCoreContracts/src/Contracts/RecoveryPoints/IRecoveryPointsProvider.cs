@@ -3,6 +3,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
     using System;
     using System.Collections.Generic;
     using Replay.Common.Contracts.Metadata.Storage;
+    using Replay.Core.Contracts.CloudStorage;
     using Replay.Core.Contracts.Repositories;
 
     /// <summary>
@@ -41,7 +42,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
         /// </summary>
         IRecoveryPointsDictionary<IRecoveryPoint> QueryRecoveryPointsIncludingHidden(IRepository repository);
 
-        IRecoveryPointsDictionary<IRecoveryPoint> QueryCloudRecoveryPoints(Guid agentId);
+        IRecoveryPointsDictionary<ICloudRecoveryPoint> QueryCloudRecoveryPoints(Guid agentId);
 
         /// <summary>
         /// Gets the recovery point; throws when there is none with this id.
