@@ -31,6 +31,7 @@ using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.BackgroundJobs.EventsGeneration;
 using Replay.Core.Implementation.Diagnostics;
 using Replay.Core.Implementation.Replication.Jobs;
+using Replay.Core.Implementation.Repositories.Jobs;
 using Replay.Core.Implementation.Replication.VolumeImage;
 using Replay.Core.Implementation.Storage;
 using Replay.Core.Contracts.Events;
