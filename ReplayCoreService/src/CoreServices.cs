@@ -194,6 +194,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.ICoreReplicationClientFactory), typeof(Implementation.Replication.CoreReplicationClientFactory));
             container.RegisterType(typeof(Implementation.IRemoteMasterCoreFactory), typeof(Implementation.Replication.RemoteMasterCoreFactory));
             container.RegisterType(typeof(Implementation.IRemoteSlaveCoreFactory), typeof(Implementation.Replication.RemoteSlaveCoreFactory));
+            // P7: the replicated machines of a paired Core: the agents replicated to a slave Core and those a master Core replicates here.
+            container.RegisterType(typeof(Implementation.IRemoteReplicatedSlaveAgentFactory), typeof(Implementation.Replication.RemoteReplicatedSlaveAgentFactory));
+            container.RegisterType(typeof(Implementation.IRemoteReplicatedMasterAgentFactory), typeof(Implementation.Replication.RemoteReplicatedMasterAgentFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.ISpeedLimitStreamFactory), typeof(Implementation.Replication.VolumeImage.SpeedLimitStreamFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
