@@ -52,7 +52,7 @@ namespace Replay.Core.Tests.P7
             storage.AddSlaveCore(SlaveCore());
 
             Assert.Throws<ApplianceRestrictionException>(() => storage.AddSlaveCore(SlaveCore()));
-            Assert.Equal(1, storage.AllSlaveCores.Count);
+            Assert.Single(storage.AllSlaveCores);
         }
 
         [Fact]
@@ -84,8 +84,8 @@ namespace Replay.Core.Tests.P7
             storage.AddSlaveCore(SlaveCore());
             storage.AddMasterCore(MasterCore(ReplicationPairingState.Paired));
 
-            Assert.Equal(1, storage.AllSlaveCores.Count);
-            Assert.Equal(1, storage.AllMasterCores.Count);
+            Assert.Single(storage.AllSlaveCores);
+            Assert.Single(storage.AllMasterCores);
         }
     }
 }
