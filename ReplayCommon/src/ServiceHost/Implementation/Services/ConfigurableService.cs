@@ -28,17 +28,11 @@ namespace Replay.ServiceHost.Implementation.Services
 
         /// <param name="autoSubscribe">Whether the service follows changes of its stored setting. This base keeps no copy of
         /// the configuration (<see cref="CurrentConfiguration"/> reads the store on each access), so a change written by
-        /// anyone is seen at the next read either way; the choice is kept in <see cref="AutoSubscribe"/>.</param>
+        /// anyone is seen at the next read either way, and the flag changes nothing.</param>
         protected ConfigurableService(IConfigurationService configurationService, string configurationName, bool hasGlobalConfiguration = false, bool autoSubscribe = false)
             : this(configurationService, configurationName, hasGlobalConfiguration)
         {
-            AutoSubscribe = autoSubscribe;
         }
-
-        /// <summary>
-        /// Whether the service was created to follow changes of its stored setting.
-        /// </summary>
-        protected bool AutoSubscribe { get; private set; }
 
         protected IConfigurationService ConfigurationService { get; private set; }
 
