@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 
-namespace Replay.Core.Tests.P10
+namespace Replay.Core.Tests
 {
     /// <summary>
     /// A stand-in for an interface in tests: members answer from the handlers given by name (a property getter is
