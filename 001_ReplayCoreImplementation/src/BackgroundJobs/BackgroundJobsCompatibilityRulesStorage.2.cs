@@ -6,6 +6,7 @@ using Replay.Core.Contracts.Repositories.O3E.Phantom;
 using Replay.Core.Implementation.Backup.Jobs;
 using Replay.Core.Implementation.DeferredDelete.Implementation;
 using Replay.Core.Implementation.Exchange;
+using Replay.Core.Implementation.Exchange.MountabilityChecks.Jobs;
 using Replay.Core.Implementation.Export;
 using Replay.Core.Implementation.Mounts;
 using Replay.Core.Implementation.RecoveryPoints.Checks;
@@ -95,6 +96,13 @@ namespace Replay.Core.Implementation.BackgroundJobs
                 ItIsIncompatibleWith<IndexFileDeleteJob>(WhereJobWorksWithIndexFileDeleteJob),
                 ItIsIncompatibleWith<NightlyDeferredDeleteJob>(WhereJobsWorkWithSameRepository)
             }.Select(CreateRuleFor<ReplicationJob>);
+
+        private const string IdSuffixSeparator = ExchangeCheckCase.IdSuffixSeparator;
+
+        private static class Constants
+        {
+            public const string ALL_VOLUMES = ExchangeCheckCase.AllVolumes;
+        }
 
         private IEnumerable<Rule> MountabilityCheckJob
         {

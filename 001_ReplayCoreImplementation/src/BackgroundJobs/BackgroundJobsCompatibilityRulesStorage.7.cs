@@ -200,7 +200,7 @@ namespace Replay.Core.Implementation.BackgroundJobs
             }
             // The download's single server version is turned into flags. The jobs conflict when
             // the upload's version set contains those flags.
-            if (((ReplicationUploadExchangeDllsJobRequest)uploadChildJob.Request).ExchangeVersions.HasFlag(ExchangeVersionsHelper.ConvertCommonExchangeServerVersionToFlags(download.Request.ExchangeServerVersion)))
+            if (((ReplicationUploadExchangeDllsJobRequest)uploadChildJob.Request).ExchangeVersions.HasFlag(ExchangeVersionsHelper.ConvertCommonExchangeServerVersionToFlags(new[] { download.Request.ExchangeServerVersion })))
             {
                 return new JobsCompatibilityInfo
                 {
@@ -225,7 +225,7 @@ namespace Replay.Core.Implementation.BackgroundJobs
             {
                 return null;
             }
-            if (((RemoteReplicationUploadExchangeDllsJobRequest)uploadChildJob.Request).ExchangeVersions.HasFlag(ExchangeVersionsHelper.ConvertCommonExchangeServerVersionToFlags(download.Request.ExchangeServerVersion)))
+            if (((RemoteReplicationUploadExchangeDllsJobRequest)uploadChildJob.Request).ExchangeVersions.HasFlag(ExchangeVersionsHelper.ConvertCommonExchangeServerVersionToFlags(new[] { download.Request.ExchangeServerVersion })))
             {
                 return new JobsCompatibilityInfo
                 {

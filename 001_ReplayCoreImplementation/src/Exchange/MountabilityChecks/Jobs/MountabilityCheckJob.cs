@@ -34,6 +34,14 @@ namespace Replay.Core.Implementation.Exchange.MountabilityChecks.Jobs
             get { return (MountabilityCheckJobRequest)base.Request; }
         }
 
+        /// <summary>
+        /// The check covers every volume of its recovery point that holds a mailstore.
+        /// </summary>
+        public string ExchangeCheckCaseId
+        {
+            get { return ExchangeCheckCase.PubliclyAccessibleId + ExchangeCheckCase.IdSuffixSeparator + ExchangeCheckCase.AllVolumes; }
+        }
+
         [ExternalDependency]
         public ILocalMountService LocalMountService { get; set; }
 
