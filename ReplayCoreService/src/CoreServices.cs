@@ -229,6 +229,9 @@ namespace Replay.Core.Service
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
             container.RegisterType(typeof(Implementation.Scheduling.ICommandsScheduler), typeof(Implementation.Scheduling.CommandsScheduler));
+            container.RegisterType(typeof(Implementation.Scheduling.ICommandFactory), typeof(Implementation.Scheduling.CommandFactory));
+            // P2: the scheduled reports (each configured report is built and delivered on its calendar).
+            host.AddService(typeof(Implementation.AutoReporting.AutoReportService));
             container.RegisterSingleton(typeof(Implementation.Scheduling.ApplicationScheduler));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoSerializer), typeof(Implementation.BackgroundJobs.BackgroundJobInfoSerializer));
             container.RegisterSingleton(typeof(Implementation.BackgroundJobs.EventsGeneration.BackgroundJobEventGenerator));

@@ -27,7 +27,11 @@ namespace Replay.Core.Implementation.Scheduling
 
 		public ICommand Create(ScheduledArchiveConfiguration scheduledArchiveConfiguration)
 		{
-			return Initialize(new ScheduledBackupCommand(scheduledArchiveConfiguration));
+			// A scheduled archive either archives recovery points or imports an archive; each has its own command.
+			var scheduledRestoreConfiguration = scheduledArchiveConfiguration as ScheduledRestoreJobConfiguration;
+			return Initialize(scheduledRestoreConfiguration != null
+				? (ICommand)new ScheduledRestoreCommand(scheduledRestoreConfiguration)
+				: new ScheduledBackupCommand((ScheduledBackupJobConfiguration)scheduledArchiveConfiguration));
 		}
 
 		public ICommand Create(PersistCoreStateServiceConfiguration scheduledPersistCoreStateServiceConfiguration,
