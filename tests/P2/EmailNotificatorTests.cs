@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Replay.Common.Contracts.Settings;
@@ -50,6 +51,15 @@ namespace Replay.Core.Tests.P2
             Assert.DoesNotContain("<", sent.Subject);
             Assert.DoesNotContain("<", sent.Body);
             Assert.DoesNotContain("$", sent.Body);
+        }
+
+        [Fact]
+        public void AGroupThatSetsNoMailSettingsLeavesMailAlertsOff()
+        {
+            _notificator.RefreshSettings(new CoreAlertsSettings(), new[] { new AlertingPolicy().DefaultNotificationGroup },
+                new Dictionary<Guid, IEnumerable<AlertNotificationGroup>>());
+
+            Assert.False(_notificator.IsEnabled);
         }
 
         [Fact]
