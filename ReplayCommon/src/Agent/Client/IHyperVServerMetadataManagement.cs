@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using Replay.Agent.Contracts.HyperV.Metadata;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Virtualization.HyperV;
+using Replay.Common.Contracts.Virtualization.HyperV.Protection;
 
 namespace Replay.Agent.Client
 {

@@ -4,6 +4,7 @@ using System.Threading;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Metadata.Cluster;
 using Replay.Common.Contracts.Virtualization.HyperV;
+using Replay.Common.Contracts.Virtualization.HyperV.Protection;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.HyperV.Agents;
 using Replay.Core.Contracts.HyperV.RelatedServers;

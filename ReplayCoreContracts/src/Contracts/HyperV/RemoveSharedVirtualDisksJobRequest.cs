@@ -1,5 +1,6 @@
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Virtualization.HyperV;
+using Replay.Common.Contracts.Virtualization.HyperV.Protection;
 using Replay.Core.Contracts.BackgroundJobs;
 
 namespace Replay.Core.Contracts.HyperV

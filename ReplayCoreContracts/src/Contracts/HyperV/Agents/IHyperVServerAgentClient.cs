@@ -5,6 +5,7 @@ using Replay.Agent.Contracts.HyperV.Metadata;
 using Replay.Agent.Contracts.HyperV.Protection;
 using Replay.Agent.Contracts.HyperV.RegistryCleaner;
 using Replay.Common.Contracts.Virtualization.HyperV;
+using Replay.Common.Contracts.Virtualization.HyperV.Protection;
 using Replay.Core.Contracts.Agents;
 
 namespace Replay.Core.Contracts.HyperV.Agents

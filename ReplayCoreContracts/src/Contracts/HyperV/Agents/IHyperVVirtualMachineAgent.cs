@@ -32,6 +32,7 @@ namespace Replay.Core.Contracts.HyperV.Agents
     {
         Guid VirtualMachineId { get; set; }
         VirtualMachineResourceType ResourceType { get; set; }
+        void ProtectVolumes(VolumeNameCollection volumesToProtect);
         PauseResumeProtectionResult PauseProtection(VolumeNameCollection volumeNames);
         PauseResumeProtectionResult ResumeProtection(VolumeNameCollection volumeNames);
         void SetParentHyperVServerAgent(IHyperVServerAgent newParent);

@@ -1,9 +1,11 @@
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.WmiApi.Services;
 
 namespace Replay.Common.Contracts.Metadata.Cluster
 {
     /// <summary>
-    /// A node of a failover cluster: its name and its fully qualified domain name.
+    /// A node of a failover cluster: its name, its fully qualified domain name, its state in the cluster and
+    /// the state of the agent service on it.
     /// </summary>
     [DataContract(Name = "clusterNode", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ClusterNode
@@ -13,5 +15,11 @@ namespace Replay.Common.Contracts.Metadata.Cluster
 
         [DataMember(Name = "fqdn")]
         public string FQDN { get; set; }
+
+        [DataMember(Name = "state")]
+        public ClusterNodeState State { get; set; }
+
+        [DataMember(Name = "agentServiceState")]
+        public State AgentServiceState { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Cluster;
+using Replay.Common.Contracts.Virtualization.HyperV.Protection;
 
 namespace Replay.Common.Contracts.Virtualization.HyperV
 {

@@ -95,13 +95,14 @@ namespace Replay.Common.Implementation.Cluster.FailoverCluster
                 : null;
 
             var result = new ClusterNodesCollection();
-            foreach (var node in Query("SELECT Name FROM MSCluster_Node"))
+            foreach (var node in Query("SELECT Name, State FROM MSCluster_Node"))
             {
                 var name = Convert.ToString(node["Name"], CultureInfo.InvariantCulture);
                 result.Add(new ClusterNode
                 {
                     Name = name,
-                    FQDN = string.IsNullOrEmpty(domain) || name.Contains('.') ? name : name + "." + domain
+                    FQDN = string.IsNullOrEmpty(domain) || name.Contains('.') ? name : name + "." + domain,
+                    State = node["State"] == null ? ClusterNodeState.Unknown : (ClusterNodeState)Convert.ToInt32(node["State"], CultureInfo.InvariantCulture)
                 });
             }
 

@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.System;
 
 namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
@@ -25,8 +26,11 @@ namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
         [DataMember(Name = "osPath")]
         public string OSPath { get; set; }
 
+        /// <summary>
+        /// The state of the machine as its host reports it (running, off, saved, ...).
+        /// </summary>
         [DataMember(Name = "machineState")]
-        public VirtualMachinePowerState MachineState { get; set; }
+        public HyperVVirtualMachineState MachineState { get; set; }
 
         [DataMember(Name = "storageMetadata")]
         public HyperVVirtualMachineStorageMetadata StorageMetadata { get; set; }

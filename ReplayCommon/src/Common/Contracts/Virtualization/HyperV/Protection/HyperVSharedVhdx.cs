@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 using Replay.Common.Contracts.CollectionDataContracts;
 using Replay.Common.Contracts.Metadata.Storage;
 
-namespace Replay.Common.Contracts.Virtualization.HyperV
+namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
 {
     /// <summary>
     /// A virtual hard disk shared by several virtual machines of a Hyper-V cluster.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-namespace Replay.Common.Contracts.Virtualization.HyperV
+namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
 {
     /// <summary>
     /// The shared virtual hard disks of a Hyper-V cluster.
