@@ -319,10 +319,15 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.HyperV.IHyperVProtectionHelper), typeof(Implementation.HyperV.Agents.HyperVProtectionHelper));
             // P8: the state metadata of Hyper-V machines kept between metadata refreshes (SQLite in the data folder), one for all.
             container.RegisterSingleton(typeof(Implementation.HyperV.MetadataCaching.HyperVMetadataCachingService));
-            // P8: to become host.AddService once their parameters are registered: Implementation.HyperV.HyperVService (INightlyJobsService,
-            // IEventGenerator), Implementation.Export.ExportQueueService (IRepositoriesMaintenanceManager, ICloudVirtualMachineDeploymentValidationHelper,
-            // IRepositoriesProvider, IManagementCertificatesStorageService), Implementation.Export.ExportSchedulerService (IFreeSpaceRetrieverFactory,
-            // IEventGenerator, ILocalMountService, IManagementCertificatesStorageService).
+            // P8: the Hyper-V service (host settings, the nightly clean of orphaned registry keys on the hosts; the Hyper-V agents take it).
+            host.AddService(typeof(Implementation.HyperV.HyperVService));
+            // P8: adding Hyper-V hosts and clusters (with agent auto-deploy), their virtual machines and the SMB servers that hold their files.
+            container.RegisterType(typeof(Contracts.HyperV.IHyperVAgentsService), typeof(Implementation.HyperV.HyperVAgentsService));
+            // P8: to become host.AddService once their parameters are registered: Implementation.Export.ExportQueueService (IExportQueueEntryFactory
+            // needs IBackgroundJobService; ICloudVirtualMachineDeploymentValidationHelper, IManagementCertificatesStorageService),
+            // Implementation.Export.ExportSchedulerService (IExportQueueService, IFreeSpaceRetrieverFactory, ILocalMountService,
+            // IExportValidationHelper, IManagementCertificatesStorageService; IVirtualStandbyTargetFactory needs IBackgroundJobService
+            // and IMetadataCacheServiceAdapter).
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
