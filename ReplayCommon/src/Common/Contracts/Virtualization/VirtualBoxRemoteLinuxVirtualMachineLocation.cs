@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.Serialization;
 
 namespace Replay.Common.Contracts.Virtualization
@@ -12,11 +11,13 @@ namespace Replay.Common.Contracts.Virtualization
         [DataMember(Name = "host")]
         public string Host { get; set; }
 
+        /// <summary>SSH port; 0 means the default port 22.</summary>
         [DataMember(Name = "port")]
-        public int Port { get; set; }
+        public uint Port { get; set; }
 
+        /// <summary>SSH connection and command timeout in seconds; 0 means the default.</summary>
         [DataMember(Name = "timeout")]
-        public TimeSpan Timeout { get; set; }
+        public uint Timeout { get; set; }
 
         public override string ToString()
         {
