@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
+{
+    /// <summary>
+    /// The blobs (virtual disks and the files beside them) of an Azure storage account.
+    /// </summary>
+    public interface IWindowsAzurePageBlobManager
+    {
+        /// <summary>
+        /// The blobs directly in the folder of the container, by their address, each with its name (the folder
+        /// prefix included, "folder/disk0.vhd"). A missing container has none.
+        /// </summary>
+        IDictionary<string, string> ListBlobs(StorageAccountLocalPath path);
+    }
+}
