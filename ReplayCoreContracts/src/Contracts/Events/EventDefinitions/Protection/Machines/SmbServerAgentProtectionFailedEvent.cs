@@ -1,7 +1,7 @@
 namespace Replay.Core.Contracts.Events.EventDefinitions.Protection.Machines
 {
     /// <summary>
-    /// A server that holds the SMB shares of protected Hyper-V machines could not be protected.
+    /// An SMB server that holds files of protected Hyper-V machines could not be added to protection.
     /// </summary>
     [Event(EventLevel.Error)]
     public class SmbServerAgentProtectionFailedEvent : EventBase<EventDetailsInfo>
