@@ -62,6 +62,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Common.Contracts.Cache.IMonitorFactory), typeof(Replay.Common.Implementation.Cache.MonitorFactory));
             // P1: authenticated clients to remote Cores (replication).
             container.RegisterType(typeof(Replay.Core.Implementation.Cores.ICoreClientFactory), typeof(Replay.Core.Implementation.Cores.CoreClientFactory));
+            // P1: agent and Core metadata kept in memory and refreshed when it falls due, forced refreshes, agent connectivity checks.
+            host.AddService(typeof(Replay.Core.Implementation.Metadata.Cache.MetadataCacheService));
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
 

@@ -129,6 +129,11 @@ namespace Replay.Core.Implementation.Metadata.Cache
         private DateTime _previousUpdateDateTime = DateTime.UtcNow;
 
         /// <summary>
+        /// Set once disposing starts, so that the wait for the agents to load ends.
+        /// </summary>
+        private volatile bool _isDisposing;
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="MetadataCacheService"/> class.
         /// </summary>
         /// <param name="configurationService">
@@ -563,6 +568,7 @@ namespace Replay.Core.Implementation.Metadata.Cache
         {
             if (disposing)
             {
+                _isDisposing = true;
                 RemoveCoreMetadataFromCache();
 
                 // Waits for initialization to finish before disposing its task. Core metadata is
@@ -1203,6 +1209,11 @@ namespace Replay.Core.Implementation.Metadata.Cache
                                 // that whole time.
                                 while (!this._agentsStorage.AgentsLoaded)
                                 {
+                                    if (_isDisposing)
+                                    {
+                                        return;
+                                    }
+
                                     if (DateTime.UtcNow > forceMetadataUpdateTimeout)
                                     {
                                         _logger.Error(
