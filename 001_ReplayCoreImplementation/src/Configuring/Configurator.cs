@@ -39,31 +39,6 @@ namespace Replay.Core.Implementation.Configuring
         }
 
         /// <summary>
-        /// As Change; with triggerChangedEvent, Changed is raised with the written value when the
-        /// write did not raise it already.
-        /// </summary>
-        public void Change(Action<TConfig> changeAction, bool triggerChangedEvent, bool throwValidateException = true)
-        {
-            TConfig config = Read();
-            changeAction(config);
-            SafeValidate(config, throwValidateException);
-            Write(config);
-
-            if (triggerChangedEvent && !WriteRaisesChanged)
-            {
-                OnChanged(this, new ConfigEventArgs<TConfig>(config));
-            }
-        }
-
-        /// <summary>
-        /// True where <see cref="Write"/> raises <see cref="Changed"/> itself.
-        /// </summary>
-        protected virtual bool WriteRaisesChanged
-        {
-            get { return false; }
-        }
-
-        /// <summary>
         /// If isChangeNeeded returns false, nothing is validated or written, and the store is left
         /// untouched.
         /// </summary>

@@ -40,11 +40,6 @@ namespace Replay.Core.Implementation.Agents.Configuration
             return new TConfig();
         }
 
-        protected override bool WriteRaisesChanged
-        {
-            get { return true; }
-        }
-
         protected override void Write(TConfig config)
         {
             base.Write(config);

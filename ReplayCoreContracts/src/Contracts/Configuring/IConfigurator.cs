@@ -29,7 +29,6 @@ namespace Replay.Core.Contracts.Configuring
         event EventHandler<ConfigEventArgs<TConfig>> Changed;
         void Change(Action<TConfig> changeAction, bool throwValidateException = true);
         void Change(Action<TConfig> changeAction, Func<TConfig, bool> isChangeNeeded, bool throwValidateException = true);
-        void Change(Action<TConfig> changeAction, bool triggerChangedEvent, bool throwValidateException = true);
         void Set(TConfig newConfig);
         void AdjustAndSet(TConfig newConfig);
         TConfig Get();
