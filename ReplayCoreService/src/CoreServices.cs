@@ -64,6 +64,18 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Cores.ICoreClientFactory), typeof(Replay.Core.Implementation.Cores.CoreClientFactory));
             // P1: agent and Core metadata kept in memory and refreshed when it falls due, forced refreshes, agent connectivity checks.
             host.AddService(typeof(Replay.Core.Implementation.Metadata.Cache.MetadataCacheService));
+            // P1: the Core's metadata as the common parts read it (through the metadata cache).
+            container.RegisterType(typeof(Replay.Common.Contracts.Metadata.IMetadataCacheServiceAdapter), typeof(Replay.Core.Implementation.Metadata.MetadataCacheServiceAdapter));
+            // P1: clients of the agents (by kind of machine) over the agent software's REST client (stand-in: stubs/AgentClient),
+            // and the agent objects made from their stored protection settings.
+            container.RegisterType(typeof(Replay.Agent.Client.IAgentClientFactory), typeof(Replay.Agent.Client.AgentClientFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentClientFactory), typeof(Replay.Core.Implementation.Agents.AgentClientFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentFactory), typeof(Replay.Core.Implementation.Agents.AgentFactory));
+            // P1: connecting to and pairing with an agent (and repairing the pairing), with P11's reader of the agent service's state it uses.
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsConnectionHelper));
+            container.RegisterType(typeof(Replay.Core.Implementation.PushInstall.IAgentServiceStateSelector), typeof(Replay.Core.Implementation.PushInstall.AgentServiceStateSelector));
+            // P1: AgentsService (IAgentsService, IAgentsServiceImplementation) becomes host.AddService once IRecoveryPointsService
+            // (P5's RecoveryPointsService waits on IBackgroundJobService, ILocalMountService, IVolumeImageDeleterFactory) is registered.
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
 
