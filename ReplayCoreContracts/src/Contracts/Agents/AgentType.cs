@@ -126,9 +126,6 @@ namespace Replay.Core.Contracts.Agents
         ESXVCenter,
 
         [EnumMember]
-        EsxVm,
-
-        [EnumMember]
         Exchange,
 
         [EnumMember]
@@ -163,9 +160,6 @@ namespace Replay.Core.Contracts.Agents
 
         [EnumMember]
         HyperVManagerAgent,
-
-        [EnumMember]
-        HyperVVm,
 
         [EnumMember]
         Local,
@@ -325,5 +319,10 @@ namespace Replay.Core.Contracts.Agents
 
         [EnumMember]
         VSphereMailboxRestore,
+
+        // The names the agent and agent client factories give the agentless virtual machines.
+        EsxVm = EsxVirtualMachine,
+
+        HyperVVm = HyperVVirtualMachine,
     }
 }
