@@ -14,6 +14,7 @@ using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.O3E.DR;
 using Replay.Localization.Base.Contracts;
+using RepositoryException = Replay.Common.O3E.Contracts.RepositoryException;
 
 namespace Replay.Core.Implementation.Repositories.Jobs
 {

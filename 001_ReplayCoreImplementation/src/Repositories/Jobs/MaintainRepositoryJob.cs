@@ -322,7 +322,7 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 
             if (job != null)
             {
-                Phase = this.RepositoriesLocalization.CheckingRepositoryFileSystem;
+                Phase = RepositoriesLocalization.CheckingRepositoryFileSystem;
                 this.RepositoryMaintenanceState = RepositoryMaintenanceState.PerformingVolumesReadCheck;
                 job.StartJob();
                 ((IProlongedAction)job).Wait();
@@ -344,7 +344,7 @@ namespace Replay.Core.Implementation.Repositories.Jobs
                 ChildJobs.SingleOrDefault(x => x is IDeleteDuplicateVolumeImagesJob) as IDeleteDuplicateVolumeImagesJob;
             if (deleteDuplicateVolumeImagesJob != null)
             {
-                Phase = this.RepositoriesLocalization.DeletingDuplicateVolumeImages;
+                Phase = RepositoriesLocalization.DeletingDuplicateVolumeImages;
                 deleteDuplicateVolumeImagesJob.StartJob();
                 ((IProlongedAction)deleteDuplicateVolumeImagesJob).Wait();
             }

@@ -111,6 +111,8 @@ namespace Replay.Reporting.Contracts
         WaitingForChildJobs = Pending,
         Unknown = NotStarted,
         FinishedFailed = Failed,
-        CancellationRequested = CancellationInProgress
+        CancellationRequested = CancellationInProgress,
+        Done = Success,
+        WaitingForUser = Blocked
     }
 }

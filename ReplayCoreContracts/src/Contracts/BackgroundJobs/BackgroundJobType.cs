@@ -471,6 +471,12 @@ namespace Replay.Core.Contracts.BackgroundJobs
         RestoreProvisioning = 152,
 
         [EnumMember]
-        AutoUpdate = 153
+        AutoUpdate = 153,
+
+        [EnumMember]
+        MountRepository = 180,
+
+        [EnumMember]
+        PersistDedupeCache = 181
     }
 }

@@ -46,7 +46,7 @@ using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E
 {
-    public interface IO3ERepository : IRepository
+    public interface IO3ERepository : IRepository, Replay.Core.Contracts.Repositories.IOcarinaRepository
     {
         string Name { get; }
         string RootFolderPath { get; }

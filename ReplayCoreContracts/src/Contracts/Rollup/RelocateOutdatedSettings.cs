@@ -22,5 +22,14 @@ namespace Replay.Core.Contracts.Rollup
 
         [DataMember]
         public Guid TargetRepositoryId { get; set; }
+
+        /// <summary>
+        /// The target repository id as text; empty when no target is set.
+        /// </summary>
+        public string TargetRepositoryIdString
+        {
+            get { return TargetRepositoryId == Guid.Empty ? string.Empty : TargetRepositoryId.ToString(); }
+            set { TargetRepositoryId = string.IsNullOrEmpty(value) ? Guid.Empty : Guid.Parse(value); }
+        }
     }
 }

@@ -50,7 +50,7 @@ using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E.Phantom
 {
-    public interface IO3ERepository : IRepository
+    public interface IO3ERepository : IRepository, Replay.Core.Contracts.Repositories.IOcarinaRepository
     {
         string Name { get; }
         string RootFolderPath { get; }

@@ -225,7 +225,7 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
                     _pausedOnError = false;
                     Logger.Debug("Continue agent migration job by user request");
                     TryContinueExecution();
-                    Status = Reporting.Contracts.JobStatus.Running;
+                    Status = Replay.Reporting.Contracts.JobStatus.Running;
                 }
             }
         }
@@ -375,7 +375,7 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
             }
 
             DeleteObsoleteData(true);
-            Status = Reporting.Contracts.JobStatus.Done;
+            Status = Replay.Reporting.Contracts.JobStatus.Done;
         }
 
         private void MigrateAgentStorageAction()
@@ -586,13 +586,13 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
             }
 
             Logger.Debug("Migration job is waiting for user response");
-            Status = Reporting.Contracts.JobStatus.WaitingForUser;
+            Status = Replay.Reporting.Contracts.JobStatus.WaitingForUser;
         }
 
         private void SetPausedStatus()
         {
             SetMigrationStatus(MigrationStatus.Paused);
-            Status = Reporting.Contracts.JobStatus.Paused;
+            Status = Replay.Reporting.Contracts.JobStatus.Paused;
             Phase = O3ELocalization.WaitingForTheNextJobLaunch;
             OnExecutionPaused();
         }
@@ -600,7 +600,7 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
         private void SetContinuedStatus()
         {
             SetMigrationStatus(MigrationStatus.Running);
-            Status = Reporting.Contracts.JobStatus.Running;
+            Status = Replay.Reporting.Contracts.JobStatus.Running;
             Phase = LastChainMigrated
                 ? O3ELocalization.RecoveryPointsMigrating
                 : O3ELocalization.LastChainMigrating;

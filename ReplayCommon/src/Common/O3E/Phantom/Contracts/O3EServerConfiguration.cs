@@ -68,7 +68,7 @@ namespace Replay.Common.O3E.Phantom.Contracts
         public O3ELibraryConfiguration LibraryConfiguration { get; set; }
 
         [DataMember(Order = 13)]
-        public string RepositoryPathInfo { get; set; }
+        public O3ERepositoryPathInfo RepositoryPathInfo { get; set; }
 
         [DataMember(Order = 14)]
         public uint ValueOfMaxClients { get; set; }

@@ -57,11 +57,32 @@ namespace Replay.Core.Contracts.O3E.Phantom.Migration
         public MigrationConfiguration()
         {
             MaxParallelMigrations = 2;
+            RetryCount = 3;
+            RetryInterval = TimeSpan.FromMinutes(5);
+            MaxExecutionTime = TimeSpan.FromHours(6);
         }
         [DataMember]
         public int MaxParallelMigrations { get; set; }
 
         [DataMember]
         public bool PerformMigratedDataCheck { get; set; }
+
+        /// <summary>
+        /// How many times in a row a failed migration is retried before the job waits for the user.
+        /// </summary>
+        [DataMember]
+        public int RetryCount { get; set; }
+
+        /// <summary>
+        /// The wait before a failed migration is retried.
+        /// </summary>
+        [DataMember]
+        public TimeSpan RetryInterval { get; set; }
+
+        /// <summary>
+        /// How long one run of a migration job may take before it pauses until the next run.
+        /// </summary>
+        [DataMember]
+        public TimeSpan MaxExecutionTime { get; set; }
     }
 }

@@ -101,7 +101,26 @@ namespace Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment
         [DataMember]
         public string O3EUserName { get; set; }
 
+        /// <summary>Install only what is missing instead of removing the service first.</summary>
+        [DataMember]
+        public bool InstallOnlyRequired { get; set; }
+
+        /// <summary>The operating system of the target machine.</summary>
+        public OSType TargetOperationSystem
+        {
+            get { return IsLinux() ? OSType.Linux : OSType.Windows; }
+        }
+
         /// <summary>Whether the storage server is to run on Linux.</summary>
         public abstract bool IsLinux();
+
+        /// <summary>
+        /// Whether a storage server user and its password are given, so that the Core can log in as that user
+        /// instead of the default one.
+        /// </summary>
+        public bool AreCredentialsValid()
+        {
+            return !string.IsNullOrWhiteSpace(O3EUserName) && !string.IsNullOrEmpty(Password);
+        }
     }
 }

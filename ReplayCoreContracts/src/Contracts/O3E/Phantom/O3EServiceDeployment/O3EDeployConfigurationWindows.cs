@@ -53,10 +53,6 @@ namespace Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment
     [DataContract]
     public class O3EDeployConfigurationWindows : O3EDeployConfiguration
     {
-        /// <summary>Install only what is missing instead of removing the service first.</summary>
-        [DataMember]
-        public bool InstallOnlyRequired { get; set; }
-
         public override bool IsLinux()
         {
             return false;

@@ -81,6 +81,6 @@ namespace Replay.Core.Contracts.O3E.Phantom.ServerManagement
         public ulong FreeSpace { get; set; }
 
         [DataMember]
-        public string RepositoryPathInfo { get; set; }
+        public O3ERepositoryPathInfo RepositoryPathInfo { get; set; }
     }
 }

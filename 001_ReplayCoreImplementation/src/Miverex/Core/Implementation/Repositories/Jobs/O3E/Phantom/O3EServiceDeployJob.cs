@@ -171,7 +171,7 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
                         ? this.O3EDeploySessionManager.GetSession(this.Request.DeploySessionId).Configuration.O3EUserName
                         : "backup_user", // Default
                     O3EPassword = credentialsValid ? this.O3EDeploySessionManager.GetSession(this.Request.DeploySessionId).Configuration.Password : "<default-password>", // Default
-                    OstPort = 0U,
+                    OstPort = 0,
                     OperationSystem = this.O3EDeploySessionManager.GetSession(this.Request.DeploySessionId).Configuration.TargetOperationSystem,
                     ServerId = Guid.NewGuid(),
                     MachineHostName = NetworkHelper.GetHostName(ipAddress),
@@ -207,7 +207,7 @@ namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
                     : server.Configuration.O3EUserName,
                 O3EPassword = credentialsValid1 ? this.O3EDeploySessionManager.GetSession(this.Request.DeploySessionId).Configuration.Password :
                     server.Configuration.O3EPassword,
-                OstPort = 0U,
+                OstPort = 0,
                 OperationSystem = this.O3EDeploySessionManager.GetSession(this.Request.DeploySessionId).Configuration.TargetOperationSystem,
                 ServerId = server.Configuration.ServerId == default(Guid) ? Guid.NewGuid() : server.Configuration.ServerId,
                 MachineHostName = NetworkHelper.GetHostName(ipAddress),
