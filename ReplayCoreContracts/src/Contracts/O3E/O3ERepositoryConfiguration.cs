@@ -47,12 +47,11 @@ using Replay.ServiceHost.Contracts.Services;
 namespace Replay.Core.Contracts.O3E
 {
     [DataContract]
-    public class O3ERepositoryConfiguration
+    public class O3ERepositoryConfiguration : O3ERepositoryBasicConfiguration
     {
         public O3ERepositoryConfiguration()
         {
             PathOnServer = new O3ERepositoryPath();
-            LowLevelConfiguration = new O3ELowLevelConfiguration();
             MaxConcurrentOperations = 64;
         }
         [DataMember]
@@ -62,16 +61,7 @@ namespace Replay.Core.Contracts.O3E
         public Guid ServerId { get; set; }
 
         [DataMember]
-        public string DisplayName { get; set; }
-
-        [DataMember]
-        public string Comment { get; set; }
-
-        [DataMember]
         public O3ERepositoryPath PathOnServer { get; set; }
-
-        [DataMember]
-        public O3ELowLevelConfiguration LowLevelConfiguration { get; set; }
 
         [DataMember]
         public int MaxConcurrentOperations { get; set; }
