@@ -18,7 +18,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager.Jobs
     /// references of each mounted dedupe volume are flushed to disk, one volume after the other.
     /// </summary>
     [SuppressMessage("Microsoft.Design", "CA1063:ImplementIDisposableCorrectly", Justification = "It's correct.")]
-    [BackgroundJobStaticInfo(BackgroundJobType.PersistDedupeCache, IsCancelable = true, JobProgressUnitName = "volumes")]
+    [BackgroundJobStaticInfo(BackgroundJobType.PersistDedupeCache, IsCancelable = true, JobProgressUnitName = "percent")]
     public sealed class PersistDedupeCacheJob : BackgroundJob
     {
         private readonly Stopwatch _stopwatch = new Stopwatch();
@@ -51,13 +51,14 @@ namespace Replay.Core.Implementation.DedupeVolumeManager.Jobs
                 .Where(repository => repository.Volume != null && repository.Volume.IsMounted)
                 .ToList();
 
-            TotalWork = (ulong)repositories.Count;
+            TotalWork = 100;
             Progress = 0;
+            var persistedVolumes = 0;
             _stopwatch.Start();
             foreach (IDvmRepositoryInternal repository in repositories)
             {
                 CancellationToken.ThrowIfCancellationRequested();
-                if (Progress > 0 && Request.ThrottlingInterval > TimeSpan.Zero)
+                if (persistedVolumes > 0 && Request.ThrottlingInterval > TimeSpan.Zero)
                 {
                     var throttlingStart = _stopwatch.Elapsed;
                     CancellationToken.WaitHandle.WaitOne(Request.ThrottlingInterval);
@@ -70,11 +71,13 @@ namespace Replay.Core.Implementation.DedupeVolumeManager.Jobs
                 volume.Flush();
                 _persistedEntries += volume.GetStatistics().UniqueRecords;
                 Logger.Debug("Dedupe cache of repository '{0}' persisted", repository.Name);
-                Progress++;
+                persistedVolumes++;
+                Progress = (ulong)(persistedVolumes * 100 / repositories.Count);
                 UpdateSummary();
             }
 
             _stopwatch.Stop();
+            Progress = 100;
             UpdateSummary();
         }
 

@@ -34,13 +34,6 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 
         protected override void InitializeJobInternal()
         {
-            // The mount belongs to a maintenance; on its own it would leave the repository
-            // without the checks and the recovery points load that come after it.
-            if (Request.ParentBackgroundJob == null)
-            {
-                throw new InvalidOperationException(RepositoriesLocalization.MountRepositoryChildJobCannotBeStartedAsStandaloneJob);
-            }
-
             if (!RepositoriesProvider.AllRepositories.TryGetValue(Request.RepositoryId, out _repository))
             {
                 throw new InvalidOperationException(
