@@ -453,7 +453,7 @@ namespace Replay.Core.Implementation.Repositories
             }
 
             // This runs on both branches, but only Unbuffered specifications are examined.
-            this.ValidateSectorSize(filesSpecification.FileSpecifications);
+            ValidateSectorSize(filesSpecification.FileSpecifications);
         }
 
         /// <summary>
@@ -1821,7 +1821,7 @@ namespace Replay.Core.Implementation.Repositories
             {
                 // Over 16Tb only for disabled write caching.
                 OperatingSystemFamily os =
-                    _metadataCacheService.GetCoreSummaryMetadata().OSVersion;
+                    OperatingSystemFamilyConverter.ToOperatingSystemFamilyType(_metadataCacheService.GetCoreSummaryMetadata().OSVersion);
 
                 if (os.IsWindows8OrNewer())
                 {

@@ -20,6 +20,14 @@ namespace Replay.Common.Contracts.Metadata.System
             return family.IsWindows() && family < OperatingSystemFamily.Windows11;
         }
 
+        /// <summary>
+        /// Windows 8, Server 2012 or a later Windows release.
+        /// </summary>
+        public static bool IsWindows8OrNewer(this OperatingSystemFamily family)
+        {
+            return family >= OperatingSystemFamily.Client8;
+        }
+
         public static bool IsWindowsServer(this OperatingSystemFamily family)
         {
             switch (family)
