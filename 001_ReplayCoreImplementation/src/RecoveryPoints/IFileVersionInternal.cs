@@ -37,6 +37,8 @@ namespace Replay.Core.Implementation.RecoveryPoints
 
         ulong VersionSize { get; }
 
+        IEnumerable<IFileVersion> ChildVersions { get; }
+
         IDvmRepositoryInternal Repository { get; }
 
         IRepositoryFileSystem RepositoryFileSystem { get; }
@@ -93,5 +95,10 @@ namespace Replay.Core.Implementation.RecoveryPoints
         void RefreshMetadataModificationDate();
 
         void Flush();
+
+        /// <summary>
+        /// The largest total capacity of this version and its parents.
+        /// </summary>
+        ulong GetMaxTotalCapacity();
     }
 }

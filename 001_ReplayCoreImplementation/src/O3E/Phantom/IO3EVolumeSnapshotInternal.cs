@@ -14,6 +14,14 @@ namespace Replay.Core.Implementation.O3E.Phantom
     {
         SnapshotIdentifier SnapshotIdentifier { get; }
 
+        /// <summary>
+        /// Declared again so that calls through this interface are not ambiguous between
+        /// IO3EVolumeSnapshot and ICustomMetadata, which both declare them.
+        /// </summary>
+        new T ReadCustomMetadata<T>(string name);
+
+        new void WriteCustomMetadata<T>(string name, T value);
+
         IO3ESnapshotDataFile SnapshotDataFile { get; }
 
         IO3EVolumeSnapshotRegistryInternal VolumeSnapshotRegistry { get; }

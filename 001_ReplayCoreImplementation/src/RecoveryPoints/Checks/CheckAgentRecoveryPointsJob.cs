@@ -8,6 +8,7 @@ using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.VirtualDiskDriver;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.BackupStorage;
 using Replay.Core.Contracts.Encryption;
 using Replay.Core.Contracts.Events.EventDefinitions.RecoveryPointCheck;
 using Replay.Core.Contracts.Metadata.Cache;
@@ -110,7 +111,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.Checks
 
             // The cast assumes every found image implements IVolumeImageInternal. Backup-based
             // snapshots reject the whole job before any lock is taken.
-            if (_volumeImages.Any(volumeImage => ((IVolumeImageInternal)volumeImage).VolumeSnapshot is BackupBasedVolumeSnapshot))
+            if (_volumeImages.Any(volumeImage => ((IVolumeImageInternal)volumeImage).VolumeSnapshot is IBackupBasedVolumeSnapshot))
             {
                 throw new NotSupportedException(RecoveryPointsLocalization.NotSupportedCheckingRps);
             }

@@ -27,6 +27,7 @@ using Replay.Core.Implementation.Repositories.FileAbstraction;
 using Replay.Core.Implementation.Repositories.FileAbstraction.Indexes;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
+using Directory = System.IO.Directory;
 
 namespace Replay.Core.Implementation.RecoveryPoints.Checks
 {

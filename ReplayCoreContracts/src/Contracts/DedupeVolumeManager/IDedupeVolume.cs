@@ -41,7 +41,7 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
 
         void AddFileSystem(FileSystemDescriptor descriptor);
 
-        Task<IReadRecordsResult> StartReadRecords(IBuffer<byte> dataBuffer, IBuffer<ulong> recordIds, uint recordSize, uint recordCount, ICryptographicKey key, object state);
+        Task<IReadRecordsResult> StartReadRecords(IBuffer<byte> dataBuffer, IBuffer<ulong> recordIds, uint recordSize, uint recordCount, ICryptographicKey key, object state = null);
 
         Task<IReadRecordsResult> StartReadRecords(byte[] dataBuffer, ulong[] recordIds, uint recordSize, uint recordCount, ICryptographicKey key, object state);
 

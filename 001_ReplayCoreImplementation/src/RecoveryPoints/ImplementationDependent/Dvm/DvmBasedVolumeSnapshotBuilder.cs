@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.Repositories.FileAbstraction;
 
 namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.Dvm {
     [SuppressMessage("Microsoft.Naming", "CA1724:TypeNamesShouldNotMatchNamespaces", Justification = "Why not?")]

@@ -33,6 +33,14 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Indexes
         void ForGroupedIndexEntries(IBufferService bufferService, Action<IBuffer<ulong>, IBuffer<ulong>, uint> action);
 
         /// <summary>
+        /// As above, for a read check: entries whose record <paramref name="referenceCounter"/> already holds as
+        /// invalid are not passed to the action but added to <paramref name="checkReport"/>'s failed records.
+        /// Both may be null; then this is the overload above.
+        /// </summary>
+        void ForGroupedIndexEntries(IBufferService bufferService, Action<IBuffer<ulong>, IBuffer<ulong>, uint> action,
+            RecoveryPoints.Checks.ReferenceCounting.ReferenceCounter referenceCounter, RecoveryPoints.Checks.VolumeImageCheckReport checkReport);
+
+        /// <summary>
         /// The block offset and record id of each written block.
         /// </summary>
         IEnumerable<Tuple<ulong, ulong>> GetIndexEntries();
