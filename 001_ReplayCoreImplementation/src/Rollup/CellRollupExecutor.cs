@@ -365,7 +365,7 @@ namespace Replay.Core.Implementation.Rollup
                 return;
             }
 
-            ((IVolumeImageInternal)mergedVolumeImage.PreviousImage).ReplaceNextImages(mergedVolumeImage);
+            ((IVolumeImageInternal)mergedVolumeImage.PreviousImage).ReplaceNextImages(new IVolumeImage[] { mergedVolumeImage });
         }
 
         /// <summary>

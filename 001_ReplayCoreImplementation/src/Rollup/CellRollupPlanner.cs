@@ -248,6 +248,26 @@ namespace Replay.Core.Implementation.Rollup
             return plan;
         }
 
+        /// <summary>
+        /// The chains through the images to delete: each starts at an image whose previous image is not to be
+        /// deleted and runs through images to delete up to the first image that is not (or a last image).
+        /// </summary>
+        private static IList<VolumeImagesChainCollection> GetChainsToMerge(IEnumerable<IVolumeImage> orderedVolumeImages, ICollection<string> imageIdsToDelete)
+        {
+            var chains = new List<VolumeImagesChainCollection>();
+            foreach (var image in orderedVolumeImages)
+            {
+                if (image.PreviousImage != null && imageIdsToDelete.Contains(image.PreviousImage.Id))
+                {
+                    continue;
+                }
+
+                TryGetChainsForImage(image, chains, x => imageIdsToDelete.Contains(x.Id));
+            }
+
+            return chains;
+        }
+
         private static bool TryGetChainsForImage(
             IVolumeImage current,
             IList<VolumeImagesChainCollection> volumeImagesChains,

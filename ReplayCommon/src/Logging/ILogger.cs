@@ -46,6 +46,11 @@ namespace Replay.Logging
         void ErrorException(Exception exception, string message, params object[] args);
 
         /// <summary>
+        /// Logs an error with its exception; the message is written as given (not formatted).
+        /// </summary>
+        void ErrorException(string message, Exception exception);
+
+        /// <summary>
         /// Creates a logger of performance counters whose name is formatted from the arguments.
         /// </summary>
         IPerformanceLogger CreatePerformanceLogger(string nameFormat, params object[] args);

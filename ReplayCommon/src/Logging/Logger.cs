@@ -109,6 +109,11 @@ namespace Replay.Logging
             Write(LogLevel.Error, exception, message, args);
         }
 
+        public void ErrorException(string message, Exception exception)
+        {
+            Write(LogLevel.Error, exception, message, null);
+        }
+
         public IPerformanceLogger CreatePerformanceLogger(string nameFormat, params object[] args)
         {
             return new PerformanceLogger(this, Format(nameFormat, args));

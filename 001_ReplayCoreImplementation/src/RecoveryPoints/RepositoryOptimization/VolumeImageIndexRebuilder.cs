@@ -11,6 +11,7 @@ using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Core.Contracts.Buffers;
 using Replay.Core.Contracts.DedupeVolumeManager;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.Dvm;
 using Replay.Core.Implementation.Repositories;
 using Replay.Core.Implementation.Repositories.FileAbstraction.Data;
 using Replay.Core.Implementation.Repositories.FileAbstraction.Indexes;

@@ -13,6 +13,7 @@ namespace Replay.Core.Contracts.BackupStorage
 {
     public interface IBackupBasedVolumeSnapshot : IImplementationDependentVolumeSnapshot
     {
+        Guid AgentId { get; }
         Guid VolumeId { get; }
         VolumeImageBackupSummary VolumeSummary { get; }
         VolumeImageHeader Header { get; }

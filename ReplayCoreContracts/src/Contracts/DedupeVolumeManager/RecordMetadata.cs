@@ -16,5 +16,14 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
         public uint IntegrityChecksum;
 
         public uint Size;
+
+        /// <summary>
+        /// The stored size with the record's mode flags in its high bits (the same field as Size).
+        /// </summary>
+        public uint TrueSizeAndMode
+        {
+            get { return Size; }
+            set { Size = value; }
+        }
     }
 }

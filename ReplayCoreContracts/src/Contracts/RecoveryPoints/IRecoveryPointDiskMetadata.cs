@@ -10,6 +10,11 @@ namespace Replay.Core.Contracts.RecoveryPoints
     public interface IRecoveryPointDiskMetadata : IDiskMetadata
     {
         /// <summary>
+        /// Gets the id of the disk.
+        /// </summary>
+        System.Guid Id { get; }
+
+        /// <summary>
         /// Gets the physical disk the agent reported, with its geometry.
         /// </summary>
         VolumePhysicalDisk PhysicalDiskInfo { get; }

@@ -233,8 +233,8 @@ namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.Dvm
                 : OpenIndexChain();
             try
             {
-                var reader = (IFileVersionReader)FileVersion.Repository.FileVersionDataFactory.CreateReader(indexReader, EncryptionKeyId);
-                return new DvmBasedReadOnlyMount(reader);
+                var reader = FileVersion.Repository.FileVersionDataFactory.CreateReader(indexReader, EncryptionKeyId);
+                return new DvmBasedReadOnlyMount(new DvmFileVersionReader(reader, FileVersion.Repository.BufferService.RecordsPerBuffer));
             }
             catch
             {
@@ -379,7 +379,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.Dvm
         {
             try
             {
-                return (IFileVersionRawReader)FileVersion.Repository.FileVersionDataFactory.CreateRawReader(indexReader);
+                return new DvmFileVersionRawReader(FileVersion.Repository.FileVersionDataFactory.CreateRawReader(indexReader), FileVersion.Repository.VolumeManager.KeySize);
             }
             catch
             {

@@ -12,7 +12,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Data
         /// <summary>
         /// Opens the version's index and a raw reader over it; disposing the reader closes the index.
         /// </summary>
-        public static IFileVersionRawDataReader OpenForRawRead(this IFileVersion fileVersion)
+        public static IFileVersionRawReader OpenForRawRead(this IFileVersion fileVersion)
         {
             var version = fileVersion as IFileVersionInternal;
             if (version == null)
@@ -23,7 +23,8 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Data
             var indexReader = version.Repository.FileVersionIndexManager.OpenIndexForRead(version.Specification.IndexRpfsFileId);
             try
             {
-                return version.Repository.FileVersionDataFactory.CreateRawReader(indexReader);
+                return new RecoveryPoints.ImplementationDependent.Dvm.DvmFileVersionRawReader(
+                    version.Repository.FileVersionDataFactory.CreateRawReader(indexReader), version.Repository.VolumeManager.KeySize);
             }
             catch
             {

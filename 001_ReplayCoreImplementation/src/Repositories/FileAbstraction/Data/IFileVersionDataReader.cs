@@ -13,10 +13,15 @@ using Replay.Logging;
 
 namespace Replay.Core.Implementation.Repositories.FileAbstraction.Data
 {
-    public interface IFileVersionDataReader
+    public interface IFileVersionDataReader : IDisposable
     {
         ulong MaxBlockOffset { get; }
 
         IBitmap GetAllocatedBlocks();
+
+        /// <summary>
+        /// Starts reading blockLength blocks from blockOffset into the data buffer.
+        /// </summary>
+        System.Threading.Tasks.Task StartRead(IBuffer<byte> dataBuffer, ulong blockOffset, uint blockLength);
     }
 }

@@ -10,7 +10,7 @@ using Replay.Core.Implementation.Repositories.FileAbstraction.Indexes;
 
 namespace Replay.Core.Implementation.Repositories.FileAbstraction.Data
 {
-    public interface IFileVersionRawDataReader
+    public interface IFileVersionRawDataReader : IDisposable
     {
         ulong MaxBlockOffset { get; }
 

@@ -30,5 +30,11 @@ namespace Replay.Common.Contracts.Metadata.Cluster
         /// </summary>
         [DataMember(Name = "resources")]
         public List<ClusterResource> Resources { get; set; } = new List<ClusterResource>();
+
+        /// <summary>
+        /// The disks of the cluster.
+        /// </summary>
+        [DataMember(Name = "disks")]
+        public List<ClusterDisk> Disks { get; set; } = new List<ClusterDisk>();
     }
 }

@@ -51,6 +51,12 @@ namespace Replay.Common.Contracts.Metadata.Storage
         [DataMember(Name = "isDynamic")]
         public bool IsDynamic { get; set; }
 
+        [DataMember(Name = "isReadOnly")]
+        public bool IsReadOnly { get; set; }
+
+        [DataMember(Name = "isOnline")]
+        public bool IsOnline { get; set; }
+
         /// <summary>
         /// Gets or sets the names of the volumes that lie on the disk.
         /// </summary>
