@@ -5,6 +5,7 @@ using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.RecoveryPoints;
 using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.Dvm;
 using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E;
+using Replay.Core.Implementation.Repositories;
 using Replay.Core.Implementation.Rollup.ImplementationDependent;
 using Replay.Core.Implementation.Rollup.ImplementationDependent.Dvm;
 using Replay.Core.Implementation.Rollup.ImplementationDependent.O3E;

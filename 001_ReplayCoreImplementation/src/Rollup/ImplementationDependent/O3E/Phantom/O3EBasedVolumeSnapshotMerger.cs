@@ -9,8 +9,7 @@ namespace Replay.Core.Implementation.Rollup.ImplementationDependent.O3E.Phantom
     using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E.Phantom;
 
     /// <summary>
-    /// Merges the snapshots of an O3E repository, the oldest first: each snapshot in turn takes the one before it as
-    /// its synthetic base and is merged with it, so that the newest snapshot ends up holding the whole chain.
+    /// The merger of a chain of Phantom O3E snapshots.
     /// </summary>
     internal sealed class O3EBasedVolumeSnapshotMerger : IImplementationDependentVolumeSnapshotMerger
     {
@@ -29,36 +28,13 @@ namespace Replay.Core.Implementation.Rollup.ImplementationDependent.O3E.Phantom
             get { return _snapshots.Take(Math.Max(0, _snapshots.Count - 1)).Aggregate(0UL, (sum, x) => sum + x.IndividualSize); }
         }
 
+        /// <summary>
+        /// Phantom O3E snapshots have no synthetic-base merge (their data files are linked by the O3E storage
+        /// server); a rollup of them is refused, and the chain stays as it is.
+        /// </summary>
         public Task<IImplementationDependentVolumeSnapshot> StartMerge(CancellationToken cancellationToken, Action<ulong, ulong, string> progressCallback)
         {
-            return Task.Factory.StartNew<IImplementationDependentVolumeSnapshot>(
-                () =>
-                {
-                    var total = TotalBytesToProcess;
-                    ulong done = 0;
-                    for (var i = 1; i < _snapshots.Count; i++)
-                    {
-                        cancellationToken.ThrowIfCancellationRequested();
-
-                        var previous = _snapshots[i - 1];
-                        var current = _snapshots[i].O3ESnapshot;
-                        var stepStart = done;
-                        current.SetPreviousSyntheticBase(previous.O3ESnapshot);
-                        current.MergeWithSyntheticBase((bytes, phase) =>
-                        {
-                            if (progressCallback != null)
-                            {
-                                progressCallback(stepStart + bytes, total, phase);
-                            }
-                        });
-                        done += previous.IndividualSize;
-                    }
-
-                    return _snapshots[_snapshots.Count - 1];
-                },
-                cancellationToken,
-                TaskCreationOptions.LongRunning,
-                TaskScheduler.Default);
+            throw new NotSupportedException("Merging snapshots of Phantom O3E repositories is not supported.");
         }
 
         public void Dispose()
