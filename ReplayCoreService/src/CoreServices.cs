@@ -139,6 +139,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.RecoveryPoints.ICompleteRecoveryPointsSelector), typeof(Implementation.RecoveryPoints.CompleteRecoveryPointsSelector));
             container.RegisterType(typeof(Implementation.RecoveryPoints.RepositoryOptimization.IOptimizationPlanBuilder), typeof(Implementation.RecoveryPoints.RepositoryOptimization.OptimizationPlanBuilder));
             container.RegisterType(typeof(Contracts.RecoveryPoints.ImplementationDependent.IVolumeImagesMerger), typeof(Implementation.Rollup.VolumeImagesMerger));
+            // P5: deleters of volume images, the check of volume images (read checks, chain checks), the loaders of the recovery
+            // point catalog, the storage metadata of recovery points, the snapshot mergers (the factory is internal to its assembly),
+            // the rollup planners/executors, the repository optimisation.
+            container.RegisterType(typeof(Implementation.RecoveryPoints.IVolumeImageDeleterFactory), typeof(Implementation.RecoveryPoints.VolumeImageDeleterFactory));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.Checks.IVolumeImageChecker), typeof(Implementation.RecoveryPoints.Checks.VolumeImageChecker));
+            container.RegisterType(typeof(Contracts.RecoveryPoints.IRecoveryPointsLoaderFactory), typeof(Implementation.RecoveryPoints.RecoveryPointsLoaderFactory));
+            container.RegisterType(typeof(Contracts.RecoveryPoints.IRecoveryPointStorageMetadataFactory), typeof(Implementation.RecoveryPoints.RecoveryPointStorageMetadataFactory));
+            container.RegisterType(typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory), typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory).Assembly.GetType("Replay.Core.Implementation.Rollup.VolumeSnapshotMergerFactory", true));
+            container.RegisterType(typeof(Contracts.Rollup.IRollupFactory), typeof(Implementation.Rollup.RollupFactory));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.RepositoryOptimization.IRepositoryOptimizationManager), typeof(Implementation.RecoveryPoints.RepositoryOptimization.RepositoryOptimizationManager));
             // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
             container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
