@@ -142,7 +142,7 @@ namespace Replay.Core.Implementation.Metadata
         public VolumeComponents GetOracleServerComponentsForVolume(AgentMetadata agentMetadata, VolumeName volumeName, VolumeComponents volumeComponents)
         {
             var components = volumeComponents ?? new VolumeComponents { VolumeName = volumeName };
-            var oracleComponents = new OracleComponents();
+            var oracleComponents = new Replay.Common.Contracts.Metadata.VolumeGroups.OracleComponents();
             var mountPoints = GetMountPoints(agentMetadata, volumeName);
 
             if (agentMetadata != null && agentMetadata.OracleMetadata != null && agentMetadata.OracleMetadata.Homes != null && mountPoints.Any())
@@ -155,14 +155,17 @@ namespace Replay.Core.Implementation.Metadata
                         var paths = OracleFilePaths(database);
                         if (paths.Any(path => IsOnVolume(path, mountPoints)))
                         {
-                            var component = new Replay.Core.Contracts.RecoveryPoints.Components.Oracle.OracleDatabase
+                            oracleComponents.Instances.Add(new Replay.Common.Contracts.Metadata.VolumeGroups.OracleInstanceComponent
                             {
-                                InstanceName = instance.Name,
+                                Name = instance.Name,
                                 OracleHomePath = home.Path,
-                                DataFiles = database.DataFiles == null ? new List<Replay.Common.Contracts.Metadata.Oracle.OracleDataFile>() : database.DataFiles.ToList()
-                            };
-                            CopyBaseProperties<Replay.Common.Contracts.Metadata.Oracle.OracleDatabaseBase>(database, component);
-                            oracleComponents.Databases.Add(component);
+                                Database = new Replay.Common.Contracts.Metadata.VolumeGroups.OracleDatabaseComponent
+                                {
+                                    DatabaseId = database.DatabaseId,
+                                    DatabaseName = database.Name,
+                                    IsInBackupMode = database.IsInBackupMode
+                                }
+                            });
                         }
                     }
                 }

@@ -22,6 +22,7 @@ using Replay.Core.Contracts.HyperV;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Replay.Common.Implementation.TaskParallelLibraryExtensions;
 using System.Globalization;
 using VolumeImageInfo = Cloud.DRaaS.Common.Contracts.RecoveryPoints.VolumeImageInfo;
 using IRecoveryPointsService = Cloud.DRaaS.Common.Contracts.RecoveryPoints.IRecoveryPointsService;

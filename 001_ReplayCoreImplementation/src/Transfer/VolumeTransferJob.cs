@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
+using Replay.Common.Implementation.TaskParallelLibraryExtensions;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Implementation.Utilities;
 using Replay.Core.Contracts.Agents;

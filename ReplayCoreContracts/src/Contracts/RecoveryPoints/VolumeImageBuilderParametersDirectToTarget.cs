@@ -27,5 +27,15 @@ namespace Replay.Core.Contracts.RecoveryPoints
         /// Gets or sets how many writes may run at once.
         /// </summary>
         public uint ParallelWrites { get; set; }
+
+        /// <summary>
+        /// Gets or sets where and how the agent connects to the repository's storage server.
+        /// </summary>
+        public Replay.Agent.Contracts.Transfer.O3EConnectionParameters ConnectionParameters { get; set; }
+
+        /// <summary>
+        /// Gets or sets the agent's client that writes the volume's blocks straight into the repository.
+        /// </summary>
+        public Replay.Core.Contracts.Agents.IDirectToTargetTransferAgentClient TransferAgentClient { get; set; }
     }
 }

@@ -13,6 +13,11 @@ namespace Replay.Core.Contracts.Replication
         [EnumMember]
         Old = 0,
 
+        /// <summary>
+        /// Not replicated (a transfer from the protected machine); the same value as Old.
+        /// </summary>
+        None = Old,
+
         [EnumMember]
         O3EOriginal = 1,
 

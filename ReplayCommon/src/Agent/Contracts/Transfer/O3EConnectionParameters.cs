@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.O3E.Phantom.Contracts;
 
 namespace Replay.Agent.Contracts.Transfer
 {
@@ -25,5 +26,11 @@ namespace Replay.Agent.Contracts.Transfer
 
         [DataMember(Name = "isLocalRepository")]
         public bool IsLocalRepository { get; set; }
+
+        /// <summary>
+        /// Where the agent connects to the repository's storage server, and as whom.
+        /// </summary>
+        [DataMember(Name = "credentials")]
+        public O3ECredentials Credentials { get; set; }
     }
 }

@@ -12,13 +12,13 @@ namespace Replay.Common.Contracts.Hash
         /// <summary>
         /// The length of a hash of a buffer, in bytes.
         /// </summary>
-        int HashBufferLength { get; }
+        uint HashBufferLength { get; }
 
         /// <summary>
         /// The hash of a file as a hexadecimal string.
         /// </summary>
         string ComputeHashForFile(string path);
 
-        byte[] ComputeHashForBuffer(byte[] buffer, int offset, int count);
+        byte[] ComputeHashForBuffer(byte[] buffer, uint offset, uint count);
     }
 }

@@ -13,9 +13,9 @@ namespace Replay.Common.Implementation.Hash
     /// </summary>
     public class Md5HashCalculator : IHashCalculator
     {
-        private const int Md5HashLength = 16;
+        private const uint Md5HashLength = 16;
 
-        public int HashBufferLength => Md5HashLength;
+        public uint HashBufferLength => Md5HashLength;
 
         public string ComputeHashForFile(string path)
         {
@@ -26,11 +26,11 @@ namespace Replay.Common.Implementation.Hash
             }
         }
 
-        public byte[] ComputeHashForBuffer(byte[] buffer, int offset, int count)
+        public byte[] ComputeHashForBuffer(byte[] buffer, uint offset, uint count)
         {
             using (var md5 = MD5.Create())
             {
-                return md5.ComputeHash(buffer, offset, count);
+                return md5.ComputeHash(buffer, checked((int)offset), checked((int)count));
             }
         }
 

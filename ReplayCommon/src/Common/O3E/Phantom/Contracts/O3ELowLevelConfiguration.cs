@@ -56,6 +56,12 @@ namespace Replay.Common.O3E.Phantom.Contracts
         [DataMember]
         public int ArchiveAndReplicationReadThreads { get; set; }
 
+        /// <summary>
+        /// Whether agents that write straight into the repository may deduplicate on their side.
+        /// </summary>
+        [DataMember]
+        public bool ClientSideDeduplication { get; set; }
+
         [DataMember]
         public int DataProcessingPipelineMaxThreads { get; set; }
 

@@ -4,12 +4,12 @@ using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Core.Contracts.RecoveryPoints.Components.Sql;
 using Replay.Core.Contracts.RecoveryPoints.Components.Exchange;
-using Replay.Core.Contracts.RecoveryPoints.Components.Oracle;
 
 namespace Replay.Common.Contracts.Metadata.VolumeGroups
 {
     /// <summary>
     /// The application components (SQL Server, Exchange and Oracle databases) whose files lie on a volume.
+    /// The Oracle ones are the machine's instances with their database's state (backup mode).
     /// Kept in the Core contracts assembly, since the component types are Core contracts.
     /// </summary>
     [DataContract(Name = "volumeComponents", Namespace = "http://ralridor.com/management/api/2010/05")]
