@@ -155,6 +155,11 @@ namespace Replay.Core.Implementation.Backup
             }
         }
 
+        public void VerifyRestoreLocation(BackupLocation location, bool isSeedDrive, CancellationToken cancellationToken, BackupManifest manifest)
+        {
+            VerifyRestoreLocation(location, isSeedDrive, cancellationToken, manifest == null ? null : new List<BackupManifest> { manifest });
+        }
+
         public void VerifyArchiveIsNotEmpty(BackupLocation location)
         {
             var layoutHelper = _diskLayoutHelperFactory.Create(location);

@@ -25,6 +25,12 @@ namespace Replay.Core.Implementation.Backup
         void VerifyRestoreLocation(BackupLocation location, bool isSeedDrive, CancellationToken cancellationToken,
             IList<BackupManifest> manifests = null);
 
+        /// <summary>
+        /// The same check for a location that holds one segment, whose manifest the caller read.
+        /// </summary>
+        void VerifyRestoreLocation(BackupLocation location, bool isSeedDrive, CancellationToken cancellationToken,
+            BackupManifest manifest);
+
         void VerifyArchiveIsNotEmpty(BackupLocation location);
 
         /// <summary>

@@ -162,7 +162,7 @@ namespace Replay.Core.Implementation.Metadata
                                 Database = new Replay.Common.Contracts.Metadata.VolumeGroups.OracleDatabaseComponent
                                 {
                                     DatabaseId = database.DatabaseId,
-                                    DatabaseName = database.Name,
+                                    DatabaseName = database.DatabaseName,
                                     IsInBackupMode = database.IsInBackupMode
                                 }
                             });

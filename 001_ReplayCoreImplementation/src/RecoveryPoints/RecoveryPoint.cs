@@ -366,6 +366,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
 
             info.Size = this.Size;
             info.Status = this.Status;
+            info.State = this.State;
             // The default repository type applies when there are no images; otherwise the first
             // image's type is used.
             info.RepositoryType = this.VolumeImages.FirstOrDefault() is null

@@ -29,6 +29,7 @@ using ExchangeServer = Replay.Common.Contracts.Rollback.ExchangeServer;
 using ExchangeMailStore = Replay.Common.Contracts.Metadata.Exchange.MailStore;
 using LegacyStorageGroup = Replay.Common.Contracts.Metadata.Exchange.LegacyStorageGroup;
 using Database = Replay.Common.Contracts.Metadata.Sql.Database;
+using InstanceCredentials = Replay.Common.Contracts.Metadata.Sql.InstanceCredentials;
 
 namespace Replay.Core.Implementation.Rollback
 {

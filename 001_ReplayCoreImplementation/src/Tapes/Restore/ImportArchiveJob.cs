@@ -51,14 +51,14 @@ namespace Replay.Core.Implementation.Tapes.Restore
             // segment has been taken.
             while (!job.IsCompleted)
                 {
-                Status = Reporting.Contracts.JobStatus.Idle;
+                Status = Replay.Reporting.Contracts.JobStatus.Idle;
                 Phase = TapeLocalization.PhaseWaitingForSegment;
                 // This call blocks. It returns null when the queue completes while waiting, so the
                 // loop re-checks IsCompleted and exits.
                 SegmentRestoreInfo segment = job.GetNextSegmentForRestore();
                 if (segment == null)
                     continue;
-                Status = Reporting.Contracts.JobStatus.Preparing;
+                Status = Replay.Reporting.Contracts.JobStatus.Preparing;
                 Phase = TapeLocalization.PhasePreparingImportJob;
 
                 IBackgroundJob backupJob = null;

@@ -78,6 +78,11 @@ namespace Replay.Reporting.Contracts
         JobRunning = Running,
 
         /// <summary>
+        /// The job runs but waits for its next piece of work (e.g. an import waiting for a segment from tape).
+        /// </summary>
+        Idle = Waiting,
+
+        /// <summary>
         /// A cancel was asked and the job is winding down.
         /// </summary>
         Canceling = CancellationInProgress,

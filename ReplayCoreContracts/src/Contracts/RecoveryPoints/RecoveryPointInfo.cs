@@ -67,6 +67,12 @@ namespace Replay.Core.Contracts.RecoveryPoints
         [DataMember]
         public RecoveryPointStatus Status { get; set; }
 
+        /// <summary>
+        /// The checks and merges done on the point's volume images, all images' states together.
+        /// </summary>
+        [DataMember]
+        public RecoveryPointComponentStates State { get; set; }
+
         [DataMember]
         public RepositoryType RepositoryType { get; set; }
 

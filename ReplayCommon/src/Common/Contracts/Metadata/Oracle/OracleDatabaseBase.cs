@@ -14,6 +14,6 @@ namespace Replay.Common.Contracts.Metadata.Oracle
         public string DatabaseId { get; set; }
 
         [DataMember(Name = "name")]
-        public string Name { get; set; }
+        public string DatabaseName { get; set; }
     }
 }

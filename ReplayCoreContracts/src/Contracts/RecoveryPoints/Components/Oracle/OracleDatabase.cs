@@ -28,5 +28,11 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Oracle
 
         [DataMember]
         public OracleCheckResult CheckResults { get; set; }
+
+        /// <summary>
+        /// The integrity checks run on the database in the recovery point, and whether they failed.
+        /// </summary>
+        [DataMember]
+        public RecoveryPointComponentStates CheckState { get; set; }
     }
 }

@@ -24,6 +24,12 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Sql
         public string VersionNumber { get; set; }
 
         /// <summary>
+        /// The checks run on the instance's databases in the recovery point, and whether they failed.
+        /// </summary>
+        [DataMember]
+        public RecoveryPointComponentStates CheckState { get; set; }
+
+        /// <summary>
         /// Gets whether the instance holds no database other than its system databases.
         /// </summary>
         public bool HasSystemDatabasesOnly
