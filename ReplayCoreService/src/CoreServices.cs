@@ -180,6 +180,10 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Transfer.Scheduling.Templates.TransferScheduleTemplatesStorage));
             container.RegisterType(typeof(Contracts.Backup.IDiskLayoutHelperFactory), typeof(Implementation.Backup.DiskLayoutHelperFactory));
             container.RegisterType(typeof(Implementation.Backup.IBackupHelper), typeof(Implementation.Backup.BackupHelper));
+            // P6: the archive's segment writers (local, network and cloud folders, Amazon with Glacier) and its data and index files.
+            container.RegisterType(typeof(Implementation.Backup.Writer.IFileWriterFactory), typeof(Implementation.Backup.Writer.FileWriterFactory));
+            container.RegisterType(typeof(Implementation.Backup.Reader.IFileReaderFactory), typeof(Implementation.Backup.Reader.FileReaderFactory));
+            container.RegisterType(typeof(Implementation.Backup.Writer.IBackupSegmentWriterFactory), typeof(Implementation.Backup.Writer.BackupSegmentWriterFactory));
             // P6: the archive service (with the edition's archive limits) and the scheduled archives; to become host.AddService
             // once IBackgroundJobService, IRecoveryPointsProvider, IRepositoriesProvider, IEncryptionKeyService,
             // IVersionLimitationManager (archive service) and ICommandFactory (scheduled archives) are registered.

@@ -68,3 +68,78 @@ namespace Replay.Core.Implementation.Backup.Reader
         IDataFileReader CreateDataReader(FileStream stream);
     }
 }
+
+namespace Replay.Core.Implementation.Backup.Reader
+{
+    using System.IO;
+
+    /// <summary>
+    /// Opens the data and index files of an archive for reading: files of a local folder or of a
+    /// network share, or objects of a cloud container (kept in a temporary file while read when
+    /// the container gives no seekable stream).
+    /// </summary>
+    public class FileReaderFactory : IFileReaderFactory
+    {
+        public IDataFileReader CreateDataReader(string path)
+        {
+            return new DataFileReader(OpenForRead(path));
+        }
+
+        public IDataFileReader CreateNetworkDataReader(string path, System.TimeSpan networkTimeout, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            return CreateDataReader(path);
+        }
+
+        public IDataFileReader CreateDataReader(string path, ICloudProvider cloudProvider, string containerName, CancellationToken cancellationToken,
+            string retrievalJobId = null)
+        {
+            return new DataFileReader(Seekable(cloudProvider.GetReader(containerName, path, cancellationToken)));
+        }
+
+        public IIndexFileReader<IndexEntry> CreateIndexReader(string path, BackupVersion backupVersion)
+        {
+            return new IndexFileReader(OpenForRead(path), backupVersion);
+        }
+
+        public IIndexFileReader<IndexEntry> CreateNetworkIndexReader(string path, BackupVersion backupVersion, System.TimeSpan networkTimeout,
+            CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            return CreateIndexReader(path, backupVersion);
+        }
+
+        public IIndexFileReader<IndexEntry> CreateIndexReader(string path, ICloudProvider cloudProvider, string containerName,
+            BackupVersion backupVersion, CancellationToken cancellationToken)
+        {
+            return new IndexFileReader(Seekable(cloudProvider.GetReader(containerName, path, cancellationToken)), backupVersion);
+        }
+
+        public IDataFileReader CreateDataReader(FileStream stream)
+        {
+            return new DataFileReader(stream);
+        }
+
+        private static FileStream OpenForRead(string path)
+        {
+            return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        }
+
+        private static Stream Seekable(Stream stream)
+        {
+            if (stream.CanSeek)
+            {
+                return stream;
+            }
+
+            var copy = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 81920, FileOptions.DeleteOnClose);
+            using (stream)
+            {
+                stream.CopyTo(copy);
+            }
+
+            copy.Seek(0, SeekOrigin.Begin);
+            return copy;
+        }
+    }
+}

@@ -26,7 +26,7 @@ namespace Replay.Core.Implementation.Backup.Writer
         /// Cloud writers report uploaded byte progress through the callback.
         /// </summary>
         IDataFileWriter CreateCloudDataWriter(string path, ICloudProvider cloudProvider, string containerName,
-            CancellationToken cancellationToken, Action<ulong> progressCallback);
+            CancellationToken token, Action<ulong> progresser);
 
         IIndexFileWriter<IndexEntry> CreateCloudIndexWriter(string path, BackupVersion backupVersion, ICloudProvider cloudProvider,
             string containerName, CancellationToken cancellationToken, Action<ulong> progressCallback);

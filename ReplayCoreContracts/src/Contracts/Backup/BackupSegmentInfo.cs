@@ -11,5 +11,17 @@ namespace Replay.Core.Contracts.Backup
     {
         [DataMember(Name = "id")]
         public int Id { get; set; }
+
+        /// <summary>
+        /// Whether the segment's data files went to Amazon Glacier (they must be retrieved before an import).
+        /// </summary>
+        [DataMember(Name = "isGlacier")]
+        public bool IsGlacier { get; set; }
+
+        /// <summary>
+        /// The id of the segment's data file kept apart from the segment (in Glacier), if any.
+        /// </summary>
+        [DataMember(Name = "dataFileId")]
+        public string DataFileId { get; set; }
     }
 }

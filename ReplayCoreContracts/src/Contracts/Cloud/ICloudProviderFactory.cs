@@ -22,6 +22,6 @@ namespace Replay.Core.Contracts.Cloud
 
         ICloudProvider CreateRetried(CloudBackupLocation backupLocation, CancellationToken cancellationToken);
 
-        IAmazonGlacierCloudProvider CreateAmazonGlacier(AmazonCloudBackupLocation backupLocation, bool useRequestTimeout, CancellationToken cancellationToken);
+        IAmazonGlacierCloudProvider CreateAmazonGlacier(AmazonCloudBackupLocation backupLocation, bool isNeedContainer, CancellationToken token);
     }
 }

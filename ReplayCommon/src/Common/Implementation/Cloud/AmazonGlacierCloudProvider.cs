@@ -24,6 +24,11 @@ namespace Replay.Common.Implementation.Cloud
         {
         }
 
+        /// <summary>
+        /// One upload to Glacier takes at most 4 GB.
+        /// </summary>
+        public long MaxFileSizeMB => 4096;
+
         public override bool IsArchiveAvailable()
         {
             return true;

@@ -9,6 +9,11 @@ namespace Replay.Common.Contracts.Cloud.Amazon.Glacier
     {
         AmazonGlacierJobInfo GetGlacierJobInfo(string jobId, string containerName);
 
+        /// <summary>
+        /// The largest file that one upload to Glacier takes, in megabytes.
+        /// </summary>
+        long MaxFileSizeMB { get; }
+
         string StartAmazonGlacierRetrievalJob(string archiveId, AmazonGlacierTier tier, string containerName);
     }
 }

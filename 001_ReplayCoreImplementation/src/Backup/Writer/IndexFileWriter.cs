@@ -1,0 +1,76 @@
+namespace Replay.Core.Implementation.Backup.Writer
+{
+    using System;
+    using System.IO;
+    using Replay.Core.Contracts.Backup;
+
+    /// <summary>
+    /// Writes the index file of a volume image's epoch: fixed-size entries, one per stored block,
+    /// in the order written. An entry is the block offset (8 bytes) and the record's location in
+    /// the data file (8 bytes); from <see cref="BackupVersion.V5VmMigrationsSupport"/> on it also
+    /// holds the record's metadata (16 bytes) and the volume block offset (8 bytes).
+    /// </summary>
+    public class IndexFileWriter : IIndexFileWriter<IndexEntryMetadata>
+    {
+        public const long ShortEntrySize = 16;
+
+        public const long FullEntrySize = 40;
+
+        private readonly BinaryWriter _writer;
+        private readonly bool _withMetadata;
+
+        public IndexFileWriter(Stream stream, BackupVersion backupVersion)
+        {
+            if (stream == null)
+            {
+                throw new ArgumentNullException(nameof(stream));
+            }
+
+            _writer = new BinaryWriter(stream);
+            _withMetadata = HasMetadata(backupVersion);
+            EntrySize = GetEntrySize(backupVersion);
+        }
+
+        public long Count { get; private set; }
+
+        public long EntrySize { get; private set; }
+
+        public static bool HasMetadata(BackupVersion backupVersion)
+        {
+            return backupVersion != BackupVersion.One;
+        }
+
+        public static long GetEntrySize(BackupVersion backupVersion)
+        {
+            return HasMetadata(backupVersion) ? FullEntrySize : ShortEntrySize;
+        }
+
+        public void AppendEntry(IndexEntry record)
+        {
+            _writer.Write(record.Key);
+            _writer.Write(record.FileLocation.Location);
+            if (_withMetadata)
+            {
+                var withMetadata = record as IndexEntryMetadata;
+                var meta = withMetadata == null ? default(Contracts.DedupeVolumeManager.RecordMetadata) : withMetadata.RecordMetadata;
+                _writer.Write(meta.DedupeHash);
+                _writer.Write(meta.IntegrityChecksum);
+                _writer.Write(meta.Size);
+                _writer.Write(withMetadata == null ? record.Key : withMetadata.VolumeBlockOffset);
+            }
+
+            Count++;
+        }
+
+        public void Flush()
+        {
+            _writer.Flush();
+        }
+
+        public void Dispose()
+        {
+            _writer.Flush();
+            _writer.Dispose();
+        }
+    }
+}
