@@ -46,7 +46,7 @@ namespace Replay.Core.Implementation.Exchange
 		/// <returns>Names and paths for Exchange dlls on Core side.</returns>
 		public static Dictionary<string, string> GetExchangeDlls(ExchangeServerVersion exchangeServerVersion, bool missingOnly)
 		{
-			MailboxRestore.Contracts.Common.EdbFileVersion edbFileVersion = exchangeServerVersion;
+			global::MailboxRestore.Contracts.Common.EdbFileVersion edbFileVersion = exchangeServerVersion;
 
 			var exchangeDllService = new RequiredDllService();
 			string dllPathForVersion = exchangeDllService.GetRequiredDllsPath(edbFileVersion);

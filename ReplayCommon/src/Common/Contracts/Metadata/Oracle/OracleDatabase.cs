@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Common.Contracts.Metadata.Oracle.Enums;
 
 namespace Replay.Common.Contracts.Metadata.Oracle
 {
@@ -16,10 +17,10 @@ namespace Replay.Common.Contracts.Metadata.Oracle
         }
 
         [DataMember(Name = "openMode")]
-        public string OpenMode { get; set; }
+        public DatabaseOpenMode OpenMode { get; set; }
 
         [DataMember(Name = "logMode")]
-        public string LogMode { get; set; }
+        public LogMode LogMode { get; set; }
 
         [DataMember(Name = "isInBackupMode")]
         public bool IsInBackupMode { get; set; }

@@ -13,6 +13,15 @@ namespace Replay.Common.Contracts.Metadata.Oracle
         [DataMember(Name = "oracleHomeName")]
         public string OracleHomeName { get; set; }
 
+        [DataMember(Name = "isRunning")]
+        public bool IsRunning { get; set; }
+
+        [DataMember(Name = "isTnsListenerServiceRunning")]
+        public bool IsTnsListenerServiceRunning { get; set; }
+
+        [DataMember(Name = "isVssWriterServiceRunning")]
+        public bool IsVssWriterServiceRunning { get; set; }
+
         [DataMember(Name = "database")]
         public OracleDatabase Database { get; set; }
 
