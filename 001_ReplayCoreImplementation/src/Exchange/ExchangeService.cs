@@ -23,7 +23,6 @@ using Replay.Core.Contracts.RecoveryPoints.Components;
 using Replay.Core.Contracts.RecoveryPoints.Components.Exchange;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Replication.Jobs;
-using Replay.Core.Contracts.Retention;
 using Replay.Core.Contracts.Rollup;
 using Replay.Core.Implementation.Configuring;
 using Replay.Core.Implementation.Replication;
@@ -338,7 +337,7 @@ namespace Replay.Core.Implementation.Exchange
                     // yet passed a checksum check. So older unchecked points behind a newer one
                     // are not picked.
                     var rpInProtectionGroup = _recoveryPointsProvider.QueryRecoveryPoints(agent.Id)
-                                                                     .Values.Where(rp => rp.AgentProtectionGroupName == group.GroupName &&
+                                                                     .Values.Where(rp => rp.VolumeImages.Any(v => v.ProtectionGroupName == group.GroupName) &&
                                                                                          rp.VolumeImages.Any(v => v.VolumeName == group.VolumeName))
                                                                      .ToArray();
                     var exchangeRp = rpInProtectionGroup.OrderByDescending(rp => rp.UtcCreateTimestamp)
@@ -464,7 +463,7 @@ namespace Replay.Core.Implementation.Exchange
                                              from job in replicationJob.ChildJobs
                                              where job is IRemoteReplicationUploadExchangeDllsJob
                                              let uploadJob = job as IRemoteReplicationUploadExchangeDllsJob
-                                             where uploadJob.Request.ExchangeVersions.HasFlag(exchangeVersion)
+                                             where ((RemoteReplicationUploadExchangeDllsJobRequest)uploadJob.Request).ExchangeVersions.HasFlag(exchangeVersion)
                                              select replicationJob).Any();
             return addDllUploadingJob || addRemoteDllUploadingJob;
         }
@@ -494,7 +493,7 @@ namespace Replay.Core.Implementation.Exchange
                                 from job in replicationJob.ChildJobs
                                 where job is IRemoteReplicationUploadExchangeDllsJob
                                 let uploadJob = job as IRemoteReplicationUploadExchangeDllsJob
-                                select uploadJob.Request.ExchangeVersions;
+                                select ((RemoteReplicationUploadExchangeDllsJobRequest)uploadJob.Request).ExchangeVersions;
 
             foreach (var versionsForSlaveCore in uploadingJobs)
             {
@@ -629,7 +628,7 @@ namespace Replay.Core.Implementation.Exchange
 
         private static bool RequiresMountabilityCheck(IRecoveryPoint recoveryPoint)
         {
-            if (recoveryPoint.State.HasFlag(RecoveryPointState.Mounted))
+            if (recoveryPoint.State.HasFlag(RecoveryPointComponentStates.MountVerify))
             {
                 return false;
             }
