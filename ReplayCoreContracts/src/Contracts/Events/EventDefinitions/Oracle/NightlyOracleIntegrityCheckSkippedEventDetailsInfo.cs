@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Replay.Core.Contracts.Agents;
 
 namespace Replay.Core.Contracts.Events.EventDefinitions.Oracle
 {
@@ -12,15 +11,12 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.Oracle
         {
         }
 
-        public NightlyOracleIntegrityCheckSkippedEventDetailsInfo(IProtectedAgent agent, string reason, string agentDisplayName)
+        public NightlyOracleIntegrityCheckSkippedEventDetailsInfo(Guid agentId, string reason, string agentDisplayName)
         {
-            Agent = agent;
+            AgentIds.Add(agentId);
             Reason = reason;
             AgentDisplayName = agentDisplayName;
         }
-
-        [DataMember]
-        public IProtectedAgent Agent { get; set; }
 
         [DataMember]
         public string Reason { get; set; }
