@@ -168,7 +168,7 @@ namespace Replay.Core.Implementation.MailboxRestore
                             try
                             {
                                 // ReSharper disable once AccessToDisposedClosure
-                                databaseClient.WcfClient.SetCurrentCulture(e.CultureId);
+                                databaseClient.WcfClient.SetCurrentCulture(e.Culture.LCID);
                             }
                             catch (Exception ex)
                             {

@@ -81,7 +81,7 @@ namespace Replay.Core.Implementation.MailboxRestore
                 }
                 else
                 {
-                    Status = Reporting.Contracts.JobStatus.Warning;
+                    Status = Replay.Reporting.Contracts.JobStatus.Warning;
                     // While the restore waits for the user, the phase shows the service's error
                     // message.
                     Phase = string.Format(MailboxRestoreLocalization.Culture, MailboxRestoreLocalization.MailRestoreJobWaitingForUserPhase, status.ErrorMessage);
@@ -98,7 +98,7 @@ namespace Replay.Core.Implementation.MailboxRestore
             if (!string.IsNullOrWhiteSpace(status.ErrorMessage))
             {
                 FailureReason = new WCFClientBase.ServerError(new global::MailboxRestore.Contracts.Exceptions.MRException(status.ErrorMessage));
-                Status = Reporting.Contracts.JobStatus.Error;
+                Status = Replay.Reporting.Contracts.JobStatus.Error;
             }
         }
     }

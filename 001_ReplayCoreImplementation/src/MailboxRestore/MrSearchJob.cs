@@ -101,7 +101,7 @@ namespace Replay.Core.Implementation.MailboxRestore
 	                     Justification = "We can get various types of exceptions in this method; if it fails we cannot handle the error in any different way.")]
 	    private void JobEnded(object sender, BackgroundJobEventArgs eventArgs)
 	    {
-	        if (eventArgs.Info.Status == Reporting.Contracts.JobStatus.Canceled)
+	        if (eventArgs.Info.Status == Replay.Reporting.Contracts.JobStatus.Canceled)
 	        {
 	            try
 	            {

@@ -66,6 +66,7 @@ namespace Replay.Reporting.Contracts
         Started = InProgress,
         Executing = InProgress,
         Failure = Failed,
+        Error = Failed,
         Succeed = Success,
         Successful = Success,
         Succesful = Success,

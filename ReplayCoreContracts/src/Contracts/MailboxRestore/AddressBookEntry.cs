@@ -7,10 +7,10 @@ namespace Replay.Core.Contracts.MailboxRestore
     [DataContract(Name = "addressBookEntry", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AddressBookEntry
     {
-        [DataMember(Name = "userName")]
-        public string UserName { get; set; }
+        [DataMember(Name = "displayName")]
+        public string DisplayName { get; set; }
 
-        [DataMember(Name = "userDistinguishedName")]
-        public string UserDistinguishedName { get; set; }
+        [DataMember(Name = "distinguishedName")]
+        public string DistinguishedName { get; set; }
     }
 }

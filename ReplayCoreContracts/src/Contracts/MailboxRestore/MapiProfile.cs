@@ -4,16 +4,19 @@ using System.Runtime.Serialization;
 
 namespace Replay.Core.Contracts.MailboxRestore
 {
+    /// <summary>
+    /// A MAPI profile of a restore session: its name, whether it is the default one, and the PST files it holds.
+    /// </summary>
     [DataContract(Name = "mapiProfile", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class MapiProfile
     {
-        [DataMember(Name = "profileName")]
-        public string ProfileName { get; set; }
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
 
-        [DataMember(Name = "isDefaultProfile")]
-        public bool IsDefaultProfile { get; set; }
+        [DataMember(Name = "isDefault")]
+        public bool IsDefault { get; set; }
 
         [DataMember(Name = "pstFiles")]
-        public List<string> PstFiles { get; set; }
+        public PstFileCollection PstFiles { get; set; }
     }
 }

@@ -8,10 +8,10 @@ namespace Replay.Core.Contracts.MailboxRestore
     public class MrFolder
     {
         [DataMember(Name = "folderId")]
-        public long FolderId { get; set; }
+        public string FolderId { get; set; }
 
         [DataMember(Name = "messageCount")]
-        public int MessageCount { get; set; }
+        public int? MessageCount { get; set; }
 
         [DataMember(Name = "estimatedMessageCount")]
         public int EstimatedMessageCount { get; set; }

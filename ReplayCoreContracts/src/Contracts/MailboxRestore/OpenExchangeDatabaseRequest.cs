@@ -3,11 +3,12 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Exchange;
+using Replay.Core.Contracts.BackgroundJobs;
 
 namespace Replay.Core.Contracts.MailboxRestore
 {
     [DataContract(Name = "openExchangeDatabaseRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class OpenExchangeDatabaseRequest
+    public class OpenExchangeDatabaseRequest : BackgroundJobRequest
     {
         /// <summary>
         /// The id of the database to open, a Guid in text form (the mailbox restore host keys its databases by it).

@@ -13,5 +13,17 @@ namespace MailboxRestore.Contracts.Exceptions
 
         [DataMember]
         public string LocalizedExceptionMessage { get; set; }
+
+        /// <summary>
+        /// The assembly-qualified name of the exception's type, so the Core can throw the same type again.
+        /// </summary>
+        [DataMember]
+        public string ExceptionType { get; set; }
+
+        /// <summary>
+        /// The MAPI error code (HRESULT) of a MAPI error, 0 for any other error.
+        /// </summary>
+        [DataMember]
+        public int ErrorCode { get; set; }
     }
 }

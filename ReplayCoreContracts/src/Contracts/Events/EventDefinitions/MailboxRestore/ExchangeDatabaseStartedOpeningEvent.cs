@@ -1,0 +1,9 @@
+using Replay.Core.Contracts.Events;
+
+namespace Replay.Core.Contracts.Events.EventDefinitions.MailboxRestore
+{
+    [Event(EventLevel.Information)]
+    public class ExchangeDatabaseStartedOpeningEvent : EventBase<DatabaseEventDetailsInfo>
+    {
+    }
+}
