@@ -373,6 +373,13 @@ namespace Replay.Core.Service
             // P10: the Oracle integrity check (dbv) and archive log truncation queues; to become host.AddService with the Exchange queues.
             container.RegisterType(typeof(Contracts.Oracle.IntegrityCheck.IOracleIntegrityCheckQueueService), typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueService));
             container.RegisterType(typeof(Contracts.Oracle.LogTruncation.IOracleLogTruncationQueueService), typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueService));
+            // P10: the mailbox restore's checks of Exchange database paths and its settings (restore server timeouts, binaries).
+            container.RegisterType(typeof(global::MailboxRestore.Contracts.Exchange.IDatabaseFactory), typeof(global::MailboxRestore.Implementation.Exchange.DatabaseFactory));
+            container.RegisterType(typeof(global::MailboxRestore.Contracts.Settings.IMrSettings), typeof(global::MailboxRestore.Implementation.Settings.MrSettings));
+            // P10: to become host.AddService once their parameters are registered: Implementation.Exchange.ExchangeService (IAgentsProvider,
+            // IRecoveryPointsProvider, IBackgroundJobService via the check queues, IRemoteCoresProvider, IBackgroundJobsProvider), Implementation.Oracle.OracleService
+            // (IBackgroundJobService, IAgentsProvider, IAgentsService, ICompleteRecoveryPointsSelector, IRepositoriesMaintenanceManager, IRecoveryPointsProvider),
+            // Implementation.MailboxRestore.MailboxRestoreService (IRecoveryPointsProvider, IBackgroundJobService).
         }
     }
 }
