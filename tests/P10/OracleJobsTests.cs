@@ -134,6 +134,57 @@ namespace Replay.Core.Tests.P10
             }
         }
 
+        private sealed class RemountDatabaseJob : OracleRemountDatabaseJob
+        {
+            public RemountDatabaseJob(OracleRemountDatabaseJobRequest request)
+                : base(request)
+            {
+                RateCalculatorFactory = new RateCalculatorFactory();
+            }
+
+            public void Run()
+            {
+                Initialize();
+                JobActionInternal();
+            }
+        }
+
+        private RemountDatabaseJob CreateRemountDatabaseJob()
+        {
+            return new RemountDatabaseJob(new OracleRemountDatabaseJobRequest
+            {
+                ParentBackgroundJob = new Fake<IParentBackgroundJob>().Object,
+                AgentId = _agentId,
+                InstanceCredentials = new OracleInstanceMetadataCredentials { Instance = Instance("ORCL", openMode: DatabaseOpenMode.Mounted) }
+            })
+            {
+                AgentsProvider = Provider(Agent())
+            };
+        }
+
+        [Fact]
+        public void RemountingADatabaseStartsItsServicesEndsBackupModeAndOpensIt()
+        {
+            var job = CreateRemountDatabaseJob();
+
+            job.Run();
+
+            var steps = new[] { "StartOracleInstanceService", "DisableBackupModeForOracleDatabase", "OpenOracleDatabase" };
+            Assert.Equal(steps, _agentClient.Calls.Where(steps.Contains));
+            Assert.Equal(100UL, job.Progress);
+        }
+
+        [Fact]
+        public void ADatabaseWhoseServicesDoNotStartIsNotOpened()
+        {
+            _agentClient.On("StartOracleInstanceService", _ => { throw new InvalidOperationException("OracleServiceORCL did not start"); });
+            var job = CreateRemountDatabaseJob();
+
+            Assert.Throws<InvalidOperationException>(() => job.Run());
+            Assert.DoesNotContain("OpenOracleDatabase", _agentClient.Calls);
+            Assert.Equal(0UL, job.Progress);
+        }
+
         private ArchiveLogModeJob CreateArchiveLogModeJob(IAgent agent)
         {
             var request = new EnableArchiveLogModeJobRequest();
