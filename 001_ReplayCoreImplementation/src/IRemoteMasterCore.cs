@@ -36,7 +36,7 @@ namespace Replay.Core.Implementation
         RemoteCoreSummaryInfo GetRemoteCoreSummaryInfo();
         RemoteMasterCoreInfo GetRemoteMasterCoreInfo();
         ReplicationCoreSummaryInfo GetReplicationMasterCoreInfo();
-        ReplicationPairingStatus SyncPairingStatus(MasterCorePairingStatus pairingInfo);
+        ReplicationPairingStatus SyncPairingStatus(MasterCorePairingStatus pairingInfo = null);
         PendingReplicationPairingRequest GetPendingPairingRequest();
         void RespondToAddAgentsByRequest(PendingReplicationAgents response, bool isApproved);
         void RespondToPairingRequest(PendingReplicationPairingResponse response);

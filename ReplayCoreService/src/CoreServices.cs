@@ -326,11 +326,15 @@ namespace Replay.Core.Service
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
+            // P11: the notifications of licence states (expired, grace period, blocked, capacity, repository usage).
+            container.RegisterType(typeof(Implementation.Licensing.ILicenseNotificationGenerator), typeof(Implementation.Licensing.LicenseNotificationGenerator));
             // P11: the limitations of the edition in use, one instance for all limited services.
             container.RegisterType(typeof(Contracts.Limitation.IVersionLimitationManager), typeof(Implementation.Limitation.VersionLimitationManager));
             // P11: repository sizes and usage totals, and the licensed repository space still unused.
             container.RegisterType(typeof(Contracts.Limitation.IRepositorySizeCalculator), typeof(Implementation.Limitation.RepositorySizeCalculator));
             container.RegisterType(typeof(Contracts.License.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
+            // P11: the constraint states of the edition in use, as the UI shows them.
+            container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
             // P11: the status log of a boot CD build.

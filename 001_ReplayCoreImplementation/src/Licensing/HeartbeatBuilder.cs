@@ -21,7 +21,6 @@ namespace Replay.Core.Implementation.Licensing
     using Replay.Common.Contracts.Metadata.Sql;
     using Replay.Common.Contracts.Metadata.System;
     using Replay.Common.Contracts.Repositories;
-    using Replay.Common.Contracts.Services;
     using Replay.Common.Contracts.WmiApi.Environment;
     using Replay.Core.Contracts.Agents;
     using Replay.Core.Contracts.BackgroundJobs;

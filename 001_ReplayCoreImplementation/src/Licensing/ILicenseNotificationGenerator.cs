@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Replay.Core.Contracts.Licensing;
-using Replay.Core.Contracts.Security;
 
 namespace Replay.Core.Implementation.Licensing
 {

@@ -69,7 +69,7 @@ namespace Replay.Core.Contracts.Agents
         public DateTime? LastSnapshot { get; set; }
 
         [DataMember(Name = "licenseStates")]
-        public AgentLicenseStates LicenseStates { get; set; }
+        public Replay.Core.Contracts.Licensing.AgentLicenseStates LicenseStates { get; set; }
 
         [DataMember(Name = "machineFlags")]
         public MachineFlags MachineFlags { get; set; }

@@ -22,6 +22,7 @@ namespace Replay.Core.Contracts.Limitation
             TransferLimitations = new TransferLimitations();
             VirtualStandbyLimitations = new VirtualStandbyLimitations();
             EncryptionKeyLimitations = new EncryptionKeyLimitations();
+            LogTruncationLimitations = new LogTruncationLimitations();
         }
 
         [DataMember(Name = "productAlias")]
@@ -56,5 +57,8 @@ namespace Replay.Core.Contracts.Limitation
 
         [DataMember(Name = "encryptionKeyLimitations")]
         public EncryptionKeyLimitations EncryptionKeyLimitations { get; set; }
+
+        [DataMember(Name = "logTruncationLimitations")]
+        public LogTruncationLimitations LogTruncationLimitations { get; set; }
     }
 }

@@ -69,8 +69,6 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "version")]
         public Version Version { get; set; }
 
-        [DataMember(Name = "virtualMachineType")]
-        public VirtualMachineType VirtualMachineType { get; set; }
 
 
         /// <summary>

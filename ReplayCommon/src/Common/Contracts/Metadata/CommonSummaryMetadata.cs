@@ -14,5 +14,9 @@ namespace Replay.Common.Contracts.Metadata
         /// <summary>The volumes of the machine.</summary>
         [DataMember(Name = "volumes")]
         public Replay.Common.Contracts.Metadata.Storage.VolumesCollection Volumes { get; set; }
+
+        /// <summary>The kind of virtual machine the machine is (Physical when it is none).</summary>
+        [DataMember(Name = "virtualMachineType")]
+        public VirtualMachineType VirtualMachineType { get; set; }
     }
 }

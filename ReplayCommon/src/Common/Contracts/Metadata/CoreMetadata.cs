@@ -51,7 +51,5 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "volumes")]
         public VolumesCollection Volumes { get; set; }
 
-        [DataMember(Name = "virtualMachineType")]
-        public VirtualMachineType VirtualMachineType { get; set; }
     }
 }

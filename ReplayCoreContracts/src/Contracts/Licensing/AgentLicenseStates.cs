@@ -30,7 +30,7 @@ using Replay.Common.Contracts.Repositories;
 using WCFClientBase;
 using Replay.Common.Contracts.Virtualization.HyperV;
 
-namespace Replay.Core.Contracts.Agents
+namespace Replay.Core.Contracts.Licensing
 {
     [Flags]
     [DataContract(Name = "agentLicenseStates", Namespace = "http://ralridor.com/management/api/2010/05")]
