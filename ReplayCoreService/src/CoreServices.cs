@@ -328,6 +328,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
             // P11: the notifications of licence states (expired, grace period, blocked, capacity, repository usage).
             container.RegisterType(typeof(Implementation.Licensing.ILicenseNotificationGenerator), typeof(Implementation.Licensing.LicenseNotificationGenerator));
+            // P11: automatic update: the update server's manifest and fixed issues, the patches installed over the Core.
+            container.RegisterType(typeof(Implementation.AutomaticUpdate.IManifestResolver), typeof(Implementation.AutomaticUpdate.ManifestResolver));
+            container.RegisterType(typeof(Implementation.AutomaticUpdate.IPatchDetector), typeof(Implementation.AutomaticUpdate.PatchDetector));
             // P11: the limitations of the edition in use, one instance for all limited services.
             container.RegisterType(typeof(Contracts.Limitation.IVersionLimitationManager), typeof(Implementation.Limitation.VersionLimitationManager));
             // P11: repository sizes and usage totals, and the licensed repository space still unused.

@@ -22,6 +22,7 @@ using Replay.Localization.Base.Contracts;
 using Replay.Reporting.Contracts;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Implementation.Services;
+using EventDefinitions = Replay.Core.Contracts.Events.EventDefinitions;
 
 namespace Replay.Core.Implementation.AutomaticUpdate
 {

@@ -18,5 +18,11 @@ namespace Replay.Core.Contracts.AutomaticUpdate
 
         [DataMember(Name = "stopServiceTimeout")]
         public TimeSpan StopServiceTimeout { get; set; }
+
+        [DataMember(Name = "version")]
+        public ProductVersion Version { get; set; }
+
+        [DataMember(Name = "downloaderConfiguration")]
+        public DownloaderConfiguration DownloaderConfiguration { get; set; }
     }
 }

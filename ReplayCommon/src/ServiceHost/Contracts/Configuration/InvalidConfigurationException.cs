@@ -24,6 +24,20 @@ namespace Replay.ServiceHost.Contracts.Configuration
         }
 
         /// <summary>
+        /// A configuration refused because of the value named <paramref name="parameterName"/>.
+        /// </summary>
+        public InvalidConfigurationException(string message, string parameterName)
+            : base(message)
+        {
+            ParameterName = parameterName;
+        }
+
+        /// <summary>
+        /// The name of the refused value, when one was given.
+        /// </summary>
+        public string ParameterName { get; private set; }
+
+        /// <summary>
         /// A configuration refused for the reason that <paramref name="innerException"/> gives (its message is this one's).
         /// </summary>
         public InvalidConfigurationException(Exception innerException)
