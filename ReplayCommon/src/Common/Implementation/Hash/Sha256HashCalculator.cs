@@ -12,11 +12,11 @@ namespace Replay.Common.Implementation.Hash
     /// </summary>
     public sealed class Sha256HashCalculator : IHashCalculator, IDisposable
     {
-        private const int Sha256HashLength = 32;
+        private const uint Sha256HashLength = 32;
 
         private readonly SHA256 _sha256 = SHA256.Create();
 
-        public int HashBufferLength => Sha256HashLength;
+        public uint HashBufferLength => Sha256HashLength;
 
         public string ComputeHashForFile(string path)
         {
@@ -33,9 +33,9 @@ namespace Replay.Common.Implementation.Hash
             }
         }
 
-        public byte[] ComputeHashForBuffer(byte[] buffer, int offset, int count)
+        public byte[] ComputeHashForBuffer(byte[] buffer, uint offset, uint count)
         {
-            return _sha256.ComputeHash(buffer, offset, count);
+            return _sha256.ComputeHash(buffer, (int)offset, (int)count);
         }
 
         public void Dispose()
