@@ -62,6 +62,20 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Common.Contracts.Cache.IMonitorFactory), typeof(Replay.Common.Implementation.Cache.MonitorFactory));
             // P1: authenticated clients to remote Cores (replication).
             container.RegisterType(typeof(Replay.Core.Implementation.Cores.ICoreClientFactory), typeof(Replay.Core.Implementation.Cores.CoreClientFactory));
+            // P1: agent and Core metadata kept in memory and refreshed when it falls due, forced refreshes, agent connectivity checks.
+            host.AddService(typeof(Replay.Core.Implementation.Metadata.Cache.MetadataCacheService));
+            // P1: the Core's metadata as the common parts read it (through the metadata cache).
+            container.RegisterType(typeof(Replay.Common.Contracts.Metadata.IMetadataCacheServiceAdapter), typeof(Replay.Core.Implementation.Metadata.MetadataCacheServiceAdapter));
+            // P1: clients of the agents (by kind of machine) over the agent software's REST client (stand-in: stubs/AgentClient),
+            // and the agent objects made from their stored protection settings.
+            container.RegisterType(typeof(Replay.Agent.Client.IAgentClientFactory), typeof(Replay.Agent.Client.AgentClientFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentClientFactory), typeof(Replay.Core.Implementation.Agents.AgentClientFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.IAgentFactory), typeof(Replay.Core.Implementation.Agents.AgentFactory));
+            // P1: connecting to and pairing with an agent (and repairing the pairing), with P11's reader of the agent service's state it uses.
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsConnectionHelper));
+            container.RegisterType(typeof(Replay.Core.Implementation.PushInstall.IAgentServiceStateSelector), typeof(Replay.Core.Implementation.PushInstall.AgentServiceStateSelector));
+            // P1: AgentsService (IAgentsService, IAgentsServiceImplementation) becomes host.AddService once IRecoveryPointsService
+            // (P5's RecoveryPointsService waits on IBackgroundJobService, ILocalMountService, IVolumeImageDeleterFactory) is registered.
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
 
@@ -139,6 +153,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.RecoveryPoints.ICompleteRecoveryPointsSelector), typeof(Implementation.RecoveryPoints.CompleteRecoveryPointsSelector));
             container.RegisterType(typeof(Implementation.RecoveryPoints.RepositoryOptimization.IOptimizationPlanBuilder), typeof(Implementation.RecoveryPoints.RepositoryOptimization.OptimizationPlanBuilder));
             container.RegisterType(typeof(Contracts.RecoveryPoints.ImplementationDependent.IVolumeImagesMerger), typeof(Implementation.Rollup.VolumeImagesMerger));
+            // P5: deleters of volume images, the check of volume images (read checks, chain checks), the loaders of the recovery
+            // point catalog, the storage metadata of recovery points, the snapshot mergers (the factory is internal to its assembly),
+            // the rollup planners/executors, the repository optimisation.
+            container.RegisterType(typeof(Implementation.RecoveryPoints.IVolumeImageDeleterFactory), typeof(Implementation.RecoveryPoints.VolumeImageDeleterFactory));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.Checks.IVolumeImageChecker), typeof(Implementation.RecoveryPoints.Checks.VolumeImageChecker));
+            container.RegisterType(typeof(Contracts.RecoveryPoints.IRecoveryPointsLoaderFactory), typeof(Implementation.RecoveryPoints.RecoveryPointsLoaderFactory));
+            container.RegisterType(typeof(Contracts.RecoveryPoints.IRecoveryPointStorageMetadataFactory), typeof(Implementation.RecoveryPoints.RecoveryPointStorageMetadataFactory));
+            container.RegisterType(typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory), typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory).Assembly.GetType("Replay.Core.Implementation.Rollup.VolumeSnapshotMergerFactory", true));
+            container.RegisterType(typeof(Contracts.Rollup.IRollupFactory), typeof(Implementation.Rollup.RollupFactory));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.RepositoryOptimization.IRepositoryOptimizationManager), typeof(Implementation.RecoveryPoints.RepositoryOptimization.RepositoryOptimizationManager));
             // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
             container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
@@ -180,6 +204,10 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Transfer.Scheduling.Templates.TransferScheduleTemplatesStorage));
             container.RegisterType(typeof(Contracts.Backup.IDiskLayoutHelperFactory), typeof(Implementation.Backup.DiskLayoutHelperFactory));
             container.RegisterType(typeof(Implementation.Backup.IBackupHelper), typeof(Implementation.Backup.BackupHelper));
+            // P6: the archive's segment writers (local, network and cloud folders, Amazon with Glacier) and its data and index files.
+            container.RegisterType(typeof(Implementation.Backup.Writer.IFileWriterFactory), typeof(Implementation.Backup.Writer.FileWriterFactory));
+            container.RegisterType(typeof(Implementation.Backup.Reader.IFileReaderFactory), typeof(Implementation.Backup.Reader.FileReaderFactory));
+            container.RegisterType(typeof(Implementation.Backup.Writer.IBackupSegmentWriterFactory), typeof(Implementation.Backup.Writer.BackupSegmentWriterFactory));
             // P6: the archive service (with the edition's archive limits) and the scheduled archives; to become host.AddService
             // once IBackgroundJobService, IRecoveryPointsProvider, IRepositoriesProvider, IEncryptionKeyService,
             // IVersionLimitationManager (archive service) and ICommandFactory (scheduled archives) are registered.
@@ -322,18 +350,30 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.HyperV.IHyperVProtectionHelper), typeof(Implementation.HyperV.Agents.HyperVProtectionHelper));
             // P8: the state metadata of Hyper-V machines kept between metadata refreshes (SQLite in the data folder), one for all.
             container.RegisterSingleton(typeof(Implementation.HyperV.MetadataCaching.HyperVMetadataCachingService));
-            // P8: to become host.AddService once their parameters are registered: Implementation.HyperV.HyperVService (INightlyJobsService,
-            // IEventGenerator), Implementation.Export.ExportQueueService (IRepositoriesMaintenanceManager, ICloudVirtualMachineDeploymentValidationHelper,
-            // IRepositoriesProvider, IManagementCertificatesStorageService), Implementation.Export.ExportSchedulerService (IFreeSpaceRetrieverFactory,
-            // IEventGenerator, ILocalMountService, IManagementCertificatesStorageService).
+            // P8: the Hyper-V service (host settings, the nightly clean of orphaned registry keys on the hosts; the Hyper-V agents take it).
+            host.AddService(typeof(Implementation.HyperV.HyperVService));
+            // P8: adding Hyper-V hosts and clusters (with agent auto-deploy), their virtual machines and the SMB servers that hold their files.
+            container.RegisterType(typeof(Contracts.HyperV.IHyperVAgentsService), typeof(Implementation.HyperV.HyperVAgentsService));
+            // P8: to become host.AddService once their parameters are registered: Implementation.Export.ExportQueueService (IExportQueueEntryFactory
+            // needs IBackgroundJobService; ICloudVirtualMachineDeploymentValidationHelper, IManagementCertificatesStorageService),
+            // Implementation.Export.ExportSchedulerService (IExportQueueService, IFreeSpaceRetrieverFactory, ILocalMountService,
+            // IExportValidationHelper, IManagementCertificatesStorageService; IVirtualStandbyTargetFactory needs IBackgroundJobService
+            // and IMetadataCacheServiceAdapter).
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
+            // P11: the notifications of licence states (expired, grace period, blocked, capacity, repository usage).
+            container.RegisterType(typeof(Implementation.Licensing.ILicenseNotificationGenerator), typeof(Implementation.Licensing.LicenseNotificationGenerator));
+            // P11: automatic update: the update server's manifest and fixed issues, the patches installed over the Core.
+            container.RegisterType(typeof(Implementation.AutomaticUpdate.IManifestResolver), typeof(Implementation.AutomaticUpdate.ManifestResolver));
+            container.RegisterType(typeof(Implementation.AutomaticUpdate.IPatchDetector), typeof(Implementation.AutomaticUpdate.PatchDetector));
             // P11: the limitations of the edition in use, one instance for all limited services.
             container.RegisterType(typeof(Contracts.Limitation.IVersionLimitationManager), typeof(Implementation.Limitation.VersionLimitationManager));
             // P11: repository sizes and usage totals, and the licensed repository space still unused.
             container.RegisterType(typeof(Contracts.Limitation.IRepositorySizeCalculator), typeof(Implementation.Limitation.RepositorySizeCalculator));
             container.RegisterType(typeof(Contracts.License.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
+            // P11: the constraint states of the edition in use, as the UI shows them.
+            container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
             // P11: the status log of a boot CD build.
@@ -376,6 +416,13 @@ namespace Replay.Core.Service
             // P10: the Oracle integrity check (dbv) and archive log truncation queues; to become host.AddService with the Exchange queues.
             container.RegisterType(typeof(Contracts.Oracle.IntegrityCheck.IOracleIntegrityCheckQueueService), typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueService));
             container.RegisterType(typeof(Contracts.Oracle.LogTruncation.IOracleLogTruncationQueueService), typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueService));
+            // P10: the mailbox restore's checks of Exchange database paths and its settings (restore server timeouts, binaries).
+            container.RegisterType(typeof(global::MailboxRestore.Contracts.Exchange.IDatabaseFactory), typeof(global::MailboxRestore.Implementation.Exchange.DatabaseFactory));
+            container.RegisterType(typeof(global::MailboxRestore.Contracts.Settings.IMrSettings), typeof(global::MailboxRestore.Implementation.Settings.MrSettings));
+            // P10: to become host.AddService once their parameters are registered: Implementation.Exchange.ExchangeService (IAgentsProvider,
+            // IRecoveryPointsProvider, IBackgroundJobService via the check queues, IRemoteCoresProvider, IBackgroundJobsProvider), Implementation.Oracle.OracleService
+            // (IBackgroundJobService, IAgentsProvider, IAgentsService, ICompleteRecoveryPointsSelector, IRepositoriesMaintenanceManager, IRecoveryPointsProvider),
+            // Implementation.MailboxRestore.MailboxRestoreService (IRecoveryPointsProvider, IBackgroundJobService).
         }
     }
 }
