@@ -305,15 +305,21 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetrieverFactory), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetrieverFactory));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobRepositoriesRetriever), typeof(Implementation.BackgroundJobs.BackgroundJobRepositoriesRetriever));
             container.RegisterType(typeof(Contracts.BackgroundJobs.ILimitedJobEligibilityValidator), typeof(Implementation.BackgroundJobs.LimitedJobEligibilityValidator));
+            // P2: the rules that keep apart jobs that must not run together, and the queue that starts jobs (one instance for
+            // IBackgroundJobService and its other interfaces; the limited one keeps the edition's limits on jobs in force).
+            host.AddService(typeof(Implementation.BackgroundJobs.BackgroundJobsCompatibilityRulesStorage));
+            host.AddService(typeof(Implementation.BackgroundJobs.LimitedBackgroundJobService));
             // P2: events (the store of raised events with its alerting settings and latest-events buffer, the texts of
             // event templates, the generator that hands raised events to the store), e-mail sending, the nightly jobs,
-            // and the alert notifiers (e-mail, SNMP traps, syslog, Windows event log). SnmpService (its agent needs
-            // IMetadataCacheService) and so AlertsNotificationService start once that is registered.
+            // the SNMP agent, and the alert notifiers (e-mail, SNMP traps, syslog, Windows event log) that AlertsNotificationService
+            // hands each stored alert to.
             host.AddService(typeof(Implementation.Events.EventsService));
             host.AddService(typeof(Implementation.Events.TemplatedMessagesBuilder));
             host.AddService(typeof(Implementation.Events.EventGenerator));
             host.AddService(typeof(Implementation.Emails.EmailsService));
             host.AddService(typeof(Implementation.NightlyJobs.NightlyJobsService));
+            host.AddService(typeof(Implementation.Snmp.SnmpService));
+            host.AddService(typeof(Implementation.Events.AlertsNotificationService));
             container.RegisterType(typeof(Contracts.Events.Notificators.IEmailNotificator), typeof(Implementation.Events.Notificators.EmailNotificator));
             container.RegisterType(typeof(Contracts.Events.Notificators.ISnmpNotificator), typeof(Implementation.Events.Notificators.SnmpNotificator));
             container.RegisterType(typeof(Contracts.Events.Notificators.ISyslogNotificator), typeof(Implementation.Events.Notificators.SyslogNotificator));
