@@ -309,6 +309,8 @@ namespace Replay.Core.Service
             // IBackgroundJobService and its other interfaces; the limited one keeps the edition's limits on jobs in force).
             host.AddService(typeof(Implementation.BackgroundJobs.BackgroundJobsCompatibilityRulesStorage));
             host.AddService(typeof(Implementation.BackgroundJobs.LimitedBackgroundJobService));
+            // P2: diagnostics (the jobs that gather diagnostic information and the appliance server's logs, the newest log archive).
+            host.AddService(typeof(Implementation.Diagnostics.CoreDiagnosticsService));
             // P2: events (the store of raised events with its alerting settings and latest-events buffer, the texts of
             // event templates, the generator that hands raised events to the store), e-mail sending, the nightly jobs,
             // the SNMP agent, and the alert notifiers (e-mail, SNMP traps, syslog, Windows event log) that AlertsNotificationService
