@@ -10,12 +10,16 @@ namespace Replay.Core.Contracts.Rollback
     /// <summary>
     /// The request of the child job that restores one volume or disk of a restore.
     /// </summary>
+    [DataContract(Namespace = "http://replay.com/backgroundjobs")]
     public class ChildRollbackJobRequest : ChildBackgroundJobRequest
     {
+        [DataMember]
         public RollbackTarget Target { get; set; }
 
+        [DataMember]
         public string SourceName { get; set; }
 
+        [DataMember]
         public ulong UsedCapacity { get; set; }
 
         /// <summary>

@@ -40,17 +40,16 @@ namespace Replay.Common.Implementation.ApplicationId
 
         private Guid ReadOrCreateCoreId()
         {
-            string stored;
+            // The same setting as CoreMetadataService keeps the Core's id in, stored as a Guid.
             Guid coreId;
-            if (_configurationService.TryReadSingleSetting(CoreIdSettingName, out stored)
-                && Guid.TryParse(stored, out coreId)
+            if (_configurationService.TryReadSingleSetting(CoreIdSettingName, out coreId)
                 && coreId != Guid.Empty)
             {
                 return coreId;
             }
 
             coreId = Guid.NewGuid();
-            _configurationService.WriteSingleSetting(CoreIdSettingName, coreId.ToString());
+            _configurationService.WriteSingleSetting(CoreIdSettingName, coreId);
             return coreId;
         }
     }
