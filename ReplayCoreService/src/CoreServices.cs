@@ -90,6 +90,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRepositoryCleanerFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RepositoryCleanerFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.IStagingAreaStorageFactory), typeof(Replay.Core.Implementation.Repositories.FileAbstraction.StagingAreaStorageFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IStagingAreaFactory), typeof(Replay.Core.Implementation.Repositories.StagingAreaFactory));
+            // P3: the checks of repository specifications (paths, shares, sizes, caching policies) handed to the DVM repositories.
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IRepositoryServiceValidationHelper), typeof(Replay.Core.Implementation.Repositories.RepositoryServiceValidationHelper));
 
             // P4: O3E (pooled record buffers, unmanaged packet memory, direct replication connections)
             container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));
