@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
+using RepositoryException = Replay.Common.O3E.Contracts.RepositoryException;
 
 namespace Replay.Core.Implementation.Repositories.Jobs.O3E.Phantom
 {
