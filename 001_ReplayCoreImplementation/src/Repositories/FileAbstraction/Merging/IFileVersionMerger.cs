@@ -21,6 +21,6 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Merging
     {
         ulong TotalBytesToProcess { get; }
 
-        Task<IFileVersion> StartMerge(CancellationToken cancellationToken, Action<ulong, ulong, string> progressCallback);
+        Task<IFileVersion> StartMerge(CancellationToken cancellationToken, Action<ulong, ulong, string> progressCallback = null);
     }
 }
