@@ -31,6 +31,29 @@ namespace Replay.Core.Implementation.Metadata
             _configurationService = configurationService;
         }
 
+        /// <summary>
+        /// Whether the Core runs inside Windows PE (the boot environment of a bare metal restore),
+        /// which marks itself with the MiniNT key of the system control set.
+        /// </summary>
+        public static bool IsRunningOnWinPE()
+        {
+            try
+            {
+                using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\MiniNT"))
+                {
+                    return key != null;
+                }
+            }
+            catch (System.Security.SecurityException)
+            {
+                return false;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+
         public Guid CoreId
         {
             get

@@ -40,10 +40,10 @@ namespace Replay.Core.Contracts.ReplayEngine
         public TimeSpan AgentMountNetworkTimeout { get; set; }
 
         [DataMember]
-        public int ReadTimeout { get; set; }
+        public TimeSpan ReadTimeout { get; set; }
 
         [DataMember]
-        public int WriteTimeout { get; set; }
+        public TimeSpan WriteTimeout { get; set; }
 
         [DataMember]
         public uint ReceiveBufferSize { get; set; }
