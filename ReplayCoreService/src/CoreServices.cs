@@ -80,6 +80,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
             container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));
+            // P3: the Replay Engine's connection handlers (volume images served to mounting drivers). ReplayEngineService
+            // becomes host.AddService once ISspiFactory (Windows authentication of the connections) and IBackgroundJobsProvider are registered.
+            container.RegisterType(typeof(Replay.Common.Contracts.Sockets.ISocketConnectionHandlerFactory), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketConnectionHandlerFactory));
             // P3: the dedupe volume engine (one per process, it keeps the mounted volumes), its performance-logging settings,
             // repository file system caches, version delete helpers and staging areas.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.DedupeVolumeManager.DedupeVolumeManager));

@@ -66,6 +66,14 @@ namespace Replay.Core.Implementation.Buffers
         /// <see cref="BytesPerRecordDataBuffer"/>, else a new array that is not pooled (other lengths would push
         /// the pooled arrays out).
         /// </summary>
+        /// <summary>
+        /// The bytes of one pooled record data buffer.
+        /// </summary>
+        public uint BufferSize
+        {
+            get { return BytesPerRecordDataBuffer; }
+        }
+
         public IBuffer<byte> AllocateBuffer(int length)
         {
             if (length < 0)

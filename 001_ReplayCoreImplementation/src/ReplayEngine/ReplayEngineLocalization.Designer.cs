@@ -84,6 +84,15 @@ namespace Replay.Core.Implementation.ReplayEngine {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Could not read all the bytes of the mount request..
+        /// </summary>
+        public static string CouldnTReadedBytesOfMount {
+            get {
+                return ResourceManager.GetString("CouldnTReadedBytesOfMount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Cannot mount volume image &apos;{0}&apos; with previous writes which is mounted writable by another mount..
         /// </summary>
         public static string CannotMountVolumeImageWithPreviousWritesWhichIsMountedWritable {

@@ -19,6 +19,7 @@ namespace Replay.Core.Implementation.ReplayEngine
   using System.Threading.Tasks;
 
   using Replay.Agent.Contracts.Rollback;
+  using RollbackFlags = Replay.Common.Contracts.Rollback.RollbackFlags;
   using Replay.Common.Constants;
   using Replay.Common.Containers.Contracts.Buffers;
   using Replay.Common.Containers.Contracts.Collections;
@@ -848,7 +849,7 @@ namespace Replay.Core.Implementation.ReplayEngine
 
       if (wantsWritable)
       {
-        newMount.WritableMount = volumeImage.MountWritable(retryMount: false, mountFlags: mountRequestFlags);
+        newMount.WritableMount = volumeImage.MountWritable(pinOnCreate: false, mountFlags: mountRequestFlags);
         newMount.ReadOnlyMount = newMount.WritableMount;
       }
       else
@@ -898,7 +899,7 @@ namespace Replay.Core.Implementation.ReplayEngine
         }
         else
         {
-          newMount.ReadOnlyMount = volumeImage.MountReadOnly(retryMount: requestedPrevious, mountFlags: mountRequestFlags);
+          newMount.ReadOnlyMount = volumeImage.MountReadOnly(includePreviousWrites: requestedPrevious, mountFlags: mountRequestFlags);
         }
       }
 

@@ -36,5 +36,10 @@ namespace Replay.Core.Implementation.Rollback
         StartRollbackRequest StartRollbackRequest { get; }
 
         string RrcIpAddress { get; }
+
+        /// <summary>
+        /// The client of the agent on the machine being written to, once the restore has reached it.
+        /// </summary>
+        Replay.Core.Contracts.Agents.IAgentClient AgentClient { get; }
     }
 }

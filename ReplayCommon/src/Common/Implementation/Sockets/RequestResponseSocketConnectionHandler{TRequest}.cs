@@ -40,6 +40,11 @@ namespace Replay.Common.Implementation.Sockets
 
         protected IBufferAllocator<byte> Allocator { get; }
 
+        /// <summary>
+        /// Completes when the connection has been handled; a handler ends it early (result or cancellation).
+        /// </summary>
+        protected TaskCompletionSource<object> TaskCompletionSource => _completion;
+
         protected CancellationToken CancellationToken { get; }
 
         protected abstract ILogger Logger { get; }
@@ -96,9 +101,15 @@ namespace Replay.Common.Implementation.Sockets
             return FromBytes<T>(bytes);
         }
 
-        /// <summary>Sends one structure, byte for byte as laid out in memory.</summary>
+        /// <summary>Reads exactly <paramref name="count"/> bytes into the start of the buffer.</summary>
+        /// <exception cref="SocketClosedException">The peer closed before all the bytes came.</exception>
+        protected void ReceiveExactly(byte[] buffer, int count)
+        {
+            Socket.ReceiveExactly(buffer, 0, count, SocketFlags.None);
+        }
+
+        /// <summary>Sends one structure (or formatted class), byte for byte as laid out in memory.</summary>
         protected void WriteDataStructure<T>(T value)
-            where T : struct
         {
             var bytes = ToBytes(value);
             if (Socket.Send(bytes, 0, bytes.Length) != bytes.Length)
@@ -122,7 +133,6 @@ namespace Replay.Common.Implementation.Sockets
         }
 
         internal static byte[] ToBytes<T>(T value)
-            where T : struct
         {
             var bytes = new byte[Marshal.SizeOf(typeof(T))];
             var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);

@@ -8,5 +8,11 @@ namespace Replay.Common.Containers.Contracts.Buffers
     {
         /// <summary>A buffer of at least <paramref name="length"/> items; its Length is exactly that.</summary>
         IBuffer<T> AllocateBuffer(int length);
+
+        /// <summary>
+        /// The items of the largest buffer that the allocator keeps ready (a request larger than that is refused
+        /// by the handlers that use it).
+        /// </summary>
+        uint BufferSize { get; }
     }
 }
