@@ -88,6 +88,7 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Replay.Core.Implementation.DedupeVolumeManager.DedupeVolumeManager));
             host.AddService(typeof(Replay.Core.Implementation.DedupeVolumeManager.DvmPerformanceLoggingService));
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.Caching.IRepositoryFileSystemCachingService), typeof(Replay.Core.Implementation.Repositories.Caching.RepositoryFileSystemCachingService));
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.IRepositoryFileSystemObjectFactory), typeof(Replay.Core.Implementation.Repositories.FileAbstraction.RepositoryFileSystemObjectFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IFileVersionDeleteHelperFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.FileVersionDeleteHelperFactory));
             // P3: the background deleters of each DVM repository's queued file versions.
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRepositoryCleanerFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RepositoryCleanerFactory));
