@@ -45,30 +45,24 @@ namespace Replay.ServiceHost.Contracts.Configuration
         {
         }
 
-        /// <summary>
-        /// A configuration refused for the value of the setting <paramref name="paramName"/>.
-        /// </summary>
-        public InvalidConfigurationException(string message, string paramName)
-            : base(message)
-        {
-            ParamName = paramName;
-        }
-
         protected InvalidConfigurationException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
-            ParamName = info.GetString("ParamName");
+            ParameterName = info.GetString("ParameterName");
         }
 
         /// <summary>
-        /// The setting whose value was refused; null when the configuration as a whole was.
+        /// The setting whose value was refused (<see cref="ParameterName"/>); null when the configuration as a whole was.
         /// </summary>
-        public string ParamName { get; private set; }
+        public string ParamName
+        {
+            get { return ParameterName; }
+        }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
-            info.AddValue("ParamName", ParamName);
+            info.AddValue("ParameterName", ParameterName);
         }
     }
 }
