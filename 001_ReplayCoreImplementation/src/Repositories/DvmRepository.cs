@@ -412,6 +412,8 @@ namespace Replay.Core.Implementation.Repositories
         /// </summary>
         public IDedupeVolume Volume => _dedupeVolume;
 
+        public IRepositoryIndexService IndexService => new RepositoryIndexService(_dedupeVolume);
+
         /// <summary>
         /// Gets the FileVersionIndexManager instance
         /// </summary>

@@ -32,6 +32,11 @@ namespace Replay.Core.Implementation.Repositories
 
         IDedupeVolume Volume { get; }
 
+        /// <summary>
+        /// Finds records of the repository by their dedupe keys (raw writes of replicated data).
+        /// </summary>
+        IRepositoryIndexService IndexService { get; }
+
         IFileVersionIndexManager FileVersionIndexManager { get; }
 
         IRpfsFilesDeletionQueue DeletionQueue { get; }
