@@ -106,6 +106,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IFileVersionDeleteHelperFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.FileVersionDeleteHelperFactory));
             // P3: the background deleters of each DVM repository's queued file versions.
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRepositoryCleanerFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RepositoryCleanerFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRpfsFilesDeletionQueueFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RpfsFilesDeletionQueueFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.IStagingAreaStorageFactory), typeof(Replay.Core.Implementation.Repositories.FileAbstraction.StagingAreaStorageFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IStagingAreaFactory), typeof(Replay.Core.Implementation.Repositories.StagingAreaFactory));
             // P3: free space of repository locations (P11's factory; the DVM repository service and its checks take it).
