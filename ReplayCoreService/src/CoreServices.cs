@@ -78,6 +78,8 @@ namespace Replay.Core.Service
             // (P5's RecoveryPointsService waits on IBackgroundJobService, ILocalMountService, IVolumeImageDeleterFactory) is registered.
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
+            // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
+            host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.CoreStateStorageService));
 
             // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
             // temporary local accounts for Replay Engine mounts).
