@@ -90,19 +90,10 @@ namespace Replay.Core.Contracts.Agents
         CloudDirectorAgent,
 
         [EnumMember]
-        ClusterAgent,
-
-        [EnumMember]
         ClusterAgent2019,
 
         [EnumMember]
-        ClusterNodeAgent,
-
-        [EnumMember]
         ClusterQuorum,
-
-        [EnumMember]
-        ClusterType,
 
         [EnumMember]
         Core,
@@ -136,9 +127,6 @@ namespace Replay.Core.Contracts.Agents
 
         [EnumMember]
         Group,
-
-        [EnumMember]
-        Hv,
 
         [EnumMember]
         Hyperv,
@@ -192,9 +180,6 @@ namespace Replay.Core.Contracts.Agents
         ProcesServer,
 
         [EnumMember]
-        Protected,
-
-        [EnumMember]
         ProxyAgent,
 
         [EnumMember]
@@ -207,28 +192,13 @@ namespace Replay.Core.Contracts.Agents
         Remote,
 
         [EnumMember]
-        ReplicatedReceiver,
-
-        [EnumMember]
-        ReplicatedSender,
-
-        [EnumMember]
         Replication,
 
         [EnumMember]
         ReplicationSource,
 
         [EnumMember]
-        SeamlessFailover,
-
-        [EnumMember]
-        Server,
-
-        [EnumMember]
         ServiceProvider,
-
-        [EnumMember]
-        SlaveAgent,
 
         [EnumMember]
         SlaveReplication,
@@ -309,9 +279,6 @@ namespace Replay.Core.Contracts.Agents
         Windows,
 
         [EnumMember]
-        Default,
-
-        [EnumMember]
         Component,
 
         [EnumMember]
@@ -324,5 +291,31 @@ namespace Replay.Core.Contracts.Agents
         EsxVm = EsxVirtualMachine,
 
         HyperVVm = HyperVVirtualMachine,
+
+        // The names the agents, the agent factory and the services give one kind of machine: a protected machine
+        // (a failed-over machine becomes one, as does a node taken out of its cluster), a machine failed over to
+        // this Core, a machine replicated to this Core (and one whose failover is pending), a cluster, a cluster
+        // node, a Hyper-V cluster.
+        Server = ProtectedAgent,
+
+        Protected = ProtectedAgent,
+
+        Default = ProtectedAgent,
+
+        SeamlessFailover = Failover,
+
+        ReplicatedReceiver = Replicated,
+
+        SlaveAgent = Replicated,
+
+        ReplicatedSender = PendingFailover,
+
+        ClusterAgent = Cluster,
+
+        ClusterType = Cluster,
+
+        ClusterNodeAgent = ClusterNode,
+
+        Hv = HyperVCluster,
     }
 }
