@@ -7,8 +7,10 @@ using Replay.Common.Implementation.Cache;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Agents.Cache;
 using Replay.Core.Contracts.Events;
+using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.Metadata.Cache;
 using Replay.ServiceHost.Implementation.Configuration;
+using WCFClientBase;
 using Xunit;
 
 namespace Replay.Core.Tests.P1
@@ -59,12 +61,31 @@ namespace Replay.Core.Tests.P1
             Assert.True(stop.Wait(TimeSpan.FromSeconds(20)));
         }
 
-        private MetadataCacheService Create()
+        [Fact]
+        public void AgentThatDoesNotAnswerHasItsConnectionErrorKept()
+        {
+            var storage = new AgentsStorage();
+            var agentId = Guid.NewGuid();
+            var refused = new ServiceMethodCallFailedException("The connection was refused.");
+            storage.Add(new Fake<IProtectedAgent>()
+                .Returns("get_Id", agentId)
+                .On("VerifyConnect", _ => { throw refused; })
+                .Object);
+
+            using (var service = Create(storage))
+            {
+                Assert.Same(refused, service.GetAgentConnectionError(agentId));
+                Assert.Same(refused, service.GetAgentConnectionError(agentId, false));
+                Assert.Null(service.GetAgentConnectionError(Guid.NewGuid()));
+            }
+        }
+
+        private MetadataCacheService Create(IAgentsStorage storage = null)
         {
             return new MetadataCacheService(
                 new ConfigurationService(_folder),
                 new PolicyFactory(),
-                _agentsStorage.Object,
+                storage ?? _agentsStorage.Object,
                 new Fake<IEventGenerator>().Object,
                 _coreMetadata.Object,
                 new Fake<IAgentsServiceEventsProvider>().Object,
