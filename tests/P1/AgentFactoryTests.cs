@@ -22,19 +22,21 @@ namespace Replay.Core.Tests.P1
             var machine = factory.Create(Guid.NewGuid(), Settings(AgentType.ProtectedAgent));
             var replicated = factory.Create(Guid.NewGuid(), Settings(AgentType.Replicated));
             var virtualMachine = factory.Create(Guid.NewGuid(), Settings(AgentType.HyperVVirtualMachine));
+            var failedBack = factory.Create(Guid.NewGuid(), Settings(AgentType.Unknown));
 
             Assert.IsType<ProtectedAgent>(machine);
             Assert.Equal(AgentType.ProtectedAgent, machine.AgentType);
             Assert.IsType<ReplicatedAgent>(replicated);
             Assert.Equal(AgentType.Replicated, replicated.AgentType);
             Assert.IsType<HyperVVirtualMachineAgent>(virtualMachine);
-            Assert.Equal(3, _injector.Calls.FindAll(x => x == "InitializeObject").Count);
+            Assert.IsType<ProtectedAgent>(failedBack);
+            Assert.Equal(4, _injector.Calls.FindAll(x => x == "InitializeObject").Count);
         }
 
         [Fact]
-        public void UnknownKindOfMachineIsNotLoaded()
+        public void MachineOfAKindWithoutAgentIsNotLoaded()
         {
-            Assert.Throws<NotSupportedException>(() => CreateFactory().Create(Guid.NewGuid(), Settings(AgentType.Unknown)));
+            Assert.Throws<NotSupportedException>(() => CreateFactory().Create(Guid.NewGuid(), Settings(AgentType.Sql)));
         }
 
         private AgentFactory CreateFactory()

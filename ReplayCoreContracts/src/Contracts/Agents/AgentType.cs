@@ -36,9 +36,6 @@ namespace Replay.Core.Contracts.Agents
     public enum AgentType
     {
         [EnumMember]
-        Unknown,
-
-        [EnumMember]
         ProtectedAgent,
 
         [EnumMember]
@@ -293,9 +290,11 @@ namespace Replay.Core.Contracts.Agents
         HyperVVm = HyperVVirtualMachine,
 
         // The names the agents, the agent factory and the services give one kind of machine: a protected machine
-        // (a failed-over machine becomes one, as does a node taken out of its cluster), a machine failed over to
-        // this Core, a machine replicated to this Core (and one whose failover is pending), a cluster, a cluster
-        // node, a Hyper-V cluster.
+        // (a failed-over machine becomes one, as does a node taken out of its cluster; a machine of a kind not yet
+        // known is one), a machine failed over to this Core, a machine replicated to this Core (and one whose
+        // failover is pending), a cluster, a cluster node, a Hyper-V cluster.
+        Unknown = ProtectedAgent,
+
         Server = ProtectedAgent,
 
         Protected = ProtectedAgent,
