@@ -70,8 +70,8 @@ namespace Replay.Core.Implementation.Agents
         }
 
         /// <summary>
-        /// Adds every agent of the sequence. An agent that fails to load is logged and skipped, so
-        /// one broken configuration does not keep the others away.
+        /// Adds every agent of the sequence. An agent that fails to load is logged; the agents loaded
+        /// before it stay, and the sequence goes on only if it can (an iterator that threw ends there).
         /// </summary>
         public void LoadAgents(IEnumerable<IAgent> agents)
         {
