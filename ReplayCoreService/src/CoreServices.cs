@@ -323,6 +323,18 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.HyperV.HyperVService));
             // P8: adding Hyper-V hosts and clusters (with agent auto-deploy), their virtual machines and the SMB servers that hold their files.
             container.RegisterType(typeof(Contracts.HyperV.IHyperVAgentsService), typeof(Implementation.HyperV.HyperVAgentsService));
+            // P8: the checks of an export target and of the machine's settings there (path, free space, duplicates, Azure
+            // containers, virtual standby folders), by target kind.
+            container.RegisterType(typeof(Common.Implementation.Cloud.WindowsAzure.PageBlob.IWindowsAzurePageBlobManagerFactory), typeof(Common.Implementation.Cloud.WindowsAzure.PageBlob.WindowsAzurePageBlobManagerFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.WindowsAzure.IWindowsAzureValidationFactory), typeof(Implementation.Export.Validation.WindowsAzure.WindowsAzureValidationFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.VirtualStandbyLocation.IVirtualStandbyValidationHelperFactory), typeof(Implementation.Export.Validation.VirtualStandbyLocation.VirtualStandbyValidationHelperFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.VirtualBox.IVirtualBoxValidationFactory), typeof(Implementation.Export.Validation.VirtualBox.VirtualBoxValidationFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.VMWare.IVMWareValidationFactory), typeof(Implementation.Export.Validation.VMWare.VMWareValidationFactory));
+            container.RegisterType(typeof(Contracts.Export.IExportingAgentCpuSettingsValidatorStorage), typeof(Implementation.Export.Validation.ExportingCpuSettings.ExportingAgentCpuSettingsValidatorStorage));
+            container.RegisterType(typeof(Contracts.Export.IExportLocationValidatorStorage), typeof(Implementation.Export.Validation.ExportLocation.ExportLocationValidatorStorage));
+            container.RegisterType(typeof(Implementation.Export.Validation.MachineSettings.IMachineSettingsValidatorStorage), typeof(Implementation.Export.Validation.MachineSettings.MachineSettingsValidatorStorage));
+            container.RegisterType(typeof(Contracts.Export.IAgentExportValidationStorage), typeof(Implementation.Export.Validation.AgentExportValidationStorage));
+            container.RegisterType(typeof(Implementation.Export.Validation.IExportValidationHelper), typeof(Implementation.Export.Validation.ExportValidationHelper));
             // P8: to become host.AddService once their parameters are registered: Implementation.Export.ExportQueueService (IExportQueueEntryFactory
             // needs IBackgroundJobService; ICloudVirtualMachineDeploymentValidationHelper, IManagementCertificatesStorageService),
             // Implementation.Export.ExportSchedulerService (IExportQueueService, IFreeSpaceRetrieverFactory, ILocalMountService,

@@ -1,19 +1,17 @@
+using System.Globalization;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.SSHClient;
 using Replay.Core.Contracts.Export;
 using Replay.Core.Contracts.Validation;
-using Replay.Localization.Base.Contracts;
 
 namespace Replay.Core.Implementation.Export.Validation.VirtualBox
 {
     /// <summary>
-    /// Refuses an export to VirtualBox on a remote Linux machine when a machine of the same name is already there (its
-    /// settings file &lt;path&gt;/&lt;name&gt;/&lt;name&gt;.vbox exists), looked up over SSH with the location's credentials.
+    /// Refuses an export to VirtualBox on a remote Linux machine when the folder of the machine (&lt;path&gt;/&lt;name&gt;)
+    /// already holds VirtualBox files (*.vbox, *.vhd), looked up over SSH with the location's credentials.
     /// </summary>
     public class VirtualBoxDuplicatePathValidatorLinuxSsh : ValidatorBase
     {
-        private const string SettingsFileExtension = ".vbox";
-
         private readonly VirtualBoxRemoteLinuxVirtualMachineLocation _location;
 
         public VirtualBoxDuplicatePathValidatorLinuxSsh(VirtualBoxVirtualMachineLocation location)
@@ -23,9 +21,9 @@ namespace Replay.Core.Implementation.Export.Validation.VirtualBox
 
         public override void Validate()
         {
-            if (_location != null && !string.IsNullOrEmpty(_location.Name))
+            if (_location != null && !string.IsNullOrEmpty(_location.Path))
             {
-                string settingsFile = (_location.Path ?? string.Empty).TrimEnd('/') + "/" + _location.Name + "/" + _location.Name + SettingsFileExtension;
+                string folder = string.IsNullOrEmpty(_location.Name) ? _location.Path : _location.Path.TrimEnd('/') + "/" + _location.Name;
                 var parameters = new SshSessionParameters
                 {
                     Host = _location.Host,
@@ -37,9 +35,14 @@ namespace Replay.Core.Implementation.Export.Validation.VirtualBox
 
                 using (var linuxMachine = new RemoteLinuxMachine(parameters, SshChannelType.Shell, ElevationRequestStrategy.ElevateOnPermissionsError))
                 {
-                    if (linuxMachine.FileExists(settingsFile))
+                    if (linuxMachine.DirectoryExists(folder))
                     {
-                        throw new InvalidVMLocationException(SafeFormatter.Format(ExportLocalization.Culture, ExportLocalization.SameNameVirtualMachineAlreadyExists, _location.Name, settingsFile));
+                        string quoted = "'" + folder.Replace("'", "'\\''") + "'";
+                        var result = linuxMachine.ExecuteCommand(string.Format(CultureInfo.InvariantCulture, "find {0} -maxdepth 1 -type f \\( -name '*.vbox' -o -name '*.vhd' \\)", quoted));
+                        if (result.ExitCode == 0 && !string.IsNullOrWhiteSpace(result.ExitSignal))
+                        {
+                            throw new InvalidVMLocationException(ExportLocalization.VirtualBoxFilesFoundInTargetLocation);
+                        }
                     }
                 }
             }

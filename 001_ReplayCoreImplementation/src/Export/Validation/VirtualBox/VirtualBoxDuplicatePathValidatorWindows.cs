@@ -1,19 +1,18 @@
-using System.IO;
+using System.Linq;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Implementation.Utilities.IOWrappers;
 using Replay.Core.Contracts.Export;
 using Replay.Core.Contracts.Validation;
-using Replay.Localization.Base.Contracts;
 
 namespace Replay.Core.Implementation.Export.Validation.VirtualBox
 {
     /// <summary>
-    /// Refuses an export to VirtualBox on Windows when a machine of the same name is already registered in the target
-    /// folder (its settings file &lt;folder&gt;\&lt;name&gt;\&lt;name&gt;.vbox exists).
+    /// Refuses an export to VirtualBox on Windows when the folder of the machine already holds VirtualBox files (a
+    /// machine's settings, *.vbox, or its disks, *.vhd), which the export would overwrite.
     /// </summary>
     public class VirtualBoxDuplicatePathValidatorWindows : ValidatorBase
     {
-        private const string SettingsFileExtension = ".vbox";
+        private static readonly string[] VirtualBoxFilePatterns = { "*.vbox", "*.vhd" };
 
         private readonly VirtualBoxVirtualMachineLocation _location;
         private readonly IIOFacade _ioFacade;
@@ -26,12 +25,13 @@ namespace Replay.Core.Implementation.Export.Validation.VirtualBox
 
         public override void Validate()
         {
-            if (_location != null && !string.IsNullOrEmpty(_location.Name))
+            if (_location != null)
             {
-                string settingsFile = Path.Combine(_location.FullTargetPath, _location.Name + SettingsFileExtension);
-                if (_ioFacade.File.Exists(settingsFile))
+                string folder = _location.FullTargetPath;
+                if (!string.IsNullOrEmpty(folder) && _ioFacade.Directory.Exists(folder) &&
+                    VirtualBoxFilePatterns.Any(pattern => _ioFacade.Directory.EnumerateFiles(folder, pattern).Any()))
                 {
-                    throw new InvalidVMLocationException(SafeFormatter.Format(ExportLocalization.Culture, ExportLocalization.SameNameVirtualMachineAlreadyExists, _location.Name, settingsFile));
+                    throw new InvalidVMLocationException(ExportLocalization.VirtualBoxFilesFoundInTargetLocation);
                 }
             }
 
