@@ -329,6 +329,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Export.Validation.WindowsAzure.IWindowsAzureValidationFactory), typeof(Implementation.Export.Validation.WindowsAzure.WindowsAzureValidationFactory));
             container.RegisterType(typeof(Implementation.Export.Validation.VirtualStandbyLocation.IVirtualStandbyValidationHelperFactory), typeof(Implementation.Export.Validation.VirtualStandbyLocation.VirtualStandbyValidationHelperFactory));
             container.RegisterType(typeof(Implementation.Export.Validation.VirtualBox.IVirtualBoxValidationFactory), typeof(Implementation.Export.Validation.VirtualBox.VirtualBoxValidationFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.EC2.IEC2ValidationFactory), typeof(Implementation.Export.Validation.EC2.EC2ValidationFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.CanStartExport.ICanStartExportValidationFactory), typeof(Implementation.Export.Validation.CanStartExport.CanStartExportValidationFactory));
             container.RegisterType(typeof(Implementation.Export.Validation.VMWare.IVMWareValidationFactory), typeof(Implementation.Export.Validation.VMWare.VMWareValidationFactory));
             container.RegisterType(typeof(Contracts.Export.IExportingAgentCpuSettingsValidatorStorage), typeof(Implementation.Export.Validation.ExportingCpuSettings.ExportingAgentCpuSettingsValidatorStorage));
             container.RegisterType(typeof(Contracts.Export.IExportLocationValidatorStorage), typeof(Implementation.Export.Validation.ExportLocation.ExportLocationValidatorStorage));
