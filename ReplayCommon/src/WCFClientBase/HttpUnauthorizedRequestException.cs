@@ -4,22 +4,20 @@ using System.Runtime.Serialization;
 namespace WCFClientBase
 {
     /// <summary>
-    /// The remote host refused the request's credentials (HTTP 401).
+    /// The remote host refused the request's credentials (HTTP 401): a failed service call, as the callers that
+    /// handle failed calls test it.
     /// </summary>
     [Serializable]
-    public class HttpUnauthorizedRequestException : Exception
+    public class HttpUnauthorizedRequestException : ServiceMethodCallFailedException
     {
         public HttpUnauthorizedRequestException(Uri uri, string method)
-            : base(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Call {0} {1} was refused: access denied.", method, uri))
+            : base(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Call {0} {1} was refused: access denied.", method, uri), uri, method)
         {
-            Uri = uri;
         }
 
         protected HttpUnauthorizedRequestException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
         }
-
-        public Uri Uri { get; private set; }
     }
 }

@@ -31,6 +31,16 @@ namespace WCFClientBase
             Method = method;
         }
 
+        /// <summary>
+        /// A call that failed for the reason <paramref name="message"/> tells (a refusal of the server, with no inner cause).
+        /// </summary>
+        protected ServiceMethodCallFailedException(string message, Uri uri, string method)
+            : base(message)
+        {
+            Uri = uri;
+            Method = method;
+        }
+
         protected ServiceMethodCallFailedException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
