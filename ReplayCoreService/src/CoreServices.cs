@@ -337,6 +337,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Export.Validation.MachineSettings.IMachineSettingsValidatorStorage), typeof(Implementation.Export.Validation.MachineSettings.MachineSettingsValidatorStorage));
             container.RegisterType(typeof(Contracts.Export.IAgentExportValidationStorage), typeof(Implementation.Export.Validation.AgentExportValidationStorage));
             container.RegisterType(typeof(Implementation.Export.Validation.IExportValidationHelper), typeof(Implementation.Export.Validation.ExportValidationHelper));
+            // P8: the machine an export to Azure left in its container (found again, removed).
+            container.RegisterType(typeof(Common.Contracts.Virtualization.Azure.IWindowsAzureVirtualMachineFactory), typeof(Common.Implementation.Cloud.WindowsAzure.WindowsAzureVirtualMachineFactory));
+            container.RegisterType(typeof(Implementation.Export.IAzureExportVirtualMachineResultsHelper), typeof(Implementation.Export.AzureExportVirtualMachineResultsHelper));
             // P8: to become host.AddService once their parameters are registered: Implementation.Export.ExportQueueService (IExportQueueEntryFactory
             // needs IBackgroundJobService; ICloudVirtualMachineDeploymentValidationHelper, IManagementCertificatesStorageService),
             // Implementation.Export.ExportSchedulerService (IExportQueueService, IFreeSpaceRetrieverFactory, ILocalMountService,

@@ -12,5 +12,10 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
         /// prefix included, "folder/disk0.vhd"). A missing container has none.
         /// </summary>
         IDictionary<string, string> ListBlobs(StorageAccountLocalPath path);
+
+        /// <summary>
+        /// Deletes the blob of the container named <paramref name="blobName"/> (the folder prefix included), when it is there.
+        /// </summary>
+        void DeleteBlob(string containerName, string blobName);
     }
 }

@@ -64,6 +64,12 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
             return blobs;
         }
 
+        public void DeleteBlob(string containerName, string blobName)
+        {
+            _cancellationToken.ThrowIfCancellationRequested();
+            _client.Value.GetContainerReference(containerName).GetBlobReference(blobName).DeleteIfExists();
+        }
+
         private CloudBlobClient CreateClient()
         {
             bool useHttps = !string.Equals(_credentials.Protocol, "http", StringComparison.OrdinalIgnoreCase);
