@@ -3,22 +3,14 @@ namespace Replay.Core.Contracts.RecoveryPoints
     using System;
 
     /// <summary>
-    /// A volume of a protected machine as a volume image of a recovery point describes it.
+    /// A volume of a protected machine as a volume image of a recovery point describes it (its disks, name, boot flag
+    /// and the rest of <see cref="Replay.Common.Contracts.Storage.IVolumeMetadata"/>).
     /// </summary>
-    public interface IRecoveryPointVolumeMetadata
+    public interface IRecoveryPointVolumeMetadata : Replay.Common.Contracts.Storage.IVolumeMetadata
     {
         /// <summary>
         /// Gets the volume image taken of the volume.
         /// </summary>
         IVolumeImage VolumeImage { get; }
-
-        /// <summary>The disks the volume lies on.</summary>
-        global::System.Collections.Generic.ICollection<Replay.Common.Contracts.Storage.IDiskMetadata> Disks { get; }
-
-        /// <summary>The name of the volume as a person sees it.</summary>
-        string DisplayName { get; }
-
-        /// <summary>Whether the machine starts from the volume.</summary>
-        bool IsBoot { get; }
     }
 }
