@@ -169,7 +169,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
 
         IVolumeImageReadOnlyFullRawMount MountReadOnlyFullRaw();
 
-        IVolumeImageReadOnlyMount MountReadOnly(bool includePreviousWrites, MountFlags? mountFlags = null);
+        IVolumeImageReadOnlyMount MountReadOnly(bool includePreviousWrites = false, MountFlags? mountFlags = null);
 
         IVolumeImageReadOnlyPartialMount MountReadOnlyPartially(uint startEpoch, uint currentEpoch, MountFlags? mountFlags = null);
 

@@ -16,6 +16,7 @@ namespace Replay.Common.Contracts.Virtualization
     [KnownType(typeof(VirtualBoxRemoteLinuxVirtualMachineLocation))]
     [KnownType(typeof(VirtualBoxRemoteWindowsVirtualMachineLocation))]
     [KnownType(typeof(WindowsAzureVirtualMachineLocation))]
+    [KnownType(typeof(EC2VirtualMachineLocation))]
     public abstract class VirtualMachineLocation : IVirtualMachineLocation
     {
         [DataMember(Name = "name")]

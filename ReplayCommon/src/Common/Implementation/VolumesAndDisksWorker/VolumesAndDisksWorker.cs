@@ -121,6 +121,40 @@ namespace Replay.Common.Implementation.VolumesAndDisksWorker
             _sourceDisks.ForEach(action);
         }
 
+        /// <summary>
+        /// Runs the action on every volume, at once when <paramref name="inParallel"/> (one at a time when
+        /// <paramref name="limitParallelism"/>); the failures of all of them come back together.
+        /// </summary>
+        protected void ForEachSourceVolume(Action<TVolume> action, bool inParallel, bool limitParallelism = false)
+        {
+            ForEach(_sourceVolumes, action, inParallel, limitParallelism);
+        }
+
+        /// <summary>
+        /// Runs the action on every disk, at once when <paramref name="inParallel"/>; the failures of all of them come
+        /// back together.
+        /// </summary>
+        protected void ForEachSourceDisk(Action<TDisk> action, bool inParallel)
+        {
+            ForEach(_sourceDisks, action, inParallel, false);
+        }
+
+        private void ForEach<T>(IEnumerable<T> items, Action<T> action, bool inParallel, bool limitParallelism)
+        {
+            if (!inParallel)
+            {
+                foreach (var item in items)
+                {
+                    action(item);
+                }
+
+                return;
+            }
+
+            var options = new ParallelOptions { CancellationToken = CancellationToken, MaxDegreeOfParallelism = limitParallelism ? 1 : -1 };
+            Parallel.ForEach(items, options, action);
+        }
+
         protected virtual void Dispose(bool disposing)
         {
             if (_disposed)
