@@ -38,6 +38,14 @@ namespace Replay.Core.Contracts.DedupeVolumeManager
         public DedupeVolumeOperationException(Exception innerException)
             : base(innerException)
         {
+            var operationException = innerException as DedupeVolumeOperationException;
+            if (operationException != null)
+            {
+                foreach (var failedRecord in operationException.FailedRecordResultCodes)
+                {
+                    _failedRecordResultCodes[failedRecord.Key] = failedRecord.Value;
+                }
+            }
         }
 
         public DedupeVolumeOperationException(ResultCodes resultCodes, string format, params object[] args)
