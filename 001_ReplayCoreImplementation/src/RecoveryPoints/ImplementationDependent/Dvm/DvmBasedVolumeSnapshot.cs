@@ -339,6 +339,22 @@ namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.Dvm
         }
 
         /// <summary>
+        /// Snapshots are made anew for the same file version (a parent's children, a child's parent); they are
+        /// the same snapshot when they wrap the same file version.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            var other = obj as DvmBasedVolumeSnapshot;
+            return other != null && (ReferenceEquals(FileVersion, other.FileVersion)
+                || (other.FileVersion.Number == FileVersion.Number && ReferenceEquals(other.FileVersion.Repository, FileVersion.Repository)));
+        }
+
+        public override int GetHashCode()
+        {
+            return FileVersion.Number.GetHashCode();
+        }
+
+        /// <summary>
         /// The file versions belong to their repository, which disposes them.
         /// </summary>
         public void Dispose()

@@ -9,7 +9,7 @@ namespace Replay.Core.Implementation.Rollup.ImplementationDependent.O3E.Phantom
     using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E.Phantom;
 
     /// <summary>
-    /// The merger of a chain of Phantom O3E snapshots.
+    /// Merges a chain of snapshots of a Phantom O3E repository, the oldest first, into its newest snapshot.
     /// </summary>
     internal sealed class O3EBasedVolumeSnapshotMerger : IImplementationDependentVolumeSnapshotMerger
     {
@@ -21,20 +21,31 @@ namespace Replay.Core.Implementation.Rollup.ImplementationDependent.O3E.Phantom
         }
 
         /// <summary>
-        /// Gets the data of the snapshots folded into the newest one.
+        /// No data is copied: the storage server keeps the older snapshots' data behind the newest one.
         /// </summary>
         public ulong TotalBytesToProcess
         {
-            get { return _snapshots.Take(Math.Max(0, _snapshots.Count - 1)).Aggregate(0UL, (sum, x) => sum + x.IndividualSize); }
+            get { return 0; }
         }
 
         /// <summary>
-        /// Phantom O3E snapshots have no synthetic-base merge (their data files are linked by the O3E storage
-        /// server); a rollup of them is refused, and the chain stays as it is.
+        /// The newest snapshot becomes the merged one: it is marked as surviving the rollup, so that deleting the
+        /// images of the old chain keeps it, while the deleter of Phantom O3E images relinks it past the older
+        /// snapshots and merges their bitmaps into it.
         /// </summary>
         public Task<IImplementationDependentVolumeSnapshot> StartMerge(CancellationToken cancellationToken, Action<ulong, ulong, string> progressCallback)
         {
-            throw new NotSupportedException("Merging snapshots of Phantom O3E repositories is not supported.");
+            cancellationToken.ThrowIfCancellationRequested();
+            if (_snapshots.Count == 0)
+            {
+                throw new InvalidOperationException("There are no snapshots to merge.");
+            }
+
+            var newest = _snapshots[_snapshots.Count - 1];
+            newest.PromoteToSurvivedAfterRollup();
+            var result = new TaskCompletionSource<IImplementationDependentVolumeSnapshot>();
+            result.SetResult(newest);
+            return result.Task;
         }
 
         public void Dispose()
