@@ -184,6 +184,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Writer.IFileWriterFactory), typeof(Implementation.Backup.Writer.FileWriterFactory));
             container.RegisterType(typeof(Implementation.Backup.Reader.IFileReaderFactory), typeof(Implementation.Backup.Reader.FileReaderFactory));
             container.RegisterType(typeof(Implementation.Backup.Writer.IBackupSegmentWriterFactory), typeof(Implementation.Backup.Writer.BackupSegmentWriterFactory));
+            container.RegisterType(typeof(Implementation.Backup.Reader.IBackupSegmentReaderFactory), typeof(Implementation.Backup.Reader.BackupSegmentReaderFactory));
             // P6: the archive service (with the edition's archive limits) and the scheduled archives; to become host.AddService
             // once IBackgroundJobService, IRecoveryPointsProvider, IRepositoriesProvider, IEncryptionKeyService,
             // IVersionLimitationManager (archive service) and ICommandFactory (scheduled archives) are registered.

@@ -78,6 +78,41 @@ namespace Replay.Core.Tests.P6
         }
 
         [Fact]
+        public void ASegmentReadsBackIntoARawVolumeImageBuilderAsWritten()
+        {
+            var blocks = Enumerable.Range(0, 40).Select(x => (ulong)x * 3).ToArray();
+            var layout = new DiskLayoutHelper(_root);
+            var writer = CreateWriter(layout, 0, new Fake<IBackupHelper>().Object);
+            writer.Initialize();
+            writer.Write(CreateImage(blocks, size: 512));
+            writer.CompleteSegmentBackup();
+
+            var written = new List<Tuple<ulong, byte, uint>>();
+            var builder = new Fake<IVolumeImageRawBuilder>().On("StartWrite", args =>
+            {
+                var data = (IBuffer<byte>)args[0];
+                var offsets = (IBuffer<ulong>)args[1];
+                var meta = (IBuffer<RecordMetadata>)args[2];
+                for (var i = 0; i < (uint)args[3]; i++)
+                {
+                    written.Add(Tuple.Create(offsets.Block[i], data.Block[i * 8192 + 511], meta.Block[i].Size));
+                }
+
+                return Task.FromResult(0);
+            });
+            var manifest = new BackupHelper(null, null, null, null).GetBackupManifestLight(layout, _coreId, 1);
+            var reader = new BackupSegmentReader(new FileReaderFactory(), layout, CreateBuffers().Object, _coreId, manifest, CancellationToken.None);
+            reader.Initialize(1);
+            reader.Read(_agentId, _volumeId, 3, builder.Object);
+
+            Assert.Equal(blocks, written.Select(x => x.Item1));
+            Assert.All(written, x => Assert.Equal((byte)(x.Item1 + 1000), x.Item2));
+            Assert.All(written, x => Assert.Equal(512u, x.Item3));
+            Assert.True(reader.IsLastSegment());
+            Assert.Throws<FileNotFoundException>(() => reader.Read(_agentId, Guid.NewGuid(), 3, builder.Object));
+        }
+
+        [Fact]
         public void AFullSegmentStopsTheImageAndSaysWhereTheNextSegmentGoesOn()
         {
             // 1 MB takes 127 records of 8192 bytes with their metadata.
@@ -104,20 +139,25 @@ namespace Replay.Core.Tests.P6
 
         private BackupSegmentWriter CreateWriter(IDiskLayoutHelper layout, int maxSegmentSizeMB, IBackupHelper backupHelper)
         {
-            var buffers = new Fake<IBufferService>()
-                .Returns("get_RecordsPerBuffer", (uint)RecordsPerBuffer)
-                .On("GetRecordDataBuffer", _ => new AdHocBuffer<byte>(new byte[RecordsPerBuffer * 8192]))
-                .On("GetRecordIdsBuffer", _ => new AdHocBuffer<ulong>(new ulong[RecordsPerBuffer]))
-                .On("GetRecordMetadataBuffer", _ => new AdHocBuffer<RecordMetadata>(new RecordMetadata[RecordsPerBuffer]));
+            var buffers = CreateBuffers();
             var request = new BackupJobRequest
             {
                 Location = new LocalBackupLocation { Path = _root },
                 MaxSegmentSizeMB = maxSegmentSizeMB,
                 BackupVersion = BackupVersion.V5VmMigrationsSupport
             };
-            var manifest = new BackupManifest { Info = new BackupInfo { CoreId = _coreId }, Segment = new BackupSegmentInfo { Id = 1 } };
+            var manifest = new BackupManifest { Info = new BackupInfo { CoreId = _coreId, BackupVersion = BackupVersion.V5VmMigrationsSupport }, Segment = new BackupSegmentInfo { Id = 1 } };
             return new BackupSegmentWriter(new FileWriterFactory(), buffers.Object, null, backupHelper, layout, request, CancellationToken.None,
                 manifest, new FixedCoreInformation { Id = _coreId }, null, null);
+        }
+
+        private static Fake<IBufferService> CreateBuffers()
+        {
+            return new Fake<IBufferService>()
+                .Returns("get_RecordsPerBuffer", (uint)RecordsPerBuffer)
+                .On("GetRecordDataBuffer", _ => new AdHocBuffer<byte>(new byte[RecordsPerBuffer * 8192]))
+                .On("GetRecordIdsBuffer", _ => new AdHocBuffer<ulong>(new ulong[RecordsPerBuffer]))
+                .On("GetRecordMetadataBuffer", _ => new AdHocBuffer<RecordMetadata>(new RecordMetadata[RecordsPerBuffer]));
         }
 
         private IVolumeImageInternal CreateImage(ulong[] blocks, uint size)

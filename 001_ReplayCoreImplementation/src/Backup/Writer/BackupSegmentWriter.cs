@@ -100,6 +100,11 @@ namespace Replay.Core.Implementation.Backup.Writer
 
         protected IDataBlockCache BackupCache { get; private set; }
 
+        /// <summary>
+        /// The form of the archive's files, as its manifest states it (the readers go by the manifest).
+        /// </summary>
+        protected BackupVersion BackupVersion => Manifest.Info != null ? Manifest.Info.BackupVersion : Request.BackupVersion;
+
         protected Guid CoreId => Manifest.Info != null && Manifest.Info.CoreId != Guid.Empty ? Manifest.Info.CoreId : CoreInfo.Id;
 
         /// <summary>
@@ -272,8 +277,8 @@ namespace Replay.Core.Implementation.Backup.Writer
         protected virtual IIndexFileWriter<IndexEntry> GetIndexWriter(string path)
         {
             return Request.Location is NetworkBackupLocation
-                ? FileWriterFactory.CreateNetworkIndexWriter(path, Request.BackupVersion, TimeSpan.FromMinutes(5), CancellationToken)
-                : FileWriterFactory.CreateIndexWriter(path, Request.BackupVersion);
+                ? FileWriterFactory.CreateNetworkIndexWriter(path, BackupVersion, TimeSpan.FromMinutes(5), CancellationToken)
+                : FileWriterFactory.CreateIndexWriter(path, BackupVersion);
         }
 
         /// <summary>

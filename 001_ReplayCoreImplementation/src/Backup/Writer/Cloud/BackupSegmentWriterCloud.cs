@@ -35,7 +35,7 @@ namespace Replay.Core.Implementation.Backup.Writer.Cloud
 
         protected override IIndexFileWriter<IndexEntry> GetIndexWriter(string path)
         {
-            return FileWriterFactory.CreateCloudIndexWriter(path, Request.BackupVersion, CloudLayoutHelper.Provider, CloudLayoutHelper.ContainerName, CancellationToken, null);
+            return FileWriterFactory.CreateCloudIndexWriter(path, BackupVersion, CloudLayoutHelper.Provider, CloudLayoutHelper.ContainerName, CancellationToken, null);
         }
 
         /// <summary>
