@@ -117,7 +117,8 @@ namespace Replay.Core.Tests.P6
         {
             // 1 MB takes 127 records of 8192 bytes with their metadata.
             var blocks = Enumerable.Range(0, 200).Select(x => (ulong)x * 2).ToArray();
-            var writer = CreateWriter(new DiskLayoutHelper(_root), maxSegmentSizeMB: 1, backupHelper: new Fake<IBackupHelper>().Object);
+            var layout = new DiskLayoutHelper(_root);
+            var writer = CreateWriter(layout, maxSegmentSizeMB: 1, backupHelper: new Fake<IBackupHelper>().Object);
 
             writer.Initialize();
             var status = writer.Write(CreateImage(blocks, size: 8192));
@@ -125,6 +126,7 @@ namespace Replay.Core.Tests.P6
             Assert.True(status.Incomplete);
             Assert.Equal(blocks[127], status.NextBlockOffset);
             Assert.Equal(127UL * (8192 + 16), status.WrittenBytes);
+            Assert.True(layout.GetItemInfos(_coreId, null).Single().IsIncomplete);
         }
 
         [Fact]

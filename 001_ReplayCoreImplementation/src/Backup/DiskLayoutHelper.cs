@@ -25,6 +25,11 @@ namespace Replay.Core.Implementation.Backup
         public const string EpochMetadataFileName = "epoch.metadata";
         public const string DataFileExtension = ".data";
 
+        /// <summary>
+        /// Marks an epoch folder that holds only a part of the image (it goes on in a later segment).
+        /// </summary>
+        public const string EpochIncompleteFileName = "epoch.incomplete";
+
         private static readonly ILogger Logger = LoggerFactory.Instance.GetCurrentClassLogger();
 
         private readonly string _rootPath;
@@ -89,7 +94,8 @@ namespace Replay.Core.Implementation.Backup
                                     AgentId = agent.Id,
                                     TevoGuid = volume.Id,
                                     EpochNumber = epoch.Number,
-                                    Path = epoch.Path
+                                    Path = epoch.Path,
+                                    IsIncomplete = IsFileExists(Combine(epoch.Path, EpochIncompleteFileName))
                                 };
                             }
                         }

@@ -202,6 +202,11 @@ namespace Replay.Core.Implementation.Backup.Writer
                 indexWriter.Flush();
             }
 
+            if (status.Incomplete)
+            {
+                LayoutHelper.WriteObject(status.NextBlockOffset, Path.Combine(epochPath, DiskLayoutHelper.EpochIncompleteFileName), CancellationToken);
+            }
+
             LayoutHelper.WriteObject(new VolumeImageBackupMetadata { ImageHeader = image.Header },
                 Path.Combine(epochPath, DiskLayoutHelper.EpochMetadataFileName), CancellationToken);
             LayoutHelper.WriteObject(CreateSummary(image, agentId),
@@ -339,16 +344,38 @@ namespace Replay.Core.Implementation.Backup.Writer
 
         private static VolumeImageBackupSummary CreateSummary(IVolumeImageInternal image, Guid agentId)
         {
+            // The volume's file system and sizes come from the machine's metadata of the image.
+            var volume = image.Volumes == null || image.VolumeName == null
+                ? null
+                : image.Volumes.FirstOrDefault(v => v != null && v.Name != null && string.Equals(v.Name.GuidName, image.VolumeName.GuidName, StringComparison.OrdinalIgnoreCase));
             return new VolumeImageBackupSummary
             {
                 AgentId = agentId,
                 DriverVolumeId = image.DriverVolumeId,
                 EpochNumber = image.EpochNumber,
-                VolumeName = image.VolumeName == null ? null : image.VolumeName.GuidName,
-                DisplayName = image.VolumeName == null ? null : image.VolumeName.DisplayName,
+                PreviousEpochNumber = image.PreviousEpochNumber,
+                VolumeName = image.VolumeName,
+                DisplayName = image.VolumeDisplayName ?? (image.VolumeName == null ? null : image.VolumeName.DisplayName),
+                FileSystem = volume == null ? default(Common.Contracts.Metadata.Storage.FileSystemType) : volume.FileSystem,
+                ImageSize = volume == null ? 0 : volume.UsedCapacity,
+                TotalCapacity = volume == null ? 0 : volume.RawCapacity,
+                UsedCapacity = volume == null ? 0 : volume.UsedCapacity,
                 EncryptionKeyId = image.EncryptionKeyId,
                 UtcCreatedTimestamp = image.UtcCreatedTimestamp,
-                UtcModifiedTimestamp = image.UtcModifiedTimestamp
+                UtcModifiedTimestamp = image.UtcModifiedTimestamp,
+                DependentVolumeNames = image.DependentVolumeNames,
+                IsEc2Instance = image.IsEc2Instance,
+                ProtectionGroupName = image.ProtectionGroupName,
+                HostName = image.HostName,
+                ClusterType = image.ClusterType,
+                IsCluster = image.IsCluster,
+                IsLegacy = image.IsLegacy,
+                Volumes = image.Volumes,
+                HasExchangeMetadata = image.HasExchangeMetadata,
+                HasSqlMetadata = image.HasSqlMetadata,
+                HasOracleMetadata = image.HasOracleMetadata,
+                ShadowCopyType = image.ShadowCopyType,
+                VolumeImageComponents = image.VolumeImageComponents
             };
         }
     }

@@ -9,23 +9,18 @@ using Replay.Common.Contracts.Cloud;
 namespace Replay.Core.Contracts.Backup
 {
     /// <summary>
-    /// One volume image in an archive: the machine, the volume and the epoch of the image.
+    /// One volume image in a segment of an archive: the machine, the volume and the epoch of the image,
+    /// and where its folder is.
     /// </summary>
-    public class BackupItemInfo
+    public class BackupItemInfo : BackupEpochItemInfo
     {
         public uint SegmentNumber { get; set; }
 
-        public Guid CoreId { get; set; }
-
-        public Guid AgentId { get; set; }
+        public string Path { get; set; }
 
         /// <summary>
-        /// The id the volume driver gives the volume.
+        /// Whether only a part of the image is in this segment (the image goes on in a later one).
         /// </summary>
-        public Guid TevoGuid { get; set; }
-
-        public uint EpochNumber { get; set; }
-
-        public string Path { get; set; }
+        public bool IsIncomplete { get; set; }
     }
 }

@@ -24,5 +24,11 @@ namespace Replay.Core.Contracts.BackupStorage
 
         [DataMember(Name = "locations")]
         public BackupLocationCollection Locations { get; set; }
+
+        /// <summary>
+        /// Whether the attached archive is kept as it is (read only): nothing is written into its locations.
+        /// </summary>
+        [DataMember(Name = "isFrozen")]
+        public bool IsFrozen { get; set; }
     }
 }

@@ -18,6 +18,8 @@ namespace Replay.Core.Contracts.BackupStorage
         {
             Repositories = new Dictionary<Guid, BackupRepositoryConfiguration>();
             TempDataRootPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "BackupRepositories");
+            UseCacheForBackupReaderWriter = true;
+            MaxProcessTreads = System.Environment.ProcessorCount;
         }
 
         [DataMember(Name = "repositories")]
@@ -25,5 +27,17 @@ namespace Replay.Core.Contracts.BackupStorage
 
         [DataMember(Name = "tempDataRootPath")]
         public string TempDataRootPath { get; set; }
+
+        /// <summary>
+        /// Whether the readers of attached archives keep the records they read in a cache.
+        /// </summary>
+        [DataMember(Name = "useCacheForBackupReaderWriter")]
+        public bool UseCacheForBackupReaderWriter { get; set; }
+
+        /// <summary>
+        /// How many threads process (decrypt, decompress) the records read from attached archives.
+        /// </summary>
+        [DataMember(Name = "maxProcessTreads")]
+        public int MaxProcessTreads { get; set; }
     }
 }

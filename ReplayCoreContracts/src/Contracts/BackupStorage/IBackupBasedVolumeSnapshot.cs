@@ -14,6 +14,11 @@ namespace Replay.Core.Contracts.BackupStorage
     public interface IBackupBasedVolumeSnapshot : IImplementationDependentVolumeSnapshot
     {
         Guid VolumeId { get; }
+
+        /// <summary>
+        /// The machine whose volume image this is (as the archive's repository knows it).
+        /// </summary>
+        Guid AgentId { get; }
         VolumeImageBackupSummary VolumeSummary { get; }
         VolumeImageHeader Header { get; }
         IVolumeImageHeaderHolder CreateVolumeImageHeaderHolder();

@@ -14,6 +14,11 @@ namespace Replay.Core.Contracts.BackupStorage
     public interface IBackupRepository : IRepository
     {
         IBackupSnapshotRegistry VolumeSnapshotRegistry { get; }
+
+        /// <summary>
+        /// The record buffers the readers of the archive use.
+        /// </summary>
+        Replay.Core.Contracts.Buffers.IBufferService BufferService { get; }
         BackupRepositoryConfiguration Configuration { get; }
         IEnumerable<BackupManifest> BackupManifests { get; }
         AgentsGroupInfo AgentsGroupInfo { get; }

@@ -19,5 +19,11 @@ namespace Replay.Core.Contracts.BackupStorage
         IBackupBasedVolumeSnapshot GetVolumeSnapshot(Guid agentId, Guid volumeId, ulong enochNumber);
         IBackupBasedVolumeSnapshot GetVolumeSnapshot(string id);
         void Load();
+
+        /// <summary>
+        /// The settings of the pipeline that decrypts and decompresses the records of the archive's
+        /// volume images encrypted with the given key (none for an empty key id).
+        /// </summary>
+        Replay.Common.O3E.Contracts.O3ERecordProcessingPipelineParameters GetPipelineParameters(string keyId);
     }
 }

@@ -27,13 +27,13 @@ namespace Replay.Core.Contracts.BackupStorage
         public uint PreviousEpochNumber { get; set; }
 
         [DataMember(Name = "volumeName")]
-        public string VolumeName { get; set; }
+        public Replay.Common.Contracts.Metadata.Storage.VolumeName VolumeName { get; set; }
 
         [DataMember(Name = "displayName")]
         public string DisplayName { get; set; }
 
         [DataMember(Name = "fileSystem")]
-        public string FileSystem { get; set; }
+        public Replay.Common.Contracts.Metadata.Storage.FileSystemType FileSystem { get; set; }
 
         [DataMember(Name = "imageSize")]
         public ulong ImageSize { get; set; }
@@ -55,5 +55,47 @@ namespace Replay.Core.Contracts.BackupStorage
 
         [DataMember(Name = "dependentVolumeNames")]
         public Replay.Common.Contracts.Metadata.Storage.VolumeNameCollection DependentVolumeNames { get; set; }
+
+        [DataMember(Name = "isEc2Instance")]
+        public bool IsEc2Instance { get; set; }
+
+        [DataMember(Name = "protectionGroupName")]
+        public string ProtectionGroupName { get; set; }
+
+        [DataMember(Name = "hostName")]
+        public string HostName { get; set; }
+
+        [DataMember(Name = "clusterType")]
+        public Replay.Common.Contracts.Metadata.Cluster.ClusterTypes ClusterType { get; set; }
+
+        [DataMember(Name = "isCluster")]
+        public bool IsCluster { get; set; }
+
+        [DataMember(Name = "isLegacy")]
+        public bool IsLegacy { get; set; }
+
+        /// <summary>
+        /// The volumes of the machine when the image was taken.
+        /// </summary>
+        [DataMember(Name = "volumes")]
+        public Replay.Common.Contracts.Metadata.Storage.VolumesCollection Volumes { get; set; }
+
+        [DataMember(Name = "hasExchangeMetadata")]
+        public bool HasExchangeMetadata { get; set; }
+
+        [DataMember(Name = "hasSqlMetadata")]
+        public bool HasSqlMetadata { get; set; }
+
+        [DataMember(Name = "hasOracleMetadata")]
+        public bool HasOracleMetadata { get; set; }
+
+        [DataMember(Name = "shadowCopyType")]
+        public Replay.Common.Contracts.ShadowCopy.ShadowCopyType ShadowCopyType { get; set; }
+
+        /// <summary>
+        /// The application components (databases, mail stores) found on the volume image.
+        /// </summary>
+        [DataMember(Name = "volumeImageComponents")]
+        public Replay.Core.Contracts.RecoveryPoints.Components.VolumeImageComponents VolumeImageComponents { get; set; }
     }
 }

@@ -15,7 +15,7 @@ namespace Replay.Core.Contracts.Agents.Groups
     {
         public AgentsGroupInfo()
         {
-            Agents = new List<AgentInfoSummary>();
+            Agents = new AgentInfoSummaryCollection();
         }
 
         [DataMember(Name = "id")]
@@ -28,6 +28,6 @@ namespace Replay.Core.Contracts.Agents.Groups
         public AgentsGroupType Type { get; set; }
 
         [DataMember(Name = "agents")]
-        public List<AgentInfoSummary> Agents { get; set; }
+        public AgentInfoSummaryCollection Agents { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.Events.EventDefinitions.DvmRepository;
 
 namespace Replay.Core.Contracts.Events.EventDefinitions.BackupRepository
 {
