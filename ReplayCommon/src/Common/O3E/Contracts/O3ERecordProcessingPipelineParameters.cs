@@ -38,6 +38,18 @@ namespace Replay.Common.O3E.Contracts
         [DataMember]
         public string EncryptionKeyId { get; set; }
 
+        /// <summary>
+        /// The key data of the key named by <see cref="EncryptionKeyId"/>.
+        /// </summary>
+        [IgnoreDataMember]
+        public byte[] EncryptionKey { get; set; }
+
+        /// <summary>
+        /// Whether the records are in the form of DVM repositories (and archives) rather than of the storage server.
+        /// </summary>
+        [DataMember]
+        public bool WorkWithDvmInsteadOfO3E { get; set; }
+
         [DataMember]
         public int MaxThreads { get; set; }
 
