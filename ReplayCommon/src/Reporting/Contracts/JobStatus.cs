@@ -66,6 +66,7 @@ namespace Replay.Reporting.Contracts
         Started = InProgress,
         Executing = InProgress,
         Failure = Failed,
+        Error = Failed,
         Succeed = Success,
         Successful = Success,
         Succesful = Success,
@@ -116,6 +117,8 @@ namespace Replay.Reporting.Contracts
         WaitingForChildJobs = Pending,
         Unknown = NotStarted,
         FinishedFailed = Failed,
-        CancellationRequested = CancellationInProgress
+        CancellationRequested = CancellationInProgress,
+        Done = Success,
+        WaitingForUser = Blocked
     }
 }
