@@ -15,11 +15,6 @@ namespace Replay.Core.Contracts.BackupStorage
     {
         Guid AgentId { get; }
         Guid VolumeId { get; }
-
-        /// <summary>
-        /// The machine whose volume image this is (as the archive's repository knows it).
-        /// </summary>
-        Guid AgentId { get; }
         VolumeImageBackupSummary VolumeSummary { get; }
         VolumeImageHeader Header { get; }
         IVolumeImageHeaderHolder CreateVolumeImageHeaderHolder();
