@@ -197,6 +197,15 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.ITransferRequestsFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.TransferRequestsFactory));
             // P6: the transfer scheduler and the transfers communicator; to become host.AddService once ITransferQueueService,
             // ITransferRequester (waiting on the job classes the queue names) and IApplicationScheduler are registered.
+            // P6: what the volume transfers use: the agent's transfer client of a machine (Hyper-V VM and cluster clients
+            // included), the requests of a volume's blocks, the connections to the agents' block data ports and their
+            // readers, and the checks of a transfer request.
+            container.RegisterType(typeof(Implementation.Transfer.ITransferAgentClientSelector), typeof(Implementation.Transfer.TransferAgentClientSelector));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeDataIORequestGeneratorService), typeof(Implementation.Transfer.VolumeDataIORequestGeneratorService));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeTransferDataConnectionFactory), typeof(Implementation.Transfer.VolumeTransferDataConnectionFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeDataReaderStreamFactory), typeof(Implementation.Transfer.VolumeDataReaderStreamFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeDataReaderService), typeof(Implementation.Transfer.VolumeDataReaderService));
+            container.RegisterType(typeof(Implementation.Transfer.Validation.Contracts.ITransferRequestValidatorFactory), typeof(Implementation.Transfer.Validation.Implementation.TransferRequestValidatorFactory));
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.ITransferScheduler), typeof(Implementation.Transfer.Scheduling.TransferScheduler));
             container.RegisterType(typeof(Contracts.Transfer.ITransfersCommunicator), typeof(Implementation.Transfer.TransfersCommunicator));
             // P6: the transfer schedule templates (kept in the configuration), the archive helpers (folder layouts of local,

@@ -204,6 +204,62 @@ namespace Replay.Core.Implementation.HyperV.Transfer
             }
         }
 
+        /// <summary>
+        /// The driver metadata of the volume, from the node that holds the volume's snapshot.
+        /// </summary>
+        public DriverMetadata GetDriverMetadata(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken)
+        {
+            SnapshotSetIdAgentClientPair volumeMapping = _volumeNameToSnapshotMapping[volumeName];
+
+            return volumeMapping.HyperVVirtualMachineAgentClient.GetDriverMetadata(volumeMapping.SnapshotSetId, volumeName, _agent, cancellationToken);
+        }
+
+        /// <summary>
+        /// Cluster volumes give their changed blocks per volume files (the overload with them).
+        /// </summary>
+        public Stream GetVolumeChangedBlocks(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Stream StreamVolumePhysicalDisks(Guid snapshotSetId, VolumeName volumeName, CancellationToken cancellationToken)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetVolumeEnablement(Guid snapshotSetId, VolumeName volumeName, VolumeEnablement enablement, CancellationToken cancellationToken)
+        {
+            SnapshotSetIdAgentClientPair volumeMapping = _volumeNameToSnapshotMapping[volumeName];
+
+            var nodeClient = volumeMapping.HyperVVirtualMachineAgentClient as Replay.Core.Implementation.Agents.AgentClient;
+            if (nodeClient != null)
+            {
+                nodeClient.SetVolumeEnablement(volumeMapping.SnapshotSetId, volumeName, enablement, cancellationToken);
+            }
+            else
+            {
+                volumeMapping.HyperVVirtualMachineAgentClient.SetVolumeEnablement(volumeName, enablement, cancellationToken);
+            }
+        }
+
+        /// <summary>
+        /// The known incompatible products found on any active node of the cluster.
+        /// </summary>
+        public IncompatibleProductCollection FindIncompatibleProducts(IncompatibleProductCollection knownIncompatibleProducts, CancellationToken cancellationToken)
+        {
+            var result = new IncompatibleProductCollection();
+            foreach (var node in _agent.ActiveClusterNodes)
+            {
+                var nodeClient = node.GetAgentClient() as Replay.Core.Implementation.Agents.AgentClient;
+                if (nodeClient != null)
+                {
+                    result.AddRange(nodeClient.FindIncompatibleProducts(knownIncompatibleProducts, cancellationToken).Where(p => !result.Contains(p)));
+                }
+            }
+
+            return result;
+        }
+
         public void KeepSessionAlive()
         {
             // This overload is not supported because calls can only be routed per snapshot set.
