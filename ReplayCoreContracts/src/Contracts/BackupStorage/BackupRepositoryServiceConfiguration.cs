@@ -19,7 +19,7 @@ namespace Replay.Core.Contracts.BackupStorage
             Repositories = new Dictionary<Guid, BackupRepositoryConfiguration>();
             TempDataRootPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "BackupRepositories");
             UseCacheForBackupReaderWriter = true;
-            MaxProcessTreads = System.Environment.ProcessorCount;
+            MaxProcessTreads = (uint)System.Environment.ProcessorCount;
         }
 
         [DataMember(Name = "repositories")]
@@ -38,6 +38,6 @@ namespace Replay.Core.Contracts.BackupStorage
         /// How many threads process (decrypt, decompress) the records read from attached archives.
         /// </summary>
         [DataMember(Name = "maxProcessTreads")]
-        public int MaxProcessTreads { get; set; }
+        public uint MaxProcessTreads { get; set; }
     }
 }
