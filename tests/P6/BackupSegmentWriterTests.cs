@@ -113,6 +113,84 @@ namespace Replay.Core.Tests.P6
         }
 
         [Fact]
+        public void AnImportBuildsEachArchivedImageInTheRepositoryChosenForItsMachine()
+        {
+            var blocks = new ulong[] { 2, 3, 5, 8 };
+            var layout = new DiskLayoutHelper(_root);
+            var writer = CreateWriter(layout, 0, new Fake<IBackupHelper>().Object);
+            writer.Initialize();
+            writer.Write(CreateImage(blocks, size: 64));
+            writer.CompleteSegmentBackup();
+
+            var repositoryId = Guid.NewGuid();
+            var repository = new Fake<Replay.Core.Contracts.Repositories.IRepository>().Object;
+            var written = new List<ulong>();
+            var committed = 0;
+            var builder = new Fake<IVolumeImageRawBuilder>()
+                .On("StartWrite", args =>
+                {
+                    var offsets = (IBuffer<ulong>)args[1];
+                    written.AddRange(offsets.Block.Take((int)(uint)args[3]));
+                    return Task.FromResult(0);
+                })
+                .On("Commit", _ => { committed++; return null; });
+            VolumeImageBuilderParameters parameters = null;
+            var builders = new Fake<IVolumeImageBuilderFactory>().On("CreateRawVolumeImageBuilder", args =>
+            {
+                parameters = (VolumeImageBuilderParameters)args[0];
+                return builder.Object;
+            });
+            var repositories = new Fake<Replay.Core.Contracts.Repositories.IRepositoriesDictionary<Replay.Core.Contracts.Repositories.IRepository>>()
+                .On("ContainsKey", args => (Guid)args[0] == repositoryId)
+                .Returns("get_Item", repository);
+
+            var job = CreateImportJob(layout, builders.Object, repositories.Object, repositoryId);
+            Run(job);
+
+            Assert.Equal(blocks, written);
+            Assert.Equal(1, committed);
+            Assert.Same(repository, parameters.Repository);
+            Assert.Equal(_agentId, parameters.AgentId);
+
+            var withoutRepository = CreateImportJob(layout, builders.Object, repositories.Object, Guid.NewGuid());
+            Assert.Throws<InvalidOperationException>(() => Run(withoutRepository));
+            Assert.Equal(1, committed);
+        }
+
+        private Replay.Core.Implementation.Backup.Jobs.RestoreArchiveJob CreateImportJob(IDiskLayoutHelper layout, IVolumeImageBuilderFactory builders,
+            Replay.Core.Contracts.Repositories.IRepositoriesDictionary<Replay.Core.Contracts.Repositories.IRepository> repositories, Guid repositoryId)
+        {
+            var layouts = new Fake<IDiskLayoutHelperFactory>().Returns("Create", layout).Object;
+            var request = new RestoreArchiveJobRequest
+            {
+                Location = new LocalBackupLocation { Path = _root },
+                CoreId = _coreId,
+                ParentBackgroundJob = new Fake<Replay.Core.Contracts.BackgroundJobs.IParentBackgroundJob>().Returns("get_CancellationToken", CancellationToken.None).Object
+            };
+            request.AgentIds.Add(_agentId);
+            request.AgentsRepositoriesForRestore.Add(new Replay.Core.Contracts.Replication.AgentRepositoryRelationship { AgentId = _agentId, RepositoryId = repositoryId });
+            var job = new Replay.Core.Implementation.Backup.Jobs.RestoreArchiveJob(request)
+            {
+                DiskLayoutHelperFactory = layouts,
+                BackupHelper = new BackupHelper(layouts, null, null, null),
+                BackupSegmentReaderFactory = new BackupSegmentReaderFactory(new FileReaderFactory(), layouts, CreateBuffers().Object),
+                VolumeImageBuilderFactory = builders,
+                RepositoriesProvider = new Fake<Replay.Core.Contracts.Repositories.IRepositoriesProvider>().Returns("get_AllRepositories", repositories).Object,
+                RateCalculatorFactory = new Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory()
+            };
+            job.Initialize();
+            return job;
+        }
+
+        private static void Run(Replay.Core.Implementation.Backup.Jobs.RestoreArchiveJob job)
+        {
+            var action = (Action)typeof(Replay.Core.Implementation.Backup.Jobs.RestoreArchiveJob)
+                .GetProperty("JobActionInternal", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .GetValue(job);
+            action();
+        }
+
+        [Fact]
         public void AFullSegmentStopsTheImageAndSaysWhereTheNextSegmentGoesOn()
         {
             // 1 MB takes 127 records of 8192 bytes with their metadata.

@@ -147,13 +147,13 @@ namespace Replay.Core.Implementation.Backup.Jobs
         private IRepository GetRepository(Guid agentId)
         {
             var relationship = Request.AgentsRepositoriesForRestore.FirstOrDefault(x => x.AgentId == agentId);
-            IRepository repository;
-            if (relationship == null || !RepositoriesProvider.AllRepositories.TryGetValue(relationship.RepositoryId, out repository))
+            var repositories = RepositoriesProvider.AllRepositories;
+            if (relationship == null || !repositories.ContainsKey(relationship.RepositoryId))
             {
                 throw new InvalidOperationException(BackupLocalization.CannotFindDefaultRepositoryExceptionMessage);
             }
 
-            return repository;
+            return repositories[relationship.RepositoryId];
         }
     }
 }
