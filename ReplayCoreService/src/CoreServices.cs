@@ -212,6 +212,15 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.ITransferRequestsFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.TransferRequestsFactory));
             // P6: the transfer scheduler and the transfers communicator; to become host.AddService once ITransferQueueService,
             // ITransferRequester (waiting on the job classes the queue names) and IApplicationScheduler are registered.
+            // P6: what the volume transfers use: the agent's transfer client of a machine (Hyper-V VM and cluster clients
+            // included), the requests of a volume's blocks, the connections to the agents' block data ports and their
+            // readers, and the checks of a transfer request.
+            container.RegisterType(typeof(Implementation.Transfer.ITransferAgentClientSelector), typeof(Implementation.Transfer.TransferAgentClientSelector));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeDataIORequestGeneratorService), typeof(Implementation.Transfer.VolumeDataIORequestGeneratorService));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeTransferDataConnectionFactory), typeof(Implementation.Transfer.VolumeTransferDataConnectionFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeDataReaderStreamFactory), typeof(Implementation.Transfer.VolumeDataReaderStreamFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeDataReaderService), typeof(Implementation.Transfer.VolumeDataReaderService));
+            container.RegisterType(typeof(Implementation.Transfer.Validation.Contracts.ITransferRequestValidatorFactory), typeof(Implementation.Transfer.Validation.Implementation.TransferRequestValidatorFactory));
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.ITransferScheduler), typeof(Implementation.Transfer.Scheduling.TransferScheduler));
             container.RegisterType(typeof(Contracts.Transfer.ITransfersCommunicator), typeof(Implementation.Transfer.TransfersCommunicator));
             // P6: the transfer schedule templates (kept in the configuration), the archive helpers (folder layouts of local,
@@ -223,6 +232,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Writer.IFileWriterFactory), typeof(Implementation.Backup.Writer.FileWriterFactory));
             container.RegisterType(typeof(Implementation.Backup.Reader.IFileReaderFactory), typeof(Implementation.Backup.Reader.FileReaderFactory));
             container.RegisterType(typeof(Implementation.Backup.Writer.IBackupSegmentWriterFactory), typeof(Implementation.Backup.Writer.BackupSegmentWriterFactory));
+            container.RegisterType(typeof(Implementation.Backup.Reader.IBackupSegmentReaderFactory), typeof(Implementation.Backup.Reader.BackupSegmentReaderFactory));
             // P6: the archive service (with the edition's archive limits) and the scheduled archives; to become host.AddService
             // once IBackgroundJobService, IRecoveryPointsProvider, IRepositoriesProvider, IEncryptionKeyService,
             // IVersionLimitationManager (archive service) and ICommandFactory (scheduled archives) are registered.
