@@ -79,6 +79,11 @@ namespace Replay.Reporting.Contracts
         JobRunning = Running,
 
         /// <summary>
+        /// The job runs but waits for its next piece of work (e.g. an import waiting for a segment from tape).
+        /// </summary>
+        Idle = Waiting,
+
+        /// <summary>
         /// A cancel was asked and the job is winding down.
         /// </summary>
         Canceling = CancellationInProgress,
@@ -112,6 +117,8 @@ namespace Replay.Reporting.Contracts
         WaitingForChildJobs = Pending,
         Unknown = NotStarted,
         FinishedFailed = Failed,
-        CancellationRequested = CancellationInProgress
+        CancellationRequested = CancellationInProgress,
+        Done = Success,
+        WaitingForUser = Blocked
     }
 }
