@@ -1,4 +1,5 @@
 using System;
+using JetBrains.Annotations;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
@@ -13,12 +14,8 @@ using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.AutomaticUpdate;
 using Replay.Core.Contracts.PushInstall;
 using Replay.Core.Implementation.Agents;
-using Replay.Core.Implementation.Concurrency;
-using Replay.Core.Implementation.Entities.SSH;
-using Replay.Core.Security;
 using Replay.Logging;
 using Replay.Localization.Base.Contracts;
-using Replay.Common.Implementation.Concurrency;
 
 namespace Replay.Core.Implementation.PushInstall
 {

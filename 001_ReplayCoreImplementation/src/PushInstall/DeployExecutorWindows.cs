@@ -1,6 +1,7 @@
 #region Usings
 
 using System;
+using JetBrains.Annotations;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
@@ -8,9 +9,7 @@ using System.Linq;
 using System.Management;
 using System.Threading;
 using System.Threading.Tasks;
-using Common.Contracts.Virtualization;
 using Replay.Common.Containers.Implementation.Collections;
-using Replay.Common.Contracts.Aspects;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Contracts.WmiApi.Environment;
 using Replay.Common.Contracts.WmiApi.Services;

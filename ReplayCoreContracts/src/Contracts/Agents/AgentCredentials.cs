@@ -35,6 +35,24 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "agentCredentials", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentCredentials : Replay.Common.Contracts.Metadata.BaseCredentials
     {
+        public AgentCredentials()
+        {
+        }
+
+        /// <summary>
+        /// The same user and password as the given credentials.
+        /// </summary>
+        public AgentCredentials(Replay.Common.Contracts.Metadata.BaseCredentials credentials)
+        {
+            if (credentials != null)
+            {
+                UserName = credentials.UserName;
+                Password = credentials.Password;
+                PasswordDecrypted = credentials.PasswordDecrypted;
+                PasswordEncrypted = credentials.PasswordEncrypted;
+            }
+        }
+
         [DataMember(Name = "useCoreServiceCredentials")]
         public bool UseCoreServiceCredentials { get; set; }
     }

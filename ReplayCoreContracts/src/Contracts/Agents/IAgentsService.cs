@@ -68,7 +68,7 @@ namespace Replay.Core.Contracts.Agents
         void ExcludeWriterForAgent(IAgent agent, ExcludedWriter writer);
         void IncludeWriterForAgent(IAgent agent, ExcludedWriter writer);
         IEnumerable<AgentInfo> GetAgentInfos();
-        void AddAgent(IAgent agent, bool generateAgentAddedEvent);
+        void AddAgent(IAgent agent, bool generateAgentAddedEvent = true);
         Guid GetRealRepositoryId(Guid agentId, Guid repositoryId, bool deleteOldRecoveryPoints);
         Guid VerifyConnect(AgentDescriptor agentDescriptor);
         void ValidateVolumeGroups(AddAgentRequest addAgentRequest);

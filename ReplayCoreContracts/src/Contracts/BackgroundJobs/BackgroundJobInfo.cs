@@ -14,7 +14,7 @@ namespace Replay.Core.Contracts.BackgroundJobs
         public Guid Id { get; set; }
 
         [DataMember]
-        public Guid ParentJobId { get; set; }
+        public Guid? ParentJobId { get; set; }
 
         [DataMember]
         public BackgroundJobType JobType { get; set; }

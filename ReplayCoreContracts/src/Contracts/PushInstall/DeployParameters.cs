@@ -14,7 +14,7 @@ namespace Replay.Core.Contracts.PushInstall
     {
         public DeployParameters()
         {
-            ProtectionGroupConfigurations = new List<AgentProtectionGroupConfiguration>();
+            ProtectionGroupConfigurations = new AgentProtectionGroupConfigurationCollection();
         }
 
         public DeployAction DeployAction { get; set; }
@@ -47,7 +47,7 @@ namespace Replay.Core.Contracts.PushInstall
 
         public ProtectionPauseConfiguration PauseConfiguration { get; set; }
 
-        public List<AgentProtectionGroupConfiguration> ProtectionGroupConfigurations { get; private set; }
+        public AgentProtectionGroupConfigurationCollection ProtectionGroupConfigurations { get; private set; }
 
         public bool FillWithDefaultProtectionConfiguration { get; set; }
 

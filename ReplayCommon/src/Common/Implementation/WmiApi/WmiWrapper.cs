@@ -814,7 +814,7 @@ namespace Replay.Common.Implementation.WmiApi
             // 10: the service already runs; 5: it can't accept the control (already stopped).
             if (result != 0 && result != alreadyDoneCode)
             {
-                throw new WmiException(Format("{0} of the service '{1}' on '{2}' failed with code {3}.", methodName, serviceName, HostName, result));
+                throw new WmiException(Format("{0} of the service '{1}' on '{2}' failed with code {3}.", methodName, serviceName, HostName, result), result);
             }
         }
 
