@@ -10,6 +10,7 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
 	using Replay.Common.Implementation.Security;
 	using Replay.Common.Implementation.Utilities;
 	using Replay.Common.Implementation.Utilities.IOWrappers;
+	using Replay.Core.Contracts.BackgroundJobs;
 	using Replay.Core.Contracts.BootCdBuilder.Jobs;
 	using Replay.Core.Contracts.Events;
 	using Replay.Core.Contracts.Events.EventDefinitions.BootCd;
