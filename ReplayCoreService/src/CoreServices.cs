@@ -342,6 +342,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
+            // P11: the boot CD images built (the ISO database kept in the configuration).
+            container.RegisterType(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IIsoDatabaseSerializer), typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseSerializer));
+            container.RegisterSingleton(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseManager));
             // P11: the status log of a boot CD build.
             container.RegisterType(typeof(Common.Contracts.Utilities.StatusWriter.IStatusWriterFactory), typeof(Common.Implementation.Utilities.StatusWriter.StatusWriterFactory));
             // P11: the appliance model this Core runs on (none unless set in the application settings) and the server features.
