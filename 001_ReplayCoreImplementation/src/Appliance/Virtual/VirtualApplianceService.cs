@@ -67,7 +67,7 @@ namespace Replay.Core.Implementation.Appliance.Virtual
 			IPolicyFactory policyFactory)
 			: base(versionLimitationManager, repositoriesProvider, licenseSpaceProvider, applianceVirtualDiskService, backgroundJobService,
 				   createApplianceVolumeJobRequestFactory, provisioningPlanner, msftStorageMetadataService,
-				   configurationService, ServiceConfigurationName, isVirtualOrPhysical: true)
+				   configurationService, ServiceConfigurationName, persistDefaultConfiguration: true)
 		{
 			_virtualApplianceInstanceProvider = virtualApplianceInstanceProvider;
 			_hypervisorAccountInformationProvider = hypervisorAccountInformationProvider;

@@ -1,0 +1,12 @@
+using Replay.Core.Implementation.Appliance.Ftbu;
+
+namespace Replay.Core.Implementation.Appliance.Virtual.Ftbu
+{
+    /// <summary>
+    /// What to provision on a virtual appliance (repository, Windows Backup disk, virtual standby
+    /// disk); the virtual disks are created in the hypervisor's storage locations.
+    /// </summary>
+    public class VirtualApplianceProvisioningPlanParameters : ProvisioningPlanParametersBase
+    {
+    }
+}
