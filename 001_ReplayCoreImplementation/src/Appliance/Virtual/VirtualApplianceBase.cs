@@ -7,7 +7,6 @@ using Replay.Common.Contracts.Appliance.Virtual.Provisioning;
 using Replay.Common.Contracts.Appliance.Virtual.StorageLocations;
 using Replay.Common.Contracts.Appliance.Virtual.StorageMetadata;
 using Replay.Common.Contracts.Storage;
-using Replay.Common.Contracts.Virtualization.ISOBuilding;
 using Replay.Core.Contracts.Appliance.Virtual;
 using Replay.Core.Contracts.Metadata.Cache;
 using Replay.Localization.Base.Contracts;

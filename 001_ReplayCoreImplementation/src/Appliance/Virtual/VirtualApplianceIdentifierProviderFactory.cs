@@ -27,11 +27,11 @@ namespace Replay.Core.Implementation.Appliance.Virtual
             var vmType = _metadataCacheService.GetCoreSummaryMetadata().VirtualMachineType;
             switch (vmType)
             {
-                case Common.Contracts.WmiApi.Environment.VirtualMachineType.HyperV:
+                case Common.Contracts.Metadata.VirtualMachineType.HyperV:
                     {
                         return new BiosSerialNumberProvider(_wmiWrapperFactory);
                     }
-                case Common.Contracts.WmiApi.Environment.VirtualMachineType.Esx:
+                case Common.Contracts.Metadata.VirtualMachineType.Esx:
                     {
                         return new Vmware.EsxBiosSerialNumberProvider(_wmiWrapperFactory);
                     }
