@@ -66,6 +66,7 @@ namespace Replay.Reporting.Contracts
         Started = InProgress,
         Executing = InProgress,
         Failure = Failed,
+        Error = Failed,
         Succeed = Success,
         Successful = Success,
         Succesful = Success,
@@ -76,6 +77,11 @@ namespace Replay.Reporting.Contracts
         None = NotStarted,
         Undefined = NotStarted,
         JobRunning = Running,
+
+        /// <summary>
+        /// The job runs but waits for its next piece of work (e.g. an import waiting for a segment from tape).
+        /// </summary>
+        Idle = Waiting,
 
         /// <summary>
         /// A cancel was asked and the job is winding down.
@@ -111,6 +117,8 @@ namespace Replay.Reporting.Contracts
         WaitingForChildJobs = Pending,
         Unknown = NotStarted,
         FinishedFailed = Failed,
-        CancellationRequested = CancellationInProgress
+        CancellationRequested = CancellationInProgress,
+        Done = Success,
+        WaitingForUser = Blocked
     }
 }
