@@ -371,6 +371,8 @@ namespace Replay.Core.Service
             // P11: automatic update: the update server's manifest and fixed issues, the patches installed over the Core.
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IManifestResolver), typeof(Implementation.AutomaticUpdate.ManifestResolver));
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IPatchDetector), typeof(Implementation.AutomaticUpdate.PatchDetector));
+            // P11: PushInstallService (push install, upgrade, repair, uninstall of agents; installer progress; machine checks) becomes
+            // host.AddService once IBackgroundJobService, IAgentsProvider and IAgentsValidationHelper are registered.
             // P11: push install: the executors that deploy the agent to Windows (WMI, admin shares) and Linux (SSH) machines.
             container.RegisterType(typeof(Implementation.PushInstall.IDeployExecutorFactory), typeof(Implementation.PushInstall.DeployExecutorFactory));
             // P11: the limitations of the edition in use, one instance for all limited services.
@@ -394,6 +396,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Appliance.Virtual.HypervisorAccountInformationProvider));
             // P11: the identifier (BIOS serial number) of the virtual appliance, read as its hypervisor (Hyper-V, ESXi) tells it.
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceIdentifierProviderFactory), typeof(Implementation.Appliance.Virtual.VirtualApplianceIdentifierProviderFactory));
+            // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
+            container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
             // P11: the files of a directory (the volume markers the virtual appliance looks for).
             container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
