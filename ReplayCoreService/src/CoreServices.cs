@@ -412,11 +412,19 @@ namespace Replay.Core.Service
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
+            // P11: the heartbeat's report of the Core, its agents and hypervisors. LicenseService (unlicensed until the licence
+            // portal accepts a group key) becomes host.AddService once the heartbeat's parameters are all registered
+            // (IO3EServerService for the repository sizes, IAgentsProvider, IBackgroundJobsProvider, IRecoveryPointsProvider, ...).
+            container.RegisterType(typeof(Implementation.Licensing.IHeartbeatBuilder), typeof(Implementation.Licensing.HeartbeatBuilder));
             // P11: the notifications of licence states (expired, grace period, blocked, capacity, repository usage).
             container.RegisterType(typeof(Implementation.Licensing.ILicenseNotificationGenerator), typeof(Implementation.Licensing.LicenseNotificationGenerator));
             // P11: automatic update: the update server's manifest and fixed issues, the patches installed over the Core.
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IManifestResolver), typeof(Implementation.AutomaticUpdate.ManifestResolver));
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IPatchDetector), typeof(Implementation.AutomaticUpdate.PatchDetector));
+            // P11: PushInstallService (push install, upgrade, repair, uninstall of agents; installer progress; machine checks) becomes
+            // host.AddService once IBackgroundJobService, IAgentsProvider and IAgentsValidationHelper are registered.
+            // P11: push install: the executors that deploy the agent to Windows (WMI, admin shares) and Linux (SSH) machines.
+            container.RegisterType(typeof(Implementation.PushInstall.IDeployExecutorFactory), typeof(Implementation.PushInstall.DeployExecutorFactory));
             // P11: the limitations of the edition in use, one instance for all limited services.
             container.RegisterType(typeof(Contracts.Limitation.IVersionLimitationManager), typeof(Implementation.Limitation.VersionLimitationManager));
             // P11: repository sizes and usage totals, and the licensed repository space still unused.
@@ -426,6 +434,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
+            // P11: the boot CD images built (the ISO database kept in the configuration).
+            container.RegisterType(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IIsoDatabaseSerializer), typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseSerializer));
+            container.RegisterSingleton(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseManager));
             // P11: the status log of a boot CD build.
             container.RegisterType(typeof(Common.Contracts.Utilities.StatusWriter.IStatusWriterFactory), typeof(Common.Implementation.Utilities.StatusWriter.StatusWriterFactory));
             // P11: the appliance model this Core runs on (none unless set in the application settings) and the server features.
@@ -433,6 +444,12 @@ namespace Replay.Core.Service
             // P11: virtual appliance: the hypervisor account and the storage locations of its disks, with their checks.
             container.RegisterType(typeof(Implementation.Appliance.Virtual.Validation.IHypervisorAccountInformationValidatorFactory), typeof(Implementation.Appliance.Virtual.Validation.HypervisorAccountInformationValidatorFactory));
             host.AddService(typeof(Implementation.Appliance.Virtual.HypervisorAccountInformationProvider));
+            // P11: the identifier (BIOS serial number) of the virtual appliance, read as its hypervisor (Hyper-V, ESXi) tells it.
+            container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceIdentifierProviderFactory), typeof(Implementation.Appliance.Virtual.VirtualApplianceIdentifierProviderFactory));
+            // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
+            container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
+            // P11: the files of a directory (the volume markers the virtual appliance looks for).
+            container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
             container.RegisterType(typeof(Implementation.Appliance.Jobs.ICreateApplianceVolumeJobRequestFactory), typeof(Implementation.Appliance.Jobs.CreateApplianceVolumeJobRequestFactory));
             // P11: the mount point a local path lies on, and the check that a path is reachable and writable.
