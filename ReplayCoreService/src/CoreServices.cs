@@ -78,6 +78,8 @@ namespace Replay.Core.Service
             // (P5's RecoveryPointsService waits on IBackgroundJobService, ILocalMountService, IVolumeImageDeleterFactory) is registered.
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
+            // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
+            host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.CoreStateStorageService));
 
             // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
             // temporary local accounts for Replay Engine mounts).
@@ -94,16 +96,25 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
             container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));
+            // P3: the Replay Engine's connection handlers (volume images served to mounting drivers). ReplayEngineService
+            // becomes host.AddService once ISspiFactory (Windows authentication of the connections) and IBackgroundJobsProvider are registered.
+            container.RegisterType(typeof(Replay.Common.Contracts.Sockets.ISocketConnectionHandlerFactory), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketConnectionHandlerFactory));
             // P3: the dedupe volume engine (one per process, it keeps the mounted volumes), its performance-logging settings,
             // repository file system caches, version delete helpers and staging areas.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.DedupeVolumeManager.DedupeVolumeManager));
             host.AddService(typeof(Replay.Core.Implementation.DedupeVolumeManager.DvmPerformanceLoggingService));
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.Caching.IRepositoryFileSystemCachingService), typeof(Replay.Core.Implementation.Repositories.Caching.RepositoryFileSystemCachingService));
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.IRepositoryFileSystemObjectFactory), typeof(Replay.Core.Implementation.Repositories.FileAbstraction.RepositoryFileSystemObjectFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IFileVersionDeleteHelperFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.FileVersionDeleteHelperFactory));
             // P3: the background deleters of each DVM repository's queued file versions.
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRepositoryCleanerFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RepositoryCleanerFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRpfsFilesDeletionQueueFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RpfsFilesDeletionQueueFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.IStagingAreaStorageFactory), typeof(Replay.Core.Implementation.Repositories.FileAbstraction.StagingAreaStorageFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IStagingAreaFactory), typeof(Replay.Core.Implementation.Repositories.StagingAreaFactory));
+            // P3: free space of repository locations (P11's factory; the DVM repository service and its checks take it).
+            container.RegisterType(typeof(Replay.Core.Implementation.Utilities.Storage.IFreeSpaceRetrieverFactory), typeof(Replay.Core.Implementation.Utilities.Storage.FreeSpaceRetrieverFactory));
+            // P3: the checks of repository specifications (paths, shares, sizes, caching policies) handed to the DVM repositories.
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IRepositoryServiceValidationHelper), typeof(Replay.Core.Implementation.Repositories.RepositoryServiceValidationHelper));
 
             // P4: O3E (pooled record buffers, unmanaged packet memory, direct replication connections)
             container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));
@@ -163,6 +174,10 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory), typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory).Assembly.GetType("Replay.Core.Implementation.Rollup.VolumeSnapshotMergerFactory", true));
             container.RegisterType(typeof(Contracts.Rollup.IRollupFactory), typeof(Implementation.Rollup.RollupFactory));
             container.RegisterType(typeof(Implementation.RecoveryPoints.RepositoryOptimization.IRepositoryOptimizationManager), typeof(Implementation.RecoveryPoints.RepositoryOptimization.RepositoryOptimizationManager));
+            // P5: to become host.AddService once IBackgroundJobService (P2) is registered (every other parameter is): the local mounts
+            // of recovery points (Implementation.Mounts.LocalMountService), the recovery point service (deletes, checks, catalog
+            // events: Implementation.RecoveryPoints.RecoveryPointsService) and the retention policy with its nightly rollup
+            // (Implementation.Rollup.LimitedRollupService, which keeps the edition's limits on retention in force).
             // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
             container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
@@ -197,6 +212,15 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.ITransferRequestsFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.TransferRequestsFactory));
             // P6: the transfer scheduler and the transfers communicator; to become host.AddService once ITransferQueueService,
             // ITransferRequester (waiting on the job classes the queue names) and IApplicationScheduler are registered.
+            // P6: what the volume transfers use: the agent's transfer client of a machine (Hyper-V VM and cluster clients
+            // included), the requests of a volume's blocks, the connections to the agents' block data ports and their
+            // readers, and the checks of a transfer request.
+            container.RegisterType(typeof(Implementation.Transfer.ITransferAgentClientSelector), typeof(Implementation.Transfer.TransferAgentClientSelector));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeDataIORequestGeneratorService), typeof(Implementation.Transfer.VolumeDataIORequestGeneratorService));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeTransferDataConnectionFactory), typeof(Implementation.Transfer.VolumeTransferDataConnectionFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeDataReaderStreamFactory), typeof(Implementation.Transfer.VolumeDataReaderStreamFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeDataReaderService), typeof(Implementation.Transfer.VolumeDataReaderService));
+            container.RegisterType(typeof(Implementation.Transfer.Validation.Contracts.ITransferRequestValidatorFactory), typeof(Implementation.Transfer.Validation.Implementation.TransferRequestValidatorFactory));
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.ITransferScheduler), typeof(Implementation.Transfer.Scheduling.TransferScheduler));
             container.RegisterType(typeof(Contracts.Transfer.ITransfersCommunicator), typeof(Implementation.Transfer.TransfersCommunicator));
             // P6: the transfer schedule templates (kept in the configuration), the archive helpers (folder layouts of local,
@@ -208,6 +232,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Writer.IFileWriterFactory), typeof(Implementation.Backup.Writer.FileWriterFactory));
             container.RegisterType(typeof(Implementation.Backup.Reader.IFileReaderFactory), typeof(Implementation.Backup.Reader.FileReaderFactory));
             container.RegisterType(typeof(Implementation.Backup.Writer.IBackupSegmentWriterFactory), typeof(Implementation.Backup.Writer.BackupSegmentWriterFactory));
+            container.RegisterType(typeof(Implementation.Backup.Reader.IBackupSegmentReaderFactory), typeof(Implementation.Backup.Reader.BackupSegmentReaderFactory));
             // P6: the archive service (with the edition's archive limits) and the scheduled archives; to become host.AddService
             // once IBackgroundJobService, IRecoveryPointsProvider, IRepositoriesProvider, IEncryptionKeyService,
             // IVersionLimitationManager (archive service) and ICommandFactory (scheduled archives) are registered.
@@ -362,6 +387,23 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.HyperV.HyperVService));
             // P8: adding Hyper-V hosts and clusters (with agent auto-deploy), their virtual machines and the SMB servers that hold their files.
             container.RegisterType(typeof(Contracts.HyperV.IHyperVAgentsService), typeof(Implementation.HyperV.HyperVAgentsService));
+            // P8: the checks of an export target and of the machine's settings there (path, free space, duplicates, Azure
+            // containers, virtual standby folders), by target kind.
+            container.RegisterType(typeof(Common.Implementation.Cloud.WindowsAzure.PageBlob.IWindowsAzurePageBlobManagerFactory), typeof(Common.Implementation.Cloud.WindowsAzure.PageBlob.WindowsAzurePageBlobManagerFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.WindowsAzure.IWindowsAzureValidationFactory), typeof(Implementation.Export.Validation.WindowsAzure.WindowsAzureValidationFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.VirtualStandbyLocation.IVirtualStandbyValidationHelperFactory), typeof(Implementation.Export.Validation.VirtualStandbyLocation.VirtualStandbyValidationHelperFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.VirtualBox.IVirtualBoxValidationFactory), typeof(Implementation.Export.Validation.VirtualBox.VirtualBoxValidationFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.EC2.IEC2ValidationFactory), typeof(Implementation.Export.Validation.EC2.EC2ValidationFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.CanStartExport.ICanStartExportValidationFactory), typeof(Implementation.Export.Validation.CanStartExport.CanStartExportValidationFactory));
+            container.RegisterType(typeof(Implementation.Export.Validation.VMWare.IVMWareValidationFactory), typeof(Implementation.Export.Validation.VMWare.VMWareValidationFactory));
+            container.RegisterType(typeof(Contracts.Export.IExportingAgentCpuSettingsValidatorStorage), typeof(Implementation.Export.Validation.ExportingCpuSettings.ExportingAgentCpuSettingsValidatorStorage));
+            container.RegisterType(typeof(Contracts.Export.IExportLocationValidatorStorage), typeof(Implementation.Export.Validation.ExportLocation.ExportLocationValidatorStorage));
+            container.RegisterType(typeof(Implementation.Export.Validation.MachineSettings.IMachineSettingsValidatorStorage), typeof(Implementation.Export.Validation.MachineSettings.MachineSettingsValidatorStorage));
+            container.RegisterType(typeof(Contracts.Export.IAgentExportValidationStorage), typeof(Implementation.Export.Validation.AgentExportValidationStorage));
+            container.RegisterType(typeof(Implementation.Export.Validation.IExportValidationHelper), typeof(Implementation.Export.Validation.ExportValidationHelper));
+            // P8: the machine an export to Azure left in its container (found again, removed).
+            container.RegisterType(typeof(Common.Contracts.Virtualization.Azure.IWindowsAzureVirtualMachineFactory), typeof(Common.Implementation.Cloud.WindowsAzure.WindowsAzureVirtualMachineFactory));
+            container.RegisterType(typeof(Implementation.Export.IAzureExportVirtualMachineResultsHelper), typeof(Implementation.Export.AzureExportVirtualMachineResultsHelper));
             // P8: to become host.AddService once their parameters are registered: Implementation.Export.ExportQueueService (IExportQueueEntryFactory
             // needs IBackgroundJobService; ICloudVirtualMachineDeploymentValidationHelper, IManagementCertificatesStorageService),
             // Implementation.Export.ExportSchedulerService (IExportQueueService, IFreeSpaceRetrieverFactory, ILocalMountService,
@@ -370,11 +412,19 @@ namespace Replay.Core.Service
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
+            // P11: the heartbeat's report of the Core, its agents and hypervisors. LicenseService (unlicensed until the licence
+            // portal accepts a group key) becomes host.AddService once the heartbeat's parameters are all registered
+            // (IO3EServerService for the repository sizes, IAgentsProvider, IBackgroundJobsProvider, IRecoveryPointsProvider, ...).
+            container.RegisterType(typeof(Implementation.Licensing.IHeartbeatBuilder), typeof(Implementation.Licensing.HeartbeatBuilder));
             // P11: the notifications of licence states (expired, grace period, blocked, capacity, repository usage).
             container.RegisterType(typeof(Implementation.Licensing.ILicenseNotificationGenerator), typeof(Implementation.Licensing.LicenseNotificationGenerator));
             // P11: automatic update: the update server's manifest and fixed issues, the patches installed over the Core.
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IManifestResolver), typeof(Implementation.AutomaticUpdate.ManifestResolver));
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IPatchDetector), typeof(Implementation.AutomaticUpdate.PatchDetector));
+            // P11: PushInstallService (push install, upgrade, repair, uninstall of agents; installer progress; machine checks) becomes
+            // host.AddService once IBackgroundJobService, IAgentsProvider and IAgentsValidationHelper are registered.
+            // P11: push install: the executors that deploy the agent to Windows (WMI, admin shares) and Linux (SSH) machines.
+            container.RegisterType(typeof(Implementation.PushInstall.IDeployExecutorFactory), typeof(Implementation.PushInstall.DeployExecutorFactory));
             // P11: the limitations of the edition in use, one instance for all limited services.
             container.RegisterType(typeof(Contracts.Limitation.IVersionLimitationManager), typeof(Implementation.Limitation.VersionLimitationManager));
             // P11: repository sizes and usage totals, and the licensed repository space still unused.
@@ -384,6 +434,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
+            // P11: the boot CD images built (the ISO database kept in the configuration).
+            container.RegisterType(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IIsoDatabaseSerializer), typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseSerializer));
+            container.RegisterSingleton(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseManager));
             // P11: the status log of a boot CD build.
             container.RegisterType(typeof(Common.Contracts.Utilities.StatusWriter.IStatusWriterFactory), typeof(Common.Implementation.Utilities.StatusWriter.StatusWriterFactory));
             // P11: the appliance model this Core runs on (none unless set in the application settings) and the server features.
@@ -391,6 +444,12 @@ namespace Replay.Core.Service
             // P11: virtual appliance: the hypervisor account and the storage locations of its disks, with their checks.
             container.RegisterType(typeof(Implementation.Appliance.Virtual.Validation.IHypervisorAccountInformationValidatorFactory), typeof(Implementation.Appliance.Virtual.Validation.HypervisorAccountInformationValidatorFactory));
             host.AddService(typeof(Implementation.Appliance.Virtual.HypervisorAccountInformationProvider));
+            // P11: the identifier (BIOS serial number) of the virtual appliance, read as its hypervisor (Hyper-V, ESXi) tells it.
+            container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceIdentifierProviderFactory), typeof(Implementation.Appliance.Virtual.VirtualApplianceIdentifierProviderFactory));
+            // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
+            container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
+            // P11: the files of a directory (the volume markers the virtual appliance looks for).
+            container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
             container.RegisterType(typeof(Implementation.Appliance.Jobs.ICreateApplianceVolumeJobRequestFactory), typeof(Implementation.Appliance.Jobs.CreateApplianceVolumeJobRequestFactory));
             // P11: the mount point a local path lies on, and the check that a path is reachable and writable.

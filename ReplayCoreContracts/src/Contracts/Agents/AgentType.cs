@@ -36,9 +36,6 @@ namespace Replay.Core.Contracts.Agents
     public enum AgentType
     {
         [EnumMember]
-        Unknown,
-
-        [EnumMember]
         ProtectedAgent,
 
         [EnumMember]
@@ -90,19 +87,10 @@ namespace Replay.Core.Contracts.Agents
         CloudDirectorAgent,
 
         [EnumMember]
-        ClusterAgent,
-
-        [EnumMember]
         ClusterAgent2019,
 
         [EnumMember]
-        ClusterNodeAgent,
-
-        [EnumMember]
         ClusterQuorum,
-
-        [EnumMember]
-        ClusterType,
 
         [EnumMember]
         Core,
@@ -136,9 +124,6 @@ namespace Replay.Core.Contracts.Agents
 
         [EnumMember]
         Group,
-
-        [EnumMember]
-        Hv,
 
         [EnumMember]
         Hyperv,
@@ -192,9 +177,6 @@ namespace Replay.Core.Contracts.Agents
         ProcesServer,
 
         [EnumMember]
-        Protected,
-
-        [EnumMember]
         ProxyAgent,
 
         [EnumMember]
@@ -207,28 +189,13 @@ namespace Replay.Core.Contracts.Agents
         Remote,
 
         [EnumMember]
-        ReplicatedReceiver,
-
-        [EnumMember]
-        ReplicatedSender,
-
-        [EnumMember]
         Replication,
 
         [EnumMember]
         ReplicationSource,
 
         [EnumMember]
-        SeamlessFailover,
-
-        [EnumMember]
-        Server,
-
-        [EnumMember]
         ServiceProvider,
-
-        [EnumMember]
-        SlaveAgent,
 
         [EnumMember]
         SlaveReplication,
@@ -309,9 +276,6 @@ namespace Replay.Core.Contracts.Agents
         Windows,
 
         [EnumMember]
-        Default,
-
-        [EnumMember]
         Component,
 
         [EnumMember]
@@ -324,5 +288,33 @@ namespace Replay.Core.Contracts.Agents
         EsxVm = EsxVirtualMachine,
 
         HyperVVm = HyperVVirtualMachine,
+
+        // The names the agents, the agent factory and the services give one kind of machine: a protected machine
+        // (a failed-over machine becomes one, as does a node taken out of its cluster; a machine of a kind not yet
+        // known is one), a machine failed over to this Core, a machine replicated to this Core (and one whose
+        // failover is pending), a cluster, a cluster node, a Hyper-V cluster.
+        Unknown = ProtectedAgent,
+
+        Server = ProtectedAgent,
+
+        Protected = ProtectedAgent,
+
+        Default = ProtectedAgent,
+
+        SeamlessFailover = Failover,
+
+        ReplicatedReceiver = Replicated,
+
+        SlaveAgent = Replicated,
+
+        ReplicatedSender = PendingFailover,
+
+        ClusterAgent = Cluster,
+
+        ClusterType = Cluster,
+
+        ClusterNodeAgent = ClusterNode,
+
+        Hv = HyperVCluster,
     }
 }
