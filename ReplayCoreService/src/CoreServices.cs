@@ -288,6 +288,7 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Implementation.Scheduling.ApplicationScheduler));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoSerializer), typeof(Implementation.BackgroundJobs.BackgroundJobInfoSerializer));
             container.RegisterSingleton(typeof(Implementation.BackgroundJobs.EventsGeneration.BackgroundJobEventGenerator));
+            container.RegisterType(typeof(Implementation.BackgroundJobs.EventsGeneration.IBackgroundJobReportingComponentsFactory), typeof(Implementation.BackgroundJobs.EventsGeneration.BackgroundJobReportingComponentsFactory));
             container.RegisterType(typeof(Contracts.Events.IResourceManagerWrapperFactory), typeof(Implementation.Events.ResourceManagerWrapperFactory));
             container.RegisterType(typeof(Contracts.Events.IEventTextComposer), typeof(Implementation.Events.EventTextComposer));
             container.RegisterType(typeof(Contracts.Events.IEventDescriptionBuilder), typeof(Implementation.Events.EventDescriptionBuilder));
