@@ -337,6 +337,10 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.BackgroundJobs.LimitedBackgroundJobService));
             // P2: diagnostics (the jobs that gather diagnostic information and the appliance server's logs, the newest log archive).
             host.AddService(typeof(Implementation.Diagnostics.CoreDiagnosticsService));
+            // P2: restarting or stopping the Core's service (at once or when the running jobs end), done by a process of its own.
+            container.RegisterType(typeof(Common.Implementation.Diagnostics.IServiceControl), typeof(Common.Implementation.Diagnostics.ServiceControl));
+            container.RegisterType(typeof(Common.Implementation.Diagnostics.IOutOfProcRunner), typeof(Common.Implementation.Diagnostics.OutOfProcRunner));
+            container.RegisterSingleton(typeof(Implementation.Diagnostics.ServiceStateManager));
             // P2: events (the store of raised events with its alerting settings and latest-events buffer, the texts of
             // event templates, the generator that hands raised events to the store), e-mail sending, the nightly jobs,
             // the SNMP agent, and the alert notifiers (e-mail, SNMP traps, syslog, Windows event log) that AlertsNotificationService
