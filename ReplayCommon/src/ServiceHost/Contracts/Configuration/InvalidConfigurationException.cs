@@ -48,6 +48,21 @@ namespace Replay.ServiceHost.Contracts.Configuration
         protected InvalidConfigurationException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            ParameterName = info.GetString("ParameterName");
+        }
+
+        /// <summary>
+        /// The setting whose value was refused (<see cref="ParameterName"/>); null when the configuration as a whole was.
+        /// </summary>
+        public string ParamName
+        {
+            get { return ParameterName; }
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("ParameterName", ParameterName);
         }
     }
 }
