@@ -174,10 +174,11 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory), typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory).Assembly.GetType("Replay.Core.Implementation.Rollup.VolumeSnapshotMergerFactory", true));
             container.RegisterType(typeof(Contracts.Rollup.IRollupFactory), typeof(Implementation.Rollup.RollupFactory));
             container.RegisterType(typeof(Implementation.RecoveryPoints.RepositoryOptimization.IRepositoryOptimizationManager), typeof(Implementation.RecoveryPoints.RepositoryOptimization.RepositoryOptimizationManager));
-            // P5: to become host.AddService once IBackgroundJobService (P2) is registered (every other parameter is): the local mounts
-            // of recovery points (Implementation.Mounts.LocalMountService), the recovery point service (deletes, checks, catalog
-            // events: Implementation.RecoveryPoints.RecoveryPointsService) and the retention policy with its nightly rollup
-            // (Implementation.Rollup.LimitedRollupService, which keeps the edition's limits on retention in force).
+            // P5: the local mounts of recovery points, the recovery point service (deletes, checks, catalog events) and the retention
+            // policy with its nightly rollup (the limited one keeps the edition's limits on retention in force).
+            host.AddService(typeof(Implementation.Mounts.LocalMountService));
+            host.AddService(typeof(Implementation.RecoveryPoints.RecoveryPointsService));
+            host.AddService(typeof(Implementation.Rollup.LimitedRollupService));
             // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
             container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
