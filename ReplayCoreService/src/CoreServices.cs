@@ -179,6 +179,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Mounts.LocalMountService));
             host.AddService(typeof(Implementation.RecoveryPoints.RecoveryPointsService));
             host.AddService(typeof(Implementation.Rollup.LimitedRollupService));
+            // P5: RemoteMountService (mounts of this Core's recovery points by other machines) becomes host.AddService once
+            // IReplayEngineService (P3) and IBackupRepositoryService (P6) are registered.
             // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
             container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
