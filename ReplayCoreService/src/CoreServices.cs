@@ -74,8 +74,11 @@ namespace Replay.Core.Service
             // P1: connecting to and pairing with an agent (and repairing the pairing), with P11's reader of the agent service's state it uses.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsConnectionHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.PushInstall.IAgentServiceStateSelector), typeof(Replay.Core.Implementation.PushInstall.AgentServiceStateSelector));
-            // P1: AgentsService (IAgentsService, IAgentsServiceImplementation) becomes host.AddService once IRecoveryPointsService
-            // (P5's RecoveryPointsService waits on IBackgroundJobService, ILocalMountService, IVolumeImageDeleterFactory) is registered.
+            // P1: the agents service (one instance for IAgentsService and IAgentsServiceImplementation): loads the stored machines
+            // into the agents storage at the start; adds, repairs, renames, re-tags, removes machines; their connection settings
+            // and VSS writers. And the cluster agents service (protect a cluster and its nodes, convert a node, remove them).
+            host.AddService(typeof(Replay.Core.Implementation.Agents.AgentsService));
+            host.AddService(typeof(Replay.Core.Implementation.Clusters.ClusterAgentsService));
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
             // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
