@@ -2,6 +2,7 @@ using System;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.Agents;
+using Replay.Core.Implementation.Clusters;
 using Replay.Core.Implementation.HyperV.Agents;
 using Xunit;
 
@@ -23,6 +24,7 @@ namespace Replay.Core.Tests.P1
             var replicated = factory.Create(Guid.NewGuid(), Settings(AgentType.Replicated));
             var virtualMachine = factory.Create(Guid.NewGuid(), Settings(AgentType.HyperVVirtualMachine));
             var failedBack = factory.Create(Guid.NewGuid(), Settings(AgentType.Unknown));
+            var cluster = factory.Create(Guid.NewGuid(), Settings(AgentType.ClusterQuorum));
 
             Assert.IsType<ProtectedAgent>(machine);
             Assert.Equal(AgentType.ProtectedAgent, machine.AgentType);
@@ -30,7 +32,8 @@ namespace Replay.Core.Tests.P1
             Assert.Equal(AgentType.Replicated, replicated.AgentType);
             Assert.IsType<HyperVVirtualMachineAgent>(virtualMachine);
             Assert.IsType<ProtectedAgent>(failedBack);
-            Assert.Equal(4, _injector.Calls.FindAll(x => x == "InitializeObject").Count);
+            Assert.IsType<ClusterAgent>(cluster);
+            Assert.Equal(5, _injector.Calls.FindAll(x => x == "InitializeObject").Count);
         }
 
         [Fact]

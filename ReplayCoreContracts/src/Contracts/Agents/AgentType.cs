@@ -90,9 +90,6 @@ namespace Replay.Core.Contracts.Agents
         ClusterAgent2019,
 
         [EnumMember]
-        ClusterQuorum,
-
-        [EnumMember]
         Core,
 
         [EnumMember]
@@ -292,7 +289,7 @@ namespace Replay.Core.Contracts.Agents
         // The names the agents, the agent factory and the services give one kind of machine: a protected machine
         // (a failed-over machine becomes one, as does a node taken out of its cluster; a machine of a kind not yet
         // known is one), a machine failed over to this Core, a machine replicated to this Core (and one whose
-        // failover is pending), a cluster, a cluster node, a Hyper-V cluster.
+        // failover is pending), a cluster (its quorum), a cluster node, a Hyper-V cluster.
         Unknown = ProtectedAgent,
 
         Server = ProtectedAgent,
@@ -312,6 +309,8 @@ namespace Replay.Core.Contracts.Agents
         ClusterAgent = Cluster,
 
         ClusterType = Cluster,
+
+        ClusterQuorum = Cluster,
 
         ClusterNodeAgent = ClusterNode,
 
