@@ -74,8 +74,11 @@ namespace Replay.Core.Service
             // P1: connecting to and pairing with an agent (and repairing the pairing), with P11's reader of the agent service's state it uses.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsConnectionHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.PushInstall.IAgentServiceStateSelector), typeof(Replay.Core.Implementation.PushInstall.AgentServiceStateSelector));
-            // P1: AgentsService (IAgentsService, IAgentsServiceImplementation) becomes host.AddService once IRecoveryPointsService
-            // (P5's RecoveryPointsService waits on IBackgroundJobService, ILocalMountService, IVolumeImageDeleterFactory) is registered.
+            // P1: the agents service (one instance for IAgentsService and IAgentsServiceImplementation): loads the stored machines
+            // into the agents storage at the start; adds, repairs, renames, re-tags, removes machines; their connection settings
+            // and VSS writers. And the cluster agents service (protect a cluster and its nodes, convert a node, remove them).
+            host.AddService(typeof(Replay.Core.Implementation.Agents.AgentsService));
+            host.AddService(typeof(Replay.Core.Implementation.Clusters.ClusterAgentsService));
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
             // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
@@ -174,10 +177,13 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory), typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory).Assembly.GetType("Replay.Core.Implementation.Rollup.VolumeSnapshotMergerFactory", true));
             container.RegisterType(typeof(Contracts.Rollup.IRollupFactory), typeof(Implementation.Rollup.RollupFactory));
             container.RegisterType(typeof(Implementation.RecoveryPoints.RepositoryOptimization.IRepositoryOptimizationManager), typeof(Implementation.RecoveryPoints.RepositoryOptimization.RepositoryOptimizationManager));
-            // P5: to become host.AddService once IBackgroundJobService (P2) is registered (every other parameter is): the local mounts
-            // of recovery points (Implementation.Mounts.LocalMountService), the recovery point service (deletes, checks, catalog
-            // events: Implementation.RecoveryPoints.RecoveryPointsService) and the retention policy with its nightly rollup
-            // (Implementation.Rollup.LimitedRollupService, which keeps the edition's limits on retention in force).
+            // P5: the local mounts of recovery points, the recovery point service (deletes, checks, catalog events) and the retention
+            // policy with its nightly rollup (the limited one keeps the edition's limits on retention in force).
+            host.AddService(typeof(Implementation.Mounts.LocalMountService));
+            host.AddService(typeof(Implementation.RecoveryPoints.RecoveryPointsService));
+            host.AddService(typeof(Implementation.Rollup.LimitedRollupService));
+            // P5: RemoteMountService (mounts of this Core's recovery points by other machines) becomes host.AddService once
+            // IReplayEngineService (P3) and IBackupRepositoryService (P6) are registered.
             // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
             container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
