@@ -12,5 +12,11 @@ namespace Replay.Core.Contracts.RecoveryPoints
         /// Gets the volume image taken of the volume.
         /// </summary>
         IVolumeImage VolumeImage { get; }
+
+        /// <summary>The file system of the volume.</summary>
+        Replay.Common.Contracts.Metadata.Storage.FileSystemType FileSystem { get; }
+
+        /// <summary>Whether shadow copies (VSS) can't be taken of the volume.</summary>
+        bool IsNotSuitableForVss { get; }
     }
 }
