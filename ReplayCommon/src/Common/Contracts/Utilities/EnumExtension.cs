@@ -19,5 +19,21 @@ namespace Replay.Common.Contracts.Utilities
 
             return Enum.IsDefined(typeof(T), Enum.ToObject(typeof(T), value));
         }
+
+        /// <summary>
+        /// The text of the value's [Description] attribute; its name when it has none.
+        /// </summary>
+        public static string GetDescription(this Enum value)
+        {
+            if (value == null)
+            {
+                throw new ArgumentNullException(nameof(value));
+            }
+
+            string name = value.ToString();
+            var field = value.GetType().GetField(name);
+            var attribute = field == null ? null : (System.ComponentModel.DescriptionAttribute)Attribute.GetCustomAttribute(field, typeof(System.ComponentModel.DescriptionAttribute));
+            return attribute != null ? attribute.Description : name;
+        }
     }
 }
