@@ -78,11 +78,125 @@ namespace Replay.Core.Tests.P6
         }
 
         [Fact]
+        public void ASegmentReadsBackIntoARawVolumeImageBuilderAsWritten()
+        {
+            var blocks = Enumerable.Range(0, 40).Select(x => (ulong)x * 3).ToArray();
+            var layout = new DiskLayoutHelper(_root);
+            var writer = CreateWriter(layout, 0, new Fake<IBackupHelper>().Object);
+            writer.Initialize();
+            writer.Write(CreateImage(blocks, size: 512));
+            writer.CompleteSegmentBackup();
+
+            var written = new List<Tuple<ulong, byte, uint>>();
+            var builder = new Fake<IVolumeImageRawBuilder>().On("StartWrite", args =>
+            {
+                var data = (IBuffer<byte>)args[0];
+                var offsets = (IBuffer<ulong>)args[1];
+                var meta = (IBuffer<RecordMetadata>)args[2];
+                for (var i = 0; i < (uint)args[3]; i++)
+                {
+                    written.Add(Tuple.Create(offsets.Block[i], data.Block[i * 8192 + 511], meta.Block[i].Size));
+                }
+
+                return Task.FromResult(0);
+            });
+            var manifest = new BackupHelper(null, null, null, null).GetBackupManifestLight(layout, _coreId, 1);
+            var reader = new BackupSegmentReader(new FileReaderFactory(), layout, CreateBuffers().Object, _coreId, manifest, CancellationToken.None);
+            reader.Initialize(1);
+            reader.Read(_agentId, _volumeId, 3, builder.Object);
+
+            Assert.Equal(blocks, written.Select(x => x.Item1));
+            Assert.All(written, x => Assert.Equal((byte)(x.Item1 + 1000), x.Item2));
+            Assert.All(written, x => Assert.Equal(512u, x.Item3));
+            Assert.True(reader.IsLastSegment());
+            Assert.Throws<FileNotFoundException>(() => reader.Read(_agentId, Guid.NewGuid(), 3, builder.Object));
+        }
+
+        [Fact]
+        public void AnImportBuildsEachArchivedImageInTheRepositoryChosenForItsMachine()
+        {
+            var blocks = new ulong[] { 2, 3, 5, 8 };
+            var layout = new DiskLayoutHelper(_root);
+            var writer = CreateWriter(layout, 0, new Fake<IBackupHelper>().Object);
+            writer.Initialize();
+            writer.Write(CreateImage(blocks, size: 64));
+            writer.CompleteSegmentBackup();
+
+            var repositoryId = Guid.NewGuid();
+            var repository = new Fake<Replay.Core.Contracts.Repositories.IRepository>().Object;
+            var written = new List<ulong>();
+            var committed = 0;
+            var builder = new Fake<IVolumeImageRawBuilder>()
+                .On("StartWrite", args =>
+                {
+                    var offsets = (IBuffer<ulong>)args[1];
+                    written.AddRange(offsets.Block.Take((int)(uint)args[3]));
+                    return Task.FromResult(0);
+                })
+                .On("Commit", _ => { committed++; return null; });
+            VolumeImageBuilderParameters parameters = null;
+            var builders = new Fake<IVolumeImageBuilderFactory>().On("CreateRawVolumeImageBuilder", args =>
+            {
+                parameters = (VolumeImageBuilderParameters)args[0];
+                return builder.Object;
+            });
+            var repositories = new Fake<Replay.Core.Contracts.Repositories.IRepositoriesDictionary<Replay.Core.Contracts.Repositories.IRepository>>()
+                .On("ContainsKey", args => (Guid)args[0] == repositoryId)
+                .Returns("get_Item", repository);
+
+            var job = CreateImportJob(layout, builders.Object, repositories.Object, repositoryId);
+            Run(job);
+
+            Assert.Equal(blocks, written);
+            Assert.Equal(1, committed);
+            Assert.Same(repository, parameters.Repository);
+            Assert.Equal(_agentId, parameters.AgentId);
+
+            var withoutRepository = CreateImportJob(layout, builders.Object, repositories.Object, Guid.NewGuid());
+            Assert.Throws<InvalidOperationException>(() => Run(withoutRepository));
+            Assert.Equal(1, committed);
+        }
+
+        private Replay.Core.Implementation.Backup.Jobs.RestoreArchiveJob CreateImportJob(IDiskLayoutHelper layout, IVolumeImageBuilderFactory builders,
+            Replay.Core.Contracts.Repositories.IRepositoriesDictionary<Replay.Core.Contracts.Repositories.IRepository> repositories, Guid repositoryId)
+        {
+            var layouts = new Fake<IDiskLayoutHelperFactory>().Returns("Create", layout).Object;
+            var request = new RestoreArchiveJobRequest
+            {
+                Location = new LocalBackupLocation { Path = _root },
+                CoreId = _coreId,
+                ParentBackgroundJob = new Fake<Replay.Core.Contracts.BackgroundJobs.IParentBackgroundJob>().Returns("get_CancellationToken", CancellationToken.None).Object
+            };
+            request.AgentIds.Add(_agentId);
+            request.AgentsRepositoriesForRestore.Add(new Replay.Core.Contracts.Replication.AgentRepositoryRelationship { AgentId = _agentId, RepositoryId = repositoryId });
+            var job = new Replay.Core.Implementation.Backup.Jobs.RestoreArchiveJob(request)
+            {
+                DiskLayoutHelperFactory = layouts,
+                BackupHelper = new BackupHelper(layouts, null, null, null),
+                BackupSegmentReaderFactory = new BackupSegmentReaderFactory(new FileReaderFactory(), layouts, CreateBuffers().Object),
+                VolumeImageBuilderFactory = builders,
+                RepositoriesProvider = new Fake<Replay.Core.Contracts.Repositories.IRepositoriesProvider>().Returns("get_AllRepositories", repositories).Object,
+                RateCalculatorFactory = new Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory()
+            };
+            job.Initialize();
+            return job;
+        }
+
+        private static void Run(Replay.Core.Implementation.Backup.Jobs.RestoreArchiveJob job)
+        {
+            var action = (Action)typeof(Replay.Core.Implementation.Backup.Jobs.RestoreArchiveJob)
+                .GetProperty("JobActionInternal", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .GetValue(job);
+            action();
+        }
+
+        [Fact]
         public void AFullSegmentStopsTheImageAndSaysWhereTheNextSegmentGoesOn()
         {
             // 1 MB takes 127 records of 8192 bytes with their metadata.
             var blocks = Enumerable.Range(0, 200).Select(x => (ulong)x * 2).ToArray();
-            var writer = CreateWriter(new DiskLayoutHelper(_root), maxSegmentSizeMB: 1, backupHelper: new Fake<IBackupHelper>().Object);
+            var layout = new DiskLayoutHelper(_root);
+            var writer = CreateWriter(layout, maxSegmentSizeMB: 1, backupHelper: new Fake<IBackupHelper>().Object);
 
             writer.Initialize();
             var status = writer.Write(CreateImage(blocks, size: 8192));
@@ -90,6 +204,7 @@ namespace Replay.Core.Tests.P6
             Assert.True(status.Incomplete);
             Assert.Equal(blocks[127], status.NextBlockOffset);
             Assert.Equal(127UL * (8192 + 16), status.WrittenBytes);
+            Assert.True(layout.GetItemInfos(_coreId, null).Single().IsIncomplete);
         }
 
         [Fact]
@@ -104,20 +219,25 @@ namespace Replay.Core.Tests.P6
 
         private BackupSegmentWriter CreateWriter(IDiskLayoutHelper layout, int maxSegmentSizeMB, IBackupHelper backupHelper)
         {
-            var buffers = new Fake<IBufferService>()
-                .Returns("get_RecordsPerBuffer", (uint)RecordsPerBuffer)
-                .On("GetRecordDataBuffer", _ => new AdHocBuffer<byte>(new byte[RecordsPerBuffer * 8192]))
-                .On("GetRecordIdsBuffer", _ => new AdHocBuffer<ulong>(new ulong[RecordsPerBuffer]))
-                .On("GetRecordMetadataBuffer", _ => new AdHocBuffer<RecordMetadata>(new RecordMetadata[RecordsPerBuffer]));
+            var buffers = CreateBuffers();
             var request = new BackupJobRequest
             {
                 Location = new LocalBackupLocation { Path = _root },
                 MaxSegmentSizeMB = maxSegmentSizeMB,
                 BackupVersion = BackupVersion.V5VmMigrationsSupport
             };
-            var manifest = new BackupManifest { Info = new BackupInfo { CoreId = _coreId }, Segment = new BackupSegmentInfo { Id = 1 } };
+            var manifest = new BackupManifest { Info = new BackupInfo { CoreId = _coreId, BackupVersion = BackupVersion.V5VmMigrationsSupport }, Segment = new BackupSegmentInfo { Id = 1 } };
             return new BackupSegmentWriter(new FileWriterFactory(), buffers.Object, null, backupHelper, layout, request, CancellationToken.None,
                 manifest, new FixedCoreInformation { Id = _coreId }, null, null);
+        }
+
+        private static Fake<IBufferService> CreateBuffers()
+        {
+            return new Fake<IBufferService>()
+                .Returns("get_RecordsPerBuffer", (uint)RecordsPerBuffer)
+                .On("GetRecordDataBuffer", _ => new AdHocBuffer<byte>(new byte[RecordsPerBuffer * 8192]))
+                .On("GetRecordIdsBuffer", _ => new AdHocBuffer<ulong>(new ulong[RecordsPerBuffer]))
+                .On("GetRecordMetadataBuffer", _ => new AdHocBuffer<RecordMetadata>(new RecordMetadata[RecordsPerBuffer]));
         }
 
         private IVolumeImageInternal CreateImage(ulong[] blocks, uint size)
