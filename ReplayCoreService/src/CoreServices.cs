@@ -404,11 +404,10 @@ namespace Replay.Core.Service
             // P8: the machine an export to Azure left in its container (found again, removed).
             container.RegisterType(typeof(Common.Contracts.Virtualization.Azure.IWindowsAzureVirtualMachineFactory), typeof(Common.Implementation.Cloud.WindowsAzure.WindowsAzureVirtualMachineFactory));
             container.RegisterType(typeof(Implementation.Export.IAzureExportVirtualMachineResultsHelper), typeof(Implementation.Export.AzureExportVirtualMachineResultsHelper));
-            // P8: to become host.AddService once their parameters are registered: Implementation.Export.ExportQueueService (IExportQueueEntryFactory
-            // needs IBackgroundJobService; ICloudVirtualMachineDeploymentValidationHelper, IManagementCertificatesStorageService),
-            // Implementation.Export.ExportSchedulerService (IExportQueueService, IFreeSpaceRetrieverFactory, ILocalMountService,
-            // IExportValidationHelper, IManagementCertificatesStorageService; IVirtualStandbyTargetFactory needs IBackgroundJobService
-            // and IMetadataCacheServiceAdapter).
+            // P8: to become host.AddService once their parameters are registered (16:35): Implementation.Export.ExportQueueService
+            // (P7's ICloudVirtualMachineDeploymentValidationHelper and IManagementCertificatesStorageService), then
+            // Implementation.Export.LimitedExportSchedulerService (IExportQueueService, P5's ILocalMountService, P7's
+            // IManagementCertificatesStorageService; IExportValidationHelper needs P7's ICloudService).
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
