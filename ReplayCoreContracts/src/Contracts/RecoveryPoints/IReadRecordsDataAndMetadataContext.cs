@@ -4,5 +4,9 @@ namespace Replay.Core.Contracts.RecoveryPoints
 
     public interface IReadRecordsDataAndMetadataContext
     {
+        /// <summary>
+        /// Gets the number of records the last read of the raw records put into the buffers.
+        /// </summary>
+        uint RecordsReadLastTime { get; }
     }
 }
