@@ -220,8 +220,10 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Reader.IBackupSegmentReaderFactory), typeof(Implementation.Backup.Reader.BackupSegmentReaderFactory));
             // P6: the archive service (with the edition's archive limits) and the scheduled archives; to become host.AddService
             // once IBackgroundJobService, IRecoveryPointsProvider, IRepositoriesProvider, IEncryptionKeyService,
-            // IVersionLimitationManager (archive service) and ICommandFactory (scheduled archives) are registered.
+            // IVersionLimitationManager (archive service) are registered.
             container.RegisterType(typeof(Contracts.Backup.IBackupService), typeof(Implementation.Backup.LimitedBackupService));
+            // P6: the scheduled archives and imports; to become host.AddService once started services get their [ExternalDependency]
+            // properties set (it reads IAgentsServiceEventsProvider from one in Initialize).
             container.RegisterType(typeof(Contracts.Backup.IScheduledBackupService), typeof(Implementation.Backup.ScheduledBackupService));
 
             // P7: replication and cloud
