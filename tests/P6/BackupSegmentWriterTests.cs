@@ -176,6 +176,8 @@ namespace Replay.Core.Tests.P6
                 BackupSegmentReaderFactory = new BackupSegmentReaderFactory(new FileReaderFactory(), layouts, CreateBuffers().Object),
                 VolumeImageBuilderFactory = builders,
                 RepositoriesProvider = new Fake<Replay.Core.Contracts.Repositories.IRepositoriesProvider>().Returns("get_AllRepositories", repositories).Object,
+                EncryptionKeyService = new Fake<Replay.Core.Contracts.Encryption.IEncryptionKeyService>()
+                    .Returns("GetAllKeys", new Replay.Core.Contracts.Encryption.EncryptionKeyInfoCollection()).Object,
                 RateCalculatorFactory = new Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory()
             };
             job.Initialize();

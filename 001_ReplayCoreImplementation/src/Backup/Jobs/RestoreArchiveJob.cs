@@ -46,6 +46,9 @@ namespace Replay.Core.Implementation.Backup.Jobs
         [ExternalDependency]
         public IRepositoriesProvider RepositoriesProvider { get; set; }
 
+        [ExternalDependency]
+        public Replay.Core.Contracts.Encryption.IEncryptionKeyService EncryptionKeyService { get; set; }
+
         public SeedDriveSummary SeedDriveSummary { get; private set; }
 
         public ulong DownloadedData { get; private set; }
@@ -74,6 +77,8 @@ namespace Replay.Core.Implementation.Backup.Jobs
             {
                 TotalWork = 1;
             }
+
+            ImportKeys(layout, coreId, images.SelectMany(x => x).Select(x => x.SegmentNumber).Distinct());
 
             var readers = new Dictionary<uint, IBackupSegmentReader>();
             try
@@ -127,6 +132,25 @@ namespace Replay.Core.Implementation.Backup.Jobs
             }
 
             Progress = TotalWork;
+        }
+
+        /// <summary>
+        /// The archived Core's encryption keys that this Core does not have yet are imported, so the
+        /// encrypted images can be read once imported.
+        /// </summary>
+        private void ImportKeys(IDiskLayoutHelper layout, Guid coreId, IEnumerable<uint> segments)
+        {
+            var known = new HashSet<string>(EncryptionKeyService.GetAllKeys().Select(x => x.Id));
+            foreach (var segment in segments)
+            {
+                foreach (var keyId in layout.GetEncryptionKeyIds(segment, coreId).Where(x => !known.Contains(x)))
+                {
+                    var key = layout.ReadObject<Replay.Core.Contracts.Encryption.SerializedExportedKey>(layout.GetCoreInfoKeysPath(segment, coreId, keyId));
+                    EncryptionKeyService.ImportKey(key, false);
+                    known.Add(keyId);
+                    Logger.Info("Encryption key '{0}' of the archive at '{1}' imported", keyId, Request.Location.Path);
+                }
+            }
         }
 
         private IBackupSegmentReader GetReader(IDictionary<uint, IBackupSegmentReader> readers, IDiskLayoutHelper layout, Guid coreId, uint segmentNumber)
