@@ -215,11 +215,35 @@ namespace Replay.Core.Implementation.Transfer
             Status = JobStatus.Completed;
         }
 
+        /// <summary>
+        /// Hyper-V machines give the changed blocks of a volume per its protected files (the volume's
+        /// files in the machine's protection groups); every other agent per volume.
+        /// </summary>
+        private System.IO.Stream ReadChangedBlocks()
+        {
+            var hyperVClient = TransferAgentClient as Replay.Core.Contracts.HyperV.IHyperVTransferAgentClient;
+            if (hyperVClient == null)
+            {
+                return TransferAgentClient.GetVolumeChangedBlocks(Request.SnapshotSetId, Request.VolumeName, CancellationToken);
+            }
+
+            var volumeFiles = new Replay.Common.Contracts.Virtualization.HyperV.VolumeFilesCollection();
+            foreach (var protectionGroup in Request.TransferParameters.Agent.Configuration.OfProtection.Get().ProtectionGroups)
+            {
+                foreach (var volume in protectionGroup.VolumeNames.Where(v => v.VolumeFiles != null && v.Equals(Request.VolumeName)))
+                {
+                    volumeFiles.AddRange(volume.VolumeFiles);
+                }
+            }
+
+            return hyperVClient.GetVolumeChangedBlocks(Request.SnapshotSetId, Request.VolumeName, volumeFiles, CancellationToken);
+        }
+
         private IBitmap ReadBlocksToSend(bool isBaseImage)
         {
             using (var stream = isBaseImage
                 ? TransferAgentClient.GetVolumeAllocatedBlocks(Request.SnapshotSetId, Request.VolumeName, CancellationToken)
-                : TransferAgentClient.GetVolumeChangedBlocks(Request.SnapshotSetId, Request.VolumeName, CancellationToken))
+                : ReadChangedBlocks())
             {
                 var bitmap = new Bitmap(0);
                 bitmap.Load(stream);
