@@ -480,9 +480,10 @@ namespace Replay.Core.Service
             // IRecoveryPointsProvider and IEventGenerator are registered.
             container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueService), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueService));
             container.RegisterType(typeof(Contracts.Exchange.MountabilityChecks.IMountabilityCheckQueueService), typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueService));
-            // P10: the Oracle integrity check (dbv) and archive log truncation queues; to become host.AddService with the Exchange queues.
+            // P10: the Oracle integrity check (dbv) queue (to become host.AddService with the Exchange queues, once IRecoveryPointsProvider is registered)
+            // and the archive log truncation queue.
             container.RegisterType(typeof(Contracts.Oracle.IntegrityCheck.IOracleIntegrityCheckQueueService), typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueService));
-            container.RegisterType(typeof(Contracts.Oracle.LogTruncation.IOracleLogTruncationQueueService), typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueService));
+            host.AddService(typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueService));
             // P10: the mailbox restore's checks of Exchange database paths and its settings (restore server timeouts, binaries).
             container.RegisterType(typeof(global::MailboxRestore.Contracts.Exchange.IDatabaseFactory), typeof(global::MailboxRestore.Implementation.Exchange.DatabaseFactory));
             container.RegisterType(typeof(global::MailboxRestore.Contracts.Settings.IMrSettings), typeof(global::MailboxRestore.Implementation.Settings.MrSettings));
