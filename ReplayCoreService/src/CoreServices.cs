@@ -490,7 +490,8 @@ namespace Replay.Core.Service
             // P10: to become host.AddService once their parameters are registered: Implementation.Exchange.ExchangeService (IAgentsProvider,
             // IRecoveryPointsProvider, IBackgroundJobService via the check queues, IRemoteCoresProvider, IBackgroundJobsProvider), Implementation.Oracle.OracleService
             // (IBackgroundJobService, IAgentsProvider, IAgentsService, ICompleteRecoveryPointsSelector, IRepositoriesMaintenanceManager, IRecoveryPointsProvider),
-            // Implementation.MailboxRestore.MailboxRestoreService (IRecoveryPointsProvider, IBackgroundJobService).
+            // Implementation.MailboxRestore.MailboxRestoreService (IRecoveryPointsProvider; and IDatabaseMountService -> DatabaseChecks.CheckJobHelperFactory
+            // needs ILocalMountFactory, P5's Mounts.LocalMountFactory).
         }
     }
 }
