@@ -398,6 +398,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceIdentifierProviderFactory), typeof(Implementation.Appliance.Virtual.VirtualApplianceIdentifierProviderFactory));
             // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
             container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
+            // P11: BmrUsbKeyService (recovery USB key: prerequisites, the key-writing job's state) becomes host.AddService once
+            // IBackgroundJobService and IMsftStorageObjectsProviderFactory are registered.
             // P11: the files of a directory (the volume markers the virtual appliance looks for).
             container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).

@@ -127,7 +127,7 @@ namespace Replay.Core.Implementation.Appliance.Jobs
                 var result = action.PerformAction();
                 // Any result other than Success is rethrown so that the catch below records Failed
                 // with the exception message.
-                if (result.ResultType != VirtualDiskContentResultType.Success)
+                if (result.ResultType != VirtualDiskContentActionResultType.Success)
                 {
                     throw result.ErrorException;
                 }

@@ -9,6 +9,14 @@ namespace Replay.Common.Contracts.Storage
     {
         uint DiskNumber { get; }
 
+        DiskBusType BusType { get; }
+
+        ulong Size { get; }
+
+        string Model { get; }
+
+        string FriendlyName { get; }
+
         IMsftPartition GetFirstPartition();
 
         void Initialize();

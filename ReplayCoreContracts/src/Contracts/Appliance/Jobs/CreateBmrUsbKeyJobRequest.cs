@@ -13,6 +13,6 @@ namespace Replay.Core.Contracts.Appliance.Jobs
         public string TargetAccessPath { get; set; }
 
         [DataMember(Name = "targetDiskNumber")]
-        public uint TargetDiskNumber { get; set; }
+        public string TargetDiskNumber { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.ApplianceEvents
         {
         }
 
-        public CreateBmrUsbKeyJobDetailsInfo(string targetAccessPath, uint targetDiskNumber)
+        public CreateBmrUsbKeyJobDetailsInfo(string targetAccessPath, string targetDiskNumber)
         {
             TargetAccessPath = targetAccessPath;
             TargetDiskNumber = targetDiskNumber;
@@ -22,6 +22,6 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.ApplianceEvents
         public string TargetAccessPath { get; set; }
 
         [DataMember]
-        public uint TargetDiskNumber { get; set; }
+        public string TargetDiskNumber { get; set; }
     }
 }
