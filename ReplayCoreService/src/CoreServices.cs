@@ -400,6 +400,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
             // P11: BmrUsbKeyService (recovery USB key: prerequisites, the key-writing job's state) becomes host.AddService once
             // IBackgroundJobService and IMsftStorageObjectsProviderFactory are registered.
+            // P11: name resolution of the network's machines; what the appliance's first-time setup does once protection runs.
+            container.RegisterType(typeof(Common.Contracts.NetworkScanner.INetworkScannerService), typeof(Common.Implementation.NetworkScanner.NetworkScannerService));
+            container.RegisterType(typeof(Implementation.Appliance.Ftbu.IFtbuPostProtectionService), typeof(Implementation.Appliance.Ftbu.FtbuPostProtectionService));
             // P11: the files of a directory (the volume markers the virtual appliance looks for).
             container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
