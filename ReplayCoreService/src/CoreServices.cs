@@ -421,8 +421,8 @@ namespace Replay.Core.Service
             // P11: automatic update: the update server's manifest and fixed issues, the patches installed over the Core.
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IManifestResolver), typeof(Implementation.AutomaticUpdate.ManifestResolver));
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IPatchDetector), typeof(Implementation.AutomaticUpdate.PatchDetector));
-            // P11: PushInstallService (push install, upgrade, repair, uninstall of agents; installer progress; machine checks) becomes
-            // host.AddService once IBackgroundJobService, IAgentsProvider and IAgentsValidationHelper are registered.
+            // P11: push install, upgrade, repair and uninstall of agents on remote machines, installer progress, machine checks.
+            host.AddService(typeof(Implementation.PushInstall.PushInstallService));
             // P11: push install: the executors that deploy the agent to Windows (WMI, admin shares) and Linux (SSH) machines.
             container.RegisterType(typeof(Implementation.PushInstall.IDeployExecutorFactory), typeof(Implementation.PushInstall.DeployExecutorFactory));
             // P11: the limitations of the edition in use, one instance for all limited services.
@@ -449,7 +449,8 @@ namespace Replay.Core.Service
             // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
             container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
             // P11: BmrUsbKeyService (recovery USB key: prerequisites, the key-writing job's state) becomes host.AddService once
-            // IBackgroundJobService and IMsftStorageObjectsProviderFactory are registered.
+            // IMsftStorageObjectsProviderFactory (the storage management API) is registered. AutoUpdateService waits on ILicenseService,
+            // LicenseService on the heartbeat's RepositorySizeCalculator, which waits on IO3EServerService (P4).
             // P11: name resolution of the network's machines; what the appliance's first-time setup does once protection runs.
             container.RegisterType(typeof(Common.Contracts.NetworkScanner.INetworkScannerService), typeof(Common.Implementation.NetworkScanner.NetworkScannerService));
             container.RegisterType(typeof(Implementation.Appliance.Ftbu.IFtbuPostProtectionService), typeof(Implementation.Appliance.Ftbu.FtbuPostProtectionService));
