@@ -444,6 +444,8 @@ namespace Replay.Core.Service
             // P11: virtual appliance: the hypervisor account and the storage locations of its disks, with their checks.
             container.RegisterType(typeof(Implementation.Appliance.Virtual.Validation.IHypervisorAccountInformationValidatorFactory), typeof(Implementation.Appliance.Virtual.Validation.HypervisorAccountInformationValidatorFactory));
             host.AddService(typeof(Implementation.Appliance.Virtual.HypervisorAccountInformationProvider));
+            // P11: the provisioning of the virtual appliance's volumes, kept in the configuration.
+            container.RegisterType(typeof(Common.Contracts.Appliance.Virtual.Provisioning.IVirtualApplianceProvisioningConfigurationService), typeof(Implementation.Appliance.Virtual.VirtualApplianceProvisioningConfigurationService));
             // P11: the identifier (BIOS serial number) of the virtual appliance, read as its hypervisor (Hyper-V, ESXi) tells it.
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceIdentifierProviderFactory), typeof(Implementation.Appliance.Virtual.VirtualApplianceIdentifierProviderFactory));
             // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
