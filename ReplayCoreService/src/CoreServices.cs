@@ -450,9 +450,11 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceIdentifierProviderFactory), typeof(Implementation.Appliance.Virtual.VirtualApplianceIdentifierProviderFactory));
             // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
             container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
-            // P11: BmrUsbKeyService (recovery USB key: prerequisites, the key-writing job's state) becomes host.AddService once
-            // IMsftStorageObjectsProviderFactory (the storage management API) is registered. AutoUpdateService waits on ILicenseService,
-            // LicenseService on the heartbeat's RepositorySizeCalculator, which waits on IO3EServerService (P4).
+            // P11: the disks, partitions and volumes of this machine (the Windows storage management API), and the recovery USB key
+            // (prerequisites, the key-writing job's state). AutoUpdateService waits on ILicenseService, LicenseService on the
+            // heartbeat's RepositorySizeCalculator, which waits on IO3EServerService (P4).
+            container.RegisterType(typeof(Common.Contracts.Storage.IMsftStorageObjectsProviderFactory), typeof(Common.Implementation.Storage.MsftStorageObjectsProviderFactory));
+            host.AddService(typeof(Implementation.Appliance.Bmr.BmrUsbKeyService));
             // P11: name resolution of the network's machines; what the appliance's first-time setup does once protection runs.
             container.RegisterType(typeof(Common.Contracts.NetworkScanner.INetworkScannerService), typeof(Common.Implementation.NetworkScanner.NetworkScannerService));
             container.RegisterType(typeof(Implementation.Appliance.Ftbu.IFtbuPostProtectionService), typeof(Implementation.Appliance.Ftbu.FtbuPostProtectionService));
