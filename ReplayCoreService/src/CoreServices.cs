@@ -454,6 +454,7 @@ namespace Replay.Core.Service
             // (prerequisites, the key-writing job's state). AutoUpdateService waits on ILicenseService, LicenseService on the
             // heartbeat's RepositorySizeCalculator, which waits on IO3EServerService (P4).
             container.RegisterType(typeof(Common.Contracts.Storage.IMsftStorageObjectsProviderFactory), typeof(Common.Implementation.Storage.MsftStorageObjectsProviderFactory));
+            container.RegisterSingleton(typeof(Common.Implementation.Storage.MsftStorageMetadataService));
             host.AddService(typeof(Implementation.Appliance.Bmr.BmrUsbKeyService));
             // P11: name resolution of the network's machines; what the appliance's first-time setup does once protection runs.
             container.RegisterType(typeof(Common.Contracts.NetworkScanner.INetworkScannerService), typeof(Common.Implementation.NetworkScanner.NetworkScannerService));
