@@ -433,8 +433,8 @@ namespace Replay.Core.Service
             // P11: automatic update: the update server's manifest and fixed issues, the patches installed over the Core.
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IManifestResolver), typeof(Implementation.AutomaticUpdate.ManifestResolver));
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IPatchDetector), typeof(Implementation.AutomaticUpdate.PatchDetector));
-            // P11: PushInstallService (push install, upgrade, repair, uninstall of agents; installer progress; machine checks) becomes
-            // host.AddService once IBackgroundJobService, IAgentsProvider and IAgentsValidationHelper are registered.
+            // P11: push install, upgrade, repair and uninstall of agents on remote machines, installer progress, machine checks.
+            host.AddService(typeof(Implementation.PushInstall.PushInstallService));
             // P11: push install: the executors that deploy the agent to Windows (WMI, admin shares) and Linux (SSH) machines.
             container.RegisterType(typeof(Implementation.PushInstall.IDeployExecutorFactory), typeof(Implementation.PushInstall.DeployExecutorFactory));
             // P11: the limitations of the edition in use, one instance for all limited services.
@@ -456,10 +456,21 @@ namespace Replay.Core.Service
             // P11: virtual appliance: the hypervisor account and the storage locations of its disks, with their checks.
             container.RegisterType(typeof(Implementation.Appliance.Virtual.Validation.IHypervisorAccountInformationValidatorFactory), typeof(Implementation.Appliance.Virtual.Validation.HypervisorAccountInformationValidatorFactory));
             host.AddService(typeof(Implementation.Appliance.Virtual.HypervisorAccountInformationProvider));
+            // P11: the provisioning of the virtual appliance's volumes, kept in the configuration.
+            container.RegisterType(typeof(Common.Contracts.Appliance.Virtual.Provisioning.IVirtualApplianceProvisioningConfigurationService), typeof(Implementation.Appliance.Virtual.VirtualApplianceProvisioningConfigurationService));
             // P11: the identifier (BIOS serial number) of the virtual appliance, read as its hypervisor (Hyper-V, ESXi) tells it.
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceIdentifierProviderFactory), typeof(Implementation.Appliance.Virtual.VirtualApplianceIdentifierProviderFactory));
             // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
             container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
+            // P11: the disks, partitions and volumes of this machine (the Windows storage management API), and the recovery USB key
+            // (prerequisites, the key-writing job's state). AutoUpdateService waits on ILicenseService, LicenseService on the
+            // heartbeat's RepositorySizeCalculator, which waits on IO3EServerService (P4).
+            container.RegisterType(typeof(Common.Contracts.Storage.IMsftStorageObjectsProviderFactory), typeof(Common.Implementation.Storage.MsftStorageObjectsProviderFactory));
+            container.RegisterSingleton(typeof(Common.Implementation.Storage.MsftStorageMetadataService));
+            host.AddService(typeof(Implementation.Appliance.Bmr.BmrUsbKeyService));
+            // P11: name resolution of the network's machines; what the appliance's first-time setup does once protection runs.
+            container.RegisterType(typeof(Common.Contracts.NetworkScanner.INetworkScannerService), typeof(Common.Implementation.NetworkScanner.NetworkScannerService));
+            container.RegisterType(typeof(Implementation.Appliance.Ftbu.IFtbuPostProtectionService), typeof(Implementation.Appliance.Ftbu.FtbuPostProtectionService));
             // P11: the files of a directory (the volume markers the virtual appliance looks for).
             container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
