@@ -9,10 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.BootCdBuilder.Exceptions;
-using Replay.Common.Contracts.FileSystem;
-using Replay.Common.Contracts.FileSystem.Native;
 using Replay.Common.Containers.Contracts.Buffers;
-using Replay.Core.Contracts.FileSystem;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.Backup;
@@ -31,6 +28,8 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Indexes
 {
     public interface IIndexEntriesMapService
     {
+        IndexEntriesMapServiceConfiguration ReadConfiguration();
+
         BackupBasedIndexEntriesMap GetAndRetainBackupBasedMap(BackupBasedVolumeSnapshot snapshot, bool includePreviousWrites, bool isWritable);
 
         IIndexEntriesMap BuildMap(IVolumeImage volumeImage, bool includePreviousWrites, bool isWritable, ProgressCallback progressCallback, CancellationToken cancellationToken);

@@ -9,10 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Replay.Common.Contracts;
 using Replay.Common.Contracts.BootCdBuilder.Exceptions;
-using Replay.Common.Contracts.FileSystem;
-using Replay.Common.Contracts.FileSystem.Native;
 using Replay.Common.Containers.Contracts.Buffers;
-using Replay.Core.Contracts.FileSystem;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.Backup;
@@ -324,7 +321,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Indexes
                     {
                         IFileVersionIndexReader reader = RetrieveIncrementalReader(fileVersionIndexManager, fileIdList[iter]);
                         indexReaders[iter] = reader;
-                        Interlocked.Add(ref totalIndexEntryCount, reader.CountEntries());
+                        Interlocked.Add(ref totalIndexEntryCount, (long)reader.CountEntries());
                     }); 
                 _logger.Debug("Total index entries count = {0}", totalIndexEntryCount);
 
