@@ -25,6 +25,15 @@ namespace Replay.Core.Contracts.Repositories
         /// </summary>
         ulong TotalCapacity { get; }
 
+        bool IsCompressed { get; }
+
+        bool IsDeduplicated { get; }
+
+        /// <summary>
+        /// The key the version's records are encrypted with; null or empty for none.
+        /// </summary>
+        string EncryptionKeyId { get; }
+
         T ReadCustomMetadata<T>(string name);
 
         void WriteCustomMetadata<T>(string name, T value);

@@ -7,13 +7,9 @@ namespace Replay.Core.Contracts.Repositories
     /// <summary>
     /// Writes a new version of a repository file until Commit makes it part of the file.
     /// </summary>
-    public interface IFileVersionBuilderBase : IDisposable
+    public interface IFileVersionBuilderBase : ICustomMetadata, IDisposable
     {
         uint KeySize { get; }
-
-        T ReadCustomMetadata<T>(string name);
-
-        void WriteCustomMetadata<T>(string name, T value);
 
         IFileVersion Commit();
     }

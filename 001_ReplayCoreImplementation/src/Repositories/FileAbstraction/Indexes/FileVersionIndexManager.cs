@@ -78,7 +78,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Indexes
             return new FileVersionIndexChainReader(readers, capacity);
         }
 
-        public IFileVersionIndexReader OpenPartialIndexChainForRead(IList<ulong> incrementalIndexFileIds, ulong capacity)
+        public IFileVersionIndexReader OpenPartialIndexChainForRead(IEnumerable<ulong> incrementalIndexFileIds, ulong capacity)
         {
             return new FileVersionIndexChainReader(OpenAll(incrementalIndexFileIds), capacity);
         }

@@ -38,7 +38,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Indexes
         /// <summary>
         /// Opens the incremental indexes of a chain without its base.
         /// </summary>
-        IFileVersionIndexReader OpenPartialIndexChainForRead(IList<ulong> incrementalIndexFileIds, ulong capacity);
+        IFileVersionIndexReader OpenPartialIndexChainForRead(IEnumerable<ulong> incrementalIndexFileIds, ulong capacity);
 
         IFileVersionIndexWriter OpenIndexForWrite(ulong indexFileId, bool append);
 
