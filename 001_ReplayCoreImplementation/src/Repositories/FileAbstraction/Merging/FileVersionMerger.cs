@@ -13,7 +13,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Merging
 {
     /// <summary>
     /// Merges a chain of DVM file versions into one rollup version of the newest file. The merged index holds a
-    /// reference to each record it names: a cloned base index gets its records' references added, and every record
+    /// reference to each record it names: a cloned (or copied) base index gets its records' references added, and every record
     /// written over the base gets one while the record it overrides loses the clone's one. The merged versions
     /// keep their own references until they are deleted.
     /// </summary>
@@ -23,8 +23,6 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Merging
 
         private static readonly ILogger _logger = LoggerFactory.Instance.GetCurrentClassLogger();
 
-        private ulong _mergedIndexFileId;
-        private bool _hasBaseEntries;
         private ulong _bytesDone;
 
         public FileVersionMerger(IEnumerable<IFileVersionInternal> fileVersionsToMerge, IBufferService bufferService, IDvmRepositoryInternal repositoryInternal,
@@ -41,8 +39,6 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Merging
             ulong clonedIndexFileId;
             if (TryCloneIndexFileFromBase(out clonedIndexFileId, capacity))
             {
-                _mergedIndexFileId = clonedIndexFileId;
-                _hasBaseEntries = true;
                 return newest.File.CreateVersionForRollup(MergedFileVersionParameters, MergedFileVersionParentNumber, clonedIndexFileId);
             }
 
@@ -83,7 +79,9 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Merging
         {
             try
             {
-                using (var overriddenReader = _hasBaseEntries ? IndexManager.OpenIndexForRead(_mergedIndexFileId) : null)
+                // The merged index starts as the base's entries (cloned or copied), and the chain writes each block once:
+                // the record a block held before is the base's.
+                using (var overriddenReader = HasBaseFileVersionToMerge ? IndexManager.OpenIndexForRead(BaseFileVersionToMerge.Specification.IndexRpfsFileId) : null)
                 {
                     foreach (var portion in readWriteQueue.GetConsumingEnumerable(cancellationTokenSource.Token))
                     {
