@@ -143,6 +143,11 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
             get { return _specification.Committed; }
         }
 
+        public FileVersionStatus Status
+        {
+            get { return _specification.ParentNumber == FileVersionSpecification.NullVersionNumber ? FileVersionStatus.Protected : FileVersionStatus.None; }
+        }
+
         /// <summary>
         /// Creates the RPFS file and, unless one is given, the index file of a new version, writes
         /// its specification uncommitted and links it under its parent version of the same file.

@@ -34,6 +34,8 @@ namespace Replay.Core.Contracts.Repositories
         /// </summary>
         string EncryptionKeyId { get; }
 
+        FileVersionStatus Status { get; }
+
         T ReadCustomMetadata<T>(string name);
 
         void WriteCustomMetadata<T>(string name, T value);
