@@ -1,7 +1,15 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.X509;
 using Replay.ServiceHost.Contracts.Certificates;
 using Replay.ServiceHost.Contracts.Hosting;
 
@@ -134,17 +142,31 @@ namespace Replay.ServiceHost.Implementation.Certificates
             return certificate.NotBefore <= now && now <= certificate.NotAfter;
         }
 
+        // Built with BouncyCastle: Mono has no CertificateRequest, so the framework's own self-signing fails there.
         private static byte[] CreateSelfSignedCertificate(string name)
         {
-            using (var key = RSA.Create())
+            var random = new SecureRandom();
+            var keyPairGenerator = new RsaKeyPairGenerator();
+            keyPairGenerator.Init(new KeyGenerationParameters(random, 2048));
+            var keyPair = keyPairGenerator.GenerateKeyPair();
+
+            var subject = new X509Name("CN=" + name);
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(BigIntegers.CreateRandomInRange(BigInteger.One, BigInteger.ValueOf(long.MaxValue), random));
+            generator.SetIssuerDN(subject);
+            generator.SetSubjectDN(subject);
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddYears(10));
+            generator.SetPublicKey(keyPair.Public);
+            generator.AddExtension(X509Extensions.KeyUsage, false, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.KeyEncipherment));
+            var certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keyPair.Private, random));
+
+            var store = new Pkcs12StoreBuilder().Build();
+            store.SetKeyEntry(name, new AsymmetricKeyEntry(keyPair.Private), new[] { new X509CertificateEntry(certificate) });
+            using (var stream = new MemoryStream())
             {
-                key.KeySize = 2048;
-                var request = new CertificateRequest("CN=" + name, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false));
-                using (var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10)))
-                {
-                    return certificate.Export(X509ContentType.Pfx, string.Empty);
-                }
+                store.Save(stream, new char[0], random);
+                return stream.ToArray();
             }
         }
     }
