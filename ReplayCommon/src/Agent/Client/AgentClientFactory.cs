@@ -13,7 +13,7 @@ namespace Replay.Agent.Client
                 throw new ArgumentNullException(nameof(uri));
             }
 
-            return new AgentClient(uri);
+            return new UnreachableAgentClient(uri);
         }
     }
 }

@@ -7,9 +7,9 @@ using WCFClientBase;
 
 namespace Replay.Agent.Client
 {
-    public class AgentClient : IAgentClient
+    public class UnreachableAgentClient : IAgentClient
     {
-        public AgentClient(Uri uri)
+        public UnreachableAgentClient(Uri uri)
         {
             Uri = uri;
             TimeoutSettings = new ClientTimeoutSettings();
