@@ -12,6 +12,7 @@ namespace Replay.ServiceHost.Implementation.Services
     {
         private readonly object _sync = new object();
         private readonly bool _hasGlobalConfiguration;
+        private T _currentConfiguration;
 
         /// <param name="hasGlobalConfiguration">Whether the configuration is kept even while it is the default one.</param>
         protected ConfigurableService(IConfigurationService configurationService, string configurationName, bool hasGlobalConfiguration)
@@ -26,9 +27,8 @@ namespace Replay.ServiceHost.Implementation.Services
         {
         }
 
-        /// <param name="autoSubscribe">Whether the service follows changes of its stored setting. This base keeps no copy of
-        /// the configuration (<see cref="CurrentConfiguration"/> reads the store on each access), so a change written by
-        /// anyone is seen at the next read either way, and the flag changes nothing.</param>
+        /// <param name="autoSubscribe">Whether the service follows changes of its stored setting. Every change goes through
+        /// <see cref="WriteConfiguration"/>, which also replaces <see cref="CurrentConfiguration"/>, so the flag changes nothing.</param>
         protected ConfigurableService(IConfigurationService configurationService, string configurationName, bool hasGlobalConfiguration = false, bool autoSubscribe = false)
             : this(configurationService, configurationName, hasGlobalConfiguration)
         {
@@ -39,11 +39,17 @@ namespace Replay.ServiceHost.Implementation.Services
         protected string ConfigurationName { get; private set; }
 
         /// <summary>
-        /// The configuration in force.
+        /// The configuration in force: the one read first or written last. A service may change it and then write it.
         /// </summary>
         protected T CurrentConfiguration
         {
-            get { return ReadConfiguration(); }
+            get
+            {
+                lock (_sync)
+                {
+                    return _currentConfiguration ?? (_currentConfiguration = ReadConfiguration());
+                }
+            }
         }
 
         /// <summary>
@@ -122,6 +128,7 @@ namespace Replay.ServiceHost.Implementation.Services
             {
                 oldConfiguration = ReadStoredConfiguration();
                 ConfigurationService.WriteSingleSetting(ConfigurationName, configuration);
+                _currentConfiguration = configuration;
             }
 
             ApplyConfiguration(oldConfiguration, configuration);
