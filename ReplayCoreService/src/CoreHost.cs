@@ -36,6 +36,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(ICertificateService), typeof(CertificateService));
 
             CoreServices.Register(host, container);
+            host.ServiceCreated = service => container.Resolve<Replay.Core.Contracts.Utilities.IDependencyInjector>().InitializeObject(service);
             return host;
         }
     }

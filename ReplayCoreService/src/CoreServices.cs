@@ -14,6 +14,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.RateCalculation.IRateCalculatorFactory), typeof(Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory));
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.IOWrappers.IIOFacade), typeof(Replay.Common.Implementation.Utilities.IOWrappers.IOFacade));
             container.RegisterType(typeof(Replay.Common.Contracts.Win32Api.IWin32), typeof(Replay.Common.Implementation.Win32Api.Win32));
+            container.RegisterType(typeof(Replay.Common.Contracts.Utilities.ProcessRunner.IProcessRunnerFactory), typeof(Replay.Common.Implementation.Utilities.ProcessRunner.ProcessRunnerFactory));
             container.RegisterType(typeof(Replay.Core.Contracts.Utilities.IDependencyInjector), typeof(Replay.Core.Implementation.Utilities.DependencyInjector));
             container.RegisterType(typeof(Replay.Core.Implementation.AutoReporting.IAutoReportRegister), typeof(Replay.Core.Implementation.AutoReporting.AutoReportRegister));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.BackgroundJobs.BackgroundJobsOrganizer));
@@ -243,9 +244,8 @@ namespace Replay.Core.Service
             // once IBackgroundJobService, IRecoveryPointsProvider, IRepositoriesProvider, IEncryptionKeyService,
             // IVersionLimitationManager (archive service) are registered.
             container.RegisterType(typeof(Contracts.Backup.IBackupService), typeof(Implementation.Backup.LimitedBackupService));
-            // P6: the scheduled archives and imports; to become host.AddService once started services get their [ExternalDependency]
-            // properties set (it reads IAgentsServiceEventsProvider from one in Initialize).
-            container.RegisterType(typeof(Contracts.Backup.IScheduledBackupService), typeof(Implementation.Backup.ScheduledBackupService));
+            // P6: the scheduled archives and imports (the start sets its [ExternalDependency] properties before it initializes).
+            host.AddService(typeof(Implementation.Backup.ScheduledBackupService));
 
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));

@@ -233,11 +233,21 @@ namespace Replay.ServiceHost.Implementation.Hosting
             ordered.Add(service);
         }
 
+        /// <summary>
+        /// Called with each service the host creates, before it is initialized (the Core fills its marked dependencies here).
+        /// </summary>
+        public Action<object> ServiceCreated { get; set; }
+
         private void StartService(Type serviceType)
         {
             try
             {
                 var instance = _container.Resolve(serviceType);
+                if (ServiceCreated != null)
+                {
+                    ServiceCreated(instance);
+                }
+
                 var service = instance as IService;
                 if (service != null)
                 {
