@@ -119,6 +119,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Utilities.Storage.IFreeSpaceRetrieverFactory), typeof(Replay.Core.Implementation.Utilities.Storage.FreeSpaceRetrieverFactory));
             // P3: the checks of repository specifications (paths, shares, sizes, caching policies) handed to the DVM repositories.
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IRepositoryServiceValidationHelper), typeof(Replay.Core.Implementation.Repositories.RepositoryServiceValidationHelper));
+            // P3: to come once the BackupStorage chain (P5/P6: BackupBasedVolumeSnapshot, BackupRepositoryService, ...) is in the build:
+            // host.AddService(IndexEntriesMapService); FileVersionIndexManagerFactory, FileVersionMergerFactory, DvmRepositoryFactory
+            // registered; then host.AddService(LimitedDvmRepositoryService) (its other constructor parameters are all registered).
 
             // P4: O3E (pooled record buffers, unmanaged packet memory, direct replication connections)
             container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));
