@@ -119,9 +119,12 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Utilities.Storage.IFreeSpaceRetrieverFactory), typeof(Replay.Core.Implementation.Utilities.Storage.FreeSpaceRetrieverFactory));
             // P3: the checks of repository specifications (paths, shares, sizes, caching policies) handed to the DVM repositories.
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IRepositoryServiceValidationHelper), typeof(Replay.Core.Implementation.Repositories.RepositoryServiceValidationHelper));
-            // P3: to come once the BackupStorage chain (P5/P6: BackupBasedVolumeSnapshot, BackupRepositoryService, ...) is in the build:
-            // host.AddService(IndexEntriesMapService); FileVersionIndexManagerFactory, FileVersionMergerFactory, DvmRepositoryFactory
-            // registered; then host.AddService(LimitedDvmRepositoryService) (its other constructor parameters are all registered).
+            // P3: to come once the BackupStorage chain (P5/P6: BackupBasedVolumeSnapshot, BackupRepositoryService, ...) is in the build
+            // (tried at 17:12 with the chain built: these started, and stopped cleanly in CoreHostTests):
+            // RegisterType IBackupBasedVolumeSnapshotHelperFactory -> BackupStorage.BackupBasedVolumeSnapshotHelperFactory (P6),
+            // host.AddService(Repositories.FileAbstraction.Indexes.IndexEntriesMapService), RegisterType IFileVersionIndexManagerFactory ->
+            // FileVersionIndexManagerFactory, IFileVersionMergerFactory -> FileVersionMergerFactory, IDvmRepositoryFactory -> DvmRepositoryFactory,
+            // host.AddService(Repositories.DvmRepositoryService). LimitedDvmRepositoryService also waits on IRepositorySizeCalculator's IO3EServerService (P4).
 
             // P4: O3E (pooled record buffers, unmanaged packet memory, direct replication connections)
             container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));

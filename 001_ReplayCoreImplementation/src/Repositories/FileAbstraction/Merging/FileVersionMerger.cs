@@ -34,10 +34,12 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Merging
         protected override IFileVersionBuilder CreateMergedFileVersionBuilder()
         {
             var newest = NewestFileVersionToMerge;
-            var capacity = IndexHeaderSize + FileVersionIndexReaderWriter.EntriesFor(newest.GetMaxTotalCapacity()) * sizeof(ulong);
+            var entries = FileVersionIndexReaderWriter.EntriesFor(newest.GetMaxTotalCapacity());
+            var capacity = IndexHeaderSize + entries * sizeof(ulong);
 
+            // A clone keeps the base index's number of entries: a volume grown since the base gets its entries copied instead.
             ulong clonedIndexFileId;
-            if (TryCloneIndexFileFromBase(out clonedIndexFileId, capacity))
+            if (!GrewSinceBase(entries) && TryCloneIndexFileFromBase(out clonedIndexFileId, capacity))
             {
                 return newest.File.CreateVersionForRollup(MergedFileVersionParameters, MergedFileVersionParentNumber, clonedIndexFileId);
             }
@@ -130,6 +132,19 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Merging
                 DecrementRefs(overridden);
                 AddProgress((ulong)length, phase);
                 first += length;
+            }
+        }
+
+        private bool GrewSinceBase(ulong entries)
+        {
+            if (!HasBaseFileVersionToMerge)
+            {
+                return false;
+            }
+
+            using (var baseReader = IndexManager.OpenIndexForRead(BaseFileVersionToMerge.Specification.IndexRpfsFileId))
+            {
+                return baseReader.CountEntries() < entries;
             }
         }
 
