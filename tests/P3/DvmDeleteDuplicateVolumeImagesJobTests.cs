@@ -43,6 +43,30 @@ namespace Replay.Core.Tests.P3
             Assert.Equal(100UL, job.Progress);
         }
 
+        [Fact]
+        public void WhenEveryImageTakenAtOnceIsABaseTheFirstStays()
+        {
+            var reparented = new List<string>();
+            var uncommitted = new List<ulong>();
+            var first = Version(1, 0, First, FileVersionStatus.Protected, reparented, uncommitted);
+            var second = Version(2, 0, First, FileVersionStatus.Protected, reparented, uncommitted);
+            var child = Version(3, 2, First.AddHours(1), FileVersionStatus.None, reparented, uncommitted);
+            var repository = RepositoryWith(first, second, child);
+            var job = RepositoryJobsTests.Init(new DvmDeleteDuplicateVolumeImagesJob(new DeleteDuplicateVolumeImagesJobRequest
+            {
+                ParentBackgroundJob = new Fake<IParentBackgroundJob>().Returns("get_CancellationToken", CancellationToken.None).Object,
+                RepositoryId = repository.Id
+            })
+            {
+                RepositoriesProvider = RepositoryJobsTests.Provider(repository)
+            });
+
+            RepositoryJobsTests.Run(job);
+
+            Assert.Equal(new[] { 2UL }, uncommitted);
+            Assert.Equal(new[] { "3->1" }, reparented);
+        }
+
         private static IFileVersionInternal Version(ulong number, ulong parent, DateTime taken, FileVersionStatus status, List<string> reparented, List<ulong> uncommitted)
         {
             var specification = new FileVersionSpecification { ParentNumber = parent, Committed = true };
