@@ -13,6 +13,7 @@ namespace Replay.ServiceHost.Implementation.Services
         private readonly object _sync = new object();
         private readonly bool _hasGlobalConfiguration;
         private T _currentConfiguration;
+        private bool _initializationEnabled = true;
 
         /// <param name="hasGlobalConfiguration">Whether the configuration is kept even while it is the default one.</param>
         protected ConfigurableService(IConfigurationService configurationService, string configurationName, bool hasGlobalConfiguration)
@@ -29,9 +30,11 @@ namespace Replay.ServiceHost.Implementation.Services
 
         /// <param name="autoSubscribe">Whether the service follows changes of its stored setting. Every change goes through
         /// <see cref="WriteConfiguration"/>, which also replaces <see cref="CurrentConfiguration"/>, so the flag changes nothing.</param>
-        protected ConfigurableService(IConfigurationService configurationService, string configurationName, bool hasGlobalConfiguration = false, bool autoSubscribe = false)
+        /// <param name="initializationEnabled">Whether <see cref="Initialize"/> applies the stored configuration.</param>
+        protected ConfigurableService(IConfigurationService configurationService, string configurationName, bool hasGlobalConfiguration = false, bool autoSubscribe = false, bool initializationEnabled = true)
             : this(configurationService, configurationName, hasGlobalConfiguration)
         {
+            _initializationEnabled = initializationEnabled;
         }
 
         protected IConfigurationService ConfigurationService { get; private set; }
@@ -66,7 +69,10 @@ namespace Replay.ServiceHost.Implementation.Services
         public override void Initialize()
         {
             base.Initialize();
-            ApplyConfiguration(null, ReadConfiguration());
+            if (_initializationEnabled)
+            {
+                ApplyConfiguration(null, ReadConfiguration());
+            }
         }
 
         /// <summary>

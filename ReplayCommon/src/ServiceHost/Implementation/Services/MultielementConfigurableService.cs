@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
@@ -81,6 +82,46 @@ namespace Replay.ServiceHost.Implementation.Services
             lock (_sync)
             {
                 return ReadEntry(id);
+            }
+        }
+
+        /// <summary>
+        /// Whether an entry of the Id is stored.
+        /// </summary>
+        protected bool ContainsEntry(Guid id)
+        {
+            lock (_sync)
+            {
+                T configuration;
+                return _entriesConfigurationService.TryReadSingleSetting(id.ToString(), out configuration);
+            }
+        }
+
+        /// <summary>
+        /// Holds the entries' lock until disposed, so that several reads and writes of this thread run as one.
+        /// </summary>
+        protected IDisposable WriteLock()
+        {
+            Monitor.Enter(_sync);
+            return new EntriesLock(_sync);
+        }
+
+        private sealed class EntriesLock : IDisposable
+        {
+            private object _sync;
+
+            public EntriesLock(object sync)
+            {
+                _sync = sync;
+            }
+
+            public void Dispose()
+            {
+                var sync = Interlocked.Exchange(ref _sync, null);
+                if (sync != null)
+                {
+                    Monitor.Exit(sync);
+                }
             }
         }
 
