@@ -49,8 +49,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.ApplicationSupport.IRemoteVolumeMetadataService), typeof(Replay.Core.Implementation.ApplicationSupport.RemoteVolumeMetadataService));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
             // P1: the status summary and dashboards (Core home, system info, events, failed services, per-machine dashboard).
-            // To become host.AddService once IEventsService, IRepositoriesProvider, ILocalMountService, ILatestEventsBuffer,
-            // ITransferQueueService and IRepositoriesMaintenanceManager are registered.
+            // To become host.AddService once ITransferQueueService is registered (P6's TransferQueueService waits on ILicenseService,
+            // IQueueEntryPromoter and IExchangeService); its other parameters are.
             container.RegisterType(typeof(Replay.Core.Contracts.StatusSummary.IStatusSummaryService), typeof(Replay.Core.Implementation.StatusSummary.StatusSummaryService));
             // P1: the call-home settings embedded in exported virtual machines, and the answer to their calls.
             container.RegisterType(typeof(Replay.Agent.Contracts.CoreCallback.ICoreCallbackServiceConfigurationFactory), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackServiceConfigurationFactory));
@@ -74,6 +74,8 @@ namespace Replay.Core.Service
             // P1: connecting to and pairing with an agent (and repairing the pairing), with P11's reader of the agent service's state it uses.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsConnectionHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.PushInstall.IAgentServiceStateSelector), typeof(Replay.Core.Implementation.PushInstall.AgentServiceStateSelector));
+            // P1: ReplicatedAgentsService (replicated machines: failover, failback) waits on IVolumeImageReplicationSessionManager (P7's
+            // VolumeImageReplicationSessionManager is out of the build); CoreCallbackService, registered below, on IReplicatedAgentsService.
             // P1: the agents service (one instance for IAgentsService and IAgentsServiceImplementation): loads the stored machines
             // into the agents storage at the start; adds, repairs, renames, re-tags, removes machines; their connection settings
             // and VSS writers. And the cluster agents service (protect a cluster and its nodes, convert a node, remove them).
