@@ -207,17 +207,14 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Writer.IDataBlockCacheFactory), typeof(Implementation.Backup.DataBlockCacheFactory));
             container.RegisterType(typeof(Implementation.Transfer.IConfigReadingHelperFactory), typeof(Implementation.Transfer.ConfigReadingHelperFactory));
             container.RegisterType(typeof(Implementation.Rollback.IRemountDatabasesService), typeof(Implementation.Rollback.RemountDatabasesService));
-            // P6: the rollback service (restores of recovery points to machines and recovery consoles); to become
-            // host.AddService once IBackgroundJobService (P2) and IAgentClientFactory (P1) are registered.
-            container.RegisterType(typeof(Contracts.Rollback.IRollbackService), typeof(Implementation.Rollback.RollbackService));
+            // P6: the rollback service (restores of recovery points to machines and recovery consoles).
+            host.AddService(typeof(Implementation.Rollback.RollbackService));
             // P6: the transfer queue's helpers (promotion of a queued transfer, request conversion, event details) and
             // the scheduled transfers' request factory.
             container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.IPromotingStateMachine), typeof(Implementation.Transfer.Queuing.Implementation.PromotingStateMachine));
             container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.ITransferRequestConverter), typeof(Implementation.Transfer.Queuing.Implementation.TransferRequestConverter));
             container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.ITransferRequestEventDetailInfoSelector), typeof(Implementation.Transfer.Queuing.Implementation.TransferRequestEventDetailInfoSelector));
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.ITransferRequestsFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.TransferRequestsFactory));
-            // P6: the transfer scheduler and the transfers communicator; to become host.AddService once ITransferQueueService,
-            // ITransferRequester (waiting on the job classes the queue names) and IApplicationScheduler are registered.
             // P6: what the volume transfers use: the agent's transfer client of a machine (Hyper-V VM and cluster clients
             // included), the requests of a volume's blocks, the connections to the agents' block data ports and their
             // readers, and the checks of a transfer request.
@@ -227,6 +224,13 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Transfer.IVolumeDataReaderStreamFactory), typeof(Implementation.Transfer.VolumeDataReaderStreamFactory));
             container.RegisterType(typeof(Implementation.Transfer.IVolumeDataReaderService), typeof(Implementation.Transfer.VolumeDataReaderService));
             container.RegisterType(typeof(Implementation.Transfer.Validation.Contracts.ITransferRequestValidatorFactory), typeof(Implementation.Transfer.Validation.Implementation.TransferRequestValidatorFactory));
+            // P6: the transfer queue's promoter, the plans of the protection schedules, the agenda of next snapshots and the
+            // requester of transfers. The transfer queue (LimitedTransferQueueService) becomes host.AddService once ILicenseService
+            // (P11) and IExchangeService (P10) are registered; then the transfer scheduler and the transfers communicator with it.
+            container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.IQueueEntryPromoter), typeof(Implementation.Transfer.Queuing.Implementation.QueueEntryPromoter));
+            container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.IPlansFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.PlansFactory));
+            container.RegisterSingleton(typeof(Implementation.Transfer.Scheduling.AgentsSnapshotsAgendaStorage));
+            container.RegisterType(typeof(Contracts.Transfer.ITransferRequester), typeof(Implementation.Transfer.TransferRequester));
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.ITransferScheduler), typeof(Implementation.Transfer.Scheduling.TransferScheduler));
             container.RegisterType(typeof(Contracts.Transfer.ITransfersCommunicator), typeof(Implementation.Transfer.TransfersCommunicator));
             // P6: the transfer schedule templates (kept in the configuration), the archive helpers (folder layouts of local,
@@ -239,10 +243,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Reader.IFileReaderFactory), typeof(Implementation.Backup.Reader.FileReaderFactory));
             container.RegisterType(typeof(Implementation.Backup.Writer.IBackupSegmentWriterFactory), typeof(Implementation.Backup.Writer.BackupSegmentWriterFactory));
             container.RegisterType(typeof(Implementation.Backup.Reader.IBackupSegmentReaderFactory), typeof(Implementation.Backup.Reader.BackupSegmentReaderFactory));
-            // P6: the archive service (with the edition's archive limits) and the scheduled archives; to become host.AddService
-            // once IBackgroundJobService, IRecoveryPointsProvider, IRepositoriesProvider, IEncryptionKeyService,
-            // IVersionLimitationManager (archive service) are registered.
-            container.RegisterType(typeof(Contracts.Backup.IBackupService), typeof(Implementation.Backup.LimitedBackupService));
+            // P6: the archive service (archives, imports, checks of archives, with the edition's archive limits).
+            host.AddService(typeof(Implementation.Backup.LimitedBackupService));
             // P6: the scheduled archives and imports; to become host.AddService once started services get their [ExternalDependency]
             // properties set (it reads IAgentsServiceEventsProvider from one in Initialize).
             container.RegisterType(typeof(Contracts.Backup.IScheduledBackupService), typeof(Implementation.Backup.ScheduledBackupService));
