@@ -209,6 +209,11 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Rollback.IRemountDatabasesService), typeof(Implementation.Rollback.RemountDatabasesService));
             // P6: the rollback service (restores of recovery points to machines and recovery consoles).
             host.AddService(typeof(Implementation.Rollback.RollbackService));
+            // P6: what the restore jobs use: the volume/disk mapping and checks of a restore, the changed-blocks restore
+            // of a volume, and the databases to dismount and remount around it.
+            container.RegisterType(typeof(Implementation.Rollback.IRollbackJobHelper), typeof(Implementation.Rollback.RollbackJobHelper));
+            container.RegisterType(typeof(Implementation.Rollback.IDeltaRollbackHelper), typeof(Implementation.Rollback.DeltaRollbackHelper));
+            container.RegisterType(typeof(Implementation.Rollback.IRemountDatabasesBuilder), typeof(Implementation.Rollback.RemountDatabasesBuilder));
             // P6: the transfer queue's helpers (promotion of a queued transfer, request conversion, event details) and
             // the scheduled transfers' request factory.
             container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.IPromotingStateMachine), typeof(Implementation.Transfer.Queuing.Implementation.PromotingStateMachine));
@@ -243,6 +248,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Reader.IFileReaderFactory), typeof(Implementation.Backup.Reader.FileReaderFactory));
             container.RegisterType(typeof(Implementation.Backup.Writer.IBackupSegmentWriterFactory), typeof(Implementation.Backup.Writer.BackupSegmentWriterFactory));
             container.RegisterType(typeof(Implementation.Backup.Reader.IBackupSegmentReaderFactory), typeof(Implementation.Backup.Reader.BackupSegmentReaderFactory));
+            // P6: what the archive jobs use: the manifest of an archive, the checks of an archive.
+            container.RegisterType(typeof(Implementation.Backup.Jobs.IBackupManifestGeneratorFactory), typeof(Implementation.Backup.Jobs.BackupManifestGeneratorFactory));
+            container.RegisterType(typeof(Implementation.Backup.Checks.ICheckBackupJobHelper), typeof(Implementation.Backup.Checks.CheckBackupJobHelper));
             // P6: the archive service (archives, imports, checks of archives, with the edition's archive limits).
             host.AddService(typeof(Implementation.Backup.LimitedBackupService));
             // P6: the scheduled archives and imports; to become host.AddService once started services get their [ExternalDependency]
