@@ -282,10 +282,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.ISpeedLimitStreamFactory), typeof(Implementation.Replication.VolumeImage.SpeedLimitStreamFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
-            // CoreBackupRestoreService itself starts once the metadata cache adapter, repositories provider, repository
-            // configuration writer and event generator are registered.
             container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
             container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));
+            host.AddService(typeof(Implementation.CoreConfigurationBackupRestore.CoreBackupRestoreService));
+            // P7: cloud accounts (add, browse, upload/download, delete items, EC2 lookups) and replication to the vendor cloud.
+            host.AddService(typeof(Implementation.Cloud.CloudService));
+            host.AddService(typeof(Implementation.Replication.Cloud.CloudReplicationService));
+            // P7: seed drives, the synchronizers of paired Cores, and replication itself (within the edition's limits).
+            host.AddService(typeof(Implementation.Replication.SeedDrive.SeedDriveService));
+            container.RegisterType(typeof(Implementation.Replication.IReplicationSynchronizerFactory), typeof(Implementation.Replication.ReplicationSynchronizerFactory));
+            host.AddService(typeof(Implementation.Replication.LimitedReplicationService));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
