@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Concurrent.Partitioners;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;

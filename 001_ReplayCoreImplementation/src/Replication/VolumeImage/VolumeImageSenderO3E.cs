@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using Partitioners = System.Collections.Concurrent.Partitioners;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
@@ -19,6 +20,7 @@ using Replay.Common.O3E.Phantom.Implementation;
 using Replay.Core.Contracts.Buffers;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Replication.VolumeImage;
+using Replay.Core.Implementation.O3E;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.ImplementationDependent.O3E.Phantom;
 using Replay.Core.Implementation.O3E.Phantom;

@@ -17,5 +17,11 @@ namespace Replay.Core.Contracts.Events.EventDefinitions.ManagementCertificateEve
 
         [DataMember]
         public string SubscriptionName { get; set; }
+
+        /// <summary>
+        /// Why the certificate was not loaded (set only on a skipped load).
+        /// </summary>
+        [DataMember]
+        public string SkipReason { get; set; }
     }
 }
