@@ -255,7 +255,7 @@ namespace Replay.Core.Implementation.Cloud
 
                 // check creds already exists
                 var existingAccount = config.Accounts.FirstOrDefault(a => a.CloudType == account.CloudType
-                                                                          && ReferenceEquals(a.Credentials, account.Credentials)
+                                                                          && Equals(a.Credentials, account.Credentials)
                                                                           && ReferenceEquals(a.AccountMetadata, account.AccountMetadata));
 
                 if (existingAccount != null)
