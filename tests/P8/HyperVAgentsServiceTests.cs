@@ -11,6 +11,7 @@ using Replay.Common.WhiteLabeling;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Events.EventDefinitions.Protection.Machines;
+using Replay.Core.Contracts.HyperV.Agents;
 using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.HyperV;
 using Replay.ServiceHost.Implementation.Configuration;
@@ -65,6 +66,36 @@ namespace Replay.Core.Tests.P8
             Assert.DoesNotContain("Delete", protectedMachine.Calls);
             Assert.NotNull(response.Error);
             Assert.Equal(typeof(SmbServerAgentRemovingFromProtectionFailedEvent), raisedEvent);
+        }
+
+        [Fact]
+        public void ClusterWithANodeThatIsNotUpIsNotAddedAndItsNewAgentsAreRemovedKeepingRecoveryPoints()
+        {
+            object[] clusterDeleteArguments = null;
+            var clusterAgent = new Fake<IHyperVClusterAgent>().On("Delete", args => { clusterDeleteArguments = args; return null; });
+            var serverAgent = new Fake<IHyperVServerAgent>().Returns("get_ClusterAgent", clusterAgent.Object);
+            var service = new HyperVAgentsService(null, null, null, null, null, null, null, null);
+            var nodes = new[] { new ClusterNode { Name = "node1", State = ClusterNodeState.Down } };
+
+            Assert.Throws<InvalidOperationException>(() => service.CreateAgentsForClusterNodes(serverAgent.Object, new AddAgentRequest(), nodes));
+
+            Assert.Equal(new object[] { false, false }, clusterDeleteArguments);
+        }
+
+        [Fact]
+        public void StandaloneHostThatRunsClusterMachinesStaysWhenItsNodesCanNotBeAdded()
+        {
+            var machine = new Fake<IHyperVVirtualMachineAgent>().Returns("get_ResourceType", VirtualMachineResourceType.ClusterVirtualMachine);
+            var hostWithClusterMachines = new Fake<IHyperVServerAgent>().Returns("get_VirtualMachineAgents", new[] { machine.Object });
+            var emptyHost = new Fake<IHyperVServerAgent>().Returns("get_VirtualMachineAgents", new IHyperVVirtualMachineAgent[0]);
+            var service = new HyperVAgentsService(null, null, null, null, null, null, null, null);
+            var nodes = new[] { new ClusterNode { Name = "node1", State = ClusterNodeState.Paused } };
+
+            Assert.Throws<InvalidOperationException>(() => service.CreateAgentsForClusterNodes(hostWithClusterMachines.Object, new AddAgentRequest(), nodes));
+            Assert.Throws<InvalidOperationException>(() => service.CreateAgentsForClusterNodes(emptyHost.Object, new AddAgentRequest(), nodes));
+
+            Assert.DoesNotContain("Delete", hostWithClusterMachines.Calls);
+            Assert.Contains("Delete", emptyHost.Calls);
         }
 
         private static Fake<IProtectedAgent> Agent(MachineFlags flags)
