@@ -496,25 +496,23 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Contracts.Sql.ISqlInstancesInteractor), typeof(Common.Implementation.Sql.SqlInstancesInteractor));
             container.RegisterType(typeof(Common.Contracts.Sql.IDatabaseAttachabilityCheckHelperFactory), typeof(Common.Implementation.Sql.DatabaseAttachabilityCheckHelperFactory));
             // P10: the SQL service (attachability on demand and nightly, credentials, the Core's SQL instances), limited by the licence.
-            // To become host.AddService once INightlyJobsService, IBackgroundJobService, IRecoveryPointsProvider,
-            // ICompleteRecoveryPointsSelector, IEventGenerator, IAgentsProvider, IRepositoriesMaintenanceManager and IVersionLimitationManager are registered.
-            container.RegisterType(typeof(Contracts.Sql.ISqlService), typeof(Implementation.Sql.LimitedSqlService));
-            // P10: the Exchange checksum and mountability check queues. To become host.AddService once IBackgroundJobService,
-            // IRecoveryPointsProvider and IEventGenerator are registered.
-            container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueService), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueService));
-            container.RegisterType(typeof(Contracts.Exchange.MountabilityChecks.IMountabilityCheckQueueService), typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueService));
-            // P10: the Oracle integrity check (dbv) queue (to become host.AddService with the Exchange queues, once IRecoveryPointsProvider is registered)
-            // and the archive log truncation queue.
-            container.RegisterType(typeof(Contracts.Oracle.IntegrityCheck.IOracleIntegrityCheckQueueService), typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueService));
+            host.AddService(typeof(Implementation.Sql.LimitedSqlService));
+            // P10: the Exchange checksum and mountability check queues.
+            host.AddService(typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueService));
+            host.AddService(typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueService));
+            // P10: the Oracle integrity check (dbv) and archive log truncation queues.
+            host.AddService(typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueService));
             host.AddService(typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueService));
             // P10: the mailbox restore's checks of Exchange database paths and its settings (restore server timeouts, binaries).
             container.RegisterType(typeof(global::MailboxRestore.Contracts.Exchange.IDatabaseFactory), typeof(global::MailboxRestore.Implementation.Exchange.DatabaseFactory));
             container.RegisterType(typeof(global::MailboxRestore.Contracts.Settings.IMrSettings), typeof(global::MailboxRestore.Implementation.Settings.MrSettings));
-            // P10: to become host.AddService once their parameters are registered: Implementation.Exchange.ExchangeService (IAgentsProvider,
-            // IRecoveryPointsProvider, IBackgroundJobService via the check queues, IRemoteCoresProvider, IBackgroundJobsProvider), Implementation.Oracle.OracleService
-            // (IBackgroundJobService, IAgentsProvider, IAgentsService, ICompleteRecoveryPointsSelector, IRepositoriesMaintenanceManager, IRecoveryPointsProvider),
-            // Implementation.MailboxRestore.MailboxRestoreService (IRecoveryPointsProvider; and IDatabaseMountService -> DatabaseChecks.CheckJobHelperFactory
-            // needs ILocalMountFactory, P5's Mounts.LocalMountFactory).
+            // P10: the Exchange service (per-agent settings, nightly checksum check, DLL download/upload) and the Oracle service
+            // (integrity checks, log truncation, ARCHIVELOG mode, remount, settings).
+            host.AddService(typeof(Implementation.Exchange.ExchangeService));
+            host.AddService(typeof(Implementation.Oracle.OracleService));
+            // P10: to become host.AddService once their parameters are registered: Implementation.MailboxRestore.MailboxRestoreService
+            // (IDatabaseMountService -> DatabaseChecks.CheckJobHelperFactory needs ILocalMountFactory, P5's Mounts.LocalMountFactory) and
+            // Implementation.LogTruncation.LogTruncationService (ITransferRequester, P6).
         }
     }
 }
