@@ -48,7 +48,16 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Merging
             if (HasBaseFileVersionToMerge)
             {
                 // The base index could not be cloned (it still depends on other images): its entries are copied in first.
-                CopyBaseEntries(builder);
+                try
+                {
+                    CopyBaseEntries(builder);
+                }
+                catch
+                {
+                    // The uncommitted version is dropped with its builder.
+                    builder.Dispose();
+                    throw;
+                }
             }
 
             return builder;
