@@ -15,7 +15,6 @@ using Replay.Agent.Contracts.CoreCallback;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Contracts.CoreCallback;
 using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Metadata.Cache;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Storage.Quota;
 using Replay.Common.Contracts.Metadata.System;
@@ -33,7 +32,6 @@ using Replay.Common.Contracts.Win32Api;
 using Replay.Common.Implementation.Security;
 using Replay.Common.Implementation.Utilities;
 using Replay.Common.Implementation.Virtualization;
-using Replay.Common.Implementation.Virtualization.Extensions;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Cloud;
 using Replay.Core.Contracts.CoreCallback;
@@ -41,11 +39,8 @@ using Replay.Core.Contracts.Export;
 using Replay.Core.Contracts.Metadata;
 using Replay.Core.Contracts.Metadata.Cache;
 using Replay.Core.Contracts.Mounts;
-using Replay.Core.Contracts.Recovery;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.VSphere;
-using Replay.Core.Implementation.Export.SourceStrategies;
-using Replay.Core.Implementation.MachineState;
 using Replay.Core.Implementation.Mounts;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
@@ -977,6 +972,32 @@ namespace Replay.Core.Implementation.Export
                 _logger.TraceException(ex, "Error getting volume custom metadata for volume '{0}'", volumeMetadata.DisplayName);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// An agentless image comes from a virtual machine whose Windows already boots from the disks its
+        /// hypervisor gave it; it needs the virtual SCSI driver only where the target boots it from SCSI
+        /// (the targets without IDE, and VirtualBox for the systems that take SCSI there).
+        /// </summary>
+        private void InstallVirtualScsiDriverForAgentlessIfNeeded(IVolumeImage volumeImage, string mountPoint, string windowsPath, bool is64BitOs)
+        {
+            bool isIdeSupported = VirtualMachineLocation is IHyperVVirtualMachineLocation || VirtualMachineLocation is VirtualBoxVirtualMachineLocation;
+            var isScsiRequired = VirtualMachineLocation is VirtualBoxVirtualMachineLocation && (
+                VirtualMachineParameters.OperatingSystemFamily == OperatingSystemFamily.Windows2003SbsOrServer ||
+                VirtualMachineParameters.OperatingSystemFamily == OperatingSystemFamily.Windows2003RConServer ||
+                VirtualMachineParameters.OperatingSystemFamily == OperatingSystemFamily.Windows2008);
+
+            if (isIdeSupported && !isScsiRequired)
+            {
+                _logger.Debug("Agentless volume '{0}' boots from IDE in location '{1}'; no storage driver installed", volumeImage.DisplayName, VirtualMachineLocation);
+                return;
+            }
+
+            _postprocessor.InstallVirtualScsiDriver(mountPoint, windowsPath, VirtualMachineParameters.OperatingSystemFamily, is64BitOs, VirtualMachineParameters.BusType);
+
+            _logger.Debug(
+                "Installed virtual SCSI driver for agentless VM in location '{0}' with operating system family '{1}', architecture '{2}'",
+                VirtualMachineLocation, VirtualMachineParameters.OperatingSystemFamily, VirtualMachineParameters.OperatingSystemArchitecture);
         }
     }
 }

@@ -21,6 +21,11 @@ namespace Replay.ServiceHost.Contracts.Configuration
 
         T ReadSingleSettingOrDefault<T>(string name);
 
+        /// <summary>
+        /// Reads a setting; where it is missing, the value that the given function makes.
+        /// </summary>
+        T ReadSingleSettingOrDefault<T>(string name, System.Func<T> defaultValueFactory);
+
         void WriteSingleSetting<T>(string name, T value);
 
         void DeleteSingleSetting(string name);

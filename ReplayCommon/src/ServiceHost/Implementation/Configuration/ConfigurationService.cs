@@ -65,6 +65,12 @@ namespace Replay.ServiceHost.Implementation.Configuration
             return TryReadSingleSetting(name, out value) ? value : default(T);
         }
 
+        public T ReadSingleSettingOrDefault<T>(string name, Func<T> defaultValueFactory)
+        {
+            T value;
+            return TryReadSingleSetting(name, out value) ? value : defaultValueFactory();
+        }
+
         public void WriteSingleSetting<T>(string name, T value)
         {
             lock (Sync)
