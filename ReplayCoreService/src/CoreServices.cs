@@ -299,6 +299,13 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.CoreConfigurationBackupRestore.CoreBackupRestoreService));
             // P7: cloud accounts (add, browse, upload/download, delete items, EC2 lookups) and replication to the vendor cloud.
             host.AddService(typeof(Implementation.Cloud.CloudService));
+            // P7: Azure classic subscriptions: the Service Management clients and the stored management certificates.
+            container.RegisterType(typeof(Contracts.Cloud.Deployment.Azure.IWindowsAzureWrapperFactory), typeof(Implementation.Cloud.Deployment.Azure.WindowsAzureWrapperFactory));
+            host.AddService(typeof(Implementation.Cloud.Deployment.Azure.ManagementCertificatesStorageService));
+            // P7: the checks of a deployment of an exported machine to Azure.
+            container.RegisterType(typeof(Implementation.Cloud.Deployment.Azure.IWindowsAzureVirtualMachineDeploymentRequestValidatorFactory), typeof(Implementation.Cloud.Deployment.Azure.WindowsAzureVirtualMachineDeploymentRequestValidatorFactory));
+            container.RegisterType(typeof(Implementation.Cloud.Deployment.ICloudVirtualMachineDeploymentValidatorStorage), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentValidatorStorage));
+            container.RegisterType(typeof(Implementation.Cloud.ICloudVirtualMachineDeploymentValidationHelper), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentValidationHelper));
             host.AddService(typeof(Implementation.Replication.Cloud.CloudReplicationService));
             // P7: seed drives, the synchronizers of paired Cores, and replication itself (within the edition's limits).
             host.AddService(typeof(Implementation.Replication.SeedDrive.SeedDriveService));

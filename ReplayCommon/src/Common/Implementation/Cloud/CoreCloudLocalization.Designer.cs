@@ -274,5 +274,47 @@ namespace Replay.Common.Implementation.Cloud {
                 return ResourceManager.GetString("WindowsAzureGuestMachineNotSupportedArchitecture", resourceCulture);
             }
         }
+
+        public static string AzureVirtualMachineNameIsNotSpecified {
+            get {
+                return ResourceManager.GetString("AzureVirtualMachineNameIsNotSpecified", resourceCulture);
+            }
+        }
+
+        public static string AzureStorageAccountIsNotInSubscription {
+            get {
+                return ResourceManager.GetString("AzureStorageAccountIsNotInSubscription", resourceCulture);
+            }
+        }
+
+        public static string AzureCloudAccountIsNotWindowsAzure {
+            get {
+                return ResourceManager.GetString("AzureCloudAccountIsNotWindowsAzure", resourceCulture);
+            }
+        }
+
+        public static string AzureCloudServiceNotFound {
+            get {
+                return ResourceManager.GetString("AzureCloudServiceNotFound", resourceCulture);
+            }
+        }
+
+        public static string AzureCloudServiceInOtherRegion {
+            get {
+                return ResourceManager.GetString("AzureCloudServiceInOtherRegion", resourceCulture);
+            }
+        }
+
+        public static string AzureTargetLocationIsNotEmpty {
+            get {
+                return ResourceManager.GetString("AzureTargetLocationIsNotEmpty", resourceCulture);
+            }
+        }
+
+        public static string AzureNoRoleSizeAvailable {
+            get {
+                return ResourceManager.GetString("AzureNoRoleSizeAvailable", resourceCulture);
+            }
+        }
     }
 }
