@@ -442,10 +442,9 @@ namespace Replay.Core.Service
             // P8: the machine an export to Azure left in its container (found again, removed).
             container.RegisterType(typeof(Common.Contracts.Virtualization.Azure.IWindowsAzureVirtualMachineFactory), typeof(Common.Implementation.Cloud.WindowsAzure.WindowsAzureVirtualMachineFactory));
             container.RegisterType(typeof(Implementation.Export.IAzureExportVirtualMachineResultsHelper), typeof(Implementation.Export.AzureExportVirtualMachineResultsHelper));
-            // P8: to become host.AddService once their parameters are registered (16:35): Implementation.Export.ExportQueueService
-            // (P7's ICloudVirtualMachineDeploymentValidationHelper and IManagementCertificatesStorageService), then
-            // Implementation.Export.LimitedExportSchedulerService (IExportQueueService, P5's ILocalMountService, P7's
-            // IManagementCertificatesStorageService; IExportValidationHelper needs P7's ICloudService).
+            // P8: the export queue (one-time exports, Azure deploys) and the virtual standby scheduler that fills it.
+            host.AddService(typeof(Implementation.Export.ExportQueueService));
+            host.AddService(typeof(Implementation.Export.LimitedExportSchedulerService));
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
