@@ -77,8 +77,10 @@ namespace Replay.Core.Tests.P8
             var service = new HyperVAgentsService(null, null, null, null, null, null, null, null);
             var nodes = new[] { new ClusterNode { Name = "node1", State = ClusterNodeState.Down } };
 
-            Assert.Throws<InvalidOperationException>(() => service.CreateAgentsForClusterNodes(serverAgent.Object, new AddAgentRequest(), nodes));
+            var error = Assert.Throws<InvalidOperationException>(() => service.CreateAgentsForClusterNodes(serverAgent.Object, new AddAgentRequest(), nodes));
 
+            Assert.Contains("Down", error.Message);
+            Assert.Contains("node1", error.Message);
             Assert.Equal(new object[] { false, false }, clusterDeleteArguments);
         }
 
