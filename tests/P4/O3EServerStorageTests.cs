@@ -89,6 +89,8 @@ namespace Replay.Core.Tests.P4
 
             public O3EServerVersionInfo VersionInfo => null;
 
+            public bool ValidateAndFixSessionIfNeeded() => true;
+
             public void UpdateConfiguration()
             {
             }

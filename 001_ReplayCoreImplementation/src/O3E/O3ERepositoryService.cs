@@ -36,6 +36,8 @@ using Replay.Core.Implementation.O3E.ServerManagement;
 using Replay.Core.Implementation.BackgroundJobs.EventsGeneration;
 using Replay.Core.Implementation.Repositories;
 using Replay.Core.Implementation.Repositories.Jobs;
+using Replay.Core.Contracts.Repositories.O3E.Phantom;
+using O3ELocalization = Replay.Core.Implementation.O3E.Phantom.O3ELocalization;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 using Replay.ServiceHost.Contracts.Configuration;

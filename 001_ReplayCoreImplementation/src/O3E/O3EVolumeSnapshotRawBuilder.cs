@@ -109,16 +109,21 @@ namespace Replay.Core.Implementation.O3E
                     {
                         // With no data buffer the start address is zero, so a caller passing null
                         // data must also pass zero records or the write reads from address zero.
+                        // The managed arrays stay pinned while the records are written from them.
+                        IBuffer pinnedData = data == null ? null : data.Pin(false);
+                        IBuffer pinnedMeta = meta == null ? null : meta.Pin(false);
                         IntPtr newBlockAddress = data == null
                                                      ? IntPtr.Zero
-                                                     : IntPtr.Add(data.Block.Buffer, (int)data.StartingOffset);
+                                                     : pinnedData.Ptr;
                         // The lengths pointer starts at the metadata's starting offset scaled by
                         // the lookup entry size; with null metadata every record is taken to be
                         // exactly one block.
                         IntPtr newLengthsAddress = meta == null
                                                        ? IntPtr.Zero
-                                                       : IntPtr.Add(meta.Block.Buffer, (int)meta.StartingOffset * (int)O3EConstants.RecordLookupEntrySize);
+                                                       : pinnedMeta.Ptr;
 
+                        using (pinnedData)
+                        using (pinnedMeta)
                         using (DiagnosticsMessageProcessor.SendCustomMessage("Writing '{0}' records", recordCount))
                         {
                             for (uint i = 0; i < recordCount; i++)

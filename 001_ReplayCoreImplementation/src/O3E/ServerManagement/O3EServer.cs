@@ -178,6 +178,16 @@ namespace Replay.Core.Implementation.O3E.ServerManagement
 			}
 		}
 
+		public bool ValidateAndFixSessionIfNeeded()
+		{
+			// A lost session is opened again; the server can be used when a session is open.
+			if (Session == null)
+			{
+				InitializeSession();
+			}
+			return Session != null;
+		}
+
 		public void InitializeSession()
 		{
 			// Repeated calls are no-ops while a session is open.

@@ -132,6 +132,12 @@ namespace Replay.Core.Implementation.O3E.ServerManagement
             }
         }
 
+        public void CreateServer(O3EServerConfiguration configuration, bool withPausedObservation)
+        {
+            // Observation starts when the server is added; there is nothing to pause here.
+            CreateServer(configuration);
+        }
+
         public void CreateServer(O3EServerConfiguration configuration)
         {
             if (!IsConfigurationValid(configuration))

@@ -56,6 +56,13 @@ namespace Replay.Core.Contracts.O3E
         [EnumMember]
         Passphrase,
         [EnumMember]
-        LicenseAndPassphrase
+        LicenseAndPassphrase,
+
+        // The names the repository service uses for the same values.
+        Licensing = License,
+
+        SecurityKey = Passphrase,
+
+        SecurityKeyAndLicensing = LicenseAndPassphrase
     }
 }

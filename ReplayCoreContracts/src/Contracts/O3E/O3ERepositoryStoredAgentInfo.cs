@@ -59,7 +59,7 @@ namespace Replay.Core.Contracts.O3E
         public AgentType AgentType { get; set; }
 
         [DataMember(Order = 4)]
-        public string HostUri { get; set; }
+        public Uri HostUri { get; set; }
 
         [DataMember(Order = 5)]
         public ulong RecoveryPoints { get; set; }

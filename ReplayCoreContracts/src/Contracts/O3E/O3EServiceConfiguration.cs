@@ -52,5 +52,9 @@ namespace Replay.Core.Contracts.O3E
         // Settings of the service that keeps the O3E repositories of the Core.
         [DataMember]
         public bool IsEnabled { get; set; }
+
+        // How long to wait for the O3E service to start after it was (re)started.
+        [DataMember]
+        public ushort WaitServiceToStartTimeoutMinutes { get; set; }
     }
 }

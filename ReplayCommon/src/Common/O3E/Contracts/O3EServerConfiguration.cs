@@ -61,5 +61,9 @@ namespace Replay.Common.O3E.Contracts
         {
             get { return new O3ECredentials { Host = HostName, OstPort = OstPort, User = O3EUserName, Password = O3EPassword }; }
         }
+
+        // The name the server's host reports for itself (HostName may be an address).
+        [DataMember(Order = 10)]
+        public string MachineHostName { get; set; }
     }
 }

@@ -50,7 +50,7 @@ using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E.Phantom
 {
-    public interface IO3EVolumeSnapshotRegistry
+    public interface IO3EVolumeSnapshotRegistry : IDisposable
     {
         // The snapshots of one repository, by agent, volume and epoch, and the repository-wide files beside them.
         O3ERepositoryId RepositoryId { get; }

@@ -69,5 +69,16 @@ namespace Replay.Core.Contracts.O3E.Phantom
 
         [DataMember]
         public int MaxConcurrentOperations { get; set; }
+
+        // A frozen repository takes no new recovery points.
+        [DataMember]
+        public bool IsFrozen { get; set; }
+
+        [DataMember]
+        public RepositoryCheckState RepositoryCheckState { get; set; }
+
+        // Whether the snapshots may be loaded from the local metadata cache instead of the repository.
+        [DataMember]
+        public bool CanLoadSnapshotsFromFastCache { get; set; }
     }
 }

@@ -60,5 +60,8 @@ namespace Replay.Core.Contracts.O3E.ServerManagement
         void UpdateConfiguration();
         void InitializeSession();
         void CloseSession();
+
+        // Opens the session again when it was lost; returns whether the server can be used.
+        bool ValidateAndFixSessionIfNeeded();
     }
 }

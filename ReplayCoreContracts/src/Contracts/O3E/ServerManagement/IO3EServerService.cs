@@ -64,5 +64,7 @@ namespace Replay.Core.Contracts.O3E.ServerManagement
         O3ENameCollection GetNonemptyStorageGroups(O3EServerConfiguration serverConfiguration);
         O3ENameCollection GetDevices(O3EServerConfiguration serverConfiguration, string storageGroup);
         O3ECredentials GetCredentialsToUse(O3ECredentials passedCredentials);
+
+        void CreateServer(O3EServerConfiguration configuration, bool validateRestrictions);
     }
 }

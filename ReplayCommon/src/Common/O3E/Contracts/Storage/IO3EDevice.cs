@@ -31,7 +31,7 @@ namespace Replay.Common.O3E.Contracts.Storage
         string Name { get; }
         IO3EDirectory RootDirectory { get; }
         IO3EStorageGroup ParentStorageGroup { get; }
-        IO3EDirectory OpenDirectory(string fullPath, bool makeIfNotExist, bool visibleSubdirectoriesOnly);
+        IO3EDirectory OpenDirectory(string fullPath, bool makeIfNotExist = false, bool visibleSubdirectoriesOnly = false);
         bool DirectoryExists(string fullPath);
         bool FileExists(string fullPath);
         void CheckForFreeSpace();

@@ -30,5 +30,7 @@ namespace Replay.Common.O3E.Contracts.Storage
     {
         string Name { get; }
         IEnumerable<string> Devices { get; }
+
+        O3EStorageGroupInfo GetStorageGroupInfo();
     }
 }

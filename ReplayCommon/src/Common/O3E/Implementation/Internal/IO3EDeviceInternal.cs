@@ -35,5 +35,7 @@ namespace Replay.Common.O3E.Implementation.Internal
         void DeleteFile(string fullPath);
         void CreateDirectory(string fullPath);
         O3EDeviceInfo GetDeviceInfo();
+
+        void Rename(string oldFullPath, string newFullPath);
     }
 }

@@ -33,7 +33,7 @@ namespace Replay.Common.O3E.Phantom.Contracts.Storage
         string Name { get; }
         IO3EDirectory RootDirectory { get; }
         IO3EStorageGroup ParentStorageGroup { get; }
-        IO3EDirectory OpenDirectory(string fullPath, bool createIfNotExists, bool readOnly);
+        IO3EDirectory OpenDirectory(string fullPath, bool createIfNotExists = false, bool readOnly = false);
         bool DirectoryExists(string fullPath);
         bool FileExists(string fullPath);
         void CheckForFreeSpace();

@@ -32,5 +32,7 @@ namespace Replay.Common.O3E.Phantom.Contracts.Storage
     {
         string Name { get; }
         IEnumerable<string> Devices { get; }
+
+        O3EStorageGroupInfo GetStorageGroupInfo();
     }
 }

@@ -49,5 +49,30 @@ namespace Replay.Common.O3E.Phantom.Contracts.Storage
 
         [DataMember]
         public string CleanerStatus { get; set; }
+
+        // Compression and dedupe savings together, in percent.
+        [DataMember]
+        public double TotalSavings { get; set; }
+
+        [DataMember]
+        public bool Encryption { get; set; }
+
+        [DataMember]
+        public ulong BytesIngested { get; set; }
+
+        [DataMember]
+        public ulong BytesPostDedupe { get; set; }
+
+        [DataMember]
+        public ulong BytesPostCompression { get; set; }
+
+        [DataMember]
+        public ulong BytesPostEncryption { get; set; }
+
+        [DataMember]
+        public ulong NumberOfFiles { get; set; }
+
+        [DataMember]
+        public ulong NumberOfNodes { get; set; }
     }
 }

@@ -24,7 +24,9 @@ using Replay.Common.O3E.Implementation.Internal.DvmCompatibility;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
-namespace Replay.Common.O3E.Contracts.O3EFileSystem
+using Replay.Common.O3E.Contracts.O3EFileSystem;
+
+namespace Replay.Common.O3E.Implementation.Internal
 {
     public interface INativeO3EFileWrapper : IDisposable
     {
