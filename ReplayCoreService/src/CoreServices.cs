@@ -141,6 +141,9 @@ namespace Replay.Core.Service
             // P4: the storage server objects of the O3E repositories (their service needs the repositories provider and the
             // sessions factory first; it is not started yet).
             container.RegisterType(typeof(Core.Contracts.O3E.ServerManagement.IO3EServerFactory), typeof(Implementation.O3E.ServerManagement.O3EServerFactory));
+            // P4: the snapshot builders of the O3E repositories and the repository objects themselves.
+            container.RegisterType(typeof(Core.Contracts.O3E.VolumeSnapshot.IO3EVolumeSnapshotBuilderFactory), typeof(Implementation.O3E.VolumeSnapshot.O3EVolumeSnapshotBuilderFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.IO3ERepositoryFactory), typeof(Implementation.O3E.O3ERepositoryFactory));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));

@@ -5,6 +5,7 @@ using System.Threading;
 
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Implementation.Buffers;
+using Replay.Common.Containers.Implementation.Collections;
 using Replay.Common.O3E.Contracts;
 using Replay.Common.O3E.Implementation.Internal;
 using Replay.Core.Contracts.O3E;
@@ -87,8 +88,8 @@ namespace Replay.Core.Implementation.O3E.Relocating
         {
             // Both times are set to the same value so the snapshot keeps the time it was given,
             // not the time it was built.
-            Specification.Created  = creationTime;
-            Specification.Modified = creationTime;
+            Specification.Created  = creationTime.UtcDateTime;
+            Specification.Modified = creationTime.UtcDateTime;
         }
 
         protected override IBitmapWriter CreateIndividualBitmapWriter(IBitmap bitmap, uint blockSize)

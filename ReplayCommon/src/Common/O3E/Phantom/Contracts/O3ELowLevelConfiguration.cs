@@ -39,8 +39,8 @@ namespace Replay.Common.O3E.Phantom.Contracts
             EnableArchiveAndReplicationCompression = true;
             EnableMetadataCaching = true;
             ForceCompressionWhenEncryptionIsEnabled = true;
-            MigrationFlushAfterBytes = 1024UL * 1024 * 1024;
-            RelocationFlushAfterBytes = 1024UL * 1024 * 1024;
+            MigrationFlushAfterBytes = 1024L * 1024 * 1024;
+            RelocationFlushAfterBytes = 1024L * 1024 * 1024;
             MigrationWriteThreads = 4;
             RelocationWriteThreads = 4;
             ReadBufferSize = 8U * 1024 * 1024;
@@ -75,7 +75,7 @@ namespace Replay.Common.O3E.Phantom.Contracts
         public bool ForceCompressionWhenEncryptionIsEnabled { get; set; }
 
         [DataMember]
-        public ulong MigrationFlushAfterBytes { get; set; }
+        public long MigrationFlushAfterBytes { get; set; }
 
         [DataMember]
         public string MigrationIndividualBitmapCachePath { get; set; }
@@ -90,7 +90,7 @@ namespace Replay.Common.O3E.Phantom.Contracts
         public uint RecordLookupEntrySize { get; set; }
 
         [DataMember]
-        public ulong RelocationFlushAfterBytes { get; set; }
+        public long RelocationFlushAfterBytes { get; set; }
 
         [DataMember]
         public string RelocationIndividualBitmapCachePath { get; set; }
