@@ -144,6 +144,12 @@ namespace Replay.Core.Service
             // P4: the snapshot builders of the O3E repositories and the repository objects themselves.
             container.RegisterType(typeof(Core.Contracts.O3E.VolumeSnapshot.IO3EVolumeSnapshotBuilderFactory), typeof(Implementation.O3E.VolumeSnapshot.O3EVolumeSnapshotBuilderFactory));
             container.RegisterType(typeof(Core.Contracts.O3E.IO3ERepositoryFactory), typeof(Implementation.O3E.O3ERepositoryFactory));
+            // P4: the storage servers of the O3E repositories: their sessions (stubs/O3EClient stands in for the client
+            // library), their pool, their status observers, and the service that keeps them.
+            container.RegisterType(typeof(Common.O3E.Contracts.Storage.IO3ESessionFactory), typeof(Common.O3E.Implementation.O3ESessionFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.ServerManagement.IO3EServerStorage), typeof(Implementation.O3E.ServerManagement.O3EServerStorage));
+            container.RegisterType(typeof(Implementation.O3E.IO3EServerStatusObserverFactory), typeof(Implementation.O3E.O3EServerStatusObserverFactory));
+            host.AddService(typeof(Implementation.O3E.ServerManagement.O3EServerService));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
