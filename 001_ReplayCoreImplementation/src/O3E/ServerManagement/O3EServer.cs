@@ -183,7 +183,14 @@ namespace Replay.Core.Implementation.O3E.ServerManagement
 			// A lost session is opened again; the server can be used when a session is open.
 			if (Session == null)
 			{
-				InitializeSession();
+				try
+				{
+					InitializeSession();
+				}
+				catch (O3EException exception)
+				{
+					_logger.Warn("Server '{0}' is not accessible: {1}", Configuration.HostName, exception.Message);
+				}
 			}
 			return Session != null;
 		}
