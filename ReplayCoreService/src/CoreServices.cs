@@ -14,6 +14,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.RateCalculation.IRateCalculatorFactory), typeof(Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory));
             container.RegisterType(typeof(Replay.Common.Implementation.Utilities.IOWrappers.IIOFacade), typeof(Replay.Common.Implementation.Utilities.IOWrappers.IOFacade));
             container.RegisterType(typeof(Replay.Common.Contracts.Win32Api.IWin32), typeof(Replay.Common.Implementation.Win32Api.Win32));
+            container.RegisterType(typeof(Replay.Common.Contracts.Utilities.ProcessRunner.IProcessRunnerFactory), typeof(Replay.Common.Implementation.Utilities.ProcessRunner.ProcessRunnerFactory));
             container.RegisterType(typeof(Replay.Core.Contracts.Utilities.IDependencyInjector), typeof(Replay.Core.Implementation.Utilities.DependencyInjector));
             container.RegisterType(typeof(Replay.Core.Implementation.AutoReporting.IAutoReportRegister), typeof(Replay.Core.Implementation.AutoReporting.AutoReportRegister));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.BackgroundJobs.BackgroundJobsOrganizer));
@@ -49,8 +50,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.ApplicationSupport.IRemoteVolumeMetadataService), typeof(Replay.Core.Implementation.ApplicationSupport.RemoteVolumeMetadataService));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
             // P1: the status summary and dashboards (Core home, system info, events, failed services, per-machine dashboard).
-            // To become host.AddService once IEventsService, IRepositoriesProvider, ILocalMountService, ILatestEventsBuffer,
-            // ITransferQueueService and IRepositoriesMaintenanceManager are registered.
+            // To become host.AddService once ITransferQueueService is registered (P6's TransferQueueService waits on ILicenseService,
+            // IQueueEntryPromoter and IExchangeService); its other parameters are.
             container.RegisterType(typeof(Replay.Core.Contracts.StatusSummary.IStatusSummaryService), typeof(Replay.Core.Implementation.StatusSummary.StatusSummaryService));
             // P1: the call-home settings embedded in exported virtual machines, and the answer to their calls.
             container.RegisterType(typeof(Replay.Agent.Contracts.CoreCallback.ICoreCallbackServiceConfigurationFactory), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackServiceConfigurationFactory));
@@ -74,6 +75,8 @@ namespace Replay.Core.Service
             // P1: connecting to and pairing with an agent (and repairing the pairing), with P11's reader of the agent service's state it uses.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsConnectionHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.PushInstall.IAgentServiceStateSelector), typeof(Replay.Core.Implementation.PushInstall.AgentServiceStateSelector));
+            // P1: ReplicatedAgentsService (replicated machines: failover, failback) waits on IVolumeImageReplicationSessionManager (P7's
+            // VolumeImageReplicationSessionManager is out of the build); CoreCallbackService, registered below, on IReplicatedAgentsService.
             // P1: the agents service (one instance for IAgentsService and IAgentsServiceImplementation): loads the stored machines
             // into the agents storage at the start; adds, repairs, renames, re-tags, removes machines; their connection settings
             // and VSS writers. And the cluster agents service (protect a cluster and its nodes, convert a node, remove them).
@@ -216,17 +219,19 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Writer.IDataBlockCacheFactory), typeof(Implementation.Backup.DataBlockCacheFactory));
             container.RegisterType(typeof(Implementation.Transfer.IConfigReadingHelperFactory), typeof(Implementation.Transfer.ConfigReadingHelperFactory));
             container.RegisterType(typeof(Implementation.Rollback.IRemountDatabasesService), typeof(Implementation.Rollback.RemountDatabasesService));
-            // P6: the rollback service (restores of recovery points to machines and recovery consoles); to become
-            // host.AddService once IBackgroundJobService (P2) and IAgentClientFactory (P1) are registered.
-            container.RegisterType(typeof(Contracts.Rollback.IRollbackService), typeof(Implementation.Rollback.RollbackService));
+            // P6: the rollback service (restores of recovery points to machines and recovery consoles).
+            host.AddService(typeof(Implementation.Rollback.RollbackService));
+            // P6: what the restore jobs use: the volume/disk mapping and checks of a restore, the changed-blocks restore
+            // of a volume, and the databases to dismount and remount around it.
+            container.RegisterType(typeof(Implementation.Rollback.IRollbackJobHelper), typeof(Implementation.Rollback.RollbackJobHelper));
+            container.RegisterType(typeof(Implementation.Rollback.IDeltaRollbackHelper), typeof(Implementation.Rollback.DeltaRollbackHelper));
+            container.RegisterType(typeof(Implementation.Rollback.IRemountDatabasesBuilder), typeof(Implementation.Rollback.RemountDatabasesBuilder));
             // P6: the transfer queue's helpers (promotion of a queued transfer, request conversion, event details) and
             // the scheduled transfers' request factory.
             container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.IPromotingStateMachine), typeof(Implementation.Transfer.Queuing.Implementation.PromotingStateMachine));
             container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.ITransferRequestConverter), typeof(Implementation.Transfer.Queuing.Implementation.TransferRequestConverter));
             container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.ITransferRequestEventDetailInfoSelector), typeof(Implementation.Transfer.Queuing.Implementation.TransferRequestEventDetailInfoSelector));
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.ITransferRequestsFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.TransferRequestsFactory));
-            // P6: the transfer scheduler and the transfers communicator; to become host.AddService once ITransferQueueService,
-            // ITransferRequester (waiting on the job classes the queue names) and IApplicationScheduler are registered.
             // P6: what the volume transfers use: the agent's transfer client of a machine (Hyper-V VM and cluster clients
             // included), the requests of a volume's blocks, the connections to the agents' block data ports and their
             // readers, and the checks of a transfer request.
@@ -236,6 +241,13 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Transfer.IVolumeDataReaderStreamFactory), typeof(Implementation.Transfer.VolumeDataReaderStreamFactory));
             container.RegisterType(typeof(Implementation.Transfer.IVolumeDataReaderService), typeof(Implementation.Transfer.VolumeDataReaderService));
             container.RegisterType(typeof(Implementation.Transfer.Validation.Contracts.ITransferRequestValidatorFactory), typeof(Implementation.Transfer.Validation.Implementation.TransferRequestValidatorFactory));
+            // P6: the transfer queue's promoter, the plans of the protection schedules, the agenda of next snapshots and the
+            // requester of transfers. The transfer queue (LimitedTransferQueueService) becomes host.AddService once ILicenseService
+            // (P11) and IExchangeService (P10) are registered; then the transfer scheduler and the transfers communicator with it.
+            container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.IQueueEntryPromoter), typeof(Implementation.Transfer.Queuing.Implementation.QueueEntryPromoter));
+            container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.IPlansFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.PlansFactory));
+            container.RegisterSingleton(typeof(Implementation.Transfer.Scheduling.AgentsSnapshotsAgendaStorage));
+            container.RegisterType(typeof(Contracts.Transfer.ITransferRequester), typeof(Implementation.Transfer.TransferRequester));
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.ITransferScheduler), typeof(Implementation.Transfer.Scheduling.TransferScheduler));
             container.RegisterType(typeof(Contracts.Transfer.ITransfersCommunicator), typeof(Implementation.Transfer.TransfersCommunicator));
             // P6: the transfer schedule templates (kept in the configuration), the archive helpers (folder layouts of local,
@@ -248,13 +260,13 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Reader.IFileReaderFactory), typeof(Implementation.Backup.Reader.FileReaderFactory));
             container.RegisterType(typeof(Implementation.Backup.Writer.IBackupSegmentWriterFactory), typeof(Implementation.Backup.Writer.BackupSegmentWriterFactory));
             container.RegisterType(typeof(Implementation.Backup.Reader.IBackupSegmentReaderFactory), typeof(Implementation.Backup.Reader.BackupSegmentReaderFactory));
-            // P6: the archive service (with the edition's archive limits) and the scheduled archives; to become host.AddService
-            // once IBackgroundJobService, IRecoveryPointsProvider, IRepositoriesProvider, IEncryptionKeyService,
-            // IVersionLimitationManager (archive service) are registered.
-            container.RegisterType(typeof(Contracts.Backup.IBackupService), typeof(Implementation.Backup.LimitedBackupService));
-            // P6: the scheduled archives and imports; to become host.AddService once started services get their [ExternalDependency]
-            // properties set (it reads IAgentsServiceEventsProvider from one in Initialize).
-            container.RegisterType(typeof(Contracts.Backup.IScheduledBackupService), typeof(Implementation.Backup.ScheduledBackupService));
+            // P6: what the archive jobs use: the manifest of an archive, the checks of an archive.
+            container.RegisterType(typeof(Implementation.Backup.Jobs.IBackupManifestGeneratorFactory), typeof(Implementation.Backup.Jobs.BackupManifestGeneratorFactory));
+            container.RegisterType(typeof(Implementation.Backup.Checks.ICheckBackupJobHelper), typeof(Implementation.Backup.Checks.CheckBackupJobHelper));
+            // P6: the archive service (archives, imports, checks of archives, with the edition's archive limits).
+            host.AddService(typeof(Implementation.Backup.LimitedBackupService));
+            // P6: the scheduled archives and imports (the start sets its [ExternalDependency] properties before it initializes).
+            host.AddService(typeof(Implementation.Backup.ScheduledBackupService));
 
             // P7: replication and cloud
             container.RegisterType(typeof(Common.Contracts.Settings.IApplicationConfigService), typeof(Common.Implementation.Settings.ApplicationConfigService));
@@ -291,10 +303,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.ISpeedLimitStreamFactory), typeof(Implementation.Replication.VolumeImage.SpeedLimitStreamFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
-            // CoreBackupRestoreService itself starts once the metadata cache adapter, repositories provider, repository
-            // configuration writer and event generator are registered.
             container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
             container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));
+            host.AddService(typeof(Implementation.CoreConfigurationBackupRestore.CoreBackupRestoreService));
+            // P7: cloud accounts (add, browse, upload/download, delete items, EC2 lookups) and replication to the vendor cloud.
+            host.AddService(typeof(Implementation.Cloud.CloudService));
+            host.AddService(typeof(Implementation.Replication.Cloud.CloudReplicationService));
+            // P7: seed drives, the synchronizers of paired Cores, and replication itself (within the edition's limits).
+            host.AddService(typeof(Implementation.Replication.SeedDrive.SeedDriveService));
+            container.RegisterType(typeof(Implementation.Replication.IReplicationSynchronizerFactory), typeof(Implementation.Replication.ReplicationSynchronizerFactory));
+            host.AddService(typeof(Implementation.Replication.LimitedReplicationService));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
@@ -505,25 +523,23 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Contracts.Sql.ISqlInstancesInteractor), typeof(Common.Implementation.Sql.SqlInstancesInteractor));
             container.RegisterType(typeof(Common.Contracts.Sql.IDatabaseAttachabilityCheckHelperFactory), typeof(Common.Implementation.Sql.DatabaseAttachabilityCheckHelperFactory));
             // P10: the SQL service (attachability on demand and nightly, credentials, the Core's SQL instances), limited by the licence.
-            // To become host.AddService once INightlyJobsService, IBackgroundJobService, IRecoveryPointsProvider,
-            // ICompleteRecoveryPointsSelector, IEventGenerator, IAgentsProvider, IRepositoriesMaintenanceManager and IVersionLimitationManager are registered.
-            container.RegisterType(typeof(Contracts.Sql.ISqlService), typeof(Implementation.Sql.LimitedSqlService));
-            // P10: the Exchange checksum and mountability check queues. To become host.AddService once IBackgroundJobService,
-            // IRecoveryPointsProvider and IEventGenerator are registered.
-            container.RegisterType(typeof(Contracts.Exchange.ChecksumChecks.IChecksumCheckQueueService), typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueService));
-            container.RegisterType(typeof(Contracts.Exchange.MountabilityChecks.IMountabilityCheckQueueService), typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueService));
-            // P10: the Oracle integrity check (dbv) queue (to become host.AddService with the Exchange queues, once IRecoveryPointsProvider is registered)
-            // and the archive log truncation queue.
-            container.RegisterType(typeof(Contracts.Oracle.IntegrityCheck.IOracleIntegrityCheckQueueService), typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueService));
+            host.AddService(typeof(Implementation.Sql.LimitedSqlService));
+            // P10: the Exchange checksum and mountability check queues.
+            host.AddService(typeof(Implementation.Exchange.ChecksumChecks.Jobs.ChecksumCheckQueueService));
+            host.AddService(typeof(Implementation.Exchange.MountabilityChecks.Jobs.MountabilityCheckQueueService));
+            // P10: the Oracle integrity check (dbv) and archive log truncation queues.
+            host.AddService(typeof(Implementation.Oracle.IntegrityCheck.OracleIntegrityCheckQueueService));
             host.AddService(typeof(Implementation.Oracle.LogTruncation.OracleLogTruncationQueueService));
             // P10: the mailbox restore's checks of Exchange database paths and its settings (restore server timeouts, binaries).
             container.RegisterType(typeof(global::MailboxRestore.Contracts.Exchange.IDatabaseFactory), typeof(global::MailboxRestore.Implementation.Exchange.DatabaseFactory));
             container.RegisterType(typeof(global::MailboxRestore.Contracts.Settings.IMrSettings), typeof(global::MailboxRestore.Implementation.Settings.MrSettings));
-            // P10: to become host.AddService once their parameters are registered: Implementation.Exchange.ExchangeService (IAgentsProvider,
-            // IRecoveryPointsProvider, IBackgroundJobService via the check queues, IRemoteCoresProvider, IBackgroundJobsProvider), Implementation.Oracle.OracleService
-            // (IBackgroundJobService, IAgentsProvider, IAgentsService, ICompleteRecoveryPointsSelector, IRepositoriesMaintenanceManager, IRecoveryPointsProvider),
-            // Implementation.MailboxRestore.MailboxRestoreService (IRecoveryPointsProvider; and IDatabaseMountService -> DatabaseChecks.CheckJobHelperFactory
-            // needs ILocalMountFactory, P5's Mounts.LocalMountFactory).
+            // P10: the Exchange service (per-agent settings, nightly checksum check, DLL download/upload) and the Oracle service
+            // (integrity checks, log truncation, ARCHIVELOG mode, remount, settings).
+            host.AddService(typeof(Implementation.Exchange.ExchangeService));
+            host.AddService(typeof(Implementation.Oracle.OracleService));
+            // P10: to become host.AddService once their parameters are registered: Implementation.MailboxRestore.MailboxRestoreService
+            // (IDatabaseMountService -> DatabaseChecks.CheckJobHelperFactory needs ILocalMountFactory, P5's Mounts.LocalMountFactory) and
+            // Implementation.LogTruncation.LogTruncationService (ITransferRequester, P6).
         }
     }
 }
