@@ -153,6 +153,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Core.Contracts.O3E.ServerManagement.IO3EServerStorage), typeof(Implementation.O3E.ServerManagement.O3EServerStorage));
             container.RegisterType(typeof(Implementation.O3E.IO3EServerStatusObserverFactory), typeof(Implementation.O3E.O3EServerStatusObserverFactory));
             host.AddService(typeof(Implementation.O3E.ServerManagement.O3EServerService));
+            // P4: tiering: the workers that relocate outdated recovery points to an O3E repository.
+            container.RegisterType(typeof(Core.Contracts.O3E.Relocating.IVolumeRelocationWorkerFactory), typeof(Implementation.O3E.Relocating.VolumeRelocationWorkerFactory));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));

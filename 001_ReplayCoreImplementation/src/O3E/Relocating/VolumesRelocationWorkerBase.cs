@@ -21,7 +21,7 @@ using Replay.ServiceHost.Contracts.Configuration;
 namespace Replay.Core.Implementation.O3E.Relocating
 {
     [SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling", Justification = "No! I will not obey you, you're just a machine!")]
-    internal abstract class VolumesRelocationWorkerBase : IDisposable
+    internal abstract class VolumesRelocationWorkerBase : IVolumesRelocationWorker, IDisposable
     {
         private readonly List<IVolumeImage> _volumeImagesToMigrate;
         private readonly VolumesRelocationProgressInfo _volumesRelocationProgress;
