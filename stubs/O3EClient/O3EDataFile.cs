@@ -118,7 +118,7 @@ namespace Replay.Common.O3E.Implementation
                 ulong count = ReadableCount(content, offset, Math.Min(length, (ulong)buffer.Length));
                 if (count > 0)
                 {
-                    Array.Copy(content, (long)offset, buffer.Block, 0, (long)count);
+                    Array.Copy(content, (long)offset, buffer.Block, (long)buffer.StartingOffset, (long)count);
                 }
                 return count;
             }
@@ -132,7 +132,7 @@ namespace Replay.Common.O3E.Implementation
             public void Write(IBuffer<byte> buffer, ulong offset, ulong length)
             {
                 byte[] content = Grow(offset + length);
-                Array.Copy(buffer.Block, 0, content, (long)offset, (long)length);
+                Array.Copy(buffer.Block, (long)buffer.StartingOffset, content, (long)offset, (long)length);
             }
 
             public void MergeTo(IO3EDataFileWriter writer, CancellationToken cancellationToken)

@@ -74,5 +74,15 @@ namespace Replay.Core.Contracts.O3E.Phantom
 
         [DataMember(Order = 7)]
         public bool Online { get; set; }
+
+        private List<O3ERepositoryStoredAgentInfo> _agents;
+
+        // The agents whose recovery points the repository holds for this Core; never null.
+        [DataMember(Order = 8)]
+        public List<O3ERepositoryStoredAgentInfo> Agents
+        {
+            get { return _agents ?? (_agents = new List<O3ERepositoryStoredAgentInfo>()); }
+            set { _agents = value; }
+        }
     }
 }

@@ -53,6 +53,9 @@ namespace Replay.Core.Contracts.O3E.Phantom
     [DataContract]
     public class O3ERepositoryStoredAgentInfo
     {
+        // The type given to an agent found only by its association in the repository; its real type is not stored there.
+        public static readonly AgentType RedefinedAgentType = Agents.AgentType.System;
+
         [DataMember(Order = 1)]
         public Guid Id { get; set; }
 
@@ -60,10 +63,10 @@ namespace Replay.Core.Contracts.O3E.Phantom
         public string DisplayName { get; set; }
 
         [DataMember(Order = 3)]
-        public string AgentType { get; set; }
+        public AgentType AgentType { get; set; }
 
         [DataMember(Order = 4)]
-        public string HostUri { get; set; }
+        public Uri HostUri { get; set; }
 
         [DataMember(Order = 5)]
         public ulong RecoveryPoints { get; set; }
