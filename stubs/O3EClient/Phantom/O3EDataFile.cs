@@ -112,6 +112,17 @@ namespace Replay.Common.O3E.Phantom.Implementation
                 return count;
             }
 
+            public ulong Read(IBuffer<byte> buffer, ulong offset, ulong length)
+            {
+                byte[] content = _file.Content;
+                ulong count = ReadableCount(content, offset, Math.Min(length, (ulong)buffer.Length));
+                if (count > 0)
+                {
+                    Array.Copy(content, (long)offset, buffer.Block, (long)buffer.StartingOffset, (long)count);
+                }
+                return count;
+            }
+
             public ulong Read(byte[] buffer, ulong offset, ulong length)
             {
                 byte[] content = _file.Content;

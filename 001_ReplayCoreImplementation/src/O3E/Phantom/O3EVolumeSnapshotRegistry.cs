@@ -561,7 +561,14 @@ namespace Replay.Core.Implementation.O3E.Phantom
                     continue;
                 }
 
-                var rolledBack = FindSnapshotByName(incompleteInfo.AbsentRolledBackSnapshotO3E) as IO3EVolumeSnapshotInternal;
+                // The snapshot rolled back onto is the one the server's linkage names as previous.
+                var linkage = snapshot.Specification.O3ELinkage;
+                if (!incompleteInfo.AbsentRolledBackSnapshotO3E || linkage == null || string.IsNullOrEmpty(linkage.PreviousSnapshotName))
+                {
+                    continue;
+                }
+
+                var rolledBack = FindSnapshotByName(linkage.PreviousSnapshotName) as IO3EVolumeSnapshotInternal;
                 if (rolledBack != null)
                 {
                     snapshot.FixIncompleteAfterRollback(rolledBack);

@@ -33,6 +33,8 @@ namespace Replay.Common.O3E.Phantom.Contracts
         // Reads length bytes at the byte offset of the file into the buffer; returns the bytes read.
         ulong Read(IBuffer buffer, ulong offset, ulong length);
         ulong Read(byte[] buffer, ulong offset, ulong length);
+
+        ulong Read(IBuffer<byte> buffer, ulong offset, ulong length);
         void MergeTo(IO3EDataFileWriter writer, CancellationToken cancellationToken);
     }
 }

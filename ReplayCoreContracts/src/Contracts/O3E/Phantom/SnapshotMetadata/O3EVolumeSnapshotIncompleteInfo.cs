@@ -58,15 +58,16 @@ namespace Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata
 
         [DataMember]
         public bool IncompleteCreatedAfterRollback { get; set; }
-        // Names of the previous snapshot (by the Core's chain and by the server's) that were missing when the snapshot was made.
+        // Whether the previous snapshot (by the Core's chain and by the server's) and the snapshot rolled back onto were
+        // missing when the snapshot was made.
 
         [DataMember]
-        public string AbsentPreviousSnapshotReplay { get; set; }
+        public bool AbsentPreviousSnapshotReplay { get; set; }
 
         [DataMember]
-        public string AbsentPreviousSnapshotO { get; set; }
+        public bool AbsentPreviousSnapshotO3E { get; set; }
 
         [DataMember]
-        public string AbsentRolledBackSnapshotO { get; set; }
+        public bool AbsentRolledBackSnapshotO3E { get; set; }
     }
 }
