@@ -311,6 +311,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Replication.SeedDrive.SeedDriveService));
             container.RegisterType(typeof(Implementation.Replication.IReplicationSynchronizerFactory), typeof(Implementation.Replication.ReplicationSynchronizerFactory));
             host.AddService(typeof(Implementation.Replication.LimitedReplicationService));
+            // P7: starts the outgoing replication jobs of the replicated machines (queue, nightly-job and application checks).
+            host.AddService(typeof(Implementation.Replication.Jobs.AgentReplicationJobManager));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
