@@ -16,7 +16,7 @@ namespace Replay.Core.Tests.P9
     public class EsxVolumeTransferDataConnectionTests
     {
         private readonly Fake<IEsxVolumeReaderWriter> _volume = new Fake<IEsxVolumeReaderWriter>();
-        private readonly List<Tuple<ulong, ulong, uint, int>> _reads = new List<Tuple<ulong, ulong, uint, int>>();
+        private readonly List<Tuple<ulong, ulong, uint, uint>> _reads = new List<Tuple<ulong, ulong, uint, uint>>();
 
         public EsxVolumeTransferDataConnectionTests()
         {
@@ -55,7 +55,7 @@ namespace Replay.Core.Tests.P9
 
                 Assert.True(success);
                 Assert.Equal(8u * 512, length);
-                Assert.Equal(Tuple.Create(32UL, 8UL, 100u, (int)length), Assert.Single(_reads));
+                Assert.Equal(Tuple.Create(32UL, 8UL, 100u, (uint)length), Assert.Single(_reads));
             }
         }
 

@@ -206,9 +206,9 @@ namespace Replay.Core.Implementation.Buffers
 
             public T[] Block { get; }
 
-            public int Length
+            public uint Length
             {
-                get { return Block.Length; }
+                get { return (uint)Block.Length; }
             }
 
             public uint StartingOffset

@@ -49,7 +49,7 @@ namespace Replay.Core.Implementation.Backup.Writer
         {
             var offset = _position;
             var start = (int)data.StartingOffset;
-            var count = data.Length;
+            var count = (int)data.Length;
             if (shouldWriteMetadata)
             {
                 _writer.Write(meta.DedupeHash);

@@ -116,9 +116,9 @@ namespace Replay.Core.Implementation.VSphere.DiskVolumes
                 get { return _buffer.Block; }
             }
 
-            public int Length
+            public uint Length
             {
-                get { return _length; }
+                get { return (uint)_length; }
             }
 
             public uint StartingOffset
@@ -133,7 +133,7 @@ namespace Replay.Core.Implementation.VSphere.DiskVolumes
 
             public void Clear()
             {
-                Array.Clear(Block, (int)StartingOffset, Length);
+                Array.Clear(Block, (int)StartingOffset, (int)Length);
             }
 
             public void Dispose()

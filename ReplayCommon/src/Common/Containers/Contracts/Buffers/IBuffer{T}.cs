@@ -17,7 +17,7 @@ namespace Replay.Common.Containers.Contracts.Buffers
         /// <summary>
         /// Gets the number of items in the buffer.
         /// </summary>
-        int Length { get; }
+        uint Length { get; }
 
         /// <summary>
         /// Gets the index in <see cref="Block"/> of the first item of the buffer.

@@ -39,9 +39,9 @@ namespace Replay.Common.Containers.Implementation.Buffers
 
         public T[] Block { get; }
 
-        public int Length
+        public uint Length
         {
-            get { return _length; }
+            get { return (uint)_length; }
         }
 
         public uint StartingOffset
@@ -51,12 +51,12 @@ namespace Replay.Common.Containers.Implementation.Buffers
 
         public IBuffer Pin(bool ownsBuffer = true)
         {
-            return PinnedBuffer.Create(Block, StartingOffset, Length, ownsBuffer ? this : null);
+            return PinnedBuffer.Create(Block, StartingOffset, (int)Length, ownsBuffer ? this : null);
         }
 
         public void Clear()
         {
-            Array.Clear(Block, (int)StartingOffset, Length);
+            Array.Clear(Block, (int)StartingOffset, (int)Length);
         }
 
         public void Dispose()

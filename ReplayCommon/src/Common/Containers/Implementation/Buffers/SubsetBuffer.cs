@@ -26,7 +26,7 @@ namespace Replay.Common.Containers.Implementation.Buffers
             _parent = parent;
             _ownsParent = ownsParent;
             StartingOffset = parent.StartingOffset + offset;
-            Length = (int)length;
+            Length = length;
         }
 
         public T[] Block
@@ -34,18 +34,18 @@ namespace Replay.Common.Containers.Implementation.Buffers
             get { return _parent.Block; }
         }
 
-        public int Length { get; }
+        public uint Length { get; }
 
         public uint StartingOffset { get; }
 
         public IBuffer Pin(bool ownsBuffer = true)
         {
-            return PinnedBuffer.Create(Block, StartingOffset, Length, ownsBuffer ? this : null);
+            return PinnedBuffer.Create(Block, StartingOffset, (int)Length, ownsBuffer ? this : null);
         }
 
         public void Clear()
         {
-            Array.Clear(Block, (int)StartingOffset, Length);
+            Array.Clear(Block, (int)StartingOffset, (int)Length);
         }
 
         public void Dispose()
