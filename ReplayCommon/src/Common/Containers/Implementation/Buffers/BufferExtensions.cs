@@ -45,6 +45,84 @@ namespace Replay.Common.Containers.Implementation.Buffers
             Array.Copy(source.Block, source.StartingOffset + sourceIndex, target.Block, target.StartingOffset + targetIndex, count);
         }
 
+        /// <summary>Copies count items of the buffer from its item sourceIndex into target at targetIndex (the ranges may overlap).</summary>
+        public static void CopyTo<T>(this IBuffer<T> source, uint count, uint sourceIndex, IBuffer<T> target, uint targetIndex)
+        {
+            source.BitwiseCopyTo(count, sourceIndex, target, targetIndex);
+        }
+
+        /// <summary>Copies count bytes from byte sourceOffset of the byte buffer into target at byte targetOffset.</summary>
+        public static void BitwiseCopyTo(this IBuffer<byte> source, uint count, uint sourceOffset, IBuffer<byte> target, uint targetOffset)
+        {
+            if (source == null)
+            {
+                throw new ArgumentNullException(nameof(source));
+            }
+
+            if (target == null)
+            {
+                throw new ArgumentNullException(nameof(target));
+            }
+
+            Array.Copy(source.Block, source.StartingOffset + sourceOffset, target.Block, target.StartingOffset + targetOffset, count);
+        }
+
+        /// <summary>Copies count bytes of the byte buffer from byte sourceOffset into the items of target, from byte targetOffset of its first item.</summary>
+        public static void BitwiseCopyTo<TTarget>(this IBuffer<byte> source, uint count, uint sourceOffset, IBuffer<TTarget> target, uint targetOffset)
+            where TTarget : struct
+        {
+            CopyBytes(source, count, sourceOffset, target, targetOffset);
+        }
+
+        /// <summary>Copies count bytes of the items of source, from byte sourceOffset of its first item, into the byte buffer at byte targetOffset.</summary>
+        public static void BitwiseCopyTo<TSource>(this IBuffer<TSource> source, uint count, uint sourceOffset, IBuffer<byte> target, uint targetOffset)
+            where TSource : struct
+        {
+            CopyBytes(source, count, sourceOffset, target, targetOffset);
+        }
+
+        private static unsafe void CopyBytes<TSource, TTarget>(IBuffer<TSource> source, uint count, uint sourceOffset, IBuffer<TTarget> target, uint targetOffset)
+            where TSource : struct
+            where TTarget : struct
+        {
+            if (source == null)
+            {
+                throw new ArgumentNullException(nameof(source));
+            }
+
+            if (target == null)
+            {
+                throw new ArgumentNullException(nameof(target));
+            }
+
+            ulong sourceItemSize = (ulong)System.Runtime.InteropServices.Marshal.SizeOf(typeof(TSource));
+            ulong targetItemSize = (ulong)System.Runtime.InteropServices.Marshal.SizeOf(typeof(TTarget));
+            if ((ulong)sourceOffset + count > source.Length * sourceItemSize || (ulong)targetOffset + count > target.Length * targetItemSize)
+            {
+                throw new ArgumentOutOfRangeException(nameof(count));
+            }
+
+            var sourceHandle = System.Runtime.InteropServices.GCHandle.Alloc(source.Block, System.Runtime.InteropServices.GCHandleType.Pinned);
+            try
+            {
+                var targetHandle = System.Runtime.InteropServices.GCHandle.Alloc(target.Block, System.Runtime.InteropServices.GCHandleType.Pinned);
+                try
+                {
+                    var from = (byte*)sourceHandle.AddrOfPinnedObject().ToPointer() + source.StartingOffset * sourceItemSize + sourceOffset;
+                    var to = (byte*)targetHandle.AddrOfPinnedObject().ToPointer() + target.StartingOffset * targetItemSize + targetOffset;
+                    System.Buffer.MemoryCopy(from, to, count, count);
+                }
+                finally
+                {
+                    targetHandle.Free();
+                }
+            }
+            finally
+            {
+                sourceHandle.Free();
+            }
+        }
+
         /// <summary>Copies count bytes of the buffer from byte sourceOffset into target at byte targetOffset; the ranges may overlap.</summary>
         public static unsafe void BitwiseCopyTo(this IBuffer source, uint count, uint sourceOffset, IBuffer target, uint targetOffset)
         {
