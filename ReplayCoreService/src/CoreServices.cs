@@ -304,6 +304,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.IRemoteReplicatedMasterAgentFactory), typeof(Implementation.Replication.RemoteReplicatedMasterAgentFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.ISpeedLimitStreamFactory), typeof(Implementation.Replication.VolumeImage.SpeedLimitStreamFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
+            container.RegisterType(typeof(Implementation.Replication.VolumeImage.IReplicatedRecordReaderWriterFactory), typeof(Implementation.Replication.VolumeImage.ReplicatedRecordReaderWriterFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
             container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
             container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));
@@ -322,6 +323,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Replication.SeedDrive.SeedDriveService));
             container.RegisterType(typeof(Implementation.Replication.IReplicationSynchronizerFactory), typeof(Implementation.Replication.ReplicationSynchronizerFactory));
             host.AddService(typeof(Implementation.Replication.LimitedReplicationService));
+            // P7: starts the outgoing replication jobs of the replicated machines (queue, nightly-job and application checks).
+            host.AddService(typeof(Implementation.Replication.Jobs.AgentReplicationJobManager));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
