@@ -81,6 +81,14 @@ namespace Replay.Common.Containers.Implementation.Buffers
             CopyBytes(source, count, sourceOffset, target, targetOffset);
         }
 
+        /// <summary>Copies count bytes of the items of source, from byte sourceOffset of its first item, into the items of target from byte targetOffset.</summary>
+        public static void CopyTo<TSource, TTarget>(this IBuffer<TSource> source, uint count, uint sourceOffset, IBuffer<TTarget> target, uint targetOffset)
+            where TSource : struct
+            where TTarget : struct
+        {
+            CopyBytes(source, count, sourceOffset, target, targetOffset);
+        }
+
         private static unsafe void CopyBytes<TSource, TTarget>(IBuffer<TSource> source, uint count, uint sourceOffset, IBuffer<TTarget> target, uint targetOffset)
             where TSource : struct
             where TTarget : struct
