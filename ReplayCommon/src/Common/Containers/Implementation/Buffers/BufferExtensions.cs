@@ -45,12 +45,6 @@ namespace Replay.Common.Containers.Implementation.Buffers
             Array.Copy(source.Block, source.StartingOffset + sourceIndex, target.Block, target.StartingOffset + targetIndex, count);
         }
 
-        /// <summary>Copies count items of the buffer from its item sourceIndex into target at targetIndex (the ranges may overlap).</summary>
-        public static void CopyTo<T>(this IBuffer<T> source, uint count, uint sourceIndex, IBuffer<T> target, uint targetIndex)
-        {
-            source.BitwiseCopyTo(count, sourceIndex, target, targetIndex);
-        }
-
         /// <summary>Copies count bytes from byte sourceOffset of the byte buffer into target at byte targetOffset.</summary>
         public static void BitwiseCopyTo(this IBuffer<byte> source, uint count, uint sourceOffset, IBuffer<byte> target, uint targetOffset)
         {
@@ -81,7 +75,7 @@ namespace Replay.Common.Containers.Implementation.Buffers
             CopyBytes(source, count, sourceOffset, target, targetOffset);
         }
 
-        /// <summary>Copies count bytes of the items of source, from byte sourceOffset of its first item, into the items of target from byte targetOffset.</summary>
+        /// <summary>Copies count bytes of the items of source, from byte sourceOffset of its first item, into the items of target from byte targetOffset (the ranges may overlap).</summary>
         public static void CopyTo<TSource, TTarget>(this IBuffer<TSource> source, uint count, uint sourceOffset, IBuffer<TTarget> target, uint targetOffset)
             where TSource : struct
             where TTarget : struct
