@@ -159,6 +159,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Core.Contracts.O3E.ServerManagement.IO3EServerStorage), typeof(Implementation.O3E.ServerManagement.O3EServerStorage));
             container.RegisterType(typeof(Implementation.O3E.IO3EServerStatusObserverFactory), typeof(Implementation.O3E.O3EServerStatusObserverFactory));
             host.AddService(typeof(Implementation.O3E.ServerManagement.O3EServerService));
+            // P4: the same for the Phantom O3E storage servers (stubs/O3EClient/Phantom stands in for their client library's sessions).
+            container.RegisterType(typeof(Common.O3E.Phantom.Contracts.Storage.IO3ESessionFactory), typeof(Common.O3E.Phantom.Implementation.O3ESessionFactory));
+            host.AddService(typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerService));
             // P4: tiering: the workers that relocate outdated recovery points to an O3E repository.
             container.RegisterType(typeof(Core.Contracts.O3E.Relocating.IVolumeRelocationWorkerFactory), typeof(Implementation.O3E.Relocating.VolumeRelocationWorkerFactory));
 
@@ -468,15 +471,16 @@ namespace Replay.Core.Service
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
-            // P11: the heartbeat's report of the Core, its agents and hypervisors. LicenseService (unlicensed until the licence
-            // portal accepts a group key) becomes host.AddService once the heartbeat's parameters are all registered
-            // (IO3EServerService for the repository sizes, IAgentsProvider, IBackgroundJobsProvider, IRecoveryPointsProvider, ...).
+            // P11: the heartbeat's report of the Core, its agents and hypervisors, and the licence service (unlicensed until the
+            // licence portal accepts a group key).
             container.RegisterType(typeof(Implementation.Licensing.IHeartbeatBuilder), typeof(Implementation.Licensing.HeartbeatBuilder));
+            host.AddService(typeof(Implementation.Licensing.LicenseService));
             // P11: the notifications of licence states (expired, grace period, blocked, capacity, repository usage).
             container.RegisterType(typeof(Implementation.Licensing.ILicenseNotificationGenerator), typeof(Implementation.Licensing.LicenseNotificationGenerator));
             // P11: automatic update: the update server's manifest and fixed issues, the patches installed over the Core.
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IManifestResolver), typeof(Implementation.AutomaticUpdate.ManifestResolver));
             container.RegisterType(typeof(Implementation.AutomaticUpdate.IPatchDetector), typeof(Implementation.AutomaticUpdate.PatchDetector));
+            host.AddService(typeof(Implementation.AutomaticUpdate.AutoUpdateService));
             // P11: push install, upgrade, repair and uninstall of agents on remote machines, installer progress, machine checks.
             host.AddService(typeof(Implementation.PushInstall.PushInstallService));
             // P11: push install: the executors that deploy the agent to Windows (WMI, admin shares) and Linux (SSH) machines.
@@ -507,8 +511,7 @@ namespace Replay.Core.Service
             // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
             container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
             // P11: the disks, partitions and volumes of this machine (the Windows storage management API), and the recovery USB key
-            // (prerequisites, the key-writing job's state). AutoUpdateService waits on ILicenseService, LicenseService on the
-            // heartbeat's RepositorySizeCalculator, which waits on IO3EServerService (P4).
+            // (prerequisites, the key-writing job's state).
             container.RegisterType(typeof(Common.Contracts.Storage.IMsftStorageObjectsProviderFactory), typeof(Common.Implementation.Storage.MsftStorageObjectsProviderFactory));
             container.RegisterSingleton(typeof(Common.Implementation.Storage.MsftStorageMetadataService));
             host.AddService(typeof(Implementation.Appliance.Bmr.BmrUsbKeyService));
