@@ -318,6 +318,38 @@ namespace Replay.Core.Implementation.Encryption
             }
         }
 
+        public virtual EncryptionKeyInfo ImportKey(SerializedExportedKey key, bool isReplicationImport = false, bool overwite = false)
+        {
+            if (!overwite)
+            {
+                return ImportKey(key, isReplicationImport);
+            }
+
+            ExportedKey exportedKey;
+            using (var ms = new MemoryStream(key.Bytes))
+            {
+                exportedKey = new DataContractSerializer(typeof(ExportedKey)).ReadObject(ms) as ExportedKey;
+            }
+
+            if (exportedKey == null || exportedKey.Id == null || !_encryptionKeyConfigurations.ContainsKey(exportedKey.Id))
+            {
+                return ImportKey(exportedKey, isReplicationImport);
+            }
+
+            // An existing key of the same id takes the imported key's data; a changed key is locked until its passphrase is given again.
+            CheckIncomingParameter(exportedKey.EncryptedKey, EncryptionLocalization.EncryptionKeyDataCanNotBeEmpty);
+            var configuration = GetKeyConfiguration(exportedKey.Id);
+            configuration.Comment = exportedKey.Comment;
+            if (!string.Equals(configuration.EncryptedKey, exportedKey.EncryptedKey, StringComparison.Ordinal))
+            {
+                configuration.EncryptedKey = exportedKey.EncryptedKey;
+                LockKey(configuration);
+            }
+
+            SaveKeyConfiguration(configuration);
+            return GetKeyInfo(configuration);
+        }
+
         public SerializedExportedKey ExportKeySerialized(string keyId)
         {
             var exportedKey = ExportKey(keyId);

@@ -33,6 +33,9 @@ namespace Replay.Core.Contracts.Encryption
 
         EncryptionKeyInfo ImportKey(SerializedExportedKey key, bool isReplicationImport);
 
+        /// <summary>Imports a serialized key; with <paramref name="overwite"/> a key of the same id already present takes the imported key's data.</summary>
+        EncryptionKeyInfo ImportKey(SerializedExportedKey key, bool isReplicationImport = false, bool overwite = false);
+
         SerializedExportedKey ExportKeySerialized(string keyId);
 
         SerializedExportedKey ExportKeySerialized(string keyId, Func<string, string> nameProcessingDelegate);
