@@ -144,6 +144,17 @@ namespace Replay.Core.Service
             // P4: the storage server objects of the O3E repositories (their service needs the repositories provider and the
             // sessions factory first; it is not started yet).
             container.RegisterType(typeof(Core.Contracts.O3E.ServerManagement.IO3EServerFactory), typeof(Implementation.O3E.ServerManagement.O3EServerFactory));
+            // P4: the snapshot builders of the O3E repositories and the repository objects themselves.
+            container.RegisterType(typeof(Core.Contracts.O3E.VolumeSnapshot.IO3EVolumeSnapshotBuilderFactory), typeof(Implementation.O3E.VolumeSnapshot.O3EVolumeSnapshotBuilderFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.IO3ERepositoryFactory), typeof(Implementation.O3E.O3ERepositoryFactory));
+            // P4: the storage servers of the O3E repositories: their sessions (stubs/O3EClient stands in for the client
+            // library), their pool, their status observers, and the service that keeps them.
+            container.RegisterType(typeof(Common.O3E.Contracts.Storage.IO3ESessionFactory), typeof(Common.O3E.Implementation.O3ESessionFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.ServerManagement.IO3EServerStorage), typeof(Implementation.O3E.ServerManagement.O3EServerStorage));
+            container.RegisterType(typeof(Implementation.O3E.IO3EServerStatusObserverFactory), typeof(Implementation.O3E.O3EServerStatusObserverFactory));
+            host.AddService(typeof(Implementation.O3E.ServerManagement.O3EServerService));
+            // P4: tiering: the workers that relocate outdated recovery points to an O3E repository.
+            container.RegisterType(typeof(Core.Contracts.O3E.Relocating.IVolumeRelocationWorkerFactory), typeof(Implementation.O3E.Relocating.VolumeRelocationWorkerFactory));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
@@ -293,17 +304,27 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.IRemoteReplicatedMasterAgentFactory), typeof(Implementation.Replication.RemoteReplicatedMasterAgentFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.ISpeedLimitStreamFactory), typeof(Implementation.Replication.VolumeImage.SpeedLimitStreamFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
+            container.RegisterType(typeof(Implementation.Replication.VolumeImage.IReplicatedRecordReaderWriterFactory), typeof(Implementation.Replication.VolumeImage.ReplicatedRecordReaderWriterFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
             container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
             container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));
             host.AddService(typeof(Implementation.CoreConfigurationBackupRestore.CoreBackupRestoreService));
             // P7: cloud accounts (add, browse, upload/download, delete items, EC2 lookups) and replication to the vendor cloud.
             host.AddService(typeof(Implementation.Cloud.CloudService));
+            // P7: Azure classic subscriptions: the Service Management clients and the stored management certificates.
+            container.RegisterType(typeof(Contracts.Cloud.Deployment.Azure.IWindowsAzureWrapperFactory), typeof(Implementation.Cloud.Deployment.Azure.WindowsAzureWrapperFactory));
+            host.AddService(typeof(Implementation.Cloud.Deployment.Azure.ManagementCertificatesStorageService));
+            // P7: the checks of a deployment of an exported machine to Azure.
+            container.RegisterType(typeof(Implementation.Cloud.Deployment.Azure.IWindowsAzureVirtualMachineDeploymentRequestValidatorFactory), typeof(Implementation.Cloud.Deployment.Azure.WindowsAzureVirtualMachineDeploymentRequestValidatorFactory));
+            container.RegisterType(typeof(Implementation.Cloud.Deployment.ICloudVirtualMachineDeploymentValidatorStorage), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentValidatorStorage));
+            container.RegisterType(typeof(Implementation.Cloud.ICloudVirtualMachineDeploymentValidationHelper), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentValidationHelper));
             host.AddService(typeof(Implementation.Replication.Cloud.CloudReplicationService));
             // P7: seed drives, the synchronizers of paired Cores, and replication itself (within the edition's limits).
             host.AddService(typeof(Implementation.Replication.SeedDrive.SeedDriveService));
             container.RegisterType(typeof(Implementation.Replication.IReplicationSynchronizerFactory), typeof(Implementation.Replication.ReplicationSynchronizerFactory));
             host.AddService(typeof(Implementation.Replication.LimitedReplicationService));
+            // P7: starts the outgoing replication jobs of the replicated machines (queue, nightly-job and application checks).
+            host.AddService(typeof(Implementation.Replication.Jobs.AgentReplicationJobManager));
 
             // P2: jobs, events and reports (schedulers of configured entries, the job info serializer, job completion
             // events, event texts and types, syslog senders, e-mail sending, the SNMP object store).
@@ -435,10 +456,9 @@ namespace Replay.Core.Service
             // P8: the machine an export to Azure left in its container (found again, removed).
             container.RegisterType(typeof(Common.Contracts.Virtualization.Azure.IWindowsAzureVirtualMachineFactory), typeof(Common.Implementation.Cloud.WindowsAzure.WindowsAzureVirtualMachineFactory));
             container.RegisterType(typeof(Implementation.Export.IAzureExportVirtualMachineResultsHelper), typeof(Implementation.Export.AzureExportVirtualMachineResultsHelper));
-            // P8: to become host.AddService once their parameters are registered (16:35): Implementation.Export.ExportQueueService
-            // (P7's ICloudVirtualMachineDeploymentValidationHelper and IManagementCertificatesStorageService), then
-            // Implementation.Export.LimitedExportSchedulerService (IExportQueueService, P5's ILocalMountService, P7's
-            // IManagementCertificatesStorageService; IExportValidationHelper needs P7's ICloudService).
+            // P8: the export queue (one-time exports, Azure deploys) and the virtual standby scheduler that fills it.
+            host.AddService(typeof(Implementation.Export.ExportQueueService));
+            host.AddService(typeof(Implementation.Export.LimitedExportSchedulerService));
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));

@@ -178,6 +178,23 @@ namespace Replay.Core.Implementation.O3E.ServerManagement
 			}
 		}
 
+		public bool ValidateAndFixSessionIfNeeded()
+		{
+			// A lost session is opened again; the server can be used when a session is open.
+			if (Session == null)
+			{
+				try
+				{
+					InitializeSession();
+				}
+				catch (O3EException exception)
+				{
+					_logger.Warn("Server '{0}' is not accessible: {1}", Configuration.HostName, exception.Message);
+				}
+			}
+			return Session != null;
+		}
+
 		public void InitializeSession()
 		{
 			// Repeated calls are no-ops while a session is open.
