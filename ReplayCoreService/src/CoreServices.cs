@@ -251,7 +251,11 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Transfer.Validation.Contracts.ITransferRequestValidatorFactory), typeof(Implementation.Transfer.Validation.Implementation.TransferRequestValidatorFactory));
             // P6: the transfer queue's promoter, the plans of the protection schedules, the agenda of next snapshots and the
             // requester of transfers. The transfer queue (LimitedTransferQueueService) becomes host.AddService once ILicenseService
-            // (P11) and IExchangeService (P10) are registered; then the transfer scheduler and the transfers communicator with it.
+            // (P11; every other parameter is registered); then the transfer scheduler and the transfers communicator with it
+            // (host.AddService in place of their RegisterType lines below: both are services the host must start).
+            // LimitedBackupRepositoryService (attached archives, IBackupRepositoryService) becomes host.AddService once
+            // IBackupRepositoryFactory (BackupStorage.BackupRepositoryFactory -> IBackupSnapshotRegistryFactory, whose files wait on
+            // P3's IIndexEntriesMapService and Replay.Common/Core.Contracts.FileSystem) and IAgentsGroupsService (P1, no class yet) are registered.
             container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.IQueueEntryPromoter), typeof(Implementation.Transfer.Queuing.Implementation.QueueEntryPromoter));
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.IPlansFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.PlansFactory));
             container.RegisterSingleton(typeof(Implementation.Transfer.Scheduling.AgentsSnapshotsAgendaStorage));
