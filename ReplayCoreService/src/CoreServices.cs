@@ -50,9 +50,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.ApplicationSupport.IRemoteVolumeMetadataService), typeof(Replay.Core.Implementation.ApplicationSupport.RemoteVolumeMetadataService));
             host.AddService(typeof(Replay.Core.Implementation.Foglight.FoglightService));
             // P1: the status summary and dashboards (Core home, system info, events, failed services, per-machine dashboard).
-            // To become host.AddService once ITransferQueueService is registered (P6's TransferQueueService waits on ILicenseService,
-            // IQueueEntryPromoter and IExchangeService); its other parameters are.
-            container.RegisterType(typeof(Replay.Core.Contracts.StatusSummary.IStatusSummaryService), typeof(Replay.Core.Implementation.StatusSummary.StatusSummaryService));
+            host.AddService(typeof(Replay.Core.Implementation.StatusSummary.StatusSummaryService));
             // P1: the call-home settings embedded in exported virtual machines, and the answer to their calls.
             container.RegisterType(typeof(Replay.Agent.Contracts.CoreCallback.ICoreCallbackServiceConfigurationFactory), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackServiceConfigurationFactory));
             container.RegisterType(typeof(Replay.Core.Contracts.CoreCallback.ICoreCallbackService), typeof(Replay.Core.Implementation.CoreCallback.CoreCallbackService));
@@ -253,9 +251,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Transfer.IVolumeDataReaderService), typeof(Implementation.Transfer.VolumeDataReaderService));
             container.RegisterType(typeof(Implementation.Transfer.Validation.Contracts.ITransferRequestValidatorFactory), typeof(Implementation.Transfer.Validation.Implementation.TransferRequestValidatorFactory));
             // P6: the transfer queue's promoter, the plans of the protection schedules, the agenda of next snapshots and the
-            // requester of transfers. The transfer queue (LimitedTransferQueueService) becomes host.AddService once ILicenseService
-            // (P11; every other parameter is registered); then the transfer scheduler and the transfers communicator with it
-            // (host.AddService in place of their RegisterType lines below: both are services the host must start).
+            // requester of transfers; the transfer queue (with the edition's limits), the transfer scheduler and the transfers communicator.
             // LimitedBackupRepositoryService (attached archives, IBackupRepositoryService) becomes host.AddService once
             // IBackupRepositoryFactory (BackupStorage.BackupRepositoryFactory -> IBackupSnapshotRegistryFactory, whose files wait on
             // P3's IIndexEntriesMapService and Replay.Common/Core.Contracts.FileSystem) and IAgentsGroupsService (P1, no class yet) are registered.
@@ -263,8 +259,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.IPlansFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.PlansFactory));
             container.RegisterSingleton(typeof(Implementation.Transfer.Scheduling.AgentsSnapshotsAgendaStorage));
             container.RegisterType(typeof(Contracts.Transfer.ITransferRequester), typeof(Implementation.Transfer.TransferRequester));
-            container.RegisterType(typeof(Implementation.Transfer.Scheduling.ITransferScheduler), typeof(Implementation.Transfer.Scheduling.TransferScheduler));
-            container.RegisterType(typeof(Contracts.Transfer.ITransfersCommunicator), typeof(Implementation.Transfer.TransfersCommunicator));
+            host.AddService(typeof(Implementation.Transfer.Queuing.Implementation.LimitedTransferQueueService));
+            host.AddService(typeof(Implementation.Transfer.Scheduling.TransferScheduler));
+            host.AddService(typeof(Implementation.Transfer.TransfersCommunicator));
             // P6: the transfer schedule templates (kept in the configuration), the archive helpers (folder layouts of local,
             // network and cloud archives; manifests, machines and volume images of an archive).
             host.AddService(typeof(Implementation.Transfer.Scheduling.Templates.TransferScheduleTemplatesStorage));
@@ -561,9 +558,10 @@ namespace Replay.Core.Service
             // (integrity checks, log truncation, ARCHIVELOG mode, remount, settings).
             host.AddService(typeof(Implementation.Exchange.ExchangeService));
             host.AddService(typeof(Implementation.Oracle.OracleService));
-            // P10: to become host.AddService once their parameters are registered: Implementation.MailboxRestore.MailboxRestoreService
-            // (IDatabaseMountService -> DatabaseChecks.CheckJobHelperFactory needs ILocalMountFactory, P5's Mounts.LocalMountFactory) and
-            // Implementation.LogTruncation.LogTruncationService (ITransferRequester, P6).
+            // P10: the log truncation of the applications protected on the agents.
+            host.AddService(typeof(Implementation.LogTruncation.LogTruncationService));
+            // P10: to become host.AddService once its parameters are registered: Implementation.MailboxRestore.MailboxRestoreService
+            // (IDatabaseMountService -> DatabaseChecks.CheckJobHelperFactory needs ILocalMountFactory, P5's Mounts.LocalMountFactory).
         }
     }
 }
