@@ -119,12 +119,17 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Utilities.Storage.IFreeSpaceRetrieverFactory), typeof(Replay.Core.Implementation.Utilities.Storage.FreeSpaceRetrieverFactory));
             // P3: the checks of repository specifications (paths, shares, sizes, caching policies) handed to the DVM repositories.
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IRepositoryServiceValidationHelper), typeof(Replay.Core.Implementation.Repositories.RepositoryServiceValidationHelper));
-            // P3: to come once the BackupStorage chain (P5/P6: BackupBasedVolumeSnapshot, BackupRepositoryService, ...) is in the build
-            // (tried at 17:12 with the chain built: these started, and stopped cleanly in CoreHostTests):
-            // RegisterType IBackupBasedVolumeSnapshotHelperFactory -> BackupStorage.BackupBasedVolumeSnapshotHelperFactory (P6),
-            // host.AddService(Repositories.FileAbstraction.Indexes.IndexEntriesMapService), RegisterType IFileVersionIndexManagerFactory ->
-            // FileVersionIndexManagerFactory, IFileVersionMergerFactory -> FileVersionMergerFactory, IDvmRepositoryFactory -> DvmRepositoryFactory,
-            // host.AddService(Repositories.DvmRepositoryService). LimitedDvmRepositoryService also waits on IRepositorySizeCalculator's IO3EServerService (P4).
+            // P3: the index files of file versions (their entries maps, the index managers), the mergers of file versions, the
+            // DVM repositories and their service (with the edition's limits); the helpers of archive-based snapshots (P6).
+            container.RegisterType(typeof(Implementation.BackupStorage.IBackupBasedVolumeSnapshotHelperFactory), typeof(Implementation.BackupStorage.BackupBasedVolumeSnapshotHelperFactory));
+            host.AddService(typeof(Implementation.Repositories.FileAbstraction.Indexes.IndexEntriesMapService));
+            container.RegisterType(typeof(Implementation.Repositories.FileAbstraction.Indexes.IFileVersionIndexManagerFactory), typeof(Implementation.Repositories.FileAbstraction.Indexes.FileVersionIndexManagerFactory));
+            container.RegisterType(typeof(Implementation.Repositories.IFileVersionMergerFactory), typeof(Implementation.Repositories.FileVersionMergerFactory));
+            container.RegisterType(typeof(Implementation.Repositories.IDvmRepositoryFactory), typeof(Implementation.Repositories.DvmRepositoryFactory));
+            host.AddService(typeof(Implementation.Repositories.LimitedDvmRepositoryService));
+            // P5: the volume images of recovery points, and the local mounts of them.
+            container.RegisterType(typeof(Contracts.RecoveryPoints.IVolumeImageFactory), typeof(Implementation.RecoveryPoints.VolumeImageFactory));
+            container.RegisterType(typeof(Implementation.Mounts.ILocalMountFactory), typeof(Implementation.Mounts.LocalMountFactory));
 
             // P4: O3E (pooled record buffers, unmanaged packet memory, direct replication connections)
             container.RegisterType(typeof(Core.Contracts.Buffers.IBufferService), typeof(Implementation.Buffers.BufferService));
@@ -561,7 +566,7 @@ namespace Replay.Core.Service
             // P10: the log truncation of the applications protected on the agents.
             host.AddService(typeof(Implementation.LogTruncation.LogTruncationService));
             // P10: to become host.AddService once its parameters are registered: Implementation.MailboxRestore.MailboxRestoreService
-            // (IDatabaseMountService -> DatabaseChecks.CheckJobHelperFactory needs ILocalMountFactory, P5's Mounts.LocalMountFactory).
+            // (IDatabaseMountService -> CheckJobHelperFactory -> Mounts.LocalMountFactory needs IReplayEngineService, P3, which waits on ISspiFactory).
         }
     }
 }
