@@ -79,6 +79,8 @@ namespace Replay.Core.Tests.P11
             using (var service = CreateService())
             {
                 service.Initialize();
+                // The installed patches are read by the initialization task; HasUpdates waits for it.
+                Assert.False(service.HasUpdates);
                 service.CheckUpdatesInternal(true);
 
                 Assert.Equal(new[] { "D-7" }, service.FindNotFixedDefectIds(fixes).ToArray());
