@@ -99,5 +99,24 @@ namespace Replay.Core.Tests.P11
                 Assert.False(service.HasUpdates);
             }
         }
+
+        [Fact]
+        public void FoundNewerUpdateIsKeptAndReported()
+        {
+            _licenseService.Returns("GetPrivacyPolicy", PrivacyPolicy.Accepted);
+            var installed = UpdateManifest.GetInstalledVersion();
+            _manifestResolver.Returns("GetManifest", new UpdateManifest
+            {
+                Version = new ProductVersion(new Version(installed.Major + 1, 0, 0, 0).ToString()),
+                DownloadLink = "http://updates.invalid/CoreInstaller.exe"
+            });
+            using (var service = CreateService())
+            {
+                service.Initialize();
+
+                Assert.True(service.CheckUpdates());
+                Assert.True(service.HasUpdates);
+            }
+        }
     }
 }
