@@ -443,8 +443,9 @@ namespace Replay.Core.Service
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
             // P11: the heartbeat's report of the Core, its agents and hypervisors. LicenseService (unlicensed until the licence
-            // portal accepts a group key) becomes host.AddService once the heartbeat's parameters are all registered
-            // (IO3EServerService for the repository sizes, IAgentsProvider, IBackgroundJobsProvider, IRecoveryPointsProvider, ...).
+            // portal accepts a group key) becomes host.AddService once the heartbeat's RepositorySizeCalculator has the Phantom
+            // IO3EServerService (P4's O3E.Phantom.ServerManagement.O3EServerService, which waits on an implementation of
+            // Common.O3E.Phantom.Contracts.Storage.IO3ESessionFactory); every other parameter is registered.
             container.RegisterType(typeof(Implementation.Licensing.IHeartbeatBuilder), typeof(Implementation.Licensing.HeartbeatBuilder));
             // P11: the notifications of licence states (expired, grace period, blocked, capacity, repository usage).
             container.RegisterType(typeof(Implementation.Licensing.ILicenseNotificationGenerator), typeof(Implementation.Licensing.LicenseNotificationGenerator));
