@@ -135,39 +135,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Indexes
         public void ForGroupedIndexEntries(IBufferService bufferService, Action<IBuffer<ulong>, IBuffer<ulong>, uint> action,
             ReferenceCounter referenceCounter, VolumeImageCheckReport checkReport)
         {
-            using (var recordIds = bufferService.GetRecordIdsBuffer(GetType()))
-            using (var blockOffsets = bufferService.GetRecordIdsBuffer(GetType()))
-            {
-                var groupSize = (uint)Math.Min((long)bufferService.RecordsPerBuffer, Math.Min(recordIds.Length, blockOffsets.Length));
-                uint count = 0;
-                foreach (var entry in GetIndexEntries())
-                {
-                    if (referenceCounter != null && referenceCounter.IsInvalid(entry.Item2))
-                    {
-                        checkReport?.FailedDvmRecordReports.Add(new FailedDvmRecordReport
-                        {
-                            RecordId = entry.Item2,
-                            DataBlockOffset = entry.Item1,
-                            ErrorCode = Replay.Core.Contracts.DedupeVolumeManager.ResultCodes.Corrupted,
-                        });
-                        continue;
-                    }
-
-                    recordIds.Block[recordIds.StartingOffset + count] = entry.Item2;
-                    blockOffsets.Block[blockOffsets.StartingOffset + count] = entry.Item1;
-                    count++;
-                    if (count == groupSize)
-                    {
-                        action(recordIds, blockOffsets, count);
-                        count = 0;
-                    }
-                }
-
-                if (count > 0)
-                {
-                    action(recordIds, blockOffsets, count);
-                }
-            }
+            FileVersionIndexReaderWriter.ForGroupedIndexEntries(GetIndexEntries(), GetType(), bufferService, action, referenceCounter, checkReport);
         }
 
         public void Dispose()

@@ -160,12 +160,22 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Indexes
         public void ForGroupedIndexEntries(IBufferService bufferService, Action<IBuffer<ulong>, IBuffer<ulong>, uint> action,
             ReferenceCounter referenceCounter, VolumeImageCheckReport checkReport)
         {
-            using (var recordIds = bufferService.GetRecordIdsBuffer(GetType()))
-            using (var blockOffsets = bufferService.GetRecordIdsBuffer(GetType()))
+            ForGroupedIndexEntries(GetIndexEntries(), GetType(), bufferService, action, referenceCounter, checkReport);
+        }
+
+        /// <summary>
+        /// Hands the valid (block offset, record id) entries to the action in groups of at most a records buffer; entries whose
+        /// record the reference counter marks invalid go to the check report as corrupted instead.
+        /// </summary>
+        internal static void ForGroupedIndexEntries(IEnumerable<Tuple<ulong, ulong>> entries, Type owner, IBufferService bufferService,
+            Action<IBuffer<ulong>, IBuffer<ulong>, uint> action, ReferenceCounter referenceCounter, VolumeImageCheckReport checkReport)
+        {
+            using (var recordIds = bufferService.GetRecordIdsBuffer(owner))
+            using (var blockOffsets = bufferService.GetRecordIdsBuffer(owner))
             {
                 var groupSize = (uint)Math.Min((long)bufferService.RecordsPerBuffer, Math.Min(recordIds.Length, blockOffsets.Length));
                 uint count = 0;
-                foreach (var entry in GetIndexEntries())
+                foreach (var entry in entries)
                 {
                     if (referenceCounter != null && referenceCounter.IsInvalid(entry.Item2))
                     {
