@@ -100,9 +100,11 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
             container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));
-            // P3: the Replay Engine's connection handlers (volume images served to mounting drivers). ReplayEngineService
-            // becomes host.AddService once ISspiFactory (Windows authentication of the connections) and IBackgroundJobsProvider are registered.
+            // P3: the Replay Engine (volume images served to mounting drivers): its connection handlers, the Windows
+            // authentication of its clients (a stand-in that refuses every client: no SSPI on Mono) and the service itself.
             container.RegisterType(typeof(Replay.Common.Contracts.Sockets.ISocketConnectionHandlerFactory), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketConnectionHandlerFactory));
+            container.RegisterType(typeof(Replay.Core.Contracts.Sspi.ISspiFactory), typeof(Replay.Core.NativeWrapper.Sspi.SspiFactory));
+            host.AddService(typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineService));
             // P3: the dedupe volume engine (one per process, it keeps the mounted volumes), its performance-logging settings,
             // repository file system caches, version delete helpers and staging areas.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.DedupeVolumeManager.DedupeVolumeManager));

@@ -44,7 +44,7 @@ namespace Replay.Core.Implementation.ReplayEngine
 
         public ISocketConnectionHandler HandleConnection(CancellationToken cancellationToken, ISocket socket)
         {
-            return new ReplayEngineSocketConnectionHandler(_bufferService, cancellationToken, socket, _mountRegistry)
+            var handler = new ReplayEngineSocketConnectionHandler(_bufferService, cancellationToken, socket, _mountRegistry)
             {
                 RepositoryStateChecker = _repositoryStateChecker,
                 RecoveryPointsProvider = _recoveryPointsProvider,
@@ -55,6 +55,11 @@ namespace Replay.Core.Implementation.ReplayEngine
                 ReplayEngineService = Container.Current.Resolve<IReplayEngineServiceInternal>(),
                 AgentsProvider = _agentsProvider
             };
+
+            // The handler serves the connection on its own thread from here: authentication first, then requests.
+            handler.StartHandlingConnection();
+
+            return handler;
         }
     }
 }

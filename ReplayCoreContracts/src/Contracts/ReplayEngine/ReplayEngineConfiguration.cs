@@ -10,6 +10,28 @@ namespace Replay.Core.Contracts.ReplayEngine
     public class ReplayEngineConfiguration
     {
         /// <summary>
+        /// The default settings: port 8006 (another one may be taken when it is in use), the machine's default IPv4
+        /// address (resolved when the configuration is first read), and mounts for the members of the local
+        /// Administrators group.
+        /// </summary>
+        public ReplayEngineConfiguration()
+        {
+            Port = DefaultPort;
+            PreferablePort = DefaultPort;
+            AllowAutomaticallyAssignPort = true;
+            MinimumAsyncIOLength = 64 * 1024;
+            AgentMountNetworkTimeout = TimeSpan.FromMinutes(5);
+            ReceiveBufferSize = 1024 * 1024;
+            SendBufferSize = 1024 * 1024;
+            NoDelay = true;
+            AdministratorsGroupName = DefaultAdministratorsGroupName;
+        }
+
+        public const uint DefaultPort = 8006;
+
+        public const string DefaultAdministratorsGroupName = @"BUILTIN\Administrators";
+
+        /// <summary>
         /// Gets or sets the address to listen at; "0.0.0.0" lets the engine choose.
         /// </summary>
         [DataMember]

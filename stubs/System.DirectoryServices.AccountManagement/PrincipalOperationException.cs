@@ -1,0 +1,13 @@
+// Stand-in for System.DirectoryServices.AccountManagement (the Windows account stores: the local machine's accounts and
+// Active Directory), which Mono doesn't have. The local store knows only the built-in groups every Windows machine
+// has and no users; no account can be created; no domain controller can be reached.
+namespace System.DirectoryServices.AccountManagement
+{
+    public class PrincipalOperationException : PrincipalException
+    {
+        public PrincipalOperationException(string message)
+            : base(message)
+        {
+        }
+    }
+}
