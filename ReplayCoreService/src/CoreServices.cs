@@ -129,6 +129,11 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Repositories.IFileVersionMergerFactory), typeof(Implementation.Repositories.FileVersionMergerFactory));
             container.RegisterType(typeof(Implementation.Repositories.IDvmRepositoryFactory), typeof(Implementation.Repositories.DvmRepositoryFactory));
             host.AddService(typeof(Implementation.Repositories.LimitedDvmRepositoryService));
+            // P3: the repository jobs' look-up of the jobs running on a repository, the reference counts of a repository's
+            // read check, and the nightly deferred delete of each DVM repository.
+            container.RegisterType(typeof(Implementation.Repositories.IRepositoryJobHelper), typeof(Implementation.Repositories.RepositoryJobHelper));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.Checks.ReferenceCounting.IReferenceCountStorageFactory), typeof(Implementation.RecoveryPoints.Checks.ReferenceCounting.ReferenceCountStorageFactory));
+            host.AddService(typeof(Implementation.Repositories.RepositoriesNightlyJobsService));
             // P5: the volume images of recovery points, and the local mounts of them.
             container.RegisterType(typeof(Contracts.RecoveryPoints.IVolumeImageFactory), typeof(Implementation.RecoveryPoints.VolumeImageFactory));
             container.RegisterType(typeof(Implementation.Mounts.ILocalMountFactory), typeof(Implementation.Mounts.LocalMountFactory));
