@@ -114,7 +114,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRepositoryCleanerFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RepositoryCleanerFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRpfsFilesDeletionQueueFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RpfsFilesDeletionQueueFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.IStagingAreaStorageFactory), typeof(Replay.Core.Implementation.Repositories.FileAbstraction.StagingAreaStorageFactory));
-            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IStagingAreaFactory), typeof(Replay.Core.Implementation.Repositories.StagingAreaFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.RecoveryPoints.IStagingAreaFactory), typeof(Replay.Core.Implementation.Repositories.StagingAreaFactory));
             // P3: free space of repository locations (P11's factory; the DVM repository service and its checks take it).
             container.RegisterType(typeof(Replay.Core.Implementation.Utilities.Storage.IFreeSpaceRetrieverFactory), typeof(Replay.Core.Implementation.Utilities.Storage.FreeSpaceRetrieverFactory));
             // P3: the checks of repository specifications (paths, shares, sizes, caching policies) handed to the DVM repositories.

@@ -4,9 +4,11 @@ using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Exchange.MountabilityChecks;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Sql;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.Exchange.MountabilityChecks.Jobs;
 using Replay.Core.Implementation.Repositories.Jobs;
+using Replay.Core.Implementation.Sql;
 using Replay.ServiceHost.Contracts.Configuration;
 using Xunit;
 
@@ -50,6 +52,23 @@ namespace Replay.Core.Tests.P2
             var info = _rules.SelectJobsCompatibilityInfo(pending, running);
 
             Assert.Equal("Cannot run the same mountability check.", info?.CompatibilityErrorLocalizedMessage);
+        }
+
+        [Fact]
+        public void AttachabilityChecksOfRecoveryPointsWaitForEachOtherUnlessTheAgentsCheck()
+        {
+            var onCore = new AttachabilitySettings { IsAgentSideAttachabilityEnabled = false };
+            var onAgents = new AttachabilitySettings { IsAgentSideAttachabilityEnabled = true };
+
+            var info = _rules.SelectJobsCompatibilityInfo(Attachability("rp1", onCore), Attachability("rp2", onCore));
+
+            Assert.Equal(JobIncompatibleRule.IncompatibleWithSameAgentOrAgentSideAttachabilityDisabled, info?.JobIncompatibleRule);
+            Assert.Null(_rules.SelectJobsCompatibilityInfo(Attachability("rp1", onAgents), Attachability("rp2", onAgents)));
+        }
+
+        private static RecoveryPointAttachabilityJob Attachability(string recoveryPointId, AttachabilitySettings settings)
+        {
+            return new RecoveryPointAttachabilityJob(new RecoveryPointAttachabilityJobRequest { RecoveryPointId = recoveryPointId, AttachabilitySettings = settings });
         }
 
         private static MaintainRepositoryJob Maintain(Guid repositoryId)

@@ -1,5 +1,6 @@
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.RecoveryPoints;
 using Replay.Core.Implementation.Repositories.FileAbstraction;
 
 namespace Replay.Core.Implementation.Repositories
