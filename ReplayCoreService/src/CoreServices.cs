@@ -84,10 +84,14 @@ namespace Replay.Core.Service
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
             // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.CoreStateStorageService));
+            // P1: the schedule that saves the Core state (a default entry on a fresh configuration).
+            host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.Scheduling.ScheduledPersistCoreStateService));
 
             // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
             // temporary local accounts for Replay Engine mounts).
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoryServiceEventsMediator));
+            // P3: the nightly deferred delete of each DVM repository (registered with the nightly jobs).
+            host.AddService(typeof(Replay.Core.Implementation.Repositories.RepositoriesNightlyJobsService));
             // P3: the pool of repositories the Core knows (one instance for IRepositoriesStorage and IRepositoriesProvider).
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoriesStorage));
             // P3: which repositories are being mounted/maintained (one instance: the transfer queue and repository services wait on it).
@@ -311,6 +315,7 @@ namespace Replay.Core.Service
             // partners beyond the edition's limits, would make a constructor cycle: VersionLimitationManager -> IEventGenerator -> ... -> IRemoteCoresProvider), the clients of another Core's replication API,
             // remote master/slave Cores, replicated volume image streams.
             container.RegisterSingleton(typeof(Implementation.Replication.RemoteCoresStorage));
+            container.RegisterType(typeof(Implementation.Replication.Jobs.IRemoteReplicationChildJobsFactory), typeof(Implementation.Replication.Jobs.RemoteReplicationChildJobsFactory));
             container.RegisterType(typeof(Implementation.ICoreReplicationClientFactory), typeof(Implementation.Replication.CoreReplicationClientFactory));
             container.RegisterType(typeof(Implementation.IRemoteMasterCoreFactory), typeof(Implementation.Replication.RemoteMasterCoreFactory));
             container.RegisterType(typeof(Implementation.IRemoteSlaveCoreFactory), typeof(Implementation.Replication.RemoteSlaveCoreFactory));
@@ -347,6 +352,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Scheduling.ICommandFactory), typeof(Implementation.Scheduling.CommandFactory));
             // P2: the scheduled reports (each configured report is built and delivered on its calendar).
             host.AddService(typeof(Implementation.AutoReporting.AutoReportService));
+            container.RegisterType(typeof(Implementation.AutoReporting.IReportRequestFactory), typeof(Implementation.AutoReporting.ReportRequestFactory));
             container.RegisterSingleton(typeof(Implementation.Scheduling.ApplicationScheduler));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoSerializer), typeof(Implementation.BackgroundJobs.BackgroundJobInfoSerializer));
             container.RegisterSingleton(typeof(Implementation.BackgroundJobs.EventsGeneration.BackgroundJobEventGenerator));
