@@ -73,6 +73,11 @@ namespace Replay.Core.Service
             // P1: connecting to and pairing with an agent (and repairing the pairing), with P11's reader of the agent service's state it uses.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsConnectionHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.PushInstall.IAgentServiceStateSelector), typeof(Replay.Core.Implementation.PushInstall.AgentServiceStateSelector));
+            // P1: the configurators of each machine's settings (the edition-limited ones) and the controller every agent
+            // reads and writes its settings through; P8's checks of a machine's export settings.
+            container.RegisterType(typeof(Replay.Core.Implementation.Export.Validation.IAgentExportConfiguratorValidationHelper), typeof(Replay.Core.Implementation.Export.Validation.AgentExportConfiguratorValidationHelper));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfiguratorsFactory), typeof(Replay.Core.Implementation.Agents.Configuration.LimitedAgentConfiguratorsFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfigurationControllerFactory), typeof(Replay.Core.Implementation.Agents.Configuration.AgentConfigurationControllerFactory));
             // P1: ReplicatedAgentsService (replicated machines: failover, failback) waits on IVolumeImageReplicationSessionManager (P7's
             // VolumeImageReplicationSessionManager is out of the build); CoreCallbackService, registered below, on IReplicatedAgentsService.
             // P1: the agents service (one instance for IAgentsService and IAgentsServiceImplementation): loads the stored machines
