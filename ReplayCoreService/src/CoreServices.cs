@@ -61,6 +61,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Common.Contracts.Cache.IMonitorFactory), typeof(Replay.Common.Implementation.Cache.MonitorFactory));
             // P1: authenticated clients to remote Cores (replication).
             container.RegisterType(typeof(Replay.Core.Implementation.Cores.ICoreClientFactory), typeof(Replay.Core.Implementation.Cores.CoreClientFactory));
+            container.RegisterType(typeof(Replay.Core.Client.ICoreClientFactory), typeof(Replay.Core.Client.UnreachableCoreClientFactory));
             // P1: agent and Core metadata kept in memory and refreshed when it falls due, forced refreshes, agent connectivity checks.
             host.AddService(typeof(Replay.Core.Implementation.Metadata.Cache.MetadataCacheService));
             // P1: the Core's metadata as the common parts read it (through the metadata cache).
@@ -95,6 +96,7 @@ namespace Replay.Core.Service
             // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
             // temporary local accounts for Replay Engine mounts).
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoryServiceEventsMediator));
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IRepositoryJobHelper), typeof(Replay.Core.Implementation.Repositories.RepositoryJobHelper));
             // P3: the nightly deferred delete of each DVM repository (registered with the nightly jobs).
             host.AddService(typeof(Replay.Core.Implementation.Repositories.RepositoriesNightlyJobsService));
             // P3: the pool of repositories the Core knows (one instance for IRepositoriesStorage and IRepositoriesProvider).
@@ -207,6 +209,7 @@ namespace Replay.Core.Service
             // the rollup planners/executors, the repository optimisation.
             container.RegisterType(typeof(Implementation.RecoveryPoints.IVolumeImageDeleterFactory), typeof(Implementation.RecoveryPoints.VolumeImageDeleterFactory));
             container.RegisterType(typeof(Implementation.RecoveryPoints.Checks.IVolumeImageChecker), typeof(Implementation.RecoveryPoints.Checks.VolumeImageChecker));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.Checks.ReferenceCounting.IReferenceCountStorageFactory), typeof(Implementation.RecoveryPoints.Checks.ReferenceCounting.ReferenceCountStorageFactory));
             container.RegisterType(typeof(Contracts.RecoveryPoints.IRecoveryPointsLoaderFactory), typeof(Implementation.RecoveryPoints.RecoveryPointsLoaderFactory));
             container.RegisterType(typeof(Contracts.RecoveryPoints.IRecoveryPointStorageMetadataFactory), typeof(Implementation.RecoveryPoints.RecoveryPointStorageMetadataFactory));
             container.RegisterType(typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory), typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory).Assembly.GetType("Replay.Core.Implementation.Rollup.VolumeSnapshotMergerFactory", true));
