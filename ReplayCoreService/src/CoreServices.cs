@@ -510,6 +510,7 @@ namespace Replay.Core.Service
             // P11: repository sizes and usage totals, and the licensed repository space still unused.
             container.RegisterType(typeof(Contracts.Limitation.IRepositorySizeCalculator), typeof(Implementation.Limitation.RepositorySizeCalculator));
             container.RegisterType(typeof(Contracts.License.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
+            container.RegisterType(typeof(Implementation.Appliance.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
             // P11: the constraint states of the edition in use, as the UI shows them.
             container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
