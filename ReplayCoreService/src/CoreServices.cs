@@ -80,6 +80,9 @@ namespace Replay.Core.Service
             // and VSS writers. And the cluster agents service (protect a cluster and its nodes, convert a node, remove them).
             host.AddService(typeof(Replay.Core.Implementation.Agents.AgentsService));
             host.AddService(typeof(Replay.Core.Implementation.Clusters.ClusterAgentsService));
+            // P1: the groups of machines (kept in the configuration; an attached archive's backup group among them).
+            host.AddService(typeof(Replay.Core.Implementation.Agents.Groups.AgentsGroupsStorage));
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Groups.AgentsGroupsService));
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
             // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
@@ -257,9 +260,6 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Transfer.Validation.Contracts.ITransferRequestValidatorFactory), typeof(Implementation.Transfer.Validation.Implementation.TransferRequestValidatorFactory));
             // P6: the transfer queue's promoter, the plans of the protection schedules, the agenda of next snapshots and the
             // requester of transfers; the transfer queue (with the edition's limits), the transfer scheduler and the transfers communicator.
-            // LimitedBackupRepositoryService (attached archives, IBackupRepositoryService) becomes host.AddService once
-            // IBackupRepositoryFactory (BackupStorage.BackupRepositoryFactory -> IBackupSnapshotRegistryFactory, whose files wait on
-            // P3's IIndexEntriesMapService and Replay.Common/Core.Contracts.FileSystem) and IAgentsGroupsService (P1, no class yet) are registered.
             container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.IQueueEntryPromoter), typeof(Implementation.Transfer.Queuing.Implementation.QueueEntryPromoter));
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.IPlansFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.PlansFactory));
             container.RegisterSingleton(typeof(Implementation.Transfer.Scheduling.AgentsSnapshotsAgendaStorage));
@@ -282,6 +282,14 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Checks.ICheckBackupJobHelper), typeof(Implementation.Backup.Checks.CheckBackupJobHelper));
             // P6: the archive service (archives, imports, checks of archives, with the edition's archive limits).
             host.AddService(typeof(Implementation.Backup.LimitedBackupService));
+            // P6: attached archives (mount, unmount, delete; their machines and recovery points): the archive repositories,
+            // their volume snapshots and the readers/writers of their files, with the edition's limits.
+            container.RegisterType(typeof(Implementation.BackupStorage.IBackupBasedVolumeSnapshotFactory), typeof(Implementation.BackupStorage.BackupBasedVolumeSnapshotFactory));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.IBackupFilesReaderWriterFactory), typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.BackupFilesReaderWriterFactory));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.IBackupFilesReaderRawFactory), typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.BackupFilesReaderRawFactory));
+            container.RegisterType(typeof(Contracts.BackupStorage.IBackupSnapshotRegistryFactory), typeof(Implementation.BackupStorage.BackupSnapshotRegistryFactory));
+            container.RegisterType(typeof(Contracts.BackupStorage.IBackupRepositoryFactory), typeof(Implementation.BackupStorage.BackupRepositoryFactory));
+            host.AddService(typeof(Implementation.BackupStorage.LimitedBackupRepositoryService));
             // P6: the scheduled archives and imports (the start sets its [ExternalDependency] properties before it initializes).
             host.AddService(typeof(Implementation.Backup.ScheduledBackupService));
 
