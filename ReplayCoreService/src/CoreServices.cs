@@ -83,6 +83,8 @@ namespace Replay.Core.Service
             // P1: the groups of machines (kept in the configuration; an attached archive's backup group among them).
             host.AddService(typeof(Replay.Core.Implementation.Agents.Groups.AgentsGroupsStorage));
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Groups.AgentsGroupsService));
+            // P1: the choice of machines and groups of the summary/job/nostalgia reports (P2's helper, which waited on the groups).
+            container.RegisterType(typeof(Replay.Core.Implementation.Reporting.Commands.Accessories.IAgentsReportsHelper), typeof(Replay.Core.Implementation.Reporting.Commands.Accessories.AgentsReportsHelper));
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
             // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
