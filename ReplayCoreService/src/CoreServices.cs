@@ -85,6 +85,9 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Groups.AgentsGroupsService));
             // P1: the choice of machines and groups of the summary/job/nostalgia reports (P2's helper, which waited on the groups).
             container.RegisterType(typeof(Replay.Core.Implementation.Reporting.Commands.Accessories.IAgentsReportsHelper), typeof(Replay.Core.Implementation.Reporting.Commands.Accessories.AgentsReportsHelper));
+            // P1: what this Core keeps of a machine replicated from a master Core (its master, kind, repository, the metadata sent),
+            // for the replicated and failover agents loaded at the start.
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.ISlaveCoreAgentFactory), typeof(Replay.Core.Implementation.Agents.SlaveCoreAgentFactory));
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
             // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).

@@ -35,6 +35,13 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "agentProtectionConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentProtectionConfiguration
     {
+        public AgentProtectionConfiguration()
+        {
+            ProtectionGroups = new AgentProtectionGroupConfigurationCollection();
+            RecentlyExcludedVolumes = new AgentVolumeCollection();
+            StorageConfiguration = new AgentProtectionStorageConfiguration();
+        }
+
         [DataMember(Name = "isPaused")]
         public bool IsPaused { get; set; }
 

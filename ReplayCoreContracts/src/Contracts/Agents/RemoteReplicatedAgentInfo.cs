@@ -19,6 +19,11 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "remoteReplicatedAgentInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemoteReplicatedAgentInfo
     {
+        public RemoteReplicatedAgentInfo()
+        {
+            RemoteReplicatedAgentData = new RemoteReplicatedAgentData();
+        }
+
         [DataMember(Name = "agentProtectionConfiguration")]
         public AgentProtectionConfiguration AgentProtectionConfiguration { get; set; }
 
