@@ -85,6 +85,11 @@ namespace Replay.Core.Service
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Groups.AgentsGroupsService));
             // P1: the choice of machines and groups of the summary/job/nostalgia reports (P2's helper, which waited on the groups).
             container.RegisterType(typeof(Replay.Core.Implementation.Reporting.Commands.Accessories.IAgentsReportsHelper), typeof(Replay.Core.Implementation.Reporting.Commands.Accessories.AgentsReportsHelper));
+            // P1: the settings of each machine (kept in its own namespace of the "Agents" configuration), made through the
+            // configurators of the edition's limits; with P8's check of a machine's export settings that they use.
+            container.RegisterType(typeof(Replay.Core.Implementation.Export.Validation.IAgentExportConfiguratorValidationHelper), typeof(Replay.Core.Implementation.Export.Validation.AgentExportConfiguratorValidationHelper));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfiguratorsFactory), typeof(Replay.Core.Implementation.Agents.Configuration.LimitedAgentConfiguratorsFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfigurationControllerFactory), typeof(Replay.Core.Implementation.Agents.Configuration.AgentConfigurationControllerFactory));
             // P1: what this Core keeps of a machine replicated from a master Core (its master, kind, repository, the metadata sent),
             // for the replicated and failover agents loaded at the start.
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.ISlaveCoreAgentFactory), typeof(Replay.Core.Implementation.Agents.SlaveCoreAgentFactory));
