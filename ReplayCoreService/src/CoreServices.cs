@@ -95,6 +95,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.ISlaveCoreAgentFactory), typeof(Replay.Core.Implementation.Agents.SlaveCoreAgentFactory));
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
+            // P1: the schedule of saving the Core state (a default entry on a fresh configuration).
+            host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.Scheduling.ScheduledPersistCoreStateService));
             // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.CoreStateStorageService));
 
