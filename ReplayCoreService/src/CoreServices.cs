@@ -290,6 +290,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Contracts.ApplicationId.IApplicationIdService), typeof(Common.Implementation.ApplicationId.ApplicationIdService));
             container.RegisterType(typeof(Contracts.CloudCommunication.ICloudCertificateService), typeof(Implementation.CloudCommunication.CloudCertificateService));
             host.AddService(typeof(Implementation.CloudCommunication.CloudCommunicationConfigurationService));
+            // P7: sends the Core's events and the Core's/agents' metadata to the vendor cloud (when the Core is registered there).
+            host.AddService(typeof(Implementation.CloudCommunication.CoreEventsSenderService));
+            host.AddService(typeof(Implementation.CloudCommunication.CoreMetadataSenderService));
             container.RegisterType(typeof(Implementation.GlobalSync.IUsedVolumeImageIdsRegistry), typeof(Implementation.GlobalSync.UsedVolumeImageIdsRegistry));
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
             container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
