@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Threading;
@@ -45,5 +46,16 @@ namespace Replay.Common.O3E.Phantom.Contracts
 
         [DataMember]
         public string Encrypted { get; set; }
+
+        // The storage group is the first segment of the default path, the device the last.
+        public string StorageGroupName
+        {
+            get { return O3EPath.Split(Default).First(); }
+        }
+
+        public string DeviceName
+        {
+            get { return O3EPath.Split(Default).Last(); }
+        }
     }
 }
