@@ -73,8 +73,8 @@ namespace Replay.Core.Service
             // P1: connecting to and pairing with an agent (and repairing the pairing), with P11's reader of the agent service's state it uses.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsConnectionHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.PushInstall.IAgentServiceStateSelector), typeof(Replay.Core.Implementation.PushInstall.AgentServiceStateSelector));
-            // P1: ReplicatedAgentsService (replicated machines: failover, failback) waits on IVolumeImageReplicationSessionManager (P7's
-            // VolumeImageReplicationSessionManager is out of the build); CoreCallbackService, registered below, on IReplicatedAgentsService.
+            // P1: the replicated machines (add, failover, failback; their incoming replication sessions); CoreCallbackService takes it.
+            host.AddService(typeof(Replay.Core.Implementation.Agents.ReplicatedAgentsService));
             // P1: the agents service (one instance for IAgentsService and IAgentsServiceImplementation): loads the stored machines
             // into the agents storage at the start; adds, repairs, renames, re-tags, removes machines; their connection settings
             // and VSS writers. And the cluster agents service (protect a cluster and its nodes, convert a node, remove them).
@@ -323,6 +323,10 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.ISpeedLimitStreamFactory), typeof(Implementation.Replication.VolumeImage.SpeedLimitStreamFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IReplicatedRecordReaderWriterFactory), typeof(Implementation.Replication.VolumeImage.ReplicatedRecordReaderWriterFactory));
+            // P7: the incoming replication sessions of volume images (one registry, sessions time out when idle), the connections of
+            // direct (O3E to O3E) sessions to this Core's O3E servers.
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ESlaveConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ESlaveConnectionFactory));
+            container.RegisterSingleton(typeof(Implementation.Replication.VolumeImage.VolumeImageReplicationSessionManager));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
             container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
             container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));
