@@ -327,6 +327,13 @@ namespace Replay.Core.Service
             // direct (O3E to O3E) sessions to this Core's O3E servers.
             container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ESlaveConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ESlaveConnectionFactory));
             container.RegisterSingleton(typeof(Implementation.Replication.VolumeImage.VolumeImageReplicationSessionManager));
+            // P7: outgoing replication of volume images: the senders (DVM, O3E records, or direct O3E to O3E through the O3E proxy
+            // with its firewall ports and the remote O3E connection), the O3E diagnostics messages.
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ERemoteConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ERemoteConnectionFactory));
+            container.RegisterType(typeof(Common.Implementation.Firewall.IFirewallManagement), typeof(Common.Implementation.Firewall.FirewallManagement));
+            container.RegisterType(typeof(Common.O3E.Phantom.Contracts.Diagnostic.IO3EDiagnosticsMessageProcessor), typeof(Common.O3E.Phantom.Implementation.Diagnostic.O3EDiagnosticsMessageProcessor));
+            container.RegisterType(typeof(Implementation.Replication.VolumeImage.IVolumeImageSenderFactory), typeof(Implementation.Replication.VolumeImage.VolumeImageSenderFactory));
+            container.RegisterType(typeof(Implementation.Replication.IVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.VolumeImagesReplicatorFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
             container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
             container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));
