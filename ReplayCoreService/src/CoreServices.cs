@@ -334,6 +334,12 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.O3E.Phantom.Contracts.Diagnostic.IO3EDiagnosticsMessageProcessor), typeof(Common.O3E.Phantom.Implementation.Diagnostic.O3EDiagnosticsMessageProcessor));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IVolumeImageSenderFactory), typeof(Implementation.Replication.VolumeImage.VolumeImageSenderFactory));
             container.RegisterType(typeof(Implementation.Replication.IVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.VolumeImagesReplicatorFactory));
+            // P7: recovery points replicated to the vendor cloud as Core objects: the cloud storage service clients (general and
+            // upload), the cloud volume images and recovery points; P6's volume transfer request factory (takes the storage address).
+            container.RegisterType(typeof(Implementation.CloudStorage.IStorageServiceClientFactory), typeof(Implementation.CloudStorage.StorageServiceClientFactory));
+            container.RegisterType(typeof(Implementation.CloudStorage.ICloudVolumeImageFactory), typeof(Implementation.CloudStorage.CloudVolumeImageFactory));
+            container.RegisterType(typeof(Implementation.CloudStorage.ICloudRecoveryPointFactory), typeof(Implementation.CloudStorage.CloudRecoveryPointFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeTransferJobRequestFactory), typeof(Implementation.Transfer.VolumeTransferJobRequestFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
             container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
             container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));

@@ -37,6 +37,22 @@ namespace Replay.Core.Implementation.CloudStorage
         private Lazy<ICloudVolumeImage> _previousImage;
         private AgentMetadata _fullAgentMetadata;
 
+        public CloudVolumeImage(Guid agentId, ICloudRecoveryPoint cloudRecoveryPoint, VolumeImageDto volumeImageDto,
+            IStorageServiceClientFactory storageServiceClientFactory,
+            ICloudChannelFactory<IAgentsMetadataService> agentsMetadataServiceFactory,
+            ICloudChannelFactory<ICustomMetadataService> customMetadataServiceFactory,
+            IWhiteLabelingService whiteLabelingService, CloudRepository repository, IVolumeImageRepositoryMonitor repositoryMonitor,
+            Func<string, ICloudVolumeImage> previousImageResolveFunction)
+            : base(new CloudVolumeSnapshot(cloudRecoveryPoint, volumeImageDto, storageServiceClientFactory, customMetadataServiceFactory),
+                repository.GetSummaryInfo(), new AgentAssociation { AgentId = agentId, AgentDisplayName = agentId.ToString() },
+                whiteLabelingService, repositoryMonitor)
+        {
+            _agentId = agentId;
+            _volumeImageDto = volumeImageDto;
+            _previousImage = new Lazy<ICloudVolumeImage>(() => previousImageResolveFunction(volumeImageDto.PreviousVolumeImageId));
+            ReadFullAgentMetadata(cloudRecoveryPoint, agentsMetadataServiceFactory);
+        }
+
         /// <summary>
         /// Built anew on every get, so changes made to the returned object are not kept.
         /// </summary>

@@ -344,6 +344,13 @@ namespace Replay.Core.Implementation.CloudStorage
             _encryptionKeyPassphrase = passphrase;
         }
 
+        /// <summary>
+        /// Holds nothing open: every call makes its own storage client or channel.
+        /// </summary>
+        public void Dispose()
+        {
+        }
+
         private VolumeCustomMetadata ReadAllCustomMetadata()
         {
             ICustomMetadataService channel = _customMetadataServiceFactory.CreateChannel();

@@ -18,6 +18,12 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components
         [DataMember]
         public string VolumeGroupDisplayName { get; set; }
 
+        /// <summary>
+        /// The volume the components are on.
+        /// </summary>
+        [DataMember]
+        public Replay.Common.Contracts.Metadata.Storage.VolumeName VolumeName { get; set; }
+
         [DataMember]
         public ExchangeComponents ExchangeComponents { get; set; }
 

@@ -6,5 +6,15 @@ namespace Cloud.DRaaS.Common.StorageService.Client
     public interface IRemoteFileHandle
     {
         string FileName { get; }
+
+        /// <summary>
+        /// The service's id of this opening of the file.
+        /// </summary>
+        string HandleId { get; }
+
+        /// <summary>
+        /// The size of the file in bytes.
+        /// </summary>
+        ulong Size { get; }
     }
 }

@@ -30,5 +30,22 @@ namespace Cloud.DRaaS.Common.StorageService.Client
         /// The blocks the file itself holds.
         /// </summary>
         IBitmap GetFileIndividualBitmap(string fileName);
+
+        /// <summary>
+        /// Opens a snapshot file (decrypted with the key's passphrase when it is encrypted); a writable opening sends
+        /// the writes to the file's writable file, which is made when missing.
+        /// </summary>
+        IRemoteFileHandle OpenFile(string fileName, string encryptionSecretKeyId, string passphrase, bool writable);
+
+        /// <summary>
+        /// Reads the bytes of the file (with its parents' under unwritten blocks) at the offset.
+        /// </summary>
+        byte[] Read(IRemoteFileHandle fileHandle, ulong offset, uint length);
+
+        void Write(IRemoteFileHandle fileHandle, ulong offset, byte[] data);
+
+        void Flush(IRemoteFileHandle fileHandle);
+
+        void CloseFile(IRemoteFileHandle fileHandle);
     }
 }

@@ -11,5 +11,10 @@ namespace Cloud.DRaaS.Common.StorageService.Client
         /// Whether the service answers on the connection.
         /// </summary>
         bool IsConnectionAlive();
+
+        /// <summary>
+        /// Sends one composed request of the named operation and returns the composed response.
+        /// </summary>
+        byte[] Send(string operation, byte[] request);
     }
 }
