@@ -73,8 +73,8 @@ namespace Replay.Core.Service
             // P1: connecting to and pairing with an agent (and repairing the pairing), with P11's reader of the agent service's state it uses.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsConnectionHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.PushInstall.IAgentServiceStateSelector), typeof(Replay.Core.Implementation.PushInstall.AgentServiceStateSelector));
-            // P1: ReplicatedAgentsService (replicated machines: failover, failback) waits on IVolumeImageReplicationSessionManager (P7's
-            // VolumeImageReplicationSessionManager is out of the build); CoreCallbackService, registered below, on IReplicatedAgentsService.
+            // P1: the replicated machines (add, failover, failback; their incoming replication sessions); CoreCallbackService takes it.
+            host.AddService(typeof(Replay.Core.Implementation.Agents.ReplicatedAgentsService));
             // P1: the agents service (one instance for IAgentsService and IAgentsServiceImplementation): loads the stored machines
             // into the agents storage at the start; adds, repairs, renames, re-tags, removes machines; their connection settings
             // and VSS writers. And the cluster agents service (protect a cluster and its nodes, convert a node, remove them).
@@ -310,6 +310,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Contracts.ApplicationId.IApplicationIdService), typeof(Common.Implementation.ApplicationId.ApplicationIdService));
             container.RegisterType(typeof(Contracts.CloudCommunication.ICloudCertificateService), typeof(Implementation.CloudCommunication.CloudCertificateService));
             host.AddService(typeof(Implementation.CloudCommunication.CloudCommunicationConfigurationService));
+            // P7: sends the Core's events and the Core's/agents' metadata to the vendor cloud (when the Core is registered there).
+            host.AddService(typeof(Implementation.CloudCommunication.CoreEventsSenderService));
+            host.AddService(typeof(Implementation.CloudCommunication.CoreMetadataSenderService));
             container.RegisterType(typeof(Implementation.GlobalSync.IUsedVolumeImageIdsRegistry), typeof(Implementation.GlobalSync.UsedVolumeImageIdsRegistry));
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
             container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
@@ -340,6 +343,23 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.ISpeedLimitStreamFactory), typeof(Implementation.Replication.VolumeImage.SpeedLimitStreamFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IReplicatedRecordReaderWriterFactory), typeof(Implementation.Replication.VolumeImage.ReplicatedRecordReaderWriterFactory));
+            // P7: the incoming replication sessions of volume images (one registry, sessions time out when idle), the connections of
+            // direct (O3E to O3E) sessions to this Core's O3E servers.
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ESlaveConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ESlaveConnectionFactory));
+            container.RegisterSingleton(typeof(Implementation.Replication.VolumeImage.VolumeImageReplicationSessionManager));
+            // P7: outgoing replication of volume images: the senders (DVM, O3E records, or direct O3E to O3E through the O3E proxy
+            // with its firewall ports and the remote O3E connection), the O3E diagnostics messages.
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ERemoteConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ERemoteConnectionFactory));
+            container.RegisterType(typeof(Common.Implementation.Firewall.IFirewallManagement), typeof(Common.Implementation.Firewall.FirewallManagement));
+            container.RegisterType(typeof(Common.O3E.Phantom.Contracts.Diagnostic.IO3EDiagnosticsMessageProcessor), typeof(Common.O3E.Phantom.Implementation.Diagnostic.O3EDiagnosticsMessageProcessor));
+            container.RegisterType(typeof(Implementation.Replication.VolumeImage.IVolumeImageSenderFactory), typeof(Implementation.Replication.VolumeImage.VolumeImageSenderFactory));
+            container.RegisterType(typeof(Implementation.Replication.IVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.VolumeImagesReplicatorFactory));
+            // P7: recovery points replicated to the vendor cloud as Core objects: the cloud storage service clients (general and
+            // upload), the cloud volume images and recovery points; P6's volume transfer request factory (takes the storage address).
+            container.RegisterType(typeof(Implementation.CloudStorage.IStorageServiceClientFactory), typeof(Implementation.CloudStorage.StorageServiceClientFactory));
+            container.RegisterType(typeof(Implementation.CloudStorage.ICloudVolumeImageFactory), typeof(Implementation.CloudStorage.CloudVolumeImageFactory));
+            container.RegisterType(typeof(Implementation.CloudStorage.ICloudRecoveryPointFactory), typeof(Implementation.CloudStorage.CloudRecoveryPointFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeTransferJobRequestFactory), typeof(Implementation.Transfer.VolumeTransferJobRequestFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
             container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
             container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));
