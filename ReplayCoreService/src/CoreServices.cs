@@ -79,19 +79,32 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Export.Validation.IAgentExportConfiguratorValidationHelper), typeof(Replay.Core.Implementation.Export.Validation.AgentExportConfiguratorValidationHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfiguratorsFactory), typeof(Replay.Core.Implementation.Agents.Configuration.LimitedAgentConfiguratorsFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfigurationControllerFactory), typeof(Replay.Core.Implementation.Agents.Configuration.AgentConfigurationControllerFactory));
-            // P1: ReplicatedAgentsService (replicated machines: failover, failback) waits on IVolumeImageReplicationSessionManager (P7's
-            // VolumeImageReplicationSessionManager is out of the build); CoreCallbackService, registered below, on IReplicatedAgentsService.
+            // P1: the replicated machines (add, failover, failback; their incoming replication sessions); CoreCallbackService takes it.
+            host.AddService(typeof(Replay.Core.Implementation.Agents.ReplicatedAgentsService));
             // P1: the agents service (one instance for IAgentsService and IAgentsServiceImplementation): loads the stored machines
             // into the agents storage at the start; adds, repairs, renames, re-tags, removes machines; their connection settings
             // and VSS writers. And the cluster agents service (protect a cluster and its nodes, convert a node, remove them).
             host.AddService(typeof(Replay.Core.Implementation.Agents.AgentsService));
             host.AddService(typeof(Replay.Core.Implementation.Clusters.ClusterAgentsService));
+            // P1: the groups of machines (kept in the configuration; an attached archive's backup group among them).
+            host.AddService(typeof(Replay.Core.Implementation.Agents.Groups.AgentsGroupsStorage));
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Groups.AgentsGroupsService));
+            // P1: the choice of machines and groups of the summary/job/nostalgia reports (P2's helper, which waited on the groups).
+            container.RegisterType(typeof(Replay.Core.Implementation.Reporting.Commands.Accessories.IAgentsReportsHelper), typeof(Replay.Core.Implementation.Reporting.Commands.Accessories.AgentsReportsHelper));
+            // P1: the settings of each machine (kept in its own namespace of the "Agents" configuration), made through the
+            // configurators of the edition's limits; with P8's check of a machine's export settings that they use.
+            container.RegisterType(typeof(Replay.Core.Implementation.Export.Validation.IAgentExportConfiguratorValidationHelper), typeof(Replay.Core.Implementation.Export.Validation.AgentExportConfiguratorValidationHelper));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfiguratorsFactory), typeof(Replay.Core.Implementation.Agents.Configuration.LimitedAgentConfiguratorsFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfigurationControllerFactory), typeof(Replay.Core.Implementation.Agents.Configuration.AgentConfigurationControllerFactory));
+            // P1: what this Core keeps of a machine replicated from a master Core (its master, kind, repository, the metadata sent),
+            // for the replicated and failover agents loaded at the start.
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.ISlaveCoreAgentFactory), typeof(Replay.Core.Implementation.Agents.SlaveCoreAgentFactory));
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
+            // P1: the schedule of saving the Core state (a default entry on a fresh configuration).
+            host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.Scheduling.ScheduledPersistCoreStateService));
             // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.CoreStateStorageService));
-            // P1: the schedule that saves the Core state (a default entry on a fresh configuration).
-            host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.Scheduling.ScheduledPersistCoreStateService));
 
             // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
             // temporary local accounts for Replay Engine mounts).
@@ -140,11 +153,6 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Repositories.IFileVersionMergerFactory), typeof(Implementation.Repositories.FileVersionMergerFactory));
             container.RegisterType(typeof(Implementation.Repositories.IDvmRepositoryFactory), typeof(Implementation.Repositories.DvmRepositoryFactory));
             host.AddService(typeof(Implementation.Repositories.LimitedDvmRepositoryService));
-            // P3: the repository jobs' look-up of the jobs running on a repository, the reference counts of a repository's
-            // read check, and the nightly deferred delete of each DVM repository.
-            container.RegisterType(typeof(Implementation.Repositories.IRepositoryJobHelper), typeof(Implementation.Repositories.RepositoryJobHelper));
-            container.RegisterType(typeof(Implementation.RecoveryPoints.Checks.ReferenceCounting.IReferenceCountStorageFactory), typeof(Implementation.RecoveryPoints.Checks.ReferenceCounting.ReferenceCountStorageFactory));
-            host.AddService(typeof(Implementation.Repositories.RepositoriesNightlyJobsService));
             // P5: the volume images of recovery points, and the local mounts of them.
             container.RegisterType(typeof(Contracts.RecoveryPoints.IVolumeImageFactory), typeof(Implementation.RecoveryPoints.VolumeImageFactory));
             container.RegisterType(typeof(Implementation.Mounts.ILocalMountFactory), typeof(Implementation.Mounts.LocalMountFactory));
@@ -227,8 +235,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Mounts.LocalMountService));
             host.AddService(typeof(Implementation.RecoveryPoints.RecoveryPointsService));
             host.AddService(typeof(Implementation.Rollup.LimitedRollupService));
-            // P5: RemoteMountService (mounts of this Core's recovery points by other machines) becomes host.AddService once
-            // IReplayEngineService (P3) and IBackupRepositoryService (P6) are registered.
+            // P5: the mounts of this Core's recovery points by other machines (tracked through the Replay Engine's connections).
+            host.AddService(typeof(Implementation.Mounts.RemoteMountService));
             // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
             container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
@@ -276,9 +284,6 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Transfer.Validation.Contracts.ITransferRequestValidatorFactory), typeof(Implementation.Transfer.Validation.Implementation.TransferRequestValidatorFactory));
             // P6: the transfer queue's promoter, the plans of the protection schedules, the agenda of next snapshots and the
             // requester of transfers; the transfer queue (with the edition's limits), the transfer scheduler and the transfers communicator.
-            // LimitedBackupRepositoryService (attached archives, IBackupRepositoryService) becomes host.AddService once
-            // IBackupRepositoryFactory (BackupStorage.BackupRepositoryFactory -> IBackupSnapshotRegistryFactory, whose files wait on
-            // P3's IIndexEntriesMapService and Replay.Common/Core.Contracts.FileSystem) and IAgentsGroupsService (P1, no class yet) are registered.
             container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.IQueueEntryPromoter), typeof(Implementation.Transfer.Queuing.Implementation.QueueEntryPromoter));
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.IPlansFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.PlansFactory));
             container.RegisterSingleton(typeof(Implementation.Transfer.Scheduling.AgentsSnapshotsAgendaStorage));
@@ -301,6 +306,14 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Checks.ICheckBackupJobHelper), typeof(Implementation.Backup.Checks.CheckBackupJobHelper));
             // P6: the archive service (archives, imports, checks of archives, with the edition's archive limits).
             host.AddService(typeof(Implementation.Backup.LimitedBackupService));
+            // P6: attached archives (mount, unmount, delete; their machines and recovery points): the archive repositories,
+            // their volume snapshots and the readers/writers of their files, with the edition's limits.
+            container.RegisterType(typeof(Implementation.BackupStorage.IBackupBasedVolumeSnapshotFactory), typeof(Implementation.BackupStorage.BackupBasedVolumeSnapshotFactory));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.IBackupFilesReaderWriterFactory), typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.BackupFilesReaderWriterFactory));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.IBackupFilesReaderRawFactory), typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.BackupFilesReaderRawFactory));
+            container.RegisterType(typeof(Contracts.BackupStorage.IBackupSnapshotRegistryFactory), typeof(Implementation.BackupStorage.BackupSnapshotRegistryFactory));
+            container.RegisterType(typeof(Contracts.BackupStorage.IBackupRepositoryFactory), typeof(Implementation.BackupStorage.BackupRepositoryFactory));
+            host.AddService(typeof(Implementation.BackupStorage.LimitedBackupRepositoryService));
             // P6: the scheduled archives and imports (the start sets its [ExternalDependency] properties before it initializes).
             host.AddService(typeof(Implementation.Backup.ScheduledBackupService));
 
@@ -309,6 +322,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Contracts.ApplicationId.IApplicationIdService), typeof(Common.Implementation.ApplicationId.ApplicationIdService));
             container.RegisterType(typeof(Contracts.CloudCommunication.ICloudCertificateService), typeof(Implementation.CloudCommunication.CloudCertificateService));
             host.AddService(typeof(Implementation.CloudCommunication.CloudCommunicationConfigurationService));
+            // P7: sends the Core's events and the Core's/agents' metadata to the vendor cloud (when the Core is registered there).
+            host.AddService(typeof(Implementation.CloudCommunication.CoreEventsSenderService));
+            host.AddService(typeof(Implementation.CloudCommunication.CoreMetadataSenderService));
             container.RegisterType(typeof(Implementation.GlobalSync.IUsedVolumeImageIdsRegistry), typeof(Implementation.GlobalSync.UsedVolumeImageIdsRegistry));
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
             container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
@@ -340,6 +356,23 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.ISpeedLimitStreamFactory), typeof(Implementation.Replication.VolumeImage.SpeedLimitStreamFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IReplicatedRecordReaderWriterFactory), typeof(Implementation.Replication.VolumeImage.ReplicatedRecordReaderWriterFactory));
+            // P7: the incoming replication sessions of volume images (one registry, sessions time out when idle), the connections of
+            // direct (O3E to O3E) sessions to this Core's O3E servers.
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ESlaveConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ESlaveConnectionFactory));
+            container.RegisterSingleton(typeof(Implementation.Replication.VolumeImage.VolumeImageReplicationSessionManager));
+            // P7: outgoing replication of volume images: the senders (DVM, O3E records, or direct O3E to O3E through the O3E proxy
+            // with its firewall ports and the remote O3E connection), the O3E diagnostics messages.
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ERemoteConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ERemoteConnectionFactory));
+            container.RegisterType(typeof(Common.Implementation.Firewall.IFirewallManagement), typeof(Common.Implementation.Firewall.FirewallManagement));
+            container.RegisterType(typeof(Common.O3E.Phantom.Contracts.Diagnostic.IO3EDiagnosticsMessageProcessor), typeof(Common.O3E.Phantom.Implementation.Diagnostic.O3EDiagnosticsMessageProcessor));
+            container.RegisterType(typeof(Implementation.Replication.VolumeImage.IVolumeImageSenderFactory), typeof(Implementation.Replication.VolumeImage.VolumeImageSenderFactory));
+            container.RegisterType(typeof(Implementation.Replication.IVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.VolumeImagesReplicatorFactory));
+            // P7: recovery points replicated to the vendor cloud as Core objects: the cloud storage service clients (general and
+            // upload), the cloud volume images and recovery points; P6's volume transfer request factory (takes the storage address).
+            container.RegisterType(typeof(Implementation.CloudStorage.IStorageServiceClientFactory), typeof(Implementation.CloudStorage.StorageServiceClientFactory));
+            container.RegisterType(typeof(Implementation.CloudStorage.ICloudVolumeImageFactory), typeof(Implementation.CloudStorage.CloudVolumeImageFactory));
+            container.RegisterType(typeof(Implementation.CloudStorage.ICloudRecoveryPointFactory), typeof(Implementation.CloudStorage.CloudRecoveryPointFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeTransferJobRequestFactory), typeof(Implementation.Transfer.VolumeTransferJobRequestFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
             container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
             container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));
