@@ -153,6 +153,10 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Repositories.IFileVersionMergerFactory), typeof(Implementation.Repositories.FileVersionMergerFactory));
             container.RegisterType(typeof(Implementation.Repositories.IDvmRepositoryFactory), typeof(Implementation.Repositories.DvmRepositoryFactory));
             host.AddService(typeof(Implementation.Repositories.LimitedDvmRepositoryService));
+            // P3: the O3E repositories (create, open, register, delete, mount at the start; within the edition's limits), with
+            // the local metadata cache of each (O3E.MetadataCaching, the Phantom cache's copy for the O3E repositories).
+            container.RegisterType(typeof(Contracts.O3E.MetadataCaching.IO3EMetadataCachingServiceFactory), typeof(Implementation.O3E.MetadataCaching.O3EMetadataCachingServiceFactory));
+            host.AddService(typeof(Implementation.Repositories.LimitedO3ERepositoryService));
             // P5: the volume images of recovery points, and the local mounts of them.
             container.RegisterType(typeof(Contracts.RecoveryPoints.IVolumeImageFactory), typeof(Implementation.RecoveryPoints.VolumeImageFactory));
             container.RegisterType(typeof(Implementation.Mounts.ILocalMountFactory), typeof(Implementation.Mounts.LocalMountFactory));
