@@ -157,6 +157,9 @@ namespace Replay.Core.Service
             // the local metadata cache of each (O3E.MetadataCaching, the Phantom cache's copy for the O3E repositories).
             container.RegisterType(typeof(Contracts.O3E.MetadataCaching.IO3EMetadataCachingServiceFactory), typeof(Implementation.O3E.MetadataCaching.O3EMetadataCachingServiceFactory));
             host.AddService(typeof(Implementation.Repositories.LimitedO3ERepositoryService));
+            // P3: the pool of Phantom storage servers as the restart/stop-activity jobs of a server read it (the same instance as
+            // its IO3EServerStorage).
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.ServerManagement.IO3EServerProvider), typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerStorage));
             // P5: the volume images of recovery points, and the local mounts of them.
             container.RegisterType(typeof(Contracts.RecoveryPoints.IVolumeImageFactory), typeof(Implementation.RecoveryPoints.VolumeImageFactory));
             container.RegisterType(typeof(Implementation.Mounts.ILocalMountFactory), typeof(Implementation.Mounts.LocalMountFactory));
