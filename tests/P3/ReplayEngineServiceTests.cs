@@ -76,5 +76,34 @@ namespace Replay.Core.Tests.P3
                 Assert.Equal(ReplayEngineConfiguration.DefaultAdministratorsGroupName, service.ReadConfiguration().AdministratorsGroupName);
             }
         }
+
+        [Fact]
+        public void APreferredPortInUseIsLeftForTheNextFreeOne()
+        {
+            var port = FreePort();
+            var holder = new TcpListener(IPAddress.Any, (int)port);
+            holder.Start();
+            try
+            {
+                _configuration.WriteSingleSetting(ReplayEngineService.ServiceConfigurationName,
+                    new ReplayEngineConfiguration { Port = port, PreferablePort = port });
+                using (var service = CreateService())
+                {
+                    service.Initialize();
+
+                    Assert.Equal(port, service.PreferablePort);
+                    Assert.NotEqual(port, service.PortNumber);
+                    using (var client = new TcpClient())
+                    {
+                        client.Connect(IPAddress.Loopback, (int)service.PortNumber);
+                        Assert.True(client.Connected);
+                    }
+                }
+            }
+            finally
+            {
+                holder.Stop();
+            }
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Contracts.Services;
 
@@ -126,7 +127,14 @@ namespace Replay.ServiceHost.Implementation.Services
             catch (InvalidConfigurationException exception)
             {
                 OnInvalidConfigurationWrite(configuration, exception);
-                throw;
+
+                // A service that handles invalid writes itself throws there to refuse one, and returns to go on with the
+                // configuration it mended (the Replay Engine moves its port off one in use); without such a handler an
+                // invalid configuration is refused.
+                if (!HandlesInvalidWrites)
+                {
+                    throw;
+                }
             }
 
             T oldConfiguration;
@@ -176,6 +184,16 @@ namespace Replay.ServiceHost.Implementation.Services
 
         protected virtual void OnInvalidConfigurationWrite(T configuration, InvalidConfigurationException exception)
         {
+        }
+
+        private bool HandlesInvalidWrites
+        {
+            get
+            {
+                var handler = GetType().GetMethod(nameof(OnInvalidConfigurationWrite), BindingFlags.Instance | BindingFlags.NonPublic,
+                    null, new[] { typeof(T), typeof(InvalidConfigurationException) }, null);
+                return handler != null && handler.DeclaringType != typeof(ConfigurableService<T>);
+            }
         }
 
         /// <summary>
