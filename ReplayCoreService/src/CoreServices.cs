@@ -153,10 +153,6 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Repositories.IFileVersionMergerFactory), typeof(Implementation.Repositories.FileVersionMergerFactory));
             container.RegisterType(typeof(Implementation.Repositories.IDvmRepositoryFactory), typeof(Implementation.Repositories.DvmRepositoryFactory));
             host.AddService(typeof(Implementation.Repositories.LimitedDvmRepositoryService));
-            // P3: the O3E repositories (create, open, register, delete, mount at the start; within the edition's limits), with
-            // the local metadata cache of each (O3E.MetadataCaching, the Phantom cache's copy for the O3E repositories).
-            container.RegisterType(typeof(Contracts.O3E.MetadataCaching.IO3EMetadataCachingServiceFactory), typeof(Implementation.O3E.MetadataCaching.O3EMetadataCachingServiceFactory));
-            host.AddService(typeof(Implementation.Repositories.LimitedO3ERepositoryService));
             // P3: the pool of Phantom storage servers as the restart/stop-activity jobs of a server read it (the same instance as
             // its IO3EServerStorage).
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.ServerManagement.IO3EServerProvider), typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerStorage));

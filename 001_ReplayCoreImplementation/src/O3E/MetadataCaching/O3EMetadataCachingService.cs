@@ -15,6 +15,7 @@ using Replay.Core.Contracts.O3E;
 using Replay.Core.Contracts.O3E.MetadataCaching;
 using Replay.Core.Contracts.O3E.SnapshotMetadata;
 using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Implementation.O3E.DR;
 using Replay.Logging;
 using Replay.ServiceHost.Contracts.Configuration;
 using System.Diagnostics.CodeAnalysis;
@@ -24,8 +25,6 @@ using Replay.Common.DatabaseClients.Phantom.O3EVolumeSnapshotSpecification;
 namespace Replay.Core.Implementation.O3E.MetadataCaching
 {
     /// <summary>
-    /// The O3E repositories' copy of the Phantom repositories' cache (same key fields and databases; a final
-    /// creation state is kept, not removed).
     /// Local database cache of snapshot metadata for one repository, plus per-device snapshot
     /// creation states. Lookups and adds swallow database errors and return null or do nothing, so
     /// callers fall back to reading repository files. Deletes, creation-state updates and the bulk
@@ -92,7 +91,7 @@ namespace Replay.Core.Implementation.O3E.MetadataCaching
 
         #endregion CommonServicesMethods
         
-        #region IO3EMetadataCachingService
+        #region IO3EPhantomMetadataCachingService
 
         /// <summary>
         /// Returns null when disposed, when the name is not cached, or when the query fails. A null
@@ -471,7 +470,7 @@ namespace Replay.Core.Implementation.O3E.MetadataCaching
                 headerCacheDatabasePath, headerLightCacheDatabasePath);
         }
 
-        #endregion IO3EMetadataCachingService
+        #endregion IO3EPhantomMetadataCachingService
 
         #region Additional functions
         
@@ -496,10 +495,16 @@ namespace Replay.Core.Implementation.O3E.MetadataCaching
             O3EVeryShortSnapshotDescription description = deviceClient.SelectByKey(key);
             if (description != null)
             {
-                // Every state is kept, the final one (Completed) too: the registry reads the states of all its
-                // snapshots from this cache as it reads them from the devices' markers.
-                description.CreationState = state;
-                deviceClient.Update(description);
+                // Reaching Mounted removes the existing record instead of storing the state.
+                if (state == O3EVolumeSnapshotCreationState.Mounted)
+                {
+                    deviceClient.Remove(description);
+                }
+                else
+                {
+                    description.CreationState = state;
+                    deviceClient.Update(description);
+                }
             }
             else
             {
@@ -722,7 +727,7 @@ namespace Replay.Core.Implementation.O3E.MetadataCaching
             {
                 return _databaseClientForEncryptedDevice;
             }
-            throw new ArgumentException(Phantom.O3ELocalization.InvalidDevice, "device");
+            throw new ArgumentException(O3ELocalization.InvalidDevice, "device");
         }
         
         private bool IsEncryptionEnabled()
@@ -759,7 +764,7 @@ namespace Replay.Core.Implementation.O3E.MetadataCaching
                 // pass null.
                 _volumeImageHeaderDatabaseClient =
                     _databaseClientProvider.GetClient<VolumeImageHeader>(_baseConfigurationService,
-                                                                configurationAdjuster, "R3MetadataCache");
+                                                                configurationAdjuster, "R3PhantomMetadataCache");
                 _volumeImageHeaderDatabaseClient.OpenConnection();
             }
             catch (Exception ex)
@@ -772,7 +777,7 @@ namespace Replay.Core.Implementation.O3E.MetadataCaching
             {
                 _volumeImageHeaderLightDatabaseClient =
                     _databaseClientProvider.GetClient<VolumeImageHeaderLight>(_baseConfigurationService,
-                        configurationAdjuster, "R3MetadataCache");
+                        configurationAdjuster, "R3PhantomMetadataCache");
                 _volumeImageHeaderLightDatabaseClient.OpenConnection();
             }
             catch (Exception ex)
