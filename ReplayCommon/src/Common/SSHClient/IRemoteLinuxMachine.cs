@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Replay.Common.Contracts.WmiApi.Environment;
 
 namespace Replay.Common.SSHClient
 {
@@ -22,6 +23,9 @@ namespace Replay.Common.SSHClient
 
         /// <summary>Runs a command with the elevation strategy given.</summary>
         OperatingSystemCommandResult ExecuteCommand(string command, ElevationRequestStrategy elevation);
+
+        /// <summary>Runs a command with the elevation strategy given, stopping it after the timeout.</summary>
+        OperatingSystemCommandResult ExecuteCommand(string command, TimeSpan? timeout, ElevationRequestStrategy elevation);
 
         bool FileExists(string path);
 
@@ -51,8 +55,8 @@ namespace Replay.Common.SSHClient
 
         int GetAmountOfProcessorCores();
 
-        /// <summary>The mount points of the file systems of the machine.</summary>
-        IEnumerable<string> GetAllVolumes();
+        /// <summary>The mounted file systems of the machine: mount point (Name), type, free bytes, writability.</summary>
+        IEnumerable<VolumeInfo> GetAllVolumes();
 
         /// <summary>Free bytes of the file system that holds the path.</summary>
         ulong GetAvailableFreeSpaceOn(string path);

@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Renci.SshNet;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.WmiApi.Environment;
 
 namespace Replay.Common.SSHClient
 {
@@ -172,6 +174,12 @@ namespace Replay.Common.SSHClient
 
         public OperatingSystemCommandResult ExecuteCommand(string command, ElevationRequestStrategy elevation)
         {
+            return ExecuteCommand(command, null, elevation);
+        }
+
+        /// <summary>Runs a command with the elevation strategy given; the command is stopped when it takes longer than the timeout.</summary>
+        public OperatingSystemCommandResult ExecuteCommand(string command, TimeSpan? timeout, ElevationRequestStrategy elevation)
+        {
             if (string.IsNullOrEmpty(command))
             {
                 throw new ArgumentNullException("command");
@@ -180,22 +188,22 @@ namespace Replay.Common.SSHClient
             switch (elevation)
             {
                 case ElevationRequestStrategy.NeverElevateCommand:
-                    return RunPlain(command);
+                    return RunPlain(command, timeout);
                 case ElevationRequestStrategy.Elevated:
                 case ElevationRequestStrategy.Required:
                 case ElevationRequestStrategy.Sudo:
                 case ElevationRequestStrategy.UseSudo:
-                    return IsRoot() ? RunPlain(command) : RunElevated(command);
+                    return IsRoot() ? RunPlain(command, timeout) : RunElevated(command, timeout);
                 case ElevationRequestStrategy.ElevateOnPermissionsError:
-                    var plain = RunPlain(command);
+                    var plain = RunPlain(command, timeout);
                     if (plain.ExitCode != 0 && !IsRoot() && IsPermissionError(plain) && CheckIfUserHasSudoPrivileges())
                     {
-                        return RunElevated(command);
+                        return RunElevated(command, timeout);
                     }
 
                     return plain;
                 default:
-                    return IsRoot() || !CheckIfUserHasSudoPrivileges() ? RunPlain(command) : RunElevated(command);
+                    return IsRoot() || !CheckIfUserHasSudoPrivileges() ? RunPlain(command, timeout) : RunElevated(command, timeout);
             }
         }
 
@@ -315,11 +323,56 @@ namespace Replay.Common.SSHClient
             return cores;
         }
 
-        public IEnumerable<string> GetAllVolumes()
+        public IEnumerable<VolumeInfo> GetAllVolumes()
         {
-            var result = RunPlain("df -P -x tmpfs -x devtmpfs -x squashfs -x overlay 2>/dev/null | awk 'NR>1 {print $6}'");
+            // One line per file system: type, free bytes, mount point.
+            var result = RunPlain("df -P -T -B1 -x tmpfs -x devtmpfs -x squashfs -x overlay 2>/dev/null | awk 'NR>1 {print $2, $5, $7}'");
             EnsureSuccess(result, "df");
-            return SplitLines(result.ExitSignal).ToList();
+            // Mount point and options of each mount; "ro" among the options means read-only.
+            var mounts = RunPlain("awk '{print $2, $4}' /proc/mounts");
+            var readOnly = new HashSet<string>(SplitLines(mounts.ExitSignal)
+                .Select(l => l.Split(' '))
+                .Where(p => p.Length == 2 && p[1].Split(',').Contains("ro"))
+                .Select(p => p[0]), StringComparer.Ordinal);
+            return ParseVolumes(result.ExitSignal, readOnly).ToList();
+        }
+
+        internal static IEnumerable<VolumeInfo> ParseVolumes(string dfOutput, ISet<string> readOnlyMountPoints)
+        {
+            foreach (var line in SplitLines(dfOutput))
+            {
+                var parts = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                ulong free;
+                if (parts.Length < 3 || !ulong.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out free))
+                {
+                    continue;
+                }
+
+                yield return new VolumeInfo
+                {
+                    DeviceId = parts[2],
+                    Name = parts[2],
+                    FileSystem = ParseFileSystemType(parts[0]),
+                    FreeSpace = free,
+                    IsWritable = !readOnlyMountPoints.Contains(parts[2])
+                };
+            }
+        }
+
+        private static FileSystemType ParseFileSystemType(string type)
+        {
+            switch ((type ?? string.Empty).ToLowerInvariant())
+            {
+                case "ext2": return FileSystemType.Ext2;
+                case "ext3": return FileSystemType.Ext3;
+                case "ext4": return FileSystemType.Ext4;
+                case "xfs": return FileSystemType.Xfs;
+                case "btrfs": return FileSystemType.Btrfs;
+                case "vfat": return FileSystemType.Fat32;
+                case "exfat": return FileSystemType.ExFat;
+                case "ntfs": case "fuseblk": return FileSystemType.Ntfs;
+                default: return FileSystemType.Unrecognized;
+            }
         }
 
         public ulong GetAvailableFreeSpaceOn(string path)
@@ -364,7 +417,7 @@ namespace Replay.Common.SSHClient
             return (text ?? string.Empty).Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).Where(l => l.Length > 0);
         }
 
-        internal OperatingSystemCommandResult RunPlain(string command)
+        internal OperatingSystemCommandResult RunPlain(string command, TimeSpan? timeout = null)
         {
             lock (_syncRoot)
             {
@@ -376,7 +429,7 @@ namespace Replay.Common.SSHClient
 
                 using (var sshCommand = _sshClient.CreateCommand(command))
                 {
-                    sshCommand.CommandTimeout = TimeSpan.FromSeconds(TimeoutSeconds * 10);
+                    sshCommand.CommandTimeout = timeout ?? TimeSpan.FromSeconds(TimeoutSeconds * 10);
                     string output = sshCommand.Execute();
                     return new OperatingSystemCommandResult
                     {
@@ -388,10 +441,10 @@ namespace Replay.Common.SSHClient
             }
         }
 
-        private OperatingSystemCommandResult RunElevated(string command)
+        private OperatingSystemCommandResult RunElevated(string command, TimeSpan? timeout = null)
         {
             string elevated = string.Format(CultureInfo.InvariantCulture, "printf '%s\\n' {0} | sudo -S -p '' sh -c {1}", Quote(_parameters.Password ?? string.Empty), Quote(command));
-            return RunPlain(elevated);
+            return RunPlain(elevated, timeout);
         }
 
         private static bool IsPermissionError(OperatingSystemCommandResult result)

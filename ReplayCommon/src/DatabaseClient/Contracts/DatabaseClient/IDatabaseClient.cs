@@ -15,6 +15,9 @@ namespace DatabaseClient.Contracts.DatabaseClient
         /// <summary>Where the database is kept.</summary>
         IClientConfiguration Configuration { get; }
 
+        /// <summary>The configuration the client was created with (the same as <see cref="Configuration"/>).</summary>
+        IClientConfiguration ReadConfiguration();
+
         void OpenConnection();
 
         /// <summary>The record with the key, or null.</summary>

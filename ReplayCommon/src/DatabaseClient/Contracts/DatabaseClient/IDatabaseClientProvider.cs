@@ -10,6 +10,6 @@ namespace DatabaseClient.Contracts.DatabaseClient
         IDatabaseClient<T> GetClient<T>(IConfigurationService configurationService) where T : class;
 
         /// <summary>A client whose configuration the adjuster changes; name, when given, names its table.</summary>
-        IDatabaseClient<T> GetClient<T>(IConfigurationService configurationService, IConfigurationAdjuster configurationAdjuster, string name) where T : class;
+        IDatabaseClient<T> GetClient<T>(IConfigurationService configurationService, IConfigurationAdjuster configurationAdjuster, string name = null) where T : class;
     }
 }

@@ -14,6 +14,6 @@ namespace DatabaseClient.Contracts.SelectionProvider
         ISelectionProvider<T> Where(Expression<Func<T, object>> field, Is comparison, object value);
 
         /// <summary>The records that meet every condition.</summary>
-        IEnumerable<T> Select();
+        IList<T> Select();
     }
 }

@@ -19,7 +19,7 @@ namespace DatabaseClient.Implementation.DatabaseClient
             return GetClient<T>(configurationService, null, null);
         }
 
-        public IDatabaseClient<T> GetClient<T>(IConfigurationService configurationService, IConfigurationAdjuster configurationAdjuster, string name) where T : class
+        public IDatabaseClient<T> GetClient<T>(IConfigurationService configurationService, IConfigurationAdjuster configurationAdjuster, string name = null) where T : class
         {
             IClientConfiguration configuration = ReadConfiguration(configurationService);
             if (configurationAdjuster != null)

@@ -58,6 +58,11 @@ namespace DatabaseClient.Implementation.DatabaseClient
 
         public IClientConfiguration Configuration { get; private set; }
 
+        public IClientConfiguration ReadConfiguration()
+        {
+            return Configuration;
+        }
+
         public void OpenConnection()
         {
             lock (_lock)

@@ -30,9 +30,9 @@ namespace DatabaseClient.Implementation.DatabaseClient
             return this;
         }
 
-        public IEnumerable<T> Select()
+        public IList<T> Select()
         {
-            return _query(_conditions);
+            return System.Linq.Enumerable.ToList(_query(_conditions));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -38,6 +39,15 @@ namespace Replay.Localization.Base.Contracts
             }
 
             return text;
+        }
+
+        /// <summary>
+        /// The value's description (its [Description] text, else its name in words) for the culture given; the
+        /// descriptions are not translated, so every culture gets the same text.
+        /// </summary>
+        public static string GetEnumDescription(this Enum value, CultureInfo culture)
+        {
+            return ToLocalizedString(value);
         }
 
         private static string ToWords(string name)

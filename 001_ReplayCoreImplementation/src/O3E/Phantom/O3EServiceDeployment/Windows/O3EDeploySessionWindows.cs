@@ -9,6 +9,8 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Contracts.WmiApi.Environment;

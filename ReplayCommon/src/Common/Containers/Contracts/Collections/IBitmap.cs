@@ -18,6 +18,9 @@ namespace Replay.Common.Containers.Contracts.Collections
         ulong OccupiedBits { get; }
 
         /// <summary>Number of bits set (same as <see cref="OccupiedBits"/>).</summary>
+        ulong Ones { get; }
+
+        /// <summary>Number of bits set (same as <see cref="OccupiedBits"/>).</summary>
         ulong CountSetBits();
 
         bool IsEmpty();

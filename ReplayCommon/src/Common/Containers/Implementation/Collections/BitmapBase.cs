@@ -29,6 +29,11 @@ namespace Replay.Common.Containers.Implementation.Collections
             get { return CountSetBits(); }
         }
 
+        public ulong Ones
+        {
+            get { return CountSetBits(); }
+        }
+
         public abstract ulong CountSetBits();
 
         public bool IsEmpty()

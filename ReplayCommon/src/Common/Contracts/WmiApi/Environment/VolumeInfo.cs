@@ -26,5 +26,9 @@ namespace Replay.Common.Contracts.WmiApi.Environment
 
         [DataMember(Name = "freeSpace")]
         public ulong FreeSpace { get; set; }
+
+        /// <summary>Whether the volume is mounted for writing (a Linux mount point without "ro").</summary>
+        [DataMember(Name = "isWritable")]
+        public bool IsWritable { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using Replay.Common.Contracts.WmiApi.Environment;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -104,6 +105,13 @@ namespace Replay.Core.Contracts.O3E.Phantom.O3EServiceDeployment
         /// <summary>Install only what is missing instead of removing the service first.</summary>
         [DataMember]
         public bool InstallOnlyRequired { get; set; }
+
+        /// <summary>
+        /// The volumes of the target machine as last read by the deployment checks; null until read, and cleared
+        /// when a check fails so the next one reads them again.
+        /// </summary>
+        [IgnoreDataMember]
+        public List<VolumeInfo> Volumes { get; set; }
 
         /// <summary>The operating system of the target machine.</summary>
         public OSType TargetOperationSystem

@@ -106,6 +106,9 @@ namespace Replay.Core.Implementation.O3E.Phantom
 					var nextBlockRange = new BlockBlocksRange();
 					nextBlockRange.Buffer = bytes;
 					nextBlockRange.Offset = blockOffset;
+					nextBlockRange.BlockSize = _blockSize;
+					nextBlockRange.BlocksCount = (uint) bytes.Length/_blockSize;
+					nextBlockRange.BlockOffset = blockOffset/_blockSize;
 					yield return nextBlockRange;
 					totalBlocksVerified += (uint) bytes.Length/_blockSize;
 
