@@ -167,6 +167,11 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerService));
             // P4: tiering: the workers that relocate outdated recovery points to an O3E repository.
             container.RegisterType(typeof(Core.Contracts.O3E.Relocating.IVolumeRelocationWorkerFactory), typeof(Implementation.O3E.Relocating.VolumeRelocationWorkerFactory));
+            // P4: the Phantom records producer and snapshot integrity checks, and the workers that migrate an agent's recovery
+            // points from DVM to an O3E repository.
+            container.RegisterType(typeof(Implementation.O3E.Phantom.IO3ERecordsProducerFactory), typeof(Implementation.O3E.Phantom.O3ERecordsProducerFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.IVolumeSnapshotIntegrityCheckerFactory), typeof(Implementation.O3E.Phantom.VolumeSnapshotIntegrityCheckerFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.Migration.IAgentMigrationWorkerFactory), typeof(Implementation.O3E.Phantom.Migration.AgentMigrationWorkerFactory));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
