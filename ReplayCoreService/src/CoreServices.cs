@@ -137,6 +137,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IIncompleteBuilderHolderService), typeof(Implementation.O3E.Phantom.VolumeSnapshot.IncompleteBuilderHolderService));
             container.RegisterType(typeof(Common.Implementation.HashAlgorithms.IHashAlgorithmsFactory), typeof(Common.Implementation.HashAlgorithms.HashAlgorithmsFactory));
             container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3EMasterConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3EMasterConnectionFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ESlaveConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ESlaveConnectionFactory));
             // P4: storage servers (their pool, the server objects, their status observers, the back-end service managers,
             // the Windows privilege checks of deployment).
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.ServerManagement.IO3EServerStorage), typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerStorage));
