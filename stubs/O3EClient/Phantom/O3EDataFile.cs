@@ -153,6 +153,16 @@ namespace Replay.Common.O3E.Phantom.Implementation
                 writer.Write(0, (ulong)content.Length, content);
             }
 
+            public void MergeTo(IO3EDataFileWriter writer, ulong sourceOffset, ulong targetOffset, ulong length, CancellationToken cancellationToken)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                byte[] content = _file.Content;
+                ulong count = ReadableCount(content, sourceOffset, length);
+                var part = new byte[count];
+                Array.Copy(content, (long)sourceOffset, part, 0, (long)count);
+                writer.Write(targetOffset, count, part);
+            }
+
             public void RevertChangesToStashedCondition()
             {
                 _file.Content = (byte[])_stash.Clone();

@@ -11,6 +11,11 @@ namespace Replay.Common.O3E.Phantom.Implementation
             Replay.Common.O3E.Implementation.O3EDataHelpers.CopyRecords(dataBuffer, rawData, recordsCount);
         }
 
+        public static void DataBufferToRawDataAndMetadataDvmStyle(IntPtr dataBuffer, IntPtr recordsMetadata, IntPtr rawData, uint recordsCount)
+        {
+            Replay.Common.O3E.Implementation.O3EDataHelpers.CopyRecords(dataBuffer, rawData, recordsCount);
+        }
+
         public static void DataBufferFromRawDataAndMetadata(IntPtr rawData, IntPtr recordsMetadata, IntPtr dataBuffer, uint recordsCount)
         {
             Replay.Common.O3E.Implementation.O3EDataHelpers.CopyRecords(rawData, dataBuffer, recordsCount);

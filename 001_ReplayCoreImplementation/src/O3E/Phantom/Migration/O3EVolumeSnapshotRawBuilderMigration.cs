@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Implementation.Buffers;
+using Replay.Common.Containers.Implementation.Collections;
 using Replay.Common.O3E.Phantom.Contracts;
 using Replay.Common.O3E.Phantom.Implementation.Internal;
 using Replay.Core.Contracts.O3E.Phantom;
@@ -64,8 +65,8 @@ namespace Replay.Core.Implementation.O3E.Phantom.Migration
         public void ExplicitlySetCreationTime(DateTimeOffset creationTime)
         {
             // Created and Modified get the same value.
-            Specification.Created = creationTime;
-            Specification.Modified = creationTime;
+            Specification.Created = creationTime.UtcDateTime;
+            Specification.Modified = creationTime.UtcDateTime;
         }
 
         /// <see cref="O3EVolumeSnapshotRawBuilder" />

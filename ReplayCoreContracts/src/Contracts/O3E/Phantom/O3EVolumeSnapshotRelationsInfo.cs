@@ -66,12 +66,16 @@ namespace Replay.Core.Contracts.O3E.Phantom
         public O3EVolumeSnapshotIncompleteInfo IncompleteInfo { get; set; }
 
         [DataMember]
-        public string PreviousSnapshotNameAccordingToReplay { get; set; }
+        public SnapshotIdentifier PreviousSnapshotNameAccordingToReplay { get; set; }
 
         [DataMember]
-        public string PreviousSnapshotNameAccordingToO3E { get; set; }
+        public SnapshotIdentifier PreviousSnapshotNameAccordingToO3E { get; set; }
 
         [DataMember]
-        public string RolledBackSnapshotNameAccordingToO3E { get; set; }
+        public SnapshotIdentifier RolledBackSnapshotNameAccordingToO3E { get; set; }
+
+        /// <summary>The storage server id of the snapshot rolled back onto, when it is in the registry (0 otherwise).</summary>
+        [DataMember]
+        public ulong RolledBackSnapshotScid { get; set; }
     }
 }

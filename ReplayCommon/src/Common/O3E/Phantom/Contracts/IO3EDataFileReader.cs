@@ -36,5 +36,7 @@ namespace Replay.Common.O3E.Phantom.Contracts
 
         ulong Read(IBuffer<byte> buffer, ulong offset, ulong length);
         void MergeTo(IO3EDataFileWriter writer, CancellationToken cancellationToken);
+        // Copies length bytes at sourceOffset of this file to targetOffset of the writer's file.
+        void MergeTo(IO3EDataFileWriter writer, ulong sourceOffset, ulong targetOffset, ulong length, CancellationToken cancellationToken);
     }
 }

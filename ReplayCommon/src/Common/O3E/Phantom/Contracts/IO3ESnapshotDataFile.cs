@@ -28,15 +28,13 @@ using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Common.O3E.Phantom.Contracts
 {
-    public interface IO3ESnapshotDataFile
+    public interface IO3ESnapshotDataFile : IO3EDataFile, IDisposable
     {
-        string FullPath { get; }
-        ulong DataSize { get; }
         // The id of the snapshot on the storage server, and of its data file.
         ulong Scid { get; }
         ulong DataFileScid { get; }
-        void Delete();
-        IO3EDataFileReader StartReading();
+        // Reads the snapshot's data with the priority given.
+        IO3EDataFileReader StartReading(ReadPriority priority);
         IO3EDataFileReader StartReadingSpecialSnapshot(ReadPriority priority);
         IO3EDataFileWriter StartWritingSpecialSnapshot(ReadPriority priority);
         O3ELinkageInfo GetLinkage();

@@ -36,5 +36,7 @@ namespace Replay.Common.O3E.Phantom.Contracts
         // Writes stored (already processed) records as they are, blockLength blocks from blockOffset.
         void WriteRaw(IBuffer buffer, ulong blockOffset, uint blockLength);
         void Flush();
+        // The storage server id of the snapshot file written.
+        ulong SnapshotFileScid { get; }
     }
 }

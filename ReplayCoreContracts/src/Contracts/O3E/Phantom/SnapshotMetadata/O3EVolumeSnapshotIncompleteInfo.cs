@@ -53,11 +53,24 @@ namespace Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata
     [DataContract]
     public class O3EVolumeSnapshotIncompleteInfo
     {
+        /// <summary>A snapshot is incomplete while any snapshot it relates to is absent.</summary>
         [DataMember]
-        public bool Incomplete { get; set; }
+        public bool Incomplete
+        {
+            get { return AbsentPreviousSnapshotReplay || AbsentPreviousSnapshotO3E || AbsentRolledBackSnapshotO3E; }
+            private set { }
+        }
 
+        /// <summary>
+        /// A snapshot made after a rollback onto a snapshot that was absent; it is repaired (FixIncompleteAfterRollback)
+        /// once that snapshot is there.
+        /// </summary>
         [DataMember]
-        public bool IncompleteCreatedAfterRollback { get; set; }
+        public bool IncompleteCreatedAfterRollback
+        {
+            get { return AbsentRolledBackSnapshotO3E; }
+            private set { }
+        }
         // Whether the previous snapshot (by the Core's chain and by the server's) and the snapshot rolled back onto were
         // missing when the snapshot was made.
 
