@@ -1104,7 +1104,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
                 }
 
                 var registry = (IO3EVolumeSnapshotRegistryInternal) VolumeSnapshotRegistry;
-                registry.VerifySnapshotsDirectoriesAvailability(cleanupSupported: false);
+                registry.VerifySnapshotsDirectoriesAvailability(false);
             }
             catch (Exception)
             {

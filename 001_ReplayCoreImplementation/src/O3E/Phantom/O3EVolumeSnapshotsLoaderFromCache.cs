@@ -435,7 +435,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
 					info.Specification,
 					info.HeaderLight,
 					info.Header,
-					lowLevel: true);
+					readMetadataIfAbsent: true);
 				// Handlers run on parallel worker threads. With no subscriber the snapshot is
 				// built but not published, and the method still returns true.
 				if (VolumeSnapshotLoaded != null)

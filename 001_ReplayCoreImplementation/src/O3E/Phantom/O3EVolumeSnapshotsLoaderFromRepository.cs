@@ -222,7 +222,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
                             CultureInfo.InvariantCulture,
                             O3ELocalization.RecoveryPointsCorrupted,
                             string.Join(",", corruptedSnapshots.Select(x => $"'{x}'"))),
-                        AgentIds = corruptedSnapshots.Select(x => Guid.Parse(x.Split('#').First()))
+                        AgentIds = new Replay.Core.Contracts.Agents.AgentIdsCollection(corruptedSnapshots.Select(x => Guid.Parse(x.Split('#').First())))
                     };
                 _eventGenerator.GenerateEvent(typeof(R3RepositoryCorruptedRecoveryPointsEvent), details);
             }

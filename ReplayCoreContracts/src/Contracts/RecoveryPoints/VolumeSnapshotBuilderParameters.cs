@@ -6,7 +6,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
     /// <summary>
     /// What a repository needs to build a new volume snapshot.
     /// </summary>
-    public class VolumeSnapshotBuilderParameters
+    public class VolumeSnapshotBuilderParameters : Replay.Core.Contracts.O3E.Phantom.IVolumeBuilderParameters
     {
         public Guid AgentId { get; set; }
 
@@ -21,6 +21,9 @@ namespace Replay.Core.Contracts.RecoveryPoints
         public bool EnableDedupe { get; set; }
 
         public ulong TotalCapacity { get; set; }
+
+        /// <summary>Whether the builder of an earlier, broken off transfer of the volume is gone on with.</summary>
+        public bool UsePreviousBuilder { get; set; }
 
         public ulong ImageSize { get; set; }
 

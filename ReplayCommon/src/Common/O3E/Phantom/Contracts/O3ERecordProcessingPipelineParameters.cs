@@ -38,6 +38,10 @@ namespace Replay.Common.O3E.Phantom.Contracts
         public bool Encrypt { get; set; }
 
         [DataMember]
+        // The key itself, when it was loaded for the pipeline.
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1819:PropertiesShouldNotReturnArrays", Justification = "Key bytes")]
+        public byte[] EncryptionKey { get; set; }
+
         public string EncryptionKeyId { get; set; }
 
         [DataMember]

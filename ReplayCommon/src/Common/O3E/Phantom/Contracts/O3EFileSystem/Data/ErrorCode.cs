@@ -51,6 +51,9 @@ namespace Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data
         NotAuthorizedUser,
         [EnumMember]
         EXCEPTION_USER_ALREADY_EXISTS,
+        // The object is in a state that forbids the operation (for instance a read-only repository).
+        [EnumMember]
+        Status,
         [EnumMember]
         DiskFull,
         [EnumMember]
