@@ -184,6 +184,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.O3E.Phantom.IO3ERecordsProducerFactory), typeof(Implementation.O3E.Phantom.O3ERecordsProducerFactory));
             container.RegisterType(typeof(Implementation.O3E.Phantom.IVolumeSnapshotIntegrityCheckerFactory), typeof(Implementation.O3E.Phantom.VolumeSnapshotIntegrityCheckerFactory));
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.Migration.IAgentMigrationWorkerFactory), typeof(Implementation.O3E.Phantom.Migration.AgentMigrationWorkerFactory));
+            // P4: the Phantom O3E repositories: their snapshot registries and builders, the repository objects, the service
+            // that keeps them, and the sessions that deploy the storage server on a Windows or Linux host; and the service of
+            // the plain O3E repositories (the edition's limits kept in force by LimitedO3ERepositoryService).
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IO3EVolumeSnapshotRegistryFactory), typeof(Implementation.O3E.Phantom.O3EVolumeSnapshotRegistryFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.VolumeSnapshot.IO3EVolumeSnapshotBuilderFactory), typeof(Implementation.O3E.Phantom.VolumeSnapshot.O3EVolumeSnapshotBuilderFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IO3ERepositoryFactory), typeof(Implementation.O3E.Phantom.O3ERepositoryFactory));
+            host.AddService(typeof(Implementation.O3E.Phantom.O3ERepositoryService));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.O3EServiceDeployment.IO3EServiceDeploySessionsManager), typeof(Implementation.O3E.Phantom.O3EServiceDeployment.O3EServiceDeploySessionsManager));
+            container.RegisterType(typeof(Core.Contracts.O3E.MetadataCaching.IO3EMetadataCachingServiceFactory), typeof(Implementation.O3E.MetadataCaching.O3EMetadataCachingServiceFactory));
+            host.AddService(typeof(Implementation.Repositories.LimitedO3ERepositoryService));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));

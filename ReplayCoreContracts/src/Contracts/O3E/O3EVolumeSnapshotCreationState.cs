@@ -64,6 +64,9 @@ namespace Replay.Core.Contracts.O3E
         [EnumMember]
         VolumeSnapshotUncommitted,
         [EnumMember]
-        VolumeSnapshotCommitted
+        VolumeSnapshotCommitted,
+        // The snapshot is mounted; its short description leaves the local metadata cache.
+        [EnumMember]
+        Mounted
     }
 }
