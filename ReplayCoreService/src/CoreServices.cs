@@ -166,6 +166,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IIncompleteBuilderHolderService), typeof(Implementation.O3E.Phantom.VolumeSnapshot.IncompleteBuilderHolderService));
             container.RegisterType(typeof(Common.Implementation.HashAlgorithms.IHashAlgorithmsFactory), typeof(Common.Implementation.HashAlgorithms.HashAlgorithmsFactory));
             container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3EMasterConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3EMasterConnectionFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ESlaveConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ESlaveConnectionFactory));
             // P4: storage servers (their pool, the server objects, their status observers, the back-end service managers,
             // the Windows privilege checks of deployment).
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.ServerManagement.IO3EServerStorage), typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerStorage));
@@ -196,6 +197,21 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerService));
             // P4: tiering: the workers that relocate outdated recovery points to an O3E repository.
             container.RegisterType(typeof(Core.Contracts.O3E.Relocating.IVolumeRelocationWorkerFactory), typeof(Implementation.O3E.Relocating.VolumeRelocationWorkerFactory));
+            // P4: the Phantom records producer and snapshot integrity checks, and the workers that migrate an agent's recovery
+            // points from DVM to an O3E repository.
+            container.RegisterType(typeof(Implementation.O3E.Phantom.IO3ERecordsProducerFactory), typeof(Implementation.O3E.Phantom.O3ERecordsProducerFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.IVolumeSnapshotIntegrityCheckerFactory), typeof(Implementation.O3E.Phantom.VolumeSnapshotIntegrityCheckerFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.Migration.IAgentMigrationWorkerFactory), typeof(Implementation.O3E.Phantom.Migration.AgentMigrationWorkerFactory));
+            // P4: the Phantom O3E repositories: their snapshot registries and builders, the repository objects, the service
+            // that keeps them, and the sessions that deploy the storage server on a Windows or Linux host; and the service of
+            // the plain O3E repositories (the edition's limits kept in force by LimitedO3ERepositoryService).
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IO3EVolumeSnapshotRegistryFactory), typeof(Implementation.O3E.Phantom.O3EVolumeSnapshotRegistryFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.VolumeSnapshot.IO3EVolumeSnapshotBuilderFactory), typeof(Implementation.O3E.Phantom.VolumeSnapshot.O3EVolumeSnapshotBuilderFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IO3ERepositoryFactory), typeof(Implementation.O3E.Phantom.O3ERepositoryFactory));
+            host.AddService(typeof(Implementation.O3E.Phantom.O3ERepositoryService));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.O3EServiceDeployment.IO3EServiceDeploySessionsManager), typeof(Implementation.O3E.Phantom.O3EServiceDeployment.O3EServiceDeploySessionsManager));
+            container.RegisterType(typeof(Core.Contracts.O3E.MetadataCaching.IO3EMetadataCachingServiceFactory), typeof(Implementation.O3E.MetadataCaching.O3EMetadataCachingServiceFactory));
+            host.AddService(typeof(Implementation.Repositories.LimitedO3ERepositoryService));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
