@@ -296,7 +296,9 @@ namespace Replay.Core.Implementation.Backup
         }
 
         /// <summary>
-        /// The volume images of the archives at the locations, by machine.
+        /// The volume images of the archives at the locations, by machine. An image continued over
+        /// several segments is one image whose paths are its pieces in segment order (their index
+        /// and data files, the metadata file, the archive version of the segment).
         /// </summary>
         public IEnumerable<KeyValuePair<Guid, List<VolumeImageBackupInfo>>> LoadVolumeImageBackupInfo(IEnumerable<BackupLocation> locations)
         {
@@ -304,7 +306,9 @@ namespace Replay.Core.Implementation.Backup
             foreach (var location in locations)
             {
                 var layoutHelper = _diskLayoutHelperFactory.Create(location);
-                foreach (var item in layoutHelper.GetItemInfos(Guid.Empty, null))
+                var images = new Dictionary<Tuple<Guid, Guid, Guid, uint>, VolumeImageBackupInfo>();
+                var versions = new Dictionary<Tuple<uint, Guid>, BackupVersion>();
+                foreach (var item in layoutHelper.GetItemInfos(Guid.Empty, null).OrderBy(x => x.SegmentNumber))
                 {
                     var infoPath = layoutHelper.GetAgentEpochVolumeImageInfoPath(item.SegmentNumber, item.CoreId, item.AgentId, item.TevoGuid, item.EpochNumber);
                     if (!layoutHelper.IsFileExists(infoPath))
@@ -312,18 +316,47 @@ namespace Replay.Core.Implementation.Backup
                         continue;
                     }
 
-                    List<VolumeImageBackupInfo> images;
-                    if (!result.TryGetValue(item.AgentId, out images))
+                    var key = Tuple.Create(item.CoreId, item.AgentId, item.TevoGuid, item.EpochNumber);
+                    VolumeImageBackupInfo image;
+                    if (!images.TryGetValue(key, out image))
                     {
-                        images = new List<VolumeImageBackupInfo>();
-                        result.Add(item.AgentId, images);
+                        image = new VolumeImageBackupInfo
+                        {
+                            DriverVolumeId = item.TevoGuid,
+                            EpochNumber = item.EpochNumber,
+                            VolumeImageBackupSummary = layoutHelper.ReadObject<VolumeImageBackupSummary>(infoPath)
+                        };
+                        images.Add(key, image);
+
+                        List<VolumeImageBackupInfo> agentImages;
+                        if (!result.TryGetValue(item.AgentId, out agentImages))
+                        {
+                            agentImages = new List<VolumeImageBackupInfo>();
+                            result.Add(item.AgentId, agentImages);
+                        }
+
+                        agentImages.Add(image);
                     }
 
-                    images.Add(new VolumeImageBackupInfo
+                    var versionKey = Tuple.Create(item.SegmentNumber, item.CoreId);
+                    BackupVersion version;
+                    if (!versions.TryGetValue(versionKey, out version))
                     {
-                        DriverVolumeId = item.TevoGuid,
-                        EpochNumber = item.EpochNumber,
-                        VolumeImageBackupSummary = layoutHelper.ReadObject<VolumeImageBackupSummary>(infoPath)
+                        var manifest = GetBackupManifestLight(layoutHelper, item.CoreId, item.SegmentNumber);
+                        version = manifest.Info != null ? manifest.Info.BackupVersion : default(BackupVersion);
+                        versions.Add(versionKey, version);
+                    }
+
+                    image.VolumePaths.Add(new VolumeImageComponentPath
+                    {
+                        Id = item.TevoGuid,
+                        CoreId = item.CoreId,
+                        IncrementalIndex = item.SegmentNumber,
+                        BackupVersion = version,
+                        Path = Path.Combine(item.Path, DiskLayoutHelper.EpochMetadataFileName),
+                        IndexPath = Path.Combine(item.Path, DiskLayoutHelper.EpochIndexFileName),
+                        DataPath = Path.Combine(item.Path, item.EpochNumber.ToString(System.Globalization.CultureInfo.InvariantCulture) + DiskLayoutHelper.DataFileExtension),
+                        IsComplete = !item.IsIncomplete
                     });
                 }
             }

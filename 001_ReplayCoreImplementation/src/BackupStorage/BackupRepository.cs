@@ -389,6 +389,7 @@ namespace Replay.Core.Implementation.BackupStorage
                     // GetAgentDisplayName and Unmount match on this derived id, not the manifest
                     // one.
                     var agentId = GenerateNewGuid(agentInfoSummary.Id);
+                    agentInfoSummary.RealId = agentInfoSummary.Id;
                     agentInfoSummary.Id = agentId;
 
                     _agentInfoSummaries.Add(agentInfoSummary);

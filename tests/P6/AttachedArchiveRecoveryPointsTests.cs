@@ -1,0 +1,149 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Containers.Implementation.Buffers;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Ioc;
+using Replay.Core.Contracts.Backup;
+using Replay.Core.Contracts.Backup.Locations;
+using Replay.Core.Contracts.BackupStorage;
+using Replay.Core.Contracts.Buffers;
+using Replay.Core.Contracts.DedupeVolumeManager;
+using Replay.Core.Contracts.Events;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.Agents;
+using Replay.Core.Implementation.Backup;
+using Replay.Core.Implementation.Backup.Writer;
+using Replay.Core.Implementation.BackupStorage;
+using Replay.Core.Implementation.RecoveryPoints;
+using Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.BackupStorage;
+using Replay.Core.Implementation.Utilities;
+using Replay.ServiceHost.Implementation.Configuration;
+using Xunit;
+
+namespace Replay.Core.Tests.P6
+{
+    /// <summary>
+    /// An attached archive lists its machines and their volume images (recovery points), each image with the files of its
+    /// pieces and the readers it is given; an image continued in the next segment is one image of two pieces.
+    /// </summary>
+    public sealed class AttachedArchiveRecoveryPointsTests : IDisposable
+    {
+        private const int RecordsPerBuffer = 16;
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "p6-attached-" + Guid.NewGuid().ToString("N"));
+        private readonly Guid _coreId = Guid.NewGuid();
+        private readonly Guid _agentId = Guid.NewGuid();
+        private readonly Guid _volumeId = Guid.NewGuid();
+
+        public void Dispose()
+        {
+            if (Directory.Exists(_root))
+            {
+                Directory.Delete(_root, true);
+            }
+        }
+
+        [Fact]
+        public void AnAttachedArchiveListsItsMachineAndItsVolumeImageWithBothPieces()
+        {
+            var layout = new DiskLayoutHelper(_root);
+            var blocks = Enumerable.Range(0, 200).Select(x => (ulong)x).ToArray();
+            var first = CreateWriter(layout, 1, 1);
+            first.Initialize();
+            var status = first.Write(CreateImage(blocks));
+            first.CompleteSegmentBackup();
+            var second = CreateWriter(layout, 2, 0);
+            second.Initialize();
+            second.Write(CreateImage(blocks), status);
+            second.CompleteSegmentBackup();
+            foreach (var segment in new uint[] { 1, 2 })
+            {
+                var manifestPath = BackupHelper.GetManifestPath(layout, segment, _coreId);
+                var manifest = layout.ReadObject<BackupManifest>(manifestPath);
+                manifest.Agents.Add(new BackupAgent { Id = _agentId.ToString(), DisplayName = "machine1" });
+                layout.WriteObject(manifest, manifestPath, CancellationToken.None);
+            }
+
+            var container = new Container();
+            container.RegisterInstance(typeof(IDiskLayoutHelperFactory), new Fake<IDiskLayoutHelperFactory>().Returns("Create", layout).Object);
+            container.RegisterInstance(typeof(IContainer), container);
+            container.RegisterType(typeof(Replay.Core.Contracts.Utilities.IDependencyInjector), typeof(DependencyInjector));
+            container.RegisterType(typeof(IBackupFilesReaderWriterFactory), typeof(BackupFilesReaderWriterFactory));
+            container.RegisterType(typeof(IBackupFilesReaderRawFactory), typeof(BackupFilesReaderRawFactory));
+            var backupHelper = new BackupHelper(container.Resolve<IDiskLayoutHelperFactory>(), null, null, null);
+            var registries = new BackupSnapshotRegistryFactory(backupHelper, null, new BackupBasedVolumeSnapshotFactory(new DependencyInjector(container)));
+            var repositories = new BackupRepositoryFactory(backupHelper, registries, null, new Fake<IEventGenerator>().Object, null,
+                new ConfigurationService(Path.Combine(_root, "config")), new AgentsStorage());
+            var repository = repositories.Create(new BackupRepositoryConfiguration { Name = "Archive", Locations = new BackupLocationCollection { new LocalBackupLocation { Path = _root } } }, Guid.NewGuid());
+
+            repository.Mount(null, null);
+            repository.VolumeSnapshotRegistry.Load();
+
+            Assert.Equal(RepositoryStatus.Ready, repository.Status);
+            var machine = repository.AgentsGroupInfo.Agents.Single();
+            Assert.Equal("machine1", machine.DisplayName);
+            Assert.Equal(_agentId, machine.RealId);
+            var snapshot = (BackupBasedVolumeSnapshot)repository.VolumeSnapshotRegistry.GetVolumeSnapshots(machine.Id).Single();
+            Assert.Equal(_volumeId, snapshot.VolumeId);
+            Assert.Equal(machine.Id, snapshot.AgentId);
+            Assert.Equal(new uint[] { 1, 2 }, snapshot.BackupInfo.VolumePaths.Select(x => x.IncrementalIndex));
+            Assert.Equal(new[] { false, true }, snapshot.BackupInfo.VolumePaths.Select(x => x.IsComplete));
+            Assert.All(snapshot.BackupInfo.VolumePaths, x => Assert.True(File.Exists(x.IndexPath) && File.Exists(x.DataPath) && File.Exists(x.Path)));
+            Assert.NotNull(snapshot.VolumeMetadata);
+            Assert.NotNull(snapshot.BackupFilesReaderWriterFactory);
+            Assert.NotNull(snapshot.BackupFilesReaderRawFactory);
+        }
+
+        private BackupSegmentWriter CreateWriter(IDiskLayoutHelper layout, uint segment, int maxSegmentSizeMB)
+        {
+            var request = new BackupJobRequest
+            {
+                Location = new LocalBackupLocation { Path = _root },
+                MaxSegmentSizeMB = maxSegmentSizeMB,
+                BackupVersion = BackupVersion.V5VmMigrationsSupport
+            };
+            var manifest = new BackupManifest { Info = new BackupInfo { CoreId = _coreId, BackupVersion = BackupVersion.V5VmMigrationsSupport }, Segment = new BackupSegmentInfo { Id = (int)segment } };
+            return new BackupSegmentWriter(new FileWriterFactory(), CreateBuffers().Object, null, new Fake<IBackupHelper>().Object, layout, request, CancellationToken.None,
+                manifest, new FixedCoreInformation { Id = _coreId }, null, null);
+        }
+
+        private static Fake<IBufferService> CreateBuffers()
+        {
+            return new Fake<IBufferService>()
+                .Returns("get_RecordsPerBuffer", (uint)RecordsPerBuffer)
+                .On("GetRecordDataBuffer", _ => new AdHocBuffer<byte>(new byte[RecordsPerBuffer * 8192]))
+                .On("GetRecordIdsBuffer", _ => new AdHocBuffer<ulong>(new ulong[RecordsPerBuffer]))
+                .On("GetRecordMetadataBuffer", _ => new AdHocBuffer<RecordMetadata>(new RecordMetadata[RecordsPerBuffer]));
+        }
+
+        private IVolumeImageInternal CreateImage(ulong[] blocks)
+        {
+            var mount = new Fake<IVolumeImageReadOnlyRawMount>()
+                .Returns("GetIndexEntries", blocks.Select(b => Tuple.Create(b, b + 1000)).ToList())
+                .On("StartReadRawRecords", args =>
+                {
+                    var meta = (IBuffer<RecordMetadata>)args[2];
+                    var ids = (IBuffer<ulong>)args[1];
+                    var count = (uint)args[3];
+                    for (var i = 0; i < count; i++)
+                    {
+                        meta.Block[i] = new RecordMetadata { DedupeHash = ids.Block[i], Size = 8192 };
+                    }
+
+                    return Task.FromResult(count);
+                });
+            return new Fake<IVolumeImageInternal>()
+                .Returns("get_Metadata", new AgentMetadata { AgentId = _agentId })
+                .Returns("get_DriverVolumeId", _volumeId)
+                .Returns("get_EpochNumber", 3u)
+                .Returns("get_VolumeName", new VolumeName("\\\\?\\Volume{1}\\", "C:"))
+                .Returns("MountReadOnlyRaw", mount.Object)
+                .Object;
+        }
+    }
+}
