@@ -99,6 +99,27 @@ namespace Replay.Core.Tests.P6
             Assert.NotNull(snapshot.BackupFilesReaderRawFactory);
         }
 
+        [Fact]
+        public void ACheckOfAnArchiveFindsTheMissingManifestAndIndexFile()
+        {
+            var layout = new DiskLayoutHelper(_root);
+            var writer = CreateWriter(layout, 1, 0);
+            writer.Initialize();
+            writer.Write(CreateImage(new ulong[] { 1, 2, 3 }));
+            writer.CompleteSegmentBackup();
+            var checker = new Replay.Core.Implementation.Backup.Checks.CheckBackupJobHelper(new Fake<IDiskLayoutHelperFactory>().Returns("Create", layout).Object);
+            var location = new LocalBackupLocation { Path = _root };
+
+            Assert.Empty(checker.CheckBackup(location, Replay.Core.Contracts.Backup.Checks.CheckBackupTargets.Checksum, CancellationToken.None));
+
+            File.Delete(BackupHelper.GetManifestPath(layout, 1, _coreId));
+            File.Delete(Path.Combine(layout.GetAgentEpochPath(1, _coreId, _agentId, _volumeId, 3), DiskLayoutHelper.EpochIndexFileName));
+            var errors = checker.CheckBackup(location, Replay.Core.Contracts.Backup.Checks.CheckBackupTargets.Checksum, CancellationToken.None).ToList();
+
+            Assert.Equal(2, errors.Count);
+            Assert.Contains(errors, x => x.Contains(_volumeId.ToString()));
+        }
+
         private BackupSegmentWriter CreateWriter(IDiskLayoutHelper layout, uint segment, int maxSegmentSizeMB)
         {
             var request = new BackupJobRequest
