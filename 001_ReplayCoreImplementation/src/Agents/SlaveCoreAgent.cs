@@ -1,12 +1,9 @@
 using System;
-using System.Threading;
 using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Encryption;
 using Replay.Core.Contracts.Replication;
-using Replay.Core.Contracts.Repositories;
 using Replay.Logging;
 using Replay.ServiceHost.Contracts.Configuration;
 
@@ -17,7 +14,7 @@ namespace Replay.Core.Implementation.Agents
     /// failover agent that wraps it: the master it comes from and its name there (replication settings),
     /// what kind of machine it is (its protection settings, as the master sent them), the repository its
     /// replicas go to, and the machine's metadata as the master last sent it, kept in the agent's own
-    /// configuration. Every member of <see cref="IAgent"/> goes to the wrapped agent.
+    /// configuration.
     /// </summary>
     public class SlaveCoreAgent : ISlaveCoreAgentImplementation
     {
@@ -38,8 +35,6 @@ namespace Replay.Core.Implementation.Agents
             _agentConfigurationService = agentConfigurationService;
             _encryptionKeyService = encryptionKeyService;
         }
-
-        #region The slave Core's side of the replicated machine
 
         /// <summary>
         /// Guid.Empty until the master Core is known.
@@ -212,124 +207,5 @@ namespace Replay.Core.Implementation.Agents
                 configurator.Set(value);
             }
         }
-
-        #endregion
-
-        #region IAgent: the wrapped agent
-
-        public Guid Id => _agent.Id;
-
-        public AgentType AgentType => _agent.AgentType;
-
-        public AgentDescriptor Descriptor
-        {
-            get { return _agent.Descriptor; }
-            set { _agent.Descriptor = value; }
-        }
-
-        public string DisplayName
-        {
-            get { return _agent.DisplayName; }
-            set { _agent.DisplayName = value; }
-        }
-
-        public IRepository Repository => _agent.Repository;
-
-        public string Tags
-        {
-            get { return _agent.Tags; }
-            set { _agent.Tags = value; }
-        }
-
-        public AgentStatus Status => _agent.Status;
-
-        public string ClientCertificateThumbprint => _agent.ClientCertificateThumbprint;
-
-        public bool IsVolumeGroupingEnabled => _agent.IsVolumeGroupingEnabled;
-
-        public string EncryptionKeyId => _agent.EncryptionKeyId;
-
-        public bool IsAgentLicenseExpired => _agent.IsAgentLicenseExpired;
-
-        public IAgentConfigurationController Configuration => _agent.Configuration;
-
-        public VirtualMachineType VirtualMachineType => _agent.VirtualMachineType;
-
-        public bool IsVirtual => _agent.IsVirtual;
-
-        public object LockObject => _agent.LockObject;
-
-        public Version LastKnownVersion => _agent.LastKnownVersion;
-
-        public void Initialize()
-        {
-        }
-
-        public void Delete(bool deleteRecoveryPoints, bool keepTrackingChanges = false)
-        {
-            _agent.Delete(deleteRecoveryPoints, keepTrackingChanges);
-        }
-
-        public AgentMetadata GetMetadata(CancellationToken cancellationToken)
-        {
-            return GetMetadata();
-        }
-
-        public AgentMetadata GetCachedMetadata(bool requestIfMissing = false)
-        {
-            return _agent.GetCachedMetadata(requestIfMissing);
-        }
-
-        public AgentSummaryMetadata GetSummaryMetadata(CancellationToken cancellationToken)
-        {
-            return GetSummaryMetadata();
-        }
-
-        public AgentSummaryMetadata GetCachedSummaryMetadata()
-        {
-            return _agent.GetCachedSummaryMetadata();
-        }
-
-        public void RemoveAgentInfoCache()
-        {
-            _agent.RemoveAgentInfoCache();
-        }
-
-        public AgentExportStatusInfo GetExportStatusInfo(bool includeAdHocExports)
-        {
-            return _agent.GetExportStatusInfo(includeAdHocExports);
-        }
-
-        public void ForceMetadataCacheUpdate()
-        {
-            _agent.ForceMetadataCacheUpdate();
-        }
-
-        public AgentInfo GetInfo()
-        {
-            return _agent.GetInfo();
-        }
-
-        public AgentInfoSummary GetInfoSummary()
-        {
-            return _agent.GetInfoSummary();
-        }
-
-        public AgentDetailsInfo GetDetails()
-        {
-            return _agent.GetDetails();
-        }
-
-        public AgentDashboardInfo GetDashboardInfo()
-        {
-            return _agent.GetDashboardInfo();
-        }
-
-        public void SetPendingFailover(bool isPendingFailover)
-        {
-            ((IReplicatedAgent)_agent).SetPendingFailover(isPendingFailover);
-        }
-
-        #endregion
     }
 }

@@ -32,7 +32,7 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Agents
 {
-    public interface IFailoverAgent : IProtectedAgent
+    public interface IFailoverAgent : IProtectedAgent, IReplicatedAgent
     {
         Guid ReplicatedFromCoreId { get; }
         void ChangeAgentReplicatedCoreInfo(RemoteCoreSummaryInfo info);

@@ -32,15 +32,12 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Agents
 {
-    public interface IReplicatedAgent : IAgent
+    /// <summary>
+    /// A machine replicated from another (master) Core, as this Core knows it: the replicated part
+    /// (<see cref="ISlaveCoreAgent"/>) of one of its machines, which may wait for a failover.
+    /// </summary>
+    public interface IReplicatedAgent : IAgent, ISlaveCoreAgent
     {
-        Guid ReplicatedFromCoreId { get; }
-        void ChangeAgentReplicatedCoreInfo(RemoteCoreSummaryInfo info);
-        void SetReplicatedAgentRepository(Guid repositoryId);
-        void SetAgentDataStoreStatus(bool enableSafeDataStoring);
-        void UpdateAgentInfo(RemoteReplicatedAgentInfo agentInfo);
-        void WriteReplicatedAgentData(RemoteReplicatedAgentData agentData);
-        void ChangeAgentName(string newName);
         void SetPendingFailover(bool isPendingFailover);
     }
 }

@@ -32,7 +32,17 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Agents
 {
-    public interface ISlaveCoreAgent : IReplicatedAgent
+    /// <summary>
+    /// What a slave Core keeps of a machine replicated from its master Core.
+    /// </summary>
+    public interface ISlaveCoreAgent
     {
+        Guid ReplicatedFromCoreId { get; }
+        void ChangeAgentReplicatedCoreInfo(RemoteCoreSummaryInfo info);
+        void SetReplicatedAgentRepository(Guid repositoryId);
+        void SetAgentDataStoreStatus(bool enableSafeDataStoring);
+        void UpdateAgentInfo(RemoteReplicatedAgentInfo agentInfo);
+        void WriteReplicatedAgentData(RemoteReplicatedAgentData agentData);
+        void ChangeAgentName(string newName);
     }
 }
