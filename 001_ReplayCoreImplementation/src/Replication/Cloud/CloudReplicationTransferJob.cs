@@ -434,11 +434,11 @@ namespace Replay.Core.Implementation.Replication.Cloud
 
         
 
-        private static VolumeImageInfoCollection GetVolumeImageInfoCollection(IEnumerable<IVolumeImage> volumeImages)
+        private static global::Cloud.DRaaS.Common.Contracts.RecoveryPoints.VolumeImageInfoCollection GetVolumeImageInfoCollection(IEnumerable<IVolumeImage> volumeImages)
         {
             var drVolumeImages =
                 volumeImages.Select(ToDRaaSVolumeInfo).ToList();
-            var volumeImageCollection = new VolumeImageInfoCollection(drVolumeImages);
+            var volumeImageCollection = new global::Cloud.DRaaS.Common.Contracts.RecoveryPoints.VolumeImageInfoCollection(drVolumeImages);
             return volumeImageCollection;
         }
         private static global::Cloud.DRaaS.Common.Contracts.RecoveryPoints.VolumeImageInfo ToDRaaSVolumeInfo(IVolumeImage volumeImage)

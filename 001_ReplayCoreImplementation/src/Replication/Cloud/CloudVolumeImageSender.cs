@@ -275,7 +275,7 @@ namespace Replay.Core.Implementation.Replication.Cloud {
 
       // Each worker takes exactly one batch at a time from the blocking enumerable, so no batch
       // waits in a partition buffer while other workers are idle.
-      var partitioner = Partitioners.SingleItemPartitioner.Create(indexEntriesToProcess.GetConsumingEnumerable(cancellationToken));
+      var partitioner = System.Collections.Concurrent.Partitioners.SingleItemPartitioner.Create(indexEntriesToProcess.GetConsumingEnumerable(cancellationToken));
       Logger.Debug("Volume image {0} sending started", _volumeImage.DisplayName);
       Parallel.ForEach(
         partitioner, parallelOptions, indexEntriesBlock => {

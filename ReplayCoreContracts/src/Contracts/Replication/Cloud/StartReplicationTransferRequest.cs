@@ -21,7 +21,7 @@ namespace Replay.Core.Contracts.Replication.Cloud
         }
 
         public StartReplicationTransferRequest(Guid coreId, Guid agentId, Guid repositoryId, AgentMetadata metadata,
-            VolumeImageInfoCollection volumeImages, string agentDisplayName, string recoveryPointId,
+            global::Cloud.DRaaS.Common.Contracts.RecoveryPoints.VolumeImageInfoCollection volumeImages, string agentDisplayName, string recoveryPointId,
             DateTime utcCreateTimestamp, CloudVolumeImageChainInfoCollection volumeImageChainUpdates, ExportedKey encryptionKey)
         {
             CoreId = coreId;
@@ -49,7 +49,7 @@ namespace Replay.Core.Contracts.Replication.Cloud
         public AgentMetadata Metadata { get; set; }
 
         [DataMember]
-        public VolumeImageInfoCollection VolumeImages { get; set; }
+        public global::Cloud.DRaaS.Common.Contracts.RecoveryPoints.VolumeImageInfoCollection VolumeImages { get; set; }
 
         [DataMember]
         public string AgentDisplayName { get; set; }

@@ -34,6 +34,14 @@ namespace Replay.Common.Containers.Implementation.Buffers
             _length = (int)Math.Min(length, (uint)block.Length - startingOffset);
         }
 
+        /// <summary>
+        /// A buffer over the rest of the array from startingOffset.
+        /// </summary>
+        public AdHocBuffer(T[] block, uint startingOffset)
+            : this(block, startingOffset, block == null ? 0 : (uint)block.Length)
+        {
+        }
+
         private readonly uint _startingOffset;
         private readonly int _length;
 

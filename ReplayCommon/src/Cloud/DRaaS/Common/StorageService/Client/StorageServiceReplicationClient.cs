@@ -59,14 +59,16 @@ namespace Cloud.DRaaS.Common.StorageService.Client
                 blockOffsets[i] = missingBlocks[i].BlockNumber.BlockOffset;
 
             var sizes = new uint[recordMetadata.Length][];
-            var compressedSizes = new uint[recordMetadata.Length][];
+            var hashes = new ulong[recordMetadata.Length][];
+            var checksums = new uint[recordMetadata.Length][];
             for (var i = 0; i < recordMetadata.Length; i++)
             {
                 sizes[i] = recordMetadata[i].SourceSizesAndModes;
-                compressedSizes[i] = recordMetadata[i].SourceCompressedSizes;
+                hashes[i] = recordMetadata[i].SourceDedupeHashes;
+                checksums[i] = recordMetadata[i].SourceIntegrityChecksums;
             }
 
-            Call<object>("WriteMissingBlocks", fileHandle.FileHandleId.Id, totalBytesWritten, blockOffsets, sizes, compressedSizes,
+            Call<object>("WriteMissingBlocks", fileHandle.FileHandleId.Id, totalBytesWritten, blockOffsets, sizes, hashes, checksums,
                 Composer.ComposeDataBlock(rawData));
         }
 

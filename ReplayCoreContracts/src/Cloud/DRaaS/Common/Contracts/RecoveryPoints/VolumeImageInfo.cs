@@ -5,7 +5,8 @@ namespace Cloud.DRaaS.Common.Contracts.RecoveryPoints
 {
     /// <summary>
     /// A volume image that a Core sends to the vendor cloud: its id, the volume and epoch it
-    /// holds, its size and the image it follows.
+    /// holds, its size, the image it follows, its status and its custom metadata. (Kept beside the
+    /// Core contracts, not in ReplayCommon, because it carries the Core's VolumeImageStatus.)
     /// </summary>
     [Serializable]
     [DataContract(Name = "volumeImageInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
@@ -40,5 +41,14 @@ namespace Cloud.DRaaS.Common.Contracts.RecoveryPoints
 
         [DataMember(Name = "rawCapacity")]
         public ulong RawCapacity { get; set; }
+
+        [DataMember(Name = "volumeImageStatus")]
+        public Replay.Core.Contracts.RecoveryPoints.VolumeImageStatus VolumeImageStatus { get; set; }
+
+        /// <summary>
+        /// The custom metadata dictionary of the image (with its header), serialized by the binary serializer.
+        /// </summary>
+        [DataMember(Name = "customMetadata")]
+        public byte[] CustomMetadata { get; set; }
     }
 }
