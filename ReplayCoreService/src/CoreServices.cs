@@ -353,6 +353,11 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Cloud.Deployment.Azure.IWindowsAzureVirtualMachineDeploymentRequestValidatorFactory), typeof(Implementation.Cloud.Deployment.Azure.WindowsAzureVirtualMachineDeploymentRequestValidatorFactory));
             container.RegisterType(typeof(Implementation.Cloud.Deployment.ICloudVirtualMachineDeploymentValidatorStorage), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentValidatorStorage));
             container.RegisterType(typeof(Implementation.Cloud.ICloudVirtualMachineDeploymentValidationHelper), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentValidationHelper));
+            // P7: deployments of machines exported to Azure (queue a deployment, the exported disks, cloud services, sizes,
+            // networks of a subscription), and the storage accounts of Azure classic subscriptions as cloud accounts.
+            container.RegisterType(typeof(Common.Implementation.Cloud.WindowsAzure.ICloudVirtualMachineDisksManagerFactory), typeof(Common.Implementation.Cloud.WindowsAzure.CloudVirtualMachineDisksManagerFactory));
+            container.RegisterType(typeof(Contracts.Cloud.Deployment.ICloudVirtualMachineDeploymentService), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentService));
+            host.AddService(typeof(Implementation.Cloud.AzureCloudService));
             host.AddService(typeof(Implementation.Replication.Cloud.CloudReplicationService));
             // P7: seed drives, the synchronizers of paired Cores, and replication itself (within the edition's limits).
             host.AddService(typeof(Implementation.Replication.SeedDrive.SeedDriveService));

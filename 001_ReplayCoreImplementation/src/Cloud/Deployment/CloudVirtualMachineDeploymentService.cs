@@ -200,12 +200,12 @@ namespace Replay.Core.Implementation.Cloud.Deployment {
         public int GetTransferDataServerPort(Guid agentId) {
 
             if (_agentService.AgentsProvider.AllKnownAgents.ContainsKey(agentId)) {
-                return _agentService.AgentsProvider.AllKnownAgents[agentId].Configuration.OfTransfer.Get().TransferDataServerPort;
+                return (int)_agentService.AgentsProvider.AllKnownAgents[agentId].Configuration.OfTransfer.Get().TransferDataServerPort;
             }
             if (_agentService.AgentsProvider.RecoveryPointsOnlyAgents.ContainsKey(agentId)) {
-                return _agentService.AgentsProvider.RecoveryPointsOnlyAgents[agentId].Configuration.OfTransfer.Get().TransferDataServerPort;
+                return (int)_agentService.AgentsProvider.RecoveryPointsOnlyAgents[agentId].Configuration.OfTransfer.Get().TransferDataServerPort;
             }
-            return _agentService.AgentsProvider.RecoveryPointsBackupAgents[agentId].Configuration.OfTransfer.Get().TransferDataServerPort;
+            return (int)_agentService.AgentsProvider.RecoveryPointsBackupAgents[agentId].Configuration.OfTransfer.Get().TransferDataServerPort;
         }
 
         /// <summary>

@@ -8,41 +8,22 @@ namespace Replay.Common.Contracts.Virtualization.Azure
     /// its blob container and the folder in it.
     /// </summary>
     [DataContract(Name = "windowsAzureDisksLocation", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class WindowsAzureDisksLocation : IEquatable<WindowsAzureDisksLocation>
+    public class WindowsAzureDisksLocation : WindowsAzureFilesLocation, IEquatable<WindowsAzureDisksLocation>
     {
-        [DataMember(Name = "cloudAccountId")]
-        public Guid CloudAccountId { get; set; }
-
-        [DataMember(Name = "containerName")]
-        public string ContainerName { get; set; }
-
-        [DataMember(Name = "folderName")]
-        public string FolderName { get; set; }
-
         /// <summary>The same account, container and folder (names compared as Azure does: container names are lower case, folders ignore case).</summary>
         public bool Equals(WindowsAzureDisksLocation other)
         {
-            return !ReferenceEquals(other, null) &&
-                   CloudAccountId == other.CloudAccountId &&
-                   string.Equals(ContainerName, other.ContainerName, StringComparison.OrdinalIgnoreCase) &&
-                   string.Equals(FolderName ?? string.Empty, other.FolderName ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+            return base.Equals(other);
         }
 
         public override bool Equals(object obj)
         {
-            return Equals(obj as WindowsAzureDisksLocation);
+            return base.Equals(obj);
         }
 
         public override int GetHashCode()
         {
-            return CloudAccountId.GetHashCode() ^
-                   (ContainerName ?? string.Empty).ToUpperInvariant().GetHashCode() ^
-                   (FolderName ?? string.Empty).ToUpperInvariant().GetHashCode();
-        }
-
-        public override string ToString()
-        {
-            return string.IsNullOrEmpty(FolderName) ? ContainerName : ContainerName + "/" + FolderName;
+            return base.GetHashCode();
         }
 
         public static bool operator ==(WindowsAzureDisksLocation left, WindowsAzureDisksLocation right)
