@@ -357,6 +357,7 @@ namespace Replay.Core.Service
             // networks of a subscription), and the storage accounts of Azure classic subscriptions as cloud accounts.
             container.RegisterType(typeof(Common.Implementation.Cloud.WindowsAzure.ICloudVirtualMachineDisksManagerFactory), typeof(Common.Implementation.Cloud.WindowsAzure.CloudVirtualMachineDisksManagerFactory));
             container.RegisterType(typeof(Contracts.Cloud.Deployment.ICloudVirtualMachineDeploymentService), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentService));
+            container.RegisterType(typeof(Implementation.Cloud.Deployment.ICloudVirtualMachineDeploymentEngineFactory), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentEngineFactory));
             host.AddService(typeof(Implementation.Cloud.AzureCloudService));
             host.AddService(typeof(Implementation.Replication.Cloud.CloudReplicationService));
             // P7: seed drives, the synchronizers of paired Cores, and replication itself (within the edition's limits).

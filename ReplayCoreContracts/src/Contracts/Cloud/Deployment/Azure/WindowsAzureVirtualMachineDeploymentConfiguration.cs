@@ -19,6 +19,12 @@ namespace Replay.Core.Contracts.Cloud.Deployment.Azure
         [DataMember(Name = "targetContainer")]
         public string TargetContainer { get; set; }
 
+        /// <summary>
+        /// The size of the virtual machine (one of the sizes the subscription offers in the storage account's region).
+        /// </summary>
+        [DataMember(Name = "roleSize")]
+        public string RoleSize { get; set; }
+
         /// <summary>Where the export put the disks that this deploy takes.</summary>
         public WindowsAzureDisksLocation GetFullSourceVirtualMachineDisksLocation()
         {

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
@@ -17,5 +18,11 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
         /// Deletes the blob of the container named <paramref name="blobName"/> (the folder prefix included), when it is there.
         /// </summary>
         void DeleteBlob(string containerName, string blobName);
+
+        /// <summary>
+        /// Copies a blob (a virtual disk) inside the storage account, waiting until the copy is done, and returns the
+        /// address of the copy. The target container is made when missing.
+        /// </summary>
+        Uri CopyBlob(string sourceContainerName, string sourceBlobName, string targetContainerName, string targetBlobName);
     }
 }

@@ -70,6 +70,37 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
             _client.Value.GetContainerReference(containerName).GetBlobReference(blobName).DeleteIfExists();
         }
 
+        public Uri CopyBlob(string sourceContainerName, string sourceBlobName, string targetContainerName, string targetBlobName)
+        {
+            _cancellationToken.ThrowIfCancellationRequested();
+            var source = _client.Value.GetContainerReference(sourceContainerName).GetPageBlobReference(sourceBlobName);
+            var targetContainer = _client.Value.GetContainerReference(targetContainerName);
+            targetContainer.CreateIfNotExists();
+            var target = targetContainer.GetPageBlobReference(targetBlobName);
+
+            target.StartCopy(source);
+            while (true)
+            {
+                target.FetchAttributes();
+                var state = target.CopyState;
+                if (state == null || state.Status == CopyStatus.Success)
+                {
+                    return target.Uri;
+                }
+                if (state.Status != CopyStatus.Pending)
+                {
+                    throw new InvalidOperationException(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                        "Copying the blob '{0}/{1}' to '{2}/{3}' ended with '{4}': {5}", sourceContainerName, sourceBlobName,
+                        targetContainerName, targetBlobName, state.Status, state.StatusDescription));
+                }
+                if (_cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(5)))
+                {
+                    target.AbortCopy(state.CopyId);
+                    _cancellationToken.ThrowIfCancellationRequested();
+                }
+            }
+        }
+
         private CloudBlobClient CreateClient()
         {
             bool useHttps = !string.Equals(_credentials.Protocol, "http", StringComparison.OrdinalIgnoreCase);

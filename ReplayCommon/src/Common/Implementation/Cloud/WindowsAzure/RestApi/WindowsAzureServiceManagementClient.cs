@@ -128,6 +128,45 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.RestApi
             };
         }
 
+        public void AddDisk(string diskName, Uri mediaLink, bool isOperatingSystemDisk)
+        {
+            var disk = new XElement(_ns + "Disk",
+                isOperatingSystemDisk ? new XElement(_ns + "OS", "Windows") : null,
+                new XElement(_ns + "Label", diskName),
+                new XElement(_ns + "MediaLink", mediaLink.AbsoluteUri),
+                new XElement(_ns + "Name", diskName));
+            Send("POST", "services/disks", disk);
+        }
+
+        public void DeleteDisk(string diskName)
+        {
+            Send("DELETE", "services/disks/" + Uri.EscapeDataString(diskName), null);
+        }
+
+        public void CreateVirtualMachineDeployment(string cloudServiceName, string virtualMachineName, string roleSize,
+            string operatingSystemDiskName, IList<string> dataDiskNames)
+        {
+            var dataDisks = new XElement(_ns + "DataVirtualHardDisks",
+                (dataDiskNames ?? new List<string>()).Select((name, lun) => new XElement(_ns + "DataVirtualHardDisk",
+                    new XElement(_ns + "HostCaching", "None"),
+                    new XElement(_ns + "DiskName", name),
+                    new XElement(_ns + "Lun", lun))));
+            var deployment = new XElement(_ns + "Deployment",
+                new XElement(_ns + "Name", virtualMachineName),
+                new XElement(_ns + "DeploymentSlot", "Production"),
+                new XElement(_ns + "Label", virtualMachineName),
+                new XElement(_ns + "RoleList",
+                    new XElement(_ns + "Role",
+                        new XElement(_ns + "RoleName", virtualMachineName),
+                        new XElement(_ns + "RoleType", "PersistentVMRole"),
+                        dataDisks,
+                        new XElement(_ns + "OSVirtualHardDisk",
+                            new XElement(_ns + "HostCaching", "ReadWrite"),
+                            new XElement(_ns + "DiskName", operatingSystemDiskName)),
+                        new XElement(_ns + "RoleSize", roleSize))));
+            Send("POST", "services/hostedservices/" + Uri.EscapeDataString(cloudServiceName) + "/deployments", deployment);
+        }
+
         #endregion
 
         #region IAzureStorageManagementClientWrapper
@@ -183,18 +222,39 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.RestApi
         /// </summary>
         private XElement Get(string path)
         {
+            return Send("GET", path, null);
+        }
+
+        /// <summary>
+        /// Sends the request (with the XML body, if any) and returns the root element of the answer, null when it has
+        /// none (an accepted asynchronous operation); errors as for <see cref="Get"/>.
+        /// </summary>
+        private XElement Send(string method, string path, XElement body)
+        {
             var baseUri = _serviceManagementUrl.AbsoluteUri.TrimEnd('/') + "/" + _subscriptionId + "/";
             var request = (HttpWebRequest)WebRequest.Create(new Uri(baseUri + path));
-            request.Method = "GET";
+            request.Method = method;
             request.Headers.Add("x-ms-version", ApiVersion);
             request.ClientCertificates.Add(new X509Certificate2(Convert.FromBase64String(_certificateData ?? string.Empty),
                 (string)null, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable));
             try
             {
+                if (body != null)
+                {
+                    var bytes = Encoding.UTF8.GetBytes(body.ToString(SaveOptions.DisableFormatting));
+                    request.ContentType = "application/xml";
+                    request.ContentLength = bytes.Length;
+                    using (var requestStream = request.GetRequestStream())
+                    {
+                        requestStream.Write(bytes, 0, bytes.Length);
+                    }
+                }
                 using (var response = request.GetResponse())
                 using (var stream = response.GetResponseStream())
+                using (var reader = new StreamReader(stream))
                 {
-                    return XDocument.Load(stream).Root;
+                    var text = reader.ReadToEnd();
+                    return string.IsNullOrWhiteSpace(text) ? null : XDocument.Parse(text).Root;
                 }
             }
             catch (WebException ex)
