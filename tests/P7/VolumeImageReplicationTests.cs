@@ -9,6 +9,7 @@ using Replay.Core.Contracts.Encryption;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation;
 using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.O3E.Phantom.DirectReplication;
 using Replay.Core.Implementation.Replication;
@@ -48,6 +49,22 @@ namespace Replay.Core.Tests.P7
             Assert.IsType<VolumeImageSenderO3E>(factory.Create(Request(RepositoryType.O3E, RepositoryType.Native)));
             Assert.IsType<VolumeImageSenderDvm>(factory.Create(Request(RepositoryType.Native, RepositoryType.O3E)));
             Assert.Throws<InvalidOperationException>(() => factory.Create(Request(RepositoryType.Cloud, RepositoryType.Native)));
+        }
+
+        [Fact]
+        public void DirectSenderRefusesAnImageNotKeptInO3EBeforeAskingTheTarget()
+        {
+            var target = new Fake<IRemoteReplicatedSlaveAgent>();
+            var request = Request(RepositoryType.O3E, RepositoryType.O3E);
+            request.RemoteReplicatedSlaveAgent = target.Object;
+            var firewall = new Fake<IFirewallManagement>();
+            var sender = new VolumeImageSenderDirectO3E(request, new O3EMasterProxyServerConfiguration(), new Fake<IO3EMasterConnectionFactory>().Object,
+                new Fake<IO3ERemoteConnectionFactory>().Object, firewall.Object, new MemoryAllocator());
+
+            Assert.Throws<InvalidOperationException>(() => sender.SendIt(System.Threading.CancellationToken.None, (sent, seed, rate) => { }));
+
+            Assert.Empty(target.Calls);
+            Assert.Empty(firewall.Calls);
         }
 
         private static VolumeImageSenderRequest Request(RepositoryType source, RepositoryType target)
