@@ -471,6 +471,16 @@ namespace Replay.Core.Service
             // P8: the machine an export to Azure left in its container (found again, removed).
             container.RegisterType(typeof(Common.Contracts.Virtualization.Azure.IWindowsAzureVirtualMachineFactory), typeof(Common.Implementation.Cloud.WindowsAzure.WindowsAzureVirtualMachineFactory));
             container.RegisterType(typeof(Implementation.Export.IAzureExportVirtualMachineResultsHelper), typeof(Implementation.Export.AzureExportVirtualMachineResultsHelper));
+            // P8: the exporter of recovery points to a virtual machine (the export job takes it): which blocks an export copies, and
+            // what stands in here for the target's virtual machine builders, the offline post-processing of the exported Windows
+            // (registry, drivers, agent settings) and the Windows disk quota control (see their files).
+            container.RegisterType(typeof(Contracts.Export.IVolumeBlockExportSelectorFactory), typeof(Implementation.Export.VolumeBlockExportSelectorFactory));
+            container.RegisterType(typeof(Common.Contracts.Virtualization.IVirtualMachineBuilderFactory), typeof(Common.Implementation.Virtualization.VirtualMachineBuilderFactory));
+            container.RegisterType(typeof(Common.Contracts.Virtualization.IP2VPostprocessor), typeof(Common.Implementation.Virtualization.P2VPostprocessor));
+            container.RegisterType(typeof(Common.Contracts.CoreCallback.ICoreCallbackConfigurationWriter), typeof(Common.Implementation.CoreCallback.CoreCallbackConfigurationWriter));
+            container.RegisterType(typeof(Common.Contracts.PowerShellExecution.IPowerShellConfigurationWriter), typeof(Common.Implementation.PowerShellExecution.PowerShellConfigurationWriter));
+            container.RegisterType(typeof(Common.Contracts.Utilities.DiskQuota.IDiskQuotaControlFactory), typeof(Common.Implementation.Utilities.DiskQuota.DiskQuotaControlFactory));
+            container.RegisterType(typeof(Implementation.Export.IVirtualMachineExporterFactory), typeof(Implementation.Export.VirtualMachineExporterFactory));
             // P8: the export queue (one-time exports, Azure deploys) and the virtual standby scheduler that fills it.
             host.AddService(typeof(Implementation.Export.ExportQueueService));
             host.AddService(typeof(Implementation.Export.LimitedExportSchedulerService));

@@ -1,0 +1,36 @@
+// Stand-in for the Windows disk quota control of one volume (see DiskQuotaControlFactory): quotas read as disabled.
+namespace Replay.Common.Implementation.Utilities.DiskQuota
+{
+    using Replay.Common.Contracts.Metadata.Storage.Quota;
+    using Replay.Common.Contracts.Utilities.DiskQuota;
+
+    public class DiskQuotaControl : IDiskQuotaControl
+    {
+        public DiskQuotaControl(string volumePath)
+        {
+            VolumePath = volumePath;
+            OriginalQuotaState = QuotaState.Disabled;
+            QuotaState = OriginalQuotaState;
+        }
+
+        public string VolumePath { get; private set; }
+
+        public QuotaState QuotaState { get; set; }
+
+        public QuotaState OriginalQuotaState { get; private set; }
+
+        public bool IsEnabled
+        {
+            get { return QuotaState == QuotaState.Enabled; }
+        }
+
+        public void Revert()
+        {
+            QuotaState = OriginalQuotaState;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
