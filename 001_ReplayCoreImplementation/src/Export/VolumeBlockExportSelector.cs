@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Implementation.Collections;
@@ -26,11 +27,11 @@ namespace Replay.Core.Implementation.Export
 
         private readonly bool _forceFullExport;
         private readonly CancellationToken _cancellationToken;
-        private readonly Dictionary<IVolumeMetadata, IVolumeImageReadOnlyMount> _volumeMounts = new Dictionary<IVolumeMetadata, IVolumeImageReadOnlyMount>();
-        private readonly Dictionary<IVolumeMetadata, string> _volumeCustomMetadata = new Dictionary<IVolumeMetadata, string>();
-        private readonly Dictionary<IDiskMetadata, string> _diskCustomMetadata = new Dictionary<IDiskMetadata, string>();
-        private readonly Dictionary<IVolumeMetadata, IBitmap> _blocksToExport = new Dictionary<IVolumeMetadata, IBitmap>();
-        private readonly Dictionary<IDiskMetadata, IBitmap> _sectorsToExport = new Dictionary<IDiskMetadata, IBitmap>();
+        private readonly Dictionary<IVolumeMetadata, IVolumeImageReadOnlyMount> _volumeMounts = new Dictionary<IVolumeMetadata, IVolumeImageReadOnlyMount>(SameObject<IVolumeMetadata>.Comparer);
+        private readonly Dictionary<IVolumeMetadata, string> _volumeCustomMetadata = new Dictionary<IVolumeMetadata, string>(SameObject<IVolumeMetadata>.Comparer);
+        private readonly Dictionary<IDiskMetadata, string> _diskCustomMetadata = new Dictionary<IDiskMetadata, string>(SameObject<IDiskMetadata>.Comparer);
+        private readonly Dictionary<IVolumeMetadata, IBitmap> _blocksToExport = new Dictionary<IVolumeMetadata, IBitmap>(SameObject<IVolumeMetadata>.Comparer);
+        private readonly Dictionary<IDiskMetadata, IBitmap> _sectorsToExport = new Dictionary<IDiskMetadata, IBitmap>(SameObject<IDiskMetadata>.Comparer);
 
         public VolumeBlockExportSelector(bool forceFullExport, CancellationToken cancellationToken)
         {
@@ -88,7 +89,7 @@ namespace Replay.Core.Implementation.Export
             ICollection<IRecoveryPointDiskMetadata> cascadeFailedDisks, ICollection<IRecoveryPointVolumeMetadata> cascadeFailedVolumes)
         {
             // A volume can't be complete on the target when a disk it lies on failed.
-            var failed = new HashSet<IRecoveryPointVolumeMetadata>(failedVolumes);
+            var failed = new HashSet<IRecoveryPointVolumeMetadata>(failedVolumes, SameObject<IRecoveryPointVolumeMetadata>.Comparer);
             var failedDiskNumbers = new HashSet<uint>(failedDisks.Select(x => x.Number));
             foreach (var volume in _volumeMounts.Keys.OfType<IRecoveryPointVolumeMetadata>())
             {
@@ -171,6 +172,25 @@ namespace Replay.Core.Implementation.Export
             }
 
             return recoveryPointDisk.PhysicalDiskInfo.DiskMetadataSectors;
+        }
+
+        /// <summary>
+        /// Volumes and disks are told apart as the exporter does: by the metadata object itself.
+        /// </summary>
+        private sealed class SameObject<T> : IEqualityComparer<T>
+            where T : class
+        {
+            public static readonly SameObject<T> Comparer = new SameObject<T>();
+
+            public bool Equals(T x, T y)
+            {
+                return ReferenceEquals(x, y);
+            }
+
+            public int GetHashCode(T obj)
+            {
+                return RuntimeHelpers.GetHashCode(obj);
+            }
         }
     }
 }

@@ -7,7 +7,7 @@ namespace Replay.Common.Contracts.Virtualization
     /// The target virtual machine is running, so it can't be written to.
     /// </summary>
     [Serializable]
-    public class VirtualMachineIsOnlineException : Exception
+    public class VirtualMachineIsOnlineException : ReplayException
     {
         public VirtualMachineIsOnlineException()
         {

@@ -7,7 +7,7 @@ namespace Replay.Common.Contracts.Virtualization.HyperV
     /// An export to a Hyper-V host can't start now (the machine there is busy, e.g. being exported already).
     /// </summary>
     [Serializable]
-    public class HyperVExportCannotStartException : Exception
+    public class HyperVExportCannotStartException : ReplayException
     {
         public HyperVExportCannotStartException()
         {
