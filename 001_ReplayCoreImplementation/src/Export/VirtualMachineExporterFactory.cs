@@ -72,7 +72,7 @@ namespace Replay.Core.Implementation.Export
         public IVirtualMachineExporter Create(IEnumerable<IVolumeImage> volumeImages, IVirtualMachineLocation location, VirtualMachineParameters virtualMachineParameters,
             Guid agentId, CancellationToken cancellationToken)
         {
-            // An export of recovery points whose agent the Core no longer knows goes on without it (no agent type, no failover settings).
+            // A request without an agent (or of one the Core no longer knows) exports without it: no agent type, no failover settings.
             IAgent agent = agentId == Guid.Empty ? null : _agentsProvider.AllKnownAgents.GetValueOrDefault(agentId);
             bool writeAgentFailoverSettings = agent is IReplicatedAgent;
 

@@ -6,14 +6,11 @@ namespace Replay.Common.Implementation.Utilities.DiskQuota
 
     public class DiskQuotaControl : IDiskQuotaControl
     {
-        public DiskQuotaControl(string volumePath)
+        public DiskQuotaControl()
         {
-            VolumePath = volumePath;
             OriginalQuotaState = QuotaState.Disabled;
             QuotaState = OriginalQuotaState;
         }
-
-        public string VolumePath { get; private set; }
 
         public QuotaState QuotaState { get; set; }
 

@@ -9,7 +9,7 @@ namespace Replay.Common.Implementation.Utilities.DiskQuota
     {
         public IDiskQuotaControl Create(string volumePath)
         {
-            return new DiskQuotaControl(volumePath);
+            return new DiskQuotaControl();
         }
     }
 }
