@@ -31,6 +31,24 @@ namespace Replay.Core.Tests.P8
     public class ExportJobExporterTests
     {
         [Fact]
+        public void StartedCoreRunsTheExportJobAndFailsItForRecoveryPointsItDoesNotHold()
+        {
+            RunInStartedCore(() =>
+            {
+                var job = Container.Current.Resolve<IBackgroundJobService>().PushJobToStart(NewRequest());
+                var deadline = DateTime.UtcNow.AddSeconds(30);
+                while (!job.IsDone && DateTime.UtcNow < deadline)
+                {
+                    Thread.Sleep(100);
+                }
+
+                Assert.Equal(JobStatus.Failed, job.Status);
+                var error = Assert.IsType<ArgumentException>(job.FailureReasonException.GetBaseException());
+                Assert.StartsWith(ExportLocalization.NoneOfTheVolumeImageIdsCouldBeResolvedToValidVolumeImages, error.Message);
+            });
+        }
+
+        [Fact]
         public void QueueRefusesTheExportOfAMachineWithoutRecoveryPoints()
         {
             RunInStartedCore(() =>

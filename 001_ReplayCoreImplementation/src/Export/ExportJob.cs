@@ -193,9 +193,11 @@ namespace Replay.Core.Implementation.Export
 				Request.VolumeImageIds
 				.Select(x => RecoveryPointsProvider.FindCloudVolumeImage(x))
 				.Cast<IVolumeImage>()
+				.Where(x => x != null)
 				.ToList()
 				: Request.VolumeImageIds
 				.Select(x => RecoveryPointsProvider.FindVolumeImage(x))
+				.Where(x => x != null)
 				.ToList();
 
 			var agentName = String.Empty;
