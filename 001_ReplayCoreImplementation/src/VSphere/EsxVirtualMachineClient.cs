@@ -448,7 +448,7 @@ namespace Replay.Core.Implementation.VSphere
             return GetDiskChangedBlocks(nativeVirtualDisk, new List<EsxVolumeExtent>
                 {
                     fakeExtents
-                }, capacityInBytes, fakeExtents.StartSectorOffset, fakeExtents.EndSectorOffset, changeId);
+                }, capacityInBytes, fakeExtents.StartSectorOffset * 512, fakeExtents.EndSectorOffset * 512, changeId);
         }
 
         /// <inheritdoc />
