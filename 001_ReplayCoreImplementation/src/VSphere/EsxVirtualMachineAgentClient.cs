@@ -384,6 +384,20 @@ namespace Replay.Core.Implementation.VSphere
                 ShutdownCancellationToken);
         }
 
+        /// <summary>
+        /// There is no agent inside the machine: the rollback runs here, writing the machine's disks through its server.
+        /// Disks are written in parallel unless the transport the server is reached by (hot-add, NBDSSL) serializes them,
+        /// as reading the volumes' metadata does.
+        /// </summary>
+        public override void StartRollback(StartRollbackRequest startRollbackRequest)
+        {
+            var preferredTransport = _vsphereService.GetPreferredTransport(AgentDescriptor.Id);
+            var isParallelDiskRollback = !string.Equals(preferredTransport, "hotadd", StringComparison.OrdinalIgnoreCase)
+                && !string.Equals(preferredTransport, "nbdssl", StringComparison.OrdinalIgnoreCase);
+            _rollbackExecutor = new EsxRollbackRunner(startRollbackRequest, AgentDescriptor, _virtualMachineClient, RecoveryPointsProvider, isParallelDiskRollback);
+            _rollbackExecutor.Start();
+        }
+
         public override RollbackMountDismountStatus GetRollbackMountDismountStatus()
         {
             // No mount or dismount runs through this client, so that status is always finished.
