@@ -132,6 +132,14 @@ namespace Replay.Core.Implementation.VSphere
         {
         }
 
+        /// <summary>
+        /// A rollback into an agentless machine is written by the Core itself, which needs no address of its replay
+        /// engine; there is nothing to determine.
+        /// </summary>
+        public override void DeterminateAutomaticallyAcquiringReplayEngineAddress()
+        {
+        }
+
         public override ITransferAgentClient GetTransferAgentClient()
         {
             throw new NotSupportedException(VSphereLocalization.ErrorOperationNotSupported);
