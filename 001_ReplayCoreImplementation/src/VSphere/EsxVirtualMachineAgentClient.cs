@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Authentication;
 using System.Security.Permissions;
 using System.Threading;
+using Replay.Agent.Contracts.DriverChangeLogs;
 using Replay.Agent.Contracts.Pairing;
 using Replay.Agent.Contracts.Rollback;
 using Replay.Agent.Contracts.Transfer;
@@ -323,6 +324,22 @@ namespace Replay.Core.Implementation.VSphere
         public override void DisableVolumeLogging(string volumeName, CancellationToken cancellationToken)
         {
             // Not used right now
+        }
+
+        /// <summary>
+        /// No change-tracking driver runs inside an agentless machine, so it keeps no change logs.
+        /// </summary>
+        public override ChangeLogsCollection EnumerateDriverChangeLogs(string volumeName, CancellationToken cancellationToken)
+        {
+            return new ChangeLogsCollection();
+        }
+
+        /// <summary>
+        /// The guest's credentials are right when the machine's metadata can be read with them.
+        /// </summary>
+        public override AgentMetadata VerifyCredentials(MetadataCredentials metadataCredentials)
+        {
+            return GetCurrentMetadata(metadataCredentials, CancellationToken.None);
         }
 
         public override void TestSqlConnection(string instanceName, ConnectionParameters connectionParameters)
