@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.ShadowCopy;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Virtualization.VddkApi;
 using Replay.Common.Implementation.Virtualization.VSphereApi;
@@ -116,6 +118,21 @@ namespace Replay.Core.Tests.P9
             _machine.Returns("GetSnapshots", new IEsxSnapshot[0]);
 
             Assert.Throws<InvalidOperationException>(() => CreateClient().GetVirtualDisks(true));
+        }
+
+        [Fact]
+        public void ABrokenDiskChainStopsTheBackupAndLeavesNoSnapshot()
+        {
+            // A delta disk whose base disk is gone: no parent, no content id.
+            var disk = new VirtualDisk { key = 2000, backing = new VirtualDiskFlatVer2BackingInfo { diskMode = "persistent", fileName = "[ds1] web/web-000001.vmdk" } };
+            _machine.Returns("get_Configuration", new EsxVirtualMachineConfiguration(new VirtualMachineConfigInfo { hardware = new VirtualHardware { device = new VirtualDevice[] { disk } } }));
+            string removed = null;
+            _machine.On("RemoveSnapshot", args => { removed = (string)args[0]; return null; });
+
+            Assert.Throws<VddkConnectionException>(() => CreateClient().PrepareForBackupOrRestore(TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1), ShadowCopyType.FilesSystem, CancellationToken.None));
+
+            Assert.Equal(_agentId.ToString(), removed);
+            Assert.DoesNotContain("CreateSnapshot", _machine.Calls);
         }
     }
 }
