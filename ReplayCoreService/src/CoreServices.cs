@@ -235,12 +235,6 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.VSphere.MetadataCaching.IVSphereMetadataCachingService), typeof(Implementation.VSphere.MetadataCaching.VSphereMetadataCachingService));
             container.RegisterType(typeof(Implementation.VSphere.DiskVolumes.IEsxVirtualDiskReaderWriterFactory), typeof(Implementation.VSphere.DiskVolumes.EsxVirtualDiskReaderWriterFactory));
             host.AddService(typeof(Implementation.VSphere.VSphereService));
-            // P9: every agent (ESX servers and machines among them) gets its settings controller from this factory when it is created
-            // or loaded (Agent/RecoveryPointsAgent [ExternalDependency]); without it no agent can be added. The limited configurators
-            // keep the edition's limits in force.
-            container.RegisterType(typeof(Implementation.Agents.Configuration.IAgentConfigurationControllerFactory), typeof(Implementation.Agents.Configuration.AgentConfigurationControllerFactory));
-            container.RegisterType(typeof(Implementation.Agents.Configuration.IAgentConfiguratorsFactory), typeof(Implementation.Agents.Configuration.LimitedAgentConfiguratorsFactory));
-            container.RegisterType(typeof(Implementation.Export.Validation.IAgentExportConfiguratorValidationHelper), typeof(Implementation.Export.Validation.AgentExportConfiguratorValidationHelper));
             // P6: transfer, archive and rollback (the archive's on-disk hash, the hashes of transferred blocks)
             container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IArchiveHashFactory), typeof(Implementation.Backup.DiskHash.Factories.ArchiveHashFactory));
             container.RegisterType(typeof(Implementation.Backup.DiskHash.Factories.IHashIndexFactory<>), typeof(Implementation.Backup.DiskHash.Factories.HashIndexFactory<>));
