@@ -541,6 +541,10 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Exchange.MountabilityChecks.IExchangeMountCheckerFactory), typeof(Implementation.Exchange.MountabilityChecks.ExchangeMountCheckerFactory));
             container.RegisterType(typeof(Implementation.Exchange.IExchangeServerCommandExecutor), typeof(Implementation.Exchange.ExchangeServerCommandExecutor));
             container.RegisterType(typeof(Contracts.MailboxRestore.IDatabaseMountService), typeof(Implementation.MailboxRestore.DatabaseMountService));
+            // P10: the Exchange checksum check of a database: its page reader, the page checksum checkers and the checker of a database.
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IEdbReaderFactory), typeof(Implementation.Exchange.ChecksumChecks.EdbReaderFactory));
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IEdbChecksumCheckerFactory), typeof(Implementation.Exchange.ChecksumChecks.EdbChecksumCheckerFactory));
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IExchangeDatabaseCheckerFactory), typeof(Implementation.Exchange.ChecksumChecks.ExchangeDatabaseCheckerFactory));
             // P10: SQL attachability: the checkers of a recovery point and the executors on the Core's SQL instances or on the agent.
             container.RegisterType(typeof(Implementation.Sql.IRecoveryPointAttachabilityCheckerFactory), typeof(Implementation.Sql.RecoveryPointAttachabilityCheckerFactory));
             container.RegisterType(typeof(Implementation.Sql.IAttachabilityExecutorFactory), typeof(Implementation.Sql.AttachabilityExecutorFactory));

@@ -52,7 +52,7 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks
 						                                                                                   edbPageBlock.PagesNumbers,
 						                                                                                   cancellationToken);
 
-						var checkOptions = MailboxRestore.Contracts.Checks.Physical.CheckOptions.Checksum;
+						var checkOptions = global::MailboxRestore.Contracts.Checks.Physical.CheckOptions.Checksum;
 
 						// All mismatches of one block are gathered so subscribers get them in a
 						// single event.
@@ -144,7 +144,7 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks
 		/// gives "4" for Exchange2007 and "4 (2)" for later versions. Any other version throws,
 		/// which inside the loop closes the queue.
 		/// </summary>
-		private static string GetPageFormat(MailboxRestore.Contracts.Checks.Physical.ExchangeChecksum exchangeChecksum, ExchangeServerVersion edbVersion)
+		private static string GetPageFormat(global::MailboxRestore.Contracts.Checks.Physical.ExchangeChecksum exchangeChecksum, ExchangeServerVersion edbVersion)
 		{
 			switch (edbVersion)
 			{
