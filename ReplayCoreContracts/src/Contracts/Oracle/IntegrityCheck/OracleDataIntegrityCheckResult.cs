@@ -6,7 +6,7 @@ using Replay.Common.Contracts.Metadata.Oracle.Enums;
 namespace Replay.Core.Contracts.Oracle.IntegrityCheck
 {
     [DataContract(Name = "oracleDataIntegrityCheckResult", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class OracleDataIntegrityCheckResult
+    public struct OracleDataIntegrityCheckResult
     {
         [DataMember(Name = "rawOutput")]
         public string RawOutput { get; set; }
