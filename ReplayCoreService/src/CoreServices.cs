@@ -550,6 +550,9 @@ namespace Replay.Core.Service
             // P10: SQL attachability: the checkers of a recovery point and the executors on the Core's SQL instances or on the agent.
             container.RegisterType(typeof(Implementation.Sql.IRecoveryPointAttachabilityCheckerFactory), typeof(Implementation.Sql.RecoveryPointAttachabilityCheckerFactory));
             container.RegisterType(typeof(Implementation.Sql.IAttachabilityExecutorFactory), typeof(Implementation.Sql.AttachabilityExecutorFactory));
+            // P10: the file system as the attachability executors use it (the database files on the mounted volumes).
+            container.RegisterType(typeof(Common.Implementation.Utilities.IOWrappers.IFileWrapper), typeof(Common.Implementation.Utilities.IOWrappers.FileWrapper));
+            container.RegisterType(typeof(Common.Implementation.Utilities.IOWrappers.IDirectoryWrapper), typeof(Common.Implementation.Utilities.IOWrappers.DirectoryWrapper));
             // P10: the connections to SQL Server instances (the Core's own and the agents') and the attach/detach checks on them.
             container.RegisterType(typeof(Common.Contracts.Sql.ISqlInteractionHelperFactory), typeof(Common.Implementation.Sql.SqlInteractionHelperFactory));
             container.RegisterType(typeof(Common.Contracts.Sql.ISqlInstancesInteractor), typeof(Common.Implementation.Sql.SqlInstancesInteractor));
@@ -571,8 +574,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Oracle.OracleService));
             // P10: the log truncation of the applications protected on the agents.
             host.AddService(typeof(Implementation.LogTruncation.LogTruncationService));
-            // P10: to become host.AddService once its parameters are registered: Implementation.MailboxRestore.MailboxRestoreService
-            // (IDatabaseMountService -> CheckJobHelperFactory -> Mounts.LocalMountFactory needs IReplayEngineService, P3, which waits on ISspiFactory).
+            // P10: the mailbox restore (open Exchange databases of recovery points or paths, browse, search, restore items).
+            host.AddService(typeof(Implementation.MailboxRestore.MailboxRestoreService));
         }
     }
 }
