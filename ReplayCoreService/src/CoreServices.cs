@@ -61,6 +61,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Common.Contracts.Cache.IMonitorFactory), typeof(Replay.Common.Implementation.Cache.MonitorFactory));
             // P1: authenticated clients to remote Cores (replication).
             container.RegisterType(typeof(Replay.Core.Implementation.Cores.ICoreClientFactory), typeof(Replay.Core.Implementation.Cores.CoreClientFactory));
+            container.RegisterType(typeof(Replay.Core.Client.ICoreClientFactory), typeof(Replay.Core.Client.UnreachableCoreClientFactory));
             // P1: agent and Core metadata kept in memory and refreshed when it falls due, forced refreshes, agent connectivity checks.
             host.AddService(typeof(Replay.Core.Implementation.Metadata.Cache.MetadataCacheService));
             // P1: the Core's metadata as the common parts read it (through the metadata cache).
@@ -73,6 +74,11 @@ namespace Replay.Core.Service
             // P1: connecting to and pairing with an agent (and repairing the pairing), with P11's reader of the agent service's state it uses.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.AgentsConnectionHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.PushInstall.IAgentServiceStateSelector), typeof(Replay.Core.Implementation.PushInstall.AgentServiceStateSelector));
+            // P1: the configurators of each machine's settings (the edition-limited ones) and the controller every agent
+            // reads and writes its settings through; P8's checks of a machine's export settings.
+            container.RegisterType(typeof(Replay.Core.Implementation.Export.Validation.IAgentExportConfiguratorValidationHelper), typeof(Replay.Core.Implementation.Export.Validation.AgentExportConfiguratorValidationHelper));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfiguratorsFactory), typeof(Replay.Core.Implementation.Agents.Configuration.LimitedAgentConfiguratorsFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfigurationControllerFactory), typeof(Replay.Core.Implementation.Agents.Configuration.AgentConfigurationControllerFactory));
             // P1: ReplicatedAgentsService (replicated machines: failover, failback) waits on IVolumeImageReplicationSessionManager (P7's
             // VolumeImageReplicationSessionManager is out of the build); CoreCallbackService, registered below, on IReplicatedAgentsService.
             // P1: the agents service (one instance for IAgentsService and IAgentsServiceImplementation): loads the stored machines
@@ -84,10 +90,15 @@ namespace Replay.Core.Service
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
             // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.CoreStateStorageService));
+            // P1: the schedule that saves the Core state (a default entry on a fresh configuration).
+            host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.Scheduling.ScheduledPersistCoreStateService));
 
             // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
             // temporary local accounts for Replay Engine mounts).
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoryServiceEventsMediator));
+            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IRepositoryJobHelper), typeof(Replay.Core.Implementation.Repositories.RepositoryJobHelper));
+            // P3: the nightly deferred delete of each DVM repository (registered with the nightly jobs).
+            host.AddService(typeof(Replay.Core.Implementation.Repositories.RepositoriesNightlyJobsService));
             // P3: the pool of repositories the Core knows (one instance for IRepositoriesStorage and IRepositoriesProvider).
             container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.RepositoriesStorage));
             // P3: which repositories are being mounted/maintained (one instance: the transfer queue and repository services wait on it).
@@ -116,7 +127,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRepositoryCleanerFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RepositoryCleanerFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.DeferredDelete.Contracts.IRpfsFilesDeletionQueueFactory), typeof(Replay.Core.Implementation.DeferredDelete.Implementation.RpfsFilesDeletionQueueFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.IStagingAreaStorageFactory), typeof(Replay.Core.Implementation.Repositories.FileAbstraction.StagingAreaStorageFactory));
-            container.RegisterType(typeof(Replay.Core.Implementation.Repositories.IStagingAreaFactory), typeof(Replay.Core.Implementation.Repositories.StagingAreaFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.RecoveryPoints.IStagingAreaFactory), typeof(Replay.Core.Implementation.Repositories.StagingAreaFactory));
             // P3: free space of repository locations (P11's factory; the DVM repository service and its checks take it).
             container.RegisterType(typeof(Replay.Core.Implementation.Utilities.Storage.IFreeSpaceRetrieverFactory), typeof(Replay.Core.Implementation.Utilities.Storage.FreeSpaceRetrieverFactory));
             // P3: the checks of repository specifications (paths, shares, sizes, caching policies) handed to the DVM repositories.
@@ -200,6 +211,7 @@ namespace Replay.Core.Service
             // the rollup planners/executors, the repository optimisation.
             container.RegisterType(typeof(Implementation.RecoveryPoints.IVolumeImageDeleterFactory), typeof(Implementation.RecoveryPoints.VolumeImageDeleterFactory));
             container.RegisterType(typeof(Implementation.RecoveryPoints.Checks.IVolumeImageChecker), typeof(Implementation.RecoveryPoints.Checks.VolumeImageChecker));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.Checks.ReferenceCounting.IReferenceCountStorageFactory), typeof(Implementation.RecoveryPoints.Checks.ReferenceCounting.ReferenceCountStorageFactory));
             container.RegisterType(typeof(Contracts.RecoveryPoints.IRecoveryPointsLoaderFactory), typeof(Implementation.RecoveryPoints.RecoveryPointsLoaderFactory));
             container.RegisterType(typeof(Contracts.RecoveryPoints.IRecoveryPointStorageMetadataFactory), typeof(Implementation.RecoveryPoints.RecoveryPointStorageMetadataFactory));
             container.RegisterType(typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory), typeof(Implementation.Rollup.IVolumeSnapshotMergerFactory).Assembly.GetType("Replay.Core.Implementation.Rollup.VolumeSnapshotMergerFactory", true));
@@ -313,6 +325,7 @@ namespace Replay.Core.Service
             // partners beyond the edition's limits, would make a constructor cycle: VersionLimitationManager -> IEventGenerator -> ... -> IRemoteCoresProvider), the clients of another Core's replication API,
             // remote master/slave Cores, replicated volume image streams.
             container.RegisterSingleton(typeof(Implementation.Replication.RemoteCoresStorage));
+            container.RegisterType(typeof(Implementation.Replication.Jobs.IRemoteReplicationChildJobsFactory), typeof(Implementation.Replication.Jobs.RemoteReplicationChildJobsFactory));
             container.RegisterType(typeof(Implementation.ICoreReplicationClientFactory), typeof(Implementation.Replication.CoreReplicationClientFactory));
             container.RegisterType(typeof(Implementation.IRemoteMasterCoreFactory), typeof(Implementation.Replication.RemoteMasterCoreFactory));
             container.RegisterType(typeof(Implementation.IRemoteSlaveCoreFactory), typeof(Implementation.Replication.RemoteSlaveCoreFactory));
@@ -349,6 +362,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Scheduling.ICommandFactory), typeof(Implementation.Scheduling.CommandFactory));
             // P2: the scheduled reports (each configured report is built and delivered on its calendar).
             host.AddService(typeof(Implementation.AutoReporting.AutoReportService));
+            container.RegisterType(typeof(Implementation.AutoReporting.IReportRequestFactory), typeof(Implementation.AutoReporting.ReportRequestFactory));
             container.RegisterSingleton(typeof(Implementation.Scheduling.ApplicationScheduler));
             container.RegisterType(typeof(Implementation.BackgroundJobs.IBackgroundJobInfoSerializer), typeof(Implementation.BackgroundJobs.BackgroundJobInfoSerializer));
             container.RegisterSingleton(typeof(Implementation.BackgroundJobs.EventsGeneration.BackgroundJobEventGenerator));
@@ -498,6 +512,7 @@ namespace Replay.Core.Service
             // P11: repository sizes and usage totals, and the licensed repository space still unused.
             container.RegisterType(typeof(Contracts.Limitation.IRepositorySizeCalculator), typeof(Implementation.Limitation.RepositorySizeCalculator));
             container.RegisterType(typeof(Contracts.License.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
+            container.RegisterType(typeof(Implementation.Appliance.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
             // P11: the constraint states of the edition in use, as the UI shows them.
             container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
