@@ -49,7 +49,8 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks
             var checkCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, enoughMismatches.Token);
             var edbPageBlocks = new BlockingCollection<EdbPagesBlock>((int) _maxBuffersCount);
             var total = TotalBytesToProcess;
-            long processedBytes = 0;
+            ulong processedBytes = 0;
+            var progressLock = new object();
 
             var tasks = new List<Task> { _edbReader.StartReading(edbPageBlocks, checkCancellation.Token) };
             for (var i = 0; i < _maxParallelChecks; i++)
@@ -68,10 +69,14 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks
                 };
                 tasks.Add(checker.StartChecksumChecking(edbPageBlocks, checkCancellation.Token, pagesCount =>
                 {
-                    var processed = Interlocked.Add(ref processedBytes, (long) pagesCount * _edbReader.EdbPageSize);
-                    if (progressCallback != null)
+                    // One report at a time, so the progress never goes back.
+                    lock (progressLock)
                     {
-                        progressCallback((ulong) processed, total);
+                        processedBytes += (ulong) pagesCount * _edbReader.EdbPageSize;
+                        if (progressCallback != null)
+                        {
+                            progressCallback(processedBytes, total);
+                        }
                     }
                 }));
             }
