@@ -631,9 +631,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Exchange.MountabilityChecks.IExchangeMountCheckerFactory), typeof(Implementation.Exchange.MountabilityChecks.ExchangeMountCheckerFactory));
             container.RegisterType(typeof(Implementation.Exchange.IExchangeServerCommandExecutor), typeof(Implementation.Exchange.ExchangeServerCommandExecutor));
             container.RegisterType(typeof(Contracts.MailboxRestore.IDatabaseMountService), typeof(Implementation.MailboxRestore.DatabaseMountService));
+            // P10: the Exchange checksum check of a database: its page reader, the page checksum checkers and the checker of a database.
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IEdbReaderFactory), typeof(Implementation.Exchange.ChecksumChecks.EdbReaderFactory));
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IEdbChecksumCheckerFactory), typeof(Implementation.Exchange.ChecksumChecks.EdbChecksumCheckerFactory));
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IExchangeDatabaseCheckerFactory), typeof(Implementation.Exchange.ChecksumChecks.ExchangeDatabaseCheckerFactory));
             // P10: SQL attachability: the checkers of a recovery point and the executors on the Core's SQL instances or on the agent.
             container.RegisterType(typeof(Implementation.Sql.IRecoveryPointAttachabilityCheckerFactory), typeof(Implementation.Sql.RecoveryPointAttachabilityCheckerFactory));
             container.RegisterType(typeof(Implementation.Sql.IAttachabilityExecutorFactory), typeof(Implementation.Sql.AttachabilityExecutorFactory));
+            // P10: the file system as the attachability executors use it (the database files on the mounted volumes).
+            container.RegisterType(typeof(Common.Implementation.Utilities.IOWrappers.IFileWrapper), typeof(Common.Implementation.Utilities.IOWrappers.FileWrapper));
+            container.RegisterType(typeof(Common.Implementation.Utilities.IOWrappers.IDirectoryWrapper), typeof(Common.Implementation.Utilities.IOWrappers.DirectoryWrapper));
             // P10: the connections to SQL Server instances (the Core's own and the agents') and the attach/detach checks on them.
             container.RegisterType(typeof(Common.Contracts.Sql.ISqlInteractionHelperFactory), typeof(Common.Implementation.Sql.SqlInteractionHelperFactory));
             container.RegisterType(typeof(Common.Contracts.Sql.ISqlInstancesInteractor), typeof(Common.Implementation.Sql.SqlInstancesInteractor));
@@ -655,8 +662,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Oracle.OracleService));
             // P10: the log truncation of the applications protected on the agents.
             host.AddService(typeof(Implementation.LogTruncation.LogTruncationService));
-            // P10: to become host.AddService once its parameters are registered: Implementation.MailboxRestore.MailboxRestoreService
-            // (IDatabaseMountService -> CheckJobHelperFactory -> Mounts.LocalMountFactory needs IReplayEngineService, P3, which waits on ISspiFactory).
+            // P10: the mailbox restore (open Exchange databases of recovery points or paths, browse, search, restore items).
+            host.AddService(typeof(Implementation.MailboxRestore.MailboxRestoreService));
         }
     }
 }
