@@ -516,6 +516,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceIdentifierProviderFactory), typeof(Implementation.Appliance.Virtual.VirtualApplianceIdentifierProviderFactory));
             // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
             container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
+            // P11: the Windows boot configuration (BCD) stores that the recovery (RASR) content is made bootable with (a stand-in
+            // keeps the stores in memory: the Windows BCD provider can't be had here).
+            container.RegisterType(typeof(Common.Contracts.WmiApi.BootConfiguration.IBootConfigurationService), typeof(Common.Implementation.WmiApi.BootConfiguration.BootConfigurationService));
             // P11: the disks, partitions and volumes of this machine (the Windows storage management API), and the recovery USB key
             // (prerequisites, the key-writing job's state).
             container.RegisterType(typeof(Common.Contracts.Storage.IMsftStorageObjectsProviderFactory), typeof(Common.Implementation.Storage.MsftStorageObjectsProviderFactory));

@@ -23,6 +23,13 @@ namespace Replay.Common.Contracts.Storage
 
         IMsftPartition CreatePartition();
 
+        /// <summary>
+        /// Creates a partition of the given size (or over all the free space) for the disk's partition style.
+        /// </summary>
+        IMsftPartition CreatePartition(bool useMaximumSize, Replay.Common.Contracts.Appliance.Physical.StorageObjects.PartitionStyle partitionStyle, ulong size, bool assignDriveLetter, bool isActive);
+
+        IEnumerable<IMsftPartition> GetPartitions();
+
         void Clear();
     }
 }

@@ -14,6 +14,10 @@ namespace Replay.Common.Implementation.Storage
     {
         private const ushort GptPartitionStyle = 2;
 
+        private const ushort IfsMbrType = 7;
+
+        private const string BasicDataGptType = "{ebd0a0a2-b9e5-4433-87c0-68b6b72699c7}";
+
         private readonly ManagementObject _disk;
 
         private readonly MsftStorageObjectsProvider _provider;
@@ -85,6 +89,48 @@ namespace Replay.Common.Implementation.Storage
 
             var partitionNumber = Convert.ToUInt32(created["PartitionNumber"], CultureInfo.InvariantCulture);
             return _provider.GetPartitionsOfDisk(DiskNumber).First(p => p.PartitionNumber == partitionNumber);
+        }
+
+        /// <summary>
+        /// Creates a partition: of the given size or over all the free space; on an MBR disk an NTFS (IFS) one that
+        /// can be made active, on a GPT disk a basic data one.
+        /// </summary>
+        public IMsftPartition CreatePartition(bool useMaximumSize, Replay.Common.Contracts.Appliance.Physical.StorageObjects.PartitionStyle partitionStyle, ulong size, bool assignDriveLetter, bool isActive)
+        {
+            var parameters = new Dictionary<string, object> { { "AssignDriveLetter", assignDriveLetter } };
+            if (useMaximumSize)
+            {
+                parameters.Add("UseMaximumSize", true);
+            }
+            else
+            {
+                parameters.Add("Size", size);
+            }
+
+            if (partitionStyle == Replay.Common.Contracts.Appliance.Physical.StorageObjects.PartitionStyle.Gpt)
+            {
+                parameters.Add("GptType", BasicDataGptType);
+            }
+            else
+            {
+                parameters.Add("MbrType", IfsMbrType);
+                parameters.Add("IsActive", isActive);
+            }
+
+            var result = MsftStorageObjectsProvider.Invoke(_disk, "CreatePartition", parameters);
+            var created = result["CreatedPartition"] as ManagementBaseObject;
+            if (created == null)
+            {
+                return GetFirstPartition();
+            }
+
+            var partitionNumber = Convert.ToUInt32(created["PartitionNumber"], CultureInfo.InvariantCulture);
+            return _provider.GetPartitionsOfDisk(DiskNumber).First(p => p.PartitionNumber == partitionNumber);
+        }
+
+        public IEnumerable<IMsftPartition> GetPartitions()
+        {
+            return _provider.GetPartitionsOfDisk(DiskNumber).OrderBy(p => p.PartitionNumber).ToList();
         }
 
         /// <summary>
