@@ -519,6 +519,8 @@ namespace Replay.Core.Service
             // P11: the Windows boot configuration (BCD) stores that the recovery (RASR) content is made bootable with (a stand-in
             // keeps the stores in memory: the Windows BCD provider can't be had here).
             container.RegisterType(typeof(Common.Contracts.WmiApi.BootConfiguration.IBootConfigurationService), typeof(Common.Implementation.WmiApi.BootConfiguration.BootConfigurationService));
+            // P11: the collection of the server logs into an archive (the Core's log folder) for the diagnostics' collect job.
+            container.RegisterType(typeof(Common.Contracts.Appliance.IApplianceLogsCollector), typeof(Common.Implementation.Appliance.ApplianceLogsCollector));
             // P11: the disks, partitions and volumes of this machine (the Windows storage management API), and the recovery USB key
             // (prerequisites, the key-writing job's state).
             container.RegisterType(typeof(Common.Contracts.Storage.IMsftStorageObjectsProviderFactory), typeof(Common.Implementation.Storage.MsftStorageObjectsProviderFactory));

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using Replay.Common.Implementation.DriverPackageValidation.InfAnalysis.RawInfComponents;
+
+namespace Replay.Common.Implementation.DriverPackageValidation
+{
+    public interface IDriverPackageDescriptionBuilderFactory
+    {
+        IDriverPackageDescriptionBuilder Create(IList<RawInfSection> sections, string infFilePath);
+    }
+}

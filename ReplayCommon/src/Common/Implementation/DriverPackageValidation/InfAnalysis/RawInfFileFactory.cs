@@ -1,0 +1,10 @@
+namespace Replay.Common.Implementation.DriverPackageValidation.InfAnalysis
+{
+    public class RawInfFileFactory : IRawInfFileFactory
+    {
+        public IRawInfFile Create(string infFilePath)
+        {
+            return RawInfFile.Read(infFilePath);
+        }
+    }
+}
