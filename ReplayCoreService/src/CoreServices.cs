@@ -500,6 +500,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
+            // P11: the driver packages to inject into a boot CD: unpacking (zip), their .inf files read and checked for the platform,
+            // and the driver files of each checked .inf kept for the injection (one instance).
+            container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderBase), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderBase));
+            container.RegisterType(typeof(Common.Contracts.Utilities.Zip.IZipUnpacker), typeof(Common.Implementation.Utilities.Zip.ZipUnpacker));
+            container.RegisterType(typeof(Implementation.BootCdBuilder.DriverPackageHandling.DriverPackageUnpacking.IInfFileProvider), typeof(Implementation.BootCdBuilder.DriverPackageHandling.DriverPackageUnpacking.InfFileProvider));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.InfAnalysis.IRawInfFileFactory), typeof(Common.Implementation.DriverPackageValidation.InfAnalysis.RawInfFileFactory));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.IDriverPackageDescriptionBuilderFactory), typeof(Common.Implementation.DriverPackageValidation.DriverPackageDescriptionBuilderFactory));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.IDriverPackageValidator), typeof(Common.Implementation.DriverPackageValidation.DriverPackageValidator));
+            container.RegisterSingleton(typeof(Implementation.BootCdBuilder.Service.InfFilesContentCacheService));
+            container.RegisterType(typeof(Implementation.BootCdBuilder.Service.IDriverPackageService), typeof(Implementation.BootCdBuilder.Service.DriverPackageService));
             // P11: the boot CD images built (the ISO database kept in the configuration).
             container.RegisterType(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IIsoDatabaseSerializer), typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseSerializer));
             container.RegisterSingleton(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseManager));
