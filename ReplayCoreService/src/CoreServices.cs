@@ -496,6 +496,7 @@ namespace Replay.Core.Service
             // P11: repository sizes and usage totals, and the licensed repository space still unused.
             container.RegisterType(typeof(Contracts.Limitation.IRepositorySizeCalculator), typeof(Implementation.Limitation.RepositorySizeCalculator));
             container.RegisterType(typeof(Contracts.License.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
+            container.RegisterType(typeof(Implementation.Appliance.ILicenseSpaceProvider), typeof(Implementation.Limitation.LicenseSpaceProvider));
             // P11: the constraint states of the edition in use, as the UI shows them.
             container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
@@ -539,6 +540,10 @@ namespace Replay.Core.Service
             // P11: name resolution of the network's machines; what the appliance's first-time setup does once protection runs.
             container.RegisterType(typeof(Common.Contracts.NetworkScanner.INetworkScannerService), typeof(Common.Implementation.NetworkScanner.NetworkScannerService));
             container.RegisterType(typeof(Implementation.Appliance.Ftbu.IFtbuPostProtectionService), typeof(Implementation.Appliance.Ftbu.FtbuPostProtectionService));
+            // P11: whether the machines found on the network are still kept for the first-time setup (one instance). The first-time
+            // setup service itself (FtbuApplianceService) waits on IApplianceVirtualDiskService and IProvisioningPlanner, which only an
+            // appliance (physical: the RAID controller's storage objects; virtual: no planner in the first commit) has.
+            container.RegisterSingleton(typeof(Common.Implementation.NetworkScanner.NetworkScannerCacheService));
             // P11: the files of a directory (the volume markers the virtual appliance looks for).
             container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).

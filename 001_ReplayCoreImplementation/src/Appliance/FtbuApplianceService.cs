@@ -12,7 +12,6 @@ namespace Replay.Core.Implementation.Appliance
     using Replay.Core.Implementation.Appliance.Ftbu;
     using Replay.Core.Implementation.Appliance.Physical.Ftbu;
     using Replay.Core.Implementation.Appliance.Virtual.Ftbu;
-    using Replay.Core.Implementation.Localization;
     using Replay.ServiceHost.Contracts.Configuration;
     using Replay.ServiceHost.Contracts.Hosting;
     using Replay.ServiceHost.Contracts.Services;
@@ -20,8 +19,7 @@ namespace Replay.Core.Implementation.Appliance
     using Replay.Logging;
     using Contracts.BackgroundJobs;
     using Common.Contracts.NetworkScanner;
-    using Contracts.BackgroundJobs.Data;
-    using Reporting.Contracts;
+    using Replay.Reporting.Contracts;
 
     public class FtbuApplianceService : ConfigurableService<FtbuConfiguration>, IFtbuApplianceService
     {

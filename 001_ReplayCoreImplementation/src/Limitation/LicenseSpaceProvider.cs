@@ -4,7 +4,7 @@ using Replay.Core.Contracts.Limitation;
 
 namespace Replay.Core.Implementation.Limitation
 {
-    public class LicenseSpaceProvider : ILicenseSpaceProvider
+    public class LicenseSpaceProvider : ILicenseSpaceProvider, Appliance.ILicenseSpaceProvider
     {
         private readonly IVersionLimitationManager _versionLimitationManager;
         private readonly IRepositorySizeCalculator _capacityUsageCalculator;

@@ -10,7 +10,6 @@ namespace Replay.Core.Implementation.Appliance.Jobs.Ftbu
     using Contracts.Appliance.VirtualDiskContent;
     using Contracts.BackgroundJobs;
     using Contracts.Emails;
-    using Contracts.Emails.SmtpConfiguration;
     using Contracts.Events;
     using Contracts.Events.Configuration;
     using Contracts.Events.Configuration.AlertsNotificators.Email;
@@ -363,7 +362,7 @@ namespace Replay.Core.Implementation.Appliance.Jobs.Ftbu
 
         private void ConfigureSoftwareSnmp()
         {
-            ((IConfigurableService<SnmpServiceConfiguration>)SnmpService).WriteConfiguration(Request.SoftwareSnmpAgentConfiguration);
+            ((IConfigurableService<SnmpConfiguration>)SnmpService).WriteConfiguration(Request.SoftwareSnmpAgentConfiguration);
         }
 
         private void ConfigureSmtpSettings()

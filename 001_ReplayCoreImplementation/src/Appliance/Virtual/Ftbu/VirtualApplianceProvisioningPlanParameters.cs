@@ -1,3 +1,4 @@
+using System;
 using Replay.Core.Implementation.Appliance.Ftbu;
 
 namespace Replay.Core.Implementation.Appliance.Virtual.Ftbu
@@ -8,5 +9,9 @@ namespace Replay.Core.Implementation.Appliance.Virtual.Ftbu
     /// </summary>
     public class VirtualApplianceProvisioningPlanParameters : ProvisioningPlanParametersBase
     {
+        /// <summary>
+        /// The storage location of the hypervisor the disks are planned in.
+        /// </summary>
+        public Guid TargetStorageLocationId { get; set; }
     }
 }
