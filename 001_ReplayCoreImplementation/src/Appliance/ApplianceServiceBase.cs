@@ -90,7 +90,7 @@ namespace Replay.Core.Implementation.Appliance
             IMsftStorageMetadataService msftStorageMetadataService,
             IConfigurationService configurationService,
             string configurationName, 
-            bool persistDefaultConfiguration)
+            bool persistDefaultConfiguration = false)
             : base(configurationService, configurationName, persistDefaultConfiguration)
         {
             this.VersionLimitationManager = versionLimitationManager;

@@ -24,6 +24,18 @@ namespace Replay.Core.Contracts.Appliance.Bmr
         Failed,
 
         [EnumMember]
-        Canceled
+        Canceled,
+        [EnumMember]
+        NoUsbFound,
+        [EnumMember]
+        FailedToFormat,
+        [EnumMember]
+        DoesntSupportStreamSkipMode,
+        [EnumMember]
+        LowSpace,
+        [EnumMember]
+        EmptyDetails,
+        [EnumMember]
+        WindowsBmrNotInstalled
     }
 }

@@ -14,7 +14,6 @@ namespace Replay.Core.Contracts.Appliance.Ftbu
         /// <summary>
         /// The same as <see cref="Undefined"/>: no mode chosen yet.
         /// </summary>
-        [EnumMember]
         NotSet = Undefined,
 
         [EnumMember]

@@ -26,26 +26,22 @@ namespace Replay.Core.Contracts.Appliance.VirtualDiskContent
         /// <summary>
         /// The action failed and is to be rolled back (the same as <see cref="Warning"/>).
         /// </summary>
-        [EnumMember]
         Failed = Warning,
 
         /// <summary>
         /// The same as <see cref="Success"/>.
         /// </summary>
-        [EnumMember]
         Succeded = Success,
 
         /// <summary>
         /// The action stopped on an unexpected error and is to be rolled back (the same as <see cref="Failed"/>).
         /// </summary>
-        [EnumMember]
         UnexpectedExit = Failed,
 
         /// <summary>
         /// The action stopped on an unexpected error on a disk that is not to be removed (a USB key); it is
         /// not rolled back (the same as <see cref="Error"/>).
         /// </summary>
-        [EnumMember]
         UnexpectedExitProtected = Error
     }
 }

@@ -8,6 +8,9 @@ namespace Replay.Common.Contracts.Appliance.Physical.StorageMetadata
     [DataContract(Name = "driveSlotSummary", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class DriveSlotSummary
     {
+        [DataMember(Name = "componentDisplayStatus")]
+        public StorageComponentDisplayStatus ComponentDisplayStatus { get; set; }
+
         [DataMember(Name = "id")]
         public string Id { get; set; }
 

@@ -8,6 +8,9 @@ namespace Replay.Common.Contracts.Appliance.Physical.StorageMetadata
     [DataContract(Name = "raidControllerSummary", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RaidControllerSummary
     {
+        [DataMember(Name = "componentDisplayStatus")]
+        public StorageComponentDisplayStatus ComponentDisplayStatus { get; set; }
+
         [DataMember(Name = "id")]
         public string Id { get; set; }
 

@@ -9,21 +9,36 @@ namespace Replay.Common.Contracts.Appliance.Physical.StorageMetadata
     public enum StorageComponentDisplayStatus
     {
         [EnumMember]
-        Unknown,
+        Unknown = 0,
 
         [EnumMember]
-        Healthy,
+        Healthy = 1,
 
         [EnumMember]
-        Degraded,
+        Rebuilding = 2,
 
         [EnumMember]
-        Rebuilding,
+        Syncing = 3,
 
         [EnumMember]
-        Syncing,
+        Degraded = 4,
 
         [EnumMember]
-        Failed
+        Failed = 5,
+
+        /// <summary>
+        /// The same as <see cref="Healthy"/>.
+        /// </summary>
+        Online = Healthy,
+
+        /// <summary>
+        /// The same as <see cref="Degraded"/>: the worst status but one.
+        /// </summary>
+        Warning = Degraded,
+
+        /// <summary>
+        /// The same as <see cref="Failed"/>: the worst status.
+        /// </summary>
+        Critical = Failed
     }
 }

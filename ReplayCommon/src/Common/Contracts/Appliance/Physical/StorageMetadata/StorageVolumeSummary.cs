@@ -8,6 +8,12 @@ namespace Replay.Common.Contracts.Appliance.Physical.StorageMetadata
     [DataContract(Name = "storageVolumeSummary", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class StorageVolumeSummary
     {
+        [DataMember(Name = "diskSystemNumber")]
+        public uint DiskSystemNumber { get; set; }
+
+        [DataMember(Name = "capacity")]
+        public ulong Capacity { get; set; }
+
         [DataMember(Name = "name")]
         public string Name { get; set; }
 

@@ -1,0 +1,7 @@
+namespace Replay.Common.Contracts.Appliance.Physical.StorageObjects
+{
+    public interface IStorageObjectsProviderFactory
+    {
+        IStorageObjectsProvider GetStorageObjectsProvider();
+    }
+}
