@@ -14,6 +14,7 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Common.Implementation.Appliance.Virtual;
 using Replay.Common.Implementation.Virtualization.HyperV;
 using Replay.Common.Implementation.Virtualization.HyperV.HyperVAgent;
+using Replay.Common.Implementation.Virtualization.Vmdk;
 using Replay.Core.Contracts.Appliance.Virtual;
 using Replay.Core.Contracts.Metadata.Cache;
 

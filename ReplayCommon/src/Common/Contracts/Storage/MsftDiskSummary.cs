@@ -14,6 +14,9 @@ namespace Replay.Common.Contracts.Storage
         [DataMember(Name = "isSystem")]
         public bool IsSystem { get; set; }
 
+        [DataMember(Name = "uniqueId")]
+        public string UniqueId { get; set; }
+
         [DataMember(Name = "serialNumber")]
         public string SerialNumber { get; set; }
 

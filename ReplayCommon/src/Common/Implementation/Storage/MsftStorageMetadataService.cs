@@ -50,6 +50,7 @@ namespace Replay.Common.Implementation.Storage
                     DiskNumber = number,
                     IsSystem = Convert.ToBoolean(disk["IsSystem"], CultureInfo.InvariantCulture),
                     SerialNumber = ((string)disk["SerialNumber"] ?? string.Empty).Trim(),
+                    UniqueId = ((string)disk["UniqueId"] ?? string.Empty).Trim(),
                     Size = Convert.ToUInt64(disk["Size"], CultureInfo.InvariantCulture),
                     PartitionSummaries = partitions.Where(p => p.DiskNumber == number).OrderBy(p => p.PartitionNumber).ToList()
                 };

@@ -13,6 +13,11 @@ namespace Replay.Common.Implementation.Virtualization.Vmdk
         /// <summary>
         /// The base disk of the hierarchy.
         /// </summary>
-        Base
+        Base,
+
+        /// <summary>
+        /// Whichever disk the operation applies to (a disk without a hierarchy).
+        /// </summary>
+        Any
     }
 }

@@ -12,6 +12,6 @@ namespace Replay.Common.Contracts.Appliance.Virtual.HypervisorCredentials
         public string HyperVServerAddress { get; set; }
 
         [DataMember(Name = "port")]
-        public int Port { get; set; }
+        public uint Port { get; set; }
     }
 }
