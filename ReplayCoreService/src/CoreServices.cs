@@ -532,6 +532,28 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Contracts.WmiApi.BootConfiguration.IBootConfigurationService), typeof(Common.Implementation.WmiApi.BootConfiguration.BootConfigurationService));
             // P11: the collection of the server logs into an archive (the Core's log folder) for the diagnostics' collect job.
             container.RegisterType(typeof(Common.Contracts.Appliance.IApplianceLogsCollector), typeof(Common.Implementation.Appliance.ApplianceLogsCollector));
+            // P11: the physical appliance: its provisioned volumes kept in the configuration, its RAID controllers' storage objects (a
+            // stand-in finds none: the server maker's storage management software can't be had here). The virtual appliance: the
+            // connection to the Hyper-V host's agent (a stand-in that refuses) and the appliance instance of its hypervisor.
+            container.RegisterType(typeof(Common.Contracts.Appliance.Physical.Provisioning.IPhysicalApplianceProvisioningConfigurationService), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningConfigurationService));
+            container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageObjects.IStorageObjectsProviderFactory), typeof(Common.Implementation.Appliance.Physical.StorageObjects.StorageObjectsProviderFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.IRemoteHyperVAgentFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.RemoteHyperVAgentFactory));
+            container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceInstanceProvider), typeof(Implementation.Appliance.Virtual.VirtualApplianceInstanceProvider));
+            // P11: on an appliance (its model is in the application settings), the volume configuration of its kind and the actions
+            // that give a new disk or the recovery USB key its content (Windows Backup, RASR, repository, virtual standby).
+            if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsPhysicalAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningVolumeConfigurationManager));
+            }
+            else if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsVirtualAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Virtual.VirtualApplianceProvisioningVolumeConfigurationManager));
+            }
+
+            if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IVirtualDiskContentActionFactory), typeof(Implementation.Appliance.VirtualDiskContent.VirtualDiskContentActionFactory));
+            }
             // P11: the disks, partitions and volumes of this machine (the Windows storage management API), and the recovery USB key
             // (prerequisites, the key-writing job's state).
             container.RegisterType(typeof(Common.Contracts.Storage.IMsftStorageObjectsProviderFactory), typeof(Common.Implementation.Storage.MsftStorageObjectsProviderFactory));
