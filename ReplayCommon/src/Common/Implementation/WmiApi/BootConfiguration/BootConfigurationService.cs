@@ -1,6 +1,6 @@
 // Stand-in for the Windows boot configuration data (BCD) stores, which Windows reaches through its WMI BCD provider
-// (BcdStore.CreateStore / OpenStore). That provider can't be had here: the stores live in this process's memory only,
-// keyed by their file path (the system store under its own name); nothing is written to a disk and nothing boots from them.
+// (BcdStore.CreateStore / OpenStore). That provider can't be had here: the stores live in this service's memory only,
+// keyed by their file path (the system store under its own name, holding the boot manager); nothing is written to a disk and nothing boots from them.
 namespace Replay.Common.Implementation.WmiApi.BootConfiguration
 {
     using System;
@@ -11,7 +11,9 @@ namespace Replay.Common.Implementation.WmiApi.BootConfiguration
     {
         private const string SystemStoreName = "{system}";
 
-        private static readonly Dictionary<string, BcdStore> _stores = new Dictionary<string, BcdStore>(StringComparer.OrdinalIgnoreCase);
+        private const string BootManagerId = "{9dea862c-5cdd-4e70-acc1-f32b344d4795}";
+
+        private readonly Dictionary<string, BcdStore> _stores = new Dictionary<string, BcdStore>(StringComparer.OrdinalIgnoreCase);
 
         public IBcdStore CreateStore(string storeFilePath, bool overwrite)
         {
@@ -40,7 +42,9 @@ namespace Replay.Common.Implementation.WmiApi.BootConfiguration
                 BcdStore store;
                 if (!_stores.TryGetValue(SystemStoreName, out store))
                 {
+                    // As every system store, it holds the Windows boot manager.
                     store = new BcdStore(SystemStoreName);
+                    store.CreateObject(BcdObjectType.BootManager, BootManagerId);
                     _stores[SystemStoreName] = store;
                 }
 
