@@ -110,7 +110,7 @@ Disk     = ""Driver disk""
         public void ADriverWithoutTheTargetPlatformIsRefused()
         {
             var inf = Path.Combine(_folder, "x86only.inf");
-            File.WriteAllText(inf, NetInf.Replace("Models, NTamd64, NTx86", "Models, NTx86"));
+            File.WriteAllText(inf, NetInf.Replace("Models, NTamd64, NTx86", "Models, NTx86"), System.Text.Encoding.Unicode);
             File.WriteAllText(Path.Combine(_folder, "net.cat"), string.Empty);
             Directory.CreateDirectory(Path.Combine(_folder, "drivers", "x86"));
             File.WriteAllText(Path.Combine(_folder, "drivers", "x86", "e1x86.sys"), string.Empty);
