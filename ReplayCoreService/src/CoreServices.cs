@@ -590,6 +590,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
+            // P11: the driver packages to inject into a boot CD: unpacking (zip), their .inf files read and checked for the platform,
+            // and the driver files of each checked .inf kept for the injection (one instance).
+            container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderBase), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderBase));
+            container.RegisterType(typeof(Common.Contracts.Utilities.Zip.IZipUnpacker), typeof(Common.Implementation.Utilities.Zip.ZipUnpacker));
+            container.RegisterType(typeof(Implementation.BootCdBuilder.DriverPackageHandling.DriverPackageUnpacking.IInfFileProvider), typeof(Implementation.BootCdBuilder.DriverPackageHandling.DriverPackageUnpacking.InfFileProvider));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.InfAnalysis.IRawInfFileFactory), typeof(Common.Implementation.DriverPackageValidation.InfAnalysis.RawInfFileFactory));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.IDriverPackageDescriptionBuilderFactory), typeof(Common.Implementation.DriverPackageValidation.DriverPackageDescriptionBuilderFactory));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.IDriverPackageValidator), typeof(Common.Implementation.DriverPackageValidation.DriverPackageValidator));
+            container.RegisterSingleton(typeof(Implementation.BootCdBuilder.Service.InfFilesContentCacheService));
+            container.RegisterType(typeof(Implementation.BootCdBuilder.Service.IDriverPackageService), typeof(Implementation.BootCdBuilder.Service.DriverPackageService));
             // P11: the boot CD images built (the ISO database kept in the configuration).
             container.RegisterType(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IIsoDatabaseSerializer), typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseSerializer));
             container.RegisterSingleton(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseManager));
@@ -606,6 +616,33 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceIdentifierProviderFactory), typeof(Implementation.Appliance.Virtual.VirtualApplianceIdentifierProviderFactory));
             // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
             container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
+            // P11: the Windows boot configuration (BCD) stores that the recovery (RASR) content is made bootable with (a stand-in
+            // keeps the stores in memory: the Windows BCD provider can't be had here).
+            container.RegisterType(typeof(Common.Contracts.WmiApi.BootConfiguration.IBootConfigurationService), typeof(Common.Implementation.WmiApi.BootConfiguration.BootConfigurationService));
+            // P11: the collection of the server logs into an archive (the Core's log folder) for the diagnostics' collect job.
+            container.RegisterType(typeof(Common.Contracts.Appliance.IApplianceLogsCollector), typeof(Common.Implementation.Appliance.ApplianceLogsCollector));
+            // P11: the physical appliance: its provisioned volumes kept in the configuration, its RAID controllers' storage objects (a
+            // stand-in finds none: the server maker's storage management software can't be had here). The virtual appliance: the
+            // connection to the Hyper-V host's agent (a stand-in that refuses) and the appliance instance of its hypervisor.
+            container.RegisterType(typeof(Common.Contracts.Appliance.Physical.Provisioning.IPhysicalApplianceProvisioningConfigurationService), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningConfigurationService));
+            container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageObjects.IStorageObjectsProviderFactory), typeof(Common.Implementation.Appliance.Physical.StorageObjects.StorageObjectsProviderFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.IRemoteHyperVAgentFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.RemoteHyperVAgentFactory));
+            container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceInstanceProvider), typeof(Implementation.Appliance.Virtual.VirtualApplianceInstanceProvider));
+            // P11: on an appliance (its model is in the application settings), the volume configuration of its kind and the actions
+            // that give a new disk or the recovery USB key its content (Windows Backup, RASR, repository, virtual standby).
+            if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsPhysicalAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningVolumeConfigurationManager));
+            }
+            else if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsVirtualAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Virtual.VirtualApplianceProvisioningVolumeConfigurationManager));
+            }
+
+            if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IVirtualDiskContentActionFactory), typeof(Implementation.Appliance.VirtualDiskContent.VirtualDiskContentActionFactory));
+            }
             // P11: the disks, partitions and volumes of this machine (the Windows storage management API), and the recovery USB key
             // (prerequisites, the key-writing job's state).
             container.RegisterType(typeof(Common.Contracts.Storage.IMsftStorageObjectsProviderFactory), typeof(Common.Implementation.Storage.MsftStorageObjectsProviderFactory));
@@ -614,6 +651,10 @@ namespace Replay.Core.Service
             // P11: name resolution of the network's machines; what the appliance's first-time setup does once protection runs.
             container.RegisterType(typeof(Common.Contracts.NetworkScanner.INetworkScannerService), typeof(Common.Implementation.NetworkScanner.NetworkScannerService));
             container.RegisterType(typeof(Implementation.Appliance.Ftbu.IFtbuPostProtectionService), typeof(Implementation.Appliance.Ftbu.FtbuPostProtectionService));
+            // P11: whether the machines found on the network are still kept for the first-time setup (one instance). The first-time
+            // setup service itself (FtbuApplianceService) waits on IApplianceVirtualDiskService and IProvisioningPlanner, which only an
+            // appliance (physical: the RAID controller's storage objects; virtual: no planner in the first commit) has.
+            container.RegisterSingleton(typeof(Common.Implementation.NetworkScanner.NetworkScannerCacheService));
             // P11: the files of a directory (the volume markers the virtual appliance looks for).
             container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
