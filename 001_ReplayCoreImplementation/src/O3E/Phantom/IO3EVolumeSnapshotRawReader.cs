@@ -10,6 +10,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
 {
     /// <summary>
     /// Phantom raw reader with the same contract as the non-Phantom one.
+    /// Disposable, so the owner must dispose it once reading finishes.
     /// </summary>
     public interface IO3EVolumeSnapshotRawReader : IDisposable
     {
@@ -26,6 +27,8 @@ namespace Replay.Core.Implementation.O3E.Phantom
 
         /// <summary>
         /// Reads up to recordCount raw records asynchronously; the result is a uint count.
+        /// recordCount limits how many entries of each buffer the read uses. The awaited uint is a
+        /// count that the read reports back.
         /// </summary>
         Task<uint> StartReadRawRecords(IBuffer<byte> dataBuffer, IBuffer<ulong> recordIds, IBuffer<RecordMetadata> metadataBuffer, uint recordCount);
         Task StartReadKeys(IBuffer<ulong> recordsToRead, IBuffer<byte> keys, uint recordCount);
