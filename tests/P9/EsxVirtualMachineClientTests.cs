@@ -72,6 +72,18 @@ namespace Replay.Core.Tests.P9
         }
 
         [Fact]
+        public void ShutdownTellsWhetherTheMachineIsToBePoweredOnAgainAfterTheRestore()
+        {
+            _vsphereService.Returns("ReadConfiguration", new VSphereConfiguration());
+            _machine.Returns("GetPowerState", VirtualMachinePowerState.PoweredOn).Returns("IsPoweredOn", true);
+            Assert.True(CreateClient().Shutdown(CancellationToken.None));
+            Assert.Contains("Shutdown", _machine.Calls);
+
+            _machine.Returns("GetPowerState", VirtualMachinePowerState.PoweredOff).Returns("IsPoweredOn", false);
+            Assert.False(CreateClient().Shutdown(CancellationToken.None));
+        }
+
+        [Fact]
         public void WithoutAChangeIdEveryBlockOfTheDiskCountsAsChanged()
         {
             var bitmap = CreateClient().GetDiskChangedBlocks(new DiskName("disk", "Disk 1", 2000));

@@ -192,7 +192,7 @@ namespace Replay.Core.Implementation.VSphere
         {
             var esxVirtualMachine = GetVirtualMachine();
             // The power state is captured before shutdown, so the result tells whether the machine
-            // was already off.
+            // was running and is to be powered on again after the restore.
             var vmPoweredOff = esxVirtualMachine.GetPowerState() == VirtualMachinePowerState.PoweredOff;
             if (esxVirtualMachine.IsPoweredOn())
             {
@@ -200,7 +200,7 @@ namespace Replay.Core.Implementation.VSphere
                 esxVirtualMachine.Shutdown(timeout, cancellationToken);
             }
 
-            return vmPoweredOff;
+            return !vmPoweredOff;
         }
 
         /// <inheritdoc />
