@@ -68,13 +68,43 @@ namespace Replay.Core.Tests.P4
             Assert.Equal(O3EVolumeSnapshotCreationState.Failure, _registry.States.Last());
         }
 
-        private IO3EVolumeSnapshotBuilder CreateBuilder(SnapshotIdentifier identifier)
+        [Fact]
+        public void AnIncrementalSnapshotIsLinkedToItsPreviousSnapshot()
         {
-            var device = FakeDevice.Create();
+            var agentId = Guid.NewGuid();
+            var volumeId = Guid.NewGuid();
+            var first = new SnapshotIdentifier(agentId, volumeId, 1);
+            var second = new SnapshotIdentifier(agentId, volumeId, 2);
+            IO3EVolumeSnapshot previous;
+            using (var builder = CreateBuilder(first))
+            {
+                previous = builder.Commit(CancellationToken.None);
+            }
+
+            IO3EVolumeSnapshot next;
+            using (var builder = CreateBuilder(second, first))
+            {
+                builder.Write(new AdHocBuffer<byte>(new byte[8192]), 0, 8192);
+                next = builder.Commit(CancellationToken.None);
+            }
+
+            Assert.True(next.Specification.Incremental);
+            Assert.Equal(first.ToString(), next.Specification.ReplayLinkage.PreviousSnapshotName);
+            Assert.Equal(first.ToString(), next.Specification.O3ELinkage.PreviousSnapshotName);
+            Assert.Contains(second.ToString(), previous.Specification.ReplayLinkage.NextSnapshotNames);
+            Assert.Equal(second.ToString(), previous.Specification.O3ELinkage.NextSnapshotName);
+        }
+
+        private IO3EVolumeSnapshotBuilder CreateBuilder(SnapshotIdentifier identifier, SnapshotIdentifier previous = null)
+        {
+            var device = _registry.Device;
             var relations = new O3EVolumeSnapshotRelationsInfo
             {
                 SnapshotIdentifier = identifier,
-                SnapshotDirectory = _directory,
+                SnapshotDirectory = previous == null ? _directory : new FakeDirectory(_directory.FullPath + "-" + identifier.EpochNumber),
+                Incremental = previous != null,
+                PreviousSnapshotNameAccordingToReplay = previous,
+                PreviousSnapshotNameAccordingToO3E = previous,
                 IncompleteInfo = new O3EVolumeSnapshotIncompleteInfo()
             };
             var pipeline = new O3ERecordProcessingPipelineParameters { Device = device };
@@ -161,7 +191,7 @@ namespace Replay.Core.Tests.P4
         {
             public readonly List<IO3EVolumeSnapshot> Added = new List<IO3EVolumeSnapshot>();
             public readonly List<O3EVolumeSnapshotCreationState> States = new List<O3EVolumeSnapshotCreationState>();
-            private readonly O3ELowLevelConfiguration _configuration = new O3ELowLevelConfiguration();
+            private readonly O3ELowLevelConfiguration _configuration = new O3ELowLevelConfiguration { EnableMetadataCaching = false };
 
             public FakeRegistry() : base(typeof(IO3EVolumeSnapshotRegistryInternal))
             {
@@ -169,6 +199,8 @@ namespace Replay.Core.Tests.P4
             }
 
             public IO3EVolumeSnapshotRegistryInternal Proxy { get; private set; }
+
+            public IO3EDeviceInternal Device { get; } = FakeDevice.Create();
 
             public override IMessage Invoke(IMessage msg)
             {
@@ -179,6 +211,12 @@ namespace Replay.Core.Tests.P4
                 {
                     case "get_LowLevelConfiguration":
                         result = _configuration;
+                        break;
+                    case "GetAgentRelatedDevice":
+                        result = Device;
+                        break;
+                    case "FindSnapshotByIdentifier":
+                        result = Added.FirstOrDefault(x => x.Specification.Name == call.Args[0].ToString());
                         break;
                     case "AddSnapshot":
                         Added.Add((IO3EVolumeSnapshot)call.Args[0]);
