@@ -4,13 +4,16 @@ using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Threading;
+using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Containers.Implementation.Buffers;
+using Replay.Common.Containers.Implementation.Collections;
 using Replay.Common.O3E.Phantom.Contracts;
 using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Phantom.Implementation;
 using Replay.Common.O3E.Phantom.Implementation.Internal;
 using Replay.Core.Contracts.O3E.Phantom;
 using Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata;
+using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Implementation.O3E.Phantom;
 using Xunit;
 
@@ -95,10 +98,69 @@ namespace Replay.Core.Tests.P4
             Assert.Equal(second.ToString(), previous.Specification.O3ELinkage.NextSnapshotName);
         }
 
-        private IO3EVolumeSnapshotBuilder CreateBuilder(SnapshotIdentifier identifier, SnapshotIdentifier previous = null)
+        [Fact]
+        public void ADirectlyReplicatedSnapshotTakesTheScidAndBitmapTheSourceReports()
         {
-            var device = _registry.Device;
-            var relations = new O3EVolumeSnapshotRelationsInfo
+            var identifier = new SnapshotIdentifier(Guid.NewGuid(), Guid.NewGuid(), 3);
+            var bitmap = new SparseBitmap(8);
+            bitmap.SetAt(2, true);
+            var bitmapStream = new System.IO.MemoryStream();
+            bitmap.Save(bitmapStream);
+            bitmapStream.Position = 0;
+
+            IO3EVolumeSnapshot snapshot;
+            using (var builder = new O3EDirectVolumeSnapshotBuilder(_registry.Proxy, Relations(identifier, null), _registry.Device, 64 * 1024, null, new O3EVersionInfo()))
+            {
+                var remoteFile = builder.GetRemoteSnapshotFileInfo();
+                Assert.EndsWith(identifier + "-snapshot", remoteFile.FullPath);
+                builder.SetSnapshotFileScid(77);
+                builder.SetSnapshotIndividualBitmap(bitmapStream);
+                snapshot = builder.Commit(CancellationToken.None);
+            }
+
+            Assert.Equal(77UL, snapshot.Specification.Scid);
+            Assert.Equal(8192UL, snapshot.Specification.Size);
+            Assert.Equal(O3EVolumeSnapshotOrigin.SeedVolume, snapshot.Specification.Origin);
+        }
+
+        [Fact]
+        public void ADirectToTargetTransferIsFollowedUntilTheAgentReportsItComplete()
+        {
+            var agent = new FakeAgentClient(new TransferProgressInfo { TransferredBytes = 100, TotalBytes = 200 }, new TransferProgressInfo { TransferredBytes = 200, TotalBytes = 200, IsCompleted = true });
+            var stages = new List<Tuple<ulong, O3EDirectToTargetTransferStage>>();
+            var identifier = new SnapshotIdentifier(Guid.NewGuid(), Guid.NewGuid(), 4);
+            var parameters = new VolumeImageBuilderParametersDirectToTarget { TransferAgentClient = agent.Proxy, TransferSessionId = Guid.NewGuid() };
+            using (var builder = new O3EVolumeSnapshotBuilderDirectToTarget(_registry.Proxy, Relations(identifier, null), _registry.Device, 64 * 1024, parameters, new O3ERecordProcessingPipelineParameters(), new O3EVersionInfo()))
+            {
+                builder.PerformDirectToTargetTransfer((current, total, stage) => stages.Add(Tuple.Create(current, (O3EDirectToTargetTransferStage)stage)));
+            }
+
+            Assert.Equal(new[] { O3EDirectToTargetTransferStage.PreparingAgentData, O3EDirectToTargetTransferStage.TransferringData, O3EDirectToTargetTransferStage.TransferringData, O3EDirectToTargetTransferStage.Completed }, stages.Select(x => x.Item2).ToArray());
+            Assert.Equal(200UL, stages.Where(x => x.Item2 == O3EDirectToTargetTransferStage.TransferringData).Aggregate(0UL, (sum, x) => sum + x.Item1));
+        }
+
+        [Fact]
+        public void ACancelledDirectToTargetTransferStops()
+        {
+            var agent = new FakeAgentClient(new TransferProgressInfo { TransferredBytes = 100, TotalBytes = 200 });
+            var stages = new List<O3EDirectToTargetTransferStage>();
+            var identifier = new SnapshotIdentifier(Guid.NewGuid(), Guid.NewGuid(), 5);
+            using (var cancellation = new CancellationTokenSource())
+            {
+                cancellation.Cancel();
+                var parameters = new VolumeImageBuilderParametersDirectToTarget { TransferAgentClient = agent.Proxy, CancellationToken = cancellation.Token };
+                using (var builder = new O3EVolumeSnapshotBuilderDirectToTarget(_registry.Proxy, Relations(identifier, null), _registry.Device, 64 * 1024, parameters, new O3ERecordProcessingPipelineParameters(), new O3EVersionInfo()))
+                {
+                    Assert.ThrowsAny<OperationCanceledException>(() => builder.PerformDirectToTargetTransfer((current, total, stage) => stages.Add((O3EDirectToTargetTransferStage)stage)));
+                }
+            }
+
+            Assert.Equal(O3EDirectToTargetTransferStage.Cancelling, stages.Last());
+        }
+
+        private O3EVolumeSnapshotRelationsInfo Relations(SnapshotIdentifier identifier, SnapshotIdentifier previous)
+        {
+            return new O3EVolumeSnapshotRelationsInfo
             {
                 SnapshotIdentifier = identifier,
                 SnapshotDirectory = previous == null ? _directory : new FakeDirectory(_directory.FullPath + "-" + identifier.EpochNumber),
@@ -107,8 +169,37 @@ namespace Replay.Core.Tests.P4
                 PreviousSnapshotNameAccordingToO3E = previous,
                 IncompleteInfo = new O3EVolumeSnapshotIncompleteInfo()
             };
-            var pipeline = new O3ERecordProcessingPipelineParameters { Device = device };
-            return new O3EVolumeSnapshotBuilder(_registry.Proxy, relations, device, 64 * 1024, pipeline, new O3EVersionInfo());
+        }
+
+        /// <summary>An agent whose transfer reports the progress given, one answer a call (the last one repeats).</summary>
+        private sealed class FakeAgentClient : RealProxy
+        {
+            private readonly Queue<TransferProgressInfo> _answers;
+
+            public FakeAgentClient(params TransferProgressInfo[] answers) : base(typeof(Replay.Core.Contracts.Agents.IDirectToTargetTransferAgentClient))
+            {
+                _answers = new Queue<TransferProgressInfo>(answers);
+                Proxy = (Replay.Core.Contracts.Agents.IDirectToTargetTransferAgentClient)GetTransparentProxy();
+            }
+
+            public Replay.Core.Contracts.Agents.IDirectToTargetTransferAgentClient Proxy { get; private set; }
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                object result = null;
+                if (call.MethodName == "GetDataTransferProgress")
+                {
+                    result = _answers.Count > 1 ? _answers.Dequeue() : _answers.Peek();
+                }
+                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        private IO3EVolumeSnapshotBuilder CreateBuilder(SnapshotIdentifier identifier, SnapshotIdentifier previous = null)
+        {
+            var pipeline = new O3ERecordProcessingPipelineParameters { Device = _registry.Device };
+            return new O3EVolumeSnapshotBuilder(_registry.Proxy, Relations(identifier, previous), _registry.Device, 64 * 1024, pipeline, new O3EVersionInfo());
         }
 
         private sealed class FakeFile : IO3EFileDescription
