@@ -79,19 +79,32 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Implementation.Export.Validation.IAgentExportConfiguratorValidationHelper), typeof(Replay.Core.Implementation.Export.Validation.AgentExportConfiguratorValidationHelper));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfiguratorsFactory), typeof(Replay.Core.Implementation.Agents.Configuration.LimitedAgentConfiguratorsFactory));
             container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfigurationControllerFactory), typeof(Replay.Core.Implementation.Agents.Configuration.AgentConfigurationControllerFactory));
-            // P1: ReplicatedAgentsService (replicated machines: failover, failback) waits on IVolumeImageReplicationSessionManager (P7's
-            // VolumeImageReplicationSessionManager is out of the build); CoreCallbackService, registered below, on IReplicatedAgentsService.
+            // P1: the replicated machines (add, failover, failback; their incoming replication sessions); CoreCallbackService takes it.
+            host.AddService(typeof(Replay.Core.Implementation.Agents.ReplicatedAgentsService));
             // P1: the agents service (one instance for IAgentsService and IAgentsServiceImplementation): loads the stored machines
             // into the agents storage at the start; adds, repairs, renames, re-tags, removes machines; their connection settings
             // and VSS writers. And the cluster agents service (protect a cluster and its nodes, convert a node, remove them).
             host.AddService(typeof(Replay.Core.Implementation.Agents.AgentsService));
             host.AddService(typeof(Replay.Core.Implementation.Clusters.ClusterAgentsService));
+            // P1: the groups of machines (kept in the configuration; an attached archive's backup group among them).
+            host.AddService(typeof(Replay.Core.Implementation.Agents.Groups.AgentsGroupsStorage));
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Agents.Groups.AgentsGroupsService));
+            // P1: the choice of machines and groups of the summary/job/nostalgia reports (P2's helper, which waited on the groups).
+            container.RegisterType(typeof(Replay.Core.Implementation.Reporting.Commands.Accessories.IAgentsReportsHelper), typeof(Replay.Core.Implementation.Reporting.Commands.Accessories.AgentsReportsHelper));
+            // P1: the settings of each machine (kept in its own namespace of the "Agents" configuration), made through the
+            // configurators of the edition's limits; with P8's check of a machine's export settings that they use.
+            container.RegisterType(typeof(Replay.Core.Implementation.Export.Validation.IAgentExportConfiguratorValidationHelper), typeof(Replay.Core.Implementation.Export.Validation.AgentExportConfiguratorValidationHelper));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfiguratorsFactory), typeof(Replay.Core.Implementation.Agents.Configuration.LimitedAgentConfiguratorsFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.Configuration.IAgentConfigurationControllerFactory), typeof(Replay.Core.Implementation.Agents.Configuration.AgentConfigurationControllerFactory));
+            // P1: what this Core keeps of a machine replicated from a master Core (its master, kind, repository, the metadata sent),
+            // for the replicated and failover agents loaded at the start.
+            container.RegisterType(typeof(Replay.Core.Implementation.Agents.ISlaveCoreAgentFactory), typeof(Replay.Core.Implementation.Agents.SlaveCoreAgentFactory));
             // P1: the settings of saving the Core state on a schedule.
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.PersistCoreStateService));
+            // P1: the schedule of saving the Core state (a default entry on a fresh configuration).
+            host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.Scheduling.ScheduledPersistCoreStateService));
             // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.CoreStateStorageService));
-            // P1: the schedule that saves the Core state (a default entry on a fresh configuration).
-            host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.Scheduling.ScheduledPersistCoreStateService));
 
             // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
             // temporary local accounts for Replay Engine mounts).
@@ -111,9 +124,11 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
             container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));
-            // P3: the Replay Engine's connection handlers (volume images served to mounting drivers). ReplayEngineService
-            // becomes host.AddService once ISspiFactory (Windows authentication of the connections) and IBackgroundJobsProvider are registered.
+            // P3: the Replay Engine (volume images served to mounting drivers): its connection handlers, the Windows
+            // authentication of its clients (a stand-in that refuses every client: no SSPI on Mono) and the service itself.
             container.RegisterType(typeof(Replay.Common.Contracts.Sockets.ISocketConnectionHandlerFactory), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketConnectionHandlerFactory));
+            container.RegisterType(typeof(Replay.Core.Contracts.Sspi.ISspiFactory), typeof(Replay.Core.NativeWrapper.Sspi.SspiFactory));
+            host.AddService(typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineService));
             // P3: the dedupe volume engine (one per process, it keeps the mounted volumes), its performance-logging settings,
             // repository file system caches, version delete helpers and staging areas.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.DedupeVolumeManager.DedupeVolumeManager));
@@ -138,6 +153,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Repositories.IFileVersionMergerFactory), typeof(Implementation.Repositories.FileVersionMergerFactory));
             container.RegisterType(typeof(Implementation.Repositories.IDvmRepositoryFactory), typeof(Implementation.Repositories.DvmRepositoryFactory));
             host.AddService(typeof(Implementation.Repositories.LimitedDvmRepositoryService));
+            // P3: the pool of Phantom storage servers as the restart/stop-activity jobs of a server read it (the same instance as
+            // its IO3EServerStorage).
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.ServerManagement.IO3EServerProvider), typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerStorage));
             // P5: the volume images of recovery points, and the local mounts of them.
             container.RegisterType(typeof(Contracts.RecoveryPoints.IVolumeImageFactory), typeof(Implementation.RecoveryPoints.VolumeImageFactory));
             container.RegisterType(typeof(Implementation.Mounts.ILocalMountFactory), typeof(Implementation.Mounts.LocalMountFactory));
@@ -236,8 +254,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Mounts.LocalMountService));
             host.AddService(typeof(Implementation.RecoveryPoints.RecoveryPointsService));
             host.AddService(typeof(Implementation.Rollup.LimitedRollupService));
-            // P5: RemoteMountService (mounts of this Core's recovery points by other machines) becomes host.AddService once
-            // IReplayEngineService (P3) and IBackupRepositoryService (P6) are registered.
+            // P5: the mounts of this Core's recovery points by other machines (tracked through the Replay Engine's connections).
+            host.AddService(typeof(Implementation.Mounts.RemoteMountService));
             // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
             container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
@@ -285,9 +303,6 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Transfer.Validation.Contracts.ITransferRequestValidatorFactory), typeof(Implementation.Transfer.Validation.Implementation.TransferRequestValidatorFactory));
             // P6: the transfer queue's promoter, the plans of the protection schedules, the agenda of next snapshots and the
             // requester of transfers; the transfer queue (with the edition's limits), the transfer scheduler and the transfers communicator.
-            // LimitedBackupRepositoryService (attached archives, IBackupRepositoryService) becomes host.AddService once
-            // IBackupRepositoryFactory (BackupStorage.BackupRepositoryFactory -> IBackupSnapshotRegistryFactory, whose files wait on
-            // P3's IIndexEntriesMapService and Replay.Common/Core.Contracts.FileSystem) and IAgentsGroupsService (P1, no class yet) are registered.
             container.RegisterType(typeof(Implementation.Transfer.Queuing.Contracts.IQueueEntryPromoter), typeof(Implementation.Transfer.Queuing.Implementation.QueueEntryPromoter));
             container.RegisterType(typeof(Implementation.Transfer.Scheduling.Planning.Contracts.IPlansFactory), typeof(Implementation.Transfer.Scheduling.Planning.Implementation.PlansFactory));
             container.RegisterSingleton(typeof(Implementation.Transfer.Scheduling.AgentsSnapshotsAgendaStorage));
@@ -310,6 +325,14 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Checks.ICheckBackupJobHelper), typeof(Implementation.Backup.Checks.CheckBackupJobHelper));
             // P6: the archive service (archives, imports, checks of archives, with the edition's archive limits).
             host.AddService(typeof(Implementation.Backup.LimitedBackupService));
+            // P6: attached archives (mount, unmount, delete; their machines and recovery points): the archive repositories,
+            // their volume snapshots and the readers/writers of their files, with the edition's limits.
+            container.RegisterType(typeof(Implementation.BackupStorage.IBackupBasedVolumeSnapshotFactory), typeof(Implementation.BackupStorage.BackupBasedVolumeSnapshotFactory));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.IBackupFilesReaderWriterFactory), typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.BackupFilesReaderWriterFactory));
+            container.RegisterType(typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.IBackupFilesReaderRawFactory), typeof(Implementation.RecoveryPoints.ImplementationDependent.BackupStorage.BackupFilesReaderRawFactory));
+            container.RegisterType(typeof(Contracts.BackupStorage.IBackupSnapshotRegistryFactory), typeof(Implementation.BackupStorage.BackupSnapshotRegistryFactory));
+            container.RegisterType(typeof(Contracts.BackupStorage.IBackupRepositoryFactory), typeof(Implementation.BackupStorage.BackupRepositoryFactory));
+            host.AddService(typeof(Implementation.BackupStorage.LimitedBackupRepositoryService));
             // P6: the scheduled archives and imports (the start sets its [ExternalDependency] properties before it initializes).
             host.AddService(typeof(Implementation.Backup.ScheduledBackupService));
 
@@ -318,6 +341,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Contracts.ApplicationId.IApplicationIdService), typeof(Common.Implementation.ApplicationId.ApplicationIdService));
             container.RegisterType(typeof(Contracts.CloudCommunication.ICloudCertificateService), typeof(Implementation.CloudCommunication.CloudCertificateService));
             host.AddService(typeof(Implementation.CloudCommunication.CloudCommunicationConfigurationService));
+            // P7: sends the Core's events and the Core's/agents' metadata to the vendor cloud (when the Core is registered there).
+            host.AddService(typeof(Implementation.CloudCommunication.CoreEventsSenderService));
+            host.AddService(typeof(Implementation.CloudCommunication.CoreMetadataSenderService));
             container.RegisterType(typeof(Implementation.GlobalSync.IUsedVolumeImageIdsRegistry), typeof(Implementation.GlobalSync.UsedVolumeImageIdsRegistry));
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
             container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
@@ -349,6 +375,23 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.ISpeedLimitStreamFactory), typeof(Implementation.Replication.VolumeImage.SpeedLimitStreamFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IReplicatedRecordReaderWriterFactory), typeof(Implementation.Replication.VolumeImage.ReplicatedRecordReaderWriterFactory));
+            // P7: the incoming replication sessions of volume images (one registry, sessions time out when idle), the connections of
+            // direct (O3E to O3E) sessions to this Core's O3E servers.
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ESlaveConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ESlaveConnectionFactory));
+            container.RegisterSingleton(typeof(Implementation.Replication.VolumeImage.VolumeImageReplicationSessionManager));
+            // P7: outgoing replication of volume images: the senders (DVM, O3E records, or direct O3E to O3E through the O3E proxy
+            // with its firewall ports and the remote O3E connection), the O3E diagnostics messages.
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ERemoteConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ERemoteConnectionFactory));
+            container.RegisterType(typeof(Common.Implementation.Firewall.IFirewallManagement), typeof(Common.Implementation.Firewall.FirewallManagement));
+            container.RegisterType(typeof(Common.O3E.Phantom.Contracts.Diagnostic.IO3EDiagnosticsMessageProcessor), typeof(Common.O3E.Phantom.Implementation.Diagnostic.O3EDiagnosticsMessageProcessor));
+            container.RegisterType(typeof(Implementation.Replication.VolumeImage.IVolumeImageSenderFactory), typeof(Implementation.Replication.VolumeImage.VolumeImageSenderFactory));
+            container.RegisterType(typeof(Implementation.Replication.IVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.VolumeImagesReplicatorFactory));
+            // P7: recovery points replicated to the vendor cloud as Core objects: the cloud storage service clients (general and
+            // upload), the cloud volume images and recovery points; P6's volume transfer request factory (takes the storage address).
+            container.RegisterType(typeof(Implementation.CloudStorage.IStorageServiceClientFactory), typeof(Implementation.CloudStorage.StorageServiceClientFactory));
+            container.RegisterType(typeof(Implementation.CloudStorage.ICloudVolumeImageFactory), typeof(Implementation.CloudStorage.CloudVolumeImageFactory));
+            container.RegisterType(typeof(Implementation.CloudStorage.ICloudRecoveryPointFactory), typeof(Implementation.CloudStorage.CloudRecoveryPointFactory));
+            container.RegisterType(typeof(Implementation.Transfer.IVolumeTransferJobRequestFactory), typeof(Implementation.Transfer.VolumeTransferJobRequestFactory));
             // P7: Core configuration backup and restore: the checks of a backup location and the restart after a restore.
             container.RegisterType(typeof(Implementation.CoreConfigurationBackupRestore.ICoreConfigurationValidationFactory), typeof(Implementation.CoreConfigurationBackupRestore.CoreConfigurationValidationFactory));
             container.RegisterType(typeof(Implementation.Installations.IDiagnosticsService), typeof(Implementation.Installations.DiagnosticsService));
@@ -362,6 +405,12 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Cloud.Deployment.Azure.IWindowsAzureVirtualMachineDeploymentRequestValidatorFactory), typeof(Implementation.Cloud.Deployment.Azure.WindowsAzureVirtualMachineDeploymentRequestValidatorFactory));
             container.RegisterType(typeof(Implementation.Cloud.Deployment.ICloudVirtualMachineDeploymentValidatorStorage), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentValidatorStorage));
             container.RegisterType(typeof(Implementation.Cloud.ICloudVirtualMachineDeploymentValidationHelper), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentValidationHelper));
+            // P7: deployments of machines exported to Azure (queue a deployment, the exported disks, cloud services, sizes,
+            // networks of a subscription), and the storage accounts of Azure classic subscriptions as cloud accounts.
+            container.RegisterType(typeof(Common.Implementation.Cloud.WindowsAzure.ICloudVirtualMachineDisksManagerFactory), typeof(Common.Implementation.Cloud.WindowsAzure.CloudVirtualMachineDisksManagerFactory));
+            container.RegisterType(typeof(Contracts.Cloud.Deployment.ICloudVirtualMachineDeploymentService), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentService));
+            container.RegisterType(typeof(Implementation.Cloud.Deployment.ICloudVirtualMachineDeploymentEngineFactory), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentEngineFactory));
+            host.AddService(typeof(Implementation.Cloud.AzureCloudService));
             host.AddService(typeof(Implementation.Replication.Cloud.CloudReplicationService));
             // P7: seed drives, the synchronizers of paired Cores, and replication itself (within the edition's limits).
             host.AddService(typeof(Implementation.Replication.SeedDrive.SeedDriveService));
@@ -501,6 +550,16 @@ namespace Replay.Core.Service
             // P8: the machine an export to Azure left in its container (found again, removed).
             container.RegisterType(typeof(Common.Contracts.Virtualization.Azure.IWindowsAzureVirtualMachineFactory), typeof(Common.Implementation.Cloud.WindowsAzure.WindowsAzureVirtualMachineFactory));
             container.RegisterType(typeof(Implementation.Export.IAzureExportVirtualMachineResultsHelper), typeof(Implementation.Export.AzureExportVirtualMachineResultsHelper));
+            // P8: the exporter of recovery points to a virtual machine (the export job takes it): which blocks an export copies, and
+            // what stands in here for the target's virtual machine builders, the offline post-processing of the exported Windows
+            // (registry, drivers, agent settings) and the Windows disk quota control (see their files).
+            container.RegisterType(typeof(Contracts.Export.IVolumeBlockExportSelectorFactory), typeof(Implementation.Export.VolumeBlockExportSelectorFactory));
+            container.RegisterType(typeof(Common.Contracts.Virtualization.IVirtualMachineBuilderFactory), typeof(Common.Implementation.Virtualization.VirtualMachineBuilderFactory));
+            container.RegisterType(typeof(Common.Contracts.Virtualization.IP2VPostprocessor), typeof(Common.Implementation.Virtualization.P2VPostprocessor));
+            container.RegisterType(typeof(Common.Contracts.CoreCallback.ICoreCallbackConfigurationWriter), typeof(Common.Implementation.CoreCallback.CoreCallbackConfigurationWriter));
+            container.RegisterType(typeof(Common.Contracts.PowerShellExecution.IPowerShellConfigurationWriter), typeof(Common.Implementation.PowerShellExecution.PowerShellConfigurationWriter));
+            container.RegisterType(typeof(Common.Contracts.Utilities.DiskQuota.IDiskQuotaControlFactory), typeof(Common.Implementation.Utilities.DiskQuota.DiskQuotaControlFactory));
+            container.RegisterType(typeof(Implementation.Export.IVirtualMachineExporterFactory), typeof(Implementation.Export.VirtualMachineExporterFactory));
             // P8: the export queue (one-time exports, Azure deploys) and the virtual standby scheduler that fills it.
             host.AddService(typeof(Implementation.Export.ExportQueueService));
             host.AddService(typeof(Implementation.Export.LimitedExportSchedulerService));
@@ -531,6 +590,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
+            // P11: the driver packages to inject into a boot CD: unpacking (zip), their .inf files read and checked for the platform,
+            // and the driver files of each checked .inf kept for the injection (one instance).
+            container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderBase), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderBase));
+            container.RegisterType(typeof(Common.Contracts.Utilities.Zip.IZipUnpacker), typeof(Common.Implementation.Utilities.Zip.ZipUnpacker));
+            container.RegisterType(typeof(Implementation.BootCdBuilder.DriverPackageHandling.DriverPackageUnpacking.IInfFileProvider), typeof(Implementation.BootCdBuilder.DriverPackageHandling.DriverPackageUnpacking.InfFileProvider));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.InfAnalysis.IRawInfFileFactory), typeof(Common.Implementation.DriverPackageValidation.InfAnalysis.RawInfFileFactory));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.IDriverPackageDescriptionBuilderFactory), typeof(Common.Implementation.DriverPackageValidation.DriverPackageDescriptionBuilderFactory));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.IDriverPackageValidator), typeof(Common.Implementation.DriverPackageValidation.DriverPackageValidator));
+            container.RegisterSingleton(typeof(Implementation.BootCdBuilder.Service.InfFilesContentCacheService));
+            container.RegisterType(typeof(Implementation.BootCdBuilder.Service.IDriverPackageService), typeof(Implementation.BootCdBuilder.Service.DriverPackageService));
             // P11: the boot CD images built (the ISO database kept in the configuration).
             container.RegisterType(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IIsoDatabaseSerializer), typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseSerializer));
             container.RegisterSingleton(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseManager));
@@ -547,6 +616,33 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceIdentifierProviderFactory), typeof(Implementation.Appliance.Virtual.VirtualApplianceIdentifierProviderFactory));
             // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
             container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
+            // P11: the Windows boot configuration (BCD) stores that the recovery (RASR) content is made bootable with (a stand-in
+            // keeps the stores in memory: the Windows BCD provider can't be had here).
+            container.RegisterType(typeof(Common.Contracts.WmiApi.BootConfiguration.IBootConfigurationService), typeof(Common.Implementation.WmiApi.BootConfiguration.BootConfigurationService));
+            // P11: the collection of the server logs into an archive (the Core's log folder) for the diagnostics' collect job.
+            container.RegisterType(typeof(Common.Contracts.Appliance.IApplianceLogsCollector), typeof(Common.Implementation.Appliance.ApplianceLogsCollector));
+            // P11: the physical appliance: its provisioned volumes kept in the configuration, its RAID controllers' storage objects (a
+            // stand-in finds none: the server maker's storage management software can't be had here). The virtual appliance: the
+            // connection to the Hyper-V host's agent (a stand-in that refuses) and the appliance instance of its hypervisor.
+            container.RegisterType(typeof(Common.Contracts.Appliance.Physical.Provisioning.IPhysicalApplianceProvisioningConfigurationService), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningConfigurationService));
+            container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageObjects.IStorageObjectsProviderFactory), typeof(Common.Implementation.Appliance.Physical.StorageObjects.StorageObjectsProviderFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.IRemoteHyperVAgentFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.RemoteHyperVAgentFactory));
+            container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceInstanceProvider), typeof(Implementation.Appliance.Virtual.VirtualApplianceInstanceProvider));
+            // P11: on an appliance (its model is in the application settings), the volume configuration of its kind and the actions
+            // that give a new disk or the recovery USB key its content (Windows Backup, RASR, repository, virtual standby).
+            if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsPhysicalAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningVolumeConfigurationManager));
+            }
+            else if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsVirtualAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Virtual.VirtualApplianceProvisioningVolumeConfigurationManager));
+            }
+
+            if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IVirtualDiskContentActionFactory), typeof(Implementation.Appliance.VirtualDiskContent.VirtualDiskContentActionFactory));
+            }
             // P11: the disks, partitions and volumes of this machine (the Windows storage management API), and the recovery USB key
             // (prerequisites, the key-writing job's state).
             container.RegisterType(typeof(Common.Contracts.Storage.IMsftStorageObjectsProviderFactory), typeof(Common.Implementation.Storage.MsftStorageObjectsProviderFactory));
@@ -555,6 +651,10 @@ namespace Replay.Core.Service
             // P11: name resolution of the network's machines; what the appliance's first-time setup does once protection runs.
             container.RegisterType(typeof(Common.Contracts.NetworkScanner.INetworkScannerService), typeof(Common.Implementation.NetworkScanner.NetworkScannerService));
             container.RegisterType(typeof(Implementation.Appliance.Ftbu.IFtbuPostProtectionService), typeof(Implementation.Appliance.Ftbu.FtbuPostProtectionService));
+            // P11: whether the machines found on the network are still kept for the first-time setup (one instance). The first-time
+            // setup service itself (FtbuApplianceService) waits on IApplianceVirtualDiskService and IProvisioningPlanner, which only an
+            // appliance (physical: the RAID controller's storage objects; virtual: no planner in the first commit) has.
+            container.RegisterSingleton(typeof(Common.Implementation.NetworkScanner.NetworkScannerCacheService));
             // P11: the files of a directory (the volume markers the virtual appliance looks for).
             container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
@@ -572,9 +672,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Exchange.MountabilityChecks.IExchangeMountCheckerFactory), typeof(Implementation.Exchange.MountabilityChecks.ExchangeMountCheckerFactory));
             container.RegisterType(typeof(Implementation.Exchange.IExchangeServerCommandExecutor), typeof(Implementation.Exchange.ExchangeServerCommandExecutor));
             container.RegisterType(typeof(Contracts.MailboxRestore.IDatabaseMountService), typeof(Implementation.MailboxRestore.DatabaseMountService));
+            // P10: the Exchange checksum check of a database: its page reader, the page checksum checkers and the checker of a database.
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IEdbReaderFactory), typeof(Implementation.Exchange.ChecksumChecks.EdbReaderFactory));
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IEdbChecksumCheckerFactory), typeof(Implementation.Exchange.ChecksumChecks.EdbChecksumCheckerFactory));
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IExchangeDatabaseCheckerFactory), typeof(Implementation.Exchange.ChecksumChecks.ExchangeDatabaseCheckerFactory));
             // P10: SQL attachability: the checkers of a recovery point and the executors on the Core's SQL instances or on the agent.
             container.RegisterType(typeof(Implementation.Sql.IRecoveryPointAttachabilityCheckerFactory), typeof(Implementation.Sql.RecoveryPointAttachabilityCheckerFactory));
             container.RegisterType(typeof(Implementation.Sql.IAttachabilityExecutorFactory), typeof(Implementation.Sql.AttachabilityExecutorFactory));
+            // P10: the file system as the attachability executors use it (the database files on the mounted volumes).
+            container.RegisterType(typeof(Common.Implementation.Utilities.IOWrappers.IFileWrapper), typeof(Common.Implementation.Utilities.IOWrappers.FileWrapper));
+            container.RegisterType(typeof(Common.Implementation.Utilities.IOWrappers.IDirectoryWrapper), typeof(Common.Implementation.Utilities.IOWrappers.DirectoryWrapper));
             // P10: the connections to SQL Server instances (the Core's own and the agents') and the attach/detach checks on them.
             container.RegisterType(typeof(Common.Contracts.Sql.ISqlInteractionHelperFactory), typeof(Common.Implementation.Sql.SqlInteractionHelperFactory));
             container.RegisterType(typeof(Common.Contracts.Sql.ISqlInstancesInteractor), typeof(Common.Implementation.Sql.SqlInstancesInteractor));
@@ -596,8 +703,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Oracle.OracleService));
             // P10: the log truncation of the applications protected on the agents.
             host.AddService(typeof(Implementation.LogTruncation.LogTruncationService));
-            // P10: to become host.AddService once its parameters are registered: Implementation.MailboxRestore.MailboxRestoreService
-            // (IDatabaseMountService -> CheckJobHelperFactory -> Mounts.LocalMountFactory needs IReplayEngineService, P3, which waits on ISspiFactory).
+            // P10: the mailbox restore (open Exchange databases of recovery points or paths, browse, search, restore items).
+            host.AddService(typeof(Implementation.MailboxRestore.MailboxRestoreService));
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Authentication;
 using System.Security.Permissions;
 using System.Threading;
+using Replay.Agent.Contracts.DriverChangeLogs;
 using Replay.Agent.Contracts.Pairing;
 using Replay.Agent.Contracts.Rollback;
 using Replay.Agent.Contracts.Transfer;
@@ -325,6 +326,22 @@ namespace Replay.Core.Implementation.VSphere
             // Not used right now
         }
 
+        /// <summary>
+        /// No change-tracking driver runs inside an agentless machine, so it keeps no change logs.
+        /// </summary>
+        public override ChangeLogsCollection EnumerateDriverChangeLogs(string volumeName, CancellationToken cancellationToken)
+        {
+            return new ChangeLogsCollection();
+        }
+
+        /// <summary>
+        /// The guest's credentials are right when the machine's metadata can be read with them.
+        /// </summary>
+        public override AgentMetadata VerifyCredentials(MetadataCredentials metadataCredentials)
+        {
+            return GetCurrentMetadata(metadataCredentials, CancellationToken.None);
+        }
+
         public override void TestSqlConnection(string instanceName, ConnectionParameters connectionParameters)
         {
             var virtualMachine = _virtualMachineClient.GetVirtualMachine(!IsClientForAlreadyProtectedAgent());
@@ -382,6 +399,20 @@ namespace Replay.Core.Implementation.VSphere
                 RecoveryPointsProvider,
                 AllowInvalidUsedCapacityTransfer,
                 ShutdownCancellationToken);
+        }
+
+        /// <summary>
+        /// There is no agent inside the machine: the rollback runs here, writing the machine's disks through its server.
+        /// Disks are written in parallel unless the transport the server is reached by (hot-add, NBDSSL) serializes them,
+        /// as reading the volumes' metadata does.
+        /// </summary>
+        public override void StartRollback(StartRollbackRequest startRollbackRequest)
+        {
+            var preferredTransport = _vsphereService.GetPreferredTransport(AgentDescriptor.Id);
+            var isParallelDiskRollback = !string.Equals(preferredTransport, "hotadd", StringComparison.OrdinalIgnoreCase)
+                && !string.Equals(preferredTransport, "nbdssl", StringComparison.OrdinalIgnoreCase);
+            _rollbackExecutor = new EsxRollbackRunner(startRollbackRequest, AgentDescriptor, _virtualMachineClient, RecoveryPointsProvider, isParallelDiskRollback);
+            _rollbackExecutor.Start();
         }
 
         public override RollbackMountDismountStatus GetRollbackMountDismountStatus()
