@@ -99,6 +99,34 @@ namespace Replay.Core.Tests.P4
         }
 
         [Fact]
+        public void AMigratedSnapshotKeepsItsOwnCreationTimeAndDropsItsBitmapCache()
+        {
+            var cache = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "p4-migration-bitmaps-" + Guid.NewGuid().ToString("N"));
+            _registry.Configuration.MigrationIndividualBitmapCachePath = cache;
+            var identifier = new SnapshotIdentifier(Guid.NewGuid(), Guid.NewGuid(), 6);
+            var created = new DateTimeOffset(2020, 1, 2, 3, 4, 5, TimeSpan.Zero);
+            IO3EVolumeSnapshot snapshot;
+            try
+            {
+                var pipeline = new O3ERecordProcessingPipelineParameters { Device = _registry.Device };
+                using (var builder = new Replay.Core.Implementation.O3E.Phantom.Migration.O3EVolumeSnapshotRawBuilderMigration(_registry.Proxy, Relations(identifier, null), _registry.Device, 0, 64 * 1024, pipeline, new O3EVersionInfo()))
+                {
+                    builder.ExplicitlySetCreationTime(created);
+                    snapshot = builder.Commit(CancellationToken.None);
+                }
+
+                Assert.Equal(created.UtcDateTime, snapshot.Specification.Created);
+                Assert.Equal(O3EVolumeSnapshotOrigin.Imported, snapshot.Specification.Origin);
+                Assert.Empty(System.IO.Directory.GetFiles(cache));
+            }
+            finally
+            {
+                if (System.IO.Directory.Exists(cache))
+                    System.IO.Directory.Delete(cache, true);
+            }
+        }
+
+        [Fact]
         public void ADirectlyReplicatedSnapshotTakesTheScidAndBitmapTheSourceReports()
         {
             var identifier = new SnapshotIdentifier(Guid.NewGuid(), Guid.NewGuid(), 3);
@@ -282,7 +310,7 @@ namespace Replay.Core.Tests.P4
         {
             public readonly List<IO3EVolumeSnapshot> Added = new List<IO3EVolumeSnapshot>();
             public readonly List<O3EVolumeSnapshotCreationState> States = new List<O3EVolumeSnapshotCreationState>();
-            private readonly O3ELowLevelConfiguration _configuration = new O3ELowLevelConfiguration { EnableMetadataCaching = false };
+            public readonly O3ELowLevelConfiguration Configuration = new O3ELowLevelConfiguration { EnableMetadataCaching = false };
 
             public FakeRegistry() : base(typeof(IO3EVolumeSnapshotRegistryInternal))
             {
@@ -301,7 +329,7 @@ namespace Replay.Core.Tests.P4
                 switch (method.Name)
                 {
                     case "get_LowLevelConfiguration":
-                        result = _configuration;
+                        result = Configuration;
                         break;
                     case "GetAgentRelatedDevice":
                         result = Device;

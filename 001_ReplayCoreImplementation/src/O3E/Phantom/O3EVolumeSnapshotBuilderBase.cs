@@ -262,8 +262,16 @@ namespace Replay.Core.Implementation.O3E.Phantom
             new O3EDataContractSerializer<O3EVolumeSnapshotMetadataContainer>(_metadataFile).WriteDataContract(_metadataContainer);
         }
 
+        /// <summary>
+        /// A new snapshot is created now; one whose creation time was set explicitly (a migrated recovery point keeps
+        /// its own) keeps it.
+        /// </summary>
         protected virtual void InitializeCreationTimeValue()
         {
+            if (Specification.Created != default(DateTime))
+            {
+                return;
+            }
             DateTime dateTime = DateTime.UtcNow;
             Specification.Created = dateTime;
             Specification.Modified = dateTime;
