@@ -47,7 +47,7 @@ namespace Replay.Core.Tests.P4
             Assert.Equal(8192UL, snapshot.Specification.Size);
             Assert.False(_directory.ContainsFile("fetus"));
             Assert.True(_directory.ContainsFile("fine-and-shiny"));
-            Assert.Equal(new[] { O3EVolumeSnapshotCreationState.Individual, O3EVolumeSnapshotCreationState.Completed }, _registry.States.ToArray());
+            Assert.Equal(new[] { O3EVolumeSnapshotCreationState.Individual, O3EVolumeSnapshotCreationState.Finished }, _registry.States.ToArray());
 
             var content = new byte[8192];
             using (var reader = ((IO3EVolumeSnapshotInternal)snapshot).SnapshotDataFile.StartReading())

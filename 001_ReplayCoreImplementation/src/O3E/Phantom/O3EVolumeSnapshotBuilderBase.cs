@@ -324,7 +324,8 @@ namespace Replay.Core.Implementation.O3E.Phantom
                 }
             }
             _committed = true;
-            OnVolumeSnapshotCreationStateChanged(Specification.IncompleteInfo.IncompleteCreatedAfterRollback ? O3EVolumeSnapshotCreationState.InProgressRolledBack : O3EVolumeSnapshotCreationState.Completed);
+            // Finished is the state under which the local metadata cache loads the snapshot's "-snapshot" data file.
+            OnVolumeSnapshotCreationStateChanged(Specification.IncompleteInfo.IncompleteCreatedAfterRollback ? O3EVolumeSnapshotCreationState.InProgressRolledBack : O3EVolumeSnapshotCreationState.Finished);
             _logger.Info("New O3E volume snapshot '{0}' has been successfully created", Specification.Name);
             return snapshot;
         }
