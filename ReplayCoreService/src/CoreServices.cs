@@ -202,6 +202,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.O3E.Phantom.IO3ERecordsProducerFactory), typeof(Implementation.O3E.Phantom.O3ERecordsProducerFactory));
             container.RegisterType(typeof(Implementation.O3E.Phantom.IVolumeSnapshotIntegrityCheckerFactory), typeof(Implementation.O3E.Phantom.VolumeSnapshotIntegrityCheckerFactory));
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.Migration.IAgentMigrationWorkerFactory), typeof(Implementation.O3E.Phantom.Migration.AgentMigrationWorkerFactory));
+            container.RegisterSingleton(typeof(Implementation.O3E.Phantom.Migration.AgentMigrationRegister));
+            host.AddService(typeof(Implementation.O3E.Phantom.Migration.AgentMigrationService));
             // P4: the Phantom O3E repositories: their snapshot registries and builders, the repository objects, the service
             // that keeps them, and the sessions that deploy the storage server on a Windows or Linux host; and the service of
             // the plain O3E repositories (the edition's limits kept in force by LimitedO3ERepositoryService).

@@ -57,6 +57,21 @@ namespace Replay.Core.Tests.P4
             Assert.Equal(status, _register.Progress[agentId].Status);
         }
 
+        [Fact]
+        public void AMigrationKeptByTheRegisterIsKnownAfterARestart()
+        {
+            var agentId = Guid.NewGuid();
+            new AgentMigrationRegister(new ConfigurationService(_folder)).WriteAgentMigrationProgress(agentId,
+                new AgentMigrationProgressInfo { AgentId = agentId, AgentDisplayName = "agent-a", Status = MigrationStatus.Running });
+
+            var restarted = new AgentMigrationService(null, new FakeRecoveryPoints(), new AgentMigrationRegister(new ConfigurationService(_folder)), null, new ConfigurationService(_folder), null, null, null, _events);
+            var response = restarted.ConfigureAgentMigration(new GuidCollection { agentId }, Guid.NewGuid(), DateTime.UtcNow, false);
+
+            Assert.Empty(response.JobsIdList);
+            Assert.Equal("agent-a", Assert.Single(_events.CouldNotStart).AgentName);
+            Assert.Equal(MigrationStatus.Running, new AgentMigrationRegister(new ConfigurationService(_folder)).ReadAgentMigrationProgress(agentId).Status);
+        }
+
         private sealed class FakeRegister : IAgentMigrationRegisterInternal
         {
             public Dictionary<Guid, AgentMigrationProgressInfo> Progress { get; } = new Dictionary<Guid, AgentMigrationProgressInfo>();
