@@ -127,6 +127,39 @@ namespace Replay.Core.Tests.P4
         }
 
         [Fact]
+        public void ASnapshotAfterARollbackOntoAnAbsentSnapshotIsCommittedAsRolledBackAndIncomplete()
+        {
+            var factory = new Replay.Core.Implementation.O3E.Phantom.VolumeSnapshot.O3EVolumeSnapshotBuilderFactory(null, null);
+            var parameters = new VolumeSnapshotBuilderParameters
+            {
+                AgentId = Guid.NewGuid(),
+                TotalCapacity = 64 * 1024,
+                Header = new VolumeImageHeader { ReplayInfo = new ReplayInfo { Id = Guid.NewGuid(), Number = 9, PreviousImageNumber = 5, RestoredImageNumber = 3 } }
+            };
+
+            IO3EVolumeSnapshot snapshot;
+            using (var builder = factory.CreateBaseSnapshot(_registry.Proxy, parameters))
+            {
+                snapshot = builder.Commit(CancellationToken.None);
+            }
+
+            Assert.False(snapshot.Specification.Incremental);
+            Assert.True(snapshot.Specification.IncompleteInfo.Incomplete);
+            Assert.True(snapshot.Specification.IncompleteInfo.IncompleteCreatedAfterRollback);
+            Assert.Equal(O3EVolumeSnapshotCreationState.InProgressRolledBack, _registry.States.Last());
+        }
+
+        [Fact]
+        public void ADisposedRegistryBuildsNoSnapshot()
+        {
+            var factory = new Replay.Core.Implementation.O3E.Phantom.VolumeSnapshot.O3EVolumeSnapshotBuilderFactory(null, null);
+            _registry.Disposed = true;
+            var parameters = new VolumeSnapshotBuilderParameters { AgentId = Guid.NewGuid(), Header = new VolumeImageHeader { ReplayInfo = new ReplayInfo { Id = Guid.NewGuid(), Number = 1 } } };
+
+            Assert.Throws<ObjectDisposedException>(() => factory.CreateBaseSnapshot(_registry.Proxy, parameters));
+        }
+
+        [Fact]
         public void ADirectlyReplicatedSnapshotTakesTheScidAndBitmapTheSourceReports()
         {
             var identifier = new SnapshotIdentifier(Guid.NewGuid(), Guid.NewGuid(), 3);
@@ -289,6 +322,8 @@ namespace Replay.Core.Tests.P4
         /// <summary>A storage server device that accepts everything.</summary>
         private sealed class FakeDevice : RealProxy
         {
+            private readonly Dictionary<string, FakeDirectory> _directories = new Dictionary<string, FakeDirectory>();
+
             private FakeDevice() : base(typeof(IO3EDeviceInternal)) { }
 
             public static IO3EDeviceInternal Create()
@@ -300,7 +335,21 @@ namespace Replay.Core.Tests.P4
             {
                 var call = (IMethodCallMessage)msg;
                 var method = (System.Reflection.MethodInfo)call.MethodBase;
-                object result = method.Name == "get_Name" ? "Data" : (method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null);
+                object result;
+                if (method.Name == "OpenDirectory")
+                {
+                    var path = (string)call.Args[0];
+                    FakeDirectory directory;
+                    if (!_directories.TryGetValue(path, out directory))
+                    {
+                        directory = _directories[path] = new FakeDirectory(path);
+                    }
+                    result = directory;
+                }
+                else
+                {
+                    result = method.Name == "get_Name" ? "Data" : (method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null);
+                }
                 return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
             }
         }
@@ -321,6 +370,8 @@ namespace Replay.Core.Tests.P4
 
             public IO3EDeviceInternal Device { get; } = FakeDevice.Create();
 
+            public bool Disposed { get; set; }
+
             public override IMessage Invoke(IMessage msg)
             {
                 var call = (IMethodCallMessage)msg;
@@ -328,8 +379,20 @@ namespace Replay.Core.Tests.P4
                 object result = null;
                 switch (method.Name)
                 {
+                    case "get_RepositoryId":
+                        result = new O3ERepositoryId(Guid.Empty, Guid.Empty);
+                        break;
+                    case "get_IsDisposed":
+                        result = Disposed;
+                        break;
                     case "get_LowLevelConfiguration":
                         result = Configuration;
+                        break;
+                    case "get_PluginVersionInfo":
+                        result = new Lazy<O3EPluginVersionInfo>(() => new O3EPluginVersionInfo());
+                        break;
+                    case "get_ServerVersionInfo":
+                        result = new Lazy<O3EServerVersionInfo>(() => new O3EServerVersionInfo());
                         break;
                     case "GetAgentRelatedDevice":
                         result = Device;
