@@ -262,8 +262,16 @@ namespace Replay.Core.Implementation.O3E.Phantom
             new O3EDataContractSerializer<O3EVolumeSnapshotMetadataContainer>(_metadataFile).WriteDataContract(_metadataContainer);
         }
 
+        /// <summary>
+        /// A new snapshot is created now; one whose creation time was set explicitly (a migrated recovery point keeps
+        /// its own) keeps it.
+        /// </summary>
         protected virtual void InitializeCreationTimeValue()
         {
+            if (Specification.Created != default(DateTime))
+            {
+                return;
+            }
             DateTime dateTime = DateTime.UtcNow;
             Specification.Created = dateTime;
             Specification.Modified = dateTime;
@@ -316,7 +324,8 @@ namespace Replay.Core.Implementation.O3E.Phantom
                 }
             }
             _committed = true;
-            OnVolumeSnapshotCreationStateChanged(Specification.IncompleteInfo.IncompleteCreatedAfterRollback ? O3EVolumeSnapshotCreationState.InProgressRolledBack : O3EVolumeSnapshotCreationState.Completed);
+            // Finished is the state under which the local metadata cache loads the snapshot's "-snapshot" data file.
+            OnVolumeSnapshotCreationStateChanged(Specification.IncompleteInfo.IncompleteCreatedAfterRollback ? O3EVolumeSnapshotCreationState.InProgressRolledBack : O3EVolumeSnapshotCreationState.Finished);
             _logger.Info("New O3E volume snapshot '{0}' has been successfully created", Specification.Name);
             return snapshot;
         }
