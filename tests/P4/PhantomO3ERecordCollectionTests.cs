@@ -65,6 +65,46 @@ namespace Replay.Core.Tests.P4
         }
 
         [Fact]
+        public void TheIntegrityAndReadChecksGoOverTheUsedBlocksOfASparseSnapshot()
+        {
+            var bitmap = new SparseBitmap(16, 8192);
+            bitmap.SetAt(1, true);
+            bitmap.SetAt(9, true);
+            var parameters = new Replay.Core.Contracts.O3E.Phantom.SnapshotIntegrityCheckerParameters
+            {
+                DataFile = CreateFile(new byte[16 * 8192]),
+                Bitmap = bitmap,
+                LowLevelConfiguration = new O3ELowLevelConfiguration { ReadBufferSize = 2 * 8192 },
+                PipelineParameters = new O3ERecordProcessingPipelineParameters()
+            };
+            var factory = new VolumeSnapshotIntegrityCheckerFactory();
+            ulong checkedBytes = 0;
+            ulong readBytes = 0;
+
+            factory.Create(parameters).VerifyChecksum(CancellationToken.None, bytes => checkedBytes += bytes);
+            factory.CreateReadChecker(parameters).VerifyChecksum(CancellationToken.None, bytes => readBytes += bytes);
+
+            Assert.Equal(2UL * 8192, checkedBytes);
+            Assert.Equal(2UL * 8192, readBytes);
+        }
+
+        [Fact]
+        public void AReadCheckOfATruncatedSnapshotFails()
+        {
+            var bitmap = new SparseBitmap(4, 8192);
+            bitmap.SetRange(0, 4);
+            var parameters = new Replay.Core.Contracts.O3E.Phantom.SnapshotIntegrityCheckerParameters
+            {
+                DataFile = CreateFile(new byte[8192]),
+                Bitmap = bitmap,
+                LowLevelConfiguration = new O3ELowLevelConfiguration(),
+                PipelineParameters = new O3ERecordProcessingPipelineParameters()
+            };
+
+            Assert.Throws<InvalidOperationException>(() => new VolumeSnapshotIntegrityCheckerFactory().CreateReadChecker(parameters).VerifyChecksum(CancellationToken.None, null));
+        }
+
+        [Fact]
         public void AnEmptyBitmapGivesOneHoleAndNoData()
         {
             var ranges = new O3ERecordsProducerFactory().Create(CreateFile(new byte[16]), new SparseBitmap(4, 4), 4, 2, CancellationToken.None).ToList();
