@@ -100,6 +100,67 @@ namespace Replay.Core.Tests.P6
         }
 
         [Fact]
+        public void ARecoveryPointOfAnAttachedArchiveReadsBackItsBlocksAcrossBothPieces()
+        {
+            var layout = new DiskLayoutHelper(_root);
+            var blocks = Enumerable.Range(0, 200).Select(x => (ulong)x * 2).ToArray();
+            var first = CreateWriter(layout, 1, 1);
+            first.Initialize();
+            var status = first.Write(CreateImage(blocks));
+            first.CompleteSegmentBackup();
+            var second = CreateWriter(layout, 2, 0);
+            second.Initialize();
+            second.Write(CreateImage(blocks), status);
+            second.CompleteSegmentBackup();
+            foreach (var segment in new uint[] { 1, 2 })
+            {
+                var manifestPath = BackupHelper.GetManifestPath(layout, segment, _coreId);
+                var manifest = layout.ReadObject<BackupManifest>(manifestPath);
+                manifest.Agents.Add(new BackupAgent { Id = _agentId.ToString(), DisplayName = "machine1" });
+                layout.WriteObject(manifest, manifestPath, CancellationToken.None);
+            }
+
+            var container = new Container();
+            var layouts = new Fake<IDiskLayoutHelperFactory>().Returns("Create", layout).Object;
+            container.RegisterInstance(typeof(IDiskLayoutHelperFactory), layouts);
+            container.RegisterInstance(typeof(IContainer), container);
+            container.RegisterInstance(typeof(Replay.ServiceHost.Contracts.Configuration.IConfigurationService), new ConfigurationService(Path.Combine(_root, "config")));
+            container.RegisterInstance(typeof(Replay.Core.Implementation.Utilities.Storage.IFreeSpaceRetrieverFactory), new Fake<Replay.Core.Implementation.Utilities.Storage.IFreeSpaceRetrieverFactory>()
+                .Returns("CreateWinApiRetriever", new Fake<Replay.Core.Implementation.Utilities.Storage.IFreeSpaceRetriever>().Returns("GetAvailableFreeSpaceOn", 1UL << 40).Object).Object);
+            container.RegisterInstance(typeof(IRepositoriesProvider), new Fake<IRepositoriesProvider>().Object);
+            container.RegisterType(typeof(Replay.Core.Contracts.Utilities.IDependencyInjector), typeof(DependencyInjector));
+            container.RegisterType(typeof(IBackupFilesReaderWriterFactory), typeof(BackupFilesReaderWriterFactory));
+            container.RegisterType(typeof(IBackupFilesReaderRawFactory), typeof(BackupFilesReaderRawFactory));
+            container.RegisterType(typeof(Replay.Core.Implementation.Backup.Reader.IFileReaderFactory), typeof(Replay.Core.Implementation.Backup.Reader.FileReaderFactory));
+            container.RegisterType(typeof(ICircularBufferFactory), typeof(CircularBufferFactory));
+            container.RegisterType(typeof(IBackupBasedVolumeSnapshotHelperFactory), typeof(BackupBasedVolumeSnapshotHelperFactory));
+            container.RegisterSingleton(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.Indexes.IndexEntriesMapService));
+            var maps = (Replay.Core.Implementation.Repositories.FileAbstraction.Indexes.IndexEntriesMapService)container.Resolve(typeof(Replay.Core.Implementation.Repositories.FileAbstraction.Indexes.IIndexEntriesMapService));
+            maps.WriteConfiguration(new Replay.Core.Implementation.Repositories.FileAbstraction.Indexes.IndexEntriesMapServiceConfiguration { MountMapPath = Path.Combine(_root, "maps") });
+            maps.Initialize();
+            var backupHelper = new BackupHelper(layouts, null, null, null);
+            var registries = new BackupSnapshotRegistryFactory(backupHelper, null, new BackupBasedVolumeSnapshotFactory(new DependencyInjector(container)));
+            var repository = new BackupRepositoryFactory(backupHelper, registries, null, new Fake<IEventGenerator>().Object, null,
+                new ConfigurationService(Path.Combine(_root, "config")), new AgentsStorage())
+                .Create(new BackupRepositoryConfiguration { Name = "Archive", Locations = new BackupLocationCollection { new LocalBackupLocation { Path = _root } } }, Guid.NewGuid());
+            repository.Mount(null, null);
+            repository.VolumeSnapshotRegistry.Load();
+            var snapshot = repository.VolumeSnapshotRegistry.GetVolumeSnapshots(repository.AgentsGroupInfo.Agents.Single().Id).Single();
+
+            using (var mount = snapshot.MountReadOnlyRaw())
+            {
+                Assert.Equal(blocks, mount.GetIndexEntries().Select(x => x.Item1));
+
+                // The first block is in the first piece, the last one in the piece continued in the next segment.
+                var ids = new AdHocBuffer<ulong>(new[] { blocks.First(), blocks.Last() });
+                var meta = new AdHocBuffer<RecordMetadata>(new RecordMetadata[2]);
+                var read = mount.StartReadRawRecords(new AdHocBuffer<byte>(new byte[2 * 8192]), ids, meta, 2).Result;
+                Assert.Equal(2u, read);
+                Assert.Equal(new[] { blocks.First() + 1000, blocks.Last() + 1000 }, meta.Block.Select(x => x.DedupeHash));
+            }
+        }
+
+        [Fact]
         public void ACheckOfAnArchiveFindsTheMissingManifestAndIndexFile()
         {
             var layout = new DiskLayoutHelper(_root);
@@ -163,6 +224,7 @@ namespace Replay.Core.Tests.P6
                 .Returns("get_DriverVolumeId", _volumeId)
                 .Returns("get_EpochNumber", 3u)
                 .Returns("get_VolumeName", new VolumeName("\\\\?\\Volume{1}\\", "C:"))
+                .Returns("get_Volumes", new VolumesCollection { new Volume { Name = new VolumeName("\\\\?\\Volume{1}\\", "C:"), RawCapacity = 1000UL * 8192 } })
                 .Returns("MountReadOnlyRaw", mount.Object)
                 .Object;
         }

@@ -8,6 +8,7 @@ namespace Replay.Core.Implementation.Backup
     /// <summary>
     /// One entry of an archive index file: where the record of a block lives in the data files.
     /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public class IndexEntry
     {
         /// <summary>

@@ -80,7 +80,7 @@ namespace Replay.Core.Implementation.Backup.Reader
                 for (long first = 0; first < index.EntriesCount; first += perBatch)
                 {
                     _cancellationToken.ThrowIfCancellationRequested();
-                    var entries = index.ReadEntries(first, (int)Math.Min(perBatch, index.EntriesCount - first)).ToList();
+                    var entries = index.ReadEntries(first * IndexFileReader.RecordSize, (int)Math.Min(perBatch, index.EntriesCount - first)).ToList();
                     for (var i = 0; i < entries.Count; i++)
                     {
                         var meta = data.ReadRecordMetadata(entries[i].FileLocation);

@@ -1,6 +1,7 @@
 namespace Replay.Core.Implementation.Backup.Reader
 {
     using System;
+using System.Runtime.InteropServices;
     using System.Collections.Generic;
     using System.IO;
     using Replay.Core.Contracts.Backup;
@@ -36,6 +37,11 @@ namespace Replay.Core.Implementation.Backup.Reader
         public ulong Size { get; private set; }
 
         public uint EntrySize { get; private set; }
+
+        /// <summary>
+        /// The size of one <see cref="IndexEntryMetadata"/> record, the unit of the read positions of <see cref="ReadEntries"/>.
+        /// </summary>
+        public static readonly long RecordSize = Marshal.SizeOf(typeof(IndexEntryMetadata));
 
         /// <summary>
         /// The next entry after the last one read, or null after the last entry.
@@ -90,10 +96,16 @@ namespace Replay.Core.Implementation.Backup.Reader
             return entry;
         }
 
+        /// <summary>
+        /// The entries from the read position on: a position counts the entries before it in
+        /// whole <see cref="IndexEntryMetadata"/> records (<see cref="RecordSize"/> bytes each),
+        /// as the index map builder advances it, whatever the entry size of the file.
+        /// </summary>
         public IEnumerable<IndexEntryMetadata> ReadEntries(long offset, int entriesCount)
         {
+            var first = offset / RecordSize;
             var result = new List<IndexEntryMetadata>();
-            for (var i = offset; i < offset + entriesCount && i < EntriesCount; i++)
+            for (var i = first; i < first + entriesCount && i < EntriesCount; i++)
             {
                 result.Add(ReadEntry(i));
             }
