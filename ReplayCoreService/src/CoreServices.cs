@@ -100,8 +100,6 @@ namespace Replay.Core.Service
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.Scheduling.ScheduledPersistCoreStateService));
             // P1: the saved Core states in the Core's database (written by the scheduled job, read by the summary reports).
             host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.CoreStateStorageService));
-            // P1: the schedule that saves the Core state (a default entry on a fresh configuration).
-            host.AddService(typeof(Replay.Core.Implementation.PersistCoreState.Scheduling.ScheduledPersistCoreStateService));
 
             // P3: repositories (repository service events shared by their raiser and listeners, repository state checks,
             // temporary local accounts for Replay Engine mounts).
@@ -121,9 +119,11 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Replay.Core.Contracts.Repositories.IRepositoryStateChecker), typeof(Replay.Core.Implementation.Repositories.RepositoryStateChecker));
             container.RegisterType(typeof(Replay.Core.Contracts.EphemeralAccounts.IEphemeralAccountsService), typeof(Replay.Core.Implementation.ReplayEngine.EphemeralAccountsService));
             container.RegisterType(typeof(Replay.Core.Implementation.ReplayEngine.IReplayEngineSocketServer), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketServer));
-            // P3: the Replay Engine's connection handlers (volume images served to mounting drivers). ReplayEngineService
-            // becomes host.AddService once ISspiFactory (Windows authentication of the connections) and IBackgroundJobsProvider are registered.
+            // P3: the Replay Engine (volume images served to mounting drivers): its connection handlers, the Windows
+            // authentication of its clients (a stand-in that refuses every client: no SSPI on Mono) and the service itself.
             container.RegisterType(typeof(Replay.Common.Contracts.Sockets.ISocketConnectionHandlerFactory), typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineSocketConnectionHandlerFactory));
+            container.RegisterType(typeof(Replay.Core.Contracts.Sspi.ISspiFactory), typeof(Replay.Core.NativeWrapper.Sspi.SspiFactory));
+            host.AddService(typeof(Replay.Core.Implementation.ReplayEngine.ReplayEngineService));
             // P3: the dedupe volume engine (one per process, it keeps the mounted volumes), its performance-logging settings,
             // repository file system caches, version delete helpers and staging areas.
             container.RegisterSingleton(typeof(Replay.Core.Implementation.DedupeVolumeManager.DedupeVolumeManager));
@@ -148,6 +148,9 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Repositories.IFileVersionMergerFactory), typeof(Implementation.Repositories.FileVersionMergerFactory));
             container.RegisterType(typeof(Implementation.Repositories.IDvmRepositoryFactory), typeof(Implementation.Repositories.DvmRepositoryFactory));
             host.AddService(typeof(Implementation.Repositories.LimitedDvmRepositoryService));
+            // P3: the pool of Phantom storage servers as the restart/stop-activity jobs of a server read it (the same instance as
+            // its IO3EServerStorage).
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.ServerManagement.IO3EServerProvider), typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerStorage));
             // P5: the volume images of recovery points, and the local mounts of them.
             container.RegisterType(typeof(Contracts.RecoveryPoints.IVolumeImageFactory), typeof(Implementation.RecoveryPoints.VolumeImageFactory));
             container.RegisterType(typeof(Implementation.Mounts.ILocalMountFactory), typeof(Implementation.Mounts.LocalMountFactory));
@@ -158,6 +161,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IIncompleteBuilderHolderService), typeof(Implementation.O3E.Phantom.VolumeSnapshot.IncompleteBuilderHolderService));
             container.RegisterType(typeof(Common.Implementation.HashAlgorithms.IHashAlgorithmsFactory), typeof(Common.Implementation.HashAlgorithms.HashAlgorithmsFactory));
             container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3EMasterConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3EMasterConnectionFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ESlaveConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ESlaveConnectionFactory));
             // P4: storage servers (their pool, the server objects, their status observers, the back-end service managers,
             // the Windows privilege checks of deployment).
             container.RegisterType(typeof(Core.Contracts.O3E.Phantom.ServerManagement.IO3EServerStorage), typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerStorage));
@@ -188,6 +192,21 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.O3E.Phantom.ServerManagement.O3EServerService));
             // P4: tiering: the workers that relocate outdated recovery points to an O3E repository.
             container.RegisterType(typeof(Core.Contracts.O3E.Relocating.IVolumeRelocationWorkerFactory), typeof(Implementation.O3E.Relocating.VolumeRelocationWorkerFactory));
+            // P4: the Phantom records producer and snapshot integrity checks, and the workers that migrate an agent's recovery
+            // points from DVM to an O3E repository.
+            container.RegisterType(typeof(Implementation.O3E.Phantom.IO3ERecordsProducerFactory), typeof(Implementation.O3E.Phantom.O3ERecordsProducerFactory));
+            container.RegisterType(typeof(Implementation.O3E.Phantom.IVolumeSnapshotIntegrityCheckerFactory), typeof(Implementation.O3E.Phantom.VolumeSnapshotIntegrityCheckerFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.Migration.IAgentMigrationWorkerFactory), typeof(Implementation.O3E.Phantom.Migration.AgentMigrationWorkerFactory));
+            // P4: the Phantom O3E repositories: their snapshot registries and builders, the repository objects, the service
+            // that keeps them, and the sessions that deploy the storage server on a Windows or Linux host; and the service of
+            // the plain O3E repositories (the edition's limits kept in force by LimitedO3ERepositoryService).
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IO3EVolumeSnapshotRegistryFactory), typeof(Implementation.O3E.Phantom.O3EVolumeSnapshotRegistryFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.VolumeSnapshot.IO3EVolumeSnapshotBuilderFactory), typeof(Implementation.O3E.Phantom.VolumeSnapshot.O3EVolumeSnapshotBuilderFactory));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.IO3ERepositoryFactory), typeof(Implementation.O3E.Phantom.O3ERepositoryFactory));
+            host.AddService(typeof(Implementation.O3E.Phantom.O3ERepositoryService));
+            container.RegisterType(typeof(Core.Contracts.O3E.Phantom.O3EServiceDeployment.IO3EServiceDeploySessionsManager), typeof(Implementation.O3E.Phantom.O3EServiceDeployment.O3EServiceDeploySessionsManager));
+            container.RegisterType(typeof(Core.Contracts.O3E.MetadataCaching.IO3EMetadataCachingServiceFactory), typeof(Implementation.O3E.MetadataCaching.O3EMetadataCachingServiceFactory));
+            host.AddService(typeof(Implementation.Repositories.LimitedO3ERepositoryService));
 
             // P5: recovery points (retention timeline, mountability checks)
             container.RegisterType(typeof(Contracts.Rollup.IRecoveryPointsTimelineHelper), typeof(Implementation.Rollup.RecoveryPointsTimelineHelper));
@@ -230,8 +249,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Mounts.LocalMountService));
             host.AddService(typeof(Implementation.RecoveryPoints.RecoveryPointsService));
             host.AddService(typeof(Implementation.Rollup.LimitedRollupService));
-            // P5: RemoteMountService (mounts of this Core's recovery points by other machines) becomes host.AddService once
-            // IReplayEngineService (P3) and IBackupRepositoryService (P6) are registered.
+            // P5: the mounts of this Core's recovery points by other machines (tracked through the Replay Engine's connections).
+            host.AddService(typeof(Implementation.Mounts.RemoteMountService));
             // P5: the virtual disk driver's client (a stand-in: the Windows driver can't be had here, so nothing mounts through it).
             container.RegisterType(typeof(Common.Contracts.VirtualDiskDriver.IVirtualDiskDriverService), typeof(Common.Implementation.VirtualDiskDriver.VirtualDiskDriverService));
             // P9: vSphere (ESXi/vCenter connections, the virtual disk library)
@@ -381,6 +400,12 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Cloud.Deployment.Azure.IWindowsAzureVirtualMachineDeploymentRequestValidatorFactory), typeof(Implementation.Cloud.Deployment.Azure.WindowsAzureVirtualMachineDeploymentRequestValidatorFactory));
             container.RegisterType(typeof(Implementation.Cloud.Deployment.ICloudVirtualMachineDeploymentValidatorStorage), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentValidatorStorage));
             container.RegisterType(typeof(Implementation.Cloud.ICloudVirtualMachineDeploymentValidationHelper), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentValidationHelper));
+            // P7: deployments of machines exported to Azure (queue a deployment, the exported disks, cloud services, sizes,
+            // networks of a subscription), and the storage accounts of Azure classic subscriptions as cloud accounts.
+            container.RegisterType(typeof(Common.Implementation.Cloud.WindowsAzure.ICloudVirtualMachineDisksManagerFactory), typeof(Common.Implementation.Cloud.WindowsAzure.CloudVirtualMachineDisksManagerFactory));
+            container.RegisterType(typeof(Contracts.Cloud.Deployment.ICloudVirtualMachineDeploymentService), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentService));
+            container.RegisterType(typeof(Implementation.Cloud.Deployment.ICloudVirtualMachineDeploymentEngineFactory), typeof(Implementation.Cloud.Deployment.CloudVirtualMachineDeploymentEngineFactory));
+            host.AddService(typeof(Implementation.Cloud.AzureCloudService));
             host.AddService(typeof(Implementation.Replication.Cloud.CloudReplicationService));
             // P7: seed drives, the synchronizers of paired Cores, and replication itself (within the edition's limits).
             host.AddService(typeof(Implementation.Replication.SeedDrive.SeedDriveService));
@@ -520,6 +545,16 @@ namespace Replay.Core.Service
             // P8: the machine an export to Azure left in its container (found again, removed).
             container.RegisterType(typeof(Common.Contracts.Virtualization.Azure.IWindowsAzureVirtualMachineFactory), typeof(Common.Implementation.Cloud.WindowsAzure.WindowsAzureVirtualMachineFactory));
             container.RegisterType(typeof(Implementation.Export.IAzureExportVirtualMachineResultsHelper), typeof(Implementation.Export.AzureExportVirtualMachineResultsHelper));
+            // P8: the exporter of recovery points to a virtual machine (the export job takes it): which blocks an export copies, and
+            // what stands in here for the target's virtual machine builders, the offline post-processing of the exported Windows
+            // (registry, drivers, agent settings) and the Windows disk quota control (see their files).
+            container.RegisterType(typeof(Contracts.Export.IVolumeBlockExportSelectorFactory), typeof(Implementation.Export.VolumeBlockExportSelectorFactory));
+            container.RegisterType(typeof(Common.Contracts.Virtualization.IVirtualMachineBuilderFactory), typeof(Common.Implementation.Virtualization.VirtualMachineBuilderFactory));
+            container.RegisterType(typeof(Common.Contracts.Virtualization.IP2VPostprocessor), typeof(Common.Implementation.Virtualization.P2VPostprocessor));
+            container.RegisterType(typeof(Common.Contracts.CoreCallback.ICoreCallbackConfigurationWriter), typeof(Common.Implementation.CoreCallback.CoreCallbackConfigurationWriter));
+            container.RegisterType(typeof(Common.Contracts.PowerShellExecution.IPowerShellConfigurationWriter), typeof(Common.Implementation.PowerShellExecution.PowerShellConfigurationWriter));
+            container.RegisterType(typeof(Common.Contracts.Utilities.DiskQuota.IDiskQuotaControlFactory), typeof(Common.Implementation.Utilities.DiskQuota.DiskQuotaControlFactory));
+            container.RegisterType(typeof(Implementation.Export.IVirtualMachineExporterFactory), typeof(Implementation.Export.VirtualMachineExporterFactory));
             // P8: the export queue (one-time exports, Azure deploys) and the virtual standby scheduler that fills it.
             host.AddService(typeof(Implementation.Export.ExportQueueService));
             host.AddService(typeof(Implementation.Export.LimitedExportSchedulerService));
@@ -550,6 +585,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Contracts.Limitation.ILimitedValuesHelper), typeof(Implementation.Limitation.LimitedValuesHelper));
             // P11: the folders of a boot CD build, by Windows PE type.
             container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderFactory), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderFactory));
+            // P11: the driver packages to inject into a boot CD: unpacking (zip), their .inf files read and checked for the platform,
+            // and the driver files of each checked .inf kept for the injection (one instance).
+            container.RegisterType(typeof(Implementation.BootCdBuilder.Jobs.JobManagement.IWorkingPathsProviderBase), typeof(Implementation.BootCdBuilder.Jobs.JobManagement.WorkingPathsProviderBase));
+            container.RegisterType(typeof(Common.Contracts.Utilities.Zip.IZipUnpacker), typeof(Common.Implementation.Utilities.Zip.ZipUnpacker));
+            container.RegisterType(typeof(Implementation.BootCdBuilder.DriverPackageHandling.DriverPackageUnpacking.IInfFileProvider), typeof(Implementation.BootCdBuilder.DriverPackageHandling.DriverPackageUnpacking.InfFileProvider));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.InfAnalysis.IRawInfFileFactory), typeof(Common.Implementation.DriverPackageValidation.InfAnalysis.RawInfFileFactory));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.IDriverPackageDescriptionBuilderFactory), typeof(Common.Implementation.DriverPackageValidation.DriverPackageDescriptionBuilderFactory));
+            container.RegisterType(typeof(Common.Implementation.DriverPackageValidation.IDriverPackageValidator), typeof(Common.Implementation.DriverPackageValidation.DriverPackageValidator));
+            container.RegisterSingleton(typeof(Implementation.BootCdBuilder.Service.InfFilesContentCacheService));
+            container.RegisterType(typeof(Implementation.BootCdBuilder.Service.IDriverPackageService), typeof(Implementation.BootCdBuilder.Service.DriverPackageService));
             // P11: the boot CD images built (the ISO database kept in the configuration).
             container.RegisterType(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IIsoDatabaseSerializer), typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseSerializer));
             container.RegisterSingleton(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseManager));
@@ -566,6 +611,33 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceIdentifierProviderFactory), typeof(Implementation.Appliance.Virtual.VirtualApplianceIdentifierProviderFactory));
             // P11: the recovery (RASR/BMR) content of an appliance: its recovery partition, the files to copy, what is missing.
             container.RegisterType(typeof(Implementation.Appliance.IRasrContentHelper), typeof(Implementation.Appliance.VirtualDiskContent.RasrContentHelper));
+            // P11: the Windows boot configuration (BCD) stores that the recovery (RASR) content is made bootable with (a stand-in
+            // keeps the stores in memory: the Windows BCD provider can't be had here).
+            container.RegisterType(typeof(Common.Contracts.WmiApi.BootConfiguration.IBootConfigurationService), typeof(Common.Implementation.WmiApi.BootConfiguration.BootConfigurationService));
+            // P11: the collection of the server logs into an archive (the Core's log folder) for the diagnostics' collect job.
+            container.RegisterType(typeof(Common.Contracts.Appliance.IApplianceLogsCollector), typeof(Common.Implementation.Appliance.ApplianceLogsCollector));
+            // P11: the physical appliance: its provisioned volumes kept in the configuration, its RAID controllers' storage objects (a
+            // stand-in finds none: the server maker's storage management software can't be had here). The virtual appliance: the
+            // connection to the Hyper-V host's agent (a stand-in that refuses) and the appliance instance of its hypervisor.
+            container.RegisterType(typeof(Common.Contracts.Appliance.Physical.Provisioning.IPhysicalApplianceProvisioningConfigurationService), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningConfigurationService));
+            container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageObjects.IStorageObjectsProviderFactory), typeof(Common.Implementation.Appliance.Physical.StorageObjects.StorageObjectsProviderFactory));
+            container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.IRemoteHyperVAgentFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.RemoteHyperVAgentFactory));
+            container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceInstanceProvider), typeof(Implementation.Appliance.Virtual.VirtualApplianceInstanceProvider));
+            // P11: on an appliance (its model is in the application settings), the volume configuration of its kind and the actions
+            // that give a new disk or the recovery USB key its content (Windows Backup, RASR, repository, virtual standby).
+            if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsPhysicalAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningVolumeConfigurationManager));
+            }
+            else if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsVirtualAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Virtual.VirtualApplianceProvisioningVolumeConfigurationManager));
+            }
+
+            if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsAppliance)
+            {
+                container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IVirtualDiskContentActionFactory), typeof(Implementation.Appliance.VirtualDiskContent.VirtualDiskContentActionFactory));
+            }
             // P11: the disks, partitions and volumes of this machine (the Windows storage management API), and the recovery USB key
             // (prerequisites, the key-writing job's state).
             container.RegisterType(typeof(Common.Contracts.Storage.IMsftStorageObjectsProviderFactory), typeof(Common.Implementation.Storage.MsftStorageObjectsProviderFactory));
@@ -574,6 +646,10 @@ namespace Replay.Core.Service
             // P11: name resolution of the network's machines; what the appliance's first-time setup does once protection runs.
             container.RegisterType(typeof(Common.Contracts.NetworkScanner.INetworkScannerService), typeof(Common.Implementation.NetworkScanner.NetworkScannerService));
             container.RegisterType(typeof(Implementation.Appliance.Ftbu.IFtbuPostProtectionService), typeof(Implementation.Appliance.Ftbu.FtbuPostProtectionService));
+            // P11: whether the machines found on the network are still kept for the first-time setup (one instance). The first-time
+            // setup service itself (FtbuApplianceService) waits on IApplianceVirtualDiskService and IProvisioningPlanner, which only an
+            // appliance (physical: the RAID controller's storage objects; virtual: no planner in the first commit) has.
+            container.RegisterSingleton(typeof(Common.Implementation.NetworkScanner.NetworkScannerCacheService));
             // P11: the files of a directory (the volume markers the virtual appliance looks for).
             container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
@@ -591,9 +667,16 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Exchange.MountabilityChecks.IExchangeMountCheckerFactory), typeof(Implementation.Exchange.MountabilityChecks.ExchangeMountCheckerFactory));
             container.RegisterType(typeof(Implementation.Exchange.IExchangeServerCommandExecutor), typeof(Implementation.Exchange.ExchangeServerCommandExecutor));
             container.RegisterType(typeof(Contracts.MailboxRestore.IDatabaseMountService), typeof(Implementation.MailboxRestore.DatabaseMountService));
+            // P10: the Exchange checksum check of a database: its page reader, the page checksum checkers and the checker of a database.
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IEdbReaderFactory), typeof(Implementation.Exchange.ChecksumChecks.EdbReaderFactory));
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IEdbChecksumCheckerFactory), typeof(Implementation.Exchange.ChecksumChecks.EdbChecksumCheckerFactory));
+            container.RegisterType(typeof(Implementation.Exchange.ChecksumChecks.IExchangeDatabaseCheckerFactory), typeof(Implementation.Exchange.ChecksumChecks.ExchangeDatabaseCheckerFactory));
             // P10: SQL attachability: the checkers of a recovery point and the executors on the Core's SQL instances or on the agent.
             container.RegisterType(typeof(Implementation.Sql.IRecoveryPointAttachabilityCheckerFactory), typeof(Implementation.Sql.RecoveryPointAttachabilityCheckerFactory));
             container.RegisterType(typeof(Implementation.Sql.IAttachabilityExecutorFactory), typeof(Implementation.Sql.AttachabilityExecutorFactory));
+            // P10: the file system as the attachability executors use it (the database files on the mounted volumes).
+            container.RegisterType(typeof(Common.Implementation.Utilities.IOWrappers.IFileWrapper), typeof(Common.Implementation.Utilities.IOWrappers.FileWrapper));
+            container.RegisterType(typeof(Common.Implementation.Utilities.IOWrappers.IDirectoryWrapper), typeof(Common.Implementation.Utilities.IOWrappers.DirectoryWrapper));
             // P10: the connections to SQL Server instances (the Core's own and the agents') and the attach/detach checks on them.
             container.RegisterType(typeof(Common.Contracts.Sql.ISqlInteractionHelperFactory), typeof(Common.Implementation.Sql.SqlInteractionHelperFactory));
             container.RegisterType(typeof(Common.Contracts.Sql.ISqlInstancesInteractor), typeof(Common.Implementation.Sql.SqlInstancesInteractor));
@@ -615,8 +698,8 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Oracle.OracleService));
             // P10: the log truncation of the applications protected on the agents.
             host.AddService(typeof(Implementation.LogTruncation.LogTruncationService));
-            // P10: to become host.AddService once its parameters are registered: Implementation.MailboxRestore.MailboxRestoreService
-            // (IDatabaseMountService -> CheckJobHelperFactory -> Mounts.LocalMountFactory needs IReplayEngineService, P3, which waits on ISspiFactory).
+            // P10: the mailbox restore (open Exchange databases of recovery points or paths, browse, search, restore items).
+            host.AddService(typeof(Implementation.MailboxRestore.MailboxRestoreService));
         }
     }
 }
