@@ -64,7 +64,7 @@ namespace Replay.Core.Tests.P6
             next.Initialize();
             var repository = next.Repositories.Values.Single();
             Assert.Equal("Archive", repository.Name);
-            Assert.Single(_jobs.Calls.Where(x => x == "PushJobToStart"));
+            Assert.Single(_jobs.Calls, x => x == "PushJobToStart");
             var request = Assert.IsType<MaintainRepositoryJobRequest>(_lastPushed);
             Assert.Equal(repository.Id, request.RepositoryId);
         }
