@@ -120,6 +120,19 @@ namespace Replay.Core.Tests.P10
         }
 
         [Fact]
+        public void ACanceledCheckEndsCanceledWithoutReportingCorruption()
+        {
+            WriteDatabase(10, 3);
+            var job = CreateJob();
+            job.DetermineAmountOfWorkToDo();
+
+            job.Cancel();
+            var error = Assert.Throws<AggregateException>(() => Run(job));
+
+            Assert.IsAssignableFrom<OperationCanceledException>(error.InnerException);
+        }
+
+        [Fact]
         public void AMissingDatabaseFileFailsSizingTheWork()
         {
             Assert.Throws<FileNotFoundException>(() => CreateJob().DetermineAmountOfWorkToDo());
