@@ -626,6 +626,11 @@ namespace Replay.Core.Service
             // connection to the Hyper-V host's agent (a stand-in that refuses) and the appliance instance of its hypervisor.
             container.RegisterType(typeof(Common.Contracts.Appliance.Physical.Provisioning.IPhysicalApplianceProvisioningConfigurationService), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningConfigurationService));
             container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageObjects.IStorageObjectsProviderFactory), typeof(Common.Implementation.Appliance.Physical.StorageObjects.StorageObjectsProviderFactory));
+            container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageMetadata.IPhysicalApplianceMetadataService), typeof(Common.Implementation.Appliance.Physical.PhysicalApplianceMetadataService));
+            // P11: the appliance's trial licence, by its model (only an appliance has one), for the licence service to ask the licence
+            // portal to take. ApplianceLicenseService becomes host.AddService once the program's configuration has a client endpoint
+            // for the phone-home contract (its constructor opens PhoneHomeClient(), which fails without one).
+            container.RegisterType(typeof(Implementation.Appliance.License.IApplianceTrialLicenseProviderFactory), typeof(Implementation.Appliance.Physical.License.PhysicalApplianceTrialLicenseProviderFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.IRemoteHyperVAgentFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.RemoteHyperVAgentFactory));
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceInstanceProvider), typeof(Implementation.Appliance.Virtual.VirtualApplianceInstanceProvider));
             // P11: on an appliance (its model is in the application settings), the volume configuration of its kind and the actions
