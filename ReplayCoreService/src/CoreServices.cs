@@ -638,6 +638,18 @@ namespace Replay.Core.Service
             if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsPhysicalAppliance)
             {
                 container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningVolumeConfigurationManager));
+                // P11: the physical appliance: its RAID virtual disks, the disk groups of its model and its hardware management
+                // client (stand-ins: no controller, no models' metadata, no management software here), its disks and volumes, the
+                // provisioning plan of its first-time setup, and the service that creates and expands repositories on it and
+                // reports RAID events. FtbuApplianceService waits on IWebServer, PhysicalApplianceHealthStatusProvider on
+                // IWindowsBackupTaskSchedulerService (nothing implements either yet).
+                container.RegisterType(typeof(Common.Contracts.Appliance.Physical.IRaidVirtualDiskService), typeof(Common.Implementation.Appliance.Physical.RaidVirtualDiskService));
+                container.RegisterType(typeof(Common.Contracts.Appliance.Physical.ModelsMetadata.IPhysicalApplianceModelMetadataService), typeof(Common.Implementation.Appliance.Physical.PhysicalApplianceModelMetadataService));
+                container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageObjects.IOpenManageCommunicationClient), typeof(Common.Implementation.Appliance.Physical.StorageObjects.OpenManageCommunicationClient));
+                container.RegisterType(typeof(Implementation.Appliance.IApplianceVirtualDiskService), typeof(Implementation.Appliance.Physical.PhysicalApplianceVirtualDiskService));
+                container.RegisterType(typeof(Implementation.Appliance.Ftbu.IProvisioningPlanner), typeof(Implementation.Appliance.Physical.Ftbu.PhysicalApplianceProvisioningPlanner));
+                container.RegisterType(typeof(Contracts.Appliance.Physical.IPhysicalApplianceStorageVolumesProvider), typeof(Implementation.Appliance.Physical.PhysicalApplianceStorageVolumesProvider));
+                host.AddService(typeof(Implementation.Appliance.Physical.PhysicalApplianceService));
             }
             else if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsVirtualAppliance)
             {
