@@ -678,6 +678,8 @@ namespace Replay.Core.Service
             // setup service itself (FtbuApplianceService) waits on IApplianceVirtualDiskService and IProvisioningPlanner, which only an
             // appliance (physical: the RAID controller's storage objects; virtual: no planner in the first commit) has.
             container.RegisterSingleton(typeof(Common.Implementation.NetworkScanner.NetworkScannerCacheService));
+            // P11: the Windows settings the first-time setup job changes (a stand-in reads the host name and refuses every change).
+            container.RegisterType(typeof(Common.Contracts.OperatingSystem.IOperatingSystemService), typeof(Common.Implementation.OperatingSystem.OperatingSystemService));
             // P11: the files of a directory (the volume markers the virtual appliance looks for).
             container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
