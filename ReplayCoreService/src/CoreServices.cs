@@ -623,6 +623,11 @@ namespace Replay.Core.Service
             // connection to the Hyper-V host's agent (a stand-in that refuses) and the appliance instance of its hypervisor.
             container.RegisterType(typeof(Common.Contracts.Appliance.Physical.Provisioning.IPhysicalApplianceProvisioningConfigurationService), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningConfigurationService));
             container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageObjects.IStorageObjectsProviderFactory), typeof(Common.Implementation.Appliance.Physical.StorageObjects.StorageObjectsProviderFactory));
+            container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageMetadata.IPhysicalApplianceMetadataService), typeof(Common.Implementation.Appliance.Physical.PhysicalApplianceMetadataService));
+            // P11: the appliance's trial licence, by its model (only an appliance has one), for the licence service to ask the licence
+            // portal to take. ApplianceLicenseService becomes host.AddService once the program's configuration has a client endpoint
+            // for the phone-home contract (its constructor opens PhoneHomeClient(), which fails without one).
+            container.RegisterType(typeof(Implementation.Appliance.License.IApplianceTrialLicenseProviderFactory), typeof(Implementation.Appliance.Physical.License.PhysicalApplianceTrialLicenseProviderFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.IRemoteHyperVAgentFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.RemoteHyperVAgentFactory));
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceInstanceProvider), typeof(Implementation.Appliance.Virtual.VirtualApplianceInstanceProvider));
             // P11: on an appliance (its model is in the application settings), the volume configuration of its kind and the actions
@@ -630,6 +635,24 @@ namespace Replay.Core.Service
             if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsPhysicalAppliance)
             {
                 container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Physical.PhysicalApplianceProvisioningVolumeConfigurationManager));
+                // P11: the physical appliance: its RAID virtual disks, the disk groups of its model and its hardware management
+                // client (stand-ins: no controller, no models' metadata, no management software here), its disks and volumes, the
+                // provisioning plan of its first-time setup, and the service that creates and expands repositories on it and
+                // reports RAID events. FtbuApplianceService waits on IWebServer (P0: nothing
+                // implements it yet).
+                container.RegisterType(typeof(Common.Contracts.Appliance.Physical.IRaidVirtualDiskService), typeof(Common.Implementation.Appliance.Physical.RaidVirtualDiskService));
+                container.RegisterType(typeof(Common.Contracts.Appliance.Physical.ModelsMetadata.IPhysicalApplianceModelMetadataService), typeof(Common.Implementation.Appliance.Physical.PhysicalApplianceModelMetadataService));
+                container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageObjects.IOpenManageCommunicationClient), typeof(Common.Implementation.Appliance.Physical.StorageObjects.OpenManageCommunicationClient));
+                container.RegisterType(typeof(Implementation.Appliance.IApplianceVirtualDiskService), typeof(Implementation.Appliance.Physical.PhysicalApplianceVirtualDiskService));
+                container.RegisterType(typeof(Implementation.Appliance.Ftbu.IProvisioningPlanner), typeof(Implementation.Appliance.Physical.Ftbu.PhysicalApplianceProvisioningPlanner));
+                container.RegisterType(typeof(Contracts.Appliance.Physical.IPhysicalApplianceStorageVolumesProvider), typeof(Implementation.Appliance.Physical.PhysicalApplianceStorageVolumesProvider));
+                host.AddService(typeof(Implementation.Appliance.Physical.PhysicalApplianceService));
+                // P11: the physical appliance's health (hardware, disks, provisioning, recovery key, Windows Backup: a stand-in says
+                // Windows Server Backup is not installed), checked on a timer, and the appliance's events.
+                container.RegisterType(typeof(Common.Contracts.OperatingSystem.WindowsBackupScheduling.IWindowsBackupTaskSchedulerService), typeof(Common.Implementation.OperatingSystem.WindowsBackupScheduling.WindowsBackupTaskSchedulerService));
+                container.RegisterType(typeof(Contracts.Appliance.Health.IApplianceHealthStatusProvider), typeof(Implementation.Appliance.Physical.PhysicalApplianceHealthStatusProvider));
+                host.AddService(typeof(Implementation.Appliance.ApplianceDiagnosticsService));
+                container.RegisterType(typeof(Contracts.Appliance.Events.IApplianceEventGenerator), typeof(Implementation.Events.Appliance.ApplianceEventGenerator));
             }
             else if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsVirtualAppliance)
             {
@@ -652,6 +675,8 @@ namespace Replay.Core.Service
             // setup service itself (FtbuApplianceService) waits on IApplianceVirtualDiskService and IProvisioningPlanner, which only an
             // appliance (physical: the RAID controller's storage objects; virtual: no planner in the first commit) has.
             container.RegisterSingleton(typeof(Common.Implementation.NetworkScanner.NetworkScannerCacheService));
+            // P11: the Windows settings the first-time setup job changes (a stand-in reads the host name and refuses every change).
+            container.RegisterType(typeof(Common.Contracts.OperatingSystem.IOperatingSystemService), typeof(Common.Implementation.OperatingSystem.OperatingSystemService));
             // P11: the files of a directory (the volume markers the virtual appliance looks for).
             container.RegisterType(typeof(Common.Implementation.Utilities.IDirectoryResolver), typeof(Common.Implementation.Utilities.DirectoryResolver));
             // P11: the requests that create each kind of appliance volume (Windows Backup, RASR, repository, virtual standby).
