@@ -373,8 +373,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IRemoteVolumeImagesReplicatorFactory), typeof(Implementation.Replication.VolumeImage.RemoteVolumeImagesReplicatorFactory));
             container.RegisterType(typeof(Implementation.Replication.VolumeImage.IReplicatedRecordReaderWriterFactory), typeof(Implementation.Replication.VolumeImage.ReplicatedRecordReaderWriterFactory));
             // P7: the incoming replication sessions of volume images (one registry, sessions time out when idle), the connections of
-            // direct (O3E to O3E) sessions to this Core's O3E servers.
-            container.RegisterType(typeof(Implementation.O3E.Phantom.DirectReplication.IO3ESlaveConnectionFactory), typeof(Implementation.O3E.Phantom.DirectReplication.O3ESlaveConnectionFactory));
+            // direct (O3E to O3E) sessions to this Core's O3E servers (their factory is P4's, above).
             container.RegisterSingleton(typeof(Implementation.Replication.VolumeImage.VolumeImageReplicationSessionManager));
             // P7: outgoing replication of volume images: the senders (DVM, O3E records, or direct O3E to O3E through the O3E proxy
             // with its firewall ports and the remote O3E connection), the O3E diagnostics messages.
