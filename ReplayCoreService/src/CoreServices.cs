@@ -637,8 +637,7 @@ namespace Replay.Core.Service
                 // P11: the physical appliance: its RAID virtual disks, the disk groups of its model and its hardware management
                 // client (stand-ins: no controller, no models' metadata, no management software here), its disks and volumes, the
                 // provisioning plan of its first-time setup, and the service that creates and expands repositories on it and
-                // reports RAID events. FtbuApplianceService waits on IWebServer (P0: nothing
-                // implements it yet).
+                // reports RAID events; and the first-time setup of the appliance (its endpoint on the host's web server).
                 container.RegisterType(typeof(Common.Contracts.Appliance.Physical.IRaidVirtualDiskService), typeof(Common.Implementation.Appliance.Physical.RaidVirtualDiskService));
                 container.RegisterType(typeof(Common.Contracts.Appliance.Physical.ModelsMetadata.IPhysicalApplianceModelMetadataService), typeof(Common.Implementation.Appliance.Physical.PhysicalApplianceModelMetadataService));
                 container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageObjects.IOpenManageCommunicationClient), typeof(Common.Implementation.Appliance.Physical.StorageObjects.OpenManageCommunicationClient));
@@ -646,6 +645,7 @@ namespace Replay.Core.Service
                 container.RegisterType(typeof(Implementation.Appliance.Ftbu.IProvisioningPlanner), typeof(Implementation.Appliance.Physical.Ftbu.PhysicalApplianceProvisioningPlanner));
                 container.RegisterType(typeof(Contracts.Appliance.Physical.IPhysicalApplianceStorageVolumesProvider), typeof(Implementation.Appliance.Physical.PhysicalApplianceStorageVolumesProvider));
                 host.AddService(typeof(Implementation.Appliance.Physical.PhysicalApplianceService));
+                host.AddService(typeof(Implementation.Appliance.FtbuApplianceService));
                 // P11: the physical appliance's health (hardware, disks, provisioning, recovery key, Windows Backup: a stand-in says
                 // Windows Server Backup is not installed), checked on a timer, and the appliance's events.
                 container.RegisterType(typeof(Common.Contracts.OperatingSystem.WindowsBackupScheduling.IWindowsBackupTaskSchedulerService), typeof(Common.Implementation.OperatingSystem.WindowsBackupScheduling.WindowsBackupTaskSchedulerService));

@@ -6,7 +6,7 @@ namespace Replay.ServiceHost.Contracts.Hosting
     public interface IWebServer
     {
         /// <summary>
-        /// The addresses it listens at; setting it applies the new endpoints.
+        /// The base address it serves at and the further endpoints that services add to it.
         /// </summary>
         WebServerConfiguration Configuration { get; set; }
 

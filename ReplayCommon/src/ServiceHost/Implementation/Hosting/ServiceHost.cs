@@ -18,7 +18,7 @@ namespace Replay.ServiceHost.Implementation.Hosting
     /// Starts the registered services in the order their dependencies give, serves their service
     /// contracts over HTTP below the base address, and stops them in the reverse order.
     /// </summary>
-    public sealed class ServiceHost : IServiceHost, IServicesContainer, IDisposable
+    public sealed class ServiceHost : IServiceHost, IServicesContainer, IWebServer, IDisposable
     {
         private const string ContractsPath = "api/core/";
 
@@ -30,6 +30,7 @@ namespace Replay.ServiceHost.Implementation.Hosting
         private readonly List<WebServiceHost> _hosts = new List<WebServiceHost>();
         private readonly ConcurrentDictionary<string, Exception> _failed = new ConcurrentDictionary<string, Exception>();
         private readonly CancellationTokenSource _shutdown = new CancellationTokenSource();
+        private WebServerConfiguration _webServerConfiguration;
 
         public ServiceHost(ServiceHostConfiguration configuration, IContainer container)
         {
@@ -38,6 +39,8 @@ namespace Replay.ServiceHost.Implementation.Hosting
             _container = container;
             container.RegisterInstance(typeof(IServiceHost), this);
             container.RegisterInstance(typeof(IServicesContainer), this);
+            container.RegisterInstance(typeof(IWebServer), this);
+            _webServerConfiguration = new WebServerConfiguration { ServiceBaseAddress = ServiceBaseUri };
         }
 
         public ServiceHostConfiguration Configuration { get; private set; }
@@ -50,6 +53,15 @@ namespace Replay.ServiceHost.Implementation.Hosting
         }
 
         public event EventHandler ShuttingDown;
+
+        /// <summary>
+        /// The web server's endpoints as the services set them (the contracts are served below <see cref="ServiceBaseUri"/>).
+        /// </summary>
+        WebServerConfiguration IWebServer.Configuration
+        {
+            get { return _webServerConfiguration; }
+            set { _webServerConfiguration = value; }
+        }
 
         public IDictionary<string, Exception> ServicesFailedToInitialize
         {
@@ -88,6 +100,19 @@ namespace Replay.ServiceHost.Implementation.Hosting
                 StartService(serviceType);
             }
 
+            StartListening();
+        }
+
+        /// <summary>
+        /// Serves the status and the contracts of the started services, unless they are served already.
+        /// </summary>
+        public void StartListening()
+        {
+            if (_hosts.Count > 0)
+            {
+                return;
+            }
+
             OpenHost(typeof(ServiceHostStatus), new ServiceHostStatus(this), string.Empty);
             foreach (var serviceType in _services.Where(x => !_failed.ContainsKey(x.FullName)))
             {
@@ -123,20 +148,7 @@ namespace Replay.ServiceHost.Implementation.Hosting
                     _logger.WarnException(exception, "A shutdown handler failed.");
                 }
             }
-            foreach (var host in _hosts)
-            {
-                try
-                {
-                    host.Close();
-                }
-                catch (Exception exception)
-                {
-                    _logger.WarnException(exception, "Failed to close the endpoint '{0}'.", host.BaseAddresses.FirstOrDefault());
-                    host.Abort();
-                }
-            }
-
-            _hosts.Clear();
+            StopListening();
             for (var index = _started.Count - 1; index >= 0; index--)
             {
                 var disposable = _started[index] as IDisposable;
@@ -157,6 +169,27 @@ namespace Replay.ServiceHost.Implementation.Hosting
             }
 
             _started.Clear();
+        }
+
+        /// <summary>
+        /// Stops serving the status and the contracts; the services keep running.
+        /// </summary>
+        public void StopListening()
+        {
+            foreach (var host in _hosts)
+            {
+                try
+                {
+                    host.Close();
+                }
+                catch (Exception exception)
+                {
+                    _logger.WarnException(exception, "Failed to close the endpoint '{0}'.", host.BaseAddresses.FirstOrDefault());
+                    host.Abort();
+                }
+            }
+
+            _hosts.Clear();
         }
 
         public void Dispose()
