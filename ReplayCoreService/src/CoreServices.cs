@@ -656,6 +656,17 @@ namespace Replay.Core.Service
             else if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsVirtualAppliance)
             {
                 container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Virtual.VirtualApplianceProvisioningVolumeConfigurationManager));
+                // P11: the virtual appliance: its disks in the hypervisor's storage locations, the provisioning plan of its
+                // first-time setup, the service that creates and expands repositories on it, its health (Windows Backup, hypervisor
+                // account, storage locations) and the appliance's events; and the first-time setup (its endpoint on the host's web server).
+                container.RegisterType(typeof(Implementation.Appliance.IApplianceVirtualDiskService), typeof(Implementation.Appliance.Virtual.VirtualApplianceVirtualDiskService));
+                container.RegisterType(typeof(Implementation.Appliance.Ftbu.IProvisioningPlanner), typeof(Implementation.Appliance.Virtual.Ftbu.VirtualApplianceProvisioningPlanner));
+                host.AddService(typeof(Implementation.Appliance.Virtual.VirtualApplianceService));
+                host.AddService(typeof(Implementation.Appliance.FtbuApplianceService));
+                container.RegisterType(typeof(Common.Contracts.OperatingSystem.WindowsBackupScheduling.IWindowsBackupTaskSchedulerService), typeof(Common.Implementation.OperatingSystem.WindowsBackupScheduling.WindowsBackupTaskSchedulerService));
+                container.RegisterType(typeof(Contracts.Appliance.Health.IApplianceHealthStatusProvider), typeof(Implementation.Appliance.Virtual.VirtualApplianceHealthStatusProvider));
+                host.AddService(typeof(Implementation.Appliance.ApplianceDiagnosticsService));
+                container.RegisterType(typeof(Contracts.Appliance.Events.IApplianceEventGenerator), typeof(Implementation.Events.Appliance.ApplianceEventGenerator));
             }
 
             if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsAppliance)

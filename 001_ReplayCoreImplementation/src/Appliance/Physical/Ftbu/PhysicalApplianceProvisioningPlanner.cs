@@ -244,6 +244,37 @@ namespace Replay.Core.Implementation.Appliance.Physical.Ftbu
             // Note: If the appliance is not license limited, GetUnusedLicensedSpace() returns UInt64.Maximum value
             ulong unusedLicensedSpace = _licenseSpaceProvider.GetUnusedLicensedSpace();
 
+            ulong plannedSize = GetRepositoryPlannedSize(availableSpace, virtualStandbyDesiredDiskSize, unusedLicensedSpace);
+
+            // Only plannedSize == 0 can be true here, because the Min above already keeps
+            // plannedSize at or below availableSpace.
+            if (plannedSize == 0 || availableSpace < plannedSize)
+            {
+                Logger.Warn("Creating Repository volume has been skipped, because internal enclosure does not have enough free space.");
+                return 0;
+            }
+
+            var parameters = new PhysicalApplianceVirtualDiskCreationParameters
+            {
+                RaidType = targetRaid,
+                // Not need to set specific(target) RaidType, because this disk would be created from unallocated space. 
+                ControllerId = enclosure.Controller.Id,
+                DiskSize = plannedSize,
+                PartitionStyle = repoVolumeMetadata.PartitionStyle,
+                MakePartitionActive = false,
+                EnclosureId = enclosure.Id,
+            };
+
+            // The name is generated rather than taken from the metadata label, which the other
+            // volumes use.
+            parameters.DiskName = _applianceVirtualDiskService.GenerateDefaultDiskName(ApplianceVolumeTypes.LocalRepository);
+
+            result.VirtualDisksToBeCreated.Add("REPO", parameters);
+            return plannedSize;
+        }
+
+        internal static ulong GetRepositoryPlannedSize(ulong availableSpace, ulong virtualStandbyDesiredDiskSize, ulong unusedLicensedSpace)
+        {
             ulong plannedUnprotectedSizeVirtualStandby;
             ulong plannedUnprotectedSizeRepository;
             // if License provider returns the size with the High value, it means it is not limited and Repository takes all remaining space except Virtual Standby
@@ -278,30 +309,6 @@ namespace Replay.Core.Implementation.Appliance.Physical.Ftbu
             // Clamps a licensed size larger than the free space down to the free space.
             ulong plannedSize = Math.Min(plannedUnprotectedSizeRepository, availableSpace);
 
-            // Only plannedSize == 0 can be true here, because the Min above already keeps
-            // plannedSize at or below availableSpace.
-            if (plannedSize == 0 || availableSpace < plannedSize)
-            {
-                Logger.Warn("Creating Repository volume has been skipped, because internal enclosure does not have enough free space.");
-                return 0;
-            }
-
-            var parameters = new PhysicalApplianceVirtualDiskCreationParameters
-            {
-                RaidType = targetRaid,
-                // Not need to set specific(target) RaidType, because this disk would be created from unallocated space. 
-                ControllerId = enclosure.Controller.Id,
-                DiskSize = plannedSize,
-                PartitionStyle = repoVolumeMetadata.PartitionStyle,
-                MakePartitionActive = false,
-                EnclosureId = enclosure.Id,
-            };
-
-            // The name is generated rather than taken from the metadata label, which the other
-            // volumes use.
-            parameters.DiskName = _applianceVirtualDiskService.GenerateDefaultDiskName(ApplianceVolumeTypes.LocalRepository);
-
-            result.VirtualDisksToBeCreated.Add("REPO", parameters);
             return plannedSize;
         }
 
@@ -312,22 +319,9 @@ namespace Replay.Core.Implementation.Appliance.Physical.Ftbu
                             ulong virtualStandbyDesiredDiskSize,
                             ProvisioningPlanInternal result)
         {
-            ulong plannedSize;
+            ulong plannedSize = GetVirtualStandbyPlannedSize(availableSpace, virtualStandbyDesiredDiskSize);
 
             DiskGroup virtualStandbyVolumeMetadata = _applianceModelMetadataService.GetDiskGroup(enclosure.EnclosureName, "VM");
-
-            // The request is cut down to the space left after the repository.
-            if (availableSpace < virtualStandbyDesiredDiskSize)
-            {
-                Logger.Warn(
-                    "Desired Virtual Standby desired disk size is bigger than the space reserved for the disk. The Virtual Standby disk size will be reduced to {0} bytes.",
-                    availableSpace);
-                plannedSize = availableSpace;
-            }
-            else
-            {
-                plannedSize = virtualStandbyDesiredDiskSize;
-            }
 
             // Sizes under 1 GB, including 0 when nothing remains, add no disk at all.
             if (plannedSize < VirtualStandbyVolumeSizeThreshold) // 1 GB threshold
@@ -365,6 +359,26 @@ namespace Replay.Core.Implementation.Appliance.Physical.Ftbu
             return _provisioningVolumesConfiguration.Value.RasrVolumes.SingleOrDefault();
         }
 
+        internal static ulong GetVirtualStandbyPlannedSize(ulong availableSpace, ulong virtualStandbyDesiredDiskSize)
+        {
+            ulong plannedSize;
+
+            // The request is cut down to the space left after the repository.
+            if (availableSpace < virtualStandbyDesiredDiskSize)
+            {
+                Logger.Warn(
+                    "Desired Virtual Standby desired disk size is bigger than the space reserved for the disk. The Virtual Standby disk size will be reduced to {0} bytes.",
+                    availableSpace);
+                plannedSize = availableSpace;
+            }
+            else
+            {
+                plannedSize = virtualStandbyDesiredDiskSize;
+            }
+
+            return plannedSize;
+        }
+
         /// <summary>
         /// The backup volume is sized at 105 percent of the system volumes, rounded up to a
         /// multiple of 5 GB. For example, 100 GB gives 105 GB, which is already a multiple of 5, so
@@ -372,9 +386,29 @@ namespace Replay.Core.Implementation.Appliance.Physical.Ftbu
         /// </summary>
         private ulong GetWindowsBackupPartitionSize(DiskGroup diskGroup)
         {
+            ulong windowsBackupPartitionSize = GetWindowsBackupPartitionSize(_msftStorageMetadataService, () =>
+            {
+                // Fall back to the partition from the StorageMetadata
+                var systemVolumes = _physicalApplianceMetadataService.GetAllStorageVolumesSummary().Where(sv => RaidVirtualDiskService.IsWellKnownLegacyVolumeName(sv.Name)).ToList();
+                return systemVolumes.Aggregate((ulong)0, (total, next) => total + next.Capacity);
+            });
+            if (windowsBackupPartitionSize != 0)
+            {
+                return windowsBackupPartitionSize;
+            }
+
+            Logger.Debug("Failed to calculate proper Windows Backup size. Using the default: {0} GB", diskGroup.Size);
+            return (ulong)diskGroup.Size.Value * 1024ul * 1024ul * 1024ul;
+        }
+
+        /// <summary>
+        /// The size of the system volumes found on the disks (or given by the fallback), 0 when there are none.
+        /// </summary>
+        internal static ulong GetWindowsBackupPartitionSize(IMsftStorageMetadataService msftStorageMetadataService, Func<ulong> fallbackSystemVolumeSize)
+        {
             // get the current systemRoot Server Volume size and use that to set the WINBCK size
             ulong systemVolumeSize = 0;
-            var legacyPartitions = _msftStorageMetadataService.GetMsftDisksSummary().SelectMany(d => d.PartitionSummaries)
+            var legacyPartitions = msftStorageMetadataService.GetMsftDisksSummary().SelectMany(d => d.PartitionSummaries)
                 .Where(p => p.VolumeSummary != null && RaidVirtualDiskService.IsWellKnownLegacyVolumeName(p.VolumeSummary.FileSystemLabel)).ToList();
 
             // If we have multiple candidates... sum up their size.
@@ -384,9 +418,7 @@ namespace Replay.Core.Implementation.Appliance.Physical.Ftbu
             }
             else
             {
-                // Fall back to the partition from the StorageMetadata
-                var systemVolumes = _physicalApplianceMetadataService.GetAllStorageVolumesSummary().Where(sv => RaidVirtualDiskService.IsWellKnownLegacyVolumeName(sv.Name)).ToList();
-                systemVolumeSize = systemVolumes.Aggregate((ulong)0, (total, next) => total + next.Capacity);
+                systemVolumeSize = fallbackSystemVolumeSize();
             }
 
             Logger.Debug("The required Windows Backup size determined: {0} bytes", systemVolumeSize);
@@ -403,8 +435,7 @@ namespace Replay.Core.Implementation.Appliance.Physical.Ftbu
                 return roundedWindowsBackup * VirtualStandbyVolumeSizeThreshold;
             }
 
-            Logger.Debug("Failed to calculate proper Windows Backup size. Using the default: {0} GB", diskGroup.Size);
-            return (ulong)diskGroup.Size.Value * 1024ul * 1024ul * 1024ul;
+            return 0;
         }
 
         private void RefreshProvisioningVolumesConfiguration()
