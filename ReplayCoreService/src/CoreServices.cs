@@ -637,7 +637,7 @@ namespace Replay.Core.Service
                 // P11: the physical appliance: its RAID virtual disks, the disk groups of its model and its hardware management
                 // client (stand-ins: no controller, no models' metadata, no management software here), its disks and volumes, the
                 // provisioning plan of its first-time setup, and the service that creates and expands repositories on it and
-                // reports RAID events; and the first-time setup of the appliance (its endpoint on the host's web server).
+                // reports RAID events.
                 container.RegisterType(typeof(Common.Contracts.Appliance.Physical.IRaidVirtualDiskService), typeof(Common.Implementation.Appliance.Physical.RaidVirtualDiskService));
                 container.RegisterType(typeof(Common.Contracts.Appliance.Physical.ModelsMetadata.IPhysicalApplianceModelMetadataService), typeof(Common.Implementation.Appliance.Physical.PhysicalApplianceModelMetadataService));
                 container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageObjects.IOpenManageCommunicationClient), typeof(Common.Implementation.Appliance.Physical.StorageObjects.OpenManageCommunicationClient));
@@ -645,33 +645,31 @@ namespace Replay.Core.Service
                 container.RegisterType(typeof(Implementation.Appliance.Ftbu.IProvisioningPlanner), typeof(Implementation.Appliance.Physical.Ftbu.PhysicalApplianceProvisioningPlanner));
                 container.RegisterType(typeof(Contracts.Appliance.Physical.IPhysicalApplianceStorageVolumesProvider), typeof(Implementation.Appliance.Physical.PhysicalApplianceStorageVolumesProvider));
                 host.AddService(typeof(Implementation.Appliance.Physical.PhysicalApplianceService));
-                host.AddService(typeof(Implementation.Appliance.FtbuApplianceService));
                 // P11: the physical appliance's health (hardware, disks, provisioning, recovery key, Windows Backup: a stand-in says
-                // Windows Server Backup is not installed), checked on a timer, and the appliance's events.
-                container.RegisterType(typeof(Common.Contracts.OperatingSystem.WindowsBackupScheduling.IWindowsBackupTaskSchedulerService), typeof(Common.Implementation.OperatingSystem.WindowsBackupScheduling.WindowsBackupTaskSchedulerService));
+                // Windows Server Backup is not installed).
                 container.RegisterType(typeof(Contracts.Appliance.Health.IApplianceHealthStatusProvider), typeof(Implementation.Appliance.Physical.PhysicalApplianceHealthStatusProvider));
-                host.AddService(typeof(Implementation.Appliance.ApplianceDiagnosticsService));
-                container.RegisterType(typeof(Contracts.Appliance.Events.IApplianceEventGenerator), typeof(Implementation.Events.Appliance.ApplianceEventGenerator));
             }
             else if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsVirtualAppliance)
             {
                 container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IApplianceProvisioningVolumeConfigurationManager), typeof(Implementation.Appliance.Virtual.VirtualApplianceProvisioningVolumeConfigurationManager));
                 // P11: the virtual appliance: its disks in the hypervisor's storage locations, the provisioning plan of its
-                // first-time setup, the service that creates and expands repositories on it, its health (Windows Backup, hypervisor
-                // account, storage locations) and the appliance's events; and the first-time setup (its endpoint on the host's web server).
+                // first-time setup, the service that creates and expands repositories on it, and its health (Windows Backup,
+                // hypervisor account, storage locations).
                 container.RegisterType(typeof(Implementation.Appliance.IApplianceVirtualDiskService), typeof(Implementation.Appliance.Virtual.VirtualApplianceVirtualDiskService));
                 container.RegisterType(typeof(Implementation.Appliance.Ftbu.IProvisioningPlanner), typeof(Implementation.Appliance.Virtual.Ftbu.VirtualApplianceProvisioningPlanner));
                 host.AddService(typeof(Implementation.Appliance.Virtual.VirtualApplianceService));
-                host.AddService(typeof(Implementation.Appliance.FtbuApplianceService));
-                container.RegisterType(typeof(Common.Contracts.OperatingSystem.WindowsBackupScheduling.IWindowsBackupTaskSchedulerService), typeof(Common.Implementation.OperatingSystem.WindowsBackupScheduling.WindowsBackupTaskSchedulerService));
                 container.RegisterType(typeof(Contracts.Appliance.Health.IApplianceHealthStatusProvider), typeof(Implementation.Appliance.Virtual.VirtualApplianceHealthStatusProvider));
-                host.AddService(typeof(Implementation.Appliance.ApplianceDiagnosticsService));
-                container.RegisterType(typeof(Contracts.Appliance.Events.IApplianceEventGenerator), typeof(Implementation.Events.Appliance.ApplianceEventGenerator));
             }
 
             if (Common.Contracts.Appliance.ApplianceModelConfiguration.IsAppliance)
             {
                 container.RegisterType(typeof(Contracts.Appliance.VirtualDiskContent.IVirtualDiskContentActionFactory), typeof(Implementation.Appliance.VirtualDiskContent.VirtualDiskContentActionFactory));
+                // P11: on either appliance: the first-time setup (its endpoint on the host's web server), the Windows Backup
+                // schedule, the health checks on a timer (by the health status provider of its kind), and the appliance's events.
+                host.AddService(typeof(Implementation.Appliance.FtbuApplianceService));
+                container.RegisterType(typeof(Common.Contracts.OperatingSystem.WindowsBackupScheduling.IWindowsBackupTaskSchedulerService), typeof(Common.Implementation.OperatingSystem.WindowsBackupScheduling.WindowsBackupTaskSchedulerService));
+                host.AddService(typeof(Implementation.Appliance.ApplianceDiagnosticsService));
+                container.RegisterType(typeof(Contracts.Appliance.Events.IApplianceEventGenerator), typeof(Implementation.Events.Appliance.ApplianceEventGenerator));
             }
             // P11: the disks, partitions and volumes of this machine (the Windows storage management API), and the recovery USB key
             // (prerequisites, the key-writing job's state).
@@ -683,7 +681,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Appliance.Ftbu.IFtbuPostProtectionService), typeof(Implementation.Appliance.Ftbu.FtbuPostProtectionService));
             // P11: whether the machines found on the network are still kept for the first-time setup (one instance). The first-time
             // setup service itself (FtbuApplianceService) waits on IApplianceVirtualDiskService and IProvisioningPlanner, which only an
-            // appliance (physical: the RAID controller's storage objects; virtual: no planner in the first commit) has.
+            // appliance (physical or virtual) has.
             container.RegisterSingleton(typeof(Common.Implementation.NetworkScanner.NetworkScannerCacheService));
             // P11: the Windows settings the first-time setup job changes (a stand-in reads the host name and refuses every change).
             container.RegisterType(typeof(Common.Contracts.OperatingSystem.IOperatingSystemService), typeof(Common.Implementation.OperatingSystem.OperatingSystemService));
