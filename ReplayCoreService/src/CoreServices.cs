@@ -343,7 +343,7 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.CloudCommunication.CoreMetadataSenderService));
             container.RegisterType(typeof(Implementation.GlobalSync.IUsedVolumeImageIdsRegistry), typeof(Implementation.GlobalSync.UsedVolumeImageIdsRegistry));
             host.AddService(typeof(Implementation.Cloud.CloudRegionsProvider));
-            container.RegisterType(typeof(Implementation.GlobalSync.IVolatileVolumeImagesRegistryService), typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
+            host.AddService(typeof(Implementation.GlobalSync.VolatileVolumeImagesRegistryService));
             container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileUploaderFactory), typeof(Common.Implementation.FileTransferring.FileUploaderFactory));
             container.RegisterType(typeof(Common.Contracts.FileTransferring.IFileDownloaderFactory), typeof(Common.Implementation.FileTransferring.FileDownloaderFactory));
             // P7: channels to the vendor cloud: the portal's on-premise apps service at the CloudHostAddress app setting,
