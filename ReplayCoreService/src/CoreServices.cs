@@ -276,6 +276,10 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Backup.Writer.IDataBlockCacheFactory), typeof(Implementation.Backup.DataBlockCacheFactory));
             container.RegisterType(typeof(Implementation.Transfer.IConfigReadingHelperFactory), typeof(Implementation.Transfer.ConfigReadingHelperFactory));
             container.RegisterType(typeof(Implementation.Rollback.IRemountDatabasesService), typeof(Implementation.Rollback.RemountDatabasesService));
+            // P6: archives on tape: the tape backup server's client and its catalogue of sessions on tape (stand-ins: no tape backup
+            // server can be had here).
+            container.RegisterType(typeof(Common.Contracts.NetVaultClient.INetVaultService), typeof(Common.Implementation.Tapes.TapeBackupServerClient));
+            container.RegisterType(typeof(Contracts.Tapes.ITapeBackupService), typeof(Implementation.Tapes.TapeBackupService));
             // P6: the rollback service (restores of recovery points to machines and recovery consoles).
             host.AddService(typeof(Implementation.Rollback.RollbackService));
             // P6: what the restore jobs use: the volume/disk mapping and checks of a restore, the changed-blocks restore
