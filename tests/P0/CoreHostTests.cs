@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using Replay.Core.Service;
 using Replay.ServiceHost.Contracts.Hosting;
 using Xunit;
@@ -14,7 +13,7 @@ namespace Replay.Core.Tests.P0
         public void StartedCoreAnswersOnItsBaseAddress()
         {
             var dataFolder = Path.Combine(Path.GetTempPath(), "core-host-test-" + Guid.NewGuid().ToString("N"));
-            var configuration = Program.ReadConfiguration(new[] { "--base-address", "http://localhost:" + GetFreePort() + "/ralridor", "--data-folder", dataFolder });
+            var configuration = Program.ReadConfiguration(new[] { "--base-address", "http://localhost:" + StartedCore.GetFreePort() + "/ralridor", "--data-folder", dataFolder });
 
             try
             {
@@ -35,15 +34,6 @@ namespace Replay.Core.Tests.P0
             {
                 Directory.Delete(dataFolder, true);
             }
-        }
-
-        private static int GetFreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

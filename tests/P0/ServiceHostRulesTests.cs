@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Serialization;
 using Replay.Common.Ioc;
 using Replay.ServiceHost.Contracts.Configuration;
@@ -23,7 +21,7 @@ namespace Replay.Core.Tests.P0
         {
             Started.Clear();
             var dataFolder = Path.Combine(Path.GetTempPath(), "service-host-test-" + Guid.NewGuid().ToString("N"));
-            var configuration = new ServiceHostConfiguration { ServiceBaseAddress = "http://localhost:" + GetFreePort() + "/ralridor", DataFolder = dataFolder };
+            var configuration = new ServiceHostConfiguration { ServiceBaseAddress = "http://localhost:" + StartedCore.GetFreePort() + "/ralridor", DataFolder = dataFolder };
             try
             {
                 using (var host = new Replay.ServiceHost.Implementation.Hosting.ServiceHost(configuration, new Container()))
@@ -83,15 +81,6 @@ namespace Replay.Core.Tests.P0
             {
                 Directory.Delete(folder, true);
             }
-        }
-
-        private static int GetFreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public class BaseLevelService : BaseService

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Containers.Implementation.Collections;
@@ -17,7 +15,6 @@ using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Export;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Implementation.Export;
-using Replay.Core.Service;
 using Replay.Reporting.Contracts;
 using Replay.ServiceHost.Contracts.Configuration;
 using Xunit;
@@ -33,7 +30,7 @@ namespace Replay.Core.Tests.P8
         [Fact]
         public void StartedCoreRunsTheExportJobAndFailsItForRecoveryPointsItDoesNotHold()
         {
-            RunInStartedCore(() =>
+            StartedCore.Run(() =>
             {
                 var job = Container.Current.Resolve<IBackgroundJobService>().PushJobToStart(NewRequest());
                 var deadline = DateTime.UtcNow.AddSeconds(30);
@@ -51,7 +48,7 @@ namespace Replay.Core.Tests.P8
         [Fact]
         public void QueueRefusesTheExportOfAMachineWithoutRecoveryPoints()
         {
-            RunInStartedCore(() =>
+            StartedCore.Run(() =>
             {
                 var exception = Assert.Throws<InvalidOperationException>(() => Container.Current.Resolve<IExportQueueService>().EnqueueExport(NewRequest()));
                 Assert.Contains("does not have recovery points", exception.Message);
@@ -131,32 +128,6 @@ namespace Replay.Core.Tests.P8
             };
         }
 
-        private static void RunInStartedCore(Action test)
-        {
-            var dataFolder = Path.Combine(Path.GetTempPath(), "p8-export-" + Guid.NewGuid().ToString("N"));
-            var configuration = Program.ReadConfiguration(new[] { "--base-address", "http://localhost:" + GetFreePort() + "/ralridor", "--data-folder", dataFolder });
-            try
-            {
-                using (var core = CoreHost.Create(configuration))
-                {
-                    core.Start();
-                    test();
-                }
-            }
-            finally
-            {
-                Directory.Delete(dataFolder, true);
-            }
-        }
-
-        private static int GetFreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         private sealed class Target
         {

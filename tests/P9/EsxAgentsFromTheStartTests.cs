@@ -1,13 +1,9 @@
 using System;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Replay.Common.Ioc;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.VSphere;
-using Replay.Core.Service;
 using Xunit;
 
 namespace Replay.Core.Tests.P9
@@ -20,43 +16,24 @@ namespace Replay.Core.Tests.P9
         [Fact]
         public void AMachineAgentOfAnUnreachableVcenterIsOffline()
         {
-            var dataFolder = Path.Combine(Path.GetTempPath(), "p9-esx-start-" + Guid.NewGuid().ToString("N"));
-            var closedPort = GetFreePort();
-            var configuration = Program.ReadConfiguration(new[] { "--base-address", "http://localhost:" + GetFreePort() + "/ralridor", "--data-folder", dataFolder });
-            try
+            var closedPort = StartedCore.GetFreePort();
+            StartedCore.Run(() =>
             {
-                using (var core = CoreHost.Create(configuration))
+                var settings = new AgentProtectionSettings
                 {
-                    core.Start();
-                    var settings = new AgentProtectionSettings
-                    {
-                        AgentType = AgentType.EsxVm,
-                        DisplayName = "web",
-                        HostUri = new Uri("https://127.0.0.1:" + closedPort + "/vm-12"),
-                        Credentials = new AgentCredentials { UserName = "backup", PasswordDecrypted = "secret" }
-                    };
+                    AgentType = AgentType.EsxVm,
+                    DisplayName = "web",
+                    HostUri = new Uri("https://127.0.0.1:" + closedPort + "/vm-12"),
+                    Credentials = new AgentCredentials { UserName = "backup", PasswordDecrypted = "secret" }
+                };
 
-                    var agent = (IProtectedAgent)Container.Current.Resolve<IAgentFactory>().Create(Guid.NewGuid(), settings);
-                    var client = agent.GetAgentClient();
+                var agent = (IProtectedAgent)Container.Current.Resolve<IAgentFactory>().Create(Guid.NewGuid(), settings);
+                var client = agent.GetAgentClient();
 
-                    Assert.IsType<EsxVirtualMachineAgent>(agent);
-                    Assert.IsType<EsxVirtualMachineAgentClient>(client);
-                    Assert.Throws<AgentIsOfflineException>(() => client.VerifyConnect(CancellationToken.None));
-                }
-            }
-            finally
-            {
-                Directory.Delete(dataFolder, true);
-            }
-        }
-
-        private static int GetFreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+                Assert.IsType<EsxVirtualMachineAgent>(agent);
+                Assert.IsType<EsxVirtualMachineAgentClient>(client);
+                Assert.Throws<AgentIsOfflineException>(() => client.VerifyConnect(CancellationToken.None));
+            });
         }
     }
 }

@@ -1,13 +1,9 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Replay.Common.Ioc;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.VSphere.DiskVolumes;
 using Replay.Core.Contracts.VSphere.MetadataCaching;
-using Replay.Core.Service;
 using Xunit;
 
 namespace Replay.Core.Tests.P9
@@ -25,46 +21,27 @@ namespace Replay.Core.Tests.P9
         [Fact]
         public void TheVolumesOfEachDiskAreKeptAndReplacedPerMachine()
         {
-            var dataFolder = Path.Combine(Path.GetTempPath(), "p9-vsphere-cache-" + Guid.NewGuid().ToString("N"));
-            var configuration = Program.ReadConfiguration(new[] { "--base-address", "http://localhost:" + GetFreePort() + "/ralridor", "--data-folder", dataFolder });
-            try
+            StartedCore.Run(() =>
             {
-                using (var core = CoreHost.Create(configuration))
-                {
-                    core.Start();
-                    var cache = Container.Current.Resolve<IVSphereMetadataCachingService>();
-                    var web = new AgentDescriptor { Id = Guid.NewGuid(), HostUri = new Uri("https://vcenter.example/vm-12") };
-                    var db = new AgentDescriptor { Id = Guid.NewGuid(), HostUri = new Uri("https://vcenter.example/vm-13") };
+                var cache = Container.Current.Resolve<IVSphereMetadataCachingService>();
+                var web = new AgentDescriptor { Id = Guid.NewGuid(), HostUri = new Uri("https://vcenter.example/vm-12") };
+                var db = new AgentDescriptor { Id = Guid.NewGuid(), HostUri = new Uri("https://vcenter.example/vm-13") };
 
-                    cache.SetVolumesMetadata(web, "disk-1", new EsxVolumeMetadataCollection { Volume("C:", "disk-1"), Volume("D:", "disk-1") });
-                    cache.SetVolumesMetadata(web, "disk-2", new EsxVolumeMetadataCollection { Volume("E:", "disk-2") });
-                    cache.SetVolumesMetadata(db, "disk-1", new EsxVolumeMetadataCollection { Volume("F:", "disk-1") });
-                    cache.SetVolumesMetadata(web, "disk-1", new EsxVolumeMetadataCollection { Volume("G:", "disk-1") });
+                cache.SetVolumesMetadata(web, "disk-1", new EsxVolumeMetadataCollection { Volume("C:", "disk-1"), Volume("D:", "disk-1") });
+                cache.SetVolumesMetadata(web, "disk-2", new EsxVolumeMetadataCollection { Volume("E:", "disk-2") });
+                cache.SetVolumesMetadata(db, "disk-1", new EsxVolumeMetadataCollection { Volume("F:", "disk-1") });
+                cache.SetVolumesMetadata(web, "disk-1", new EsxVolumeMetadataCollection { Volume("G:", "disk-1") });
 
-                    Assert.Equal(new[] { "G:" }, cache.GetVolumesMetadata(web, "disk-1").Select(v => v.Name));
-                    Assert.Equal(new[] { "E:", "G:" }, cache.GetAllVolumesMetadata(web).Select(v => v.Name).OrderBy(n => n));
-                    Assert.True(cache.Contains(db, "disk-1"));
+                Assert.Equal(new[] { "G:" }, cache.GetVolumesMetadata(web, "disk-1").Select(v => v.Name));
+                Assert.Equal(new[] { "E:", "G:" }, cache.GetAllVolumesMetadata(web).Select(v => v.Name).OrderBy(n => n));
+                Assert.True(cache.Contains(db, "disk-1"));
 
-                    cache.ClearVolumesMetadata(web);
+                cache.ClearVolumesMetadata(web);
 
-                    Assert.False(cache.Contains(web, "disk-2"));
-                    Assert.Empty(cache.GetAllVolumesMetadata(web));
-                    Assert.Equal(new[] { "F:" }, cache.GetAllVolumesMetadata(db).Select(v => v.Name));
-                }
-            }
-            finally
-            {
-                Directory.Delete(dataFolder, true);
-            }
-        }
-
-        private static int GetFreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+                Assert.False(cache.Contains(web, "disk-2"));
+                Assert.Empty(cache.GetAllVolumesMetadata(web));
+                Assert.Equal(new[] { "F:" }, cache.GetAllVolumesMetadata(db).Select(v => v.Name));
+            });
         }
     }
 }
