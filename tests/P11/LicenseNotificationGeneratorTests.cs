@@ -1,8 +1,11 @@
 using System;
 using System.Linq;
+using GarneNor.LicensePortal.PhoneHome.WebServices.DataContracts;
+using GarneNor.LicensePortal.Security;
 using Replay.Common.WhiteLabeling.Contracts;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Licensing;
+using Replay.Core.Contracts.Licensing.ProductKey;
 using Replay.Core.Implementation.Licensing;
 using Xunit;
 
@@ -24,7 +27,7 @@ namespace Replay.Core.Tests.P11
             return new CoreLicenseCheckRequest
             {
                 CoreLicenseStates = states,
-                KeyInfo = new LicenseKeyDescription { IsPhoneHomeKey = true, LicenseKey = new LicenseKeyTerms { ExpirationInfo = new LicenseExpirationInfo() } },
+                KeyInfo = new ProductKeyInfo(1, false, 0, 0, 0, ProductType.Standard, true, true, true, new LicenseKey { IsPhoneHomeKey = true, ExpirationInfo = new LicenseExpirationInfo() }),
                 LicenseConfiguration = new LicenseConfiguration(),
                 LicenseRemainingTime = TimeSpan.FromDays(100),
                 GracePeriodRemainingTime = TimeSpan.FromDays(10),

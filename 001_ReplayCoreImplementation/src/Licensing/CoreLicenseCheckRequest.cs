@@ -3,6 +3,7 @@ namespace Replay.Core.Implementation.Licensing
     using System;
 
     using Replay.Core.Contracts.Licensing;
+    using Replay.Core.Contracts.Licensing.ProductKey;
 
     /// <summary>
     /// What a licence check of the Core found: the states of its licence, the key it holds, the
@@ -13,7 +14,7 @@ namespace Replay.Core.Implementation.Licensing
     {
         public CoreLicenseStates CoreLicenseStates { get; set; }
 
-        public LicenseKeyDescription KeyInfo { get; set; }
+        public ProductKeyInfo KeyInfo { get; set; }
 
         public LicenseConfiguration LicenseConfiguration { get; set; }
 

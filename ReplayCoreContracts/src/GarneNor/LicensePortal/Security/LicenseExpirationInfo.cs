@@ -1,4 +1,6 @@
-namespace Replay.Core.Implementation.Licensing
+using System;
+
+namespace GarneNor.LicensePortal.Security
 {
     /// <summary>
     /// How a licence expires: on an absolute date, or after a period from its start.
@@ -6,5 +8,9 @@ namespace Replay.Core.Implementation.Licensing
     public class LicenseExpirationInfo
     {
         public bool IsAbsolute { get; set; }
+
+        public DateTime? ExpirationDate { get; set; }
+
+        public TimeSpan? ExpirationPeriod { get; set; }
     }
 }
