@@ -166,6 +166,10 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                 .AddSubType(10940, typeof(Common.Contracts.Metadata.AgentMetadataHyperVVirtualMachine))
                 .AddSubType(10960, typeof(Common.Contracts.Metadata.AgentMetadataVirtualMachine));
 
+            // The Hyper-V metadata sits under AgentMetadata here, so the member of its own base class is added to it.
+            typeModel[typeof(Common.Contracts.Metadata.AgentMetadataHyperVVirtualMachine)]
+                .Add(100, "ApplicationSupportStatus");
+
             typeModel[typeof(Repositories.FileAbstraction.DataContracts.FileVersionEntry)]
                 .AddSubType(20000, typeof(Repositories.Caching.CachedFileVersion));
 

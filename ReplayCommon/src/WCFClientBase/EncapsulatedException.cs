@@ -33,13 +33,13 @@ namespace WCFClientBase
         [IgnoreDataMember]
         public Exception Exception { get; set; }
 
-        [DataMember(Name = "typeName")]
+        [DataMember(Name = "typeName", Order = 1)]
         public string TypeName { get; set; }
 
-        [DataMember(Name = "message")]
+        [DataMember(Name = "message", Order = 2)]
         public string Message { get; set; }
 
-        [DataMember(Name = "details")]
+        [DataMember(Name = "details", Order = 3)]
         public string Details { get; set; }
     }
 }

@@ -28,19 +28,19 @@ namespace WCFClientBase
             ServerException = new EncapsulatedException(exception);
         }
 
-        [DataMember(Name = "message")]
+        [DataMember(Name = "message", Order = 1)]
         public string Message { get; set; }
 
-        [DataMember(Name = "detail")]
+        [DataMember(Name = "detail", Order = 2)]
         public string Detail { get; set; }
 
-        [DataMember(Name = "type")]
+        [DataMember(Name = "type", Order = 3)]
         public string Type { get; set; }
 
-        [DataMember(Name = "stackTrace")]
+        [DataMember(Name = "stackTrace", Order = 4)]
         public string StackTrace { get; set; }
 
-        [DataMember(Name = "serverException")]
+        [DataMember(Name = "serverException", Order = 5)]
         public EncapsulatedException ServerException { get; set; }
     }
 }

@@ -490,7 +490,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
                 {
                     using (var rpfsFile = rpfsFileSystem.Create(0))
                     {
-                        rpfsFile.WriteDataContract(customMetadata);
+                        rpfsFile.WriteDataContract(new CustomMetadataSpecification { CustomMetadata = customMetadata });
                         _specification.CustomMetadataRpfsFileId = rpfsFile.Id;
                     }
 
@@ -503,7 +503,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
                 {
                     using (var rpfsFile = rpfsFileSystem.Open(_specification.CustomMetadataRpfsFileId))
                     {
-                        rpfsFile.WriteDataContract(customMetadata);
+                        rpfsFile.WriteDataContract(new CustomMetadataSpecification { CustomMetadata = customMetadata });
                     }
                 }
 
@@ -562,7 +562,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
             CustomMetadataDictionary customMetadata;
             using (var rpfsFile = _repository.Volume.RecoveryPointFileSystem.Open(_specification.CustomMetadataRpfsFileId))
             {
-                customMetadata = rpfsFile.ReadDataContract<CustomMetadataDictionary>(useFixedTypeModel) ?? new CustomMetadataDictionary();
+                customMetadata = rpfsFile.ReadDataContract<CustomMetadataSpecification>(useFixedTypeModel)?.CustomMetadata ?? new CustomMetadataDictionary();
             }
 
             if (!useFixedTypeModel)

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.HyperV
     [DataContract(Name = "hyperVVolumeSnapshotMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class HyperVVolumeSnapshotMetadata
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public bool IsSnapshotConsistent { get; set; }
     }
 }

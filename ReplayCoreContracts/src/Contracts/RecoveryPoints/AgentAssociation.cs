@@ -9,10 +9,10 @@ namespace Replay.Core.Contracts.RecoveryPoints
     [DataContract]
     public class AgentAssociation
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public Guid AgentId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string AgentDisplayName { get; set; }
     }
 }

@@ -14,55 +14,55 @@ namespace Replay.Core.Contracts.RecoveryPoints
         /// <summary>
         /// Gets or sets the id of the volume in the driver that took the snapshot.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 1)]
         public Guid Id { get; set; }
 
         /// <summary>
         /// Gets or sets the epoch number of the image.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 2)]
         public uint Number { get; set; }
 
         /// <summary>
         /// Gets or sets the epoch number of the image this one's changes apply to; 0 for a base image.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 3)]
         public uint PreviousImageNumber { get; set; }
 
         /// <summary>
         /// Gets or sets the epoch number the volume was restored from before this image was taken; 0 when none.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 4)]
         public uint RestoredImageNumber { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public DateTime UtcTimestamp { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 6)]
         public ShadowCopyType ShadowCopyType { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 7)]
         public string ProtectionGroupName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 8)]
         public VolumeNameCollection DependentVolumeNames { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 9)]
         public RollupGranularityCell RollupGranularityCell { get; set; }
 
         /// <summary>
         /// Gets or sets the file id of the writable version of the image; 0 when it has none.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 10)]
         public ulong WritableVersionId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 11)]
         public ulong WritableCapacity { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 12)]
         public bool RestoredFromArchive { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 13)]
         public string LogTruncationTargets { get; set; }
     }
 }

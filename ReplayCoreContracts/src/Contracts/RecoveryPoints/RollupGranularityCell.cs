@@ -9,17 +9,17 @@ namespace Replay.Core.Contracts.RecoveryPoints
     [DataContract]
     public class RollupGranularityCell
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public DateTime LowerBound { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public DateTime UpperBound { get; set; }
 
         /// <summary>
         /// Gets or sets whether the cell was rolled up out of turn (an ad hoc delete, or a rollup asked by another Core)
         /// rather than by the retention policy.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 3)]
         public bool IsAdHoc { get; set; }
     }
 }

@@ -17,40 +17,40 @@ namespace Replay.Core.Contracts.RecoveryPoints
             VolumeImageComponents = new VolumeImageComponents();
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public VolumeName Name { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string DisplayName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public ReplayInfo ReplayInfo { get; set; }
 
         /// <summary>
         /// Gets or sets the metadata of the machine at the time the image was taken.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 4)]
         public AgentMetadata Metadata { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public VolumeImageComponents VolumeImageComponents { get; set; }
 
         /// <summary>
         /// Gets or sets whether the writable version of the image is kept.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 6)]
         public bool IsPinned { get; set; }
 
         /// <summary>
         /// Gets or sets whether the image is out of date and waits to be deleted.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 7)]
         public bool IsObsolete { get; set; }
 
         /// <summary>
         /// Gets or sets whether the image is left out of the recovery points shown to the user.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 8)]
         public bool IsHidden { get; set; }
     }
 }

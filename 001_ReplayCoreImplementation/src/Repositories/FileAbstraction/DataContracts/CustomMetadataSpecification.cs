@@ -1,5 +1,5 @@
-using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Replay.Core.Contracts.Repositories.FileAbstraction;
 
 namespace Replay.Core.Implementation.Repositories.FileAbstraction.DataContracts
 {
@@ -11,10 +11,10 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.DataContracts
     {
         public CustomMetadataSpecification()
         {
-            CustomMetadata = new Dictionary<string, object>();
+            CustomMetadata = new CustomMetadataDictionary();
         }
 
-        [DataMember]
-        public Dictionary<string, object> CustomMetadata { get; set; }
+        [DataMember(Order = 1)]
+        public CustomMetadataDictionary CustomMetadata { get; set; }
     }
 }

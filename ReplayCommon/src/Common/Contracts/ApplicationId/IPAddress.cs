@@ -18,7 +18,7 @@ namespace Replay.Common.Contracts.ApplicationId
     [DataContract(Name = "iPAddress", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class IPAddress
     {
-        [DataMember(Name = "address")]
+        [DataMember(Name = "address", Order = 1)]
         public string Address { get; set; }
     }
 }

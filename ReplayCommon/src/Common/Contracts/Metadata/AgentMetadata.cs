@@ -19,54 +19,54 @@ namespace Replay.Common.Contracts.Metadata
             Volumes = new VolumesCollection();
         }
 
-        [DataMember(Name = "agentFeatures")]
+        [DataMember(Name = "agentFeatures", Order = 1)]
         public AgentFeatures AgentFeatures { get; set; }
 
-        [DataMember(Name = "osVersion")]
+        [DataMember(Name = "osVersion", Order = 2)]
         public Replay.Common.Contracts.Metadata.System.OperatingSystemFamily OSVersion { get; set; }
 
-        [DataMember(Name = "osArchitecture")]
+        [DataMember(Name = "osArchitecture", Order = 3)]
         public Replay.Common.Contracts.Metadata.System.ProcessorArchitecture OSArchitecture { get; set; }
 
-        [DataMember(Name = "disks")]
+        [DataMember(Name = "disks", Order = 4)]
         public Replay.Common.Contracts.Metadata.Storage.DisksCollection Disks { get; set; }
 
 
-        [DataMember(Name = "fullyQualifiedDomainName")]
+        [DataMember(Name = "fullyQualifiedDomainName", Order = 5)]
         public string FullyQualifiedDomainName { get; set; }
 
-        [DataMember(Name = "hostName")]
+        [DataMember(Name = "hostName", Order = 6)]
         public string HostName { get; set; }
 
-        [DataMember(Name = "hyperVInstalled")]
+        [DataMember(Name = "hyperVInstalled", Order = 7)]
         public bool HyperVInstalled { get; set; }
 
 
-        [DataMember(Name = "isCluster")]
+        [DataMember(Name = "isCluster", Order = 8)]
         public bool IsCluster { get; set; }
 
-        [DataMember(Name = "isClusterNode")]
+        [DataMember(Name = "isClusterNode", Order = 9)]
         public bool IsClusterNode { get; set; }
 
-        [DataMember(Name = "isEc2Instance")]
+        [DataMember(Name = "isEc2Instance", Order = 10)]
         public bool IsEc2Instance { get; set; }
 
-        [DataMember(Name = "isExchangeInstalled")]
+        [DataMember(Name = "isExchangeInstalled", Order = 11)]
         public bool IsExchangeInstalled { get; set; }
 
-        [DataMember(Name = "isLegacy")]
+        [DataMember(Name = "isLegacy", Order = 12)]
         public bool IsLegacy { get; set; }
 
-        [DataMember(Name = "isOracleServerInstalled")]
+        [DataMember(Name = "isOracleServerInstalled", Order = 13)]
         public bool IsOracleServerInstalled { get; set; }
 
-        [DataMember(Name = "isSqlServerInstalled")]
+        [DataMember(Name = "isSqlServerInstalled", Order = 14)]
         public bool IsSqlServerInstalled { get; set; }
 
-        [DataMember(Name = "oSPath")]
+        [DataMember(Name = "oSPath", Order = 15)]
         public string OSPath { get; set; }
 
-        [DataMember(Name = "version")]
+        [DataMember(Name = "version", Order = 16)]
         public Version Version { get; set; }
 
 
@@ -74,32 +74,32 @@ namespace Replay.Common.Contracts.Metadata
         /// <summary>
         /// The servers that hold the machine's remote (SMB) virtual disks (Hyper-V virtual machines).
         /// </summary>
-        [DataMember(Name = "relatedRemoteServers")]
+        [DataMember(Name = "relatedRemoteServers", Order = 17)]
         public Replay.Common.Contracts.CollectionDataContracts.StringCollection RelatedRemoteServers { get; set; }
 
-        [DataMember(Name = "clusterMetadata")]
+        [DataMember(Name = "clusterMetadata", Order = 18)]
         public ClusterMetadata ClusterMetadata { get; set; }
 
-        [DataMember(Name = "clusterType")]
+        [DataMember(Name = "clusterType", Order = 19)]
         public ClusterTypes ClusterType { get; set; }
 
-        [DataMember(Name = "exchangeMetadata")]
+        [DataMember(Name = "exchangeMetadata", Order = 20)]
         public ExchangeMetadata ExchangeMetadata { get; set; }
 
-        [DataMember(Name = "sqlMetadata")]
+        [DataMember(Name = "sqlMetadata", Order = 21)]
         public SqlMetadata SqlMetadata { get; set; }
 
-        [DataMember(Name = "oracleMetadata")]
+        [DataMember(Name = "oracleMetadata", Order = 22)]
         public OracleMetadata OracleMetadata { get; set; }
-        [DataMember(Name = "processors")]
+        [DataMember(Name = "processors", Order = 23)]
         public Replay.Common.Contracts.Metadata.System.ProcessorCollection Processors { get; set; }
-        [DataMember(Name = "hyperVServerMetadata")]
+        [DataMember(Name = "hyperVServerMetadata", Order = 24)]
         public Replay.Common.Contracts.Virtualization.HyperV.HyperVServerSummary HyperVServerMetadata { get; set; }
-        [DataMember(Name = "esxServerMetadata")]
+        [DataMember(Name = "esxServerMetadata", Order = 25)]
         public Replay.Common.Contracts.Virtualization.ESXi.EsxServerSummary EsxServerMetadata { get; set; }
-        [DataMember(Name = "biosType")]
+        [DataMember(Name = "biosType", Order = 26)]
         public Replay.Common.Contracts.Metadata.System.BiosType BiosType { get; set; }
-        [DataMember(Name = "bcdMetadata")]
+        [DataMember(Name = "bcdMetadata", Order = 27)]
         public Replay.Common.Contracts.WmiApi.Environment.BcdStorageMetadata.BcdMetadata BcdMetadata { get; set; }
     }
 }

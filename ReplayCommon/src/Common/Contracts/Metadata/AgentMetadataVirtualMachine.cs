@@ -17,7 +17,7 @@ namespace Replay.Common.Contracts.Metadata
     [DataContract(Name = "agentMetadataVirtualMachine", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentMetadataVirtualMachine : AgentMetadata
     {
-        [DataMember(Name = "applicationSupportStatus")]
+        [DataMember(Name = "applicationSupportStatus", Order = 1)]
         public ApplicationSupportStatus ApplicationSupportStatus { get; set; }
     }
 }

@@ -17,43 +17,43 @@ namespace Replay.Common.Contracts.Metadata
     [DataContract(Name = "agentSummaryMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentSummaryMetadata : CommonSummaryMetadata
     {
-        [DataMember(Name = "clusterMetadata")]
+        [DataMember(Name = "clusterMetadata", Order = 1)]
         public Replay.Common.Contracts.Metadata.Cluster.ClusterMetadata ClusterMetadata { get; set; }
 
-        [DataMember(Name = "osVersion")]
+        [DataMember(Name = "osVersion", Order = 2)]
         public OperatingSystemFamily OSVersion { get; set; }
 
-        [DataMember(Name = "osArchitecture")]
+        [DataMember(Name = "osArchitecture", Order = 3)]
         public ProcessorArchitecture OSArchitecture { get; set; }
 
-        [DataMember(Name = "physicalMemory")]
+        [DataMember(Name = "physicalMemory", Order = 4)]
         public ulong PhysicalMemory { get; set; }
 
-        [DataMember(Name = "disks")]
+        [DataMember(Name = "disks", Order = 5)]
         public DisksCollection Disks { get; set; }
 
-        [DataMember(Name = "exchangeMetadata")]
+        [DataMember(Name = "exchangeMetadata", Order = 6)]
         public Exchange.ExchangeMetadata ExchangeMetadata { get; set; }
 
 
-        [DataMember(Name = "hostName")]
+        [DataMember(Name = "hostName", Order = 7)]
         public string HostName { get; set; }
 
-        [DataMember(Name = "oSPath")]
+        [DataMember(Name = "oSPath", Order = 8)]
         public string OSPath { get; set; }
 
-        [DataMember(Name = "isExchangeInstalled")]
+        [DataMember(Name = "isExchangeInstalled", Order = 9)]
         public bool IsExchangeInstalled { get; set; }
 
-        [DataMember(Name = "isSqlServerInstalled")]
+        [DataMember(Name = "isSqlServerInstalled", Order = 10)]
         public bool IsSqlServerInstalled { get; set; }
 
 
-        [DataMember(Name = "sqlSummaryMetadata")]
+        [DataMember(Name = "sqlSummaryMetadata", Order = 11)]
         public Sql.SqlSummaryMetadata SqlSummaryMetadata { get; set; }
-        [DataMember(Name = "hyperVServerMetadata")]
+        [DataMember(Name = "hyperVServerMetadata", Order = 12)]
         public Replay.Common.Contracts.Virtualization.HyperV.HyperVServerSummary HyperVServerMetadata { get; set; }
-        [DataMember(Name = "esxServerMetadata")]
+        [DataMember(Name = "esxServerMetadata", Order = 13)]
         public Replay.Common.Contracts.Virtualization.ESXi.EsxServerSummary EsxServerMetadata { get; set; }
     }
 }

@@ -17,10 +17,10 @@ namespace Replay.Common.Contracts.Metadata
     [DataContract(Name = "applicationSupportStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ApplicationSupportStatus
     {
-        [DataMember(Name = "isEnabled")]
+        [DataMember(Name = "isEnabled", Order = 1)]
         public bool IsEnabled { get; set; }
 
-        [DataMember(Name = "errorDetails")]
+        [DataMember(Name = "errorDetails", Order = 2)]
         public ServerError ErrorDetails { get; set; }
     }
 }

@@ -17,17 +17,17 @@ namespace Replay.Common.Contracts.Metadata
     [DataContract(Name = "commonMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class CommonMetadata : CommonSummaryMetadata, ICommonMetadata
     {
-        [DataMember(Name = "networkAdapters")]
+        [DataMember(Name = "networkAdapters", Order = 1)]
         public NetworkAdapterCollection NetworkAdapters { get; set; }
 
         /// <summary>The addresses of the machine.</summary>
-        [DataMember(Name = "iPAddresses")]
+        [DataMember(Name = "iPAddresses", Order = 2)]
         public IPAddressesCollection IPAddresses { get; set; }
 
-        [DataMember(Name = "physicalMemory")]
+        [DataMember(Name = "physicalMemory", Order = 3)]
         public ulong PhysicalMemory { get; set; }
 
-        [DataMember(Name = "processors")]
+        [DataMember(Name = "processors", Order = 4)]
         public Replay.Common.Contracts.Metadata.System.ProcessorCollection Processors { get; set; }
     }
 }

@@ -8,15 +8,15 @@ namespace Replay.Common.Contracts.Metadata
     public class CommonSummaryMetadata
     {
         /// <summary>The id of the machine (agent) the metadata describes.</summary>
-        [DataMember(Name = "agentId")]
+        [DataMember(Name = "agentId", Order = 1)]
         public Guid AgentId { get; set; }
 
         /// <summary>The volumes of the machine.</summary>
-        [DataMember(Name = "volumes")]
+        [DataMember(Name = "volumes", Order = 2)]
         public Replay.Common.Contracts.Metadata.Storage.VolumesCollection Volumes { get; set; }
 
         /// <summary>The kind of virtual machine the machine is (Physical when it is none).</summary>
-        [DataMember(Name = "virtualMachineType")]
+        [DataMember(Name = "virtualMachineType", Order = 3)]
         public VirtualMachineType VirtualMachineType { get; set; }
     }
 }

@@ -12,25 +12,25 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components
     [DataContract]
     public class VolumeImageComponents
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public RecoveryPointComponentStates VolumeState { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string VolumeGroupDisplayName { get; set; }
 
         /// <summary>
         /// The volume the components are on.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 3)]
         public Replay.Common.Contracts.Metadata.Storage.VolumeName VolumeName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public ExchangeComponents ExchangeComponents { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public SqlServerComponents SqlServerComponents { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 6)]
         public OracleComponents OracleComponents { get; set; }
 
         public bool HasExchangeDatabases

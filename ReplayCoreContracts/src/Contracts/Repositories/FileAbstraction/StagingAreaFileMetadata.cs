@@ -10,13 +10,13 @@ namespace Replay.Core.Contracts.Repositories.FileAbstraction
     [DataContract]
     public class StagingAreaFileMetadata
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public ulong IndexFileId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string VolumeId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public uint EpochNumber { get; set; }
     }
 }

@@ -8,10 +8,10 @@ namespace Replay.Core.Contracts.VSphere.DiskVolumes
     [DataContract(Name = "esxVolumeCapacity", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class EsxVolumeCapacity
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public ulong UsedCapacityInBytes { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public bool IsUsedCapacityValid { get; set; }
     }
 }

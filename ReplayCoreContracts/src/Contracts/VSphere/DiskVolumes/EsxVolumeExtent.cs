@@ -8,10 +8,10 @@ namespace Replay.Core.Contracts.VSphere.DiskVolumes
     [DataContract(Name = "esxVolumeExtent", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class EsxVolumeExtent
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public ulong StartSectorOffset { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public ulong EndSectorOffset { get; set; }
 
         /// <summary>

@@ -13,73 +13,73 @@ namespace Replay.Core.Contracts.VSphere.DiskVolumes
         /// <summary>
         /// Host address of the virtual machine agent the volume was read for; the key of the cache.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 1)]
         public string AgentHost { get; set; }
 
         /// <summary>
         /// Id of the virtual disk the volume is on.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 2)]
         public string DeviceId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public uint DiskNumber { get; set; }
 
         /// <summary>
         /// Volume name (GUID form).
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 4)]
         public string Name { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public string DisplayName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 6)]
         public ulong CapacityInBytes { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 7)]
         public ulong BytesPerSector { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 8)]
         public uint AllocationUnitSize { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 9)]
         public EsxVolumeExtentCollection EsxVolumeExtents { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 10)]
         public FileSystemType FileSystem { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 11)]
         public uint VolumeSerialNumber { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 12)]
         public uint VolumeIndex { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 13)]
         public PartitionStyle PartitionStyle { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 14)]
         public Guid GuidType { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 15)]
         public bool IsSystem { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 16)]
         public bool IsBoot { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 17)]
         public bool IsEfiPartition { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 18)]
         public bool IsDynamic { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 19)]
         public bool IsNotSuitableForVss { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 20)]
         public EsxVolumeCapacity UsedCapacity { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 21)]
         public EsxVolumeSnapshotMetadata SnapshotMetadata { get; set; }
     }
 }

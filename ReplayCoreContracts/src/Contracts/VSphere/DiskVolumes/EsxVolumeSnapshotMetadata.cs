@@ -11,7 +11,7 @@ namespace Replay.Core.Contracts.VSphere.DiskVolumes
         /// <summary>
         /// Changed block tracking id of the virtual disk at the snapshot ("uuid/sequence").
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 1)]
         public string ChangeId { get; set; }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace Replay.Core.Contracts.VSphere.DiskVolumes
         /// <summary>
         /// True if the snapshot was quiesced (application consistent) or taken of a powered-off machine.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 2)]
         public bool IsSnapshotConsistent { get; set; }
     }
 }

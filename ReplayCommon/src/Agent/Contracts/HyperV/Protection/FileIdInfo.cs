@@ -8,10 +8,10 @@ namespace Replay.Agent.Contracts.HyperV.Protection
     [DataContract(Name = "fileIdInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class FileIdInfo
     {
-        [DataMember(Name = "volumeSerialNumber")]
+        [DataMember(Name = "volumeSerialNumber", Order = 1)]
         public ulong VolumeSerialNumber { get; set; }
 
-        [DataMember(Name = "fileId")]
+        [DataMember(Name = "fileId", Order = 2)]
         public string FileId { get; set; }
     }
 }

@@ -17,24 +17,24 @@ namespace Replay.Common.Contracts.Metadata.Cluster
     [DataContract(Name = "clusterInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ClusterInfo
     {
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "nodes")]
+        [DataMember(Name = "nodes", Order = 2)]
         public ClusterNodesCollection Nodes { get; set; } = new ClusterNodesCollection();
-        [DataMember(Name = "clusterQuorumVolume")]
+        [DataMember(Name = "clusterQuorumVolume", Order = 3)]
         public ClusterQuorumVolume ClusterQuorumVolume { get; set; }
 
         /// <summary>
         /// The resources of the cluster (a SQL Server virtual instance among them).
         /// </summary>
-        [DataMember(Name = "resources")]
+        [DataMember(Name = "resources", Order = 4)]
         public List<ClusterResource> Resources { get; set; } = new List<ClusterResource>();
 
         /// <summary>
         /// The disks of the cluster.
         /// </summary>
-        [DataMember(Name = "disks")]
+        [DataMember(Name = "disks", Order = 5)]
         public List<ClusterDisk> Disks { get; set; } = new List<ClusterDisk>();
     }
 }

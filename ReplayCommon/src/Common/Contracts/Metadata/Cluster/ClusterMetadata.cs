@@ -17,10 +17,10 @@ namespace Replay.Common.Contracts.Metadata.Cluster
     [DataContract(Name = "clusterMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ClusterMetadata
     {
-        [DataMember(Name = "hasCluster")]
+        [DataMember(Name = "hasCluster", Order = 1)]
         public bool HasCluster { get; set; }
 
-        [DataMember(Name = "clusterInfo")]
+        [DataMember(Name = "clusterInfo", Order = 2)]
         public ClusterInfo ClusterInfo { get; set; }
     }
 }

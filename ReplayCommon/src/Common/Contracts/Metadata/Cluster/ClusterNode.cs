@@ -10,16 +10,16 @@ namespace Replay.Common.Contracts.Metadata.Cluster
     [DataContract(Name = "clusterNode", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ClusterNode
     {
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "fqdn")]
+        [DataMember(Name = "fqdn", Order = 2)]
         public string FQDN { get; set; }
 
-        [DataMember(Name = "state")]
+        [DataMember(Name = "state", Order = 3)]
         public ClusterNodeState State { get; set; }
 
-        [DataMember(Name = "agentServiceState")]
+        [DataMember(Name = "agentServiceState", Order = 4)]
         public State AgentServiceState { get; set; }
     }
 }

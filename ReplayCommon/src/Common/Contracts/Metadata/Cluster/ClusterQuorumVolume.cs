@@ -9,10 +9,10 @@ namespace Replay.Common.Contracts.Metadata.Cluster
     [DataContract(Name = "clusterQuorumVolume", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ClusterQuorumVolume
     {
-        [DataMember(Name = "volumeGuid")]
+        [DataMember(Name = "volumeGuid", Order = 1)]
         public Guid VolumeGuid { get; set; }
 
-        [DataMember(Name = "path")]
+        [DataMember(Name = "path", Order = 2)]
         public string Path { get; set; }
     }
 }

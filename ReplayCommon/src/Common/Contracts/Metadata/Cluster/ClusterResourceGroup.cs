@@ -7,7 +7,7 @@ namespace Replay.Common.Contracts.Metadata.Cluster
     [DataContract(Name = "clusterResourceGroup", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ClusterResourceGroup
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public string Name { get; set; }
     }
 }

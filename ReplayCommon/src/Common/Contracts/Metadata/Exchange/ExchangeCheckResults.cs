@@ -10,7 +10,7 @@ namespace Replay.Common.Contracts.Metadata.Exchange
     [DataContract(Name = "exchangeCheckResults", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ExchangeCheckResults
     {
-        [DataMember(Name = "flags")]
+        [DataMember(Name = "flags", Order = 1)]
         public EseUtilCheckFlags Flags { get; set; }
 
         public void SetExchangeMountCheckAttemptedState()

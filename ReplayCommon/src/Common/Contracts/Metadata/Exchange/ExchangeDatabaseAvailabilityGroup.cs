@@ -15,10 +15,10 @@ namespace Replay.Common.Contracts.Metadata.Exchange
             Members = new List<string>();
         }
 
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "members")]
+        [DataMember(Name = "members", Order = 2)]
         public List<string> Members { get; set; }
     }
 }

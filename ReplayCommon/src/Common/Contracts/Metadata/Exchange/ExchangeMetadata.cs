@@ -10,16 +10,16 @@ namespace Replay.Common.Contracts.Metadata.Exchange
     [DataContract(Name = "exchangeMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ExchangeMetadata
     {
-        [DataMember(Name = "isExchangeInstalled")]
+        [DataMember(Name = "isExchangeInstalled", Order = 1)]
         public bool IsExchangeInstalled { get; set; }
 
-        [DataMember(Name = "exchangeServer")]
+        [DataMember(Name = "exchangeServer", Order = 2)]
         public ExchangeServer ExchangeServer { get; set; }
 
         /// <summary>
         /// Set when the agent could not read its Exchange metadata.
         /// </summary>
-        [DataMember(Name = "errorDetails")]
+        [DataMember(Name = "errorDetails", Order = 3)]
         public WCFClientBase.ServerError ErrorDetails { get; set; }
 
         /// <summary>

@@ -19,40 +19,40 @@ namespace Replay.Common.Contracts.Metadata.Exchange
             LegacyStorageGroups = new List<LegacyStorageGroup>();
         }
 
-        [DataMember(Name = "version")]
+        [DataMember(Name = "version", Order = 1)]
         public ExchangeServerVersion Version { get; set; }
 
-        [DataMember(Name = "clusterType")]
+        [DataMember(Name = "clusterType", Order = 2)]
         public ExchangeClusterType ClusterType { get; set; }
 
-        [DataMember(Name = "installPath")]
+        [DataMember(Name = "installPath", Order = 3)]
         public string InstallPath { get; set; }
 
-        [DataMember(Name = "installVolume")]
+        [DataMember(Name = "installVolume", Order = 4)]
         public VolumeName InstallVolume { get; set; }
 
-        [DataMember(Name = "displayInstallPath")]
+        [DataMember(Name = "displayInstallPath", Order = 5)]
         public string DisplayInstallPath { get; set; }
 
-        [DataMember(Name = "dataPath")]
+        [DataMember(Name = "dataPath", Order = 6)]
         public string DataPath { get; set; }
 
-        [DataMember(Name = "dataVolume")]
+        [DataMember(Name = "dataVolume", Order = 7)]
         public VolumeName DataVolume { get; set; }
 
-        [DataMember(Name = "displayDataPath")]
+        [DataMember(Name = "displayDataPath", Order = 8)]
         public string DisplayDataPath { get; set; }
 
-        [DataMember(Name = "mailStores")]
+        [DataMember(Name = "mailStores", Order = 9)]
         public List<MailStore> MailStores { get; set; }
 
-        [DataMember(Name = "legacyStorageGroups")]
+        [DataMember(Name = "legacyStorageGroups", Order = 10)]
         public List<LegacyStorageGroup> LegacyStorageGroups { get; set; }
 
         /// <summary>
         /// Set when the agent could read that Exchange is installed but not all of its databases.
         /// </summary>
-        [DataMember(Name = "metadataError")]
+        [DataMember(Name = "metadataError", Order = 11)]
         public WCFClientBase.ServerError MetadataError { get; set; }
     }
 }

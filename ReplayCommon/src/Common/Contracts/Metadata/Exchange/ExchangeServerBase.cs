@@ -11,7 +11,7 @@ namespace Replay.Common.Contracts.Metadata.Exchange
     [DataContract(Name = "exchangeServerBase", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ExchangeServerBase
     {
-        [DataMember(Name = "platform")]
+        [DataMember(Name = "platform", Order = 1)]
         public PeFilePlatform Platform { get; set; }
     }
 }

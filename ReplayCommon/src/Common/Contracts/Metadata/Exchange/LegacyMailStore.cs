@@ -9,7 +9,7 @@ namespace Replay.Common.Contracts.Metadata.Exchange
     [DataContract(Name = "legacyMailStore", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class LegacyMailStore : LegacyMailStoreBase
     {
-        [DataMember(Name = "displayExchangeDatabasePath")]
+        [DataMember(Name = "displayExchangeDatabasePath", Order = 1)]
         public string DisplayExchangeDatabasePath { get; set; }
     }
 }

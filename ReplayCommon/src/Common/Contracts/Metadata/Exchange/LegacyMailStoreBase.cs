@@ -11,22 +11,22 @@ namespace Replay.Common.Contracts.Metadata.Exchange
     [DataContract(Name = "legacyMailStoreBase", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class LegacyMailStoreBase
     {
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "objectGuid")]
+        [DataMember(Name = "objectGuid", Order = 2)]
         public Guid ObjectGuid { get; set; }
 
-        [DataMember(Name = "distinguishedName")]
+        [DataMember(Name = "distinguishedName", Order = 3)]
         public string DistinguishedName { get; set; }
 
-        [DataMember(Name = "mailStoreType")]
+        [DataMember(Name = "mailStoreType", Order = 4)]
         public MailStoreType MailStoreType { get; set; }
 
-        [DataMember(Name = "exchangeDatabasePath")]
+        [DataMember(Name = "exchangeDatabasePath", Order = 5)]
         public string ExchangeDatabasePath { get; set; }
 
-        [DataMember(Name = "exchangeDatabaseVolume")]
+        [DataMember(Name = "exchangeDatabaseVolume", Order = 6)]
         public VolumeName ExchangeDatabaseVolume { get; set; }
     }
 }

@@ -15,13 +15,13 @@ namespace Replay.Common.Contracts.Metadata.Exchange
             MailStores = new List<LegacyMailStore>();
         }
 
-        [DataMember(Name = "displayLogFilePath")]
+        [DataMember(Name = "displayLogFilePath", Order = 1)]
         public string DisplayLogFilePath { get; set; }
 
-        [DataMember(Name = "displaySystemPath")]
+        [DataMember(Name = "displaySystemPath", Order = 2)]
         public string DisplaySystemPath { get; set; }
 
-        [DataMember(Name = "mailStores")]
+        [DataMember(Name = "mailStores", Order = 3)]
         public List<LegacyMailStore> MailStores { get; set; }
     }
 }

@@ -11,19 +11,19 @@ namespace Replay.Common.Contracts.Metadata.Exchange
     [DataContract(Name = "legacyStorageGroupBase", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class LegacyStorageGroupBase
     {
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "logFilePath")]
+        [DataMember(Name = "logFilePath", Order = 2)]
         public string LogFilePath { get; set; }
 
-        [DataMember(Name = "logVolume")]
+        [DataMember(Name = "logVolume", Order = 3)]
         public VolumeName LogVolume { get; set; }
 
-        [DataMember(Name = "systemPath")]
+        [DataMember(Name = "systemPath", Order = 4)]
         public string SystemPath { get; set; }
 
-        [DataMember(Name = "systemVolume")]
+        [DataMember(Name = "systemVolume", Order = 5)]
         public VolumeName SystemVolume { get; set; }
     }
 }

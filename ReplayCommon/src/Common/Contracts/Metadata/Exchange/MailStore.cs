@@ -9,13 +9,13 @@ namespace Replay.Common.Contracts.Metadata.Exchange
     [DataContract(Name = "mailStore", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class MailStore : MailStoreBase
     {
-        [DataMember(Name = "displayExchangeDatabasePath")]
+        [DataMember(Name = "displayExchangeDatabasePath", Order = 1)]
         public string DisplayExchangeDatabasePath { get; set; }
 
-        [DataMember(Name = "displayLogFilePath")]
+        [DataMember(Name = "displayLogFilePath", Order = 2)]
         public string DisplayLogFilePath { get; set; }
 
-        [DataMember(Name = "displaySystemPath")]
+        [DataMember(Name = "displaySystemPath", Order = 3)]
         public string DisplaySystemPath { get; set; }
     }
 }

@@ -11,34 +11,34 @@ namespace Replay.Common.Contracts.Metadata.Exchange
     [DataContract(Name = "mailStoreBase", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class MailStoreBase
     {
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "objectGuid")]
+        [DataMember(Name = "objectGuid", Order = 2)]
         public Guid ObjectGuid { get; set; }
 
-        [DataMember(Name = "distinguishedName")]
+        [DataMember(Name = "distinguishedName", Order = 3)]
         public string DistinguishedName { get; set; }
 
-        [DataMember(Name = "mailStoreType")]
+        [DataMember(Name = "mailStoreType", Order = 4)]
         public MailStoreType MailStoreType { get; set; }
 
-        [DataMember(Name = "exchangeDatabasePath")]
+        [DataMember(Name = "exchangeDatabasePath", Order = 5)]
         public string ExchangeDatabasePath { get; set; }
 
-        [DataMember(Name = "exchangeDatabaseVolume")]
+        [DataMember(Name = "exchangeDatabaseVolume", Order = 6)]
         public VolumeName ExchangeDatabaseVolume { get; set; }
 
-        [DataMember(Name = "logFilePath")]
+        [DataMember(Name = "logFilePath", Order = 7)]
         public string LogFilePath { get; set; }
 
-        [DataMember(Name = "logVolume")]
+        [DataMember(Name = "logVolume", Order = 8)]
         public VolumeName LogVolume { get; set; }
 
-        [DataMember(Name = "systemPath")]
+        [DataMember(Name = "systemPath", Order = 9)]
         public string SystemPath { get; set; }
 
-        [DataMember(Name = "systemVolume")]
+        [DataMember(Name = "systemVolume", Order = 10)]
         public VolumeName SystemVolume { get; set; }
     }
 }

@@ -17,25 +17,25 @@ namespace Replay.Common.Contracts.Metadata.Network
     [DataContract(Name = "networkAdapter", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class NetworkAdapter
     {
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "description")]
+        [DataMember(Name = "description", Order = 2)]
         public string Description { get; set; }
 
-        [DataMember(Name = "status")]
+        [DataMember(Name = "status", Order = 3)]
         public NetworkConnectionStatus Status { get; set; }
 
-        [DataMember(Name = "isEnabled")]
+        [DataMember(Name = "isEnabled", Order = 4)]
         public bool IsEnabled { get; set; }
 
-        [DataMember(Name = "iPAddresses")]
+        [DataMember(Name = "iPAddresses", Order = 5)]
         public List<string> IPAddresses { get; set; } = new List<string>();
 
-        [DataMember(Name = "isPhysical")]
+        [DataMember(Name = "isPhysical", Order = 6)]
         public bool IsPhysical { get; set; }
 
-        [DataMember(Name = "productName")]
+        [DataMember(Name = "productName", Order = 7)]
         public string ProductName { get; set; }
     }
 }

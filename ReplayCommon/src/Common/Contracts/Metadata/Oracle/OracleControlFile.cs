@@ -9,13 +9,13 @@ namespace Replay.Common.Contracts.Metadata.Oracle
     [DataContract(Name = "oracleControlFile", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class OracleControlFile
     {
-        [DataMember(Name = "path")]
+        [DataMember(Name = "path", Order = 1)]
         public string Path { get; set; }
 
-        [DataMember(Name = "displayPath")]
+        [DataMember(Name = "displayPath", Order = 2)]
         public string DisplayPath { get; set; }
 
-        [DataMember(Name = "pathVolume")]
+        [DataMember(Name = "pathVolume", Order = 3)]
         public VolumeName PathVolume { get; set; }
     }
 }

@@ -9,13 +9,13 @@ namespace Replay.Common.Contracts.Metadata.Oracle
     [DataContract(Name = "oracleDataFile", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class OracleDataFile
     {
-        [DataMember(Name = "fileId")]
+        [DataMember(Name = "fileId", Order = 1)]
         public long FileId { get; set; }
 
-        [DataMember(Name = "path")]
+        [DataMember(Name = "path", Order = 2)]
         public string Path { get; set; }
 
-        [DataMember(Name = "lastFileIntegrityState")]
+        [DataMember(Name = "lastFileIntegrityState", Order = 3)]
         public FileIntegrityState LastFileIntegrityState { get; set; }
     }
 }

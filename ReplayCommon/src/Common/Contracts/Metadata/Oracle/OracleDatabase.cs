@@ -16,28 +16,28 @@ namespace Replay.Common.Contracts.Metadata.Oracle
             PluggableDatabases = new PluggableDatabaseCollection();
         }
 
-        [DataMember(Name = "openMode")]
+        [DataMember(Name = "openMode", Order = 1)]
         public DatabaseOpenMode OpenMode { get; set; }
 
-        [DataMember(Name = "logMode")]
+        [DataMember(Name = "logMode", Order = 2)]
         public LogMode LogMode { get; set; }
 
-        [DataMember(Name = "isInBackupMode")]
+        [DataMember(Name = "isInBackupMode", Order = 3)]
         public bool IsInBackupMode { get; set; }
 
-        [DataMember(Name = "lastLogFileSequenceNumber")]
+        [DataMember(Name = "lastLogFileSequenceNumber", Order = 4)]
         public long LastLogFileSequenceNumber { get; set; }
 
-        [DataMember(Name = "logFiles")]
+        [DataMember(Name = "logFiles", Order = 5)]
         public OracleLogFileCollection LogFiles { get; set; }
 
-        [DataMember(Name = "dataFiles")]
+        [DataMember(Name = "dataFiles", Order = 6)]
         public OracleDataFileCollection DataFiles { get; set; }
 
-        [DataMember(Name = "controlFiles")]
+        [DataMember(Name = "controlFiles", Order = 7)]
         public OracleControlFileCollection ControlFiles { get; set; }
 
-        [DataMember(Name = "pluggableDatabases")]
+        [DataMember(Name = "pluggableDatabases", Order = 8)]
         public PluggableDatabaseCollection PluggableDatabases { get; set; }
     }
 }

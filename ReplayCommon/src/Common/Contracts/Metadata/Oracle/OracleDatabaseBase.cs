@@ -10,10 +10,10 @@ namespace Replay.Common.Contracts.Metadata.Oracle
     [DataContract(Name = "oracleDatabaseBase", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class OracleDatabaseBase
     {
-        [DataMember(Name = "databaseId")]
+        [DataMember(Name = "databaseId", Order = 1)]
         public string DatabaseId { get; set; }
 
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 2)]
         public string DatabaseName { get; set; }
     }
 }

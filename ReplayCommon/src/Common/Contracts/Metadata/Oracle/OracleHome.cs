@@ -12,13 +12,13 @@ namespace Replay.Common.Contracts.Metadata.Oracle
             Instances = new OracleInstanceCollection();
         }
 
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "path")]
+        [DataMember(Name = "path", Order = 2)]
         public string Path { get; set; }
 
-        [DataMember(Name = "instances")]
+        [DataMember(Name = "instances", Order = 3)]
         public OracleInstanceCollection Instances { get; set; }
     }
 }

@@ -13,13 +13,13 @@ namespace Replay.Common.Contracts.Metadata.Oracle
             Homes = new OracleHomeCollection();
         }
 
-        [DataMember(Name = "isOracleServerInstalled")]
+        [DataMember(Name = "isOracleServerInstalled", Order = 1)]
         public bool IsOracleServerInstalled { get; set; }
 
-        [DataMember(Name = "healthStatus")]
+        [DataMember(Name = "healthStatus", Order = 2)]
         public OracleHealthStatus HealthStatus { get; set; }
 
-        [DataMember(Name = "homes")]
+        [DataMember(Name = "homes", Order = 3)]
         public OracleHomeCollection Homes { get; set; }
     }
 }

@@ -8,13 +8,13 @@ namespace Replay.Common.Contracts.Metadata.Oracle
     [DataContract(Name = "pluggableDatabase", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class PluggableDatabase
     {
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "openMode")]
+        [DataMember(Name = "openMode", Order = 2)]
         public string OpenMode { get; set; }
 
-        [DataMember(Name = "dataFiles")]
+        [DataMember(Name = "dataFiles", Order = 3)]
         public OracleDataFileCollection DataFiles { get; set; }
     }
 }

@@ -9,16 +9,16 @@ namespace Replay.Common.Contracts.Metadata.Sql
         /// <summary>
         /// The path of the file as the Core reaches it.
         /// </summary>
-        [DataMember(Name = "path")]
+        [DataMember(Name = "path", Order = 1)]
         public string Path { get; set; }
 
         /// <summary>
         /// The path of the file as the protected machine names it.
         /// </summary>
-        [DataMember(Name = "displayPath")]
+        [DataMember(Name = "displayPath", Order = 2)]
         public string DisplayPath { get; set; }
 
-        [DataMember(Name = "pathVolume")]
+        [DataMember(Name = "pathVolume", Order = 3)]
         public VolumeName PathVolume { get; set; }
     }
 }

@@ -11,10 +11,10 @@ namespace Replay.Common.Contracts.Metadata.Sql
             DataFiles = new List<DataFile>();
         }
 
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "dataFiles")]
+        [DataMember(Name = "dataFiles", Order = 2)]
         public List<DataFile> DataFiles { get; set; }
     }
 }

@@ -17,31 +17,31 @@ namespace Replay.Common.Contracts.Metadata.Sql
             Databases = new List<Database>();
         }
 
-        [DataMember(Name = "databases")]
+        [DataMember(Name = "databases", Order = 1)]
         public List<Database> Databases { get; set; }
 
-        [DataMember(Name = "versionNumber")]
+        [DataMember(Name = "versionNumber", Order = 2)]
         public string VersionNumber { get; set; }
 
-        [DataMember(Name = "isCluster")]
+        [DataMember(Name = "isCluster", Order = 3)]
         public bool? IsCluster { get; set; }
 
-        [DataMember(Name = "isRunning")]
+        [DataMember(Name = "isRunning", Order = 4)]
         public bool IsRunning { get; set; }
 
-        [DataMember(Name = "installPath")]
+        [DataMember(Name = "installPath", Order = 5)]
         public string InstallPath { get; set; }
 
-        [DataMember(Name = "displayInstallPath")]
+        [DataMember(Name = "displayInstallPath", Order = 6)]
         public string DisplayInstallPath { get; set; }
 
-        [DataMember(Name = "installVolume")]
+        [DataMember(Name = "installVolume", Order = 7)]
         public VolumeName InstallVolume { get; set; }
 
         /// <summary>
         /// Why the instance's metadata could not be read; null where it was.
         /// </summary>
-        [DataMember(Name = "metadataError")]
+        [DataMember(Name = "metadataError", Order = 8)]
         public WCFClientBase.ServerError MetadataError { get; set; }
     }
 }

@@ -8,16 +8,16 @@ namespace Replay.Common.Contracts.Metadata.Sql
     [DataContract(Name = "instanceSummary", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class InstanceSummary
     {
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "version")]
+        [DataMember(Name = "version", Order = 2)]
         public SqlServerVersion Version { get; set; }
 
-        [DataMember(Name = "isRunning")]
+        [DataMember(Name = "isRunning", Order = 3)]
         public bool IsRunning { get; set; }
 
-        [DataMember(Name = "isClustered")]
+        [DataMember(Name = "isClustered", Order = 4)]
         public bool IsClustered { get; set; }
     }
 }

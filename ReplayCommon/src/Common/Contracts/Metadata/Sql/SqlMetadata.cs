@@ -17,10 +17,10 @@ namespace Replay.Common.Contracts.Metadata.Sql
             Instances = new List<Instance>();
         }
 
-        [DataMember(Name = "isSqlServerInstalled")]
+        [DataMember(Name = "isSqlServerInstalled", Order = 1)]
         public bool IsSqlServerInstalled { get; set; }
 
-        [DataMember(Name = "instances")]
+        [DataMember(Name = "instances", Order = 2)]
         public List<Instance> Instances { get; set; }
 
         /// <summary>

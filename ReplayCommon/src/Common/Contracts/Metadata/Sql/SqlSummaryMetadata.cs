@@ -14,7 +14,7 @@ namespace Replay.Common.Contracts.Metadata.Sql
             Instances = new List<InstanceSummary>();
         }
 
-        [DataMember(Name = "instances")]
+        [DataMember(Name = "instances", Order = 1)]
         public List<InstanceSummary> Instances { get; set; }
     }
 }

@@ -24,16 +24,16 @@ namespace Replay.Common.Contracts.Metadata.Storage
             DisplayName = displayName;
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public string GuidName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string DisplayName { get; set; }
 
         /// <summary>
         /// The files that hold the volume when it lives in files (the virtual disks of a Hyper-V machine); null otherwise.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 3)]
         public Replay.Common.Contracts.Virtualization.HyperV.VolumeFilesCollection VolumeFiles { get; set; }
 
         public static bool operator ==(VolumeName left, VolumeName right)

@@ -19,13 +19,13 @@ namespace Replay.Common.Contracts.Metadata.Storage
         /// <summary>
         /// Gets or sets where the clusters of the volume lie on the disk.
         /// </summary>
-        [DataMember(Name = "extents")]
+        [DataMember(Name = "extents", Order = 1)]
         public List<VolumePhysicalDiskExtent> Extents { get; set; }
 
-        [DataMember(Name = "diskNumber")]
+        [DataMember(Name = "diskNumber", Order = 2)]
         public uint DiskNumber { get; set; }
 
-        [DataMember(Name = "diskMetadataSectors")]
+        [DataMember(Name = "diskMetadataSectors", Order = 3)]
         public List<VolumePhysicalDiskMetadataSectorRange> DiskMetadataSectors { get; set; }
 
         [OnDeserialized]

@@ -8,13 +8,13 @@ namespace Replay.Common.Contracts.Metadata.Storage
     [DataContract(Name = "volumePhysicalDiskExtent", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class VolumePhysicalDiskExtent
     {
-        [DataMember(Name = "logicalClusterOffset")]
+        [DataMember(Name = "logicalClusterOffset", Order = 1)]
         public ulong LogicalClusterOffset { get; set; }
 
-        [DataMember(Name = "logicalClusterLength")]
+        [DataMember(Name = "logicalClusterLength", Order = 2)]
         public ulong LogicalClusterLength { get; set; }
 
-        [DataMember(Name = "physicalSectorOffset")]
+        [DataMember(Name = "physicalSectorOffset", Order = 3)]
         public ulong PhysicalSectorOffset { get; set; }
     }
 }

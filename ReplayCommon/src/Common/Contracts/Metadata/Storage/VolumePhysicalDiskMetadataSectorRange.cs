@@ -11,13 +11,13 @@ namespace Replay.Common.Contracts.Metadata.Storage
     [DataContract(Name = "volumePhysicalDiskMetadataSectorRange", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class VolumePhysicalDiskMetadataSectorRange
     {
-        [DataMember(Name = "sectorOffset")]
+        [DataMember(Name = "sectorOffset", Order = 1)]
         public ulong SectorOffset { get; set; }
 
-        [DataMember(Name = "sectorLength")]
+        [DataMember(Name = "sectorLength", Order = 2)]
         public ulong SectorLength { get; set; }
 
-        [DataMember(Name = "compressedContents")]
+        [DataMember(Name = "compressedContents", Order = 3)]
         public byte[] CompressedContents { get; set; }
 
         public void SetContentsAndCompress(byte[] contents)

@@ -12,40 +12,40 @@ namespace Replay.Common.Contracts.Virtualization.ESXi
         /// <summary>
         /// Id of the server (from its instance uuid), which is the id of its agent.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 1)]
         public Guid ServerId { get; set; }
 
         /// <summary>
         /// Address of the vCenter that manages this ESXi host; empty for a vCenter or an unmanaged host.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 2)]
         public string ManagementServerAddress { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public string Name { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public string FullName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 5)]
         public string Version { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 6)]
         public string Build { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 7)]
         public bool IsVirtualCenter { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 8)]
         public bool IsSupportedVersion { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 9)]
         public int VirtualMachinesCount { get; set; }
 
         /// <summary>
         /// The processors (packages) of the server's hosts, as the inventory last read them.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 10)]
         public Replay.Common.Contracts.Metadata.System.ProcessorCollection Processors { get; set; }
     }
 }

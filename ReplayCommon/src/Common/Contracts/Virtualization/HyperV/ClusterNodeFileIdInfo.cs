@@ -10,10 +10,10 @@ namespace Replay.Common.Contracts.Virtualization.HyperV
     [DataContract(Name = "clusterNodeFileIdInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ClusterNodeFileIdInfo
     {
-        [DataMember(Name = "nodeId")]
+        [DataMember(Name = "nodeId", Order = 1)]
         public Guid NodeId { get; set; }
 
-        [DataMember(Name = "nodeProtectedFileId")]
+        [DataMember(Name = "nodeProtectedFileId", Order = 2)]
         public FileIdInfo NodeProtectedFileId { get; set; }
     }
 }

@@ -10,10 +10,10 @@ namespace Replay.Common.Contracts.Virtualization.HyperV
     [DataContract(Name = "hyperVServerFileIdInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class HyperVServerFileIdInfo
     {
-        [DataMember(Name = "agentId")]
+        [DataMember(Name = "agentId", Order = 1)]
         public Guid AgentId { get; set; }
 
-        [DataMember(Name = "protectedFileId")]
+        [DataMember(Name = "protectedFileId", Order = 2)]
         public FileIdInfo ProtectedFileId { get; set; }
     }
 }

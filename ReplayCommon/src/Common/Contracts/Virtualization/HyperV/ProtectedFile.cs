@@ -28,21 +28,21 @@ namespace Replay.Common.Contracts.Virtualization.HyperV
             }
         }
 
-        [DataMember(Name = "virtualDiskPath")]
+        [DataMember(Name = "virtualDiskPath", Order = 1)]
         public string VirtualDiskPath { get; set; }
 
         /// <summary>The id the first protecting host gave the file.</summary>
-        [DataMember(Name = "fileIdInfo")]
+        [DataMember(Name = "fileIdInfo", Order = 2)]
         public FileIdInfo FileIdInfo { get; set; }
 
-        [DataMember(Name = "isShared")]
+        [DataMember(Name = "isShared", Order = 3)]
         public bool IsShared { get; set; }
 
-        [DataMember(Name = "fileToHostMapping")]
+        [DataMember(Name = "fileToHostMapping", Order = 4)]
         public HyperVServerFileIdInfoCollection FileToHostMapping { get; set; }
 
         /// <summary>For a file on a cluster shared volume, the id on each node; null otherwise.</summary>
-        [DataMember(Name = "clusterRepresentation")]
+        [DataMember(Name = "clusterRepresentation", Order = 5)]
         public ClusterNodesFileIdInfoCollection ClusterRepresentation { get; set; }
     }
 }

@@ -7,13 +7,13 @@ namespace Replay.Common.Contracts.Virtualization.Linux
     [DataContract(Name = "linuxFileExtent", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class LinuxFileExtent
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public ulong FileOffset { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public ulong VolumeOffset { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public ulong Length { get; set; }
     }
 }

@@ -61,7 +61,7 @@ namespace Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata
             CustomMetadata = new Dictionary<string, object>();
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public Dictionary<string, object> CustomMetadata { get; set; }
     }
 }

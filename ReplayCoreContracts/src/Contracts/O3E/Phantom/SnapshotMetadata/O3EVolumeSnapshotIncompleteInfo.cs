@@ -74,13 +74,13 @@ namespace Replay.Core.Contracts.O3E.Phantom.SnapshotMetadata
         // Whether the previous snapshot (by the Core's chain and by the server's) and the snapshot rolled back onto were
         // missing when the snapshot was made.
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public bool AbsentPreviousSnapshotReplay { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public bool AbsentPreviousSnapshotO3E { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public bool AbsentRolledBackSnapshotO3E { get; set; }
     }
 }

@@ -17,25 +17,25 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Exchange
             MailStores = new MailStoreCollection();
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public LegacyStorageGroupCollection LegacyStorageGroups { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public MailStoreCollection MailStores { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public RecoveryPointComponentStates CheckState { get; set; }
 
         /// <summary>
         /// Set when the machine's automatic Exchange checks are off, so the recovery point is not checked.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 4)]
         public bool CheckingDisabled { get; set; }
 
         /// <summary>
         /// The version of the Exchange server whose databases are on the volume image.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 5)]
         public Replay.Common.Contracts.Metadata.Exchange.ExchangeServerVersion Version { get; set; }
 
         /// <summary>

@@ -15,10 +15,10 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Exchange
             MailStores = new LegacyMailStoreCollection();
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public LegacyMailStoreCollection MailStores { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public RecoveryPointComponentStates CheckState { get; set; }
     }
 }

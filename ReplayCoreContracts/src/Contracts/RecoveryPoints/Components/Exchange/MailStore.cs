@@ -15,22 +15,22 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Exchange
             CheckResults = new ExchangeCheckResults();
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public RecoveryPointComponentStates CheckState { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public ExchangeCheckResults CheckResults { get; set; }
 
         /// <summary>
         /// Set by name (reflection) by the mountability check job.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 3)]
         public DateTime LastMountabilityCheckTimestamp { get; set; }
 
         /// <summary>
         /// Set by name (reflection) by the checksum check job.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 4)]
         public DateTime LastChecksumCheckTimestamp { get; set; }
     }
 }

@@ -8,16 +8,16 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Oracle
     [DataContract(Name = "oracleCheckResult", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class OracleCheckResult
     {
-        [DataMember(Name = "flags")]
+        [DataMember(Name = "flags", Order = 1)]
         public OracleCheckFlags Flags { get; set; }
 
-        [DataMember(Name = "lastError")]
+        [DataMember(Name = "lastError", Order = 2)]
         public WCFClientBase.ServerError LastError { get; set; }
 
         /// <summary>
         /// The result of dbv for each data file of the database.
         /// </summary>
-        [DataMember(Name = "integrityCheckResults")]
+        [DataMember(Name = "integrityCheckResults", Order = 3)]
         public System.Collections.Generic.Dictionary<Replay.Common.Contracts.Metadata.Oracle.OracleDataFile, Replay.Core.Contracts.Oracle.IntegrityCheck.OracleDataIntegrityCheckResult> IntegrityCheckResults { get; set; }
 
         public void SetIntegrityCheckPassedState()

@@ -15,10 +15,10 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Oracle
             Databases = new OracleDatabaseCollection();
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public OracleDatabaseCollection Databases { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public RecoveryPointComponentStates CheckState { get; set; }
 
         /// <summary>

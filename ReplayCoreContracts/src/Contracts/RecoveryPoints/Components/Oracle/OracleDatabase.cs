@@ -17,22 +17,22 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Oracle
             CheckResults = new OracleCheckResult();
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public string InstanceName { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string OracleHomePath { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public List<OracleDataFile> DataFiles { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public OracleCheckResult CheckResults { get; set; }
 
         /// <summary>
         /// The integrity checks run on the database in the recovery point, and whether they failed.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 5)]
         public RecoveryPointComponentStates CheckState { get; set; }
     }
 }

@@ -19,13 +19,13 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Sql
             CheckResults = new SqlCheckResults();
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public RecoveryPointComponentStates CheckState { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public SqlCheckResults CheckResults { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public DateTime LastAttachabilityCheckTimestamp { get; set; }
 
         private static readonly string[] ReportServiceDatabaseNames = { "ReportServer", "ReportServerTempDB" };

@@ -17,16 +17,16 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Sql
             Databases = new DatabaseCollection();
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public DatabaseCollection Databases { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string VersionNumber { get; set; }
 
         /// <summary>
         /// The checks run on the instance's databases in the recovery point, and whether they failed.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 3)]
         public RecoveryPointComponentStates CheckState { get; set; }
 
         /// <summary>

@@ -9,13 +9,13 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Sql
     [DataContract]
     public class SqlCheckResults
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public SqlAttachabilityCheckState AttachabilityState { get; set; }
 
         /// <summary>
         /// The error of the last failed check; null after a passed check.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 2)]
         public WCFClientBase.ServerError LastError { get; set; }
 
         public void SetSqlAttachabilityCheckPassedState()

@@ -16,10 +16,10 @@ namespace Replay.Core.Contracts.RecoveryPoints.Components.Sql
             Instances = new InstancesCollection();
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public InstancesCollection Instances { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public RecoveryPointComponentStates CheckState { get; set; }
 
         /// <summary>

@@ -19,49 +19,49 @@ namespace Replay.Common.Contracts.Metadata.Sql.Base
             Roles = new List<string>();
         }
 
-        [DataMember(Name = "id")]
+        [DataMember(Name = "id", Order = 1)]
         public int Id { get; set; }
 
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 2)]
         public string Name { get; set; }
 
-        [DataMember(Name = "isOnline")]
+        [DataMember(Name = "isOnline", Order = 3)]
         public bool IsOnline { get; set; }
 
-        [DataMember(Name = "isDeleted")]
+        [DataMember(Name = "isDeleted", Order = 4)]
         public bool IsDeleted { get; set; }
 
         /// <summary>
         /// Whether the server could open the database; an online database that it could not open is corrupted.
         /// </summary>
-        [DataMember(Name = "isAccessible")]
+        [DataMember(Name = "isAccessible", Order = 5)]
         public bool IsAccessible { get; set; }
 
-        [DataMember(Name = "isSystemDatabase")]
+        [DataMember(Name = "isSystemDatabase", Order = 6)]
         public bool IsSystemDatabase { get; set; }
 
-        [DataMember(Name = "fileGroups")]
+        [DataMember(Name = "fileGroups", Order = 7)]
         public List<FileGroup> FileGroups { get; set; }
 
-        [DataMember(Name = "logFiles")]
+        [DataMember(Name = "logFiles", Order = 8)]
         public List<LogFile> LogFiles { get; set; }
 
         /// <summary>
         /// The root paths of the database's full-text catalogs.
         /// </summary>
-        [DataMember(Name = "fullTextCatalogs")]
+        [DataMember(Name = "fullTextCatalogs", Order = 9)]
         public List<string> FullTextCatalogs { get; set; }
 
-        [DataMember(Name = "roles")]
+        [DataMember(Name = "roles", Order = 10)]
         public List<string> Roles { get; set; }
 
-        [DataMember(Name = "availabilityGroupName")]
+        [DataMember(Name = "availabilityGroupName", Order = 11)]
         public string AvailabilityGroupName { get; set; }
 
-        [DataMember(Name = "availabilityReplicaRole")]
+        [DataMember(Name = "availabilityReplicaRole", Order = 12)]
         public string AvailabilityReplicaRole { get; set; }
 
-        [DataMember(Name = "isAvailabilitySynchronizationError")]
+        [DataMember(Name = "isAvailabilitySynchronizationError", Order = 13)]
         public bool IsAvailabilitySynchronizationError { get; set; }
     }
 }

@@ -9,10 +9,10 @@ namespace Replay.Common.Contracts.Metadata.Sql.Base
     [DataContract(Name = "instanceBase", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class InstanceBase
     {
-        [DataMember(Name = "name")]
+        [DataMember(Name = "name", Order = 1)]
         public string Name { get; set; }
 
-        [DataMember(Name = "version")]
+        [DataMember(Name = "version", Order = 2)]
         public SqlServerVersion Version { get; set; }
     }
 }

@@ -7,10 +7,10 @@ namespace Replay.Common.Contracts.Metadata.Storage.Area
     [DataContract(Name = "area", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class Area
     {
-        [DataMember]
+        [DataMember(Order = 1)]
         public ulong Offset { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public ulong Length { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace Replay.Common.Contracts.Metadata.Storage.Quota
     [DataContract(Name = "quotaSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class QuotaSettings
     {
-        [DataMember(Name = "state")]
+        [DataMember(Name = "state", Order = 1)]
         public QuotaState State { get; set; }
     }
 }

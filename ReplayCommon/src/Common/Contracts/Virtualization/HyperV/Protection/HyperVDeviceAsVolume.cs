@@ -12,28 +12,28 @@ namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
     [DataContract(Name = "hyperVDeviceAsVolume", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class HyperVDeviceAsVolume : Volume
     {
-        [DataMember(Name = "virtualDiskPath")]
+        [DataMember(Name = "virtualDiskPath", Order = 1)]
         public string VirtualDiskPath { get; set; }
 
-        [DataMember(Name = "isRemote")]
+        [DataMember(Name = "isRemote", Order = 2)]
         public bool IsRemote { get; set; }
 
-        [DataMember(Name = "possibleOwnerHosts")]
+        [DataMember(Name = "possibleOwnerHosts", Order = 3)]
         public StringCollection PossibleOwnerHosts { get; set; }
 
-        [DataMember(Name = "isShared")]
+        [DataMember(Name = "isShared", Order = 4)]
         public bool IsShared { get; set; }
 
-        [DataMember(Name = "virtualDiskId")]
+        [DataMember(Name = "virtualDiskId", Order = 5)]
         public Guid VirtualDiskId { get; set; }
 
-        [DataMember(Name = "virtualDiskFormat")]
+        [DataMember(Name = "virtualDiskFormat", Order = 6)]
         public VirtualHardDiskFormat VirtualDiskFormat { get; set; }
 
         /// <summary>
         /// The signature of the virtual disk that holds the volume (machines whose disks share a signature share the disk).
         /// </summary>
-        [DataMember(Name = "diskSignature")]
+        [DataMember(Name = "diskSignature", Order = 7)]
         public string DiskSignature { get; set; }
     }
 }

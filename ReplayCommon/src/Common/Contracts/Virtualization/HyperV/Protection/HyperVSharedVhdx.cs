@@ -17,31 +17,31 @@ namespace Replay.Common.Contracts.Virtualization.HyperV.Protection
             PossibleOwnerHosts = new StringCollection();
         }
 
-        [DataMember]
+        [DataMember(Order = 1)]
         public Guid VirtualDiskId { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 2)]
         public string Name { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 3)]
         public string VirtualDiskPath { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 4)]
         public VirtualHardDiskFormat VirtualHardDiskFormat { get; set; }
 
         /// <summary>
         /// The virtual machines that the disk is attached to.
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 5)]
         public GuidCollection VirtualMachineIds { get; set; }
 
         /// <summary>
         /// The hosts that may own the disk (the SMB servers holding its file).
         /// </summary>
-        [DataMember]
+        [DataMember(Order = 6)]
         public StringCollection PossibleOwnerHosts { get; set; }
 
-        [DataMember]
+        [DataMember(Order = 7)]
         public bool IsProtected { get; set; }
     }
 }

@@ -13,7 +13,7 @@ namespace Replay.Common.Contracts.WmiApi.Environment.BcdStorageMetadata
         /// <summary>
         /// The path of the device, as the volume's device id or GUID name.
         /// </summary>
-        [DataMember(Name = "deviceDiskPath")]
+        [DataMember(Name = "deviceDiskPath", Order = 1)]
         public string DeviceDiskPath { get; set; }
 
         public BcdDeviceMetadata Copy()

@@ -11,10 +11,10 @@ namespace Replay.Common.Contracts.WmiApi.Environment.BcdStorageMetadata
     [DataContract(Name = "bcdMetadata", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class BcdMetadata
     {
-        [DataMember(Name = "recoveryVolumeMetadata")]
+        [DataMember(Name = "recoveryVolumeMetadata", Order = 1)]
         public BcdDeviceMetadata RecoveryVolumeMetadata { get; set; }
 
-        [DataMember(Name = "memoryDiagnosticMetadata")]
+        [DataMember(Name = "memoryDiagnosticMetadata", Order = 2)]
         public BcdDeviceMetadata MemoryDiagnosticMetadata { get; set; }
 
         /// <summary>
