@@ -603,6 +603,8 @@ namespace Replay.Core.Service
             // P11: the boot CD images built (the ISO database kept in the configuration).
             container.RegisterType(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IIsoDatabaseSerializer), typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseSerializer));
             container.RegisterSingleton(typeof(Implementation.BootCdBuilder.IsoDatabaseManagement.IsoDatabaseManager));
+            // P11: the build of a boot CD ISO image (Windows PE) as a background job, with the checks of what it needs.
+            host.AddService(typeof(Implementation.BootCdBuilder.Service.BootCdBuilderService));
             // P11: the status log of a boot CD build.
             container.RegisterType(typeof(Common.Contracts.Utilities.StatusWriter.IStatusWriterFactory), typeof(Common.Implementation.Utilities.StatusWriter.StatusWriterFactory));
             // P11: the appliance model this Core runs on (none unless set in the application settings) and the server features.

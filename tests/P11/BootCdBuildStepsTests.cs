@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using Replay.Common.Contracts.Utilities.ProcessRunner;
 using Replay.Common.Contracts.Utilities.StatusWriter;
 using Replay.Common.Implementation.Utilities.IOWrappers;
 using Replay.Common.Implementation.Utilities.RateCalculation;
@@ -87,6 +91,58 @@ namespace Replay.Core.Tests.P11
 
             Assert.Throws<DirectoryNotFoundException>(() => Run(job));
             Assert.NotEqual(100UL, (ulong)job.Progress);
+        }
+
+        private PackObnoriaImageJob PackJob(string imagex, List<ProcessStartInfo> started)
+        {
+            var job = new PackObnoriaImageJob(new PackObnoriaImageJobRequest
+            {
+                ParentBackgroundJob = Parent(),
+                ImagexToolPath = imagex,
+                SourceDirectory = Path.Combine(_folder, "pe"),
+                DestinationObnoria = Path.Combine(_folder, "iso", "sources", "boot.obnoria"),
+                ImageName = "Recovery",
+            })
+            {
+                IOFacade = new IOFacade(),
+                ProcessRunnerFactory = new Fake<IProcessRunnerFactory>().On("Create", args =>
+                {
+                    started.Add((ProcessStartInfo)args[0]);
+                    return new Fake<IProcessRunner>().Object;
+                }).Object,
+                RateCalculatorFactory = new RateCalculatorFactory(),
+            };
+            job.Initialize();
+            return job;
+        }
+
+        [Fact]
+        public void TheModifiedImageIsCapturedIntoTheIsoTreeByImagex()
+        {
+            var imagex = Path.Combine(_folder, "imagex.exe");
+            File.WriteAllText(imagex, string.Empty);
+            var started = new List<ProcessStartInfo>();
+            var job = PackJob(imagex, started);
+
+            Run(job);
+
+            Assert.Equal(imagex, started.Single().FileName);
+            Assert.Equal("/capture \"" + Path.Combine(_folder, "pe") + "\" \"" + Path.Combine(_folder, "iso", "sources", "boot.obnoria") + "\" \"Recovery\" /boot", started.Single().Arguments);
+            Assert.True(Directory.Exists(Path.Combine(_folder, "iso", "sources")));
+            Assert.Equal(100UL, (ulong)job.Progress);
+        }
+
+        [Fact]
+        public void WithoutImagexTheImageIsNotPacked()
+        {
+            var imagex = Path.Combine(_folder, "imagex.exe");
+            var started = new List<ProcessStartInfo>();
+            var job = PackJob(imagex, started);
+
+            var error = Assert.Throws<InvalidOperationException>(() => Run(job));
+
+            Assert.Equal("Could not find file '" + imagex + "'.", error.Message);
+            Assert.Empty(started);
         }
     }
 }

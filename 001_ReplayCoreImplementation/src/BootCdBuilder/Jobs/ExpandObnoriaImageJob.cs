@@ -124,25 +124,34 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
 			this.VerifyExpandObnoriaImageJobRequest();
 			// Applies image index 1 of the OBNORIA file into the destination directory.
 			var arguments = string.Format(CultureInfo.InvariantCulture, "/apply \"{0}\" 1 \"{1}\"", this.Request.ObnoriaFilePath, this.Request.DestinationDirectory);
-			var processStartInfo = new ProcessStartInfo(this.Request.ImagexToolPath)
+			RunImagex(this.ParentJob, this.ProcessRunnerFactory, this.Request.ImagexToolPath, arguments, this.CancellationToken);
+
+			// Progress goes straight from 0 to 100, with no intermediate values while the tool
+			// runs.
+			this.Progress = 100;
+		}
+
+		/// <summary>
+		/// Runs imagex with the given arguments through the process runner, its output going to the parent's status (the
+		/// pack job runs it the same way).
+		/// </summary>
+		internal static void RunImagex(IBootCdBuilderJob parentJob, IProcessRunnerFactory processRunnerFactory, string imagexToolPath, string arguments, CancellationToken cancellationToken)
+		{
+			var processStartInfo = new ProcessStartInfo(imagexToolPath)
 			{
 				Arguments = arguments,
 				CreateNoWindow = true
 			};
 			// The full command line is written to status before launch, so it appears even if the
 			// tool fails to start.
-			this.ParentJob.StatusWriter.WriteStatus(string.Format(BootCdBuilderLocalization.Culture, BootCdBuilderLocalization.RunningProcessWithArguments, this.Request.ImagexToolPath, arguments));
+			parentJob.StatusWriter.WriteStatus(string.Format(BootCdBuilderLocalization.Culture, BootCdBuilderLocalization.RunningProcessWithArguments, imagexToolPath, arguments));
 
-			using (var processRunner = this.ProcessRunnerFactory.Create(processStartInfo, this.ParentJob.StatusWriter))
+			using (var processRunner = processRunnerFactory.Create(processStartInfo, parentJob.StatusWriter))
 			{
 				processRunner.Start();
 				// Passing the job's token lets Wait observe cancellation while imagex runs.
-				processRunner.Wait(this.CancellationToken);
+				processRunner.Wait(cancellationToken);
 			}
-
-			// Progress goes straight from 0 to 100, with no intermediate values while the tool
-			// runs.
-			this.Progress = 100;
 		}
 
 		private void VerifyExpandObnoriaImageJobRequest()

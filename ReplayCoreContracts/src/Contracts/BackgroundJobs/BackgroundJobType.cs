@@ -477,6 +477,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         MountRepository = 180,
 
         [EnumMember]
-        PersistDedupeCache = 181
+        PersistDedupeCache = 181,
+
+        [EnumMember]
+        PackObnoriaImage = 182
     }
 }
