@@ -7,6 +7,7 @@ using Replay.Core.Contracts.AutoReporting.Destinations;
 using Replay.Core.Contracts.Cloud;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Events.EventDefinitions.AutoReport;
+using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.Scheduling;
 using Replay.Localization.Base.Contracts;
 using Replay.ServiceHost.Contracts.Configuration;
@@ -51,6 +52,7 @@ namespace Replay.Core.Implementation.AutoReporting
             _autoReportRegister = autoReportRegister;
         }
 
+        [ExternalDependency]
         public IEventGenerator EventGenerator { get; set; }
 
         protected override void CheckEntryConfiguration(AutoReportConfiguration configuration)
