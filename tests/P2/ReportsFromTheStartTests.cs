@@ -89,17 +89,7 @@ namespace Replay.Core.Tests.P2
             {
                 StartedCore.Run(() =>
                 {
-                    var configuration = new AutoReportConfiguration
-                    {
-                        Id = Guid.NewGuid(),
-                        ConfigurationName = "repositories",
-                        ScheduleConfiguration = new DailyScheduleConfiguration { Time = new DateTime(2000, 1, 1, 6, 0, 0), IsPaused = true },
-                        ReportSettings = new RepositoryReportSettings(),
-                        ReportFormat = ReportFormat.Csv,
-                        FileDestination = new LocalFileDestination { Path = folder }
-                    };
-                    Container.Current.Resolve<IConfigurationService>().OpenChildNamespace(AutoReportService.ConfigurationName)
-                        .WriteSingleSetting(configuration.Id.ToString(), configuration);
+                    var configuration = StorePausedRepositoryReport(folder);
 
                     Container.Current.Resolve<IAutoReportService>().ForceEntry(configuration.Id);
 
@@ -122,21 +112,32 @@ namespace Replay.Core.Tests.P2
         {
             StartedCore.Run(() =>
             {
-                var configuration = new AutoReportConfiguration
-                {
-                    Id = Guid.NewGuid(),
-                    ConfigurationName = "repositories",
-                    ScheduleConfiguration = new DailyScheduleConfiguration { Time = new DateTime(2000, 1, 1, 6, 0, 0), IsPaused = true },
-                    ReportSettings = new RepositoryReportSettings(),
-                    FileDestination = new LocalFileDestination { Path = Path.GetTempPath() }
-                };
-                var entries = Container.Current.Resolve<IConfigurationService>().OpenChildNamespace(AutoReportService.ConfigurationName);
-                entries.WriteSingleSetting(configuration.Id.ToString(), configuration);
+                var configuration = StorePausedRepositoryReport(Path.GetTempPath());
 
                 Container.Current.Resolve<IAutoReportService>().ResumeEntry(configuration.Id);
 
-                Assert.False(entries.ReadSingleSetting<AutoReportConfiguration>(configuration.Id.ToString()).ScheduleConfiguration.IsPaused);
+                Assert.False(Entries().ReadSingleSetting<AutoReportConfiguration>(configuration.Id.ToString()).ScheduleConfiguration.IsPaused);
             });
+        }
+
+        private static AutoReportConfiguration StorePausedRepositoryReport(string folder)
+        {
+            var configuration = new AutoReportConfiguration
+            {
+                Id = Guid.NewGuid(),
+                ConfigurationName = "repositories",
+                ScheduleConfiguration = new DailyScheduleConfiguration { Time = new DateTime(2000, 1, 1, 6, 0, 0), IsPaused = true },
+                ReportSettings = new RepositoryReportSettings(),
+                ReportFormat = ReportFormat.Csv,
+                FileDestination = new LocalFileDestination { Path = folder }
+            };
+            Entries().WriteSingleSetting(configuration.Id.ToString(), configuration);
+            return configuration;
+        }
+
+        private static IConfigurationService Entries()
+        {
+            return Container.Current.Resolve<IConfigurationService>().OpenChildNamespace(AutoReportService.ConfigurationName);
         }
     }
 }

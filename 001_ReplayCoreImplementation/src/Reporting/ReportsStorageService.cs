@@ -405,13 +405,13 @@ namespace Replay.Core.Implementation.Reporting
         }
 
         /// <summary>
-        /// An empty document used as a filter matches every record.
-        /// </summary>
-        /// <summary>
         /// The statuses a job can have in the job history: it is recorded when it has ended.
         /// </summary>
         private const JobStatusFlags StatusesForReports = JobStatusFlags.Completed;
 
+        /// <summary>
+        /// An empty document used as a filter matches every record.
+        /// </summary>
         private static readonly BsonDocument EmptyFilter = new BsonDocument();
 
         private static readonly SortDefinition<JobInfoRecord> DescSortByEndTime =
