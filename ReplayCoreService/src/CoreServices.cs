@@ -569,6 +569,9 @@ namespace Replay.Core.Service
             // P11: the heartbeat's report of the Core, its agents and hypervisors, and the licence service (unlicensed until the
             // licence portal accepts a group key).
             container.RegisterType(typeof(Implementation.Licensing.IHeartbeatBuilder), typeof(Implementation.Licensing.HeartbeatBuilder));
+            // P11: the offline check of a product key (its signature, its product for this appliance) that a group key passes
+            // before the licence portal is asked.
+            container.RegisterType(typeof(Contracts.Licensing.ProductKey.IProductKeyValidator), typeof(Implementation.Licensing.ProductKey.ProductKeyValidator));
             host.AddService(typeof(Implementation.Licensing.LicenseService));
             // P11: the notifications of licence states (expired, grace period, blocked, capacity, repository usage).
             container.RegisterType(typeof(Implementation.Licensing.ILicenseNotificationGenerator), typeof(Implementation.Licensing.LicenseNotificationGenerator));
@@ -628,8 +631,7 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageObjects.IStorageObjectsProviderFactory), typeof(Common.Implementation.Appliance.Physical.StorageObjects.StorageObjectsProviderFactory));
             container.RegisterType(typeof(Common.Contracts.Appliance.Physical.StorageMetadata.IPhysicalApplianceMetadataService), typeof(Common.Implementation.Appliance.Physical.PhysicalApplianceMetadataService));
             // P11: the appliance's trial licence, by its model (only an appliance has one), for the licence service to ask the licence
-            // portal to take. ApplianceLicenseService becomes host.AddService once the program's configuration has a client endpoint
-            // for the phone-home contract (its constructor opens PhoneHomeClient(), which fails without one).
+            // portal to take (ApplianceLicenseService, started on an appliance below).
             container.RegisterType(typeof(Implementation.Appliance.License.IApplianceTrialLicenseProviderFactory), typeof(Implementation.Appliance.Physical.License.PhysicalApplianceTrialLicenseProviderFactory));
             container.RegisterType(typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.IRemoteHyperVAgentFactory), typeof(Common.Implementation.Virtualization.HyperV.HyperVAgent.RemoteHyperVAgentFactory));
             container.RegisterType(typeof(Implementation.Appliance.Virtual.IVirtualApplianceInstanceProvider), typeof(Implementation.Appliance.Virtual.VirtualApplianceInstanceProvider));
@@ -674,6 +676,9 @@ namespace Replay.Core.Service
                 container.RegisterType(typeof(Common.Contracts.OperatingSystem.WindowsBackupScheduling.IWindowsBackupTaskSchedulerService), typeof(Common.Implementation.OperatingSystem.WindowsBackupScheduling.WindowsBackupTaskSchedulerService));
                 host.AddService(typeof(Implementation.Appliance.ApplianceDiagnosticsService));
                 container.RegisterType(typeof(Contracts.Appliance.Events.IApplianceEventGenerator), typeof(Implementation.Events.Appliance.ApplianceEventGenerator));
+                // P11: applying the appliance's trial licence as the group key (its phone-home client uses the program's
+                // configured endpoint of the licence portal).
+                host.AddService(typeof(Implementation.Appliance.ApplianceLicenseService));
             }
             // P11: the disks, partitions and volumes of this machine (the Windows storage management API), and the recovery USB key
             // (prerequisites, the key-writing job's state).

@@ -1,11 +1,12 @@
 using System;
 using System.IO;
-using System.ServiceModel;
 using Replay.Common.Contracts.ApplicationId;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Licensing;
+using Replay.Core.Contracts.Licensing.ProductKey;
 using Replay.Core.Contracts.Transfer;
 using Replay.Core.Implementation.Licensing;
+using Replay.Core.Implementation.Licensing.ProductKey;
 using Replay.ServiceHost.Implementation.Configuration;
 using Xunit;
 
@@ -31,7 +32,8 @@ namespace Replay.Core.Tests.P11
                 _clientFactory.Object,
                 new Fake<IHeartbeatBuilder>().Object,
                 new Fake<IApplicationIdService>().Object,
-                new Fake<IAgentsProvider>().Object);
+                new Fake<IAgentsProvider>().Object,
+                new ProductKeyValidator(new Fake<Replay.Common.Contracts.Metadata.ICoreFeaturesProvider>().Object, new Fake<Replay.Common.WhiteLabeling.Contracts.IWhiteLabelingService>().Object));
         }
 
         [Fact]
@@ -45,31 +47,20 @@ namespace Replay.Core.Tests.P11
         }
 
         [Fact]
-        public void AKeyThePortalRefusesIsNotTaken()
+        public void AnInvalidKeyIsRefusedOfflineBeforeAnyPhoneHome()
         {
-            var client = new Fake<IPhoneHomeClient>()
-                .On("ValidateGroupKey", _ => { throw new FaultException("The key is not valid."); });
-            _clientFactory.Returns("Create", client.Object);
+            _clientFactory.On("Create", _ => { throw new InvalidOperationException("No phone home was expected."); });
             var service = CreateService();
             var changed = false;
             service.GroupKeyHasBeenChanged += (s, e) => changed = true;
 
-            Assert.Throws<FaultException>(() => service.ChangeGroupKey("SOME-KEY"));
+            Assert.Throws<InvalidProductKeyException>(() => service.ChangeGroupKey("SOME-KEY"));
+            Assert.Throws<ArgumentNullException>(() => service.ChangeGroupKey(" "));
 
+            Assert.Empty(_clientFactory.Calls);
             Assert.False(service.IsKeySpecifiedAndValid);
             Assert.False(service.ValidateGroupKey("SOME-KEY"));
             Assert.False(changed);
-        }
-
-        [Fact]
-        public void WithoutAReachablePortalNoKeyIsTaken()
-        {
-            _clientFactory.On("Create", _ => { throw new InvalidOperationException("No licence portal endpoint is configured."); });
-            var service = CreateService();
-
-            Assert.Throws<InvalidOperationException>(() => service.ChangeGroupKey("SOME-KEY"));
-            Assert.Throws<ArgumentNullException>(() => service.ChangeGroupKey(" "));
-            Assert.False(service.IsKeySpecifiedAndValid);
         }
     }
 }

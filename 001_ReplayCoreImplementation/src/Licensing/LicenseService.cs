@@ -12,6 +12,7 @@ namespace Replay.Core.Implementation.Licensing
     using Replay.Common.Contracts.ApplicationId;
     using Replay.Core.Contracts.Agents;
     using Replay.Core.Contracts.Licensing;
+    using Replay.Core.Contracts.Licensing.ProductKey;
     using Replay.Core.Contracts.Replication;
     using Replay.Core.Contracts.Transfer;
     using Replay.Logging;
@@ -42,6 +43,8 @@ namespace Replay.Core.Implementation.Licensing
 
         private readonly IAgentsProvider _agentsProvider;
 
+        private readonly IProductKeyValidator _productKeyValidator;
+
         private readonly object _sync = new object();
 
         private Timer _heartbeatTimer;
@@ -51,13 +54,15 @@ namespace Replay.Core.Implementation.Licensing
             IPhoneHomeClientFactory phoneHomeClientFactory,
             IHeartbeatBuilder heartbeatBuilder,
             IApplicationIdService coreIdService,
-            IAgentsProvider agentsProvider)
+            IAgentsProvider agentsProvider,
+            IProductKeyValidator productKeyValidator)
             : base(configurationService, LicenseConfigurationName)
         {
             _phoneHomeClientFactory = phoneHomeClientFactory;
             _heartbeatBuilder = heartbeatBuilder;
             _coreIdService = coreIdService;
             _agentsProvider = agentsProvider;
+            _productKeyValidator = productKeyValidator;
         }
 
         public event EventHandler<LicenseKeyChangedEventArgs> GroupKeyHasBeenChanged;
@@ -153,8 +158,10 @@ namespace Replay.Core.Implementation.Licensing
         }
 
         /// <summary>
-        /// The portal decides: the key is taken only when the portal accepts it. A refusal, or a
-        /// portal that cannot be reached, leaves the licence as it was and is thrown to the caller.
+        /// The key is first checked offline (an invalid key is refused with InvalidProductKeyException
+        /// before any phone home); then the portal decides: the key is taken only when the portal
+        /// accepts it. A refusal, or a portal that cannot be reached, leaves the licence as it was
+        /// and is thrown to the caller.
         /// </summary>
         public ChangeGroupKeyResponse ChangeGroupKey(string groupKey)
         {
@@ -164,6 +171,7 @@ namespace Replay.Core.Implementation.Licensing
             }
 
             string newGroupKey = groupKey.Trim();
+            ProductKeyInfo productKeyInfo = _productKeyValidator.ValidateProductKey(newGroupKey, null);
             lock (_sync)
             {
                 var configuration = ReadConfiguration();
@@ -171,7 +179,7 @@ namespace Replay.Core.Implementation.Licensing
                 try
                 {
                     client.Open();
-                    CorePhoneHomeData coreData = _heartbeatBuilder.BuildCorePhoneHomeData(configuration, ProductType.Undefined);
+                    CorePhoneHomeData coreData = _heartbeatBuilder.BuildCorePhoneHomeData(configuration, productKeyInfo.ProductType);
                     client.ValidateGroupKey(newGroupKey, coreData);
                 }
                 finally
