@@ -8,7 +8,8 @@ namespace Replay.Core.Tests
 {
     /// <summary>
     /// A stand-in for an interface in tests: members answer from the handlers given by name (a property getter is
-    /// "get_Name"), any other member returns the default of its type. The calls made are kept in order.
+    /// "get_Name"), any other member returns the default of its type; a handler sets an out argument in its array.
+    /// The calls made are kept in order.
     /// </summary>
     internal sealed class Fake<T> : RealProxy
         where T : class
@@ -61,7 +62,7 @@ namespace Replay.Core.Tests
                 result = Activator.CreateInstance(method.ReturnType);
             }
 
-            return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            return new ReturnMessage(result, call.Args, call.ArgCount, call.LogicalCallContext, call);
         }
     }
 }
