@@ -161,6 +161,15 @@ namespace Replay.Core.Implementation.RecoveryPoints {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Checking {0} recovery points by mounting: {1}.
+        /// </summary>
+        public static string CheckingVolumeImagesByMount {
+            get {
+                return ResourceManager.GetString("CheckingVolumeImagesByMount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Checking volume images by reading them.
         /// </summary>
         public static string CheckingVolumeImagesByRead {
@@ -359,6 +368,15 @@ namespace Replay.Core.Implementation.RecoveryPoints {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Mounting failed on one or more volume images: {0}.
+        /// </summary>
+        public static string FailedToMountOneOrMoreVolumeImages {
+            get {
+                return ResourceManager.GetString("FailedToMountOneOrMoreVolumeImages", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to The read check failed on {0} volume images: {1}.
         /// </summary>
         public static string FailedToReadCheckOneOrMoreVolumeImages {
@@ -400,6 +418,15 @@ namespace Replay.Core.Implementation.RecoveryPoints {
         public static string LabelTemplate {
             get {
                 return ResourceManager.GetString("LabelTemplate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Looking for orphaned volume images of '{0}'.
+        /// </summary>
+        public static string LookingForOrphanedVolumeImages {
+            get {
+                return ResourceManager.GetString("LookingForOrphanedVolumeImages", resourceCulture);
             }
         }
         
@@ -499,6 +526,15 @@ namespace Replay.Core.Implementation.RecoveryPoints {
         public static string OfOnAsOfCoreLocalTime {
             get {
                 return ResourceManager.GetString("OfOnAsOfCoreLocalTime", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0} orphaned volume images were found: {1}.
+        /// </summary>
+        public static string OrphanedVolumeImagesFound {
+            get {
+                return ResourceManager.GetString("OrphanedVolumeImagesFound", resourceCulture);
             }
         }
         
