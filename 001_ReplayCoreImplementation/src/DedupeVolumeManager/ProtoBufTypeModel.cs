@@ -166,7 +166,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                 .AddSubType(10940, typeof(Common.Contracts.Metadata.AgentMetadataHyperVVirtualMachine))
                 .AddSubType(10960, typeof(Common.Contracts.Metadata.AgentMetadataVirtualMachine));
 
-            // The Hyper-V metadata sits under AgentMetadata here, so the member of its own base class is added to it.
+            // The ESXi and Hyper-V metadata sit under AgentMetadata here, so the member of their own base class is added to them.
+            typeModel[typeof(Common.Contracts.Metadata.AgentMetadataEsxVirtualMachine)]
+                .Add(100, "ApplicationSupportStatus");
             typeModel[typeof(Common.Contracts.Metadata.AgentMetadataHyperVVirtualMachine)]
                 .Add(100, "ApplicationSupportStatus");
 

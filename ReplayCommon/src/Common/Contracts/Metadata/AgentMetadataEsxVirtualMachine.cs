@@ -6,7 +6,7 @@ namespace Replay.Common.Contracts.Metadata
     /// Metadata of an ESXi virtual machine protected without an agent: what its server reports of it.
     /// </summary>
     [DataContract(Name = "agentMetadataEsxVirtualMachine", Namespace = "http://ralridor.com/management/api/2010/05")]
-    public class AgentMetadataEsxVirtualMachine : AgentMetadata
+    public class AgentMetadataEsxVirtualMachine : AgentMetadataVirtualMachine
     {
         public AgentMetadataEsxVirtualMachine()
         {

@@ -17,6 +17,12 @@ namespace Replay.Common.Contracts.Metadata
     [DataContract(Name = "agentMetadataVirtualMachine", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentMetadataVirtualMachine : AgentMetadata
     {
+        public AgentMetadataVirtualMachine()
+        {
+            // The guest's application support is updated in place (enabled, or its error recorded).
+            ApplicationSupportStatus = new ApplicationSupportStatus();
+        }
+
         [DataMember(Name = "applicationSupportStatus", Order = 1)]
         public ApplicationSupportStatus ApplicationSupportStatus { get; set; }
     }
