@@ -15,7 +15,7 @@ namespace Replay.Core.Implementation.PersistCoreState
     /// Saves the Core state the request names (the usage of every repository) with the time it
     /// was taken, then deletes the saved states of this Core older than the retention interval.
     /// </summary>
-    [BackgroundJobStaticInfo(BackgroundJobType.PersistCoreState, IsCancelable = true, JobProgressUnitName = "repositories")]
+    [BackgroundJobStaticInfo(BackgroundJobType.PersistCoreState, IsCancelable = true, JobProgressUnitName = "none")]
     public class PersistCoreStateJob : BackgroundJob
     {
         private static readonly ILogger Logger = LoggerFactory.Instance.GetCurrentClassLogger();

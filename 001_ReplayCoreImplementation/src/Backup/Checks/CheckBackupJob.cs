@@ -14,7 +14,7 @@ namespace Replay.Core.Implementation.Backup.Checks
     /// Checks an archive: its segments and manifests, the files of each volume image, and, when
     /// asked for, that its data can be read.
     /// </summary>
-    [BackgroundJobStaticInfo(BackgroundJobType.ChecksumCheck, IsCancelable = true, JobProgressUnitName = "items")]
+    [BackgroundJobStaticInfo(BackgroundJobType.ChecksumCheck, IsCancelable = true, JobProgressUnitName = "none")]
     public class CheckBackupJob : BackgroundJob
     {
         public CheckBackupJob(CheckBackupJobRequest request)
