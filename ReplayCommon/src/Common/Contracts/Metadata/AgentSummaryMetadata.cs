@@ -42,11 +42,24 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "oSPath", Order = 8)]
         public string OSPath { get; set; }
 
-        [DataMember(Name = "isExchangeInstalled", Order = 9)]
-        public bool IsExchangeInstalled { get; set; }
+        private bool _isExchangeInstalled;
+        private bool _isSqlServerInstalled;
 
+        /// <summary>Set, or read from the summary's Exchange metadata (the Core's summary builder sets only that).</summary>
+        [DataMember(Name = "isExchangeInstalled", Order = 9)]
+        public bool IsExchangeInstalled
+        {
+            get { return _isExchangeInstalled || (ExchangeMetadata != null && ExchangeMetadata.IsExchangeInstalled); }
+            set { _isExchangeInstalled = value; }
+        }
+
+        /// <summary>Set, or read from the summary's SQL instances (the Core's summary builder sets only those).</summary>
         [DataMember(Name = "isSqlServerInstalled", Order = 10)]
-        public bool IsSqlServerInstalled { get; set; }
+        public bool IsSqlServerInstalled
+        {
+            get { return _isSqlServerInstalled || (SqlSummaryMetadata != null && SqlSummaryMetadata.Instances != null && SqlSummaryMetadata.Instances.Count > 0); }
+            set { _isSqlServerInstalled = value; }
+        }
 
 
         [DataMember(Name = "sqlSummaryMetadata", Order = 11)]
