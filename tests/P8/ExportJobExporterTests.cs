@@ -11,6 +11,7 @@ using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Common.Ioc;
+using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Export;
 using Replay.Core.Contracts.RecoveryPoints;
@@ -121,7 +122,7 @@ namespace Replay.Core.Tests.P8
         {
             return new ExportJobRequest
             {
-                AgentIds = new List<Guid> { Guid.NewGuid() },
+                AgentIds = new AgentIdsCollection { Guid.NewGuid() },
                 VolumeImageIds = new VolumeImageIdsCollection { "no-such-image" },
                 Location = new HyperVVirtualMachineLocation { HyperVServerAddress = "hv01", Name = "vm1" },
                 IsAdHocExport = true,

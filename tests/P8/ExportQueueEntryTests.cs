@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Replay.Common.Contracts.Virtualization.HyperV;
+using Replay.Common.Ioc;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Events.EventDefinitions;
 using Replay.Core.Contracts.Events.EventDefinitions.Export;
@@ -22,7 +26,7 @@ namespace Replay.Core.Tests.P8
         {
             var events = new RecordingEvents();
             var agentId = Guid.NewGuid();
-            var request = new ExportJobRequest { AgentIds = new List<Guid> { agentId }, Location = new HyperVVirtualMachineLocation { Description = "hv01" } };
+            var request = new ExportJobRequest { AgentIds = new AgentIdsCollection { agentId }, Location = new HyperVVirtualMachineLocation { Description = "hv01" } };
 
             var entry = new ExportQueueEntry(null, request, null, events, null, new NameSelector());
             var ended = new ManualResetEventSlim();
@@ -44,7 +48,7 @@ namespace Replay.Core.Tests.P8
         [Fact]
         public void HandlerAddedAfterTheEntryEndedIsStillCalled()
         {
-            var request = new ExportJobRequest { AgentIds = new List<Guid> { Guid.NewGuid() }, Location = new HyperVVirtualMachineLocation() };
+            var request = new ExportJobRequest { AgentIds = new AgentIdsCollection { Guid.NewGuid() }, Location = new HyperVVirtualMachineLocation() };
             var entry = new ExportQueueEntry(null, request, null, new RecordingEvents(), null, new NameSelector());
             entry.Cancel();
 
@@ -57,9 +61,24 @@ namespace Replay.Core.Tests.P8
         [Fact]
         public void RequestForSeveralMachinesIsRefused()
         {
-            var request = new ExportJobRequest { AgentIds = new List<Guid> { Guid.NewGuid(), Guid.NewGuid() }, Location = new HyperVVirtualMachineLocation() };
+            var request = new ExportJobRequest { AgentIds = new AgentIdsCollection { Guid.NewGuid(), Guid.NewGuid() }, Location = new HyperVVirtualMachineLocation() };
 
             Assert.Throws<InvalidOperationException>(() => new ExportQueueEntry(null, request, null, new RecordingEvents(), null, new NameSelector()));
+        }
+
+        [Fact]
+        public void TheStartedExportIsReportedWithTheIdOfItsJob()
+        {
+            StartedCore.Run(() =>
+            {
+                var events = new RecordingEvents();
+                var request = new ExportJobRequest { AgentIds = new AgentIdsCollection { Guid.NewGuid() }, Location = new HyperVVirtualMachineLocation { Description = "hv01" } };
+                var entry = new ExportQueueEntry(Container.Current.Resolve<IExportQueueService>(), request, Container.Current.Resolve<IBackgroundJobService>(), events, null, new NameSelector());
+
+                entry.StartExport();
+
+                Assert.Equal(new[] { entry.ExportJob.Id, entry.ExportJob.Id }, events.JobIds.Take(2));
+            });
         }
 
         private sealed class NameSelector : IAgentNameSelector
@@ -74,11 +93,14 @@ namespace Replay.Core.Tests.P8
         {
             public List<Type> Types { get; } = new List<Type>();
 
+            public List<Guid> JobIds { get; } = new List<Guid>();
+
             public void GenerateEvent<TEvent, TEventDetailsInfo>(TEventDetailsInfo eventDetailsInfo)
                 where TEvent : EventBase<TEventDetailsInfo>, new()
                 where TEventDetailsInfo : EventDetailsInfo
             {
                 Types.Add(typeof(TEvent));
+                JobIds.Add((eventDetailsInfo as ExportEventDetailsInfo)?.JobId ?? Guid.Empty);
             }
 
             public void GenerateEvent(Type eventType, EventDetailsInfo eventDetailsInfo)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Core.Contracts.BackgroundJobs;
@@ -18,13 +17,6 @@ namespace Replay.Core.Contracts.Export
             VolumeImageIds = new VolumeImageIdsCollection();
             Priority = ExportJobPriority.Normal;
         }
-
-        [DataMember(Name = "jobId")]
-        public Guid JobId { get; set; }
-
-        /// <summary>The agent whose recovery point is exported (one).</summary>
-        [DataMember(Name = "agentIds")]
-        public List<Guid> AgentIds { get; set; }
 
         [DataMember(Name = "volumeImageIds")]
         public VolumeImageIdsCollection VolumeImageIds { get; set; }
