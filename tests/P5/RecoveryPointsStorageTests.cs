@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Implementation.RecoveryPoints;
 using Xunit;
@@ -43,6 +44,24 @@ namespace Replay.Core.Tests.P5
             string id = RecoveryPoint.MakeRecoveryPointId(repositoryId, agentId, new DateTime(2020, 1, 2, 3, 4, 5, 678, DateTimeKind.Utc));
 
             Assert.Equal("11111111-1111-1111-1111-111111111111#22222222-2222-2222-2222-222222222222-20200102-0304056780", id);
+        }
+
+        [Fact]
+        public void AListenerThatFailsKeepsNoOtherFromHearingOfANewRecoveryPoint()
+        {
+            var catalog = CreateCatalog();
+            var heard = new List<string>();
+            catalog.RecoveryPointAdded += (sender, args) => throw new InvalidOperationException("listener failed");
+            catalog.RecoveryPointAdded += (sender, args) => heard.Add(args.RecoveryPoint.Id);
+            var image = new Fake<IVolumeImageInternal>()
+                .Returns("get_Id", "img-1")
+                .Returns("get_AgentId", Guid.NewGuid())
+                .Returns("get_RepositoryId", Guid.NewGuid())
+                .Returns("get_UtcCreatedTimestamp", DateTime.UtcNow);
+
+            catalog.AddVolumeImage(image.Object);
+
+            Assert.Single(heard);
         }
     }
 }

@@ -368,14 +368,17 @@ namespace Replay.Core.Implementation.RecoveryPoints
                 return;
             }
 
-            try
+            // One failing listener must not keep the others from hearing of the change.
+            foreach (EventHandler<RecoveryPointEventArgs> listener in handler.GetInvocationList())
             {
-                handler(this, new RecoveryPointEventArgs(recoveryPoint));
-            }
-            catch (Exception exception)
-            {
-                // One failing listener must not keep the others from hearing of the change.
-                _logger.ErrorException(exception, "A listener of the recovery point catalog failed on '{0}'", recoveryPoint.Id);
+                try
+                {
+                    listener(this, new RecoveryPointEventArgs(recoveryPoint));
+                }
+                catch (Exception exception)
+                {
+                    _logger.ErrorException(exception, "A listener of the recovery point catalog failed on '{0}'", recoveryPoint.Id);
+                }
             }
         }
     }
