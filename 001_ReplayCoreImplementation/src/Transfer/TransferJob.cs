@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
+using Cloud.DRaaS.Common.Contracts.Transfer;
 using Replay.Agent.Contracts.Transfer;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
@@ -191,6 +192,12 @@ namespace Replay.Core.Implementation.Transfer
         private IRepository GetRepository()
         {
             var repositoryId = Request.StorageConfiguration == null ? Guid.Empty : Request.StorageConfiguration.RepositoryId;
+            if (repositoryId == TransferServiceConstants.CloudRepositoryId)
+            {
+                // A transfer to the cloud goes to the cloud repository, which only the repositories' indexer gives.
+                return RepositoriesProvider.AllRepositories[repositoryId];
+            }
+
             IRepository repository;
             if (!RepositoriesProvider.AllRepositories.TryGetValue(repositoryId, out repository) || repository == null)
             {
