@@ -82,10 +82,14 @@ namespace Replay.Core.Implementation.Rollback
                 throw new InvalidOperationException(RollbackLocalization.ProtectedAgentCannotBeFound);
             }
 
-            if (_recoveryPointsProvider.GetRecoveryPoint(request.RecoveryPointId, false) == null)
+            var recoveryPoint = _recoveryPointsProvider.GetRecoveryPoint(request.RecoveryPointId, false);
+            if (recoveryPoint == null)
             {
                 throw new InvalidOperationException(RollbackLocalization.RecoveryPointCouldNotBeFound);
             }
+
+            // The restore job and its helper read the machine whose recovery point is restored from the job's agents.
+            request.AgentIds = new AgentIdsCollection { recoveryPoint.AgentId };
 
             VerifyNoRollbackRunningFor(request.Target);
 
