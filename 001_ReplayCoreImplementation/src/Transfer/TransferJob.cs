@@ -121,6 +121,7 @@ namespace Replay.Core.Implementation.Transfer
             Phase = TransferPhase.TakingSnapshot.ToString();
             var snapshotRequest = new TakeSnapshotRequest { Volumes = new VolumeNameCollection(Request.VolumeNames) };
             groupItem.TakeSnapshotResponse = transferAgentClient.TakeSnapshot(Request.TransferConfiguration.SnapshotTimeout, snapshotRequest, CancellationToken);
+            parameters.UtcTimestamp = DateTime.UtcNow;
             var snapshotSetId = groupItem.TakeSnapshotResponse.SnapshotSetId;
             Logger.Info("Snapshot '{0}' of {1} volume(s) of '{2}' is taken", snapshotSetId, groupItem.TakeSnapshotResponse.VolumeSnapshots.Count, agent.DisplayName);
 

@@ -27,5 +27,10 @@ namespace Replay.Core.Implementation.Transfer
         public IRepository Repository { get; set; }
 
         public AgentTransferConfiguration TransferConfiguration { get; set; }
+
+        /// <summary>
+        /// When the snapshot was taken: the time of every volume image of the transfer (one recovery point).
+        /// </summary>
+        public DateTime UtcTimestamp { get; set; }
     }
 }

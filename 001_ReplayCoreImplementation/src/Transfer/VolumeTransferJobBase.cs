@@ -202,7 +202,7 @@ namespace Replay.Core.Implementation.Transfer
                 : Request.AgentMetadata.Volumes.FirstOrDefault(v => v.Name == Request.VolumeName);
             InitializeVolumeImage(DriverMetadata, volumeMetadata, previousVolumeImage);
 
-            var parameters = CreateVolumeImageBuilderParameters(volumeMetadata);
+            var parameters = CreateVolumeImageBuilderParameters(volumeMetadata, previousVolumeImage);
             VolumeImageBuilder = isBaseImage
                 ? CreateVolumeImageBuilder(parameters)
                 : CreateIncrementalVolumeImageBuilder(parameters, previousVolumeImage);
@@ -251,7 +251,7 @@ namespace Replay.Core.Implementation.Transfer
             }
         }
 
-        private VolumeImageBuilderParameters CreateVolumeImageBuilderParameters(Volume volumeMetadata)
+        private VolumeImageBuilderParameters CreateVolumeImageBuilderParameters(Volume volumeMetadata, IVolumeImage previousVolumeImage)
         {
             var agent = Request.TransferParameters.Agent;
             var storageConfiguration = agent.Configuration.OfProtection.Get().StorageConfiguration;
@@ -266,7 +266,22 @@ namespace Replay.Core.Implementation.Transfer
                 EnableDedupe = Request.TransferParameters.Repository.EnableDedupe,
                 TotalCapacity = volumeMetadata == null ? 0 : volumeMetadata.RawCapacity,
                 ImageSize = TotalWork,
-                ReplicationMode = ReplicationMode.None
+                ReplicationMode = ReplicationMode.None,
+                // The repositories name, build and keep the image by its header (the driver's volume id and epochs).
+                Header = new VolumeImageHeader
+                {
+                    Name = Request.VolumeName,
+                    DisplayName = Request.VolumeName.DisplayName,
+                    Metadata = Request.AgentMetadata,
+                    ReplayInfo = new ReplayInfo
+                    {
+                        Id = DriverMetadata.Id,
+                        Number = DriverMetadata.EpochNumber,
+                        PreviousImageNumber = previousVolumeImage == null ? 0 : previousVolumeImage.EpochNumber,
+                        RestoredImageNumber = DriverMetadata.RestoredEpochNumber ?? 0,
+                        UtcTimestamp = Request.TransferParameters.UtcTimestamp
+                    }
+                }
             };
         }
 
