@@ -9,6 +9,14 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "remoteMasterCoreConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemoteMasterCoreConfiguration : RemoteCoreConfiguration
     {
+        /// <summary>
+        /// A master Core met for the first time replicates no machine yet.
+        /// </summary>
+        public RemoteMasterCoreConfiguration()
+        {
+            Agents = new List<RemoteCoreAgentInfoStatus>();
+        }
+
         [DataMember(Name = "clientCertificateThumbprint")]
         public string ClientCertificateThumbprint { get; set; }
 

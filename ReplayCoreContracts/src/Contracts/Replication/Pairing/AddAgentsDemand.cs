@@ -10,6 +10,14 @@ namespace Replay.Core.Contracts.Replication.Pairing
     [DataContract(Name = "addAgentsDemand", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AddAgentsDemand
     {
+        /// <summary>
+        /// A new demand has a list to which the demanded machines are added.
+        /// </summary>
+        public AddAgentsDemand()
+        {
+            DemandedAgents = new ReplicatedAgentByDemandCollection();
+        }
+
         [DataMember(Name = "masterCoreId")]
         public Guid MasterCoreId { get; set; }
 

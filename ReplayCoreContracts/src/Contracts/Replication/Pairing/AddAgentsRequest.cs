@@ -10,6 +10,14 @@ namespace Replay.Core.Contracts.Replication.Pairing
     [DataContract(Name = "addAgentsRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AddAgentsRequest
     {
+        /// <summary>
+        /// A new request has a list to which the requested machines are added.
+        /// </summary>
+        public AddAgentsRequest()
+        {
+            RequestedAgents = new ReplicatedAgentByRequestCollection();
+        }
+
         [DataMember(Name = "masterCoreId")]
         public Guid MasterCoreId { get; set; }
 

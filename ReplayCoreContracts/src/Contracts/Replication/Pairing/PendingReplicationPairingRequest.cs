@@ -9,6 +9,14 @@ namespace Replay.Core.Contracts.Replication.Pairing
     [DataContract(Name = "pendingReplicationPairingRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class PendingReplicationPairingRequest
     {
+        /// <summary>
+        /// A pending request lists the machines still waiting for an answer.
+        /// </summary>
+        public PendingReplicationPairingRequest()
+        {
+            AgentsRequest = new AddAgentsRequest();
+        }
+
         [DataMember(Name = "id")]
         public Guid Id { get; set; }
 
