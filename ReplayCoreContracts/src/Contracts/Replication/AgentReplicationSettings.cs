@@ -8,6 +8,14 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "agentReplicationSettings", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentReplicationSettings
     {
+        /// <summary>
+        /// A machine not yet replicated has no target Core.
+        /// </summary>
+        public AgentReplicationSettings()
+        {
+            AgentRemoteSlaveCoreSettings = new List<AgentRemoteSlaveCoreSetting>();
+        }
+
 
         [DataMember(Name = "agentRemoteSlaveCoreSettings")]
         public List<AgentRemoteSlaveCoreSetting> AgentRemoteSlaveCoreSettings { get; set; }

@@ -9,6 +9,16 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "remoteSlaveCoreConfiguration", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemoteSlaveCoreConfiguration : RemoteCoreConfiguration
     {
+        /// <summary>
+        /// A target Core met for the first time: its pairing status still to be filled in (the factory sets its state in
+        /// place), and no replication schedule, so replication runs at any time.
+        /// </summary>
+        public RemoteSlaveCoreConfiguration()
+        {
+            PairingStatus = new ReplicationPairingStatus();
+            Policy = new ReplicationPolicy();
+        }
+
         [DataMember(Name = "uri")]
         public Uri Uri { get; set; }
 

@@ -9,6 +9,14 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "replicationLicenseInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ReplicationLicenseInfo
     {
+        /// <summary>
+        /// Machines licensed under another id are added as they are found.
+        /// </summary>
+        public ReplicationLicenseInfo()
+        {
+            MappedAgentIdsMap = new Dictionary<Guid, Guid>();
+        }
+
         [DataMember(Name = "mappedCoreId")]
         public Guid MappedCoreId { get; set; }
 

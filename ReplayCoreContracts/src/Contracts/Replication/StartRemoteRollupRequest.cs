@@ -8,6 +8,14 @@ namespace Replay.Core.Contracts.Replication
     [DataContract(Name = "startRemoteRollupRequest", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class StartRemoteRollupRequest
     {
+        /// <summary>
+        /// The retention cells are added as the request is built.
+        /// </summary>
+        public StartRemoteRollupRequest()
+        {
+            GranularityCells = new GranularityCellsCollection();
+        }
+
         [DataMember(Name = "jobId")]
         public Guid JobId { get; set; }
 

@@ -10,6 +10,14 @@ namespace Replay.Core.Contracts.Replication.Pairing
     [DataContract(Name = "replicationPairingStatus", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ReplicationPairingStatus : ICloneable
     {
+        /// <summary>
+        /// The replicated machines are added as the status is gathered.
+        /// </summary>
+        public ReplicationPairingStatus()
+        {
+            Agents = new List<RemoteCoreAgentInfoStatus>();
+        }
+
         [DataMember(Name = "hostName")]
         public string HostName { get; set; }
 

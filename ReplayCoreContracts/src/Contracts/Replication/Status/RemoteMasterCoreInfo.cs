@@ -10,6 +10,14 @@ namespace Replay.Core.Contracts.Replication.Status
     [DataContract(Name = "remoteMasterCoreInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemoteMasterCoreInfo
     {
+        /// <summary>
+        /// The replicated machines are added as the information is gathered.
+        /// </summary>
+        public RemoteMasterCoreInfo()
+        {
+            Agents = new List<RemoteCoreAgentInfo>();
+        }
+
         [DataMember(Name = "id")]
         public Guid Id { get; set; }
 

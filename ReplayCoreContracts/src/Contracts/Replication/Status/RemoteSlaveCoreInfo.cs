@@ -10,6 +10,14 @@ namespace Replay.Core.Contracts.Replication.Status
     [DataContract(Name = "remoteSlaveCoreInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class RemoteSlaveCoreInfo
     {
+        /// <summary>
+        /// The replicated machines are added as the information is gathered.
+        /// </summary>
+        public RemoteSlaveCoreInfo()
+        {
+            Agents = new List<RemoteCoreAgentInfo>();
+        }
+
         [DataMember(Name = "id")]
         public Guid Id { get; set; }
 

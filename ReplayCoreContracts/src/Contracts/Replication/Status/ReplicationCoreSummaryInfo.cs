@@ -10,6 +10,14 @@ namespace Replay.Core.Contracts.Replication.Status
     [DataContract(Name = "replicationCoreSummaryInfo", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class ReplicationCoreSummaryInfo
     {
+        /// <summary>
+        /// The replicated machines are added as the summary is gathered.
+        /// </summary>
+        public ReplicationCoreSummaryInfo()
+        {
+            Agents = new List<RemoteCoreAgentInfoSummary>();
+        }
+
         [DataMember(Name = "id")]
         public Guid Id { get; set; }
 
