@@ -28,7 +28,7 @@ namespace Replay.Core.Tests.P7
         }
 
         [Fact]
-        public void TheMachinesOfAPendingRequestAreListed()
+        public void TheMachinesOfAPendingRequestAreListedAndSentToTheSourceCore()
         {
             StartedCore.Run(() =>
             {
@@ -41,6 +41,7 @@ namespace Replay.Core.Tests.P7
                 });
 
                 Assert.Equal(machine.Id, Assert.Single(source.GetPendingPairingRequest().AgentsRequest.RequestedAgents).AgentInfo.Id);
+                Assert.Equal(machine.Id, Assert.Single(source.SyncPairingStatus(null).Agents).AgentInfo.Id);
             });
         }
 
