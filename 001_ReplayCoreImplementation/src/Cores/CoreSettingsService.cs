@@ -55,7 +55,8 @@ namespace Replay.Core.Implementation.Cores
                 DisplayName = Environment.MachineName,
                 InstallPath = AppDomain.CurrentDomain.BaseDirectory,
                 LastShutdownState = CoreDirtyShutdownState.Clean,
-                DirtyShutdown = CoreDirtyShutdownState.Clean
+                DirtyShutdown = CoreDirtyShutdownState.Clean,
+                ClientTimeoutSettings = new WCFClientBase.ClientTimeoutSettings()
             };
         }
 
