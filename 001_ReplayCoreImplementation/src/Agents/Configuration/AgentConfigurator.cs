@@ -10,7 +10,7 @@ namespace Replay.Core.Implementation.Agents.Configuration
     /// <summary>
     /// A configurator of one setting of one agent. The setting is stored in the agent's own
     /// configuration namespace under <see cref="Configurator{TConfig}.ConfigurationName"/>; every
-    /// write raises <see cref="Configurator{TConfig}.Changed"/> with the written value.
+    /// write raises <see cref="Configurator{TConfig}.Changed"/> with the written value, sent by the agent.
     /// </summary>
     public abstract class AgentConfigurator<TConfig> : Configurator<TConfig>
         where TConfig : class, new()
@@ -44,7 +44,7 @@ namespace Replay.Core.Implementation.Agents.Configuration
         {
             base.Write(config);
             Logger.Debug("The {0} of agent '{1}' ({2}) was written", LoggedConfigurationName, Owner.DisplayName, Owner.Id);
-            OnChanged(this, new ConfigEventArgs<TConfig>(config));
+            OnChanged(Owner, new ConfigEventArgs<TConfig>(config));
         }
 
         public override void Delete()
