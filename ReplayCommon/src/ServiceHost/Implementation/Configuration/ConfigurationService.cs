@@ -75,8 +75,9 @@ namespace Replay.ServiceHost.Implementation.Configuration
         {
             lock (Sync)
             {
-                Directory.CreateDirectory(_folder);
-                SettingsSerializer.Write(GetSettingPath(name), value);
+                var path = GetSettingPath(name);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                SettingsSerializer.Write(path, value);
             }
         }
 
@@ -118,9 +119,14 @@ namespace Replay.ServiceHost.Implementation.Configuration
             return new Writer(this);
         }
 
+        /// <summary>
+        /// A name made with Path.Combine (namespace, name) names a setting of that child namespace, as a registry key path does.
+        /// </summary>
         private string GetSettingPath(string name)
         {
-            return Path.Combine(_folder, EscapeName(name) + SettingExtension);
+            var parts = name.Split('\\', '/');
+            var folder = parts.Take(parts.Length - 1).Aggregate(_folder, (path, part) => Path.Combine(path, EscapeName(part)));
+            return Path.Combine(folder, EscapeName(parts[parts.Length - 1]) + SettingExtension);
         }
 
         /// <summary>
