@@ -42,8 +42,10 @@ namespace Replay.Core.Contracts.Agents
             StorageConfiguration = new AgentProtectionStorageConfiguration();
         }
 
-        [DataMember(Name = "isPaused")]
-        public bool IsPaused { get; set; }
+        /// <summary>
+        /// Protection is paused while a pause configuration is kept (pausing sets it, resuming removes it).
+        /// </summary>
+        public bool IsPaused { get { return PauseConfiguration != null; } }
 
         [DataMember(Name = "pauseConfiguration")]
         public ProtectionPauseConfiguration PauseConfiguration { get; set; }
