@@ -51,8 +51,16 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "isEc2Instance", Order = 10)]
         public bool IsEc2Instance { get; set; }
 
+        private bool _isExchangeInstalled;
+        private bool _isSqlServerInstalled;
+
+        /// <summary>Set (by an agent), or read from the Exchange metadata (the Core sets only that for a machine without an agent).</summary>
         [DataMember(Name = "isExchangeInstalled", Order = 11)]
-        public bool IsExchangeInstalled { get; set; }
+        public bool IsExchangeInstalled
+        {
+            get { return _isExchangeInstalled || (ExchangeMetadata != null && ExchangeMetadata.IsExchangeInstalled); }
+            set { _isExchangeInstalled = value; }
+        }
 
         [DataMember(Name = "isLegacy", Order = 12)]
         public bool IsLegacy { get; set; }
@@ -60,8 +68,13 @@ namespace Replay.Common.Contracts.Metadata
         [DataMember(Name = "isOracleServerInstalled", Order = 13)]
         public bool IsOracleServerInstalled { get; set; }
 
+        /// <summary>Set (by an agent), or read from the SQL metadata (the Core sets only that for a machine without an agent).</summary>
         [DataMember(Name = "isSqlServerInstalled", Order = 14)]
-        public bool IsSqlServerInstalled { get; set; }
+        public bool IsSqlServerInstalled
+        {
+            get { return _isSqlServerInstalled || (SqlMetadata != null && SqlMetadata.IsSqlServerInstalled); }
+            set { _isSqlServerInstalled = value; }
+        }
 
         [DataMember(Name = "oSPath", Order = 15)]
         public string OSPath { get; set; }
