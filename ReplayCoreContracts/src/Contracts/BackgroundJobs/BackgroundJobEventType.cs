@@ -9,8 +9,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         Ended = 1,
         Failed = 2,
         Canceled = 3,
-        Blocked = 4,
         Queued = 5,
+        // A job waiting behind another raises the queued event (the reporting components know five events).
+        Blocked = Queued,
 
         Begin = Started,
         Start = Started,
