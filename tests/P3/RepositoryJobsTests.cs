@@ -52,13 +52,12 @@ namespace Replay.Core.Tests.P3
         [Fact]
         public void MountingAnUnknownRepositoryIsRefused()
         {
-            var job = new MountRepositoryJob(new MountRepositoryJobRequest { ParentBackgroundJob = Parent, RepositoryId = Guid.NewGuid() })
+            var job = Init(new MountRepositoryJob(new MountRepositoryJobRequest { ParentBackgroundJob = Parent, RepositoryId = Guid.NewGuid() })
             {
                 RepositoriesProvider = Provider(),
-                RateCalculatorFactory = new RateCalculatorFactory(),
-            };
+            });
 
-            Assert.Throws<InvalidOperationException>(() => job.Initialize());
+            Assert.Throws<InvalidOperationException>(() => Run(job));
         }
 
         [Fact]

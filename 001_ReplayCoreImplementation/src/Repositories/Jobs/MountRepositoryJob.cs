@@ -34,12 +34,6 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 
         protected override void InitializeJobInternal()
         {
-            if (!RepositoriesProvider.AllRepositories.TryGetValue(Request.RepositoryId, out _repository))
-            {
-                throw new InvalidOperationException(
-                    RepositoriesLocalization.Culture.Format(RepositoriesLocalization.RepositoryIdHasNotBeenFound, Request.RepositoryId));
-            }
-
             Summary = Request.RefreshRecoveryPointsCache
                 ? RepositoriesLocalization.RefreshingCacheAndMountingSpecifiedRepository
                 : RepositoriesLocalization.MountingSpecifiedRepository;
@@ -48,6 +42,13 @@ namespace Replay.Core.Implementation.Repositories.Jobs
 
         private void MountRepository()
         {
+            // Looked up when the job runs: a repository being created is registered by the job before this one.
+            if (!RepositoriesProvider.AllRepositories.TryGetValue(Request.RepositoryId, out _repository))
+            {
+                throw new InvalidOperationException(
+                    RepositoriesLocalization.Culture.Format(RepositoriesLocalization.RepositoryIdHasNotBeenFound, Request.RepositoryId));
+            }
+
             Phase = RepositoriesLocalization.MountingRepository;
             Progress = 0;
             _repository.Mount(Request, OnProgress);
