@@ -46,7 +46,7 @@ using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Core.Contracts.O3E
 {
-    public interface IO3ERepositoryService
+    public interface IO3ERepositoryService : IRepositoryService
     {
         // The O3E repositories of the Core: creating, opening, deleting and keeping them, and the Core's security in them.
         IDictionary<Guid, IO3ERepository> Repositories { get; }
@@ -61,7 +61,6 @@ namespace Replay.Core.Contracts.O3E
         void CheckAvailability(Guid repositoryId);
         bool TestConnection(O3ECredentials repositoryCredentials, bool ignoreErrors = false);
         IEnumerable<O3ERepositoryConfiguration> ReadRepositoryConfigurationsFromBackupLocation(ConfigurationBackupLocation configurationBackupLocation);
-        void RestoreConfiguration(IServicesConfigurationBackupContainer servicesConfigurationBackupContainer, RepositoryConfigurations repositoryConfigurations);
         O3ERepositoryStoredCoreInfoCollection GetStoredCoresInRepository(O3ECredentials credentials);
         O3ERepositoryStoredCoreInfoCollection GetStoredCoreInRepository(O3ECredentials credentials, O3ERepositoryId repositoryId);
         O3ERepositoryStoredCoreInfoCollection GetStoredCoresInRepository(IO3ERepository repository);
