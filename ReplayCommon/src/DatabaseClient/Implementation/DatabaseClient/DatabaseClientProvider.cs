@@ -27,7 +27,8 @@ namespace DatabaseClient.Implementation.DatabaseClient
                 configuration = configurationAdjuster.AdjustConfiguration(configuration);
             }
 
-            return new SqliteDatabaseClient<T>(configuration, string.IsNullOrEmpty(name) ? typeof(T).Name : name);
+            // A name is shared by the clients of several record types (full and light headers of a metadata cache): each keeps its own table.
+            return new SqliteDatabaseClient<T>(configuration, string.IsNullOrEmpty(name) ? typeof(T).Name : name + "_" + typeof(T).Name);
         }
 
         private static IClientConfiguration ReadConfiguration(IConfigurationService configurationService)

@@ -19,7 +19,9 @@ namespace DatabaseClient.Implementation.DatabaseClient
     /// <summary>
     /// A table of records of T in a SQLite database file "&lt;table&gt;.db" in the configured folder.
     /// Each record is kept whole (DataContract XML) together with a column per simple public property
-    /// (string, Guid, numbers, bool, enum, DateTime), which selections and keys compare.
+    /// (string, Guid, numbers, bool, enum, DateTime), which selections and keys compare, and one "Member.Property"
+    /// column per simple data member of a data member that is a record of its own (a volume image header's
+    /// ReplayInfo.Id); a name that is no column stands for the first column ending in "." and the name.
     /// The key of a record is the properties marked [Key]; without such, Id (with Number and AgentId
     /// where T has them), else AgentId, else Name, else every simple property.
     /// </summary>
@@ -28,12 +30,14 @@ namespace DatabaseClient.Implementation.DatabaseClient
     {
         private const string DataColumn = "__Data";
 
-        private static readonly PropertyInfo[] _columns = typeof(T)
+        private static readonly Column[] _columns = typeof(T)
             .GetProperties(BindingFlags.Public | BindingFlags.Instance)
             .Where(p => p.CanRead && p.GetIndexParameters().Length == 0 && IsSimple(p.PropertyType))
+            .Select(p => new Column(p.Name, p, r => p.GetValue(r, null)))
+            .Concat(NestedColumns())
             .ToArray();
 
-        private static readonly PropertyInfo[] _keyColumns = FindKeyColumns();
+        private static readonly Column[] _keyColumns = FindKeyColumns();
 
         private readonly object _lock = new object();
         private readonly string _tableName;
@@ -278,7 +282,8 @@ namespace DatabaseClient.Implementation.DatabaseClient
             for (int i = 0; i < conditions.Count; i++)
             {
                 var condition = conditions[i];
-                if (!_columns.Any(c => c.Name == condition.Column))
+                var column = Find(condition.Column);
+                if (column == null)
                 {
                     throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "'{0}' is not a field of {1}", condition.Column, typeof(T).Name));
                 }
@@ -287,11 +292,11 @@ namespace DatabaseClient.Implementation.DatabaseClient
                 var value = ToDatabaseValue(condition.Value);
                 if (value == DBNull.Value && (condition.Comparison == Is.EqualTo || condition.Comparison == Is.NotEqualTo))
                 {
-                    parts.Add(Quote(condition.Column) + (condition.Comparison == Is.EqualTo ? " IS NULL" : " IS NOT NULL"));
+                    parts.Add(Quote(column.Name) + (condition.Comparison == Is.EqualTo ? " IS NULL" : " IS NOT NULL"));
                     continue;
                 }
 
-                parts.Add(Quote(condition.Column) + " " + Operator(condition.Comparison) + " " + parameterName);
+                parts.Add(Quote(column.Name) + " " + Operator(condition.Comparison) + " " + parameterName);
                 command.Parameters.AddWithValue(parameterName, value);
             }
 
@@ -336,7 +341,7 @@ namespace DatabaseClient.Implementation.DatabaseClient
                 command.CommandText = "INSERT INTO " + Quote(_tableName) + " (" + string.Join(", ", names) + ") VALUES (" + string.Join(", ", parameters) + ")";
                 for (int i = 0; i < _columns.Length; i++)
                 {
-                    command.Parameters.AddWithValue(parameters[i], ToDatabaseValue(_columns[i].GetValue(record, null)));
+                    command.Parameters.AddWithValue(parameters[i], ToDatabaseValue(_columns[i].Get(record)));
                 }
 
                 command.Parameters.AddWithValue("@data", Serialize(record));
@@ -351,7 +356,7 @@ namespace DatabaseClient.Implementation.DatabaseClient
                 throw new ArgumentNullException("record");
             }
 
-            var conditions = _keyColumns.Select(c => new Condition(c.Name, Is.EqualTo, c.GetValue(record, null))).ToList();
+            var conditions = _keyColumns.Select(c => new Condition(c.Name, Is.EqualTo, c.Get(record))).ToList();
             using (var command = GetConnection().CreateCommand())
             {
                 command.Transaction = transaction;
@@ -362,7 +367,7 @@ namespace DatabaseClient.Implementation.DatabaseClient
 
         private void CreateTable(SQLiteConnection connection)
         {
-            var columns = _columns.Select(c => Quote(c.Name) + " " + SqlType(c.PropertyType)).Concat(new[] { Quote(DataColumn) + " TEXT NOT NULL" });
+            var columns = _columns.Select(c => Quote(c.Name) + " " + SqlType(c.Property.PropertyType)).Concat(new[] { Quote(DataColumn) + " TEXT NOT NULL" });
             using (var command = connection.CreateCommand())
             {
                 command.CommandText = "CREATE TABLE IF NOT EXISTS " + Quote(_tableName) + " (" + string.Join(", ", columns) + ")";
@@ -387,7 +392,7 @@ namespace DatabaseClient.Implementation.DatabaseClient
             {
                 using (var command = connection.CreateCommand())
                 {
-                    command.CommandText = "ALTER TABLE " + Quote(_tableName) + " ADD COLUMN " + Quote(column.Name) + " " + SqlType(column.PropertyType);
+                    command.CommandText = "ALTER TABLE " + Quote(_tableName) + " ADD COLUMN " + Quote(column.Name) + " " + SqlType(column.Property.PropertyType);
                     command.ExecuteNonQuery();
                 }
             }
@@ -440,15 +445,39 @@ namespace DatabaseClient.Implementation.DatabaseClient
             }
         }
 
-        private static PropertyInfo[] FindKeyColumns()
+        private static IEnumerable<Column> NestedColumns()
         {
-            var marked = _columns.Where(c => c.IsDefined(typeof(KeyAttribute), true)).ToArray();
+            foreach (var parent in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.IsDefined(typeof(DataMemberAttribute), true) && p.PropertyType.IsDefined(typeof(DataContractAttribute), false) && !IsSimple(p.PropertyType)))
+            {
+                var owner = parent;
+                foreach (var child in owner.PropertyType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                    .Where(p => p.IsDefined(typeof(DataMemberAttribute), true) && p.GetIndexParameters().Length == 0 && IsSimple(p.PropertyType)))
+                {
+                    var property = child;
+                    yield return new Column(owner.Name + "." + property.Name, property, r =>
+                    {
+                        var value = owner.GetValue(r, null);
+                        return value == null ? null : property.GetValue(value, null);
+                    });
+                }
+            }
+        }
+
+        private static Column Find(string name)
+        {
+            return _columns.FirstOrDefault(c => c.Name == name) ?? _columns.FirstOrDefault(c => c.Name.EndsWith("." + name, StringComparison.Ordinal));
+        }
+
+        private static Column[] FindKeyColumns()
+        {
+            var marked = _columns.Where(c => c.Property.IsDefined(typeof(KeyAttribute), true)).ToArray();
             if (marked.Length > 0)
             {
                 return marked;
             }
 
-            Func<string, PropertyInfo> find = name => _columns.FirstOrDefault(c => c.Name == name);
+            Func<string, Column> find = Find;
             if (find("Id") != null)
             {
                 return new[] { find("Id"), find("Number"), find("AgentId") }.Where(c => c != null).ToArray();
@@ -558,6 +587,22 @@ namespace DatabaseClient.Implementation.DatabaseClient
         private static string Quote(string name)
         {
             return "\"" + name.Replace("\"", "\"\"") + "\"";
+        }
+
+        private sealed class Column
+        {
+            public Column(string name, PropertyInfo property, Func<object, object> get)
+            {
+                Name = name;
+                Property = property;
+                Get = get;
+            }
+
+            public string Name { get; private set; }
+
+            public PropertyInfo Property { get; private set; }
+
+            public Func<object, object> Get { get; private set; }
         }
 
         internal sealed class Condition
