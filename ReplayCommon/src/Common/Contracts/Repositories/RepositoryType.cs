@@ -111,8 +111,10 @@ namespace Replay.Common.Contracts.Repositories
         [EnumMember]
         ReFsPhantom = 33,
 
-        [EnumMember]
-        RpfsRepository = 34,
+        /// <summary>
+        /// The DVM repository under the name it reports itself by (the checks of its kind compare with Dvm).
+        /// </summary>
+        RpfsRepository = Dvm,
 
         [EnumMember]
         DataProxyRepository = 35,
