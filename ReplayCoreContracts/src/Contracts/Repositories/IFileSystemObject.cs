@@ -7,7 +7,7 @@ namespace Replay.Core.Contracts.Repositories
     /// <summary>
     /// A directory or file of a repository's file system.
     /// </summary>
-    public interface IFileSystemObject : IDisposable
+    public interface IFileSystemObject : IDisposable, ICustomMetadataReader, ICustomMetadataWriter
     {
         ulong Id { get; }
 
@@ -20,10 +20,6 @@ namespace Replay.Core.Contracts.Repositories
         DateTimeOffset Created { get; }
 
         DateTimeOffset Modified { get; }
-
-        T ReadCustomMetadata<T>(string name);
-
-        void WriteCustomMetadata<T>(string name, T value);
 
         void Load();
 
