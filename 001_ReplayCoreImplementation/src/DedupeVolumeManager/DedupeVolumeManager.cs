@@ -172,7 +172,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                 }
 
                 DedupeVolume volume;
-                if (!_volumes.TryGetValue(descriptor.VolumeId, out volume))
+                if (!_volumes.TryGetValue(descriptor.VolumeId, out volume) || volume.NativeDedupeVolume == null)
                 {
                     try
                     {
@@ -183,7 +183,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                         throw new DedupeVolumeManagerException(ex.Result, DedupeVolumeManagerLocalization.ErrorMountingVolume, descriptor.VolumeId);
                     }
 
-                    _volumes.Add(descriptor.VolumeId, volume);
+                    _volumes[descriptor.VolumeId] = volume;
                 }
 
                 volume.Mount();
