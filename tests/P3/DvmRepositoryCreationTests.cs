@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Replay.Common.Ioc;
+using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Repositories;
+using Replay.Reporting.Contracts;
 using Xunit;
 
 namespace Replay.Core.Tests.P3
@@ -12,6 +14,27 @@ namespace Replay.Core.Tests.P3
         [Fact]
         public void ANewDvmRepositoryIsMountedByItsMaintenance()
         {
+            WithNewRepository(repository => Assert.Equal(RepositoryStatus.Mounted, repository.Status));
+        }
+
+        [Fact]
+        public void TheDeleteJobDeletesADvmRepository()
+        {
+            WithNewRepository(repository =>
+            {
+                var job = RunJob(new DeleteRepositoryJobRequest { RepositoryId = repository.Id });
+
+                Assert.Equal(JobStatus.Succeeded, job.Status);
+                Assert.Empty(Container.Current.Resolve<IRepositoriesProvider>().AllRepositories);
+            });
+        }
+
+        /// <summary>
+        /// Runs the test in the started Core on a DVM repository of one file in a folder of its own, created through the
+        /// Core's DVM repository service and mounted by its maintenance.
+        /// </summary>
+        internal static void WithNewRepository(Action<IDvmRepository> test)
+        {
             var folder = Path.Combine(Path.GetTempPath(), "dvm-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             try
@@ -20,16 +43,29 @@ namespace Replay.Core.Tests.P3
                 {
                     var file = new RepositoryFileSpecification { DataPath = Path.Combine(folder, "data"), MetadataPath = Path.Combine(folder, "metadata"), Size = 1UL << 30 };
                     var repository = Container.Current.Resolve<IDvmRepositoryService>().CreateNewRepository(new RepositorySpecification { Name = "Repository1" }, new List<RepositoryFileSpecification> { file });
-
                     Container.Current.Resolve<IRepositoriesMaintenanceManager>().WaitForMaintenanceOfAllRepositoriesFinished(TimeSpan.FromMinutes(1));
 
-                    Assert.Equal(RepositoryStatus.Mounted, repository.Status);
+                    test(repository);
                 });
             }
             finally
             {
                 Directory.Delete(folder, true);
             }
+        }
+
+        internal static IBackgroundJob RunJob(BackgroundJobRequest request)
+        {
+            var job = Container.Current.Resolve<IBackgroundJobService>().PushJobToStart(request);
+            try
+            {
+                ((IProlongedAction)job).Wait();
+            }
+            catch (AggregateException)
+            {
+            }
+
+            return job;
         }
     }
 }

@@ -311,13 +311,14 @@ namespace Replay.Core.Implementation.Repositories
                 repository.Unmount();
             }
 
+            _repositoriesMaintenanceManager.DeleteRepositoryMaintenanceEvent(repository.Id);
+
             lock (_repositoriesLock)
             {
                 _repositoriesConfigurationService.DeleteSingleSetting(repository.Id.ToString());
                 _repositoriesStorage.Delete(repository.Id);
             }
 
-            _repositoriesMaintenanceManager.DeleteRepositoryMaintenanceEvent(repository.Id);
             repository.Dispose();
         }
 
