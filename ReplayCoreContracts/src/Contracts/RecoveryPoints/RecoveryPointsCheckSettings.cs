@@ -12,6 +12,17 @@ namespace Replay.Core.Contracts.RecoveryPoints
     public class RecoveryPointsCheckSettings : NightlySettings
     {
         /// <summary>
+        /// The settings a Core has before any are written: the checks read these counts as the parallelism of their
+        /// loops, which must be at least one.
+        /// </summary>
+        public RecoveryPointsCheckSettings()
+        {
+            MaxParallelStreamsForReadCheck = 4;
+            MaxParallelStreamsForCheckDiskCheck = 1;
+            CheckDiskCheckHostTimeout = TimeSpan.FromHours(1);
+        }
+
+        /// <summary>
         /// Gets or sets what the nightly check looks at.
         /// </summary>
         [DataMember]
