@@ -60,6 +60,8 @@ namespace Replay.Core.Implementation.RecoveryPoints
                 throw new InvalidOperationException("The volume image has been committed already.");
             }
 
+            // The image's header (its name, replay info and metadata) is stored with the snapshot, where the image reads it.
+            SnapshotBuilder.WriteCustomMetadata("header", Parameters.Header);
             var snapshot = SnapshotBuilder.Commit(cancellationToken);
             var volumeImage = GetVolumeImage(snapshot);
 

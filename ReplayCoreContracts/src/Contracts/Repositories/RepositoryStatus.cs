@@ -25,7 +25,13 @@ namespace Replay.Core.Contracts.Repositories
         [EnumMember] Error,
         [EnumMember] Corrupted,
         [EnumMember] Offline,
-        [EnumMember] Online,
+
+        /// <summary>
+        /// The same state as Mounted: the Core checks O3E repositories, which say Online, for Mounted, and a DVM
+        /// repository, which says Mounted, for Online.
+        /// </summary>
+        Online = Mounted,
+
         [EnumMember] OnLine,
         [EnumMember] MovingToOfflineState,
         [EnumMember] Up,
