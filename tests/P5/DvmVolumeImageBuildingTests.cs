@@ -44,6 +44,7 @@ namespace Replay.Core.Tests.P5
                 ((IProlongedAction)job).Wait();
 
                 Assert.Equal(JobStatus.Succeeded, job.Status);
+                Assert.Empty(Container.Current.Resolve<IRecoveryPointsProvider>().QueryRecoveryPoints(_agentId));
             });
         }
 

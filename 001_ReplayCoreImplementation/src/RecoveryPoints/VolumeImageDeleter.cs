@@ -94,6 +94,8 @@ namespace Replay.Core.Implementation.RecoveryPoints
                 var size = volumeImage.Size;
                 try
                 {
+                    // The delete request takes the image out of its recovery point; Delete deletes only a requested image.
+                    volumeImage.MarkUncommitted();
                     volumeImage.Delete(cancellationToken, ignoreExceptions);
                     _logger.Debug("Volume image '{0}' ({1}) was deleted", volumeImage.DisplayName, volumeImage.Id);
                 }
