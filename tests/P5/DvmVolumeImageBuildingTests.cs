@@ -4,9 +4,12 @@ using System.Threading;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Ioc;
+using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Rollup;
+using Replay.Core.Implementation.Rollup;
 using Replay.Core.Tests.P3;
 using Replay.Reporting.Contracts;
 using Xunit;
@@ -48,13 +51,30 @@ namespace Replay.Core.Tests.P5
             });
         }
 
+        [Fact]
+        public void AForcedRollupOfAMachineWithRecoveryPointsInADvmRepositorySucceeds()
+        {
+            DvmRepositoryCreationTests.WithNewRepository(repository =>
+            {
+                BuildImage(repository);
+                DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
+                var agent = Container.Current.Resolve<IAgentsProvider>().AllKnownAgents[_agentId];
+                agent.Configuration.RetentionPolicy.Set(new AgentRetentionPolicy { Policy = RetentionPolicyFactory.GetDefaultRetentionPolicy() });
+
+                var job = Container.Current.Resolve<IBackgroundJobsProvider>().FindById(Container.Current.Resolve<IRollupService>().ForceRollup(agent));
+                ((IProlongedAction)job).Wait();
+
+                Assert.Equal(JobStatus.Succeeded, job.Status);
+            });
+        }
+
         private VolumeImageHeader BuildImage(IRepository repository)
         {
             var header = new VolumeImageHeader
             {
                 Name = new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:"),
                 DisplayName = "C:",
-                ReplayInfo = new ReplayInfo { Id = Guid.NewGuid(), Number = 1, UtcTimestamp = DateTime.UtcNow },
+                ReplayInfo = new ReplayInfo { Id = Guid.NewGuid(), Number = 1, UtcTimestamp = DateTime.UtcNow, DependentVolumeNames = new VolumeNameCollection() },
                 Metadata = new AgentMetadata { AgentId = _agentId }
             };
             var parameters = new VolumeImageBuilderParameters { AgentId = _agentId, AgentDisplayName = "Agent1", Header = header, Repository = repository, TotalCapacity = 1 << 20 };

@@ -103,8 +103,11 @@ namespace Replay.Core.Contracts.Agents
         [DataMember(Name = "isSuitableForDirectToTargetTransfer")]
         public bool IsSuitableForDirectToTargetTransfer { get; set; }
 
+        /// <summary>
+        /// True unless the machine is replicated in the old replication mode (the rollup leaves such a machine alone).
+        /// </summary>
         [DataMember(Name = "isSuitableForRollup")]
-        public bool IsSuitableForRollup { get; set; }
+        public bool IsSuitableForRollup { get; set; } = true;
 
         [DataMember(Name = "isSuitableForVirtualStandbyExport")]
         public bool IsSuitableForVirtualStandbyExport { get; set; }

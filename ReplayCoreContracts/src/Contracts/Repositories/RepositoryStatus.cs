@@ -25,22 +25,13 @@ namespace Replay.Core.Contracts.Repositories
         [EnumMember] Error,
         [EnumMember] Corrupted,
         [EnumMember] Offline,
-
-        /// <summary>
-        /// The same state as Mounted: the Core checks O3E repositories, which say Online, for Mounted, and a DVM
-        /// repository, which says Mounted, for Online.
-        /// </summary>
-        Online = Mounted,
-
         [EnumMember] OnLine,
         [EnumMember] MovingToOfflineState,
-        [EnumMember] Up,
         [EnumMember] Down,
         [EnumMember] Suspended,
         [EnumMember] Initializing,
         [EnumMember] Initialized,
         [EnumMember] NotInitialized,
-        [EnumMember] Ready,
         [EnumMember] ReadyForUse,
         [EnumMember] NotReady,
         [EnumMember] Maintenance,
@@ -53,8 +44,6 @@ namespace Replay.Core.Contracts.Repositories
         [EnumMember] NotAvailable,
         [EnumMember] NotReachable,
         [EnumMember] NotFound,
-        [EnumMember] Ok,
-        [EnumMember] Normal,
         [EnumMember] Warn,
         [EnumMember] Rejected,
         [EnumMember] Paused,
@@ -63,6 +52,18 @@ namespace Replay.Core.Contracts.Repositories
         [EnumMember] Destroyed,
         [EnumMember] Connected,
         [EnumMember] ConfigurationError,
-        [EnumMember] Active
+
+        /// <summary>
+        /// The same state as Mounted, as other parts of the Core name it (kept last, so that no other value moves): O3E
+        /// repositories say Online and Phantom O3E ones Up, and are checked for Mounted; a DVM repository says Mounted
+        /// and is checked for Online (deleting recovery points), Active (rollup) and Ready (licence heartbeat); the
+        /// relocation checks its O3E target for Ok, the DVM availability check for Normal.
+        /// </summary>
+        Online = Mounted,
+        Up = Mounted,
+        Active = Mounted,
+        Ok = Mounted,
+        Ready = Mounted,
+        Normal = Mounted
     }
 }
