@@ -59,7 +59,6 @@ namespace Replay.Core.Tests.P5
                 BuildImage(repository);
                 DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
                 var agent = Container.Current.Resolve<IAgentsProvider>().AllKnownAgents[_agentId];
-                agent.Configuration.RetentionPolicy.Set(new AgentRetentionPolicy { Policy = RetentionPolicyFactory.GetDefaultRetentionPolicy() });
 
                 var job = Container.Current.Resolve<IBackgroundJobsProvider>().FindById(Container.Current.Resolve<IRollupService>().ForceRollup(agent));
                 ((IProlongedAction)job).Wait();

@@ -251,6 +251,11 @@ namespace Replay.Core.Implementation.Rollup
         {
         }
 
+        protected override RollupServiceConfiguration CreateDefaultConfiguration()
+        {
+            return new RollupServiceConfiguration { Policy = RetentionPolicyFactory.GetDefaultRetentionPolicy() };
+        }
+
         protected override void OnInvalidConfigurationWrite(RollupServiceConfiguration config, InvalidConfigurationException exception)
         {
             base.OnInvalidConfigurationWrite(config, exception);

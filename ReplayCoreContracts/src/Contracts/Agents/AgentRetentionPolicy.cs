@@ -25,6 +25,12 @@ namespace Replay.Core.Contracts.Agents
     [DataContract(Name = "agentRetentionPolicy", Namespace = "http://ralridor.com/management/api/2010/05")]
     public class AgentRetentionPolicy : Replay.Core.Contracts.NightlyJobs.NightlySettings
     {
+        public AgentRetentionPolicy()
+        {
+            // A machine follows the Core's retention policy until it is given one of its own.
+            UseDefaultPolicy = true;
+        }
+
         [DataMember(Name = "useDefaultPolicy")]
         public bool UseDefaultPolicy { get; set; }
 
