@@ -24,7 +24,7 @@ namespace Replay.Core.Contracts.BackgroundJobs
         /// How many times a job was built over this request.
         /// </summary>
         [DataMember]
-        public int JobStartsCount { get; set; }
+        public uint JobStartsCount { get; set; }
 
         /// <summary>
         /// Whether the job was forced: it runs now, even when its machine's job is paused or was just run

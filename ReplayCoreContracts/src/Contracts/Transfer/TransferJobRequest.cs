@@ -47,8 +47,5 @@ namespace Replay.Core.Contracts.Transfer
 
         [DataMember(Name = "storageConfiguration")]
         public AgentProtectionStorageConfiguration StorageConfiguration { get; set; }
-
-        [DataMember(Name = "jobStartsCount")]
-        public uint JobStartsCount { get; set; }
     }
 }

@@ -12,17 +12,6 @@ namespace Replay.Core.Contracts.Repositories.O3E.Phantom
     [DataContract]
     public class AgentMigrationJobRequest : BackgroundJobRequest
     {
-        public AgentMigrationJobRequest()
-        {
-            AgentIds = new List<Guid>();
-        }
-
-        /// <summary>
-        /// The agent whose recovery points move (the job takes one).
-        /// </summary>
-        [DataMember]
-        public ICollection<Guid> AgentIds { get; set; }
-
         [DataMember]
         public MigrationConfiguration MigrationConfiguration { get; set; }
 
