@@ -16,7 +16,7 @@ namespace Replay.Core.Contracts.HyperV.Agents
     /// <summary>
     /// Client of a Hyper-V virtual machine protected agentlessly, through the agent of its host.
     /// </summary>
-    public interface IHyperVVirtualMachineAgentClient : IAgentClient, IHyperVRollbackAgentClient
+    public interface IHyperVVirtualMachineAgentClient : IAgentClient, IHyperVRollbackAgentClient, IAgentlessClient
     {
         AgentDescriptor AgentDescriptor { get; }
 
