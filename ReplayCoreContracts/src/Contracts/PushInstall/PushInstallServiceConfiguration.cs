@@ -14,6 +14,8 @@ namespace Replay.Core.Contracts.PushInstall
             MaxParallelInstalls = 10;
             FailedReceiveTimeout = TimeSpan.FromMinutes(30);
             IsCoreAddressAutomaticallyDetermined = true;
+            // The agent installer laid beside the Core by its setup (the push install reads it as its image and version).
+            AgentInstallerPath = "AgentInstaller.exe";
         }
 
         /// <summary>Gets or sets the address the agents use to reach the Core.</summary>
