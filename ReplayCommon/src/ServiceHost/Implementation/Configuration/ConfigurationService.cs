@@ -45,6 +45,11 @@ namespace Replay.ServiceHost.Implementation.Configuration
 
         public bool TryReadSingleSetting<T>(string name, out T value)
         {
+            if (name.Length == 0)
+            {
+                return TryReadMembers(out value);
+            }
+
             var path = GetSettingPath(name);
             lock (Sync)
             {
@@ -73,12 +78,51 @@ namespace Replay.ServiceHost.Implementation.Configuration
 
         public void WriteSingleSetting<T>(string name, T value)
         {
+            if (name.Length == 0)
+            {
+                GetDataMembers(typeof(T)).ToList().ForEach(x => GenericWrite.MakeGenericMethod(x.Key.PropertyType).Invoke(this, new[] { x.Value, x.Key.GetValue(value, null) }));
+                return;
+            }
+
             lock (Sync)
             {
                 var path = GetSettingPath(name);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 SettingsSerializer.Write(path, value);
             }
+        }
+
+        /// <summary>
+        /// The empty name names the namespace itself, as a registry key's default value does: an object read or written
+        /// under it keeps each of its data members as the setting of the member's name (LoggingService reads its
+        /// configuration so, and writes the log target settings under their own name).
+        /// </summary>
+        private bool TryReadMembers<T>(out T value)
+        {
+            value = Activator.CreateInstance<T>();
+            var found = false;
+            foreach (var member in GetDataMembers(typeof(T)))
+            {
+                var arguments = new object[] { member.Value, null };
+                if ((bool)GenericTryRead.MakeGenericMethod(member.Key.PropertyType).Invoke(this, arguments))
+                {
+                    member.Key.SetValue(value, arguments[1], null);
+                    found = true;
+                }
+            }
+
+            return found;
+        }
+
+        private static readonly System.Reflection.MethodInfo GenericTryRead = typeof(ConfigurationService).GetMethod(nameof(TryReadSingleSetting));
+        private static readonly System.Reflection.MethodInfo GenericWrite = typeof(ConfigurationService).GetMethod(nameof(WriteSingleSetting));
+
+        private static IEnumerable<KeyValuePair<System.Reflection.PropertyInfo, string>> GetDataMembers(Type type)
+        {
+            return from property in type.GetProperties()
+                   let member = (System.Runtime.Serialization.DataMemberAttribute)Attribute.GetCustomAttribute(property, typeof(System.Runtime.Serialization.DataMemberAttribute))
+                   where member != null
+                   select new KeyValuePair<System.Reflection.PropertyInfo, string>(property, member.Name ?? property.Name);
         }
 
         public void DeleteSingleSetting(string name)
