@@ -569,6 +569,8 @@ namespace Replay.Core.Service
 
             // P11: clients of the licence portal (phone home).
             container.RegisterType(typeof(Implementation.Licensing.IPhoneHomeClientFactory), typeof(Implementation.Licensing.PhoneHomeClientFactory));
+            // P11: the TLS certificate validation of the process (the licence portal's host, mail servers); the start sets it up.
+            container.RegisterType(typeof(Contracts.CertificateValidation.ICertificateValidationService), typeof(Implementation.CertificateValidation.CertificateValidationService));
             // P11: the heartbeat's report of the Core, its agents and hypervisors, and the licence service (unlicensed until the
             // licence portal accepts a group key).
             container.RegisterType(typeof(Implementation.Licensing.IHeartbeatBuilder), typeof(Implementation.Licensing.HeartbeatBuilder));

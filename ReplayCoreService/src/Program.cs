@@ -37,6 +37,7 @@ namespace Replay.Core.Service
                     stopped.Set();
                 };
 
+                Replay.Common.Ioc.Container.Current.Resolve<Core.Contracts.CertificateValidation.ICertificateValidationService>().SetupCertificateValidation();
                 core.Start();
                 logger.Info("The Core is running at {0}; Ctrl+C stops it.", core.ServiceBaseUri);
                 stopped.Wait();
