@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
-using Replay.Common.Contracts.Virtualization.HyperV;
+using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Ioc;
+using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Export;
+using Replay.Core.Implementation.Agents;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Implementation.RecoveryPoints;
 using Xunit;
@@ -19,9 +21,14 @@ namespace Replay.Core.Tests.P8
         {
             StartedCore.Run(() =>
             {
-                var agentId = Guid.NewGuid();
-                var location = new HyperVVirtualMachineLocation { HyperVServerAddress = "hv01", Name = "standby", Description = "hv01" };
-                Container.Current.Resolve<IExportConfigurationService>().SetAgentExportConfiguration(new AgentExportConfiguration { AgentId = agentId, IsAllowed = true, Location = location });
+                var settings = new AgentProtectionSettings { AgentType = AgentType.ProtectedAgent, DisplayName = "sales", HostUri = new Uri("https://sales:8006/apprecovery/api/agent/") };
+                var agent = Container.Current.Resolve<IAgentFactory>().Create(Guid.NewGuid(), settings);
+                agent.Configuration.ProtectionSettings.Set(settings);
+                Container.Current.Resolve<IAgentsService>().AddAgent(agent, false);
+                var agentId = agent.Id;
+                // Set as the Core's machines keep it (the export queue and the machine read it there too).
+                var location = new VmwareWorkstationVirtualMachineLocation { Path = System.IO.Path.GetTempPath(), Name = "standby" };
+                agent.Configuration.OfExport.Set(new AgentExportConfiguration { AgentId = agentId, IsAllowed = true, Location = location, RamInMegabytes = 2048 });
                 var image = new Fake<IVolumeImageInternal>()
                     .Returns("get_Id", "img-1")
                     .Returns("get_AgentId", agentId)

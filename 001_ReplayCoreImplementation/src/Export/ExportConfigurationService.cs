@@ -1,51 +1,45 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
+using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Export;
-using Replay.ServiceHost.Contracts.Configuration;
 
 namespace Replay.Core.Implementation.Export
 {
     /// <summary>
-    /// Keeps each agent's export configuration as a setting named by the agent id in the
-    /// configuration namespace <see cref="ConfigurationName"/>.
+    /// The export (virtual standby) configurations of the machines, kept where the machines keep them: each machine's own export
+    /// configurator (<c>Configuration.OfExport</c>), which the export queue, the machine and the agents' backup read too. A machine
+    /// has a configuration here once it has an export location.
     /// </summary>
     public class ExportConfigurationService : IExportConfigurationService
     {
-        public const string ConfigurationName = "AgentExportConfigurations";
+        private readonly IAgentsProvider _agentsProvider;
 
-        private readonly object _lock = new object();
-        private readonly IConfigurationService _configurationService;
-
-        public ExportConfigurationService(IConfigurationService configurationService)
+        public ExportConfigurationService(IAgentsProvider agentsProvider)
         {
-            if (configurationService == null)
+            if (agentsProvider == null)
             {
-                throw new ArgumentNullException("configurationService");
+                throw new ArgumentNullException("agentsProvider");
             }
 
-            _configurationService = configurationService.OpenChildNamespace(ConfigurationName);
+            _agentsProvider = agentsProvider;
         }
 
         public IList<AgentExportConfiguration> GetAgentExportConfigurations()
         {
-            lock (_lock)
-            {
-                using (var reader = _configurationService.GetReader())
-                {
-                    return reader.ReadAllSettings<AgentExportConfiguration>().Values.Where(c => c != null).ToList();
-                }
-            }
+            return _agentsProvider.AllKnownAgents.Values.Select(agent => agent.Configuration.OfExport.Get()).Where(IsSet).ToList();
         }
 
         public AgentExportConfiguration GetAgentExportConfiguration(Guid agentId)
         {
-            lock (_lock)
+            IAgent agent;
+            if (!_agentsProvider.AllKnownAgents.TryGetValue(agentId, out agent))
             {
-                AgentExportConfiguration configuration;
-                return _configurationService.TryReadSingleSetting(Key(agentId), out configuration) ? configuration : null;
+                return null;
             }
+
+            var configuration = agent.Configuration.OfExport.Get();
+            return IsSet(configuration) ? configuration : null;
         }
 
         public void SetAgentExportConfiguration(AgentExportConfiguration configuration)
@@ -55,39 +49,38 @@ namespace Replay.Core.Implementation.Export
                 throw new ArgumentNullException("configuration");
             }
 
-            lock (_lock)
-            {
-                _configurationService.WriteSingleSetting(Key(configuration.AgentId), configuration);
-            }
+            _agentsProvider.AllKnownAgents[configuration.AgentId].Configuration.OfExport.Set(configuration);
         }
 
         public void DeleteAgentExportConfiguration(Guid agentId)
         {
-            lock (_lock)
+            IAgent agent;
+            if (_agentsProvider.AllKnownAgents.TryGetValue(agentId, out agent))
             {
-                _configurationService.DeleteSingleSetting(Key(agentId));
+                agent.Configuration.OfExport.Delete();
             }
         }
 
         public void ReplaceAll(IEnumerable<AgentExportConfiguration> configurations)
         {
-            lock (_lock)
+            var byAgent = (configurations ?? Enumerable.Empty<AgentExportConfiguration>()).ToDictionary(c => c.AgentId);
+            foreach (var agent in _agentsProvider.AllKnownAgents.Values)
             {
-                foreach (var name in _configurationService.GetSubkeyNames().ToList())
+                AgentExportConfiguration configuration;
+                if (byAgent.TryGetValue(agent.Id, out configuration))
                 {
-                    _configurationService.DeleteSingleSetting(name);
+                    agent.Configuration.OfExport.Set(configuration);
                 }
-
-                foreach (var configuration in configurations ?? Enumerable.Empty<AgentExportConfiguration>())
+                else
                 {
-                    _configurationService.WriteSingleSetting(Key(configuration.AgentId), configuration);
+                    agent.Configuration.OfExport.Delete();
                 }
             }
         }
 
-        private static string Key(Guid agentId)
+        private static bool IsSet(AgentExportConfiguration configuration)
         {
-            return agentId.ToString("D", CultureInfo.InvariantCulture);
+            return configuration != null && configuration.Location != null;
         }
     }
 }
