@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using Replay.Core.Service;
@@ -9,11 +10,16 @@ namespace Replay.Core.Tests.P0
 {
     public class CoreHostTests
     {
+        /// <summary>
+        /// Started as the README starts it, on the address that its App.config gives, so that nothing the Core opens
+        /// itself (the Replay Engine's port among them) may take that address first.
+        /// </summary>
         [Fact]
         public void StartedCoreAnswersOnItsBaseAddress()
         {
             var dataFolder = Path.Combine(Path.GetTempPath(), "core-host-test-" + Guid.NewGuid().ToString("N"));
-            var configuration = Program.ReadConfiguration(new[] { "--base-address", "http://localhost:" + StartedCore.GetFreePort() + "/ralridor", "--data-folder", dataFolder });
+            var baseAddress = ConfigurationManager.OpenExeConfiguration(typeof(Program).Assembly.Location).AppSettings.Settings["ServiceBaseAddress"].Value;
+            var configuration = Program.ReadConfiguration(new[] { "--base-address", baseAddress, "--data-folder", dataFolder });
 
             try
             {

@@ -10,7 +10,7 @@ namespace Replay.Core.Contracts.ReplayEngine
     public class ReplayEngineConfiguration
     {
         /// <summary>
-        /// The default settings: port 8006 (another one may be taken when it is in use), the machine's default IPv4
+        /// The default settings: port 8007, beside the Core's own 8006 (another one may be taken when it is in use), the machine's default IPv4
         /// address (resolved when the configuration is first read), and mounts for the members of the local
         /// Administrators group.
         /// </summary>
@@ -27,7 +27,7 @@ namespace Replay.Core.Contracts.ReplayEngine
             AdministratorsGroupName = DefaultAdministratorsGroupName;
         }
 
-        public const uint DefaultPort = 8006;
+        public const uint DefaultPort = 8007;
 
         public const string DefaultAdministratorsGroupName = @"BUILTIN\Administrators";
 
