@@ -23,5 +23,16 @@ namespace Replay.Common.Contracts.Transfer
 
         [DataMember(Name = "name")]
         public string Name { get; set; }
+
+        public override bool Equals(object obj)
+        {
+            var other = obj as ExcludedWriter;
+            return other != null && other.Id == Id;
+        }
+
+        public override int GetHashCode()
+        {
+            return Id.GetHashCode();
+        }
     }
 }
