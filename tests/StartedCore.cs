@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Replay.Core.Service;
@@ -14,14 +15,26 @@ namespace Replay.Core.Tests
     {
         public static void Run(Action test)
         {
+            Run(test, null);
+        }
+
+        /// <summary>
+        /// As <see cref="Run(Action)"/>; then, when <paramref name="afterRestart"/> is given, the Core is started again on
+        /// the same data folder for it.
+        /// </summary>
+        public static void Run(Action test, Action afterRestart)
+        {
             var dataFolder = Path.Combine(Path.GetTempPath(), "started-core-" + Guid.NewGuid().ToString("N"));
-            var configuration = Program.ReadConfiguration(new[] { "--base-address", "http://localhost:" + GetFreePort() + "/ralridor", "--data-folder", dataFolder });
             try
             {
-                using (var core = CoreHost.Create(configuration))
+                foreach (var step in new[] { test, afterRestart }.Where(x => x != null))
                 {
-                    core.Start();
-                    test();
+                    var configuration = Program.ReadConfiguration(new[] { "--base-address", "http://localhost:" + GetFreePort() + "/ralridor", "--data-folder", dataFolder });
+                    using (var core = CoreHost.Create(configuration))
+                    {
+                        core.Start();
+                        step();
+                    }
                 }
             }
             finally

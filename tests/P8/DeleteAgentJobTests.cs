@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using Replay.Common.WhiteLabeling;
 using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Agents.Configuration;
+using Replay.Core.Contracts.Configuring;
 using Replay.Core.Contracts.Agents.Jobs;
 using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.Agents.Jobs;
@@ -22,7 +24,8 @@ namespace Replay.Core.Tests.P8
         public void MachineLeavesTheStorageBetweenTheDeletingAndDeletedEvents()
         {
             var agentId = Guid.NewGuid();
-            var agent = new Fake<IAgent>().Returns("get_Id", agentId).Returns("get_DisplayName", "vm1");
+            var agent = new Fake<IAgent>().Returns("get_Id", agentId).Returns("get_DisplayName", "vm1")
+                .Returns("get_Configuration", new Fake<IAgentConfigurationController>().Returns("get_ProtectionSettings", new Fake<IConfigurator<AgentProtectionSettings>>().Object).Object);
             var storage = new AgentsStorage();
             storage.Add(agent.Object);
             var events = new List<string>();

@@ -92,6 +92,7 @@ namespace Replay.Core.Implementation.Agents.Jobs
                 AgentsStorage.Remove(agent);
                 agent.RemoveAgentInfoCache();
                 AgentsServiceEventsRaiser.OnAgentDeleted(args);
+                agent.Configuration.ProtectionSettings.Delete();
                 var disposable = agent as IDisposable;
                 if (disposable != null)
                 {
