@@ -30,7 +30,7 @@ namespace Replay.Core.Implementation.VSphere
 {
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling",
        Justification = "It is not so complicated. Probably should be decoupled sometime after release 6.0.1.")]
-    public class EsxServerAgent : ProtectedAgent, IEsxServerAgent
+    public class EsxServerAgent : ProtectedAgent, IEsxServerAgent, IHypervisorAgent
     {
         private static readonly ILogger _logger = LoggerFactory.Instance.GetCurrentClassLogger();
         private readonly object _autoprotectionTaskGate = new object();

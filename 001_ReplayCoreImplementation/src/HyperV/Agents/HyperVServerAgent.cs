@@ -31,7 +31,7 @@ namespace Replay.Core.Implementation.HyperV.Agents
 {
     [SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling", Justification = "ok")]
     [SuppressMessage("Microsoft.StyleCop.CSharp.NamingRules", "SA1305:FieldNamesMustNotUseHungarianNotation", Justification = "Nothing in this file uses hungarian notation")]
-    public class HyperVServerAgent : BaseHyperVAgent, IHyperVServerAgent
+    public class HyperVServerAgent : BaseHyperVAgent, IHyperVServerAgent, IHypervisorAgent
     {
         // This synchronize locks access to _virtualMachinesAutoprotectionTask
         private readonly object _virtualMachinesAutoprotectionTaskGate = new object();
