@@ -8,6 +8,8 @@ namespace Replay.Core.Implementation.Metadata
     using System.Net.Sockets;
     using System.Threading;
     using Replay.Common.Contracts.Metadata;
+    using Replay.Common.Contracts.Metadata.Storage;
+    using Replay.Common.Contracts.Win32Api;
     using Replay.Logging;
     using Replay.ServiceHost.Contracts.Configuration;
 
@@ -23,12 +25,16 @@ namespace Replay.Core.Implementation.Metadata
         private static readonly ILogger Logger = LoggerFactory.Instance.GetCurrentClassLogger();
 
         private readonly IConfigurationService _configurationService;
+        private readonly ICommonMetadataService _commonMetadataService;
+        private readonly IMountPointSelectorService _mountPointSelectorService;
         private readonly object _sync = new object();
         private Guid _coreId;
 
-        public CoreMetadataService(IConfigurationService configurationService)
+        public CoreMetadataService(IConfigurationService configurationService, ICommonMetadataService commonMetadataService, IMountPointSelectorService mountPointSelectorService)
         {
             _configurationService = configurationService;
+            _commonMetadataService = commonMetadataService;
+            _mountPointSelectorService = mountPointSelectorService;
         }
 
         /// <summary>
@@ -81,7 +87,7 @@ namespace Replay.Core.Implementation.Metadata
         public CoreMetadata GetCurrent(CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            return new CoreMetadata
+            var metadata = new CoreMetadata
             {
                 CoreId = CoreId,
                 HostName = GetHostName(),
@@ -89,8 +95,11 @@ namespace Replay.Core.Implementation.Metadata
                 OSVersion = Environment.OSVersion.VersionString,
                 OSPath = Environment.SystemDirectory,
                 IPAddresses = GetIpAddresses(),
-                VirtualMachineType = VirtualMachineType.None
+                VirtualMachineType = VirtualMachineType.None,
+                Volumes = new VolumesCollection(_mountPointSelectorService.GetVolumesWithMountPoints().ToList())
             };
+            _commonMetadataService.GetCommonMetadata(metadata);
+            return metadata;
         }
 
         public CoreBasicMetadata GetCurrentBasic()
