@@ -22,10 +22,11 @@ namespace Replay.Core.Contracts.Replication.Pairing
         Requested,
         [EnumMember]
         Paired,
+        /// <summary>
+        /// Keeps the value it had when Connected was placed before it.
+        /// </summary>
         [EnumMember]
-        Connected,
-        [EnumMember]
-        Established,
+        Established = Paired + 2,
         [EnumMember]
         ReplicationEstablished,
         [EnumMember]
@@ -53,6 +54,12 @@ namespace Replay.Core.Contracts.Replication.Pairing
         [EnumMember]
         DeletedPermanently,
         [EnumMember]
-        ConnectionLost
+        ConnectionLost,
+
+        /// <summary>
+        /// The same state as ReplicationEstablished, as the replicated machines check it (kept last, so that no other value
+        /// moves).
+        /// </summary>
+        Connected = ReplicationEstablished
     }
 }
