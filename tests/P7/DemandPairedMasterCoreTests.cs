@@ -50,6 +50,19 @@ namespace Replay.Core.Tests.P7
             });
         }
 
+        [Fact]
+        public void ADemandPairedSourceCoreIsDeleted()
+        {
+            StartedCore.Run(() =>
+            {
+                var source = ReceiveDemand();
+
+                Container.Current.Resolve<IReplicationService>().DeleteMasterCore(source, false, true);
+
+                Assert.False(Container.Current.Resolve<RemoteCoresStorage>().AllMasterCores.ContainsKey(source.Id));
+            });
+        }
+
         private static IRemoteMasterCore ReceiveDemand()
         {
             var certificates = Container.Current.Resolve<ICertificateService>();

@@ -609,7 +609,12 @@ namespace Replay.Core.Implementation.Replication
             }
 
             this._remoteMasterCoreConfiguration.State = ReplicationPairingState.RemovedFromReplication;
-            this._remoteMasterCoreConfiguration.PairingRequestConfiguration.RequestState = ReplicationPairingState.RemovedFromReplication;
+
+            // A core paired by demand has no pairing request.
+            if (this._remoteMasterCoreConfiguration.PairingRequestConfiguration != null)
+            {
+                this._remoteMasterCoreConfiguration.PairingRequestConfiguration.RequestState = ReplicationPairingState.RemovedFromReplication;
+            }
 
             this.OnConfigurationChanged();
 
