@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Replay.Common.Ioc;
+using Replay.Core.Contracts.Appliance.Jobs;
 using Replay.Core.Contracts.CoreConfigurationBackupRestore;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.CoreConfigurationBackupRestore;
+using Replay.Core.Tests.P3;
+using Replay.Reporting.Contracts;
 using Replay.ServiceHost.Contracts.Configuration;
 using Xunit;
 
@@ -35,6 +40,22 @@ namespace Replay.Core.Tests.P7
                 {
                     Directory.Delete(folder, true);
                 }
+            });
+        }
+
+        [Fact]
+        public void ABackupInARepositoryVolumeIsFoundAndRestoredByTheAppliance()
+        {
+            DvmRepositoryCreationTests.WithNewRepository(repository =>
+            {
+                var dataPath = repository.Configuration.FileConfigurations.First().Specification.DataPath;
+                var service = Container.Current.Resolve<ICoreBackupRestoreService>();
+                service.StartBackupServicesData(new ConfigurationBackupLocation { Path = dataPath }).Wait();
+                service.ValidateCoreConfigurationLocation(dataPath);
+
+                var job = DvmRepositoryCreationTests.RunJob(new RestoreProvisioningJobRequest { RepositoryVolumeMountPoints = new List<string> { Path.GetDirectoryName(dataPath) } });
+
+                Assert.Equal(JobStatus.Succeeded, job.Status);
             });
         }
     }

@@ -52,6 +52,13 @@ namespace Replay.Core.Implementation.CoreConfigurationBackupRestore
         private readonly ICoreConfigurationValidationFactory _coreConfigurationValidationFactory;
         private readonly IDiagnosticsService _diagnosticsService;
 
+        static CoreBackupRestoreService()
+        {
+            // The backup writes the file that CoreConfigurationExists, ValidateCoreConfigurationLocation and the
+            // appliance's restore look for.
+            ServicesConfigurationBackupContainer.BackupFileName = ConfigurationBackupFileName;
+        }
+
         public CoreBackupRestoreService(
             IConfigurationService configurationService,
             IContainer container,

@@ -178,7 +178,7 @@ namespace Replay.Core.Implementation.Appliance.Jobs
             var repositoryConfiguration = new RepositoryConfiguration
             {
                 Id = repositoryGuid,
-                Specification =
+                Specification = new RepositorySpecification
                 {
                     Name = repositoryDirectory.RepositoryName
                 }
@@ -190,7 +190,8 @@ namespace Replay.Core.Implementation.Appliance.Jobs
             {
                 var fileConfiguration = new RepositoryFileConfiguration
                 {
-                    Id = fileConfigurationId
+                    Id = fileConfigurationId,
+                    Specification = new RepositoryFileSpecification()
                 };
 
                 var dataDirectory = repositoriesDirectories.SingleOrDefault(

@@ -31,8 +31,14 @@ namespace Replay.ServiceHost.Implementation.Configuration
             _isRoot = isRoot;
             _settings = new ConfigurationService(folder);
             _entries = new ConfigurationService(Path.Combine(folder, EntriesFolderName));
-            _info = isRoot ? _settings.ReadSingleSettingOrDefault<BackupInfo>(BackupInfoName) ?? new BackupInfo() : new BackupInfo();
+            _info = isRoot && File.Exists(Path.Combine(folder, BackupFileName)) ? SettingsSerializer.Read<BackupInfo>(Path.Combine(folder, BackupFileName)) : new BackupInfo();
         }
+
+        /// <summary>
+        /// The file of a backup that holds its version and time, by which a folder is known to hold a backup: the Core
+        /// names it (CoreBackupRestoreService), as the file its checks and restores look for.
+        /// </summary>
+        public static string BackupFileName { get; set; } = BackupInfoName + ".xml";
 
         public string BackupVersion
         {
@@ -109,7 +115,7 @@ namespace Replay.ServiceHost.Implementation.Configuration
                 return;
             }
 
-            _settings.WriteSingleSetting(BackupInfoName, _info);
+            SettingsSerializer.Write(Path.Combine(_folder, BackupFileName), _info);
             if (_commitTarget != null)
             {
                 CopyFolder(_folder, _commitTarget);
@@ -118,7 +124,7 @@ namespace Replay.ServiceHost.Implementation.Configuration
 
         public void WriteTo(ConfigurationBackupLocation location)
         {
-            _settings.WriteSingleSetting(BackupInfoName, _info);
+            SettingsSerializer.Write(Path.Combine(_folder, BackupFileName), _info);
             CopyFolder(_folder, location.Path);
         }
 
