@@ -9,6 +9,8 @@ using Amazon.Runtime;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Replay.Common.Contracts.Cloud;
+using Replay.Common.Contracts.Cloud.Amazon;
+using Replay.Common.Contracts.Cloud.Amazon.Seeding;
 using Replay.Common.Contracts.Cloud.Credentials;
 using Replay.Common.Contracts.Cloud.Metadata;
 
@@ -17,7 +19,7 @@ namespace Replay.Common.Implementation.Cloud
     /// <summary>
     /// Amazon S3: containers are buckets in the region of the credentials (us-east-1 when none is given).
     /// </summary>
-    public class AmazonCloudProvider : CloudProviderBase
+    public class AmazonCloudProvider : CloudProviderBase, IAmazonCloudProvider
     {
         private const string DefaultRegion = "us-east-1";
 
@@ -156,6 +158,48 @@ namespace Replay.Common.Implementation.Cloud
             }
         }
 
+        // The seed jobs (disks shipped to and from Amazon) go to Amazon's import/export service, whose client is not served
+        // to this project: these members stand in for it. The request is checked as the Core checks it; then each call
+        // fails as a call to an endpoint that can't be reached does.
+        public void ValidateRequest(SeedJobRequest request)
+        {
+            if (request == null)
+            {
+                throw new ArgumentNullException(nameof(request));
+            }
+
+            var importJobRequest = request as ImportJobRequest;
+            var exportJobRequest = request as ExportJobRequest;
+            var bucket = importJobRequest != null ? importJobRequest.Bucket
+                : exportJobRequest != null && exportJobRequest.Options != null ? exportJobRequest.Options.ExportBucket : null;
+            if (string.IsNullOrWhiteSpace(bucket))
+            {
+                throw new ArgumentException("A seed job request names the bucket of an import or of an export.", nameof(request));
+            }
+        }
+
+        public void CreateJob(SeedJobRequest request)
+        {
+            ValidateRequest(request);
+            throw ImportExportServiceUnreachable();
+        }
+
+        public void UpdateJob(string jobId, SeedJobRequest request)
+        {
+            ValidateRequest(request);
+            throw ImportExportServiceUnreachable();
+        }
+
+        public void CancelJob(string jobId)
+        {
+            throw ImportExportServiceUnreachable();
+        }
+
+        public IEnumerable<SeedJob> SeedJobList()
+        {
+            throw ImportExportServiceUnreachable();
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing && _client.IsValueCreated)
@@ -164,6 +208,12 @@ namespace Replay.Common.Implementation.Cloud
             }
 
             base.Dispose(disposing);
+        }
+
+        private static AmazonServiceException ImportExportServiceUnreachable()
+        {
+            return new AmazonServiceException("A WebException with status ConnectFailure was thrown.",
+                new WebException("The import/export service of Amazon can't be reached.", WebExceptionStatus.ConnectFailure));
         }
 
         private IAmazonS3 CreateClient()
