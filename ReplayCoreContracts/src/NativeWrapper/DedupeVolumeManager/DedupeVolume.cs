@@ -14,7 +14,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
     /// A dedupe volume over its file systems. Each record is a file of the file system that took it:
     /// a 4-byte reference count, the record's key (MD5 of its data), then the data. Records with the
     /// same key are stored once when written with Modes.Deduplicate. Record ids carry the file
-    /// system's device id in their top 16 bits. Operations run at once and then call their
+    /// system's device id (the region) in their top 12 bits. Operations run at once and then call their
     /// completion; per-operation results go to the two cells that the caller gives (the result
     /// flags and the index of the first failed record).
     /// </summary>
@@ -436,7 +436,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             _nextRecord.TryGetValue(fileSystem.FileSystemDeviceId, out next);
             next++;
             _nextRecord[fileSystem.FileSystemDeviceId] = next;
-            recordId = ((ulong)fileSystem.FileSystemDeviceId << 48) | next;
+            recordId = ((ulong)fileSystem.FileSystemDeviceId << 52) | next;
 
             using (var stream = new FileStream(fileSystem.GetRecordPath(recordId), FileMode.CreateNew, FileAccess.Write))
             {
@@ -538,7 +538,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
 
                 ulong next;
                 _nextRecord.TryGetValue(file.FileSystem.FileSystemDeviceId, out next);
-                _nextRecord[file.FileSystem.FileSystemDeviceId] = Math.Max(next, recordId & 0xFFFFFFFFFFFFUL);
+                _nextRecord[file.FileSystem.FileSystemDeviceId] = Math.Max(next, recordId & 0xFFFFFFFFFFFFFUL);
 
                 done++;
                 if (progressCallback != null && done % 1000 == 0)

@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Replay.Common.Containers.Implementation.Buffers;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Ioc;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Backup;
+using Replay.Core.Contracts.Backup.Locations;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Replication;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Tests.P3;
+using Replay.Reporting.Contracts;
+using Xunit;
+
+namespace Replay.Core.Tests.P6
+{
+    /// <summary>
+    /// An archive of a recovery point built in a DVM repository, imported through the started Core into another DVM repository.
+    /// </summary>
+    public class ArchiveImportTests
+    {
+        private const int BlockSize = 8192;
+        private readonly Guid _agentId = Guid.NewGuid();
+
+        [Fact]
+        public void AnArchiveImportedIntoAnotherDvmRepositoryGivesBackTheRecoveryPointWithItsData()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "p6-import-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                DvmRepositoryCreationTests.WithNewRepository(source =>
+                {
+                    var file = new RepositoryFileSpecification { DataPath = Path.Combine(folder, "data"), MetadataPath = Path.Combine(folder, "metadata"), Size = 1UL << 30 };
+                    var target = Container.Current.Resolve<IDvmRepositoryService>().CreateNewRepository(new RepositorySpecification { Name = "Repository2" }, new List<RepositoryFileSpecification> { file });
+                    var data = Enumerable.Range(0, 4 * BlockSize).Select(i => (byte)(i / BlockSize + 1)).ToArray();
+                    var replayId = BuildImage(source, data);
+                    DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = source.Id, RefreshRecoveryPointsCache = true });
+                    var archive = new LocalBackupLocation { Path = Path.Combine(folder, "archive") };
+                    Directory.CreateDirectory(archive.Path);
+                    DvmRepositoryCreationTests.RunJob(new BackupJobRequest { Location = archive, AgentIds = new AgentIdsCollection { _agentId }, BackupVersion = BackupVersion.V5VmMigrationsSupport });
+                    ((IProlongedAction)Container.Current.Resolve<IRecoveryPointsService>().DeleteAgentRecoveryPoints(_agentId)).Wait();
+                    var import = new RestoreJobRequest { Location = archive, AgentIds = new AgentIdsCollection { _agentId } };
+                    import.AgentsRepositoriesForRestore.Add(new AgentRepositoryRelationship { AgentId = _agentId, RepositoryId = target.Id });
+
+                    Assert.Equal(JobStatus.Succeeded, DvmRepositoryCreationTests.RunJob(import).Status);
+                    var point = Container.Current.Resolve<IRecoveryPointsProvider>().QueryRecoveryPoints(_agentId).Values.Single();
+                    Assert.Equal(target.Id, point.RepositoryId);
+                    var image = point.VolumeImages.Single();
+                    Assert.Equal(replayId, image.Header.ReplayInfo.Id);
+                    var read = new AdHocBuffer<byte>(new byte[data.Length]);
+                    using (var mount = image.MountReadOnly())
+                    {
+                        mount.StartRead(read, 2 * BlockSize, (uint)data.Length).Wait();
+                    }
+
+                    Assert.Equal(data, read.Block);
+                });
+            }
+            finally
+            {
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Builds a base image of a 1 MB volume with the Core's builder, the data written from its third block on.
+        /// </summary>
+        private Guid BuildImage(IRepository repository, byte[] data)
+        {
+            var name = new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:");
+            var metadata = new AgentMetadata { AgentId = _agentId };
+            metadata.Volumes.Add(new Volume { Name = name, DisplayName = "C:", RawCapacity = 1 << 20 });
+            var header = new VolumeImageHeader
+            {
+                Name = name,
+                DisplayName = "C:",
+                ReplayInfo = new ReplayInfo { Id = Guid.NewGuid(), Number = 1, UtcTimestamp = DateTime.UtcNow, DependentVolumeNames = new VolumeNameCollection() },
+                Metadata = metadata
+            };
+            var parameters = new VolumeImageBuilderParameters { AgentId = _agentId, AgentDisplayName = "Agent1", Header = header, Repository = repository, TotalCapacity = 1 << 20 };
+            using (var builder = (IVolumeImageBuilder)Container.Current.Resolve<IVolumeImageBuilderFactory>().CreateVolumeImageBuilder(parameters))
+            {
+                builder.StartWrite(new AdHocBuffer<byte>(data), 2, (uint)(data.Length / BlockSize)).Wait();
+                builder.MarkComplete(builder.Commit(CancellationToken.None));
+            }
+
+            return header.ReplayInfo.Id;
+        }
+    }
+}
