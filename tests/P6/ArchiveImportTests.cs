@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Replay.Common.Containers.Implementation.Buffers;
-using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Ioc;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.BackgroundJobs;
@@ -39,7 +36,7 @@ namespace Replay.Core.Tests.P6
                     var file = new RepositoryFileSpecification { DataPath = Path.Combine(folder, "data"), MetadataPath = Path.Combine(folder, "metadata"), Size = 1UL << 30 };
                     var target = Container.Current.Resolve<IDvmRepositoryService>().CreateNewRepository(new RepositorySpecification { Name = "Repository2" }, new List<RepositoryFileSpecification> { file });
                     var data = Enumerable.Range(0, 4 * BlockSize).Select(i => (byte)(i / BlockSize + 1)).ToArray();
-                    var replayId = BuildImage(source, data);
+                    var replayId = DedupeEngineRecordsTests.BuildImage(source, _agentId, data);
                     DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = source.Id, RefreshRecoveryPointsCache = true });
                     var archive = new LocalBackupLocation { Path = Path.Combine(folder, "archive") };
                     Directory.CreateDirectory(archive.Path);
@@ -69,31 +66,6 @@ namespace Replay.Core.Tests.P6
                     Directory.Delete(folder, true);
                 }
             }
-        }
-
-        /// <summary>
-        /// Builds a base image of a 1 MB volume with the Core's builder, the data written from its third block on.
-        /// </summary>
-        private Guid BuildImage(IRepository repository, byte[] data)
-        {
-            var name = new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:");
-            var metadata = new AgentMetadata { AgentId = _agentId };
-            metadata.Volumes.Add(new Volume { Name = name, DisplayName = "C:", RawCapacity = 1 << 20 });
-            var header = new VolumeImageHeader
-            {
-                Name = name,
-                DisplayName = "C:",
-                ReplayInfo = new ReplayInfo { Id = Guid.NewGuid(), Number = 1, UtcTimestamp = DateTime.UtcNow, DependentVolumeNames = new VolumeNameCollection() },
-                Metadata = metadata
-            };
-            var parameters = new VolumeImageBuilderParameters { AgentId = _agentId, AgentDisplayName = "Agent1", Header = header, Repository = repository, TotalCapacity = 1 << 20 };
-            using (var builder = (IVolumeImageBuilder)Container.Current.Resolve<IVolumeImageBuilderFactory>().CreateVolumeImageBuilder(parameters))
-            {
-                builder.StartWrite(new AdHocBuffer<byte>(data), 2, (uint)(data.Length / BlockSize)).Wait();
-                builder.MarkComplete(builder.Commit(CancellationToken.None));
-            }
-
-            return header.ReplayInfo.Id;
         }
     }
 }

@@ -128,8 +128,8 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
         /// <summary>
         /// Completes the task of an operation: the operation slot is returned, and the task gets
         /// the result when the engine reported success (or when silent is set), else a
-        /// DedupeVolumeOperationException that describes the operation, after the result was
-        /// disposed.
+        /// DedupeVolumeOperationException that describes the operation and holds each failed
+        /// record with its code, after the result was disposed.
         /// </summary>
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "A failing description must not lose the operation's error")]
         private void OperationCompletionCallback<TInterface, TResult>(TaskCompletionSource<TInterface> taskSource, TResult result, bool silent)
@@ -159,13 +159,23 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                         description = DedupeVolumeManagerLocalization.ExceptionGettingOperationDescription;
                     }
 
-                    result.Dispose();
-                    taskSource.TrySetException(new DedupeVolumeOperationException(
+                    var exception = new DedupeVolumeOperationException(
                         code,
                         DedupeVolumeManagerLocalization.OperationWithResultTypeFailedOnVolume,
                         description,
                         (ulong)code,
-                        Descriptor.VolumeId));
+                        Descriptor.VolumeId);
+                    for (var index = 0u; index < result.RecordCount; index++)
+                    {
+                        var recordCode = (ResultCodes)result.ResultCodes.Block[result.ResultCodes.StartingOffset + 1 + index];
+                        if (recordCode != ResultCodes.OK)
+                        {
+                            exception.FailedRecordResultCodes[result.RecordIds.Block[result.RecordIds.StartingOffset + index]] = recordCode;
+                        }
+                    }
+
+                    result.Dispose();
+                    taskSource.TrySetException(exception);
                 }
             }
         }

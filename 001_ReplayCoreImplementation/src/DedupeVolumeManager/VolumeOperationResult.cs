@@ -10,9 +10,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
     using Contracts.DedupeVolumeManager;
 
     /// <summary>
-    /// The outcome of one asynchronous record operation. The native engine writes two values into
-    /// ResultCodes: the result flags of the operation and the index of the first record that
-    /// failed. With freeBuffersOnDispose the result owns the buffers handed to it.
+    /// The outcome of one asynchronous record operation. The native engine writes into
+    /// ResultCodes the result flags of the operation, then the code of each record. With
+    /// freeBuffersOnDispose the result owns the buffers handed to it.
     /// </summary>
     internal abstract class VolumeOperationResult : IVolumeOperationResult
     {
@@ -24,7 +24,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             RecordCount = recordCount;
             State = state;
             FreeBuffersOnDispose = freeBuffersOnDispose;
-            ResultCodes = new AdHocBuffer<ulong>(new ulong[2]);
+            ResultCodes = new AdHocBuffer<ulong>(new ulong[recordCount + 1]);
         }
 
         ~VolumeOperationResult()
@@ -39,7 +39,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
         public object State { get; private set; }
 
         /// <summary>
-        /// The two values the native engine writes: the result flags and the failing record's index.
+        /// The values the native engine writes: the result flags, then each record's code.
         /// </summary>
         public IBuffer<ulong> ResultCodes { get; private set; }
 
@@ -62,8 +62,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
         }
 
         /// <summary>
-        /// The record ids as hexadecimal numbers, with the index of the failing record marked when
-        /// the operation failed.
+        /// The record ids as hexadecimal numbers, each record that failed marked.
         /// </summary>
         protected static string FormatList(IBuffer<ulong> resultCodes, IBuffer<ulong> recordIds, uint recordCount)
         {
@@ -72,9 +71,6 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                 return string.Empty;
             }
 
-            var failed = resultCodes != null && resultCodes.Block[resultCodes.StartingOffset] != (ulong)Contracts.DedupeVolumeManager.ResultCodes.OK
-                ? (long)resultCodes.Block[resultCodes.StartingOffset + 1]
-                : -1L;
             var builder = new StringBuilder();
             var count = Math.Min(recordCount, (uint)Math.Max(0, recordIds.Length - (int)recordIds.StartingOffset));
             for (var index = 0u; index < count; index++)
@@ -85,7 +81,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                 }
 
                 builder.AppendFormat(CultureInfo.InvariantCulture, "0x{0:x}", recordIds.Block[recordIds.StartingOffset + index]);
-                if (index == failed)
+                if (resultCodes != null && resultCodes.Block[resultCodes.StartingOffset + 1 + index] != (ulong)Contracts.DedupeVolumeManager.ResultCodes.OK)
                 {
                     builder.Append(" (failed)");
                 }

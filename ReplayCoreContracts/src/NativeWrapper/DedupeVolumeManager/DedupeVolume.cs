@@ -15,8 +15,9 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
     /// a 4-byte reference count, the record's key (MD5 of its data), then the data. Records with the
     /// same key are stored once when written with Modes.Deduplicate. Record ids carry the file
     /// system's device id (the region) in their top 12 bits. Operations run at once and then call their
-    /// completion; per-operation results go to the two cells that the caller gives (the result
-    /// flags and the index of the first failed record).
+    /// completion; the results go to the cells that the caller gives (the result flags of the
+    /// operation, then each record's code). A record read is checked against its key: a missing
+    /// record fails with NotFound, one whose data no longer has its MD5 with ChecksumMismatch.
     /// </summary>
     public class DedupeVolume : IDisposable
     {
@@ -196,18 +197,18 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             }
         }
 
-        public unsafe void WriteRecords(byte* data, ulong* recordIds, uint modes, uint recordSize, uint recordCount, CryptographicKey key, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void WriteRecords(byte* data, ulong* recordIds, uint modes, uint recordSize, uint recordCount, CryptographicKey key, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 var bytes = Copy(data + ((long)index * recordSize), recordSize);
                 recordIds[index] = StoreRecord(bytes, ComputeKey(bytes), (modes & (uint)Modes.Deduplicate) != 0);
             });
         }
 
-        public unsafe void ReadRecords(byte* data, ulong* recordIds, uint recordSize, uint recordCount, CryptographicKey key, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void ReadRecords(byte* data, ulong* recordIds, uint recordSize, uint recordCount, CryptographicKey key, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 var bytes = LoadRecord(recordIds[index]);
                 var target = data + ((long)index * recordSize);
@@ -220,27 +221,29 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             });
         }
 
-        public unsafe void DeleteRecords(ulong* recordIds, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void DeleteRecords(ulong* recordIds, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index => ChangeReferences(recordIds[index], -1, null));
+            Run(completion, operationData, result, recordResults, recordCount, index => ChangeReferences(recordIds[index], -1, null));
         }
 
-        public unsafe void ReadRecordMetadata(ulong* recordIds, byte* metadata, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void ReadRecordMetadata(ulong* recordIds, byte* metadata, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
             var records = (DvmMetadataRecord*)metadata;
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
+                // The metadata is kept in the record's file, so it is read with the record.
                 var entry = GetEntry(recordIds[index]);
+                LoadRecord(recordIds[index]);
                 records[index] = MakeMetadata(entry.Key, entry.Size);
             });
         }
 
-        public unsafe void ReadRawRecords(byte* data, ulong* recordIds, DvmMetadataRecord* metadata, uint* rawDataSize, uint recordSize, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void ReadRawRecords(byte* data, ulong* recordIds, DvmMetadataRecord* metadata, uint* rawDataSize, uint recordSize, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
             // Raw records are packed one after another; rawDataSize gets their total size.
             var offset = 0L;
             var capacity = (long)recordSize * recordCount;
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 var entry = GetEntry(recordIds[index]);
                 var bytes = LoadRecord(recordIds[index]);
@@ -256,10 +259,10 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             });
         }
 
-        public unsafe void WriteRawRecords(byte* data, ulong* recordIds, DvmMetadataRecord* metadata, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void WriteRawRecords(byte* data, ulong* recordIds, DvmMetadataRecord* metadata, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
             var offset = 0L;
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 var bytes = Copy(data + offset, metadata[index].Size);
                 offset += bytes.Length;
@@ -273,9 +276,9 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             });
         }
 
-        public unsafe void ReadKeys(ulong* recordIds, byte* keys, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void ReadKeys(ulong* recordIds, byte* keys, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 var entry = GetEntry(recordIds[index]);
                 System.Runtime.InteropServices.Marshal.Copy(entry.Key, 0, new IntPtr(keys + ((long)index * KeyLength)), (int)KeyLength);
@@ -285,9 +288,9 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
         /// <summary>
         /// Each key's record id goes to recordIds, 0 where no stored record has that key.
         /// </summary>
-        public unsafe void MatchKeys(byte* keys, ulong* recordIds, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void MatchKeys(byte* keys, ulong* recordIds, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 ulong recordId;
                 recordIds[index] = _recordsByKey.TryGetValue(KeyText(Copy(keys + ((long)index * KeyLength), KeyLength)), out recordId) ? recordId : 0;
@@ -297,9 +300,9 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
         /// <summary>
         /// Adds a reference to each record; with keys, a record whose key differs fails with KeyMismatch.
         /// </summary>
-        public unsafe void IncRefs(ulong* recordIds, byte* keys, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void IncRefs(ulong* recordIds, byte* keys, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
                 ChangeReferences(recordIds[index], 1, keys == null ? null : Copy(keys + ((long)index * KeyLength), KeyLength)));
         }
 
@@ -372,11 +375,10 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             };
         }
 
-        private unsafe void Run(OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex, uint recordCount, Action<uint> perRecord)
+        private unsafe void Run(OperationCompletion completion, object operationData, ulong* result, ulong* recordResults, uint recordCount, Action<uint> perRecord)
         {
             Interlocked.Increment(ref _outstandingOps);
             var code = ResultCodes.OK;
-            ulong failed = 0;
             try
             {
                 lock (_lock)
@@ -384,22 +386,22 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
                     ThrowIfNotMounted();
                     for (uint index = 0; index < recordCount; index++)
                     {
+                        var recordCode = ResultCodes.OK;
                         try
                         {
                             perRecord(index);
                         }
                         catch (DedupeVolumeManagerException ex)
                         {
-                            code = ex.Result;
-                            failed = index;
-                            break;
+                            recordCode = ex.Result;
                         }
                         catch (IOException)
                         {
-                            code = ResultCodes.IoError;
-                            failed = index;
-                            break;
+                            recordCode = ResultCodes.IoError;
                         }
+
+                        recordResults[index] = (ulong)recordCode;
+                        code |= recordCode;
                     }
                 }
             }
@@ -409,7 +411,6 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             }
 
             *result = (ulong)code;
-            *failedIndex = failed;
             if (completion != null)
             {
                 completion(this, operationData);
@@ -480,9 +481,20 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
         private byte[] LoadRecord(ulong recordId)
         {
             var entry = GetEntry(recordId);
-            var bytes = File.ReadAllBytes(entry.FileSystem.GetRecordPath(recordId));
-            var data = new byte[bytes.Length - HeaderLength];
+            var path = entry.FileSystem.GetRecordPath(recordId);
+            if (!File.Exists(path))
+            {
+                throw new DedupeVolumeManagerException(ResultCodes.NotFound, string.Format(CultureInfo.InvariantCulture, "Record 0x{0:x} is missing", recordId));
+            }
+
+            var bytes = File.ReadAllBytes(path);
+            var data = new byte[Math.Max(0, bytes.Length - HeaderLength)];
             Buffer.BlockCopy(bytes, HeaderLength, data, 0, data.Length);
+            if (KeyText(ComputeKey(data)) != KeyText(entry.Key))
+            {
+                throw new DedupeVolumeManagerException(ResultCodes.ChecksumMismatch | ResultCodes.DataIntegrityViolation, string.Format(CultureInfo.InvariantCulture, "Record 0x{0:x} does not match its key", recordId));
+            }
+
             return data;
         }
 

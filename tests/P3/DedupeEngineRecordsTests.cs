@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Replay.Common.Containers.Implementation.Buffers;
+using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Ioc;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.DedupeVolumeManager;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.RecoveryPoints.Checks;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.RecoveryPoints.Checks;
+using Replay.Reporting.Contracts;
+using Xunit;
+
+namespace Replay.Core.Tests.P3
+{
+    /// <summary>
+    /// The records of the dedupe engine's stand-in in a DVM repository of the started Core: what the checks see of lost and
+    /// corrupt records.
+    /// </summary>
+    public class DedupeEngineRecordsTests
+    {
+        private const int BlockSize = 8192;
+        private readonly Guid _agentId = Guid.NewGuid();
+
+        [Fact]
+        public void TheChecksOfTheAgentAndOfTheRepositoryReportALostAndACorruptRecord()
+        {
+            DvmRepositoryCreationTests.WithNewRepository(repository =>
+            {
+                BuildImage(repository, _agentId, Enumerable.Range(0, 4 * BlockSize).Select(i => (byte)(i / BlockSize + 1)).ToArray());
+                var records = Directory.GetFiles(Path.Combine(repository.Files.Single().Specification.DataPath, "records")).OrderBy(x => x).ToArray();
+                File.Delete(records[0]);
+                var corrupt = File.ReadAllBytes(records[1]);
+                corrupt[corrupt.Length - 1] ^= 0xFF;
+                File.WriteAllBytes(records[1], corrupt);
+                var image = Container.Current.Resolve<IRecoveryPointsProvider>().FindVolumeImages(x => x.AgentId == _agentId).Single();
+                var check = new CheckAgentRecoveryPointsJobRequest { AgentIds = { _agentId }, Targets = RecoveryPointsCheckTargets.CheckChecksum };
+                check.VolumeImagesIds.Add(image.Id);
+
+                var report = Container.Current.Resolve<IVolumeImageChecker>().CheckVolumeImage(image, ReadCheckTargets.RawData, CancellationToken.None, ReadCheckMode.CheckAllRps);
+
+                Assert.Equal(new[] { ResultCodes.NotFound, ResultCodes.ChecksumMismatch | ResultCodes.DataIntegrityViolation }, report.FailedDvmRecordReports.OrderBy(x => x.DataBlockOffset).Select(x => x.ErrorCode).ToArray());
+                Assert.Equal(JobStatus.Error, DvmRepositoryCreationTests.RunJob(check).Status);
+                Assert.Equal(JobStatus.Error, DvmRepositoryCreationTests.RunJob(new CheckRepositoryIntegrityJobRequest { RepositoryId = repository.Id, Targets = ReadCheckTargets.RawData }).Status);
+            });
+        }
+
+        /// <summary>
+        /// Builds a base image of a 1 MB volume of the agent with the Core's builder, the data written from its third block on.
+        /// </summary>
+        internal static Guid BuildImage(IRepository repository, Guid agentId, byte[] data)
+        {
+            var name = new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:");
+            var metadata = new AgentMetadata { AgentId = agentId };
+            metadata.Volumes.Add(new Volume { Name = name, DisplayName = "C:", RawCapacity = 1 << 20 });
+            var header = new VolumeImageHeader
+            {
+                Name = name,
+                DisplayName = "C:",
+                ReplayInfo = new ReplayInfo { Id = Guid.NewGuid(), Number = 1, UtcTimestamp = DateTime.UtcNow, DependentVolumeNames = new VolumeNameCollection() },
+                Metadata = metadata
+            };
+            var parameters = new VolumeImageBuilderParameters { AgentId = agentId, AgentDisplayName = "Agent1", Header = header, Repository = repository, TotalCapacity = 1 << 20 };
+            using (var builder = (IVolumeImageBuilder)Container.Current.Resolve<IVolumeImageBuilderFactory>().CreateVolumeImageBuilder(parameters))
+            {
+                builder.StartWrite(new AdHocBuffer<byte>(data), 2, (uint)(data.Length / BlockSize)).Wait();
+                builder.MarkComplete(builder.Commit(CancellationToken.None));
+            }
+
+            return header.ReplayInfo.Id;
+        }
+    }
+}
