@@ -11,7 +11,9 @@ using Replay.Core.Contracts.DedupeVolumeManager;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Checks;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.DedupeVolumeManager;
 using Replay.Core.Implementation.RecoveryPoints.Checks;
+using Replay.Core.Implementation.Repositories;
 using Replay.Reporting.Contracts;
 using Xunit;
 
@@ -19,7 +21,7 @@ namespace Replay.Core.Tests.P3
 {
     /// <summary>
     /// The records of the dedupe engine's stand-in in a DVM repository of the started Core: what the checks see of lost and
-    /// corrupt records.
+    /// corrupt records, and records kept encrypted with their key.
     /// </summary>
     public class DedupeEngineRecordsTests
     {
@@ -46,6 +48,28 @@ namespace Replay.Core.Tests.P3
                 Assert.Equal(new[] { ResultCodes.NotFound, ResultCodes.ChecksumMismatch | ResultCodes.DataIntegrityViolation }, report.FailedDvmRecordReports.OrderBy(x => x.DataBlockOffset).Select(x => x.ErrorCode).ToArray());
                 Assert.Equal(JobStatus.Error, DvmRepositoryCreationTests.RunJob(check).Status);
                 Assert.Equal(JobStatus.Error, DvmRepositoryCreationTests.RunJob(new CheckRepositoryIntegrityJobRequest { RepositoryId = repository.Id, Targets = ReadCheckTargets.RawData }).Status);
+            });
+        }
+
+        [Fact]
+        public void ARecordWrittenWithAnEncryptionKeyIsReadBackOnlyWithThatKey()
+        {
+            DvmRepositoryCreationTests.WithNewRepository(repository =>
+            {
+                var dvm = (IDvmRepositoryInternal)repository;
+                var data = Enumerable.Range(0, BlockSize).Select(i => (byte)i).ToArray();
+                var ids = new ulong[1];
+                var read = new byte[BlockSize];
+                using (var key = dvm.VolumeManager.CreateKey(new byte[] { 1, 2, 3 }))
+                using (var otherKey = dvm.VolumeManager.CreateKey(new byte[] { 4 }))
+                {
+                    dvm.Volume.WriteRecords(data, ids, Modes.Deduplicate, BlockSize, 1, key);
+
+                    Assert.Equal(ResultCodes.EncryptionKeyRequired, Assert.Throws<DedupeVolumeOperationException>(() => dvm.Volume.ReadRecords(read, ids, BlockSize, 1, null)).FailedRecordResultCodes[ids[0]]);
+                    Assert.Equal(ResultCodes.KeyMismatch, Assert.Throws<DedupeVolumeOperationException>(() => dvm.Volume.ReadRecords(read, ids, BlockSize, 1, otherKey)).FailedRecordResultCodes[ids[0]]);
+                    dvm.Volume.ReadRecords(read, ids, BlockSize, 1, key);
+                    Assert.Equal(data, read);
+                }
             });
         }
 

@@ -12,11 +12,14 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
 {
     /// <summary>
     /// A dedupe volume over its file systems. Each record is a file of the file system that took it:
-    /// a 4-byte reference count, the record's key (MD5 of its data), then the data. Records with the
-    /// same key are stored once when written with Modes.Deduplicate. Record ids carry the file
-    /// system's device id (the region) in their top 12 bits. Operations run at once and then call their
-    /// completion; the results go to the cells that the caller gives (the result flags of the
-    /// operation, then each record's code). A record read is checked against its key: a missing
+    /// a 4-byte reference count, the record's key (MD5 of its data), then the data. A record written
+    /// with an encryption key is stored encrypted with it; its key is the MD5 of the encrypted data
+    /// with bytes 8-11 (the metadata's integrity checksum) from the MD5 of the plain data, so a read
+    /// tells it from a plain record and fails without the key (EncryptionKeyRequired) or with
+    /// another one (KeyMismatch). Records with the same key are stored once when written with
+    /// Modes.Deduplicate. Record ids carry the file system's device id (the region) in their top 12
+    /// bits. Operations run at once and then call their completion; the results go to the cells
+    /// that the caller gives (the result flags of the operation, then each record's code). A record read is checked against its key: a missing
     /// record fails with NotFound, one whose data no longer has its MD5 with ChecksumMismatch.
     /// </summary>
     public class DedupeVolume : IDisposable
@@ -72,19 +75,20 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
 
         public static unsafe void ReadRecordData(byte* input, byte* output, DvmMetadataRecord* inputMetadata, DvmMetadataRecord* outputMetadata, CryptographicKey key, uint recordCount)
         {
-            // Records are stored as they were written, so the raw form is the data itself.
+            // The raw form is the stored data: an encrypted record's is decrypted with the key.
             var offset = 0L;
             for (var index = 0; index < recordCount; index++)
             {
                 var bytes = Copy(input + offset, inputMetadata[index].Size);
-                var metadata = MakeMetadata(ComputeKey(bytes), (uint)bytes.Length);
-                if (inputMetadata[index].DedupeHash != 0 && metadata.DedupeHash != inputMetadata[index].DedupeHash)
+                var recordKey = ComputeKey(bytes);
+                if (inputMetadata[index].DedupeHash != 0 && MakeMetadata(recordKey, (uint)bytes.Length).DedupeHash != inputMetadata[index].DedupeHash)
                 {
                     throw new DedupeVolumeManagerException(ResultCodes.ChecksumMismatch | ResultCodes.DataIntegrityViolation, string.Format(CultureInfo.InvariantCulture, "Record {0} does not match its metadata", index));
                 }
 
+                bytes = Decode(bytes, inputMetadata[index].DedupeHash != 0 ? WithChecksum(recordKey, inputMetadata[index].IntegrityChecksum) : recordKey, key);
                 System.Runtime.InteropServices.Marshal.Copy(bytes, 0, new IntPtr(output + offset), bytes.Length);
-                outputMetadata[index] = metadata;
+                outputMetadata[index] = MakeMetadata(ComputeKey(bytes), (uint)bytes.Length);
                 offset += bytes.Length;
             }
         }
@@ -202,7 +206,14 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 var bytes = Copy(data + ((long)index * recordSize), recordSize);
-                recordIds[index] = StoreRecord(bytes, ComputeKey(bytes), (modes & (uint)Modes.Deduplicate) != 0);
+                var recordKey = ComputeKey(bytes);
+                if (key != null)
+                {
+                    bytes = key.Transform(bytes, Nonce(recordKey));
+                    recordKey = WithChecksum(ComputeKey(bytes), Checksum(recordKey));
+                }
+
+                recordIds[index] = StoreRecord(bytes, recordKey, (modes & (uint)Modes.Deduplicate) != 0);
             });
         }
 
@@ -210,7 +221,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
         {
             Run(completion, operationData, result, recordResults, recordCount, index =>
             {
-                var bytes = LoadRecord(recordIds[index]);
+                var bytes = Decode(LoadRecord(recordIds[index]), GetEntry(recordIds[index]).Key, key);
                 var target = data + ((long)index * recordSize);
                 var length = Math.Min(bytes.Length, (int)recordSize);
                 System.Runtime.InteropServices.Marshal.Copy(bytes, 0, new IntPtr(target), length);
@@ -272,7 +283,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
                     throw new DedupeVolumeManagerException(ResultCodes.ChecksumMismatch, "The raw record does not match its metadata");
                 }
 
-                recordIds[index] = StoreRecord(bytes, key, true);
+                recordIds[index] = StoreRecord(bytes, metadata[index].DedupeHash != 0 ? WithChecksum(key, metadata[index].IntegrityChecksum) : key, true);
             });
         }
 
@@ -358,6 +369,56 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             {
                 return md5.ComputeHash(data);
             }
+        }
+
+        /// <summary>
+        /// The part of a key that the metadata calls its integrity checksum: that of the record's plain data.
+        /// </summary>
+        private static uint Checksum(byte[] key)
+        {
+            return BitConverter.ToUInt32(key, 8);
+        }
+
+        private static byte[] WithChecksum(byte[] key, uint checksum)
+        {
+            Buffer.BlockCopy(BitConverter.GetBytes(checksum), 0, key, 8, 4);
+            return key;
+        }
+
+        /// <summary>
+        /// Where the counter of a record's encryption starts: the MD5 of its plain data's checksum.
+        /// </summary>
+        private static byte[] Nonce(byte[] key)
+        {
+            using (var md5 = MD5.Create())
+            {
+                return md5.ComputeHash(BitConverter.GetBytes(Checksum(key)));
+            }
+        }
+
+        /// <summary>
+        /// The plain data of a stored record: data that has the checksum of the record's key is plain,
+        /// other data is encrypted and is decrypted with the key, which must give data with that checksum.
+        /// </summary>
+        private static byte[] Decode(byte[] stored, byte[] recordKey, CryptographicKey key)
+        {
+            if (Checksum(ComputeKey(stored)) == Checksum(recordKey))
+            {
+                return stored;
+            }
+
+            if (key == null)
+            {
+                throw new DedupeVolumeManagerException(ResultCodes.EncryptionKeyRequired, "The record is encrypted and no key was given");
+            }
+
+            var plain = key.Transform(stored, Nonce(recordKey));
+            if (Checksum(ComputeKey(plain)) != Checksum(recordKey))
+            {
+                throw new DedupeVolumeManagerException(ResultCodes.KeyMismatch, "The record is encrypted with another key");
+            }
+
+            return plain;
         }
 
         private static string KeyText(byte[] key)
@@ -490,7 +551,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             var bytes = File.ReadAllBytes(path);
             var data = new byte[Math.Max(0, bytes.Length - HeaderLength)];
             Buffer.BlockCopy(bytes, HeaderLength, data, 0, data.Length);
-            if (KeyText(ComputeKey(data)) != KeyText(entry.Key))
+            if (KeyText(WithChecksum(ComputeKey(data), Checksum(entry.Key))) != KeyText(entry.Key))
             {
                 throw new DedupeVolumeManagerException(ResultCodes.ChecksumMismatch | ResultCodes.DataIntegrityViolation, string.Format(CultureInfo.InvariantCulture, "Record 0x{0:x} does not match its key", recordId));
             }
