@@ -12,11 +12,15 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
 {
     /// <summary>
     /// A dedupe volume over its file systems. Each record is a file of the file system that took it:
-    /// a 4-byte reference count, the record's key (MD5 of its data), then the data. Records with the
-    /// same key are stored once when written with Modes.Deduplicate. Record ids carry the file
-    /// system's device id in their top 16 bits. Operations run at once and then call their
-    /// completion; per-operation results go to the two cells that the caller gives (the result
-    /// flags and the index of the first failed record).
+    /// a 4-byte reference count, the record's key (MD5 of its data), then the data. A record written
+    /// with an encryption key is stored encrypted with it; its key is the MD5 of the encrypted data
+    /// with bytes 8-11 (the metadata's integrity checksum) from the MD5 of the plain data, so a read
+    /// tells it from a plain record and fails without the key (EncryptionKeyRequired) or with
+    /// another one (KeyMismatch). Records with the same key are stored once when written with
+    /// Modes.Deduplicate. Record ids carry the file system's device id (the region) in their top 12
+    /// bits. Operations run at once and then call their completion; the results go to the cells
+    /// that the caller gives (the result flags of the operation, then each record's code). A record read is checked against its key: a missing
+    /// record fails with NotFound, one whose data no longer has its MD5 with ChecksumMismatch.
     /// </summary>
     public class DedupeVolume : IDisposable
     {
@@ -71,19 +75,20 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
 
         public static unsafe void ReadRecordData(byte* input, byte* output, DvmMetadataRecord* inputMetadata, DvmMetadataRecord* outputMetadata, CryptographicKey key, uint recordCount)
         {
-            // Records are stored as they were written, so the raw form is the data itself.
+            // The raw form is the stored data: an encrypted record's is decrypted with the key.
             var offset = 0L;
             for (var index = 0; index < recordCount; index++)
             {
                 var bytes = Copy(input + offset, inputMetadata[index].Size);
-                var metadata = MakeMetadata(ComputeKey(bytes), (uint)bytes.Length);
-                if (inputMetadata[index].DedupeHash != 0 && metadata.DedupeHash != inputMetadata[index].DedupeHash)
+                var recordKey = ComputeKey(bytes);
+                if (inputMetadata[index].DedupeHash != 0 && MakeMetadata(recordKey, (uint)bytes.Length).DedupeHash != inputMetadata[index].DedupeHash)
                 {
                     throw new DedupeVolumeManagerException(ResultCodes.ChecksumMismatch | ResultCodes.DataIntegrityViolation, string.Format(CultureInfo.InvariantCulture, "Record {0} does not match its metadata", index));
                 }
 
+                bytes = Decode(bytes, inputMetadata[index].DedupeHash != 0 ? WithChecksum(recordKey, inputMetadata[index].IntegrityChecksum) : recordKey, key);
                 System.Runtime.InteropServices.Marshal.Copy(bytes, 0, new IntPtr(output + offset), bytes.Length);
-                outputMetadata[index] = metadata;
+                outputMetadata[index] = MakeMetadata(ComputeKey(bytes), (uint)bytes.Length);
                 offset += bytes.Length;
             }
         }
@@ -196,20 +201,27 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             }
         }
 
-        public unsafe void WriteRecords(byte* data, ulong* recordIds, uint modes, uint recordSize, uint recordCount, CryptographicKey key, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void WriteRecords(byte* data, ulong* recordIds, uint modes, uint recordSize, uint recordCount, CryptographicKey key, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 var bytes = Copy(data + ((long)index * recordSize), recordSize);
-                recordIds[index] = StoreRecord(bytes, ComputeKey(bytes), (modes & (uint)Modes.Deduplicate) != 0);
+                var recordKey = ComputeKey(bytes);
+                if (key != null)
+                {
+                    bytes = key.Transform(bytes, Nonce(recordKey));
+                    recordKey = WithChecksum(ComputeKey(bytes), Checksum(recordKey));
+                }
+
+                recordIds[index] = StoreRecord(bytes, recordKey, (modes & (uint)Modes.Deduplicate) != 0);
             });
         }
 
-        public unsafe void ReadRecords(byte* data, ulong* recordIds, uint recordSize, uint recordCount, CryptographicKey key, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void ReadRecords(byte* data, ulong* recordIds, uint recordSize, uint recordCount, CryptographicKey key, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
-                var bytes = LoadRecord(recordIds[index]);
+                var bytes = Decode(LoadRecord(recordIds[index]), GetEntry(recordIds[index]).Key, key);
                 var target = data + ((long)index * recordSize);
                 var length = Math.Min(bytes.Length, (int)recordSize);
                 System.Runtime.InteropServices.Marshal.Copy(bytes, 0, new IntPtr(target), length);
@@ -220,27 +232,29 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             });
         }
 
-        public unsafe void DeleteRecords(ulong* recordIds, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void DeleteRecords(ulong* recordIds, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index => ChangeReferences(recordIds[index], -1, null));
+            Run(completion, operationData, result, recordResults, recordCount, index => ChangeReferences(recordIds[index], -1, null));
         }
 
-        public unsafe void ReadRecordMetadata(ulong* recordIds, byte* metadata, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void ReadRecordMetadata(ulong* recordIds, byte* metadata, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
             var records = (DvmMetadataRecord*)metadata;
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
+                // The metadata is kept in the record's file, so it is read with the record.
                 var entry = GetEntry(recordIds[index]);
+                LoadRecord(recordIds[index]);
                 records[index] = MakeMetadata(entry.Key, entry.Size);
             });
         }
 
-        public unsafe void ReadRawRecords(byte* data, ulong* recordIds, DvmMetadataRecord* metadata, uint* rawDataSize, uint recordSize, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void ReadRawRecords(byte* data, ulong* recordIds, DvmMetadataRecord* metadata, uint* rawDataSize, uint recordSize, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
             // Raw records are packed one after another; rawDataSize gets their total size.
             var offset = 0L;
             var capacity = (long)recordSize * recordCount;
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 var entry = GetEntry(recordIds[index]);
                 var bytes = LoadRecord(recordIds[index]);
@@ -256,10 +270,10 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             });
         }
 
-        public unsafe void WriteRawRecords(byte* data, ulong* recordIds, DvmMetadataRecord* metadata, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void WriteRawRecords(byte* data, ulong* recordIds, DvmMetadataRecord* metadata, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
             var offset = 0L;
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 var bytes = Copy(data + offset, metadata[index].Size);
                 offset += bytes.Length;
@@ -269,13 +283,13 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
                     throw new DedupeVolumeManagerException(ResultCodes.ChecksumMismatch, "The raw record does not match its metadata");
                 }
 
-                recordIds[index] = StoreRecord(bytes, key, true);
+                recordIds[index] = StoreRecord(bytes, metadata[index].DedupeHash != 0 ? WithChecksum(key, metadata[index].IntegrityChecksum) : key, true);
             });
         }
 
-        public unsafe void ReadKeys(ulong* recordIds, byte* keys, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void ReadKeys(ulong* recordIds, byte* keys, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 var entry = GetEntry(recordIds[index]);
                 System.Runtime.InteropServices.Marshal.Copy(entry.Key, 0, new IntPtr(keys + ((long)index * KeyLength)), (int)KeyLength);
@@ -285,9 +299,9 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
         /// <summary>
         /// Each key's record id goes to recordIds, 0 where no stored record has that key.
         /// </summary>
-        public unsafe void MatchKeys(byte* keys, ulong* recordIds, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void MatchKeys(byte* keys, ulong* recordIds, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 ulong recordId;
                 recordIds[index] = _recordsByKey.TryGetValue(KeyText(Copy(keys + ((long)index * KeyLength), KeyLength)), out recordId) ? recordId : 0;
@@ -297,9 +311,9 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
         /// <summary>
         /// Adds a reference to each record; with keys, a record whose key differs fails with KeyMismatch.
         /// </summary>
-        public unsafe void IncRefs(ulong* recordIds, byte* keys, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex)
+        public unsafe void IncRefs(ulong* recordIds, byte* keys, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            Run(completion, operationData, result, failedIndex, recordCount, index =>
+            Run(completion, operationData, result, recordResults, recordCount, index =>
                 ChangeReferences(recordIds[index], 1, keys == null ? null : Copy(keys + ((long)index * KeyLength), KeyLength)));
         }
 
@@ -357,6 +371,56 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             }
         }
 
+        /// <summary>
+        /// The part of a key that the metadata calls its integrity checksum: that of the record's plain data.
+        /// </summary>
+        private static uint Checksum(byte[] key)
+        {
+            return BitConverter.ToUInt32(key, 8);
+        }
+
+        private static byte[] WithChecksum(byte[] key, uint checksum)
+        {
+            Buffer.BlockCopy(BitConverter.GetBytes(checksum), 0, key, 8, 4);
+            return key;
+        }
+
+        /// <summary>
+        /// Where the counter of a record's encryption starts: the MD5 of its plain data's checksum.
+        /// </summary>
+        private static byte[] Nonce(byte[] key)
+        {
+            using (var md5 = MD5.Create())
+            {
+                return md5.ComputeHash(BitConverter.GetBytes(Checksum(key)));
+            }
+        }
+
+        /// <summary>
+        /// The plain data of a stored record: data that has the checksum of the record's key is plain,
+        /// other data is encrypted and is decrypted with the key, which must give data with that checksum.
+        /// </summary>
+        private static byte[] Decode(byte[] stored, byte[] recordKey, CryptographicKey key)
+        {
+            if (Checksum(ComputeKey(stored)) == Checksum(recordKey))
+            {
+                return stored;
+            }
+
+            if (key == null)
+            {
+                throw new DedupeVolumeManagerException(ResultCodes.EncryptionKeyRequired, "The record is encrypted and no key was given");
+            }
+
+            var plain = key.Transform(stored, Nonce(recordKey));
+            if (Checksum(ComputeKey(plain)) != Checksum(recordKey))
+            {
+                throw new DedupeVolumeManagerException(ResultCodes.KeyMismatch, "The record is encrypted with another key");
+            }
+
+            return plain;
+        }
+
         private static string KeyText(byte[] key)
         {
             return BitConverter.ToString(key);
@@ -372,11 +436,10 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             };
         }
 
-        private unsafe void Run(OperationCompletion completion, object operationData, ulong* result, ulong* failedIndex, uint recordCount, Action<uint> perRecord)
+        private unsafe void Run(OperationCompletion completion, object operationData, ulong* result, ulong* recordResults, uint recordCount, Action<uint> perRecord)
         {
             Interlocked.Increment(ref _outstandingOps);
             var code = ResultCodes.OK;
-            ulong failed = 0;
             try
             {
                 lock (_lock)
@@ -384,22 +447,22 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
                     ThrowIfNotMounted();
                     for (uint index = 0; index < recordCount; index++)
                     {
+                        var recordCode = ResultCodes.OK;
                         try
                         {
                             perRecord(index);
                         }
                         catch (DedupeVolumeManagerException ex)
                         {
-                            code = ex.Result;
-                            failed = index;
-                            break;
+                            recordCode = ex.Result;
                         }
                         catch (IOException)
                         {
-                            code = ResultCodes.IoError;
-                            failed = index;
-                            break;
+                            recordCode = ResultCodes.IoError;
                         }
+
+                        recordResults[index] = (ulong)recordCode;
+                        code |= recordCode;
                     }
                 }
             }
@@ -409,7 +472,6 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             }
 
             *result = (ulong)code;
-            *failedIndex = failed;
             if (completion != null)
             {
                 completion(this, operationData);
@@ -436,7 +498,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             _nextRecord.TryGetValue(fileSystem.FileSystemDeviceId, out next);
             next++;
             _nextRecord[fileSystem.FileSystemDeviceId] = next;
-            recordId = ((ulong)fileSystem.FileSystemDeviceId << 48) | next;
+            recordId = ((ulong)fileSystem.FileSystemDeviceId << 52) | next;
 
             using (var stream = new FileStream(fileSystem.GetRecordPath(recordId), FileMode.CreateNew, FileAccess.Write))
             {
@@ -480,9 +542,20 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
         private byte[] LoadRecord(ulong recordId)
         {
             var entry = GetEntry(recordId);
-            var bytes = File.ReadAllBytes(entry.FileSystem.GetRecordPath(recordId));
-            var data = new byte[bytes.Length - HeaderLength];
+            var path = entry.FileSystem.GetRecordPath(recordId);
+            if (!File.Exists(path))
+            {
+                throw new DedupeVolumeManagerException(ResultCodes.NotFound, string.Format(CultureInfo.InvariantCulture, "Record 0x{0:x} is missing", recordId));
+            }
+
+            var bytes = File.ReadAllBytes(path);
+            var data = new byte[Math.Max(0, bytes.Length - HeaderLength)];
             Buffer.BlockCopy(bytes, HeaderLength, data, 0, data.Length);
+            if (KeyText(WithChecksum(ComputeKey(data), Checksum(entry.Key))) != KeyText(entry.Key))
+            {
+                throw new DedupeVolumeManagerException(ResultCodes.ChecksumMismatch | ResultCodes.DataIntegrityViolation, string.Format(CultureInfo.InvariantCulture, "Record 0x{0:x} does not match its key", recordId));
+            }
+
             return data;
         }
 
@@ -538,7 +611,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
 
                 ulong next;
                 _nextRecord.TryGetValue(file.FileSystem.FileSystemDeviceId, out next);
-                _nextRecord[file.FileSystem.FileSystemDeviceId] = Math.Max(next, recordId & 0xFFFFFFFFFFFFUL);
+                _nextRecord[file.FileSystem.FileSystemDeviceId] = Math.Max(next, recordId & 0xFFFFFFFFFFFFFUL);
 
                 done++;
                 if (progressCallback != null && done % 1000 == 0)
