@@ -167,7 +167,7 @@ namespace Replay.Common.Containers.Implementation.Collections
             }
 
             var header = storage.ReadHeader<PersistentQueueHeaderWithVersion>();
-            var storedVersion = IsValidVersion(header) ? header.Version : new Version(1, 0);
+            var storedVersion = IsValidVersion(header, version) ? header.Version : new Version(1, 0);
             while (storedVersion < version)
             {
                 var converter = FindConverter(storedVersion);
@@ -178,7 +178,7 @@ namespace Replay.Common.Containers.Implementation.Collections
 
                 converter.Convert(storage);
                 header = storage.ReadHeader<PersistentQueueHeaderWithVersion>();
-                if (!IsValidVersion(header) || header.Version <= storedVersion)
+                if (!IsValidVersion(header, version) || header.Version <= storedVersion)
                 {
                     return CreateEmpty(storage, version);
                 }
@@ -194,9 +194,13 @@ namespace Replay.Common.Containers.Implementation.Collections
             return header;
         }
 
-        private static bool IsValidVersion(PersistentQueueHeaderWithVersion header)
+        /// <summary>
+        /// A first-version file has no version: its shorter header is followed by the first item, whose bytes
+        /// land where a later header keeps its version, so only a known version after a full header counts.
+        /// </summary>
+        private static bool IsValidVersion(PersistentQueueHeaderWithVersion header, Version version)
         {
-            return header.Major > 1 && header.Minor >= 0;
+            return header.Head >= HeaderSize && header.Major > 1 && header.Minor >= 0 && header.Version <= version;
         }
 
         private static PersistentQueueHeaderWithVersion CreateEmpty(IPersistentQueueStorage storage, Version version)
