@@ -67,7 +67,7 @@ namespace Replay.Core.Tests.P5
             });
         }
 
-        private VolumeImageHeader BuildImage(IRepository repository)
+        internal VolumeImageHeader BuildImage(IRepository repository)
         {
             var header = new VolumeImageHeader
             {

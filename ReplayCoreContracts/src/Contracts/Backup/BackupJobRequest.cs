@@ -38,8 +38,10 @@ namespace Replay.Core.Contracts.Backup
         [DataMember(Name = "scheduleConfigurationId")]
         public Guid ScheduleConfigurationId { get; set; }
 
-        [DataMember(Name = "isScheduled")]
-        public bool IsScheduled { get; set; }
+        public bool IsScheduled
+        {
+            get { return ScheduleConfigurationId != Guid.Empty; }
+        }
 
         [DataMember(Name = "buildChain")]
         public bool BuildChain { get; set; }
