@@ -138,9 +138,9 @@ namespace Replay.Core.Implementation.BackupStorage
         {
             get
             {
-                // Cloud is also reported by AgentsGroupInfo and PopulateRepositorySummaryInfo.
+                // Backup is also reported by AgentsGroupInfo and PopulateRepositorySummaryInfo.
                 // Change all three together.
-                return RepositoryType.Cloud;
+                return RepositoryType.Backup;
             }
         }
         public override RepositoryStats Statistics
@@ -189,7 +189,7 @@ namespace Replay.Core.Implementation.BackupStorage
                 {
                     Id = Id,
                     Name = Name,
-                    Type = AgentsGroupType.Cloud,
+                    Type = AgentsGroupType.Backup,
                     RepositoryStatus = Status
                 };
 
@@ -339,7 +339,7 @@ namespace Replay.Core.Implementation.BackupStorage
             repositorySummary.Status = Status;
             // Example: two locations give "pathA, pathB".
             repositorySummary.Location = String.Join(", ", Configuration.Locations.Select(x => x.GetFullPath(_cloudService)));
-            repositorySummary.RepositoryType = RepositoryType.Cloud;
+            repositorySummary.RepositoryType = RepositoryType.Backup;
             repositorySummary.AgentsCount = _agentInfoSummaries.Count;
             repositorySummary.Specification = new RepositorySpecification
             {

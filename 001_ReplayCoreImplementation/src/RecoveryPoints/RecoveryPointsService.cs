@@ -335,6 +335,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
                 case RepositoryStatus.NotFound:
                 case RepositoryStatus.Rejected:
                 case RepositoryStatus.Destroyed:
+                case RepositoryStatus.Unmounted:
                     // Points of O3E and phantom O3E repositories are only hidden so they can be
                     // shown again when the repository returns; points of any other repository are
                     // removed from storage.
