@@ -423,6 +423,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         StopO3EServerActivities = 136,
 
         [EnumMember]
+        TapeBackup = 183,
+
+        [EnumMember]
         TapeRestore = 137,
 
         [EnumMember]
