@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Threading;
+using Replay.Common.Ioc;
+using Replay.Core.Contracts.Storage;
+using Replay.Core.Implementation.Storage;
+using Replay.Core.Implementation.Storage.UserManagement;
+using Stubs.MongoDb;
+
+namespace Replay.Core.Tests.P2
+{
+    /// <summary>
+    /// The started Core with its database: the MongoDB stand-in on a free port of this machine, the Core's service port
+    /// pointed at it, its administrator and client accounts made there (as the install makes them), the storage connected.
+    /// </summary>
+    internal static class StartedCoreWithDatabase
+    {
+        public static void Run(Action test)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "p2-mongo-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var server = new MongoServer(0, folder))
+                {
+                    StartedCore.Run(() =>
+                    {
+                        var controller = (MongoServiceController)Container.Current.Resolve<IMongoServiceController>();
+                        var service = controller.ReadConfiguration();
+                        service.LocalPort = server.Port;
+                        controller.WriteConfiguration(service);
+
+                        var accounts = Container.Current.Resolve<IMongoUserAccountsManager>().ReadCredentialsConfiguration();
+                        new MongoAdminShell(server.Port).CreateOrUpdateUser(accounts.AdministratorCredentials,
+                            new[] { new MongoUserRole { Name = "root", Database = MongoAdminShell.AdminDatabaseName } });
+                        new MongoAdminShell(accounts.AdministratorCredentials, server.Port).CreateOrUpdateUser(accounts.InternalClientCredentials,
+                            new[] { new MongoUserRole { Name = "readWrite", Database = accounts.InternalClientCredentials.Database } });
+
+                        var storage = (MongoDatabaseStorageService)Container.Current.Resolve<IMongoDatabaseStorageService>();
+                        storage.WriteConfiguration(storage.GetDefaultConfiguration());
+                        test();
+                    });
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>Waits up to ten seconds for what the Core writes without waiting for it.</summary>
+        public static void Eventually(Func<bool> condition)
+        {
+            for (var i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+}
