@@ -331,7 +331,11 @@ namespace Replay.Core.Implementation.Storage
                 // _mongoClient must be assigned before DropIndexes. DropIndexes goes through
                 // GetCollection, which would otherwise try to create the client again and re-enter
                 // the write lock on the same thread.
-                _mongoClient = new MongoClient(MongoServiceHelper.ComposeConnectionString(connectionSettings, connectionTimeout));
+                // The stores' queries are written for the driver's first LINQ provider, which runs the
+                // projections it can't send to the server (a method of the Core) on the client.
+                var settings = MongoClientSettings.FromUrl(MongoServiceHelper.ComposeConnectionString(connectionSettings, connectionTimeout));
+                settings.LinqProvider = MongoDB.Driver.Linq.LinqProvider.V2;
+                _mongoClient = new MongoClient(settings);
 
                 if (init && _mongoServiceController.HasCrashed)
                 {
