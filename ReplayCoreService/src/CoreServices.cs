@@ -466,6 +466,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Events.IEventRecordQueryBuilder), typeof(Implementation.Events.EventRecordQueryBuilder));
             host.AddService(typeof(Implementation.Events.EventsStorageService));
             host.AddService(typeof(Implementation.Reporting.ReportsStorageService));
+            // P2: the database's retention period, applied when the nightly jobs have run.
+            host.AddService(typeof(Implementation.Storage.DatabaseRetentionService));
             // P2: background jobs (the running and finished jobs, building a job from its request, the job history writers and queries).
             container.RegisterSingleton(typeof(Implementation.BackgroundJobs.ActiveBackgroundJobsOrganizer));
             container.RegisterSingleton(typeof(Implementation.BackgroundJobs.CompletedBackgroundJobsInfoOrganizer));
