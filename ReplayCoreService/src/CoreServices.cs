@@ -454,6 +454,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Reporting.IReportBuilder), typeof(Implementation.Reporting.ReportBuilder));
             // P2: the data of the summary, nostalgia, job summary and repository reports, and the font and page layout of report documents.
             container.RegisterType(typeof(Implementation.Reporting.SummaryReports.ISummaryReportingService), typeof(Implementation.Reporting.SummaryReports.SummaryReportingService));
+            // P2: the job and failure report data read from the job history.
+            container.RegisterType(typeof(Implementation.Reporting.IReportingService), typeof(Implementation.Reporting.ReportingService));
             container.RegisterType(typeof(Contracts.Reporting.Configuring.IReportsConfigurationService), typeof(Implementation.Reporting.Configuring.ReportsConfigurationService));
             // P2: the database the Core keeps events and the job history in (its service, accounts and connection;
             // without a reachable MongoDB server the storage logs it and tries again on its timer), the SNMP agent.
