@@ -463,6 +463,7 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Storage.MongoServiceController));
             host.AddService(typeof(Implementation.Storage.UserManagement.MongoUserAccountsManager));
             host.AddService(typeof(Implementation.Storage.MongoDatabaseStorageService));
+            container.RegisterType(typeof(Implementation.Storage.AutoLogFilesRotating.IMongoLogRotationService), typeof(Implementation.Storage.AutoLogFilesRotating.MongoLogRotationService));
             container.RegisterInstance(typeof(Contracts.Events.IEventResourceManager), new Implementation.Events.EventResourceManager(
                 "Replay.Core.Contracts.Events.EventDefinitions.EventTexts", "Replay.Core.Contracts.dll", container.Resolve<Replay.Localization.Base.Contracts.ILocalizationService>()));
             container.RegisterType(typeof(Implementation.Events.IEventRecordQueryBuilder), typeof(Implementation.Events.EventRecordQueryBuilder));

@@ -1,5 +1,6 @@
 // The commands of the MongoDB server stand-in: those the Core's driver sends for its calls (handshake, SCRAM
-// authentication, reads and writes of documents, cursors, indexes, users, dropDatabase, logRotate). An unknown
+// authentication, reads and writes of documents, cursors, indexes, users, dropDatabase, its log: getCmdLineOpts for
+// where it is, logRotate to rename it with the time and start a new one; each command is logged). An unknown
 // command is refused as the server refuses it (CommandNotFound) and named on the console.
 using System;
 using System.Collections.Generic;
@@ -46,7 +47,7 @@ namespace Stubs.MongoDb
         public Commands(Store store, string folder)
         {
             _store = store;
-            _logFile = Path.Combine(folder, "mongod.log");
+            _logFile = Path.GetFullPath(Path.Combine(folder, "mongod.log"));
         }
 
         public BsonDocument Run(BsonDocument command, Session session)
@@ -92,6 +93,9 @@ namespace Stubs.MongoDb
                     return SaslStart(command, database, session);
                 case "saslContinue":
                     return SaslContinue(command, session);
+                case "getCmdLineOpts":
+                    var parsed = new BsonDocument { { "storage", new BsonDocument("dbPath", Path.GetDirectoryName(_logFile)) }, { "systemLog", new BsonDocument { { "destination", "file" }, { "path", _logFile } } } };
+                    return new BsonDocument { { "argv", new BsonArray { "mongod", "--dbpath", Path.GetDirectoryName(_logFile), "--logpath", _logFile } }, { "parsed", parsed } };
                 case "logRotate":
                     RotateLog();
                     return new BsonDocument();

@@ -17,6 +17,12 @@ namespace Replay.Core.Tests.P2
     {
         public static void Run(Action test)
         {
+            Run(folder => test());
+        }
+
+        /// <summary>As Run, handing the test the stand-in's folder.</summary>
+        public static void Run(Action<string> test)
+        {
             var folder = Path.Combine(Path.GetTempPath(), "p2-mongo-" + Guid.NewGuid().ToString("N"));
             try
             {
@@ -37,7 +43,7 @@ namespace Replay.Core.Tests.P2
 
                         var storage = (MongoDatabaseStorageService)Container.Current.Resolve<IMongoDatabaseStorageService>();
                         storage.WriteConfiguration(storage.GetDefaultConfiguration());
-                        test();
+                        test(folder);
                     });
                 }
             }
