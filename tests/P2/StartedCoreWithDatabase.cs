@@ -11,7 +11,7 @@ namespace Replay.Core.Tests.P2
 {
     /// <summary>
     /// The started Core with its database: the MongoDB stand-in on a free port of this machine, the Core's service port
-    /// pointed at it, its administrator and client accounts made there (as the install makes them), the storage connected.
+    /// pointed at it, the Core's accounts made there, the storage connected.
     /// </summary>
     internal static class StartedCoreWithDatabase
     {
@@ -35,11 +35,7 @@ namespace Replay.Core.Tests.P2
                         service.LocalPort = server.Port;
                         controller.WriteConfiguration(service);
 
-                        var accounts = Container.Current.Resolve<IMongoUserAccountsManager>().ReadCredentialsConfiguration();
-                        new MongoAdminShell(server.Port).CreateOrUpdateUser(accounts.AdministratorCredentials,
-                            new[] { new MongoUserRole { Name = "root", Database = MongoAdminShell.AdminDatabaseName } });
-                        new MongoAdminShell(accounts.AdministratorCredentials, server.Port).CreateOrUpdateUser(accounts.InternalClientCredentials,
-                            new[] { new MongoUserRole { Name = "readWrite", Database = accounts.InternalClientCredentials.Database } });
+                        ((MongoUserAccountsManager)Container.Current.Resolve<IMongoUserAccountsManager>()).EnsureAccounts();
 
                         var storage = (MongoDatabaseStorageService)Container.Current.Resolve<IMongoDatabaseStorageService>();
                         storage.WriteConfiguration(storage.GetDefaultConfiguration());

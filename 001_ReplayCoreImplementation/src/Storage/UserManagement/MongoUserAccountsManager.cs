@@ -1,5 +1,6 @@
 using System;
 using System.Security.Cryptography;
+using Replay.Common.Implementation.Utilities;
 using Replay.Core.Contracts.Storage;
 using Replay.Logging;
 using Replay.ServiceHost.Contracts.Configuration;
@@ -31,9 +32,52 @@ namespace Replay.Core.Implementation.Storage.UserManagement
             _mongoServiceController = mongoServiceController;
         }
 
+        /// <summary>
+        /// Sets up the accounts on the Core's own service as it starts; while that service can't be reached, the storage
+        /// only logs that it can't connect and tries again on its timer.
+        /// </summary>
+        public override void Initialize()
+        {
+            base.Initialize();
+            try
+            {
+                EnsureAccounts();
+            }
+            catch (Exception e)
+            {
+                _logger.WarnException(e, "The accounts of the database service could not be set up");
+            }
+        }
+
         public MongoCredentialsConfiguration ReadCredentialsConfiguration()
         {
             return ReadConfiguration();
+        }
+
+        /// <summary>
+        /// Makes the administrator and the internal client on the Core's own service with the passwords this
+        /// configuration keeps (they are made here the first time, so only the Core knows them). The administrator is
+        /// made through an unauthenticated connection, which a new service allows from this machine while it has no users.
+        /// </summary>
+        public void EnsureAccounts()
+        {
+            var configuration = ReadConfiguration();
+            var port = _mongoServiceController.ReadConfiguration().LocalPort;
+            NetworkHelper.CheckHostAddress(DatabaseServerConnectionSettings.DefaultHostName, port);
+
+            var administrator = configuration.AdministratorCredentials;
+            if (!new MongoShell(administrator, port).TryPingMongo())
+            {
+                new MongoAdminShell(port).CreateOrUpdateUser(administrator, new[] { new MongoUserRole { Name = "root", Database = administrator.Database } });
+                _logger.Info("Database administrator {0} created", administrator.UserName);
+            }
+
+            var client = configuration.InternalClientCredentials;
+            new MongoAdminShell(administrator, port).CreateOrUpdateUser(client, new[]
+            {
+                new MongoUserRole { Name = "readWrite", Database = client.Database },
+                new MongoUserRole { Name = "dbAdmin", Database = client.Database }
+            });
         }
 
         /// <summary>
