@@ -454,6 +454,8 @@ namespace Replay.Core.Service
             container.RegisterType(typeof(Implementation.Reporting.IReportBuilder), typeof(Implementation.Reporting.ReportBuilder));
             // P2: the data of the summary, nostalgia, job summary and repository reports, and the font and page layout of report documents.
             container.RegisterType(typeof(Implementation.Reporting.SummaryReports.ISummaryReportingService), typeof(Implementation.Reporting.SummaryReports.SummaryReportingService));
+            // P2: the job and failure report data read from the job history.
+            container.RegisterType(typeof(Implementation.Reporting.IReportingService), typeof(Implementation.Reporting.ReportingService));
             container.RegisterType(typeof(Contracts.Reporting.Configuring.IReportsConfigurationService), typeof(Implementation.Reporting.Configuring.ReportsConfigurationService));
             // P2: the database the Core keeps events and the job history in (its service, accounts and connection;
             // without a reachable MongoDB server the storage logs it and tries again on its timer), the SNMP agent.
@@ -461,11 +463,14 @@ namespace Replay.Core.Service
             host.AddService(typeof(Implementation.Storage.MongoServiceController));
             host.AddService(typeof(Implementation.Storage.UserManagement.MongoUserAccountsManager));
             host.AddService(typeof(Implementation.Storage.MongoDatabaseStorageService));
+            container.RegisterType(typeof(Implementation.Storage.AutoLogFilesRotating.IMongoLogRotationService), typeof(Implementation.Storage.AutoLogFilesRotating.MongoLogRotationService));
             container.RegisterInstance(typeof(Contracts.Events.IEventResourceManager), new Implementation.Events.EventResourceManager(
                 "Replay.Core.Contracts.Events.EventDefinitions.EventTexts", "Replay.Core.Contracts.dll", container.Resolve<Replay.Localization.Base.Contracts.ILocalizationService>()));
             container.RegisterType(typeof(Implementation.Events.IEventRecordQueryBuilder), typeof(Implementation.Events.EventRecordQueryBuilder));
             host.AddService(typeof(Implementation.Events.EventsStorageService));
             host.AddService(typeof(Implementation.Reporting.ReportsStorageService));
+            // P2: the database's retention period, applied when the nightly jobs have run.
+            host.AddService(typeof(Implementation.Storage.DatabaseRetentionService));
             // P2: background jobs (the running and finished jobs, building a job from its request, the job history writers and queries).
             container.RegisterSingleton(typeof(Implementation.BackgroundJobs.ActiveBackgroundJobsOrganizer));
             container.RegisterSingleton(typeof(Implementation.BackgroundJobs.CompletedBackgroundJobsInfoOrganizer));
