@@ -28,7 +28,7 @@ namespace Replay.Core.Tests.P5
         {
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
-                var replayId = BuildImage(repository).ReplayInfo.Id;
+                var replayId = BuildImage(repository, _agentId).Header.ReplayInfo.Id;
 
                 var image = Container.Current.Resolve<IRecoveryPointsProvider>().QueryRecoveryPoints(_agentId).Values.Single().VolumeImages.Single();
                 Assert.Equal("C:", image.Header.DisplayName);
@@ -41,7 +41,7 @@ namespace Replay.Core.Tests.P5
         {
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
-                BuildImage(repository);
+                BuildImage(repository, _agentId);
 
                 var job = Container.Current.Resolve<IRecoveryPointsService>().DeleteAgentRecoveryPoints(_agentId);
                 ((IProlongedAction)job).Wait();
@@ -56,7 +56,7 @@ namespace Replay.Core.Tests.P5
         {
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
-                BuildImage(repository);
+                BuildImage(repository, _agentId);
                 DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
                 var agent = Container.Current.Resolve<IAgentsProvider>().AllKnownAgents[_agentId];
 
@@ -67,22 +67,34 @@ namespace Replay.Core.Tests.P5
             });
         }
 
-        private VolumeImageHeader BuildImage(IRepository repository)
+        /// <summary>
+        /// Builds an image of the agent into the repository through the started Core's builder factory: a base image of
+        /// a new volume, or the next incremental image on <paramref name="previous"/>, taken at the time given (now by default).
+        /// </summary>
+        internal static IVolumeImage BuildImage(IRepository repository, Guid agentId, IVolumeImage previous = null, DateTime? utcTimestamp = null)
         {
             var header = new VolumeImageHeader
             {
-                Name = new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:"),
+                Name = previous == null ? new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:") : previous.VolumeName,
                 DisplayName = "C:",
-                ReplayInfo = new ReplayInfo { Id = Guid.NewGuid(), Number = 1, UtcTimestamp = DateTime.UtcNow, DependentVolumeNames = new VolumeNameCollection() },
-                Metadata = new AgentMetadata { AgentId = _agentId }
+                ReplayInfo = new ReplayInfo
+                {
+                    Id = previous == null ? Guid.NewGuid() : previous.DriverVolumeId,
+                    Number = previous == null ? 1 : previous.EpochNumber + 1,
+                    PreviousImageNumber = previous == null ? 0 : previous.EpochNumber,
+                    UtcTimestamp = utcTimestamp ?? DateTime.UtcNow,
+                    DependentVolumeNames = new VolumeNameCollection()
+                },
+                Metadata = new AgentMetadata { AgentId = agentId }
             };
-            var parameters = new VolumeImageBuilderParameters { AgentId = _agentId, AgentDisplayName = "Agent1", Header = header, Repository = repository, TotalCapacity = 1 << 20 };
-            using (var builder = Container.Current.Resolve<IVolumeImageBuilderFactory>().CreateVolumeImageBuilder(parameters))
+            var parameters = new VolumeImageBuilderParameters { AgentId = agentId, AgentDisplayName = "Agent1", Header = header, Repository = repository, TotalCapacity = 1 << 20 };
+            var factory = Container.Current.Resolve<IVolumeImageBuilderFactory>();
+            using (var builder = previous == null ? factory.CreateVolumeImageBuilder(parameters) : factory.CreateIncrementalVolumeImageBuilder(parameters, previous))
             {
-                builder.MarkComplete(builder.Commit(CancellationToken.None));
+                var image = builder.Commit(CancellationToken.None);
+                builder.MarkComplete(image);
+                return image;
             }
-
-            return header;
         }
     }
 }

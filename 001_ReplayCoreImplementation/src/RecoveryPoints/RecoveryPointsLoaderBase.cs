@@ -101,9 +101,11 @@ namespace Replay.Core.Implementation.RecoveryPoints
                 throw repositoryLoadTask.Exception;
             }
 
-            var volumeImages = VolumeImages.ToList();
+            // On a refresh, an image the catalog holds already is linked as the catalog holds it; only new images are added.
+            var volumeImages = VolumeImages.Select(x => _recoveryPointsStorage.FindVolumeImage(x.Id) as IVolumeImageInternal ?? x).ToList();
+            var newVolumeImages = volumeImages.Where(x => _recoveryPointsStorage.FindVolumeImage(x.Id) == null).ToList();
             LinkVolumeImages(volumeImages);
-            AddToCatalog(volumeImages);
+            AddToCatalog(newVolumeImages);
             ReportAndResetPerformanceCounters("Adding volume images to the recovery points");
         }
 

@@ -1743,6 +1743,12 @@ namespace Replay.Core.Implementation.RecoveryPoints
             }
 
             _previousImage = previousVolumeImage;
+
+            // The previous image lists this image among its next images, once (the list compares with Equals).
+            if (previousVolumeImage != null && !((IVolumeImageInternal)previousVolumeImage).NextImagesList.Contains(this))
+            {
+                ((IVolumeImageInternal)previousVolumeImage).NextImagesList.Add(this);
+            }
         }
 
         /// <summary>

@@ -226,7 +226,6 @@ namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.O3E.
                             // Persists the new link in the header so it outlasts this run.
                             childImage.UpdateHeader(x => x.ReplayInfo.PreviousImageNumber = parent.EpochNumber);
 
-                            parent.NextImagesList.Add(childImage);
                             parentSnapshot.O3ESnapshot.AddNextSnapshotAccordingToReplay(internalChildImage.O3ESnapshot);
                         }
                     }
