@@ -52,11 +52,17 @@ namespace Replay.Core.Tests.P5
         }
 
         [Fact]
-        public void AForcedRollupOfAMachineWithRecoveryPointsInADvmRepositorySucceeds()
+        public void AForcedRollupKeepsOneImageADayPastTheDefaultPolicysHourlyPoints()
         {
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
-                BuildImage(repository, _agentId);
+                IVolumeImage image = null;
+                for (var hour = 1; hour <= 6; hour++)
+                {
+                    image = BuildImage(repository, _agentId, image, DateTime.UtcNow.Date.AddDays(-8).AddHours(hour));
+                }
+
+                BuildImage(repository, _agentId, image);
                 DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
                 var agent = Container.Current.Resolve<IAgentsProvider>().AllKnownAgents[_agentId];
 
@@ -64,6 +70,7 @@ namespace Replay.Core.Tests.P5
                 ((IProlongedAction)job).Wait();
 
                 Assert.Equal(JobStatus.Succeeded, job.Status);
+                Assert.Equal(2, Container.Current.Resolve<IRecoveryPointsProvider>().QueryRecoveryPoints(_agentId).Count);
             });
         }
 

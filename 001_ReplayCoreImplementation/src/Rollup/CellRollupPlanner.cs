@@ -109,10 +109,10 @@ namespace Replay.Core.Implementation.Rollup
                 // per group.
                 var forbiddenToMerge = GetForbiddenToMergeRecoveryPoints(agentInfoSummary, cell, operation);
 
-                // Anchors are searched only for Rollup and only when no image in this repository
-                // group is orphaned. Otherwise shouldFollowToChainsBuilding stays false for
-                // Rollup, and the group adds no merge or delete chains.
-                if (operation == RollupOperation.Rollup && ContainsOrphans(volumeImagesGroup) == false)
+                // Anchors are searched only for a rollup and only when no image in this repository
+                // group is orphaned. Otherwise shouldFollowToChainsBuilding stays false for a
+                // rollup, and the group adds no merge or delete chains.
+                if (IsRollup(operation) && ContainsOrphans(volumeImagesGroup) == false)
                 {
                     _rollupLogger.Debug("=========CREATING PLAN FOR CELL FROM {0} TO {1}=========", cell.LowerBound, cell.UpperBound);
                     var anchorsRecoveryPoints = GetAnchorRecoveryPoints(volumeImagesGroup.ToList());
@@ -664,6 +664,17 @@ namespace Replay.Core.Implementation.Rollup
         {
             return operation == RollupOperation.AdHocDelete ||
                 operation == RollupOperation.AdHocChainDelete;
+        }
+
+        /// <summary>
+        /// A rollup by the retention policy: the forced or nightly one (by VHD method or not) and the one on a replica.
+        /// </summary>
+        private static bool IsRollup(RollupOperation operation)
+        {
+            return operation == RollupOperation.Rollup ||
+                operation == RollupOperation.Full ||
+                operation == RollupOperation.RollupVhdMethodBasedVolumeImages ||
+                operation == RollupOperation.RollupAndMergeVhdMethodBasedVolumeImages;
         }
 
         private static bool IsRemoveOrphantsFromPlan(RollupOperation operation)
