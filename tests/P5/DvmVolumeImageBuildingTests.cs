@@ -76,13 +76,16 @@ namespace Replay.Core.Tests.P5
 
         /// <summary>
         /// Builds an image of the agent into the repository through the started Core's builder factory: a base image of
-        /// a new volume, or the next incremental image on <paramref name="previous"/>, taken at the time given (now by default).
+        /// a new NTFS volume, or the next incremental image on <paramref name="previous"/>, taken at the time given (now by default).
         /// </summary>
         internal static IVolumeImage BuildImage(IRepository repository, Guid agentId, IVolumeImage previous = null, DateTime? utcTimestamp = null)
         {
+            var name = previous == null ? new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:") : previous.VolumeName;
+            var metadata = new AgentMetadata { AgentId = agentId };
+            metadata.Volumes.Add(new Volume { Name = name, DisplayName = @"C:\", FileSystem = FileSystemType.Ntfs });
             var header = new VolumeImageHeader
             {
-                Name = previous == null ? new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:") : previous.VolumeName,
+                Name = name,
                 DisplayName = "C:",
                 ReplayInfo = new ReplayInfo
                 {
@@ -92,7 +95,7 @@ namespace Replay.Core.Tests.P5
                     UtcTimestamp = utcTimestamp ?? DateTime.UtcNow,
                     DependentVolumeNames = new VolumeNameCollection()
                 },
-                Metadata = new AgentMetadata { AgentId = agentId }
+                Metadata = metadata
             };
             var parameters = new VolumeImageBuilderParameters { AgentId = agentId, AgentDisplayName = "Agent1", Header = header, Repository = repository, TotalCapacity = 1 << 20 };
             var factory = Container.Current.Resolve<IVolumeImageBuilderFactory>();

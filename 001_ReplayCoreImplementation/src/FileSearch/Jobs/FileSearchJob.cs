@@ -394,7 +394,7 @@ namespace Replay.Core.Implementation.FileSearch.Jobs
                 WaitHandle.WaitAny(handles);
                 // Tells a cancel apart from a resume after WaitAny returns.
                 CancellationToken.ThrowIfCancellationRequested();
-                if (childJob.JobType == BackgroundJobType.MountVolumeImageJob) {
+                if (childJob.JobType == BackgroundJobType.LocalMountRecoveryPoint) {
                     Phase = FileSearchLocalization.FileRestoreJobPhaseMounting;
                 } else {
                     // Every child that is not a mount job was built from an
