@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Ioc;
@@ -76,9 +77,10 @@ namespace Replay.Core.Tests.P5
 
         /// <summary>
         /// Builds an image of the agent into the repository through the started Core's builder factory: a base image of
-        /// a new NTFS volume, or the next incremental image on <paramref name="previous"/>, taken at the time given (now by default).
+        /// a new NTFS volume, or the next incremental image on <paramref name="previous"/>, taken at the time given (now by default),
+        /// holding the data given (whole blocks of 8 KB) from the start of the volume.
         /// </summary>
-        internal static IVolumeImage BuildImage(IRepository repository, Guid agentId, IVolumeImage previous = null, DateTime? utcTimestamp = null)
+        internal static IVolumeImage BuildImage(IRepository repository, Guid agentId, IVolumeImage previous = null, DateTime? utcTimestamp = null, byte[] data = null)
         {
             var name = previous == null ? new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:") : previous.VolumeName;
             var metadata = new AgentMetadata { AgentId = agentId };
@@ -101,6 +103,11 @@ namespace Replay.Core.Tests.P5
             var factory = Container.Current.Resolve<IVolumeImageBuilderFactory>();
             using (var builder = previous == null ? factory.CreateVolumeImageBuilder(parameters) : factory.CreateIncrementalVolumeImageBuilder(parameters, previous))
             {
+                if (data != null)
+                {
+                    builder.StartWrite(new AdHocBuffer<byte>(data), 0, (uint)data.Length / 8192).Wait();
+                }
+
                 var image = builder.Commit(CancellationToken.None);
                 builder.MarkComplete(image);
                 return image;

@@ -26,6 +26,11 @@ namespace Replay.Core.Implementation.FileSearch.Jobs
     {
         private static readonly ILogger _logger = LoggerFactory.Instance.GetCurrentClassLogger();
 
+        /// <summary>
+        /// The size of the blocks a volume image is read by.
+        /// </summary>
+        private const int BlockSize = 8192;
+
         private uint _filesVisited;
         private uint _matchesCount;
 
@@ -179,11 +184,16 @@ namespace Replay.Core.Implementation.FileSearch.Jobs
             return index < 0 ? string.Empty : path.Substring(0, index);
         }
 
+        /// <summary>
+        /// The mount reads whole blocks from a block boundary, so the blocks that hold the bytes asked for are read and
+        /// the bytes are taken out of them.
+        /// </summary>
         private static byte[] Read(IVolumeImageReadOnlyMount mount, long offset, int length)
         {
-            var result = new byte[length];
+            var start = offset - (offset % BlockSize);
+            var blocks = new byte[(offset - start + length + BlockSize - 1) / BlockSize * BlockSize];
             var position = 0;
-            foreach (var chunk in mount.ChunkIop((ulong)offset, (uint)length))
+            foreach (var chunk in mount.ChunkIop((ulong)start, (uint)blocks.Length))
             {
                 var data = new byte[chunk.Item2];
                 using (var buffer = new AdHocBuffer<byte>(data))
@@ -191,14 +201,12 @@ namespace Replay.Core.Implementation.FileSearch.Jobs
                     mount.StartRead(buffer, chunk.Item1, chunk.Item2).Wait();
                 }
 
-                Buffer.BlockCopy(data, 0, result, position, (int)Math.Min(chunk.Item2, (uint)(length - position)));
+                Buffer.BlockCopy(data, 0, blocks, position, (int)chunk.Item2);
                 position += (int)chunk.Item2;
-                if (position >= length)
-                {
-                    break;
-                }
             }
 
+            var result = new byte[length];
+            Buffer.BlockCopy(blocks, (int)(offset - start), result, 0, length);
             return result;
         }
     }
