@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Ioc;
@@ -28,7 +29,7 @@ namespace Replay.Core.Tests.P5
         {
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
-                var replayId = BuildImage(repository).ReplayInfo.Id;
+                var replayId = BuildImage(repository, _agentId).Header.ReplayInfo.Id;
 
                 var image = Container.Current.Resolve<IRecoveryPointsProvider>().QueryRecoveryPoints(_agentId).Values.Single().VolumeImages.Single();
                 Assert.Equal("C:", image.Header.DisplayName);
@@ -41,7 +42,7 @@ namespace Replay.Core.Tests.P5
         {
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
-                BuildImage(repository);
+                BuildImage(repository, _agentId);
 
                 var job = Container.Current.Resolve<IRecoveryPointsService>().DeleteAgentRecoveryPoints(_agentId);
                 ((IProlongedAction)job).Wait();
@@ -52,11 +53,17 @@ namespace Replay.Core.Tests.P5
         }
 
         [Fact]
-        public void AForcedRollupOfAMachineWithRecoveryPointsInADvmRepositorySucceeds()
+        public void AForcedRollupKeepsOneImageADayPastTheDefaultPolicysHourlyPoints()
         {
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
-                BuildImage(repository);
+                IVolumeImage image = null;
+                for (var hour = 1; hour <= 6; hour++)
+                {
+                    image = BuildImage(repository, _agentId, image, DateTime.UtcNow.Date.AddDays(-8).AddHours(hour));
+                }
+
+                BuildImage(repository, _agentId, image);
                 DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
                 var agent = Container.Current.Resolve<IAgentsProvider>().AllKnownAgents[_agentId];
 
@@ -64,25 +71,47 @@ namespace Replay.Core.Tests.P5
                 ((IProlongedAction)job).Wait();
 
                 Assert.Equal(JobStatus.Succeeded, job.Status);
+                Assert.Equal(2, Container.Current.Resolve<IRecoveryPointsProvider>().QueryRecoveryPoints(_agentId).Count);
             });
         }
 
-        internal VolumeImageHeader BuildImage(IRepository repository)
+        /// <summary>
+        /// Builds an image of the agent into the repository through the started Core's builder factory: a base image of
+        /// a new NTFS volume, or the next incremental image on <paramref name="previous"/>, taken at the time given (now by default),
+        /// holding the data given (whole blocks of 8 KB) from the start of the volume.
+        /// </summary>
+        internal static IVolumeImage BuildImage(IRepository repository, Guid agentId, IVolumeImage previous = null, DateTime? utcTimestamp = null, byte[] data = null)
         {
+            var name = previous == null ? new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:") : previous.VolumeName;
+            var metadata = new AgentMetadata { AgentId = agentId };
+            metadata.Volumes.Add(new Volume { Name = name, DisplayName = @"C:\", FileSystem = FileSystemType.Ntfs });
             var header = new VolumeImageHeader
             {
-                Name = new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:"),
+                Name = name,
                 DisplayName = "C:",
-                ReplayInfo = new ReplayInfo { Id = Guid.NewGuid(), Number = 1, UtcTimestamp = DateTime.UtcNow, DependentVolumeNames = new VolumeNameCollection() },
-                Metadata = new AgentMetadata { AgentId = _agentId }
+                ReplayInfo = new ReplayInfo
+                {
+                    Id = previous == null ? Guid.NewGuid() : previous.DriverVolumeId,
+                    Number = previous == null ? 1 : previous.EpochNumber + 1,
+                    PreviousImageNumber = previous == null ? 0 : previous.EpochNumber,
+                    UtcTimestamp = utcTimestamp ?? DateTime.UtcNow,
+                    DependentVolumeNames = new VolumeNameCollection()
+                },
+                Metadata = metadata
             };
-            var parameters = new VolumeImageBuilderParameters { AgentId = _agentId, AgentDisplayName = "Agent1", Header = header, Repository = repository, TotalCapacity = 1 << 20 };
-            using (var builder = Container.Current.Resolve<IVolumeImageBuilderFactory>().CreateVolumeImageBuilder(parameters))
+            var parameters = new VolumeImageBuilderParameters { AgentId = agentId, AgentDisplayName = "Agent1", Header = header, Repository = repository, TotalCapacity = 1 << 20 };
+            var factory = Container.Current.Resolve<IVolumeImageBuilderFactory>();
+            using (var builder = previous == null ? factory.CreateVolumeImageBuilder(parameters) : factory.CreateIncrementalVolumeImageBuilder(parameters, previous))
             {
-                builder.MarkComplete(builder.Commit(CancellationToken.None));
-            }
+                if (data != null)
+                {
+                    builder.StartWrite(new AdHocBuffer<byte>(data), 0, (uint)data.Length / 8192).Wait();
+                }
 
-            return header;
+                var image = builder.Commit(CancellationToken.None);
+                builder.MarkComplete(image);
+                return image;
+            }
         }
     }
 }

@@ -26,7 +26,7 @@ namespace Replay.Core.Tests.P6
         {
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
-                var agentId = new DvmVolumeImageBuildingTests().BuildImage(repository).Metadata.AgentId;
+                var agentId = DvmVolumeImageBuildingTests.BuildImage(repository, Guid.NewGuid()).AgentId;
                 DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
                 var folder = Path.Combine(Path.GetTempPath(), "p6-unmount-" + Guid.NewGuid().ToString("N"));
                 try

@@ -28,7 +28,7 @@ namespace Replay.Core.Tests.P6
         {
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
-                var header = new DvmVolumeImageBuildingTests().BuildImage(repository);
+                var image = DvmVolumeImageBuildingTests.BuildImage(repository, Guid.NewGuid());
                 DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
                 var folder = Path.Combine(Path.GetTempPath(), "p6-scheduled-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(folder);
@@ -40,7 +40,7 @@ namespace Replay.Core.Tests.P6
                         Location = new LocalBackupLocation { Path = folder, RecycleAction = SegmentRecycleAction.Archive },
                         ScheduleConfiguration = new DailyScheduleConfiguration { IsPaused = true }
                     };
-                    schedule.AgentIds.Add(header.Metadata.AgentId);
+                    schedule.AgentIds.Add(image.AgentId);
                     var service = Container.Current.Resolve<IScheduledBackupService>();
                     ((IBackupableService)service).RestoreConfiguration(new Fake<IServicesConfigurationBackupContainer>().Returns("GetDataEntries", new[] { "schedule" }).Returns("ReadObject", schedule).Object);
 
@@ -50,7 +50,7 @@ namespace Replay.Core.Tests.P6
 
                     Assert.Equal(JobStatus.Succeeded, job.Status);
                     var recorded = (ScheduledBackupJobConfiguration)service.ScheduledBackups.ScheduledArchives.Single();
-                    Assert.Equal(header.ReplayInfo.UtcTimestamp, recorded.LastArchivedRecoveryPointTimestamp);
+                    Assert.Equal(image.Header.ReplayInfo.UtcTimestamp, recorded.LastArchivedRecoveryPointTimestamp);
                 }
                 finally
                 {

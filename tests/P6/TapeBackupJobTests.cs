@@ -19,7 +19,7 @@ namespace Replay.Core.Tests.P6
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
                 var request = new TapeBackupJobRequest { SessionName = "session-1" };
-                request.AgentIds.Add(new DvmVolumeImageBuildingTests().BuildImage(repository).Metadata.AgentId);
+                request.AgentIds.Add(DvmVolumeImageBuildingTests.BuildImage(repository, Guid.NewGuid()).AgentId);
                 DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
 
                 var job = DvmRepositoryCreationTests.RunJob(request);
