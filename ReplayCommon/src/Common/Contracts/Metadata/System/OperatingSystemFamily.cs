@@ -7,7 +7,6 @@ namespace Replay.Common.Contracts.Metadata.System
     public enum OperatingSystemFamily
     {
         None = 0,
-        Unknown = 1,
         Linux = 2,
         CentOS = 3,
         Mac = 4,
@@ -36,5 +35,11 @@ namespace Replay.Common.Contracts.Metadata.System
         Windows10 = 40,
         WindowsServer2016 = 41,
         Windows11 = 50,
+
+        /// <summary>
+        /// The same family as None: an operating system that nothing identified (an empty OSData); kept last, so
+        /// that no other value moves.
+        /// </summary>
+        Unknown = None,
     }
 }
