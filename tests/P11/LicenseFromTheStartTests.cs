@@ -2,6 +2,7 @@ using System;
 using Replay.Common.Ioc;
 using Replay.Core.Contracts.Licensing;
 using Replay.Core.Contracts.Licensing.ProductKey;
+using Replay.Core.Contracts.Transfer;
 using Replay.Core.Implementation.Appliance;
 using Replay.Core.Implementation.Appliance.License;
 using Replay.Core.Implementation.Appliance.Physical.License;
@@ -27,6 +28,22 @@ namespace Replay.Core.Tests.P11
                 Assert.Equal(LicensingLocalization.ProductKeyIsInvalid, error.Message);
                 Assert.False(licenseService.IsKeySpecifiedAndValid);
                 Assert.Null(licenseService.GetCoreLicenseInfo().GroupKey);
+            });
+        }
+
+        [Fact]
+        public void AStoredValidatedKeyLeavesTheCoreUnlicensed()
+        {
+            StartedCore.Run(() =>
+            {
+                var licenseService = Container.Current.Resolve<ILicenseService>();
+
+                // What a configuration restore or an edited configuration file stores.
+                ((LicenseService)licenseService).WriteConfiguration(new LicenseConfiguration { GroupKey = "STORED-KEY", IsGroupKeyValidated = true });
+
+                Assert.False(licenseService.IsKeySpecifiedAndValid);
+                Assert.False(licenseService.IsTransferAllowed(new TransferRequest()));
+                Assert.False(licenseService.ValidateGroupKey("STORED-KEY"));
             });
         }
 

@@ -22,8 +22,10 @@ namespace Replay.Core.Implementation.Licensing
     /// <summary>
     /// The licence of the Core. A group key is taken only after the licence portal accepted it;
     /// until then, and whenever the stored licence has expired, the Core is unlicensed: no key is
-    /// specified and valid and no transfer is allowed. The heartbeat reports the Core and its
-    /// agents to the portal once a day while phone home is enabled.
+    /// specified and valid and no transfer is allowed. A stored key counts only when the product key
+    /// check and the portal accept it, never by its stored validated flag (a restored or edited
+    /// configuration). The heartbeat reports the Core and its agents to the portal once a day while
+    /// phone home is enabled.
     /// </summary>
     public class LicenseService : ConfigurableService<LicenseConfiguration>, ILicenseService
     {
@@ -48,6 +50,13 @@ namespace Replay.Core.Implementation.Licensing
         private readonly object _sync = new object();
 
         private Timer _heartbeatTimer;
+
+        /// <summary>
+        /// The stored group key last checked by the product key check and the portal, and their answer.
+        /// </summary>
+        private string _checkedGroupKey;
+
+        private bool _isCheckedGroupKeyAccepted;
 
         public LicenseService(
             IConfigurationService configurationService,
@@ -175,18 +184,10 @@ namespace Replay.Core.Implementation.Licensing
             lock (_sync)
             {
                 var configuration = ReadConfiguration();
-                IPhoneHomeClient client = _phoneHomeClientFactory.Create();
-                try
-                {
-                    client.Open();
-                    CorePhoneHomeData coreData = _heartbeatBuilder.BuildCorePhoneHomeData(configuration, productKeyInfo.ProductType);
-                    client.ValidateGroupKey(newGroupKey, coreData);
-                }
-                finally
-                {
-                    CloseClient(client);
-                }
+                ValidateWithPortal(configuration, newGroupKey, productKeyInfo.ProductType);
 
+                _checkedGroupKey = newGroupKey;
+                _isCheckedGroupKeyAccepted = true;
                 configuration.GroupKey = newGroupKey;
                 configuration.IsGroupKeyValidated = true;
                 configuration.LastPhoneHomeResult = PhoneHomeSessionResult.Success;
@@ -247,11 +248,56 @@ namespace Replay.Core.Implementation.Licensing
             base.Dispose(disposing);
         }
 
-        private static bool IsLicensed(LicenseConfiguration configuration)
+        private bool IsLicensed(LicenseConfiguration configuration)
         {
             return !string.IsNullOrEmpty(configuration.GroupKey)
-                   && configuration.IsGroupKeyValidated
+                   && IsGroupKeyAccepted(configuration)
                    && (!configuration.LicenseExpirationDate.HasValue || configuration.LicenseExpirationDate.Value > DateTime.UtcNow);
+        }
+
+        /// <summary>
+        /// Whether the product key check and the portal accept the stored group key; each key is
+        /// checked once, its answer kept until another key is stored.
+        /// </summary>
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "A key that can't be checked is not accepted")]
+        private bool IsGroupKeyAccepted(LicenseConfiguration configuration)
+        {
+            lock (_sync)
+            {
+                if (!string.Equals(_checkedGroupKey, configuration.GroupKey, StringComparison.Ordinal))
+                {
+                    try
+                    {
+                        ProductKeyInfo productKeyInfo = _productKeyValidator.ValidateProductKey(configuration.GroupKey, null);
+                        ValidateWithPortal(configuration, configuration.GroupKey, productKeyInfo.ProductType);
+                        _isCheckedGroupKeyAccepted = true;
+                    }
+                    catch (Exception exception)
+                    {
+                        _logger.WarnException(exception, "The stored group key was not accepted; the Core is unlicensed");
+                        _isCheckedGroupKeyAccepted = false;
+                    }
+
+                    _checkedGroupKey = configuration.GroupKey;
+                }
+
+                return _isCheckedGroupKeyAccepted;
+            }
+        }
+
+        private void ValidateWithPortal(LicenseConfiguration configuration, string groupKey, ProductType productType)
+        {
+            IPhoneHomeClient client = _phoneHomeClientFactory.Create();
+            try
+            {
+                client.Open();
+                CorePhoneHomeData coreData = _heartbeatBuilder.BuildCorePhoneHomeData(configuration, productType);
+                client.ValidateGroupKey(groupKey, coreData);
+            }
+            finally
+            {
+                CloseClient(client);
+            }
         }
 
         private static void CloseClient(IPhoneHomeClient client)
