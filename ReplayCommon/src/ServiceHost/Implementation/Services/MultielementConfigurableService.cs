@@ -139,7 +139,7 @@ namespace Replay.ServiceHost.Implementation.Services
         /// <summary>
         /// Checks and stores the entry, then sets it up and tells of the addition or the change.
         /// </summary>
-        protected void AddOrUpdateEntry(T configuration)
+        public void AddOrUpdateEntry(T configuration)
         {
             CheckEntryConfiguration(configuration);
 
@@ -162,7 +162,7 @@ namespace Replay.ServiceHost.Implementation.Services
             }
         }
 
-        protected void DeleteEntry(Guid id)
+        public void DeleteEntry(Guid id)
         {
             T oldConfiguration;
             lock (_sync)
