@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Replay.Core.Contracts.AutomaticUpdate;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Utilities;
@@ -8,8 +9,10 @@ namespace Replay.Core.Implementation.AutomaticUpdate
 {
     /// <summary>
     /// Downloads and installs an update (started by AutoUpdateService.StartUpgradeJob). Its
-    /// children run one after another; the installer-launch child (ILaunchInstallerJob) stops
-    /// the Core. Incompatible with every other job (BackgroundJobsCompatibilityRulesStorage).
+    /// children run one after another: the download of the package and its hash check
+    /// (DownloadUpdatePackageJob), then the installer-launch child (ILaunchInstallerJob), which
+    /// waits for the running jobs and starts the installer that stops the Core. Incompatible with
+    /// every other job (BackgroundJobsCompatibilityRulesStorage).
     /// </summary>
     [BackgroundJobStaticInfo(
         jobType: BackgroundJobType.AutoUpdate,
@@ -27,7 +30,22 @@ namespace Replay.Core.Implementation.AutomaticUpdate
 
         protected override Action JobActionInternal { get { return AutoUpdateTask; } }
 
-        protected override void InitializeJobInternal() { }
+        [ExternalDependency]
+        public IBackgroundJobInstanceBuilder BackgroundJobBuilder { get; set; }
+
+        /// <summary>
+        /// Where the package is downloaded to: the downloader's folder, under the file name of the download link.
+        /// </summary>
+        public string PackagePath
+        {
+            get { return Path.Combine(Request.DownloaderConfiguration.DestinationFolder, Path.GetFileName(Request.DownloadLink.LocalPath)); }
+        }
+
+        protected override void InitializeJobInternal()
+        {
+            AddChildJob(BackgroundJobBuilder.CreateJob(new DownloadUpdatePackageJobRequest { ParentBackgroundJob = this }));
+            AddChildJob(BackgroundJobBuilder.CreateJob(new LaunchInstallerJobRequest { ParentBackgroundJob = this }));
+        }
 
         private void AutoUpdateTask()
         {
