@@ -153,8 +153,12 @@ namespace Replay.Core.Implementation.Export
             var configurations = GetAllAgentsExportConfiguration(agentIds).Where(c => c.Location != null);
             foreach (var group in configurations.GroupBy(c => c.Location.GetType()))
             {
-                var target = _virtualStandbyTargetFactory.Create(group.Key);
-                if (target == null)
+                IVirtualStandbyTarget target;
+                try
+                {
+                    target = _virtualStandbyTargetFactory.Create(group.Key);
+                }
+                catch (NotSupportedException)
                 {
                     continue;
                 }

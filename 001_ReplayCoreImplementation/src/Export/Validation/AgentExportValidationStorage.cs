@@ -13,7 +13,7 @@ namespace Replay.Core.Implementation.Export.Validation
 {
     /// <summary>
     /// Picks the export validator for an agent by the concrete type of its target location. Only
-    /// VMware Workstation, VirtualBox and Azure locations have creators here.
+    /// VMware Workstation, VirtualBox and Azure locations have creators here; the others get the default.
     /// </summary>
     public class AgentExportValidationStorage : ValidatorStorageBase<AgentExportValidationParameters>,
                                                 IAgentExportValidationStorage
@@ -50,6 +50,14 @@ namespace Replay.Core.Implementation.Export.Validation
                         { typeof(WindowsAzureVirtualMachineLocation), CreateAzureExportValidators }
                     };
             }
+        }
+
+        /// <summary>
+        /// The other kinds of location (ESXi, Hyper-V standbys) have no location check here; their fallback passes.
+        /// </summary>
+        protected override Func<AgentExportValidationParameters, ValidatorBase> DefaultValidator
+        {
+            get { return parameters => new NoLocationCheck(); }
         }
 
         protected override Type GetParameterType(AgentExportValidationParameters parameter)
@@ -108,6 +116,10 @@ namespace Replay.Core.Implementation.Export.Validation
             }
 
             return DefaultValidator(exportValidationParameters);
+        }
+
+        private sealed class NoLocationCheck : ValidatorBase
+        {
         }
     }
 }
