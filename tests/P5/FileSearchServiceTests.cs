@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Replay.Common.Contracts.CollectionDataContracts;
@@ -47,6 +48,34 @@ namespace Replay.Core.Tests.P5
                 Assert.Equal(JobStatus.Succeeded, job.Status);
                 var found = Container.Current.Resolve<IFileSearchService>().GetSearchResults(job.Id, 0);
                 Assert.Equal(new[] { "notes.txt", "report.docx" }, found.Select(x => x.FileName).OrderBy(x => x));
+            });
+        }
+
+        [Fact]
+        public void TheFilesADirectSearchFoundAreRestoredUpToTheMountOfTheirImage()
+        {
+            DvmRepositoryCreationTests.WithNewRepository(repository =>
+            {
+                DvmVolumeImageBuildingTests.BuildImage(repository, _agentId, null, DateTime.UtcNow.AddMinutes(-1), NtfsVolume("report.docx"));
+                var search = Search(repository, true);
+                var service = Container.Current.Resolve<IFileSearchService>();
+                var request = new FileRestoreRequest { SearchId = search.Id, TargetPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) };
+                request.FileIds.AddRange(service.GetSearchResults(search.Id, 0).Select(x => x.Id));
+
+                service.StartRestoreFiles(request);
+                var job = Container.Current.Resolve<IBackgroundJobsProvider>().FindById(request.RestoreId);
+                Assert.Throws<AggregateException>(() => ((IProlongedAction)job).Wait());
+
+                // The account store's stand-in refuses the mount's temporary account.
+                Assert.Equal(JobStatus.Failed, job.Status);
+                var error = job.FailureReasonException;
+                while (error.InnerException != null)
+                {
+                    error = error.InnerException;
+                }
+
+                Assert.Equal("PrincipalOperationException", error.GetType().Name);
+                Assert.Equal(0u, service.GetRestoredFilesCount(request.RestoreId));
             });
         }
 

@@ -4,19 +4,14 @@ namespace Replay.Core.Implementation.FileSearch
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Globalization;
-    using System.IO;
     using System.Linq;
     using System.Threading;
-    using System.Threading.Tasks;
-    using Replay.Common.Contracts.Mounts;
     using Replay.Core.Contracts.Agents;
     using Replay.Core.Contracts.BackgroundJobs;
     using Replay.Core.Contracts.FileSearch;
     using Replay.Core.Contracts.FileSearch.Jobs;
-    using Replay.Core.Contracts.Mounts;
     using Replay.Core.Contracts.RecoveryPoints;
     using Replay.Core.Implementation.FileSearch.Jobs;
-    using Replay.Core.Implementation.Mounts;
     using Replay.Logging;
     using Replay.Reporting.Contracts;
 
@@ -187,22 +182,15 @@ namespace Replay.Core.Implementation.FileSearch
                 throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "A restore with id '{0}' already exists.", request.RestoreId));
             }
 
-            restore.Task = Task.Factory.StartNew(
-                () =>
-                {
-                    foreach (var files in filesByVolumeImage)
-                    {
-                        restore.Cancellation.Token.ThrowIfCancellationRequested();
-                        RestoreFromVolumeImage(parentJob, files.Key, files.Select(x => x.FileName).ToList(), request.TargetPath, restore);
-                    }
-                },
-                restore.Cancellation.Token,
-                TaskCreationOptions.LongRunning,
-                TaskScheduler.Default);
-
-            restore.Task.ContinueWith(
-                task => _logger.ErrorException(task.Exception, "Restore '{0}' of found files failed", request.RestoreId),
-                TaskContinuationOptions.OnlyOnFaulted);
+            var jobRequest = new FileRestoreJobRequest
+            {
+                AgentIds = new AgentIdsCollection { search.GetInfo().Request.AgentId },
+                FileNamesByVolumeImageId = filesByVolumeImage.ToDictionary(x => x.Key, x => x.Select(y => y.FileName).ToList()),
+                TargetPath = request.TargetPath,
+                FileRestoredNotifier = fileName => Interlocked.Increment(ref restore.RestoredFilesCount)
+            };
+            jobRequest.JobId = request.RestoreId;
+            restore.Job = _backgroundJobService.PushJobToStart(jobRequest);
         }
 
         public uint GetRestoredFilesCount(Guid restoreId)
@@ -212,73 +200,10 @@ namespace Replay.Core.Implementation.FileSearch
 
         public void CancelRestore(Guid restoreId)
         {
-            var restore = GetRestore(restoreId);
-            restore.Cancellation.Cancel();
-            var job = restore.CurrentJob;
+            var job = GetRestore(restoreId).Job;
             if (job != null && !job.IsDone)
             {
                 job.Cancel();
-            }
-        }
-
-        private void RestoreFromVolumeImage(IParentBackgroundJob parentJob, string volumeImageId, IList<string> fileNames, string targetPath, Restore restore)
-        {
-            var volumeImage = _recoveryPointsProvider.FindVolumeImage(volumeImageId);
-            if (volumeImage == null)
-            {
-                throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "The volume image '{0}' no longer exists.", volumeImageId));
-            }
-
-            var mountRoot = Path.Combine(Path.GetTempPath(), "FileRestore", Guid.NewGuid().ToString());
-            var mountJob = (ILocalMountVolumeImageJob)_backgroundJobInstanceBuilder.CreateJob(new LocalMountVolumeImageJobRequest
-            {
-                AgentIds = new AgentIdsCollection { volumeImage.AgentId },
-                ParentBackgroundJob = parentJob,
-                VolumeImage = volumeImage,
-                MountType = MountType.Read,
-                MountFlags = MountType.Read.ToMountFlags(),
-                DriveLetter = mountRoot
-            });
-
-            try
-            {
-                restore.CurrentJob = mountJob;
-                mountJob.StartJob();
-                ((IBackgroundJob)mountJob).Wait();
-                ThrowIfFailed(mountJob);
-
-                var restoreJob = _backgroundJobInstanceBuilder.CreateJob(new MountedVolumeFileRestoreJobRequest
-                {
-                    AgentIds = new AgentIdsCollection { volumeImage.AgentId },
-                    ParentBackgroundJob = parentJob,
-                    FileNames = fileNames.ToList(),
-                    MountPoint = mountRoot,
-                    TargetPath = targetPath,
-                    VolumeImageDisplayName = volumeImage.DisplayName,
-                    FileRestoredNotifier = fileName => Interlocked.Increment(ref restore.RestoredFilesCount)
-                });
-
-                restore.CurrentJob = restoreJob;
-                restoreJob.StartJob();
-                restoreJob.Wait();
-                ThrowIfFailed(restoreJob);
-            }
-            finally
-            {
-                restore.CurrentJob = null;
-                var localMount = mountJob.LocalMount;
-                if (localMount != null)
-                {
-                    localMount.Dismount();
-                }
-            }
-        }
-
-        private static void ThrowIfFailed(IBackgroundJob job)
-        {
-            if (job.Status == JobStatus.Failed)
-            {
-                throw new InvalidOperationException(job.Phase, job.FailureReasonException);
             }
         }
 
@@ -397,13 +322,9 @@ namespace Replay.Core.Implementation.FileSearch
         /// </summary>
         private sealed class Restore
         {
-            public readonly CancellationTokenSource Cancellation = new CancellationTokenSource();
-
             public long RestoredFilesCount;
 
-            public Task Task { get; set; }
-
-            public IBackgroundJob CurrentJob { get; set; }
+            public IBackgroundJob Job { get; set; }
         }
     }
 }

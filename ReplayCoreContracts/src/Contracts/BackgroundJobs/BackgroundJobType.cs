@@ -177,6 +177,9 @@ namespace Replay.Core.Contracts.BackgroundJobs
         ExportVolumeImagesTree = 54,
 
         [EnumMember]
+        FileRestore = 184,
+
+        [EnumMember]
         FileSearchJob = 55,
 
         [EnumMember]
