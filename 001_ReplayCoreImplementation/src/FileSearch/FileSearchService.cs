@@ -29,20 +29,13 @@ namespace Replay.Core.Implementation.FileSearch
         private static readonly ILogger _logger = LoggerFactory.Instance.GetCurrentClassLogger();
 
         private readonly IBackgroundJobService _backgroundJobService;
-        private readonly IBackgroundJobInstanceBuilder _backgroundJobInstanceBuilder;
-        private readonly IRecoveryPointsProvider _recoveryPointsProvider;
 
         private readonly ConcurrentDictionary<Guid, Search> _searches = new ConcurrentDictionary<Guid, Search>();
         private readonly ConcurrentDictionary<Guid, Restore> _restores = new ConcurrentDictionary<Guid, Restore>();
 
-        public FileSearchService(
-            IBackgroundJobService backgroundJobService,
-            IBackgroundJobInstanceBuilder backgroundJobInstanceBuilder,
-            IRecoveryPointsProvider recoveryPointsProvider)
+        public FileSearchService(IBackgroundJobService backgroundJobService)
         {
             _backgroundJobService = backgroundJobService;
-            _backgroundJobInstanceBuilder = backgroundJobInstanceBuilder;
-            _recoveryPointsProvider = recoveryPointsProvider;
         }
 
         public FileSearchInfoCollection AllSearchStatuses
