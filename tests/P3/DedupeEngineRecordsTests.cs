@@ -2,9 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Replay.Common.Containers.Implementation.Buffers;
-using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Ioc;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.DedupeVolumeManager;
@@ -14,6 +11,7 @@ using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.DedupeVolumeManager;
 using Replay.Core.Implementation.RecoveryPoints.Checks;
 using Replay.Core.Implementation.Repositories;
+using Replay.Core.Tests.P5;
 using Replay.Reporting.Contracts;
 using Xunit;
 
@@ -33,7 +31,7 @@ namespace Replay.Core.Tests.P3
         {
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
-                BuildImage(repository, _agentId, Enumerable.Range(0, 4 * BlockSize).Select(i => (byte)(i / BlockSize + 1)).ToArray());
+                DvmVolumeImageBuildingTests.BuildImage(repository, _agentId, data: Enumerable.Range(0, 4 * BlockSize).Select(i => (byte)(i / BlockSize + 1)).ToArray());
                 var records = Directory.GetFiles(Path.Combine(repository.Files.Single().Specification.DataPath, "records")).OrderBy(x => x).ToArray();
                 File.Delete(records[0]);
                 var corrupt = File.ReadAllBytes(records[1]);
@@ -71,31 +69,6 @@ namespace Replay.Core.Tests.P3
                     Assert.Equal(data, read);
                 }
             });
-        }
-
-        /// <summary>
-        /// Builds a base image of a 1 MB volume of the agent with the Core's builder, the data written from its third block on.
-        /// </summary>
-        internal static Guid BuildImage(IRepository repository, Guid agentId, byte[] data)
-        {
-            var name = new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:");
-            var metadata = new AgentMetadata { AgentId = agentId };
-            metadata.Volumes.Add(new Volume { Name = name, DisplayName = "C:", RawCapacity = 1 << 20 });
-            var header = new VolumeImageHeader
-            {
-                Name = name,
-                DisplayName = "C:",
-                ReplayInfo = new ReplayInfo { Id = Guid.NewGuid(), Number = 1, UtcTimestamp = DateTime.UtcNow, DependentVolumeNames = new VolumeNameCollection() },
-                Metadata = metadata
-            };
-            var parameters = new VolumeImageBuilderParameters { AgentId = agentId, AgentDisplayName = "Agent1", Header = header, Repository = repository, TotalCapacity = 1 << 20 };
-            using (var builder = (IVolumeImageBuilder)Container.Current.Resolve<IVolumeImageBuilderFactory>().CreateVolumeImageBuilder(parameters))
-            {
-                builder.StartWrite(new AdHocBuffer<byte>(data), 2, (uint)(data.Length / BlockSize)).Wait();
-                builder.MarkComplete(builder.Commit(CancellationToken.None));
-            }
-
-            return header.ReplayInfo.Id;
         }
     }
 }

@@ -84,7 +84,7 @@ namespace Replay.Core.Tests.P5
         {
             var name = previous == null ? new VolumeName(@"\\?\Volume{" + Guid.NewGuid() + @"}\", "C:") : previous.VolumeName;
             var metadata = new AgentMetadata { AgentId = agentId };
-            metadata.Volumes.Add(new Volume { Name = name, DisplayName = @"C:\", FileSystem = FileSystemType.Ntfs });
+            metadata.Volumes.Add(new Volume { Name = name, DisplayName = @"C:\", FileSystem = FileSystemType.Ntfs, RawCapacity = 1 << 20 });
             var header = new VolumeImageHeader
             {
                 Name = name,

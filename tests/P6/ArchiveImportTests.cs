@@ -12,6 +12,7 @@ using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Replication;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Tests.P3;
+using Replay.Core.Tests.P5;
 using Replay.Reporting.Contracts;
 using Xunit;
 
@@ -36,7 +37,7 @@ namespace Replay.Core.Tests.P6
                     var file = new RepositoryFileSpecification { DataPath = Path.Combine(folder, "data"), MetadataPath = Path.Combine(folder, "metadata"), Size = 1UL << 30 };
                     var target = Container.Current.Resolve<IDvmRepositoryService>().CreateNewRepository(new RepositorySpecification { Name = "Repository2" }, new List<RepositoryFileSpecification> { file });
                     var data = Enumerable.Range(0, 4 * BlockSize).Select(i => (byte)(i / BlockSize + 1)).ToArray();
-                    var replayId = DedupeEngineRecordsTests.BuildImage(source, _agentId, data);
+                    var replayId = DvmVolumeImageBuildingTests.BuildImage(source, _agentId, data: data).Header.ReplayInfo.Id;
                     DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = source.Id, RefreshRecoveryPointsCache = true });
                     var archive = new LocalBackupLocation { Path = Path.Combine(folder, "archive") };
                     Directory.CreateDirectory(archive.Path);
@@ -53,7 +54,7 @@ namespace Replay.Core.Tests.P6
                     var read = new AdHocBuffer<byte>(new byte[data.Length]);
                     using (var mount = image.MountReadOnly())
                     {
-                        mount.StartRead(read, 2 * BlockSize, (uint)data.Length).Wait();
+                        mount.StartRead(read, 0, (uint)data.Length).Wait();
                     }
 
                     Assert.Equal(data, read.Block);
