@@ -239,13 +239,16 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
 
         public unsafe void ReadRecordMetadata(ulong* recordIds, byte* metadata, uint recordCount, OperationCompletion completion, object operationData, ulong* result, ulong* recordResults)
         {
-            var records = (DvmMetadataRecord*)metadata;
+            // Each entry is a RecordRawMetadata: the record's id, its metadata and its reference count.
+            var records = (RecordRawMetadata*)metadata;
             Run(completion, operationData, result, recordResults, recordCount, index =>
             {
                 // The metadata is kept in the record's file, so it is read with the record.
                 var entry = GetEntry(recordIds[index]);
                 LoadRecord(recordIds[index]);
-                records[index] = MakeMetadata(entry.Key, entry.Size);
+                records[index].RecordId = recordIds[index];
+                *(DvmMetadataRecord*)&records[index].RecordMetadata = MakeMetadata(entry.Key, entry.Size);
+                records[index].References = entry.References;
             });
         }
 

@@ -1,0 +1,33 @@
+using System;
+using System.IO;
+using System.Linq;
+using Replay.Core.Contracts.RecoveryPoints.Checks;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Tests.P5;
+using Replay.Reporting.Contracts;
+using Xunit;
+
+namespace Replay.Core.Tests.P3
+{
+    /// <summary>
+    /// The volume of the dedupe engine's stand-in under a DVM repository of the started Core: the metadata its checks read.
+    /// </summary>
+    public class DedupeEngineVolumeTests
+    {
+        private const int BlockSize = 8192;
+
+        [Fact]
+        public void TheMetadataCheckOfTheRepositoryPassesOnAnIntactOneAndReportsALostRecord()
+        {
+            DvmRepositoryCreationTests.WithNewRepository(repository =>
+            {
+                DvmVolumeImageBuildingTests.BuildImage(repository, Guid.NewGuid(), data: Enumerable.Range(0, 2 * BlockSize).Select(i => (byte)(i / BlockSize + 1)).ToArray());
+                var check = new CheckRepositoryIntegrityJobRequest { RepositoryId = repository.Id, Targets = ReadCheckTargets.Metadata };
+
+                Assert.Equal(JobStatus.Succeeded, DvmRepositoryCreationTests.RunJob(check).Status);
+                File.Delete(Directory.GetFiles(Path.Combine(repository.Files.Single().Specification.DataPath, "records")).Min());
+                Assert.Equal(JobStatus.Error, DvmRepositoryCreationTests.RunJob(check).Status);
+            });
+        }
+    }
+}
