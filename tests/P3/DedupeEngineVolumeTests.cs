@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Replay.Core.Contracts.RecoveryPoints.Checks;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Implementation.Repositories;
 using Replay.Core.Tests.P5;
 using Replay.Reporting.Contracts;
 using Xunit;
@@ -10,7 +11,8 @@ using Xunit;
 namespace Replay.Core.Tests.P3
 {
     /// <summary>
-    /// The volume of the dedupe engine's stand-in under a DVM repository of the started Core: the metadata its checks read.
+    /// The volume of the dedupe engine's stand-in under a DVM repository of the started Core: the metadata its checks read and
+    /// the statistics it keeps.
     /// </summary>
     public class DedupeEngineVolumeTests
     {
@@ -27,6 +29,21 @@ namespace Replay.Core.Tests.P3
                 Assert.Equal(JobStatus.Succeeded, DvmRepositoryCreationTests.RunJob(check).Status);
                 File.Delete(Directory.GetFiles(Path.Combine(repository.Files.Single().Specification.DataPath, "records")).Min());
                 Assert.Equal(JobStatus.Error, DvmRepositoryCreationTests.RunJob(check).Status);
+            });
+        }
+
+        [Fact]
+        public void AReformattedRepositorysVolumeCountsNoRecordsInItsStatistics()
+        {
+            DvmRepositoryCreationTests.WithNewRepository(repository =>
+            {
+                DvmVolumeImageBuildingTests.BuildImage(repository, Guid.NewGuid(), data: new byte[BlockSize]);
+
+                repository.Reformat();
+
+                var statistics = ((IDvmRepositoryInternal)repository).Volume.GetStatistics();
+                Assert.Equal(0UL, statistics.UniqueRecords);
+                Assert.Equal(0UL, statistics.FileSystemStats.Single().AllocatedRecords);
             });
         }
     }

@@ -33,6 +33,11 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
 
         public DfsDescriptor Descriptor { get; private set; }
 
+        /// <summary>
+        /// Raised after a reformat, so that the volume of the file system drops the records it deleted.
+        /// </summary>
+        internal event Action Reformatted;
+
         public bool IsMounted { get; private set; }
 
         public string Label { get; private set; }
@@ -111,6 +116,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             Directory.CreateDirectory(RpfsPath);
             Created = DateTime.UtcNow;
             WriteHeader();
+            Reformatted?.Invoke();
         }
 
         public void Mount()

@@ -38,7 +38,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
         internal DedupeVolume(VdDescriptor descriptor)
         {
             Descriptor = descriptor;
-            _fileSystems = (descriptor.FileSystems ?? new DfsDescriptor[0]).Select(x => new DedupeFileSystem(x)).ToList();
+            _fileSystems = (descriptor.FileSystems ?? new DfsDescriptor[0]).Select(Open).ToList();
         }
 
         public VdDescriptor Descriptor { get; private set; }
@@ -147,7 +147,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
                     throw new DedupeVolumeManagerException(ResultCodes.AlreadyExists, string.Format(CultureInfo.InvariantCulture, "Volume {0} already has file system {1}", Descriptor.VolumeId, descriptor.FileSystemDeviceId));
                 }
 
-                var fileSystem = new DedupeFileSystem(descriptor);
+                var fileSystem = Open(descriptor);
                 fileSystem.Mount();
                 _fileSystems.Add(fileSystem);
                 Descriptor.FileSystems = _fileSystems.Select(x => x.Descriptor).ToArray();
@@ -513,6 +513,25 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             _records[recordId] = new RecordEntry { FileSystem = fileSystem, Key = key, Size = (uint)data.Length, References = 1 };
             _recordsByKey[KeyText(key)] = recordId;
             return recordId;
+        }
+
+        /// <summary>
+        /// A file system of this volume; after its reformat, the index of a mounted volume is read again from the records on disk.
+        /// </summary>
+        private DedupeFileSystem Open(DfsDescriptor descriptor)
+        {
+            var fileSystem = new DedupeFileSystem(descriptor);
+            fileSystem.Reformatted += () =>
+            {
+                lock (_lock)
+                {
+                    if (Mounted)
+                    {
+                        BuildIndex(null, null);
+                    }
+                }
+            };
+            return fileSystem;
         }
 
         private ulong TotalSize(DedupeFileSystem fileSystem)
