@@ -10,10 +10,10 @@ namespace Replay.Common.Containers.Implementation.Collections
     public static class CollectionSortExtensions
     {
         /// <summary>
-        /// Moves items behind the items they depend on, keeping the given order otherwise: an item x is
-        /// placed only when <paramref name="dependsOnAny"/>(the items not placed yet but x, x) is false.
-        /// For volume images newest first with "depends on its previous image", this gives each chain
-        /// oldest first. Items caught in a circular dependency keep their order at the end.
+        /// Moves items ahead of the items they depend on, keeping the given order otherwise: the result is
+        /// filled from its end, an item x is placed only when <paramref name="dependsOnAny"/>(the items not
+        /// placed yet but x, x) is false. For volume images newest first with "depends on its previous image",
+        /// each chain stays newest first. Items caught in a circular dependency keep their order at the start.
         /// </summary>
         public static IList<T> BubbleSort<T>(this IEnumerable<T> source, Func<ICollection<T>, T, bool> dependsOnAny)
         {
@@ -31,7 +31,7 @@ namespace Replay.Common.Containers.Implementation.Collections
             var result = new List<T>(remaining.Count);
             while (remaining.Count > 0)
             {
-                int index = remaining.FindIndex(x =>
+                int index = remaining.FindLastIndex(x =>
                 {
                     var others = new List<T>(remaining);
                     others.Remove(x);
@@ -40,11 +40,11 @@ namespace Replay.Common.Containers.Implementation.Collections
 
                 if (index < 0)
                 {
-                    result.AddRange(remaining);
+                    result.InsertRange(0, remaining);
                     break;
                 }
 
-                result.Add(remaining[index]);
+                result.Insert(0, remaining[index]);
                 remaining.RemoveAt(index);
             }
 
