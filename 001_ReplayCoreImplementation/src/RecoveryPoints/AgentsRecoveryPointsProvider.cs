@@ -79,7 +79,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
             return _recoveryPointsProvider.VolumeImages
                 .Select(x => x.AgentId)
                 .Distinct()
-                .Where(x => !_agentsProvider.AllAgents.ContainsKey(x))
+                .Where(x => !_agentsProvider.AllAgents.ContainsKey(x) || _agentsProvider.RecoveryPointsOnlyAgents.ContainsKey(x))
                 .Select(x => GetAgentRecoveryPointsInfo(x, true))
                 .ToList();
         }
