@@ -4,7 +4,8 @@ namespace Replay.Core.Contracts.RecoveryPoints.Checks
     using System.Runtime.Serialization;
 
     /// <summary>
-    /// What a read check of a repository reads.
+    /// What a read check of a repository reads: the records' metadata (Metadata, also named Keys) or their
+    /// data (RawData, also named Data); the volume images and their snapshots are read for both.
     /// </summary>
     [Flags]
     [DataContract]
@@ -14,19 +15,19 @@ namespace Replay.Core.Contracts.RecoveryPoints.Checks
         None = 0,
 
         [EnumMember]
-        VolumeImages = 1,
+        VolumeImages = Keys | Data,
 
         [EnumMember]
-        Snapshots = 2,
+        Snapshots = Keys | Data,
 
         [EnumMember]
         Metadata = 4,
 
         [EnumMember]
-        Keys = 8,
+        Keys = Metadata,
 
         [EnumMember]
-        Data = 16,
+        Data = RawData,
 
         [EnumMember]
         RawData = 32
