@@ -8,33 +8,42 @@ using Xunit;
 namespace Replay.Core.Tests.P1
 {
     /// <summary>
-    /// Linking a protected virtual machine to the ESXi or Hyper-V host machine it runs on, in the started Core.
+    /// Linking a protected virtual machine to the ESXi or Hyper-V host machine it runs on, and unlinking it, in the started Core.
     /// </summary>
     public class HypervisorAssociationTests
     {
         [Fact]
-        public void VirtualMachinesAreLinkedToAnEsxiAndAHyperVHost()
+        public void VirtualMachinesAreLinkedToAnEsxiAndAHyperVHostAndUnlinked()
         {
             StartedCore.Run(() =>
             {
-                Link(AgentType.EsxServer, MachineFlags.Vmware, VirtualMachineType.VmwareVm, MachineFlags.VmwareVm);
-                Link(AgentType.HyperVServer, MachineFlags.HyperV, VirtualMachineType.HypervVm, MachineFlags.HyperVVm);
+                Link(new AgentDescriptor { AgentType = AgentType.EsxServer, DisplayName = "esxi" }, VirtualMachineType.VmwareVm, MachineFlags.VmwareVm);
+                Link(AgentDescriptor.GetHyperVServerDescriptor("user", "secret", "hyperv", "hyperv", 8006), VirtualMachineType.HypervVm, MachineFlags.HyperVVm);
             });
         }
 
-        private static void Link(AgentType hostType, MachineFlags hostFlags, VirtualMachineType vmType, MachineFlags vmFlag)
+        private static void Link(AgentDescriptor hostDescriptor, VirtualMachineType vmType, MachineFlags vmFlag)
         {
-            var host = Create(new AgentProtectionSettings { AgentType = hostType, DisplayName = "host", MachineFlags = hostFlags });
-            var vm = (ProtectedAgent)Create(new AgentProtectionSettings { AgentType = AgentType.ProtectedAgent, DisplayName = "vm", MachineFlags = MachineFlags.IsVirtual, MachineDetails = vmType.ToString() });
+            var host = Create(hostDescriptor, null);
+            var vm = (ProtectedAgent)Create(AgentDescriptor.GetProtectedAgentDescriptor("user", "secret", "vm", "vm", 8006), vmType.ToString());
 
             vm.AssociateWithHypervisor((IHypervisorAgent)host);
 
             Assert.Equal(host.Id, vm.Configuration.ProtectionSettings.Get().ParentAgentId);
             Assert.True(vm.Configuration.ProtectionSettings.Get().MachineFlags.HasFlag(vmFlag));
+
+            vm.DissociateFromHypervisor();
+
+            Assert.Equal(Guid.Empty, vm.Configuration.ProtectionSettings.Get().ParentAgentId);
+            Assert.False(vm.Configuration.ProtectionSettings.Get().MachineFlags.HasFlag(vmFlag));
         }
 
-        private static IAgent Create(AgentProtectionSettings settings)
+        /// <summary>
+        /// The machine as the agents service makes it from the descriptor of an added machine.
+        /// </summary>
+        private static IAgent Create(AgentDescriptor descriptor, string machineDetails)
         {
+            var settings = new AgentProtectionSettings { AgentType = descriptor.AgentType, DisplayName = descriptor.DisplayName, MachineFlags = descriptor.MachineFlags, MachineDetails = machineDetails };
             settings.HostUri = new Uri("https://" + settings.DisplayName + ":8006/apprecovery/api/agent/");
             var agent = Container.Current.Resolve<IAgentFactory>().Create(Guid.NewGuid(), settings);
             agent.Configuration.ProtectionSettings.Set(settings);

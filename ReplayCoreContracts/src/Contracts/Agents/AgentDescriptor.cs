@@ -62,7 +62,10 @@ namespace Replay.Core.Contracts.Agents
 
         public static AgentDescriptor GetHyperVVirtualMachineDescriptor(string userName, string password, string displayName, string hostName, uint port, uint sshPort = 22, bool useHttps = true) { return Create(AgentType.HyperVVirtualMachine, userName, password, displayName, hostName, port, sshPort, useHttps); }
 
-        private static AgentDescriptor Create(AgentType agentType, string userName, string password, string displayName, string hostName, uint port, uint sshPort, bool useHttps) { return new AgentDescriptor { AgentType = agentType, Credentials = new AgentCredentials { UserName = userName, PasswordDecrypted = password }, DisplayName = string.IsNullOrEmpty(displayName) ? hostName : displayName, HostName = hostName, HostUri = new UriBuilder(useHttps ? Uri.UriSchemeHttps : Uri.UriSchemeHttp, hostName ?? string.Empty, (int)port).Uri, SshPort = sshPort }; }
+        private static AgentDescriptor Create(AgentType agentType, string userName, string password, string displayName, string hostName, uint port, uint sshPort, bool useHttps) { return new AgentDescriptor { AgentType = agentType, MachineFlags = GetMachineFlags(agentType), Credentials = new AgentCredentials { UserName = userName, PasswordDecrypted = password }, DisplayName = string.IsNullOrEmpty(displayName) ? hostName : displayName, HostName = hostName, HostUri = new UriBuilder(useHttps ? Uri.UriSchemeHttps : Uri.UriSchemeHttp, hostName ?? string.Empty, (int)port).Uri, SshPort = sshPort }; }
+
+        /// <summary>The flags a machine of a kind always carries: a machine with an agent (Agent), an ESXi host (Vmware) and a Hyper-V host (HyperV).</summary>
+        public static MachineFlags GetMachineFlags(AgentType agentType) { return agentType == AgentType.ProtectedAgent ? MachineFlags.Agent : agentType == AgentType.EsxServer ? MachineFlags.Vmware : agentType == AgentType.HyperVServer ? MachineFlags.HyperV : MachineFlags.None; }
 
         [DataMember(Name = "hostName")]
         public string HostName { get; set; }

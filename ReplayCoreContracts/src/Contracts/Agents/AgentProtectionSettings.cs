@@ -89,6 +89,6 @@ namespace Replay.Core.Contracts.Agents
         [DataMember(Name = "tags")]
         public string Tags { get; set; }
 
-        public AgentDescriptor ToDescriptor(Guid agentId) { return new AgentDescriptor { Id = agentId, AgentType = AgentType, Credentials = Credentials, DisplayName = DisplayName, HostName = HostUri == null ? null : HostUri.Host, HostUri = HostUri, MachineFlags = MachineFlags, MetadataCredentials = MetadataCredentials }; }
+        public AgentDescriptor ToDescriptor(Guid agentId) { return new AgentDescriptor { Id = agentId, AgentType = AgentType, Credentials = Credentials, DisplayName = DisplayName, HostName = HostUri == null ? null : HostUri.Host, HostUri = HostUri, MachineFlags = MachineFlags | AgentDescriptor.GetMachineFlags(AgentType), MetadataCredentials = MetadataCredentials }; }
     }
 }
