@@ -9,6 +9,7 @@ namespace Replay.Core.Implementation.Metadata
     using System.Threading;
     using Replay.Common.Contracts.Metadata;
     using Replay.Common.Contracts.Metadata.Storage;
+    using Replay.Common.Contracts.Metadata.System;
     using Replay.Common.Contracts.Win32Api;
     using Replay.Logging;
     using Replay.ServiceHost.Contracts.Configuration;
@@ -94,6 +95,7 @@ namespace Replay.Core.Implementation.Metadata
                 Version = GetVersion(),
                 OSVersion = Environment.OSVersion.VersionString,
                 OSPath = Environment.SystemDirectory,
+                OSArchitecture = Environment.Is64BitOperatingSystem ? ProcessorArchitecture.X64 : ProcessorArchitecture.X86,
                 IPAddresses = GetIpAddresses(),
                 VirtualMachineType = VirtualMachineType.None,
                 Volumes = new VolumesCollection(_mountPointSelectorService.GetVolumesWithMountPoints().ToList())
@@ -121,6 +123,9 @@ namespace Replay.Core.Implementation.Metadata
                 OSVersion = metadata.OSVersion,
                 OSPath = metadata.OSPath,
                 PhysicalMemory = metadata.PhysicalMemory,
+                Volumes = metadata.Volumes,
+                Disks = metadata.Disks,
+                OSArchitecture = metadata.OSArchitecture,
                 OSSupportsDeduplication = metadata.OSSupportsDeduplication,
                 IsSingleInstanceStorageSupported = metadata.IsSingleInstanceStorageSupported,
                 VirtualMachineType = metadata.VirtualMachineType
