@@ -32,7 +32,7 @@ using Replay.Common.Contracts.Virtualization.HyperV;
 
 namespace Replay.Core.Contracts.Agents
 {
-    public interface IAgentsService
+    public interface IAgentsService : Replay.ServiceHost.Contracts.Services.IBackupableService
     {
         IAgentsProvider AgentsProvider { get; }
         IAgentsConnectionHelper AgentsConnectionHelper { get; }
@@ -44,8 +44,6 @@ namespace Replay.Core.Contracts.Agents
         void VerifyAgentVolumesAreNotInConflictWithRepositoryPaths(AgentDescriptor agentDescriptor, VolumeGroupsCollection selectedVolumeGroups, ICollection<string> repositoryPaths);
         void RemoveRepositoryFromAgentsProtectionConfiguration(IRepository repository);
         void AddRepositoryToUnassignedAgents(IRepository repository);
-        void SaveConfiguration(Replay.ServiceHost.Contracts.Configuration.IServicesConfigurationBackupContainer servicesConfigurationBackupContainer);
-        void RestoreConfiguration(Replay.ServiceHost.Contracts.Configuration.IServicesConfigurationBackupContainer servicesConfigurationBackupContainer);
         void ValidateSelfProtectRestriction(StringCollection agentsIdentifiers);
         AgentMetadata GetAgentMetadata(AgentDescriptor agentDescriptor, CancellationToken cancellationToken);
         AgentSummaryMetadata GetAgentSummaryMetadata(AgentDescriptor agentDescriptor, CancellationToken cancellationToken);
