@@ -1,6 +1,7 @@
 // Stand-in for System.DirectoryServices.AccountManagement (the Windows account stores: the local machine's accounts and
-// Active Directory), which Mono doesn't have. The local store knows only the built-in groups every Windows machine
-// has and no users; no account can be created; no domain controller can be reached.
+// Active Directory), which Mono doesn't have. The local store knows the built-in groups every Windows machine has and
+// the user accounts saved through it, which it keeps in the file local-accounts.txt of the temporary folder (found,
+// changed and deleted there); no domain controller can be reached.
 namespace System.DirectoryServices.AccountManagement
 {
     public abstract class Principal : IDisposable
@@ -14,25 +15,48 @@ namespace System.DirectoryServices.AccountManagement
         public string Description { get; set; }
 
         /// <summary>
-        /// Refused: the accounts of the local store can't be changed on this platform.
+        /// Whether the account is in the store (found there or saved).
+        /// </summary>
+        internal bool IsPersisted { get; set; }
+
+        /// <summary>
+        /// Adds a user account to the local store, or changes a saved one; the built-in groups can't be changed.
         /// </summary>
         public void Save()
         {
-            throw new PrincipalOperationException(
-                string.Format("The account '{0}' can't be saved: there is no Windows account store on this platform.", SamAccountName));
+            LocalAccountStore.Save(AsUser("saved"));
+            IsPersisted = true;
         }
 
         /// <summary>
-        /// Refused: the accounts of the local store can't be changed on this platform.
+        /// Deletes a saved user account from the local store; the built-in groups can't be deleted.
         /// </summary>
         public void Delete()
         {
-            throw new PrincipalOperationException(
-                string.Format("The account '{0}' can't be deleted: there is no Windows account store on this platform.", SamAccountName));
+            var user = AsUser("deleted");
+            if (!IsPersisted)
+            {
+                throw new InvalidOperationException(string.Format("The account '{0}' can't be deleted: it was never saved.", SamAccountName));
+            }
+
+            LocalAccountStore.Delete(user.SamAccountName);
+            IsPersisted = false;
         }
 
         public void Dispose()
         {
+        }
+
+        private UserPrincipal AsUser(string change)
+        {
+            var user = this as UserPrincipal;
+            if (user == null)
+            {
+                throw new PrincipalOperationException(
+                    string.Format("The group '{0}' can't be {1}: the built-in groups are fixed on this platform.", SamAccountName, change));
+            }
+
+            return user;
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for System.DirectoryServices.AccountManagement (the Windows account stores: the local machine's accounts and
-// Active Directory), which Mono doesn't have. The local store knows only the built-in groups every Windows machine
-// has and no users; no account can be created; no domain controller can be reached.
+// Active Directory), which Mono doesn't have. The local store knows the built-in groups every Windows machine has and
+// the user accounts saved through it, which it keeps in the file local-accounts.txt of the temporary folder (found,
+// changed and deleted there); no domain controller can be reached.
 namespace System.DirectoryServices.AccountManagement
 {
     public class UserPrincipal : AuthenticablePrincipal
@@ -13,16 +14,11 @@ namespace System.DirectoryServices.AccountManagement
         }
 
         /// <summary>
-        /// The local store holds no users here, so none is found.
+        /// Finds a saved account of the local store by its account name (the only identity it keeps); null when none.
         /// </summary>
         public static UserPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
         {
-            return null;
-        }
-
-        public static UserPrincipal FindByIdentity(PrincipalContext context, string identityValue)
-        {
-            return null;
+            return identityType == IdentityType.SamAccountName ? LocalAccountStore.Find(context, identityValue) : null;
         }
     }
 }
