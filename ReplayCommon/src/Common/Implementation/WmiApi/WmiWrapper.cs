@@ -866,26 +866,25 @@ namespace Replay.Common.Implementation.WmiApi
 
         private ManagementScope Connect(string scopePath)
         {
-            var options = new ConnectionOptions
+            return Wmi(() =>
             {
-                Authentication = _authenticationLevel,
-                Impersonation = ImpersonationLevel.Impersonate,
-                EnablePrivileges = true,
-            };
+                var options = new ConnectionOptions
+                {
+                    Authentication = _authenticationLevel,
+                    Impersonation = ImpersonationLevel.Impersonate,
+                    EnablePrivileges = true,
+                };
 
-            if (!IsLocal && !string.IsNullOrEmpty(UserName))
-            {
-                options.Username = UserName;
-                options.Password = Password;
-            }
+                if (!IsLocal && !string.IsNullOrEmpty(UserName))
+                {
+                    options.Username = UserName;
+                    options.Password = Password;
+                }
 
-            var scope = new ManagementScope(Format(@"\\{0}{1}", HostName, scopePath), options);
-            Wmi(() =>
-            {
+                var scope = new ManagementScope(Format(@"\\{0}{1}", HostName, scopePath), options);
                 scope.Connect();
-                return true;
+                return scope;
             }, "connecting to " + scopePath);
-            return scope;
         }
 
         private T Wmi<T>(Func<T> action, string what)

@@ -101,21 +101,28 @@ namespace Replay.Common.Implementation.Virtualization.HyperV
 
         private static ConnectionOptions CreateOptions(string hostName, string userName, string password)
         {
-            var options = new ConnectionOptions
+            try
             {
-                Impersonation = ImpersonationLevel.Impersonate,
-                Authentication = AuthenticationLevel.PacketPrivacy,
-                EnablePrivileges = true
-            };
+                var options = new ConnectionOptions
+                {
+                    Impersonation = ImpersonationLevel.Impersonate,
+                    Authentication = AuthenticationLevel.PacketPrivacy,
+                    EnablePrivileges = true
+                };
 
-            // WMI refuses credentials for a local connection.
-            if (!string.IsNullOrEmpty(userName) && !(string.IsNullOrEmpty(hostName) || NetworkHelper.IsLoopbackOrMachineName(hostName)))
-            {
-                options.Username = userName;
-                options.Password = password;
+                // WMI refuses credentials for a local connection.
+                if (!string.IsNullOrEmpty(userName) && !(string.IsNullOrEmpty(hostName) || NetworkHelper.IsLoopbackOrMachineName(hostName)))
+                {
+                    options.Username = userName;
+                    options.Password = password;
+                }
+
+                return options;
             }
-
-            return options;
+            catch (NotImplementedException ex)
+            {
+                throw new WmiException(string.Format(CultureInfo.InvariantCulture, "Cannot set the WMI connection options for '{0}': {1}", hostName, ex.Message), ex);
+            }
         }
     }
 }
