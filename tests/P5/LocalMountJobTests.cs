@@ -43,6 +43,10 @@ namespace Replay.Core.Tests.P5
 
                 Assert.IsType<NotSupportedException>(error);
                 Assert.Contains(image.Id, error.Message);
+                if (Directory.Exists(request.MountPoint))
+                {
+                    Directory.Delete(request.MountPoint, true);
+                }
             });
         }
     }
