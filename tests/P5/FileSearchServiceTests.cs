@@ -66,7 +66,7 @@ namespace Replay.Core.Tests.P5
                 var job = Container.Current.Resolve<IBackgroundJobsProvider>().FindById(request.RestoreId);
                 Assert.Throws<AggregateException>(() => ((IProlongedAction)job).Wait());
 
-                // The account store's stand-in refuses the mount's temporary account.
+                // The virtual disk driver's stand-in refuses the mount of the image.
                 Assert.Equal(JobStatus.Failed, job.Status);
                 var error = job.FailureReasonException;
                 while (error.InnerException != null)
@@ -74,7 +74,7 @@ namespace Replay.Core.Tests.P5
                     error = error.InnerException;
                 }
 
-                Assert.Equal("PrincipalOperationException", error.GetType().Name);
+                Assert.IsType<NotSupportedException>(error);
                 Assert.Equal(0u, service.GetRestoredFilesCount(request.RestoreId));
             });
         }

@@ -33,7 +33,7 @@ namespace Replay.Core.Tests.P6
             var response = builder.BuildRemountDatabasesList(new RollbackJobRequest { Target = new RollbackTarget { AgentId = agentId } }, null);
 
             var warning = Assert.Single(response.RemountDatabaseWarnings);
-            Assert.Equal(RollbackLocalization.CannotGetAnyMetadataWarning, warning.Message);
+            Assert.Equal(string.Format(RollbackLocalization.CannotGetAnyMetadataWarning, "sql01"), warning.Message);
             Assert.Empty(response.RemountDatabases.SqlInstances);
         }
     }

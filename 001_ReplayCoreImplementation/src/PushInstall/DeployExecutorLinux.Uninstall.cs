@@ -32,7 +32,7 @@ namespace Replay.Core.Implementation.PushInstall
 
             if (removeResult.ExitCode != 0)
             {
-                throw new DeployException(SafeFormatter.Format(PushInstallLocalization.Culture, PushInstallLocalization.FailedToRemoveProduct));
+                throw new DeployException(SafeFormatter.Format(PushInstallLocalization.Culture, PushInstallLocalization.FailedToRemoveProduct, packageName));
             }
         }
     }

@@ -256,7 +256,7 @@ namespace Replay.Core.Implementation.Repositories
                 if (invalid.Any())
                 {
                     _logger.Error("Unreachable repository paths: {0}", string.Join(", ", invalid.Select(x => x.Path)));
-                    throw new RepositorySpecificationException(RepositoriesLocalization.SpecifiedLocalPathsAreUnreachable);
+                    throw new RepositorySpecificationException(SafeFormatter.Format(RepositoriesLocalization.Culture, RepositoriesLocalization.SpecifiedLocalPathsAreUnreachable, string.Join(", ", invalid.Select(x => x.Path))));
                 }
             }
 

@@ -92,7 +92,7 @@ namespace Replay.Core.Implementation.Transfer
             var agentMetadata = agent.GetCachedMetadata(true);
             if (agentMetadata == null)
             {
-                throw new InvalidOperationException(TransferLocalization.AgentMetadataIsNull);
+                throw new InvalidOperationException(SafeFormatter.Format(TransferLocalization.Culture, TransferLocalization.AgentMetadataIsNull, agent.DisplayName));
             }
 
             if (Request.VolumeNames == null || Request.VolumeNames.Count == 0)
