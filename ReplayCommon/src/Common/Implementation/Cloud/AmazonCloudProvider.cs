@@ -13,14 +13,19 @@ using Replay.Common.Contracts.Cloud.Amazon;
 using Replay.Common.Contracts.Cloud.Amazon.Seeding;
 using Replay.Common.Contracts.Cloud.Credentials;
 using Replay.Common.Contracts.Cloud.Metadata;
+using Replay.Common.Implementation.Settings;
 
 namespace Replay.Common.Implementation.Cloud
 {
     /// <summary>
-    /// Amazon S3: containers are buckets in the region of the credentials (us-east-1 when none is given).
+    /// Amazon S3: containers are buckets in the region of the credentials (us-east-1 when none is given), at the region's
+    /// endpoint in the cloud, or, when the application setting "AmazonS3ServiceUrl" names an address, at that address with
+    /// the bucket as the first part of the path.
     /// </summary>
     public class AmazonCloudProvider : CloudProviderBase, IAmazonCloudProvider
     {
+        public const string ServiceUrlSettingName = "AmazonS3ServiceUrl";
+
         private const string DefaultRegion = "us-east-1";
 
         private readonly AmazonCredentials _credentials;
@@ -129,7 +134,9 @@ namespace Replay.Common.Implementation.Cloud
                 BucketName = containerName,
                 Key = objectName,
                 InputStream = content,
-                AutoCloseStream = false
+                AutoCloseStream = false,
+                // Bodies go aws-chunked to Amazon's own endpoints only: s3rver, at the setting's address, keeps such a body as sent.
+                UseChunkEncoding = Client.Config.ServiceURL == null
             }, cancellationToken).GetAwaiter().GetResult();
         }
 
@@ -219,6 +226,14 @@ namespace Replay.Common.Implementation.Cloud
         private IAmazonS3 CreateClient()
         {
             var config = new AmazonS3Config { RegionEndpoint = RegionEndpoint.GetBySystemName(Region) };
+            var serviceUrl = new ApplicationConfigService().GetValueFromAppSettings(ServiceUrlSettingName);
+            if (!string.IsNullOrWhiteSpace(serviceUrl))
+            {
+                config.ServiceURL = serviceUrl;
+                config.AuthenticationRegion = Region;
+                config.ForcePathStyle = true;
+            }
+
             if (UseRequestTimeout)
             {
                 config.Timeout = RequestTimeout;

@@ -11,14 +11,19 @@ using Replay.Common.Contracts.Cloud;
 using Replay.Common.Contracts.Cloud.Credentials;
 using Replay.Common.Contracts.Cloud.Metadata;
 using Replay.Common.Contracts.Cloud.WindowsAzure;
+using Replay.Common.Implementation.Settings;
 
 namespace Replay.Common.Implementation.Cloud
 {
     /// <summary>
-    /// Azure blob storage: containers are blob containers of the storage account, objects block blobs.
+    /// Azure blob storage: containers are blob containers of the storage account, objects block blobs. The account's blob
+    /// service is at its host in the cloud, or, when the application setting "AzureBlobEndpoint" names an address, at that
+    /// address with the account's name as the first part of the path.
     /// </summary>
     public class AzureCloudProvider : CloudProviderBase
     {
+        public const string BlobEndpointSettingName = "AzureBlobEndpoint";
+
         private const string DefaultEndpointSuffix = "core.windows.net";
 
         private readonly WindowsAzureCredentials _credentials;
@@ -155,8 +160,11 @@ namespace Replay.Common.Implementation.Cloud
         private CloudBlobClient CreateClient()
         {
             bool useHttps = !string.Equals(_credentials.Protocol, "http", StringComparison.OrdinalIgnoreCase);
-            var account = new CloudStorageAccount(new StorageCredentials(_credentials.AccountName, _credentials.AccountKey), EndpointSuffix, useHttps);
-            var client = account.CreateCloudBlobClient();
+            var credentials = new StorageCredentials(_credentials.AccountName, _credentials.AccountKey);
+            var endpoint = new ApplicationConfigService().GetValueFromAppSettings(BlobEndpointSettingName);
+            var client = string.IsNullOrWhiteSpace(endpoint)
+                ? new CloudStorageAccount(credentials, EndpointSuffix, useHttps).CreateCloudBlobClient()
+                : new CloudBlobClient(new Uri(endpoint.TrimEnd('/') + "/" + _credentials.AccountName), credentials);
             if (UseRequestTimeout)
             {
                 client.DefaultRequestOptions.ServerTimeout = RequestTimeout;
