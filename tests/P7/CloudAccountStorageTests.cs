@@ -47,7 +47,10 @@ namespace Replay.Core.Tests.P7
                         cloud.DownloadFile(Path.Combine(down, "copy.txt"), new CloudLocation { AccountId = id, ContainerName = "second", Path = "copies/b.txt" }, FileLoadOption.Overwrite, CancellationToken.None, null);
 
                         Assert.Equal(JobStatus.Succeeded, upload.Status);
+                        Assert.Equal(21UL, upload.TotalWork);
+                        Assert.Equal(upload.TotalWork, upload.Progress);
                         Assert.Equal(JobStatus.Succeeded, download.Status);
+                        Assert.Equal(download.TotalWork, download.Progress);
                         Assert.Equal(new[] { "first", "second" }, cloud.ListContainers(id).Select(item => item.Name).OrderBy(name => name));
                         Assert.Equal(new[] { "up/a.txt:5", "up/b.txt:16" }, cloud.ListFiles(first).Select(item => item.Path + ":" + item.Size).OrderBy(item => item));
                         Assert.Equal("alpha", File.ReadAllText(Path.Combine(down, "a.txt")));

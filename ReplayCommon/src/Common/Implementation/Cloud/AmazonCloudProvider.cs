@@ -55,7 +55,8 @@ namespace Replay.Common.Implementation.Cloud
 
         public override IEnumerable<CloudItem> ListContainers()
         {
-            return Client.ListBuckets().Buckets
+            // The SDK leaves a list it got no item of null.
+            return (Client.ListBuckets().Buckets ?? new List<S3Bucket>())
                 .Select(bucket => new CloudItem { Name = bucket.BucketName, Path = bucket.BucketName, IsFolder = true, LastModified = bucket.CreationDate })
                 .ToList();
         }
@@ -102,7 +103,7 @@ namespace Replay.Common.Implementation.Cloud
             {
                 CancellationToken.ThrowIfCancellationRequested();
                 response = Client.ListObjectsV2(request);
-                foreach (var s3Object in response.S3Objects)
+                foreach (var s3Object in response.S3Objects ?? new List<S3Object>())
                 {
                     if (!s3Object.Key.EndsWith("/", StringComparison.Ordinal))
                     {
