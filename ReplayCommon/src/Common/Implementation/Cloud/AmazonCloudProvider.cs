@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using Amazon;
+using Amazon.ImportExport;
 using Amazon.Runtime;
 using Amazon.S3;
 using Amazon.S3.Model;
@@ -25,6 +26,11 @@ namespace Replay.Common.Implementation.Cloud
     public class AmazonCloudProvider : CloudProviderBase, IAmazonCloudProvider
     {
         public const string ServiceUrlSettingName = "AmazonS3ServiceUrl";
+
+        /// <summary>
+        /// The folder in which the stand-in of Amazon's import/export service keeps the seed jobs.
+        /// </summary>
+        public const string ImportExportJobsFolderSettingName = "AmazonImportExportJobsFolder";
 
         private const string DefaultRegion = "us-east-1";
 
@@ -166,9 +172,8 @@ namespace Replay.Common.Implementation.Cloud
             }
         }
 
-        // The seed jobs (disks shipped to and from Amazon) go to Amazon's import/export service, whose client is not served
-        // to this project: these members stand in for it. The request is checked as the Core checks it; then each call
-        // fails as a call to an endpoint that can't be reached does.
+        // The seed jobs (disks shipped to and from Amazon) go to Amazon's import/export service: the request is checked as the
+        // Core checks it, then sent to the service as a job of its type whose manifest names the bucket.
         public void ValidateRequest(SeedJobRequest request)
         {
             if (request == null)
@@ -176,11 +181,7 @@ namespace Replay.Common.Implementation.Cloud
                 throw new ArgumentNullException(nameof(request));
             }
 
-            var importJobRequest = request as ImportJobRequest;
-            var exportJobRequest = request as ExportJobRequest;
-            var bucket = importJobRequest != null ? importJobRequest.Bucket
-                : exportJobRequest != null && exportJobRequest.Options != null ? exportJobRequest.Options.ExportBucket : null;
-            if (string.IsNullOrWhiteSpace(bucket))
+            if (string.IsNullOrWhiteSpace(BucketOf(request)))
             {
                 throw new ArgumentException("A seed job request names the bucket of an import or of an export.", nameof(request));
             }
@@ -189,23 +190,25 @@ namespace Replay.Common.Implementation.Cloud
         public void CreateJob(SeedJobRequest request)
         {
             ValidateRequest(request);
-            throw ImportExportServiceUnreachable();
+            CreateImportExportClient().CreateJob(ToJobType(request), ToManifest(request));
         }
 
         public void UpdateJob(string jobId, SeedJobRequest request)
         {
             ValidateRequest(request);
-            throw ImportExportServiceUnreachable();
+            CreateImportExportClient().UpdateJob(jobId, ToJobType(request), ToManifest(request));
         }
 
         public void CancelJob(string jobId)
         {
-            throw ImportExportServiceUnreachable();
+            CreateImportExportClient().CancelJob(jobId);
         }
 
         public IEnumerable<SeedJob> SeedJobList()
         {
-            throw ImportExportServiceUnreachable();
+            return CreateImportExportClient().ListJobs()
+                .Select(job => new SeedJob { JobId = job.JobId, JobType = job.JobType.ToString(), Status = job.Status, CreationDate = job.CreationDate })
+                .ToList();
         }
 
         protected override void Dispose(bool disposing)
@@ -218,10 +221,27 @@ namespace Replay.Common.Implementation.Cloud
             base.Dispose(disposing);
         }
 
-        private static AmazonServiceException ImportExportServiceUnreachable()
+        private static JobType ToJobType(SeedJobRequest request)
         {
-            return new AmazonServiceException("A WebException with status ConnectFailure was thrown.",
-                new WebException("The import/export service of Amazon can't be reached.", WebExceptionStatus.ConnectFailure));
+            return request is ImportJobRequest ? JobType.Import : JobType.Export;
+        }
+
+        private static string BucketOf(SeedJobRequest request)
+        {
+            var importJobRequest = request as ImportJobRequest;
+            var exportJobRequest = request as ExportJobRequest;
+            return importJobRequest != null ? importJobRequest.Bucket
+                : exportJobRequest != null && exportJobRequest.Options != null ? exportJobRequest.Options.ExportBucket : null;
+        }
+
+        private static string ToManifest(SeedJobRequest request)
+        {
+            return (request is ImportJobRequest ? "bucket: " : "exportBucket: ") + BucketOf(request);
+        }
+
+        private AmazonImportExportClient CreateImportExportClient()
+        {
+            return new AmazonImportExportClient(_credentials.AccessKey, new ApplicationConfigService().GetValueFromAppSettings(ImportExportJobsFolderSettingName));
         }
 
         private IAmazonS3 CreateClient()
