@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using Amazon;
+using Amazon.ImportExport;
 using Amazon.Runtime;
 using Amazon.S3;
 using Amazon.S3.Model;
@@ -13,14 +14,24 @@ using Replay.Common.Contracts.Cloud.Amazon;
 using Replay.Common.Contracts.Cloud.Amazon.Seeding;
 using Replay.Common.Contracts.Cloud.Credentials;
 using Replay.Common.Contracts.Cloud.Metadata;
+using Replay.Common.Implementation.Settings;
 
 namespace Replay.Common.Implementation.Cloud
 {
     /// <summary>
-    /// Amazon S3: containers are buckets in the region of the credentials (us-east-1 when none is given).
+    /// Amazon S3: containers are buckets in the region of the credentials (us-east-1 when none is given), at the region's
+    /// endpoint in the cloud, or, when the application setting "AmazonS3ServiceUrl" names an address, at that address with
+    /// the bucket as the first part of the path.
     /// </summary>
     public class AmazonCloudProvider : CloudProviderBase, IAmazonCloudProvider
     {
+        public const string ServiceUrlSettingName = "AmazonS3ServiceUrl";
+
+        /// <summary>
+        /// The folder in which the stand-in of Amazon's import/export service keeps the seed jobs.
+        /// </summary>
+        public const string ImportExportJobsFolderSettingName = "AmazonImportExportJobsFolder";
+
         private const string DefaultRegion = "us-east-1";
 
         private readonly AmazonCredentials _credentials;
@@ -50,7 +61,8 @@ namespace Replay.Common.Implementation.Cloud
 
         public override IEnumerable<CloudItem> ListContainers()
         {
-            return Client.ListBuckets().Buckets
+            // The SDK leaves a list it got no item of null.
+            return (Client.ListBuckets().Buckets ?? new List<S3Bucket>())
                 .Select(bucket => new CloudItem { Name = bucket.BucketName, Path = bucket.BucketName, IsFolder = true, LastModified = bucket.CreationDate })
                 .ToList();
         }
@@ -97,7 +109,7 @@ namespace Replay.Common.Implementation.Cloud
             {
                 CancellationToken.ThrowIfCancellationRequested();
                 response = Client.ListObjectsV2(request);
-                foreach (var s3Object in response.S3Objects)
+                foreach (var s3Object in response.S3Objects ?? new List<S3Object>())
                 {
                     if (!s3Object.Key.EndsWith("/", StringComparison.Ordinal))
                     {
@@ -129,7 +141,9 @@ namespace Replay.Common.Implementation.Cloud
                 BucketName = containerName,
                 Key = objectName,
                 InputStream = content,
-                AutoCloseStream = false
+                AutoCloseStream = false,
+                // Bodies go aws-chunked to Amazon's own endpoints only: s3rver, at the setting's address, keeps such a body as sent.
+                UseChunkEncoding = Client.Config.ServiceURL == null
             }, cancellationToken).GetAwaiter().GetResult();
         }
 
@@ -158,9 +172,8 @@ namespace Replay.Common.Implementation.Cloud
             }
         }
 
-        // The seed jobs (disks shipped to and from Amazon) go to Amazon's import/export service, whose client is not served
-        // to this project: these members stand in for it. The request is checked as the Core checks it; then each call
-        // fails as a call to an endpoint that can't be reached does.
+        // The seed jobs (disks shipped to and from Amazon) go to Amazon's import/export service: the request is checked as the
+        // Core checks it, then sent to the service as a job of its type whose manifest names the bucket.
         public void ValidateRequest(SeedJobRequest request)
         {
             if (request == null)
@@ -168,11 +181,7 @@ namespace Replay.Common.Implementation.Cloud
                 throw new ArgumentNullException(nameof(request));
             }
 
-            var importJobRequest = request as ImportJobRequest;
-            var exportJobRequest = request as ExportJobRequest;
-            var bucket = importJobRequest != null ? importJobRequest.Bucket
-                : exportJobRequest != null && exportJobRequest.Options != null ? exportJobRequest.Options.ExportBucket : null;
-            if (string.IsNullOrWhiteSpace(bucket))
+            if (string.IsNullOrWhiteSpace(BucketOf(request)))
             {
                 throw new ArgumentException("A seed job request names the bucket of an import or of an export.", nameof(request));
             }
@@ -181,23 +190,25 @@ namespace Replay.Common.Implementation.Cloud
         public void CreateJob(SeedJobRequest request)
         {
             ValidateRequest(request);
-            throw ImportExportServiceUnreachable();
+            CreateImportExportClient().CreateJob(ToJobType(request), ToManifest(request));
         }
 
         public void UpdateJob(string jobId, SeedJobRequest request)
         {
             ValidateRequest(request);
-            throw ImportExportServiceUnreachable();
+            CreateImportExportClient().UpdateJob(jobId, ToJobType(request), ToManifest(request));
         }
 
         public void CancelJob(string jobId)
         {
-            throw ImportExportServiceUnreachable();
+            CreateImportExportClient().CancelJob(jobId);
         }
 
         public IEnumerable<SeedJob> SeedJobList()
         {
-            throw ImportExportServiceUnreachable();
+            return CreateImportExportClient().ListJobs()
+                .Select(job => new SeedJob { JobId = job.JobId, JobType = job.JobType.ToString(), Status = job.Status, CreationDate = job.CreationDate })
+                .ToList();
         }
 
         protected override void Dispose(bool disposing)
@@ -210,15 +221,40 @@ namespace Replay.Common.Implementation.Cloud
             base.Dispose(disposing);
         }
 
-        private static AmazonServiceException ImportExportServiceUnreachable()
+        private static JobType ToJobType(SeedJobRequest request)
         {
-            return new AmazonServiceException("A WebException with status ConnectFailure was thrown.",
-                new WebException("The import/export service of Amazon can't be reached.", WebExceptionStatus.ConnectFailure));
+            return request is ImportJobRequest ? JobType.Import : JobType.Export;
+        }
+
+        private static string BucketOf(SeedJobRequest request)
+        {
+            var importJobRequest = request as ImportJobRequest;
+            var exportJobRequest = request as ExportJobRequest;
+            return importJobRequest != null ? importJobRequest.Bucket
+                : exportJobRequest != null && exportJobRequest.Options != null ? exportJobRequest.Options.ExportBucket : null;
+        }
+
+        private static string ToManifest(SeedJobRequest request)
+        {
+            return (request is ImportJobRequest ? "bucket: " : "exportBucket: ") + BucketOf(request);
+        }
+
+        private AmazonImportExportClient CreateImportExportClient()
+        {
+            return new AmazonImportExportClient(_credentials.AccessKey, new ApplicationConfigService().GetValueFromAppSettings(ImportExportJobsFolderSettingName));
         }
 
         private IAmazonS3 CreateClient()
         {
             var config = new AmazonS3Config { RegionEndpoint = RegionEndpoint.GetBySystemName(Region) };
+            var serviceUrl = new ApplicationConfigService().GetValueFromAppSettings(ServiceUrlSettingName);
+            if (!string.IsNullOrWhiteSpace(serviceUrl))
+            {
+                config.ServiceURL = serviceUrl;
+                config.AuthenticationRegion = Region;
+                config.ForcePathStyle = true;
+            }
+
             if (UseRequestTimeout)
             {
                 config.Timeout = RequestTimeout;
