@@ -10,7 +10,6 @@ using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Backup;
 using Replay.Core.Contracts.Backup.Checks;
 using Replay.Core.Contracts.Backup.Locations;
-using Replay.Core.Contracts.Backup.Locations.Glacier;
 using Replay.Core.Contracts.Cloud;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Replication;
@@ -54,7 +53,7 @@ namespace Replay.Core.Tests.P7
                     var accountId = cloud.AddConfigurationAccount(cloudType == CloudType.Azure ? StartedCloudStorage.AzureAccount() : StartedCloudStorage.AmazonAccount());
                     var archive = cloudType == CloudType.Azure
                         ? new CloudBackupLocation { AccountId = accountId, ContainerName = "archives", Path = "core1" }
-                        : new AmazonCloudBackupLocation { AccountId = accountId, ContainerName = "archives", Path = "core1", GlacierSegmentImportParameters = new List<GlacierSegmentImportParameter>() };
+                        : new AmazonCloudBackupLocation { AccountId = accountId, ContainerName = "archives", Path = "core1" };
 
                     Assert.Equal(JobStatus.Succeeded, DvmRepositoryCreationTests.RunJob(new BackupJobRequest { Location = archive, AgentIds = agentIds, BackupVersion = BackupVersion.V5VmMigrationsSupport }).Status);
                     Assert.Equal(JobStatus.Succeeded, DvmRepositoryCreationTests.RunJob(new CheckBackupJobRequest { Location = archive }).Status);

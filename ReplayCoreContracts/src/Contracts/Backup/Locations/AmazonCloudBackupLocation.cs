@@ -14,6 +14,6 @@ namespace Replay.Core.Contracts.Backup.Locations
         /// The segments of the archive that an import must first get back from Glacier.
         /// </summary>
         [DataMember(Name = "glacierSegmentImportParameters")]
-        public List<Glacier.GlacierSegmentImportParameter> GlacierSegmentImportParameters { get; set; }
+        public List<Glacier.GlacierSegmentImportParameter> GlacierSegmentImportParameters { get; set; } = new List<Glacier.GlacierSegmentImportParameter>();
     }
 }
