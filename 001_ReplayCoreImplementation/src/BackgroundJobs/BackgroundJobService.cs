@@ -232,7 +232,9 @@ namespace Replay.Core.Implementation.BackgroundJobs
             {
                 try
                 {
-                    writer.Write(args.Info);
+                    // The job's info as its own Ended handlers left it (end time, final phase and rate); args.Info was
+                    // taken before them.
+                    writer.Write(job.SelectInfo());
                 }
                 catch (Exception e)
                 {
