@@ -307,7 +307,18 @@ namespace Replay.Core.Implementation.Reporting
             if ((kinds != BackgroundJobKindFlags.None) & (kinds != BackgroundJobKindFlags.Unspecified))
             {
                 var kindsToInclude = BackgroundJobKindHelper.GetKindsFromFlags(kinds);
-                filter &= builder.In(x => x.JobKind, kindsToInclude);
+                var kindFilter = builder.In(x => x.JobKind, kindsToInclude);
+                // Agent and Core are no kinds of a job's class: a record tells a Core's job from a machine's by its
+                // agent ids, a Core's job having Guid.Empty alone (BackgroundJobReportWriter).
+                if (kinds.HasFlag(BackgroundJobKindFlags.Core))
+                {
+                    kindFilter |= builder.AnyEq(x => x.AgentIds, Guid.Empty);
+                }
+                if (kinds.HasFlag(BackgroundJobKindFlags.Agent))
+                {
+                    kindFilter |= builder.Not(builder.AnyEq(x => x.AgentIds, Guid.Empty));
+                }
+                filter &= kindFilter;
             }
 
             // Only statuses in StatusesForReports are honoured. When the masked flags cover that
