@@ -72,7 +72,7 @@ namespace Replay.Core.Implementation.BackgroundJobs
                 // Stops at the first pending or preparing job, or at the first running job no
                 // newer than this one, so running jobs stay ordered newest first ahead of all
                 // waiting jobs.
-                if (jobItem.Value.Status == JobStatus.Pending || jobItem.Value.Status == JobStatus.Preparing || jobItem.Value.CreationTime <= job.CreationTime)
+                if (!jobItem.Value.HasStarted || jobItem.Value.Status == JobStatus.Preparing || jobItem.Value.CreationTime <= job.CreationTime)
                     break;
                 jobItem = jobItem.Next;
             }
