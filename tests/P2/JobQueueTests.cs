@@ -4,7 +4,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using Replay.Common.Ioc;
 using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Limitation;
 using Replay.Core.Contracts.PersistCoreState;
+using Replay.Core.Contracts.Rollup;
+using Replay.Core.Implementation.Limitation;
+using Replay.Reporting.Contracts;
 using Xunit;
 
 namespace Replay.Core.Tests.P2
@@ -43,6 +47,41 @@ namespace Replay.Core.Tests.P2
                 var jobs = Release(service, 2, PersistCoreState, queued => queued[0].Starting += (_, __) => listed.AddRange(service.BackgroundJobsProvider.RunningJobs.Select(x => x.Id)));
 
                 Assert.Equal(new[] { jobs[0].Id }, listed);
+            });
+        }
+
+        [Fact]
+        public void RollupsReleasedTogetherRunWithoutWaitingOnACoreThatIsNoAppliance()
+        {
+            StartedCore.Run(() =>
+            {
+                var blocked = false;
+
+                var rollups = Release(Container.Current.Resolve<IBackgroundJobService>(), 3, () => new RollupJobRequest(),
+                    queued => queued.ToList().ForEach(x => x.Changed += (_, e) => blocked |= e.Info.Status == JobStatus.Blocked));
+
+                Assert.True(rollups.All(x => x.Wait(10000)), string.Join(", ", rollups.Select(x => x.Status + " " + x.Phase)));
+                Assert.False(blocked);
+            });
+        }
+
+        [Fact]
+        public void RollupsReleasedTogetherRunOneAfterAnotherUnderACapOfOne()
+        {
+            StartedCore.Run(() =>
+            {
+                var service = Container.Current.Resolve<IBackgroundJobService>();
+                ((VersionLimitationManager)Container.Current.Resolve<IVersionLimitationManager>()).ApplyVersionLimitations(new VersionLimitations
+                {
+                    RollupLimitations = { Enabled = true, IsNumberOfSimultaneousRollupsLimited = true, MaxNumberOfSimultaneousRollups = 1 }
+                });
+                var alone = true;
+
+                var rollups = Release(service, 3, () => new RollupJobRequest(), queued => queued.ToList().ForEach(x => x.Starting += (_, __) =>
+                    alone &= service.BackgroundJobsProvider.RunningJobs.Select(y => y.Id).SequenceEqual(new[] { x.Id })));
+
+                Assert.True(rollups.All(x => x.Wait(10000)), string.Join(", ", rollups.Select(x => x.Status + " " + x.Phase)));
+                Assert.True(alone);
             });
         }
 

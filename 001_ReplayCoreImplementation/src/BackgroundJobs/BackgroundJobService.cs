@@ -109,8 +109,10 @@ namespace Replay.Core.Implementation.BackgroundJobs
             }
             var job = _jobInstanceBuilder.CreateJob(backgroundJobRequest);
             _logger.Debug("Queuing {0}", job.JobLoggingName);
-            job.Ended += OnJobEnded;
+            // After the organizer's own Ended handler, so that an ended job no longer counts as running when the
+            // waiting jobs are started again.
             _jobsOrganizer.Add(job);
+            job.Ended += OnJobEnded;
             StartPendingJobs();
             return job;
         }
