@@ -10,6 +10,7 @@ using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.PersistCoreState;
 using Replay.Core.Implementation.Reporting;
 using Replay.Core.Implementation.Storage;
+using Replay.Core.Tests.P3;
 using Xunit;
 
 namespace Replay.Core.Tests.P2
@@ -27,8 +28,7 @@ namespace Replay.Core.Tests.P2
             {
                 StartedCoreWithDatabase.Run(() =>
                 {
-                    var file = new RepositoryFileSpecification { DataPath = Path.Combine(folder, "data"), MetadataPath = Path.Combine(folder, "metadata"), Size = 1UL << 30 };
-                    var repository = Container.Current.Resolve<IDvmRepositoryService>().CreateNewRepository(new RepositorySpecification { Name = "Repository1" }, new List<RepositoryFileSpecification> { file });
+                    var repository = DvmRepositoryCreationTests.CreateRepository(folder, "Repository1");
                     Container.Current.Resolve<IRepositoriesMaintenanceManager>().WaitForMaintenanceOfAllRepositoriesFinished(TimeSpan.FromMinutes(1));
 
                     Container.Current.Resolve<IBackgroundJobService>().PushJobToStart(

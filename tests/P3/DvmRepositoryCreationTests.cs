@@ -41,8 +41,7 @@ namespace Replay.Core.Tests.P3
             {
                 StartedCore.Run(() =>
                 {
-                    var file = new RepositoryFileSpecification { DataPath = Path.Combine(folder, "data"), MetadataPath = Path.Combine(folder, "metadata"), Size = 1UL << 30 };
-                    var repository = Container.Current.Resolve<IDvmRepositoryService>().CreateNewRepository(new RepositorySpecification { Name = "Repository1" }, new List<RepositoryFileSpecification> { file });
+                    var repository = CreateRepository(folder, "Repository1");
                     Container.Current.Resolve<IRepositoriesMaintenanceManager>().WaitForMaintenanceOfAllRepositoriesFinished(TimeSpan.FromMinutes(1));
 
                     test(repository);
@@ -52,6 +51,15 @@ namespace Replay.Core.Tests.P3
             {
                 Directory.Delete(folder, true);
             }
+        }
+
+        /// <summary>
+        /// A DVM repository of one file in the folder, created through the started Core's DVM repository service.
+        /// </summary>
+        internal static IDvmRepository CreateRepository(string folder, string name)
+        {
+            var file = new RepositoryFileSpecification { DataPath = Path.Combine(folder, "data"), MetadataPath = Path.Combine(folder, "metadata"), Size = 1UL << 30 };
+            return Container.Current.Resolve<IDvmRepositoryService>().CreateNewRepository(new RepositorySpecification { Name = name }, new List<RepositoryFileSpecification> { file });
         }
 
         internal static IBackgroundJob RunJob(BackgroundJobRequest request)

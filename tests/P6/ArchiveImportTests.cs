@@ -34,8 +34,7 @@ namespace Replay.Core.Tests.P6
             {
                 DvmRepositoryCreationTests.WithNewRepository(source =>
                 {
-                    var file = new RepositoryFileSpecification { DataPath = Path.Combine(folder, "data"), MetadataPath = Path.Combine(folder, "metadata"), Size = 1UL << 30 };
-                    var target = Container.Current.Resolve<IDvmRepositoryService>().CreateNewRepository(new RepositorySpecification { Name = "Repository2" }, new List<RepositoryFileSpecification> { file });
+                    var target = DvmRepositoryCreationTests.CreateRepository(folder, "Repository2");
                     var data = Enumerable.Range(0, 4 * BlockSize).Select(i => (byte)(i / BlockSize + 1)).ToArray();
                     var replayId = DvmVolumeImageBuildingTests.BuildImage(source, _agentId, data: data).Header.ReplayInfo.Id;
                     DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = source.Id, RefreshRecoveryPointsCache = true });

@@ -39,8 +39,7 @@ namespace Replay.Core.Tests.P7
             {
                 StartedCloudStorage.Run(() => DvmRepositoryCreationTests.WithNewRepository(source =>
                 {
-                    var file = new RepositoryFileSpecification { DataPath = Path.Combine(folder, "data"), MetadataPath = Path.Combine(folder, "metadata"), Size = 1UL << 30 };
-                    var target = Container.Current.Resolve<IDvmRepositoryService>().CreateNewRepository(new RepositorySpecification { Name = "Repository2" }, new List<RepositoryFileSpecification> { file });
+                    var target = DvmRepositoryCreationTests.CreateRepository(folder, "Repository2");
                     var agentIds = new AgentIdsCollection { Guid.NewGuid(), Guid.NewGuid() };
                     var data = agentIds.Select((agentId, n) => Enumerable.Range(0, 4 * BlockSize).Select(i => (byte)(10 * n + i / BlockSize + 1)).ToArray()).ToList();
                     for (var n = 0; n < agentIds.Count; n++)
