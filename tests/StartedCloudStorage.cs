@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using Replay.Common.Contracts.Cloud;
 using Replay.Common.Contracts.Cloud.Credentials;
@@ -60,14 +58,14 @@ namespace Replay.Core.Tests
             {
                 try
                 {
-                    SetAppSetting(AzureCloudProvider.BlobEndpointSettingName, "http://127.0.0.1:" + azurePort);
-                    SetAppSetting(AmazonCloudProvider.ServiceUrlSettingName, "http://127.0.0.1:" + amazonPort);
+                    StartedCore.SetAppSetting(AzureCloudProvider.BlobEndpointSettingName, "http://127.0.0.1:" + azurePort);
+                    StartedCore.SetAppSetting(AmazonCloudProvider.ServiceUrlSettingName, "http://127.0.0.1:" + amazonPort);
                     test();
                 }
                 finally
                 {
-                    SetAppSetting(AzureCloudProvider.BlobEndpointSettingName, azureSetting);
-                    SetAppSetting(AmazonCloudProvider.ServiceUrlSettingName, amazonSetting);
+                    StartedCore.SetAppSetting(AzureCloudProvider.BlobEndpointSettingName, azureSetting);
+                    StartedCore.SetAppSetting(AmazonCloudProvider.ServiceUrlSettingName, amazonSetting);
                     Stop(azurite);
                     Stop(s3rver);
                     if (Directory.Exists(folder))
@@ -75,32 +73,6 @@ namespace Replay.Core.Tests
                         Directory.Delete(folder, true);
                     }
                 }
-            }
-        }
-
-        /// <summary>
-        /// An application setting of this process (null: none), changed among the settings it read from its configuration
-        /// file, as Mono reads them once: once System.Web's configuration system has taken over, it hands out one collection of
-        /// them; else they are made anew from the configuration read.
-        /// </summary>
-        public static void SetAppSetting(string key, string value)
-        {
-            var settings = ConfigurationManager.AppSettings;
-            if (ReferenceEquals(settings, ConfigurationManager.AppSettings))
-            {
-                var readOnly = typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
-                readOnly.SetValue(settings, false);
-                settings[key] = value;
-                readOnly.SetValue(settings, true);
-                return;
-            }
-
-            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var configuration = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
-            configuration.AppSettings.Settings.Remove(key);
-            if (value != null)
-            {
-                configuration.AppSettings.Settings.Add(key, value);
             }
         }
 

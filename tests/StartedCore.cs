@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Replay.Core.Service;
 
 namespace Replay.Core.Tests
@@ -40,6 +43,32 @@ namespace Replay.Core.Tests
             finally
             {
                 Directory.Delete(dataFolder, true);
+            }
+        }
+
+        /// <summary>
+        /// An application setting of this process (null: none), changed among the settings it read from its configuration
+        /// file, as Mono reads them once: once System.Web's configuration system has taken over, it hands out one collection of
+        /// them; else they are made anew from the configuration read.
+        /// </summary>
+        public static void SetAppSetting(string key, string value)
+        {
+            var settings = ConfigurationManager.AppSettings;
+            if (ReferenceEquals(settings, ConfigurationManager.AppSettings))
+            {
+                var readOnly = typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
+                readOnly.SetValue(settings, false);
+                settings[key] = value;
+                readOnly.SetValue(settings, true);
+                return;
+            }
+
+            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var configuration = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            configuration.AppSettings.Settings.Remove(key);
+            if (value != null)
+            {
+                configuration.AppSettings.Settings.Add(key, value);
             }
         }
 

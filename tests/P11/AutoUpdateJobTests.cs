@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Threading;
@@ -42,7 +40,7 @@ namespace Replay.Core.Tests.P11
                 listener.Prefixes.Add(server);
                 listener.Start();
                 listener.BeginGetContext(Serve, listener);
-                SetUpdateServer(server);
+                StartedCore.SetAppSetting(ManifestResolver.UpdateServerUriSettingName, server);
                 try
                 {
                     StartedCore.Run(() =>
@@ -71,38 +69,12 @@ namespace Replay.Core.Tests.P11
                 }
                 finally
                 {
-                    SetUpdateServer(setting);
+                    StartedCore.SetAppSetting(ManifestResolver.UpdateServerUriSettingName, setting);
                     if (Directory.Exists(folder))
                     {
                         Directory.Delete(folder, true);
                     }
                 }
-            }
-        }
-
-        /// <summary>
-        /// The Core's AutoUpdateServerUri setting (null: none), changed among the settings this process read from its
-        /// configuration file, as Mono reads them once (RefreshSection reads nothing again): once System.Web's configuration
-        /// system has taken over, it hands out one collection of them; else they are made anew from the configuration read.
-        /// </summary>
-        private static void SetUpdateServer(string uri)
-        {
-            var settings = ConfigurationManager.AppSettings;
-            if (ReferenceEquals(settings, ConfigurationManager.AppSettings))
-            {
-                var readOnly = typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
-                readOnly.SetValue(settings, false);
-                settings[ManifestResolver.UpdateServerUriSettingName] = uri;
-                readOnly.SetValue(settings, true);
-                return;
-            }
-
-            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var configuration = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
-            configuration.AppSettings.Settings.Remove(ManifestResolver.UpdateServerUriSettingName);
-            if (uri != null)
-            {
-                configuration.AppSettings.Settings.Add(ManifestResolver.UpdateServerUriSettingName, uri);
             }
         }
 

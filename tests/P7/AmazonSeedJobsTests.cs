@@ -25,7 +25,7 @@ namespace Replay.Core.Tests.P7
         {
             var folder = Path.Combine(Path.GetTempPath(), "p7-seed-jobs-" + Guid.NewGuid().ToString("N"));
             var setting = ConfigurationManager.AppSettings[AmazonCloudProvider.ImportExportJobsFolderSettingName];
-            StartedCloudStorage.SetAppSetting(AmazonCloudProvider.ImportExportJobsFolderSettingName, folder);
+            StartedCore.SetAppSetting(AmazonCloudProvider.ImportExportJobsFolderSettingName, folder);
             try
             {
                 StartedCore.Run(() =>
@@ -60,7 +60,7 @@ namespace Replay.Core.Tests.P7
             }
             finally
             {
-                StartedCloudStorage.SetAppSetting(AmazonCloudProvider.ImportExportJobsFolderSettingName, setting);
+                StartedCore.SetAppSetting(AmazonCloudProvider.ImportExportJobsFolderSettingName, setting);
                 if (Directory.Exists(folder))
                 {
                     Directory.Delete(folder, true);
