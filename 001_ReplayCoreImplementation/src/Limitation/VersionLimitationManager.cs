@@ -10,8 +10,9 @@ namespace Replay.Core.Implementation.Limitation
 
     /// <summary>
     /// Holds the limitations of the edition in use. They start as the limitations of the plain
-    /// software edition (none of the limitation sets enabled, no cap on simultaneous rollups) and
-    /// change only when the licence applies other limitations through ApplyVersionLimitations.
+    /// software edition (none of the limitation sets enabled, no cap on simultaneous rollups,
+    /// archives allowed to the cloud) and change only when the licence applies other limitations
+    /// through ApplyVersionLimitations.
     /// </summary>
     public class VersionLimitationManager : IVersionLimitationManager
     {
@@ -29,7 +30,8 @@ namespace Replay.Core.Implementation.Limitation
             _versionLimitations = new VersionLimitations
             {
                 ProductAlias = whiteLabelingService.WhiteLabelingInfo.CoreProductName,
-                RollupLimitations = { MaxNumberOfSimultaneousRollups = uint.MaxValue }
+                RollupLimitations = { MaxNumberOfSimultaneousRollups = uint.MaxValue },
+                ArchiveLimitations = { CanArchiveToCloud = true }
             };
         }
 
