@@ -3,9 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Replay.Common.Contracts.ApplicationId;
 using Replay.Common.Implementation.ApplicationId;
+using Replay.Common.Ioc;
 using Replay.Common.WhiteLabeling;
 using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Metadata;
+using Replay.Core.Contracts.PersistCoreState;
 using Replay.Core.Contracts.Storage;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.Reporting;
@@ -19,7 +23,8 @@ using Xunit;
 namespace Replay.Core.Tests.P2
 {
     /// <summary>
-    /// The job history query over the finished jobs in memory and a database that can't be reached.
+    /// The job history query over the finished jobs in memory and a database that can't be reached, and over the started
+    /// Core's jobs and its database.
     /// </summary>
     public class BackgroundJobInfoRetrieverTests : IDisposable
     {
@@ -68,6 +73,42 @@ namespace Replay.Core.Tests.P2
             var jobs = _retriever.GetMatchingJobs(new BackgroundJobSearchParameters { JobStatusFlags = JobStatusFlags.Running });
 
             Assert.Empty(jobs);
+        }
+
+        [Fact]
+        public void TheCoresJobsAndAMachinesAreFoundByTheirKindInMemoryAndStored()
+        {
+            StartedCoreWithDatabase.Run(() =>
+            {
+                var service = Container.Current.Resolve<IBackgroundJobService>();
+                var stored = new JobInfoRecord { JobId = Guid.NewGuid(), CoreId = Container.Current.Resolve<IApplicationIdService>().CoreId, AgentIds = new List<Guid> { Guid.Empty }, JobStatus = JobStatus.Success, StartTime = DateTime.UtcNow.AddHours(-1) };
+                Container.Current.Resolve<IReportsStorageService>().AddRangeAsync(new[] { stored }).Wait();
+                var finished = service.PushJobToStart(PersistCoreState());
+                finished.Wait();
+                var gate = new ManualResetEventSlim();
+                service.State = BackgroundJosProcessingState.WaitForJobsFinish;
+                var running = service.PushJobToStart(PersistCoreState());
+                running.Running += (_, __) => gate.Wait();
+                service.State = BackgroundJosProcessingState.Running;
+                service.State = BackgroundJosProcessingState.WaitForJobsFinish;
+                var queued = service.PushJobToStart(new RefreshAgentsMetadataJobRequest { AgentIds = { Guid.NewGuid() } });
+                Func<BackgroundJobKindFlags, JobStatusFlags, IEnumerable<Guid>> find = (kinds, statuses) => Container.Current.Resolve<IBackgroundJobInfoRetriever>()
+                    .GetMatchingJobs(new BackgroundJobSearchParameters { JobKindFlags = kinds, JobStatusFlags = statuses }).Select(x => x.Id).OrderBy(x => x);
+
+                Assert.Equal(new[] { running.Id, finished.Id, stored.JobId }.OrderBy(x => x), find(BackgroundJobKindFlags.Core, JobStatusFlags.All));
+                Assert.Equal(new[] { queued.Id }, find(BackgroundJobKindFlags.Agent, JobStatusFlags.All));
+                Assert.Equal(new[] { running.Id, finished.Id, stored.JobId, queued.Id }.OrderBy(x => x), find(BackgroundJobKindFlags.Agent | BackgroundJobKindFlags.Core, JobStatusFlags.All));
+                Assert.Equal(new[] { finished.Id, stored.JobId }.OrderBy(x => x), find(BackgroundJobKindFlags.Core, JobStatusFlags.Completed));
+                queued.Cancel();
+                gate.Set();
+                service.State = BackgroundJosProcessingState.Running;
+                running.Wait();
+            });
+        }
+
+        private static PersistCoreStateJobRequest PersistCoreState()
+        {
+            return new PersistCoreStateJobRequest { PersistCoreStateDataKind = PersistCoreStateDataKinds.RepositoriesUsage };
         }
 
         private static BackgroundJobInfo Job(JobStatus status)

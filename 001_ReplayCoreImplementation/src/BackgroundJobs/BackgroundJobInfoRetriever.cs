@@ -147,8 +147,12 @@ namespace Replay.Core.Implementation.BackgroundJobs
 			if (searchParameters.JobKindFlags != BackgroundJobKindFlags.All)
 			{
 				var jobKinds = BackgroundJobKindHelper.GetKindsFromFlags(searchParameters.JobKindFlags);
+				// Agent and Core are no kinds of a job's class: a Core's job is one without agent ids (stored under
+				// Guid.Empty alone by BackgroundJobReportWriter), a machine's job one with them.
+				var agent = searchParameters.JobKindFlags.HasFlag(BackgroundJobKindFlags.Agent);
+				var core = searchParameters.JobKindFlags.HasFlag(BackgroundJobKindFlags.Core);
 
-				predicates.Add(info => jobKinds.Contains(info.JobKind));
+				predicates.Add(info => jobKinds.Contains(info.JobKind) || (info.Request.AgentIds.Any() ? agent : core));
 			}
 
 			if (searchParameters.JobTypes.Any())
