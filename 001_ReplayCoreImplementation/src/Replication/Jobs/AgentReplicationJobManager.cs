@@ -294,10 +294,10 @@ namespace Replay.Core.Implementation.Replication.Jobs
                 return;
             }
 
-            // If a pending job already exists for this agent and target, the item is folded into
+            // If a queued or blocked job already exists for this agent and target, the item is folded into
             // it instead of starting a second job. Flags are only raised on that job, never
             // cleared.
-            var replicationJob = _backgroundJobService.BackgroundJobsProvider.ActiveJobs.FirstOrDefault(x => x.Status == JobStatus.Pending
+            var replicationJob = _backgroundJobService.BackgroundJobsProvider.ActiveJobs.FirstOrDefault(x => !x.HasStarted
                                                                                                              && x.JobType == BackgroundJobType.Replication
                                                                                                              && x.Request.InvolvesAgentId(item.AgentId)
                                                                                                              && ((ReplicationJobRequest)x.Request).RemoteSlaveCoreId == item.SlaveCoreId);
