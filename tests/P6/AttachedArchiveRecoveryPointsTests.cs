@@ -168,7 +168,7 @@ namespace Replay.Core.Tests.P6
             writer.Initialize();
             writer.Write(CreateImage(new ulong[] { 1, 2, 3 }));
             writer.CompleteSegmentBackup();
-            var checker = new Replay.Core.Implementation.Backup.Checks.CheckBackupJobHelper(new Fake<IDiskLayoutHelperFactory>().Returns("Create", layout).Object);
+            var checker = new Replay.Core.Implementation.Backup.Checks.CheckBackupJobHelper(new Fake<IDiskLayoutHelperFactory>().Returns("Create", layout).Object, new Replay.Core.Implementation.Backup.Reader.FileReaderFactory());
             var location = new LocalBackupLocation { Path = _root };
 
             Assert.Empty(checker.CheckBackup(location, Replay.Core.Contracts.Backup.Checks.CheckBackupTargets.Checksum, CancellationToken.None));

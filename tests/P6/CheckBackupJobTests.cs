@@ -1,9 +1,16 @@
 using System;
 using System.IO;
+using System.Linq;
 using Replay.Common.Ioc;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Backup;
 using Replay.Core.Contracts.Backup.Checks;
 using Replay.Core.Contracts.Backup.Locations;
 using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Repositories;
+using Replay.Core.Tests.P3;
+using Replay.Core.Tests.P5;
+using Replay.Reporting.Contracts;
 using Xunit;
 
 namespace Replay.Core.Tests.P6
@@ -31,6 +38,52 @@ namespace Replay.Core.Tests.P6
                     Directory.Delete(folder, true);
                 }
             });
+        }
+
+        [Fact]
+        public void TheCheckWithChecksumsFailsOnAFlippedRecordAndOnAMissingDataFile()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "p6-checksums-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                DvmRepositoryCreationTests.WithNewRepository(repository =>
+                {
+                    var archive = new LocalBackupLocation { Path = folder };
+                    ArchiveAMachine(repository, archive);
+                    Func<JobStatus> check = () => DvmRepositoryCreationTests.RunJob(new CheckBackupJobRequest { Location = archive, CheckBackupTargets = CheckBackupTargets.Checksum }).Status;
+                    var dataFile = Directory.GetFiles(folder, "*.data", SearchOption.AllDirectories).Single();
+
+                    Assert.Equal(JobStatus.Succeeded, check());
+
+                    var bytes = File.ReadAllBytes(dataFile);
+                    for (var i = 100; i < 164; i++)
+                    {
+                        bytes[i] ^= 0xFF;
+                    }
+
+                    File.WriteAllBytes(dataFile, bytes);
+                    Assert.Equal(JobStatus.Failed, check());
+
+                    File.Delete(dataFile);
+                    Assert.Equal(JobStatus.Failed, check());
+                });
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// Builds a recovery point of a new machine (four blocks of data) in the repository and archives it to the location.
+        /// </summary>
+        internal static void ArchiveAMachine(IRepository repository, BackupLocation archive)
+        {
+            var agentId = Guid.NewGuid();
+            DvmVolumeImageBuildingTests.BuildImage(repository, agentId, data: Enumerable.Range(0, 4 * 8192).Select(i => (byte)(i / 8192 + 1)).ToArray());
+            DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
+            DvmRepositoryCreationTests.RunJob(new BackupJobRequest { Location = archive, AgentIds = new AgentIdsCollection { agentId }, BackupVersion = BackupVersion.V5VmMigrationsSupport });
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Replay.Core.Implementation.Backup.Checks
 {
     /// <summary>
     /// Checks an archive: its segments and manifests, the files of each volume image, and, when
-    /// asked for, that its data can be read.
+    /// asked for, the checksum of each of its records.
     /// </summary>
     [BackgroundJobStaticInfo(BackgroundJobType.ChecksumCheck, IsCancelable = true, JobProgressUnitName = "none")]
     public class CheckBackupJob : BackgroundJob

@@ -4,27 +4,32 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Core.Contracts.Backup;
 using Replay.Core.Contracts.Backup.Checks;
 using Replay.Core.Contracts.Backup.Locations;
+using Replay.Core.Implementation.Backup.Reader;
+using Replay.Core.Implementation.Backup.Writer;
 using Replay.Localization.Base.Contracts;
 
 namespace Replay.Core.Implementation.Backup.Checks
 {
     /// <summary>
     /// Checks an archive at its location: that every core has each of its segments with a
-    /// manifest, that every epoch of a volume has its index and metadata, and that the data files
-    /// can be read to the end.
+    /// manifest, that every epoch of a volume has its index and metadata, and that each record of
+    /// the data files has the checksum its index entry keeps.
     /// </summary>
     public class CheckBackupJobHelper : ICheckBackupJobHelper
     {
-        private const int ReadBufferSize = 1024 * 1024;
+        private static readonly Crc16 Crc = new Crc16();
 
         private readonly IDiskLayoutHelperFactory _diskLayoutHelperFactory;
+        private readonly IFileReaderFactory _fileReaderFactory;
 
-        public CheckBackupJobHelper(IDiskLayoutHelperFactory diskLayoutHelperFactory)
+        public CheckBackupJobHelper(IDiskLayoutHelperFactory diskLayoutHelperFactory, IFileReaderFactory fileReaderFactory)
         {
             _diskLayoutHelperFactory = diskLayoutHelperFactory;
+            _fileReaderFactory = fileReaderFactory;
         }
 
         public IEnumerable<string> CheckBackup(BackupLocation location, CheckBackupTargets checkBackupTargets, CancellationToken cancellationToken, Action progressCallback = null)
@@ -87,40 +92,63 @@ namespace Replay.Core.Implementation.Backup.Checks
         }
 
         /// <summary>
-        /// Reads every data file of the archive to its end; a file that cannot be read is an
-        /// error. The callback gets the bytes read.
+        /// Reads each record of the archive through the index of its epoch and compares the CRC-16
+        /// of its bytes with the one its index entry keeps; a record that differs, or a data file
+        /// that is missing or cannot be read, is an error. The callback gets the bytes read.
         /// </summary>
         public IEnumerable<string> ChecksumCheck(BackupLocation location, CancellationToken cancellationToken, Action<ulong> progressCallback)
         {
             var layoutHelper = _diskLayoutHelperFactory.Create(location);
+            var cloud = layoutHelper as ICloudDiskLayoutHelper;
             var errors = new List<string>();
-            var buffer = new byte[ReadBufferSize];
+            var buffer = new byte[BackupSegmentWriter.BlockSize];
             foreach (var item in layoutHelper.GetItemInfos(Guid.Empty, null))
             {
-                if (!layoutHelper.IsDirectoryExists(item.Path) || !Directory.Exists(item.Path))
+                var indexPath = Path.Combine(item.Path, DiskLayoutHelper.EpochIndexFileName);
+                var dataPath = Path.Combine(item.Path, item.EpochNumber.ToString(CultureInfo.InvariantCulture) + DiskLayoutHelper.DataFileExtension);
+                if (!layoutHelper.IsFileExists(indexPath))
                 {
+                    // CheckBackup tells of the missing index.
                     continue;
                 }
 
-                foreach (var dataFile in Directory.EnumerateFiles(item.Path, "*" + DiskLayoutHelper.DataFileExtension))
+                if (!layoutHelper.IsFileExists(dataPath))
                 {
-                    cancellationToken.ThrowIfCancellationRequested();
-                    try
+                    errors.Add(BackupLocalization.CouldNotFindDataFile + dataPath);
+                    continue;
+                }
+
+                var manifestPath = BackupHelper.GetManifestPath(layoutHelper, item.SegmentNumber, item.CoreId);
+                var manifest = layoutHelper.IsFileExists(manifestPath) ? layoutHelper.ReadObject<BackupManifest>(manifestPath) : null;
+                var version = manifest != null && manifest.Info != null ? manifest.Info.BackupVersion : BackupVersion.One;
+                try
+                {
+                    using (var index = cloud == null
+                        ? _fileReaderFactory.CreateIndexReader(indexPath, version)
+                        : _fileReaderFactory.CreateIndexReader(indexPath, cloud.Provider, cloud.ContainerName, version, cancellationToken))
+                    using (var data = cloud == null
+                        ? _fileReaderFactory.CreateDataReader(dataPath)
+                        : _fileReaderFactory.CreateDataReader(dataPath, cloud.Provider, cloud.ContainerName, cancellationToken))
                     {
-                        using (var stream = layoutHelper.GetReader(dataFile, cancellationToken))
+                        for (var entry = index.ReadNextEntry(); entry != null; entry = index.ReadNextEntry())
                         {
-                            int read;
-                            while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                            cancellationToken.ThrowIfCancellationRequested();
+                            var meta = data.ReadRecordMetadata(entry.FileLocation);
+                            var size = meta.Size == 0 || meta.Size > BackupSegmentWriter.BlockSize ? BackupSegmentWriter.BlockSize : meta.Size;
+                            data.ReadRecord(entry.FileLocation.Offset, new AdHocBuffer<byte>(buffer, 0, size), size, true);
+                            progressCallback?.Invoke(size);
+                            if (Crc.ComputeChecksum(new ArraySegment<byte>(buffer, 0, (int)size)) != entry.FileLocation.Crc)
                             {
-                                cancellationToken.ThrowIfCancellationRequested();
-                                progressCallback?.Invoke((ulong)read);
+                                errors.Add(string.Format(CultureInfo.CurrentCulture, "{0}: {1}",
+                                    SafeFormatter.Format(BackupLocalization.Culture, BackupLocalization.CorruptedSegmentExceptionData, indexPath, dataPath), BackupLocalization.RecordChecksumExceptionMessage));
+                                break;
                             }
                         }
                     }
-                    catch (IOException e)
-                    {
-                        errors.Add(string.Format(CultureInfo.CurrentCulture, "{0}: {1}", dataFile, e.Message));
-                    }
+                }
+                catch (IOException e)
+                {
+                    errors.Add(string.Format(CultureInfo.CurrentCulture, "{0}: {1}", dataPath, e.Message));
                 }
             }
 
