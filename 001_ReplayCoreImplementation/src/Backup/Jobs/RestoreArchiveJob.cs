@@ -72,7 +72,7 @@ namespace Replay.Core.Implementation.Backup.Jobs
                 .OrderBy(x => x.Key.EpochNumber)
                 .ToList();
             TotalWork = (ulong)images.SelectMany(x => x)
-                .Sum(x => layout.GetFileSize(Path.Combine(x.Path, DiskLayoutHelper.EpochIndexFileName)) / IndexFileWriter.ShortEntrySize) * BackupSegmentWriter.BlockSize;
+                .Sum(x => layout.GetFileSize(Path.Combine(x.Path, DiskLayoutHelper.EpochIndexFileName)) / IndexFileWriter.FullEntrySize) * BackupSegmentWriter.BlockSize;
             if (TotalWork == 0)
             {
                 TotalWork = 1;

@@ -6,9 +6,10 @@ namespace Replay.Core.Implementation.Backup.Writer
 
     /// <summary>
     /// Writes the index file of a volume image's epoch: fixed-size entries, one per stored block,
-    /// in the order written. An entry is the block offset (8 bytes) and the record's location in
-    /// the data file (8 bytes); from <see cref="BackupVersion.V5VmMigrationsSupport"/> on it also
-    /// holds the record's metadata (16 bytes) and the volume block offset (8 bytes).
+    /// in the order written. An entry is the block offset (8 bytes), the record's location in the
+    /// data file (8 bytes), the record's metadata (16 bytes) and the volume block offset (8 bytes),
+    /// in every version: an attached archive (of the first version) is read through its index
+    /// entries' metadata (IndexEntriesMapService, BackupFilesReaderWriter).
     /// </summary>
     public class IndexFileWriter : IIndexFileWriter<IndexEntryMetadata>
     {
@@ -37,7 +38,7 @@ namespace Replay.Core.Implementation.Backup.Writer
 
         public static bool HasMetadata(BackupVersion backupVersion)
         {
-            return backupVersion != BackupVersion.One;
+            return true;
         }
 
         public static long GetEntrySize(BackupVersion backupVersion)
