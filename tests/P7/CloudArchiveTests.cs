@@ -10,6 +10,7 @@ using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Backup;
 using Replay.Core.Contracts.Backup.Checks;
 using Replay.Core.Contracts.Backup.Locations;
+using Replay.Core.Contracts.BackupStorage;
 using Replay.Core.Contracts.Cloud;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Replication;
@@ -22,8 +23,9 @@ using Xunit;
 namespace Replay.Core.Tests.P7
 {
     /// <summary>
-    /// An archive of two machines' recovery points written through the started Core to a container of an Azure or an Amazon S3
-    /// account (on the storage services' replacements of this machine), checked there and imported into another repository.
+    /// An archive of two machines' recovery points written through the started Core's archive service to a container of an Azure
+    /// or an Amazon S3 account (on the storage services' replacements of this machine): checked there and imported into another
+    /// repository, or attached, as a caller of the Core's services does it.
     /// </summary>
     public class CloudArchiveTests
     {
@@ -37,25 +39,11 @@ namespace Replay.Core.Tests.P7
             var folder = Path.Combine(Path.GetTempPath(), "p7-cloud-archive-" + Guid.NewGuid().ToString("N"));
             try
             {
-                StartedCloudStorage.Run(() => DvmRepositoryCreationTests.WithNewRepository(source =>
+                WithCloudArchive(cloudType, BackupVersion.V5VmMigrationsSupport, (archive, agentIds, data) =>
                 {
                     var target = DvmRepositoryCreationTests.CreateRepository(folder, "Repository2");
-                    var agentIds = new AgentIdsCollection { Guid.NewGuid(), Guid.NewGuid() };
-                    var data = agentIds.Select((agentId, n) => Enumerable.Range(0, 4 * BlockSize).Select(i => (byte)(10 * n + i / BlockSize + 1)).ToArray()).ToList();
-                    for (var n = 0; n < agentIds.Count; n++)
-                    {
-                        DvmVolumeImageBuildingTests.BuildImage(source, agentIds[n], data: data[n]);
-                    }
-
-                    DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = source.Id, RefreshRecoveryPointsCache = true });
-                    var cloud = Container.Current.Resolve<ICloudService>();
-                    var accountId = cloud.AddConfigurationAccount(cloudType == CloudType.Azure ? StartedCloudStorage.AzureAccount() : StartedCloudStorage.AmazonAccount());
-                    var archive = cloudType == CloudType.Azure
-                        ? new CloudBackupLocation { AccountId = accountId, ContainerName = "archives", Path = "core1" }
-                        : new AmazonCloudBackupLocation { AccountId = accountId, ContainerName = "archives", Path = "core1" };
-
-                    Assert.Equal(JobStatus.Succeeded, DvmRepositoryCreationTests.RunJob(new BackupJobRequest { Location = archive, AgentIds = agentIds, BackupVersion = BackupVersion.V5VmMigrationsSupport }).Status);
-                    Assert.Equal(JobStatus.Succeeded, DvmRepositoryCreationTests.RunJob(new CheckBackupJobRequest { Location = archive }).Status);
+                    var backup = Container.Current.Resolve<IBackupService>();
+                    Assert.Equal(JobStatus.Succeeded, Wait(backup.StartCheckBackup(new CheckBackupJobRequest { Location = archive })).Status);
 
                     var import = new RestoreJobRequest { Location = archive, AgentIds = agentIds };
                     foreach (var agentId in agentIds)
@@ -64,25 +52,15 @@ namespace Replay.Core.Tests.P7
                         import.AgentsRepositoriesForRestore.Add(new AgentRepositoryRelationship { AgentId = agentId, RepositoryId = target.Id });
                     }
 
-                    Assert.Equal(JobStatus.Succeeded, DvmRepositoryCreationTests.RunJob(import).Status);
-                    for (var n = 0; n < agentIds.Count; n++)
-                    {
-                        var point = Container.Current.Resolve<IRecoveryPointsProvider>().QueryRecoveryPoints(agentIds[n]).Values.Single();
-                        var read = new AdHocBuffer<byte>(new byte[data[n].Length]);
-                        using (var mount = point.VolumeImages.Single().MountReadOnly())
-                        {
-                            mount.StartRead(read, 0, (uint)read.Block.Length).Wait();
-                        }
+                    Assert.Equal(JobStatus.Succeeded, Wait(backup.StartRestore(import).Id).Status);
+                    AssertRecoveryPoints(target.Id, agentIds, data);
 
-                        Assert.Equal(target.Id, point.RepositoryId);
-                        Assert.Equal(data[n], read.Block);
-                    }
+                    var cloud = Container.Current.Resolve<ICloudService>();
+                    var manifest = cloud.ListAllItems(new CloudLocation { AccountId = archive.AccountId, ContainerName = "archives" }).Single(item => item.Name == "backup.manifest");
+                    cloud.DeleteFile(new CloudLocation { AccountId = archive.AccountId, ContainerName = "archives", Path = manifest.Path });
 
-                    var manifest = cloud.ListAllItems(new CloudLocation { AccountId = accountId, ContainerName = "archives" }).Single(item => item.Name == "backup.manifest");
-                    cloud.DeleteFile(new CloudLocation { AccountId = accountId, ContainerName = "archives", Path = manifest.Path });
-
-                    Assert.Equal(JobStatus.Failed, DvmRepositoryCreationTests.RunJob(new CheckBackupJobRequest { Location = archive }).Status);
-                }));
+                    Assert.Equal(JobStatus.Failed, Wait(backup.StartCheckBackup(new CheckBackupJobRequest { Location = archive })).Status);
+                });
             }
             finally
             {
@@ -90,6 +68,80 @@ namespace Replay.Core.Tests.P7
                 {
                     Directory.Delete(folder, true);
                 }
+            }
+        }
+
+        [Theory]
+        [InlineData(CloudType.Azure)]
+        [InlineData(CloudType.AmazonCloud)]
+        public void AnArchiveInACloudContainerIsAttachedWithTheRecoveryPointsOfItsMachines(CloudType cloudType)
+        {
+            WithCloudArchive(cloudType, BackupVersion.One, (archive, agentIds, data) =>
+            {
+                Container.Current.Resolve<IBackupRepositoryService>().Create(new BackupRepositoryConfiguration { Name = "Archive", Locations = new BackupLocationCollection { archive } });
+                Container.Current.Resolve<IRepositoriesMaintenanceManager>().WaitForMaintenanceOfAllRepositoriesFinished(TimeSpan.FromMinutes(1));
+
+                var attached = Container.Current.Resolve<IRepositoriesProvider>().AllRepositories.Values.Single(x => x.Name == "Archive");
+                var machines = Container.Current.Resolve<IBackupRepositoryService>().GetBackupAgents(attached.Id);
+                Assert.Equal(RepositoryStatus.Ready, attached.Status);
+                AssertRecoveryPoints(attached.Id, new AgentIdsCollection(agentIds.Select(id => machines.Single(x => x.RealId == id).Id)), data);
+            });
+        }
+
+        /// <summary>
+        /// Runs the test in the started Core with an archive (of the version given) of the recovery points of two machines, each
+        /// of its own data, in a container of the cloud given.
+        /// </summary>
+        private static void WithCloudArchive(CloudType cloudType, BackupVersion version, Action<CloudBackupLocation, AgentIdsCollection, List<byte[]>> test)
+        {
+            StartedCloudStorage.Run(() => DvmRepositoryCreationTests.WithNewRepository(source =>
+            {
+                var agentIds = new AgentIdsCollection { Guid.NewGuid(), Guid.NewGuid() };
+                var data = agentIds.Select((agentId, n) => Enumerable.Range(0, 4 * BlockSize).Select(i => (byte)(10 * n + i / BlockSize + 1)).ToArray()).ToList();
+                for (var n = 0; n < agentIds.Count; n++)
+                {
+                    DvmVolumeImageBuildingTests.BuildImage(source, agentIds[n], data: data[n]);
+                }
+
+                DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = source.Id, RefreshRecoveryPointsCache = true });
+                var accountId = Container.Current.Resolve<ICloudService>().AddConfigurationAccount(cloudType == CloudType.Azure ? StartedCloudStorage.AzureAccount() : StartedCloudStorage.AmazonAccount());
+                var archive = cloudType == CloudType.Azure
+                    ? new CloudBackupLocation { AccountId = accountId, ContainerName = "archives", Path = "core1" }
+                    : new AmazonCloudBackupLocation { AccountId = accountId, ContainerName = "archives", Path = "core1" };
+
+                var request = new BackupJobRequest { Location = archive, AgentIds = agentIds, BackupVersion = version, MaxSegmentSizeMB = -1 };
+                Assert.Equal(JobStatus.Succeeded, Wait(Container.Current.Resolve<IBackupService>().StartBackup(request)).Status);
+                test(archive, agentIds, data);
+            }));
+        }
+
+        private static IBackgroundJob Wait(Guid jobId)
+        {
+            var job = Container.Current.Resolve<IBackgroundJobsProvider>().FindById(jobId);
+            try
+            {
+                ((IProlongedAction)job).Wait();
+            }
+            catch (AggregateException)
+            {
+            }
+
+            return job;
+        }
+
+        /// <summary>Each machine has one recovery point in the repository given, which reads back the machine's data.</summary>
+        private static void AssertRecoveryPoints(Guid repositoryId, AgentIdsCollection agentIds, List<byte[]> data)
+        {
+            for (var n = 0; n < agentIds.Count; n++)
+            {
+                var point = Container.Current.Resolve<IRecoveryPointsProvider>().QueryRecoveryPoints(agentIds[n]).Values.Single(x => x.RepositoryId == repositoryId);
+                var read = new AdHocBuffer<byte>(new byte[data[n].Length]);
+                using (var mount = point.VolumeImages.Single().MountReadOnly())
+                {
+                    mount.StartRead(read, 0, (uint)read.Block.Length).Wait();
+                }
+
+                Assert.Equal(data[n], read.Block);
             }
         }
     }
