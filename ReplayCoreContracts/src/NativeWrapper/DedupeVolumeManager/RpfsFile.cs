@@ -14,6 +14,11 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
     /// </summary>
     public sealed class RpfsFile : IDisposable
     {
+        /// <summary>
+        /// Keeps the callers that pick a new file's id and create its file apart, so that no two take the same id.
+        /// </summary>
+        private static readonly object CreateLock = new object();
+
         private readonly object _lock = new object();
         private FileStream _stream;
 
@@ -30,12 +35,15 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
 
         public static RpfsFile Create(DedupeVolume volume, ulong size)
         {
-            var fileSystem = volume.FirstFileSystem;
-            var id = volume.FileSystems.SelectMany(x => x.GetRpfsFileIds()).DefaultIfEmpty(0UL).Max() + 1;
-            var path = fileSystem.GetRpfsFilePath(id);
-            var stream = OpenStream(path, FileMode.CreateNew);
-            stream.SetLength((long)size);
-            return new RpfsFile(id, path, stream);
+            lock (CreateLock)
+            {
+                var fileSystem = volume.FirstFileSystem;
+                var id = volume.FileSystems.SelectMany(x => x.GetRpfsFileIds()).DefaultIfEmpty(0UL).Max() + 1;
+                var path = fileSystem.GetRpfsFilePath(id);
+                var stream = OpenStream(path, FileMode.CreateNew);
+                stream.SetLength((long)size);
+                return new RpfsFile(id, path, stream);
+            }
         }
 
         public static RpfsFile Open(DedupeVolume volume, ulong fileId)
