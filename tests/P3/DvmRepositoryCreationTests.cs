@@ -64,7 +64,12 @@ namespace Replay.Core.Tests.P3
 
         internal static IBackgroundJob RunJob(BackgroundJobRequest request)
         {
-            var job = Container.Current.Resolve<IBackgroundJobService>().PushJobToStart(request);
+            return Wait(Container.Current.Resolve<IBackgroundJobService>().PushJobToStart(request));
+        }
+
+        /// <summary>Waits for the job to end, failed or not, and hands it back.</summary>
+        internal static IBackgroundJob Wait(IBackgroundJob job)
+        {
             try
             {
                 ((IProlongedAction)job).Wait();

@@ -33,20 +33,8 @@ namespace Replay.Core.Tests.P7
                     ? new CloudBackupLocation { AccountId = accountId, ContainerName = "archives", Path = "core1" }
                     : new AmazonCloudBackupLocation { AccountId = accountId, ContainerName = "archives", Path = "core1" };
                 CheckBackupJobTests.ArchiveAMachine(repository, archive);
-                Func<JobStatus> check = () =>
-                {
-                    var job = Container.Current.Resolve<IBackgroundJobsProvider>().FindById(Container.Current.Resolve<IBackupService>().StartCheckBackup(
-                        new CheckBackupJobRequest { Location = archive, CheckBackupTargets = CheckBackupTargets.Checksum }));
-                    try
-                    {
-                        ((IProlongedAction)job).Wait();
-                    }
-                    catch (AggregateException)
-                    {
-                    }
-
-                    return job.Status;
-                };
+                Func<JobStatus> check = () => DvmRepositoryCreationTests.Wait(Container.Current.Resolve<IBackgroundJobsProvider>().FindById(Container.Current.Resolve<IBackupService>().StartCheckBackup(
+                    new CheckBackupJobRequest { Location = archive, CheckBackupTargets = CheckBackupTargets.Checksum }))).Status;
 
                 Assert.Equal(JobStatus.Succeeded, check());
 

@@ -117,16 +117,7 @@ namespace Replay.Core.Tests.P7
 
         private static IBackgroundJob Wait(Guid jobId)
         {
-            var job = Container.Current.Resolve<IBackgroundJobsProvider>().FindById(jobId);
-            try
-            {
-                ((IProlongedAction)job).Wait();
-            }
-            catch (AggregateException)
-            {
-            }
-
-            return job;
+            return DvmRepositoryCreationTests.Wait(Container.Current.Resolve<IBackgroundJobsProvider>().FindById(jobId));
         }
 
         /// <summary>Each machine has one recovery point in the repository given, which reads back the machine's data.</summary>
