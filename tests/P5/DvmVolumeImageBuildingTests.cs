@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Replay.Common.Containers.Implementation.Buffers;
@@ -57,8 +58,10 @@ namespace Replay.Core.Tests.P5
         {
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
-                IVolumeImage image = null;
-                for (var hour = 1; hour <= 6; hour++)
+                var image = BuildImage(repository, _agentId, null, DateTime.UtcNow.Date.AddDays(-8).AddHours(1));
+                var rpfsFolder = Path.Combine(repository.Files.Single().Specification.DataPath, "rpfs");
+                var filesWithTheFirstImage = Directory.GetFiles(rpfsFolder).Length;
+                for (var hour = 2; hour <= 6; hour++)
                 {
                     image = BuildImage(repository, _agentId, image, DateTime.UtcNow.Date.AddDays(-8).AddHours(hour));
                 }
@@ -72,6 +75,10 @@ namespace Replay.Core.Tests.P5
 
                 Assert.Equal(JobStatus.Succeeded, job.Status);
                 Assert.Equal(2, Container.Current.Resolve<IRecoveryPointsProvider>().QueryRecoveryPoints(_agentId).Count);
+
+                // The next maintenance deletes the merged images' files, index files too: the merge's three are left beside the first image's.
+                DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id });
+                Assert.Equal(filesWithTheFirstImage + 3, Directory.GetFiles(rpfsFolder).Length);
             });
         }
 

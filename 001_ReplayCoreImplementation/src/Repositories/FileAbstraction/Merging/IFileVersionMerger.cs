@@ -17,7 +17,7 @@ using Replay.Logging;
 
 namespace Replay.Core.Implementation.Repositories.FileAbstraction.Merging
 {
-    public interface IFileVersionMerger
+    public interface IFileVersionMerger : IDisposable
     {
         ulong TotalBytesToProcess { get; }
 
