@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Core.Contracts.Backup;
 using Replay.Core.Contracts.Backup.Checks;
 using Replay.Core.Contracts.Backup.Locations;
@@ -99,7 +98,6 @@ namespace Replay.Core.Implementation.Backup.Checks
         public IEnumerable<string> ChecksumCheck(BackupLocation location, CancellationToken cancellationToken, Action<ulong> progressCallback)
         {
             var layoutHelper = _diskLayoutHelperFactory.Create(location);
-            var cloud = layoutHelper as ICloudDiskLayoutHelper;
             var errors = new List<string>();
             var buffer = new byte[BackupSegmentWriter.BlockSize];
             foreach (var item in layoutHelper.GetItemInfos(Guid.Empty, null))
@@ -123,19 +121,14 @@ namespace Replay.Core.Implementation.Backup.Checks
                 var version = manifest != null && manifest.Info != null ? manifest.Info.BackupVersion : BackupVersion.One;
                 try
                 {
-                    using (var index = cloud == null
-                        ? _fileReaderFactory.CreateIndexReader(indexPath, version)
-                        : _fileReaderFactory.CreateIndexReader(indexPath, cloud.Provider, cloud.ContainerName, version, cancellationToken))
-                    using (var data = cloud == null
-                        ? _fileReaderFactory.CreateDataReader(dataPath)
-                        : _fileReaderFactory.CreateDataReader(dataPath, cloud.Provider, cloud.ContainerName, cancellationToken))
+                    using (var index = BackupSegmentReader.OpenIndex(_fileReaderFactory, layoutHelper, indexPath, version, cancellationToken))
+                    using (var data = BackupSegmentReader.OpenData(_fileReaderFactory, layoutHelper, dataPath, cancellationToken))
                     {
                         for (var entry = index.ReadNextEntry(); entry != null; entry = index.ReadNextEntry())
                         {
                             cancellationToken.ThrowIfCancellationRequested();
-                            var meta = data.ReadRecordMetadata(entry.FileLocation);
-                            var size = meta.Size == 0 || meta.Size > BackupSegmentWriter.BlockSize ? BackupSegmentWriter.BlockSize : meta.Size;
-                            data.ReadRecord(entry.FileLocation.Offset, new AdHocBuffer<byte>(buffer, 0, size), size, true);
+                            uint size;
+                            BackupSegmentReader.ReadRecord(data, entry.FileLocation, buffer, 0, out size);
                             progressCallback?.Invoke(size);
                             if (Crc.ComputeChecksum(new ArraySegment<byte>(buffer, 0, (int)size)) != entry.FileLocation.Crc)
                             {

@@ -8,6 +8,7 @@ namespace Replay.Core.Implementation.Backup.Reader
     using Replay.Core.Contracts.Backup;
     using Replay.Core.Contracts.BackupStorage;
     using Replay.Core.Contracts.Buffers;
+    using Replay.Core.Contracts.DedupeVolumeManager;
     using Replay.Core.Contracts.RecoveryPoints;
     using Replay.Core.Implementation.BackupStorage;
     using Replay.Core.Implementation.Backup.Writer;
@@ -70,8 +71,8 @@ namespace Replay.Core.Implementation.Backup.Reader
             }
 
             var version = _manifest != null && _manifest.Info != null ? _manifest.Info.BackupVersion : BackupVersion.One;
-            using (var index = OpenIndex(indexPath, version))
-            using (var data = OpenData(dataPath))
+            using (var index = OpenIndex(_fileReaderFactory, _layoutHelper, indexPath, version, _cancellationToken))
+            using (var data = OpenData(_fileReaderFactory, _layoutHelper, dataPath, _cancellationToken))
             using (var dataBuffer = _bufferService.GetRecordDataBuffer(typeof(BackupSegmentReader)))
             using (var blockOffsets = _bufferService.GetRecordIdsBuffer(typeof(BackupSegmentReader)))
             using (var metadata = _bufferService.GetRecordMetadataBuffer(typeof(BackupSegmentReader)))
@@ -83,12 +84,8 @@ namespace Replay.Core.Implementation.Backup.Reader
                     var entries = index.ReadEntries(first * IndexFileReader.RecordSize, (int)Math.Min(perBatch, index.EntriesCount - first)).ToList();
                     for (var i = 0; i < entries.Count; i++)
                     {
-                        var meta = data.ReadRecordMetadata(entries[i].FileLocation);
-                        var size = meta.Size == 0 || meta.Size > BackupSegmentWriter.BlockSize ? BackupSegmentWriter.BlockSize : meta.Size;
-                        data.ReadRecord(entries[i].FileLocation.Offset,
-                            new Common.Containers.Implementation.Buffers.AdHocBuffer<byte>(dataBuffer.Block, (uint)i * BackupSegmentWriter.BlockSize, size), size, true);
+                        metadata.Block[i] = ReadRecord(data, entries[i].FileLocation, dataBuffer.Block, (uint)i * BackupSegmentWriter.BlockSize, out _);
                         blockOffsets.Block[i] = entries[i].Key;
-                        metadata.Block[i] = meta;
                     }
 
                     volumeImageRawBuilder.StartWrite(dataBuffer, blockOffsets, metadata, (uint)entries.Count).Wait(_cancellationToken);
@@ -149,20 +146,39 @@ namespace Replay.Core.Implementation.Backup.Reader
         {
         }
 
-        private IIndexFileReader<IndexEntry> OpenIndex(string path, BackupVersion version)
+        /// <summary>
+        /// Opens an epoch's index file where the layout keeps it: on the local disk, or through a cloud layout's provider.
+        /// </summary>
+        internal static IIndexFileReader<IndexEntry> OpenIndex(IFileReaderFactory fileReaderFactory, IDiskLayoutHelper layoutHelper, string path,
+            BackupVersion version, CancellationToken cancellationToken)
         {
-            var cloud = _layoutHelper as ICloudDiskLayoutHelper;
+            var cloud = layoutHelper as ICloudDiskLayoutHelper;
             return cloud == null
-                ? _fileReaderFactory.CreateIndexReader(path, version)
-                : _fileReaderFactory.CreateIndexReader(path, cloud.Provider, cloud.ContainerName, version, _cancellationToken);
+                ? fileReaderFactory.CreateIndexReader(path, version)
+                : fileReaderFactory.CreateIndexReader(path, cloud.Provider, cloud.ContainerName, version, cancellationToken);
         }
 
-        private IDataFileReader OpenData(string path)
+        /// <summary>
+        /// Opens an epoch's data file where the layout keeps it, as <see cref="OpenIndex"/> does its index file.
+        /// </summary>
+        internal static IDataFileReader OpenData(IFileReaderFactory fileReaderFactory, IDiskLayoutHelper layoutHelper, string path, CancellationToken cancellationToken)
         {
-            var cloud = _layoutHelper as ICloudDiskLayoutHelper;
+            var cloud = layoutHelper as ICloudDiskLayoutHelper;
             return cloud == null
-                ? _fileReaderFactory.CreateDataReader(path)
-                : _fileReaderFactory.CreateDataReader(path, cloud.Provider, cloud.ContainerName, _cancellationToken);
+                ? fileReaderFactory.CreateDataReader(path)
+                : fileReaderFactory.CreateDataReader(path, cloud.Provider, cloud.ContainerName, cancellationToken);
+        }
+
+        /// <summary>
+        /// Reads the record at the location into the block from the offset: its metadata, then its bytes (a whole block where
+        /// the metadata gives no size or more than a block). Gives back the metadata, and in size the bytes read.
+        /// </summary>
+        internal static RecordMetadata ReadRecord(IDataFileReader data, DataFileLocation location, byte[] block, uint offset, out uint size)
+        {
+            var meta = data.ReadRecordMetadata(location);
+            size = meta.Size == 0 || meta.Size > BackupSegmentWriter.BlockSize ? BackupSegmentWriter.BlockSize : meta.Size;
+            data.ReadRecord(location.Offset, new Common.Containers.Implementation.Buffers.AdHocBuffer<byte>(block, offset, size), size, true);
+            return meta;
         }
     }
 }
