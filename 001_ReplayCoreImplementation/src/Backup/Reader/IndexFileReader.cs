@@ -10,12 +10,11 @@ using System.Runtime.InteropServices;
 
     /// <summary>
     /// Reads the entries of an epoch's index file, in the form <see cref="IndexFileWriter"/> writes them.
-    /// Entries with metadata are read as <see cref="IndexEntryMetadata"/>.
+    /// Each entry is read, with its record's metadata, as <see cref="IndexEntryMetadata"/>.
     /// </summary>
     public class IndexFileReader : IIndexFileReader<IndexEntryMetadata>
     {
         private readonly Stream _stream;
-        private readonly bool _withMetadata;
         private long _next;
 
         public IndexFileReader(Stream stream, BackupVersion backupVersion)
@@ -26,8 +25,7 @@ using System.Runtime.InteropServices;
             }
 
             _stream = stream;
-            _withMetadata = IndexFileWriter.HasMetadata(backupVersion);
-            EntrySize = (uint)IndexFileWriter.GetEntrySize(backupVersion);
+            EntrySize = (uint)IndexFileWriter.FullEntrySize;
             Size = (ulong)stream.Length;
             EntriesCount = stream.Length / EntrySize;
         }
@@ -76,24 +74,18 @@ using System.Runtime.InteropServices;
             }
 
             _next = offset + 1;
-            var entry = new IndexEntryMetadata
+            return new IndexEntryMetadata
             {
                 Key = BitConverter.ToUInt64(bytes, 0),
-                FileLocation = new DataFileLocation { Location = BitConverter.ToUInt64(bytes, 8) }
-            };
-            entry.VolumeBlockOffset = entry.Key;
-            if (_withMetadata)
-            {
-                entry.RecordMetadata = new RecordMetadata
+                FileLocation = new DataFileLocation { Location = BitConverter.ToUInt64(bytes, 8) },
+                RecordMetadata = new RecordMetadata
                 {
                     DedupeHash = BitConverter.ToUInt64(bytes, 16),
                     IntegrityChecksum = BitConverter.ToUInt32(bytes, 24),
                     Size = BitConverter.ToUInt32(bytes, 28)
-                };
-                entry.VolumeBlockOffset = BitConverter.ToUInt64(bytes, 32);
-            }
-
-            return entry;
+                },
+                VolumeBlockOffset = BitConverter.ToUInt64(bytes, 32)
+            };
         }
 
         /// <summary>

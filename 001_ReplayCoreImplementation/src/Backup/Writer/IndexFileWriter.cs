@@ -13,12 +13,9 @@ namespace Replay.Core.Implementation.Backup.Writer
     /// </summary>
     public class IndexFileWriter : IIndexFileWriter<IndexEntryMetadata>
     {
-        public const long ShortEntrySize = 16;
-
         public const long FullEntrySize = 40;
 
         private readonly BinaryWriter _writer;
-        private readonly bool _withMetadata;
 
         public IndexFileWriter(Stream stream, BackupVersion backupVersion)
         {
@@ -28,37 +25,23 @@ namespace Replay.Core.Implementation.Backup.Writer
             }
 
             _writer = new BinaryWriter(stream);
-            _withMetadata = HasMetadata(backupVersion);
-            EntrySize = GetEntrySize(backupVersion);
+            EntrySize = FullEntrySize;
         }
 
         public long Count { get; private set; }
 
         public long EntrySize { get; private set; }
 
-        public static bool HasMetadata(BackupVersion backupVersion)
-        {
-            return true;
-        }
-
-        public static long GetEntrySize(BackupVersion backupVersion)
-        {
-            return HasMetadata(backupVersion) ? FullEntrySize : ShortEntrySize;
-        }
-
         public void AppendEntry(IndexEntry record)
         {
             _writer.Write(record.Key);
             _writer.Write(record.FileLocation.Location);
-            if (_withMetadata)
-            {
-                var withMetadata = record as IndexEntryMetadata;
-                var meta = withMetadata == null ? default(Contracts.DedupeVolumeManager.RecordMetadata) : withMetadata.RecordMetadata;
-                _writer.Write(meta.DedupeHash);
-                _writer.Write(meta.IntegrityChecksum);
-                _writer.Write(meta.Size);
-                _writer.Write(withMetadata == null ? record.Key : withMetadata.VolumeBlockOffset);
-            }
+            var withMetadata = record as IndexEntryMetadata;
+            var meta = withMetadata == null ? default(Contracts.DedupeVolumeManager.RecordMetadata) : withMetadata.RecordMetadata;
+            _writer.Write(meta.DedupeHash);
+            _writer.Write(meta.IntegrityChecksum);
+            _writer.Write(meta.Size);
+            _writer.Write(withMetadata == null ? record.Key : withMetadata.VolumeBlockOffset);
 
             Count++;
         }
