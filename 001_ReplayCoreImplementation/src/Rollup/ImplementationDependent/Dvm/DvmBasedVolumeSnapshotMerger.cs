@@ -35,11 +35,7 @@ namespace Replay.Core.Implementation.Rollup.ImplementationDependent.Dvm
 
         public void Dispose()
         {
-            var disposable = _fileVersionMerger as IDisposable;
-            if (disposable != null)
-            {
-                disposable.Dispose();
-            }
+            _fileVersionMerger.Dispose();
         }
     }
 }
