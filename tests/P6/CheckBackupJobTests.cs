@@ -50,7 +50,10 @@ namespace Replay.Core.Tests.P6
                 DvmRepositoryCreationTests.WithNewRepository(repository =>
                 {
                     var archive = new LocalBackupLocation { Path = folder };
-                    ArchiveAMachine(repository, archive);
+                    var agentId = Guid.NewGuid();
+                    DvmVolumeImageBuildingTests.BuildImage(repository, agentId, data: Enumerable.Range(0, 4 * 8192).Select(i => (byte)(i / 8192 + 1)).ToArray());
+                    DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
+                    DvmRepositoryCreationTests.RunJob(new BackupJobRequest { Location = archive, AgentIds = new AgentIdsCollection { agentId }, BackupVersion = BackupVersion.V5VmMigrationsSupport });
                     Func<JobStatus> check = () => DvmRepositoryCreationTests.RunJob(new CheckBackupJobRequest { Location = archive, CheckBackupTargets = CheckBackupTargets.Checksum }).Status;
                     var dataFile = Directory.GetFiles(folder, "*.data", SearchOption.AllDirectories).Single();
 
@@ -73,17 +76,6 @@ namespace Replay.Core.Tests.P6
             {
                 Directory.Delete(folder, true);
             }
-        }
-
-        /// <summary>
-        /// Builds a recovery point of a new machine (four blocks of data) in the repository and archives it to the location.
-        /// </summary>
-        internal static void ArchiveAMachine(IRepository repository, BackupLocation archive)
-        {
-            var agentId = Guid.NewGuid();
-            DvmVolumeImageBuildingTests.BuildImage(repository, agentId, data: Enumerable.Range(0, 4 * 8192).Select(i => (byte)(i / 8192 + 1)).ToArray());
-            DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
-            DvmRepositoryCreationTests.RunJob(new BackupJobRequest { Location = archive, AgentIds = new AgentIdsCollection { agentId }, BackupVersion = BackupVersion.V5VmMigrationsSupport });
         }
     }
 }

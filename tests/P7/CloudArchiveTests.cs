@@ -24,7 +24,7 @@ namespace Replay.Core.Tests.P7
 {
     /// <summary>
     /// An archive of two machines' recovery points written through the started Core's archive service to a container of an Azure
-    /// or an Amazon S3 account (on the storage services' replacements of this machine): checked there and imported into another
+    /// or an Amazon S3 account (on the storage services' replacements of this machine): checked there (with checksums too) and imported into another
     /// repository, or attached, as a caller of the Core's services does it.
     /// </summary>
     public class CloudArchiveTests
@@ -43,7 +43,9 @@ namespace Replay.Core.Tests.P7
                 {
                     var target = DvmRepositoryCreationTests.CreateRepository(folder, "Repository2");
                     var backup = Container.Current.Resolve<IBackupService>();
-                    Assert.Equal(JobStatus.Succeeded, Wait(backup.StartCheckBackup(new CheckBackupJobRequest { Location = archive })).Status);
+                    Func<CheckBackupTargets, JobStatus> check = targets => Wait(backup.StartCheckBackup(new CheckBackupJobRequest { Location = archive, CheckBackupTargets = targets })).Status;
+                    Assert.Equal(JobStatus.Succeeded, check(CheckBackupTargets.None));
+                    Assert.Equal(JobStatus.Succeeded, check(CheckBackupTargets.Checksum));
 
                     var import = new RestoreJobRequest { Location = archive, AgentIds = agentIds };
                     foreach (var agentId in agentIds)
@@ -55,11 +57,14 @@ namespace Replay.Core.Tests.P7
                     Assert.Equal(JobStatus.Succeeded, Wait(backup.StartRestore(import).Id).Status);
                     AssertRecoveryPoints(target.Id, agentIds, data);
 
+                    // The check with checksums reads the records through the provider: a data file deleted there fails it.
                     var cloud = Container.Current.Resolve<ICloudService>();
-                    var manifest = cloud.ListAllItems(new CloudLocation { AccountId = archive.AccountId, ContainerName = "archives" }).Single(item => item.Name == "backup.manifest");
-                    cloud.DeleteFile(new CloudLocation { AccountId = archive.AccountId, ContainerName = "archives", Path = manifest.Path });
+                    var items = cloud.ListAllItems(new CloudLocation { AccountId = archive.AccountId, ContainerName = "archives" }).ToList();
+                    cloud.DeleteFile(new CloudLocation { AccountId = archive.AccountId, ContainerName = "archives", Path = items.First(item => item.Name.EndsWith(".data", StringComparison.Ordinal)).Path });
+                    Assert.Equal(JobStatus.Failed, check(CheckBackupTargets.Checksum));
 
-                    Assert.Equal(JobStatus.Failed, Wait(backup.StartCheckBackup(new CheckBackupJobRequest { Location = archive })).Status);
+                    cloud.DeleteFile(new CloudLocation { AccountId = archive.AccountId, ContainerName = "archives", Path = items.Single(item => item.Name == "backup.manifest").Path });
+                    Assert.Equal(JobStatus.Failed, check(CheckBackupTargets.None));
                 });
             }
             finally
