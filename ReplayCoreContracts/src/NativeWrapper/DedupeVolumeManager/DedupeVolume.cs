@@ -221,7 +221,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
         {
             Run(completion, operationData, result, recordResults, recordCount, index =>
             {
-                var bytes = Decode(LoadRecord(recordIds[index]), GetEntry(recordIds[index]).Key, key);
+                var bytes = recordIds[index] == 0 ? new byte[0] : Decode(LoadRecord(recordIds[index]), GetEntry(recordIds[index]).Key, key);
                 var target = data + ((long)index * recordSize);
                 var length = Math.Min(bytes.Length, (int)recordSize);
                 System.Runtime.InteropServices.Marshal.Copy(bytes, 0, new IntPtr(target), length);

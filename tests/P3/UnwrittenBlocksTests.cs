@@ -1,0 +1,35 @@
+using System;
+using System.Linq;
+using Replay.Common.Containers.Implementation.Buffers;
+using Replay.Common.Ioc;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Tests.P5;
+using Xunit;
+
+namespace Replay.Core.Tests.P3
+{
+    /// <summary>
+    /// The blocks of a volume that no image of a DVM repository's chain wrote, read through the started Core's recovery points.
+    /// </summary>
+    public class UnwrittenBlocksTests
+    {
+        [Fact]
+        public void TheWholeVolumeOfAPartlyWrittenImageReadsWithZerosWhereNoImageWrote()
+        {
+            DvmRepositoryCreationTests.WithNewRepository(repository =>
+            {
+                var agentId = Guid.NewGuid();
+                DvmVolumeImageBuildingTests.BuildImage(repository, agentId, data: Enumerable.Repeat((byte)0xAB, 8192).ToArray());
+                var image = Container.Current.Resolve<IRecoveryPointsProvider>().FindVolumeImages(x => x.AgentId == agentId).Single();
+                var volume = new byte[1 << 20];
+
+                using (var mount = image.MountReadOnly(true))
+                {
+                    mount.StartRead(new AdHocBuffer<byte>(volume), 0, (uint)volume.Length).Wait();
+                }
+
+                Assert.Equal(Enumerable.Repeat((byte)0xAB, 8192).Concat(new byte[volume.Length - 8192]), volume);
+            });
+        }
+    }
+}
