@@ -106,6 +106,25 @@ namespace Replay.Core.Tests.P2
             });
         }
 
+        [Fact]
+        public void PagesOfTheJobSearchGiveEveryMatchingJobOnce()
+        {
+            StartedCoreWithDatabase.Run(() =>
+            {
+                var coreId = Container.Current.Resolve<IApplicationIdService>().CoreId;
+                Container.Current.Resolve<IReportsStorageService>().AddRangeAsync(Enumerable.Range(1, 4).Select(i => new JobInfoRecord { JobId = Guid.NewGuid(), CoreId = coreId, AgentIds = new List<Guid> { Guid.Empty }, JobStatus = JobStatus.Success, StartTime = DateTime.UtcNow.AddHours(-i) }).ToArray()).Wait();
+                var service = Container.Current.Resolve<IBackgroundJobService>();
+                service.PushJobToStart(PersistCoreState()).Wait();
+                service.PushJobToStart(PersistCoreState()).Wait();
+                service.PushJobToStart(PersistCoreState()).Wait();
+                var retriever = Container.Current.Resolve<IBackgroundJobInfoRetriever>();
+                var search = new BackgroundJobSearchParameters { JobStatusFlags = JobStatusFlags.Completed };
+
+                Assert.Equal(7, retriever.GetMatchingJobsCount(search));
+                Assert.Equal(retriever.GetMatchingJobs(search).Select(x => x.Id), Enumerable.Range(1, 4).SelectMany(page => retriever.GetMatchingJobs(search, 2, page)).Select(x => x.Id));
+            });
+        }
+
         private static PersistCoreStateJobRequest PersistCoreState()
         {
             return new PersistCoreStateJobRequest { PersistCoreStateDataKind = PersistCoreStateDataKinds.RepositoriesUsage };

@@ -78,9 +78,9 @@ namespace Replay.Core.Implementation.BackgroundJobs
 			try
 			{
 				int skip = (page - 1)*jobsPerPage;
-				int rightEnd = skip + jobsPerPage;
 
-				List<BackgroundJobInfo> jobsInMemory = GetInMemoryJobs(jobSearchParameters).Skip(skip).Take(jobsPerPage)
+				List<BackgroundJobInfo> allJobsInMemory = GetInMemoryJobs(jobSearchParameters);
+				List<BackgroundJobInfo> jobsInMemory = allJobsInMemory.Skip(skip).Take(jobsPerPage)
 					.ToList();
 				// On a page, in-memory jobs always come before database jobs.
 				IEnumerable<BackgroundJobInfoLight> result = jobsInMemory.Select(ToBackgroundJobInfoLight);
@@ -88,8 +88,8 @@ namespace Replay.Core.Implementation.BackgroundJobs
 				bool needMoreJobs = jobsInMemory.Count < jobsPerPage;
 				if (needMoreJobs)
 				{
-					var skipFromDatabase = Math.Max(0, skip - jobsInMemory.Count);
-					var takeFromDatabase = Math.Min(jobsPerPage, rightEnd - jobsInMemory.Count);
+					var skipFromDatabase = Math.Max(0, skip - allJobsInMemory.Count);
+					var takeFromDatabase = jobsPerPage - jobsInMemory.Count;
 
 					List<BackgroundJobInfoLight> jobsInDatabase = GetInDatabaseJobs(jobSearchParameters, skipFromDatabase, takeFromDatabase)
 						.ToList();
