@@ -71,11 +71,12 @@ namespace Stubs.MongoDb
 
         public static BsonDocument Project(BsonDocument document, BsonDocument projection)
         {
-            var including = projection.Any(x => x.Name != "_id" && !IsExclusion(x.Value));
-            if (!including && !(projection.Contains("_id") && !IsExclusion(projection["_id"]) && !IsInclusion(projection["_id"])))
+            // Excludes only when every field excludes; _id, kept unless excluded, may stand beside exclusions.
+            var including = projection.Any(x => !IsExclusion(x.Value) && (x.Name != "_id" || projection.ElementCount == 1 || !IsInclusion(x.Value)));
+            if (!including)
             {
                 var copy = document.DeepClone().AsBsonDocument;
-                foreach (var element in projection)
+                foreach (var element in projection.Where(x => IsExclusion(x.Value)))
                 {
                     Unset(copy, element.Name);
                 }

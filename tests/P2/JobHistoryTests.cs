@@ -20,11 +20,8 @@ namespace Replay.Core.Tests.P2
         {
             StartedCoreWithDatabase.Run(() =>
             {
-                var job = Container.Current.Resolve<IBackgroundJobService>().PushJobToStart(
-                    new PersistCoreStateJobRequest { PersistCoreStateDataKind = PersistCoreStateDataKinds.RepositoriesUsage });
-                job.Wait();
+                var job = FinishJob();
                 var history = Container.Current.Resolve<IReportsStorageService>();
-                StartedCoreWithDatabase.Eventually(() => history.Count() == 1);
 
                 var completed = new BackgroundJobSearchParameters { JobStatusFlags = JobStatusFlags.Completed };
                 var found = Container.Current.Resolve<IBackgroundJobInfoRetriever>().GetMatchingJobs(completed, 10, 1).Single();
@@ -34,6 +31,32 @@ namespace Replay.Core.Tests.P2
                 Assert.Equal(1, history.GetCoreCount());
                 Assert.Equal(found.StartTime.ToUniversalTime(), history.GetLatestJobStartTime(), TimeSpan.FromMilliseconds(1));
             });
+        }
+
+        [Fact]
+        public void AJobHeldOnlyInTheJobHistoryIsFoundByTheDeferredSearchProjectedToItsId()
+        {
+            StartedCoreWithDatabase.Run(() =>
+            {
+                var job = FinishJob();
+                // What the Core's cleanup does once a completed job's lifetime in memory is over.
+                Container.Current.Resolve<IBackgroundJobsOrganizer>().RemoveCompletedOlderThen(DateTime.UtcNow);
+
+                var completed = new BackgroundJobSearchParameters { JobStatusFlags = JobStatusFlags.Completed };
+                using (var found = Container.Current.Resolve<IBackgroundJobInfoRetriever>().GetMatchingJobsDeferred(completed, x => x.Id, x => x.JobId))
+                {
+                    Assert.Equal(job.Id, found.Single());
+                }
+            });
+        }
+
+        private static IBackgroundJob FinishJob()
+        {
+            var job = Container.Current.Resolve<IBackgroundJobService>().PushJobToStart(
+                new PersistCoreStateJobRequest { PersistCoreStateDataKind = PersistCoreStateDataKinds.RepositoriesUsage });
+            job.Wait();
+            StartedCoreWithDatabase.Eventually(() => Container.Current.Resolve<IReportsStorageService>().Count() == 1);
+            return job;
         }
     }
 }
