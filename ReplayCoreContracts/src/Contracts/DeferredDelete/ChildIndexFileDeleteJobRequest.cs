@@ -10,7 +10,7 @@ namespace Replay.Core.Contracts.DeferredDelete
     /// Deletes the index and data of one queued file version as a step of the nightly deferred delete.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class ChildIndexFileDeleteJobRequest : ChildBackgroundJobRequest
+    public class ChildIndexFileDeleteJobRequest : ChildBackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

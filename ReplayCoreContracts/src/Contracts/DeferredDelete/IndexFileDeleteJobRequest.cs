@@ -10,7 +10,7 @@ namespace Replay.Core.Contracts.DeferredDelete
     /// Deletes the index and data of one queued file version.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class IndexFileDeleteJobRequest : BackgroundJobRequest
+    public class IndexFileDeleteJobRequest : BackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.DeferredDelete
     /// Runs the deferred delete of one repository for at most MaxJobDurationTime.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class NightlyDeferredDeleteJobRequest : BackgroundJobRequest
+    public class NightlyDeferredDeleteJobRequest : BackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

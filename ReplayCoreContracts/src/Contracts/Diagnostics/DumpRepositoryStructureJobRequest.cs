@@ -8,7 +8,7 @@ namespace Replay.Core.Contracts.Diagnostics
     /// Writes the structure of a repository as XML to a file (a child of the diagnostic info job).
     /// </summary>
     [DataContract(Namespace = "http://replay.com/diagnostics")]
-    public class DumpRepositoryStructureJobRequest : ChildBackgroundJobRequest
+    public class DumpRepositoryStructureJobRequest : ChildBackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.Repositories
     /// Checks the integrity of a repository.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class CheckRepositoryIntegrityJobRequest : BackgroundJobRequest
+    public class CheckRepositoryIntegrityJobRequest : BackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.Repositories
     /// Reads every recovery point of a repository to check it.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class CheckRepositoryReadRequest : ChildBackgroundJobRequest
+    public class CheckRepositoryReadRequest : ChildBackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.Repositories
     /// Checks the file systems of a repository.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class CheckRepositoryRequest : ChildBackgroundJobRequest
+    public class CheckRepositoryRequest : ChildBackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.Repositories
     /// Deletes volume images stored twice in a repository.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class DeleteDuplicateVolumeImagesJobRequest : ChildBackgroundJobRequest
+    public class DeleteDuplicateVolumeImagesJobRequest : ChildBackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.Repositories
     /// Deletes or disconnects a repository.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class DeleteRepositoryJobRequest : BackgroundJobRequest
+    public class DeleteRepositoryJobRequest : BackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

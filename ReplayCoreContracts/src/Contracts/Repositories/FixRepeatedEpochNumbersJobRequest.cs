@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.Repositories
     /// Renumbers file versions of a repository that share an epoch number.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class FixRepeatedEpochNumbersJobRequest : ChildBackgroundJobRequest
+    public class FixRepeatedEpochNumbersJobRequest : ChildBackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.Repositories
     /// Loads the recovery points stored in a repository.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class LoadRecoveryPointsJobRequest : ChildBackgroundJobRequest
+    public class LoadRecoveryPointsJobRequest : ChildBackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.Repositories
     /// Mounts and maintains a repository at start-up or after an outage.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class MaintainRepositoryJobRequest : BackgroundJobRequest
+    public class MaintainRepositoryJobRequest : BackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.Repositories
     /// Mounts a repository; also what a repository does while it mounts.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class MountRepositoryRequest : ChildBackgroundJobRequest
+    public class MountRepositoryRequest : ChildBackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.Repositories
     /// Rebuilds the dedupe cache of a repository.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class RecalculateDeduplicationCacheRequest : ChildBackgroundJobRequest
+    public class RecalculateDeduplicationCacheRequest : ChildBackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

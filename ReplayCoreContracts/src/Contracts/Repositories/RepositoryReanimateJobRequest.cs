@@ -9,7 +9,7 @@ namespace Replay.Core.Contracts.Repositories
     /// Brings a repository back after its engine crashed.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class RepositoryReanimateJobRequest : BackgroundJobRequest
+    public class RepositoryReanimateJobRequest : BackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

@@ -8,7 +8,7 @@ namespace Replay.Core.Contracts.RecoveryPoints.Checks
     /// Asks to read the volume images of a repository, as a part of a check of it.
     /// </summary>
     [DataContract]
-    public class RepositoryVolumesReadCheckJobRequest : ChildBackgroundJobRequest
+    public class RepositoryVolumesReadCheckJobRequest : ChildBackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }

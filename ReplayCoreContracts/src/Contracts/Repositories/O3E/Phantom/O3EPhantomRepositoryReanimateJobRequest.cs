@@ -11,7 +11,7 @@ namespace Replay.Core.Contracts.Repositories.O3E.Phantom
     /// Brings an O3E repository back after its server restarted.
     /// </summary>
     [DataContract(Namespace = "http://replay.com/backgroundjobs")]
-    public class O3EPhantomRepositoryReanimateJobRequest : BackgroundJobRequest
+    public class O3EPhantomRepositoryReanimateJobRequest : BackgroundJobRequest, IRepositoryBackgroundJobRequest
     {
         [DataMember]
         public Guid RepositoryId { get; set; }
