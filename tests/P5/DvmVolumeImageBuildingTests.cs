@@ -76,8 +76,10 @@ namespace Replay.Core.Tests.P5
                 Assert.Equal(JobStatus.Succeeded, job.Status);
                 Assert.Equal(2, Container.Current.Resolve<IRecoveryPointsProvider>().QueryRecoveryPoints(_agentId).Count);
 
-                // The next maintenance deletes the merged images' files, index files too: the merge's three are left beside the first image's.
+                // The next maintenance has the repository's cleaner delete the merged images' files, index files too: the merge's
+                // three are left beside the first image's.
                 DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id });
+                P2.StartedCoreWithDatabase.Eventually(() => Directory.GetFiles(rpfsFolder).Length == filesWithTheFirstImage + 3);
                 Assert.Equal(filesWithTheFirstImage + 3, Directory.GetFiles(rpfsFolder).Length);
             });
         }
