@@ -89,7 +89,7 @@ namespace Replay.Core.Tests.P2
             {
                 StartedCore.Run(() =>
                 {
-                    var configuration = StorePausedRepositoryReport(folder);
+                    var configuration = StorePausedRepositoryReport(new LocalFileDestination { Path = folder });
 
                     Container.Current.Resolve<IAutoReportService>().ForceEntry(configuration.Id);
 
@@ -112,7 +112,7 @@ namespace Replay.Core.Tests.P2
         {
             StartedCore.Run(() =>
             {
-                var configuration = StorePausedRepositoryReport(Path.GetTempPath());
+                var configuration = StorePausedRepositoryReport(new LocalFileDestination { Path = Path.GetTempPath() });
 
                 Container.Current.Resolve<IAutoReportService>().ResumeEntry(configuration.Id);
 
@@ -120,7 +120,7 @@ namespace Replay.Core.Tests.P2
             });
         }
 
-        private static AutoReportConfiguration StorePausedRepositoryReport(string folder)
+        internal static AutoReportConfiguration StorePausedRepositoryReport(FileDestination destination)
         {
             var configuration = new AutoReportConfiguration
             {
@@ -129,7 +129,7 @@ namespace Replay.Core.Tests.P2
                 ScheduleConfiguration = new DailyScheduleConfiguration { Time = new DateTime(2000, 1, 1, 6, 0, 0), IsPaused = true },
                 ReportSettings = new RepositoryReportSettings(),
                 ReportFormat = ReportFormat.Csv,
-                FileDestination = new LocalFileDestination { Path = folder }
+                FileDestination = destination
             };
             Entries().WriteSingleSetting(configuration.Id.ToString(), configuration);
             return configuration;

@@ -7,11 +7,6 @@ using Replay.Common.Ioc;
 using Replay.Core.Contracts.AutoReporting;
 using Replay.Core.Contracts.AutoReporting.Destinations;
 using Replay.Core.Contracts.Cloud;
-using Replay.Core.Contracts.Reporting;
-using Replay.Core.Contracts.Scheduling;
-using Replay.Core.Implementation.AutoReporting;
-using Replay.Reporting.Contracts.Parameters;
-using Replay.ServiceHost.Contracts.Configuration;
 using Xunit;
 
 namespace Replay.Core.Tests.P7
@@ -34,17 +29,7 @@ namespace Replay.Core.Tests.P7
                     foreach (var account in new[] { StartedCloudStorage.AzureAccount(), StartedCloudStorage.AmazonAccount() })
                     {
                         var id = cloud.AddConfigurationAccount(account);
-                        var configuration = new AutoReportConfiguration
-                        {
-                            Id = Guid.NewGuid(),
-                            ConfigurationName = "repositories",
-                            ScheduleConfiguration = new DailyScheduleConfiguration { Time = new DateTime(2000, 1, 1, 6, 0, 0), IsPaused = true },
-                            ReportSettings = new RepositoryReportSettings(),
-                            ReportFormat = ReportFormat.Csv,
-                            FileDestination = new CloudFileDestination { AccountId = id, ContainerName = "reports", Path = "daily" }
-                        };
-                        Container.Current.Resolve<IConfigurationService>().OpenChildNamespace(AutoReportService.ConfigurationName)
-                            .WriteSingleSetting(configuration.Id.ToString(), configuration);
+                        var configuration = P2.ReportsFromTheStartTests.StorePausedRepositoryReport(new CloudFileDestination { AccountId = id, ContainerName = "reports", Path = "daily" });
 
                         Container.Current.Resolve<IAutoReportService>().ForceEntry(configuration.Id);
 
