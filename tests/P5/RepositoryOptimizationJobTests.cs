@@ -1,9 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Implementation.Utilities.RateCalculation;
+using Replay.Common.Ioc;
+using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Repositories;
+using Replay.Core.Contracts.Rollup;
 using Replay.Core.Implementation.RecoveryPoints.RepositoryOptimization;
 using Replay.Core.Implementation.Repositories;
+using Replay.Core.Tests.P3;
+using Replay.Reporting.Contracts;
 using Xunit;
 
 namespace Replay.Core.Tests.P5
@@ -72,6 +81,39 @@ namespace Replay.Core.Tests.P5
 
             Assert.Throws<InvalidOperationException>(() => job.Run());
             Assert.Empty(optimizer.Calls);
+        }
+
+        [Fact]
+        public void TheOptimizationOfARepositoryWithPartlyWrittenImagesRightAfterARollupSucceedsAndTheImagesReadBack()
+        {
+            DvmRepositoryCreationTests.WithNewRepository(repository =>
+            {
+                var agentId = Guid.NewGuid();
+                Func<byte, int, byte[]> blocks = (value, count) => Enumerable.Repeat(value, count * 8192).ToArray();
+                var image = DvmVolumeImageBuildingTests.BuildImage(repository, agentId, null, DateTime.UtcNow.Date.AddDays(-8).AddHours(1), blocks(0x11, 3));
+                image = DvmVolumeImageBuildingTests.BuildImage(repository, agentId, image, DateTime.UtcNow.Date.AddDays(-8).AddHours(2), blocks(0x22, 1));
+                DvmVolumeImageBuildingTests.BuildImage(repository, agentId, image, null, blocks(0x33, 1));
+                DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id, RefreshRecoveryPointsCache = true });
+                var agent = Container.Current.Resolve<IAgentsProvider>().AllKnownAgents[agentId];
+                DvmRepositoryCreationTests.Wait(Container.Current.Resolve<IBackgroundJobsProvider>().FindById(Container.Current.Resolve<IRollupService>().ForceRollup(agent)));
+
+                var job = DvmRepositoryCreationTests.RunJob(new RepositoryOptimizationJobRequest { RepositoryId = repository.Id, ForciblyRebuildPlan = true });
+
+                Assert.Equal(JobStatus.Succeeded, job.Status);
+                var images = Container.Current.Resolve<IRecoveryPointsProvider>().FindVolumeImages(x => x.AgentId == agentId).OrderBy(x => x.Header.ReplayInfo.UtcTimestamp).ToList();
+                Assert.Equal(2, images.Count);
+                for (var index = 0; index < images.Count; index++)
+                {
+                    var volume = new byte[1 << 20];
+                    using (var mount = images[index].MountReadOnly(true))
+                    {
+                        mount.StartRead(new AdHocBuffer<byte>(volume), 0, (uint)volume.Length).Wait();
+                    }
+
+                    // The rollup kept the day's first image and merged the second into the latest one.
+                    Assert.Equal(blocks(index == 0 ? (byte)0x11 : (byte)0x33, 1).Concat(blocks(0x11, 2)).Concat(new byte[volume.Length - (3 * 8192)]), volume);
+                }
+            });
         }
     }
 }

@@ -27,6 +27,11 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
         internal const uint KeyLength = 16;
         private const int HeaderLength = 4 + (int)KeyLength;
 
+        /// <summary>
+        /// The size bits of a record's metadata Size; the bits above them (from bit 24) are the record's mode flags.
+        /// </summary>
+        private const uint SizeMask = 0x00FFFFFF;
+
         private readonly object _lock = new object();
         private readonly List<DedupeFileSystem> _fileSystems;
         private readonly Dictionary<ulong, RecordEntry> _records = new Dictionary<ulong, RecordEntry>();
@@ -63,11 +68,11 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
 
         public static unsafe void ComputeRecordMetadata(byte* data, DvmMetadataRecord* metadata, uint recordCount)
         {
-            // Records lie one after another; each record's size is the one its metadata gives.
+            // Records lie one after another; each record's size is the one its metadata gives (its size bits).
             var offset = 0L;
             for (var index = 0; index < recordCount; index++)
             {
-                var bytes = Copy(data + offset, metadata[index].Size);
+                var bytes = Copy(data + offset, metadata[index].Size & SizeMask);
                 metadata[index] = MakeMetadata(ComputeKey(bytes), (uint)bytes.Length);
                 offset += bytes.Length;
             }
@@ -79,7 +84,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             var offset = 0L;
             for (var index = 0; index < recordCount; index++)
             {
-                var bytes = Copy(input + offset, inputMetadata[index].Size);
+                var bytes = Copy(input + offset, inputMetadata[index].Size & SizeMask);
                 var recordKey = ComputeKey(bytes);
                 if (inputMetadata[index].DedupeHash != 0 && MakeMetadata(recordKey, (uint)bytes.Length).DedupeHash != inputMetadata[index].DedupeHash)
                 {
@@ -278,7 +283,7 @@ namespace Replay.Core.NativeWrapper.DedupeVolumeManager
             var offset = 0L;
             Run(completion, operationData, result, recordResults, recordCount, index =>
             {
-                var bytes = Copy(data + offset, metadata[index].Size);
+                var bytes = Copy(data + offset, metadata[index].Size & SizeMask);
                 offset += bytes.Length;
                 var key = ComputeKey(bytes);
                 if (metadata[index].DedupeHash != 0 && MakeMetadata(key, (uint)bytes.Length).DedupeHash != metadata[index].DedupeHash)
