@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Replay.Common.Ioc;
 using Replay.Core.Contracts.Agents;
@@ -25,6 +26,8 @@ namespace Replay.Core.Tests.P5
                 var agentIds = Enumerable.Range(0, 3).Select(_ => Guid.NewGuid()).ToArray();
                 var images = new IVolumeImage[agentIds.Length];
                 var service = Container.Current.Resolve<IBackgroundJobService>();
+                var rpfsFolder = Path.Combine(repository.Files.Single().Specification.DataPath, "rpfs");
+                var filesOfNoImage = Directory.GetFiles(rpfsFolder).Length;
                 // Each round adds three images of a day ten days after the last round's, so that a rollup merges the last round's.
                 for (var round = 0; round < 6; round++)
                 {
@@ -48,6 +51,14 @@ namespace Replay.Core.Tests.P5
                         Assert.True(round == 0 || chain.Length < 3 * round + 3, chain.Length + " images");
                         Assert.True(chain[0].PreviousImage == null && chain.Skip(1).Zip(chain, (next, previous) => next.PreviousImage == previous).All(x => x));
                     }
+
+                    // A maintenance reloads the repository while the merged versions may still wait in its cleaner's queue; once the
+                    // cleaner is done, only each machine's own two files and each kept image's three are left, and no delete failed.
+                    DvmRepositoryCreationTests.RunJob(new MaintainRepositoryJobRequest { RepositoryId = repository.Id });
+                    var files = filesOfNoImage + 2 * agentIds.Length + 3 * Container.Current.Resolve<IRecoveryPointsProvider>().FindVolumeImages(x => agentIds.Contains(x.AgentId)).Count();
+                    P2.StartedCoreWithDatabase.Eventually(() => Directory.GetFiles(rpfsFolder).Length == files);
+                    Assert.Equal(files, Directory.GetFiles(rpfsFolder).Length);
+                    Assert.DoesNotContain(service.BackgroundJobsProvider.CompletedJobsInfo, x => x.JobType == BackgroundJobType.IndexFileDelete && x.Status == JobStatus.Failed);
                 }
             });
         }

@@ -29,6 +29,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
         private IFileVersionInternal _parent;
         private CustomMetadataDictionary _customMetadata;
         private volatile bool _isDeleted;
+        private int _isHandedToCleaner;
 
         public FileVersion(IDvmRepositoryInternal repository, IFile file, ulong rpfsFileId, ulong baseRpfsFileId)
         {
@@ -303,13 +304,18 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
 
         /// <summary>
         /// Hands the version to the repository's cleaner, which marks it uncommitted and deletes
-        /// its files in the background.
+        /// its files in the background. It is handed over once; a later call on the same object
+        /// is ignored.
         /// </summary>
         public void Delete(CancellationToken cancellationToken, bool ignoreExceptions)
         {
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
+                if (Interlocked.Exchange(ref _isHandedToCleaner, 1) == 1)
+                {
+                    return;
+                }
 
                 if (_parent != null)
                 {
