@@ -15,6 +15,7 @@ using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.Settings;
 using Replay.Core.Contracts.Utilities;
 using Replay.Core.Implementation.BackgroundJobs;
+using Replay.Core.Implementation.DeferredDelete.Implementation;
 using Replay.Core.Implementation.O3E;
 using Replay.Core.Implementation.O3E.Phantom;
 using Replay.Core.Implementation.RecoveryPoints.Checks;
@@ -133,12 +134,14 @@ namespace Replay.Core.Implementation.Repositories.Jobs
                     .Any(id => id == this.RepositoryId));
 
                 // Only jobs created before this one are halted, so the child jobs added later in
-                // DoJob are never matched. Other maintenance jobs are excluded as well.
+                // DoJob are never matched. Other maintenance jobs are excluded as well, and so is the
+                // repository cleaner's index-file delete: its loop ends with its job, and the versions left in
+                // its queue would wait for the next one handed to it or the next mount.
                 JobIs haltCriteria = JobIs.
                     Active.
                     And(JobIs.CreatedBefore(CreationTime)).
                     And(criteria).
-                    AndNot((JobIs.OfType<MaintainRepositoryJob>()));
+                    AndNot((JobIs.AnyOfTypes<MaintainRepositoryJob, IIndexFileDeleteJob>()));
 
                 // The handle is disposed in JobTaskContinuation whatever the outcome. It stays
                 // null if PauseWhere throws.
