@@ -116,12 +116,10 @@ namespace Replay.Core.Implementation.Backup.Checks
                     continue;
                 }
 
-                var manifestPath = BackupHelper.GetManifestPath(layoutHelper, item.SegmentNumber, item.CoreId);
-                var manifest = layoutHelper.IsFileExists(manifestPath) ? layoutHelper.ReadObject<BackupManifest>(manifestPath) : null;
-                var version = manifest != null && manifest.Info != null ? manifest.Info.BackupVersion : BackupVersion.One;
                 try
                 {
-                    using (var index = BackupSegmentReader.OpenIndex(_fileReaderFactory, layoutHelper, indexPath, version, cancellationToken))
+                    // The index reader reads the entries of every version alike, so no manifest is read for the version.
+                    using (var index = BackupSegmentReader.OpenIndex(_fileReaderFactory, layoutHelper, indexPath, BackupVersion.One, cancellationToken))
                     using (var data = BackupSegmentReader.OpenData(_fileReaderFactory, layoutHelper, dataPath, cancellationToken))
                     {
                         for (var entry = index.ReadNextEntry(); entry != null; entry = index.ReadNextEntry())
