@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Ioc;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Tests.P5;
@@ -21,12 +20,7 @@ namespace Replay.Core.Tests.P3
                 var agentId = Guid.NewGuid();
                 DvmVolumeImageBuildingTests.BuildImage(repository, agentId, data: Enumerable.Repeat((byte)0xAB, 8192).ToArray());
                 var image = Container.Current.Resolve<IRecoveryPointsProvider>().FindVolumeImages(x => x.AgentId == agentId).Single();
-                var volume = new byte[1 << 20];
-
-                using (var mount = image.MountReadOnly(true))
-                {
-                    mount.StartRead(new AdHocBuffer<byte>(volume), 0, (uint)volume.Length).Wait();
-                }
+                var volume = DvmVolumeImageBuildingTests.ReadVolume(image);
 
                 Assert.Equal(Enumerable.Repeat((byte)0xAB, 8192).Concat(new byte[volume.Length - 8192]), volume);
             });

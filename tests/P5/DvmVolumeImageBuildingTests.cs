@@ -85,6 +85,20 @@ namespace Replay.Core.Tests.P5
         }
 
         /// <summary>
+        /// The whole volume of an image built by <see cref="BuildImage"/>, read through the image's read-only mount.
+        /// </summary>
+        internal static byte[] ReadVolume(IVolumeImage image)
+        {
+            var volume = new byte[1 << 20];
+            using (var mount = image.MountReadOnly(true))
+            {
+                mount.StartRead(new AdHocBuffer<byte>(volume), 0, (uint)volume.Length).Wait();
+            }
+
+            return volume;
+        }
+
+        /// <summary>
         /// Builds an image of the agent into the repository through the started Core's builder factory: a base image of
         /// a new NTFS volume, or the next incremental image on <paramref name="previous"/>, taken at the time given (now by default),
         /// holding the data given (whole blocks of 8 KB) from the start of the volume.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Implementation.Utilities.RateCalculation;
 using Replay.Common.Ioc;
 using Replay.Core.Contracts.Agents;
@@ -104,12 +103,7 @@ namespace Replay.Core.Tests.P5
                 Assert.Equal(2, images.Count);
                 for (var index = 0; index < images.Count; index++)
                 {
-                    var volume = new byte[1 << 20];
-                    using (var mount = images[index].MountReadOnly(true))
-                    {
-                        mount.StartRead(new AdHocBuffer<byte>(volume), 0, (uint)volume.Length).Wait();
-                    }
-
+                    var volume = DvmVolumeImageBuildingTests.ReadVolume(images[index]);
                     // The rollup kept the day's first image and merged the second into the latest one.
                     Assert.Equal(blocks(index == 0 ? (byte)0x11 : (byte)0x33, 1).Concat(blocks(0x11, 2)).Concat(new byte[volume.Length - (3 * 8192)]), volume);
                 }
