@@ -797,6 +797,7 @@ namespace Replay.Core.Implementation.Agents
             }
 
             // filling slave core info
+            agentInfo.SlaveCoreInfoItems.Clear();
             IEnumerable<IRemoteSlaveCore> slaveCores = RemoteCoresProvider.AllSlaveCores.Values
                 .Where(c => c.ReplicatedAgents.Any(x => x.Id == Id));
 
@@ -1121,7 +1122,7 @@ namespace Replay.Core.Implementation.Agents
             // right here. Because GetInfoSummary and ForceAgentInfoUpdateInternal call it, just
             // reading agent info can resume protection. A null LastKnownVersion never passes the
             // check, so that agent stays paused.
-            ProtectionPauseConfiguration pauseConfiguration = Configuration.OfProtection.Get().PauseConfiguration;
+            ProtectionPauseConfiguration pauseConfiguration = Configuration.OfProtection.Get()?.PauseConfiguration;
 
             if (pauseConfiguration != null && pauseConfiguration.PausedUntilUpgrade)
             {
