@@ -159,7 +159,7 @@ namespace Replay.Core.Implementation.Agents
                         _servicesContainer.ShutdownCancellationToken,
                         _hyperVService);
                 default:
-                    return new AgentClient(null, GetGeneratedClient(agentDescriptor.HostUri, certificate), this._servicesContainer.ShutdownCancellationToken);
+                    return new AgentClient(null, GetGeneratedClient(agentDescriptor.HostUri, certificate ?? _certificateService.GetClientCertificate()), this._servicesContainer.ShutdownCancellationToken);
             }
         }
 
