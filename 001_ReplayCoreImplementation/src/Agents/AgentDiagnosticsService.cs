@@ -22,8 +22,10 @@ namespace Replay.Core.Implementation.Agents
         {
             IAgentClient agentClient = GetAgentClient(agentId);
 
-            var stream = agentClient.GetLog();
-            stream.CopyTo(responseStream);
+            using (var stream = agentClient.GetLog())
+            {
+                stream.CopyTo(responseStream);
+            }
         }
 
         public void RestartService(string agentId)
