@@ -129,10 +129,10 @@ namespace Replay.Core.Implementation.Agents
             // cluster is kept.
             IEnumerable<Common.Contracts.Metadata.Storage.Volume> volumes = SeparateVolumesByAgentType(agentMetadata.Volumes, agentDescriptor);
 
-            // Physical Linux machines take only unshared Hyper-V device volumes from the full
+            // Linux virtual machines take only unshared Hyper-V device volumes from the full
             // metadata list. None of the filters below apply to them.
             if (agentDescriptor.MachineFlags.HasFlag(MachineFlags.IsLinux) &&
-                !agentDescriptor.MachineFlags.HasFlag(MachineFlags.IsVirtualMachine))
+                agentDescriptor.MachineFlags.HasFlag(MachineFlags.IsVirtualMachine))
             {
                 volumes = SeparateVolumesOnSharedVhdx(agentMetadata.Volumes);
                 return volumes;
