@@ -715,7 +715,10 @@ namespace Replay.Core.Implementation.Agents
             if ( writers == null )
             {
                 var newWriters = agent.Descriptor.HostUri != null ? _agentClientFactory.Create( agent.Descriptor.HostUri ).GetWriters( WCFClientBase.ClientTimeoutSettings.DefaultConnectionTimeout, CancellationToken.None ) : null;
-                MemoryCache.Default.Set( writerssCacheName, newWriters, DateTimeOffset.UtcNow.AddHours( 1 ) );
+                if ( newWriters != null )
+                {
+                    MemoryCache.Default.Set( writerssCacheName, newWriters, DateTimeOffset.UtcNow.AddHours( 1 ) );
+                }
 
                 return newWriters;
             }
@@ -1522,7 +1525,7 @@ namespace Replay.Core.Implementation.Agents
 
         private IEnumerable<IAgent> SelectAgentsForRepository( Guid repositoryId )
         {
-            return AgentsProvider.AllKnownAgents.Values.Where( agent => agent.Repository != null && agent.Repository.Id == repositoryId );
+            return AgentsProvider.AllKnownAgents.Values.Where( agent => agent.Configuration.OfProtection.Get().StorageConfiguration.RepositoryId == repositoryId );
         }
 
         [SuppressMessage( "Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Should not throw here" )]
