@@ -18,6 +18,8 @@ namespace Replay.Core.Implementation.Appliance
     {
         private const double ApplianceStatusCheckedPeriodInSeconds = 12;
 
+        private static readonly ILogger Logger = LoggerFactory.Instance.GetCurrentClassLogger();
+
         private readonly IApplianceHealthStatusProvider _applianceHealthStatusProvider;
 
         private readonly ICoreFeaturesProvider _coreFeaturesProvider;
@@ -80,20 +82,30 @@ namespace Replay.Core.Implementation.Appliance
 
             _checkApplianceStatusChangeInProgress = true;
 
-            ApplianceHealthStatus applianceHealthStatus = _applianceHealthStatusProvider.GetApplianceHealthStatus();
-            HealthStatus currentApplianceStatus = applianceHealthStatus.ApplianceOverallStatus;
-
-            if (_applianceHealthStatus != currentApplianceStatus)
+            try
             {
-                _applianceHealthStatus = currentApplianceStatus;
-                // Handlers run on the timer's thread-pool thread.
-                if (ApplianceStatusChangedEvent != null)
+                ApplianceHealthStatus applianceHealthStatus = _applianceHealthStatusProvider.GetApplianceHealthStatus();
+                HealthStatus currentApplianceStatus = applianceHealthStatus.ApplianceOverallStatus;
+
+                if (_applianceHealthStatus != currentApplianceStatus)
                 {
-                    ApplianceStatusChangedEvent(this, new ApplianceStatusChangedEventArgs(_applianceHealthStatus));
+                    _applianceHealthStatus = currentApplianceStatus;
+                    // Handlers run on the timer's thread-pool thread.
+                    if (ApplianceStatusChangedEvent != null)
+                    {
+                        ApplianceStatusChangedEvent(this, new ApplianceStatusChangedEventArgs(_applianceHealthStatus));
+                    }
                 }
             }
-
-            _checkApplianceStatusChangeInProgress = false;
+            catch (Exception ex)
+            {
+                // The check is retried on the next tick.
+                Logger.WarnException(ex, "Failed to check the appliance health status");
+            }
+            finally
+            {
+                _checkApplianceStatusChangeInProgress = false;
+            }
         }
     }
 }
