@@ -186,9 +186,9 @@ namespace Replay.Core.Implementation.Appliance
 
                     var windowsBackupScheduleConfiguration = _windowsBackupTaskSchedulerService.GetSchedulingConfiguration();
                     // && binds tighter than ||. The result is Error when there is no
-                    // configuration, or when it is the default one and names a target volume.
+                    // configuration, or when it is the default one and names no target volume.
                     if (windowsBackupScheduleConfiguration == null || windowsBackupScheduleConfiguration.IsDefaultConfiguration
-                        && !string.IsNullOrEmpty(windowsBackupScheduleConfiguration.BackupConfiguration.TargetBackupVolume))
+                        && string.IsNullOrEmpty(windowsBackupScheduleConfiguration.BackupConfiguration.TargetBackupVolume))
                     {
                         windowsBackupScheduleStatus = HealthStatus.Error;
                     }
