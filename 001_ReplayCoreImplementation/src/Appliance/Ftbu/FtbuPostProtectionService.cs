@@ -414,10 +414,10 @@ namespace Replay.Core.Implementation.Appliance.Ftbu
             // Add 1 to count to dont allow the countdown be 0 at this point
             var countdown = new CountdownEvent(1);
 
-            // Jobs are matched by their exact runtime type against _jobsToWait, so a subclass of a
-            // listed type is not waited for. The set of jobs is taken once, so a job started after
+            // Jobs are matched when they are instances of a type in _jobsToWait, including derived
+            // and implementing types. The set of jobs is taken once, so a job started after
             // this point does not delay the action.
-            var jobsToWait = _backgroundJobService.BackgroundJobsProvider.ActiveJobs.Where(job => _jobsToWait.Contains(job.GetType()));
+            var jobsToWait = _backgroundJobService.BackgroundJobsProvider.ActiveJobs.Where(job => _jobsToWait.Any(t => t.IsInstanceOfType(job)));
             foreach (var job in jobsToWait)
             {
                 countdown.AddCount();
