@@ -378,11 +378,11 @@ namespace Replay.Core.Implementation.Appliance
         {
             JobStatus status;
             JobStatus jobStatus = this.CurrentConfiguration.SetupJobStatus;
-            // Any stored status other than Unknown or NotStarted is reported as InProgress. The
+            // Any stored status other than Unknown or NotStarted is reported as stored. The
             // live job is asked only while the stored status is Unknown or NotStarted.
             if (jobStatus != JobStatus.Unknown && jobStatus != JobStatus.NotStarted)
             {
-                status = JobStatus.InProgress;
+                status = jobStatus;
             }
             else
             {
@@ -406,9 +406,9 @@ namespace Replay.Core.Implementation.Appliance
             if (ftbuSetupRequest != null)
             {
                 // The request is pushed again on every Initialize while it stays in the
-                // configuration. Its job id is not recorded, so GetBasicFtbuSetupJobState cannot
+                // configuration. Its job id is recorded, so GetBasicFtbuSetupJobState can
                 // report this job's live phase or status.
-                this._backgroundJobService.PushJobToStart(ftbuSetupRequest);
+                _basicFtbuSetupJobId = this._backgroundJobService.PushJobToStart(ftbuSetupRequest).Id;
             }
         }
 
