@@ -230,9 +230,9 @@ namespace Replay.Core.Implementation.Appliance.Virtual.Vmware
         {
             var diskDescriptors = GetDisksAttachedToVirtualAppliance();
 
-            // The default location is the datastore of the first attached disk whose name starts
-            // with "OS."; null if there is none.
-            var operatingDiskDescriptorBase = diskDescriptors.FirstOrDefault(d => d.Name.StartsWith("OS.", StringComparison.OrdinalIgnoreCase));
+            // The default location is the datastore of the first attached disk whose backing file
+            // name starts with "OS."; null if there is none.
+            var operatingDiskDescriptorBase = diskDescriptors.FirstOrDefault(d => d.Name.Substring(d.Name.LastIndexOf('/') + 1).StartsWith("OS.", StringComparison.OrdinalIgnoreCase));
             var operatingDiskDescriptor = operatingDiskDescriptorBase as EsxiVirtualApplianceDiskDescriptor;
             if (operatingDiskDescriptor == null)
             {
