@@ -149,7 +149,12 @@ namespace Replay.Core.Implementation.AutoReporting
                 string path = fileDestination.Path;
                 UriSyntaxVerificationHelper.VerifyLocalPath(path);
 
-                _ioFacade.Directory.HasWritePermissions(path);
+                // A folder that does not exist yet is made when the first report is saved.
+                if (_ioFacade.Directory.Exists(path) && !_ioFacade.Directory.HasWritePermissions(path))
+                {
+                    string message = SafeFormatter.Format(CultureInfo.InvariantCulture, "No write permissions for auto-report destination folder: '{0}'", path);
+                    throw new ArgumentException(message);
+                }
             }
             else
             {
