@@ -732,7 +732,7 @@ namespace Replay.Core.Implementation.AutomaticUpdate
 				CurrentConfiguration.NotFixedExperimentalPatches.Clear();
 				// Fixes are fetched only when patches are installed and the manifest in use does
 				// not skip the fixed-defects check.
-				if ((ShouldUseInternationalManifest && !manifest.ManifestInternational.SkipFixedDefectsManifest && _installedPatches != null && _installedPatches.Any()) || (!manifest.SkipFixedDefectsManifest && _installedPatches != null && _installedPatches.Any()))
+				if ((ShouldUseInternationalManifest && !manifest.ManifestInternational.SkipFixedDefectsManifest && _installedPatches != null && _installedPatches.Any()) || (!ShouldUseInternationalManifest && !manifest.SkipFixedDefectsManifest && _installedPatches != null && _installedPatches.Any()))
 				{
 					UpdateFixedIssues fixedIssuesManifest;
 					try
