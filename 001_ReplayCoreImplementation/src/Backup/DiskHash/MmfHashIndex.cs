@@ -28,7 +28,7 @@ namespace Replay.Core.Implementation.Backup.DiskHash
 			// With an existing directory the mapping is backed by that file. Otherwise a
 			// page-file-backed mapping named by the path is created.
 			_mmf = dir != null && Directory.Exists(dir)
-				? MemoryMappedFile.CreateFromFile(file, FileMode.OpenOrCreate, Path.GetFileName(file), Size*Marshaler.Size, MemoryMappedFileAccess.ReadWrite)
+				? MemoryMappedFile.CreateFromFile(file, FileMode.OpenOrCreate, null, Size*Marshaler.Size, MemoryMappedFileAccess.ReadWrite)
 				: MemoryMappedFile.CreateNew(file, Size*Marshaler.Size);
 
 			_fileView = _mmf.CreateViewAccessor(0, Size*Marshaler.Size, MemoryMappedFileAccess.ReadWrite);
