@@ -340,6 +340,7 @@ namespace Replay.Core.Implementation.Backup.DiskHash
 			if (newSize > _elementCount)
 			{
 				_elementCount = newSize;
+				_hashIndex.Dispose();
 				InitHash();
 
 				int i = 0;
