@@ -337,7 +337,7 @@ namespace Replay.Core.Implementation.Backup.Jobs
             AgentIdsCollection pausedAgentIdsCollection = null;
             SeedDriveSummary seedDriveInfo = null;
             // For seed drives, replication is paused before images are selected and is resumed
-            // once the summary is saved.
+            // once the summary is saved, or when the job ends before that.
             if (Request.IsSeedDrive)
             {
                 pausedAgentIdsCollection = PauseAgentsReplication(Request.AgentIds, Request.RemoteSlaveCoreIds);
@@ -403,7 +403,8 @@ namespace Replay.Core.Implementation.Backup.Jobs
             catch
             {
                 // seedDriveInfo is set only after the summary was saved, so only then is there an
-                // entry to remove and replication to resume.
+                // entry to remove and replication to resume here. Otherwise the finally block
+                // resumes replication.
                 if (Request.IsSeedDrive && seedDriveInfo != null)
                 {
                     RevertSeedDriveSummary(seedDriveInfo);
@@ -415,6 +416,11 @@ namespace Replay.Core.Implementation.Backup.Jobs
             finally
             {
                 _imagelocks.ForEach(volumeLock => volumeLock.Dispose());
+
+                if (Request.IsSeedDrive && seedDriveInfo == null)
+                {
+                    ResumeAgentsReplication(pausedAgentIdsCollection);
+                }
 
                 if (_jobUpdated != null)
                 {
@@ -489,9 +495,11 @@ namespace Replay.Core.Implementation.Backup.Jobs
             }
 
             var volumeImages = new Dictionary<IAgent, List<IVolumeImageInternal>>();
+            var requestedStartDate = startDate;
 
             foreach (var agentId in Request.AgentIds)
             {
+                startDate = requestedStartDate;
                 var agent = AgentsProvider.AllAgents[agentId];
 
                 if (Request.IsSeedDrive)
