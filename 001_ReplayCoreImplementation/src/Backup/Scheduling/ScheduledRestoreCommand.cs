@@ -143,13 +143,14 @@ namespace Replay.Core.Implementation.Backup.Scheduling
 
                 foreach (var coreId in coreIds)
                 {
-                    // This collects the core's agents from every segment, so one agent id can
-                    // occur once per segment.
+                    // This collects the core's agents from every segment, and Distinct keeps
+                    // each agent id once.
                     var allSegmentsAgents =
                         diskLayoutHelper.Segments.SelectMany(x => x.Children.Value)
                             .Where(x => x.Id == coreId)
                             .SelectMany(x => x.Children.Value)
                             .Select(x => x.Id)
+                            .Distinct()
                             .ToArray();
 
                     // An empty AgentIds list means all agents of the core. Otherwise only
