@@ -117,6 +117,7 @@ namespace Replay.Core.Implementation.BackupStorage
             SetConfiguration(id, configuration);
 
             RegisterRepository(newRepository);
+            AddGroup(id, configuration.Name);
 
             ImportKeys(configuration.Locations);
 
