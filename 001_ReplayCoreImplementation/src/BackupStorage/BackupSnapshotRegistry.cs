@@ -108,10 +108,10 @@ namespace Replay.Core.Implementation.BackupStorage
                     var agenId = _repository.AgentsGroupInfo.Agents.First(x => x.RealId == volume.VolumeImageBackupSummary.AgentId).Id;
                     volume.VolumeImageBackupSummary.AgentId = agenId;
                     var volumePath = volume.VolumePaths.First().Path;
-                    // A volume belongs to the first configured location whose path prefixes the
-                    // volume's first path, compared case-insensitively. First throws if
+                    // A volume belongs to the configured location with the longest path that
+                    // prefixes the volume's first path, compared case-insensitively. First throws if
                     // VolumePaths is empty or no location matches.
-                    var containerInfo = locations.First(x => volumePath.StartsWith(x.Path, StringComparison.OrdinalIgnoreCase));
+                    var containerInfo = locations.OrderByDescending(x => x.Path.Length).First(x => volumePath.StartsWith(x.Path, StringComparison.OrdinalIgnoreCase));
 
                     var snapshot = _backupBasedVolumeSnapshotFactory.Create(_repository, volume, containerInfo);
 
