@@ -103,24 +103,30 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
 			var arguments = string.Format(CultureInfo.InvariantCulture, "load \"{0}\" \"{1}\"", this.Request.MapRegistryPath, this.Request.RegistryDataFile);
 
 			this.RunRegToolWithArguments(arguments);
-			// Progress moves in thirds, one step per reg call: 33, 66, then 100.
-			this.Progress = 33;
-			// Cancellation is checked between the steps, not inside them.
-			this.CancellationToken.ThrowIfCancellationRequested();
+			try
+			{
+				// Progress moves in thirds, one step per reg call: 33, 66, then 100.
+				this.Progress = 33;
+				// Cancellation is checked between the steps, not inside them.
+				this.CancellationToken.ThrowIfCancellationRequested();
 
-			this.ParentJob.StatusWriter.WriteStatus(BootCdBuilderLocalization.StatusPerformingExport);
-			// Step 2: reg import applies the .reg file. Its keys change the image's registry only
-			// where they point into the path mounted in step 1.
-			arguments = string.Format(CultureInfo.InvariantCulture, "import \"{0}\"", this.Request.RegistryFileToExport);
-			this.RunRegToolWithArguments(arguments);
-			this.Progress = 66;
-			this.CancellationToken.ThrowIfCancellationRequested();
+				this.ParentJob.StatusWriter.WriteStatus(BootCdBuilderLocalization.StatusPerformingExport);
+				// Step 2: reg import applies the .reg file. Its keys change the image's registry only
+				// where they point into the path mounted in step 1.
+				arguments = string.Format(CultureInfo.InvariantCulture, "import \"{0}\"", this.Request.RegistryFileToExport);
+				this.RunRegToolWithArguments(arguments);
+				this.Progress = 66;
+				this.CancellationToken.ThrowIfCancellationRequested();
+			}
+			finally
+			{
+				this.ParentJob.StatusWriter.WriteStatus(BootCdBuilderLocalization.StatusUnmappingPERegistry);
+				// Step 3: reg unload releases the mounted hive so its changes are written back to the
+				// hive file.
+				arguments = string.Format(CultureInfo.InvariantCulture, "unload \"{0}\"", this.Request.MapRegistryPath);
+				this.RunRegToolWithArguments(arguments, System.Threading.CancellationToken.None);
+			}
 
-			this.ParentJob.StatusWriter.WriteStatus(BootCdBuilderLocalization.StatusUnmappingPERegistry);
-			// Step 3: reg unload releases the mounted hive so its changes are written back to the
-			// hive file.
-			arguments = string.Format(CultureInfo.InvariantCulture, "unload \"{0}\"", this.Request.MapRegistryPath);
-			this.RunRegToolWithArguments(arguments);
 			this.Progress = 100;
 		}
 
@@ -129,6 +135,14 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
 		/// blocks in Wait with the job's token.
 		/// </summary>
 		private void RunRegToolWithArguments(string arguments)
+		{
+			this.RunRegToolWithArguments(arguments, this.CancellationToken);
+		}
+
+		/// <summary>
+		/// Runs the reg tool once with the given arguments, waiting with the given token.
+		/// </summary>
+		private void RunRegToolWithArguments(string arguments, CancellationToken cancellationToken)
 		{
 			this.ParentJob.StatusWriter.WriteStatus(SafeFormatter.Format(BootCdBuilderLocalization.Culture, BootCdBuilderLocalization.RunningProcessWithArguments, this.Request.RegToolPath, arguments));
 
@@ -141,7 +155,7 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
 			using (var processRunner = this.ProcessRunnerFactory.Create(processStartInfo, this.ParentJob.StatusWriter))
 			{
 				processRunner.Start();
-				processRunner.Wait(this.CancellationToken);
+				processRunner.Wait(cancellationToken);
 			}
 		}
 		#endregion Other Methods
