@@ -155,6 +155,7 @@ namespace Replay.Core.Implementation.BootCdBuilder.Service
          ICollection<DriverPackageValidationResult> packagesValidationResults)
       {
          var zipContent = new List<InfFileDescription>();
+         var usedUnpackedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
          foreach (var driverPackage in driverPackages)
          {
@@ -163,6 +164,12 @@ namespace Replay.Core.Implementation.BootCdBuilder.Service
             string unpackedPath = Path.Combine(
                _workingPathsProviderBase.UnpackedDriversDirectory,
                Path.GetFileNameWithoutExtension(driverPackage));
+            for (int index = 1; !usedUnpackedPaths.Add(unpackedPath); index++)
+            {
+               unpackedPath = Path.Combine(
+                  _workingPathsProviderBase.UnpackedDriversDirectory,
+                  Path.GetFileNameWithoutExtension(driverPackage) + "_" + index);
+            }
 
             SafeDeleteDirectory(unpackedPath);
 
