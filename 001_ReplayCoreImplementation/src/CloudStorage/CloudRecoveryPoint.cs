@@ -192,17 +192,17 @@ namespace Replay.Core.Implementation.CloudStorage
         {
             RecoveryPointStatus status;
             // The checks run in order, and an empty image list satisfies the first All and yields
-            // Complete. One image with a previous id gives Complete if all have one, and
+            // Complete. Images with a previous id give Incremental if all have one, and
             // Incomplete otherwise.
-            if (_recoveryPointDto.VolumeImages.All(x => x.PreviousVolumeImageId != null))
+            if (_recoveryPointDto.VolumeImages.All(x => x.PreviousVolumeImageId == null))
             {
                 status = RecoveryPointStatus.Complete;
             }
-            else if (_recoveryPointDto.VolumeImages.Any(x => x.PreviousVolumeImageId != null))
+            else if (_recoveryPointDto.VolumeImages.Any(x => x.PreviousVolumeImageId == null))
             {
                 status = RecoveryPointStatus.Incomplete;
             }
-            else if (_recoveryPointDto.VolumeImages.All(x => x.PreviousVolumeImageId == null))
+            else if (_recoveryPointDto.VolumeImages.All(x => x.PreviousVolumeImageId != null))
             {
                 status = RecoveryPointStatus.Incremental;
             }
