@@ -239,12 +239,14 @@ namespace Replay.Core.Implementation.CloudStorage
                 EntryId = cloudRecoveryPoint.AgentMetadataId
             };
 
-            Stream metadataStream = agentsMetadataService.GetAgentMetadataByIdStreamed(agentMetadataId);
-            // The streamed body must deserialize as an AgentMetadata data contract. Otherwise
-            // ReadObject throws and the field keeps its previous value.
-            var ser = new DataContractSerializer(typeof(AgentMetadata));
+            using (Stream metadataStream = agentsMetadataService.GetAgentMetadataByIdStreamed(agentMetadataId))
+            {
+                // The streamed body must deserialize as an AgentMetadata data contract. Otherwise
+                // ReadObject throws and the field keeps its previous value.
+                var ser = new DataContractSerializer(typeof(AgentMetadata));
             
-            _fullAgentMetadata = (AgentMetadata)ser.ReadObject(metadataStream);
+                _fullAgentMetadata = (AgentMetadata)ser.ReadObject(metadataStream);
+            }
         }
     }
 }
