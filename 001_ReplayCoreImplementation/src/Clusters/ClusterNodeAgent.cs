@@ -217,14 +217,16 @@ namespace Replay.Core.Implementation.Clusters
         /// <param name="agentMetadata">Metadata responded by agent</param>
         protected override void OnAgentVersionChanged(AgentMetadata agentMetadata)
         {
-            // The cluster's credentials are only rechecked when this node reports a new version.
-            if (agentMetadata.Version != LastKnownVersion)
+            // The cluster's credentials are only rechecked when this node reports a new version
+            // and its parent cluster is known.
+            var clusterAgent = ClusterAgent;
+            if (clusterAgent != null && agentMetadata.Version != LastKnownVersion)
             {
                 // Read, check and write-back of the cluster's credentials happen under this node's
                 // lock, so concurrent version changes on this node do not interleave.
                 lock (_clusterLock)
                 {
-                    var clusterAgentConfig = ClusterAgent.Configuration.ProtectionSettings.Get();
+                    var clusterAgentConfig = clusterAgent.Configuration.ProtectionSettings.Get();
 
                     // The cluster's stored metadata credentials are checked against the features
                     // the node now reports.
@@ -232,7 +234,7 @@ namespace Replay.Core.Implementation.Clusters
 
                     // The credentials are written back to the cluster's settings, not the node's,
                     // because cluster metadata is read with them.
-                    ClusterAgent.Configuration.ProtectionSettings.Change(c => c.MetadataCredentials = clusterAgentConfig.MetadataCredentials, true);
+                    clusterAgent.Configuration.ProtectionSettings.Change(c => c.MetadataCredentials = clusterAgentConfig.MetadataCredentials, true);
                 }
             }
 
