@@ -386,7 +386,18 @@ namespace Replay.Core.Implementation.CoreConfigurationBackupRestore
                 for (int i = 1; i < configurationBackupLocations.Length; i++)
                 {
                     var configurationBackupLocation = configurationBackupLocations[i];
-                    servicesConfigurationBackupContainer.WriteTo(configurationBackupLocation);
+                    try
+                    {
+                        servicesConfigurationBackupContainer.WriteTo(configurationBackupLocation);
+                    }
+                    catch (Exception e)
+                    {
+                        var info = new CoreConfigurationBackupEventDetailsInfo(string.Join(", ", configurationBackupLocations.Select(l => l.Path)), e.Message);
+                        _eventGenerator.GenerateEvent<CoreConfigurationBackupFailedEvent, CoreConfigurationBackupEventDetailsInfo>(info);
+
+                        _logger.ErrorException(e, "Failed to write configuration of services to '{0}'", configurationBackupLocation.Path);
+                        throw;
+                    }
                     _logger.Debug("Successfully written configuration of services to '{0}'", configurationBackupLocation.Path);
                 }
             }
