@@ -95,6 +95,7 @@ namespace Replay.Core.Implementation.DatabaseChecks
 				if (string.IsNullOrEmpty(guid))
 				{
 					_logger.Debug("Mounted volume name is empty.");
+					throw new InvalidOperationException("Mounted volume name is empty.");
 				}
 				else if (guid.EndsWith(@"\", StringComparison.Ordinal))
 				{
