@@ -557,7 +557,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
 
                 // extend write to end on RPFS block boundary for efficiency reasons, as long as:
                 // 1. the extension doesn't overlap other windows
-                // 2. file size check so the extension can only happen within the boundaries of the file being written (we don't want to clobber following data)
+                // 2. file size check so the extension can only happen at the end of the file being written (we don't want to clobber following data)
                 if ((_windowByteOffset + _windowLength) % RpfsBlockSize != 0)
                 {
                     // alignedWindowEnd is a length from the window start, not a file offset.
@@ -574,10 +574,10 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                     var windowEnd = _windowByteOffset + _windowLength;
                     var extensionLength = (uint)(alignedWindowEnd - _windowLength);
                     // The zero-filled extension is used only if it fits the window's capacity,
-                    // overlaps no earlier buffered range, and the file is already at least as long
-                    // as the extended end.
+                    // overlaps no earlier buffered range, and the file holds no data past the
+                    // window end.
                     if (_maxWindowLength >= alignedWindowEnd && CanStartNewWindow(windowEnd, extensionLength) &&
-                        !(_rpfsFile.GetSize() < windowEnd + extensionLength))
+                        _rpfsFile.GetSize() <= windowEnd)
                     {
                         _logger.Trace("Extending window [0x{0:x}, 0x{1:x}] to end on RPFS block boundary: [0x{0:x}, 0x{2:x}]",
                             _windowByteOffset, _windowLength, _windowLength + extensionLength);
