@@ -190,12 +190,21 @@ namespace Replay.Core.Implementation.DeferredDelete.Implementation
         private void StartBackgroundDelete()
         {
             // only one thread for all the queue per RepositoryCleaner should run
-            if (IsBackgroundDeleteStarted() || IsDeleteTaskInProgress())
+            if (IsBackgroundDeleteStarted())
             {
                 return;
             }
 
+            if (IsDeleteTaskInProgress())
+            {
+                Interlocked.Exchange(ref _isDeletingStarted, 0);
+                return;
+            }
+
             _logger.Debug("Starting background delete on repository '{0}'", _repository.Name);
+
+            // A fresh source, so a cancel from an earlier stop does not end this run.
+            this.RefreshCancellationTokenSource();
 
             // LongRunning because CleanRepository blocks on the queue for as long as the cleaner
             // runs.
@@ -260,9 +269,6 @@ namespace Replay.Core.Implementation.DeferredDelete.Implementation
         private void CleanRepository()
         {
             _logger.Debug("Cleaning of repository '{0}' has been started", _repository.Name);
-
-            // A fresh source, so a cancel from an earlier stop does not end this run.
-            this.RefreshCancellationTokenSource();
 
             try
             {
