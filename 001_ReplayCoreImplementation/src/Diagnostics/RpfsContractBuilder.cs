@@ -92,6 +92,7 @@ namespace Replay.Core.Implementation.Diagnostics
 		private void DumpRepository(XmlWriter xmlWriter, DvmRepository repository)
 		{
 			RepositoryContract dataContract = null;
+			bool repositoryElementOpen = false;
 			try
 			{
 				dataContract = DataContractConverter.ToDataContract(repository);
@@ -106,6 +107,7 @@ namespace Replay.Core.Implementation.Diagnostics
 				_xmlSerializer.SerializeDataContract(xmlWriter, dataContract, typeof(RepositoryContract));
 
 				xmlWriter.WriteStartElement(RepositoryTag);
+				repositoryElementOpen = true;
 				xmlWriter.WriteStartElement("Id");
 				xmlWriter.WriteString(repository.Id.ToString());
 				xmlWriter.WriteEndElement();
@@ -113,6 +115,7 @@ namespace Replay.Core.Implementation.Diagnostics
 				DumpDirectory(xmlWriter, repository, rootDirectory);
 
 				xmlWriter.WriteEndElement(); // RepositoryTag
+				repositoryElementOpen = false;
 			}
 			catch (OperationCanceledException)
 			{
@@ -121,6 +124,11 @@ namespace Replay.Core.Implementation.Diagnostics
 			catch (Exception exception)
 			{
 				_logger.DebugException(exception, "Information couldn't be read for repository '{0}'", repository.Name);
+				if (repositoryElementOpen)
+				{
+					xmlWriter.WriteEndElement(); // RepositoryTag
+				}
+
 				// Conversion itself failed, so only the name and id are available.
 				if (dataContract == null)
 				{
