@@ -235,19 +235,24 @@ namespace Replay.Core.Implementation.Diagnostics
 			_cancellationTokenSource = source;
 
 			// The continuation runs once every task has ended, including faulted or cancelled
-			// ones. It runs outside the lock.
+			// ones. It takes the lock before it acts.
 			Task.Factory.ContinueWhenAll(tasks, t =>
 			{
 				try
 				{
-					// A later Cancel, Restart, Stop or Dispose cancels this token, and the action
-					// is then skipped.
-					if (tokenCopy.IsCancellationRequested)
+					lock (_lock)
 					{
-						return;
-					}
+						// A later Cancel, Restart, Stop or Dispose cancels this token, and the action
+						// is then skipped.
+						if (tokenCopy.IsCancellationRequested)
+						{
+							return;
+						}
 
-					stateAction();
+						_cancellationTokenSource = null;
+						source.Dispose();
+						stateAction();
+					}
 				}
 				catch (Exception exception)
 				{
