@@ -213,27 +213,39 @@ namespace Replay.Core.Implementation.Events.Notificators
         protected void StartNotificator()
         {
             Logger.Debug("Starting notificator");
-            // QueueHandler proceeds only if it can swap Starting to Started, so Starting must be
-            // set before the task runs.
-            State = NotificatorState.Starting;
 
-            if (State != NotificatorState.Started)
+            lock (_startSyncObject)
             {
-                lock (_startSyncObject)
+                // Only the caller that moves the state out of Stopped or Stopping goes on, so
+                // concurrent alerts start one handler.
+                var previousState = State;
+                if ((previousState != NotificatorState.Stopped) && (previousState != NotificatorState.Stopping))
                 {
-                    if (State != NotificatorState.Started)
-                    {
-                        // A token cancelled by an earlier stop would end the new task at once.
-                        if (_cancellationTokenSource.IsCancellationRequested)
-                        {
-                            _cancellationTokenSource = new CancellationTokenSource();
-                        }
-
-                        // IgnoreExceptions observes any fault of the task, so it does not surface
-                        // as an unobserved task exception.
-                        _queueHandlingTask = Task.Factory.StartNew(QueueHandler, _cancellationTokenSource.Token).IgnoreExceptions();
-                    }
+                    return;
                 }
+
+                // QueueHandler proceeds only if it can swap Starting to Started, so Starting must be
+                // set before the task runs.
+                if (Interlocked.CompareExchange(ref _stateFiled, (int)NotificatorState.Starting, (int)previousState) != (int)previousState)
+                {
+                    return;
+                }
+
+                // While stopping, the earlier handler is still consuming and keeps doing so.
+                if ((previousState == NotificatorState.Stopping) && (_queueHandlingTask != null) && !_queueHandlingTask.IsCompleted)
+                {
+                    return;
+                }
+
+                // A token cancelled by an earlier stop would end the new task at once.
+                if (_cancellationTokenSource.IsCancellationRequested)
+                {
+                    _cancellationTokenSource = new CancellationTokenSource();
+                }
+
+                // IgnoreExceptions observes any fault of the task, so it does not surface
+                // as an unobserved task exception.
+                _queueHandlingTask = Task.Factory.StartNew(QueueHandler, _cancellationTokenSource.Token).IgnoreExceptions();
             }
         }
 
@@ -271,12 +283,15 @@ namespace Replay.Core.Implementation.Events.Notificators
                                 // Changes only Stopping to Stopped. After a restart the state
                                 // stays Starting and the token is not cancelled, so the handler
                                 // keeps running.
-                                Interlocked.CompareExchange(ref _stateFiled, (int)NotificatorState.Stopped, (int)NotificatorState.Stopping);
-                                if (State == NotificatorState.Stopped)
+                                lock (_startSyncObject)
                                 {
-                                    Logger.Debug("Notificator was stopped");
-                                    // Cancelling ends GetConsumingEnumerable in QueueHandler.
-                                    _cancellationTokenSource.Cancel();
+                                    Interlocked.CompareExchange(ref _stateFiled, (int)NotificatorState.Stopped, (int)NotificatorState.Stopping);
+                                    if (State == NotificatorState.Stopped)
+                                    {
+                                        Logger.Debug("Notificator was stopped");
+                                        // Cancelling ends GetConsumingEnumerable in QueueHandler.
+                                        _cancellationTokenSource.Cancel();
+                                    }
                                 }
                             }
                         }
