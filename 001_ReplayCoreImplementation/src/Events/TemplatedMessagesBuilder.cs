@@ -90,17 +90,18 @@ namespace Replay.Core.Implementation.Events
 
         /// <summary>
         /// Composing repeats because a substituted value, such as the event message, can itself
-        /// contain placeholders. It stops when no known placeholder text remains or when the
-        /// composer fails.
+        /// contain placeholders. It stops when no known placeholder text remains, when the
+        /// composer fails, or after as many passes as there are known placeholder names.
         /// </summary>
         public string BuildEventMessage(IEvent eventObject, string messageTemplate)
         {
             bool isTemplateValid = true;
+            int passesLeft = _placeholderNames.Count;
 
             string message = messageTemplate;
 
             IList<PlaceHolder> placeholders = GetPlaceholdersFromMessageTemplate(eventObject, message);
-            while (placeholders.Any() && isTemplateValid)
+            while (placeholders.Any() && isTemplateValid && passesLeft-- > 0)
             {
                 // This is checked before composing. A pass with a failed value still substitutes
                 // its fallback text, but it is the last pass, so that text is never expanded
