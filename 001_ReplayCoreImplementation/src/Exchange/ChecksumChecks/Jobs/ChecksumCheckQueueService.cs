@@ -206,14 +206,14 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks.Jobs
         /// </summary>
         private void OnRecoveryPointDeleted(object sender, RecoveryPointEventArgs recoveryPointEventArgs)
         {
-            IChecksumCheckQueueEntry entry;
+            List<IChecksumCheckQueueEntry> entries;
 
             lock (_queueLock)
             {
-                entry = _queue.SingleOrDefault(x => x.RecoveryPointId == recoveryPointEventArgs.RecoveryPoint.Id);
+                entries = _queue.Where(x => x.RecoveryPointId == recoveryPointEventArgs.RecoveryPoint.Id).ToList();
             }
 
-            if (entry != null)
+            foreach (var entry in entries)
             {
                 entry.Cancel();
             }
