@@ -881,10 +881,11 @@ namespace Replay.Core.Implementation.Exchange
 
             List<IChecksumCheckQueueEntry> checksumCheckQueueEntries = new List<IChecksumCheckQueueEntry>();
 
-            // The outer loop ends only when every agent has been handled. Agents held back by an
-            // active rollup job are retried on a later pass, after the one-second sleep below. A
-            // rollup that never ends keeps this method running.
-            while (agentsWhichNeedToListForChecksum.Any())
+            // The outer loop ends when every agent has been handled or cancellation is requested.
+            // Agents held back by an active rollup job are retried on a later pass, after the
+            // one-second sleep below. A rollup that never ends keeps this method running until
+            // cancellation.
+            while (agentsWhichNeedToListForChecksum.Any() && !cancellationToken.IsCancellationRequested)
             {
                 List<Guid> agentsIdsWhatAreInProcess = new List<Guid>();
 
@@ -900,7 +901,7 @@ namespace Replay.Core.Implementation.Exchange
                 var agentsWithoutRollup =
                     agentsWhichNeedToListForChecksum.Where(x => !agentsIdsWhatAreInProcess.Contains(x)).ToList();
 
-                while (agentsWithoutRollup.Any())
+                while (agentsWithoutRollup.Any() && !cancellationToken.IsCancellationRequested)
                 {
                     Guid agentId = agentsWithoutRollup.First();
                     // Every agent id handed in must still be a known agent; the indexer throws for
