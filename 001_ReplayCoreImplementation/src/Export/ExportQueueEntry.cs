@@ -189,7 +189,13 @@ namespace Replay.Core.Implementation.Export
                 }
             }
 
-            Status = ExportQueueEntryStatus.Terminated;
+            lock (_statusLock)
+            {
+                if (_status != ExportQueueEntryStatus.Completed && _status != ExportQueueEntryStatus.Invalid)
+                {
+                    Status = ExportQueueEntryStatus.Terminated;
+                }
+            }
         }
 
         private void OnExportCancelled()
