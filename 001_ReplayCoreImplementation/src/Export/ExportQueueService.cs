@@ -55,6 +55,10 @@ namespace Replay.Core.Implementation.Export
         /// ends, is cancelled while waiting, or fails to start.
         /// </summary>
         private readonly Dictionary<IExportQueueEntry, IDeployQueueEntry> _exportWithDeployQueueEntries = new Dictionary<IExportQueueEntry, IDeployQueueEntry>();
+        /// <summary>
+        /// Repositories that already have a RepositoryMaintained handler, so only one is added per repository.
+        /// </summary>
+        private readonly HashSet<Guid> _repositoriesWithMaintainedHandler = new HashSet<Guid>();
 
         public ExportQueueService(
             IServicesContainer servicesContainer,
@@ -708,21 +712,31 @@ namespace Replay.Core.Implementation.Export
                 }
 
                 var repositoryId = GetAgentRepository(entry.AgentId);
-                // An entry whose repository is not in a maintained state is skipped. A handler is
-                // added that tries again, under the write lock, once that repository reports it is
-                // maintained.
+                // An entry whose repository is not in a maintained state is skipped. One handler
+                // per repository is added that tries again, under the write lock, whenever that
+                // repository reports it is maintained.
                 if (!_repositoriesMaintenanceManager.IsRepositoryMaintained(repositoryId))
                 {
-                    _repositoriesMaintenanceManager.RepositoryMaintained += (sender, args) =>
+                    bool addHandler;
+                    lock (_repositoriesWithMaintainedHandler)
                     {
-                        if (args.RepositoryId == repositoryId)
+                        addHandler = _repositoriesWithMaintainedHandler.Add(repositoryId);
+                    }
+
+                    if (addHandler)
+                    {
+                        _repositoriesMaintenanceManager.RepositoryMaintained += (sender, args) =>
                         {
-                            using (WriteLock())
+                            if (args.RepositoryId == repositoryId)
                             {
-                                StartNextExportQueueEntry();
+                                using (WriteLock())
+                                {
+                                    StartNextExportQueueEntry();
+                                }
                             }
-                        }
-                    };
+                        };
+                    }
+
                     continue;
                 }
 
@@ -781,7 +795,21 @@ namespace Replay.Core.Implementation.Export
                     // Waiting entries of the deleted machine are always dropped. Running ones are
                     // cancelled only when DeleteRecoveryPoints is true or not given; otherwise
                     // they finish.
-                    _exportQueue.RemoveAll(x => x.Status != ExportQueueEntryStatus.InProgress && x.AgentId == e.Agent.Id);
+                    _exportQueue.RemoveAll(x =>
+                    {
+                        if (x.Status != ExportQueueEntryStatus.InProgress && x.AgentId == e.Agent.Id)
+                        {
+                            if (_exportWithDeployQueueEntries.ContainsKey(x))
+                            {
+                                _deployQueue.Remove(_exportWithDeployQueueEntries[x]);
+                                _exportWithDeployQueueEntries.Remove(x);
+                            }
+
+                            return true;
+                        }
+
+                        return false;
+                    });
 
                     if (e.DeleteRecoveryPoints.GetValueOrDefault(true))
                     {
