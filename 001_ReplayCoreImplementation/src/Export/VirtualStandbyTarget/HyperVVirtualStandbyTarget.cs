@@ -508,10 +508,10 @@ namespace Replay.Core.Implementation.Export.VirtualStandbyTarget
         {
             HyperVVersion connectionVersion = connection.Version;
 
-            // Callers get null here, not an empty sequence.
+            // Callers get an empty sequence here, not null.
             if (connectionVersion == HyperVVersion.Unknown)
             {
-                return null;
+                return Enumerable.Empty<ManagementObject>();
             }
 
             string query = string.Format(CultureInfo.InvariantCulture,
