@@ -180,7 +180,9 @@ namespace Replay.Core.Implementation.FileSearch.Jobs
 
         private static bool IsMatchingRoot(string location, IVolumeImage vi)
         {
-            return location.StartsWith(vi.VolumeDisplayName, StringComparison.OrdinalIgnoreCase);
+            var root = vi.VolumeDisplayName.TrimEnd('\\', '/');
+            return location.Length > root.Length && location.StartsWith(root, StringComparison.OrdinalIgnoreCase) &&
+                (location[root.Length] == '\\' || location[root.Length] == '/');
         }
 
         private static KeyValuePair<IVolumeImage, string> BestVolumeImageForLocation(IEnumerable<IVolumeImage> volumeImages, string location)
