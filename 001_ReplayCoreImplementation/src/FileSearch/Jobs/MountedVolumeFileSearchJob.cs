@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -145,7 +146,7 @@ namespace Replay.Core.Implementation.FileSearch.Jobs
                 // block disposes the timer, which ends further updates.
                 using (new Timer(phaseUpdater, null, PhaseUpdateMilliseconds, PhaseUpdateMilliseconds))
                 {
-                    foreach (var location in Request.Locations)
+                    foreach (var location in Request.Locations.Count == 0 ? new[] { string.Empty } : (IEnumerable<string>)Request.Locations)
                     {
                         // Cancellation is checked between locations here and is also passed into
                         // the search itself.
