@@ -126,7 +126,7 @@ namespace Replay.Core.Implementation.Foglight
                 return;
             }
 
-            queryBuilder.AppendFormat(CultureInfo.InvariantCulture, "&{0}={1}", key, value);
+            queryBuilder.AppendFormat(CultureInfo.InvariantCulture, "&{0}={1}", key, Uri.EscapeDataString(value));
         }
     }
 }
