@@ -129,7 +129,10 @@ namespace Replay.Core.Implementation.GlobalSync
             {
                 // The set may have been registered just before cancellation was seen, so its key
                 // is released too. That release also retries the other waiters.
-                _deferredRegistrators.Remove(deferredRegistrator);
+                lock(_syncObject)
+                {
+                    _deferredRegistrators.Remove(deferredRegistrator);
+                }
                 Unregister(deferredRegistrator.VolumeImageIds.Key);
                 throw;
             }
