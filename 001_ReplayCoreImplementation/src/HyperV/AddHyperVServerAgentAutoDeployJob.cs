@@ -360,6 +360,11 @@ namespace Replay.Core.Implementation.HyperV
             List<SharedVhdx> sharedVhdx = new List<SharedVhdx>();
             foreach (Guid vmId in protectedVirtualMachineIds)
             {
+                if (!AgentsProvider.HyperVVirtualMachineAgents.ContainsKey(vmId))
+                {
+                    continue;
+                }
+
                 var vmAgent = AgentsProvider.HyperVVirtualMachineAgents[vmId];
                 var vmMetadata = vmAgent.GetCachedMetadata(true) ?? vmAgent.GetMetadata(CancellationToken);
 
