@@ -34,7 +34,7 @@ namespace Replay.Core.Implementation.HyperV.Agents
 
     protected void DeleteRelatedSmbServersFor(IEnumerable<AgentVolume> volumes)
     {
-      IEnumerable<HyperVServerFileIdInfo> serverFileIdInfos = volumes.SelectMany(vn => vn.VolumeFiles.Where(vf => Path.IsUncPath(vf.VirtualDiskPath)).SelectMany(vf => vf.FileToHostMapping.Select(hm => hm)));
+      IEnumerable<HyperVServerFileIdInfo> serverFileIdInfos = volumes.Where(vn => vn.VolumeFiles != null).SelectMany(vn => vn.VolumeFiles.Where(vf => Path.IsUncPath(vf.VirtualDiskPath)).SelectMany(vf => vf.FileToHostMapping.Select(hm => hm)));
       // Mappings owned by this agent are skipped, so its own volumes never keep a server in use. A
       // server is chosen only when no other virtual machine or cluster agent still uses it.
       IEnumerable<Guid> allAgentIdsForDeletion = serverFileIdInfos.Where(hm => !AgentsProvider.HyperVVirtualMachineAgents.Values.Any(agent => agent.Id != Id && agent.HasVolumesLocatedOnRemoteServer(hm.AgentId))
