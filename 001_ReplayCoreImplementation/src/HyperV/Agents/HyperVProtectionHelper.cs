@@ -714,7 +714,7 @@ namespace Replay.Core.Implementation.HyperV.Agents
             foreach (var deviceGroup in devicesGroupedByPossibleOWnerHosts)
             {
                 var remoteServerAgents =
-                    deviceGroup.Key.Select(x => this._agentsProvider.ProtectedAgents.FindByHostName(x)).ToList();
+                    deviceGroup.Key.Select(x => this._agentsProvider.ProtectedAgents.FindByHostName(x)).Where(x => x != null).ToList();
                 // Groups where no owner host is a protected agent are skipped, and their files are
                 // not refreshed.
                 if (remoteServerAgents.All(x => x == null))
