@@ -397,11 +397,11 @@ namespace Replay.Core.Implementation.HyperV.Agents
                 return;
             }
 
-            // Unlike Repair, this request carries no certificate fields. Its AgentId is this
-            // server agent's ID, not the virtual machine's.
+            // Unlike Repair, this request carries no certificate fields. Its AgentId is the
+            // virtual machine's ID.
             var pairingRequest = new AgentPairingSettings
             {
-                AgentId = this.Id,
+                AgentId = virtualMachine.Id,
                 CoreName = Environment.MachineName,
                 CoreId = this.MetadataCacheService.GetCoreMetadata().CoreId
             };
