@@ -423,6 +423,11 @@ namespace Replay.Core.Implementation.HyperV.Agents
 			//Get existing volume files
 			foreach (AgentVolume av in virtualVolumesToProcess)
 			{
+				if (av.VolumeFiles == null)
+				{
+					continue;
+				}
+
 				// get list of virtual disk for the volume
 				IEnumerable<String> virtualDiskPaths = parentAgentClient.GetVirtualDiskPaths(snapshotSetIds.First(), av.GuidName);
 				// Keeps only files whose disk paths the host still reports for this volume, looked
@@ -469,6 +474,11 @@ namespace Replay.Core.Implementation.HyperV.Agents
 
 		private void UnprotectVirtualMachineVolumes(IHyperVServerAgent parentServerAgent)
 		{
+			if (parentServerAgent == null)
+			{
+				return;
+			}
+
 			IEnumerable<AgentVolume> virtualVolumes = Configuration.OfProtection.Get().ProtectionGroups.SelectMany(pg => pg.VolumeNames);
 			VolumesUnprotectRequest request = HyperVProtectionHelper.CreateVolumesUnprotectRequest(virtualVolumes, Id);
 
