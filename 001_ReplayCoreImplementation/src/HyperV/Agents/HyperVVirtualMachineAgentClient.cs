@@ -679,8 +679,12 @@ namespace Replay.Core.Implementation.HyperV.Agents
         public override AgentSummaryMetadata GetCurrentSummaryMetadata(MetadataCredentials metadataCredentials, CancellationToken cancellationToken)
         {
             // Requires a non-null AgentMetadataHyperVVirtualMachine. If GetCurrentMetadata returns
-            // null or another type, the property reads below throw NullReferenceException.
+            // null or another type, no summary is available and null is returned.
             var metadata = GetCurrentMetadata(metadataCredentials, cancellationToken) as AgentMetadataHyperVVirtualMachine;
+            if (metadata == null)
+            {
+                return null;
+            }
 
             return new AgentSummaryMetadataHyperVVirtualMachine
             {
