@@ -43,8 +43,8 @@ namespace Replay.Core.Implementation.HyperV
             }
             catch (Exception ex)
             {
-                // Only these auth, connection and server errors raise the unreachable event. No
-                // exception is rethrown, so any other error ends the job without an event.
+                // Only these auth, connection and server errors raise the unreachable event. Every
+                // exception is rethrown, so any other error fails the job without an event.
                 if (ex is AuthenticationException || //auth failed
                      ex is HttpUnauthorizedRequestException ||
                      ex is ClientServerErrorException || //url not found
@@ -62,6 +62,7 @@ namespace Replay.Core.Implementation.HyperV
                                        var hypervEventDetailsInfo = new HyperVEventDetailsInfo(hypervServerName);
                     EventGenerator.GenerateEvent<HyperVAgentUnreachableEvent, HyperVEventDetailsInfo>(hypervEventDetailsInfo);
                 }
+                throw;
             }
         }
     }
