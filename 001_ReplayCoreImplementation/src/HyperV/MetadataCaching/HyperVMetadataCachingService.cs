@@ -175,7 +175,11 @@ public sealed class HyperVMetadataCachingService : IHyperVMetadataCachingService
 
   public bool HasStateMetadataInCache(Guid id)
   {
-    HyperVVirtualMachineStateMetadata stateMetadata = GetCachedStateMetadata(id);
+    HyperVVirtualMachineStateMetadata stateMetadata;
+    lock (_lockObject)
+    {
+      stateMetadata = GetCachedStateMetadata(id);
+    }
 
     return stateMetadata != null;
   }
