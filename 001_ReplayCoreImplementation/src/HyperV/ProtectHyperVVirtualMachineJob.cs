@@ -65,7 +65,7 @@ namespace Replay.Core.Implementation.HyperV
 
             // Recorded before protection starts so that on failure the rollback below deletes only
             // an agent this job created. An agent that already existed is left in place.
-            bool virtualMachineAgentExists = AgentsProvider.HyperVVirtualMachineAgents.ContainsKey(machineId);
+            bool virtualMachineAgentExists = AgentsProvider.HyperVVirtualMachineAgents.ContainsKey(virtualMachineAgentRequest.Descriptor.Id);
             try
             {
                 ProtectVirtualMachine(machineId, virtualMachineAgentRequest);
@@ -95,7 +95,8 @@ namespace Replay.Core.Implementation.HyperV
                 // The cached metadata is tried first, and a live fetch happens only when the cache
                 // lacks the machine. SingleOrDefault throws if either list holds two entries with
                 // this id.
-                HyperVVirtualMachineSummary vmSummary = ownerAgent.GetCachedMetadata(true).HyperVServerMetadata.VirtualMachines.SingleOrDefault(vm => vm.Id == virtualMachineId) ??
+                AgentMetadata cachedMetadata = ownerAgent.GetCachedMetadata(true);
+                HyperVVirtualMachineSummary vmSummary = (cachedMetadata != null ? cachedMetadata.HyperVServerMetadata.VirtualMachines.SingleOrDefault(vm => vm.Id == virtualMachineId) : null) ??
                                                         ownerAgent.GetMetadata(CancellationToken).HyperVServerMetadata.VirtualMachines.SingleOrDefault(vm => vm.Id == virtualMachineId);
                 if (vmSummary == null)
                 {
