@@ -72,9 +72,9 @@ namespace Replay.Core.Implementation.HyperV
             {
                 return;
             }
-            // Owner hosts are gathered from every matching disk entry. Duplicates are not removed,
-            // but hosts that are already protected are skipped later.
-            var possibleOwners = new StringCollection(clusterAgent.GetCachedMetadata(true).HyperVServerMetadata.SharedVirtualDisks.Where(disk => disk.VirtualDiskId == Request.VirtualDiskId).SelectMany(disk => disk.PossibleOwnerHosts).ToList());
+            // Owner hosts are gathered from every matching disk entry. Duplicates are removed,
+            // and hosts that are already protected are skipped later.
+            var possibleOwners = new StringCollection(clusterAgent.GetCachedMetadata(true).HyperVServerMetadata.SharedVirtualDisks.Where(disk => disk.VirtualDiskId == Request.VirtualDiskId).SelectMany(disk => disk.PossibleOwnerHosts).Distinct(StringComparer.OrdinalIgnoreCase).ToList());
 
             // When related SMB servers may not be protected automatically, the job fails and names
             // every possible owner host that has no protected agent.
