@@ -109,7 +109,8 @@ namespace Replay.Core.Implementation.HyperV.Rollback
 
         public void CancelRollback()
         {
-            // Only the owner now restoring is cancelled.
+            // The owner now restoring is cancelled, and no later owner is started.
+            _devicesToRollback.Clear();
             _virtualMachineClient.CancelRollback();
         }
 
