@@ -343,6 +343,11 @@ namespace Replay.Core.Implementation.HyperV.Transfer
             // The accumulated response starts as null and stays null when no requests were built.
             hyperVResponse = TakeSnapshots(snapshotTimeout, hyperVSnapshotRequests, hyperVResponse, cancellationToken);
 
+            if (hyperVResponse == null)
+            {
+                throw new InvalidOperationException("None of the requested volumes belongs to a protection group, so no snapshot was taken");
+            }
+
             // The merged response gets a fresh id of its own. The per-node ids stay internal and
             // are reached through the mapping.
             _generatedSnapshotSetId = Guid.NewGuid();
