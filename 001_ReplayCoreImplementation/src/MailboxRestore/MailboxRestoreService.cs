@@ -357,6 +357,15 @@ namespace Replay.Core.Implementation.MailboxRestore
                 {
                     CloseDatabase(databaseClientInfo, TimeSpan.FromSeconds(1.0));
                 }
+                else if (databaseClientInfo == null && !string.IsNullOrEmpty(request.RecoveryPointId))
+                {
+                    // The host never started, so CloseDatabase cannot run. The volume images
+                    // mounted above are dismounted here instead.
+                    lock (_databaseClientsLock)
+                    {
+                        _databaseMountService.DismountDatabaseVolumeImages(database);
+                    }
+                }
 
                 throw;
             }
@@ -981,6 +990,10 @@ namespace Replay.Core.Implementation.MailboxRestore
                                              }                                             
                                          }
                                          while (!cancellationToken.IsCancellationRequested && !innerStatus.IsFinished);
+                                     }
+                                     catch (OperationCanceledException)
+                                     {
+                                         throw;
                                      }
                                      catch (Exception ex)
                                      {
