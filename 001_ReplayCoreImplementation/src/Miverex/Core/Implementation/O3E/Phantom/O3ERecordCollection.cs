@@ -110,7 +110,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
 					nextBlockRange.BlocksCount = (uint) bytes.Length/_blockSize;
 					nextBlockRange.BlockOffset = blockOffset/_blockSize;
 					yield return nextBlockRange;
-					totalBlocksVerified += (uint) bytes.Length/_blockSize;
+					totalBlocksVerified = (blockOffset + (ulong) bytes.Length)/_blockSize;
 
 					LogPerformance(stopWatch.Elapsed.TotalSeconds, ref lastPrintingSessionPrinted, totalBlocksVerified,
 						_bitmap.Ones);
