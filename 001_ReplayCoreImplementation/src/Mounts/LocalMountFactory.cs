@@ -238,7 +238,7 @@ namespace Replay.Core.Implementation.Mounts
                     var recoveryPoint = isCloudDefaultVolumeImage
                         ? _recoveryPointsProvider.GetCloudRecoveryPoint(imageToMount.AgentId, imageToMount.RecoveryPointId, includeVolumes: false)
                         : _recoveryPointsProvider.GetRecoveryPoint(imageToMount.RecoveryPointId, includeVolumes: false);
-                    return new LocalMount(handle, imageToMount, recoveryPoint, _wmiWrapperFactory, null);
+                    return new LocalMount(handle, imageToMount, recoveryPoint, _wmiWrapperFactory, indexEntriesMap);
                 }
             }
             catch // I know this looks like a pointless catch&rethrow, but intention here is to have local exception handling (suppress & rethrow)
