@@ -40,6 +40,9 @@ namespace Replay.Core.Implementation.Mounts
         private ICommandsService _commandsServiceClient;
 
         private bool _isCloudMount;
+
+        private bool _mountPointCreated;
+        private readonly List<string> _createdMountFolders = new List<string>();
         #endregion
 
         /// <summary>
@@ -306,6 +309,7 @@ namespace Replay.Core.Implementation.Mounts
             if (!Directory.Exists(Request.MountPoint))
             {
                 Directory.CreateDirectory(Request.MountPoint);
+                _mountPointCreated = true;
             }
 
             var volumeImagesToMount = GetVolumeImagesToMount().ToList();
@@ -324,6 +328,7 @@ namespace Replay.Core.Implementation.Mounts
                 }
 
                 Directory.CreateDirectory(mountPointFullPath);
+                _createdMountFolders.Add(mountPointFullPath);
 
                 // DriveLetter receives the full folder path, not only a letter.
                 var request = new LocalMountVolumeImageJobRequest
@@ -445,10 +450,18 @@ namespace Replay.Core.Implementation.Mounts
                 }
             }
 
-            // The whole mount root is removed, including folders of volumes that never mounted.
-            if (Directory.Exists(Request.MountPoint))
+            // The mount root is removed only if this job created it; otherwise only the volume
+            // folders this job created are removed, including folders of volumes that never mounted.
+            if (_mountPointCreated && Directory.Exists(Request.MountPoint))
             {
                 Directory.Delete(Request.MountPoint, recursive: true);
+            }
+            else
+            {
+                foreach (var folder in _createdMountFolders.Where(Directory.Exists))
+                {
+                    Directory.Delete(folder, recursive: true);
+                }
             }
         }
 
