@@ -259,7 +259,7 @@ namespace Replay.Core.Implementation.Mounts
         {
             IRecoveryPoint recoveryPoint = _recoveryPointsProvider.GetRecoveryPoint(request.RecoveryPointId, false);
             ValidateLocalMountJobRequest(request, recoveryPoint);
-            ValidateVolumeImagesConsistance(request.VolumeImagesToMount, recoveryPoint);
+            ValidateVolumeImagesConsistance(request.VolumeImagesToMount ?? recoveryPoint.VolumeImages.Select(x => x.Id), recoveryPoint);
 
             // A null selection means every volume in the recovery point, and its names are taken
             // from the summary info.
@@ -391,16 +391,17 @@ namespace Replay.Core.Implementation.Mounts
                 // Current mounts are read once and shared by the mount point check and the
                 // mountability check.
                 IEnumerable<IVirtualDiskDriverMount> vDiskMounts = GetMountsWithDisplayName();
+                IEnumerable<string> volumeImageIds = request.VolumeImagesToMount ?? recoveryPoint.VolumeImages.Select(x => x.Id);
 
                 _volumeImageMountabilityValidator.ValidateVolumeImagesExistence(request.VolumeImagesToMount, recoveryPoint.VolumeImages.Select(x => x.Id));
                 _volumeImageMountabilityValidator.ValidateRecoveryPointLockedKeys(_recoveryPointLockedKeysSelector.SelectRecoveryPointLockedKeys(recoveryPoint).LockedKeys);
-                _volumeImageMountabilityValidator.ValidateMountPoint(request.MountPoint, request.VolumeImagesToMount.Select(v => _recoveryPointsProvider.FindVolumeImage(v).VolumeDisplayName), vDiskMounts.Select(x => x.MountPoint));
+                _volumeImageMountabilityValidator.ValidateMountPoint(request.MountPoint, volumeImageIds.Select(v => _recoveryPointsProvider.FindVolumeImage(v).VolumeDisplayName), vDiskMounts.Select(x => x.MountPoint));
                 _volumeImageMountabilityValidator.ValidateShareName(request.ShareName);
                 _volumeImageMountabilityValidator.ValidateAllowedGroupName(request.ShareAllowedGroup);
                 _volumeImageMountabilityValidator.VerifyVolumeImagesMountability(request.MountType, request.VolumeImagesToMount, vDiskMounts);
 
-                var volumes = request.VolumeImagesToMount.Select(v => _recoveryPointsProvider.FindVolumeImage(v).VolumeMetadata);
-                var volumeAgentsMetadata = request.VolumeImagesToMount.Select(v => _recoveryPointsProvider.FindVolumeImage(v).Metadata);
+                var volumes = volumeImageIds.Select(v => _recoveryPointsProvider.FindVolumeImage(v).VolumeMetadata);
+                var volumeAgentsMetadata = volumeImageIds.Select(v => _recoveryPointsProvider.FindVolumeImage(v).Metadata);
                 var coreMetadata = _metadataCacheService.GetCoreSummaryMetadata();
                 // Agent metadata comes only from the first requested volume. It is null when no
                 // volumes are requested.
