@@ -334,7 +334,7 @@ namespace Replay.Core.Implementation.NightlyJobs
                 NightlyJobsSettings settings = servicesConfigurationBackupContainer.ReadConfiguration<NightlyJobsSettings>();
                 settings.Jobs.ForEach(x =>
                 {
-                    var filteredAgents = x.Agents.Where(y => _agentsProvider.AllKnownAgents.Values.Any(z => z.Id.Equals(y.AgentId)));
+                    var filteredAgents = x.Agents.Where(y => _agentsProvider.AllKnownAgents.Values.Any(z => z.Id.Equals(y.AgentId))).ToList();
                     x.Agents.Clear();
                     x.Agents.AddRange(filteredAgents);
                 });
