@@ -199,7 +199,7 @@ namespace Replay.Core.Implementation.O3E
                             {
                                 // Cancellation reaches the copy only through this token. On
                                 // cancellation or any failure, the partial file is deleted and the
-                                // exception is rethrown, so the task faults.
+                                // exception is rethrown, so the task faults or ends cancelled.
                                 reader.MergeTo(cloneWriter, cancellationTokenSource.Token);
                             }
                         }
@@ -233,13 +233,12 @@ namespace Replay.Core.Implementation.O3E
                     };
 
                     return result;
-                }, TaskCreationOptions.LongRunning);
+                }, cancellationTokenSource.Token, TaskCreationOptions.LongRunning);
 
                 context = new CloneFileContext(snapshotName, cloningTask, cancellationTokenSource);
 
-                // This continuation is tied to the clone's token, so it does not run once that
-                // clone has been cancelled. The cancel methods remove such contexts from the lists
-                // themselves.
+                // This continuation runs however the clone ends, including after cancellation. The
+                // cancel methods remove such contexts from the lists themselves.
                 cloningTask.ContinueWith(parent =>
                 {
                     if (!parent.IsCompletedSuccessfully())
@@ -275,7 +274,7 @@ namespace Replay.Core.Implementation.O3E
                         _logger.ErrorException(cloningQueUpdateException,
                             "Cloning queue management logic failed for some reason");
                     }
-                }, cancellationTokenSource.Token);
+                });
 
                 // forceStartCreation bypasses the concurrency limit.
                 if (_cloningTasksInProgress.Count < _maxConcurrentClones ||
@@ -335,15 +334,22 @@ namespace Replay.Core.Implementation.O3E
         public void CancelCreatingOfAllClones()
         {
             IList<CloneFileContext> contexts;
+            IList<CloneFileContext> queuedContexts;
 
             lock (_usefulLockObject)
             {
-                // The started contexts are copied before the lists are cleared. Queued contexts
-                // are just dropped, because they never started and have nothing to stop.
+                // The started and queued contexts are copied before the lists are cleared. Queued
+                // contexts never started, so cancelling their tokens is enough to end their tasks.
                 contexts = _cloningTasksInProgress.ToList();
+                queuedContexts = _cloningTasksInQueue.ToList();
 
                 _cloningTasksInQueue.Clear();
                 _cloningTasksInProgress.Clear();
+            }
+
+            foreach (var queuedContext in queuedContexts)
+            {
+                queuedContext.CancellationTokenSource.Cancel();
             }
 
             // All clones are cancelled together, and the call returns only after every started
