@@ -1011,6 +1011,7 @@ namespace Replay.Core.Implementation.O3E
 				currentMetadata.CustomMetadata.CustomMetadata[name] = value;
 
 				this.WriteMetadataContainer(currentMetadata);
+				_customMetadataSpecification.SetTarget(currentMetadata.CustomMetadata);
 			}
 		}
 
@@ -1335,11 +1336,10 @@ namespace Replay.Core.Implementation.O3E
 
 							// We have no time to load everything in memory here
 							// since this operation might be called in a quite often
-							if (_nextSnapshots == null)
+							if (_nextSnapshots != null)
 							{
-								_nextSnapshots = new List<IO3EVolumeSnapshot>();
+								_nextSnapshots.Add(nextSnapshot);
 							}
-							_nextSnapshots.Add(nextSnapshot);
 						}
 
 						WriteSpecificationToFile(specification);
