@@ -371,7 +371,7 @@ namespace Replay.Core.Implementation.O3E.Phantom.O3EServiceDeployment.Linux
 
                 // ExitSignal carries the command's standard output here, as it does in Connect and
                 // in the error logs.
-                string fioPath = remote.ExecuteCommand("which fio").ExitSignal;
+                string fioPath = remote.ExecuteCommand("which fio").ExitSignal.Trim();
                 string filePath = path + Path.AltDirectorySeparatorChar + "testFile";
                 // The variable names do not match the runs: this first run is a sequential write
                 // (--readwrite=write) that must exceed 2000 IOPS, and the second is a random write
