@@ -329,7 +329,7 @@ namespace Replay.Core.Implementation.O3E.Phantom.O3EServiceDeployment.Windows
 			SpecificConfiguration.JournalVolumePath = journalsPath;
 			SpecificConfiguration.InstallationDirectory = installPath;
 
-			if (SpecificConfiguration.InstallationDirectory != null)
+			if (SpecificConfiguration.InstallationDirectory != null && !string.IsNullOrEmpty(SpecificConfiguration.O3EVolumePath))
 			{
 				// A trailing separator is appended before IsBaseOf, so D:\Repo2 is not taken as
 				// lying under D:\Repo. D:\Repo\Install is, and that is rejected in either
