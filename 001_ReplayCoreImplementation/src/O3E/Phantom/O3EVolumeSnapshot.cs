@@ -113,10 +113,9 @@ namespace Replay.Core.Implementation.O3E.Phantom
                 fileInfo.VolumeId = SnapshotIdentifier.VolumeDriverId;
                 fileInfo.Partial = Specification.IncompleteInfo.Incomplete;
                 fileInfo.Scid = Specification.Scid;
-                // The block size is decided by the specification argument, not the property. A
-                // non-empty key id selects O3EConstants.BlockSize; anything else, a null argument
-                // included, gives 8192.
-                fileInfo.BlockSize = (uint)(!string.IsNullOrEmpty(specification?.EncryptionKeyId) ? O3EConstants.BlockSize : 8192);
+                // The block size is decided by the specification's key id. A non-empty key id
+                // selects O3EConstants.BlockSize; anything else gives 8192.
+                fileInfo.BlockSize = (uint)(!string.IsNullOrEmpty(Specification.EncryptionKeyId) ? O3EConstants.BlockSize : 8192);
                 return fileInfo;
             });
         }
@@ -644,6 +643,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
 
                 metadataContainer.CustomMetadata.CustomMetadata[name] = value;
                 WriteMetadataContainer(metadataContainer);
+                _customMetadataSpecification.SetTarget(metadataContainer.CustomMetadata);
             }
         }
 
@@ -687,19 +687,22 @@ namespace Replay.Core.Implementation.O3E.Phantom
         /// </summary>
         public void UpdateWritableBitmap(IBitmap writableBitmap)
         {
-            var metadataContainer = ReadMetadataContainer(false);
-            metadataContainer.Specification.HasWritable = true;
-            using (MemoryStream memoryStream = new MemoryStream())
+            lock (GetSpecificationLock())
             {
-                writableBitmap.Save(memoryStream);
-                metadataContainer.WritableBitmap = memoryStream.ToArray();
-            }
-            WriteMetadataContainer(metadataContainer);
-            _specification.HasWritable = true;
-            if (LowLevelConfiguration.EnableMetadataCaching)
-            {
-                O3EVolumeSnapshotSpecification specification = metadataContainer.Specification;
-                MetadataCachingService.UpdateSpecification(specification);
+                var metadataContainer = ReadMetadataContainer(false);
+                metadataContainer.Specification.HasWritable = true;
+                using (MemoryStream memoryStream = new MemoryStream())
+                {
+                    writableBitmap.Save(memoryStream);
+                    metadataContainer.WritableBitmap = memoryStream.ToArray();
+                }
+                WriteMetadataContainer(metadataContainer);
+                _specification.HasWritable = true;
+                if (LowLevelConfiguration.EnableMetadataCaching)
+                {
+                    O3EVolumeSnapshotSpecification specification = metadataContainer.Specification;
+                    MetadataCachingService.UpdateSpecification(specification);
+                }
             }
         }
 
@@ -1024,6 +1027,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
                             LogLinkage(() => SnapshotDataFile.SetLinkage(0, nextSnapshot.Specification.Scid, 0), "Set Next Snapshot According To O3E");
                         }
                         WriteSpecificationToFile(specification);
+                        _nextSnapshotO3E = nextSnapshot;
                         if (updateInternalLinkage)
                         {
                             SetNeedsTakingLinkageFromO3E(false);
