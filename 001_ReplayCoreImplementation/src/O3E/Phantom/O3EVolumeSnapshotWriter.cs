@@ -114,6 +114,12 @@ namespace Replay.Core.Implementation.O3E.Phantom
             var blockOffsetEncrypted = blockOffset*actualBlockSize;
             var blockLengthEncrypted = blockCount*actualBlockSize;
 
+            if (blockCount > _contextHolder.MaxRecordsPerOperation)
+            {
+               throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture,
+                  O3ELocalization.TooMuchRecords, blockCount, _contextHolder.MaxRecordsPerOperation));
+            }
+
             // Read-modify-write: whole blocks are read and decrypted first so bytes around the
             // caller's range keep their stored content when the blocks are re-encrypted and
             // written back.
