@@ -324,7 +324,14 @@ namespace Replay.Core.Implementation.O3E.Phantom
                     agentDirectory.Name,
                     volumeDirectory.Name,
                     snapshotDirectory.Name);
-                snapshotDirectory.Delete();
+                try
+                {
+                    snapshotDirectory.Delete();
+                }
+                catch (Exception ex)
+                {
+                    _logger.ErrorException(ex, "Delete directory failed");
+                }
             }
             catch (InvalidOperationException e)
             {
