@@ -372,11 +372,11 @@ namespace Replay.Core.Implementation.O3E.Phantom.ServerManagement
                         ServerState state = this.Session == null
                             ? ServerState.InaccessibleByClient
                             : this.Session.Library.GetServerStatus(this.Configuration.O3ECredentials).ServerState;
-                        // A repository that is not mounted counts as healthy. Any counts as soon
-                        // as one repository passes, and it yields false when no repository is
+                        // A repository that is not mounted counts as healthy. Every hosted
+                        // repository must pass, and it yields true when no repository is
                         // hosted.
                         var storagesAreHealthy =
-                            this.HostedRepositories.Any(x =>
+                            this.HostedRepositories.All(x =>
                             {
                                 try
                                 {
@@ -439,7 +439,7 @@ namespace Replay.Core.Implementation.O3E.Phantom.ServerManagement
                             ? ServerState.InaccessibleByClient
                             : this.Session.Library.GetServerStatus(this.Configuration.O3ECredentials).ServerState;
                     var storagesAreHealthy =
-                        this.HostedRepositories.Any(x =>
+                        this.HostedRepositories.All(x =>
                         {
                             try
                             {
