@@ -1,6 +1,7 @@
 namespace Replay.Core.Implementation.O3E.Phantom.ServerManagement
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
@@ -62,6 +63,12 @@ namespace Replay.Core.Implementation.O3E.Phantom.ServerManagement
 
         private readonly Replay.Core.Implementation.O3E.Phantom.O3EServiceDeployment.IWindowsPrivilegesChecker _privilegesChecker;
 
+        /// <summary>
+        /// The server of each added repository, kept so that it is still known once the
+        /// repository has left the provider.
+        /// </summary>
+        private readonly ConcurrentDictionary<Guid, Guid> _serverIdsOfRepositories = new ConcurrentDictionary<Guid, Guid>();
+
         public O3EServerService(
             IConfigurationService configurationService,
             IO3EBackEndSettingsServiceFactory settingsServiceFactory,
@@ -90,6 +97,7 @@ namespace Replay.Core.Implementation.O3E.Phantom.ServerManagement
             // Subscribed in the constructor so that servers loaded later by InitializeServers also
             // get a status observer.
             this._servers.ItemAdded += this.OnServerAdded;
+            this._repositoriesProvider.RepositoryAdded += this.OnRepositoryAdded;
             this._repositoriesProvider.RepositoryDeleted += this.OnRepositoryRemoved;
         }
 
@@ -536,6 +544,7 @@ namespace Replay.Core.Implementation.O3E.Phantom.ServerManagement
             {
                 if (disposing)
                 {
+                    this._repositoriesProvider.RepositoryAdded -= this.OnRepositoryAdded;
                     this._repositoriesProvider.RepositoryDeleted -= this.OnRepositoryRemoved;
                     this._servers.Dispose();
                 }
@@ -719,15 +728,33 @@ namespace Replay.Core.Implementation.O3E.Phantom.ServerManagement
             }
         }
 
+        private void OnRepositoryAdded(object sender, RepositoryEventArgs repositoryEventArgs)
+        {
+            foreach (var repository in this._repositoriesProvider.O3EPhantomRepositories.Values.Where(x => repositoryEventArgs.RepositoryIds.Contains(x.Id)))
+            {
+                this._serverIdsOfRepositories[repository.Id] = repository.Configuration.ServerId;
+            }
+        }
+
         private void OnRepositoryRemoved(object sender, RepositoryEventArgs repositoryEventArgs)
         {
-            // ToList takes a snapshot because DeleteServer removes items from this collection
-            // during the loop. A server matches when none of its hosted repositories lies outside
-            // the removed IDs. That covers servers whose repositories were all removed, and also
-            // servers hosting no repositories at all.
+            // The removed repositories have already left the provider, so their servers are the
+            // ones noted when they were added. Such a server is deleted once it hosts no
+            // repository; servers that hosted none of the removed repositories are kept. ToList
+            // takes a snapshot because DeleteServer removes items from this collection during the
+            // loop.
+            var serverIds = new List<Guid>();
+            foreach (var repositoryId in repositoryEventArgs.RepositoryIds)
+            {
+                Guid serverId;
+                if (this._serverIdsOfRepositories.TryRemove(repositoryId, out serverId))
+                {
+                    serverIds.Add(serverId);
+                }
+            }
+
             foreach (var server in this.Servers.Values.ToList().Where(
-                server => !server.HostedRepositories.Any(
-                    x => repositoryEventArgs.RepositoryIds.All(y => y != x.Id))))
+                server => serverIds.Contains(server.Configuration.ServerId) && !server.HostedRepositories.Any()))
             {
                 this.DeleteServer(server.Configuration.ServerId);
             }
