@@ -515,9 +515,9 @@ namespace Replay.Core.Implementation.O3E.Relocating
 
                 // Follows PreviousImage back to a base image so that an image whose parent is
                 // neither planned for relocation nor already relocated gets its whole ancestry
-                // copied with it. A cyclic chain never reaches a base image, so the list grows
-                // until memory runs out; that error is turned into a CyclicChainFound error after
-                // the chain seen so far is logged.
+                // copied with it. A cyclic chain never reaches a base image, so reaching an image
+                // already seen is reported as a CyclicChainFound error; running out of memory is
+                // reported the same way after the chain seen so far is logged.
                 do
                 {
                     last = last.PreviousImage;
@@ -526,6 +526,12 @@ namespace Replay.Core.Implementation.O3E.Relocating
                     if (last == null)
                     {
                         break;
+                    }
+
+                    if (seenImages.Contains(last))
+                    {
+                        _logger.Info("Cycle found while creating relocation plan at image of volume {0} with epoch {1}.", last.VolumeDisplayName, last.EpochNumber);
+                        throw new InvalidOperationException(RecoveryPointsLocalization.CyclicChainFound);
                     }
 
                     try
