@@ -256,11 +256,12 @@ namespace Replay.Core.Implementation.O3E.Relocating
         {
             int number = -1;
 
-            // These two values are captured by the lambda below and carried across images in list
-            // order. Once a base is found, it is reused for every later incremental, and chain
-            // length keeps growing until an image is promoted to base.
+            // ShouldCreateBaseFromIncremental looks the base up again for each incremental. An
+            // image planned as a full image becomes the base that later images of its chain walk
+            // back to.
             IVolumeImage thisChainParentBase = null;
             int thisChainLength = 0;
+            var imagesAsBase = new List<IVolumeImage>();
 
             var result = volumeImages.Select(vi=>
             {
@@ -278,7 +279,7 @@ namespace Replay.Core.Implementation.O3E.Relocating
                         incrementalAsBase = true;
                     }
                     else//for migrating incremental checking if its size is too big for a storage and hence should be migrated as base
-                        if (ShouldCreateBaseFromIncremental(vi, ref thisChainParentBase, ref thisChainLength))
+                        if (ShouldCreateBaseFromIncremental(vi, imagesAsBase, ref thisChainParentBase, ref thisChainLength))
                     {
                         // The ratio is for the log only. For example a 3 GB incremental over a 10
                         // GB base gives 30%, and the decision itself is made in
@@ -290,10 +291,14 @@ namespace Replay.Core.Implementation.O3E.Relocating
                             vi.DisplayName, incrementalToBaseRatio, _maxIncrementalSizeOfBase);
 
                         incrementalAsBase = true;
-                        // A promoted image starts a new chain, so the length count starts again,
-                        // while thisChainParentBase keeps pointing at the earlier base.
+                        // A promoted image starts a new chain, so the length count starts again.
                         thisChainLength = 0;
                     }
+                }
+
+                if (incrementalAsBase)
+                {
+                    imagesAsBase.Add(vi);
                 }
 
                 var progressInfo = new VolumeImageRelocationProgressInfo
@@ -310,7 +315,7 @@ namespace Replay.Core.Implementation.O3E.Relocating
             return result;
         }
 
-        private bool ShouldCreateBaseFromIncremental(IVolumeImage volume, ref IVolumeImage thisChainParent, ref int chainLength)
+        private bool ShouldCreateBaseFromIncremental(IVolumeImage volume, IList<IVolumeImage> imagesAsBase, ref IVolumeImage thisChainParent, ref int chainLength)
         {
             var volumeImageSummaryInfo = volume.GetInfo();
             // Images under 2 GB are never promoted and do not change the chain state.
@@ -320,9 +325,10 @@ namespace Replay.Core.Implementation.O3E.Relocating
             }
 
 
-            // The base is searched for only once per plan. After that, only chainLength changes
-            // here.
-            if (thisChainParent == null)
+            // The base is searched for on every call: the walk stops at the nearest base image or
+            // image planned as a full image, and chainLength is the distance to it.
+            thisChainParent = null;
+            chainLength = 0;
             {
                 var list = _relocatedVolumeImages;
                 IVolumeImage imageToCorrectAfterRollback = null;
@@ -331,7 +337,7 @@ namespace Replay.Core.Implementation.O3E.Relocating
                 while (imageToCorrectAfterRollback == null && currentImage != null)
                 {
                     // Each step counts one link, so chainLength becomes the distance from this
-                    // image back to its base, plus any count left over from earlier calls.
+                    // image back to its base.
                     chainLength++;
 
                     // The parent check is done once: if the direct parent was already relocated,
@@ -356,7 +362,7 @@ namespace Replay.Core.Implementation.O3E.Relocating
 
                     if (currentImage != null)
                     {
-                        if (currentImage.IsBaseImage)
+                        if (currentImage.IsBaseImage || imagesAsBase.Contains(currentImage))
                         {
                             imageToCorrectAfterRollback = currentImage;
                         }
