@@ -264,7 +264,7 @@ namespace Replay.Core.Implementation.O3E.ServerManagement
             // configuration is left unchanged.
             try
             {
-                var existing = FindServerByHostName(credentials.Host);
+                var existing = FindServerByHostName(NormalizeHostname(credentials.Host));
                 using (var session = _sessionFactory.Create(credentials))
                 {
                     session.GetStorageGroups();
