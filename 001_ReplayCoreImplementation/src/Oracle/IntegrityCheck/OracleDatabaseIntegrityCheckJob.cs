@@ -90,7 +90,7 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
                     if (!File.Exists(dataFile.PathOnMountedVolume))
                     {
                         _logger.Debug("File '{0}' not exists! Skip check.", dataFile.PathOnMountedVolume);
-                        return;
+                        continue;
                     }
                     // A failure on one file is collected and the loop moves on to the next file.
                     try
