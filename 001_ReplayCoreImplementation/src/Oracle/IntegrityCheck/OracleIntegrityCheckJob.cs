@@ -171,15 +171,20 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
 
             // Mounting has to come first, because every child request holds paths inside these
             // mounts.
-            MountVolumes();
+            try
+            {
+                MountVolumes();
 
-            Parallel.ForEach(ChildJobs, job => job.StartJob());
+                Parallel.ForEach(ChildJobs, job => job.StartJob());
 
-            Task.WaitAll(ChildJobs.Select(x => x.Task).ToArray(), CancellationToken);
-
-            // Volumes are dismounted before the failure check so that a failed check does not
-            // leave them mounted.
-            DismountVolumes();
+                Task.WaitAll(ChildJobs.Select(x => x.Task).ToArray(), CancellationToken);
+            }
+            finally
+            {
+                // Volumes are dismounted before the failure check so that a failed check does not
+                // leave them mounted.
+                DismountVolumes();
+            }
             ThrowExceptionInIntegrityCheckFailed();
 
             // The handler is only subscribed when no failure was thrown above, so agents are
