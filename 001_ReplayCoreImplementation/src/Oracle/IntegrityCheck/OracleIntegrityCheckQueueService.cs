@@ -49,6 +49,7 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
 		{
 			IOracleIntegrityCheckQueueEntry newEntry;
 			IOracleIntegrityCheckQueueEntry lastEnqueued;
+			IOracleIntegrityCheckQueueEntry entryToCancel = null;
 			Lazy<OracleIntegrityCheckEventDetailsInfo> eventDetailsInfo;
 
 			lock (_queueLock)
@@ -97,13 +98,15 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
 
 					if (_queue.Count > CurrentConfiguration.MaxQueueSize)
 					{
-						IOracleIntegrityCheckQueueEntry entryToCancel = _queue[_queue.Count - 1];
-						// For an entry with no job, Cancel raises Completed on this thread.
-						// OnEntryCompleted then re-enters the same lock and removes the entry.
-						entryToCancel.Cancel();
+						// Cancelled after the lock is released, because Cancel may wait for the
+						// job, whose completion handler takes the lock.
+						entryToCancel = _queue[_queue.Count - 1];
 					}
 				}
 			}
+
+			if (entryToCancel != null)
+				entryToCancel.Cancel();
 
 			// Called after the lock is released because starting a check happens outside it.
 			ProcessQueue();
