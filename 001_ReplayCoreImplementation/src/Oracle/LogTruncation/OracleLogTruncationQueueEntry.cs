@@ -102,6 +102,7 @@ namespace Replay.Core.Implementation.Oracle.LogTruncation
             {
                 // With no job started, no continuation will raise Completed, so it is raised here
                 // directly.
+                Status = OracleLogTruncationQueueEntryStatus.Canceled;
                 RaiseCompletedEvent();
             }
             Status = OracleLogTruncationQueueEntryStatus.Canceled;
@@ -124,7 +125,18 @@ namespace Replay.Core.Implementation.Oracle.LogTruncation
             // job can run.
             Status = OracleLogTruncationQueueEntryStatus.InProgress;
 
-            OracleLogTruncationJob = (IOracleLogTruncationJob)_backgroundJobService.PushJobToStart(_oracleLogTruncationJobRequest);
+            try
+            {
+                OracleLogTruncationJob = (IOracleLogTruncationJob)_backgroundJobService.PushJobToStart(_oracleLogTruncationJobRequest);
+            }
+            catch (Exception ex)
+            {
+                _logger.ErrorException(ex, "Oracle log truncation task failed to start");
+                LastError = ex;
+                Status = OracleLogTruncationQueueEntryStatus.Failed;
+                RaiseCompletedEvent();
+                return;
+            }
             // Each continuation is registered for one outcome flag, so exactly one of these
             // handlers sets the final status and raises Completed.
             OracleLogTruncationJob.ContinueWith(OnJobSucceeded, JobStatusFlags.Success, true)
