@@ -503,9 +503,9 @@ namespace Replay.Core.Implementation.Oracle
 
             var oracleIntegirtyCheckQueueEntries = new List<IOracleIntegrityCheckQueueEntry>();
             // Each pass defers agents that belong to an active rollup job and retries them after a
-            // one-second pause. The method returns only once every agent has been removed from
-            // agentsCollection.
-            while (agentsCollection.Any())
+            // one-second pause. The method returns once every agent has been removed from
+            // agentsCollection or cancellation has been requested.
+            while (agentsCollection.Any() && !cancellationToken.IsCancellationRequested)
             {
                 var agentsIdsWhatAreInProcess = new List<Guid>();
                 // Agent ids of every active rollup job are gathered afresh on each pass.
@@ -517,7 +517,7 @@ namespace Replay.Core.Implementation.Oracle
                 }
                 List<Guid> agentsIdsWhichAreNotInProcess = agentsCollection.Where(x => !agentsIdsWhatAreInProcess.Contains(x)).ToList();
 
-                while (agentsIdsWhichAreNotInProcess.Any())
+                while (agentsIdsWhichAreNotInProcess.Any() && !cancellationToken.IsCancellationRequested)
                 {
                     Guid agentId = agentsIdsWhichAreNotInProcess.First();
                     IAgent agent = AgentsProvider.AllKnownAgents[agentId];
@@ -546,8 +546,8 @@ namespace Replay.Core.Implementation.Oracle
 
                     // Waits until none of the entries queued so far, for this agent or earlier
                     // ones, is still InQueue, polling once a second, so only one agent's checks
-                    // wait in the queue at a time. Cancellation ends the wait for this agent only;
-                    // the loop still moves on to the next agent.
+                    // wait in the queue at a time. Cancellation ends the wait, and no further
+                    // agents are processed.
                     while (
                         oracleIntegirtyCheckQueueEntries.Any(check => check.Status == OracleIntegrityCheckQueueEntryStatus.InQueue))
                     {
@@ -595,7 +595,7 @@ namespace Replay.Core.Implementation.Oracle
             var oracleLogTruncationQueueEntries = new List<IOracleLogTruncationQueueEntry>();
             // Agents inside an active rollup job are skipped in this pass and picked up in a later
             // one, one second apart.
-            while (agentsCollection.Any())
+            while (agentsCollection.Any() && !cancellationToken.IsCancellationRequested)
             {
                 var agentsIdsWhatAreInProcess = new List<Guid>();
                 List<Guid> activeRollupJobsIds = _backgroundJobsProvider.GetActiveJobs<IRollupJob>().Select(x => x.Id).ToList();
@@ -606,7 +606,7 @@ namespace Replay.Core.Implementation.Oracle
                 }
                 List<Guid> agentsIdsWhichAreNotInProcess = agentsCollection.Where(x => !agentsIdsWhatAreInProcess.Contains(x)).ToList();
 
-                while (agentsIdsWhichAreNotInProcess.Any())
+                while (agentsIdsWhichAreNotInProcess.Any() && !cancellationToken.IsCancellationRequested)
                 {
                     Guid agentId = agentsIdsWhichAreNotInProcess.First();
                     // The cast requires a ProtectedAgent and throws InvalidCastException
@@ -623,7 +623,7 @@ namespace Replay.Core.Implementation.Oracle
                     oracleLogTruncationQueueEntries.Add(entry);
 
                     // Same one-agent-at-a-time wait as the integrity check. Cancellation stops
-                    // waiting for this agent, and the remaining agents are still enqueued.
+                    // waiting, and the remaining agents are not enqueued.
                     while (
                         oracleLogTruncationQueueEntries.Any(truncation => truncation.Status == OracleLogTruncationQueueEntryStatus.InQueue))
                     {
