@@ -245,7 +245,7 @@ namespace Replay.Core.Implementation.PushInstall
             {
                 if (installedProductVersion.Revision == -1 && installedProductVersion.Build != -1 && availableVersion.Revision != -1)
                 {
-                    availableVersion = new Version(availableVersion.Major, availableVersion.Minor, availableVersion.Revision); // This normalization is required to compare one field versions with in the same major version.
+                    availableVersion = new Version(availableVersion.Major, availableVersion.Minor, availableVersion.Build); // This normalization is required to compare one field versions with in the same major version.
                 }
             }
 
