@@ -957,6 +957,7 @@ namespace Replay.Core.Implementation.PushInstall
             var result = MemoryCache.Default.Get(cacheKey) as OSData;
             if (result != null)
             {
+                machine.OperatingSystem = result.OSFamily;
                 return result;
             }
 
@@ -1022,8 +1023,8 @@ namespace Replay.Core.Implementation.PushInstall
                 throw new InvalidOperationException(PushInstallLocalization.NoConnectionCouldBeMade);
             }
 
-            // This runs only on a cache miss. On a cache hit the method returns before
-            // machine.OperatingSystem is assigned.
+            // This runs on a cache miss. On a cache hit machine.OperatingSystem is assigned
+            // before the early return.
             machine.OperatingSystem = result.OSFamily;
 
             return result;
