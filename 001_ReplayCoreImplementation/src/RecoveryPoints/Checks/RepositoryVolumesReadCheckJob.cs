@@ -278,7 +278,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.Checks
                 if (report.FailedDvmRecordReports.Any())
                 {
                     Logger.Debug("Nullify absent records in volume image {0}", volumeImage.DisplayName);
-                    NullifyAbsentRecordsInVolumeImage(volumeImage, report, cancellationTokenSource.Token);
+                    NullifyAbsentRecordsInVolumeImage(volumeImage, report, CancellationToken);
                 }
             }
         }
