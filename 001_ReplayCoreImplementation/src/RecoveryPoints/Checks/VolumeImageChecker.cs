@@ -433,6 +433,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.Checks
                     {
                         var dedupeVolumeOperationException =
                             aggregateException.Flatten().InnerException as DedupeVolumeOperationException;
+                        if (dedupeVolumeOperationException == null) throw aggregateException.Flatten().InnerException;
                         if (dedupeVolumeOperationException != null)
                         {
                             // Failures are registered before the throw, so the report already
@@ -492,6 +493,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.Checks
                     {
                         var dedupeVolumeOperationException =
                             aggregateException.Flatten().InnerException as DedupeVolumeOperationException;
+                        if (dedupeVolumeOperationException == null) throw aggregateException.Flatten().InnerException;
                         if (dedupeVolumeOperationException != null)
                         {
                             RegisterCheckResult(dedupeVolumeOperationException, referenceCounter, blocksBuffer,
