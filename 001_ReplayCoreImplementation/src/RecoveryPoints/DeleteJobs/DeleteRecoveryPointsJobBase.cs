@@ -102,11 +102,16 @@ namespace Replay.Core.Implementation.RecoveryPoints.DeleteJobs
                 {
                     try
                     {
-                        // The finished notification is reached only when DoDeleteJob returns
-                        // normally.
+                        // The finished notification is sent however DoDeleteJob ends.
                         NotifyO3ERepositoryJobStarted();
-                        DoDeleteJob();
-                        NotifyO3ERepositoryJobFinished();
+                        try
+                        {
+                            DoDeleteJob();
+                        }
+                        finally
+                        {
+                            NotifyO3ERepositoryJobFinished();
+                        }
 
                         if (_agentRepository == null)
                         {
