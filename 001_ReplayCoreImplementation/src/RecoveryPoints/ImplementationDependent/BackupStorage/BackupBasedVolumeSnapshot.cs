@@ -305,7 +305,8 @@ namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.Back
                     {
                         // The header comes from VolumeMetadata. A header set through WriteHeader
                         // replaces it and is never written back to the store.
-                        _header = VolumeMetadata.ImageHeader;
+                        var volumeMetadata = VolumeMetadata;
+                        _header = volumeMetadata != null ? volumeMetadata.ImageHeader : null;
                     }
                 }
             }
