@@ -593,7 +593,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.Back
                 {
                     seconds.Restart();
                     var cacheData = new DataRecord();
-                    Buffer.BlockCopy(subsetBuffer.Block, (int)dataEntry.DataPosition, cacheData.Data, 0, Dvm.DEDUPE_VOLUME_BLOCK_SIZE);
+                    Buffer.BlockCopy(dataEntry.OriginalReadRequest.DataBuffer.Block, (int)(dataEntry.OriginalReadRequest.DataBuffer.StartingOffset + dataEntry.DataPosition), cacheData.Data, 0, Dvm.DEDUPE_VOLUME_BLOCK_SIZE);
                     _dataCache.Add(dataEntry.VolumeBlockOffset, cacheData);
                     seconds.Stop();
                     _backupLogger.Debug("Adding record offset {0} to cache takes {1}", dataEntry.DataPosition, seconds.ElapsedMilliseconds);
