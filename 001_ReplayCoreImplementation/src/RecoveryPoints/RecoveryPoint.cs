@@ -527,7 +527,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
             // The cut uses the untrimmed mount point length. With "C:\Mnt\" this leaves "a.txt". A
             // mount point stored as "C:\Mnt" (length 6) leaves "\a.txt", and the next step drops
             // that one leading backslash.
-            var relativePath = path.Substring(mountPointLengths.Length);
+            var relativePath = path.Substring(Math.Min(mountPointLengths.Length, path.Length));
             if (relativePath.StartsWith("\\", StringComparison.OrdinalIgnoreCase))
             {
                 relativePath = relativePath.Substring(1);
@@ -578,16 +578,13 @@ namespace Replay.Core.Implementation.RecoveryPoints
                     image.Id));
             }
 
-            ((IVolumeImageInternal)image).Deleted += this.VolumeImageDeletedHander;
-
-            // The Deleted subscription just above is made before the image joins the list. The
+            // The Deleted subscription is made just before the image joins the list. The
             // count test and the Add sit under one write lock. The image that brings the count to
             // one replaces the constructor's RepositoryId with its own, and every later image must
             // carry the same value or the call throws.
             using (this._images.LockForWrite())
             {
-                this._images.Add(image);
-                if (this._images.Count == 1)
+                if (this._images.Count == 0)
                 {
                     this.RepositoryId = image.RepositoryId;
                 }
@@ -602,6 +599,9 @@ namespace Replay.Core.Implementation.RecoveryPoints
                             this.RepositoryId));
                     }
                 }
+
+                ((IVolumeImageInternal)image).Deleted += this.VolumeImageDeletedHander;
+                this._images.Add(image);
             }
 
             // Raised after the lock is released, so handlers do not run while the write lock is
