@@ -194,6 +194,9 @@ namespace Replay.Core.Implementation.RecoveryPoints.RepositoryOptimization {
                 _logger.ErrorException(ex, "Index rebuilding process failed for volume image '{0}'", _volumeImage.DisplayName);
                 if (_progressInfo.NewIndexFileId != 0) {
                     DeleteIndexFile(_progressInfo.NewIndexFileId);
+                    _progressInfo.NewIndexFileId = 0;
+                    _progressInfo.Canceled = true;
+                    WriteProgressInfo();
                 }
                 throw;
             }
