@@ -431,7 +431,7 @@ namespace Replay.Core.Implementation.ReplayEngine
 
             try
             {
-                using (PrincipalContext context = new PrincipalContext(ContextType.Domain, null, container))
+                using (PrincipalContext context = new PrincipalContext(ContextType.Domain, container, null))
                 {
                     GroupPrincipal group = GroupPrincipal.FindByIdentity(context, administratorsGroupName);
                     return (group != null);
