@@ -1238,6 +1238,8 @@ namespace Replay.Core.Implementation.ReplayEngine
       catch (Exception exception)
       {
         SendResponseHeader(exception);
+
+        throw;
       }
     }
   }
