@@ -132,7 +132,7 @@ namespace Replay.Core.Implementation.Replication.Cloud
                 {
                     // find latest absent recovery point
                     var absentInCloudRecoveryPointsIds =
-                        absentInCloudVolumeImages.Select(x => x.RecoveryPointId).ToArray();
+                        absentInCloudVolumeImages.Select(x => x.PreviousImage.RecoveryPointId).ToArray();
 
                     var absentInCloudRecoveryPoints = _localRecoveryPoints.Where(
                         x => absentInCloudRecoveryPointsIds.Contains(x.Id));
@@ -145,7 +145,8 @@ namespace Replay.Core.Implementation.Replication.Cloud
                         .First(x => x.UtcCreateTimestamp > lastAbsentRecoveryPoint.UtcCreateTimestamp);
 
                     // Each unlinked image is bound to the image with the same DriverVolumeId in
-                    // the first cloud point created after the newest point holding such images.
+                    // the first cloud point created after the newest point holding their missing
+                    // previous images.
                     var volumeImagesForBinging = latestRecoveryPointWithBasedOnAbsentLastVolumeImage.VolumeImages;
 
                     // find relations with volume images of this recovery point that are on the cloud
