@@ -208,7 +208,7 @@ namespace Replay.Core.Implementation.Replication.Jobs
 
                     var availableToProcessItems = _pendingQueue
                                                   .FindAll(x => x.IsForced || IsScheduleSatisfied(x, currentDate))
-                                                  .OrderBy(x => x.IsForced)
+                                                  .OrderByDescending(x => x.IsForced)
                                                   .ThenBy(x => x.Priority);
 
                     if (!availableToProcessItems.Any())
@@ -234,7 +234,10 @@ namespace Replay.Core.Implementation.Replication.Jobs
         private bool IsScheduleSatisfied(AgentPendingQueueItem item, DateTime currentDate)
         {
             // Forced items never reach this lookup, because the IsForced check runs first.
-            var remoteSlaveCore = _remoteCoresProvider.AllSlaveCores[item.SlaveCoreId];
+            if (!_remoteCoresProvider.AllSlaveCores.TryGetValue(item.SlaveCoreId, out var remoteSlaveCore))
+            {
+                return false;
+            }
 
             var schedule = remoteSlaveCore.RemoteSlaveCoreConfiguration.Policy;
 
