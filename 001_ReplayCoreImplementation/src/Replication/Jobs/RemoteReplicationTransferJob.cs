@@ -202,7 +202,14 @@ namespace Replay.Core.Implementation.Replication.Jobs
 							// sessions are rolled back below.
 							if (_endReplicationSessionTask != null)
 							{
-								_endReplicationSessionTask.Wait();
+								try
+								{
+									_endReplicationSessionTask.Wait();
+								}
+								catch (AggregateException)
+								{
+									// Already logged by the continuation in StartEndingVolumeImageReplicationSession.
+								}
 							}
 
 							VolumeImageReplicationSessionManager.VolumeImageReplicated -= OnVolumeImageReplicated;
