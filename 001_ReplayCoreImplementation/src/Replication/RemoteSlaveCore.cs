@@ -91,6 +91,9 @@ namespace Replay.Core.Implementation.Replication
                 if (_remoteSlaveCoreConfiguration.PairingStatus.IsReachable != value)
                 {
                     var newStatus = _remoteSlaveCoreConfiguration.PairingStatus;
+                    // The stored status object is updated in place, so the handler cannot see the
+                    // change of reachability; the event is raised here.
+                    EventGenerator.GenerateEvent<ReplicationSlaveIsReachableChangedEvent, RemoteSlaveCoreEventDetailsInfo>(new RemoteSlaveCoreEventDetailsInfo(Id));
                     newStatus.IsReachable = value;
                     StatusChangedEventHandler(newStatus);
                 }
