@@ -843,6 +843,16 @@ namespace Replay.Core.Implementation.Replication
                 throw new ReplicationException(ReplicationLocalization.CoreIdMismatchesClientCertificate);
             }
 
+            if (pairingDemand.ReplaceExistingCoreId != Guid.Empty && coreToMerge == null)
+            {
+                throw new ReplicationException(
+                            SafeFormatter.Format(
+                                ReplicationLocalization.Culture,
+                                ReplicationLocalization
+                                    .TheMergeWithCoreIdIsNotValidRemoteMasterCoreOnThisMachineTemplate,
+                                pairingDemand.ReplaceExistingCoreId));
+            }
+
             _certificateService.AddClientCertificateToServer(clientCertificate);
 
             IRemoteMasterCore newMasterCore = _remoteMasterCoreFactory.Create(clientCertificate.Thumbprint);
@@ -855,16 +865,6 @@ namespace Replay.Core.Implementation.Replication
             // records are not lost with it.
             if (pairingDemand.ReplaceExistingCoreId != Guid.Empty)
             {
-                if(coreToMerge == null)
-                {
-                    throw new ReplicationException(
-                                SafeFormatter.Format(
-                                    ReplicationLocalization.Culture,
-                                    ReplicationLocalization
-                                        .TheMergeWithCoreIdIsNotValidRemoteMasterCoreOnThisMachineTemplate,
-                                    pairingDemand.ReplaceExistingCoreId));                    
-                }
-
                 newMasterCore.AddReplicatedAgentsFromRemoteMasterCore(coreToMerge);
                 DeleteMasterCore(coreToMerge, true, true);
             }
