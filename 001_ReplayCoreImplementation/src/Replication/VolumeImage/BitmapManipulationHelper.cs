@@ -107,8 +107,9 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
                     if ((slaveBlock.Index == lastProcessedMasterBlock.Index) && (slaveBlock.Length == lastProcessedMasterBlock.Length))
                     {
                         // Blocks match
-                        if (leftoverIndex.HasValue && leftoverLength.HasValue)
+                        if (previousBlock != null && leftoverIndex.HasValue)
                         {
+                            leftoverLength = (previousBlock.Index + previousBlock.Length) - leftoverIndex;
                             result.SetRange(leftoverIndex.Value, leftoverLength.Value, true);
                             Zero(ref leftoverIndex, ref leftoverLength);
                         }
@@ -140,7 +141,6 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
                                 result.SetRange(leftoverIndex.Value, leftoverLength.Value, true);
                                 Zero(ref leftoverIndex, ref leftoverLength);
                                 first = false;
-                                ++slaveIndex;
                                 leftoverHasBeenProcessed = true;
 
                                 // A leftover is recorded only when the slave extent ends before
@@ -188,9 +188,32 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
                             ++slaveIndex;
                         }                        
                     }
+                    else if (slaveBlock.Index + slaveBlock.Length <= lastProcessedMasterBlock.Index)
+                    {
+                        // The slave extent lies wholly before this master extent and matches nothing here
+                        ++slaveIndex;
+                    }
                     else
                     {
                         // Non-zero data on the slave is different from what is on the master
+                        if (leftoverIndex.HasValue)
+                        {
+                            var leftoverBlock = first ? previousBlock : lastProcessedMasterBlock;
+                            leftoverLength = (leftoverBlock.Index + leftoverBlock.Length) - leftoverIndex;
+                            result.SetRange(leftoverIndex.Value, leftoverLength.Value, true);
+                            Zero(ref leftoverIndex, ref leftoverLength);
+                        }
+
+                        // No slave extent matched inside this master extent, so it is sent whole
+                        if (first)
+                        {
+                            result.SetRange(lastProcessedMasterBlock.Index, lastProcessedMasterBlock.Length, true);
+                        }
+
+                        if (slaveBlock.Index < lastProcessedMasterBlock.Index + lastProcessedMasterBlock.Length)
+                        {
+                            ++slaveIndex;
+                        }
                         ++masterIndex;
                         break;
                     }
