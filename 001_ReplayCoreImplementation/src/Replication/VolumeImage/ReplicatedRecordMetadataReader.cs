@@ -45,7 +45,7 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
 
             // The count comes from the stream, so it is checked against the output buffers before
             // any bulk read. An oversized value is logged and rejected.
-            if (blockOffsets.Length < unsynchronizedRecordCount || recordIds.Length < unsynchronizedRecordCount || keys.Length < unsynchronizedRecordCount)
+            if (blockOffsets.Length < unsynchronizedRecordCount || recordIds.Length < unsynchronizedRecordCount || keys.Length < unsynchronizedRecordCount * _dedupeVolumeManager.KeySize)
             {
                 _logger.Error("Record count is '{0}' which is abnormal", unsynchronizedRecordCount);
                 throw new ArgumentOutOfRangeException(ReplicationLocalization.OneOrMoreOfTheReadBuffersAreNotLargeEnoughForTheNumberOfRecordsBeingRead);
