@@ -87,13 +87,18 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
         }
 
         /// <summary>
-        /// Also used for the data byte length. A single Read call must return all four bytes; a
-        /// shorter return throws, with no retry.
+        /// Also used for the data byte length. Short reads are continued until all four bytes
+        /// arrive; if the stream ends first, it throws.
         /// </summary>
         protected uint ReadRecordCount()
         {
             byte[] bytes = new byte[sizeof(uint)];
-            int streamReadAmount = _stream.Read(bytes, 0, bytes.Length);
+            int streamReadAmount = 0;
+            int chunkReadAmount;
+            while (streamReadAmount < bytes.Length && (chunkReadAmount = _stream.Read(bytes, streamReadAmount, bytes.Length - streamReadAmount)) > 0)
+            {
+                streamReadAmount += chunkReadAmount;
+            }
 
             if (streamReadAmount != bytes.Length)
             {
