@@ -230,19 +230,13 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
           _disposed = true;
           try
           {
-            if (Builder != null)
-            {
-              Builder.Dispose();
-              Builder = null;
-            }
-
             if (_committingVolumeImageTask != null)
             {
               try
               {
-                // Only a commit in the Running state is waited for. Any fault it ends with is
-                // logged.
-                if (_committingVolumeImageTask.Status == TaskStatus.Running)
+                // Any commit not yet completed is waited for before the builder is disposed. Any
+                // fault it ends with is logged.
+                if (!_committingVolumeImageTask.IsCompleted)
                 {
                   _committingVolumeImageTask.Wait();
                 }
@@ -251,6 +245,12 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
               {
                 _logger.ErrorException(ex, "Waiting volume image commit failed on dispose");
               }
+            }
+
+            if (Builder != null)
+            {
+              Builder.Dispose();
+              Builder = null;
             }
 
             _committingVolumeImageCts.Dispose();
@@ -338,6 +338,7 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
             if (_committingVolumeImageCts.IsCancellationRequested)
             {
               _logger.DebugException(ex, "Volume image committing task has been cancelled");
+              break;
             }
             else
             {
@@ -357,9 +358,9 @@ namespace Replay.Core.Implementation.Replication.VolumeImage
           Request.Header.ReplayInfo.Id,
           Request.Header.ReplayInfo.Number);
 
-        // Abort path: only a commit that is running is cancelled and waited for. Exceptions from
+        // Abort path: a commit not yet completed is cancelled and waited for. Exceptions from
         // that wait are expected and only logged.
-        if (_committingVolumeImageTask != null && _committingVolumeImageTask.Status == TaskStatus.Running)
+        if (_committingVolumeImageTask != null && !_committingVolumeImageTask.IsCompleted)
         {
           _logger.Warn("Volume image committing task is running now. It will be cancelled");
           _committingVolumeImageCts.Cancel();
