@@ -135,9 +135,16 @@ namespace Replay.Core.Implementation.Repositories.Caching
                 }
                 catch (Exception exception)
                 {
-                    // Swallowed, so loading falls through to the versions the cache does not
-                    // cover.
+                    // Swallowed; the versions loaded so far are dropped and the cache is cleared,
+                    // so every version loads again from the specification.
                     _logger.ErrorException(exception, "Failed to load file versions from file with ID {0}. Reloading them...", Id);
+                    foreach (var version in VersionsCollection)
+                    {
+                        version.Dispose();
+                    }
+
+                    VersionsCollection.Clear();
+                    CachedFile.Specification.Versions.Clear();
                 }
 
                 // Loads versions whose id is not in the cache. Example: specification ids 1, 2, 3
