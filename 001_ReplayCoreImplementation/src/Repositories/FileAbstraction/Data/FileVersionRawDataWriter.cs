@@ -110,17 +110,24 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Data
                 //
                 Task writeTask = Task.Factory.StartNew(() =>
                 {
-                    // Fills recordIdsBuffer from recordKeys and must finish before the index block
-                    // below is written from that buffer.
-                    _repository.IndexService.LookupOrCreateIndexes(
-                        cacheMissCallback,
-                        _indexWriter,
-                        recordCount,
-                        recordIdsBuffer,
-                        recordKeys,
-                        recordState);
+                    try
+                    {
+                        // Fills recordIdsBuffer from recordKeys and must finish before the index block
+                        // below is written from that buffer.
+                        _repository.IndexService.LookupOrCreateIndexes(
+                            cacheMissCallback,
+                            _indexWriter,
+                            recordCount,
+                            recordIdsBuffer,
+                            recordKeys,
+                            recordState);
 
-                    WithIndexWriterDoSafe(() => _indexWriter.WriteIndexBlock(recordIdsBuffer, blockOffsets, recordCount));
+                        WithIndexWriterDoSafe(() => _indexWriter.WriteIndexBlock(recordIdsBuffer, blockOffsets, recordCount));
+                    }
+                    finally
+                    {
+                        recordIdsBuffer.Dispose();
+                    }
                 });
                 return writeTask;
             }
