@@ -122,7 +122,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
             if (existingFile == null)
             {
                 directoryTo.Attach(file);
-                file.Parent = directoryFrom;
+                file.Parent = directoryTo;
                 directoryFrom.Detach(file);
             }
             else
@@ -284,10 +284,16 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
 
         public ulong GetFileVersionsCount()
         {
-            // This re-reads the specification from the volume and replaces _specification. The
+            // This re-reads the specification from the volume without replacing _specification. The
             // count includes entries whose versions failed to load, but not null entries.
-            LoadFileSpecificationMetadata();
-            return (ulong)_specification.Versions.Count;
+            lock (_rpfsFileLock)
+            {
+                using (var rpfsFile = Repository.Volume.RecoveryPointFileSystem.Open(Id))
+                {
+                    var specification = rpfsFile.ReadDataContract<FileSpecification>(false);
+                    return (ulong)specification.Versions.Count(x => x != null);
+                }
+            }
         }
 
         #region Dispose Pattern
