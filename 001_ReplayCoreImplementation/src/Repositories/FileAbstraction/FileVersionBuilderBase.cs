@@ -227,9 +227,11 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
                     _logger.Error("Dispose was not called on a file version builder instance!");
                 }
 
-                // Thrown on the finalizer thread, where an unhandled exception ends the process.
+                // In debug builds, thrown on the finalizer thread, where an unhandled exception ends the process.
                 // Only builders that set NeedsDispose reach this.
+#if DEBUG
                 throw new InvalidOperationException(RepositoriesLocalization.DisposeWasNotCalledOnFileVersionBuilderInstance);
+#endif
             }
         }
 
