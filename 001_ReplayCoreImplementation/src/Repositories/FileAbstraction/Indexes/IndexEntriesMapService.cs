@@ -255,6 +255,7 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Indexes
         private BackupBasedIndexEntriesMap GetOrBuildBackupBasedMap(BackupBasedVolumeSnapshot snapshot, string key, bool isRetainIndexEntriesMap, bool includePreviousWrites,
             ProgressCallback progressCallback, CancellationToken cancellationToken)
         {
+            _retainBackupReleaseLocker.EnterReadLock();
             try
             {
                 Task<BackupBasedIndexEntriesMap> task = _backupIndexMaps.GetOrAdd(key,
@@ -275,6 +276,10 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction.Indexes
                 // again.
                 _backupIndexMaps.TryRemove(key, out Task<BackupBasedIndexEntriesMap> task);
                 throw;
+            }
+            finally
+            {
+                _retainBackupReleaseLocker.ExitReadLock();
             }
         }
 
