@@ -135,7 +135,10 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
 				progressCallback = () =>
 				{
 					var alreadyLoadedFileVersions = GetAlreadyLoadedFileVersions();
-					progress.Invoke(alreadyLoadedFileVersions, fileVersionsCount);
+					if (progress != null)
+					{
+						progress.Invoke(alreadyLoadedFileVersions, fileVersionsCount);
+					}
 				};
 			}
 
