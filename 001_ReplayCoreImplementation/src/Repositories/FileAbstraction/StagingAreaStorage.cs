@@ -158,7 +158,14 @@ namespace Replay.Core.Implementation.Repositories.FileAbstraction
 
 			foreach (var metadata in metadataArray)
 			{
-				DeleteMetadata(metadata, agentDirectory);
+				try
+				{
+					DeleteMetadata(metadata, agentDirectory);
+				}
+				catch (Exception ex)
+				{
+					_logger.ErrorException(ex, "Error occurred trying to delete index file id '{0}'", metadata.IndexFileId);
+				}
 			}
 
 			_repository.DeletionQueue.Commit();
