@@ -48,12 +48,15 @@ namespace Replay.Core.Implementation.Repositories.Jobs {
                         var versions = file.Versions.Select(FileVersionInfo.Read).Where(x => x.HasHeader && x.Committed).ToList();
 
                         Logger.Trace("Versions before fixing of epoch numbers:" + Environment.NewLine + "{0}", VersionsToString(versions));
-                        foreach (var group in versions.GroupBy(x => x.Epoch).Select(x => x.ToList())) {
+                        foreach (var epoch in versions.Select(x => x.Epoch).Distinct().ToList()) {
+                            // Read again for each group, so the list holds the versions merged so far and not those they replaced.
+                            var currentVersions = file.Versions.Select(FileVersionInfo.Read).Where(x => x.HasHeader && x.Committed).ToList();
+                            var group = currentVersions.Where(x => Equals(x.Epoch, epoch)).ToList();
                             // Older bases must be dropped before merging, so a merge never spans a
                             // full base. A group left with one version is not merged.
                             ClearIfMoreThanOneBase(group);
                             if (group.Count > 1) {
-                                Merge(versions, group);
+                                Merge(currentVersions, group);
                             }
                         }
                         // Only committed versions with a header are added here, but the total
