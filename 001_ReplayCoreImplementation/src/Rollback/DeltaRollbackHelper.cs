@@ -60,7 +60,7 @@ namespace Replay.Core.Implementation.Rollback
 
             // The target must be strictly behind the image. A previous epoch of 5 with an image
             // epoch of 8 passes; 8 and 8 fails.
-            if (targetVolume.PreviousEpochNumber >= volumeImage.EpochNumber)
+            if (targetVolume.PreviousEpochNumber == null || targetVolume.PreviousEpochNumber >= volumeImage.EpochNumber)
             {
                 _logger.Debug(
                     "Volume '{0}' is not eligible for roll forward because previous epoch number '{1}' is not less than volume image epoch number '{2}'",
@@ -322,10 +322,10 @@ namespace Replay.Core.Implementation.Rollback
             {
                 if (isCloudImage)
                 {
-                    var ancestorVolumeImage = _recoveryPointsProvider.FindCloudVolumeImage(sourceAgentId, driverVolumeId, laterEpoch,
+                    var ancestorVolumeImage = _recoveryPointsProvider.FindCloudVolumeImage(sourceAgentId, driverVolumeId, olderEpoch,
                         repositoryId);
 
-                    areEpochsInTheSameChain = volumeImageToFindChainFor.IsAncestor(ancestorVolumeImage);
+                    areEpochsInTheSameChain = ancestorVolumeImage != null && volumeImageToFindChainFor.IsAncestor(ancestorVolumeImage);
                 }
                 else
                 {
