@@ -629,6 +629,7 @@ namespace Replay.Core.Implementation.Rollup
                 {
                     var relative = mergedVolumeImage.Relatives[i];
                     var mergedVolumeImageRelative = _mergedVolumeImages.FirstOrDefault(m =>
+                        m != mergedVolumeImage &&
                         m.Image.AgentId == relative.AgentId &&
                         m.Image.DriverVolumeId == relative.DriverVolumeId &&
                         m.Image.EpochNumber == relative.EpochNumber &&
@@ -641,8 +642,7 @@ namespace Replay.Core.Implementation.Rollup
 
                     mergedVolumeImage.Relatives[i] = mergedVolumeImageRelative.Image;
 
-                    // The Contains check stops a second link when both sides are processed, and
-                    // also stops a self-link when an image matches its own entry.
+                    // The Contains check stops a second link when both sides are processed.
                     if (!mergedVolumeImageRelative.Relatives.Contains(mergedVolumeImage.Image))
                     {
                         mergedVolumeImageRelative.Relatives.Add(mergedVolumeImage.Image);
