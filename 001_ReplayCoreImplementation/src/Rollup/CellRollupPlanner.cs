@@ -399,8 +399,8 @@ namespace Replay.Core.Implementation.Rollup
                 _rollupLogger.Debug("Better Anchor candidate is {0} because it is at least Yellow, while {1} is not", second.DisplayName, first.DisplayName);
                 return second;
             }
-            else if (first.State.HasFlag(RecoveryPointComponentStates.ApplicationConsistent) &&
-                     second.State.HasFlag(RecoveryPointComponentStates.ApplicationConsistent) == false)
+            else if (first.State.HasFlag(RecoveryPointComponentStates.ApplicationConsistent) == false &&
+                     second.State.HasFlag(RecoveryPointComponentStates.ApplicationConsistent))
             {
                 _rollupLogger.Debug("Better Anchor candidate is {0} because it is consistent, while {1} is inconsistent", second.DisplayName, first.DisplayName);
                 return second;
