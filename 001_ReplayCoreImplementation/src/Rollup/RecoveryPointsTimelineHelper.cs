@@ -96,7 +96,7 @@ namespace Replay.Core.Implementation.Rollup
             }
 
             // only the KeepAll interval
-            if (granularityIntervals.Count == 1)
+            if (granularityIntervals.Count == 1 && granularityIntervals[0].RetentionSegment == "KeepAll")
             {
                 // With only KeepAll, everything before its start is deleted.
                 var deleteCell = new GranularityCell()
@@ -112,7 +112,10 @@ namespace Replay.Core.Implementation.Rollup
             }
 
             // remove first interval corresponding to KeepAll
-            granularityIntervals.RemoveAt(0);
+            if (granularityIntervals[0].RetentionSegment == "KeepAll")
+            {
+                granularityIntervals.RemoveAt(0);
+            }
 
             foreach (var gi in granularityIntervals)
             {
