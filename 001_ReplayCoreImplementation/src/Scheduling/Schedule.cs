@@ -30,6 +30,8 @@ namespace Replay.Core.Implementation.Scheduling
 			public IObserver<Tuple<DateTime?, DateTime?>> Observer { get; set; }
 
 			public TUserData UserData { get; set; }
+
+			public Func<DateTime?, DateTime?, IScheduleResponse<TUserData>> CreateResponse { get; set; }
 		}
 
 		#endregion
@@ -114,7 +116,8 @@ namespace Replay.Core.Implementation.Scheduling
 			{
 				Observer = observer,
 				Plan = plan,
-				UserData = userData
+				UserData = userData,
+				CreateResponse = (current, next) => (IScheduleResponse<TUserData>)new ScheduleResponse<TDerivedUserData>(userData, current, next)
 			};
 
 			lock (_lock)
@@ -137,7 +140,7 @@ namespace Replay.Core.Implementation.Scheduling
 		[SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Exception are handled in subsribers")]
 		private void TimeElapsed(DateTime time)
 		{
-			var output = new List<ScheduleResponse<TUserData>>();
+			var output = new List<IScheduleResponse<TUserData>>();
 
 			lock (_lock)
 			{
@@ -164,7 +167,7 @@ namespace Replay.Core.Implementation.Scheduling
 							// Observer calls are queued on the response scheduler and so run
 							// outside the lock.
 							Scheduler.Schedule(_responseScheduler, () => elapsedItem.Observer.OnNext(Tuple.Create((DateTime?)currentPlannedTime, (DateTime?)elapsedItem.Plan.Current)));
-							output.Add(new ScheduleResponse<TUserData>(elapsedItem.UserData, currentPlannedTime, elapsedItem.Plan.Current));
+							output.Add(elapsedItem.CreateResponse(currentPlannedTime, elapsedItem.Plan.Current));
 							Put(elapsedItem);
 						}
 						else
@@ -174,7 +177,7 @@ namespace Replay.Core.Implementation.Scheduling
 								elapsedItem.Observer.OnNext(Tuple.Create((DateTime?)currentPlannedTime, (DateTime?)null));
 								elapsedItem.Observer.OnCompleted();
 							});
-							output.Add(new ScheduleResponse<TUserData>(elapsedItem.UserData, currentPlannedTime, null));
+							output.Add(elapsedItem.CreateResponse(currentPlannedTime, null));
 						}
 					}
 					catch (Exception exception)
@@ -184,7 +187,7 @@ namespace Replay.Core.Implementation.Scheduling
 							elapsedItem.Observer.OnNext(Tuple.Create((DateTime?)currentPlannedTime, (DateTime?)null));
 							elapsedItem.Observer.OnError(exception);
 						});
-						output.Add(new ScheduleResponse<TUserData>(elapsedItem.UserData, currentPlannedTime, null));
+						output.Add(elapsedItem.CreateResponse(currentPlannedTime, null));
 					}
 				}
 			}
