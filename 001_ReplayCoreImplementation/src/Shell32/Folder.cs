@@ -23,6 +23,8 @@ namespace Shell32
             get;
         }
 
+        void _VtblGap1_4();
+
         /// <summary>
         /// Looks up an item by name in this folder.
         /// </summary>
