@@ -14,6 +14,8 @@ namespace Shell32
     [TypeIdentifier]
     public interface FolderItem
     {
+        void _VtblGap1_2();
+
         /// <summary>
         /// DispId 0 is the default member, matching DefaultMember.
         /// </summary>
@@ -30,6 +32,8 @@ namespace Shell32
             [param: In]
             set;
         }
+
+        void _VtblGap2_1();
 
         /// <summary>
         /// Returned as IDispatch; cast it to the shell link interface to use it.
