@@ -141,6 +141,7 @@ namespace Replay.Core.Implementation.Sql
                 {
                     EventGenerator.GenerateEvent<RecoveryPointAttachabilitySkippedEvent, RecoveryPointAttachabilitySkippedEventDetailsInfo>(
                         new RecoveryPointAttachabilitySkippedEventDetailsInfo(item.Value.DisplayName, Request.AgentIds.First(), SqlLocalization.RecoveryPointInstancesContainSystemDatabasesOnly));
+                    continue;
                 }
 
                 // Keys come from the selector's dictionary, so Add never meets a duplicate.
@@ -167,8 +168,8 @@ namespace Replay.Core.Implementation.Sql
             // removed the handler.
             using (var attachabilityChecker = RecoveryPointAttachabilityCheckerFactory.Create(recoveryPoint, Request.AttachabilitySettings, Id))
             {
-                // Any exception from one point is recorded, so the remaining points are still
-                // checked.
+                // Any exception from one point other than a cancellation is recorded, so the
+                // remaining points are still checked.
                 try
                 {
                     // LockImages sits inside the try so UnlockImages in finally runs even when
@@ -179,12 +180,18 @@ namespace Replay.Core.Implementation.Sql
                     attachabilityChecker.PhaseChanged += this.SetPhase;
 
                     attachabilityChecker.DoRecoveryPointAttachabilityCheck(CancellationToken);
+                    // The checker records a cancellation among its errors instead of throwing it.
+                    CancellationToken.ThrowIfCancellationRequested();
 
                     var errors = attachabilityChecker.GetErrors();
                     if (errors != null && errors.Any())
                     {
                         _exceptions.AddRange(errors);
                     }
+                }
+                catch (OperationCanceledException)
+                {
+                    throw;
                 }
                 catch (Exception e)
                 {
