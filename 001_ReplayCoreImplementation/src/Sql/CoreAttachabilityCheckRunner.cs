@@ -73,9 +73,12 @@ namespace Replay.Core.Implementation.Sql
       public Task StartCheckAttachability(ICollection<VolumeImageAttachabilityInfo> groupForAttachCheck, IDictionary<SqlServerVersion, IEnumerable<SqlServerVersion>> versionsMap, CancellationToken cancellationToken)
       {
          // Running is set before the task is queued so a status read right after this call never
-         // shows the previous state. An already-canceled token keeps the body from running at all.
+         // shows the previous state. An already-canceled token keeps the body from running at all,
+         // so a continuation on the canceled task sets the Finished state.
          SetRunningState();
-         return Task.Factory.StartNew(() => CheckAttachabilityTask(groupForAttachCheck, versionsMap, cancellationToken), cancellationToken);
+         var task = Task.Factory.StartNew(() => CheckAttachabilityTask(groupForAttachCheck, versionsMap, cancellationToken), cancellationToken);
+         task.ContinueWith(t => SetFinishedState(), CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled | TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+         return task;
       }
 
       /// <summary>
@@ -97,9 +100,14 @@ namespace Replay.Core.Implementation.Sql
             // failed the check, so nothing is attached.
             if (TryMountImagesGroup(groupForAttachCheck))
             {
-               DoGroupAttachabilityCheck(groupForAttachCheck, versionsMap, cancellationToken);
-
-               _checkJobHelper.DismountAllMountedVolumeImages();
+               try
+               {
+                  DoGroupAttachabilityCheck(groupForAttachCheck, versionsMap, cancellationToken);
+               }
+               finally
+               {
+                  _checkJobHelper.DismountAllMountedVolumeImages();
+               }
             }
          }
          finally
