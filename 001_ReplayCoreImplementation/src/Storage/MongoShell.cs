@@ -96,7 +96,12 @@ namespace Replay.Core.Implementation.Storage
                 throw new InvalidOperationException("Cannot check authenticated user if no authentication had ben performed");
             }
 
-            var userInfo = GetUserInfo(ConnectionSettings.UserName, ConnectionSettings.DatabaseName);
+            // The user is defined in the database the connection authenticates against.
+            var userDatabaseName = string.IsNullOrEmpty(ConnectionSettings.AuthenticationDatabaseName)
+                ? ConnectionSettings.DatabaseName
+                : ConnectionSettings.AuthenticationDatabaseName;
+
+            var userInfo = GetUserInfo(ConnectionSettings.UserName, userDatabaseName);
             return CheckRolesGranted(userInfo, roles);
         }
 
