@@ -335,6 +335,7 @@ namespace Replay.Core.Implementation.Transfer.Queuing.Implementation
 			{
 				entry.Cancel();
 				TransferQueueLogger.TransferSkipped(entry);
+				TryStartNextTransfer();
 				return;
 			}
 
@@ -588,9 +589,10 @@ namespace Replay.Core.Implementation.Transfer.Queuing.Implementation
 
 			if (_agentsProvider.HyperVVirtualMachineAgents.ContainsKey(agentId))
 			{
-                backgroundJob = _backgroundJobsProvider.GetRunningJobs<ITransferJob>().FirstOrDefault(job => IsHyperVJobRunningForAgentWithTheSameDiskId(agentId, job) ||
-				                                                                                              IsTransferJobRunningForClusterOrVirtualMachine(agentId, job.Request.AgentIds.First()) ||
-				                                                                                              IsHyperVTransferJobRunningForSmbAgent(agentId, job.Request.AgentIds.First()));
+				if (backgroundJob == null)
+					backgroundJob = _backgroundJobsProvider.GetRunningJobs<ITransferJob>().FirstOrDefault(job => IsHyperVJobRunningForAgentWithTheSameDiskId(agentId, job) ||
+					                                                                                              IsTransferJobRunningForClusterOrVirtualMachine(agentId, job.Request.AgentIds.First()) ||
+					                                                                                              IsHyperVTransferJobRunningForSmbAgent(agentId, job.Request.AgentIds.First()));
 
 				if (backgroundJob == null)
 					backgroundJob = _backgroundJobsProvider.GetRunningJobs<IRollbackJob>().FirstOrDefault(job => IsHyperVJobRunningForAgentWithTheSameDiskId(agentId, job));
@@ -605,7 +607,8 @@ namespace Replay.Core.Implementation.Transfer.Queuing.Implementation
 
 			if (_agentsProvider.HyperVClusterAgents.ContainsKey(agentId))
 			{
-				backgroundJob = _backgroundJobsProvider.GetRunningJobs<ITransferJob>().FirstOrDefault(job => IsTransferJobRunningForClusterOrVirtualMachine(job.Request.AgentIds.First(), agentId));
+				if (backgroundJob == null)
+					backgroundJob = _backgroundJobsProvider.GetRunningJobs<ITransferJob>().FirstOrDefault(job => IsTransferJobRunningForClusterOrVirtualMachine(job.Request.AgentIds.First(), agentId));
 			}
 
 			if (backgroundJob != null)
