@@ -24,6 +24,7 @@ namespace Replay.Core.Implementation.Transfer.Restart
             {
                 // The saved bitmap becomes the request stream passed to the delegate.
                 blocksToRead.Save(memoryStream);
+                memoryStream.Position = 0;
 
                 cancellationToken.ThrowIfCancellationRequested();
 
