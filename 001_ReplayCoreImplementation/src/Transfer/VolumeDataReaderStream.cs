@@ -143,7 +143,7 @@ namespace Replay.Core.Implementation.Transfer
       while (bytesReceived < length)
       {
         var start = buffer.StartingOffset + bytesReceived;
-        var count = (int)(length - start);
+        var count = (int)(length - bytesReceived);
         var buffstaRTJINDEX = _connection.ReadData(buffer.Block, (int)start, count);
 
         // A zero-byte read means the peer closed the connection. Looping on it would never end.
