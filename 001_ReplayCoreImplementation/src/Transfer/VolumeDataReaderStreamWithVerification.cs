@@ -74,7 +74,7 @@ namespace Replay.Core.Implementation.Transfer
       // skipped so the next response starts at the right place in the stream.
       if (expectedLength != dataLength)
       {
-        SkipEntireReponse(ioRequest);
+        SkipEntireReponse(dataLength);
         throw new CorruptTransferPackageException(String.Format(TransferLocalization.Culture, "The request length and transfer length are not equals\r\n\tLength:{0}\r\n\tOffset:{1}", ioRequest.BlockLength, ioRequest.BlockOffset));
       }
     }
@@ -98,10 +98,10 @@ namespace Replay.Core.Implementation.Transfer
     }
 
     [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "This should not throw")]
-    private void SkipEntireReponse(TransferDataIORequest ioRequest)
+    private void SkipEntireReponse(uint dataLength)
     {
-      // Example: BlockLength 2 with a 32-byte hash gives 16384 + 4 + 32 = 16420 bytes.
-      uint count = ioRequest.BlockLength * 8192u;
+      // Example: a received data length of 16384 with a 32-byte hash gives 16384 + 4 + 32 = 16420 bytes.
+      uint count = dataLength;
       count += 4;
       count += _hashCalculator.HashBufferLength;
       try
