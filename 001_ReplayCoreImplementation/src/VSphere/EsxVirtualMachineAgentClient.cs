@@ -176,7 +176,7 @@ namespace Replay.Core.Implementation.VSphere
                 bool allowDeleteUserSnapshots = false;
                 IProtectedAgent protectedAgent;
                 if (_agentsProvider.ProtectedAgents.TryGetValue(Id, out protectedAgent))
-                    allowDeleteUserSnapshots = protectedAgent.Configuration.EsxVirtualMachineProtectionSettings.Get().AllowDeleteUserSnapshots;
+                    allowDeleteUserSnapshots = protectedAgent.Configuration.EsxVirtualMachineProtectionSettings.Get()?.AllowDeleteUserSnapshots ?? false;
 
                 return allowDeleteUserSnapshots;
             }
@@ -800,7 +800,7 @@ namespace Replay.Core.Implementation.VSphere
             // Capacities come from the agent's protection settings rather than from this client,
             // so one reset covers every client of the same agent. A null list counts as empty, so
             // the first check of a protected agent that has a large disk resets CBT.
-            var virtualDiskCapacities = protectedAgent.Configuration.EsxVirtualMachineProtectionSettings.Get().VirtualDiskCapacities ?? new VirtualDiskCapacitiesCollection();
+            var virtualDiskCapacities = protectedAgent.Configuration.EsxVirtualMachineProtectionSettings.Get()?.VirtualDiskCapacities ?? new VirtualDiskCapacitiesCollection();
             // Only disks of at least 128 GiB are compared with the stored capacities, so growing a
             // smaller disk never triggers a reset. A large disk grown from 150 GiB to 200 GiB, or
             // one with no stored entry, makes the fix needed.
