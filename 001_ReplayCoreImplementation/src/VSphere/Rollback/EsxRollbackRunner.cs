@@ -57,8 +57,8 @@ namespace Replay.Core.Implementation.VSphere.Rollback
         public ServerError FailureReason { get; private set; }
 
         /// <summary>
-        /// Marks the runner finished and stores the failure before rethrowing, because Finish never
-        /// runs when starting fails.
+        /// Runs Finish, marks the runner finished and stores the failure before rethrowing, because
+        /// the continuation that calls Finish is never set up when starting fails.
         /// </summary>
         public void Start()
         {
@@ -68,6 +68,10 @@ namespace Replay.Core.Implementation.VSphere.Rollback
             }
             catch (Exception ex)
             {
+                if (_cancellationTokenSource != null)
+                {
+                    Finish();
+                }
                 IsFinished = true;
                 FailureReason = new ServerError(ex);
                 _logger.ErrorException(ex, "Rollback failed to start for the Virtual Machine Agent {0}", _agentDescriptor.Id);
@@ -77,9 +81,20 @@ namespace Replay.Core.Implementation.VSphere.Rollback
 
         public void Cancel()
         {
-            // Only valid between Start and Finish. Before Start and after Finish the source is
-            // null.
-            _cancellationTokenSource.Cancel();
+            // Only has an effect between Start and Finish. Before Start and after Finish the source
+            // is null.
+            var source = _cancellationTokenSource;
+            if (source == null)
+            {
+                return;
+            }
+            try
+            {
+                source.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         [SuppressMessage("Microsoft.Design", "CA1024:UsePropertiesWhereAppropriate",
