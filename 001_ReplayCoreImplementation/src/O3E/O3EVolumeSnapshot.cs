@@ -1057,15 +1057,18 @@ namespace Replay.Core.Implementation.O3E
 
 		public void UpdateWritableBitmap(IBitmap writableBitmap)
 		{
-			var volumeSnapshotContainer = ReadMetadataContainer(false);
-
-			using (var ms = new MemoryStream())
+			lock (GetSpecificationLock())
 			{
-				writableBitmap.Save(ms);
-				volumeSnapshotContainer.WritableBitmap = ms.ToArray();
-			}
+				var volumeSnapshotContainer = ReadMetadataContainer(false);
 
-			WriteMetadataContainer(volumeSnapshotContainer);
+				using (var ms = new MemoryStream())
+				{
+					writableBitmap.Save(ms);
+					volumeSnapshotContainer.WritableBitmap = ms.ToArray();
+				}
+
+				WriteMetadataContainer(volumeSnapshotContainer);
+			}
 		}
 
 		/// <summary>
@@ -1368,13 +1371,12 @@ namespace Replay.Core.Implementation.O3E
 						// string equality.
 						specification.NextSnapshotNames.Remove(nextSnapshotName);
 
-						// Creating an empty list here also counts as loaded for NextSnapshots, so
-						// the names in the specification are not resolved afterwards.
-						if (_nextSnapshots == null)
+						// A list not loaded yet stays unloaded, so NextSnapshots later resolves
+						// the names left in the specification.
+						if (_nextSnapshots != null)
 						{
-							_nextSnapshots = new List<IO3EVolumeSnapshot>();
+							_nextSnapshots.Remove(nextSnapshot);
 						}
-						_nextSnapshots.Remove(nextSnapshot);
 
 						this.WriteSpecificationToFile(specification);
 					}
