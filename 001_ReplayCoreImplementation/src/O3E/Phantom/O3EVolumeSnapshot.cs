@@ -903,13 +903,9 @@ namespace Replay.Core.Implementation.O3E.Phantom
                         {
                             // Do not throw to be able to use this function without previous checks
                             _logger.Warn("O3E volume snapshot '{0}' is already in next snapshot list of current snapshot '{1}'", snapshotName, specification.Name);
-                            // Once the list is created here, NextSnapshotsAccordingToReplay no
-                            // longer fills it from the names in the specification.
-                            if (_nextSnapshots == null)
-                            {
-                                _nextSnapshots = new List<IO3EVolumeSnapshot>();
-                            }
-                            if (!_nextSnapshots.Any(x => String.Equals(x.Specification.Name, snapshotName, StringComparison.OrdinalIgnoreCase)))
+                            // A list not loaded yet stays unloaded, so NextSnapshotsAccordingToReplay
+                            // later fills it from the names in the specification.
+                            if (_nextSnapshots != null && !_nextSnapshots.Any(x => String.Equals(x.Specification.Name, snapshotName, StringComparison.OrdinalIgnoreCase)))
                             {
                                 _nextSnapshots.Add(nextSnapshot);
                             }
@@ -917,11 +913,10 @@ namespace Replay.Core.Implementation.O3E.Phantom
                         else
                         {
                             specification.ReplayLinkage.NextSnapshotNames.Add(snapshotName);
-                            if (_nextSnapshots == null)
+                            if (_nextSnapshots != null)
                             {
-                                _nextSnapshots = new List<IO3EVolumeSnapshot>();
+                                _nextSnapshots.Add(nextSnapshot);
                             }
-                            _nextSnapshots.Add(nextSnapshot);
                         }
                         WriteSpecificationToFile(specification);
                     }
@@ -973,11 +968,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
                         {
                             // Do not throw to be able to use this function without previous checks
                             _logger.Warn("O3E volume snapshot '{0}' is already in next snapshot list of current snapshot '{1}'", snapshotName, specification.Name);
-                            if (_nextSnapshots == null)
-                            {
-                                _nextSnapshots = new List<IO3EVolumeSnapshot>();
-                            }
-                            if (!_nextSnapshots.Any(x => String.Equals(x.Specification.Name, snapshotName, StringComparison.OrdinalIgnoreCase)))
+                            if (_nextSnapshots != null && !_nextSnapshots.Any(x => String.Equals(x.Specification.Name, snapshotName, StringComparison.OrdinalIgnoreCase)))
                             {
                                 _nextSnapshots.Add(nextSnapshot);
                             }
@@ -985,11 +976,10 @@ namespace Replay.Core.Implementation.O3E.Phantom
                         else
                         {
                             specification.ReplayLinkage.NextSnapshotNames.Add(snapshotName);
-                            if (_nextSnapshots == null)
+                            if (_nextSnapshots != null)
                             {
-                                _nextSnapshots = new List<IO3EVolumeSnapshot>();
+                                _nextSnapshots.Add(nextSnapshot);
                             }
-                            _nextSnapshots.Add(nextSnapshot);
                         }
                         // The O3E next link is always set to this snapshot, even when it was
                         // already in the replay list.
@@ -999,6 +989,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
                             LogLinkage(() => SnapshotDataFile.SetLinkage(0, nextSnapshot.Specification.Scid, 0), "Add Next Snapshot According To Replay And Set Next Snapshot According To O3E");
                         }
                         WriteSpecificationToFile(specification);
+                        _nextSnapshotO3E = nextSnapshot;
                         if (updateInternalLinkage)
                         {
                             SetNeedsTakingLinkageFromO3E(false);
@@ -1062,6 +1053,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
                             LogLinkage(() => SnapshotDataFile.SetLinkage(previousSnapshot.Specification.Scid, 0, 0), "Set Previous Snapshot According To O3E");
                         }
                         WriteSpecificationToFile(specification);
+                        _previousSnapshotO3E = previousSnapshot;
                         if (updateInternalLinkage)
                         {
                             var snapshotFileInternal = (IO3ESnapshotDataFileInternal)_snapshotFile;
@@ -1126,6 +1118,8 @@ namespace Replay.Core.Implementation.O3E.Phantom
                             LogLinkage(() => SnapshotDataFile.SetLinkage(parentScid, childScid, 0), "Set Related Snapshots According To O3E");
                         }
                         WriteSpecificationToFile(specification);
+                        _previousSnapshotO3E = previousSnapshot ?? _previousSnapshotO3E;
+                        _nextSnapshotO3E = nextSnapshot ?? _nextSnapshotO3E;
                         if (updateInternalLinkage)
                         {
                             var snapshotFileInternal = (IO3ESnapshotDataFileInternal)_snapshotFile;
@@ -1158,11 +1152,10 @@ namespace Replay.Core.Implementation.O3E.Phantom
                         // The specification entry is removed by an exact, case-sensitive name
                         // match. The in-memory list entry is removed by instance.
                         specification.ReplayLinkage.NextSnapshotNames.Remove(snapshotName);
-                        if (_nextSnapshots == null)
+                        if (_nextSnapshots != null)
                         {
-                            _nextSnapshots = new List<IO3EVolumeSnapshot>();
+                            _nextSnapshots.Remove(nextSnapshot);
                         }
-                        _nextSnapshots.Remove(nextSnapshot);
                         WriteSpecificationToFile(specification);
                     }
                 }
@@ -1345,6 +1338,8 @@ namespace Replay.Core.Implementation.O3E.Phantom
                         specification.O3ELinkage = ReadO3ELinkage();
                         _logger.Debug("Snapshot '{0}:{1}' has the following linkage:\nnext '{2}'\nprevious '{3}'", specification.Name, specification.Scid, specification.O3ELinkage.NextSnapshotName, specification.O3ELinkage.PreviousSnapshotName);
                         WriteSpecificationToFile(specification);
+                        _nextSnapshotO3E = null;
+                        _previousSnapshotO3E = null;
                         SetNeedsTakingLinkageFromO3E(false);
                     }
                 }
