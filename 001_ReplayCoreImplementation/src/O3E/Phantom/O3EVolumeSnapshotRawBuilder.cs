@@ -123,8 +123,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
                                 var newRecordLength = (uint)(newLengthsAddress == IntPtr.Zero
                                                                  ? O3EConstants.BlockSize
                                                                  : _mathHelper.ConvertPaddedRecordsLengthInMetadataToLength(
-                                                                     new IntPtr(newLengthsAddress.ToInt64() + i * VolumeSnapshotRegistry.LowLevelConfiguration.RecordLookupEntrySize))
-                                                                     + VolumeSnapshotRegistry.LowLevelConfiguration.RecordLookupEntrySize);
+                                                                     new IntPtr(newLengthsAddress.ToInt64() + i * VolumeSnapshotRegistry.LowLevelConfiguration.RecordLookupEntrySize)));
 
                                 // Length is rounded up to whole blocks; a record one byte over one
                                 // block takes two blocks.
