@@ -337,7 +337,14 @@ namespace Replay.Core.Implementation.O3E.Phantom
 						loadInfo.Description.AgentId,
 						loadInfo.Description.DriverVolumeId,
 						snapshotDirectory.Name);
-					snapshotDirectory.Delete();
+					try
+					{
+						snapshotDirectory.Delete();
+					}
+					catch (Exception ex)
+					{
+						_logger.ErrorException(ex, "Delete directory failed");
+					}
 				}
 			}
 			catch (OperationCanceledException)
