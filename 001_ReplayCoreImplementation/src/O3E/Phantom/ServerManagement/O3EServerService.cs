@@ -347,7 +347,7 @@ namespace Replay.Core.Implementation.O3E.Phantom.ServerManagement
         {
             try
             {
-                var configuredServer = this.FindServerByHostName(credentials.Host);
+                var configuredServer = this.FindServerByHostName(NormalizeHostname(credentials.Host));
                 // The session is opened with the new credentials before anything is stored, so a
                 // failed probe leaves the saved configuration unchanged.
                 using (var session = this._sessionFactory.Create(credentials))
