@@ -1,6 +1,7 @@
 namespace Replay.Core.Implementation.O3E.ServerManagement
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
@@ -38,6 +39,12 @@ namespace Replay.Core.Implementation.O3E.ServerManagement
         private readonly IO3EServerStatusObserverFactory _observerFactory;
         private readonly IO3ESessionFactory _sessionFactory;
 
+        /// <summary>
+        /// The server of each added repository, kept so that it is still known once the
+        /// repository has left the provider.
+        /// </summary>
+        private readonly ConcurrentDictionary<Guid, Guid> _serverIdsOfRepositories = new ConcurrentDictionary<Guid, Guid>();
+
         public O3EServerService(
             IConfigurationService configurationService,
             IRepositoriesProvider repositoriesProvider,
@@ -58,8 +65,9 @@ namespace Replay.Core.Implementation.O3E.ServerManagement
             // Subscribed here, before Initialize runs, so that servers loaded by InitializeServers
             // also get a status observer.
             _servers.ItemAdded += OnServerAdded;
-            // When a repository is deleted, any server left with no hosted repositories is removed
-            // with it.
+            // When a repository is deleted, its server is removed with it once that server hosts
+            // no repositories.
+            _repositoriesProvider.RepositoryAdded += OnRepositoryAdded;
             _repositoriesProvider.RepositoryDeleted += OnRepositoryRemoved;
         }
 
@@ -390,6 +398,7 @@ namespace Replay.Core.Implementation.O3E.ServerManagement
             {
                 if (disposing)
                 {
+                    _repositoriesProvider.RepositoryAdded -= OnRepositoryAdded;
                     _repositoriesProvider.RepositoryDeleted -= OnRepositoryRemoved;
                     _servers.Dispose();
                 }
@@ -502,12 +511,31 @@ namespace Replay.Core.Implementation.O3E.ServerManagement
             }
         }
 
+        private void OnRepositoryAdded(object sender, RepositoryEventArgs repositoryEventArgs)
+        {
+            foreach (var repository in _repositoriesProvider.O3ERepositories.Values.Where(x => repositoryEventArgs.RepositoryIds.Contains(x.Id)))
+            {
+                _serverIdsOfRepositories[repository.Id] = repository.Configuration.ServerId;
+            }
+        }
+
         private void OnRepositoryRemoved(object sender, RepositoryEventArgs repositoryEventArgs)
         {
+            // The deleted repositories have already left the provider, so their servers are the
+            // ones noted when they were added. Such a server is removed once it hosts no
+            // repository; servers that hosted none of the deleted repositories are kept.
+            var serverIds = new List<Guid>();
+            foreach (var repositoryId in repositoryEventArgs.RepositoryIds)
+            {
+                Guid serverId;
+                if (_serverIdsOfRepositories.TryRemove(repositoryId, out serverId))
+                {
+                    serverIds.Add(serverId);
+                }
+            }
+
             var servers = Servers.Values.ToList();
-            // A server is removed when every repository it hosts is in the deleted set. A server
-            // hosting none also matches.
-            var serversToDelete = servers.Where(server => !server.HostedRepositories.Any(x => repositoryEventArgs.RepositoryIds.All(y => y != x.Id)));
+            var serversToDelete = servers.Where(server => serverIds.Contains(server.Configuration.ServerId) && !server.HostedRepositories.Any());
 
             foreach (var server in serversToDelete)
             {
