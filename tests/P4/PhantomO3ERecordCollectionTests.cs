@@ -65,6 +65,21 @@ namespace Replay.Core.Tests.P4
         }
 
         [Fact]
+        public void AHoleAfterASmallGapStartsWhereTheDataBeforeItEnds()
+        {
+            var bitmap = new SparseBitmap(12, 4);
+            bitmap.SetAt(0, true);
+            bitmap.SetAt(2, true);
+            bitmap.SetAt(10, true);
+
+            var ranges = new O3ERecordsProducerFactory().Create(CreateFile(new byte[48]), bitmap, 4, 2, CancellationToken.None).ToList();
+
+            var hole = Assert.IsType<HoleBlocksRange>(Assert.Single(ranges, r => r is HoleBlocksRange));
+            Assert.Equal(12UL, hole.Offset);
+            Assert.Equal(28U, hole.Size);
+        }
+
+        [Fact]
         public void TheIntegrityAndReadChecksGoOverTheUsedBlocksOfASparseSnapshot()
         {
             var bitmap = new SparseBitmap(16, 8192);
