@@ -85,6 +85,25 @@ namespace Replay.Core.Tests.P4
             Assert.Null(_service.FindServerByHostName(string.Empty));
         }
 
+        [Fact]
+        public void DeletingARepositoryDeletesOnlyTheServerLeftWithoutRepositories()
+        {
+            var repositories = new Replay.Core.Implementation.Repositories.RepositoriesStorage();
+            var storage = new O3EServerStorage();
+            new O3EServerService(new ConfigurationService(_folder), null, null, repositories, null, null, _observers, storage, null, null);
+            var hosting = Guid.NewGuid();
+            var empty = Guid.NewGuid();
+            storage.Add(hosting, new FakeServer { Configuration = new O3EServerConfiguration { HostName = "10.0.0.1", ServerId = hosting }, Repositories = new List<IO3ERepository>() });
+            storage.Add(empty, new FakeServer { Configuration = new O3EServerConfiguration { HostName = "10.0.0.2", ServerId = empty }, Repositories = new List<IO3ERepository>() });
+            var repositoryId = Guid.NewGuid();
+            repositories.Add(new Fake<IO3ERepository>().Returns("get_Id", repositoryId).Returns("get_Configuration", new O3ERepositoryConfiguration { ServerId = hosting }).Object);
+
+            repositories.Delete(repositoryId);
+
+            Assert.False(storage.ContainsKey(hosting));
+            Assert.True(storage.ContainsKey(empty));
+        }
+
         private Guid AddServer(string host, int repositories)
         {
             var id = Guid.NewGuid();
