@@ -49,5 +49,36 @@ namespace Replay.Core.Tests.P7
             Assert.Throws<InvalidDataException>(() => new ReplicatedRecordDataReader(bufferService, truncated)
                 .Read(new AdHocBuffer<ulong>(new ulong[1]), new AdHocBuffer<RecordMetadata>(new RecordMetadata[1]), new AdHocBuffer<byte>(new byte[4])));
         }
+
+        [Fact]
+        public void RecordsArrivingAByteAtATimeAreReadWhole()
+        {
+            var bufferService = new BufferService(16);
+            var stream = new MemoryStream();
+            new ReplicatedRecordDataWriter(bufferService, stream).Write(new AdHocBuffer<ulong>(new ulong[] { 7 }),
+                new AdHocBuffer<RecordMetadata>(new[] { new RecordMetadata { Size = 3 } }), new AdHocBuffer<byte>(new byte[] { 1, 2, 3 }), 1);
+
+            var offsets = new ulong[1];
+            var data = new byte[3];
+            var count = new ReplicatedRecordDataReader(bufferService, new ByteAtATimeStream(stream.ToArray()))
+                .Read(new AdHocBuffer<ulong>(offsets), new AdHocBuffer<RecordMetadata>(new RecordMetadata[1]), new AdHocBuffer<byte>(data));
+
+            Assert.Equal(1u, count);
+            Assert.Equal(7UL, offsets[0]);
+            Assert.Equal(new byte[] { 1, 2, 3 }, data);
+        }
+
+        private sealed class ByteAtATimeStream : MemoryStream
+        {
+            public ByteAtATimeStream(byte[] bytes)
+                : base(bytes)
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 1));
+            }
+        }
     }
 }
