@@ -1,4 +1,6 @@
 using System;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Containers.Implementation.Collections;
 using Replay.Common.Containers.Implementation.Memory;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.Implementation.Firewall;
@@ -65,6 +67,25 @@ namespace Replay.Core.Tests.P7
 
             Assert.Empty(target.Calls);
             Assert.Empty(firewall.Calls);
+        }
+
+        [Fact]
+        public void EveryBlockTheTargetLacksIsSent()
+        {
+            var toSend = BitmapManipulationHelper.CalculateBlocksToTransfer(Bitmap(2, 4, 6, 7), Bitmap(2, 7));
+
+            Assert.True(toSend.GetAt(4));
+            Assert.True(toSend.GetAt(6));
+        }
+
+        private static IBitmap Bitmap(params ulong[] blocks)
+        {
+            var bitmap = new SparseBitmap(8);
+            foreach (var block in blocks)
+            {
+                bitmap.SetRange(block, 1, true);
+            }
+            return bitmap;
         }
 
         private static VolumeImageSenderRequest Request(RepositoryType source, RepositoryType target)
