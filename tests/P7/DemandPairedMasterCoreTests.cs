@@ -63,16 +63,35 @@ namespace Replay.Core.Tests.P7
             });
         }
 
+        [Fact]
+        public void ADemandToMergeWithAnUnknownCoreLeavesNoSourceCore()
+        {
+            StartedCore.Run(() =>
+            {
+                var sourceId = Guid.NewGuid();
+
+                Assert.Throws<ReplicationException>(() => Demand(sourceId, Guid.NewGuid()));
+
+                Assert.False(Container.Current.Resolve<RemoteCoresStorage>().AllMasterCores.ContainsKey(sourceId));
+            });
+        }
+
         private static IRemoteMasterCore ReceiveDemand()
         {
-            var certificates = Container.Current.Resolve<ICertificateService>();
             var sourceId = Guid.NewGuid();
+            Demand(sourceId, Guid.Empty);
+            return Container.Current.Resolve<RemoteCoresStorage>().AllMasterCores[sourceId];
+        }
+
+        private static void Demand(Guid sourceId, Guid replaceExistingCoreId)
+        {
+            var certificates = Container.Current.Resolve<ICertificateService>();
             Container.Current.Resolve<IReplicationService>().HandlePairingDemand(new ReplicationPairingDemand
             {
                 RemoteCoreSummaryInfo = new RemoteCoreSummaryInfo { HostName = "source", Id = sourceId },
-                ClientCertificate = certificates.SerializeCertificate(certificates.GetClientCertificate())
+                ClientCertificate = certificates.SerializeCertificate(certificates.GetClientCertificate()),
+                ReplaceExistingCoreId = replaceExistingCoreId
             });
-            return Container.Current.Resolve<RemoteCoresStorage>().AllMasterCores[sourceId];
         }
     }
 }
