@@ -896,7 +896,7 @@ namespace Replay.Core.Implementation.VSphere
                     var isBackupProcess = _backupStateInfo.IsBackupInProgress;
                     bool ignoreVmWareToolsIsNotOk =
                         _agentsProvider.EsxVirtualMachineAgents.TryGetValue(_agentDescriptor.Id, out var esxVirtualMachineAgent)
-                     ? esxVirtualMachineAgent.Configuration.EsxVirtualMachineProtectionSettings.Get().AllowQuiescedSnapshots
+                     ? esxVirtualMachineAgent.Configuration.EsxVirtualMachineProtectionSettings.Get()?.AllowQuiescedSnapshots ?? false
                      : false;
                     // Quiescing is attempted only when protection settings allow quiesced
                     // snapshots, a backup is running and the machine is powered on.
