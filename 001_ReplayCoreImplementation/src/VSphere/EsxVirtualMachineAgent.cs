@@ -318,7 +318,7 @@ namespace Replay.Core.Implementation.VSphere
         private void StartAutoProtectVolumes()
         {
             // Run auto-protection if it is turned on and protection is not in pause mode
-            if (!Configuration.EsxVirtualMachineProtectionSettings.Get().IsAutoProtected ||
+            if (!(Configuration.EsxVirtualMachineProtectionSettings.Get()?.IsAutoProtected ?? false) ||
                 Configuration.OfProtection.Get().IsPaused ||
                 EsxServerAgent == null ||
                 EsxServerAgent.Configuration.EsxServerProtectionSettings.Get().AutoProtectedObjects.IsNullOrEmpty())
