@@ -59,6 +59,20 @@ namespace Replay.Core.Tests.P8
         }
 
         [Fact]
+        public void CancellingAnExportThatHasFinishedLeavesItFinished()
+        {
+            var events = new RecordingEvents();
+            var request = new ExportJobRequest { AgentIds = new AgentIdsCollection { Guid.NewGuid() }, Location = new HyperVVirtualMachineLocation() };
+            var entry = new ExportQueueEntry(null, request, null, events, null, new NameSelector());
+            entry.Status = ExportQueueEntryStatus.Completed;
+
+            entry.Cancel();
+
+            Assert.Equal(ExportQueueEntryStatus.Completed, entry.Status);
+            Assert.Equal(new[] { typeof(ExportQueuedEvent), typeof(ExportFinishedEvent) }, events.Types);
+        }
+
+        [Fact]
         public void RequestForSeveralMachinesIsRefused()
         {
             var request = new ExportJobRequest { AgentIds = new AgentIdsCollection { Guid.NewGuid(), Guid.NewGuid() }, Location = new HyperVVirtualMachineLocation() };
