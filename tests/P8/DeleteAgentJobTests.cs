@@ -7,8 +7,10 @@ using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Agents.Configuration;
 using Replay.Core.Contracts.Configuring;
 using Replay.Core.Contracts.Agents.Jobs;
+using Replay.Core.Contracts.HyperV;
 using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.Agents.Jobs;
+using Replay.Core.Implementation.HyperV;
 using Replay.Core.Tests.P5;
 using Replay.ServiceHost.Implementation.Configuration;
 using Xunit;
@@ -56,6 +58,20 @@ namespace Replay.Core.Tests.P8
             Assert.Empty(raiser.Calls);
         }
 
+        [Fact]
+        public void AHyperVMachineWhoseRemovalFailsFailsItsJob()
+        {
+            var agentId = Guid.NewGuid();
+            var storage = new AgentsStorage();
+            storage.Add(new Fake<IAgent>().Returns("get_Id", agentId).Returns("get_DisplayName", "vm1").Object);
+            var raiser = new Fake<IAgentsServiceEventsRaiser>().On("OnAgentDeleting", _ => { throw new InvalidOperationException("machine is busy"); });
+            var request = new DeleteHyperVAgentJobRequest();
+            request.AgentIds.Add(agentId);
+            var job = new HyperVJob(request) { AgentsStorage = storage, AgentsServiceEventsRaiser = raiser.Object };
+
+            Assert.Throws<InvalidOperationException>(() => job.Run());
+        }
+
         private static DeleteAgentJobRequest Request(Guid agentId, bool deleteRecoveryPoints)
         {
             var request = new DeleteAgentJobRequest { DeleteRecoveryPoints = deleteRecoveryPoints };
@@ -76,6 +92,19 @@ namespace Replay.Core.Tests.P8
             public void Run()
             {
                 DeleteAgent();
+            }
+        }
+
+        private sealed class HyperVJob : DeleteHyperVAgentJob
+        {
+            public HyperVJob(DeleteHyperVAgentJobRequest request)
+                : base(request)
+            {
+            }
+
+            public void Run()
+            {
+                JobActionInternal();
             }
         }
     }
