@@ -73,6 +73,19 @@ namespace Replay.Core.Tests.P9
         }
 
         [Fact]
+        public void AStartThatFailsAfterTheShutdownEndsTheRestoreAndPowersTheMachineOnAgain()
+        {
+            _machine.Returns("Shutdown", true);
+            var request = new StartRollbackRequest();
+            request.Volumes.Add(new VolumeRollbackSpecification { VolumeName = new VolumeName("volume-1", "C:") });
+
+            Assert.Throws<AgentIsOfflineException>(() => _client.StartRollback(request));
+
+            Assert.Contains("EndBackupOrRestore", _machine.Calls);
+            Assert.Contains("StartPowerOn", _machine.Calls);
+        }
+
+        [Fact]
         public void AFailedEndOfRestoreIsTheRollbacksFailure()
         {
             _machine.On("EndBackupOrRestore", _ => { throw new InvalidOperationException("snapshot locked"); });
