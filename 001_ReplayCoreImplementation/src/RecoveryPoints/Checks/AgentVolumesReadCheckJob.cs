@@ -181,7 +181,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.Checks
                 if (Request.NullifyAbsentRecords)
                 {
                     Logger.Debug("Nullify absent records in volume image {0}", volumeImage.DisplayName);
-                    VolumeImageChecker.NullifyAbsentRecordsInVolumeImage(volumeImage, report, cancellationTokenSource.Token);
+                    VolumeImageChecker.NullifyAbsentRecordsInVolumeImage(volumeImage, report, CancellationToken);
                 }
             }
         }
