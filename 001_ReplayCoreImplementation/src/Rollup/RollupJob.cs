@@ -90,8 +90,14 @@ namespace Replay.Core.Implementation.Rollup
                 return () =>
                     {
                         NotifyO3ERepositoryJobStarted();
-                        DoRollupInternal();
-                        NotifyO3ERepositoryJobFinished();
+                        try
+                        {
+                            DoRollupInternal();
+                        }
+                        finally
+                        {
+                            NotifyO3ERepositoryJobFinished();
+                        }
                     };
             }
         }
