@@ -440,7 +440,8 @@ namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.Back
 
         public T ReadCustomMetadata<T>(string name)
         {
-            var customMetadata = VolumeMetadata.CustomMetadata;
+            var volumeMetadata = VolumeMetadata;
+            var customMetadata = volumeMetadata != null ? volumeMetadata.CustomMetadata : null;
 
             // A missing map or key gives default(T). A stored value of another type throws
             // InvalidCastException at the cast.
@@ -455,7 +456,8 @@ namespace Replay.Core.Implementation.RecoveryPoints.ImplementationDependent.Back
 
         public IEnumerable<string> ReadCustomMetadataKeys()
         {
-            return VolumeMetadata.CustomMetadata.Keys;
+            var volumeMetadata = VolumeMetadata;
+            return volumeMetadata != null ? volumeMetadata.CustomMetadata.Keys : Enumerable.Empty<string>();
         }
 
         public IVolumeImageHeaderHolder CreateVolumeImageHeaderHolder()
