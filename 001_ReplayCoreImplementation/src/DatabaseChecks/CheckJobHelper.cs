@@ -305,10 +305,12 @@ namespace Replay.Core.Implementation.DatabaseChecks
 				}
 			}
 
-			// This uses the same longest-prefix rule. With keys "C:" and "C:\Mnt\Data", the path
-			// "C:\Mnt\Data\db.mdf" picks the second. It returns null when no key is a prefix.
+			// This uses the same longest-prefix rule, on whole folder names. With keys "C:" and
+			// "C:\Mnt\Data", the path "C:\Mnt\Data\db.mdf" picks the second and "C:\Mnt\DataOld\db.mdf"
+			// the first. It returns null when no key is a prefix.
 			IVolumeImage selectedVolumeImage = mountPoints
-				.Where(x => path.StartsWith(x.Key, StringComparison.OrdinalIgnoreCase))
+				.Where(x => path.StartsWith(x.Key, StringComparison.OrdinalIgnoreCase) &&
+					(path.Length == x.Key.Length || path[x.Key.Length] == '\\' || path[x.Key.Length] == '/'))
 				.OrderByDescending(x => x.Key.Length)
 				.Select(x => x.Value)
 				.FirstOrDefault();
