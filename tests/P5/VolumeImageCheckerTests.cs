@@ -41,24 +41,51 @@ namespace Replay.Core.Tests.P5
                 read.SetException(failure);
                 return read.Task;
             });
-            var repository = new Fake<IDvmRepositoryInternal>()
-                .Returns("get_Volume", volume.Object)
-                .Returns("get_FileVersionIndexManager", new Fake<IFileVersionIndexManager>().Returns("OpenIndexForRead", indexReader.Object).Object);
-            var fileVersion = new Fake<IFileVersionInternal>()
-                .Returns("get_Repository", repository.Object)
-                .Returns("get_Specification", new FileVersionSpecification { IndexRpfsFileId = 5 });
-            var image = new Fake<IVolumeImageInternal>()
-                .Returns("get_DisplayName", "C:")
-                .Returns("get_VolumeSnapshot", new DvmBasedVolumeSnapshot(fileVersion.Object, null));
 
             var report = new VolumeImageChecker(null, new BufferService())
-                .CheckVolumeImage(image.Object, ReadCheckTargets.Metadata, CancellationToken.None, ReadCheckMode.Normal);
+                .CheckVolumeImage(Image(volume.Object, indexReader.Object), ReadCheckTargets.Metadata, CancellationToken.None, ReadCheckMode.Normal);
 
             var failed = report.FailedDvmRecordReports.Single();
             Assert.Equal(42UL, failed.RecordId);
             Assert.Equal(1UL, failed.DataBlockOffset);
             Assert.Equal(ResultCodes.NotFound, failed.ErrorCode);
             Assert.Null(report.CheckException);
+        }
+
+        [Fact]
+        public void RecordsThatCannotBeReadForAnotherReasonFailTheCheck()
+        {
+            var indexReader = new Fake<IFileVersionIndexReader>().On("ForGroupedIndexEntries", args =>
+            {
+                ((Action<IBuffer<ulong>, IBuffer<ulong>, uint>)args[1])(
+                    new AdHocBuffer<ulong>(new ulong[] { 41 }), new AdHocBuffer<ulong>(new ulong[] { 0 }), 1);
+                return null;
+            });
+            var volume = new Fake<IDedupeVolumeInternal>().On("StartReadRecords", _ =>
+            {
+                var read = new TaskCompletionSource<IReadRecordsResult>();
+                read.SetException(new System.IO.IOException("the data file can't be read"));
+                return read.Task;
+            });
+
+            var report = new VolumeImageChecker(null, new BufferService())
+                .CheckVolumeImage(Image(volume.Object, indexReader.Object), ReadCheckTargets.RawData, CancellationToken.None, ReadCheckMode.Normal);
+
+            Assert.Equal(typeof(System.IO.IOException).FullName, report.CheckException.Type);
+        }
+
+        private static IVolumeImageInternal Image(IDedupeVolumeInternal volume, IFileVersionIndexReader indexReader)
+        {
+            var repository = new Fake<IDvmRepositoryInternal>()
+                .Returns("get_Volume", volume)
+                .Returns("get_FileVersionIndexManager", new Fake<IFileVersionIndexManager>().Returns("OpenIndexForRead", indexReader).Object);
+            var fileVersion = new Fake<IFileVersionInternal>()
+                .Returns("get_Repository", repository.Object)
+                .Returns("get_Specification", new FileVersionSpecification { IndexRpfsFileId = 5 });
+            return new Fake<IVolumeImageInternal>()
+                .Returns("get_DisplayName", "C:")
+                .Returns("get_VolumeSnapshot", new DvmBasedVolumeSnapshot(fileVersion.Object, null))
+                .Object;
         }
     }
 }
