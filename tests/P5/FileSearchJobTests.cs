@@ -80,5 +80,29 @@ namespace Replay.Core.Tests.P5
             Assert.Equal(new[] { "new-c", "old-c" }, _searches.Select(x => x.VolumeImage.Id));
             Assert.Equal(new[] { @"Users\" }, _searches[0].Locations);
         }
+
+        [Fact]
+        public void AFolderBesideAVolumeMountedInAFolderIsSearchedOnTheVolumeThatHoldsIt()
+        {
+            var images = new[] { "C:", @"C:\Data" }.Select(name =>
+            {
+                var image = new Fake<IVolumeImage>()
+                    .Returns("get_Id", name)
+                    .Returns("get_VolumeDisplayName", name)
+                    .Returns("get_UtcCreatedTimestamp", _day)
+                    .Returns("get_VolumeMetadata", new Volume { DisplayName = name, FileSystem = FileSystemType.Ntfs });
+                image.On("Equals", args => ReferenceEquals(args[0], image.Object));
+                return image.Object;
+            }).ToArray();
+            var job = CreateJob(new Fake<IRecoveryPoint>().Returns("get_UtcCreateTimestamp", _day).Returns("get_VolumeImages", images).Object);
+            job.Request.ServiceRequest.Locations = new StringCollection(new[] { @"C:\DataOld\" });
+
+            typeof(FileSearchJob).GetMethod("CreateChildJobs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(job, null);
+
+            var search = Assert.Single(_searches);
+            Assert.Equal("C:", search.VolumeImage.Id);
+            Assert.Equal(new[] { @"DataOld\" }, search.Locations);
+        }
     }
 }
