@@ -49,5 +49,30 @@ namespace Replay.Core.Tests.P5
                 }
             });
         }
+
+        [Fact]
+        public void AMountOfEveryVolumeOfARecoveryPointGoesAsFarAsTheVirtualDiskDriver()
+        {
+            DvmRepositoryCreationTests.WithNewRepository(repository =>
+            {
+                var image = DvmVolumeImageBuildingTests.BuildImage(repository, Guid.NewGuid());
+                var request = new LocalMountJobRequest
+                {
+                    RecoveryPointId = image.RecoveryPointId,
+                    MountType = MountType.Read,
+                    MountPoint = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")),
+                    VolumeImagesToMount = null
+                };
+
+                var job = ((LocalMountService)Container.Current.Resolve<ILocalMountService>()).StartMount(request);
+                Assert.Throws<AggregateException>(() => { ((IProlongedAction)job).Wait(); });
+
+                Assert.Contains(image.Id, job.FailureReasonException.GetBaseException().Message);
+                if (Directory.Exists(request.MountPoint))
+                {
+                    Directory.Delete(request.MountPoint, true);
+                }
+            });
+        }
     }
 }
