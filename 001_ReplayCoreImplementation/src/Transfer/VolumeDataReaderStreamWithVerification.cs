@@ -62,7 +62,7 @@ namespace Replay.Core.Implementation.Transfer
 
       base.ReadDataBuffer(length, buffer);
 
-      byte[] actualHash = _hashCalculator.ComputeHashForBuffer(buffer.Block, 0, length);
+      byte[] actualHash = _hashCalculator.ComputeHashForBuffer(buffer.Block, buffer.StartingOffset, length);
       VerifyHashes(expectedHash, actualHash);
     }
 
