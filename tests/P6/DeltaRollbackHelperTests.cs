@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Repositories;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.Rollback;
@@ -87,6 +88,36 @@ namespace Replay.Core.Tests.P6
 
             Assert.False(helper.IsEligibleForDeltaRollback(base1, new VolumeName(TargetGuidName), Target(true, 1)));
             Assert.False(helper.IsEligibleForDeltaRollback(Image(3, false), new VolumeName(@"\\?\Volume{other}\"), Target(true, 1)));
+        }
+
+        [Fact]
+        public void CleanTargetWithoutAPreviousEpochIsNotRolledForward()
+        {
+            var base1 = Image(1, true);
+
+            Assert.False(Helper(base1).IsEligibleForRollForward(Image(3, false), new VolumeName(TargetGuidName), Target(true, null)));
+        }
+
+        [Fact]
+        public void TargetFromAnotherChainIsNotRolledForwardToAReplicatedImage()
+        {
+            var agentId = Guid.NewGuid();
+            var images = new Dictionary<uint, IVolumeImage>();
+            foreach (var epoch in new uint[] { 5, 8 })
+            {
+                // As a replicated image, each counts as its own ancestor; the one at 8 follows a new base, not the one at 5.
+                images[epoch] = new Fake<IVolumeImage>()
+                    .Returns("get_EpochNumber", epoch)
+                    .Returns("get_DriverVolumeId", DriverId)
+                    .Returns("get_AgentId", agentId)
+                    .Returns("get_RepositoryInfo", new RepositorySummaryInfo { RepositoryType = RepositoryType.Replicated })
+                    .On("IsAncestor", a => a[0] == images[epoch])
+                    .Object;
+            }
+
+            var provider = new Fake<IRecoveryPointsProvider>().On("FindCloudVolumeImage", a => images[(uint)a[2]]).Object;
+
+            Assert.False(new DeltaRollbackHelper(provider).IsEligibleForRollForward(images[8], new VolumeName(TargetGuidName), Target(true, 5)));
         }
 
         [Fact]
