@@ -49,6 +49,21 @@ namespace Replay.Core.Tests.P1
             Assert.Empty(helper.SelectAgentVolumesContainingCoreRepositories(cluster, volumes, new[] { "E:\\Repository\\data" }));
         }
 
+        [Fact]
+        public void EveryVolumeOfAPhysicalLinuxMachineIsOfferedForProtection()
+        {
+            var descriptor = Descriptor("10.20.30.41");
+            descriptor.MachineFlags = MachineFlags.IsLinux;
+            var metadata = new AgentMetadata { Volumes = new VolumesCollection { Volume("/"), Volume("/home") } };
+
+            StartedCore.Run(() =>
+            {
+                var volumes = Replay.Common.Ioc.Container.Current.Resolve<IAgentsService>().GetAgentVolumesAvailableForProtection(metadata, descriptor);
+
+                Assert.Equal(new[] { "/", "/home" }, volumes.Select(v => v.MountPoints[0]).ToArray());
+            });
+        }
+
         private static AgentVolumesFiltrationHelper CreateHelper()
         {
             var coreMetadata = new CoreMetadata { IPAddresses = new IPAddressesCollection { new IPAddress { Address = CoreAddress } } };
