@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Replay.Common.Ioc;
 using Replay.Common.WhiteLabeling;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.NightlyJobs;
+using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.BackgroundJobs;
 using Replay.Core.Implementation.NightlyJobs;
 using Replay.ServiceHost.Contracts.Services;
@@ -91,6 +93,38 @@ namespace Replay.Core.Tests.P2
             settings.Jobs.Add(new NightlyJobSettings { Id = NightlyJobId.ExchangeChecksumCheckJob, IsEnabled = true });
 
             Assert.Throws<KeyNotFoundException>(() => _service.SetNightlyJobsSettings(settings));
+        }
+
+        [Fact]
+        public void ARestoreBringsBackTheSettingOfAMachine()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "p2-nightly-backup-" + Guid.NewGuid().ToString("N"));
+            StartedCore.Run(() =>
+            {
+                var settings = new AgentProtectionSettings { AgentType = AgentType.ProtectedAgent, DisplayName = "sales", HostUri = new Uri("https://sales:8006/apprecovery/api/agent/") };
+                var agent = Container.Current.Resolve<IAgentFactory>().Create(Guid.NewGuid(), settings);
+                agent.Configuration.ProtectionSettings.Set(settings);
+                Container.Current.Resolve<IAgentsService>().AddAgent(agent, false);
+                var service = (NightlyJobsService)Container.Current.Resolve<INightlyJobsService>();
+                Func<bool> agentSetting = () => service.GetNightlyJobsSettings().Jobs.Single(x => x.Id == NightlyJobId.AgentsRetentionPoliciesEnforcement).Agents.Single(x => x.AgentId == agent.Id).IsEnabled;
+                var saved = agentSetting();
+                using (var backup = ServicesConfigurationBackupContainer.Create(folder))
+                {
+                    service.SaveConfiguration(backup.GetContainerForService(service.GetType()));
+                    backup.Commit();
+                }
+
+                var changed = service.GetNightlyJobsSettings();
+                changed.Jobs.Single(x => x.Id == NightlyJobId.AgentsRetentionPoliciesEnforcement).Agents.Single(x => x.AgentId == agent.Id).IsEnabled = !saved;
+                service.SetNightlyJobsSettings(changed);
+                using (var backup = ServicesConfigurationBackupContainer.Open(folder))
+                {
+                    service.RestoreConfiguration(backup.GetContainerForService(service.GetType()));
+                }
+
+                Assert.Equal(saved, agentSetting());
+            });
+            Directory.Delete(folder, true);
         }
 
         private NightlyJobDescriptor Descriptor(NightlyJobId id)
