@@ -204,12 +204,12 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
 
 		private void OnRecoveryPointDeleted(object sender, RecoveryPointEventArgs recoveryPointEventArgs)
 		{
-			IOracleIntegrityCheckQueueEntry queueEntry;
+			List<IOracleIntegrityCheckQueueEntry> queueEntries;
 			lock (_queueLock)
 			{
-				queueEntry = _queue.SingleOrDefault(x => x.RecoveryPointId == recoveryPointEventArgs.RecoveryPoint.Id);
+				queueEntries = _queue.Where(x => x.RecoveryPointId == recoveryPointEventArgs.RecoveryPoint.Id).ToList();
 			}
-			if (queueEntry != null)
+			foreach (var queueEntry in queueEntries)
 			{
 				// Called outside the lock because Cancel may wait for the job, whose completion
 				// handler takes the lock.
