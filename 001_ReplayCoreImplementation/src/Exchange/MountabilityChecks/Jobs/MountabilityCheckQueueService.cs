@@ -242,17 +242,20 @@ namespace Replay.Core.Implementation.Exchange.MountabilityChecks.Jobs
         /// </summary>
         private void OnRecoveryPointDeleted(RecoveryPointEventArgs args)
         {
-            var mountabilityEntry = FindEntryByRecoveryPoint(args.RecoveryPoint.Id);
-            if (mountabilityEntry == null)
+            List<IMountabilityCheckQueueEntry> mountabilityEntries;
+            lock (_queueLock)
             {
-                return;
+                mountabilityEntries = _queue.Where(x => x.RecoveryPointId == args.RecoveryPoint.Id).ToList();
             }
 
             // Cancel blocks on the job, so it runs on a task instead of the event raiser's thread.
             // Only a faulted cancellation is logged.
-            Task.Factory.StartNew(() => mountabilityEntry.Cancel())
-                .ContinueWith(t => _logger.WarnException(t.Exception, "Cancellation of mountability check queue entry failed"),
-                                TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously);
+            foreach (var mountabilityEntry in mountabilityEntries)
+            {
+                Task.Factory.StartNew(() => mountabilityEntry.Cancel())
+                    .ContinueWith(t => _logger.WarnException(t.Exception, "Cancellation of mountability check queue entry failed"),
+                                    TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously);
+            }
         }
 
         /// <summary>
