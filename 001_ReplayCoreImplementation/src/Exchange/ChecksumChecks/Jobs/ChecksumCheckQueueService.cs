@@ -49,6 +49,7 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks.Jobs
 		{
 		    IChecksumCheckQueueEntry result;
             IChecksumCheckQueueEntry entry;
+            IChecksumCheckQueueEntry entryToCancel = null;
             Lazy<ChecksumCheckEventDetailsInfo> lazyEventDetail;
 
             lock (_queueLock)
@@ -97,11 +98,17 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks.Jobs
 					// the list until its Completed event removes it.
 					if (_queue.Count > CurrentConfiguration.MaxQueueSize)
 					{
-						var lastEntry = _queue[_queue.Count - 1];
-						lastEntry.Cancel();
+						// Cancelled after the lock is released, because Cancel may wait for the
+						// job, whose completion handler takes the lock.
+						entryToCancel = _queue[_queue.Count - 1];
 					}
                     result = entry;
                 }
+			}
+
+			if (entryToCancel != null)
+			{
+				entryToCancel.Cancel();
 			}
 
 			// Runs outside the lock because ProcessQueue takes the lock itself and starts the
