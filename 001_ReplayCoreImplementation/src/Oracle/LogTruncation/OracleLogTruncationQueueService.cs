@@ -52,6 +52,7 @@ namespace Replay.Core.Implementation.Oracle.LogTruncation
         public IOracleLogTruncationQueueEntry EnqueueOracleLogTruncation(OracleLogTruncationJobRequest oracleLogTruncationJobRequest)
         {
             IOracleLogTruncationQueueEntry truncationEntry;
+            IOracleLogTruncationQueueEntry oldest = null;
             lock (_queueLock)
             {
                 // AgentIds.Single() throws unless the request names exactly one agent.
@@ -98,10 +99,16 @@ namespace Replay.Core.Implementation.Oracle.LogTruncation
                     // it.
                     if (_queue.Count > CurrentConfiguration.MaxQueueSize)
                     {
-                        var oldest = _queue[_queue.Count - 1];
-                        oldest.Cancel();
+                        // Cancelled after the lock is released, because Cancel may wait for the
+                        // job, whose completion handler takes the lock.
+                        oldest = _queue[_queue.Count - 1];
                     }
                 }
+            }
+
+            if (oldest != null)
+            {
+                oldest.Cancel();
             }
 
             // Runs outside the lock, because ProcessQueue takes the lock itself and starts the
