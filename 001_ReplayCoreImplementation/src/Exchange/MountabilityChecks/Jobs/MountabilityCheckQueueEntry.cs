@@ -98,7 +98,10 @@ namespace Replay.Core.Implementation.Exchange.MountabilityChecks.Jobs
                     }
                 }
                 else
+                {
+                    Status = MountabilityCheckQueueEntryStatus.Cancelled;
                     _queue.MountabilityQueueEntryCompleted(this);
+                }
 
                 // Set last, so it replaces any status a continuation wrote during the wait,
                 // Completed included.
