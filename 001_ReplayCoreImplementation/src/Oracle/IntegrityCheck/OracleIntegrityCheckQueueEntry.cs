@@ -71,6 +71,7 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
 			}
 			else
 			{
+				Status = OracleIntegrityCheckQueueEntryStatus.Cancelled;
 				RaiseCompletedEvent();
 			}
 
@@ -91,7 +92,18 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
 
 			Status = OracleIntegrityCheckQueueEntryStatus.Running;
 
-			OracleIntegrityCheckJob = (IOracleIntegrityCheckJob)_backgroundJobService.PushJobToStart(_oracleIntegrityCheckJobRequest);
+			try
+			{
+				OracleIntegrityCheckJob = (IOracleIntegrityCheckJob)_backgroundJobService.PushJobToStart(_oracleIntegrityCheckJobRequest);
+			}
+			catch (Exception ex)
+			{
+				_logger.ErrorException(ex, "Oracle integrity task failed to start");
+				LastError = ex;
+				Status = OracleIntegrityCheckQueueEntryStatus.Failed;
+				RaiseCompletedEvent();
+				return;
+			}
 			// Each handler runs only for its own status flag. All three end in
 			// RaiseCompletedEvent, so every outcome reaches the queue.
 			OracleIntegrityCheckJob.ContinueWith(OnJobSucceeded, JobStatusFlags.Completed, true)
