@@ -71,6 +71,7 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks.Jobs
             }
             else
             {
+                Status = ChecksumCheckQueueEntryStatus.Cancelled;
                 RaiseCompletedEvent();
             }
 
@@ -86,7 +87,18 @@ namespace Replay.Core.Implementation.Exchange.ChecksumChecks.Jobs
             }
 
             Status = ChecksumCheckQueueEntryStatus.Processing;
-            ChecksumCheckJob = (IChecksumCheckJob)_backgroundJobService.PushJobToStart(_checksumCheckJobRequest);
+            try
+            {
+                ChecksumCheckJob = (IChecksumCheckJob)_backgroundJobService.PushJobToStart(_checksumCheckJobRequest);
+            }
+            catch (Exception ex)
+            {
+                _logger.ErrorException(ex, "Checksum check task failed to start");
+                LastError = ex;
+                Status = ChecksumCheckQueueEntryStatus.Failed;
+                RaiseCompletedEvent();
+                return;
+            }
             ChecksumCheckJob.ContinueWith(OnJobSucceeded, JobStatusFlags.Completed, true)
                 .ContinueWith(OnJobCancelled, JobStatusFlags.Cancelled, true)
                 .ContinueWith(OnJobFailed, JobStatusFlags.Faulted, true);
