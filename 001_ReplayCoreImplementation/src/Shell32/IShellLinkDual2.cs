@@ -29,6 +29,8 @@ namespace Shell32
             set;
         }
 
+        void _VtblGap1_13();
+
         /// <summary>
         /// With vWhere omitted, the link is saved back to its own file.
         /// </summary>
