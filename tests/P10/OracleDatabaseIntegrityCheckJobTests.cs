@@ -50,10 +50,16 @@ namespace Replay.Core.Tests.P10
                    "Total Pages Marked Corrupt   : 0";
         }
 
-        private OracleDatabaseIntegrityCheckJob CreateJob(string dbvOutput, int exitCode = 0)
+        private OracleDatabaseIntegrityCheckJob CreateJob(string dbvOutput, int exitCode = 0, bool withMissingDataFile = false)
         {
             var dataFile = new DataFile { FileId = 4, Path = @"C:\oradata\ORCL\USERS01.DBF" };
             var database = new OracleDatabase { DatabaseId = "db1", DataFiles = new List<DataFile> { new DataFile { FileId = 4 } }, CheckResults = new OracleCheckResult() };
+            var dataFiles = new OracleDataFileToCheckCollection { new OracleDataFileToCheck { DataFile = dataFile, PathOnMountedVolume = _dataFilePath } };
+            if (withMissingDataFile)
+            {
+                database.DataFiles.Add(new DataFile { FileId = 3 });
+                dataFiles.Insert(0, new OracleDataFileToCheck { DataFile = new DataFile { FileId = 3 }, PathOnMountedVolume = _dataFilePath + ".missing" });
+            }
             _header.VolumeImageComponents.OracleComponents = new OracleComponents { Databases = new OracleDatabaseCollection { database } };
 
             var volumeImage = new Fake<IVolumeImage>()
@@ -80,7 +86,7 @@ namespace Replay.Core.Tests.P10
                 InstanceName = "ORCL",
                 DatabaseId = "db1",
                 OracleHomePathOnMountedVolume = "/mnt/rp1/app/oracle/product/12.2.0/dbhome_1",
-                DataFiles = new OracleDataFileToCheckCollection { new OracleDataFileToCheck { DataFile = dataFile, PathOnMountedVolume = _dataFilePath } }
+                DataFiles = dataFiles
             })
             {
                 ProcessRunnerFactory = processRunnerFactory.Object,
@@ -126,6 +132,18 @@ namespace Replay.Core.Tests.P10
             Assert.Equal(FileIntegrityState.Failed, Database.DataFiles[0].LastFileIntegrityState);
             Assert.NotEqual(OracleCheckFlags.AllDataFilesSuccessfullyChecked, Database.CheckResults.Flags);
             Assert.Equal(JobStatus.Warning, job.Status);
+        }
+
+        [Fact]
+        public void AMissingDatafileIsSkippedAndTheOthersAreStillChecked()
+        {
+            var job = CreateJob(DbvOutput(0), withMissingDataFile: true);
+
+            Run(job);
+
+            Assert.Contains(_dataFilePath, Assert.Single(_runs).Arguments);
+            Assert.Equal(FileIntegrityState.Passed, Database.DataFiles[0].LastFileIntegrityState);
+            Assert.Equal(FileIntegrityState.NotChecked, Database.DataFiles[1].LastFileIntegrityState);
         }
 
         [Fact]
