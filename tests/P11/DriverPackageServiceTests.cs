@@ -139,6 +139,19 @@ Disk     = ""Driver disk""
             Assert.All(results.Skip(1), x => Assert.Equal(DriverPackageValidationErrorType.InvalidDriverDescriptionFile, x.ErrorType));
         }
 
+        [Fact]
+        public void PackagesOfTheSameNameFromTwoFoldersAreEachDescribed()
+        {
+            Directory.CreateDirectory(Path.Combine(_folder, "a"));
+            Directory.CreateDirectory(Path.Combine(_folder, "b"));
+            var first = Package(Path.Combine("a", "net.zip"), NetInf, "drivers/x64/e1x64.sys", "drivers/x86/e1x86.sys", "net.cat");
+            var second = Package(Path.Combine("b", "net.zip"), NetInf.Replace("1.2.3.4", "1.2.3.5"), "drivers/x64/e1x64.sys", "drivers/x86/e1x86.sys", "net.cat");
+
+            var descriptions = _service.GetDriverInfDescriptions(new[] { first, second }, new List<DriverPackageValidationResult>());
+
+            Assert.Equal(new[] { "1.2.3.4", "1.2.3.5" }, descriptions.Select(x => x.DeviceVersion));
+        }
+
         private string Package(string name, string inf, params string[] files)
         {
             var path = Path.Combine(_folder, name);
