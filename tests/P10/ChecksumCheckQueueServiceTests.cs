@@ -116,6 +116,21 @@ namespace Replay.Core.Tests.P10
             Assert.Equal(new[] { "rp1", "rp2" }, _startedRequests.Select(r => r.RecoveryPointId));
             Assert.Equal(new[] { second }, _queue.QueueContents);
         }
+
+        [Fact]
+        public void DeletingARecoveryPointCancelsEveryEntryOfIt()
+        {
+            EventHandler<RecoveryPointEventArgs> recoveryPointDeleted = null;
+            _recoveryPointsProvider.On("add_RecoveryPointDeleted", args => { recoveryPointDeleted = (EventHandler<RecoveryPointEventArgs>)args[0]; return null; });
+            _queue.Initialize();
+            var agentId = Guid.NewGuid();
+            _queue.EnqueueChecksumCheck(Request("rp1", agentId)).Cancel();
+            var again = _queue.EnqueueChecksumCheck(Request("rp1", agentId));
+
+            recoveryPointDeleted(null, new RecoveryPointEventArgs(new Fake<IRecoveryPoint>().Returns("get_Id", "rp1").Object));
+
+            Assert.Equal(ChecksumCheckQueueEntryStatus.Cancelled, again.Status);
+        }
     
         [Fact]
         public void OverTheQueueSizeTheOldestRequestIsCancelledAndLeavesTheQueue()
