@@ -227,9 +227,9 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
         }
 
         /// <summary>
-        /// Longest-prefix match of the path against all mount points. With mount points "C:" and
-        /// "C:\ORA", the path "C:\ORA\HOME" resolves to "C:\ORA". Returns null when nothing
-        /// matches.
+        /// Longest-prefix match of the path against all mount points, on whole folder names. With mount
+        /// points "C:" and "C:\ORA", the path "C:\ORA\HOME" resolves to "C:\ORA" and "C:\ORA2\HOME" to "C:".
+        /// Returns null when nothing matches.
         /// </summary>
         private static IVolumeImage GetVolumeImageFromPath(IRecoveryPoint recoveryPoint, string path)
         {
@@ -249,7 +249,8 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
             }
             
             var pair = mountPointsToVolumes
-                .Where(x => path.StartsWith(x.Key, StringComparison.OrdinalIgnoreCase))
+                .Where(x => path.StartsWith(x.Key, StringComparison.OrdinalIgnoreCase) &&
+                    (path.Length == x.Key.Length || path[x.Key.Length] == '\\' || path[x.Key.Length] == '/'))
                 .OrderByDescending(x => x.Key.Length)
                 .Select(x => x.Value)
                 .FirstOrDefault();
