@@ -171,15 +171,20 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
 
             // Mounting has to come first, because every child request holds paths inside these
             // mounts.
-            MountVolumes();
+            try
+            {
+                MountVolumes();
 
-            Parallel.ForEach(ChildJobs, job => job.StartJob());
+                Parallel.ForEach(ChildJobs, job => job.StartJob());
 
-            Task.WaitAll(ChildJobs.Select(x => x.Task).ToArray(), CancellationToken);
-
-            // Volumes are dismounted before the failure check so that a failed check does not
-            // leave them mounted.
-            DismountVolumes();
+                Task.WaitAll(ChildJobs.Select(x => x.Task).ToArray(), CancellationToken);
+            }
+            finally
+            {
+                // Volumes are dismounted before the failure check so that a failed check does not
+                // leave them mounted.
+                DismountVolumes();
+            }
             ThrowExceptionInIntegrityCheckFailed();
 
             // The handler is only subscribed when no failure was thrown above, so agents are
@@ -222,9 +227,9 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
         }
 
         /// <summary>
-        /// Longest-prefix match of the path against all mount points. With mount points "C:" and
-        /// "C:\ORA", the path "C:\ORA\HOME" resolves to "C:\ORA". Returns null when nothing
-        /// matches.
+        /// Longest-prefix match of the path against all mount points, on whole folder names. With mount
+        /// points "C:" and "C:\ORA", the path "C:\ORA\HOME" resolves to "C:\ORA" and "C:\ORA2\HOME" to "C:".
+        /// Returns null when nothing matches.
         /// </summary>
         private static IVolumeImage GetVolumeImageFromPath(IRecoveryPoint recoveryPoint, string path)
         {
@@ -244,7 +249,8 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
             }
             
             var pair = mountPointsToVolumes
-                .Where(x => path.StartsWith(x.Key, StringComparison.OrdinalIgnoreCase))
+                .Where(x => path.StartsWith(x.Key, StringComparison.OrdinalIgnoreCase) &&
+                    (path.Length == x.Key.Length || path[x.Key.Length] == '\\' || path[x.Key.Length] == '/'))
                 .OrderByDescending(x => x.Key.Length)
                 .Select(x => x.Value)
                 .FirstOrDefault();
