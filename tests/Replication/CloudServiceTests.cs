@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using Replay.Common.Contracts.Cloud;
+using Replay.Common.Contracts.Cloud.Credentials;
+using Replay.Common.Implementation.Virtualization.EC2Api;
+using Replay.Core.Contracts.Cloud;
+using Replay.Core.Contracts.Events;
+using Replay.Core.Implementation.Cloud;
+using Replay.ServiceHost.Implementation.Configuration;
+using Xunit;
+
+namespace Replay.Core.Tests.Replication
+{
+    public class CloudServiceTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "cloud-service-test-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            if (Directory.Exists(_folder))
+            {
+                Directory.Delete(_folder, true);
+            }
+        }
+
+        [Fact]
+        public void AnAddedAccountIsKeptAndAnnounced()
+        {
+            var events = new Fake<IEventGenerator>();
+            var service = CreateService(events);
+
+            var id = service.AddConfigurationAccount(AzureAccount("  Backups  ", "store1"));
+            var account = CreateService(new Fake<IEventGenerator>()).GetCloudAccount(id, true);
+
+            Assert.Equal("Backups", account.DisplayName);
+            Assert.Equal("store1", ((WindowsAzureCredentials)account.Credentials).AccountName);
+            Assert.Null(((WindowsAzureCredentials)account.Credentials).AccountKey);
+            Assert.Contains("GenerateEvent", events.Calls);
+        }
+
+        [Fact]
+        public void ANameIsTakenWhateverItsCase()
+        {
+            var service = CreateService(new Fake<IEventGenerator>());
+            service.AddConfigurationAccount(AzureAccount("Backups", "store1"));
+
+            Assert.Throws<InvalidOperationException>(() => service.AddConfigurationAccount(AzureAccount("backups", "store2")));
+        }
+
+        [Fact]
+        public void TheSameStorageAccountCannotBeAddedTwiceUnderAnotherName()
+        {
+            var service = CreateService(new Fake<IEventGenerator>());
+            service.AddConfigurationAccount(AzureAccount("Backups", "store1"));
+
+            Assert.Throws<InvalidOperationException>(() => service.AddConfigurationAccount(AzureAccount("Other", "STORE1")));
+        }
+
+        [Fact]
+        public void ADeletedOrUnknownAccountIsNotFound()
+        {
+            var service = CreateService(new Fake<IEventGenerator>());
+            var id = service.AddConfigurationAccount(AzureAccount("Backups", "store1"));
+
+            service.DeleteConfigurationAccount(id);
+
+            Assert.Throws<InvalidOperationException>(() => service.GetCloudAccount(id, false));
+            Assert.Throws<InvalidOperationException>(() => service.DeleteConfigurationAccount(Guid.NewGuid()));
+        }
+
+        private CloudService CreateService(Fake<IEventGenerator> events)
+        {
+            return new CloudService(new ConfigurationService(_folder), new Fake<ICloudProviderFactory>().Object,
+                new Fake<IEC2ServerFactory>().Object, events.Object);
+        }
+
+        private static CloudAccount AzureAccount(string name, string storageAccount)
+        {
+            return new CloudAccount
+            {
+                DisplayName = name,
+                CloudType = CloudType.Azure,
+                Credentials = new WindowsAzureCredentials { AccountName = storageAccount, AccountKey = "a2V5", EndpointSuffix = "core.windows.net" },
+            };
+        }
+    }
+}
