@@ -149,7 +149,6 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
             Request.BuilderParams.OutputLogFile = EnsureExtensionIsCorrect(Request.BuilderParams.OutputLogFile, ".log");
             EnsureDirectoryExists(IOFacade.Path.GetDirectoryName(Request.BuilderParams.OutputLogFile));
 
-            Request.NeedAddExternalTools = true;
             Phase = BootCdBuilderLocalization.CreateChildJobsPhase;
             StatusWriter.WriteStatus(BootCdBuilderLocalization.JobStatusStarted);
             CreateChildJobs();
@@ -358,8 +357,6 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
                     WorkingPathsProvider.UltraVncDestinationDirectory,
                     BootCdBuilderLocalization.CopyingUltraVNCApplication));
             }
-            // BootCdBuilderTask sets NeedAddExternalTools to true before creating child jobs, so
-            // when called from there this branch always runs.
             if (Request.NeedAddExternalTools)
             {
                 items.Add(Tuple.Create(
