@@ -103,7 +103,8 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
 
 		private void DeleteFilesTask()
 		{
-			// Temporary subdirectories are counted and removed only when the cleanup path exists.
+			// The cleanup path is emptied and removed only when it exists; a path already gone
+			// leaves nothing to clean up.
 			if (this.IOFacade.Directory.Exists(this.Request.PathToCleanUp))
 			{
 				// A directory is selected when its full returned path contains the template
@@ -126,19 +127,20 @@ namespace Replay.Core.Implementation.BootCdBuilder.Jobs
 					// call.
 					directoryHelper.RemoveDirectory(directory, this.CancellationToken);
 				}
+
+				// Once the temporary subdirectories are gone, the entries left directly under the
+				// cleanup path are deleted as files.
+				var cleanUpPathEntries = this.IOFacade.Directory.EnumerateFileSystemEntries(this.Request.PathToCleanUp);
+				foreach (var path in cleanUpPathEntries)
+				{
+					this.IOFacade.File.Delete(path);
+				}
+
+				// This delete is non-recursive, so the directory must already be empty and the steps
+				// above have to clear it first.
+				this.IOFacade.Directory.Delete(this.Request.PathToCleanUp, false);
 			}
 
-			// Once the temporary subdirectories are gone, the entries left directly under the
-			// cleanup path are deleted as files.
-			var cleanUpPathEntries = this.IOFacade.Directory.EnumerateFileSystemEntries(this.Request.PathToCleanUp);
-			foreach (var path in cleanUpPathEntries)
-			{
-				this.IOFacade.File.Delete(path);
-			}
-
-			// This delete is non-recursive, so the directory must already be empty and the steps
-			// above have to clear it first.
-			this.IOFacade.Directory.Delete(this.Request.PathToCleanUp, false);
 			this.Progress = 100;
 		}
 
