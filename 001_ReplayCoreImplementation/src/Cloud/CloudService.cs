@@ -5,6 +5,7 @@ namespace Replay.Core.Implementation.Cloud
     using System.Diagnostics.CodeAnalysis;
     using System.Linq;
     using System.Threading;
+    using global::Cloud.Common.Contracts.Serialization;
     using Replay.Common.Contracts.Cloud;
     using Replay.Common.Contracts.Cloud.Amazon;
     using Replay.Common.Contracts.Cloud.Amazon.Glacier;
@@ -253,10 +254,12 @@ namespace Replay.Core.Implementation.Cloud
                 // AccountMetadata, which is set here for SMB shares.
                 UpdateAccountMetadata(account);
 
-                // check creds already exists
+                // check creds already exists; the stored accounts are read afresh, so the metadata is compared by
+                // value (its data contract)
                 var existingAccount = config.Accounts.FirstOrDefault(a => a.CloudType == account.CloudType
                                                                           && Equals(a.Credentials, account.Credentials)
-                                                                          && ReferenceEquals(a.AccountMetadata, account.AccountMetadata));
+                                                                          && SerializationHelper.SerializeToString(a.AccountMetadata, typeof(AccountMetadata))
+                                                                             == SerializationHelper.SerializeToString(account.AccountMetadata, typeof(AccountMetadata)));
 
                 if (existingAccount != null)
                 {
