@@ -343,9 +343,10 @@ namespace Replay.Core.Implementation.Cloud
                 // again.
                 UpdateAccountMetadata(account, existedAccount);
 
-                // check creds already exists
+                // check creds already exists; the metadata is compared by value, as in AddConfigurationAccount
                 var existingAccount = config.Accounts.FirstOrDefault(a => a.Credentials.Equals(account.Credentials)
-                                                                           && ReferenceEquals(a.AccountMetadata, account.AccountMetadata)
+                                                                           && SerializationHelper.SerializeToString(a.AccountMetadata, typeof(AccountMetadata))
+                                                                              == SerializationHelper.SerializeToString(account.AccountMetadata, typeof(AccountMetadata))
                                                                            && a.AccountId != account.AccountId);
                 if (existingAccount != null)
                 {
