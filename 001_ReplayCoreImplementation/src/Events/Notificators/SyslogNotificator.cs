@@ -119,11 +119,10 @@ namespace Replay.Core.Implementation.Events.Notificators {
         /// <param name="eventLevel">The event level.</param>
         /// <returns>The proper syslog serverity equivalent to the specified AppRecovery <paramref name="eventLevel"/>.</returns>
         private static Severity GetSyslogSeverityFromEventLevel(EventLevel eventLevel) {
-            // System and Panic map to Informational, not to a higher severity. Levels not listed
-            // here fall back to Error.
+            // System maps to Informational and Panic, the most severe level, to Emergency. Levels
+            // not listed here fall back to Error.
             switch (eventLevel) {
                 case EventLevel.System:
-                case EventLevel.Panic:
                 case EventLevel.Information:
                     return Severity.Informational;
                 case EventLevel.Warning:
@@ -132,6 +131,8 @@ namespace Replay.Core.Implementation.Events.Notificators {
                     return Severity.Error;
                 case EventLevel.Critical:
                     return Severity.Critical;
+                case EventLevel.Panic:
+                    return Severity.Emergency;
 
                 default:
                     return Severity.Error;
