@@ -136,11 +136,10 @@ namespace Replay.Core.Implementation.Events.Notificators {
         /// <param name="eventLevel">The event level.</param>
         /// <returns></returns>
         private static EventLogEntryType GetEventLogEntryTypeFromLogLevel(EventLevel eventLevel) {
-            // System and Panic become Information entries. Critical, Error and any unlisted level
+            // System becomes an Information entry. Critical, Panic, Error and any unlisted level
             // become Error, because the event log has no critical type.
             switch (eventLevel) {
                 case EventLevel.System:
-                case EventLevel.Panic:
                 case EventLevel.Information:
                     return EventLogEntryType.Information;
 
