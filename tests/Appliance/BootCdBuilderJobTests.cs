@@ -9,6 +9,7 @@ using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.BootCdBuilder;
 using Replay.Core.Contracts.BootCdBuilder.Jobs;
 using Replay.Core.Implementation.BackgroundJobs;
+using Replay.Core.Implementation.BootCdBuilder;
 using Replay.Core.Implementation.BootCdBuilder.IsoDatabaseManagement;
 using Replay.Core.Implementation.BootCdBuilder.Jobs;
 using Replay.Core.Implementation.BootCdBuilder.Jobs.JobManagement;
@@ -96,6 +97,16 @@ namespace Replay.Core.Tests.Appliance
             Run(job);
 
             Assert.Single(_created.OfType<AddUltraVncJobRequest>());
+        }
+
+        [Fact]
+        public void ExternalToolsAreCopiedOnlyWhenAsked()
+        {
+            var job = CreateJob(ultraVnc: false);
+
+            Run(job);
+
+            Assert.DoesNotContain(_created.OfType<CopyFilesJobRequest>(), r => r.Summary == BootCdBuilderLocalization.CopyingFarManagerApplication);
         }
 
         [Fact]
