@@ -121,5 +121,27 @@ namespace Replay.Core.Tests.Appliance
             Assert.False(Directory.Exists(work));
             Assert.Equal(100UL, (ulong)job.Progress);
         }
+
+        [Fact]
+        public void TheCleanupOfATemporaryFolderThatIsGoneSucceeds()
+        {
+            var work = Path.Combine(_folder, "work");
+            var job = new DeleteBootCdTemporaryFilesJob(new DeleteBootCdTemporaryFilesJobRequest
+            {
+                ParentBackgroundJob = Parent(),
+                PathToCleanUp = work,
+                TemporaryDirectoryNameTemplate = "bootcd_tmp",
+                RelatedBootCd = Path.Combine(_folder, "boot.iso"),
+            })
+            {
+                IOFacade = new IOFacade(),
+                RateCalculatorFactory = new RateCalculatorFactory(),
+            };
+            job.Initialize();
+
+            Run(job);
+
+            Assert.Equal(100UL, (ulong)job.Progress);
+        }
     }
 }
