@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Replay.Common.Contracts.Cloud;
 using Replay.Common.Contracts.Cloud.Credentials;
+using Replay.Common.Contracts.Cloud.WindowsAzure;
 using Replay.Common.Implementation.Virtualization.EC2Api;
 using Replay.Core.Contracts.Cloud;
 using Replay.Core.Contracts.Events;
@@ -54,6 +55,19 @@ namespace Replay.Core.Tests.Replication
             service.AddConfigurationAccount(AzureAccount("Backups", "store1"));
 
             Assert.Throws<InvalidOperationException>(() => service.AddConfigurationAccount(AzureAccount("Other", "STORE1")));
+        }
+
+        [Fact]
+        public void TheSameStorageAccountWithItsMetadataCannotBeAddedTwice()
+        {
+            var service = CreateService(new Fake<IEventGenerator>());
+            var account = AzureAccount("Backups", "store1");
+            account.AccountMetadata = new AzureAccountMetadata { StorageAccountName = "store1", EndpointSuffix = "core.windows.net" };
+            service.AddConfigurationAccount(account);
+
+            var again = AzureAccount("Other", "store1");
+            again.AccountMetadata = new AzureAccountMetadata { StorageAccountName = "store1", EndpointSuffix = "core.windows.net" };
+            Assert.Throws<InvalidOperationException>(() => service.AddConfigurationAccount(again));
         }
 
         [Fact]
