@@ -243,16 +243,16 @@ namespace Replay.Core.Implementation.Agents
                 throw new AgentConversionException(AgentsLocalization.AgentPerformsTransferCannotBeConverted);
             }
 
+            // The original host URI comes from the master core's copy of the agent, which undoes
+            // the address change made during failover. The master core must be among the working
+            // master cores; it is looked up before the agent is removed, so a failed lookup keeps it.
+            var remoteAgentProtectionSettings = _remoteCoresProvider.WorkingMasterCores[replicatedAgent.ReplicatedFromCoreId]
+                .FindReplicatedAgentById(agentId).GetInfo();
+
             _agentsServiceImplementation.Remove(failedOverAgent);
 
             var agentProtectionSettings = failedOverAgent.Configuration.ProtectionSettings.Get();
             var agentProtectionConfiguration = failedOverAgent.Configuration.OfProtection.Get();
-
-            // The original host URI comes from the master core's copy of the agent, which undoes
-            // the address change made during failover. The master core must be among the working
-            // master cores.
-            var remoteAgentProtectionSettings = _remoteCoresProvider.WorkingMasterCores[replicatedAgent.ReplicatedFromCoreId]
-                .FindReplicatedAgentById(agentId).GetInfo();
 
             agentProtectionSettings.HostUri = new Uri(remoteAgentProtectionSettings.AgentInfo.HostUri);
             agentProtectionSettings.AgentType = AgentType.Replicated;
