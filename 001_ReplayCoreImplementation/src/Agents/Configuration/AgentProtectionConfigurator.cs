@@ -300,12 +300,13 @@ namespace Replay.Core.Implementation.Agents.Configuration
 
             bool configChanged = false;
 
-            var config = Read();
-
             if (volumes != null && volumes.Any())
             {
                 // Be nice and set the driver ID values from the filter driver first
                 PopulateMissingDriverIds(volumes);
+
+                // Read after the driver IDs are stored, so a write below keeps them
+                var config = Read();
 
                 foreach (AgentProtectionGroupConfiguration group in config.ProtectionGroups)
                 {
