@@ -507,12 +507,12 @@ namespace Replay.Core.Implementation.StatusSummary
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification= "Must not let an exception here propagate to the caller due to D-01192")]
         RepositoryDashboardInfo SelectRepositoryDashboardInfo(IRepository repository)
         {
-            // Volume images from every recovery point in the repository, including hidden points,
-            // are flattened once and reused below for the agent, recovery-point and byte figures.
-            var allvolumeImages = _recoveryPointsProvider.QueryRecoveryPoints(repository, true).Values.SelectMany(rp => rp.VolumeImages).ToArray();
-
             try
             {
+                // Volume images from every recovery point in the repository, including hidden points,
+                // are flattened once and reused below for the agent, recovery-point and byte figures.
+                var allvolumeImages = _recoveryPointsProvider.QueryRecoveryPoints(repository, true).Values.SelectMany(rp => rp.VolumeImages).ToArray();
+
                 var repostatus = new RepositoryDashboardInfo
                 {
                     Id = repository.Id,
