@@ -1266,7 +1266,7 @@ namespace Replay.Core.Implementation.Agents
         /// </summary>
         public void StartAttachabilityCheck()
         {
-            _generatedAgentClient.SqlManagement.CancelAttachabilityCheck();
+            _generatedAgentClient.SqlManagement.StartAttachabilityCheck(null);
         }
 
         /// <summary>
