@@ -52,5 +52,21 @@ namespace Replay.Core.Tests.Agents
             afterRestart.DeleteAgentDataFile();
             Assert.Null(Create(agent).GetMetadata());
         }
+
+        [Fact]
+        public void AFailbackWhoseMasterCoreIsNotWorkingKeepsTheFailoverMachine()
+        {
+            StartedCore.Run(() =>
+            {
+                var settings = new AgentProtectionSettings { AgentType = AgentType.Failover, DisplayName = "sales", HostUri = new Uri("https://sales:8006/apprecovery/api/agent/") };
+                var agent = Container.Current.Resolve<IAgentFactory>().Create(Guid.NewGuid(), settings);
+                agent.Configuration.ProtectionSettings.Set(settings);
+                Container.Current.Resolve<IAgentsService>().AddAgent(agent, false);
+
+                Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => Container.Current.Resolve<IReplicatedAgentsService>().MakeFailedOverAgentFailback(Guid.NewGuid(), agent.Id));
+
+                Assert.Equal(AgentType.Failover, Container.Current.Resolve<IAgentsProvider>().AllKnownAgents[agent.Id].AgentType);
+            });
+        }
     }
 }
