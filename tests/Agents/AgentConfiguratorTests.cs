@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Core.Contracts.Agents;
+using Replay.Core.Contracts.Encryption;
+using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Configuring;
 using Replay.Core.Contracts.Sql;
 using Replay.Core.Implementation.Agents.Configuration;
+using Replay.Core.Implementation.Transfer.Scheduling;
 using Replay.ServiceHost.Implementation.Configuration;
 using Xunit;
 
@@ -51,6 +56,30 @@ namespace Replay.Core.Tests.Agents
             configurator.Delete();
 
             Assert.False(configurator.Get().EnableNightlyLogTruncation);
+        }
+
+        [Fact]
+        public void ReconnectingVolumesKeepsTheDriverIdsItStores()
+        {
+            var agent = InterfaceFake.Create<IAgent>(new Dictionary<string, object> { { "get_Id", Guid.NewGuid() }, { "get_Status", AgentStatus.Online }, { "get_LockObject", new object() } });
+            var agentNamespace = new ConfigurationService(_folder).OpenChildNamespace(agent.Id.ToString());
+            var configurator = new AgentProtectionConfigurator(agent, InterfaceFake.Create<IEventGenerator>(new Dictionary<string, object>()), InterfaceFake.Create<IEncryptionKeyService>(new Dictionary<string, object>()),
+                agentNamespace, InterfaceFake.Create<IAgentsSnapshotsAgendaProvider>(new Dictionary<string, object>()), InterfaceFake.Create<IAgentsProvider>(new Dictionary<string, object>()));
+            Guid driverC = Guid.NewGuid(), driverD = Guid.NewGuid();
+            agentNamespace.WriteSingleSetting(AgentProtectionConfigurator.ConfigName, new AgentProtectionConfiguration { ProtectionGroups = new AgentProtectionGroupConfigurationCollection
+            {
+                new AgentProtectionGroupConfiguration { VolumeNames = new AgentVolumeCollection { new AgentVolume("c", "C:", Guid.Empty), new AgentVolume("d", "D:", driverD) } },
+            } });
+
+            configurator.ReconnectVolumes(new VolumesCollection
+            {
+                new Volume { Name = new VolumeName("c", "C:"), DriverId = driverC },
+                new Volume { Name = new VolumeName("d", "E:"), DriverId = driverD },
+            });
+
+            var volumes = configurator.Get().ProtectionGroups.Single().VolumeNames;
+            Assert.Equal(new[] { driverC, driverD }, volumes.Select(x => x.LastDriverId));
+            Assert.Equal(new[] { "C:", "E:" }, volumes.Select(x => x.DisplayName));
         }
     }
 }
