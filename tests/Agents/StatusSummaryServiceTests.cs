@@ -5,6 +5,8 @@ using System.Threading;
 using Replay.Common.Contracts.Metadata;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.Events.DataContracts.Filter;
+using Replay.Core.Contracts.RecoveryPoints;
+using Replay.Core.Contracts.Repositories;
 using Replay.Core.Contracts.StatusSummary;
 using Replay.Core.Implementation.StatusSummary;
 using Replay.ServiceHost.Contracts.Services;
@@ -60,6 +62,20 @@ namespace Replay.Core.Tests.Agents
             var search = (EventSearchParameters)eventCalls.Single(x => (string)x[0] == "GetEvents")[1];
             Assert.True(search.IsAlert);
             Assert.Equal(new[] { coreId }, search.CoreIds.ToArray());
+        }
+
+        [Fact]
+        public void ARepositoryWhoseRecoveryPointsCannotBeReadHasANullDashboardEntry()
+        {
+            var repository = Fake(typeof(IDvmRepository), new Dictionary<string, object> { { "get_Name", "Repository 1" } });
+            var repositories = Fake(typeof(IRepositoriesDictionary<IDvmRepository>), new Dictionary<string, object> { { "get_Values", new[] { (IDvmRepository)repository } } });
+            var service = Create(new Dictionary<Type, object>
+            {
+                { typeof(IRepositoriesProvider), Fake(typeof(IRepositoriesProvider), new Dictionary<string, object> { { "get_DvmRepositories", repositories } }) },
+                { typeof(IRecoveryPointsProvider), new Fake<IRecoveryPointsProvider>().On("QueryRecoveryPoints", _ => { throw new InvalidOperationException("The catalog is unavailable"); }).Object },
+            });
+
+            Assert.Null(Assert.Single(service.GetDvmRepositoriesDashboardInfo()));
         }
 
         [Fact]
