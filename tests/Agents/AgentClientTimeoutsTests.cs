@@ -24,5 +24,18 @@ namespace Replay.Core.Tests.Agents
                 Assert.Contains("No agent software can be reached", error.ToString());
             });
         }
+
+        [Fact]
+        public void StartingTheAttachabilityCheckAsksTheAgentToStartIt()
+        {
+            StartedCore.Run(() =>
+            {
+                var client = (AgentClient)Container.Current.Resolve<IAgentClientFactory>().Create(new Uri("https://machine1:8006/apprecovery/api/agent/"));
+
+                var error = Assert.IsType<WCFClientBase.ServiceMethodCallFailedException>(Record.Exception(() => client.StartAttachabilityCheck()));
+
+                Assert.Equal("StartAttachabilityCheck", error.Method);
+            });
+        }
     }
 }
