@@ -124,6 +124,9 @@ namespace Replay.Core.Implementation.O3E.Phantom.DirectReplication
                 throw new InvalidOperationException("Unexpected data packet header length");
             }
 
+            if (request.Magic != _expectedRequestMagic || !IsRequest(ref request))
+                throw new InvalidOperationException("Expected request packet, but got something else");
+
             var dataPacket = new O3EDataPacket(ref request, (int)request.PayloadLength, _memoryAllocator);
             try
             {
