@@ -1035,13 +1035,15 @@ namespace Replay.Core.Implementation.O3E.Phantom
             //free space within Storage Groups 
             catch (O3EException nativeException)
             {
-                // Because && binds tighter than ||, this reads as "not a space error, or a
-                // timeout". Space errors (RepoSize, StoreFull, RepSize) are rethrown as they are.
-                // Every other code is wrapped in RepositoryException. Each path suspends the
-                // repository first.
+                // Because && binds tighter than ||, this reads as "neither a space error nor an
+                // already-exists error, or a timeout". Space errors (RepoSize, StoreFull, RepSize)
+                // are rethrown as they are, and an already-exists error returns. Every other code
+                // is wrapped in RepositoryException. Each path that throws suspends the repository
+                // first.
                 if ((nativeException.ErrorCode != ErrorCode.RepoSize) &&
                     (nativeException.ErrorCode != ErrorCode.StoreFull) &&
-                    (nativeException.ErrorCode != ErrorCode.RepSize)
+                    (nativeException.ErrorCode != ErrorCode.RepSize) &&
+                    (nativeException.ErrorCode != ErrorCode.Exist)
                     || nativeException.ErrorCode == ErrorCode.TimeOut
                     )
                 {
