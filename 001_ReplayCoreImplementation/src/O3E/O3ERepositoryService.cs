@@ -1655,16 +1655,16 @@ namespace Replay.Core.Implementation.O3E
             }
 
             // The entry with an empty Default path is the one built for a device in an encrypted
-            // storage group. That entry is kept, and it receives the other entry's Encrypted path
+            // storage group. The other entry is kept, and it receives that entry's Encrypted path
             // and its agents. If both Default paths are set, result stays null, which the
             // assertion reports in debug builds.
             O3ERepositoryStoredCoreInfo result = null;
-            if (string.IsNullOrEmpty(first.PathOnServer.Default))
+            if (string.IsNullOrEmpty(second.PathOnServer.Default))
             {
                 result = first;
                 CopyAgentInfo(result, second);
             }
-            else if (string.IsNullOrEmpty(second.PathOnServer.Default))
+            else if (string.IsNullOrEmpty(first.PathOnServer.Default))
             {
                 result = second;
                 CopyAgentInfo(result, first);
