@@ -82,35 +82,38 @@ namespace Replay.Core.Implementation.O3E.Phantom
         private void OnTimedEvent(Object sender, ElapsedEventArgs e)
         {
             // System.Timers.Timer raises Elapsed on thread-pool threads, so ticks can overlap.
-            // This flag lets only one observation run at a time, and every exit path below must
-            // reset it to 0, or observation stops for good.
+            // This flag lets only one observation run at a time; the finally block below resets
+            // it to 0 on every exit path, or observation would stop for good.
             if (Interlocked.CompareExchange(ref _observationIsInProgress, 1, 0) == 0)
             {
-                // Do nothing while a maintain, reanimate or create job is active for one of this
-                // server's repositories, or a server job is active for this server. Observing then
-                // could start a conflicting job.
-                if (ReanimateIncompatibleJobsRunning(_server.HostedRepositories.Select(x => x.Id), _server.Configuration.ServerId))
-                {
-                    Interlocked.Exchange(ref _observationIsInProgress, 0);
-                    return;
-                }
-
-                if (_server.ServerObservationActive == false)
-                {
-                    Interlocked.Exchange(ref _observationIsInProgress, 0);
-                    return;
-                }
-
                 try
                 {
-                    ImWatchingYou();
-                }
-                catch (Exception exception)
-                {
-                    _logger.TraceException(exception, "Watcher method failed.");
-                }
+                    // Do nothing while a maintain, reanimate or create job is active for one of this
+                    // server's repositories, or a server job is active for this server. Observing then
+                    // could start a conflicting job.
+                    if (ReanimateIncompatibleJobsRunning(_server.HostedRepositories.Select(x => x.Id), _server.Configuration.ServerId))
+                    {
+                        return;
+                    }
 
-                Interlocked.Exchange(ref _observationIsInProgress, 0);
+                    if (_server.ServerObservationActive == false)
+                    {
+                        return;
+                    }
+
+                    try
+                    {
+                        ImWatchingYou();
+                    }
+                    catch (Exception exception)
+                    {
+                        _logger.TraceException(exception, "Watcher method failed.");
+                    }
+                }
+                finally
+                {
+                    Interlocked.Exchange(ref _observationIsInProgress, 0);
+                }
             }
             else
             {
