@@ -90,6 +90,45 @@ namespace Replay.Core.Tests.O3E
             }
         }
 
+        [Fact]
+        public void AHeaderThatIsNoRequestEndsTheConnectionBeforeItsPayloadIsAwaited()
+        {
+            var factory = new O3EMasterConnectionFactory(new BufferService(), new HashAlgorithmsFactory(), new MemoryAllocator());
+            using (var server = new O3EMasterSocketServer(O3EServerType.O3E))
+            {
+                IO3EMasterConnection connection = null;
+                var created = new ManualResetEventSlim();
+                server.ConnectionCreated += (s, e) =>
+                {
+                    connection = (IO3EMasterConnection)e.Connection;
+                    created.Set();
+                };
+                server.Initialize(factory);
+                server.StartListening(new IPEndPoint(IPAddress.Loopback, 0));
+
+                using (var client = new TcpClient())
+                {
+                    client.Connect(server.Endpoint);
+                    Assert.True(created.Wait(5000));
+
+                    var headerBytes = ToBytes(new RpcMessageHeader
+                    {
+                        Magic = BitConverter.ToUInt64(System.Text.Encoding.ASCII.GetBytes(Magic.RpcResponseMagic), 0),
+                        HeaderLength = (ushort)(Marshal.SizeOf(typeof(RpcMessageHeader)) + Marshal.SizeOf(typeof(RpcHashValue))),
+                        IsReqIsResIsMsgReserved = 2,
+                        OpCode = (byte)O3ERemoteOpCodes.O3ERemoteRead,
+                        PayloadLength = 5,
+                        RequestId = 7,
+                    });
+                    client.GetStream().Write(headerBytes, 0, headerBytes.Length);
+
+                    var completion = ((Replay.Common.Contracts.Sockets.ISocketConnectionHandler)connection).Completion;
+                    var exception = Assert.Throws<AggregateException>(() => completion.Wait(5000));
+                    Assert.IsType<InvalidOperationException>(exception.InnerException);
+                }
+            }
+        }
+
         private static byte[] ToBytes(RpcMessageHeader header)
         {
             var bytes = new byte[Marshal.SizeOf(typeof(RpcMessageHeader))];
