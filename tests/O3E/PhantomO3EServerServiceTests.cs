@@ -2,10 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Replay.Common.O3E.Phantom.Contracts;
+using Replay.Common.O3E.Phantom.Contracts.O3EFileSystem.Data;
 using Replay.Common.O3E.Phantom.Contracts.Storage;
+using Replay.Common.O3E.Phantom.Implementation.Internal;
+using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.BackupStorage;
+using Replay.Core.Contracts.Events;
 using Replay.Core.Contracts.O3E.Phantom;
+using Replay.Core.Contracts.O3E.Phantom.MetadataCaching;
 using Replay.Core.Contracts.O3E.Phantom.ServerManagement;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.O3E.Phantom;
@@ -102,6 +108,46 @@ namespace Replay.Core.Tests.O3E
 
             Assert.False(storage.ContainsKey(hosting));
             Assert.True(storage.ContainsKey(empty));
+        }
+
+        [Fact]
+        public void AProbeWhoseFileIsAlreadyThereLeavesTheRepositoryAsItWas()
+        {
+            var device = new Fake<IO3EDeviceInternal>().On("CreateFile", _ => { throw new O3EException("The file exists.", ErrorCode.Exist); });
+            var registry = new Fake<IO3EVolumeSnapshotRegistryInternal>().Returns("get_DefaultDevice", device.Object);
+            var repository = new O3ERepository(new O3ERepositoryConfiguration { Id = Guid.NewGuid(), DisplayName = "Repository1" }, Guid.NewGuid(), null,
+                new Fake<IO3EMetadataCachingServiceFactory>().Object, new ConfigurationService(_folder), new Fake<IEventGenerator>().Object, null, null);
+            typeof(O3ERepository).GetProperty("VolumeSnapshotRegistry").SetValue(repository, registry.Object);
+            var status = repository.Status;
+
+            repository.VerifyConnectionAlive();
+
+            Assert.Equal(status, repository.Status);
+        }
+
+        [Fact]
+        public void AnObservationWhoseJobCheckFailsLetsTheNextOneRun()
+        {
+            var asked = 0;
+            var jobs = new Fake<IBackgroundJobsProvider>().On("get_ActiveJobs", _ =>
+            {
+                if (asked++ == 0)
+                {
+                    throw new InvalidOperationException("Collection was modified; enumeration operation may not execute.");
+                }
+
+                return new List<IBackgroundJob>();
+            });
+            var jobService = new Fake<IBackgroundJobService>().Returns("get_BackgroundJobsProvider", jobs.Object);
+            var server = new FakeServer { Configuration = new O3EServerConfiguration { HostName = "10.0.0.1", ServerId = Guid.NewGuid() }, Repositories = new List<IO3ERepository>() };
+            var observer = new O3EServerStatusObserver(server, jobService.Object, null, new FakeRepositoriesProvider(), TimeSpan.FromHours(1));
+            var tick = typeof(O3EServerStatusObserver).GetMethod("OnTimedEvent", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            Assert.ThrowsAny<Exception>(() => tick.Invoke(observer, new object[] { null, null }));
+            tick.Invoke(observer, new object[] { null, null });
+            observer.Dispose();
+
+            Assert.Equal(2, asked);
         }
 
         private Guid AddServer(string host, int repositories)
