@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Replay.Common.Ioc;
 using Replay.Common.O3E.Phantom.Contracts;
 using Replay.Core.Contracts.O3E.Phantom;
@@ -36,6 +37,23 @@ namespace Replay.Core.Tests.O3E
                 }
                 Assert.NotNull(cause);
             });
+        }
+
+        [Fact]
+        public void ARepositoryFoundOnAPlainAndAnEncryptedDeviceKeepsBothPaths()
+        {
+            Guid coreId = Guid.NewGuid(), repositoryId = Guid.NewGuid();
+            var found = new O3ERepositoryStoredCoreInfoCollection
+            {
+                new O3ERepositoryStoredCoreInfo { CoreInfo = new O3ERepositoryCoreInfo { CoreId = coreId, RepositoryId = repositoryId }, PathOnServer = new O3ERepositoryPath { Default = "Replay/Data", Encrypted = string.Empty } },
+                new O3ERepositoryStoredCoreInfo { CoreInfo = new O3ERepositoryCoreInfo { CoreId = coreId, RepositoryId = repositoryId }, PathOnServer = new O3ERepositoryPath { Default = string.Empty, Encrypted = "Secure/EncryptedData" } },
+            };
+            var merge = typeof(O3ERepositoryService).GetMethod("MergeSameRepositoryEncryptedStorage", BindingFlags.Static | BindingFlags.NonPublic);
+
+            var merged = Assert.Single((O3ERepositoryStoredCoreInfoCollection)merge.Invoke(null, new object[] { found }));
+
+            Assert.Equal("Replay/Data", merged.PathOnServer.Default);
+            Assert.Equal("Secure/EncryptedData", merged.PathOnServer.Encrypted);
         }
     }
 }
