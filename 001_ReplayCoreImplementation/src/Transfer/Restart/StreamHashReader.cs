@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -28,12 +29,21 @@ namespace Replay.Core.Implementation.Transfer.Restart
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // Only the first set block number is returned; the caller pairs it with the
-                // fingerprint bytes that follow.
+                // The fingerprints follow in block order from the first set block, one for each set
+                // block, so each returned block number pairs with the fingerprint at its position.
                 var index = blocksToRead.GetFirstSetBit();
                 byte[] data = ReadBlocks(_getHashStream.Invoke(memoryStream));
 
-                return new Tuple<ulong[], byte[]>(new[] {index.Value}, data);
+                var indexes = new List<ulong>();
+                for (var block = index.Value; indexes.Count < data.Length / MD5Size; block++)
+                {
+                    if (blocksToRead.GetAt(block))
+                    {
+                        indexes.Add(block);
+                    }
+                }
+
+                return new Tuple<ulong[], byte[]>(indexes.ToArray(), data);
             }
         }
 
