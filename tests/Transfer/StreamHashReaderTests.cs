@@ -40,6 +40,20 @@ namespace Replay.Core.Tests.Transfer
         }
 
         [Fact]
+        public void EachFingerprintIsPairedWithItsAskedBlock()
+        {
+            var blocks = new Bitmap(16UL);
+            blocks.SetAt(3, true);
+            blocks.SetAt(4, true);
+            blocks.SetAt(9, true);
+
+            var result = new StreamHashReader(request => Answer(3, 48)).Read(blocks, CancellationToken.None);
+
+            Assert.Equal(new ulong[] { 3, 4, 9 }, result.Item1);
+            Assert.Equal(48, result.Item2.Length);
+        }
+
+        [Fact]
         public void AnswerWithoutItsRecordCountIsRefused()
         {
             var blocks = new Bitmap(16UL);
