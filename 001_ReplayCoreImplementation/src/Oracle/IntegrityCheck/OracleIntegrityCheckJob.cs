@@ -203,7 +203,8 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
                 var header = volume.ReadHeader();
                 var components = header.VolumeImageComponents;
                 // Takes each volume that holds databases, plus the volume holding each database's
-                // home. Duplicates are matched by volume name, ignoring case.
+                // home when the recovery point has one. Duplicates are matched by volume name,
+                // ignoring case.
                 if ((components.OracleComponents != null) && components.HasOracleDatabases)
                 {
                     if (!volumeImagesToMount.Any(x => string.Equals(x.VolumeName.ToString(), volume.VolumeName.ToString(), StringComparison.OrdinalIgnoreCase)))
@@ -215,7 +216,7 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
                     {
                         var oracleHomePath = oracleDatabase.OracleHomePath;
                         var oracleHomeVolumeImage = GetVolumeImageFromPath(_recoveryPoint, oracleHomePath);
-                        if (!volumeImagesToMount.Any(x => string.Equals(x.VolumeName.ToString(), oracleHomeVolumeImage.VolumeName.ToString(), StringComparison.OrdinalIgnoreCase)))
+                        if (oracleHomeVolumeImage != null && !volumeImagesToMount.Any(x => string.Equals(x.VolumeName.ToString(), oracleHomeVolumeImage.VolumeName.ToString(), StringComparison.OrdinalIgnoreCase)))
                         {
                             volumeImagesToMount.Add(oracleHomeVolumeImage);
                         }
@@ -298,7 +299,8 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
 
         /// <summary>
         /// Creates a child job request for a database inside a volume image.
-        /// Returns null if database contains no data files so does not need integrity check.
+        /// Returns null if database contains no data files so does not need integrity check, or if
+        /// its Oracle home is on no volume of the recovery point so dbv cannot be run.
         /// </summary>
         private OracleDatabaseIntegrityCheckJobRequest CreateChildJobRequestForDatabase(OracleDatabase database, IVolumeImage volumeImage)
         {
@@ -335,6 +337,12 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
             // The home can sit on a different volume from the data files, so its mount point is
             // looked up separately.
             var oracleHomeVolumeImage = GetVolumeImageFromPath(recoveryPoint, oracleHomePathUpper);
+            if (oracleHomeVolumeImage == null)
+            {
+                _logger.Debug("Oracle home '{0}' of database instance '{1}' is on no volume of the recovery point. Skip check!", database.OracleHomePath, database.InstanceName);
+                return null;
+            }
+
             var clientSideMountPoint = Path.Combine(MountPointsPath, Id.ToString(), volumesMountPoints[oracleHomeVolumeImage]);
             var oracleHomePathOnMountedVolume = GetOracleHomeOnMountedVolume(oracleHomePathUpper, clientSideMountPoint);
 
