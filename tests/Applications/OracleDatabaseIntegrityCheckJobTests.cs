@@ -2,11 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Oracle.Enums;
+using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Utilities.ProcessRunner;
 using Replay.Common.Contracts.Utilities.StatusWriter;
 using Replay.Common.Implementation.Utilities.RateCalculation;
+using Replay.Common.Ioc;
 using Replay.Core.Contracts.BackgroundJobs;
+using Replay.Core.Contracts.Mounts;
 using Replay.Core.Contracts.Oracle.IntegrityCheck;
 using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.RecoveryPoints.Components.Oracle;
@@ -106,6 +110,36 @@ namespace Replay.Core.Tests.Applications
         private OracleDatabase Database
         {
             get { return _header.VolumeImageComponents.OracleComponents.Databases[0]; }
+        }
+
+        [Fact]
+        public void ADatabaseWhoseOracleHomeIsOnNoVolumeOfTheRecoveryPointGetsNoCheckAndTheJobStillStarts()
+        {
+            StartedCore.Run(() =>
+            {
+                var name = new VolumeName(@"\\?\Volume{d}\", @"D:\");
+                var header = new VolumeImageHeader { Name = name, Metadata = new AgentMetadata() };
+                header.Metadata.Volumes.Add(new Volume { Name = name, MountPoints = new List<string> { @"D:\" } });
+                header.VolumeImageComponents.OracleComponents = new OracleComponents { Databases = new OracleDatabaseCollection { new OracleDatabase
+                {
+                    DatabaseId = "db1",
+                    OracleHomePath = @"C:\app\oracle\product\12.2.0\dbhome_1",
+                    DataFiles = new List<DataFile> { new DataFile { FileId = 4, Path = @"D:\oradata\ORCL\USERS01.DBF" } }
+                } } };
+                var volumeImage = new Fake<IVolumeImage>().Returns("ReadHeader", header).Returns("get_VolumeName", name).Returns("get_VolumeDisplayName", "D:").Returns("GetHashCode", 1);
+                volumeImage.On("Equals", args => ReferenceEquals(args[0], volumeImage.Object));
+                var recoveryPoint = new Fake<IRecoveryPoint>().Returns("get_VolumeImages", new[] { volumeImage.Object });
+                var job = new OracleIntegrityCheckJob(new OracleIntegrityCheckJobRequest { RecoveryPointId = "rp1" })
+                {
+                    RecoveryPointsProvider = new Fake<IRecoveryPointsProvider>().Returns("GetRecoveryPoint", recoveryPoint.Object).Object,
+                    LocalMountService = Container.Current.Resolve<ILocalMountService>(),
+                    RateCalculatorFactory = new RateCalculatorFactory()
+                };
+
+                job.Initialize();
+
+                Assert.Empty(job.ChildJobs);
+            });
         }
 
         [Fact]
