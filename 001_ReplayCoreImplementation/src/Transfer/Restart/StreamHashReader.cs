@@ -60,7 +60,14 @@ namespace Replay.Core.Implementation.Transfer.Restart
                 // Each record is one sixteen-byte fingerprint, so 1024 records need 16384 bytes.
                 var bytesToRead = (int)recordCount * (int)MD5Size;
                 var data = new byte[bytesToRead];
-                var read = stream.Read(data, 0, data.Length);
+                // A stream from the network may hand the fingerprints over in several pieces.
+                var read = 0;
+                int count;
+                while (read < data.Length && (count = stream.Read(data, read, data.Length - read)) > 0)
+                {
+                    read += count;
+                }
+
                 Debug.Assert(read == data.Length, "Something is wrong!");
                 return data;
             }
