@@ -53,6 +53,30 @@ namespace Replay.Core.Tests.Transfer
             Assert.Equal(48, result.Item2.Length);
         }
 
+        private sealed class PieceByPieceStream : MemoryStream
+        {
+            public PieceByPieceStream(byte[] bytes)
+                : base(bytes)
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 4));
+            }
+        }
+
+        [Fact]
+        public void AnAnswerThatArrivesInPiecesIsReadWhole()
+        {
+            var blocks = new Bitmap(16UL);
+            blocks.SetAt(3, true);
+
+            var result = new StreamHashReader(request => new PieceByPieceStream(((MemoryStream)Answer(1, 16)).ToArray())).Read(blocks, CancellationToken.None);
+
+            Assert.Equal(Enumerable.Range(1, 16).Select(b => (byte)b).ToArray(), result.Item2);
+        }
+
         [Fact]
         public void AnswerWithoutItsRecordCountIsRefused()
         {
