@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -28,12 +29,21 @@ namespace Replay.Core.Implementation.Transfer.Restart
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // Only the first set block number is returned; the caller pairs it with the
-                // fingerprint bytes that follow.
+                // The fingerprints follow in block order from the first set block, one for each set
+                // block, so each returned block number pairs with the fingerprint at its position.
                 var index = blocksToRead.GetFirstSetBit();
                 byte[] data = ReadBlocks(_getHashStream.Invoke(memoryStream));
 
-                return new Tuple<ulong[], byte[]>(new[] {index.Value}, data);
+                var indexes = new List<ulong>();
+                for (var block = index.Value; indexes.Count < data.Length / MD5Size; block++)
+                {
+                    if (blocksToRead.GetAt(block))
+                    {
+                        indexes.Add(block);
+                    }
+                }
+
+                return new Tuple<ulong[], byte[]>(indexes.ToArray(), data);
             }
         }
 
@@ -50,7 +60,14 @@ namespace Replay.Core.Implementation.Transfer.Restart
                 // Each record is one sixteen-byte fingerprint, so 1024 records need 16384 bytes.
                 var bytesToRead = (int)recordCount * (int)MD5Size;
                 var data = new byte[bytesToRead];
-                var read = stream.Read(data, 0, data.Length);
+                // A stream from the network may hand the fingerprints over in several pieces.
+                var read = 0;
+                int count;
+                while (read < data.Length && (count = stream.Read(data, read, data.Length - read)) > 0)
+                {
+                    read += count;
+                }
+
                 Debug.Assert(read == data.Length, "Something is wrong!");
                 return data;
             }
