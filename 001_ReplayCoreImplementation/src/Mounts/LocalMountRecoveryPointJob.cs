@@ -426,11 +426,13 @@ namespace Replay.Core.Implementation.Mounts
         private void RollbackMountOperations()
         {
             // Every driver mount is checked, and only those whose volume image belongs to this
-            // recovery point are dismounted.
+            // recovery point and whose mount point is a folder this job created are dismounted;
+            // mounts of the same recovery point made elsewhere stay.
             foreach (var mount in VirtualDiskDriverService.GetMounts(false))
             {
                 var volumeImage = _recoveryPoint.VolumeImages.FirstOrDefault(vi => vi.Id == mount.VolumeImageId);
-                if (volumeImage != null)
+                if (volumeImage != null && _createdMountFolders.Any(folder => string.Equals(
+                        folder.TrimEnd('\\', '/'), mount.MountPoint.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase)))
                 {
                     IRecoveryPoint recoveryPoint;
                     try
