@@ -37,6 +37,11 @@ namespace Replay.Core.Implementation.RecoveryPoints.Checks
         /// </summary>
         private ConcurrentDictionary<IVolumeImage, Exception> _failedVolumeImages;
 
+        /// <summary>
+        /// The images whose check ran through without an exception, kept as the failed ones are.
+        /// </summary>
+        private ConcurrentDictionary<IVolumeImage, bool> _passedVolumeImages;
+
         public AgentVolumesCheckDiskJob(AgentVolumesCheckDiskJobRequest request)
             : base(request)
         {
@@ -59,6 +64,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.Checks
         {
             _helper = CheckHelperFactory.Create(Id);
             _failedVolumeImages = new ConcurrentDictionary<IVolumeImage, Exception>();
+            _passedVolumeImages = new ConcurrentDictionary<IVolumeImage, bool>();
             var recoveryPointsCount = Request.VolumeImages.Select(x => x.RecoveryPointId).Distinct().Count();
 
             Summary = SafeFormatter.Format(
@@ -69,8 +75,8 @@ namespace Replay.Core.Implementation.RecoveryPoints.Checks
             // One unit of work per volume image.
             TotalWork = (ulong)Request.VolumeImages.Count;
 
-            // Runs on every end, including failure and cancellation. Any image without a recorded
-            // exception is marked passed, including images never reached.
+            // Runs on every end, including failure and cancellation. Only the images that were
+            // checked are marked; an image never reached keeps its state.
             Ended += (_, __) => UpdateVolumesState();
         }
 
@@ -106,6 +112,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.Checks
                 try
                 {
                     _helper.CheckDisk(vi, settings, CancellationToken);
+                    _passedVolumeImages[vi] = true;
                 }
                 catch (Exception ex)
                 {
@@ -137,7 +144,7 @@ namespace Replay.Core.Implementation.RecoveryPoints.Checks
             // no volume state is written.
             if (AgentsProvider.ProtectedAgents.TryGetValue(Request.AgentIds.Single(), out agent))
             {
-                Parallel.ForEach(Request.VolumeImages, volume =>
+                Parallel.ForEach(Request.VolumeImages.Where(x => _passedVolumeImages.ContainsKey(x) || _failedVolumeImages.ContainsKey(x)), volume =>
                     _helper.SetVolumeState(volume, _failedVolumeImages.ContainsKey(volume)
                         ? RecoveryPointComponentStates.VolumeCheckDiskFailed
                         : RecoveryPointComponentStates.VolumeCheckDiskPassed));
