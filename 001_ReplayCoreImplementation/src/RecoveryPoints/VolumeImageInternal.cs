@@ -823,10 +823,10 @@ namespace Replay.Core.Implementation.RecoveryPoints
 
                 // Counts are taken after the removal above, so zero means the lock just removed
                 // was the last one. A deletion that Delete put off happens here, but only when
-                // deletion was requested and the container still reports the index-replacing flag.
+                // deletion was requested and no index replacement still holds the image.
                 if (numberOfAllLocks == 0)
                 {
-                    if ((IsDeleteRequested || IsDeleted) && isLockedForReplacingIndex)
+                    if ((IsDeleteRequested || IsDeleted) && !isLockedForReplacingIndex)
                     {
                         // unlocking since index file is going to be replaced
                         if (_indexReplacingAction != null)
