@@ -59,5 +59,42 @@ namespace Replay.Core.Tests.RecoveryPoints
             Assert.DoesNotContain("E:", error.Message);
             Assert.Equal(3UL, job.Progress);
         }
+
+        [Fact]
+        public void ACheckDiskCancelledBeforeItReachedTheVolumesMarksNoneOfThem()
+        {
+            var image = new Fake<IVolumeImage>().Returns("get_VolumeDisplayName", "C:").Returns("get_Id", "C:").Object;
+            var helper = new Fake<ICheckJobHelper>();
+            var cancellation = new CancellationTokenSource();
+            var agentId = Guid.NewGuid();
+            var agents = new Replay.Core.Implementation.Agents.AgentsDictionary<IProtectedAgent>();
+            agents.Add(new Fake<IProtectedAgent>().Returns("get_Id", agentId).Object);
+            var request = new AgentVolumesCheckDiskJobRequest
+            {
+                ParentBackgroundJob = new Fake<IParentBackgroundJob>().Returns("get_CancellationToken", cancellation.Token).Object,
+            };
+            request.AgentIds.Add(agentId);
+            request.VolumeImages.Add(image);
+            var job = new AgentVolumesCheckDiskJob(request)
+            {
+                CheckHelperFactory = new Fake<ICheckJobHelperFactory>().Returns("Create", helper.Object).Object,
+                RecoveryPointsService = new Fake<IRecoveryPointsService>().On("GetRecoveryPointsCheckSettings", _ =>
+                {
+                    cancellation.Cancel();
+                    return new RecoveryPointsCheckSettings { MaxParallelStreamsForCheckDiskCheck = 1 };
+                }).Object,
+                AgentsProvider = new Fake<IAgentsProvider>().Returns("get_ProtectedAgents", agents).Object,
+                RateCalculatorFactory = new Replay.Common.Implementation.Utilities.RateCalculation.RateCalculatorFactory(),
+                BackgroundJobEventGenerator = new Fake<Replay.Core.Implementation.BackgroundJobs.EventsGeneration.IBackgroundJobEventGenerator>().Object,
+            };
+            job.Initialize();
+
+            job.StartJob();
+            Assert.ThrowsAny<Exception>(() => ((IProlongedAction)job).Wait());
+
+            Assert.Equal(Replay.Reporting.Contracts.JobStatus.Canceled, job.Status);
+            Assert.DoesNotContain("CheckDisk", helper.Calls);
+            Assert.DoesNotContain("SetVolumeState", helper.Calls);
+        }
     }
 }
