@@ -111,6 +111,20 @@ namespace Replay.Core.Tests.RecoveryPoints
         }
 
         [Fact]
+        public void AnImageDeletedWhileMountedIsDeletedOnceTheMountsLockIsReleased()
+        {
+            var image = CreateChain(1)[0];
+            var mountLock = image.LockImage(VolumeImageLockPurposeFlags.LockedForRead | VolumeImageLockPurposeFlags.LockedForVirtualDisk);
+            image.MarkUncommitted();
+            image.Delete();
+            Assert.False(image.IsDeleted);
+
+            mountLock.Dispose();
+
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => image.IsDeleted, TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
         public void APartialMountRejectsAnEpochRangeOutsideTheChain()
         {
             var images = CreateChain(3);
