@@ -327,12 +327,13 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                 }
 
                 // A token cancelled by an earlier Unmount would make every AcquireOperationLock
-                // throw immediately. The old source is disposed and a fresh one is created before
-                // mounting.
+                // throw immediately, and that Unmount still holds every slot. The old source is
+                // disposed, a fresh one is created and the slots are returned before mounting.
                 if (_cancellationTokenSourceForLock.IsCancellationRequested == true)
                 {
                     _cancellationTokenSourceForLock.Dispose();
                     _cancellationTokenSourceForLock = new CancellationTokenSource();
+                    ReleaseExclusiveLock();
                 }
 
                 _logger.Info("Mounting volume {0}", Descriptor.VolumeId);
@@ -385,8 +386,8 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
 
                     // Done after all slots are held. Callers still blocked in AcquireOperationLock
                     // are woken with OperationCanceledException instead of waiting forever. After
-                    // a successful unmount the slots stay held and the token stays cancelled, so
-                    // later acquisitions fail at once rather than block.
+                    // a successful unmount the slots stay held and the token stays cancelled until
+                    // the next Mount, so later acquisitions fail at once rather than block.
                     _cancellationTokenSourceForLock.Cancel();
 
                     // Open recovery point files are closed before the native volume goes away,
