@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Replay.Core.Contracts.RecoveryPoints.Checks;
 using Replay.Core.Contracts.Repositories;
 using Replay.Core.Implementation.Repositories;
@@ -44,6 +45,19 @@ namespace Replay.Core.Tests.Repositories
                 var statistics = ((IDvmRepositoryInternal)repository).Volume.GetStatistics();
                 Assert.Equal(0UL, statistics.UniqueRecords);
                 Assert.Equal(0UL, statistics.FileSystemStats.Single().AllocatedRecords);
+            });
+        }
+
+        [Fact]
+        public void AVolumeMountedAgainAfterAnUnmountServesOperations()
+        {
+            DvmRepositoryCreationTests.WithNewRepository(repository =>
+            {
+                var volume = ((IDvmRepositoryInternal)repository).Volume;
+                volume.Unmount();
+                volume.Mount();
+
+                Assert.True(Task.Run(() => volume.Flush()).Wait(TimeSpan.FromSeconds(30)));
             });
         }
     }
