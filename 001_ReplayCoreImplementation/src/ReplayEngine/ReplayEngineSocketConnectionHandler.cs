@@ -426,18 +426,11 @@ namespace Replay.Core.Implementation.ReplayEngine
         {
           var request = ReadDataStructure<MountVolumeImage>();
 
-          var stringSize = (int)Socket.Available;
+          var stringSize = (int)request.IdLength;
 
           var bytes = new byte[stringSize];
 
-          var read = Socket.Receive(bytes, 0, stringSize, SocketFlags.None);
-
-          if (read != stringSize)
-          {
-            _logger.Error("Read {0} bytes but couldn't read {1} bytes of MountVolumeImage structure", read, stringSize);
-
-            throw new InvalidOperationException(ReplayEngineLocalization.CouldnTReadedBytesOfMount);
-          }
+          ReceiveExactly(bytes, stringSize);
 
           var id = Encoding.Unicode.GetString(bytes, 0, (int)stringSize);
 
