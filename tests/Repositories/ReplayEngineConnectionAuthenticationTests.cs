@@ -7,7 +7,9 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts.ReplayEngine.Message;
 using Replay.Common.Contracts.Sockets;
+using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Contracts.Sspi;
 using Replay.Core.Implementation.ReplayEngine;
 using Xunit;
@@ -16,7 +18,8 @@ namespace Replay.Core.Tests.Repositories
 {
     /// <summary>
     /// The authentication handshake that opens a Replay Engine connection: the token of the client goes to the SSPI
-    /// server, and the client is told whether it got in (2), must go on (1) or was refused (3).
+    /// server, and the client is told whether it got in (2), must go on (1) or was refused (3); then the first request of
+    /// a client that got in.
     /// </summary>
     public class ReplayEngineConnectionAuthenticationTests
     {
@@ -54,6 +57,32 @@ namespace Replay.Core.Tests.Repositories
             Assert.Equal(3, _toClient[8]);
         }
 
+        [Fact]
+        public void AMountRequestReadsTheImageIdOfTheLengthItGivesAndNoMore()
+        {
+            string requested = null;
+            var sspi = new Fake<ISspiServer>().On("Authenticate", args => { ((Func<byte[]>)args[1])(); ((Action<bool, byte[]>)args[0])(true, null); return null; })
+                .Returns("get_AuthenticatedUser", new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity("user1"), new string[0]));
+            ClientSends(201, new byte[] { 1 });
+            var id = System.Text.Encoding.Unicode.GetBytes("image1");
+            _fromClient.Seek(0, SeekOrigin.End);
+            _fromClient.Write(new byte[12], 0, 12); // number, start number and flags of the mount request
+            _fromClient.Write(BitConverter.GetBytes((uint)id.Length), 0, 4);
+            _fromClient.Write(id, 0, id.Length);
+            _fromClient.Write(new byte[17], 0, 17); // the next request, a dismount, already buffered
+            _fromClient.Position = 0;
+            var handler = Handler(sspi.Object, bufferSize: 1024);
+            handler.RecoveryPointsProvider = new Fake<IRecoveryPointsProvider>().On("FindVolumeImage", args => { requested = (string)args[0]; return null; }).Object;
+            Run(handler);
+
+            // No image has that id, so the mount fails after the lookup.
+            var mount = new ReplayMessageHeader { Type = (uint)IPAddress.HostToNetworkOrder(1) };
+            Assert.ThrowsAny<Exception>(() => ((Task)typeof(ReplayEngineSocketConnectionHandler)
+                .GetMethod("StartHandlingRequest", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(handler, new object[] { mount })).Wait());
+
+            Assert.Equal("image1", requested);
+        }
+
         private void ClientSends(ushort command, byte[] token)
         {
             var header = new byte[8];
@@ -77,6 +106,8 @@ namespace Replay.Core.Tests.Repositories
 
                     return null;
                 })
+                .On("get_Available", args => (int)(_fromClient.Length - _fromClient.Position))
+                .On("Receive", args => _fromClient.Read((byte[])args[0], (int)args[1], (int)args[2]))
                 .On("Send", args =>
                 {
                     var buffer = (byte[])args[0];
