@@ -430,7 +430,20 @@ namespace Replay.Core.Implementation.ReplayEngine
 
           var bytes = new byte[stringSize];
 
-          ReceiveExactly(bytes, stringSize);
+          // The id may arrive in pieces; it is read until the length given is complete or the peer stops sending.
+          var read = 0;
+          int received;
+          while (read < stringSize && (received = Socket.Receive(bytes, read, stringSize - read, SocketFlags.None)) > 0)
+          {
+            read += received;
+          }
+
+          if (read != stringSize)
+          {
+            _logger.Error("Read {0} bytes but couldn't read {1} bytes of MountVolumeImage structure", read, stringSize);
+
+            throw new InvalidOperationException(ReplayEngineLocalization.CouldnTReadedBytesOfMount);
+          }
 
           var id = Encoding.Unicode.GetString(bytes, 0, (int)stringSize);
 
