@@ -426,11 +426,17 @@ namespace Replay.Core.Implementation.ReplayEngine
         {
           var request = ReadDataStructure<MountVolumeImage>();
 
-          var stringSize = (int)Socket.Available;
+          var stringSize = (int)request.IdLength;
 
           var bytes = new byte[stringSize];
 
-          var read = Socket.Receive(bytes, 0, stringSize, SocketFlags.None);
+          // The id may arrive in pieces; it is read until the length given is complete or the peer stops sending.
+          var read = 0;
+          int received;
+          while (read < stringSize && (received = Socket.Receive(bytes, read, stringSize - read, SocketFlags.None)) > 0)
+          {
+            read += received;
+          }
 
           if (read != stringSize)
           {
