@@ -254,12 +254,10 @@ namespace Replay.Core.Implementation.Cloud
                 // AccountMetadata, which is set here for SMB shares.
                 UpdateAccountMetadata(account);
 
-                // check creds already exists; the stored accounts are read afresh, so the metadata is compared by
-                // value (its data contract)
+                // check creds already exists; the stored accounts are read afresh, so the metadata is compared by value
                 var existingAccount = config.Accounts.FirstOrDefault(a => a.CloudType == account.CloudType
                                                                           && Equals(a.Credentials, account.Credentials)
-                                                                          && SerializationHelper.SerializeToString(a.AccountMetadata, typeof(AccountMetadata))
-                                                                             == SerializationHelper.SerializeToString(account.AccountMetadata, typeof(AccountMetadata)));
+                                                                          && HaveSameMetadata(a, account));
 
                 if (existingAccount != null)
                 {
@@ -345,8 +343,7 @@ namespace Replay.Core.Implementation.Cloud
 
                 // check creds already exists; the metadata is compared by value, as in AddConfigurationAccount
                 var existingAccount = config.Accounts.FirstOrDefault(a => a.Credentials.Equals(account.Credentials)
-                                                                           && SerializationHelper.SerializeToString(a.AccountMetadata, typeof(AccountMetadata))
-                                                                              == SerializationHelper.SerializeToString(account.AccountMetadata, typeof(AccountMetadata))
+                                                                           && HaveSameMetadata(a, account)
                                                                            && a.AccountId != account.AccountId);
                 if (existingAccount != null)
                 {
@@ -527,6 +524,15 @@ namespace Replay.Core.Implementation.Cloud
         {
             var provider = GetAmazonProvider(accountId);
             return provider.SeedJobList();
+        }
+
+        /// <summary>
+        /// Compares two accounts' metadata by value: by its data contract, as it is stored.
+        /// </summary>
+        private static bool HaveSameMetadata(CloudAccount first, CloudAccount second)
+        {
+            return SerializationHelper.SerializeToString(first.AccountMetadata, typeof(AccountMetadata))
+                   == SerializationHelper.SerializeToString(second.AccountMetadata, typeof(AccountMetadata));
         }
 
         /// <summary>
