@@ -43,6 +43,25 @@ namespace Replay.Core.Tests.Appliance
             action();
         }
 
+        private DeleteBootCdTemporaryFilesJob CleanUp(string work)
+        {
+            var job = new DeleteBootCdTemporaryFilesJob(new DeleteBootCdTemporaryFilesJobRequest
+            {
+                ParentBackgroundJob = Parent(),
+                PathToCleanUp = work,
+                TemporaryDirectoryNameTemplate = "bootcd_tmp",
+                RelatedBootCd = Path.Combine(_folder, "boot.iso"),
+            })
+            {
+                IOFacade = new IOFacade(),
+                RateCalculatorFactory = new RateCalculatorFactory(),
+            };
+            job.Initialize();
+
+            Run(job);
+            return job;
+        }
+
         private string Write(string relativePath)
         {
             var path = Path.Combine(_folder, relativePath);
@@ -103,20 +122,7 @@ namespace Replay.Core.Tests.Appliance
             Write(Path.Combine("work", "bootcd_tmp1", "sub", "b.bin"));
             Write(Path.Combine("work", "log.txt"));
             var work = Path.Combine(_folder, "work");
-            var job = new DeleteBootCdTemporaryFilesJob(new DeleteBootCdTemporaryFilesJobRequest
-            {
-                ParentBackgroundJob = Parent(),
-                PathToCleanUp = work,
-                TemporaryDirectoryNameTemplate = "bootcd_tmp",
-                RelatedBootCd = Path.Combine(_folder, "boot.iso"),
-            })
-            {
-                IOFacade = new IOFacade(),
-                RateCalculatorFactory = new RateCalculatorFactory(),
-            };
-            job.Initialize();
-
-            Run(job);
+            var job = CleanUp(work);
 
             Assert.False(Directory.Exists(work));
             Assert.Equal(100UL, (ulong)job.Progress);
@@ -126,20 +132,7 @@ namespace Replay.Core.Tests.Appliance
         public void TheCleanupOfATemporaryFolderThatIsGoneSucceeds()
         {
             var work = Path.Combine(_folder, "work");
-            var job = new DeleteBootCdTemporaryFilesJob(new DeleteBootCdTemporaryFilesJobRequest
-            {
-                ParentBackgroundJob = Parent(),
-                PathToCleanUp = work,
-                TemporaryDirectoryNameTemplate = "bootcd_tmp",
-                RelatedBootCd = Path.Combine(_folder, "boot.iso"),
-            })
-            {
-                IOFacade = new IOFacade(),
-                RateCalculatorFactory = new RateCalculatorFactory(),
-            };
-            job.Initialize();
-
-            Run(job);
+            var job = CleanUp(work);
 
             Assert.Equal(100UL, (ulong)job.Progress);
         }

@@ -10,6 +10,7 @@ using Replay.Common.Contracts.WmiApi.Share;
 using Replay.Common.Ioc;
 using Replay.Core.Contracts.BackgroundJobs;
 using Replay.Core.Contracts.Mounts;
+using Replay.Core.Contracts.RecoveryPoints;
 using Replay.Core.Implementation.Mounts;
 using Replay.Core.Tests.Repositories;
 using Replay.Reporting.Contracts;
@@ -28,13 +29,7 @@ namespace Replay.Core.Tests.RecoveryPoints
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
                 var image = DvmVolumeImageBuildingTests.BuildImage(repository, Guid.NewGuid());
-                var request = new LocalMountJobRequest
-                {
-                    RecoveryPointId = image.RecoveryPointId,
-                    MountType = MountType.Read,
-                    MountPoint = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))
-                };
-                request.VolumeImagesToMount.Add(image.Id);
+                var request = MountRequest(image);
 
                 var job = ((LocalMountService)Container.Current.Resolve<ILocalMountService>()).StartMount(request);
                 Assert.Throws<AggregateException>(() => { ((IProlongedAction)job).Wait(); });
@@ -87,13 +82,7 @@ namespace Replay.Core.Tests.RecoveryPoints
             DvmRepositoryCreationTests.WithNewRepository(repository =>
             {
                 var image = DvmVolumeImageBuildingTests.BuildImage(repository, Guid.NewGuid());
-                var request = new LocalMountJobRequest
-                {
-                    RecoveryPointId = image.RecoveryPointId,
-                    MountType = MountType.Read,
-                    MountPoint = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))
-                };
-                request.VolumeImagesToMount.Add(image.Id);
+                var request = MountRequest(image);
                 var folder = Container.Current.Resolve<ILocalMountService>().GetSubdirectoriesForVolumeImagesToMount(new[] { image })[image];
                 var ours = Path.Combine(request.MountPoint, folder);
                 var elsewhere = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), folder);
@@ -129,6 +118,18 @@ namespace Replay.Core.Tests.RecoveryPoints
                 Assert.Equal(JobStatus.Canceled, job.Status);
                 Assert.Equal(new[] { ours }, dismounted);
             });
+        }
+
+        private static LocalMountJobRequest MountRequest(IVolumeImage image)
+        {
+            var request = new LocalMountJobRequest
+            {
+                RecoveryPointId = image.RecoveryPointId,
+                MountType = MountType.Read,
+                MountPoint = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))
+            };
+            request.VolumeImagesToMount.Add(image.Id);
+            return request;
         }
     }
 }
