@@ -26,9 +26,15 @@ namespace Replay.Core.Implementation.Transfer
 
         /// <summary>
         /// Filled by PackageCorruptedHandler and emptied only by AddCorruptedRequests at the end of
-        /// generation.
+        /// generation. Both lock it, because the readers report from their own threads.
         /// </summary>
         private readonly IList<TransferDataIORequest> _corruptedRequestsList = new List<TransferDataIORequest>();
+
+        /// <summary>
+        /// Set by AddCorruptedRequests when it finds the list empty, just before the queue is
+        /// closed. A request reported after that could no longer be queued.
+        /// </summary>
+        private bool _corruptedRequestsAdded;
 
         public Task StartGeneratingRequests(VolumeTransferJobRequest request,
             IBitmap blocksToSend,
@@ -88,11 +94,20 @@ namespace Replay.Core.Implementation.Transfer
 
         /// <summary>
         /// Corrupted requests are queued again after the regular ones, just before the queue is
-        /// closed.
+        /// closed. One reported after that cannot be read again, so it fails the reader that
+        /// reports it, and with it the transfer.
         /// </summary>
         public void PackageCorruptedHandler(TransferDataIORequest request)
         {
-            _corruptedRequestsList.Add(request);
+            lock (_corruptedRequestsList)
+            {
+                if (_corruptedRequestsAdded)
+                {
+                    throw new CorruptTransferPackageException(string.Format(TransferLocalization.Culture, "The request was reported corrupted after the read queue was closed and cannot be read again\r\n\tLength:{0}\r\n\tOffset:{1}", request.BlockLength, request.BlockOffset));
+                }
+
+                _corruptedRequestsList.Add(request);
+            }
         }
 
         private void GenerateReadRequestsQueue(VolumeTransferJobRequest request,
@@ -249,16 +264,31 @@ namespace Replay.Core.Implementation.Transfer
 
         /// <summary>
         /// Takes the first item each pass instead of enumerating, so the list is never changed
-        /// during iteration. Each request is removed only after Add succeeds.
+        /// during iteration. Each request is removed only after Add succeeds. The list is not locked
+        /// during Add, so a reader reporting a request never waits on a full queue.
         /// </summary>
         private void AddCorruptedRequests(CancellationToken cancellationToken,
             BlockingCollection<TransferDataIORequest> readRequestsQueue)
         {
-            while (_corruptedRequestsList.Any())
+            while (true)
             {
-                var request = _corruptedRequestsList.First();
+                TransferDataIORequest request;
+                lock (_corruptedRequestsList)
+                {
+                    _corruptedRequestsAdded = !_corruptedRequestsList.Any();
+                    if (_corruptedRequestsAdded)
+                    {
+                        return;
+                    }
+
+                    request = _corruptedRequestsList.First();
+                }
+
                 readRequestsQueue.Add(request, cancellationToken);
-                _corruptedRequestsList.Remove(request);
+                lock (_corruptedRequestsList)
+                {
+                    _corruptedRequestsList.Remove(request);
+                }
             }
         }
 
