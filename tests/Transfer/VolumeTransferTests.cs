@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -7,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Replay.Agent.Contracts.Transfer;
+using Replay.Common.Containers.Implementation.Collections;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Oracle;
 using Replay.Common.Contracts.Metadata.Storage;
@@ -18,6 +20,7 @@ using Replay.Core.Implementation.Agents;
 using Replay.Core.Implementation.Metadata;
 using Replay.Core.Implementation.Transfer;
 using Replay.Core.Implementation.Transfer.Validation.Implementation;
+using Replay.Logging;
 using Xunit;
 
 namespace Replay.Core.Tests.Transfer
@@ -106,6 +109,22 @@ namespace Replay.Core.Tests.Transfer
 
             instance.Database.IsInBackupMode = false;
             validator.Validate();
+        }
+
+        [Fact]
+        public void APackageReportedCorruptedAfterTheReadQueueIsClosedFailsItsReader()
+        {
+            var blocks = new Bitmap(16UL);
+            blocks.SetAt(3, true);
+            var queue = new BlockingCollection<TransferDataIORequest>();
+            var performanceLogger = new Fake<IPerformanceLogger>().Returns("CreateCounter", new Fake<IPerformanceCounter>().Object);
+            var request = new VolumeTransferJobRequest { TransferParameters = new TransferParameters { TransferConfiguration = new AgentTransferConfiguration() }, IsBaseImage = true };
+            var generator = new VolumeDataIORequestGeneratorService();
+
+            generator.StartGeneratingRequests(request, blocks, CancellationToken.None, queue, performanceLogger.Object).Wait();
+
+            Assert.True(queue.IsAddingCompleted);
+            Assert.Throws<CorruptTransferPackageException>(() => generator.PackageCorruptedHandler(queue.Take()));
         }
 
         /// <summary>
