@@ -66,6 +66,8 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
 
             _logger.Debug("Start database verify check for instance '{0}'", Request.InstanceName);
 
+            AggregateException aggregateException = null;
+
             try
             {
                 var recoveryPoint = RecoveryPointsProvider.GetRecoveryPoint(Request.RecoveryPointId, false);
@@ -111,8 +113,6 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
 
                 Progress = 100;
 
-                AggregateException aggregateException = null;
-
                 // Throwing inside try/finally makes SaveCheckResult run both with and without
                 // collected errors. The aggregate then reaches the outer catch.
                 try
@@ -130,9 +130,16 @@ namespace Replay.Core.Implementation.Oracle.IntegrityCheck
             }
             catch (Exception ex)
             {
-                // Every exception ends here, including cancellation and the aggregate thrown
-                // above. It is logged and not rethrown.
+                // Every exception is logged here. Only the aggregate thrown above, which
+                // SaveCheckResult has recorded as the database's error and a Warning, is not
+                // rethrown: cancellation ends the job as canceled, and any other failure (recovery
+                // point lookup, header save) fails it.
                 _logger.ErrorException(ex, "Failed to check Oracle database instance {0}", Request.InstanceName);
+                CancellationToken.ThrowIfCancellationRequested();
+                if (ex != aggregateException)
+                {
+                    throw;
+                }
             }
         }
 
