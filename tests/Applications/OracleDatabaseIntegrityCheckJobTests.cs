@@ -191,5 +191,15 @@ namespace Replay.Core.Tests.Applications
             Assert.NotNull(Database.CheckResults.LastError);
             Assert.Equal(JobStatus.Warning, job.Status);
         }
+
+        [Fact]
+        public void ARecoveryPointThatCannotBeReadFailsTheJob()
+        {
+            var job = CreateJob(DbvOutput(0));
+            var refused = new InvalidOperationException("the recovery point is gone");
+            job.RecoveryPointsProvider = new Fake<IRecoveryPointsProvider>().On("GetRecoveryPoint", _ => { throw refused; }).Object;
+
+            Assert.Same(refused, Assert.Throws<InvalidOperationException>(() => Run(job)));
+        }
     }
 }
