@@ -1,9 +1,13 @@
 using System;
 using System.IO;
+using System.Linq;
 using Replay.Common.Contracts.Cloud;
+using Replay.Common.Contracts.Cloud.Amazon;
+using Replay.Common.Contracts.Cloud.Amazon.Seeding;
 using Replay.Common.Contracts.Cloud.Credentials;
 using Replay.Common.Contracts.Cloud.WindowsAzure;
 using Replay.Common.Implementation.Virtualization.EC2Api;
+using Replay.Core.Contracts.AmazonSeeding;
 using Replay.Core.Contracts.Cloud;
 using Replay.Core.Contracts.Events;
 using Replay.Core.Implementation.Cloud;
@@ -82,9 +86,25 @@ namespace Replay.Core.Tests.Replication
             Assert.Throws<InvalidOperationException>(() => service.DeleteConfigurationAccount(Guid.NewGuid()));
         }
 
-        private CloudService CreateService(Fake<IEventGenerator> events)
+        [Fact]
+        public void EverySeedingCallDisposesTheProviderItUses()
         {
-            return new CloudService(new ConfigurationService(_folder), new Fake<ICloudProviderFactory>().Object,
+            var amazon = new Fake<IAmazonCloudProvider>();
+            var service = CreateService(new Fake<IEventGenerator>(), new Fake<ICloudProviderFactory>().Returns("Create", amazon.Object));
+            var request = new AmazonSeedJobRequest { Request = new ImportJobRequest { Bucket = "seed" } };
+
+            service.ValidateRequest(request);
+            service.CreateJob(request);
+            service.UpdateJob("job", request);
+            service.CancelJob(Guid.Empty, "job");
+            service.SeedJobList(Guid.Empty);
+
+            Assert.Equal(5, amazon.Calls.Count(call => call == "Dispose"));
+        }
+
+        private CloudService CreateService(Fake<IEventGenerator> events, Fake<ICloudProviderFactory> providers = null)
+        {
+            return new CloudService(new ConfigurationService(_folder), (providers ?? new Fake<ICloudProviderFactory>()).Object,
                 new Fake<IEC2ServerFactory>().Object, events.Object);
         }
 
