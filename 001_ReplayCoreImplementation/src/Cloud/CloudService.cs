@@ -499,31 +499,41 @@ namespace Replay.Core.Implementation.Cloud
         {
             // Validation and creation need the bucket named in the request; update, cancel and
             // list work with the account alone.
-            var provider = GetAmazonProvider(request.AccountId, GetBucketName(request.Request));
-            provider.ValidateRequest(request.Request);
+            using (var provider = GetAmazonProvider(request.AccountId, GetBucketName(request.Request)))
+            {
+                provider.ValidateRequest(request.Request);
+            }
         }
         public void CreateJob(AmazonSeedJobRequest request)
         {
-            var provider = GetAmazonProvider(request.AccountId, GetBucketName(request.Request));
-            provider.CreateJob(request.Request);
+            using (var provider = GetAmazonProvider(request.AccountId, GetBucketName(request.Request)))
+            {
+                provider.CreateJob(request.Request);
+            }
         }
 
         public void UpdateJob(string jobId, AmazonSeedJobRequest request)
         {
-            var provider = GetAmazonProvider(request.AccountId);
-            provider.UpdateJob(jobId, request.Request);
+            using (var provider = GetAmazonProvider(request.AccountId))
+            {
+                provider.UpdateJob(jobId, request.Request);
+            }
         }
         public void CancelJob(Guid accountId, string jobId)
         {
-            var provider = GetAmazonProvider(accountId);
-            provider.CancelJob(jobId);
+            using (var provider = GetAmazonProvider(accountId))
+            {
+                provider.CancelJob(jobId);
+            }
         }
 
 
         public IEnumerable<SeedJob> SeedJobList(Guid accountId)
         {
-            var provider = GetAmazonProvider(accountId);
-            return provider.SeedJobList();
+            using (var provider = GetAmazonProvider(accountId))
+            {
+                return provider.SeedJobList();
+            }
         }
 
         /// <summary>
