@@ -65,9 +65,17 @@ namespace Replay.Core.Implementation.CloudCommunication.Messages.Handlers
             var message = (UpdateStoragePluginServiceMessage)cloudMessage;
             _commandsServiceChannel.Value.SetInProgress(message.CommandId);
 
-            DownloadStoragePluginInstaller(message.PluginInstallerAddress, StoragePluginInstallerPath);
-            ValidateExeCertificate(StoragePluginInstallerPath);
-            StartPluginInstaller(StoragePluginInstallerPath);
+            try
+            {
+                DownloadStoragePluginInstaller(message.PluginInstallerAddress, StoragePluginInstallerPath);
+                ValidateExeCertificate(StoragePluginInstallerPath);
+                StartPluginInstaller(StoragePluginInstallerPath);
+            }
+            catch (Exception e)
+            {
+                _commandsServiceChannel.Value.SetFailed(message.CommandId, e.Message);
+                return;
+            }
 
             _commandsServiceChannel.Value.SetCompleted(message.CommandId);
         }
