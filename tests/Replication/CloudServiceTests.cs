@@ -102,6 +102,16 @@ namespace Replay.Core.Tests.Replication
             Assert.Equal(5, amazon.Calls.Count(call => call == "Dispose"));
         }
 
+        [Fact]
+        public void ASeedingCallOnAnAccountNotOfAmazonDisposesItsProvider()
+        {
+            var provider = new Fake<ICloudProvider>();
+            var service = CreateService(new Fake<IEventGenerator>(), new Fake<ICloudProviderFactory>().Returns("Create", provider.Object));
+
+            Assert.Throws<InvalidOperationException>(() => service.CancelJob(Guid.Empty, "job"));
+            Assert.Contains("Dispose", provider.Calls);
+        }
+
         private CloudService CreateService(Fake<IEventGenerator> events, Fake<ICloudProviderFactory> providers = null)
         {
             return new CloudService(new ConfigurationService(_folder), (providers ?? new Fake<ICloudProviderFactory>()).Object,
