@@ -661,6 +661,7 @@ namespace Replay.Core.Implementation.Cloud
 
             if (aws == null)
             {
+                provider.Dispose();
                 throw new InvalidOperationException(CoreCloudLocalization.SpecifiedAccountIsNotAmazone);
             }
 
