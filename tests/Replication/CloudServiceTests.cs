@@ -6,6 +6,7 @@ using Replay.Common.Contracts.Cloud.Amazon;
 using Replay.Common.Contracts.Cloud.Amazon.Seeding;
 using Replay.Common.Contracts.Cloud.Credentials;
 using Replay.Common.Contracts.Cloud.WindowsAzure;
+using Replay.Common.Contracts.Virtualization.EC2;
 using Replay.Common.Implementation.Virtualization.EC2Api;
 using Replay.Core.Contracts.AmazonSeeding;
 using Replay.Core.Contracts.Cloud;
@@ -110,6 +111,19 @@ namespace Replay.Core.Tests.Replication
 
             Assert.Throws<InvalidOperationException>(() => service.CancelJob(Guid.Empty, "job"));
             Assert.Contains("Dispose", provider.Calls);
+        }
+
+        [Fact]
+        public void TheEc2EnvironmentIsReadThroughAServerThatIsDisposed()
+        {
+            var server = new Fake<IEC2Server>().Returns("DescribeSecurityGroups", new Ec2VpcInfo[0]);
+            var service = new CloudService(new ConfigurationService(_folder), new Fake<ICloudProviderFactory>().Object,
+                new Fake<IEC2ServerFactory>().Returns("Create", server.Object).Object, new Fake<IEventGenerator>().Object);
+            var id = service.AddConfigurationAccount(new CloudAccount { DisplayName = "ec2", CloudType = CloudType.AmazonCloud, Credentials = new AmazonCredentials() });
+
+            service.GetEc2Environment(id, "UsEast1", "us-east-1a");
+
+            Assert.Contains("Dispose", server.Calls);
         }
 
         private CloudService CreateService(Fake<IEventGenerator> events, Fake<ICloudProviderFactory> providers = null)
