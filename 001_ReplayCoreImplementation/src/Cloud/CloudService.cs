@@ -480,18 +480,19 @@ namespace Replay.Core.Implementation.Cloud
 
             // The cast depends on the CloudType check above, which makes sure only Amazon accounts
             // reach this point.
-            IEC2Server ec2Server = _ec2ServerFactory.Create(new EC2BasicLocation() { Region = ec2Region, Zone = zone }, (AmazonCredentials)account.Credentials);
-
-            var result = new Ec2VpcInfoCollection();
-
-            // The results are copied into a collection so the provider's sequence is fully read
-            // here.
-            foreach (var item in ec2Server.DescribeSecurityGroups(zone))
+            using (IEC2Server ec2Server = _ec2ServerFactory.Create(new EC2BasicLocation() { Region = ec2Region, Zone = zone }, (AmazonCredentials)account.Credentials))
             {
-                result.Add(item);
-            }
+                var result = new Ec2VpcInfoCollection();
 
-            return result;
+                // The results are copied into a collection so the provider's sequence is fully read
+                // here.
+                foreach (var item in ec2Server.DescribeSecurityGroups(zone))
+                {
+                    result.Add(item);
+                }
+
+                return result;
+            }
         }
         #endregion
 
