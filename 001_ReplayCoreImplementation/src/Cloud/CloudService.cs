@@ -480,18 +480,19 @@ namespace Replay.Core.Implementation.Cloud
 
             // The cast depends on the CloudType check above, which makes sure only Amazon accounts
             // reach this point.
-            IEC2Server ec2Server = _ec2ServerFactory.Create(new EC2BasicLocation() { Region = ec2Region, Zone = zone }, (AmazonCredentials)account.Credentials);
-
-            var result = new Ec2VpcInfoCollection();
-
-            // The results are copied into a collection so the provider's sequence is fully read
-            // here.
-            foreach (var item in ec2Server.DescribeSecurityGroups(zone))
+            using (IEC2Server ec2Server = _ec2ServerFactory.Create(new EC2BasicLocation() { Region = ec2Region, Zone = zone }, (AmazonCredentials)account.Credentials))
             {
-                result.Add(item);
-            }
+                var result = new Ec2VpcInfoCollection();
 
-            return result;
+                // The results are copied into a collection so the provider's sequence is fully read
+                // here.
+                foreach (var item in ec2Server.DescribeSecurityGroups(zone))
+                {
+                    result.Add(item);
+                }
+
+                return result;
+            }
         }
         #endregion
 
@@ -499,31 +500,41 @@ namespace Replay.Core.Implementation.Cloud
         {
             // Validation and creation need the bucket named in the request; update, cancel and
             // list work with the account alone.
-            var provider = GetAmazonProvider(request.AccountId, GetBucketName(request.Request));
-            provider.ValidateRequest(request.Request);
+            using (var provider = GetAmazonProvider(request.AccountId, GetBucketName(request.Request)))
+            {
+                provider.ValidateRequest(request.Request);
+            }
         }
         public void CreateJob(AmazonSeedJobRequest request)
         {
-            var provider = GetAmazonProvider(request.AccountId, GetBucketName(request.Request));
-            provider.CreateJob(request.Request);
+            using (var provider = GetAmazonProvider(request.AccountId, GetBucketName(request.Request)))
+            {
+                provider.CreateJob(request.Request);
+            }
         }
 
         public void UpdateJob(string jobId, AmazonSeedJobRequest request)
         {
-            var provider = GetAmazonProvider(request.AccountId);
-            provider.UpdateJob(jobId, request.Request);
+            using (var provider = GetAmazonProvider(request.AccountId))
+            {
+                provider.UpdateJob(jobId, request.Request);
+            }
         }
         public void CancelJob(Guid accountId, string jobId)
         {
-            var provider = GetAmazonProvider(accountId);
-            provider.CancelJob(jobId);
+            using (var provider = GetAmazonProvider(accountId))
+            {
+                provider.CancelJob(jobId);
+            }
         }
 
 
         public IEnumerable<SeedJob> SeedJobList(Guid accountId)
         {
-            var provider = GetAmazonProvider(accountId);
-            return provider.SeedJobList();
+            using (var provider = GetAmazonProvider(accountId))
+            {
+                return provider.SeedJobList();
+            }
         }
 
         /// <summary>
@@ -651,6 +662,7 @@ namespace Replay.Core.Implementation.Cloud
 
             if (aws == null)
             {
+                provider.Dispose();
                 throw new InvalidOperationException(CoreCloudLocalization.SpecifiedAccountIsNotAmazone);
             }
 
