@@ -839,7 +839,7 @@ namespace Replay.Core.Implementation.VSphere
                     break;
                 }
 
-                foreach (var changedOffset in changedDiskInfo.changedArea)
+                foreach (var changedOffset in changedDiskInfo.changedArea ?? new DiskChangeExtent[0])
                 {
                     // Changed areas come back as start and length; they are turned into an
                     // inclusive end byte here. For example, start 4096 and length 8192 give the
