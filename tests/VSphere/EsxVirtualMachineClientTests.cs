@@ -115,6 +115,23 @@ namespace Replay.Core.Tests.VSphere
         }
 
         [Fact]
+        public void ALaterPageWithoutChangedAreasAddsNothing()
+        {
+            // The server answers for half of the disk at a time; the second half has no changes.
+            _machine.On("QueryChangedDiskAreas", args => new DiskChangeInfo
+            {
+                startOffset = (long)(ulong)args[2],
+                length = 512 * MiB,
+                changedArea = (ulong)args[2] == 0 ? new[] { new DiskChangeExtent { start = 8192, length = 8192 } } : null
+            });
+
+            var bitmap = CreateClient().GetDiskChangedBlocks(new DiskName("disk", "Disk 1", 2000), "52 aa/17");
+
+            Assert.Equal(1UL, bitmap.CountSetBits());
+            Assert.True(bitmap.GetAt(1));
+        }
+
+        [Fact]
         public void TheDisksOfTheBackupSnapshotAreReadWithoutIndependentOnes()
         {
             var independent = new VirtualDisk { key = 2001, backing = new VirtualDiskFlatVer2BackingInfo { diskMode = "independent_persistent" } };
