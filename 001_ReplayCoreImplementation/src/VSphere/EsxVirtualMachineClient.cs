@@ -717,7 +717,7 @@ namespace Replay.Core.Implementation.VSphere
             foreach (var extent in esxVolumeExtents)
             {
                 var startByteOffsetInExtent = extent.StartSectorOffset * 512;
-                var endByteOffsetInExtent = extent.EndSectorOffset * 512;
+                var endByteOffsetInExtent = extent.EndSectorOffset * 512 + 511;
 
                 // Extents that do not overlap the range add nothing to the result. They still
                 // advance the logical base below.
