@@ -11,6 +11,7 @@ using Replay.Common.Implementation.Virtualization.VSphereApi;
 using Replay.Common.VddkApi.Contracts;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.VSphere;
+using Replay.Core.Contracts.VSphere.DiskVolumes;
 using Replay.Core.Implementation.VSphere;
 using VimApi;
 using Xunit;
@@ -129,6 +130,32 @@ namespace Replay.Core.Tests.VSphere
 
             Assert.Equal(1UL, bitmap.CountSetBits());
             Assert.True(bitmap.GetAt(1));
+        }
+
+        [Fact]
+        public void AChangeInALaterExtentOfAVolumeIsMarkedAfterTheWholeEarlierExtent()
+        {
+            // Two 1 MiB extents; the change is the first block of the second one, logical block 128.
+            _machine.Returns("QueryChangedDiskAreas", new DiskChangeInfo
+            {
+                length = 1024 * MiB,
+                changedArea = new[] { new DiskChangeExtent { start = 4 * MiB, length = 8192 } }
+            });
+            var volume = new EsxVolumeMetadata
+            {
+                DeviceId = new VirtualDisk().GetId(),
+                CapacityInBytes = 2 * MiB,
+                EsxVolumeExtents = new EsxVolumeExtentCollection
+                {
+                    new EsxVolumeExtent { StartSectorOffset = 2048, EndSectorOffset = 4095 },
+                    new EsxVolumeExtent { StartSectorOffset = 8192, EndSectorOffset = 10239 }
+                }
+            };
+
+            var bitmap = CreateClient().GetVolumeChangedBlocks(volume, "52 aa/17");
+
+            Assert.Equal(1UL, bitmap.CountSetBits());
+            Assert.True(bitmap.GetAt(128));
         }
 
         [Fact]
