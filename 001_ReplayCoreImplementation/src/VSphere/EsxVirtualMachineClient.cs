@@ -830,10 +830,10 @@ namespace Replay.Core.Implementation.VSphere
             {
                 changedDiskInfo = virtualMachine.QueryChangedDiskAreas(snapshot, virtualDisk, extentStart, baseChangeId);
 
-                // A null changed-area list on the very first query means nothing changed since the
-                // base change id, so the all-clear bitmap is returned. This check applies only to
-                // the first page.
-                if (extentStart == startOffset && changedDiskInfo.changedArea == null)
+                // A null changed-area list on the very first query that answers up to finalOffset
+                // means nothing changed since the base change id, so the all-clear bitmap is
+                // returned. This check applies only to the first page.
+                if (extentStart == startOffset && changedDiskInfo.changedArea == null && (ulong)(changedDiskInfo.startOffset + changedDiskInfo.length) >= finalOffset)
                 {
                     _logger.Info("This vmdk is not changed at all from previous backup.");
                     break;
