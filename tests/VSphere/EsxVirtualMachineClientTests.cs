@@ -133,6 +133,23 @@ namespace Replay.Core.Tests.VSphere
         }
 
         [Fact]
+        public void AFirstPageWithoutChangedAreasDoesNotEndTheQuery()
+        {
+            // The first half of the disk has no changes; the second half has one.
+            _machine.On("QueryChangedDiskAreas", args => new DiskChangeInfo
+            {
+                startOffset = (long)(ulong)args[2],
+                length = 512 * MiB,
+                changedArea = (ulong)args[2] == 0 ? null : new[] { new DiskChangeExtent { start = 512 * MiB, length = 8192 } }
+            });
+
+            var bitmap = CreateClient().GetDiskChangedBlocks(new DiskName("disk", "Disk 1", 2000), "52 aa/17");
+
+            Assert.Equal(1UL, bitmap.CountSetBits());
+            Assert.True(bitmap.GetAt(512 * MiB / 8192));
+        }
+
+        [Fact]
         public void AChangeInALaterExtentOfAVolumeIsMarkedAfterTheWholeEarlierExtent()
         {
             // Two 1 MiB extents; the change is the first block of the second one, logical block 128.
