@@ -421,7 +421,7 @@ namespace Replay.Core.Implementation.VSphere
             // Extent bounds are stored in 512-byte sectors, so they are scaled to bytes before the
             // changed areas are queried.
             var startByteOffset = volumeMetadata.EsxVolumeExtents.Min(x => x.StartSectorOffset) * 512;
-            var endByteOffset = volumeMetadata.EsxVolumeExtents.Max(x => x.EndSectorOffset) * 512;
+            var endByteOffset = (volumeMetadata.EsxVolumeExtents.Max(x => x.EndSectorOffset) + 1) * 512;
             // A null change id falls back to the change id recorded with this volume's snapshot
             // metadata.
             changeId = changeId ?? volumeMetadata.SnapshotMetadata.ChangeId;
@@ -448,7 +448,7 @@ namespace Replay.Core.Implementation.VSphere
             return GetDiskChangedBlocks(nativeVirtualDisk, new List<EsxVolumeExtent>
                 {
                     fakeExtents
-                }, capacityInBytes, fakeExtents.StartSectorOffset * 512, fakeExtents.EndSectorOffset * 512, changeId);
+                }, capacityInBytes, fakeExtents.StartSectorOffset * 512, (fakeExtents.EndSectorOffset + 1) * 512, changeId);
         }
 
         /// <inheritdoc />
