@@ -176,6 +176,21 @@ namespace Replay.Core.Tests.VSphere
         }
 
         [Fact]
+        public void TheLastSectorOfTheDiskIsQueriedToo()
+        {
+            // The first answer stops one sector before the end of the disk; that sector has changed.
+            _machine.On("QueryChangedDiskAreas", args =>
+            {
+                var start = (long)(ulong)args[2];
+                return new DiskChangeInfo { startOffset = start, length = start == 0 ? 1024 * MiB - 512 : 512, changedArea = new[] { new DiskChangeExtent { start = start, length = 512 } } };
+            });
+
+            var bitmap = CreateClient().GetDiskChangedBlocks(new DiskName("disk", "Disk 1", 2000), "52 aa/17");
+
+            Assert.True(bitmap.GetAt(1024 * MiB / 8192 - 1));
+        }
+
+        [Fact]
         public void TheDisksOfTheBackupSnapshotAreReadWithoutIndependentOnes()
         {
             var independent = new VirtualDisk { key = 2001, backing = new VirtualDiskFlatVer2BackingInfo { diskMode = "independent_persistent" } };
