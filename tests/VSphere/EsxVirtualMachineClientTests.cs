@@ -11,6 +11,7 @@ using Replay.Common.Implementation.Virtualization.VSphereApi;
 using Replay.Common.VddkApi.Contracts;
 using Replay.Core.Contracts.Agents;
 using Replay.Core.Contracts.VSphere;
+using Replay.Core.Contracts.VSphere.DiskVolumes;
 using Replay.Core.Implementation.VSphere;
 using VimApi;
 using Xunit;
@@ -112,6 +113,81 @@ namespace Replay.Core.Tests.VSphere
 
             Assert.Equal(new ulong[] { 0, 512 * MiB }, _queriedOffsets);
             Assert.Equal(new ulong[] { 1, 512 * MiB / 8192 + 1 }, Enumerable.Range(0, (int)bitmap.Count).Where(i => bitmap.GetAt((ulong)i)).Select(i => (ulong)i));
+        }
+
+        [Fact]
+        public void ALaterPageWithoutChangedAreasAddsNothing()
+        {
+            // The server answers for half of the disk at a time; the second half has no changes.
+            _machine.On("QueryChangedDiskAreas", args => new DiskChangeInfo
+            {
+                startOffset = (long)(ulong)args[2],
+                length = 512 * MiB,
+                changedArea = (ulong)args[2] == 0 ? new[] { new DiskChangeExtent { start = 8192, length = 8192 } } : null
+            });
+
+            var bitmap = CreateClient().GetDiskChangedBlocks(new DiskName("disk", "Disk 1", 2000), "52 aa/17");
+
+            Assert.Equal(1UL, bitmap.CountSetBits());
+            Assert.True(bitmap.GetAt(1));
+        }
+
+        [Fact]
+        public void AFirstPageWithoutChangedAreasDoesNotEndTheQuery()
+        {
+            // The first half of the disk has no changes; the second half has one.
+            _machine.On("QueryChangedDiskAreas", args => new DiskChangeInfo
+            {
+                startOffset = (long)(ulong)args[2],
+                length = 512 * MiB,
+                changedArea = (ulong)args[2] == 0 ? null : new[] { new DiskChangeExtent { start = 512 * MiB, length = 8192 } }
+            });
+
+            var bitmap = CreateClient().GetDiskChangedBlocks(new DiskName("disk", "Disk 1", 2000), "52 aa/17");
+
+            Assert.Equal(1UL, bitmap.CountSetBits());
+            Assert.True(bitmap.GetAt(512 * MiB / 8192));
+        }
+
+        [Fact]
+        public void AChangeInALaterExtentOfAVolumeIsMarkedAfterTheWholeEarlierExtent()
+        {
+            // Two 1 MiB extents; the change is the first block of the second one, logical block 128.
+            _machine.Returns("QueryChangedDiskAreas", new DiskChangeInfo
+            {
+                length = 1024 * MiB,
+                changedArea = new[] { new DiskChangeExtent { start = 4 * MiB, length = 8192 } }
+            });
+            var volume = new EsxVolumeMetadata
+            {
+                DeviceId = new VirtualDisk().GetId(),
+                CapacityInBytes = 2 * MiB,
+                EsxVolumeExtents = new EsxVolumeExtentCollection
+                {
+                    new EsxVolumeExtent { StartSectorOffset = 2048, EndSectorOffset = 4095 },
+                    new EsxVolumeExtent { StartSectorOffset = 8192, EndSectorOffset = 10239 }
+                }
+            };
+
+            var bitmap = CreateClient().GetVolumeChangedBlocks(volume, "52 aa/17");
+
+            Assert.Equal(1UL, bitmap.CountSetBits());
+            Assert.True(bitmap.GetAt(128));
+        }
+
+        [Fact]
+        public void TheLastSectorOfTheDiskIsQueriedToo()
+        {
+            // The first answer stops one sector before the end of the disk; that sector has changed.
+            _machine.On("QueryChangedDiskAreas", args =>
+            {
+                var start = (long)(ulong)args[2];
+                return new DiskChangeInfo { startOffset = start, length = start == 0 ? 1024 * MiB - 512 : 512, changedArea = new[] { new DiskChangeExtent { start = start, length = 512 } } };
+            });
+
+            var bitmap = CreateClient().GetDiskChangedBlocks(new DiskName("disk", "Disk 1", 2000), "52 aa/17");
+
+            Assert.True(bitmap.GetAt(1024 * MiB / 8192 - 1));
         }
 
         [Fact]

@@ -421,7 +421,7 @@ namespace Replay.Core.Implementation.VSphere
             // Extent bounds are stored in 512-byte sectors, so they are scaled to bytes before the
             // changed areas are queried.
             var startByteOffset = volumeMetadata.EsxVolumeExtents.Min(x => x.StartSectorOffset) * 512;
-            var endByteOffset = volumeMetadata.EsxVolumeExtents.Max(x => x.EndSectorOffset) * 512;
+            var endByteOffset = (volumeMetadata.EsxVolumeExtents.Max(x => x.EndSectorOffset) + 1) * 512;
             // A null change id falls back to the change id recorded with this volume's snapshot
             // metadata.
             changeId = changeId ?? volumeMetadata.SnapshotMetadata.ChangeId;
@@ -448,7 +448,7 @@ namespace Replay.Core.Implementation.VSphere
             return GetDiskChangedBlocks(nativeVirtualDisk, new List<EsxVolumeExtent>
                 {
                     fakeExtents
-                }, capacityInBytes, fakeExtents.StartSectorOffset * 512, fakeExtents.EndSectorOffset * 512, changeId);
+                }, capacityInBytes, fakeExtents.StartSectorOffset * 512, (fakeExtents.EndSectorOffset + 1) * 512, changeId);
         }
 
         /// <inheritdoc />
@@ -717,7 +717,7 @@ namespace Replay.Core.Implementation.VSphere
             foreach (var extent in esxVolumeExtents)
             {
                 var startByteOffsetInExtent = extent.StartSectorOffset * 512;
-                var endByteOffsetInExtent = extent.EndSectorOffset * 512;
+                var endByteOffsetInExtent = extent.EndSectorOffset * 512 + 511;
 
                 // Extents that do not overlap the range add nothing to the result. They still
                 // advance the logical base below.
@@ -830,16 +830,16 @@ namespace Replay.Core.Implementation.VSphere
             {
                 changedDiskInfo = virtualMachine.QueryChangedDiskAreas(snapshot, virtualDisk, extentStart, baseChangeId);
 
-                // A null changed-area list on the very first query means nothing changed since the
-                // base change id, so the all-clear bitmap is returned. This check applies only to
-                // the first page.
-                if (extentStart == startOffset && changedDiskInfo.changedArea == null)
+                // A null changed-area list on the very first query that answers up to finalOffset
+                // means nothing changed since the base change id, so the all-clear bitmap is
+                // returned. This check applies only to the first page.
+                if (extentStart == startOffset && changedDiskInfo.changedArea == null && (ulong)(changedDiskInfo.startOffset + changedDiskInfo.length) >= finalOffset)
                 {
                     _logger.Info("This vmdk is not changed at all from previous backup.");
                     break;
                 }
 
-                foreach (var changedOffset in changedDiskInfo.changedArea)
+                foreach (var changedOffset in changedDiskInfo.changedArea ?? new DiskChangeExtent[0])
                 {
                     // Changed areas come back as start and length; they are turned into an
                     // inclusive end byte here. For example, start 4096 and length 8192 give the
