@@ -1311,7 +1311,7 @@ namespace Replay.Core.Implementation.O3E.Phantom
                         O3EVolumeSnapshotCreationStateChangedEventArgs e = new O3EVolumeSnapshotCreationStateChangedEventArgs(Specification.Name, O3EVolumeSnapshotCreationState.Holistic);
                         _volumeSnapshotRegistry.OnVolumeSnapshotCreationStateChanged(e);
                         var markerFile = parent.FindFile("handicapped", false, true);
-                        if (markerFile.Exists)
+                        if (markerFile != null && markerFile.Exists)
                         {
                             markerFile.Delete();
                         }
