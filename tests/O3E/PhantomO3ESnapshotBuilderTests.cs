@@ -150,6 +150,32 @@ namespace Replay.Core.Tests.O3E
         }
 
         [Fact]
+        public void ARepairAfterARollbackWhoseMarkerIsGoneStillMarksTheSnapshotHolistic()
+        {
+            IO3EVolumeSnapshot rolledBack;
+            using (var builder = CreateBuilder(new SnapshotIdentifier(Guid.NewGuid(), Guid.NewGuid(), 1)))
+            {
+                rolledBack = builder.Commit(CancellationToken.None);
+            }
+            var relations = Relations(new SnapshotIdentifier(Guid.NewGuid(), Guid.NewGuid(), 2), null);
+            var directory = new FakeDirectory(_directory.FullPath + "-2");
+            relations.SnapshotDirectory = directory;
+            relations.IncompleteInfo = new O3EVolumeSnapshotIncompleteInfo { AbsentRolledBackSnapshotO3E = true };
+            IO3EVolumeSnapshot snapshot;
+            using (var builder = new O3EVolumeSnapshotBuilder(_registry.Proxy, relations, _registry.Device, 64 * 1024, new O3ERecordProcessingPipelineParameters { Device = _registry.Device }, new O3EVersionInfo()))
+            {
+                snapshot = builder.Commit(CancellationToken.None);
+            }
+            ((IO3EVolumeSnapshotInternal)snapshot).WriteVolumeImageHeaderLight(new VolumeImageHeaderLight { ReplayInfo = new ReplayInfo { Number = 2 } });
+            directory.Names.Remove("handicapped");
+
+            ((IO3EVolumeSnapshotInternal)snapshot).FixIncompleteAfterRollback((IO3EVolumeSnapshotInternal)rolledBack);
+
+            Assert.True(directory.ContainsFile("fine-and-shiny"));
+            Assert.Equal(O3EVolumeSnapshotCreationState.Holistic, _registry.States.Last());
+        }
+
+        [Fact]
         public void ADisposedRegistryBuildsNoSnapshot()
         {
             var factory = new Replay.Core.Implementation.O3E.Phantom.VolumeSnapshot.O3EVolumeSnapshotBuilderFactory(null, null);
@@ -307,7 +333,8 @@ namespace Replay.Core.Tests.O3E
             {
                 if (Names.Contains(name))
                     return new FakeFile(this, name);
-                if (failIfNotFound)
+                // A missing plain file (a marker) gives null, as the callers that test for null expect.
+                if (failIfNotFound && isSpecialFile)
                     throw new InvalidOperationException("No file " + name);
                 return null;
             }
@@ -315,7 +342,8 @@ namespace Replay.Core.Tests.O3E
             public IO3ESnapshotDataFile CreateSnapshotFile(string name, O3ESnapshotFileOpenInfo openInfo)
             {
                 Names.Add(name);
-                return new O3ESnapshotDataFile(new FakeFile(this, name), openInfo, new O3ELowLevelConfiguration());
+                var parentDirectory = new Fake<IO3ESnapshotDataFileInternal>().Returns("get_ParentDirectory", this).Object;
+                return new O3ESnapshotDataFile(new FakeFile(this, name), parentDirectory, openInfo, new O3ELowLevelConfiguration());
             }
         }
 
