@@ -1391,6 +1391,7 @@ namespace Replay.Core.Implementation.RecoveryPoints
                 // This image is locked for write and its ancestors for read. That is the flag pair
                 // MountedWritable tests on the next call.
                 var image = LockChainForWritableMount();
+                IImplementationDependentWritableMount writableSnapshot = null;
                 try
                 {
                     // Reset before mounting, so WaitForWritableDismount blocks from here until
@@ -1411,11 +1412,13 @@ namespace Replay.Core.Implementation.RecoveryPoints
                         }
 
 
-                        var writableSnapshot = VolumeSnapshot.MountWritable(mountFlags);
+                        writableSnapshot = VolumeSnapshot.MountWritable(mountFlags);
                         // The snapshot's writable record is refreshed from the in-memory header
                         // after mounting.
                         VolumeSnapshot.UpdateWritable(Header);
                         var writableMount = new VolumeImageWritableMount(this, writableSnapshot, image);
+                        // From here the wrapper owns the snapshot mount and disposes it.
+                        writableSnapshot = null;
 
                         try
                         {
@@ -1446,6 +1449,11 @@ namespace Replay.Core.Implementation.RecoveryPoints
                 }
                 catch
                 {
+                    if (writableSnapshot != null)
+                    {
+                        writableSnapshot.Dispose();
+                    }
+
                     image.Dispose();
                     throw;
                 }
