@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Repositories;
 using Replay.Common.WhiteLabeling.Contracts;
@@ -133,6 +134,21 @@ namespace Replay.Core.Tests.RecoveryPoints
             Assert.Throws<ArgumentOutOfRangeException>(() => images[2].MountReadOnlyPartially(2, 1));
             Assert.Throws<InvalidOperationException>(() => images[2].MountReadOnlyPartially(1, 7));
             Assert.All(images, image => Assert.False(image.IsLocked));
+        }
+
+        [Fact]
+        public void AWritableMountThatFailsAfterMountingDismountsTheSnapshotAndReleasesTheChain()
+        {
+            var image = CreateChain(1)[0];
+            var mount = new Fake<IImplementationDependentWritableMount>();
+            ((Fake<IImplementationDependentVolumeSnapshot>)RemotingServices.GetRealProxy(image.VolumeSnapshot))
+                .Returns("MountWritable", mount.Object)
+                .On("UpdateWritable", _ => { throw new IOException("write failed"); });
+
+            Assert.Throws<IOException>(() => image.MountWritable());
+
+            Assert.Contains("Dispose", mount.Calls);
+            Assert.False(image.IsLocked);
         }
 
         [Fact]
