@@ -1221,6 +1221,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             ReadRecordsResult result = null;
+            IBuffer data = null, records = null, resultCodes = null;
 
             try
             {
@@ -1228,9 +1229,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
 
                 // The pins stay in place until the completion callback, because native code keeps
                 // using these addresses after ReadRecords returns.
-                var data = dataBuffer.Pin();
-                var records = recordIds.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                data = dataBuffer.Pin();
+                records = recordIds.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 _volume.ReadRecords(
                     (byte*)data.Ptr.ToPointer(),
@@ -1261,6 +1262,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(data, records, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorReadingRecordsFromVolume,
@@ -1268,7 +1274,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(data, records, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
@@ -2381,6 +2389,22 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             // from GetExclusiveLock. SemaphoreSlim throws SemaphoreFullException if a release
             // would exceed its maximum.
             _operationLock.Release((int)_descriptor.MaxConcurrentOperations);
+        }
+
+        /// <summary>
+        /// Releases the pins of an operation whose completion callback never runs. Pins not yet
+        /// taken are null and skipped; releasing a pin twice does nothing.
+        /// </summary>
+        /// <param name="pins">the pins taken for the operation</param>
+        private static void Unpin(params IBuffer[] pins)
+        {
+            foreach (var pin in pins)
+            {
+                if (pin != null)
+                {
+                    pin.Dispose();
+                }
+            }
         }
     }
 }
