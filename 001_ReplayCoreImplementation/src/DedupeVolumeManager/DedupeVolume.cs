@@ -1398,6 +1398,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             DeleteRecordsResult result = null;
+            IBuffer records = null, resultCodes = null;
 
             try
             {
@@ -1414,9 +1415,10 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                     state,
                     freeBuffersOnDispose);
 
-                // The pins are released in the completion callback, not when this method returns.
-                var records = recordIds.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                // The pins are released in the completion callback, not when this method returns,
+                // unless the call fails.
+                records = recordIds.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 _volume.DeleteRecords(
                     (ulong*)records.Ptr.ToPointer(),
@@ -1443,6 +1445,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(records, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorDeletingRecordsFromVolume,
@@ -1450,7 +1457,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(records, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
