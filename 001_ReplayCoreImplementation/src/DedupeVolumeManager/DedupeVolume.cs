@@ -1080,6 +1080,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             ReadMetadataResult result = null;
+            IBuffer records = null, metadataBuffer = null, resultCodes = null;
 
             try
             {
@@ -1100,16 +1101,17 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                     state,
                     freeBuffersOnDispose);
 
-                // Each Pin here is matched by a Dispose in the completion callback.
-                var records = recordIds.Pin();
-                var metadataBuffer = metadata.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                // Each Pin here is matched by a Dispose in the completion callback, or in a catch
+                // below when the call fails.
+                records = recordIds.Pin();
+                metadataBuffer = metadata.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 // The native call returns before the work finishes and writes through these
                 // pointers later. That is why the pins are released only in the completion
-                // callback. The last argument points sizeof(ulong) bytes past the first; for
-                // example, if the result codes start at address A, it points to A + 8, the second
-                // ulong slot.
+                // callback, or in a catch below when the call fails. The last argument points
+                // sizeof(ulong) bytes past the first; for example, if the result codes start at
+                // address A, it points to A + 8, the second ulong slot.
                 _volume.ReadRecordMetadata(
                     (ulong*)records.Ptr,
                     (byte*)metadataBuffer.Ptr,
@@ -1138,6 +1140,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(records, metadataBuffer, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorReadingMetadataFromVolume,
@@ -1145,8 +1152,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed,
-                // which releases any buffers it owns.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed, which releases any buffers it owns.
+                Unpin(records, metadataBuffer, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
