@@ -1707,6 +1707,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             WriteRawRecordsResult result = null;
+            IBuffer data = null, records = null, metadata = null, resultCodes = null;
 
             try
             {
@@ -1727,10 +1728,10 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
 
                 // The pins stay in place until the completion callback, as in the other
                 // asynchronous operations.
-                var data = dataBuffer.Pin();
-                var records = recordIds.Pin();
-                var metadata = metadataBuffer.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                data = dataBuffer.Pin();
+                records = recordIds.Pin();
+                metadata = metadataBuffer.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 _volume.WriteRawRecords(
                     (byte*)data.Ptr.ToPointer(),
@@ -1798,6 +1799,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(data, records, metadata, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorWritingRawRecordsToVolume,
@@ -1805,7 +1811,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(data, records, metadata, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
