@@ -1555,6 +1555,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             ReadRawRecordsResult result = null;
+            IBuffer data = null, records = null, metadata = null, resultCodes = null, rawDataSize = null;
 
             try
             {
@@ -1576,13 +1577,13 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
 
                 // Four buffers plus the size cell stay pinned until the native completion
                 // callback.
-                var data = dataBuffer.Pin();
-                var records = recordIds.Pin();
-                var metadata = metadataBuffer.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                data = dataBuffer.Pin();
+                records = recordIds.Pin();
+                metadata = metadataBuffer.Pin();
+                resultCodes = result.ResultCodes.Pin();
                 // This one-element array is pinned so the native call has a fixed address to write
                 // the total raw size into. It stays pinned until the completion callback.
-                var rawDataSize = new uint[1].Pin();
+                rawDataSize = new uint[1].Pin();
 
                 _volume.ReadRawRecords(
                     (byte*)data.Ptr.ToPointer(),
@@ -1620,6 +1621,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(data, records, metadata, resultCodes, rawDataSize);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorReadingRawRecordsFromVolume,
@@ -1627,7 +1633,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(data, records, metadata, resultCodes, rawDataSize);
                 ReleaseOperationLock();
 
                 if (result != null)
