@@ -2129,6 +2129,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             IncrementRefsResult result = null;
+            IBuffer records = null, keysData = null, resultCodes = null;
 
             try
             {
@@ -2147,11 +2148,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                     freeBuffersOnDispose);
 
                 // The pins stay in place until the completion callback.
-                var records = recordIds.Pin();
+                records = recordIds.Pin();
                 // No keys means nothing to pin. keysData then stays null and is skipped when the
                 // callback unpins.
-                var keysData = (keys == null) ? null : keys.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                keysData = (keys == null) ? null : keys.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 _volume.IncRefs(
                     (ulong*)records.Ptr,
@@ -2185,6 +2186,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(records, keysData, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorIncrementingReferencesOnVolume,
@@ -2192,7 +2198,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(records, keysData, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
