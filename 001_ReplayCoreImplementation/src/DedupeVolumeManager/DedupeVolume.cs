@@ -2043,6 +2043,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             MatchKeysResult result = null;
+            IBuffer records = null, keysData = null, resultCodes = null;
 
             try
             {
@@ -2061,9 +2062,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                     freeBuffersOnDispose);
 
                 // The pins stay in place until the completion callback.
-                var records = recordIds.Pin();
-                var keysData = keys.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                records = recordIds.Pin();
+                keysData = keys.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 _volume.MatchKeys(
                     (byte*)keysData.Ptr.ToPointer(),
@@ -2092,6 +2093,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(records, keysData, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorMatchingKeysOnVolume,
@@ -2099,7 +2105,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(records, keysData, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
