@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Replay.Core.Contracts.DedupeVolumeManager;
 using Replay.Core.Contracts.Repositories.FileAbstraction;
+using Replay.Core.Implementation.DedupeVolumeManager;
 using Replay.Core.Implementation.Repositories.FileAbstraction.DataContracts;
 using Xunit;
 using DedupeVolumeManager = Replay.Core.Implementation.DedupeVolumeManager.DedupeVolumeManager;
@@ -135,6 +136,19 @@ namespace Replay.Core.Tests.Repositories
 
                 Assert.Same(volume, manager.Mount(volume.Descriptor));
                 Assert.True(volume.IsMounted);
+            }
+        }
+
+        [Fact]
+        public void AReadThatTheEngineRefusesAtOnceGivesBackItsOperationSlot()
+        {
+            using (var manager = new DedupeVolumeManager())
+            {
+                var volume = (DedupeVolume)CreateAndMount(manager);
+                volume.NativeDedupeVolume.Unmount();
+
+                Assert.Throws<DedupeVolumeManagerException>(() => volume.ReadRecords(new byte[8192], new ulong[1], 8192, 1, null));
+                Assert.Equal(4u, volume.OperationLockCount);
             }
         }
 
