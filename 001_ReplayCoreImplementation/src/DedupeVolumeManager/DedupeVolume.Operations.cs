@@ -63,6 +63,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             WriteRecordsResult result = null;
+            IBuffer data = null, records = null, resultCodes = null;
 
             try
             {
@@ -73,12 +74,13 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
 
                 result = new WriteRecordsResult(dataBuffer, recordIds, recordSize, recordCount, state, freeBuffersOnDispose);
 
-                var data = dataBuffer.Pin();
-                var records = recordIds.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                data = dataBuffer.Pin();
+                records = recordIds.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 // The engine fills the record ids of the written records and completes through the
-                // callback, where the pins are released before the task is completed.
+                // callback, where the pins are released before the task is completed (or in a catch
+                // below when the call fails).
                 _volume.WriteRecords(
                     (byte*)data.Ptr.ToPointer(),
                     (ulong*)records.Ptr.ToPointer(),
@@ -107,6 +109,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(data, records, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorWritingRecordsToVolume,
@@ -114,6 +121,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
+                Unpin(data, records, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
