@@ -1080,6 +1080,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             ReadMetadataResult result = null;
+            IBuffer records = null, metadataBuffer = null, resultCodes = null;
 
             try
             {
@@ -1100,16 +1101,17 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                     state,
                     freeBuffersOnDispose);
 
-                // Each Pin here is matched by a Dispose in the completion callback.
-                var records = recordIds.Pin();
-                var metadataBuffer = metadata.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                // Each Pin here is matched by a Dispose in the completion callback, or in a catch
+                // below when the call fails.
+                records = recordIds.Pin();
+                metadataBuffer = metadata.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 // The native call returns before the work finishes and writes through these
                 // pointers later. That is why the pins are released only in the completion
-                // callback. The last argument points sizeof(ulong) bytes past the first; for
-                // example, if the result codes start at address A, it points to A + 8, the second
-                // ulong slot.
+                // callback, or in a catch below when the call fails. The last argument points
+                // sizeof(ulong) bytes past the first; for example, if the result codes start at
+                // address A, it points to A + 8, the second ulong slot.
                 _volume.ReadRecordMetadata(
                     (ulong*)records.Ptr,
                     (byte*)metadataBuffer.Ptr,
@@ -1138,6 +1140,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(records, metadataBuffer, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorReadingMetadataFromVolume,
@@ -1145,8 +1152,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed,
-                // which releases any buffers it owns.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed, which releases any buffers it owns.
+                Unpin(records, metadataBuffer, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
@@ -1221,6 +1229,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             ReadRecordsResult result = null;
+            IBuffer data = null, records = null, resultCodes = null;
 
             try
             {
@@ -1228,9 +1237,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
 
                 // The pins stay in place until the completion callback, because native code keeps
                 // using these addresses after ReadRecords returns.
-                var data = dataBuffer.Pin();
-                var records = recordIds.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                data = dataBuffer.Pin();
+                records = recordIds.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 _volume.ReadRecords(
                     (byte*)data.Ptr.ToPointer(),
@@ -1261,6 +1270,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(data, records, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorReadingRecordsFromVolume,
@@ -1268,7 +1282,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(data, records, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
@@ -1390,6 +1406,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             DeleteRecordsResult result = null;
+            IBuffer records = null, resultCodes = null;
 
             try
             {
@@ -1406,9 +1423,10 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                     state,
                     freeBuffersOnDispose);
 
-                // The pins are released in the completion callback, not when this method returns.
-                var records = recordIds.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                // The pins are released in the completion callback, not when this method returns,
+                // unless the call fails.
+                records = recordIds.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 _volume.DeleteRecords(
                     (ulong*)records.Ptr.ToPointer(),
@@ -1435,6 +1453,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(records, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorDeletingRecordsFromVolume,
@@ -1442,7 +1465,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(records, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
@@ -1530,6 +1555,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             ReadRawRecordsResult result = null;
+            IBuffer data = null, records = null, metadata = null, resultCodes = null, rawDataSize = null;
 
             try
             {
@@ -1551,13 +1577,13 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
 
                 // Four buffers plus the size cell stay pinned until the native completion
                 // callback.
-                var data = dataBuffer.Pin();
-                var records = recordIds.Pin();
-                var metadata = metadataBuffer.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                data = dataBuffer.Pin();
+                records = recordIds.Pin();
+                metadata = metadataBuffer.Pin();
+                resultCodes = result.ResultCodes.Pin();
                 // This one-element array is pinned so the native call has a fixed address to write
                 // the total raw size into. It stays pinned until the completion callback.
-                var rawDataSize = new uint[1].Pin();
+                rawDataSize = new uint[1].Pin();
 
                 _volume.ReadRawRecords(
                     (byte*)data.Ptr.ToPointer(),
@@ -1595,6 +1621,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(data, records, metadata, resultCodes, rawDataSize);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorReadingRawRecordsFromVolume,
@@ -1602,7 +1633,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(data, records, metadata, resultCodes, rawDataSize);
                 ReleaseOperationLock();
 
                 if (result != null)
@@ -1682,6 +1715,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             WriteRawRecordsResult result = null;
+            IBuffer data = null, records = null, metadata = null, resultCodes = null;
 
             try
             {
@@ -1702,10 +1736,10 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
 
                 // The pins stay in place until the completion callback, as in the other
                 // asynchronous operations.
-                var data = dataBuffer.Pin();
-                var records = recordIds.Pin();
-                var metadata = metadataBuffer.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                data = dataBuffer.Pin();
+                records = recordIds.Pin();
+                metadata = metadataBuffer.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 _volume.WriteRawRecords(
                     (byte*)data.Ptr.ToPointer(),
@@ -1773,6 +1807,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(data, records, metadata, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorWritingRawRecordsToVolume,
@@ -1780,7 +1819,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(data, records, metadata, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
@@ -1855,6 +1896,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             ReadKeysResult result = null;
+            IBuffer records = null, keysData = null, resultCodes = null;
 
             try
             {
@@ -1873,9 +1915,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                     freeBuffersOnDispose);
 
                 // The pins stay in place until the completion callback.
-                var records = recordIds.Pin();
-                var keysData = keys.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                records = recordIds.Pin();
+                keysData = keys.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 _volume.ReadKeys(
                     (ulong*)records.Ptr,
@@ -1904,6 +1946,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(records, keysData, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorReadingKeysFromVolume,
@@ -1911,7 +1958,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(records, keysData, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
@@ -1994,6 +2043,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             MatchKeysResult result = null;
+            IBuffer records = null, keysData = null, resultCodes = null;
 
             try
             {
@@ -2012,9 +2062,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                     freeBuffersOnDispose);
 
                 // The pins stay in place until the completion callback.
-                var records = recordIds.Pin();
-                var keysData = keys.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                records = recordIds.Pin();
+                keysData = keys.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 _volume.MatchKeys(
                     (byte*)keysData.Ptr.ToPointer(),
@@ -2043,6 +2093,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(records, keysData, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorMatchingKeysOnVolume,
@@ -2050,7 +2105,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(records, keysData, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
@@ -2088,6 +2145,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             AcquireOperationLock();
 
             IncrementRefsResult result = null;
+            IBuffer records = null, keysData = null, resultCodes = null;
 
             try
             {
@@ -2106,11 +2164,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                     freeBuffersOnDispose);
 
                 // The pins stay in place until the completion callback.
-                var records = recordIds.Pin();
+                records = recordIds.Pin();
                 // No keys means nothing to pin. keysData then stays null and is skipped when the
                 // callback unpins.
-                var keysData = (keys == null) ? null : keys.Pin();
-                var resultCodes = result.ResultCodes.Pin();
+                keysData = (keys == null) ? null : keys.Pin();
+                resultCodes = result.ResultCodes.Pin();
 
                 _volume.IncRefs(
                     (ulong*)records.Ptr,
@@ -2144,6 +2202,11 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch (NativeDedupeVolumeManagerException ex)
             {
+                // The native call failed, so its completion callback never runs to release these.
+                Unpin(records, keysData, resultCodes);
+                ReleaseOperationLock();
+                result.Dispose();
+
                 throw new DedupeVolumeManagerException(
                     ex.Result,
                     DedupeVolumeManagerLocalization.ErrorIncrementingReferencesOnVolume,
@@ -2151,7 +2214,9 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                // Before the exception propagates, the slot is returned and the result disposed.
+                // Before the exception propagates, the pins are released, the slot is returned and
+                // the result disposed.
+                Unpin(records, keysData, resultCodes);
                 ReleaseOperationLock();
 
                 if (result != null)
@@ -2381,6 +2446,22 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             // from GetExclusiveLock. SemaphoreSlim throws SemaphoreFullException if a release
             // would exceed its maximum.
             _operationLock.Release((int)_descriptor.MaxConcurrentOperations);
+        }
+
+        /// <summary>
+        /// Releases the pins of an operation whose completion callback never runs. Pins not yet
+        /// taken are null and skipped; releasing a pin twice does nothing.
+        /// </summary>
+        /// <param name="pins">the pins taken for the operation</param>
+        private static void Unpin(params IBuffer[] pins)
+        {
+            foreach (var pin in pins)
+            {
+                if (pin != null)
+                {
+                    pin.Dispose();
+                }
+            }
         }
     }
 }
