@@ -110,9 +110,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             catch (NativeDedupeVolumeManagerException ex)
             {
                 // The native call failed, so its completion callback never runs to release these.
-                Unpin(data, records, resultCodes);
-                ReleaseOperationLock();
-                result.Dispose();
+                ReleaseFailedOperation(result, data, records, resultCodes);
 
                 throw new DedupeVolumeManagerException(
                     ex.Result,
@@ -121,14 +119,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             }
             catch
             {
-                Unpin(data, records, resultCodes);
-                ReleaseOperationLock();
-
-                if (result != null)
-                {
-                    result.Dispose();
-                }
-
+                ReleaseFailedOperation(result, data, records, resultCodes);
                 throw;
             }
         }

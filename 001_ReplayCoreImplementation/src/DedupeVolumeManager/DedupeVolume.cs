@@ -1141,9 +1141,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             catch (NativeDedupeVolumeManagerException ex)
             {
                 // The native call failed, so its completion callback never runs to release these.
-                Unpin(records, metadataBuffer, resultCodes);
-                ReleaseOperationLock();
-                result.Dispose();
+                ReleaseFailedOperation(result, records, metadataBuffer, resultCodes);
 
                 throw new DedupeVolumeManagerException(
                     ex.Result,
@@ -1154,14 +1152,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             {
                 // Before the exception propagates, the pins are released, the slot is returned and
                 // the result disposed, which releases any buffers it owns.
-                Unpin(records, metadataBuffer, resultCodes);
-                ReleaseOperationLock();
-
-                if (result != null)
-                {
-                    result.Dispose();
-                }
-
+                ReleaseFailedOperation(result, records, metadataBuffer, resultCodes);
                 throw;
             }
         }
@@ -1271,9 +1262,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             catch (NativeDedupeVolumeManagerException ex)
             {
                 // The native call failed, so its completion callback never runs to release these.
-                Unpin(data, records, resultCodes);
-                ReleaseOperationLock();
-                result.Dispose();
+                ReleaseFailedOperation(result, data, records, resultCodes);
 
                 throw new DedupeVolumeManagerException(
                     ex.Result,
@@ -1284,14 +1273,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             {
                 // Before the exception propagates, the pins are released, the slot is returned and
                 // the result disposed.
-                Unpin(data, records, resultCodes);
-                ReleaseOperationLock();
-
-                if (result != null)
-                {
-                    result.Dispose();
-                }
-
+                ReleaseFailedOperation(result, data, records, resultCodes);
                 throw;
             }
         }
@@ -1454,9 +1436,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             catch (NativeDedupeVolumeManagerException ex)
             {
                 // The native call failed, so its completion callback never runs to release these.
-                Unpin(records, resultCodes);
-                ReleaseOperationLock();
-                result.Dispose();
+                ReleaseFailedOperation(result, records, resultCodes);
 
                 throw new DedupeVolumeManagerException(
                     ex.Result,
@@ -1467,14 +1447,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             {
                 // Before the exception propagates, the pins are released, the slot is returned and
                 // the result disposed.
-                Unpin(records, resultCodes);
-                ReleaseOperationLock();
-
-                if (result != null)
-                {
-                    result.Dispose();
-                }
-
+                ReleaseFailedOperation(result, records, resultCodes);
                 throw;
             }
         }
@@ -1622,9 +1595,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             catch (NativeDedupeVolumeManagerException ex)
             {
                 // The native call failed, so its completion callback never runs to release these.
-                Unpin(data, records, metadata, resultCodes, rawDataSize);
-                ReleaseOperationLock();
-                result.Dispose();
+                ReleaseFailedOperation(result, data, records, metadata, resultCodes, rawDataSize);
 
                 throw new DedupeVolumeManagerException(
                     ex.Result,
@@ -1635,14 +1606,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             {
                 // Before the exception propagates, the pins are released, the slot is returned and
                 // the result disposed.
-                Unpin(data, records, metadata, resultCodes, rawDataSize);
-                ReleaseOperationLock();
-
-                if (result != null)
-                {
-                    result.Dispose();
-                }
-
+                ReleaseFailedOperation(result, data, records, metadata, resultCodes, rawDataSize);
                 throw;
             }
         }
@@ -1808,9 +1772,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             catch (NativeDedupeVolumeManagerException ex)
             {
                 // The native call failed, so its completion callback never runs to release these.
-                Unpin(data, records, metadata, resultCodes);
-                ReleaseOperationLock();
-                result.Dispose();
+                ReleaseFailedOperation(result, data, records, metadata, resultCodes);
 
                 throw new DedupeVolumeManagerException(
                     ex.Result,
@@ -1821,14 +1783,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             {
                 // Before the exception propagates, the pins are released, the slot is returned and
                 // the result disposed.
-                Unpin(data, records, metadata, resultCodes);
-                ReleaseOperationLock();
-
-                if (result != null)
-                {
-                    result.Dispose();
-                }
-
+                ReleaseFailedOperation(result, data, records, metadata, resultCodes);
                 throw;
             }
         }
@@ -1947,9 +1902,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             catch (NativeDedupeVolumeManagerException ex)
             {
                 // The native call failed, so its completion callback never runs to release these.
-                Unpin(records, keysData, resultCodes);
-                ReleaseOperationLock();
-                result.Dispose();
+                ReleaseFailedOperation(result, records, keysData, resultCodes);
 
                 throw new DedupeVolumeManagerException(
                     ex.Result,
@@ -1960,14 +1913,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             {
                 // Before the exception propagates, the pins are released, the slot is returned and
                 // the result disposed.
-                Unpin(records, keysData, resultCodes);
-                ReleaseOperationLock();
-
-                if (result != null)
-                {
-                    result.Dispose();
-                }
-
+                ReleaseFailedOperation(result, records, keysData, resultCodes);
                 throw;
             }
         }
@@ -2094,9 +2040,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             catch (NativeDedupeVolumeManagerException ex)
             {
                 // The native call failed, so its completion callback never runs to release these.
-                Unpin(records, keysData, resultCodes);
-                ReleaseOperationLock();
-                result.Dispose();
+                ReleaseFailedOperation(result, records, keysData, resultCodes);
 
                 throw new DedupeVolumeManagerException(
                     ex.Result,
@@ -2107,14 +2051,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             {
                 // Before the exception propagates, the pins are released, the slot is returned and
                 // the result disposed.
-                Unpin(records, keysData, resultCodes);
-                ReleaseOperationLock();
-
-                if (result != null)
-                {
-                    result.Dispose();
-                }
-
+                ReleaseFailedOperation(result, records, keysData, resultCodes);
                 throw;
             }
         }
@@ -2203,9 +2140,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             catch (NativeDedupeVolumeManagerException ex)
             {
                 // The native call failed, so its completion callback never runs to release these.
-                Unpin(records, keysData, resultCodes);
-                ReleaseOperationLock();
-                result.Dispose();
+                ReleaseFailedOperation(result, records, keysData, resultCodes);
 
                 throw new DedupeVolumeManagerException(
                     ex.Result,
@@ -2216,14 +2151,7 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
             {
                 // Before the exception propagates, the pins are released, the slot is returned and
                 // the result disposed.
-                Unpin(records, keysData, resultCodes);
-                ReleaseOperationLock();
-
-                if (result != null)
-                {
-                    result.Dispose();
-                }
-
+                ReleaseFailedOperation(result, records, keysData, resultCodes);
                 throw;
             }
         }
@@ -2449,11 +2377,13 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
         }
 
         /// <summary>
-        /// Releases the pins of an operation whose completion callback never runs. Pins not yet
-        /// taken are null and skipped; releasing a pin twice does nothing.
+        /// Gives back what an operation took when it fails before its completion callback can run:
+        /// its pins, its slot and its result, which releases any buffers it owns. Pins not yet
+        /// taken, and a result not yet created, are null and skipped.
         /// </summary>
+        /// <param name="result">the operation's result</param>
         /// <param name="pins">the pins taken for the operation</param>
-        private static void Unpin(params IBuffer[] pins)
+        private void ReleaseFailedOperation(IDisposable result, params IBuffer[] pins)
         {
             foreach (var pin in pins)
             {
@@ -2461,6 +2391,13 @@ namespace Replay.Core.Implementation.DedupeVolumeManager
                 {
                     pin.Dispose();
                 }
+            }
+
+            ReleaseOperationLock();
+
+            if (result != null)
+            {
+                result.Dispose();
             }
         }
     }
